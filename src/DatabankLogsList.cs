@@ -1,0 +1,9 @@
+using UnityEngine;
+
+public class DatabankLogsList : MonoBehaviour
+{
+    public void Set(DatabankEntryData entry)
+    {
+
+    }
+}

@@ -1,0 +1,7 @@
+[System.Serializable]
+public class EmptyNetworkInfo : NetworkActionInfo
+{
+    public override void ProcessOnClient()
+    {
+    }
+}

@@ -1,0 +1,9 @@
+using FluffyUnderware.Curvy;
+using UnityEngine;
+
+/// <summary>
+/// All visual behaviour comes from the base class.
+/// </summary>
+public class LightStickVisuals : MachineVisuals<LightStickInstance, LightStickDefinition>
+{
+}

@@ -1,0 +1,13 @@
+using WELVEREL.Utils;
+using Unity.Collections.LowLevel.Unsafe;
+using UnityEngine;
+
+/// <summary>
+/// Equipment with no per-frame behaviour of its own.
+/// </summary>
+public class PersonalVehicle : Equipment
+{
+    protected override void OnUpdate()
+    {
+    }
+}

@@ -1,0 +1,422 @@
+using System;
+using CielaSpike;
+using MessagePack;
+using RFLib.Utility.ExtensionMethods;
+using UnityEngine;
+
+[Serializable]
+public struct PortConnection
+{
+    public PortStatus status;
+    public GenericMachineInstanceRef conn;
+    public int rotation;
+    public Vector3Int pos;
+
+    /// <summary>
+    /// The port's rotation is added to the machine's and wrapped into 0-359. For example, 270 + 180
+    /// gives 90.
+    /// </summary>
+    public void SetFrom(PortInfo port, in Vector3Int minPos, in Vector3Int baseDims, int rot)
+    {
+        this.rotation = (rot + port.GetRotation(in baseDims)) % 360;
+        pos = minPos + port.GetOffset(rot, in baseDims);
+
+    }
+
+    /// <summary>
+    /// Clears only when the port points at the given instance, so ports that connect elsewhere are
+    /// left as they are.
+    /// </summary>
+    public void ClearConn(uint instanceId)
+    {
+        if (status != PortStatus.Closed && conn.instanceId == instanceId)
+        {
+            conn = GenericMachineInstanceRef.INVALID_REFERENCE;
+            status = PortStatus.Closed;
+        }
+    }
+}
+
+/// <summary>
+/// Id-based copy of HVCPortConnection for sending over the network. The has*Ref flags mark whether
+/// each id is meaningful, since id 0 alone is not used as a marker.
+/// </summary>
+[Serializable]
+public struct MessagableHVCPortConnection
+{
+    public HVCPortStatus status;
+    public bool hasCableRef;
+    public uint cableId;
+    public bool hasOwnerRef;
+    public uint ownerId;
+    public bool attachedToCableStart;
+    public bool isSplitterConnection;
+    public int splitterIndex;
+    public int portIndex;
+    public int rotation;
+    public Vector3Int cableAttachPos;
+
+    /// <summary>
+    /// Sign of the x/z offsets for each facing. For example, rotation 0 gives x -1 and z +1.
+    /// </summary>
+    public int xOffset => (rotation == 0 || rotation == 270) ? -1 : 1;
+    public int zOffset => (rotation == 0 || rotation == 90) ? 1 : -1;
+    public bool isZFacing => rotation is 0 or 180;
+
+    /// <summary>
+    /// Lower corner of the 2x2x2 space in front of the cable attach point, one block below it. For
+    /// rotation 0 and attach (5,3,5) this gives (4,2,5).
+    /// </summary>
+    public Vector3Int minPos
+    {
+        get
+        {
+            return rotation switch
+            {
+                90 => new Vector3Int(cableAttachPos.x, cableAttachPos.y - 1, cableAttachPos.z - 1),
+                180 => new Vector3Int(cableAttachPos.x - 1, cableAttachPos.y - 1, cableAttachPos.z - 2),
+                270 => new Vector3Int(cableAttachPos.x - 2, cableAttachPos.y - 1, cableAttachPos.z - 1),
+                _ => new Vector3Int(cableAttachPos.x - 1, cableAttachPos.y - 1, cableAttachPos.z),
+            };
+        }
+    }
+
+
+    /// <summary>
+    /// The attach position is stepped one voxel away from the control point and then shifted down
+    /// by one on every axis.
+    /// </summary>
+    public Vector3Int minSplitterPos
+    {
+        get
+        {
+            Vector3Int cableAttachPos = this.cableAttachPos;
+            Vector3 controlPoint = GetControlPoint();
+            Vector3 cableAttachPoint = (Vector3)cableAttachPos;
+            return cableAttachPos + WELVEREL_Utils.GetNearestVoxel(WELVEREL_Utils.DirectionTo(in controlPoint, in cableAttachPoint)) - Vector3Int.one;
+        }
+    }
+
+    #region GETTERS
+
+    public Vector3 GetCableAttachPoint()
+    {
+        return (Vector3)cableAttachPos;
+    }
+
+    public Vector3 GetControlPoint()
+    {
+        if (rotation == 0)
+        {
+            return GetCableAttachPoint() + Vector3.forward;
+        }
+        if (rotation == 90)
+        {
+            return GetCableAttachPoint() + Vector3.right;
+        }
+        if (rotation == 180)
+        {
+            return GetCableAttachPoint() + Vector3.back;
+        }
+        if (rotation == 270)
+        {
+            return GetCableAttachPoint() + Vector3.left;
+        }
+        return GetCableAttachPoint() + Vector3.forward;
+    }
+
+    #endregion GETTERS
+}
+
+[Serializable]
+public struct HVCPortConnection
+{
+    public HVCPortStatus status;
+    public MachineInstanceRef<HighVoltageCableInstance> connectedCable;
+    public GenericMachineInstanceRef owner;
+    public bool attachedToCableStart;
+    // For Splitters, the port doesn't have an inherent position about it (pos/rot)
+    // So we track it separately, so we can be very explicit about where it is.
+    public bool isSplitterConnection;
+    public int splitterIndex;
+    public int portIndex;
+    
+    public int rotation;
+    public Vector3Int cableAttachPos;
+    
+    public Vector3Int minPos
+    {
+        get
+        {
+            return rotation switch
+            {
+                90 => new Vector3Int(cableAttachPos.x, cableAttachPos.y - 1, cableAttachPos.z - 1),
+                180 => new Vector3Int(cableAttachPos.x - 1, cableAttachPos.y - 1, cableAttachPos.z - 2),
+                270 => new Vector3Int(cableAttachPos.x - 2, cableAttachPos.y - 1, cableAttachPos.z - 1),
+                _ => new Vector3Int(cableAttachPos.x - 1, cableAttachPos.y - 1, cableAttachPos.z),
+            };
+        }
+    }
+    
+    public Vector3Int minSplitterPos
+    {
+        get
+        {
+            Vector3Int cableAttachPos = this.cableAttachPos;
+            Vector3 controlPoint = GetControlPoint();
+            Vector3 cableAttachPoint = (Vector3)cableAttachPos;
+            return cableAttachPos + WELVEREL_Utils.GetNearestVoxel(WELVEREL_Utils.DirectionTo(in controlPoint, in cableAttachPoint)) - Vector3Int.one;
+        }
+    }
+    
+    public int xOffset => (rotation == 0 || rotation == 270) ? -1 : 1;
+    public int zOffset => (rotation == 0 || rotation == 90) ? 1 : -1;
+    public bool isZFacing => rotation is 0 or 180;
+
+    #region INIT
+    
+    /// <summary>
+    /// Resets the port to available with no cable and no owner. Other fields keep their previous
+    /// values.
+    /// </summary>
+    public void Init()
+    {
+        this.isSplitterConnection = false;
+        this.portIndex = -1;
+        
+        this.status = HVCPortStatus.Available;
+        this.connectedCable = MachineInstanceRef<HighVoltageCableInstance>.INVALID_REFERENCE;
+        this.owner = GenericMachineInstanceRef.INVALID_REFERENCE;
+    }
+
+    #endregion INIT
+    
+    #region CONVERT
+
+    /// <summary>
+    /// References are sent as instance ids, because slot indices are not kept between peers.
+    /// </summary>
+    public MessagableHVCPortConnection ToMessagable()
+    {
+        MessagableHVCPortConnection msg;
+        msg = new MessagableHVCPortConnection();
+        msg.status = this.status;
+        msg.hasCableRef = this.connectedCable.IsValid();
+        
+        if (msg.hasCableRef)
+        {
+            msg.cableId = connectedCable.instanceId;
+        }
+        
+        msg.hasOwnerRef = this.owner.IsValid();
+        if (msg.hasOwnerRef)
+        {
+            msg.ownerId = this.owner.instanceId;
+        }
+        
+        msg.attachedToCableStart = attachedToCableStart;
+        
+        msg.isSplitterConnection = isSplitterConnection;
+        msg.splitterIndex = splitterIndex;
+        msg.portIndex = portIndex;
+        
+        msg.rotation = this.rotation;
+        msg.cableAttachPos = this.cableAttachPos;
+        return msg;
+    }
+
+    /// <summary>
+    /// Ids are resolved back to handles through MachineManager, so the machines they name should
+    /// already exist on this peer.
+    /// </summary>
+    public void SetFrom(MessagableHVCPortConnection msg)
+    {
+        this.status = msg.status;
+
+        if (msg.hasCableRef)
+        {
+            MachineManager.instance.GetRefFromId<HighVoltageCableInstance>(msg.cableId, out this.connectedCable);
+        }
+        else
+        {
+            connectedCable = MachineInstanceRef<HighVoltageCableInstance>.INVALID_REFERENCE;
+        }
+        
+        if (msg.hasOwnerRef)
+        {
+            MachineManager.instance.GetGenericRefFromId(msg.ownerId, out this.owner);
+        }
+        else
+        {
+            owner = GenericMachineInstanceRef.INVALID_REFERENCE;
+        }
+        
+        this.attachedToCableStart = msg.attachedToCableStart;
+        
+        this.isSplitterConnection = msg.isSplitterConnection;
+        this.splitterIndex = msg.splitterIndex;
+        this.portIndex = msg.portIndex;
+        
+        this.rotation = msg.rotation;
+        this.cableAttachPos = msg.cableAttachPos;
+    }
+        
+
+    #endregion CONVERT
+    
+    #region SETTERS
+
+    /// <summary>
+    /// The rotation is wrapped into 0-359 in the same way as PortConnection.SetFrom.
+    /// </summary>
+    public void SetFrom(PortInfo port, in GenericMachineInstanceRef ownerRef, in Vector3Int minPos, in Vector3Int baseDims, int rot, bool isSplitter, int splitterIndex = 0, int portIndex = 0)
+    {
+        owner = ownerRef;
+
+        this.isSplitterConnection = isSplitter;
+        this.splitterIndex = splitterIndex;
+        this.portIndex = portIndex;
+        
+        this.rotation = (rot + port.GetRotation(in baseDims)) % 360;
+        cableAttachPos = minPos + port.GetHVCAttachPos(rot, in baseDims);
+    }
+
+    /// <summary>
+    /// Acts only when the state actually changes. Both enabling and disabling drop any connected
+    /// cable.
+    /// </summary>
+    public void SetEnabled(bool isEnabled)
+    {
+        // Parsed as (status == Disabled) == isEnabled, so it is true for a disabled port being
+        // enabled or an enabled port being disabled.
+        if (status == HVCPortStatus.Disabled == isEnabled)
+        {
+            this.connectedCable = MachineInstanceRef<HighVoltageCableInstance>.INVALID_REFERENCE;
+            this.status = isEnabled ? HVCPortStatus.Available : HVCPortStatus.Disabled;
+        }
+    }
+
+    #endregion SETTERS
+    
+    #region VALIDATION
+
+    /// <summary>
+    /// Allows one block of slack around x, z and the lower y bound, but none above maxY.
+    /// </summary>
+    public bool IsInBounds(int minX, int minY, int minZ, int maxX, int maxY, int maxZ)
+    {
+        if (cableAttachPos.x < minX - 1 || cableAttachPos.x > maxX + 1)
+        {
+            return false;
+        }
+                
+        if (cableAttachPos.z < minZ - 1 || cableAttachPos.z > maxZ + 1)
+        {
+            return false;
+        }
+                
+        if (cableAttachPos.y < minY - 1 || cableAttachPos.y > maxY)
+        {
+            return false;
+        }
+
+        return true;
+    }
+    
+    /// <summary>
+    /// Checks the 2x2x2 block starting at minPos. Any occupied or protected cell blocks the port.
+    /// </summary>
+    public bool IsUnobstructed()
+    {
+        var gridManager = GridManager.instance;
+        Vector3Int portRange = minPos;
+        for (int x = 0; x < 2; x++)
+        {
+            portRange.x = minPos.x + x;
+            for (int y = 0; y < 2; y++)
+            {
+                portRange.y = minPos.y + y;
+                for (int z = 0; z < 2; z++)
+                {
+                    portRange.z = minPos.z + z;
+                    if (!gridManager.CheckEmptySpaceAt(portRange, CheckOptions.CheckProtected))
+                    {
+                        return false;
+                    }
+                }
+            }
+        }
+
+        return true;
+    }
+
+    #endregion VALIDATION
+    
+    #region GETTERS
+
+    public Vector3 GetCableAttachPoint()
+    {
+        return (Vector3)cableAttachPos;
+    }
+
+    public Vector3 GetControlPoint()
+    {
+        if (rotation == 0)
+        {
+            return GetCableAttachPoint() + Vector3.forward;
+        }
+        if (rotation == 90)
+        {
+            return GetCableAttachPoint() + Vector3.right;
+        }
+        if (rotation == 180)
+        {
+            return GetCableAttachPoint() + Vector3.back;
+        }
+        if (rotation == 270)
+        {
+            return GetCableAttachPoint() + Vector3.left;
+        }
+        return GetCableAttachPoint() + Vector3.forward;
+    }
+
+    #endregion GETTERS
+}
+
+
+[Serializable]
+public struct AxlePortConnection
+{
+    public AxlePortStatus status;
+    public GenericMachineInstanceRef conn;
+    public int rotation;
+    public Vector3Int pos;
+    public int extensionAmount;
+    /// <summary>
+    /// Highest extension amount for an axle. ClearConn resets the extension to 0.
+    /// </summary>
+    public const int MAX_EXTENSION = 3;
+
+    public void SetFrom(PortInfo port, in Vector3Int minPos, in Vector3Int baseDims, int rot)
+    {
+        this.rotation = (rot + port.GetRotation(in baseDims)) % 360;
+        pos = minPos + port.GetOffset(rot, in baseDims);
+    }
+
+    public void ClearConn(uint instanceId)
+    {
+        if (status != AxlePortStatus.Closed && conn.instanceId == instanceId)
+        {
+            conn = GenericMachineInstanceRef.INVALID_REFERENCE;
+            status = AxlePortStatus.Closed;
+            extensionAmount = 0;
+        }
+    }
+
+    public void ConnectTo(GenericMachineInstanceRef conn)
+    {
+        this.status = AxlePortStatus.Connected;
+        this.conn = conn;
+    }
+
+}

@@ -1,0 +1,40 @@
+using UnityEngine;
+using Mirror;
+using DevContent;
+using WELVEREL.Utils;
+
+public class RepairKit : Equipment
+{
+    [SerializeField] private ParticleSystem healVFXPrefab;
+    public string customName = "Repair Kit";
+    [SerializeField] private float range = 5;
+
+    protected override void OnUpdate() { }
+
+    public void OnSwing()
+    { }
+
+    public void OnUse()
+    { }
+
+    /// <summary>
+    /// Removes one kit, and once none are left it calls info.OnUnequip.
+    /// </summary>
+    public void ConsumeOne()
+    {
+        var currentCount = Player.instance.inventory.GetResourceCount(info);
+        var newCount = currentCount - 1;
+        // Logs an error and does nothing when no kits are held.
+        if (newCount < 0)
+        {
+            Debug.LogErrorFormat("Trying to use {0} repair kits, but are missing {0}", 1, Mathf.Abs(newCount));
+            return;
+        }
+        Player.instance.inventory.TryRemoveResources(info, 1);
+
+        if (newCount == 0)
+        {
+            info.OnUnequip();
+        }
+    }
+}

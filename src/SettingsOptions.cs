@@ -1,0 +1,66 @@
+public enum SettingsOptions
+{
+    /// <summary>
+    /// Values are implicit from YInversion = 0; removing or reordering an entry renumbers all later
+    /// ones.
+    /// </summary>
+    YInversion,
+    Fullscreen,
+    Resolutions,
+    Volume_Master,
+    Volume_Music,
+    Volume_Sfx,
+    Volume_VO,
+    MouseSensitivity,
+    ControllerSensitivity,
+    Screen_Shake,
+    Shadows,
+    TextureQuality,
+    AnisotropicTextures,
+    VSync,
+    TerrainDetiling, //no longer an option, but left here to keep the order of the rest of the options. Could maybe be removed and shift options down one when the options are refactored
+    Bloom,
+    Sprint,
+    Autosave,
+    Language,
+    HUD,
+    GammaSlider,
+    GraphicsAPI,
+    GraphicsPreset,
+    DynamicResolution,
+    TerrainTextureQuality,
+    AmbientOcclusion,
+    ImageEnhancement,
+    LODDithering,
+    LightQuality,
+    Fov,
+    FirstPersonFov,
+    ControllerToggle,
+    VoxelMeshQuality,
+    PlayerNames,
+    ScreenSizeX,
+    ScreenSizeY,
+    ResolutionScale,
+    Volume_MachineSfx,
+    Volume_Ambience,
+    MPMode,
+    InputMode,
+    Antialiasing,
+    CoreMotion,
+    MusicBreakDuration,
+    Volume_UISfx,
+    Volume_ToolSfx,
+    Volume_PlayerSfx,
+    SmartSnapEnabled,
+    BeltRidingEnabled,
+    FramerateLimiter,
+    LookinputSmoothing,
+    MultiPlaceEnabled,
+    BeltAutoSplittingEnabled,
+    DisableTutorialUI,
+    Exit,
+    /// <summary>
+    /// Count = 55 and includes Exit; new options go before Exit so earlier values stay.
+    /// </summary>
+    Count
+}

@@ -1,0 +1,23 @@
+using System;
+using UnityEngine;
+
+public class TechTreeMouseArrows : MouseInteraction
+{
+    [SerializeField]
+    private CanvasGroup highlight;
+
+    /// <summary>
+    /// Highlights on hover and calls clickCallback when the left button is pressed.
+    /// </summary>
+    public void Set(Action clickCallback)
+    {
+        SetCallbacks(mouseEnter: () => { ToggleHighlight(true); },
+            mouseExit: () => { ToggleHighlight(false); },
+            buttonLeftDown: clickCallback);
+    }
+
+    public void ToggleHighlight(bool on)
+    {
+        highlight.ToggleAlpha(on);
+    }
+}

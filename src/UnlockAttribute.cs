@@ -1,0 +1,9 @@
+using UnityEngine;
+
+/// <summary>
+/// Marker with no members; Unity pairs PropertyAttributes with inspector property drawers.
+/// </summary>
+public class UnlockAttribute : PropertyAttribute
+{
+
+}
