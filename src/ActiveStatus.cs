@@ -1,4 +1,3 @@
-using WELVEREL;
 using UnityEngine;
 
 public class ActiveStatus : MonoBehaviour

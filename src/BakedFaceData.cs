@@ -1,5 +1,4 @@
 using System;
-using FusionHelpers;
 using UnityEngine;
 
 [Serializable]

@@ -1,4 +1,3 @@
-using WELVEREL_Builder;
 using MachineMatrices;
 using NaughtyAttributes;
 using System;

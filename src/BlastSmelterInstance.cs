@@ -1,9 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
 using System;
-using MathFVer5 = MathF14;
-using SpaceCraft.Shaders;
-using WELVEREL_UTILS;
 using static Inventory;
 using static MACHINE_INSTANCE_HELPER_EXTENSIONS;
 

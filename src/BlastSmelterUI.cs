@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using FMODUnity;
 using GameAnalyticsSDK;
 using Mirror;
-using Mirror.RemoteCalls;
 using NaughtyAttributes;
 using Rewired;
 using Techtonica.UI;

@@ -1,8 +1,7 @@
 using System.Collections.Generic;
 using UnityEngine;
-using Dravatia.Math.Easing;
 using static WELVEREL_Utils;
-using AudioManager;
+using static AudioManager;
 
 /// <summary>
 /// Base for the effect played while a machine is built or erased; SetupEffect runs before

@@ -4,7 +4,6 @@ using System.Runtime.CompilerServices;
 using UnityEngine;
 using Random = UnityEngine.Random;
 using FMODUnity;
-using WELVEREL;
 
 /// <summary>
 /// I am still not sure what the 'correct' way to use classes with MachineInstance is, specifically

@@ -14,7 +14,6 @@ using Mirror;
 
 using PropStreaming;
 
-using WELVEREL_Conveyors;
 
 
 using static MACHINE_INSTANCE_HELPER_EXTENSIONS;

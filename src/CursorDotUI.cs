@@ -1,4 +1,3 @@
-using RFLib.IO;
 using UnityEngine;
 
 /// <summary>

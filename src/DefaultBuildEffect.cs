@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 using static WELVEREL_Utils;
-using AudioManager;
+using static AudioManager;
 
 public class DefaultBuildEffect : BuildEffect
 {

@@ -7,7 +7,6 @@ using Unity.Collections;
 using Unity.Collections.LowLevel.Unsafe;
 using System.Reflection;
 using NaughtyAttributes;
-using Obledor.PropStreaming;
 
 
 /// <summary>

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using SaveState;
+using static SaveState;
 using UnityEngine;
 
 /// <summary>

@@ -1,4 +1,3 @@
-using FullSerializer;
 using Mirror;
 using Rewired.UI.ControlMapper;
 using TMPro;

@@ -1,4 +1,3 @@
-using LevelExtents;
 using System;
 using System.Collections;
 using System.Collections.Generic;

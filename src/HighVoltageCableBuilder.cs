@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using System.Collections.Generic;
-using SolteNix;
 using static WELVEREL_Utils;
 using HighVoltageCable = MachineInstanceRef<HighVoltageCableInstance>;
 

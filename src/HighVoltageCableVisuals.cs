@@ -1,7 +1,6 @@
 using FluffyUnderware.Curvy.Generator.Modules;
 using System.Collections.Generic;
 using FMODUnity;
-using TORMENEXSharedScripts;
 using Unity.Mathematics;
 using UnityEngine;
 

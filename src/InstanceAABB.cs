@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using WELVEREL.Utils;
 using MessagePack;
 using UnityEngine;
 using Debug = UnityEngine.Debug;

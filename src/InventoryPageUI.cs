@@ -7,7 +7,6 @@ using TMPro;
 using Unity.Collections;
 using UnityEngine.SocialPlatforms.Impl;
 using UnityEngine.EventSystems;
-using FIMSpace.Basics;
 using UnityEngine.Experimental.Rendering;
 using Unity.Burst;
 

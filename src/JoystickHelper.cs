@@ -1,6 +1,5 @@
 using UnityEngine;
 using Rewired;
-using FusionHelpers;
 
 /// <summary>
 /// Reads the UI sticks from InputHandler for menu navigation; a stick counts as pushed only once an

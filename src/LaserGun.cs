@@ -1,6 +1,3 @@
-using DevContent;
-using WELVEREL.Utils;
-using WELVEREL_Addressables;
 using Mirror;
 using PlayerInput;
 using Rewired;

@@ -1,4 +1,3 @@
-using rfupdate;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -1,7 +1,6 @@
 using System;
 using FMODUnity;
 using GameAnalyticsSDK;
-using rfupdate;
 using TMPro;
 using UnityEngine;
 using UnityEngine.SceneManagement;

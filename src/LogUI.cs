@@ -2,15 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using Boxophobic.Utils;
-using WELVEREL_NarrativeSystem.QuestSystem;
 using WELVEREL_Utils;
 using TMPro;
 using Unity.Mathematics;
 using UnityEngine;
 using UnityEngine.Assertions;
 using UnityEngine.UI;
-using Utils;
 using Debug = System.Diagnostics.Debug;
 
 public class LogUI : CarouselMenu

@@ -2,7 +2,7 @@ using MessagePack;
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using static MachineAnimations;
+using MachineAnimations;
 
 /// <summary>
 /// Workflow: Add this script to machine, expand the desired lists, toggle the boolean, and press play to simulate.

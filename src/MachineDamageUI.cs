@@ -1,12 +1,10 @@
 using System.Collections;
 using System.Collections.Generic;
-using Boxophobic.Utils;
 using WELVEREL_Utils;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Assertions;
 using UnityEngine.UI;
-using Utils;
 
 public class MachineDamageUI : MonoBehaviour
 {

@@ -2,10 +2,7 @@ using System.Collections.Generic;
 using System;
 using UnityEngine;
 using System.Runtime.CompilerServices;
-using Recipe;
-using GameDefinition.Builder;
 using Mirror;
-using WatchTowers;
 
 /// <summary>
 /// Represents an automatable machine such as an Assembler or Belt. Handles all definition-specific logic,

@@ -1,9 +1,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 using Rewired;
-using DevUIElements;
 using TMPro;
-using Recipe;
 
 /// <summary>
 /// This is the default placement tool. It validates placement every frame and packages a

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using System.Linq;
 
-using BelriTro.Utilities;
 using static MACHINE_INSTANCE_HELPER_EXTENSIONS;
 using static ResearchCoreDefinition;
 using System;

@@ -1,6 +1,5 @@
 using System;
 using FluffyUnderware.Curvy.Generator.Modules;
-using game.state;
 using FluffyUnderware.Curvy;
 using FluffyUnderware.DevTools;
 using FluffyUnderware.Curvy.Generator;
@@ -11,8 +10,7 @@ using Unity.Mathematics;
 using UnityEngine;
 using UnityEngine.UIElements;
 using Mirror;
-using static MachineStreamManager;
-using static PropStreaming;
+using PropStreaming;
 
 /// <summary>
 /// Pole list whose collider choice depends on each pole's height.

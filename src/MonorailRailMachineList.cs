@@ -1,4 +1,3 @@
-using game.state;
 using Mirror;
 using UnityEngine;
 using UnityEngine.AI;

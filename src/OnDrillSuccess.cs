@@ -1,4 +1,3 @@
-using RTools_NaughtyAttributes;
 using System.Collections.Generic;
 using UnityEngine;
 

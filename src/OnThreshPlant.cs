@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using RTools_NaughtyAttributes;
 using UnityEngine;
 
 [System.Serializable]

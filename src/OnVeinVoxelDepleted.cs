@@ -1,6 +1,5 @@
 using UnityEngine;
 using System.Collections.Generic;
-using RTools_NaughtyAttributes;
 
 [System.Serializable]
 [ConditionCategory("Mining")]

@@ -1,4 +1,3 @@
-using WELVEREL.Utils;
 using Unity.Collections.LowLevel.Unsafe;
 using UnityEngine;
 

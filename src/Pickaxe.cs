@@ -2,8 +2,6 @@ using UnityEngine;
 using Mirror;
 using System.Collections.Generic;
 using Rewired;
-using DevContent;
-using WELVEREL.Utils;
 using PropStreaming;
 
 public class Pickaxe : Equipment

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using FactoryHolding;
 using MessagePack;
 using UnityEngine;
 

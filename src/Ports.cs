@@ -1,7 +1,5 @@
 using System;
-using CielaSpike;
 using MessagePack;
-using RFLib.Utility.ExtensionMethods;
 using UnityEngine;
 
 [Serializable]

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using FMODUnity;
-using FactoryHolding;
 using UnityEngine;
 using UnityEngine.InputSystem;
 

@@ -1,4 +1,3 @@
-using WELVEREL.Utils;
 using System;
 using UnityEngine;
 

@@ -1,7 +1,5 @@
 using UnityEngine;
 using Mirror;
-using DevContent;
-using WELVEREL.Utils;
 
 public class RepairKit : Equipment
 {

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using GameAnalyticsSDK;
 using Rewired;
-using RFLib_DotNet_2018.fastNoise;
 using UnityEngine;
 using UnityEngine.Events;
 

@@ -1,6 +1,5 @@
 using GameAnalyticsSDK;
 using Rewired;
-using RFLib_DotNet_2018.fastNoise;
 using UnityEngine;
 using UnityEngine.Events;
 

@@ -1,4 +1,3 @@
-using WELVEREL_Core;
 using System;
 using System.Collections.Generic;
 using UnityEngine;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using CO_Utils;
 using MessagePack;
 using UnityEngine;
 using Debug = UnityEngine.Debug;

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using UnityEngine;
-using CO_Utils;
 
 public class StairsBuilder : ProceduralBuilder
 {

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using CO_Utils;
 
 public class StairsDefinition : MachineDefinition<StairsInstance, StairsDefinition>
 {

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using CO_Utils;
 using UnityEngine;
 using Object = UnityEngine.Object;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using GPUInstancerPro.MeshBakerPackage;
 using NaughtyAttributes;
 using Unity.Collections;
 using Unity.Collections.LowLevel.Unsafe;
@@ -8,7 +7,6 @@ using Unity.Mathematics;
 using UnityEngine;
 using UnityEngine.ParticleSystemJobs;
 using Unity.Collections.LowLevel.Unsafe;
-using GPUInstancerPro;
 using static GPUI_Manager;
 using PropStreaming;
 

@@ -1,4 +1,3 @@
-using RFLib.Extensions;
 using System;
 using System.Collections.Generic;
 using UnityEngine;

@@ -1,8 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
-using Voxels;
-using DigitalOpus.MB.Core;
 using FMODUnity;
 using FMOD.Studio;
 

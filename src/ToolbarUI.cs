@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
-using Wish;
 
 /// <summary>
 /// Drives the two hotbar rows from the player's toolbar state. Primary and secondary slot lists are

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using WELVEREL_Save;
 using UnityEngine;
 
 [Serializable]

@@ -1,7 +1,5 @@
-using BelriTro.Utilities;
 using System.Collections.Generic;
 using UnityEngine;
-using static BelriTro.Utilities.CameraUtils.CameraPlanes;
 
 
 public class TransitPoleVisuals : MachineVisuals<TransitPoleInstance, TransitPoleDefinition>

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using WELVEREL;
 using Mirror;
 using UnityEngine;
 

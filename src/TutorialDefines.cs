@@ -1,4 +1,3 @@
-using WELVEREL;
 using System;
 using System.Collections.Generic;
 using UnityEngine;

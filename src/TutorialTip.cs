@@ -1,6 +1,4 @@
-using WELVEREL;
 using NaughtyAttributes;
-using RTLTMPro;
 using System.Collections.Generic;
 using TMPro;
 using Unity.Burst.CompilerServices;

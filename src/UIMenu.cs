@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
-using Wish;
 
 /// <summary>
 /// Base for menus opened through UIManager. At most one of the in or out transition coroutines runs

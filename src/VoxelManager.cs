@@ -1,5 +1,3 @@
-using Boxophobic.Utils;
-using FrostweepGames.Plugins.Native;
 using System;
 using System.IO;
 using UnityEngine;

@@ -1,5 +1,4 @@
 using UnityEngine;
-using Wish;
 
 public class WaypointManagementMenu : UIMenu
 {

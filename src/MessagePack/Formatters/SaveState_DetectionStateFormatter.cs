@@ -1,5 +1,5 @@
 using MessagePack.Formatters;
-using SaveState;
+using static SaveState;
 using System.Buffers;
 
 namespace MessagePack.Formatters

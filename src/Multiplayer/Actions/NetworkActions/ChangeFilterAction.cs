@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using Mirror;
 using Multiplayer.Actions;
-using SaveState;
+using static SaveState;
 using UnityEngine;
 
 namespace Multiplayer.Actions.NetworkActions
