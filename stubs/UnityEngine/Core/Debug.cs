@@ -1,0 +1,77 @@
+// Stands in for Unity's UnityEngine.Debug: log lines to the console (and Application.logMessageReceived); drawing does nothing.
+using System;
+
+namespace UnityEngine
+{
+	public enum LogType
+	{
+		Error = 0,
+		Assert = 1,
+		Warning = 2,
+		Log = 3,
+		Exception = 4
+	}
+
+	public static class Debug
+	{
+		public static bool isDebugBuild { get { return true; } }
+
+		/// <summary>Where log lines go; Console.Out by default (settable by the start or tests).</summary>
+		public static System.IO.TextWriter output { get; set; }
+
+		internal static void Write(LogType type, string message, string stack)
+		{
+			string prefix = type == LogType.Log ? "" : type == LogType.Warning ? "[Warning] " : type == LogType.Exception ? "[Exception] " : "[" + type + "] ";
+			System.IO.TextWriter w = output ?? Console.Out;
+			lock (typeof(Debug)) w.WriteLine(prefix + message);
+			Application.RaiseLog(message, stack ?? "", type);
+		}
+
+		static string Str(object o) { return o == null ? "Null" : o.ToString(); }
+
+		public static void Log(object message) { Write(LogType.Log, Str(message), null); }
+		public static void Log(object message, Object context) { Write(LogType.Log, Str(message), null); }
+		public static void LogWarning(object message) { Write(LogType.Warning, Str(message), null); }
+		public static void LogWarning(object message, Object context) { Write(LogType.Warning, Str(message), null); }
+		public static void LogError(object message) { Write(LogType.Error, Str(message), null); }
+		public static void LogError(object message, Object context) { Write(LogType.Error, Str(message), null); }
+		public static void LogFormat(string format, params object[] args) { Write(LogType.Log, string.Format(format, args), null); }
+		public static void LogFormat(Object context, string format, params object[] args) { Write(LogType.Log, string.Format(format, args), null); }
+		public static void LogWarningFormat(string format, params object[] args) { Write(LogType.Warning, string.Format(format, args), null); }
+		public static void LogWarningFormat(Object context, string format, params object[] args) { Write(LogType.Warning, string.Format(format, args), null); }
+		public static void LogErrorFormat(string format, params object[] args) { Write(LogType.Error, string.Format(format, args), null); }
+		public static void LogErrorFormat(Object context, string format, params object[] args) { Write(LogType.Error, string.Format(format, args), null); }
+
+		public static void LogException(Exception exception) { LogException(exception, null); }
+
+		public static void LogException(Exception exception, Object context)
+		{
+			if (exception == null) return;
+			Write(LogType.Exception, exception.GetType().Name + ": " + exception.Message, exception.StackTrace);
+			if (exception.StackTrace != null)
+			{
+				System.IO.TextWriter w = output ?? Console.Out;
+				lock (typeof(Debug)) w.WriteLine(exception.StackTrace);
+			}
+		}
+
+		public static void LogAssertion(object message) { Write(LogType.Assert, Str(message), null); }
+
+		public static void Assert(bool condition) { if (!condition) Write(LogType.Assert, "Assertion failed", null); }
+		public static void Assert(bool condition, object message) { if (!condition) Write(LogType.Assert, Str(message), null); }
+		public static void Assert(bool condition, string message) { if (!condition) Write(LogType.Assert, message, null); }
+		public static void Assert(bool condition, object message, Object context) { if (!condition) Write(LogType.Assert, Str(message), null); }
+		public static void AssertFormat(bool condition, string format, params object[] args) { if (!condition) Write(LogType.Assert, string.Format(format, args), null); }
+
+		// Drawing in the scene view: nothing to draw here.
+		public static void DrawLine(Vector3 start, Vector3 end) { }
+		public static void DrawLine(Vector3 start, Vector3 end, Color color) { }
+		public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration) { }
+		public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration, bool depthTest) { }
+		public static void DrawRay(Vector3 start, Vector3 dir) { }
+		public static void DrawRay(Vector3 start, Vector3 dir, Color color) { }
+		public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration) { }
+
+		public static void Break() { }
+	}
+}

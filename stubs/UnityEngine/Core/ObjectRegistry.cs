@@ -1,0 +1,62 @@
+// Stands in for Unity's native object table: every live GameObject and asset, for Find* calls.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+	internal sealed class OrderedSet<T> where T : class
+	{
+		readonly LinkedList<T> m_List = new LinkedList<T>();
+		readonly Dictionary<T, LinkedListNode<T>> m_Map = new Dictionary<T, LinkedListNode<T>>(ReferenceEqualityComparer.Instance);
+
+		public int Count { get { return m_List.Count; } }
+
+		public void Add(T item)
+		{
+			if (m_Map.ContainsKey(item)) return;
+			m_Map[item] = m_List.AddLast(item);
+		}
+
+		public void Remove(T item)
+		{
+			LinkedListNode<T> n;
+			if (m_Map.TryGetValue(item, out n))
+			{
+				m_List.Remove(n);
+				m_Map.Remove(item);
+			}
+		}
+
+		public bool Contains(T item) { return m_Map.ContainsKey(item); }
+
+		public T[] ToArray()
+		{
+			T[] a = new T[m_List.Count];
+			m_List.CopyTo(a, 0);
+			return a;
+		}
+	}
+
+	internal static class ObjectRegistry
+	{
+		internal static readonly OrderedSet<GameObject> gameObjects = new OrderedSet<GameObject>();
+		internal static readonly OrderedSet<Object> assets = new OrderedSet<Object>();
+
+		internal static IEnumerable<Object> Enumerate(Type type, bool includeInactive)
+		{
+			if (type == typeof(GameObject) || type.IsAssignableFrom(typeof(GameObject)))
+				foreach (GameObject go in gameObjects.ToArray())
+					if (!go.m_Destroyed && (includeInactive || go.activeInHierarchy)) yield return go;
+			if (typeof(Component).IsAssignableFrom(type) || type.IsInterface || type == typeof(Object))
+				foreach (GameObject go in gameObjects.ToArray())
+				{
+					if (go.m_Destroyed || !(includeInactive || go.activeInHierarchy)) continue;
+					foreach (Component c in go.m_Components.ToArray())
+						if (!c.m_Destroyed && type.IsInstanceOfType(c)) yield return c;
+				}
+			if (!typeof(Component).IsAssignableFrom(type) && type != typeof(GameObject))
+				foreach (Object o in assets.ToArray())
+					if (!o.m_Destroyed && type.IsInstanceOfType(o)) yield return o;
+		}
+	}
+}
