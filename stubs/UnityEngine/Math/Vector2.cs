@@ -52,6 +52,7 @@ namespace UnityEngine
 			}
 		}
 
+		public float SqrMagnitude() { return x * x + y * y; }
 		public void Set(float newX, float newY) { x = newX; y = newY; }
 		public void Normalize() { this = normalized; }
 

@@ -48,6 +48,12 @@ namespace UnityEngine
 		public float magnitude { get { return (float)Math.Sqrt(x * x + y * y + z * z); } }
 
 		public void Set(int newX, int newY, int newZ) { x = newX; y = newY; z = newZ; }
+		public void Clamp(Vector3Int min, Vector3Int max)
+		{
+			x = Math.Min(max.x, Math.Max(min.x, x));
+			y = Math.Min(max.y, Math.Max(min.y, y));
+			z = Math.Min(max.z, Math.Max(min.z, z));
+		}
 
 		public static float Distance(Vector3Int a, Vector3Int b) { return (a - b).magnitude; }
 		public static Vector3Int Min(Vector3Int a, Vector3Int b) { return new Vector3Int(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z)); }
