@@ -14,7 +14,8 @@ namespace UnityEngine
 
 		public Object()
 		{
-			m_InstanceID = --s_NextId;
+			m_InstanceID = System.Threading.Interlocked.Decrement(ref s_NextId);
+			ObjectRegistry.RegisterId(this);
 			if (this is ScriptableObject)
 				ObjectRegistry.assets.Add(this);
 		}

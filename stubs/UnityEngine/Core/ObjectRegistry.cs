@@ -41,6 +41,31 @@ namespace UnityEngine
 	{
 		internal static readonly OrderedSet<GameObject> gameObjects = new OrderedSet<GameObject>();
 		internal static readonly OrderedSet<Object> assets = new OrderedSet<Object>();
+		static int s_PurgeAt = 10000;
+		static readonly Dictionary<int, WeakReference<Object>> s_ById = new Dictionary<int, WeakReference<Object>>();
+
+		internal static void RegisterId(Object o)
+		{
+			lock (s_ById)
+			{
+				s_ById[o.GetInstanceID()] = new WeakReference<Object>(o);
+				if (s_ById.Count >= s_PurgeAt)
+				{
+					List<int> dead = new List<int>();
+					foreach (KeyValuePair<int, WeakReference<Object>> kv in s_ById)
+						if (!kv.Value.TryGetTarget(out Object x) || x.m_Destroyed) dead.Add(kv.Key);
+					foreach (int id in dead) s_ById.Remove(id);
+					s_PurgeAt = Math.Max(10000, s_ById.Count * 2);
+				}
+			}
+		}
+
+		internal static Object FindById(int id)
+		{
+			lock (s_ById)
+				if (s_ById.TryGetValue(id, out WeakReference<Object> w) && w.TryGetTarget(out Object o) && o) return o;
+			return null;
+		}
 
 		internal static IEnumerable<Object> Enumerate(Type type, bool includeInactive)
 		{

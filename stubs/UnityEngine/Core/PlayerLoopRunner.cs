@@ -97,6 +97,8 @@ namespace UnityEngine
 			foreach (MonoBehaviour mb in s_Behaviours.ToArray())
 				if (!mb.m_Destroyed) Lifecycle.Call(mb, mb.Callbacks.OnApplicationQuit);
 			Application.RaiseQuitting();
+			try { PlayerPrefs.Save(); }
+			catch (Exception e) { Debug.LogException(e); }
 			foreach (GameObject go in ObjectRegistry.gameObjects.ToArray())
 				if (!go.m_Destroyed && go.transform.m_Parent == null) go.DestroyNow();
 		}

@@ -1,0 +1,229 @@
+// Stands in for Unity's asset loading: ScriptableObjects (and text) read from JSON files under a root folder, fields by name, references to other assets by name.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using System.Text.Json;
+
+namespace UnityEngine
+{
+	/// <summary>
+	/// Reads assets from files under <see cref="rootFolder"/> (Application.dataPath, i.e. ./assets, by default).
+	/// An asset is a JSON file: <c>{"$type": "ResourceInfo", "$name": "Iron Ore", "field": value, ...}</c>; its name is
+	/// "$name" or else the file name. A field holding a UnityEngine.Object takes the name of another asset (a string,
+	/// or an array of strings for arrays/lists); a name with no asset (art: sprites, meshes, prefabs) leaves the field empty.
+	/// .txt files load as TextAsset. Assets made in code can be added with <see cref="Register"/>.
+	/// </summary>
+	public static class AssetLoader
+	{
+		static string s_Root;
+		static Dictionary<string, List<string>> s_Index;
+		static readonly Dictionary<string, Object> s_Loaded = new Dictionary<string, Object>(StringComparer.OrdinalIgnoreCase);
+		static readonly Dictionary<string, List<Object>> s_Registered = new Dictionary<string, List<Object>>(StringComparer.OrdinalIgnoreCase);
+		static readonly Dictionary<string, Type> s_Types = new Dictionary<string, Type>();
+
+		/// <summary>The folder assets are read from.</summary>
+		public static string rootFolder
+		{
+			get { return s_Root ?? Application.dataPath; }
+			set
+			{
+				s_Root = value == null ? null : Path.GetFullPath(value);
+				s_Index = null;
+			}
+		}
+
+		/// <summary>Forgets every loaded asset (they are read again on the next load) and the file index.</summary>
+		public static void Clear()
+		{
+			s_Loaded.Clear();
+			s_Index = null;
+		}
+
+		/// <summary>Adds an asset made in code under a name, so loads and references by that name find it.</summary>
+		public static void Register(string name, Object asset)
+		{
+			if (asset == null || name == null) return;
+			List<Object> list;
+			if (!s_Registered.TryGetValue(name, out list)) s_Registered[name] = list = new List<Object>();
+			list.Remove(asset);
+			list.Insert(0, asset);
+		}
+
+		public static T Load<T>(string name) where T : Object { return (T)Load(name, typeof(T)); }
+
+		/// <summary>The asset with that name (or path relative to the root, without extension) of that type, or null.</summary>
+		public static Object Load(string name, Type type)
+		{
+			if (string.IsNullOrEmpty(name)) return null;
+			if (type == null) type = typeof(Object);
+			string key = Normalize(name);
+			List<Object> reg;
+			if (s_Registered.TryGetValue(key, out reg))
+				foreach (Object o in reg)
+					if (o && type.IsInstanceOfType(o)) return o;
+			List<string> files;
+			if (!Index().TryGetValue(key, out files)) return null;
+			foreach (string file in files)
+			{
+				Object o = LoadFile(file);
+				if (o && type.IsInstanceOfType(o)) return o;
+			}
+			return null;
+		}
+
+		/// <summary>Every asset of that type under the root (or under the sub-folder given).</summary>
+		public static T[] LoadAll<T>(string folder = null) where T : Object
+		{
+			List<T> list = new List<T>();
+			foreach (Object o in LoadAll(typeof(T), folder)) list.Add((T)o);
+			return list.ToArray();
+		}
+
+		public static Object[] LoadAll(Type type, string folder = null)
+		{
+			List<Object> list = new List<Object>();
+			string root = rootFolder;
+			string dir = string.IsNullOrEmpty(folder) ? root : Path.Combine(root, folder);
+			if (Directory.Exists(dir))
+			{
+				List<string> files = new List<string>(Directory.GetFiles(dir, "*.*", SearchOption.AllDirectories));
+				files.Sort(StringComparer.Ordinal);
+				foreach (string f in files)
+				{
+					if (!IsAssetFile(f)) continue;
+					Object o = LoadFile(f);
+					if (o && type.IsInstanceOfType(o)) list.Add(o);
+				}
+			}
+			foreach (List<Object> reg in s_Registered.Values)
+				foreach (Object o in reg)
+					if (o && type.IsInstanceOfType(o) && !list.Contains(o)) list.Add(o);
+			return list.ToArray();
+		}
+
+		static bool IsAssetFile(string f)
+		{
+			string ext = Path.GetExtension(f).ToLowerInvariant();
+			return ext == ".json" || ext == ".txt";
+		}
+
+		static string Normalize(string name) { return name.Replace('\\', '/').Trim('/'); }
+
+		static Dictionary<string, List<string>> Index()
+		{
+			if (s_Index != null) return s_Index;
+			Dictionary<string, List<string>> index = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
+			string root = rootFolder;
+			if (Directory.Exists(root))
+			{
+				List<string> files = new List<string>(Directory.GetFiles(root, "*.*", SearchOption.AllDirectories));
+				files.Sort(StringComparer.Ordinal);
+				foreach (string f in files)
+				{
+					if (!IsAssetFile(f)) continue;
+					string rel = Normalize(Path.GetRelativePath(root, f));
+					rel = rel.Substring(0, rel.Length - Path.GetExtension(rel).Length);
+					Add(index, rel, f);
+					Add(index, Path.GetFileNameWithoutExtension(f), f);
+					int r = rel.IndexOf("Resources/", StringComparison.OrdinalIgnoreCase);
+					if (r >= 0) Add(index, rel.Substring(r + "Resources/".Length), f);
+					string declared = DeclaredName(f);
+					if (declared != null) Add(index, declared, f);
+				}
+			}
+			s_Index = index;
+			return index;
+		}
+
+		static void Add(Dictionary<string, List<string>> index, string key, string file)
+		{
+			List<string> l;
+			if (!index.TryGetValue(key, out l)) index[key] = l = new List<string>();
+			if (!l.Contains(file)) l.Add(file);
+		}
+
+		static string DeclaredName(string file)
+		{
+			if (!file.EndsWith(".json", StringComparison.OrdinalIgnoreCase)) return null;
+			try
+			{
+				using (JsonDocument doc = JsonDocument.Parse(File.ReadAllText(file), Options))
+					if (doc.RootElement.ValueKind == JsonValueKind.Object && doc.RootElement.TryGetProperty("$name", out JsonElement n) && n.ValueKind == JsonValueKind.String)
+						return n.GetString();
+			}
+			catch (Exception) { }
+			return null;
+		}
+
+		static readonly JsonDocumentOptions Options = new JsonDocumentOptions { AllowTrailingCommas = true, CommentHandling = JsonCommentHandling.Skip };
+
+		static Object LoadFile(string file)
+		{
+			Object cached;
+			if (s_Loaded.TryGetValue(file, out cached))
+			{
+				if (cached) return cached;
+				s_Loaded.Remove(file);
+			}
+			if (file.EndsWith(".txt", StringComparison.OrdinalIgnoreCase))
+			{
+				TextAsset ta = new TextAsset(File.ReadAllText(file));
+				ta.name = Path.GetFileNameWithoutExtension(file);
+				s_Loaded[file] = ta;
+				return ta;
+			}
+			JsonDocument doc;
+			try { doc = JsonDocument.Parse(File.ReadAllText(file), Options); }
+			catch (Exception e)
+			{
+				Debug.LogError("Asset " + file + " could not be read: " + e.Message);
+				return null;
+			}
+			using (doc)
+			{
+				JsonElement root = doc.RootElement;
+				Type type = null;
+				if (root.TryGetProperty("$type", out JsonElement tn) && tn.ValueKind == JsonValueKind.String) type = FindType(tn.GetString());
+				if (type == null || !typeof(Object).IsAssignableFrom(type) || type.IsAbstract)
+				{
+					Debug.LogError("Asset " + file + ": unknown or missing \"$type\"");
+					return null;
+				}
+				Object asset = (Object)Activator.CreateInstance(type, true);
+				string name = root.TryGetProperty("$name", out JsonElement nm) && nm.ValueKind == JsonValueKind.String ? nm.GetString() : Path.GetFileNameWithoutExtension(file);
+				asset.name = name;
+				s_Loaded[file] = asset;
+				FieldSerializer.ReadInto(asset, type, root, ResolveByName);
+				if (asset is ScriptableObject so) so.CallAwake();
+				return asset;
+			}
+		}
+
+		static Object ResolveByName(JsonElement value, Type type)
+		{
+			if (value.ValueKind == JsonValueKind.String) return Load(value.GetString(), type);
+			return FieldSerializer.ResolveInstanceId(value, type);
+		}
+
+		internal static Type FindType(string name)
+		{
+			Type t;
+			lock (s_Types)
+				if (s_Types.TryGetValue(name, out t)) return t;
+			foreach (Assembly a in AppDomain.CurrentDomain.GetAssemblies())
+			{
+				t = a.GetType(name, false);
+				if (t != null) break;
+				Type[] types;
+				try { types = a.GetTypes(); }
+				catch (ReflectionTypeLoadException e) { types = e.Types; }
+				foreach (Type x in types)
+					if (x != null && x.Name == name && typeof(Object).IsAssignableFrom(x)) { t = x; break; }
+				if (t != null) break;
+			}
+			lock (s_Types) s_Types[name] = t;
+			return t;
+		}
+	}
+}
