@@ -16,6 +16,8 @@ namespace UnityEngine
 		internal object m_Wait;
 		internal float m_WaitUntil;
 		internal bool m_Done;
+		internal int m_ParkFrame;
+		internal int m_ParkFixed;
 
 		internal Coroutine(MonoBehaviour owner, IEnumerator routine)
 		{
@@ -37,10 +39,11 @@ namespace UnityEngine
 		internal bool Ready(CoroutinePhase phase)
 		{
 			object w = m_Wait;
-			if (w == null) return phase == CoroutinePhase.Update;
 			if (w is WaitForEndOfFrame) return phase == CoroutinePhase.EndOfFrame;
-			if (w is WaitForFixedUpdate) return phase == CoroutinePhase.FixedUpdate;
-			if (phase != CoroutinePhase.Update) return false;
+			if (w is WaitForFixedUpdate) return phase == CoroutinePhase.FixedUpdate && PlayerLoopRunner.fixedSteps > m_ParkFixed;
+			// anything else resumes after Update, at the earliest in the frame after the one it yielded in
+			if (phase != CoroutinePhase.Update || Time.frameCount <= m_ParkFrame) return false;
+			if (w == null) return true;
 			if (w is WaitForSeconds) return Time.time >= m_WaitUntil;
 			if (w is Coroutine c) return c.m_Done;
 			if (w is AsyncOperation op) return op.isDone;
@@ -90,6 +93,8 @@ namespace UnityEngine
 				}
 				m_Wait = y;
 				if (y is WaitForSeconds ws) m_WaitUntil = Time.time + ws.m_Seconds;
+				m_ParkFrame = Time.frameCount;
+				m_ParkFixed = PlayerLoopRunner.fixedSteps;
 				PlayerLoopRunner.Park(this);
 				return;
 			}

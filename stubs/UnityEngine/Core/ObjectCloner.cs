@@ -1,4 +1,5 @@
 // Stands in for Unity's Instantiate: clones a GameObject tree with its components (serialized fields copied, references inside the tree remapped) or an asset.
+#pragma warning disable SYSLIB0050
 using System;
 using System.Collections;
 using System.Collections.Generic;

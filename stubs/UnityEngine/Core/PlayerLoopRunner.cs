@@ -28,6 +28,8 @@ namespace UnityEngine
 		/// <summary>Number of frames run so far.</summary>
 		public static int framesRun { get; private set; }
 
+		internal static int fixedSteps;
+
 		/// <summary>True while a frame is running.</summary>
 		public static bool inFrame { get; private set; }
 
@@ -42,6 +44,7 @@ namespace UnityEngine
 				RunStarts();
 				while (Time.StepFixed())
 				{
+					fixedSteps++;
 					ForEach(cb => cb.FixedUpdate);
 					ResumeCoroutines(CoroutinePhase.FixedUpdate);
 				}

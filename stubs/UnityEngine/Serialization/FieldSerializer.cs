@@ -1,4 +1,5 @@
 // Stands in for Unity's serializer: which fields are serialized, and reading/writing them as JSON (used by JsonUtility and the asset loader).
+#pragma warning disable SYSLIB0050
 using System;
 using System.Collections;
 using System.Collections.Generic;
