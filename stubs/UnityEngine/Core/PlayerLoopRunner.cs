@@ -124,6 +124,25 @@ namespace UnityEngine
 			SceneManagement.SceneManager.ResetScenes();
 		}
 
+		/// <summary>Calls the static [RuntimeInitializeOnLoadMethod] methods of an assembly that have the given load type, as Unity does at startup.</summary>
+		public static void RunInitializeOnLoadMethods(Assembly assembly, RuntimeInitializeLoadType loadType)
+		{
+			Type[] types;
+			try { types = assembly.GetTypes(); }
+			catch (ReflectionTypeLoadException e) { types = e.Types; }
+			foreach (Type t in types)
+			{
+				if (t == null) continue;
+				foreach (MethodInfo m in t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+				{
+					RuntimeInitializeOnLoadMethodAttribute a = (RuntimeInitializeOnLoadMethodAttribute)Attribute.GetCustomAttribute(m, typeof(RuntimeInitializeOnLoadMethodAttribute));
+					if (a == null || a.loadType != loadType || m.GetParameters().Length != 0 || m.ContainsGenericParameters) continue;
+					try { m.Invoke(null, null); }
+					catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
+				}
+			}
+		}
+
 		/// <summary>Runs an action at the next frame's Update phase (used by the stand-ins for deferred work).</summary>
 		public static void Post(Action action) { s_FrameActions.Add(action); }
 
