@@ -50,6 +50,19 @@ namespace UnityEngine
 			list.Insert(0, asset);
 		}
 
+		/// <summary>
+		/// Makes a prefab asset: a GameObject outside every scene that never wakes up or updates, registered under
+		/// its name; build its children and components, then Instantiate it like a Unity prefab.
+		/// </summary>
+		public static GameObject CreatePrefab(string name)
+		{
+			GameObject go = new GameObject(name);
+			go.m_IsPrefabAsset = true;
+			go.m_SceneHandle = 0;
+			Register(name, go);
+			return go;
+		}
+
 		public static T Load<T>(string name) where T : Object { return (T)Load(name, typeof(T)); }
 
 		/// <summary>The asset with that name (or path relative to the root, without extension) of that type, or null.</summary>

@@ -15,14 +15,14 @@ namespace UnityEngine
 		public static T[] FindObjectsOfTypeAll<T>() where T : Object
 		{
 			List<T> list = new List<T>();
-			foreach (Object o in ObjectRegistry.Enumerate(typeof(T), true)) list.Add((T)o);
+			foreach (Object o in ObjectRegistry.Enumerate(typeof(T), true, true)) list.Add((T)o);
 			return list.ToArray();
 		}
 
 		public static Object[] FindObjectsOfTypeAll(Type type)
 		{
 			List<Object> list = new List<Object>();
-			foreach (Object o in ObjectRegistry.Enumerate(type, true)) list.Add(o);
+			foreach (Object o in ObjectRegistry.Enumerate(type, true, true)) list.Add(o);
 			return list.ToArray();
 		}
 

@@ -11,6 +11,7 @@ namespace UnityEngine
 		internal Transform m_Transform;
 		internal int m_SceneHandle;
 		internal bool m_ActiveSelf = true;
+		internal bool m_IsPrefabAsset;
 		string m_GoName = "";
 		string m_Tag = "Untagged";
 
@@ -56,7 +57,19 @@ namespace UnityEngine
 
 		internal void MoveToScene(int handle)
 		{
+			if (m_IsPrefabAsset) return;
 			m_SceneHandle = handle;
+		}
+
+		// Is this object part of a prefab asset (outside every scene, never awake)?
+		internal bool IsPrefabPart
+		{
+			get
+			{
+				for (Transform t = m_Transform; t != null; t = t.m_Parent)
+					if (t.m_GameObject.m_IsPrefabAsset) return true;
+				return false;
+			}
 		}
 
 		// ----- activation -----
@@ -69,7 +82,10 @@ namespace UnityEngine
 			{
 				if (m_Destroyed) return false;
 				for (Transform t = m_Transform; t != null; t = t.m_Parent)
-					if (!t.m_GameObject.m_ActiveSelf) return false;
+				{
+					GameObject g = t.m_GameObject;
+					if (!g.m_ActiveSelf || g.m_IsPrefabAsset) return false;
+				}
 				return true;
 			}
 		}

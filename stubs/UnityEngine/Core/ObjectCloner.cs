@@ -108,6 +108,7 @@ namespace UnityEngine
 					if (f.IsInitOnly && !stub) continue;
 					if (f.IsNotSerialized && !stub) continue;
 					if (!stub && !f.IsPublic && !f.IsDefined(typeof(SerializeField), true) && !f.IsDefined(typeof(SerializeReference), true)) continue;
+					if (!stub && !f.IsDefined(typeof(SerializeReference), true) && !FieldSerializer.IsSerializableType(f.FieldType)) continue;
 					list.Add(f);
 				}
 			}

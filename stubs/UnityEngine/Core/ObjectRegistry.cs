@@ -67,15 +67,15 @@ namespace UnityEngine
 			return null;
 		}
 
-		internal static IEnumerable<Object> Enumerate(Type type, bool includeInactive)
+		internal static IEnumerable<Object> Enumerate(Type type, bool includeInactive, bool includePrefabs = false)
 		{
 			if (type == typeof(GameObject) || type.IsAssignableFrom(typeof(GameObject)))
 				foreach (GameObject go in gameObjects.ToArray())
-					if (!go.m_Destroyed && (includeInactive || go.activeInHierarchy)) yield return go;
+					if (!go.m_Destroyed && (includeInactive || go.activeInHierarchy) && (includePrefabs || !go.IsPrefabPart)) yield return go;
 			if (typeof(Component).IsAssignableFrom(type) || type.IsInterface || type == typeof(Object))
 				foreach (GameObject go in gameObjects.ToArray())
 				{
-					if (go.m_Destroyed || !(includeInactive || go.activeInHierarchy)) continue;
+					if (go.m_Destroyed || !(includeInactive || go.activeInHierarchy) || (!includePrefabs && go.IsPrefabPart)) continue;
 					foreach (Component c in go.m_Components.ToArray())
 						if (!c.m_Destroyed && type.IsInstanceOfType(c)) yield return c;
 				}
