@@ -1,0 +1,103 @@
+// Stands in for Unity's UnityEngine.Video (VideoPlayer, VideoClip): playback position advances with the game's unscaled clock; no picture is decoded.
+namespace UnityEngine.Video
+{
+	public sealed class VideoClip : Object
+	{
+		// Set by the asset data; a clip has as many frames as frameCount at frameRate frames a second.
+		[SerializeField] ulong m_FrameCount;
+		[SerializeField] double m_FrameRate = 30.0;
+
+		public ulong frameCount { get { return m_FrameCount; } }
+		public double frameRate { get { return m_FrameRate; } }
+		public double length { get { return m_FrameRate > 0 ? m_FrameCount / m_FrameRate : 0.0; } }
+	}
+
+	public sealed class VideoPlayer : Behaviour
+	{
+		enum State { Stopped, Playing, Paused, Finished }
+
+		State m_State;
+		double m_StartTime;
+		double m_StartOffset;
+
+		public VideoClip clip { get; set; }
+		public bool playOnAwake { get; set; } = true;
+		public bool isLooping { get; set; }
+		public float playbackSpeed { get; set; } = 1f;
+
+		public ulong frameCount { get { return clip != null ? clip.frameCount : 0; } }
+		public float frameRate { get { return clip != null ? (float)clip.frameRate : 0f; } }
+		public double length { get { return clip != null ? clip.length : 0.0; } }
+		public bool isPrepared { get { return clip != null; } }
+
+		static double Now { get { return Time.unscaledTime; } }
+
+		double Elapsed { get { return m_State == State.Playing ? m_StartOffset + (Now - m_StartTime) * playbackSpeed : m_StartOffset; } }
+
+		void UpdateState()
+		{
+			if (m_State == State.Playing && !isLooping && Elapsed >= length)
+			{
+				m_StartOffset = length;
+				m_State = State.Finished;
+			}
+		}
+
+		public bool isPlaying { get { UpdateState(); return m_State == State.Playing; } }
+		public bool isPaused { get { return m_State == State.Paused; } }
+
+		/// <summary>Seconds into the clip.</summary>
+		public double time
+		{
+			get
+			{
+				UpdateState();
+				if (m_State == State.Stopped) return 0.0;
+				double t = Elapsed, len = length;
+				if (len <= 0) return 0.0;
+				return isLooping ? t % len : System.Math.Min(t, len);
+			}
+			set { m_StartOffset = value; m_StartTime = Now; }
+		}
+
+		/// <summary>The frame shown: -1 while stopped, else the frame at the current time (the last one once finished).</summary>
+		public long frame
+		{
+			get
+			{
+				UpdateState();
+				if (clip == null || frameCount == 0 || m_State == State.Stopped) return -1;
+				long f = (long)System.Math.Floor(time * clip.frameRate);
+				return System.Math.Min(f, (long)frameCount - 1);
+			}
+		}
+
+		/// <summary>Nothing to decode: a clip is ready as soon as it is set.</summary>
+		public void Prepare() { }
+
+		public void Play()
+		{
+			if (clip == null) return;
+			UpdateState();
+			if (m_State == State.Paused) { m_StartTime = Now; m_State = State.Playing; return; }
+			if (m_State == State.Playing) return;
+			m_State = State.Playing;
+			m_StartTime = Now;
+			m_StartOffset = 0.0;
+		}
+
+		public void Pause()
+		{
+			UpdateState();
+			if (m_State != State.Playing) return;
+			m_StartOffset = Elapsed;
+			m_State = State.Paused;
+		}
+
+		public void Stop()
+		{
+			m_State = State.Stopped;
+			m_StartOffset = 0;
+		}
+	}
+}

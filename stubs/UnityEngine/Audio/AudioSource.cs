@@ -1,0 +1,141 @@
+// Stands in for Unity's UnityEngine audio (AudioSource, AudioClip, AudioListener): settings and play state held; no sound is made.
+namespace UnityEngine
+{
+	public enum AudioRolloffMode { Logarithmic = 0, Linear = 1, Custom = 2 }
+
+	public sealed class AudioClip : Object
+	{
+		AudioClip() { }
+
+		public int samples { get; private set; }
+		public int channels { get; private set; }
+		public int frequency { get; private set; }
+
+		/// <summary>Seconds: samples over frequency.</summary>
+		public float length { get { return frequency > 0 ? (float)samples / frequency : 0f; } }
+
+		public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
+		{
+			var c = new AudioClip();
+			c.name = name;
+			c.samples = lengthSamples;
+			c.channels = channels;
+			c.frequency = frequency;
+			return c;
+		}
+	}
+
+	public class AudioBehaviour : Behaviour { }
+
+	/// <summary>Plays a clip in game time: a non-looping clip ends by itself after its length.</summary>
+	public sealed class AudioSource : AudioBehaviour
+	{
+		bool m_Playing;
+		bool m_Paused;
+		float m_StartTime;
+		float m_StartOffset;
+		float m_OneShotEnd = float.NegativeInfinity;
+
+		public AudioClip clip { get; set; }
+		public float volume { get; set; } = 1f;
+		public float pitch { get; set; } = 1f;
+		public bool loop { get; set; }
+		public bool mute { get; set; }
+		public bool playOnAwake { get; set; } = true;
+		public float spatialBlend { get; set; }
+		public float minDistance { get; set; } = 1f;
+		public float maxDistance { get; set; } = 500f;
+		public int priority { get; set; } = 128;
+		public AudioRolloffMode rolloffMode { get; set; }
+
+		static float Now { get { return Time.unscaledTime; } }
+
+		float ClipLength { get { return clip != null ? clip.length : 0f; } }
+
+		float Elapsed { get { return (Now - m_StartTime) * System.Math.Abs(pitch) + m_StartOffset; } }
+
+		void UpdateState()
+		{
+			if (m_Playing && !m_Paused && !loop && Elapsed >= ClipLength)
+				m_Playing = false;
+		}
+
+		public bool isPlaying
+		{
+			get
+			{
+				UpdateState();
+				return (m_Playing && !m_Paused) || Now < m_OneShotEnd;
+			}
+		}
+
+		/// <summary>The playback position in the clip, in seconds.</summary>
+		public float time
+		{
+			get
+			{
+				UpdateState();
+				if (!m_Playing) return 0f;
+				float len = ClipLength;
+				float t = Elapsed;
+				return len > 0f ? (loop ? t % len : System.Math.Min(t, len)) : 0f;
+			}
+			set
+			{
+				m_StartOffset = value;
+				m_StartTime = Now;
+			}
+		}
+
+		public void Play()
+		{
+			if (clip == null) return;
+			m_Playing = true;
+			m_Paused = false;
+			m_StartTime = Now;
+			m_StartOffset = 0f;
+		}
+
+		public void Play(ulong delay) { Play(); }
+
+		public void Stop()
+		{
+			m_Playing = false;
+			m_Paused = false;
+			m_OneShotEnd = float.NegativeInfinity;
+		}
+
+		public void Pause()
+		{
+			if (!m_Playing || m_Paused) return;
+			m_StartOffset = Elapsed;
+			m_Paused = true;
+		}
+
+		public void UnPause()
+		{
+			if (!m_Paused) return;
+			m_Paused = false;
+			m_StartTime = Now;
+		}
+
+		public void PlayOneShot(AudioClip clip) { PlayOneShot(clip, 1f); }
+
+		public void PlayOneShot(AudioClip clip, float volumeScale)
+		{
+			if (clip == null) return;
+			m_OneShotEnd = System.Math.Max(m_OneShotEnd, Now + clip.length / System.Math.Max(1e-6f, System.Math.Abs(pitch)));
+		}
+
+		/// <summary>Unity makes a temporary object that plays the clip once; there is no sound to make.</summary>
+		public static void PlayClipAtPoint(AudioClip clip, Vector3 position) { PlayClipAtPoint(clip, position, 1f); }
+
+		public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume) { }
+	}
+
+	public sealed class AudioListener : AudioBehaviour
+	{
+		public static float volume { get; set; } = 1f;
+		public static bool pause { get; set; }
+	}
+}

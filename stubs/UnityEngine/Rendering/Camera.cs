@@ -1,0 +1,169 @@
+// Stands in for Unity's UnityEngine.Camera (view settings held, viewport projection computed from the transform; nothing is rendered).
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+	[System.Flags]
+	public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2, MotionVectors = 4 }
+
+	public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
+
+	public partial class Camera : Behaviour
+	{
+		static readonly List<Camera> s_All = new List<Camera>();
+		float m_Aspect = -1f;
+
+		public Camera() { s_All.Add(this); }
+
+		/// <summary>The first enabled camera on an active object tagged "MainCamera".</summary>
+		public static Camera main
+		{
+			get
+			{
+				s_All.RemoveAll(c => ReferenceEquals(c, null) || c.m_Destroyed);
+				foreach (var c in s_All)
+					if (c.m_GameObject != null && c.isActiveAndEnabled && c.m_GameObject.CompareTag("MainCamera"))
+						return c;
+				return null;
+			}
+		}
+
+		public static int allCamerasCount { get { return allCameras.Length; } }
+
+		public static Camera[] allCameras
+		{
+			get
+			{
+				s_All.RemoveAll(c => ReferenceEquals(c, null) || c.m_Destroyed);
+				return s_All.FindAll(c => c.m_GameObject != null && c.isActiveAndEnabled).ToArray();
+			}
+		}
+
+		public float fieldOfView { get; set; } = 60f;
+		public float nearClipPlane { get; set; } = 0.3f;
+		public float farClipPlane { get; set; } = 1000f;
+		public bool orthographic { get; set; }
+		public float orthographicSize { get; set; } = 5f;
+		public float depth { get; set; }
+		public int cullingMask { get; set; } = -1;
+		public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
+		public Color backgroundColor { get; set; }
+		public DepthTextureMode depthTextureMode { get; set; }
+		public bool allowDynamicResolution { get; set; }
+		public bool allowHDR { get; set; } = true;
+		public bool allowMSAA { get; set; } = true;
+		public bool useOcclusionCulling { get; set; } = true;
+		public float[] layerCullDistances { get; set; } = new float[32];
+		public bool layerCullSpherical { get; set; }
+		public RenderTexture targetTexture { get; set; }
+		internal Shader replacementShader;
+		internal string replacementTag;
+
+		public int pixelWidth { get { return targetTexture != null ? targetTexture.width : Screen.width; } }
+		public int pixelHeight { get { return targetTexture != null ? targetTexture.height : Screen.height; } }
+
+		/// <summary>Width over height of the target, unless set.</summary>
+		public float aspect
+		{
+			get
+			{
+				if (m_Aspect > 0f) return m_Aspect;
+				int h = pixelHeight;
+				return h > 0 ? (float)pixelWidth / h : 1f;
+			}
+			set { m_Aspect = value; }
+		}
+
+		public void ResetAspect() { m_Aspect = -1f; }
+
+		public void SetReplacementShader(Shader shader, string replacementTag) { replacementShader = shader; this.replacementTag = replacementTag; }
+		public void ResetReplacementShader() { replacementShader = null; replacementTag = null; }
+
+		/// <summary>Renders this camera once; there is nothing to draw into.</summary>
+		public void Render() { }
+
+		// Projection: the camera looks along its local +Z; a viewport point is (0..1, 0..1, distance along the view axis).
+
+		static Vector3 Rotate(Quaternion q, Vector3 v)
+		{
+			float x = q.x * 2f, y = q.y * 2f, z = q.z * 2f;
+			float xx = q.x * x, yy = q.y * y, zz = q.z * z, xy = q.x * y, xz = q.x * z, yz = q.y * z;
+			float wx = q.w * x, wy = q.w * y, wz = q.w * z;
+			return new Vector3(
+				(1f - (yy + zz)) * v.x + (xy - wz) * v.y + (xz + wy) * v.z,
+				(xy + wz) * v.x + (1f - (xx + zz)) * v.y + (yz - wx) * v.z,
+				(xz - wy) * v.x + (yz + wx) * v.y + (1f - (xx + yy)) * v.z);
+		}
+
+		static Quaternion Conjugate(Quaternion q) { return new Quaternion(-q.x, -q.y, -q.z, q.w); }
+
+		Vector3 CameraPosition { get { var t = transform; return t != null ? t.position : new Vector3(); } }
+		Quaternion CameraRotation { get { var t = transform; return t != null ? t.rotation : new Quaternion(0f, 0f, 0f, 1f); } }
+
+		float HalfHeightAt(float distance)
+		{
+			if (orthographic) return orthographicSize;
+			return distance * (float)System.Math.Tan(fieldOfView * 0.5 * System.Math.PI / 180.0);
+		}
+
+		public Vector3 WorldToViewportPoint(Vector3 position)
+		{
+			Vector3 p = CameraPosition;
+			Vector3 local = Rotate(Conjugate(CameraRotation), new Vector3(position.x - p.x, position.y - p.y, position.z - p.z));
+			float d = local.z;
+			float halfH = orthographic ? orthographicSize : HalfHeightAt(System.Math.Abs(d) > 1e-7f ? d : 1e-7f);
+			float halfW = halfH * aspect;
+			return new Vector3(0.5f + 0.5f * local.x / halfW, 0.5f + 0.5f * local.y / halfH, d);
+		}
+
+		public Vector3 ViewportToWorldPoint(Vector3 position)
+		{
+			float d = position.z;
+			float halfH = HalfHeightAt(d);
+			float halfW = halfH * aspect;
+			Vector3 local = new Vector3((position.x - 0.5f) * 2f * halfW, (position.y - 0.5f) * 2f * halfH, d);
+			Vector3 w = Rotate(CameraRotation, local);
+			Vector3 p = CameraPosition;
+			return new Vector3(p.x + w.x, p.y + w.y, p.z + w.z);
+		}
+
+		public Vector3 WorldToScreenPoint(Vector3 position)
+		{
+			Vector3 v = WorldToViewportPoint(position);
+			return new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z);
+		}
+
+		public Vector3 ScreenToWorldPoint(Vector3 position)
+		{
+			return ViewportToWorldPoint(ScreenToViewportPoint(position));
+		}
+
+		public Vector3 ScreenToViewportPoint(Vector3 position)
+		{
+			float w = pixelWidth, h = pixelHeight;
+			return new Vector3(w > 0 ? position.x / w : 0f, h > 0 ? position.y / h : 0f, position.z);
+		}
+
+		public Vector3 ViewportToScreenPoint(Vector3 position)
+		{
+			return new Vector3(position.x * pixelWidth, position.y * pixelHeight, position.z);
+		}
+
+		/// <summary>The ray from the near plane through a viewport point.</summary>
+		public Ray ViewportPointToRay(Vector3 position)
+		{
+			Vector3 origin = ViewportToWorldPoint(new Vector3(position.x, position.y, nearClipPlane));
+			Vector3 dir;
+			if (orthographic)
+				dir = Rotate(CameraRotation, new Vector3(0f, 0f, 1f));
+			else
+			{
+				Vector3 p = CameraPosition;
+				dir = new Vector3(origin.x - p.x, origin.y - p.y, origin.z - p.z);
+			}
+			return new Ray(origin, dir);
+		}
+
+		public Ray ScreenPointToRay(Vector3 position) { return ViewportPointToRay(ScreenToViewportPoint(position)); }
+	}
+}

@@ -1,0 +1,111 @@
+// Stands in for Unity's UnityEngine.Graphics, GL and Gizmos: draw calls draw nothing (there is no GPU); the state they set is held.
+using UnityEngine.Rendering;
+
+namespace UnityEngine
+{
+	public static class Graphics
+	{
+		/// <summary>The render target that draws go to (set by SetRenderTarget); null is the screen.</summary>
+		public static RenderTexture activeRenderTarget { get { return RenderTexture.active; } }
+
+		public static void SetRenderTarget(RenderTexture rt) { RenderTexture.active = rt; }
+
+		// Copies a texture through a material; there are no pixels to copy.
+		public static void Blit(Texture source, RenderTexture dest) { }
+		public static void Blit(Texture source, RenderTexture dest, Material mat) { }
+		public static void Blit(Texture source, RenderTexture dest, Material mat, int pass) { }
+
+		public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer) { }
+		public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera) { }
+		public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera, int submeshIndex) { }
+		public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera, int submeshIndex, MaterialPropertyBlock properties) { }
+		public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera, int submeshIndex, MaterialPropertyBlock properties, bool castShadows, bool receiveShadows, bool useLightProbes) { }
+
+		public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, Matrix4x4[] matrices) { }
+		public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, Matrix4x4[] matrices, int count) { }
+		public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, Matrix4x4[] matrices, int count, MaterialPropertyBlock properties) { }
+		public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, Matrix4x4[] matrices, int count, MaterialPropertyBlock properties, ShadowCastingMode castShadows, bool receiveShadows, int layer, Camera camera) { }
+		public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, System.Collections.Generic.List<Matrix4x4> matrices) { }
+		public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, System.Collections.Generic.List<Matrix4x4> matrices, MaterialPropertyBlock properties) { }
+	}
+
+	/// <summary>Immediate-mode drawing: the matrix stack is kept, the vertices go nowhere.</summary>
+	public static class GL
+	{
+		public const int TRIANGLES = 4;
+		public const int TRIANGLE_STRIP = 5;
+		public const int QUADS = 7;
+		public const int LINES = 1;
+		public const int LINE_STRIP = 2;
+
+		static readonly System.Collections.Generic.Stack<Matrix4x4> s_Stack = new System.Collections.Generic.Stack<Matrix4x4>();
+		static int s_Mode = -1;
+
+		public static Matrix4x4 modelview { get; set; } = Matrix4x4.identity;
+		public static bool inBegin { get { return s_Mode >= 0; } }
+
+		public static void PushMatrix() { s_Stack.Push(modelview); }
+		public static void PopMatrix() { if (s_Stack.Count > 0) modelview = s_Stack.Pop(); }
+		public static void LoadOrtho() { modelview = Matrix4x4.identity; }
+		public static void LoadIdentity() { modelview = Matrix4x4.identity; }
+
+		public static void Begin(int mode) { s_Mode = mode; }
+		public static void End() { s_Mode = -1; }
+
+		public static void Vertex3(float x, float y, float z) { }
+		public static void Vertex(Vector3 v) { }
+		public static void TexCoord2(float x, float y) { }
+		public static void MultiTexCoord2(int unit, float x, float y) { }
+		public static void MultiTexCoord(int unit, Vector3 v) { }
+		public static void Color(Color c) { }
+
+		public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor) { }
+	}
+
+	/// <summary>Editor gizmos: the colour and matrix are kept, nothing is drawn.</summary>
+	public static class Gizmos
+	{
+		public static Color color { get; set; } = new Color(1f, 1f, 1f, 1f);
+		public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
+
+		public static void DrawLine(Vector3 from, Vector3 to) { }
+		public static void DrawRay(Vector3 from, Vector3 direction) { }
+		public static void DrawCube(Vector3 center, Vector3 size) { }
+		public static void DrawWireCube(Vector3 center, Vector3 size) { }
+		public static void DrawSphere(Vector3 center, float radius) { }
+		public static void DrawWireSphere(Vector3 center, float radius) { }
+		public static void DrawMesh(Mesh mesh, Vector3 position, Quaternion rotation, Vector3 scale) { }
+		public static void DrawWireMesh(Mesh mesh, Vector3 position, Quaternion rotation, Vector3 scale) { }
+		public static void DrawIcon(Vector3 center, string name) { }
+	}
+
+	public enum ShadowQuality { Disable = 0, HardOnly = 1, All = 2 }
+
+	public enum AnisotropicFiltering { Disable = 0, Enable = 1, ForceEnable = 2 }
+
+	public enum FogMode { Linear = 1, Exponential = 2, ExponentialSquared = 3 }
+
+	public static class QualitySettings
+	{
+		public static int antiAliasing { get; set; }
+		public static ShadowQuality shadows { get; set; } = ShadowQuality.All;
+		public static AnisotropicFiltering anisotropicFiltering { get; set; } = AnisotropicFiltering.Enable;
+		public static int vSyncCount { get; set; } = 1;
+		public static int globalTextureMipmapLimit { get; set; }
+		public static int pixelLightCount { get; set; } = 4;
+		public static float shadowDistance { get; set; } = 150f;
+		public static float lodBias { get; set; } = 1f;
+	}
+
+	public static class RenderSettings
+	{
+		public static bool fog { get; set; }
+		public static FogMode fogMode { get; set; } = FogMode.ExponentialSquared;
+		public static Color fogColor { get; set; }
+		public static float fogDensity { get; set; } = 0.01f;
+		public static Color ambientSkyColor { get; set; }
+		public static Color ambientEquatorColor { get; set; }
+		public static Color ambientGroundColor { get; set; }
+		public static Color ambientLight { get; set; }
+	}
+}
