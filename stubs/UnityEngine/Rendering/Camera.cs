@@ -59,10 +59,13 @@ namespace UnityEngine
 		internal Shader replacementShader;
 		internal string replacementTag;
 
-		public int pixelWidth { get { return targetTexture != null ? targetTexture.width : Screen.width; } }
-		public int pixelHeight { get { return targetTexture != null ? targetTexture.height : Screen.height; } }
+		public int pixelWidth { get { return targetTexture != null ? targetTexture.width : ScreenSizeWidth; } }
+		public int pixelHeight { get { return targetTexture != null ? targetTexture.height : ScreenSizeHeight; } }
 
 		/// <summary>Width over height of the target, unless set.</summary>
+		// TEMP until stub-core has Screen.
+		const int ScreenSizeWidth = 1920, ScreenSizeHeight = 1080;
+
 		public float aspect
 		{
 			get

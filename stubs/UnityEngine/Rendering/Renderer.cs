@@ -42,7 +42,7 @@ namespace UnityEngine
 				var t = transform;
 				var local = localBounds;
 				if (t == null) return local;
-				return TransformBounds(local, t.localToWorldMatrix);
+				return TransformBounds(local, Matrix4x4.TRS(t.position, t.rotation, t.lossyScale));
 			}
 		}
 
@@ -196,7 +196,7 @@ namespace UnityEngine
 			{
 				var mf = GetComponent<MeshFilter>();
 				if (mf != null && mf.sharedMesh != null && transform != null)
-					return TransformBounds(mf.sharedMesh.bounds, transform.localToWorldMatrix);
+					return TransformBounds(mf.sharedMesh.bounds, Matrix4x4.TRS(transform.position, transform.rotation, transform.lossyScale));
 				return base.bounds;
 			}
 		}
@@ -212,7 +212,6 @@ namespace UnityEngine
 
 	public partial class SpriteRenderer : Renderer
 	{
-		public Sprite sprite { get; set; }
 		public Color color { get; set; } = new Color(1f, 1f, 1f, 1f);
 		public bool flipX { get; set; }
 		public bool flipY { get; set; }
