@@ -35,6 +35,10 @@ namespace UnityEngine
 		internal Texture2D m_ShapeTexture;
 		internal Mesh m_ShapeMesh;
 
+		// Collision module
+		internal bool m_CollisionEnabled;
+		internal Transform[] m_CollisionPlanes = new Transform[0];
+
 		// Play state
 		bool m_Playing;
 		bool m_Paused;
@@ -145,6 +149,7 @@ namespace UnityEngine
 		public MainModule main { get { return new MainModule(this); } }
 		public EmissionModule emission { get { return new EmissionModule(this); } }
 		public ShapeModule shape { get { return new ShapeModule(this); } }
+		public CollisionModule collision { get { return new CollisionModule(this); } }
 
 		/// <summary>A view onto the system's main settings: setting a property on a copy changes the system.</summary>
 		public struct MainModule
@@ -219,6 +224,40 @@ namespace UnityEngine
 			public float angle { get { return ps.m_ShapeAngle; } set { ps.m_ShapeAngle = value; } }
 			public Texture2D texture { get { return ps.m_ShapeTexture; } set { ps.m_ShapeTexture = value; } }
 			public Mesh mesh { get { return ps.m_ShapeMesh; } set { ps.m_ShapeMesh = value; } }
+		}
+	
+		/// <summary>A view onto the system's collision settings: the planes particles would bounce off.</summary>
+		public struct CollisionModule
+		{
+			readonly ParticleSystem ps;
+			internal CollisionModule(ParticleSystem ps) { this.ps = ps; }
+
+			public bool enabled { get { return ps.m_CollisionEnabled; } set { ps.m_CollisionEnabled = value; } }
+			public int planeCount { get { return ps.m_CollisionPlanes.Length; } }
+
+			public Transform GetPlane(int index) { return ps.m_CollisionPlanes[index]; }
+
+			public void SetPlane(int index, Transform transform)
+			{
+				var p = (Transform[])ps.m_CollisionPlanes.Clone();
+				p[index] = transform;
+				ps.m_CollisionPlanes = p;
+			}
+
+			public void AddPlane(Transform transform)
+			{
+				var p = ps.m_CollisionPlanes;
+				System.Array.Resize(ref p, p.Length + 1);
+				p[p.Length - 1] = transform;
+				ps.m_CollisionPlanes = p;
+			}
+
+			public void RemovePlane(int index)
+			{
+				var list = new System.Collections.Generic.List<Transform>(ps.m_CollisionPlanes);
+				list.RemoveAt(index);
+				ps.m_CollisionPlanes = list.ToArray();
+			}
 		}
 	}
 }

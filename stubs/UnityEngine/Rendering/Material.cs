@@ -37,6 +37,23 @@ namespace UnityEngine
 			if (mat != null) props.CopyFrom(mat.props);
 		}
 
+		/// <summary>Whether a float value is held for this property.</summary>
+		public bool HasFloat(string name) { return HasFloat(Shader.PropertyToID(name)); }
+		public bool HasFloat(int nameID) { return props.Has(nameID) && props.Get<object>(nameID) is float; }
+
+		/// <summary>Readies a pass for immediate drawing: true when the material has a shader (it has one pass).</summary>
+		public bool SetPass(int pass) { return shader != null && pass >= 0 && pass < passCount; }
+
+		/// <summary>Held in the texture's "_ST" vector (scale in x and y, offset in z and w), as shaders read it.</summary>
+		public void SetTextureOffset(string name, Vector2 value)
+		{
+			int id = Shader.PropertyToID(name + "_ST");
+			Vector4 st = props.Has(id) ? props.Get<Vector4>(id) : new Vector4(1f, 1f, 0f, 0f);
+			st.z = value.x;
+			st.w = value.y;
+			props.Set(id, st);
+		}
+
 		public bool HasProperty(string name) { return props.Has(Shader.PropertyToID(name)); }
 		public bool HasProperty(int nameID) { return props.Has(nameID); }
 

@@ -15,6 +15,9 @@ namespace UnityEngine
 		public int maximumLOD { get; set; } = -1;
 		public static int globalMaximumLOD { get; set; } = int.MaxValue;
 
+		/// <summary>A pass's tag value; no shader source is compiled here, so no pass has tags.</summary>
+		public UnityEngine.Rendering.ShaderTagId FindPassTagValue(int passIndex, UnityEngine.Rendering.ShaderTagId tagName) { return UnityEngine.Rendering.ShaderTagId.none; }
+
 		/// <summary>A stable id per name: the same name gives the same id for the whole run.</summary>
 		public static int PropertyToID(string name)
 		{

@@ -22,6 +22,9 @@ namespace UnityEngine
 		public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
 		public int anisoLevel { get; set; } = 1;
 		public float mipMapBias { get; set; }
+
+		/// <summary>The size of one texel: one over width and height.</summary>
+		public Vector2 texelSize { get { return new Vector2(width > 0 ? 1f / width : 0f, height > 0 ? 1f / height : 0f); } }
 	}
 
 	public sealed partial class Texture2D : Texture
@@ -63,6 +66,14 @@ namespace UnityEngine
 			this.depth = depth;
 			format = textureFormat;
 		}
+	}
+
+	public sealed class ShaderVariantCollection : Object
+	{
+		public int shaderCount { get { return 0; } }
+		public int variantCount { get { return 0; } }
+		public bool isWarmedUp { get; private set; }
+		public void WarmUp() { isWarmedUp = true; }
 	}
 
 	public partial class RenderTexture : Texture
