@@ -59,13 +59,10 @@ namespace UnityEngine
 		internal Shader replacementShader;
 		internal string replacementTag;
 
-		public int pixelWidth { get { return targetTexture != null ? targetTexture.width : ScreenSizeWidth; } }
-		public int pixelHeight { get { return targetTexture != null ? targetTexture.height : ScreenSizeHeight; } }
+		public int pixelWidth { get { return targetTexture != null ? targetTexture.width : Screen.width; } }
+		public int pixelHeight { get { return targetTexture != null ? targetTexture.height : Screen.height; } }
 
 		/// <summary>Width over height of the target, unless set.</summary>
-		// TEMP until stub-core has Screen.
-		const int ScreenSizeWidth = 1920, ScreenSizeHeight = 1080;
-
 		public float aspect
 		{
 			get

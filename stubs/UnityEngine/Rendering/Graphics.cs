@@ -78,34 +78,4 @@ namespace UnityEngine
 		public static void DrawWireMesh(Mesh mesh, Vector3 position, Quaternion rotation, Vector3 scale) { }
 		public static void DrawIcon(Vector3 center, string name) { }
 	}
-
-	public enum ShadowQuality { Disable = 0, HardOnly = 1, All = 2 }
-
-	public enum AnisotropicFiltering { Disable = 0, Enable = 1, ForceEnable = 2 }
-
-	public enum FogMode { Linear = 1, Exponential = 2, ExponentialSquared = 3 }
-
-	public static class QualitySettings
-	{
-		public static int antiAliasing { get; set; }
-		public static ShadowQuality shadows { get; set; } = ShadowQuality.All;
-		public static AnisotropicFiltering anisotropicFiltering { get; set; } = AnisotropicFiltering.Enable;
-		public static int vSyncCount { get; set; } = 1;
-		public static int globalTextureMipmapLimit { get; set; }
-		public static int pixelLightCount { get; set; } = 4;
-		public static float shadowDistance { get; set; } = 150f;
-		public static float lodBias { get; set; } = 1f;
-	}
-
-	public static class RenderSettings
-	{
-		public static bool fog { get; set; }
-		public static FogMode fogMode { get; set; } = FogMode.ExponentialSquared;
-		public static Color fogColor { get; set; }
-		public static float fogDensity { get; set; } = 0.01f;
-		public static Color ambientSkyColor { get; set; }
-		public static Color ambientEquatorColor { get; set; }
-		public static Color ambientGroundColor { get; set; }
-		public static Color ambientLight { get; set; }
-	}
 }

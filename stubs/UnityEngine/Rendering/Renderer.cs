@@ -42,7 +42,7 @@ namespace UnityEngine
 				var t = transform;
 				var local = localBounds;
 				if (t == null) return local;
-				return TransformBounds(local, Matrix4x4.TRS(t.position, t.rotation, t.lossyScale));
+				return TransformBounds(local, t.localToWorldMatrix);
 			}
 		}
 
@@ -196,7 +196,7 @@ namespace UnityEngine
 			{
 				var mf = GetComponent<MeshFilter>();
 				if (mf != null && mf.sharedMesh != null && transform != null)
-					return TransformBounds(mf.sharedMesh.bounds, Matrix4x4.TRS(transform.position, transform.rotation, transform.lossyScale));
+					return TransformBounds(mf.sharedMesh.bounds, transform.localToWorldMatrix);
 				return base.bounds;
 			}
 		}
