@@ -25,7 +25,7 @@ namespace UnityEngine
 		Dictionary<int, int> m_Ints = new Dictionary<int, int>();
 		Dictionary<int, bool> m_Bools = new Dictionary<int, bool>();
 		HashSet<int> m_Triggers = new HashSet<int>();
-		object m_Owner;
+		int m_OwnerId; // the instance id of the object these tables belong to (a field-by-field clone carries the original's)
 
 		public RuntimeAnimatorController runtimeAnimatorController { get; set; }
 		public float speed { get; set; } = 1f;
@@ -42,8 +42,8 @@ namespace UnityEngine
 		/// <summary>An animator cloned field by field shares its tables with the original: take copies before changing them.</summary>
 		void Own()
 		{
-			if (ReferenceEquals(m_Owner, this)) return;
-			m_Owner = this;
+			if (m_OwnerId == GetInstanceID()) return;
+			m_OwnerId = GetInstanceID();
 			m_Floats = new Dictionary<int, float>(m_Floats);
 			m_Ints = new Dictionary<int, int>(m_Ints);
 			m_Bools = new Dictionary<int, bool>(m_Bools);

@@ -9,14 +9,14 @@ namespace UnityEngine
 		bool[] m_Instanced = new bool[0];
 		MaterialPropertyBlock[] m_Blocks = new MaterialPropertyBlock[1];
 		bool m_Enabled = true;
-		object m_Owner;
+		int m_OwnerId; // the instance id of the object these tables belong to (a field-by-field clone carries the original's)
 
 		/// <summary>A renderer cloned field by field shares its arrays with the original: take copies before changing them.</summary>
 		void Own()
 		{
-			if (ReferenceEquals(m_Owner, this)) return;
-			bool cloned = m_Owner != null;
-			m_Owner = this;
+			if (m_OwnerId == GetInstanceID()) return;
+			bool cloned = m_OwnerId != 0;
+			m_OwnerId = GetInstanceID();
 			m_Materials = (Material[])m_Materials.Clone();
 			m_Instanced = cloned ? new bool[m_Materials.Length] : (bool[])m_Instanced.Clone();
 			m_Blocks = (MaterialPropertyBlock[])m_Blocks.Clone();
@@ -164,25 +164,25 @@ namespace UnityEngine
 	public partial class MeshFilter : Component
 	{
 		Mesh m_Mesh;
-		bool m_Instanced;
+		int m_InstancedFor; // the instance id of the filter whose own copy m_Mesh is (0: shared asset)
 
-		public Mesh sharedMesh { get { return m_Mesh; } set { m_Mesh = value; m_Instanced = false; } }
+		public Mesh sharedMesh { get { return m_Mesh; } set { m_Mesh = value; m_InstancedFor = 0; } }
 
 		/// <summary>This filter's own copy of its mesh, made on first use.</summary>
 		public Mesh mesh
 		{
 			get
 			{
-				if (m_Mesh != null && !m_Instanced)
+				if (m_Mesh != null && m_InstancedFor != GetInstanceID())
 				{
 					var copy = Mesh.Copy(m_Mesh);
 					copy.name = m_Mesh.name + " Instance";
 					m_Mesh = copy;
-					m_Instanced = true;
+					m_InstancedFor = GetInstanceID();
 				}
 				return m_Mesh;
 			}
-			set { m_Mesh = value; m_Instanced = true; }
+			set { m_Mesh = value; m_InstancedFor = GetInstanceID(); }
 		}
 	}
 
@@ -220,13 +220,13 @@ namespace UnityEngine
 	public partial class LineRenderer : Renderer
 	{
 		Vector3[] m_Positions = new Vector3[0];
-		object m_Owner;
+		int m_OwnerId; // the instance id of the object these tables belong to (a field-by-field clone carries the original's)
 
 		Vector3[] Positions
 		{
 			get
 			{
-				if (!ReferenceEquals(m_Owner, this)) { m_Owner = this; m_Positions = (Vector3[])m_Positions.Clone(); }
+				if (m_OwnerId != GetInstanceID()) { m_OwnerId = GetInstanceID(); m_Positions = (Vector3[])m_Positions.Clone(); }
 				return m_Positions;
 			}
 		}
