@@ -62,21 +62,11 @@ namespace UnityEngine.Rendering.PostProcessing
 			return false;
 		}
 
-		public bool HasSettings<T>() where T : PostProcessEffectSettings { T s; return TryGetSettings(out s); }
-
-		public T AddSettings<T>() where T : PostProcessEffectSettings
-		{
-			var s = CreateInstance<T>();
-			settings.Add(s);
-			return s;
-		}
 	}
 
 	public sealed class PostProcessVolume : MonoBehaviour
 	{
 		public PostProcessProfile sharedProfile;
-		public bool isGlobal;
-		public float blendDistance;
 		public float weight = 1f;
 		public float priority;
 		PostProcessProfile m_Profile;
@@ -104,7 +94,5 @@ namespace UnityEngine.Rendering.PostProcessing
 		public enum Antialiasing { None = 0, FastApproximateAntialiasing = 1, SubpixelMorphologicalAntialiasing = 2, TemporalAntialiasing = 3 }
 
 		public Antialiasing antialiasingMode = Antialiasing.None;
-		public Transform volumeTrigger;
-		public LayerMask volumeLayer;
 	}
 }

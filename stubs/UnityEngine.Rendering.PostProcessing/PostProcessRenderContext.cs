@@ -15,9 +15,6 @@ namespace UnityEngine.Rendering.PostProcessing
 			properties = new MaterialPropertyBlock();
 		}
 
-		public void ClearKeywords() { if (material != null) material.shaderKeywords = new string[0]; }
-		public void EnableKeyword(string keyword) { if (material != null) material.EnableKeyword(keyword); }
-		public void DisableKeyword(string keyword) { if (material != null) material.DisableKeyword(keyword); }
 	}
 
 	/// <summary>One property sheet per shader, made on first request.</summary>

@@ -21,18 +21,15 @@ namespace UnityEngine.Video
 		double m_StartOffset;
 
 		public VideoClip clip { get; set; }
-		public bool playOnAwake { get; set; } = true;
 		public bool isLooping { get; set; }
-		public float playbackSpeed { get; set; } = 1f;
 
 		public ulong frameCount { get { return clip != null ? clip.frameCount : 0; } }
 		public float frameRate { get { return clip != null ? (float)clip.frameRate : 0f; } }
 		public double length { get { return clip != null ? clip.length : 0.0; } }
-		public bool isPrepared { get { return clip != null; } }
 
 		static double Now { get { return Time.unscaledTime; } }
 
-		double Elapsed { get { return m_State == State.Playing ? m_StartOffset + (Now - m_StartTime) * playbackSpeed : m_StartOffset; } }
+		double Elapsed { get { return m_State == State.Playing ? m_StartOffset + (Now - m_StartTime) : m_StartOffset; } }
 
 		void UpdateState()
 		{
@@ -44,7 +41,6 @@ namespace UnityEngine.Video
 		}
 
 		public bool isPlaying { get { UpdateState(); return m_State == State.Playing; } }
-		public bool isPaused { get { return m_State == State.Paused; } }
 
 		/// <summary>Seconds into the clip.</summary>
 		public double time

@@ -1,34 +1,20 @@
-// Stands in for Unity's UnityEngine audio (AudioSource, AudioClip, AudioListener): settings and play state held; no sound is made.
+// Stands in for Unity's UnityEngine audio (AudioSource, AudioClip): settings and play state held; no sound is made.
 namespace UnityEngine
 {
-	public enum AudioRolloffMode { Logarithmic = 0, Linear = 1, Custom = 2 }
-
 	public sealed class AudioClip : Object
 	{
 		AudioClip() { }
 
-		public int samples { get; private set; }
-		public int channels { get; private set; }
-		public int frequency { get; private set; }
+		// Set by the asset data: the clip's sample count and samples per second.
+		[SerializeField] int m_Samples;
+		[SerializeField] int m_Frequency = 44100;
 
 		/// <summary>Seconds: samples over frequency.</summary>
-		public float length { get { return frequency > 0 ? (float)samples / frequency : 0f; } }
-
-		public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
-		{
-			var c = new AudioClip();
-			c.name = name;
-			c.samples = lengthSamples;
-			c.channels = channels;
-			c.frequency = frequency;
-			return c;
-		}
+		public float length { get { return m_Frequency > 0 ? (float)m_Samples / m_Frequency : 0f; } }
 	}
 
-	public class AudioBehaviour : Behaviour { }
-
 	/// <summary>Plays a clip in game time: a non-looping clip ends by itself after its length.</summary>
-	public sealed class AudioSource : AudioBehaviour
+	public sealed class AudioSource : Behaviour
 	{
 		bool m_Playing;
 		bool m_Paused;
@@ -41,12 +27,8 @@ namespace UnityEngine
 		public float pitch { get; set; } = 1f;
 		public bool loop { get; set; }
 		public bool mute { get; set; }
-		public bool playOnAwake { get; set; } = true;
 		public float spatialBlend { get; set; }
-		public float minDistance { get; set; } = 1f;
 		public float maxDistance { get; set; } = 500f;
-		public int priority { get; set; } = 128;
-		public AudioRolloffMode rolloffMode { get; set; }
 
 		static float Now { get { return Time.unscaledTime; } }
 
@@ -131,11 +113,5 @@ namespace UnityEngine
 		public static void PlayClipAtPoint(AudioClip clip, Vector3 position) { PlayClipAtPoint(clip, position, 1f); }
 
 		public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume) { }
-	}
-
-	public sealed class AudioListener : AudioBehaviour
-	{
-		public static float volume { get; set; } = 1f;
-		public static bool pause { get; set; }
 	}
 }

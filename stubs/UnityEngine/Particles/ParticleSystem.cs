@@ -6,22 +6,13 @@ namespace UnityEngine
 		// Main module
 		internal float m_Duration = 5f;
 		internal bool m_Loop = true;
-		internal bool m_PlayOnAwake = true;
-		internal MinMaxCurve m_StartDelay;
-		internal MinMaxCurve m_StartLifetime = new MinMaxCurve(5f);
-		internal MinMaxCurve m_StartSpeed = new MinMaxCurve(5f);
 		internal MinMaxCurve m_StartSize = new MinMaxCurve(1f);
 		internal MinMaxGradient m_StartColor = new MinMaxGradient(new Color(1f, 1f, 1f, 1f));
-		internal MinMaxCurve m_GravityModifier;
-		internal float m_SimulationSpeed = 1f;
 		internal ParticleSystemScalingMode m_ScalingMode = ParticleSystemScalingMode.Local;
-		internal ParticleSystemSimulationSpace m_SimulationSpace = ParticleSystemSimulationSpace.Local;
-		internal int m_MaxParticles = 1000;
 
 		// Emission module
 		internal bool m_EmissionEnabled = true;
 		internal MinMaxCurve m_RateOverTime = new MinMaxCurve(10f);
-		internal MinMaxCurve m_RateOverDistance;
 		internal Burst[] m_Bursts = new Burst[0];
 
 		// Shape module
@@ -41,34 +32,23 @@ namespace UnityEngine
 
 		// Play state
 		bool m_Playing;
-		bool m_Paused;
-		bool m_Emitting;
 		float m_PlayTime;
 
 		public uint randomSeed { get; set; }
-		public bool useAutoRandomSeed { get; set; } = true;
-
-		/// <summary>No particle is ever simulated.</summary>
-		public int particleCount { get { return 0; } }
 
 		float Elapsed { get { return Time.time - m_PlayTime; } }
 
 		/// <summary>A non-looping system stops by itself once its duration has run out.</summary>
 		void UpdateState()
 		{
-			if (m_Playing && !m_Paused && !m_Loop && Elapsed >= m_Duration)
+			if (m_Playing && !m_Loop && Elapsed >= m_Duration)
 			{
 				m_Playing = false;
-				m_Emitting = false;
 			}
 		}
 
-		public bool isPlaying { get { UpdateState(); return m_Playing && !m_Paused; } }
-		public bool isEmitting { get { UpdateState(); return m_Emitting && !m_Paused; } }
-		public bool isPaused { get { return m_Paused; } }
-		public bool isStopped { get { UpdateState(); return !m_Playing && !m_Paused; } }
+		public bool isPlaying { get { UpdateState(); return m_Playing; } }
 		public float time { get { return m_Playing ? (m_Loop ? Elapsed % System.Math.Max(1e-6f, m_Duration) : System.Math.Min(Elapsed, m_Duration)) : 0f; } }
-		public float totalTime { get { return m_Playing ? Elapsed : 0f; } }
 
 		ParticleSystem[] Systems(bool withChildren)
 		{
@@ -86,10 +66,8 @@ namespace UnityEngine
 		void PlaySelf()
 		{
 			UpdateState();
-			if (m_Paused) { m_Paused = false; return; }
 			if (m_Playing) return;
 			m_Playing = true;
-			m_Emitting = true;
 			m_PlayTime = Time.time;
 		}
 
@@ -102,35 +80,6 @@ namespace UnityEngine
 			foreach (var ps in Systems(withChildren))
 			{
 				ps.m_Playing = false;
-				ps.m_Emitting = false;
-				ps.m_Paused = false;
-			}
-		}
-
-		public void Pause() { Pause(true); }
-
-		public void Pause(bool withChildren)
-		{
-			foreach (var ps in Systems(withChildren))
-				if (ps.m_Playing) ps.m_Paused = true;
-		}
-
-		public void Clear() { Clear(true); }
-		public void Clear(bool withChildren) { }
-
-		public void Emit(int count) { }
-
-		public void Simulate(float t) { Simulate(t, true, true); }
-		public void Simulate(float t, bool withChildren) { Simulate(t, withChildren, true); }
-
-		public void Simulate(float t, bool withChildren, bool restart)
-		{
-			foreach (var ps in Systems(withChildren))
-			{
-				ps.m_Playing = true;
-				ps.m_Paused = true;
-				ps.m_Emitting = true;
-				ps.m_PlayTime = Time.time - t;
 			}
 		}
 
@@ -159,17 +108,9 @@ namespace UnityEngine
 
 			public float duration { get { return ps.m_Duration; } set { ps.m_Duration = value; } }
 			public bool loop { get { return ps.m_Loop; } set { ps.m_Loop = value; } }
-			public bool playOnAwake { get { return ps.m_PlayOnAwake; } set { ps.m_PlayOnAwake = value; } }
-			public MinMaxCurve startDelay { get { return ps.m_StartDelay; } set { ps.m_StartDelay = value; } }
-			public MinMaxCurve startLifetime { get { return ps.m_StartLifetime; } set { ps.m_StartLifetime = value; } }
-			public MinMaxCurve startSpeed { get { return ps.m_StartSpeed; } set { ps.m_StartSpeed = value; } }
 			public MinMaxCurve startSize { get { return ps.m_StartSize; } set { ps.m_StartSize = value; } }
 			public MinMaxGradient startColor { get { return ps.m_StartColor; } set { ps.m_StartColor = value; } }
-			public MinMaxCurve gravityModifier { get { return ps.m_GravityModifier; } set { ps.m_GravityModifier = value; } }
-			public float simulationSpeed { get { return ps.m_SimulationSpeed; } set { ps.m_SimulationSpeed = value; } }
 			public ParticleSystemScalingMode scalingMode { get { return ps.m_ScalingMode; } set { ps.m_ScalingMode = value; } }
-			public ParticleSystemSimulationSpace simulationSpace { get { return ps.m_SimulationSpace; } set { ps.m_SimulationSpace = value; } }
-			public int maxParticles { get { return ps.m_MaxParticles; } set { ps.m_MaxParticles = value; } }
 		}
 
 		/// <summary>A view onto the system's emission settings.</summary>
@@ -180,7 +121,6 @@ namespace UnityEngine
 
 			public bool enabled { get { return ps.m_EmissionEnabled; } set { ps.m_EmissionEnabled = value; } }
 			public MinMaxCurve rateOverTime { get { return ps.m_RateOverTime; } set { ps.m_RateOverTime = value; } }
-			public MinMaxCurve rateOverDistance { get { return ps.m_RateOverDistance; } set { ps.m_RateOverDistance = value; } }
 			public int burstCount { get { return ps.m_Bursts.Length; } set { var b = (Burst[])ps.m_Bursts.Clone(); System.Array.Resize(ref b, System.Math.Max(0, value)); ps.m_Bursts = b; } }
 
 			public int GetBursts(Burst[] bursts)
@@ -196,15 +136,6 @@ namespace UnityEngine
 			{
 				var b = new Burst[System.Math.Max(0, size)];
 				if (bursts != null) System.Array.Copy(bursts, b, System.Math.Min(size, bursts.Length));
-				ps.m_Bursts = b;
-			}
-
-			public Burst GetBurst(int index) { return ps.m_Bursts[index]; }
-
-			public void SetBurst(int index, Burst burst)
-			{
-				var b = (Burst[])ps.m_Bursts.Clone();
-				b[index] = burst;
 				ps.m_Bursts = b;
 			}
 		}
@@ -234,8 +165,6 @@ namespace UnityEngine
 
 			public bool enabled { get { return ps.m_CollisionEnabled; } set { ps.m_CollisionEnabled = value; } }
 			public int planeCount { get { return ps.m_CollisionPlanes.Length; } }
-
-			public Transform GetPlane(int index) { return ps.m_CollisionPlanes[index]; }
 
 			public void SetPlane(int index, Transform transform)
 			{

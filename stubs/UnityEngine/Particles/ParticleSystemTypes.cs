@@ -9,8 +9,6 @@ namespace UnityEngine
 
 	public enum ParticleSystemScalingMode { Hierarchy = 0, Local = 1, Shape = 2 }
 
-	public enum ParticleSystemSimulationSpace { Local = 0, World = 1, Custom = 2 }
-
 	public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Mesh = 6, ConeVolume = 7, Circle = 10, SingleSidedEdge = 12, MeshRenderer = 13, SkinnedMeshRenderer = 14, BoxShell = 15, BoxEdge = 16, Donut = 17, Rectangle = 18, Sprite = 19, SpriteRenderer = 20 }
 
 	public partial class ParticleSystem
@@ -122,8 +120,6 @@ namespace UnityEngine
 		{
 			public float time;
 			public MinMaxCurve count;
-			public int cycleCount;
-			public float repeatInterval;
 			public float probability;
 
 			public Burst(float time, short count) : this(time, new MinMaxCurve(count)) { }
@@ -132,13 +128,8 @@ namespace UnityEngine
 			{
 				this.time = time;
 				this.count = count;
-				cycleCount = 1;
-				repeatInterval = 0.01f;
 				probability = 1f;
 			}
-
-			public short minCount { get { return (short)count.constantMin; } set { count.constantMin = value; } }
-			public short maxCount { get { return (short)count.constantMax; } set { count.constantMax = value; } }
 		}
 	}
 }

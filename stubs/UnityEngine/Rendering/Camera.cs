@@ -6,8 +6,6 @@ namespace UnityEngine
 	[System.Flags]
 	public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2, MotionVectors = 4 }
 
-	public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
-
 	public partial class Camera : Behaviour
 	{
 		static readonly List<Camera> s_All = new List<Camera>();
@@ -28,33 +26,12 @@ namespace UnityEngine
 			}
 		}
 
-		public static int allCamerasCount { get { return allCameras.Length; } }
-
-		public static Camera[] allCameras
-		{
-			get
-			{
-				s_All.RemoveAll(c => ReferenceEquals(c, null) || c.m_Destroyed);
-				return s_All.FindAll(c => c.m_GameObject != null && c.isActiveAndEnabled).ToArray();
-			}
-		}
-
 		public float fieldOfView { get; set; } = 60f;
 		public float nearClipPlane { get; set; } = 0.3f;
 		public float farClipPlane { get; set; } = 1000f;
-		public bool orthographic { get; set; }
-		public float orthographicSize { get; set; } = 5f;
-		public float depth { get; set; }
 		public int cullingMask { get; set; } = -1;
-		public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
-		public Color backgroundColor { get; set; }
 		public DepthTextureMode depthTextureMode { get; set; }
 		public bool allowDynamicResolution { get; set; }
-		public bool allowHDR { get; set; } = true;
-		public bool allowMSAA { get; set; } = true;
-		public bool useOcclusionCulling { get; set; } = true;
-		public float[] layerCullDistances { get; set; } = new float[32];
-		public bool layerCullSpherical { get; set; }
 		public RenderTexture targetTexture { get; set; }
 		internal Shader replacementShader;
 		internal string replacementTag;
@@ -73,8 +50,6 @@ namespace UnityEngine
 			}
 			set { m_Aspect = value; }
 		}
-
-		public void ResetAspect() { m_Aspect = -1f; }
 
 		public void SetReplacementShader(Shader shader, string replacementTag) { replacementShader = shader; this.replacementTag = replacementTag; }
 		public void ResetReplacementShader() { replacementShader = null; replacementTag = null; }
@@ -102,7 +77,6 @@ namespace UnityEngine
 
 		float HalfHeightAt(float distance)
 		{
-			if (orthographic) return orthographicSize;
 			return distance * (float)System.Math.Tan(fieldOfView * 0.5 * System.Math.PI / 180.0);
 		}
 
@@ -111,7 +85,7 @@ namespace UnityEngine
 			Vector3 p = CameraPosition;
 			Vector3 local = Rotate(Conjugate(CameraRotation), new Vector3(position.x - p.x, position.y - p.y, position.z - p.z));
 			float d = local.z;
-			float halfH = orthographic ? orthographicSize : HalfHeightAt(System.Math.Abs(d) > 1e-7f ? d : 1e-7f);
+			float halfH = HalfHeightAt(System.Math.Abs(d) > 1e-7f ? d : 1e-7f);
 			float halfW = halfH * aspect;
 			return new Vector3(0.5f + 0.5f * local.x / halfW, 0.5f + 0.5f * local.y / halfH, d);
 		}
@@ -133,37 +107,12 @@ namespace UnityEngine
 			return new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z);
 		}
 
-		public Vector3 ScreenToWorldPoint(Vector3 position)
-		{
-			return ViewportToWorldPoint(ScreenToViewportPoint(position));
-		}
-
-		public Vector3 ScreenToViewportPoint(Vector3 position)
-		{
-			float w = pixelWidth, h = pixelHeight;
-			return new Vector3(w > 0 ? position.x / w : 0f, h > 0 ? position.y / h : 0f, position.z);
-		}
-
-		public Vector3 ViewportToScreenPoint(Vector3 position)
-		{
-			return new Vector3(position.x * pixelWidth, position.y * pixelHeight, position.z);
-		}
-
 		/// <summary>The ray from the near plane through a viewport point.</summary>
 		public Ray ViewportPointToRay(Vector3 position)
 		{
 			Vector3 origin = ViewportToWorldPoint(new Vector3(position.x, position.y, nearClipPlane));
-			Vector3 dir;
-			if (orthographic)
-				dir = Rotate(CameraRotation, new Vector3(0f, 0f, 1f));
-			else
-			{
-				Vector3 p = CameraPosition;
-				dir = new Vector3(origin.x - p.x, origin.y - p.y, origin.z - p.z);
-			}
-			return new Ray(origin, dir);
+			Vector3 p = CameraPosition;
+			return new Ray(origin, new Vector3(origin.x - p.x, origin.y - p.y, origin.z - p.z));
 		}
-
-		public Ray ScreenPointToRay(Vector3 position) { return ViewportPointToRay(ScreenToViewportPoint(position)); }
 	}
 }

@@ -5,9 +5,6 @@ namespace UnityEngine
 {
 	public static class Graphics
 	{
-		/// <summary>The render target that draws go to (set by SetRenderTarget); null is the screen.</summary>
-		public static RenderTexture activeRenderTarget { get { return RenderTexture.active; } }
-
 		public static void SetRenderTarget(RenderTexture rt) { RenderTexture.active = rt; }
 
 		// Copies a texture through a material; there are no pixels to copy.
@@ -32,32 +29,23 @@ namespace UnityEngine
 	/// <summary>Immediate-mode drawing: the matrix stack is kept, the vertices go nowhere.</summary>
 	public static class GL
 	{
-		public const int TRIANGLES = 4;
-		public const int TRIANGLE_STRIP = 5;
 		public const int QUADS = 7;
-		public const int LINES = 1;
-		public const int LINE_STRIP = 2;
 
 		static readonly System.Collections.Generic.Stack<Matrix4x4> s_Stack = new System.Collections.Generic.Stack<Matrix4x4>();
 		static int s_Mode = -1;
 
-		public static Matrix4x4 modelview { get; set; } = Matrix4x4.identity;
-		public static bool inBegin { get { return s_Mode >= 0; } }
+		static Matrix4x4 modelview = Matrix4x4.identity;
 
 		public static void PushMatrix() { s_Stack.Push(modelview); }
 		public static void PopMatrix() { if (s_Stack.Count > 0) modelview = s_Stack.Pop(); }
 		public static void LoadOrtho() { modelview = Matrix4x4.identity; }
-		public static void LoadIdentity() { modelview = Matrix4x4.identity; }
 
 		public static void Begin(int mode) { s_Mode = mode; }
 		public static void End() { s_Mode = -1; }
 
 		public static void Vertex3(float x, float y, float z) { }
-		public static void Vertex(Vector3 v) { }
-		public static void TexCoord2(float x, float y) { }
 		public static void MultiTexCoord2(int unit, float x, float y) { }
 		public static void MultiTexCoord(int unit, Vector3 v) { }
-		public static void Color(Color c) { }
 
 		public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor) { }
 	}
@@ -69,13 +57,8 @@ namespace UnityEngine
 		public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
 
 		public static void DrawLine(Vector3 from, Vector3 to) { }
-		public static void DrawRay(Vector3 from, Vector3 direction) { }
 		public static void DrawCube(Vector3 center, Vector3 size) { }
 		public static void DrawWireCube(Vector3 center, Vector3 size) { }
 		public static void DrawSphere(Vector3 center, float radius) { }
-		public static void DrawWireSphere(Vector3 center, float radius) { }
-		public static void DrawMesh(Mesh mesh, Vector3 position, Quaternion rotation, Vector3 scale) { }
-		public static void DrawWireMesh(Mesh mesh, Vector3 position, Quaternion rotation, Vector3 scale) { }
-		public static void DrawIcon(Vector3 center, string name) { }
 	}
 }

@@ -6,12 +6,9 @@ namespace UnityEngine
 		ShaderPropertyStore m_Props;
 		internal ShaderPropertyStore props { get { return ShaderPropertyStore.For(ref m_Props, this); } }
 		static readonly int colorId = Shader.PropertyToID("_Color");
-		static readonly int mainTexId = Shader.PropertyToID("_MainTex");
 
 		public Shader shader { get; set; }
-		public int renderQueue { get; set; } = -1;
-		public bool enableInstancing { get; set; }
-		public int passCount { get { return 1; } }
+		const int passCount = 1;
 
 		Material() { }
 
@@ -21,21 +18,11 @@ namespace UnityEngine
 		{
 			if (source == null) return;
 			shader = source.shader;
-			renderQueue = source.renderQueue;
-			enableInstancing = source.enableInstancing;
 			props.CopyFrom(source.props);
 			name = source.name;
 		}
 
 		public Color color { get { return GetColor(colorId); } set { SetColor(colorId, value); } }
-		public Texture mainTexture { get { return GetTexture(mainTexId); } set { SetTexture(mainTexId, value); } }
-
-		public string[] shaderKeywords { get { return props.Keywords; } set { props.SetKeywords(value); } }
-
-		public void CopyPropertiesFromMaterial(Material mat)
-		{
-			if (mat != null) props.CopyFrom(mat.props);
-		}
 
 		/// <summary>Whether a float value is held for this property.</summary>
 		public bool HasFloat(string name) { return HasFloat(Shader.PropertyToID(name)); }
@@ -79,8 +66,6 @@ namespace UnityEngine
 
 		public void SetMatrix(string name, Matrix4x4 value) { props.Set(Shader.PropertyToID(name), value); }
 		public void SetMatrix(int nameID, Matrix4x4 value) { props.Set(nameID, value); }
-		public Matrix4x4 GetMatrix(string name) { return props.Get<Matrix4x4>(Shader.PropertyToID(name)); }
-		public Matrix4x4 GetMatrix(int nameID) { return props.Get<Matrix4x4>(nameID); }
 
 		public void SetTexture(string name, Texture value) { props.Set(Shader.PropertyToID(name), value); }
 		public void SetTexture(int nameID, Texture value) { props.Set(nameID, value); }

@@ -164,8 +164,6 @@ namespace UnityEngine
 			public bool HasVertexAttribute(VertexAttribute attr) { return B.Find(attr) >= 0; }
 			public int GetVertexAttributeStream(VertexAttribute attr) { int i = B.Find(attr); return i < 0 ? -1 : B.layout[i].stream; }
 			public int GetVertexAttributeOffset(VertexAttribute attr) { return B.Offset(attr); }
-			public int GetVertexAttributeDimension(VertexAttribute attr) { int i = B.Find(attr); return i < 0 ? 0 : B.layout[i].dimension; }
-			public VertexAttributeFormat GetVertexAttributeFormat(VertexAttribute attr) { int i = B.Find(attr); return i < 0 ? VertexAttributeFormat.Float32 : B.layout[i].format; }
 			public int GetVertexBufferStride(int stream) { return stream >= 0 && stream < B.strides.Length ? B.strides[stream] : 0; }
 
 			/// <summary>The raw stream as elements of T; writing to it changes the data.</summary>

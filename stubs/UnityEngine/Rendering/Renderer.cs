@@ -1,6 +1,4 @@
 // Stands in for Unity's UnityEngine.Renderer (materials, property blocks and flags held; nothing is drawn).
-using UnityEngine.Rendering;
-
 namespace UnityEngine
 {
 	public partial class Renderer : Component
@@ -24,15 +22,8 @@ namespace UnityEngine
 
 		public bool enabled { get { return m_Enabled; } set { m_Enabled = value; } }
 		public bool isVisible { get { return false; } }
-		public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
-		public bool receiveShadows { get; set; } = true;
 		public int sortingOrder { get; set; }
-		public int sortingLayerID { get; set; }
-		public string sortingLayerName { get; set; } = "Default";
-		public uint renderingLayerMask { get; set; } = 1;
-		public bool forceRenderingOff { get; set; }
-		public bool allowOcclusionWhenDynamic { get; set; } = true;
-		public Bounds localBounds { get; set; }
+		internal Bounds localBounds;
 
 		/// <summary>World bounds; the mesh's bounds moved to the object's position when a mesh is known.</summary>
 		public virtual Bounds bounds
@@ -121,19 +112,6 @@ namespace UnityEngine
 			return copy;
 		}
 
-		public void GetSharedMaterials(System.Collections.Generic.List<Material> m)
-		{
-			m.Clear();
-			m.AddRange(m_Materials);
-		}
-
-		public bool HasPropertyBlock()
-		{
-			foreach (var b in m_Blocks)
-				if (b != null && !b.isEmpty) return true;
-			return false;
-		}
-
 		public void SetPropertyBlock(MaterialPropertyBlock properties) { SetBlock(-1, properties); }
 		public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) { SetBlock(materialIndex, properties); }
 		public void GetPropertyBlock(MaterialPropertyBlock dest) { GetBlock(-1, dest); }
@@ -188,7 +166,6 @@ namespace UnityEngine
 
 	public partial class MeshRenderer : Renderer
 	{
-		public Mesh additionalVertexStreams { get; set; }
 
 		public override Bounds bounds
 		{
@@ -204,17 +181,11 @@ namespace UnityEngine
 
 	public partial class SkinnedMeshRenderer : Renderer
 	{
-		public Mesh sharedMesh { get; set; }
-		public Transform rootBone { get; set; }
-		public Transform[] bones { get; set; } = new Transform[0];
-		public bool updateWhenOffscreen { get; set; }
 	}
 
 	public partial class SpriteRenderer : Renderer
 	{
 		public Color color { get; set; } = new Color(1f, 1f, 1f, 1f);
-		public bool flipX { get; set; }
-		public bool flipY { get; set; }
 	}
 
 	public partial class LineRenderer : Renderer
@@ -235,9 +206,6 @@ namespace UnityEngine
 		public bool loop { get; set; }
 		public Color startColor { get; set; } = new Color(1f, 1f, 1f, 1f);
 		public Color endColor { get; set; } = new Color(1f, 1f, 1f, 1f);
-		public float startWidth { get; set; } = 1f;
-		public float endWidth { get; set; } = 1f;
-		public float widthMultiplier { get; set; } = 1f;
 		public Gradient colorGradient { get; set; }
 
 		public int positionCount
@@ -256,12 +224,6 @@ namespace UnityEngine
 			System.Array.Copy(positions, Positions, n);
 		}
 
-		public int GetPositions(Vector3[] positions)
-		{
-			int n = System.Math.Min(positions.Length, m_Positions.Length);
-			System.Array.Copy(m_Positions, positions, n);
-			return n;
-		}
 	}
 
 	public sealed partial class TextMesh : Component
@@ -269,6 +231,5 @@ namespace UnityEngine
 		public string text { get; set; } = "";
 		public Color color { get; set; } = new Color(1f, 1f, 1f, 1f);
 		public int fontSize { get; set; }
-		public float characterSize { get; set; } = 1f;
 	}
 }

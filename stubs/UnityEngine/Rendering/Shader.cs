@@ -12,9 +12,6 @@ namespace UnityEngine
 
 		Shader() { }
 
-		public int maximumLOD { get; set; } = -1;
-		public static int globalMaximumLOD { get; set; } = int.MaxValue;
-
 		/// <summary>A pass's tag value; no shader source is compiled here, so no pass has tags.</summary>
 		public UnityEngine.Rendering.ShaderTagId FindPassTagValue(int passIndex, UnityEngine.Rendering.ShaderTagId tagName) { return UnityEngine.Rendering.ShaderTagId.none; }
 
@@ -57,21 +54,15 @@ namespace UnityEngine
 
 		public static void SetGlobalFloat(string name, float value) { globals.Set(PropertyToID(name), value); }
 		public static void SetGlobalFloat(int nameID, float value) { globals.Set(nameID, value); }
-		public static void SetGlobalInt(string name, int value) { globals.Set(PropertyToID(name), value); }
-		public static void SetGlobalInt(int nameID, int value) { globals.Set(nameID, value); }
 		public static void SetGlobalVector(string name, Vector4 value) { globals.Set(PropertyToID(name), value); }
 		public static void SetGlobalVector(int nameID, Vector4 value) { globals.Set(nameID, value); }
 		public static void SetGlobalColor(string name, Color value) { globals.Set(PropertyToID(name), value); }
 		public static void SetGlobalColor(int nameID, Color value) { globals.Set(nameID, value); }
 		public static void SetGlobalTexture(string name, Texture value) { globals.Set(PropertyToID(name), value); }
 		public static void SetGlobalTexture(int nameID, Texture value) { globals.Set(nameID, value); }
-		public static void SetGlobalMatrix(string name, Matrix4x4 value) { globals.Set(PropertyToID(name), value); }
-		public static void SetGlobalMatrix(int nameID, Matrix4x4 value) { globals.Set(nameID, value); }
 
 		public static float GetGlobalFloat(string name) { return globals.GetFloat(PropertyToID(name)); }
 		public static float GetGlobalFloat(int nameID) { return globals.GetFloat(nameID); }
-		public static int GetGlobalInt(string name) { return globals.GetInt(PropertyToID(name)); }
-		public static int GetGlobalInt(int nameID) { return globals.GetInt(nameID); }
 		public static Vector4 GetGlobalVector(string name) { return globals.Get<Vector4>(PropertyToID(name)); }
 		public static Vector4 GetGlobalVector(int nameID) { return globals.Get<Vector4>(nameID); }
 		public static Color GetGlobalColor(string name) { return globals.Get<Color>(PropertyToID(name)); }

@@ -72,14 +72,5 @@ namespace UnityEngine
 		public void EnableKeyword(string keyword) { keywords.Add(keyword); }
 		public void DisableKeyword(string keyword) { keywords.Remove(keyword); }
 		public bool IsKeywordEnabled(string keyword) { return keywords.Contains(keyword); }
-		public string[] Keywords { get { var a = new string[keywords.Count]; keywords.CopyTo(a); return a; } }
-
-		public void SetKeywords(string[] list)
-		{
-			keywords.Clear();
-			if (list != null)
-				foreach (var k in list)
-					keywords.Add(k);
-		}
 	}
 }

@@ -7,10 +7,6 @@ namespace UnityEngine
 
 	public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Shadowmap = 3, RGB565 = 4, ARGB4444 = 5, ARGB1555 = 6, Default = 7, ARGB2101010 = 8, DefaultHDR = 9, ARGB64 = 10, ARGBFloat = 11, RGFloat = 12, RGHalf = 13, RFloat = 14, RHalf = 15, R8 = 16 }
 
-	public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
-
-	public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
-
 	public partial class Texture : Object
 	{
 		protected int m_Width;
@@ -18,8 +14,6 @@ namespace UnityEngine
 
 		public virtual int width { get { return m_Width; } set { m_Width = value; } }
 		public virtual int height { get { return m_Height; } set { m_Height = value; } }
-		public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
-		public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
 		public int anisoLevel { get; set; } = 1;
 		public float mipMapBias { get; set; }
 
@@ -30,7 +24,6 @@ namespace UnityEngine
 	public sealed partial class Texture2D : Texture
 	{
 		public TextureFormat format { get; private set; }
-		public int mipmapCount { get; private set; }
 		Texture2D() { }
 
 		public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
@@ -40,7 +33,6 @@ namespace UnityEngine
 			m_Width = width;
 			m_Height = height;
 			format = textureFormat;
-			mipmapCount = mipChain ? 1 + (int)System.Math.Floor(System.Math.Log(System.Math.Max(1, System.Math.Max(width, height)), 2)) : 1;
 		}
 
 		/// <summary>Copies from the active render target into this texture; nothing is ever drawn, so there is nothing to copy.</summary>
@@ -70,10 +62,7 @@ namespace UnityEngine
 
 	public sealed class ShaderVariantCollection : Object
 	{
-		public int shaderCount { get { return 0; } }
-		public int variantCount { get { return 0; } }
-		public bool isWarmedUp { get; private set; }
-		public void WarmUp() { isWarmedUp = true; }
+		ShaderVariantCollection() { }
 	}
 
 	public partial class RenderTexture : Texture
@@ -82,9 +71,8 @@ namespace UnityEngine
 
 		public int depth { get; set; }
 		public RenderTextureFormat format { get; set; }
-		public GraphicsFormat graphicsFormat { get; set; }
+		internal GraphicsFormat graphicsFormat;
 		public int antiAliasing { get; set; } = 1;
-		public bool enableRandomWrite { get; set; }
 		bool created;
 
 		/// <summary>The render target that reads and draws go to; null is the screen.</summary>
@@ -115,7 +103,6 @@ namespace UnityEngine
 		}
 
 		public bool Create() { created = true; return true; }
-		public bool IsCreated() { return created; }
 		public void Release() { created = false; }
 
 		public static RenderTexture GetTemporary(int width, int height) { return GetTemporary(width, height, 0); }
