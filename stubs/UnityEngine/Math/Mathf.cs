@@ -106,6 +106,14 @@ namespace UnityEngine
 			return Math.Abs(b - a) < Math.Max(1e-6f * Math.Max(Math.Abs(a), Math.Abs(b)), Epsilon * 8f);
 		}
 
+		public static float SmoothDamp(float current, float target, ref float currentVelocity, float smoothTime)
+		{
+			return SmoothDamp(current, target, ref currentVelocity, smoothTime, Infinity, Time.deltaTime);
+		}
+		public static float SmoothDamp(float current, float target, ref float currentVelocity, float smoothTime, float maxSpeed)
+		{
+			return SmoothDamp(current, target, ref currentVelocity, smoothTime, maxSpeed, Time.deltaTime);
+		}
 		// Critically damped spring towards the target (velocity kept by the caller).
 		public static float SmoothDamp(float current, float target, ref float currentVelocity, float smoothTime, float maxSpeed, float deltaTime)
 		{

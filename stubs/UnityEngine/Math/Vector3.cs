@@ -133,6 +133,10 @@ namespace UnityEngine
 			return (q * a).normalized * newMag;
 		}
 
+		public static Vector3 SmoothDamp(Vector3 current, Vector3 target, ref Vector3 currentVelocity, float smoothTime)
+		{
+			return SmoothDamp(current, target, ref currentVelocity, smoothTime, float.PositiveInfinity, Time.deltaTime);
+		}
 		public static Vector3 SmoothDamp(Vector3 current, Vector3 target, ref Vector3 currentVelocity, float smoothTime, float maxSpeed, float deltaTime)
 		{
 			float vx = currentVelocity.x, vy = currentVelocity.y, vz = currentVelocity.z;
