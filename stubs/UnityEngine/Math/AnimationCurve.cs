@@ -6,31 +6,31 @@ namespace UnityEngine
 	[Serializable]
 	public partial class AnimationCurve
 	{
-		Keyframe[] m_Keys;
+		[SerializeField] Keyframe[] m_Curve;
 
-		public AnimationCurve() { m_Keys = new Keyframe[0]; }
+		public AnimationCurve() { m_Curve = new Keyframe[0]; }
 		public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
 
 		// Returns a copy; setting keeps them sorted by time.
 		public Keyframe[] keys
 		{
-			get { return m_Keys == null ? new Keyframe[0] : (Keyframe[])m_Keys.Clone(); }
+			get { return m_Curve == null ? new Keyframe[0] : (Keyframe[])m_Curve.Clone(); }
 			set
 			{
-				m_Keys = value == null ? new Keyframe[0] : (Keyframe[])value.Clone();
-				Array.Sort(m_Keys, (a, b) => a.time.CompareTo(b.time));
+				m_Curve = value == null ? new Keyframe[0] : (Keyframe[])value.Clone();
+				Array.Sort(m_Curve, (a, b) => a.time.CompareTo(b.time));
 			}
 		}
 
 		public float Evaluate(float time)
 		{
-			if (m_Keys == null || m_Keys.Length == 0) return 0f;
-			if (m_Keys.Length == 1 || time <= m_Keys[0].time) return m_Keys[0].value;
-			Keyframe last = m_Keys[m_Keys.Length - 1];
+			if (m_Curve == null || m_Curve.Length == 0) return 0f;
+			if (m_Curve.Length == 1 || time <= m_Curve[0].time) return m_Curve[0].value;
+			Keyframe last = m_Curve[m_Curve.Length - 1];
 			if (time >= last.time) return last.value;
 			int i = 0;
-			while (i < m_Keys.Length - 2 && time >= m_Keys[i + 1].time) i++;
-			Keyframe k0 = m_Keys[i], k1 = m_Keys[i + 1];
+			while (i < m_Curve.Length - 2 && time >= m_Curve[i + 1].time) i++;
+			Keyframe k0 = m_Curve[i], k1 = m_Curve[i + 1];
 			float dt = k1.time - k0.time;
 			if (dt <= 0f) return k1.value;
 			if (float.IsInfinity(k0.outTangent) || float.IsInfinity(k1.inTangent)) return k0.value;

@@ -6,25 +6,25 @@ namespace UnityEngine
 	[Serializable]
 	public partial struct Bounds : IEquatable<Bounds>
 	{
-		Vector3 m_Center;
-		Vector3 m_Extents;
+		[SerializeField] Vector3 m_Center;
+		[SerializeField] Vector3 m_Extent;
 
 		public Bounds(Vector3 center, Vector3 size)
 		{
 			m_Center = center;
-			m_Extents = size * 0.5f;
+			m_Extent = size * 0.5f;
 		}
 
 		public Vector3 center { get { return m_Center; } set { m_Center = value; } }
-		public Vector3 size { get { return m_Extents * 2f; } set { m_Extents = value * 0.5f; } }
-		public Vector3 extents { get { return m_Extents; } set { m_Extents = value; } }
-		public Vector3 min { get { return m_Center - m_Extents; } set { SetMinMax(value, max); } }
-		public Vector3 max { get { return m_Center + m_Extents; } set { SetMinMax(min, value); } }
+		public Vector3 size { get { return m_Extent * 2f; } set { m_Extent = value * 0.5f; } }
+		public Vector3 extents { get { return m_Extent; } set { m_Extent = value; } }
+		public Vector3 min { get { return m_Center - m_Extent; } set { SetMinMax(value, max); } }
+		public Vector3 max { get { return m_Center + m_Extent; } set { SetMinMax(min, value); } }
 
 		public void SetMinMax(Vector3 min, Vector3 max)
 		{
-			m_Extents = (max - min) * 0.5f;
-			m_Center = min + m_Extents;
+			m_Extent = (max - min) * 0.5f;
+			m_Center = min + m_Extent;
 		}
 
 		public void Encapsulate(Vector3 point) { SetMinMax(Vector3.Min(min, point), Vector3.Max(max, point)); }
@@ -33,8 +33,8 @@ namespace UnityEngine
 			Encapsulate(bounds.center - bounds.extents);
 			Encapsulate(bounds.center + bounds.extents);
 		}
-		public void Expand(float amount) { m_Extents += new Vector3(amount, amount, amount) * 0.5f; }
-		public void Expand(Vector3 amount) { m_Extents += amount * 0.5f; }
+		public void Expand(float amount) { m_Extent += new Vector3(amount, amount, amount) * 0.5f; }
+		public void Expand(Vector3 amount) { m_Extent += amount * 0.5f; }
 
 		public bool Contains(Vector3 point)
 		{
@@ -84,9 +84,9 @@ namespace UnityEngine
 		public static bool operator ==(Bounds a, Bounds b) { return a.center == b.center && a.extents == b.extents; }
 		public static bool operator !=(Bounds a, Bounds b) { return !(a == b); }
 
-		public bool Equals(Bounds other) { return m_Center.Equals(other.m_Center) && m_Extents.Equals(other.m_Extents); }
+		public bool Equals(Bounds other) { return m_Center.Equals(other.m_Center) && m_Extent.Equals(other.m_Extent); }
 		public override bool Equals(object other) { return other is Bounds b && Equals(b); }
-		public override int GetHashCode() { return m_Center.GetHashCode() ^ (m_Extents.GetHashCode() << 2); }
-		public override string ToString() { return "Center: " + m_Center + ", Extents: " + m_Extents; }
+		public override int GetHashCode() { return m_Center.GetHashCode() ^ (m_Extent.GetHashCode() << 2); }
+		public override string ToString() { return "Center: " + m_Center + ", Extents: " + m_Extent; }
 	}
 }

@@ -6,12 +6,12 @@ namespace UnityEngine
 	[Serializable]
 	public partial class Gradient
 	{
-		GradientColorKey[] m_ColorKeys = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
-		GradientAlphaKey[] m_AlphaKeys = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
+		[SerializeField] GradientColorKey[] m_ColorKeys = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
+		[SerializeField] GradientAlphaKey[] m_AlphaKeys = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
 
 		public GradientColorKey[] colorKeys
 		{
-			get { return (GradientColorKey[])m_ColorKeys.Clone(); }
+			get { return m_ColorKeys == null ? new GradientColorKey[0] : (GradientColorKey[])m_ColorKeys.Clone(); }
 			set
 			{
 				m_ColorKeys = value == null ? new GradientColorKey[0] : (GradientColorKey[])value.Clone();
@@ -21,7 +21,7 @@ namespace UnityEngine
 
 		public GradientAlphaKey[] alphaKeys
 		{
-			get { return (GradientAlphaKey[])m_AlphaKeys.Clone(); }
+			get { return m_AlphaKeys == null ? new GradientAlphaKey[0] : (GradientAlphaKey[])m_AlphaKeys.Clone(); }
 			set
 			{
 				m_AlphaKeys = value == null ? new GradientAlphaKey[0] : (GradientAlphaKey[])value.Clone();
@@ -32,7 +32,7 @@ namespace UnityEngine
 		public Color Evaluate(float time)
 		{
 			Color c = Color.white;
-			int n = m_ColorKeys.Length;
+			int n = m_ColorKeys == null ? 0 : m_ColorKeys.Length;
 			if (n > 0)
 			{
 				if (time <= m_ColorKeys[0].time) c = m_ColorKeys[0].color;
@@ -52,7 +52,7 @@ namespace UnityEngine
 				}
 			}
 			float alpha = 1f;
-			int m = m_AlphaKeys.Length;
+			int m = m_AlphaKeys == null ? 0 : m_AlphaKeys.Length;
 			if (m > 0)
 			{
 				if (time <= m_AlphaKeys[0].time) alpha = m_AlphaKeys[0].alpha;

@@ -7,7 +7,7 @@ namespace UnityEngine
 	[Serializable]
 	public partial struct LayerMask
 	{
-		int m_Mask;
+		[SerializeField] int m_Bits;
 
 		// The engine's built-in layers and the game's layers (UsedLayers in src/); other names get a free slot when first asked for.
 		static readonly string[] s_Names = new string[32];
@@ -29,10 +29,10 @@ namespace UnityEngine
 			s_Names[29] = "Destructible";
 		}
 
-		public int value { get { return m_Mask; } set { m_Mask = value; } }
+		public int value { get { return m_Bits; } set { m_Bits = value; } }
 
-		public static implicit operator int(LayerMask mask) { return mask.m_Mask; }
-		public static implicit operator LayerMask(int intVal) { LayerMask m; m.m_Mask = intVal; return m; }
+		public static implicit operator int(LayerMask mask) { return mask.m_Bits; }
+		public static implicit operator LayerMask(int intVal) { LayerMask m; m.m_Bits = intVal; return m; }
 
 		public static string LayerToName(int layer)
 		{
