@@ -23,9 +23,9 @@ namespace Unity.Mathematics
 		public static float lerp(float x, float y, float s) { return x + s * (y - x); }
 		public static float3 lerp(float3 x, float3 y, float s) { return x + s * (y - x); }
 
-		public static float dot(float3 a, float3 b) { return a.x * b.x + a.y * b.y + a.z * b.z; }
-		public static float dot(float4 a, float4 b) { return a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w; }
-		public static float lengthsq(float3 v) { return dot(v, v); }
+		static float dot(float3 a, float3 b) { return a.x * b.x + a.y * b.y + a.z * b.z; }
+		static float dot(float4 a, float4 b) { return a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w; }
+		static float lengthsq(float3 v) { return dot(v, v); }
 		public static float distancesq(float3 a, float3 b) { return lengthsq(b - a); }
 
 		public static float4 mul(float4x4 m, float4 v) { return m.c0 * v.x + m.c1 * v.y + m.c2 * v.z + m.c3 * v.w; }
@@ -54,9 +54,9 @@ namespace Unity.Mathematics
 			return v + q.value.w * t + cross(u, t);
 		}
 
-		public static float3 cross(float3 a, float3 b) { return new float3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x); }
+		static float3 cross(float3 a, float3 b) { return new float3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x); }
 
-		public static quaternion normalize(quaternion q)
+		static quaternion normalize(quaternion q)
 		{
 			float4 v = q.value;
 			float len = (float)Math.Sqrt(dot(v, v));

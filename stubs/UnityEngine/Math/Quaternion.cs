@@ -49,14 +49,14 @@ namespace UnityEngine
 		public void Normalize() { this = Normalize(this); }
 		public void Set(float newX, float newY, float newZ, float newW) { x = newX; y = newY; z = newZ; w = newW; }
 
-		public static Quaternion Normalize(Quaternion q)
+		static Quaternion Normalize(Quaternion q)
 		{
 			float mag = (float)Math.Sqrt(Dot(q, q));
 			if (mag < Mathf.Epsilon) return identity;
 			return new Quaternion(q.x / mag, q.y / mag, q.z / mag, q.w / mag);
 		}
 
-		public static float Dot(Quaternion a, Quaternion b) { return a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w; }
+		static float Dot(Quaternion a, Quaternion b) { return a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w; }
 
 		public static Quaternion AngleAxis(float angle, Vector3 axis)
 		{
@@ -198,13 +198,13 @@ namespace UnityEngine
 		}
 
 		public static Quaternion Lerp(Quaternion a, Quaternion b, float t) { return LerpUnclamped(a, b, Mathf.Clamp01(t)); }
-		public static Quaternion LerpUnclamped(Quaternion a, Quaternion b, float t)
+		static Quaternion LerpUnclamped(Quaternion a, Quaternion b, float t)
 		{
 			if (Dot(a, b) < 0f) b = new Quaternion(-b.x, -b.y, -b.z, -b.w);
 			return Normalize(new Quaternion(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t, a.w + (b.w - a.w) * t));
 		}
 		public static Quaternion Slerp(Quaternion a, Quaternion b, float t) { return SlerpUnclamped(a, b, Mathf.Clamp01(t)); }
-		public static Quaternion SlerpUnclamped(Quaternion a, Quaternion b, float t)
+		static Quaternion SlerpUnclamped(Quaternion a, Quaternion b, float t)
 		{
 			a = Normalize(a);
 			b = Normalize(b);

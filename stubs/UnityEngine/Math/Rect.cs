@@ -18,7 +18,6 @@ namespace UnityEngine
 			m_XMin = position.x; m_YMin = position.y; m_Width = size.x; m_Height = size.y;
 		}
 
-		public static Rect zero { get { return new Rect(0f, 0f, 0f, 0f); } }
 
 		public float x { get { return m_XMin; } set { m_XMin = value; } }
 		public float y { get { return m_YMin; } set { m_YMin = value; } }

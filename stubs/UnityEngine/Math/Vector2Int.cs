@@ -44,7 +44,6 @@ namespace UnityEngine
 
 		public void Set(int newX, int newY) { x = newX; y = newY; }
 
-		public static float Distance(Vector2Int a, Vector2Int b) { return (a - b).magnitude; }
 		public static Vector2Int Min(Vector2Int a, Vector2Int b) { return new Vector2Int(Math.Min(a.x, b.x), Math.Min(a.y, b.y)); }
 		public static Vector2Int Max(Vector2Int a, Vector2Int b) { return new Vector2Int(Math.Max(a.x, b.x), Math.Max(a.y, b.y)); }
 		public static Vector2Int FloorToInt(Vector2 v) { return new Vector2Int(Mathf.FloorToInt(v.x), Mathf.FloorToInt(v.y)); }

@@ -65,8 +65,6 @@ namespace UnityEngine
 			return new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
 		}
 		public static float Distance(Vector3 a, Vector3 b) { return (a - b).magnitude; }
-		public static float SqrMagnitude(Vector3 v) { return v.sqrMagnitude; }
-		public static float Magnitude(Vector3 v) { return v.magnitude; }
 		public static Vector3 Scale(Vector3 a, Vector3 b) { return new Vector3(a.x * b.x, a.y * b.y, a.z * b.z); }
 		public static Vector3 Min(Vector3 a, Vector3 b) { return new Vector3(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z)); }
 		public static Vector3 Max(Vector3 a, Vector3 b) { return new Vector3(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z)); }
@@ -98,7 +96,7 @@ namespace UnityEngine
 			float s = Dot(axis, Cross(from, to));
 			return s < 0f ? -angle : angle;
 		}
-		public static Vector3 Project(Vector3 vector, Vector3 onNormal)
+		static Vector3 Project(Vector3 vector, Vector3 onNormal)
 		{
 			float sqr = Dot(onNormal, onNormal);
 			if (sqr < Mathf.Epsilon) return zero;
@@ -108,13 +106,6 @@ namespace UnityEngine
 		{
 			return vector - Project(vector, planeNormal);
 		}
-		public static Vector3 ClampMagnitude(Vector3 vector, float maxLength)
-		{
-			float sqr = vector.sqrMagnitude;
-			if (sqr > maxLength * maxLength) return vector / (float)Math.Sqrt(sqr) * maxLength;
-			return vector;
-		}
-
 		// Turns the direction of current towards target by at most maxRadiansDelta, and its length by at most maxMagnitudeDelta.
 		public static Vector3 RotateTowards(Vector3 current, Vector3 target, float maxRadiansDelta, float maxMagnitudeDelta)
 		{
