@@ -22,9 +22,10 @@ namespace TMPro
 
 		[SerializeField] protected string m_Text = "";
 		SubmitEvent m_OnSubmit;
+		SubmitEvent m_OnEndEdit;
 		SelectionEvent m_OnSelect;
 		OnChangeEvent m_OnValueChanged;
-		int m_OnSubmitOwner, m_OnSelectOwner, m_OnValueChangedOwner;
+		int m_OnSubmitOwner, m_OnEndEditOwner, m_OnSelectOwner, m_OnValueChangedOwner;
 		OnValidateInput m_OnValidateInput;
 		int m_OnValidateInputOwner;
 		bool m_Focused;
@@ -59,6 +60,13 @@ namespace TMPro
 			set { OwnedEvent.Set(this, ref m_OnSubmit, ref m_OnSubmitOwner, value); }
 		}
 
+		// Fires with the text when the field loses focus.
+		public SubmitEvent onEndEdit
+		{
+			get { return OwnedEvent.Get(this, ref m_OnEndEdit, ref m_OnEndEditOwner); }
+			set { OwnedEvent.Set(this, ref m_OnEndEdit, ref m_OnEndEditOwner, value); }
+		}
+
 		public SelectionEvent onSelect
 		{
 			get { return OwnedEvent.Get(this, ref m_OnSelect, ref m_OnSelectOwner); }
@@ -86,7 +94,9 @@ namespace TMPro
 
 		void ISelectReceiver.Deselected()
 		{
+			if (!m_Focused) return;
 			m_Focused = false;
+			onEndEdit.Invoke(m_Text);
 		}
 	}
 }

@@ -6,6 +6,7 @@ namespace UnityEngine.UI
 	{
 		[SerializeField] Color m_Color = Color.white;
 		[SerializeField] bool m_RaycastTarget = true;
+		[SerializeField] Material m_Material;
 
 		public virtual Color color
 		{
@@ -17,6 +18,13 @@ namespace UnityEngine.UI
 		{
 			get { return m_RaycastTarget; }
 			set { m_RaycastTarget = value; }
+		}
+
+		// null stands for the default UI material.
+		public virtual Material material
+		{
+			get { return m_Material; }
+			set { m_Material = value; }
 		}
 
 		public RectTransform rectTransform

@@ -6,6 +6,7 @@ namespace UnityEngine.UI
 		[SerializeField] Sprite m_Sprite;
 		[SerializeField] float m_FillAmount = 1f;
 		[SerializeField] float m_PixelsPerUnitMultiplier = 1f;
+		[SerializeField] bool m_Maskable = true;
 
 		public Sprite sprite
 		{
@@ -17,6 +18,13 @@ namespace UnityEngine.UI
 		{
 			get { return m_FillAmount; }
 			set { m_FillAmount = Mathf.Clamp01(value); }
+		}
+
+		// Whether a parent mask clips this image.
+		public bool maskable
+		{
+			get { return m_Maskable; }
+			set { m_Maskable = value; }
 		}
 
 		public float pixelsPerUnitMultiplier

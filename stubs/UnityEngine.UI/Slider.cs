@@ -11,6 +11,7 @@ namespace UnityEngine.UI
 
 		[SerializeField] float m_MinValue = 0f;
 		[SerializeField] float m_MaxValue = 1f;
+		[SerializeField] bool m_WholeNumbers;
 		[SerializeField] float m_Value;
 		SliderEvent m_OnValueChanged;
 		int m_OnValueChangedOwner;
@@ -33,6 +34,13 @@ namespace UnityEngine.UI
 			set { if (m_MaxValue == value) return; m_MaxValue = value; Set(m_Value, true); }
 		}
 
+		// When set, the value is rounded to whole numbers.
+		public bool wholeNumbers
+		{
+			get { return m_WholeNumbers; }
+			set { if (m_WholeNumbers == value) return; m_WholeNumbers = value; Set(m_Value, true); }
+		}
+
 		public virtual float value
 		{
 			get { return m_Value; }
@@ -48,6 +56,7 @@ namespace UnityEngine.UI
 		{
 			float lo = Mathf.Min(m_MinValue, m_MaxValue), hi = Mathf.Max(m_MinValue, m_MaxValue);
 			float v = Mathf.Clamp(input, lo, hi);
+			if (m_WholeNumbers) v = Mathf.Round(v);
 			if (m_Value == v) return;
 			m_Value = v;
 			if (sendCallback) onValueChanged.Invoke(v);
