@@ -3,6 +3,7 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
+	[RequireComponent(typeof(RectTransform))]
 	public class Selectable : MonoBehaviour
 	{
 		[SerializeField] bool m_Interactable = true;
