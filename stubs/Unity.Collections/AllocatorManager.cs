@@ -53,7 +53,7 @@ namespace Unity.Collections
 		static int s_tempFrame = int.MinValue;
 
 		/// <summary>Frame counter for Temp memory; the engine core's frame count.</summary>
-		static int CurrentFrame => 0; // TEMP until stub-core Time lands
+		static int CurrentFrame => UnityEngine.Time.frameCount;
 
 		public const int DefaultAlignment = 16;
 

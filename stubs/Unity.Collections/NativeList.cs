@@ -62,14 +62,7 @@ namespace Unity.Collections
 		public int Capacity
 		{
 			get => Data->Capacity;
-			set
-			{
-				if (value < Data->Length)
-				{
-					throw new ArgumentOutOfRangeException(nameof(value), "Capacity must be >= Length");
-				}
-				SetCapacity(value);
-			}
+			set => SetCapacity(value);
 		}
 
 		public T this[int index]
@@ -101,9 +94,14 @@ namespace Unity.Collections
 			}
 		}
 
-		void SetCapacity(int capacity)
+		/// <summary>Makes room for capacity elements (at least Length) without changing Length.</summary>
+		public void SetCapacity(int capacity)
 		{
-			var d = m_ListData;
+			var d = Data;
+			if (capacity < d->Length)
+			{
+				throw new ArgumentOutOfRangeException(nameof(capacity), "Capacity must be >= Length");
+			}
 			if (capacity == d->Capacity)
 			{
 				return;
@@ -200,6 +198,17 @@ namespace Unity.Collections
 		public T[] ToArray()
 		{
 			return AsSpan().ToArray();
+		}
+
+		public NativeArray<T>.Enumerator GetEnumerator()
+		{
+			return new NativeArray<T>.Enumerator(AsArray());
+		}
+
+		/// <summary>The list's current elements as an array view, as AsArray.</summary>
+		public static implicit operator NativeArray<T>(NativeList<T> list)
+		{
+			return list.AsArray();
 		}
 
 		internal Span<T> AsSpan()
