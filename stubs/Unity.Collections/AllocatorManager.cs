@@ -8,7 +8,7 @@ namespace Unity.Collections
 	public static unsafe class AllocatorManager
 	{
 		/// <summary>Names an allocator: a built-in one (its Allocator value) or a registered custom one (index from Allocator.FirstUserIndex).</summary>
-		public struct AllocatorHandle : IEquatable<AllocatorHandle>
+		public struct AllocatorHandle
 		{
 			public ushort Index;
 			public ushort Version;
@@ -21,11 +21,6 @@ namespace Unity.Collections
 			public Allocator ToAllocator => (Allocator)Index;
 			public bool IsCustomAllocator => Index >= (ushort)Allocator.FirstUserIndex;
 
-			public bool Equals(AllocatorHandle other) => Index == other.Index && Version == other.Version;
-			public override bool Equals(object obj) => obj is AllocatorHandle h && Equals(h);
-			public override int GetHashCode() => Index | (Version << 16);
-			public static bool operator ==(AllocatorHandle a, AllocatorHandle b) => a.Equals(b);
-			public static bool operator !=(AllocatorHandle a, AllocatorHandle b) => !a.Equals(b);
 			public override string ToString() => IsCustomAllocator ? $"Custom allocator {Index}" : ToAllocator.ToString();
 		}
 

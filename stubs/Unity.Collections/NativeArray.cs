@@ -10,7 +10,7 @@ namespace Unity.Collections
 	/// A fixed-length array of T in native memory. Copies of the struct share the memory. An array made by
 	/// GetSubArray or a list's AsArray does not own its memory (its allocator is None).
 	/// </summary>
-	public unsafe struct NativeArray<T> : IDisposable, IEnumerable<T>, IEquatable<NativeArray<T>> where T : struct
+	public unsafe struct NativeArray<T> : IDisposable where T : struct
 	{
 		internal void* m_Buffer;
 		internal int m_Length;
@@ -19,16 +19,6 @@ namespace Unity.Collections
 		public NativeArray(int length, Allocator allocator, NativeArrayOptions options = NativeArrayOptions.ClearMemory)
 		{
 			this = Allocate(length, allocator, options);
-		}
-
-		public NativeArray(T[] array, Allocator allocator)
-		{
-			if (array == null)
-			{
-				throw new ArgumentNullException(nameof(array));
-			}
-			this = Allocate(array.Length, allocator, NativeArrayOptions.UninitializedMemory);
-			CopyFrom(array);
 		}
 
 		internal static NativeArray<T> Allocate(int length, AllocatorManager.AllocatorHandle allocator, NativeArrayOptions options)
@@ -141,20 +131,6 @@ namespace Unity.Collections
 			array.AsSpan().CopyTo(AsSpanInternal());
 		}
 
-		public void CopyFrom(NativeArray<T> array)
-		{
-			array.CopyTo(this);
-		}
-
-		public void CopyTo(T[] array)
-		{
-			if (array.Length != m_Length)
-			{
-				throw new ArgumentException("source and destination length must be the same");
-			}
-			AsSpanInternal().CopyTo(array);
-		}
-
 		public void CopyTo(NativeArray<T> array)
 		{
 			if (array.m_Length != m_Length)
@@ -162,11 +138,6 @@ namespace Unity.Collections
 				throw new ArgumentException("source and destination length must be the same");
 			}
 			AsSpanInternal().CopyTo(array.AsSpanInternal());
-		}
-
-		public T[] ToArray()
-		{
-			return AsSpanInternal().ToArray();
 		}
 
 		/// <summary>Copies length elements from src at srcIndex to dst at dstIndex (the ranges may overlap).</summary>
@@ -179,24 +150,9 @@ namespace Unity.Collections
 			src.AsSpanInternal().Slice(srcIndex, length).CopyTo(dst.AsSpanInternal().Slice(dstIndex, length));
 		}
 
-		public static void Copy(NativeArray<T> src, NativeArray<T> dst)
-		{
-			src.CopyTo(dst);
-		}
-
 		public Enumerator GetEnumerator()
 		{
 			return new Enumerator(this);
-		}
-
-		IEnumerator<T> IEnumerable<T>.GetEnumerator()
-		{
-			return GetEnumerator();
-		}
-
-		IEnumerator IEnumerable.GetEnumerator()
-		{
-			return GetEnumerator();
 		}
 
 		public struct Enumerator : IEnumerator<T>
@@ -216,11 +172,5 @@ namespace Unity.Collections
 			public void Reset() => m_Index = -1;
 			public void Dispose() { }
 		}
-
-		public bool Equals(NativeArray<T> other) => m_Buffer == other.m_Buffer && m_Length == other.m_Length;
-		public override bool Equals(object obj) => obj is NativeArray<T> other && Equals(other);
-		public override int GetHashCode() => ((IntPtr)m_Buffer).GetHashCode() * 397 ^ m_Length;
-		public static bool operator ==(NativeArray<T> left, NativeArray<T> right) => left.Equals(right);
-		public static bool operator !=(NativeArray<T> left, NativeArray<T> right) => !left.Equals(right);
 	}
 }

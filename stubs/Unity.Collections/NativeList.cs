@@ -59,12 +59,6 @@ namespace Unity.Collections
 			set => Resize(value, NativeArrayOptions.ClearMemory);
 		}
 
-		public int Capacity
-		{
-			get => Data->Capacity;
-			set => SetCapacity(value);
-		}
-
 		public T this[int index]
 		{
 			get
@@ -77,13 +71,6 @@ namespace Unity.Collections
 				CheckIndex(index);
 				m_ListData->Ptr[index] = value;
 			}
-		}
-
-		/// <summary>The element at index, by reference.</summary>
-		public ref T ElementAt(int index)
-		{
-			CheckIndex(index);
-			return ref m_ListData->Ptr[index];
 		}
 
 		void CheckIndex(int index)
@@ -125,7 +112,7 @@ namespace Unity.Collections
 		}
 
 		/// <summary>Sets Length, growing the memory when needed.</summary>
-		public void Resize(int length, NativeArrayOptions options)
+		void Resize(int length, NativeArrayOptions options)
 		{
 			if (length < 0)
 			{
@@ -193,11 +180,6 @@ namespace Unity.Collections
 		public NativeArray<T> AsArray()
 		{
 			return NativeArray<T>.View(Data->Ptr, m_ListData->Length);
-		}
-
-		public T[] ToArray()
-		{
-			return AsSpan().ToArray();
 		}
 
 		public NativeArray<T>.Enumerator GetEnumerator()

@@ -11,24 +11,7 @@ namespace Unity.Collections
 		internal int m_Stride;
 		internal int m_Length;
 
-		public NativeSlice(NativeArray<T> array) : this(array, 0, array.Length)
-		{
-		}
-
-		public NativeSlice(NativeArray<T> array, int start, int length)
-		{
-			if (start < 0 || length < 0 || (long)start + length > array.Length)
-			{
-				throw new ArgumentOutOfRangeException(nameof(start), "Slice range is outside the array");
-			}
-			m_Stride = Unsafe.SizeOf<T>();
-			m_Buffer = (byte*)array.m_Buffer + (long)start * m_Stride;
-			m_Length = length;
-		}
-
 		public int Length => m_Length;
-
-		public int Stride => m_Stride;
 
 		public T this[int index]
 		{

@@ -9,14 +9,11 @@ namespace UnityEngine.InputSystem
 	{
 		public string name { get; }
 		public bool enabled { get; private set; }
-		public InputActionMap actionMap { get; internal set; }
 
 		public InputAction(string name = null)
 		{
 			this.name = name;
 		}
-
-		public bool triggered => false;
 
 		public void Enable()
 		{
@@ -42,7 +39,6 @@ namespace UnityEngine.InputSystem
 
 		public string name { get; }
 		public bool enabled { get; private set; }
-		public IReadOnlyList<InputAction> actions => m_Actions;
 
 		public InputActionMap(string name = null)
 		{
@@ -51,7 +47,7 @@ namespace UnityEngine.InputSystem
 
 		public InputAction AddAction(string actionName)
 		{
-			var action = new InputAction(actionName) { actionMap = this };
+			var action = new InputAction(actionName);
 			if (enabled)
 			{
 				action.Enable();
@@ -100,8 +96,6 @@ namespace UnityEngine.InputSystem
 	public class InputActionAsset : ScriptableObject
 	{
 		readonly List<InputActionMap> m_Maps = new List<InputActionMap>();
-
-		public IReadOnlyList<InputActionMap> actionMaps => m_Maps;
 
 		public InputActionMap AddActionMap(string mapName)
 		{
@@ -152,9 +146,5 @@ namespace UnityEngine.InputSystem
 
 		public InputAction action => m_Action;
 
-		public void Set(InputAction action)
-		{
-			m_Action = action;
-		}
 	}
 }

@@ -67,11 +67,6 @@ namespace Unity.Collections.LowLevel.Unsafe
 			SysUnsafe.Write(ptr, input);
 		}
 
-		public static void CopyPtrToStructure<T>(void* ptr, out T output) where T : struct
-		{
-			output = SysUnsafe.Read<T>(ptr);
-		}
-
 		public static void MemCpy(void* destination, void* source, long size)
 		{
 			Buffer.MemoryCopy(source, destination, size, size);
