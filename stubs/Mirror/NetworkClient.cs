@@ -1,0 +1,241 @@
+// Stands in for Mirror's NetworkClient: the client's connection (the host's local one, or a remote attempt that no server answers), its handlers and spawned objects.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace Mirror
+{
+	public enum ConnectState
+	{
+		None,
+		Connecting,
+		Connected,
+		Disconnected
+	}
+
+	public static class NetworkClient
+	{
+		public static ConnectState connectState { get; private set; } = ConnectState.None;
+		public static bool active => connectState == ConnectState.Connecting || connectState == ConnectState.Connected;
+		public static bool isConnected => connectState == ConnectState.Connected;
+		public static bool isHostClient => connection is LocalConnectionToServer;
+		public static NetworkConnection connection { get; private set; }
+		public static NetworkIdentity localPlayer { get; internal set; }
+		public static bool ready => connection != null && connection.isReady;
+		public static readonly Dictionary<uint, NetworkIdentity> spawned = new Dictionary<uint, NetworkIdentity>();
+
+		/// <summary>Raised when the connection ends or a connection attempt fails.</summary>
+		internal static Action OnDisconnectedEvent;
+
+		static readonly Dictionary<ushort, Action<NetworkReader>> handlers = new Dictionary<ushort, Action<NetworkReader>>();
+
+		static void RegisterSystemHandlers()
+		{
+			handlers.Clear();
+			RegisterHandler<SpawnMessage>(OnSpawn);
+			RegisterHandler<ObjectDestroyMessage>(msg => OnObjectDestroy(msg.netId));
+			RegisterHandler<ObjectHideMessage>(msg => OnObjectDestroy(msg.netId));
+			RegisterHandler<ObjectSpawnStartedMessage>(msg => { });
+			RegisterHandler<ObjectSpawnFinishedMessage>(msg => { });
+			RegisterHandler<RpcMessage>(RemoteCalls.OnRpcMessage);
+		}
+
+		public static void RegisterHandler<T>(Action<T> handler) where T : struct, NetworkMessage
+		{
+			handlers[NetworkMessageId<T>.Id] = reader => handler(reader.Read<T>());
+		}
+
+		public static void UnregisterHandler<T>() where T : struct, NetworkMessage
+		{
+			handlers.Remove(NetworkMessageId<T>.Id);
+		}
+
+		/// <summary>Connects the host's client to the server in this process.</summary>
+		internal static void ConnectHost()
+		{
+			RegisterSystemHandlers();
+			var toServer = new LocalConnectionToServer();
+			var toClient = new LocalConnectionToClient();
+			toServer.connectionToClient = toClient;
+			toClient.connectionToServer = toServer;
+			connection = toServer;
+			connectState = ConnectState.Connected;
+			NetworkServer.SetLocalConnection(toClient);
+		}
+
+		/// <summary>Connects to a remote server through the active transport; no answer ends in a disconnect.</summary>
+		public static void Connect(string address)
+		{
+			RegisterSystemHandlers();
+			connection = new NetworkConnectionToServer();
+			connectState = ConnectState.Connecting;
+			Transport transport = Transport.activeTransport;
+			if (transport == null)
+			{
+				Debug.LogError("NetworkClient.Connect: no active transport.");
+				OnTransportDisconnected();
+				return;
+			}
+			transport.OnClientDisconnected = OnTransportDisconnected;
+			transport.ClientConnect(address);
+		}
+
+		static void OnTransportDisconnected()
+		{
+			if (connectState == ConnectState.Disconnected || connectState == ConnectState.None) return;
+			connectState = ConnectState.Disconnected;
+			if (OnDisconnectedEvent != null) OnDisconnectedEvent();
+			Cleanup();
+		}
+
+		internal static void OnHostDisconnected()
+		{
+			OnTransportDisconnected();
+		}
+
+		public static bool Send<T>(T message, int channelId = 0) where T : struct, NetworkMessage
+		{
+			if (connection == null || !active)
+			{
+				Debug.LogError($"NetworkClient.Send {typeof(T).Name}: not connected.");
+				return false;
+			}
+			connection.Send(message, channelId);
+			return true;
+		}
+
+		internal static void OnTransportData(ArraySegment<byte> data, int channelId)
+		{
+			var reader = new NetworkReader(data);
+			ushort id = reader.ReadUShort();
+			if (!handlers.TryGetValue(id, out var handler))
+			{
+				Debug.LogWarning($"Unknown message id {id} from the server; no handler registered.");
+				return;
+			}
+			handler(reader);
+		}
+
+		/// <summary>Tells the server this client is ready for spawned objects.</summary>
+		public static bool Ready()
+		{
+			if (connection == null || !active)
+			{
+				Debug.LogError("Ready() called with invalid connection object: conn=null");
+				return false;
+			}
+			connection.isReady = true;
+			connection.Send(new ReadyMessage());
+			return true;
+		}
+
+		public static bool AddPlayer()
+		{
+			if (connection == null || !active)
+			{
+				Debug.LogError("AddPlayer requires a valid NetworkClient.connection.");
+				return false;
+			}
+			if (localPlayer != null)
+			{
+				Debug.LogError("NetworkClient.AddPlayer: a PlayerController was already added.");
+				return false;
+			}
+			connection.Send(new AddPlayerMessage());
+			return true;
+		}
+
+		/// <summary>In host mode the spawned object is the server's own: it becomes a client object too.</summary>
+		static void OnSpawn(SpawnMessage message)
+		{
+			if (!NetworkServer.spawned.TryGetValue(message.netId, out NetworkIdentity identity) || identity == null)
+			{
+				Debug.LogWarning($"Spawn message for netId={message.netId}, but no object to spawn here.");
+				return;
+			}
+			spawned[message.netId] = identity;
+			identity.isClient = true;
+			identity.connectionToServer = message.isOwner ? connection : null;
+			if (message.isLocalPlayer)
+			{
+				localPlayer = identity;
+				connection.identity = identity;
+			}
+			foreach (NetworkBehaviour behaviour in identity.NetworkBehaviours)
+			{
+				try { behaviour.OnStartClient(); }
+				catch (Exception e) { Debug.LogException(e); }
+			}
+			if (message.isOwner)
+			{
+				identity.isOwned = false;
+				identity.SetOwnedOnClient(true);
+			}
+			if (message.isLocalPlayer)
+			{
+				foreach (NetworkBehaviour behaviour in identity.NetworkBehaviours)
+				{
+					try { behaviour.OnStartLocalPlayer(); }
+					catch (Exception e) { Debug.LogException(e); }
+				}
+			}
+		}
+
+		static void OnObjectDestroy(uint netId)
+		{
+			if (!spawned.TryGetValue(netId, out NetworkIdentity identity)) return;
+			StopClientObject(identity);
+		}
+
+		internal static void OnIdentityDestroyed(NetworkIdentity identity)
+		{
+			StopClientObject(identity);
+		}
+
+		static void StopClientObject(NetworkIdentity identity)
+		{
+			spawned.Remove(identity.netId);
+			if (identity == null) return;
+			if (identity.isOwned) identity.SetOwnedOnClient(false);
+			foreach (NetworkBehaviour behaviour in identity.NetworkBehaviours)
+			{
+				try { behaviour.OnStopClient(); }
+				catch (Exception e) { Debug.LogException(e); }
+			}
+			identity.isClient = false;
+			identity.connectionToServer = null;
+			if (localPlayer == identity) localPlayer = null;
+		}
+
+		/// <summary>Stops every client object and drops the connection.</summary>
+		public static void Disconnect()
+		{
+			if (connectState == ConnectState.None) return;
+			NetworkConnection current = connection;
+			bool wasActive = active;
+			connectState = ConnectState.Disconnected;
+			Cleanup();
+			if (current is LocalConnectionToServer local)
+				NetworkServer.RemoveConnection(local.connectionToClient.connectionId);
+			else if (wasActive && Transport.activeTransport != null)
+				Transport.activeTransport.ClientDisconnect();
+		}
+
+		static void Cleanup()
+		{
+			foreach (NetworkIdentity identity in new List<NetworkIdentity>(spawned.Values))
+				StopClientObject(identity);
+			spawned.Clear();
+			if (connection != null) connection.isReady = false;
+			connection = null;
+			localPlayer = null;
+		}
+
+		public static void Shutdown()
+		{
+			Disconnect();
+			handlers.Clear();
+			connectState = ConnectState.None;
+		}
+	}
+}
