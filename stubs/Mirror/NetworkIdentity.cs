@@ -47,8 +47,9 @@ namespace Mirror
 		}
 
 		/// <summary>Gives a client ownership of this server object; in host mode the host's client gets authority at once.</summary>
-		public bool AssignClientAuthority(NetworkConnectionToClient conn)
+		public bool AssignClientAuthority(NetworkConnection connection)
 		{
+			var conn = connection as NetworkConnectionToClient;
 			if (!isServer)
 			{
 				Debug.LogError("AssignClientAuthority can only be called on the server for spawned objects.");
@@ -56,7 +57,7 @@ namespace Mirror
 			}
 			if (conn == null)
 			{
-				Debug.LogError($"AssignClientAuthority for {name} owner cannot be null. Use RemoveClientAuthority() instead.");
+				Debug.LogError($"AssignClientAuthority for {name} owner must be a connection to a client. Use RemoveClientAuthority() to clear it.");
 				return false;
 			}
 			if (connectionToClient != null && conn != connectionToClient)
