@@ -50,6 +50,8 @@ namespace Mirror
 		public bool AssignClientAuthority(NetworkConnection connection)
 		{
 			var conn = connection as NetworkConnectionToClient;
+			// a scene object the server has not spawned yet is spawned first
+			if (!isServer && NetworkServer.active && netId == 0 && gameObject.activeInHierarchy) NetworkServer.Spawn(gameObject);
 			if (!isServer)
 			{
 				Debug.LogError("AssignClientAuthority can only be called on the server for spawned objects.");

@@ -157,13 +157,22 @@ namespace Mirror
 			});
 		}
 
-		/// <summary>Spawns the active scene objects that carry a NetworkIdentity and are not spawned yet.</summary>
+		/// <summary>Spawns the active scene objects that carry a NetworkIdentity (or a NetworkBehaviour) and are not spawned yet.</summary>
 		public static bool SpawnObjects()
 		{
 			if (!active) return false;
-			foreach (NetworkIdentity identity in UnityEngine.Object.FindObjectsOfType<NetworkIdentity>())
-				if (identity.netId == 0 && identity.gameObject.activeInHierarchy) Spawn(identity.gameObject);
+			var identities = new List<NetworkIdentity>(UnityEngine.Object.FindObjectsOfType<NetworkIdentity>());
+			foreach (NetworkBehaviour behaviour in UnityEngine.Object.FindObjectsOfType<NetworkBehaviour>())
+				if (behaviour.GetComponentInParent<NetworkIdentity>(true) == null) identities.Add(behaviour.netIdentity);
+			foreach (NetworkIdentity identity in identities)
+				if (identity.netId == 0 && identity.gameObject.activeInHierarchy && !IsPlayerPrefab(identity)) Spawn(identity.gameObject);
 			return true;
+		}
+
+		static bool IsPlayerPrefab(NetworkIdentity identity)
+		{
+			GameObject prefab = NetworkManager.singleton != null ? NetworkManager.singleton.playerPrefab : null;
+			return prefab != null && identity.gameObject == prefab;
 		}
 
 		public static void UnSpawn(GameObject obj)
