@@ -31,7 +31,6 @@ namespace Mirror
 
 		static void RegisterSystemHandlers()
 		{
-			handlers.Clear();
 			RegisterHandler<SpawnMessage>(OnSpawn);
 			RegisterHandler<ObjectDestroyMessage>(msg => OnObjectDestroy(msg.netId));
 			RegisterHandler<ObjectHideMessage>(msg => OnObjectDestroy(msg.netId));
@@ -40,9 +39,18 @@ namespace Mirror
 			RegisterHandler<RpcMessage>(RemoteCalls.OnRpcMessage);
 		}
 
-		public static void RegisterHandler<T>(Action<T> handler) where T : struct, NetworkMessage
+		public static void RegisterHandler<T>(Action<T> handler, bool requireAuthentication = true) where T : struct, NetworkMessage
 		{
-			handlers[NetworkMessageId<T>.Id] = reader => handler(reader.Read<T>());
+			handlers[NetworkMessageId<T>.Id] = reader =>
+			{
+				if (requireAuthentication && (connection == null || !connection.isAuthenticated))
+				{
+					Debug.LogWarning($"Disconnecting: {typeof(T).Name} received before the client was authenticated.");
+					Disconnect();
+					return;
+				}
+				handler(reader.Read<T>());
+			};
 		}
 
 		public static void UnregisterHandler<T>() where T : struct, NetworkMessage

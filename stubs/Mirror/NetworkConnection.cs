@@ -81,8 +81,13 @@ namespace Mirror
 		{
 			byte[] copy = new byte[segment.Count];
 			Buffer.BlockCopy(segment.Array, segment.Offset, copy, 0, segment.Count);
-			if (connectionToServer != null) connectionToServer.lastMessageTime = Time.time;
-			NetworkClient.OnTransportData(new ArraySegment<byte>(copy), channelId);
+			LocalDelivery.Post(() =>
+			{
+				// dropped when the host's client has gone meanwhile
+				if (connectionToServer == null || NetworkClient.connection != connectionToServer) return;
+				connectionToServer.lastMessageTime = Time.time;
+				NetworkClient.OnTransportData(new ArraySegment<byte>(copy), channelId);
+			});
 		}
 
 		public override void Disconnect()
@@ -102,14 +107,49 @@ namespace Mirror
 		{
 			byte[] copy = new byte[segment.Count];
 			Buffer.BlockCopy(segment.Array, segment.Offset, copy, 0, segment.Count);
-			connectionToClient.lastMessageTime = Time.time;
-			NetworkServer.OnTransportData(connectionToClient, new ArraySegment<byte>(copy), channelId);
+			LocalDelivery.Post(() =>
+			{
+				// dropped when the server has closed this connection meanwhile
+				if (!NetworkServer.active || NetworkServer.localConnection != connectionToClient) return;
+				connectionToClient.lastMessageTime = Time.time;
+				NetworkServer.OnTransportData(connectionToClient, new ArraySegment<byte>(copy), channelId);
+			});
 		}
 
 		public override void Disconnect()
 		{
 			isReady = false;
 			NetworkClient.Disconnect();
+		}
+	}
+
+	/// <summary>
+	/// Delivers the host's messages in the order they were sent: a message sent while another is being
+	/// handled waits until that handler has returned, then everything queued is handled before Post returns.
+	/// </summary>
+	internal static class LocalDelivery
+	{
+		static readonly Queue<Action> queue = new Queue<Action>();
+		static bool pumping;
+
+		internal static void Post(Action deliver)
+		{
+			queue.Enqueue(deliver);
+			if (pumping) return;
+			pumping = true;
+			try
+			{
+				while (queue.Count > 0)
+				{
+					Action next = queue.Dequeue();
+					try { next(); }
+					catch (Exception e) { Debug.LogException(e); }
+				}
+			}
+			finally
+			{
+				pumping = false;
+			}
 		}
 	}
 }

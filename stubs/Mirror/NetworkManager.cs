@@ -54,21 +54,27 @@ namespace Mirror
 			if (authenticator != null)
 			{
 				authenticator.OnStartClient();
+				authenticator.OnClientAuthenticated = OnClientConnect;
 				authenticator.OnServerAuthenticate(local);
+				authenticator.OnClientAuthenticate();
 			}
 			else
 			{
 				local.isAuthenticated = true;
+				NetworkClient.connection.isAuthenticated = true;
+				OnClientConnect();
 			}
-			NetworkClient.connection.isAuthenticated = local.isAuthenticated;
-			if (local.isAuthenticated) OnClientConnect();
 		}
 
 		void SetupServer()
 		{
 			NetworkServer.Listen(maxConnections);
 			NetworkServer.OnAddPlayer = conn => OnServerAddPlayer(conn);
-			if (authenticator != null) authenticator.OnStartServer();
+			if (authenticator != null)
+			{
+				authenticator.OnServerAuthenticated = null;
+				authenticator.OnStartServer();
+			}
 			OnStartServer();
 			NetworkServer.SpawnObjects();
 		}
