@@ -83,12 +83,12 @@ namespace Mirror
 	}
 
 	/// <summary>A message's id on the wire: a stable hash of its type's full name.</summary>
-	public static class NetworkMessageId<T> where T : struct, NetworkMessage
+	internal static class NetworkMessageId<T> where T : struct, NetworkMessage
 	{
 		public static readonly ushort Id = MessagePacking.StableHash(typeof(T).FullName);
 	}
 
-	public static class MessagePacking
+	internal static class MessagePacking
 	{
 		internal static ushort StableHash(string text)
 		{
@@ -106,7 +106,7 @@ namespace Mirror
 		}
 
 		/// <summary>Writes the message id, then the message through its writer.</summary>
-		public static void Pack<T>(T message, NetworkWriter writer) where T : struct, NetworkMessage
+		internal static void Pack<T>(T message, NetworkWriter writer) where T : struct, NetworkMessage
 		{
 			writer.WriteUShort(NetworkMessageId<T>.Id);
 			writer.Write(message);

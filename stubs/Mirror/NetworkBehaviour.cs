@@ -26,22 +26,16 @@ namespace Mirror
 		public bool isServer => netIdentity.isServer;
 		public bool isClient => netIdentity.isClient;
 		public bool isLocalPlayer => netIdentity.isLocalPlayer;
-		public bool isServerOnly => netIdentity.isServerOnly;
 		public bool isClientOnly => netIdentity.isClientOnly;
-		public bool isOwned => netIdentity.isOwned;
 		public bool hasAuthority => netIdentity.isOwned;
 		public NetworkConnectionToClient connectionToClient => netIdentity.connectionToClient;
 		public NetworkConnection connectionToServer => netIdentity.connectionToServer;
-
-		/// <summary>This behaviour's place among its identity's behaviours.</summary>
-		public int ComponentIndex => netIdentity.IndexOf(this);
 
 		public virtual void OnStartServer() { }
 		public virtual void OnStopServer() { }
 		public virtual void OnStartClient() { }
 		public virtual void OnStopClient() { }
 		public virtual void OnStartLocalPlayer() { }
-		public virtual void OnStartAuthority() { }
 		public virtual void OnStopAuthority() { }
 	}
 }

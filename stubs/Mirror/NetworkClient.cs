@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace Mirror
 {
-	public enum ConnectState
+	internal enum ConnectState
 	{
 		None,
 		Connecting,
@@ -15,14 +15,13 @@ namespace Mirror
 
 	public static class NetworkClient
 	{
-		public static ConnectState connectState { get; private set; } = ConnectState.None;
+		internal static ConnectState connectState { get; private set; } = ConnectState.None;
 		public static bool active => connectState == ConnectState.Connecting || connectState == ConnectState.Connected;
-		public static bool isConnected => connectState == ConnectState.Connected;
 		public static bool isHostClient => connection is LocalConnectionToServer;
 		public static NetworkConnection connection { get; private set; }
-		public static NetworkIdentity localPlayer { get; internal set; }
-		public static bool ready => connection != null && connection.isReady;
-		public static readonly Dictionary<uint, NetworkIdentity> spawned = new Dictionary<uint, NetworkIdentity>();
+		internal static NetworkIdentity localPlayer { get; set; }
+		internal static bool ready => connection != null && connection.isReady;
+		internal static readonly Dictionary<uint, NetworkIdentity> spawned = new Dictionary<uint, NetworkIdentity>();
 
 		/// <summary>Raised when the connection ends or a connection attempt fails.</summary>
 		internal static Action OnDisconnectedEvent;
@@ -53,11 +52,6 @@ namespace Mirror
 			};
 		}
 
-		public static void UnregisterHandler<T>() where T : struct, NetworkMessage
-		{
-			handlers.Remove(NetworkMessageId<T>.Id);
-		}
-
 		/// <summary>Connects the host's client to the server in this process.</summary>
 		internal static void ConnectHost()
 		{
@@ -72,7 +66,7 @@ namespace Mirror
 		}
 
 		/// <summary>Connects to a remote server through the active transport; no answer ends in a disconnect.</summary>
-		public static void Connect(string address)
+		internal static void Connect(string address)
 		{
 			RegisterSystemHandlers();
 			connection = new NetworkConnectionToServer();
@@ -125,7 +119,7 @@ namespace Mirror
 		}
 
 		/// <summary>Tells the server this client is ready for spawned objects.</summary>
-		public static bool Ready()
+		internal static bool Ready()
 		{
 			if (connection == null || !active)
 			{
@@ -137,7 +131,7 @@ namespace Mirror
 			return true;
 		}
 
-		public static bool AddPlayer()
+		internal static bool AddPlayer()
 		{
 			if (connection == null || !active)
 			{
@@ -216,7 +210,7 @@ namespace Mirror
 		}
 
 		/// <summary>Stops every client object and drops the connection.</summary>
-		public static void Disconnect()
+		internal static void Disconnect()
 		{
 			if (connectState == ConnectState.None) return;
 			NetworkConnection current = connection;
@@ -239,7 +233,7 @@ namespace Mirror
 			localPlayer = null;
 		}
 
-		public static void Shutdown()
+		internal static void Shutdown()
 		{
 			Disconnect();
 			handlers.Clear();

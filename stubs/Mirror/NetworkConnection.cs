@@ -71,7 +71,7 @@ namespace Mirror
 	}
 
 	/// <summary>The server's end of the host's connection: what it sends is handled by the local client at once.</summary>
-	public class LocalConnectionToClient : NetworkConnectionToClient
+	internal class LocalConnectionToClient : NetworkConnectionToClient
 	{
 		internal LocalConnectionToServer connectionToServer;
 
@@ -99,7 +99,7 @@ namespace Mirror
 	}
 
 	/// <summary>The host client's end: what it sends is handled by the server at once.</summary>
-	public class LocalConnectionToServer : NetworkConnectionToServer
+	internal class LocalConnectionToServer : NetworkConnectionToServer
 	{
 		internal LocalConnectionToClient connectionToClient;
 

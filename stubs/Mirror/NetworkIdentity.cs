@@ -10,7 +10,6 @@ namespace Mirror
 		public bool isServer { get; internal set; }
 		public bool isClient { get; internal set; }
 		public bool isLocalPlayer => NetworkClient.localPlayer == this;
-		public bool isServerOnly => isServer && !isClient;
 		public bool isClientOnly => isClient && !isServer;
 
 		/// <summary>True on the owner's client (in host mode: for what the host's connection owns).</summary>
@@ -21,7 +20,7 @@ namespace Mirror
 		public NetworkConnection connectionToServer { get; internal set; }
 
 		/// <summary>The behaviours on this object and its children, in a fixed order (their component index).</summary>
-		public NetworkBehaviour[] NetworkBehaviours => GetComponentsInChildren<NetworkBehaviour>(true);
+		internal NetworkBehaviour[] NetworkBehaviours => GetComponentsInChildren<NetworkBehaviour>(true);
 
 		internal NetworkBehaviour GetBehaviour(int index)
 		{
@@ -35,15 +34,6 @@ namespace Mirror
 			for (int i = 0; i < all.Length; i++)
 				if (ReferenceEquals(all[i], behaviour)) return i;
 			return -1;
-		}
-
-		/// <summary>The spawned identity with this id, on the server or else on the client.</summary>
-		internal static NetworkIdentity Find(uint id)
-		{
-			if (id == 0) return null;
-			if (NetworkServer.spawned.TryGetValue(id, out NetworkIdentity identity)) return identity;
-			if (NetworkClient.spawned.TryGetValue(id, out identity)) return identity;
-			return null;
 		}
 
 		/// <summary>Gives a client ownership of this server object; in host mode the host's client gets authority at once.</summary>
@@ -103,8 +93,7 @@ namespace Mirror
 			isOwned = owned;
 			foreach (NetworkBehaviour behaviour in NetworkBehaviours)
 			{
-				if (owned) behaviour.OnStartAuthority();
-				else behaviour.OnStopAuthority();
+				if (!owned) behaviour.OnStopAuthority();
 			}
 		}
 

@@ -47,8 +47,6 @@ namespace Mirror
 			SetupServer();
 			NetworkClient.ConnectHost();
 			NetworkClient.OnDisconnectedEvent = OnClientDisconnect;
-			OnStartHost();
-			OnStartClient();
 
 			LocalConnectionToClient local = NetworkServer.localConnection;
 			if (authenticator != null)
@@ -75,19 +73,7 @@ namespace Mirror
 				authenticator.OnServerAuthenticated = null;
 				authenticator.OnStartServer();
 			}
-			OnStartServer();
 			NetworkServer.SpawnObjects();
-		}
-
-		public void StartServer()
-		{
-			if (NetworkServer.active)
-			{
-				Debug.LogWarning("Server already started.");
-				return;
-			}
-			Transport.activeTransport = transport;
-			SetupServer();
 		}
 
 		/// <summary>Connects to networkAddress through the transport; when nobody answers the client stops again.</summary>
@@ -101,22 +87,19 @@ namespace Mirror
 			Transport.activeTransport = transport;
 			if (authenticator != null) authenticator.OnStartClient();
 			NetworkClient.OnDisconnectedEvent = OnClientDisconnect;
-			OnStartClient();
 			NetworkClient.Connect(networkAddress);
 		}
 
 		public void StopHost()
 		{
-			OnStopHost();
 			StopClient();
 			StopServer();
 		}
 
-		public void StopServer()
+		void StopServer()
 		{
 			if (!NetworkServer.active) return;
 			if (authenticator != null) authenticator.OnStopServer();
-			OnStopServer();
 			NetworkServer.Shutdown();
 		}
 
@@ -125,7 +108,6 @@ namespace Mirror
 			if (NetworkClient.connectState == ConnectState.None) return;
 			if (authenticator != null) authenticator.OnStopClient();
 			NetworkClient.OnDisconnectedEvent = null;
-			OnStopClient();
 			NetworkClient.Shutdown();
 		}
 
@@ -143,23 +125,17 @@ namespace Mirror
 		}
 
 		/// <summary>Called on the client once connected (and authenticated): readies it and asks for a player.</summary>
-		public virtual void OnClientConnect()
+		void OnClientConnect()
 		{
 			if (!NetworkClient.ready) NetworkClient.Ready();
 			if (autoCreatePlayer) NetworkClient.AddPlayer();
 		}
 
 		/// <summary>Called on the client when the connection ends or could not be made.</summary>
-		public virtual void OnClientDisconnect()
+		void OnClientDisconnect()
 		{
 			StopClient();
 		}
 
-		public virtual void OnStartHost() { }
-		public virtual void OnStartServer() { }
-		public virtual void OnStartClient() { }
-		public virtual void OnStopHost() { }
-		public virtual void OnStopServer() { }
-		public virtual void OnStopClient() { }
 	}
 }

@@ -15,14 +15,7 @@ namespace Mirror
 		public NetworkReader(byte[] bytes) { buffer = new ArraySegment<byte>(bytes); }
 		public NetworkReader(ArraySegment<byte> segment) { buffer = segment; }
 
-		public int Length => buffer.Count;
 		public int Remaining => buffer.Count - Position;
-
-		public void SetBuffer(ArraySegment<byte> segment)
-		{
-			buffer = segment;
-			Position = 0;
-		}
 
 		void Need(int count)
 		{
@@ -78,14 +71,11 @@ namespace Mirror
 		static readonly UTF8Encoding encoding = new UTF8Encoding(false, true);
 
 		public static byte ReadByte(this NetworkReader reader) { return reader.ReadByte(); }
-		public static sbyte ReadSByte(this NetworkReader reader) { return (sbyte)reader.ReadByte(); }
 		public static bool ReadBool(this NetworkReader reader) { return reader.ReadByte() != 0; }
-		public static char ReadChar(this NetworkReader reader) { return (char)reader.ReadUInt64Raw(2); }
 		public static short ReadShort(this NetworkReader reader) { return (short)reader.ReadUInt64Raw(2); }
 		public static ushort ReadUShort(this NetworkReader reader) { return (ushort)reader.ReadUInt64Raw(2); }
 		public static int ReadInt(this NetworkReader reader) { return (int)reader.ReadUInt64Raw(4); }
 		public static uint ReadUInt(this NetworkReader reader) { return (uint)reader.ReadUInt64Raw(4); }
-		public static long ReadLong(this NetworkReader reader) { return (long)reader.ReadUInt64Raw(8); }
 		public static ulong ReadULong(this NetworkReader reader) { return reader.ReadUInt64Raw(8); }
 		public static float ReadFloat(this NetworkReader reader) { return BitConverter.UInt32BitsToSingle((uint)reader.ReadUInt64Raw(4)); }
 		public static double ReadDouble(this NetworkReader reader) { return BitConverter.UInt64BitsToDouble(reader.ReadUInt64Raw(8)); }
@@ -105,26 +95,15 @@ namespace Mirror
 			return reader.ReadBytesSegment((int)(size - 1));
 		}
 
-		public static byte[] ReadBytesAndSize(this NetworkReader reader)
-		{
-			uint size = reader.ReadUInt();
-			if (size == 0) return null;
-			return reader.ReadBytes(new byte[size - 1], (int)(size - 1));
-		}
-
 		public static Guid ReadGuid(this NetworkReader reader)
 		{
 			return new Guid(reader.ReadBytes(new byte[16], 16));
 		}
 
-		public static Vector2 ReadVector2(this NetworkReader reader) { Vector2 v; v.x = reader.ReadFloat(); v.y = reader.ReadFloat(); return v; }
 		public static Vector3 ReadVector3(this NetworkReader reader) { Vector3 v; v.x = reader.ReadFloat(); v.y = reader.ReadFloat(); v.z = reader.ReadFloat(); return v; }
-		public static Vector4 ReadVector4(this NetworkReader reader) { Vector4 v; v.x = reader.ReadFloat(); v.y = reader.ReadFloat(); v.z = reader.ReadFloat(); v.w = reader.ReadFloat(); return v; }
-		public static Vector2Int ReadVector2Int(this NetworkReader reader) { int x = reader.ReadInt(); int y = reader.ReadInt(); return new Vector2Int(x, y); }
 		public static Vector3Int ReadVector3Int(this NetworkReader reader) { int x = reader.ReadInt(); int y = reader.ReadInt(); int z = reader.ReadInt(); return new Vector3Int(x, y, z); }
 		public static Quaternion ReadQuaternion(this NetworkReader reader) { Quaternion q; q.x = reader.ReadFloat(); q.y = reader.ReadFloat(); q.z = reader.ReadFloat(); q.w = reader.ReadFloat(); return q; }
 		public static Color ReadColor(this NetworkReader reader) { Color c; c.r = reader.ReadFloat(); c.g = reader.ReadFloat(); c.b = reader.ReadFloat(); c.a = reader.ReadFloat(); return c; }
-		public static Color32 ReadColor32(this NetworkReader reader) { Color32 c; c.r = reader.ReadByte(); c.g = reader.ReadByte(); c.b = reader.ReadByte(); c.a = reader.ReadByte(); return c; }
 
 		public static T[] ReadArray<T>(this NetworkReader reader)
 		{

@@ -10,7 +10,7 @@ namespace Mirror
 		public static bool active { get; private set; }
 		public static readonly Dictionary<int, NetworkConnectionToClient> connections = new Dictionary<int, NetworkConnectionToClient>();
 		public static readonly Dictionary<uint, NetworkIdentity> spawned = new Dictionary<uint, NetworkIdentity>();
-		public static LocalConnectionToClient localConnection { get; private set; }
+		internal static LocalConnectionToClient localConnection { get; private set; }
 
 		static readonly Dictionary<ushort, Action<NetworkConnectionToClient, NetworkReader>> handlers = new Dictionary<ushort, Action<NetworkConnectionToClient, NetworkReader>>();
 		static uint nextNetId = 1;
@@ -18,7 +18,7 @@ namespace Mirror
 		/// <summary>Called for a connection asking for a player (NetworkManager.OnServerAddPlayer).</summary>
 		internal static Action<NetworkConnectionToClient> OnAddPlayer;
 
-		public static void Listen(int maxConnections)
+		internal static void Listen(int maxConnections)
 		{
 			if (active) return;
 			handlers.Clear();
@@ -46,25 +46,20 @@ namespace Mirror
 			};
 		}
 
-		public static void UnregisterHandler<T>() where T : struct, NetworkMessage
-		{
-			handlers.Remove(NetworkMessageId<T>.Id);
-		}
-
 		internal static void SetLocalConnection(LocalConnectionToClient conn)
 		{
 			localConnection = conn;
 			AddConnection(conn);
 		}
 
-		public static bool AddConnection(NetworkConnectionToClient conn)
+		internal static bool AddConnection(NetworkConnectionToClient conn)
 		{
 			if (connections.ContainsKey(conn.connectionId)) return false;
 			connections[conn.connectionId] = conn;
 			return true;
 		}
 
-		public static bool RemoveConnection(int connectionId)
+		internal static bool RemoveConnection(int connectionId)
 		{
 			if (!connections.TryGetValue(connectionId, out NetworkConnectionToClient conn)) return false;
 			connections.Remove(connectionId);
@@ -87,7 +82,7 @@ namespace Mirror
 		}
 
 		/// <summary>Marks the client ready and shows it every spawned object.</summary>
-		public static void SetClientReady(NetworkConnectionToClient conn)
+		internal static void SetClientReady(NetworkConnectionToClient conn)
 		{
 			if (conn.isReady) return;
 			conn.isReady = true;
@@ -158,7 +153,7 @@ namespace Mirror
 		}
 
 		/// <summary>Spawns the active scene objects that carry a NetworkIdentity (or a NetworkBehaviour) and are not spawned yet.</summary>
-		public static bool SpawnObjects()
+		internal static bool SpawnObjects()
 		{
 			if (!active) return false;
 			var identities = new List<NetworkIdentity>(UnityEngine.Object.FindObjectsOfType<NetworkIdentity>());
@@ -175,15 +170,11 @@ namespace Mirror
 			return prefab != null && identity.gameObject == prefab;
 		}
 
-		public static void UnSpawn(GameObject obj)
+		/// <summary>Unspawns the object, then destroys it.</summary>
+		internal static void Destroy(GameObject obj)
 		{
 			NetworkIdentity identity = obj != null ? obj.GetComponent<NetworkIdentity>() : null;
 			if (identity != null) Stop(identity);
-		}
-
-		public static void Destroy(GameObject obj)
-		{
-			UnSpawn(obj);
 			if (obj != null) UnityEngine.Object.Destroy(obj);
 		}
 
@@ -212,7 +203,7 @@ namespace Mirror
 			identity.ResetState();
 		}
 
-		public static void DestroyPlayerForConnection(NetworkConnectionToClient conn)
+		internal static void DestroyPlayerForConnection(NetworkConnectionToClient conn)
 		{
 			foreach (NetworkIdentity owned in new List<NetworkIdentity>(conn.owned))
 			{
@@ -224,7 +215,7 @@ namespace Mirror
 			conn.identity = null;
 		}
 
-		public static void Shutdown()
+		internal static void Shutdown()
 		{
 			if (!active) return;
 			foreach (NetworkConnectionToClient conn in new List<NetworkConnectionToClient>(connections.Values))

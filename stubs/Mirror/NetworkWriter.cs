@@ -11,8 +11,6 @@ namespace Mirror
 		byte[] buffer = new byte[256];
 		public int Position;
 
-		public void Reset() { Position = 0; }
-
 		void Ensure(int count)
 		{
 			int need = Position + count;
@@ -46,13 +44,6 @@ namespace Mirror
 			Writer<T>.write(this, value);
 		}
 
-		public byte[] ToArray()
-		{
-			byte[] data = new byte[Position];
-			Buffer.BlockCopy(buffer, 0, data, 0, Position);
-			return data;
-		}
-
 		public ArraySegment<byte> ToArraySegment() { return new ArraySegment<byte>(buffer, 0, Position); }
 	}
 
@@ -67,14 +58,11 @@ namespace Mirror
 		static readonly UTF8Encoding encoding = new UTF8Encoding(false, true);
 
 		public static void WriteByte(this NetworkWriter writer, byte value) { writer.WriteByte(value); }
-		public static void WriteSByte(this NetworkWriter writer, sbyte value) { writer.WriteByte((byte)value); }
 		public static void WriteBool(this NetworkWriter writer, bool value) { writer.WriteByte((byte)(value ? 1 : 0)); }
-		public static void WriteChar(this NetworkWriter writer, char value) { writer.WriteUInt64Raw(value, 2); }
 		public static void WriteShort(this NetworkWriter writer, short value) { writer.WriteUInt64Raw((ushort)value, 2); }
 		public static void WriteUShort(this NetworkWriter writer, ushort value) { writer.WriteUInt64Raw(value, 2); }
 		public static void WriteInt(this NetworkWriter writer, int value) { writer.WriteUInt64Raw((uint)value, 4); }
 		public static void WriteUInt(this NetworkWriter writer, uint value) { writer.WriteUInt64Raw(value, 4); }
-		public static void WriteLong(this NetworkWriter writer, long value) { writer.WriteUInt64Raw((ulong)value, 8); }
 		public static void WriteULong(this NetworkWriter writer, ulong value) { writer.WriteUInt64Raw(value, 8); }
 		public static void WriteFloat(this NetworkWriter writer, float value) { writer.WriteUInt64Raw(BitConverter.SingleToUInt32Bits(value), 4); }
 		public static void WriteDouble(this NetworkWriter writer, double value) { writer.WriteUInt64Raw(BitConverter.DoubleToUInt64Bits(value), 8); }
@@ -104,11 +92,6 @@ namespace Mirror
 			writer.WriteBytes(buffer, offset, count);
 		}
 
-		public static void WriteBytesAndSize(this NetworkWriter writer, byte[] buffer)
-		{
-			writer.WriteBytesAndSize(buffer, 0, buffer != null ? buffer.Length : 0);
-		}
-
 		public static void WriteBytesAndSizeSegment(this NetworkWriter writer, ArraySegment<byte> segment)
 		{
 			writer.WriteBytesAndSize(segment.Array, segment.Offset, segment.Count);
@@ -120,14 +103,10 @@ namespace Mirror
 			writer.WriteBytes(bytes, 0, bytes.Length);
 		}
 
-		public static void WriteVector2(this NetworkWriter writer, Vector2 value) { writer.WriteFloat(value.x); writer.WriteFloat(value.y); }
 		public static void WriteVector3(this NetworkWriter writer, Vector3 value) { writer.WriteFloat(value.x); writer.WriteFloat(value.y); writer.WriteFloat(value.z); }
-		public static void WriteVector4(this NetworkWriter writer, Vector4 value) { writer.WriteFloat(value.x); writer.WriteFloat(value.y); writer.WriteFloat(value.z); writer.WriteFloat(value.w); }
-		public static void WriteVector2Int(this NetworkWriter writer, Vector2Int value) { writer.WriteInt(value.x); writer.WriteInt(value.y); }
 		public static void WriteVector3Int(this NetworkWriter writer, Vector3Int value) { writer.WriteInt(value.x); writer.WriteInt(value.y); writer.WriteInt(value.z); }
 		public static void WriteQuaternion(this NetworkWriter writer, Quaternion value) { writer.WriteFloat(value.x); writer.WriteFloat(value.y); writer.WriteFloat(value.z); writer.WriteFloat(value.w); }
 		public static void WriteColor(this NetworkWriter writer, Color value) { writer.WriteFloat(value.r); writer.WriteFloat(value.g); writer.WriteFloat(value.b); writer.WriteFloat(value.a); }
-		public static void WriteColor32(this NetworkWriter writer, Color32 value) { writer.WriteByte(value.r); writer.WriteByte(value.g); writer.WriteByte(value.b); writer.WriteByte(value.a); }
 
 		/// <summary>A null array writes -1; otherwise the length, then each element through Writer&lt;T&gt;.</summary>
 		public static void WriteArray<T>(this NetworkWriter writer, T[] array)

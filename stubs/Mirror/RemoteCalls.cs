@@ -7,7 +7,7 @@ using UnityEngine;
 
 namespace Mirror
 {
-	public enum RemoteCallType
+	internal enum RemoteCallType
 	{
 		Command,
 		ClientRpc,

@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using UnityEngine;
 
 namespace Mirror
 {
@@ -50,13 +49,6 @@ namespace Mirror
 			if (method == null && t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>))
 				method = typeof(NetworkWriterExtensions).GetMethod(nameof(NetworkWriterExtensions.WriteList)).MakeGenericMethod(t.GetGenericArguments()[0]);
 			if (method != null) return (Action<NetworkWriter, T>)Delegate.CreateDelegate(typeof(Action<NetworkWriter, T>), method);
-			if (t.IsEnum) return (writer, value) => writer.WriteLong(Convert.ToInt64(value));
-			if (typeof(NetworkIdentity).IsAssignableFrom(t))
-				return (writer, value) => writer.WriteUInt(value is NetworkIdentity identity && identity != null ? identity.netId : 0);
-			if (typeof(NetworkBehaviour).IsAssignableFrom(t))
-				return (writer, value) => WriteBehaviour(writer, value as NetworkBehaviour);
-			if (t == typeof(GameObject))
-				return (writer, value) => WriteGameObject(writer, value as GameObject);
 			return (writer, value) => throw new InvalidOperationException("No NetworkWriter writer for " + t.FullName);
 		}
 
@@ -70,46 +62,7 @@ namespace Mirror
 			if (method == null && t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>))
 				method = typeof(NetworkReaderExtensions).GetMethod(nameof(NetworkReaderExtensions.ReadList)).MakeGenericMethod(t.GetGenericArguments()[0]);
 			if (method != null) return (Func<NetworkReader, T>)Delegate.CreateDelegate(typeof(Func<NetworkReader, T>), method);
-			if (t.IsEnum) return reader => (T)Enum.ToObject(t, reader.ReadLong());
-			if (typeof(NetworkIdentity).IsAssignableFrom(t))
-				return reader => (T)(object)NetworkIdentity.Find(reader.ReadUInt());
-			if (typeof(NetworkBehaviour).IsAssignableFrom(t))
-				return reader => (T)(object)ReadBehaviour(reader);
-			if (t == typeof(GameObject))
-				return reader => (T)(object)ReadGameObject(reader);
 			return reader => throw new InvalidOperationException("No NetworkReader reader for " + t.FullName);
-		}
-
-		static void WriteBehaviour(NetworkWriter writer, NetworkBehaviour behaviour)
-		{
-			if (behaviour == null)
-			{
-				writer.WriteUInt(0);
-				return;
-			}
-			writer.WriteUInt(behaviour.netId);
-			writer.WriteInt(behaviour.ComponentIndex);
-		}
-
-		static NetworkBehaviour ReadBehaviour(NetworkReader reader)
-		{
-			uint netId = reader.ReadUInt();
-			if (netId == 0) return null;
-			int index = reader.ReadInt();
-			NetworkIdentity identity = NetworkIdentity.Find(netId);
-			return identity != null ? identity.GetBehaviour(index) : null;
-		}
-
-		static void WriteGameObject(NetworkWriter writer, GameObject go)
-		{
-			NetworkIdentity identity = go != null ? go.GetComponent<NetworkIdentity>() : null;
-			writer.WriteUInt(identity != null ? identity.netId : 0);
-		}
-
-		static GameObject ReadGameObject(NetworkReader reader)
-		{
-			NetworkIdentity identity = NetworkIdentity.Find(reader.ReadUInt());
-			return identity != null ? identity.gameObject : null;
 		}
 	}
 }
