@@ -1,4 +1,4 @@
-// Stands in for Mirror's attributes ([Command], [ClientRpc], [TargetRpc], [SyncVar], [Server], [Client]).
+// Stands in for Mirror's attributes ([Command], [ClientRpc], [TargetRpc], [SyncVar]).
 using System;
 
 namespace Mirror
@@ -7,7 +7,6 @@ namespace Mirror
 	[AttributeUsage(AttributeTargets.Method)]
 	public class CommandAttribute : Attribute
 	{
-		public int channel = 0;
 		public bool requiresAuthority = true;
 	}
 
@@ -15,26 +14,16 @@ namespace Mirror
 	[AttributeUsage(AttributeTargets.Method)]
 	public class ClientRpcAttribute : Attribute
 	{
-		public int channel = 0;
 		public bool includeOwner = true;
 	}
 
 	/// <summary>Called on the server, runs on one client: the first NetworkConnection parameter, or the owner.</summary>
 	[AttributeUsage(AttributeTargets.Method)]
-	public class TargetRpcAttribute : Attribute
-	{
-		public int channel = 0;
-	}
+	public class TargetRpcAttribute : Attribute { }
 
 	[AttributeUsage(AttributeTargets.Field)]
 	public class SyncVarAttribute : Attribute
 	{
 		public string hook;
 	}
-
-	[AttributeUsage(AttributeTargets.Method)]
-	public class ServerAttribute : Attribute { }
-
-	[AttributeUsage(AttributeTargets.Method)]
-	public class ClientAttribute : Attribute { }
 }
