@@ -33,8 +33,6 @@ namespace Mirror
 			RegisterHandler<SpawnMessage>(OnSpawn);
 			RegisterHandler<ObjectDestroyMessage>(msg => OnObjectDestroy(msg.netId));
 			RegisterHandler<ObjectHideMessage>(msg => OnObjectDestroy(msg.netId));
-			RegisterHandler<ObjectSpawnStartedMessage>(msg => { });
-			RegisterHandler<ObjectSpawnFinishedMessage>(msg => { });
 			RegisterHandler<RpcMessage>(RemoteCalls.OnRpcMessage);
 		}
 
@@ -198,12 +196,12 @@ namespace Mirror
 		{
 			spawned.Remove(identity.netId);
 			if (identity == null) return;
-			if (identity.isOwned) identity.SetOwnedOnClient(false);
 			foreach (NetworkBehaviour behaviour in identity.NetworkBehaviours)
 			{
 				try { behaviour.OnStopClient(); }
 				catch (Exception e) { Debug.LogException(e); }
 			}
+			if (identity.isOwned) identity.SetOwnedOnClient(false);
 			identity.isClient = false;
 			identity.connectionToServer = null;
 			if (localPlayer == identity) localPlayer = null;

@@ -1,5 +1,4 @@
 // Stands in for Mirror's NetworkIdentity: an object's network id, its owner and its role (server, client, local player).
-using System.Collections.Generic;
 using UnityEngine;
 
 namespace Mirror
@@ -91,9 +90,11 @@ namespace Mirror
 		{
 			if (owned == isOwned) return;
 			isOwned = owned;
+			if (owned) return;
 			foreach (NetworkBehaviour behaviour in NetworkBehaviours)
 			{
-				if (!owned) behaviour.OnStopAuthority();
+				try { behaviour.OnStopAuthority(); }
+				catch (System.Exception e) { Debug.LogException(e); }
 			}
 		}
 

@@ -9,7 +9,7 @@ namespace Mirror
 	{
 		public static bool active { get; private set; }
 		public static readonly Dictionary<int, NetworkConnectionToClient> connections = new Dictionary<int, NetworkConnectionToClient>();
-		public static readonly Dictionary<uint, NetworkIdentity> spawned = new Dictionary<uint, NetworkIdentity>();
+		internal static readonly Dictionary<uint, NetworkIdentity> spawned = new Dictionary<uint, NetworkIdentity>();
 		internal static LocalConnectionToClient localConnection { get; private set; }
 
 		static readonly Dictionary<ushort, Action<NetworkConnectionToClient, NetworkReader>> handlers = new Dictionary<ushort, Action<NetworkConnectionToClient, NetworkReader>>();
@@ -86,10 +86,8 @@ namespace Mirror
 		{
 			if (conn.isReady) return;
 			conn.isReady = true;
-			conn.Send(new ObjectSpawnStartedMessage());
 			foreach (NetworkIdentity identity in new List<NetworkIdentity>(spawned.Values))
 				if (identity != null) SendSpawnMessage(identity, conn);
-			conn.Send(new ObjectSpawnFinishedMessage());
 		}
 
 		public static bool AddPlayerForConnection(NetworkConnection conn, GameObject player)
@@ -115,7 +113,7 @@ namespace Mirror
 		}
 
 		/// <summary>Gives the object a network id, starts it on the server and shows it to ready clients.</summary>
-		public static void Spawn(GameObject obj, NetworkConnection ownerConnection = null)
+		internal static void Spawn(GameObject obj, NetworkConnection ownerConnection = null)
 		{
 			if (!active)
 			{
