@@ -7,21 +7,18 @@ namespace Mirror
 {
 	internal static class SerializerLookup
 	{
-		static List<MethodInfo> generated;
-
-		/// <summary>Every public static method of each loaded Mirror.GeneratedNetworkCode class.</summary>
+		/// <summary>Every public static method of each loaded Mirror.GeneratedNetworkCode class (looked up once per T).</summary>
 		static List<MethodInfo> Generated()
 		{
-			if (generated != null) return generated;
 			var list = new List<MethodInfo>();
 			foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
 			{
+				if (assembly.IsDynamic) continue;
 				Type type;
 				try { type = assembly.GetType("Mirror.GeneratedNetworkCode", false); }
 				catch (Exception) { continue; }
 				if (type != null) list.AddRange(type.GetMethods(BindingFlags.Public | BindingFlags.Static));
 			}
-			if (list.Count > 0) generated = list;
 			return list;
 		}
 
