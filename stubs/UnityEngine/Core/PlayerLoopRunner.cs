@@ -28,6 +28,8 @@ namespace UnityEngine
 		/// <summary>Number of frames run so far.</summary>
 		public static int framesRun { get; private set; }
 
+		internal static int fixedSteps;
+
 		/// <summary>True while a frame is running.</summary>
 		public static bool inFrame { get; private set; }
 
@@ -42,6 +44,7 @@ namespace UnityEngine
 				RunStarts();
 				while (Time.StepFixed())
 				{
+					fixedSteps++;
 					ForEach(cb => cb.FixedUpdate);
 					ResumeCoroutines(CoroutinePhase.FixedUpdate);
 				}
@@ -97,6 +100,8 @@ namespace UnityEngine
 			foreach (MonoBehaviour mb in s_Behaviours.ToArray())
 				if (!mb.m_Destroyed) Lifecycle.Call(mb, mb.Callbacks.OnApplicationQuit);
 			Application.RaiseQuitting();
+			try { PlayerPrefs.Save(); }
+			catch (Exception e) { Debug.LogException(e); }
 			foreach (GameObject go in ObjectRegistry.gameObjects.ToArray())
 				if (!go.m_Destroyed && go.transform.m_Parent == null) go.DestroyNow();
 		}
