@@ -1,0 +1,419 @@
+// Stands in for FMOD Studio's API (FMOD.Studio): events, descriptions, buses, VCAs and the Studio system. No audio device: events hold their parameters and playback state and play nowhere.
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+
+namespace FMOD.Studio
+{
+	/// <summary>What an event is. No banks ship, so an event is known by its path or guid only: it is 2D, a one-shot, and its timeline is empty (length 0).</summary>
+	internal sealed class EventData
+	{
+		public string path;
+		public GUID guid;
+		public int lengthMs;
+		public bool is3D;
+		public bool oneShot = true;
+	}
+
+	/// <summary>The state of one live event instance.</summary>
+	internal sealed class InstanceData
+	{
+		public EventData desc;
+		public PLAYBACK_STATE state = PLAYBACK_STATE.STOPPED;
+		public bool released;
+		public bool paused;
+		public float volume = 1f;
+		public float pitch = 1f;
+		public int timelineStartMs;
+		public readonly Stopwatch clock = new Stopwatch();
+		public ATTRIBUTES_3D attributes;
+		public IntPtr userData;
+		public EVENT_CALLBACK callback;
+		public EVENT_CALLBACK_TYPE callbackMask;
+		public readonly Dictionary<string, float> parametersByName = new Dictionary<string, float>(StringComparer.OrdinalIgnoreCase);
+		public readonly Dictionary<PARAMETER_ID, float> parametersById = new Dictionary<PARAMETER_ID, float>();
+	}
+
+	/// <summary>Handle tables for the Studio stand-in.</summary>
+	internal static class Registry
+	{
+		static long nextHandle = 1;
+		public static readonly Dictionary<IntPtr, InstanceData> instances = new Dictionary<IntPtr, InstanceData>();
+		public static readonly Dictionary<IntPtr, EventData> descriptions = new Dictionary<IntPtr, EventData>();
+		public static readonly Dictionary<string, IntPtr> descriptionByKey = new Dictionary<string, IntPtr>(StringComparer.OrdinalIgnoreCase);
+		public static readonly Dictionary<string, PARAMETER_ID> globalParameterIds = new Dictionary<string, PARAMETER_ID>(StringComparer.OrdinalIgnoreCase);
+		public static readonly Dictionary<PARAMETER_ID, float> globalParameters = new Dictionary<PARAMETER_ID, float>();
+
+		public static IntPtr NewHandle() => new IntPtr(nextHandle++);
+
+		public static EventDescription Describe(string path, GUID guid)
+		{
+			string key = string.IsNullOrEmpty(path) ? guid.ToString() : path;
+			if (!descriptionByKey.TryGetValue(key, out IntPtr h))
+			{
+				h = NewHandle();
+				descriptions[h] = new EventData { path = path, guid = guid };
+				descriptionByKey[key] = h;
+			}
+			return new EventDescription { handle = h };
+		}
+
+		public static PARAMETER_ID GlobalParameterId(string name)
+		{
+			string key = NormalizeParameterName(name);
+			if (!globalParameterIds.TryGetValue(key, out PARAMETER_ID id))
+			{
+				id = new PARAMETER_ID { data1 = (uint)(globalParameterIds.Count + 1), data2 = 0x5354 };
+				globalParameterIds[key] = id;
+			}
+			return id;
+		}
+
+		/// <summary>"parameter:/Music Intensity" and "Music Intensity" name the same parameter.</summary>
+		public static string NormalizeParameterName(string name)
+		{
+			const string prefix = "parameter:/";
+			return name != null && name.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) ? name.Substring(prefix.Length) : name ?? "";
+		}
+
+		/// <summary>Brings an instance's state up to date: a one-shot stops by itself once its timeline is past its length; a released instance that has stopped is freed.</summary>
+		public static InstanceData Get(IntPtr handle)
+		{
+			if (handle == IntPtr.Zero || !instances.TryGetValue(handle, out InstanceData data))
+				return null;
+			if (data.state == PLAYBACK_STATE.PLAYING && data.desc.oneShot && TimelineMs(data) >= data.desc.lengthMs)
+				SetStopped(handle, data);
+			if (data.released && data.state == PLAYBACK_STATE.STOPPED)
+			{
+				Free(handle, data);
+				return null;
+			}
+			return data;
+		}
+
+		public static int TimelineMs(InstanceData data) => data.timelineStartMs + (int)data.clock.ElapsedMilliseconds;
+
+		public static void SetStopped(IntPtr handle, InstanceData data)
+		{
+			data.clock.Reset();
+			data.timelineStartMs = 0;
+			bool wasPlaying = data.state != PLAYBACK_STATE.STOPPED;
+			data.state = PLAYBACK_STATE.STOPPED;
+			if (wasPlaying)
+				Fire(handle, data, EVENT_CALLBACK_TYPE.STOPPED);
+		}
+
+		public static void Free(IntPtr handle, InstanceData data)
+		{
+			instances.Remove(handle);
+			Fire(handle, data, EVENT_CALLBACK_TYPE.DESTROYED);
+		}
+
+		public static void Fire(IntPtr handle, InstanceData data, EVENT_CALLBACK_TYPE type)
+		{
+			if (data.callback != null && (data.callbackMask & type) != 0)
+				data.callback(type, handle, IntPtr.Zero);
+		}
+	}
+
+	public struct EventDescription
+	{
+		public IntPtr handle;
+
+		public RESULT getLength(out int length)
+		{
+			length = 0;
+			if (!Registry.descriptions.TryGetValue(handle, out EventData d))
+				return RESULT.ERR_INVALID_HANDLE;
+			length = d.lengthMs;
+			return RESULT.OK;
+		}
+
+		public RESULT is3D(out bool is3D)
+		{
+			is3D = false;
+			if (!Registry.descriptions.TryGetValue(handle, out EventData d))
+				return RESULT.ERR_INVALID_HANDLE;
+			is3D = d.is3D;
+			return RESULT.OK;
+		}
+
+		public RESULT isOneshot(out bool oneshot)
+		{
+			oneshot = false;
+			if (!Registry.descriptions.TryGetValue(handle, out EventData d))
+				return RESULT.ERR_INVALID_HANDLE;
+			oneshot = d.oneShot;
+			return RESULT.OK;
+		}
+	}
+
+	/// <summary>A playing (or ready) event. Holds its parameters, volume, pitch, position and playback state; the sound goes nowhere.</summary>
+	public struct EventInstance
+	{
+		public IntPtr handle;
+
+		public bool isValid() => Registry.Get(handle) != null;
+
+		public void clearHandle() => handle = IntPtr.Zero;
+
+		public RESULT getDescription(out EventDescription description)
+		{
+			description = default(EventDescription);
+			InstanceData d = Registry.Get(handle);
+			if (d == null)
+				return RESULT.ERR_INVALID_HANDLE;
+			foreach (KeyValuePair<IntPtr, EventData> kv in Registry.descriptions)
+				if (kv.Value == d.desc)
+					description.handle = kv.Key;
+			return RESULT.OK;
+		}
+
+		public RESULT start()
+		{
+			InstanceData d = Registry.Get(handle);
+			if (d == null)
+				return RESULT.ERR_INVALID_HANDLE;
+			bool restart = d.state != PLAYBACK_STATE.STOPPED;
+			d.state = PLAYBACK_STATE.PLAYING;
+			d.clock.Restart();
+			Registry.Fire(handle, d, restart ? EVENT_CALLBACK_TYPE.RESTARTED : EVENT_CALLBACK_TYPE.STARTED);
+			Registry.Get(handle);
+			return RESULT.OK;
+		}
+
+		public RESULT stop(STOP_MODE mode)
+		{
+			InstanceData d = Registry.Get(handle);
+			if (d == null)
+				return RESULT.ERR_INVALID_HANDLE;
+			Registry.SetStopped(handle, d);
+			Registry.Get(handle);
+			return RESULT.OK;
+		}
+
+		/// <summary>Frees the instance once it has stopped (at once when it is not playing).</summary>
+		public RESULT release()
+		{
+			InstanceData d = Registry.Get(handle);
+			if (d == null)
+				return RESULT.ERR_INVALID_HANDLE;
+			d.released = true;
+			Registry.Get(handle);
+			return RESULT.OK;
+		}
+
+		public RESULT getPlaybackState(out PLAYBACK_STATE state)
+		{
+			state = PLAYBACK_STATE.STOPPED;
+			InstanceData d = Registry.Get(handle);
+			if (d == null)
+				return RESULT.ERR_INVALID_HANDLE;
+			state = d.state;
+			return RESULT.OK;
+		}
+
+		public RESULT setPaused(bool paused)
+		{
+			InstanceData d = Registry.Get(handle);
+			if (d == null)
+				return RESULT.ERR_INVALID_HANDLE;
+			d.paused = paused;
+			if (paused) d.clock.Stop(); else if (d.state == PLAYBACK_STATE.PLAYING) d.clock.Start();
+			return RESULT.OK;
+		}
+
+		public RESULT setVolume(float volume)
+		{
+			InstanceData d = Registry.Get(handle);
+			if (d == null)
+				return RESULT.ERR_INVALID_HANDLE;
+			d.volume = volume;
+			return RESULT.OK;
+		}
+
+		public RESULT getVolume(out float volume)
+		{
+			InstanceData d = Registry.Get(handle);
+			volume = d != null ? d.volume : 0f;
+			return d == null ? RESULT.ERR_INVALID_HANDLE : RESULT.OK;
+		}
+
+		public RESULT setPitch(float pitch)
+		{
+			InstanceData d = Registry.Get(handle);
+			if (d == null)
+				return RESULT.ERR_INVALID_HANDLE;
+			d.pitch = pitch;
+			return RESULT.OK;
+		}
+
+		public RESULT getPitch(out float pitch)
+		{
+			InstanceData d = Registry.Get(handle);
+			pitch = d != null ? d.pitch : 0f;
+			return d == null ? RESULT.ERR_INVALID_HANDLE : RESULT.OK;
+		}
+
+		public RESULT getMinMaxDistance(out float min, out float max)
+		{
+			InstanceData d = Registry.Get(handle);
+			min = 1f;
+			max = 20f;
+			return d == null ? RESULT.ERR_INVALID_HANDLE : RESULT.OK;
+		}
+
+		public RESULT setTimelinePosition(int position)
+		{
+			InstanceData d = Registry.Get(handle);
+			if (d == null)
+				return RESULT.ERR_INVALID_HANDLE;
+			d.timelineStartMs = position;
+			if (d.state == PLAYBACK_STATE.PLAYING)
+				d.clock.Restart();
+			else
+				d.clock.Reset();
+			Registry.Get(handle);
+			return RESULT.OK;
+		}
+
+		public RESULT set3DAttributes(ATTRIBUTES_3D attributes)
+		{
+			InstanceData d = Registry.Get(handle);
+			if (d == null)
+				return RESULT.ERR_INVALID_HANDLE;
+			d.attributes = attributes;
+			return RESULT.OK;
+		}
+
+		public RESULT setParameterByName(string name, float value, bool ignoreseekspeed = false)
+		{
+			InstanceData d = Registry.Get(handle);
+			if (d == null)
+				return RESULT.ERR_INVALID_HANDLE;
+			d.parametersByName[Registry.NormalizeParameterName(name)] = value;
+			return RESULT.OK;
+		}
+
+		public RESULT setParameterByID(PARAMETER_ID id, float value, bool ignoreseekspeed = false)
+		{
+			InstanceData d = Registry.Get(handle);
+			if (d == null)
+				return RESULT.ERR_INVALID_HANDLE;
+			d.parametersById[id] = value;
+			return RESULT.OK;
+		}
+
+		public RESULT setUserData(IntPtr userdata)
+		{
+			InstanceData d = Registry.Get(handle);
+			if (d == null)
+				return RESULT.ERR_INVALID_HANDLE;
+			d.userData = userdata;
+			return RESULT.OK;
+		}
+
+		public RESULT setCallback(EVENT_CALLBACK callback, EVENT_CALLBACK_TYPE callbackmask = EVENT_CALLBACK_TYPE.ALL)
+		{
+			InstanceData d = Registry.Get(handle);
+			if (d == null)
+				return RESULT.ERR_INVALID_HANDLE;
+			d.callback = callback;
+			d.callbackMask = callbackmask;
+			return RESULT.OK;
+		}
+
+		/// <summary>Nothing is mixed, so an event has no channel group.</summary>
+		public RESULT getChannelGroup(out ChannelGroup group)
+		{
+			group = default(ChannelGroup);
+			return Registry.Get(handle) == null ? RESULT.ERR_INVALID_HANDLE : RESULT.ERR_STUDIO_NOT_LOADED;
+		}
+	}
+
+	/// <summary>A mixer bus. "bus:/" is the master bus that every event goes through.</summary>
+	public struct Bus
+	{
+		public IntPtr handle;
+
+		public RESULT stopAllEvents(STOP_MODE mode)
+		{
+			if (handle == IntPtr.Zero)
+				return RESULT.ERR_INVALID_HANDLE;
+			foreach (IntPtr h in new List<IntPtr>(Registry.instances.Keys))
+			{
+				InstanceData d = Registry.Get(h);
+				if (d != null)
+				{
+					Registry.SetStopped(h, d);
+					Registry.Get(h);
+				}
+			}
+			return RESULT.OK;
+		}
+	}
+
+	/// <summary>A volume control. Holds its volume.</summary>
+	public struct VCA
+	{
+		internal static readonly Dictionary<string, float> volumes = new Dictionary<string, float>(StringComparer.OrdinalIgnoreCase);
+
+		public IntPtr handle;
+		internal string path;
+
+		public RESULT setVolume(float volume)
+		{
+			if (handle == IntPtr.Zero)
+				return RESULT.ERR_INVALID_HANDLE;
+			volumes[path] = volume;
+			return RESULT.OK;
+		}
+	}
+
+	/// <summary>The Studio system: global parameters (held by name and id), buses and VCAs. No banks or sound tables ship.</summary>
+	public struct System
+	{
+		public IntPtr handle;
+
+		public RESULT getParameterDescriptionByName(string name, out PARAMETER_DESCRIPTION parameter)
+		{
+			parameter = default(PARAMETER_DESCRIPTION);
+			if (string.IsNullOrEmpty(name))
+				return RESULT.ERR_INVALID_PARAM;
+			parameter.name = Registry.NormalizeParameterName(name);
+			parameter.id = Registry.GlobalParameterId(name);
+			parameter.maximum = float.MaxValue;
+			parameter.minimum = float.MinValue;
+			return RESULT.OK;
+		}
+
+		public RESULT setParameterByID(PARAMETER_ID id, float value, bool ignoreseekspeed = false)
+		{
+			if (!Registry.globalParameterIds.ContainsValue(id))
+				return RESULT.ERR_INVALID_PARAM;
+			Registry.globalParameters[id] = value;
+			return RESULT.OK;
+		}
+
+		public RESULT setParameterByName(string name, float value, bool ignoreseekspeed = false)
+		{
+			if (string.IsNullOrEmpty(name))
+				return RESULT.ERR_INVALID_PARAM;
+			Registry.globalParameters[Registry.GlobalParameterId(name)] = value;
+			return RESULT.OK;
+		}
+
+		/// <summary>No audio tables ship, so no key is found.</summary>
+		public RESULT getSoundInfo(string key, out SOUND_INFO info)
+		{
+			info = default(SOUND_INFO);
+			return RESULT.ERR_EVENT_NOTFOUND;
+		}
+
+		public RESULT getMemoryUsage(out MEMORY_USAGE memoryusage)
+		{
+			memoryusage = default(MEMORY_USAGE);
+			return RESULT.OK;
+		}
+	}
+}
