@@ -36,6 +36,7 @@ namespace Rewired
 		public int actionId;
 		public int elementIdentifierId;
 		public string actionDescriptiveName;
+		public KeyCode keyCode;
 	}
 
 	public class ControllerMap
