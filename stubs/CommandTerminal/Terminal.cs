@@ -1,0 +1,80 @@
+// Stands in for the CommandTerminal plug-in (Terminal).
+using System;
+using UnityEngine;
+
+namespace CommandTerminal
+{
+	/// <summary>
+	/// The console. Its shell, history and output buffer are static and work without a Terminal
+	/// object in the scene; the object only holds whether the console is open (nothing is drawn).
+	/// </summary>
+	public class Terminal : MonoBehaviour
+	{
+		static readonly CommandLog buffer = new CommandLog(512);
+		static readonly CommandHistory history = new CommandHistory();
+		static CommandShell shell;
+		static readonly object shellLock = new object();
+
+		int state;
+
+		public static CommandLog Buffer { get { return buffer; } }
+		public static CommandHistory History { get { return history; } }
+
+		/// <summary>Built on first use, when it registers every [RegisterCommand] method.</summary>
+		public static CommandShell Shell
+		{
+			get
+			{
+				if (shell == null)
+				{
+					lock (shellLock)
+					{
+						if (shell == null)
+						{
+							var created = new CommandShell();
+							shell = created;
+							created.RegisterCommands();
+						}
+					}
+				}
+				return shell;
+			}
+		}
+
+		public bool IsClosed { get { return state == 0; } }
+
+		/// <summary>Takes a TerminalState (Close = 0).</summary>
+		public void SetState<T>(T newState) where T : struct, Enum
+		{
+			state = Convert.ToInt32(newState);
+		}
+
+		public static void Log(string format, params object[] message)
+		{
+			LogAs("ShellMessage", format, message);
+		}
+
+		/// <summary>Takes a TerminalLogType. Formats only when arguments are given, so a message holding braces is kept as is.</summary>
+		public static void Log<T>(T type, string format, params object[] message) where T : struct, Enum
+		{
+			LogAs(type, format, message);
+		}
+
+		/// <summary>type is a TerminalLogType value or its name.</summary>
+		internal static void LogAs(object type, string format, params object[] message)
+		{
+			string text = message == null || message.Length == 0 ? format : string.Format(format, message);
+			buffer.HandleLog(text, "", type);
+			Echo(type.ToString(), text);
+		}
+
+		/// <summary>Writes a terminal line to the process output, errors to the error stream.</summary>
+		internal static void Echo(string type, string text)
+		{
+			if (type == "Error" || type == "Exception" || type == "Assert")
+				Console.Error.WriteLine("[Terminal] " + type + ": " + text);
+			else
+				Console.WriteLine("[Terminal] " + text);
+		}
+	}
+}
