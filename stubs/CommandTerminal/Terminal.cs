@@ -68,13 +68,13 @@ namespace CommandTerminal
 			Echo(type.ToString(), text);
 		}
 
-		/// <summary>Writes a terminal line to the process output, errors to the error stream.</summary>
+		/// <summary>Copies a terminal line to the game's log (errors as warnings, so a typo is not a game error).</summary>
 		internal static void Echo(string type, string text)
 		{
 			if (type == "Error" || type == "Exception" || type == "Assert")
-				Console.Error.WriteLine("[Terminal] " + type + ": " + text);
+				Debug.LogWarning("[Terminal] " + type + ": " + text);
 			else
-				Console.WriteLine("[Terminal] " + text);
+				Debug.Log("[Terminal] " + text);
 		}
 	}
 }
