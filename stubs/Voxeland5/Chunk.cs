@@ -1,0 +1,25 @@
+// Stands in for the Voxeland 5 plug-in (Chunk).
+namespace Voxeland5
+{
+	/// <summary>
+	/// One square of the terrain, chunkSize blocks on a side. Its mesh is not built (nothing is
+	/// drawn), so a chunk is loaded as soon as it exists; version counts its rebuilds.
+	/// </summary>
+	public class Chunk
+	{
+		/// <summary>Whether chunks may use their detailed mesh.</summary>
+		public static bool HiPolyAllowed = true;
+
+		public Coord coord;
+		public int size;
+		public int version;
+
+		public bool loaded { get { return true; } }
+
+		public Chunk(Coord coord, int size)
+		{
+			this.coord = coord;
+			this.size = size;
+		}
+	}
+}
