@@ -17,6 +17,8 @@ namespace Voxeland5
 		public static List<Voxeland> instances = new List<Voxeland>();
 
 		public Data data;
+		public Material material;
+		public BlockTypeList landTypes = new BlockTypeList();
 		/// <summary>The game's Biome this terrain belongs to (a game type, so held as dynamic).</summary>
 		public dynamic biome;
 		public Highlight highlight;
@@ -47,8 +49,9 @@ namespace Voxeland5
 
 		void Awake()
 		{
-			// A copy made by Instantiate keeps the data and settings but gets its own chunks.
+			// A copy made by Instantiate keeps the data and settings but gets its own chunks and block type list.
 			chunks = new Dictionary<Coord, Chunk>();
+			landTypes = landTypes == null ? new BlockTypeList() : landTypes.Copy();
 		}
 
 		void OnEnable()
