@@ -9,9 +9,9 @@ namespace CommandTerminal
 	/// </summary>
 	public struct CommandArg
 	{
-		public string String { get; set; }
+		public string String { get; private set; }
 
-		public CommandArg(string value)
+		internal CommandArg(string value)
 		{
 			String = value;
 		}

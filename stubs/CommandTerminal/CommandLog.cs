@@ -15,13 +15,13 @@ namespace CommandTerminal
 
 		public List<dynamic> Logs { get { return logs; } }
 
-		public CommandLog(int maxItems)
+		internal CommandLog(int maxItems)
 		{
 			this.maxItems = maxItems;
 		}
 
 		/// <summary>type is a TerminalLogType value (or its name).</summary>
-		public void HandleLog(string message, string stackTrace, object type)
+		internal void HandleLog(string message, string stackTrace, object type)
 		{
 			if (type is string name)
 				type = GameTypes.LogType(name);

@@ -32,13 +32,13 @@ namespace CommandTerminal
 		public Dictionary<string, dynamic> Commands { get { return commands; } }
 
 		/// <summary>The last error issued while running the current line; null when none.</summary>
-		public string IssuedErrorMessage { get; private set; }
+		internal string IssuedErrorMessage { get; private set; }
 
 		/// <summary>
 		/// Registers the [RegisterCommand] methods of every loaded assembly that uses this one, and
 		/// of such assemblies loaded later.
 		/// </summary>
-		public void RegisterCommands()
+		internal void RegisterCommands()
 		{
 			AppDomain.CurrentDomain.AssemblyLoad += (sender, e) => RegisterCommands(e.LoadedAssembly);
 			foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
@@ -185,7 +185,7 @@ namespace CommandTerminal
 			}
 		}
 
-		public void RunCommand(string commandName, CommandArg[] arguments)
+		void RunCommand(string commandName, CommandArg[] arguments)
 		{
 			if (!byName.TryGetValue(commandName, out Command info))
 			{
@@ -218,7 +218,7 @@ namespace CommandTerminal
 		}
 
 		/// <summary>Logs an error and keeps it as IssuedErrorMessage.</summary>
-		public void IssueErrorMessage(string format, params object[] message)
+		internal void IssueErrorMessage(string format, params object[] message)
 		{
 			IssuedErrorMessage = message == null || message.Length == 0 ? format : string.Format(format, message);
 			Terminal.LogAs("Error", "{0}", IssuedErrorMessage);

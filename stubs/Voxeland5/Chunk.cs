@@ -10,13 +10,13 @@ namespace Voxeland5
 		/// <summary>Whether chunks may use their detailed mesh.</summary>
 		public static bool HiPolyAllowed = true;
 
-		public Coord coord;
-		public int size;
-		public int version;
+		internal Coord coord;
+		internal int size;
+		internal int version;
 
-		public bool loaded { get { return true; } }
+		internal bool loaded { get { return true; } }
 
-		public Chunk(Coord coord, int size)
+		internal Chunk(Coord coord, int size)
 		{
 			this.coord = coord;
 			this.size = size;

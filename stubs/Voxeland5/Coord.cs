@@ -19,14 +19,11 @@ namespace Voxeland5
 		}
 
 		public static Coord operator +(Coord a, Coord b) { return new Coord(a.x + b.x, a.y + b.y, a.z + b.z); }
-		public static Coord operator -(Coord a, Coord b) { return new Coord(a.x - b.x, a.y - b.y, a.z - b.z); }
 		public static Coord operator +(Coord a, int b) { return new Coord(a.x + b, a.y + b, a.z + b); }
 		public static Coord operator -(Coord a, int b) { return new Coord(a.x - b, a.y - b, a.z - b); }
-		public static bool operator ==(Coord a, Coord b) { return a.x == b.x && a.y == b.y && a.z == b.z; }
-		public static bool operator !=(Coord a, Coord b) { return !(a == b); }
 
-		public bool Equals(Coord other) { return this == other; }
-		public override bool Equals(object obj) { return obj is Coord c && this == c; }
+		public bool Equals(Coord other) { return x == other.x && y == other.y && z == other.z; }
+		public override bool Equals(object obj) { return obj is Coord c && Equals(c); }
 		public override int GetHashCode() { return HashCode.Combine(x, y, z); }
 		public override string ToString() { return "(" + x + ", " + y + ", " + z + ")"; }
 	}
@@ -44,17 +41,12 @@ namespace Voxeland5
 			size = new Coord(sizeX, sizeY, sizeZ);
 		}
 
-		public int Count { get { return size.x * size.y * size.z; } }
+		internal int Count { get { return size.x * size.y * size.z; } }
 
 		/// <summary>The array index of a block of the cube: x fastest, then y, then z.</summary>
 		public int GetPos(int x, int y, int z)
 		{
 			return (x - offset.x) + ((y - offset.y) + (z - offset.z) * size.y) * size.x;
-		}
-
-		public bool Contains(int x, int y, int z)
-		{
-			return x >= offset.x && x < offset.x + size.x && y >= offset.y && y < offset.y + size.y && z >= offset.z && z < offset.z + size.z;
 		}
 	}
 }

@@ -11,7 +11,7 @@ namespace Voxeland5
 	[Serializable]
 	public struct CoordDir
 	{
-		public const byte none = 255;
+		internal const byte none = 255;
 
 		public int x;
 		public int y;
@@ -26,7 +26,7 @@ namespace Voxeland5
 			dir = exists ? (byte)0 : none;
 		}
 
-		public CoordDir(int x, int y, int z, byte dir)
+		internal CoordDir(int x, int y, int z, byte dir)
 		{
 			this.x = x;
 			this.y = y;
@@ -34,7 +34,7 @@ namespace Voxeland5
 			this.dir = dir;
 		}
 
-		public bool exists { get { return dir <= 5; } }
+		internal bool exists { get { return dir <= 5; } }
 
 		/// <summary>The block position as a vector (block x, y, z).</summary>
 		public Vector3 pos { get { return new Vector3(x, y, z); } }

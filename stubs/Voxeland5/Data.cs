@@ -6,7 +6,8 @@ using UnityEngine;
 namespace Voxeland5
 {
 	/// <summary>
-	/// The terrain's blocks, one byte each (a block type index; emptyByte is air, maxByte is no type). Blocks written are kept in 32-block areas; the rest come from the generator.
+	/// The terrain's blocks, one byte each (a block type index; emptyByte is air, maxByte is no
+	/// type). Blocks written are kept in areas of 32 blocks a side; the rest come from the generator.
 	/// </summary>
 	public class Data : ScriptableObject
 	{
