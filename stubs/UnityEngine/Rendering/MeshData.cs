@@ -183,7 +183,12 @@ namespace UnityEngine
 			}
 
 			public void SetVertexBufferParams(int vertexCount, params VertexAttributeDescriptor[] attributes) { B.SetVertexLayout(vertexCount, attributes); }
-			public void SetVertexBufferParams(int vertexCount, NativeArray<VertexAttributeDescriptor> attributes) { B.SetVertexLayout(vertexCount, attributes.ToArray()); }
+			public void SetVertexBufferParams(int vertexCount, NativeArray<VertexAttributeDescriptor> attributes)
+			{
+				var a = new VertexAttributeDescriptor[attributes.Length];
+				for (int i = 0; i < a.Length; i++) a[i] = attributes[i];
+				B.SetVertexLayout(vertexCount, a);
+			}
 			public void SetIndexBufferParams(int indexCount, IndexFormat format) { B.SetIndexLayout(indexCount, format); }
 
 			public SubMeshDescriptor GetSubMesh(int index) { return B.subMeshes[index]; }
