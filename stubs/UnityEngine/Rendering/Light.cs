@@ -1,0 +1,47 @@
+// Stands in for Unity's UnityEngine.Light (type, colour, intensity, range held; nothing is lit).
+namespace UnityEngine
+{
+	public enum LightType { Spot = 0, Directional = 1, Point = 2, Area = 3 }
+
+	public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
+
+	public partial class Light : Behaviour
+	{
+		public LightType type { get; set; } = LightType.Point;
+		public Color color { get; set; } = new Color(1f, 1f, 1f, 1f);
+		public float intensity { get; set; } = 1f;
+		public float range { get; set; } = 10f;
+		public float spotAngle { get; set; } = 30f;
+		public float bounceIntensity { get; set; } = 1f;
+		public LightShadows shadows { get; set; } = LightShadows.None;
+		public Texture cookie { get; set; }
+		public int cullingMask { get; set; } = -1;
+	}
+
+	public struct LOD
+	{
+		public float screenRelativeTransitionHeight;
+		public float fadeTransitionWidth;
+		public Renderer[] renderers;
+
+		public LOD(float screenRelativeTransitionHeight, Renderer[] renderers)
+		{
+			this.screenRelativeTransitionHeight = screenRelativeTransitionHeight;
+			this.renderers = renderers;
+			fadeTransitionWidth = 0f;
+		}
+	}
+
+	public partial class LODGroup : Component
+	{
+		LOD[] m_LODs = new LOD[0];
+
+		public float size { get; set; } = 1f;
+		public Vector3 localReferencePoint { get; set; }
+		public bool enabled { get; set; } = true;
+
+		public LOD[] GetLODs() { return (LOD[])m_LODs.Clone(); }
+		public void SetLODs(LOD[] lods) { m_LODs = lods != null ? (LOD[])lods.Clone() : new LOD[0]; }
+		public void RecalculateBounds() { }
+	}
+}
