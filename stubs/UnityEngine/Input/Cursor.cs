@@ -18,5 +18,15 @@ namespace UnityEngine
 	{
 		public static bool visible { get; set; } = true;
 		public static CursorLockMode lockState { get; set; }
+
+		/// <summary>The cursor image last set (held; nothing is drawn).</summary>
+		public static Texture2D texture { get; private set; }
+		public static Vector2 hotspot { get; private set; }
+
+		public static void SetCursor(Texture2D texture, Vector2 hotspot, CursorMode cursorMode)
+		{
+			Cursor.texture = texture;
+			Cursor.hotspot = hotspot;
+		}
 	}
 }

@@ -115,5 +115,8 @@ namespace UnityEngine
 	public partial class MeshCollider : Collider
 	{
 		public bool convex { get; set; }
+		public Mesh sharedMesh { get; set; }
+
+		internal override Bounds LocalBox() { return sharedMesh != null ? sharedMesh.bounds : base.LocalBox(); }
 	}
 }

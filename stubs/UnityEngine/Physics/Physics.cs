@@ -17,6 +17,7 @@ namespace UnityEngine
 		public Transform transform { get { return collider != null ? collider.transform : null; } }
 		public Rigidbody rigidbody { get { return collider != null ? collider.attachedRigidbody : null; } }
 		public int triangleIndex { get; set; }
+		public int colliderInstanceID { get { return collider != null ? collider.GetInstanceID() : 0; } }
 	}
 
 	public static class Physics
