@@ -12,7 +12,6 @@ namespace UnityEngine
 
 		public string text { get { return m_Text; } }
 		public byte[] bytes { get { return Encoding.UTF8.GetBytes(m_Text); } }
-		public long dataSize { get { return bytes.Length; } }
 		public override string ToString() { return m_Text; }
 	}
 }

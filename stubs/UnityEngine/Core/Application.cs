@@ -4,16 +4,6 @@ using System.IO;
 
 namespace UnityEngine
 {
-	public enum RuntimePlatform
-	{
-		OSXEditor = 0,
-		OSXPlayer = 1,
-		WindowsPlayer = 2,
-		WindowsEditor = 7,
-		LinuxPlayer = 13,
-		LinuxEditor = 16
-	}
-
 	public enum SystemLanguage
 	{
 		Afrikaans, Arabic, Basque, Belarusian, Bulgarian, Catalan, Chinese, Czech, Danish, Dutch, English, Estonian, Faroese,
@@ -27,13 +17,7 @@ namespace UnityEngine
 		static string s_PersistentDataPath;
 		static string s_DataPath;
 
-		public delegate void LogCallback(string condition, string stackTrace, LogType type);
-
-		public static event LogCallback logMessageReceived;
-		public static event LogCallback logMessageReceivedThreaded;
 		public static event Func<bool> wantsToQuit;
-		public static event Action quitting;
-		public static event Action<bool> focusChanged;
 
 		/// <summary>Folder for saves and PlayerPrefs; set by the start or a test (default ./userdata).</summary>
 		public static string persistentDataPath
@@ -63,26 +47,7 @@ namespace UnityEngine
 
 		public static bool isPlaying { get { return true; } }
 		public static bool isEditor { get { return false; } }
-		public static bool isBatchMode { get { return true; } }
-		public static bool isFocused { get { return true; } }
-		public static bool isMobilePlatform { get { return false; } }
-		public static bool runInBackground { get; set; } = true;
 		public static int targetFrameRate { get; set; } = -1;
-		public static string version { get; set; } = "1.0";
-		public static string productName { get; set; } = "Game";
-		public static string companyName { get; set; } = "";
-		public static string identifier { get; set; } = "";
-		public static string unityVersion { get { return "2022.3"; } }
-
-		public static RuntimePlatform platform
-		{
-			get
-			{
-				if (OperatingSystem.IsWindows()) return RuntimePlatform.WindowsPlayer;
-				if (OperatingSystem.IsMacOS()) return RuntimePlatform.OSXPlayer;
-				return RuntimePlatform.LinuxPlayer;
-			}
-		}
 
 		public static SystemLanguage systemLanguage { get; set; } = SystemLanguage.English;
 
@@ -113,32 +78,10 @@ namespace UnityEngine
 			Debug.Log("Application.OpenURL: " + url);
 		}
 
-		internal static void RaiseQuitting()
-		{
-			if (quitting != null)
-				try { quitting(); }
-				catch (Exception e) { Debug.LogException(e); }
-		}
-
 		internal static void ResetQuit()
 		{
 			quitRequested = false;
 			quitExitCode = 0;
-		}
-
-		[ThreadStatic] static bool s_InLog;
-
-		internal static void RaiseLog(string message, string stack, LogType type)
-		{
-			if (s_InLog) return;
-			s_InLog = true;
-			try
-			{
-				logMessageReceived?.Invoke(message, stack, type);
-				logMessageReceivedThreaded?.Invoke(message, stack, type);
-			}
-			catch (Exception) { }
-			finally { s_InLog = false; }
 		}
 	}
 }

@@ -10,7 +10,6 @@ namespace UnityEngine
 		public bool isDone { get; private set; }
 		public float progress { get; internal set; }
 		public bool allowSceneActivation { get; set; } = true;
-		public int priority { get; set; }
 
 		public event Action<AsyncOperation> completed
 		{

@@ -3,7 +3,7 @@ using System;
 
 namespace UnityEngine
 {
-	public enum LogType
+	internal enum LogType
 	{
 		Error = 0,
 		Assert = 1,
@@ -14,8 +14,6 @@ namespace UnityEngine
 
 	public static class Debug
 	{
-		public static bool isDebugBuild { get { return true; } }
-
 		/// <summary>Where log lines go; Console.Out by default (settable by the start or tests).</summary>
 		public static System.IO.TextWriter output { get; set; }
 
@@ -24,7 +22,6 @@ namespace UnityEngine
 			string prefix = type == LogType.Log ? "" : type == LogType.Warning ? "[Warning] " : type == LogType.Exception ? "[Exception] " : "[" + type + "] ";
 			System.IO.TextWriter w = output ?? Console.Out;
 			lock (typeof(Debug)) w.WriteLine(prefix + message);
-			Application.RaiseLog(message, stack ?? "", type);
 		}
 
 		static string Str(object o) { return o == null ? "Null" : o.ToString(); }
@@ -55,23 +52,10 @@ namespace UnityEngine
 			}
 		}
 
-		public static void LogAssertion(object message) { Write(LogType.Assert, Str(message), null); }
-
-		public static void Assert(bool condition) { if (!condition) Write(LogType.Assert, "Assertion failed", null); }
-		public static void Assert(bool condition, object message) { if (!condition) Write(LogType.Assert, Str(message), null); }
-		public static void Assert(bool condition, string message) { if (!condition) Write(LogType.Assert, message, null); }
-		public static void Assert(bool condition, object message, Object context) { if (!condition) Write(LogType.Assert, Str(message), null); }
-		public static void AssertFormat(bool condition, string format, params object[] args) { if (!condition) Write(LogType.Assert, string.Format(format, args), null); }
-
 		// Drawing in the scene view: nothing to draw here.
 		public static void DrawLine(Vector3 start, Vector3 end) { }
 		public static void DrawLine(Vector3 start, Vector3 end, Color color) { }
 		public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration) { }
 		public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration, bool depthTest) { }
-		public static void DrawRay(Vector3 start, Vector3 dir) { }
-		public static void DrawRay(Vector3 start, Vector3 dir, Color color) { }
-		public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration) { }
-
-		public static void Break() { }
 	}
 }

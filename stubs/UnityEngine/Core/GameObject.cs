@@ -280,12 +280,6 @@ namespace UnityEngine
 				Debug.LogError("SendMessage " + methodName + " has no receiver!");
 		}
 
-		public void BroadcastMessage(string methodName, object parameter = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-		{
-			foreach (Component c in Lifecycle.ComponentsInTree(this, false))
-				if (c is MonoBehaviour mb) Lifecycle.SendMessageTo(mb, methodName, parameter);
-		}
-
 		// ----- finding -----
 
 		public static GameObject Find(string name)
@@ -308,23 +302,6 @@ namespace UnityEngine
 			foreach (GameObject go in ObjectRegistry.gameObjects.ToArray())
 				if (!go.m_Destroyed && go.name == name && go.activeInHierarchy) return go;
 			return null;
-		}
-
-		public static GameObject FindWithTag(string tag) { return FindGameObjectWithTag(tag); }
-
-		public static GameObject FindGameObjectWithTag(string tag)
-		{
-			foreach (GameObject go in ObjectRegistry.gameObjects.ToArray())
-				if (!go.m_Destroyed && go.m_Tag == tag && go.activeInHierarchy) return go;
-			return null;
-		}
-
-		public static GameObject[] FindGameObjectsWithTag(string tag)
-		{
-			List<GameObject> list = new List<GameObject>();
-			foreach (GameObject go in ObjectRegistry.gameObjects.ToArray())
-				if (!go.m_Destroyed && go.m_Tag == tag && go.activeInHierarchy) list.Add(go);
-			return list.ToArray();
 		}
 
 		// ----- destruction -----

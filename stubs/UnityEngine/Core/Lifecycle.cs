@@ -10,7 +10,7 @@ namespace UnityEngine
 	{
 		internal sealed class Callbacks
 		{
-			public MethodInfo Awake, OnEnable, Start, Update, FixedUpdate, LateUpdate, OnDisable, OnDestroy, OnApplicationQuit, OnApplicationPause, OnApplicationFocus;
+			public MethodInfo Awake, OnEnable, Start, Update, FixedUpdate, LateUpdate, OnDisable, OnDestroy, OnApplicationQuit;
 			public int order;
 		}
 
@@ -31,8 +31,6 @@ namespace UnityEngine
 			cb.OnDisable = Find(t, "OnDisable");
 			cb.OnDestroy = Find(t, "OnDestroy");
 			cb.OnApplicationQuit = Find(t, "OnApplicationQuit");
-			cb.OnApplicationPause = Find(t, "OnApplicationPause", typeof(bool));
-			cb.OnApplicationFocus = Find(t, "OnApplicationFocus", typeof(bool));
 			DefaultExecutionOrder deo = (DefaultExecutionOrder)Attribute.GetCustomAttribute(t, typeof(DefaultExecutionOrder), true);
 			cb.order = deo != null ? deo.order : 0;
 			s_Cache[t] = cb;
@@ -158,7 +156,7 @@ namespace UnityEngine
 				Deactivate(mb);
 				if (mb.m_Awoken) Call(mb, mb.Callbacks.OnDestroy);
 				mb.StopAllCoroutines();
-				mb.CancelInvoke();
+				PlayerLoopRunner.CancelInvoke(mb, null);
 			}
 			c.m_Destroyed = true;
 			if (c.m_GameObject != null) c.m_GameObject.RemoveComponent(c);

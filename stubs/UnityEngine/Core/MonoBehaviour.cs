@@ -21,8 +21,6 @@ namespace UnityEngine
 			get { return m_Callbacks ?? (m_Callbacks = Lifecycle.For(GetType())); }
 		}
 
-		public bool useGUILayout { get; set; }
-
 		public static void print(object message) { Debug.Log(message); }
 
 		// ----- coroutines -----
@@ -91,15 +89,5 @@ namespace UnityEngine
 		{
 			PlayerLoopRunner.AddInvoke(this, methodName, time, -1f);
 		}
-
-		public void InvokeRepeating(string methodName, float time, float repeatRate)
-		{
-			PlayerLoopRunner.AddInvoke(this, methodName, time, repeatRate);
-		}
-
-		public void CancelInvoke() { PlayerLoopRunner.CancelInvoke(this, null); }
-		public void CancelInvoke(string methodName) { PlayerLoopRunner.CancelInvoke(this, methodName); }
-		public bool IsInvoking() { return PlayerLoopRunner.IsInvoking(this, null); }
-		public bool IsInvoking(string methodName) { return PlayerLoopRunner.IsInvoking(this, methodName); }
 	}
 }

@@ -29,8 +29,6 @@ namespace UnityEngine
 		internal virtual string NameCore() { return m_Name; }
 		internal virtual void SetNameCore(string value) { m_Name = value ?? ""; }
 
-		public HideFlags hideFlags { get; set; }
-
 		public int GetInstanceID() { return m_InstanceID; }
 
 		public override int GetHashCode() { return m_InstanceID; }
@@ -184,19 +182,5 @@ namespace UnityEngine
 			foreach (Object o in ObjectRegistry.Enumerate(type, includeInactive)) list.Add(o);
 			return list.ToArray();
 		}
-	}
-
-	[Flags]
-	public enum HideFlags
-	{
-		None = 0,
-		HideInHierarchy = 1,
-		HideInInspector = 2,
-		DontSaveInEditor = 4,
-		NotEditable = 8,
-		DontSaveInBuild = 16,
-		DontUnloadUnusedAsset = 32,
-		DontSave = 52,
-		HideAndDontSave = 61
 	}
 }

@@ -94,12 +94,11 @@ namespace UnityEngine
 			Shutdown();
 		}
 
-		/// <summary>What Unity does on quitting: OnApplicationQuit on every script, Application.quitting, then every object destroyed.</summary>
+		/// <summary>What Unity does on quitting: OnApplicationQuit on every script, PlayerPrefs saved, then every object destroyed.</summary>
 		public static void Shutdown()
 		{
 			foreach (MonoBehaviour mb in s_Behaviours.ToArray())
 				if (!mb.m_Destroyed) Lifecycle.Call(mb, mb.Callbacks.OnApplicationQuit);
-			Application.RaiseQuitting();
 			try { PlayerPrefs.Save(); }
 			catch (Exception e) { Debug.LogException(e); }
 			foreach (GameObject go in ObjectRegistry.gameObjects.ToArray())
@@ -231,11 +230,6 @@ namespace UnityEngine
 		internal static void CancelInvoke(MonoBehaviour mb, string method)
 		{
 			s_Invokes.RemoveAll(e => ReferenceEquals(e.target, mb) && (method == null || e.method == method));
-		}
-
-		internal static bool IsInvoking(MonoBehaviour mb, string method)
-		{
-			return s_Invokes.Exists(e => ReferenceEquals(e.target, mb) && (method == null || e.method == method));
 		}
 
 		static void RunInvokes()

@@ -7,11 +7,6 @@ using System.Text.Json;
 
 namespace UnityEngine
 {
-	public class PlayerPrefsException : Exception
-	{
-		public PlayerPrefsException(string error) : base(error) { }
-	}
-
 	public static class PlayerPrefs
 	{
 		const string FileName = "PlayerPrefs.json";
@@ -91,6 +86,5 @@ namespace UnityEngine
 
 		public static bool HasKey(string key) { return Values.ContainsKey(key); }
 		public static void DeleteKey(string key) { Values.Remove(key); }
-		public static void DeleteAll() { Values.Clear(); }
 	}
 }

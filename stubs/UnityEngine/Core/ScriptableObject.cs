@@ -16,16 +16,6 @@ namespace UnityEngine
 			return so;
 		}
 
-		public static ScriptableObject CreateInstance(string className)
-		{
-			foreach (Assembly a in AppDomain.CurrentDomain.GetAssemblies())
-			{
-				Type t = a.GetType(className, false);
-				if (t != null && typeof(ScriptableObject).IsAssignableFrom(t)) return CreateInstance(t);
-			}
-			return null;
-		}
-
 		internal void CallAwake()
 		{
 			Invoke("Awake");
@@ -49,6 +39,5 @@ namespace UnityEngine
 				return;
 			}
 		}
-
 	}
 }

@@ -15,20 +15,13 @@ namespace UnityEngine
 		public static float captureDeltaTime { get; set; } = 1f / 60f;
 
 		public static float time { get { return s_InFixed ? s_FixedTime : s_Time; } }
-		public static double timeAsDouble { get { return time; } }
 		public static float deltaTime { get { return s_InFixed ? fixedDeltaTime : s_Delta; } }
 		public static float unscaledTime { get { return s_Unscaled; } }
-		public static double unscaledTimeAsDouble { get { return s_Unscaled; } }
 		public static float unscaledDeltaTime { get { return s_UnscaledDelta; } }
-		public static float smoothDeltaTime { get { return s_Delta; } }
 		public static float fixedDeltaTime { get; set; } = 0.02f;
-		public static float fixedUnscaledDeltaTime { get { return fixedDeltaTime; } }
 		public static float fixedTime { get { return s_FixedTime; } }
-		public static float fixedUnscaledTime { get { return s_FixedUnscaled; } }
 		public static float maximumDeltaTime { get; set; } = 0.3333333f;
 		public static int frameCount { get { return s_FrameCount; } }
-		public static bool inFixedTimeStep { get { return s_InFixed; } }
-		public static float timeSinceLevelLoad { get { return s_Time; } }
 
 		public static float timeScale
 		{

@@ -100,17 +100,6 @@ namespace UnityEngine
 		public void SetAsFirstSibling() { SetSiblingIndex(0); }
 		public void SetAsLastSibling() { SetSiblingIndex(int.MaxValue); }
 
-		public void DetachChildren()
-		{
-			foreach (Transform c in m_Children.ToArray()) c.SetParent(null, true);
-		}
-
-		public bool IsChildOf(Transform p)
-		{
-			for (Transform t = this; t != null; t = t.m_Parent) if (t == p) return true;
-			return false;
-		}
-
 		public Transform Find(string n)
 		{
 			if (n == null) return null;
@@ -213,12 +202,6 @@ namespace UnityEngine
 			this.localRotation = localRotation;
 		}
 
-		public void GetPositionAndRotation(out Vector3 position, out Quaternion rotation)
-		{
-			position = this.position;
-			rotation = this.rotation;
-		}
-
 		public Matrix4x4 localToWorldMatrix
 		{
 			get
@@ -250,14 +233,6 @@ namespace UnityEngine
 
 		public Vector3 TransformDirection(Vector3 d) { return M.Rotate(rotation, d); }
 		public Vector3 TransformDirection(float x, float y, float z) { return TransformDirection(M.V(x, y, z)); }
-		public Vector3 InverseTransformDirection(Vector3 d) { return M.Rotate(M.Inverse(rotation), d); }
-		public Vector3 InverseTransformDirection(float x, float y, float z) { return InverseTransformDirection(M.V(x, y, z)); }
-
-		public Vector3 TransformVector(Vector3 v)
-		{
-			Vector3 r = M.Rotate(m_LocalRotation, M.Scale(m_LocalScale, v));
-			return m_Parent == null ? r : m_Parent.TransformVector(r);
-		}
 
 		public Vector3 InverseTransformVector(Vector3 v)
 		{
@@ -300,16 +275,6 @@ namespace UnityEngine
 			Quaternion q = M.Q(a.x * s, a.y * s, a.z * s, (float)Math.Cos(h));
 			if (relativeTo == Space.Self) localRotation = M.Mul(m_LocalRotation, q);
 			else rotation = M.Mul(q, rotation);
-		}
-
-		public void RotateAround(Vector3 point, Vector3 axis, float angle)
-		{
-			Vector3 a = M.Normalize(axis);
-			double h = angle * Math.PI / 360.0;
-			float s = (float)Math.Sin(h);
-			Quaternion q = M.Q(a.x * s, a.y * s, a.z * s, (float)Math.Cos(h));
-			position = M.Add(point, M.Rotate(q, M.Sub(position, point)));
-			rotation = M.Mul(q, rotation);
 		}
 
 		public void LookAt(Transform target) { LookAt(target.position, M.V(0, 1, 0)); }

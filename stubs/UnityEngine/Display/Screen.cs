@@ -46,7 +46,6 @@ namespace UnityEngine
 
 		public static int width { get { return s_Current.width; } }
 		public static int height { get { return s_Current.height; } }
-		public static float dpi { get { return 96f; } }
 		public static Resolution currentResolution { get { return s_Current; } }
 		public static Resolution[] resolutions { get { return new Resolution[] { s_Current }; } }
 

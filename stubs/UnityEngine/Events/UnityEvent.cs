@@ -18,8 +18,6 @@ namespace UnityEngine.Events
 		protected void Add(Delegate d) { if (d != null) m_Listeners.Add(d); }
 		protected void Remove(Delegate d) { m_Listeners.Remove(d); }
 		public void RemoveAllListeners() { m_Listeners.Clear(); }
-		public int GetPersistentEventCount() { return 0; }
-		public int listenerCount { get { return m_Listeners.Count; } }
 
 		// Each listener is called; an exception in one is logged and the others still run.
 		protected void Each(Action<Delegate> call)

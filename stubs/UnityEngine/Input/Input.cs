@@ -5,14 +5,10 @@ namespace UnityEngine
 	{
 		public static bool GetKey(KeyCode key) { return false; }
 		public static bool GetKeyDown(KeyCode key) { return false; }
-		public static bool GetKeyUp(KeyCode key) { return false; }
-		public static bool GetMouseButton(int button) { return false; }
 		public static bool GetMouseButtonDown(int button) { return false; }
-		public static bool GetMouseButtonUp(int button) { return false; }
 		public static bool anyKey { get { return false; } }
 		public static bool anyKeyDown { get { return false; } }
 		public static Vector3 mousePosition { get { return Vector3.zero; } }
 		public static Vector2 mouseScrollDelta { get { return Vector2.zero; } }
-		public static bool mousePresent { get { return false; } }
 	}
 }

@@ -13,8 +13,6 @@ namespace UnityEngine
 
 		public bool isTrigger { get; set; }
 
-		public Rigidbody attachedRigidbody { get { return GetComponentInParent<Rigidbody>(); } }
-
 		// The shape in local space as a box (center and size); subclasses give theirs.
 		internal virtual Bounds LocalBox() { return new Bounds(Vector3.zero, Vector3.zero); }
 

@@ -15,8 +15,6 @@ namespace UnityEngine
 		public float distance { get; set; }
 		public Collider collider { get; set; }
 		public Transform transform { get { return collider != null ? collider.transform : null; } }
-		public Rigidbody rigidbody { get { return collider != null ? collider.attachedRigidbody : null; } }
-		public int triangleIndex { get; set; }
 		public int colliderInstanceID { get { return collider != null ? collider.GetInstanceID() : 0; } }
 	}
 
@@ -24,10 +22,8 @@ namespace UnityEngine
 	{
 		public const int DefaultRaycastLayers = -5;
 		public const int AllLayers = -1;
-		public const int IgnoreRaycastLayer = 4;
 
 		public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
-		public static bool queriesHitTriggers { get; set; } = true;
 
 		static bool Miss(out RaycastHit hitInfo)
 		{

@@ -15,26 +15,14 @@ namespace UnityEngine
 		public Vector3 angularVelocity { get; set; }
 		public float mass { get; set; } = 1f;
 		public float drag { get; set; }
-		public float angularDrag { get; set; } = 0.05f;
-		public bool useGravity { get; set; } = true;
 		public bool isKinematic { get; set; }
 		public bool detectCollisions { get; set; } = true;
-		bool m_Sleeping;
 
 		public Vector3 position
 		{
 			get { return transform.position; }
 			set { transform.position = value; }
 		}
-
-		public Quaternion rotation
-		{
-			get { return transform.rotation; }
-			set { transform.rotation = value; }
-		}
-
-		public void MovePosition(Vector3 p) { transform.position = p; }
-		public void MoveRotation(Quaternion r) { transform.rotation = r; }
 
 		public void AddForce(Vector3 force) { AddForce(force, ForceMode.Force); }
 
@@ -49,11 +37,6 @@ namespace UnityEngine
 				case ForceMode.Impulse: velocity += force / m; break;
 				default: velocity += force; break;
 			}
-			m_Sleeping = false;
 		}
-
-		public void WakeUp() { m_Sleeping = false; }
-		public void Sleep() { m_Sleeping = true; }
-		public bool IsSleeping() { return m_Sleeping; }
 	}
 }
