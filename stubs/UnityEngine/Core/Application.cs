@@ -1,4 +1,4 @@
-// Stands in for Unity's UnityEngine.Application: data folders on this machine, quitting, log events.
+// Stands in for Unity's UnityEngine.Application: data folders on this machine and quitting.
 using System;
 using System.IO;
 

@@ -1,4 +1,4 @@
-// Stands in for Unity's UnityEngine.Debug: log lines to the console (and Application.logMessageReceived); drawing does nothing.
+// Stands in for Unity's UnityEngine.Debug: log lines to the console (or Debug.output); drawing does nothing.
 using System;
 
 namespace UnityEngine
