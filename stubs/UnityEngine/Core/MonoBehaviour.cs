@@ -21,6 +21,26 @@ namespace UnityEngine
 			get { return m_Callbacks ?? (m_Callbacks = Lifecycle.For(GetType())); }
 		}
 
+		Action[] m_Phase;
+
+		// FixedUpdate (0), Update (1) and LateUpdate (2) bound to this instance, or null when the script has none.
+		internal Action PhaseCallback(int phase)
+		{
+			if (m_Phase == null)
+			{
+				Lifecycle.Callbacks cb = Callbacks;
+				m_Phase = new Action[] { Bind(cb.FixedUpdate), Bind(cb.Update), Bind(cb.LateUpdate) };
+			}
+			return m_Phase[phase];
+		}
+
+		Action Bind(MethodInfo m)
+		{
+			if (m == null) return null;
+			if (m.ReturnType == typeof(void)) return (Action)Delegate.CreateDelegate(typeof(Action), this, m);
+			return () => m.Invoke(this, null);
+		}
+
 		public static void print(object message) { Debug.Log(message); }
 
 		// ----- coroutines -----

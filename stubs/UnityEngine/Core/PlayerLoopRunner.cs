@@ -45,15 +45,15 @@ namespace UnityEngine
 				while (Time.StepFixed())
 				{
 					fixedSteps++;
-					ForEach(cb => cb.FixedUpdate);
+					ForEach(0);
 					ResumeCoroutines(CoroutinePhase.FixedUpdate);
 				}
 				RunStarts();
-				ForEach(cb => cb.Update);
+				ForEach(1);
 				RunInvokes();
 				ResumeCoroutines(CoroutinePhase.Update);
 				RunFrameActions();
-				ForEach(cb => cb.LateUpdate);
+				ForEach(2);
 				ResumeCoroutines(CoroutinePhase.EndOfFrame);
 				ProcessDestroys();
 			}
@@ -178,13 +178,16 @@ namespace UnityEngine
 			return new List<MonoBehaviour>(s_Behaviours);
 		}
 
-		static void ForEach(Func<Lifecycle.Callbacks, MethodInfo> pick)
+		// phase 0 = FixedUpdate, 1 = Update, 2 = LateUpdate
+		static void ForEach(int phase)
 		{
 			foreach (MonoBehaviour mb in Snapshot())
 			{
-				MethodInfo m = pick(mb.Callbacks);
-				if (m == null || !mb.m_Started || mb.m_Destroyed || !mb.isActiveAndEnabled) continue;
-				Lifecycle.Call(mb, m);
+				if (!mb.m_Started || mb.m_Destroyed || !mb.isActiveAndEnabled) continue;
+				Action a = mb.PhaseCallback(phase);
+				if (a == null) continue;
+				try { a(); }
+				catch (Exception e) { Debug.LogException(e, mb); }
 			}
 		}
 
