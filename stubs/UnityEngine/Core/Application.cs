@@ -82,6 +82,7 @@ namespace UnityEngine
 		{
 			quitRequested = false;
 			quitExitCode = 0;
+			wantsToQuit = null;
 		}
 	}
 }

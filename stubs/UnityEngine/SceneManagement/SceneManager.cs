@@ -266,6 +266,9 @@ namespace UnityEngine.SceneManagement
 			s_Active = 0;
 			s_Building = 0;
 			s_DontDestroy = 0;
+			sceneLoaded = null;
+			sceneUnloaded = null;
+			activeSceneChanged = null;
 		}
 	}
 }
