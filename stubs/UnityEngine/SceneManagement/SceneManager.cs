@@ -23,6 +23,7 @@ namespace UnityEngine.SceneManagement
 			public bool unload;
 			public int unloadHandle;
 			public bool sync;
+			public int readyFrame;
 		}
 
 		static readonly Dictionary<string, Action> s_Builders = new Dictionary<string, Action>();
@@ -199,10 +200,17 @@ namespace UnityEngine.SceneManagement
 
 		public static AsyncOperation UnloadSceneAsync(int sceneBuildIndex) { return UnloadSceneAsync(GetSceneByBuildIndex(sceneBuildIndex)); }
 
-		// Called by the player loop at the start of each frame: unloads go through at once, a load reaches
-		// 0.9 in one frame and activates (runs its builder) in the next when allowSceneActivation is set.
+		// Called by the player loop at the start of each frame: unloads go through at once; a load reaches 0.9
+		// in the frame after it was asked for and activates (runs its builder) in the next one when
+		// allowSceneActivation is set. Operations finish in order: a held activation holds those behind it.
 		internal static void ProcessPending()
 		{
+			foreach (Pending q in s_Pending)
+				if (!q.unload && !q.sync && q.op.progress < 0.9f)
+				{
+					q.op.progress = 0.9f;
+					q.readyFrame = Time.frameCount;
+				}
 			while (s_Pending.Count > 0)
 			{
 				Pending p = s_Pending[0];
@@ -213,15 +221,9 @@ namespace UnityEngine.SceneManagement
 					p.op.Complete();
 					continue;
 				}
-				if (!p.sync && p.op.progress < 0.9f)
-				{
-					p.op.progress = 0.9f;
-					return;
-				}
-				if (!p.op.allowSceneActivation) return;
+				if (!p.sync && (p.readyFrame >= Time.frameCount || !p.op.allowSceneActivation)) return;
 				s_Pending.RemoveAt(0);
 				Activate(p);
-				return;
 			}
 		}
 
