@@ -1,4 +1,4 @@
-// Stands in for Unity's UnityEngine.Material (holds its shader, properties and keywords as set; nothing is drawn).
+// Stands in for Unity's UnityEngine.Material and MaterialPropertyBlock (shader, properties and keywords held as set; nothing is drawn).
 namespace UnityEngine
 {
 	public partial class Material : Object

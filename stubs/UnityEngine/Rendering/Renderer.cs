@@ -1,4 +1,4 @@
-// Stands in for Unity's UnityEngine.Renderer (materials, property blocks and flags held; nothing is drawn).
+// Stands in for Unity's UnityEngine.Renderer (materials and property blocks held, per-renderer material copies on use; nothing is drawn).
 namespace UnityEngine
 {
 	public partial class Renderer : Component
@@ -137,100 +137,5 @@ namespace UnityEngine
 			else
 				dest.Clear();
 		}
-	}
-
-	public partial class MeshFilter : Component
-	{
-		Mesh m_Mesh;
-		int m_InstancedFor; // the instance id of the filter whose own copy m_Mesh is (0: shared asset)
-
-		public Mesh sharedMesh { get { return m_Mesh; } set { m_Mesh = value; m_InstancedFor = 0; } }
-
-		/// <summary>This filter's own copy of its mesh, made on first use.</summary>
-		public Mesh mesh
-		{
-			get
-			{
-				if (m_Mesh != null && m_InstancedFor != GetInstanceID())
-				{
-					var copy = Mesh.Copy(m_Mesh);
-					copy.name = m_Mesh.name + " Instance";
-					m_Mesh = copy;
-					m_InstancedFor = GetInstanceID();
-				}
-				return m_Mesh;
-			}
-			set { m_Mesh = value; m_InstancedFor = GetInstanceID(); }
-		}
-	}
-
-	public partial class MeshRenderer : Renderer
-	{
-
-		public override Bounds bounds
-		{
-			get
-			{
-				var mf = GetComponent<MeshFilter>();
-				if (mf != null && mf.sharedMesh != null && transform != null)
-					return TransformBounds(mf.sharedMesh.bounds, transform.localToWorldMatrix);
-				return base.bounds;
-			}
-		}
-	}
-
-	public partial class SkinnedMeshRenderer : Renderer
-	{
-	}
-
-	public partial class SpriteRenderer : Renderer
-	{
-		public Sprite sprite { get; set; }
-		public Color color { get; set; } = new Color(1f, 1f, 1f, 1f);
-	}
-
-	public partial class LineRenderer : Renderer
-	{
-		Vector3[] m_Positions = new Vector3[0];
-		int m_OwnerId; // the instance id of the object these tables belong to (a field-by-field clone carries the original's)
-
-		Vector3[] Positions
-		{
-			get
-			{
-				if (m_OwnerId != GetInstanceID()) { m_OwnerId = GetInstanceID(); m_Positions = (Vector3[])m_Positions.Clone(); }
-				return m_Positions;
-			}
-		}
-
-		public bool useWorldSpace { get; set; } = true;
-		public bool loop { get; set; }
-		public Color startColor { get; set; } = new Color(1f, 1f, 1f, 1f);
-		public Color endColor { get; set; } = new Color(1f, 1f, 1f, 1f);
-		public Gradient colorGradient { get; set; }
-
-		public int positionCount
-		{
-			get { return m_Positions.Length; }
-			set { System.Array.Resize(ref m_Positions, System.Math.Max(0, value)); }
-		}
-
-		public void SetPosition(int index, Vector3 position) { Positions[index] = position; }
-		public Vector3 GetPosition(int index) { return m_Positions[index]; }
-
-		public void SetPositions(Vector3[] positions)
-		{
-			if (positions == null) return;
-			int n = System.Math.Min(positions.Length, m_Positions.Length);
-			System.Array.Copy(positions, Positions, n);
-		}
-
-	}
-
-	public sealed partial class TextMesh : Component
-	{
-		public string text { get; set; } = "";
-		public Color color { get; set; } = new Color(1f, 1f, 1f, 1f);
-		public int fontSize { get; set; }
 	}
 }

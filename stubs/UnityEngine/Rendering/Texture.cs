@@ -1,4 +1,4 @@
-// Stands in for Unity's UnityEngine textures (Texture, Texture2D, Texture2DArray, RenderTexture): sizes and settings held, no pixels on a GPU.
+// Stands in for Unity's UnityEngine textures (Texture, Texture2D, Texture2DArray, RenderTexture) and ShaderVariantCollection: sizes and settings held, no pixels on a GPU.
 using UnityEngine.Experimental.Rendering;
 
 namespace UnityEngine
