@@ -34,7 +34,7 @@ namespace UnityEngine
 
 		float ClipLength { get { return clip != null ? clip.length : 0f; } }
 
-		float Elapsed { get { return (Now - m_StartTime) * System.Math.Abs(pitch) + m_StartOffset; } }
+		float Elapsed { get { return m_Paused ? m_StartOffset : (Now - m_StartTime) * System.Math.Abs(pitch) + m_StartOffset; } }
 
 		void UpdateState()
 		{
@@ -78,8 +78,6 @@ namespace UnityEngine
 			m_StartOffset = 0f;
 		}
 
-		public void Play(ulong delay) { Play(); }
-
 		public void Stop()
 		{
 			m_Playing = false;
@@ -101,17 +99,14 @@ namespace UnityEngine
 			m_StartTime = Now;
 		}
 
-		public void PlayOneShot(AudioClip clip) { PlayOneShot(clip, 1f); }
-
-		public void PlayOneShot(AudioClip clip, float volumeScale)
+		/// <summary>Plays the clip once alongside the current one: isPlaying holds until it would have ended.</summary>
+		public void PlayOneShot(AudioClip clip)
 		{
 			if (clip == null) return;
 			m_OneShotEnd = System.Math.Max(m_OneShotEnd, Now + clip.length / System.Math.Max(1e-6f, System.Math.Abs(pitch)));
 		}
 
 		/// <summary>Unity makes a temporary object that plays the clip once; there is no sound to make.</summary>
-		public static void PlayClipAtPoint(AudioClip clip, Vector3 position) { PlayClipAtPoint(clip, position, 1f); }
-
-		public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume) { }
+		public static void PlayClipAtPoint(AudioClip clip, Vector3 position) { }
 	}
 }
