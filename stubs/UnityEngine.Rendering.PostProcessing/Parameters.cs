@@ -4,30 +4,10 @@ using UnityEngine;
 
 namespace UnityEngine.Rendering.PostProcessing
 {
-	public abstract class ParameterOverride
-	{
-		public bool overrideState;
-	}
-
 	[Serializable]
-	public class ParameterOverride<T> : ParameterOverride
+	public class ParameterOverride<T>
 	{
 		public T value;
-
-		public ParameterOverride() : this(default(T), false) { }
-		public ParameterOverride(T value) : this(value, false) { }
-
-		public ParameterOverride(T value, bool overrideState)
-		{
-			this.value = value;
-			this.overrideState = overrideState;
-		}
-
-		public void Override(T x)
-		{
-			overrideState = true;
-			value = x;
-		}
 
 		public static implicit operator T(ParameterOverride<T> prop) { return prop.value; }
 	}

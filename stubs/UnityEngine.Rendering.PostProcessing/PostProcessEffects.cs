@@ -36,7 +36,6 @@ namespace UnityEngine.Rendering.PostProcessing
 	public abstract class PostProcessEffectRenderer
 	{
 		public virtual void Init() { }
-		public virtual void Release() { }
 		public abstract void Render(PostProcessRenderContext context);
 	}
 
@@ -68,7 +67,6 @@ namespace UnityEngine.Rendering.PostProcessing
 	{
 		public PostProcessProfile sharedProfile;
 		public float weight = 1f;
-		public float priority;
 		PostProcessProfile m_Profile;
 
 		/// <summary>This volume's own copy of the shared profile, made on first use.</summary>

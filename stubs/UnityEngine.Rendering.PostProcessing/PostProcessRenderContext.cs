@@ -7,7 +7,7 @@ namespace UnityEngine.Rendering.PostProcessing
 	public sealed class PropertySheet
 	{
 		public MaterialPropertyBlock properties { get; private set; }
-		public Material material { get; private set; }
+		internal readonly Material material;
 
 		internal PropertySheet(Material material)
 		{
@@ -33,8 +33,6 @@ namespace UnityEngine.Rendering.PostProcessing
 			}
 			return sheet;
 		}
-
-		public void Release() { m_Sheets.Clear(); }
 	}
 
 	public sealed class PostProcessRenderContext
@@ -44,8 +42,6 @@ namespace UnityEngine.Rendering.PostProcessing
 		public RenderTargetIdentifier source { get; set; }
 		public RenderTargetIdentifier destination { get; set; }
 		public PropertySheetFactory propertySheets { get; internal set; } = new PropertySheetFactory();
-		public int width { get; set; }
-		public int height { get; set; }
 	}
 
 	public static class RuntimeUtilities

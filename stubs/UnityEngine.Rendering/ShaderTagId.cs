@@ -14,9 +14,5 @@ namespace UnityEngine.Rendering
 		public bool Equals(ShaderTagId other) { return name == other.name; }
 		public override bool Equals(object obj) { return obj is ShaderTagId t && Equals(t); }
 		public override int GetHashCode() { return name.GetHashCode(); }
-		public override string ToString() { return name; }
-
-		public static bool operator ==(ShaderTagId a, ShaderTagId b) { return a.Equals(b); }
-		public static bool operator !=(ShaderTagId a, ShaderTagId b) { return !a.Equals(b); }
 	}
 }

@@ -43,21 +43,13 @@ namespace UnityEngine.Rendering
 	{
 		public int indexStart { get; set; }
 		public int indexCount { get; set; }
-		public MeshTopology topology { get; set; }
 		public int baseVertex { get; set; }
-		public int firstVertex { get; set; }
-		public int vertexCount { get; set; }
-		public Bounds bounds { get; set; }
 
-		public SubMeshDescriptor(int indexStart, int indexCount, MeshTopology topology = MeshTopology.Triangles)
+		public SubMeshDescriptor(int indexStart, int indexCount)
 		{
 			this.indexStart = indexStart;
 			this.indexCount = indexCount;
-			this.topology = topology;
 			baseVertex = 0;
-			firstVertex = 0;
-			vertexCount = 0;
-			bounds = default;
 		}
 	}
 }

@@ -14,18 +14,18 @@ namespace UnityEngine.Video
 
 	public sealed class VideoPlayer : Behaviour
 	{
-		enum State { Stopped, Playing, Paused, Finished }
+		enum State { Stopped, Playing, Finished }
 
 		State m_State;
 		double m_StartTime;
 		double m_StartOffset;
+		[SerializeField] bool m_IsLooping;
 
 		public VideoClip clip { get; set; }
-		public bool isLooping { get; set; }
 
 		public ulong frameCount { get { return clip != null ? clip.frameCount : 0; } }
-		public float frameRate { get { return clip != null ? (float)clip.frameRate : 0f; } }
-		public double length { get { return clip != null ? clip.length : 0.0; } }
+
+		double Length { get { return clip != null ? clip.length : 0.0; } }
 
 		static double Now { get { return Time.unscaledTime; } }
 
@@ -33,9 +33,9 @@ namespace UnityEngine.Video
 
 		void UpdateState()
 		{
-			if (m_State == State.Playing && !isLooping && Elapsed >= length)
+			if (m_State == State.Playing && !m_IsLooping && Elapsed >= Length)
 			{
-				m_StartOffset = length;
+				m_StartOffset = Length;
 				m_State = State.Finished;
 			}
 		}
@@ -49,9 +49,9 @@ namespace UnityEngine.Video
 			{
 				UpdateState();
 				if (m_State == State.Stopped) return 0.0;
-				double t = Elapsed, len = length;
+				double t = Elapsed, len = Length;
 				if (len <= 0) return 0.0;
-				return isLooping ? t % len : System.Math.Min(t, len);
+				return m_IsLooping ? t % len : System.Math.Min(t, len);
 			}
 			set { m_StartOffset = value; m_StartTime = Now; }
 		}
@@ -68,26 +68,15 @@ namespace UnityEngine.Video
 			}
 		}
 
-		/// <summary>Nothing to decode: a clip is ready as soon as it is set.</summary>
-		public void Prepare() { }
-
+		/// <summary>Starts from the beginning (a clip must be set); playing on a playing player changes nothing.</summary>
 		public void Play()
 		{
 			if (clip == null) return;
 			UpdateState();
-			if (m_State == State.Paused) { m_StartTime = Now; m_State = State.Playing; return; }
 			if (m_State == State.Playing) return;
 			m_State = State.Playing;
 			m_StartTime = Now;
 			m_StartOffset = 0.0;
-		}
-
-		public void Pause()
-		{
-			UpdateState();
-			if (m_State != State.Playing) return;
-			m_StartOffset = Elapsed;
-			m_State = State.Paused;
 		}
 
 		public void Stop()

@@ -10,8 +10,6 @@ namespace UnityEngine
 		HashSet<int> m_Triggers = new HashSet<int>();
 		int m_OwnerId; // the instance id of the object these tables belong to (a field-by-field clone carries the original's)
 
-		public float speed { get; set; } = 1f;
-
 		/// <summary>The same id Shader.PropertyToID would give: a stable number per name.</summary>
 		public static int StringToHash(string name) { return Shader.PropertyToID(name); }
 

@@ -21,11 +21,11 @@ namespace UnityEngine
 		float m_StartTime;
 		float m_StartOffset;
 		float m_OneShotEnd = float.NegativeInfinity;
+		[SerializeField] bool m_Loop;
 
 		public AudioClip clip { get; set; }
 		public float volume { get; set; } = 1f;
 		public float pitch { get; set; } = 1f;
-		public bool loop { get; set; }
 		public bool mute { get; set; }
 		public float spatialBlend { get; set; }
 		public float maxDistance { get; set; } = 500f;
@@ -38,7 +38,7 @@ namespace UnityEngine
 
 		void UpdateState()
 		{
-			if (m_Playing && !m_Paused && !loop && Elapsed >= ClipLength)
+			if (m_Playing && !m_Paused && !m_Loop && Elapsed >= ClipLength)
 				m_Playing = false;
 		}
 
@@ -60,7 +60,7 @@ namespace UnityEngine
 				if (!m_Playing) return 0f;
 				float len = ClipLength;
 				float t = Elapsed;
-				return len > 0f ? (loop ? t % len : System.Math.Min(t, len)) : 0f;
+				return len > 0f ? (m_Loop ? t % len : System.Math.Min(t, len)) : 0f;
 			}
 			set
 			{

@@ -11,23 +11,16 @@ namespace UnityEngine
 		internal ParticleSystemScalingMode m_ScalingMode = ParticleSystemScalingMode.Local;
 
 		// Emission module
-		internal bool m_EmissionEnabled = true;
 		internal MinMaxCurve m_RateOverTime = new MinMaxCurve(10f);
 		internal Burst[] m_Bursts = new Burst[0];
 
 		// Shape module
-		internal bool m_ShapeEnabled = true;
 		internal ParticleSystemShapeType m_ShapeType = ParticleSystemShapeType.Cone;
 		internal Vector3 m_ShapePosition;
-		internal Vector3 m_ShapeRotation;
 		internal Vector3 m_ShapeScale = new Vector3(1f, 1f, 1f);
-		internal float m_ShapeRadius = 1f;
-		internal float m_ShapeAngle = 25f;
 		internal Texture2D m_ShapeTexture;
-		internal Mesh m_ShapeMesh;
 
 		// Collision module
-		internal bool m_CollisionEnabled;
 		internal Transform[] m_CollisionPlanes = new Transform[0];
 
 		// Play state
@@ -48,7 +41,6 @@ namespace UnityEngine
 		}
 
 		public bool isPlaying { get { UpdateState(); return m_Playing; } }
-		public float time { get { return m_Playing ? (m_Loop ? Elapsed % System.Math.Max(1e-6f, m_Duration) : System.Math.Min(Elapsed, m_Duration)) : 0f; } }
 
 		ParticleSystem[] Systems(bool withChildren)
 		{
@@ -106,8 +98,6 @@ namespace UnityEngine
 			readonly ParticleSystem ps;
 			internal MainModule(ParticleSystem ps) { this.ps = ps; }
 
-			public float duration { get { return ps.m_Duration; } set { ps.m_Duration = value; } }
-			public bool loop { get { return ps.m_Loop; } set { ps.m_Loop = value; } }
 			public MinMaxCurve startSize { get { return ps.m_StartSize; } set { ps.m_StartSize = value; } }
 			public MinMaxGradient startColor { get { return ps.m_StartColor; } set { ps.m_StartColor = value; } }
 			public ParticleSystemScalingMode scalingMode { get { return ps.m_ScalingMode; } set { ps.m_ScalingMode = value; } }
@@ -119,7 +109,6 @@ namespace UnityEngine
 			readonly ParticleSystem ps;
 			internal EmissionModule(ParticleSystem ps) { this.ps = ps; }
 
-			public bool enabled { get { return ps.m_EmissionEnabled; } set { ps.m_EmissionEnabled = value; } }
 			public MinMaxCurve rateOverTime { get { return ps.m_RateOverTime; } set { ps.m_RateOverTime = value; } }
 			public int burstCount { get { return ps.m_Bursts.Length; } set { var b = (Burst[])ps.m_Bursts.Clone(); System.Array.Resize(ref b, System.Math.Max(0, value)); ps.m_Bursts = b; } }
 
@@ -146,15 +135,10 @@ namespace UnityEngine
 			readonly ParticleSystem ps;
 			internal ShapeModule(ParticleSystem ps) { this.ps = ps; }
 
-			public bool enabled { get { return ps.m_ShapeEnabled; } set { ps.m_ShapeEnabled = value; } }
 			public ParticleSystemShapeType shapeType { get { return ps.m_ShapeType; } set { ps.m_ShapeType = value; } }
 			public Vector3 position { get { return ps.m_ShapePosition; } set { ps.m_ShapePosition = value; } }
-			public Vector3 rotation { get { return ps.m_ShapeRotation; } set { ps.m_ShapeRotation = value; } }
 			public Vector3 scale { get { return ps.m_ShapeScale; } set { ps.m_ShapeScale = value; } }
-			public float radius { get { return ps.m_ShapeRadius; } set { ps.m_ShapeRadius = value; } }
-			public float angle { get { return ps.m_ShapeAngle; } set { ps.m_ShapeAngle = value; } }
 			public Texture2D texture { get { return ps.m_ShapeTexture; } set { ps.m_ShapeTexture = value; } }
-			public Mesh mesh { get { return ps.m_ShapeMesh; } set { ps.m_ShapeMesh = value; } }
 		}
 	
 		/// <summary>A view onto the system's collision settings: the planes particles would bounce off.</summary>
@@ -163,7 +147,6 @@ namespace UnityEngine
 			readonly ParticleSystem ps;
 			internal CollisionModule(ParticleSystem ps) { this.ps = ps; }
 
-			public bool enabled { get { return ps.m_CollisionEnabled; } set { ps.m_CollisionEnabled = value; } }
 			public int planeCount { get { return ps.m_CollisionPlanes.Length; } }
 
 			public void SetPlane(int index, Transform transform)

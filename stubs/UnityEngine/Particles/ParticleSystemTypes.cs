@@ -18,18 +18,12 @@ namespace UnityEngine
 			public ParticleSystemCurveMode mode;
 			public float constantMin;
 			public float constantMax;
-			public float curveMultiplier;
-			public AnimationCurve curveMin;
-			public AnimationCurve curveMax;
 
 			public MinMaxCurve(float constant)
 			{
 				mode = ParticleSystemCurveMode.Constant;
 				constantMin = 0f;
 				constantMax = constant;
-				curveMultiplier = 0f;
-				curveMin = null;
-				curveMax = null;
 			}
 
 			public MinMaxCurve(float min, float max)
@@ -37,39 +31,9 @@ namespace UnityEngine
 				mode = ParticleSystemCurveMode.TwoConstants;
 				constantMin = min;
 				constantMax = max;
-				curveMultiplier = 0f;
-				curveMin = null;
-				curveMax = null;
-			}
-
-			public MinMaxCurve(float multiplier, AnimationCurve curve)
-			{
-				mode = ParticleSystemCurveMode.Curve;
-				constantMin = 0f;
-				constantMax = 0f;
-				curveMultiplier = multiplier;
-				curveMin = null;
-				curveMax = curve;
 			}
 
 			public float constant { get { return constantMax; } set { constantMax = value; } }
-			public AnimationCurve curve { get { return curveMax; } set { curveMax = value; } }
-
-			public float Evaluate(float time) { return Evaluate(time, 1f); }
-
-			public float Evaluate(float time, float lerpFactor)
-			{
-				switch (mode)
-				{
-					case ParticleSystemCurveMode.Constant: return constantMax;
-					case ParticleSystemCurveMode.TwoConstants: return constantMin + (constantMax - constantMin) * lerpFactor;
-					case ParticleSystemCurveMode.Curve: return curveMax != null ? curveMax.Evaluate(time) * curveMultiplier : 0f;
-					default:
-						float a = curveMin != null ? curveMin.Evaluate(time) : 0f;
-						float b = curveMax != null ? curveMax.Evaluate(time) : 0f;
-						return (a + (b - a) * lerpFactor) * curveMultiplier;
-				}
-			}
 
 			public static implicit operator MinMaxCurve(float constant) { return new MinMaxCurve(constant); }
 		}
@@ -79,16 +43,12 @@ namespace UnityEngine
 			public ParticleSystemGradientMode mode;
 			public Color colorMin;
 			public Color colorMax;
-			public Gradient gradientMin;
-			public Gradient gradientMax;
 
 			public MinMaxGradient(Color color)
 			{
 				mode = ParticleSystemGradientMode.Color;
 				colorMin = default;
 				colorMax = color;
-				gradientMin = null;
-				gradientMax = null;
 			}
 
 			public MinMaxGradient(Color min, Color max)
@@ -96,24 +56,11 @@ namespace UnityEngine
 				mode = ParticleSystemGradientMode.TwoColors;
 				colorMin = min;
 				colorMax = max;
-				gradientMin = null;
-				gradientMax = null;
-			}
-
-			public MinMaxGradient(Gradient gradient)
-			{
-				mode = ParticleSystemGradientMode.Gradient;
-				colorMin = default;
-				colorMax = default;
-				gradientMin = null;
-				gradientMax = gradient;
 			}
 
 			public Color color { get { return colorMax; } set { colorMax = value; } }
-			public Gradient gradient { get { return gradientMax; } set { gradientMax = value; } }
 
 			public static implicit operator MinMaxGradient(Color color) { return new MinMaxGradient(color); }
-			public static implicit operator MinMaxGradient(Gradient gradient) { return new MinMaxGradient(gradient); }
 		}
 
 		public struct Burst

@@ -54,9 +54,6 @@ namespace UnityEngine
 		public void SetReplacementShader(Shader shader, string replacementTag) { replacementShader = shader; this.replacementTag = replacementTag; }
 		public void ResetReplacementShader() { replacementShader = null; replacementTag = null; }
 
-		/// <summary>Renders this camera once; there is nothing to draw into.</summary>
-		public void Render() { }
-
 		// Projection: the camera looks along its local +Z; a viewport point is (0..1, 0..1, distance along the view axis).
 
 		static Vector3 Rotate(Quaternion q, Vector3 v)

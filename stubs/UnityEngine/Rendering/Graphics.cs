@@ -7,20 +7,13 @@ namespace UnityEngine
 	{
 		public static void SetRenderTarget(RenderTexture rt) { RenderTexture.active = rt; }
 
-		// Copies a texture through a material; there are no pixels to copy.
+		// A copy of a texture through a material: there are no pixels to copy.
 		public static void Blit(Texture source, RenderTexture dest) { }
-		public static void Blit(Texture source, RenderTexture dest, Material mat) { }
 		public static void Blit(Texture source, RenderTexture dest, Material mat, int pass) { }
 
-		public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer) { }
-		public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera) { }
 		public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera, int submeshIndex) { }
-		public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera, int submeshIndex, MaterialPropertyBlock properties) { }
 		public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera, int submeshIndex, MaterialPropertyBlock properties, bool castShadows, bool receiveShadows, bool useLightProbes) { }
 
-		public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, Matrix4x4[] matrices) { }
-		public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, Matrix4x4[] matrices, int count) { }
-		public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, Matrix4x4[] matrices, int count, MaterialPropertyBlock properties) { }
 		public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, Matrix4x4[] matrices, int count, MaterialPropertyBlock properties, ShadowCastingMode castShadows, bool receiveShadows, int layer, Camera camera) { }
 		public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, System.Collections.Generic.List<Matrix4x4> matrices) { }
 		public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, System.Collections.Generic.List<Matrix4x4> matrices, MaterialPropertyBlock properties) { }
@@ -54,7 +47,6 @@ namespace UnityEngine
 	public static class Gizmos
 	{
 		public static Color color { get; set; } = new Color(1f, 1f, 1f, 1f);
-		public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
 
 		public static void DrawLine(Vector3 from, Vector3 to) { }
 		public static void DrawCube(Vector3 center, Vector3 size) { }

@@ -6,13 +6,6 @@ namespace UnityEngine
 		public float screenRelativeTransitionHeight;
 		public float fadeTransitionWidth;
 		public Renderer[] renderers;
-
-		public LOD(float screenRelativeTransitionHeight, Renderer[] renderers)
-		{
-			this.screenRelativeTransitionHeight = screenRelativeTransitionHeight;
-			this.renderers = renderers;
-			fadeTransitionWidth = 0f;
-		}
 	}
 
 	public partial class LODGroup : Component

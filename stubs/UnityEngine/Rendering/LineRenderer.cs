@@ -16,7 +16,6 @@ namespace UnityEngine
 		}
 
 		public bool useWorldSpace { get; set; } = true;
-		public bool loop { get; set; }
 		public Color startColor { get; set; } = new Color(1f, 1f, 1f, 1f);
 		public Color endColor { get; set; } = new Color(1f, 1f, 1f, 1f);
 		public Gradient colorGradient { get; set; }

@@ -60,18 +60,6 @@ namespace UnityEngine
 			set { m_Normals = value != null ? (Vector3[])value.Clone() : new Vector3[0]; }
 		}
 
-		public Vector4[] tangents
-		{
-			get { return (Vector4[])m_Tangents.Clone(); }
-			set { m_Tangents = value != null ? (Vector4[])value.Clone() : new Vector4[0]; }
-		}
-
-		public Color[] colors
-		{
-			get { return (Color[])m_Colors.Clone(); }
-			set { m_Colors = value != null ? (Color[])value.Clone() : new Color[0]; }
-		}
-
 		public Vector2[] uv { get { return (Vector2[])m_UVs[0].Clone(); } set { SetUVs(0, value); } }
 
 		/// <summary>All sub-meshes' indices, one after the other.</summary>
@@ -86,35 +74,25 @@ namespace UnityEngine
 			set
 			{
 				m_SubMeshes = new List<int[]> { value != null ? (int[])value.Clone() : new int[0] };
+				RecalculateBounds();
 			}
 		}
 
 		public void SetVertices(Vector3[] inVertices) { vertices = inVertices; }
-		public void SetVertices(List<Vector3> inVertices) { vertices = inVertices != null ? inVertices.ToArray() : null; }
 		public void SetNormals(Vector3[] inNormals) { normals = inNormals; }
-		public void SetNormals(List<Vector3> inNormals) { normals = inNormals != null ? inNormals.ToArray() : null; }
-		public void SetColors(Color[] inColors) { colors = inColors; }
-		public void SetColors(List<Color> inColors) { colors = inColors != null ? inColors.ToArray() : null; }
 
 		public void SetUVs(int channel, Vector2[] uvs) { m_UVs = (Vector2[][])m_UVs.Clone(); m_UVs[channel] = uvs != null ? (Vector2[])uvs.Clone() : new Vector2[0]; }
-		public void SetUVs(int channel, List<Vector2> uvs) { SetUVs(channel, uvs != null ? uvs.ToArray() : null); }
 
-		public void SetTriangles(int[] inTriangles, int submesh) { SetTriangles(inTriangles, submesh, true); }
-
-		public void SetTriangles(int[] inTriangles, int submesh, bool calculateBounds)
+		public void SetTriangles(int[] inTriangles, int submesh)
 		{
 			m_SubMeshes = new List<int[]>(m_SubMeshes);
 			if (submesh >= m_SubMeshes.Count) subMeshCount = submesh + 1;
 			m_SubMeshes[submesh] = inTriangles != null ? (int[])inTriangles.Clone() : new int[0];
-			if (calculateBounds) RecalculateBounds();
+			RecalculateBounds();
 		}
 
-		public void SetTriangles(List<int> inTriangles, int submesh) { SetTriangles(inTriangles != null ? inTriangles.ToArray() : null, submesh, true); }
-		public void SetTriangles(List<int> inTriangles, int submesh, bool calculateBounds) { SetTriangles(inTriangles != null ? inTriangles.ToArray() : null, submesh, calculateBounds); }
 
-		public void Clear() { Clear(true); }
-
-		public void Clear(bool keepVertexLayout)
+		public void Clear()
 		{
 			m_Vertices = new Vector3[0];
 			m_Normals = new Vector3[0];

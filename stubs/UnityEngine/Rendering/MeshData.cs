@@ -284,9 +284,7 @@ namespace UnityEngine
 			int at = 0;
 			foreach (var s in m_SubMeshes)
 			{
-				var d = new SubMeshDescriptor(at, s.Length);
-				d.vertexCount = n;
-				b.subMeshes.Add(d);
+				b.subMeshes.Add(new SubMeshDescriptor(at, s.Length));
 				foreach (int idx in s) b.WriteIndex(at++, idx);
 			}
 			return b;

@@ -21,8 +21,6 @@ namespace UnityEngine
 		}
 
 		public bool enabled { get { return m_Enabled; } set { m_Enabled = value; } }
-		public bool isVisible { get { return false; } }
-		public int sortingOrder { get; set; }
 		internal Bounds localBounds;
 
 		/// <summary>World bounds; the mesh's bounds moved to the object's position when a mesh is known.</summary>
@@ -115,7 +113,6 @@ namespace UnityEngine
 		public void SetPropertyBlock(MaterialPropertyBlock properties) { SetBlock(-1, properties); }
 		public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) { SetBlock(materialIndex, properties); }
 		public void GetPropertyBlock(MaterialPropertyBlock dest) { GetBlock(-1, dest); }
-		public void GetPropertyBlock(MaterialPropertyBlock dest, int materialIndex) { GetBlock(materialIndex, dest); }
 
 		void SetBlock(int materialIndex, MaterialPropertyBlock properties)
 		{
@@ -135,7 +132,7 @@ namespace UnityEngine
 			if (slot < m_Blocks.Length && m_Blocks[slot] != null)
 				dest.props.CopyFrom(m_Blocks[slot].props);
 			else
-				dest.Clear();
+				dest.props.Clear();
 		}
 	}
 }

@@ -57,18 +57,12 @@ namespace UnityEngine
 		public static void SetGlobalVector(string name, Vector4 value) { globals.Set(PropertyToID(name), value); }
 		public static void SetGlobalVector(int nameID, Vector4 value) { globals.Set(nameID, value); }
 		public static void SetGlobalColor(string name, Color value) { globals.Set(PropertyToID(name), value); }
-		public static void SetGlobalColor(int nameID, Color value) { globals.Set(nameID, value); }
 		public static void SetGlobalTexture(string name, Texture value) { globals.Set(PropertyToID(name), value); }
-		public static void SetGlobalTexture(int nameID, Texture value) { globals.Set(nameID, value); }
 
-		public static float GetGlobalFloat(string name) { return globals.GetFloat(PropertyToID(name)); }
-		public static float GetGlobalFloat(int nameID) { return globals.GetFloat(nameID); }
+		public static float GetGlobalFloat(string name) { return globals.Get<float>(PropertyToID(name)); }
 		public static Vector4 GetGlobalVector(string name) { return globals.Get<Vector4>(PropertyToID(name)); }
-		public static Vector4 GetGlobalVector(int nameID) { return globals.Get<Vector4>(nameID); }
 		public static Color GetGlobalColor(string name) { return globals.Get<Color>(PropertyToID(name)); }
-		public static Color GetGlobalColor(int nameID) { return globals.Get<Color>(nameID); }
 		public static Texture GetGlobalTexture(string name) { return globals.Get<Texture>(PropertyToID(name)); }
-		public static Texture GetGlobalTexture(int nameID) { return globals.Get<Texture>(nameID); }
 
 		public static void EnableKeyword(string keyword) { globals.EnableKeyword(keyword); }
 		public static void DisableKeyword(string keyword) { globals.DisableKeyword(keyword); }

@@ -25,8 +25,6 @@ namespace UnityEngine
 			return store;
 		}
 
-		public int Count { get { return values.Count; } }
-
 		public void Set(int id, object value) { values[id] = value; }
 
 		public bool Has(int id) { return values.ContainsKey(id); }
@@ -37,24 +35,6 @@ namespace UnityEngine
 			if (values.TryGetValue(id, out v) && v is T t)
 				return t;
 			return default;
-		}
-
-		public float GetFloat(int id)
-		{
-			object v;
-			if (!values.TryGetValue(id, out v)) return 0f;
-			if (v is float f) return f;
-			if (v is int i) return i;
-			return 0f;
-		}
-
-		public int GetInt(int id)
-		{
-			object v;
-			if (!values.TryGetValue(id, out v)) return 0;
-			if (v is int i) return i;
-			if (v is float f) return (int)f;
-			return 0;
 		}
 
 		public void Clear() { values.Clear(); }

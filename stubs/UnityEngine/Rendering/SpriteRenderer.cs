@@ -4,6 +4,5 @@ namespace UnityEngine
 	public partial class SpriteRenderer : Renderer
 	{
 		public Sprite sprite { get; set; }
-		public Color color { get; set; } = new Color(1f, 1f, 1f, 1f);
 	}
 }

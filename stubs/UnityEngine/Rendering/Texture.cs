@@ -9,24 +9,23 @@ namespace UnityEngine
 
 	public partial class Texture : Object
 	{
-		protected int m_Width;
-		protected int m_Height;
+		[SerializeField] internal int m_Width;
+		[SerializeField] internal int m_Height;
 
-		public virtual int width { get { return m_Width; } set { m_Width = value; } }
-		public virtual int height { get { return m_Height; } set { m_Height = value; } }
+		public int width { get { return m_Width; } }
+		public int height { get { return m_Height; } }
 		public int anisoLevel { get; set; } = 1;
 		public float mipMapBias { get; set; }
 
 		/// <summary>The size of one texel: one over width and height.</summary>
-		public Vector2 texelSize { get { return new Vector2(width > 0 ? 1f / width : 0f, height > 0 ? 1f / height : 0f); } }
+		public Vector2 texelSize { get { return new Vector2(m_Width > 0 ? 1f / m_Width : 0f, m_Height > 0 ? 1f / m_Height : 0f); } }
 	}
 
 	public sealed partial class Texture2D : Texture
 	{
-		public TextureFormat format { get; private set; }
-		Texture2D() { }
+		internal TextureFormat format;
 
-		public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
+		Texture2D() { }
 
 		public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
 		{
@@ -40,24 +39,11 @@ namespace UnityEngine
 
 		/// <summary>Uploads to the GPU; there is none, the pixels stay as they are.</summary>
 		public void Apply() { }
-		public void Apply(bool updateMipmaps) { }
-		public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
 	}
 
 	public sealed partial class Texture2DArray : Texture
 	{
-		public int depth { get; private set; }
-		public TextureFormat format { get; private set; }
-
 		Texture2DArray() { }
-
-		public Texture2DArray(int width, int height, int depth, TextureFormat textureFormat, bool mipChain)
-		{
-			m_Width = width;
-			m_Height = height;
-			this.depth = depth;
-			format = textureFormat;
-		}
 	}
 
 	public sealed class ShaderVariantCollection : Object
@@ -69,11 +55,11 @@ namespace UnityEngine
 	{
 		static readonly System.Collections.Generic.List<RenderTexture> temporaryPool = new System.Collections.Generic.List<RenderTexture>();
 
-		public int depth { get; set; }
-		public RenderTextureFormat format { get; set; }
+		internal int depth;
+		internal RenderTextureFormat format;
 		internal GraphicsFormat graphicsFormat;
+
 		public int antiAliasing { get; set; } = 1;
-		bool created;
 
 		/// <summary>The render target that reads and draws go to; null is the screen.</summary>
 		public static RenderTexture active { get; set; }
@@ -102,29 +88,27 @@ namespace UnityEngine
 			this.format = RenderTextureFormat.ARGB32;
 		}
 
-		public bool Create() { created = true; return true; }
-		public void Release() { created = false; }
+		/// <summary>Frees the GPU memory; there is none. The texture stays usable, as in Unity.</summary>
+		public void Release() { if (active == this) active = null; }
 
-		public static RenderTexture GetTemporary(int width, int height) { return GetTemporary(width, height, 0); }
-
-		public static RenderTexture GetTemporary(int width, int height, int depthBuffer)
+		/// <summary>A texture of that size from the pool of released temporaries, or a new one.</summary>
+		public static RenderTexture GetTemporary(int width, int height)
 		{
 			for (int i = 0; i < temporaryPool.Count; i++)
 			{
 				var rt = temporaryPool[i];
-				if (rt != null && rt.width == width && rt.height == height && rt.depth == depthBuffer)
+				if (rt != null && rt.m_Width == width && rt.m_Height == height)
 				{
 					temporaryPool.RemoveAt(i);
 					return rt;
 				}
 			}
-			return new RenderTexture(width, height, depthBuffer);
+			return new RenderTexture(width, height, 0);
 		}
 
 		public static void ReleaseTemporary(RenderTexture temp)
 		{
-			if (temp == null) return;
-			if (active == temp) active = null;
+			if (temp == null || temporaryPool.Contains(temp)) return;
 			temp.Release();
 			temporaryPool.Add(temp);
 		}
