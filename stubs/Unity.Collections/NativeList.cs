@@ -59,6 +59,13 @@ namespace Unity.Collections
 			set => Resize(value, NativeArrayOptions.ClearMemory);
 		}
 
+		/// <summary>Elements there is room for before the memory must grow.</summary>
+		public int Capacity
+		{
+			get => Data->Capacity;
+			set => SetCapacity(value);
+		}
+
 		public T this[int index]
 		{
 			get
@@ -71,6 +78,13 @@ namespace Unity.Collections
 				CheckIndex(index);
 				m_ListData->Ptr[index] = value;
 			}
+		}
+
+		/// <summary>The element at index, by reference.</summary>
+		public ref T ElementAt(int index)
+		{
+			CheckIndex(index);
+			return ref m_ListData->Ptr[index];
 		}
 
 		void CheckIndex(int index)
