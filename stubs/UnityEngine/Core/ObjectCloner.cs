@@ -1,4 +1,5 @@
 // Stands in for Unity's Instantiate: clones a GameObject tree with its components (serialized fields copied, references inside the tree remapped) or an asset.
+#pragma warning disable SYSLIB0050
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -107,6 +108,7 @@ namespace UnityEngine
 					if (f.IsInitOnly && !stub) continue;
 					if (f.IsNotSerialized && !stub) continue;
 					if (!stub && !f.IsPublic && !f.IsDefined(typeof(SerializeField), true) && !f.IsDefined(typeof(SerializeReference), true)) continue;
+					if (!stub && !f.IsDefined(typeof(SerializeReference), true) && !FieldSerializer.IsSerializableType(f.FieldType)) continue;
 					list.Add(f);
 				}
 			}

@@ -28,6 +28,8 @@ namespace UnityEngine
 		/// <summary>Number of frames run so far.</summary>
 		public static int framesRun { get; private set; }
 
+		internal static int fixedSteps;
+
 		/// <summary>True while a frame is running.</summary>
 		public static bool inFrame { get; private set; }
 
@@ -42,6 +44,7 @@ namespace UnityEngine
 				RunStarts();
 				while (Time.StepFixed())
 				{
+					fixedSteps++;
 					ForEach(cb => cb.FixedUpdate);
 					ResumeCoroutines(CoroutinePhase.FixedUpdate);
 				}
@@ -97,6 +100,8 @@ namespace UnityEngine
 			foreach (MonoBehaviour mb in s_Behaviours.ToArray())
 				if (!mb.m_Destroyed) Lifecycle.Call(mb, mb.Callbacks.OnApplicationQuit);
 			Application.RaiseQuitting();
+			try { PlayerPrefs.Save(); }
+			catch (Exception e) { Debug.LogException(e); }
 			foreach (GameObject go in ObjectRegistry.gameObjects.ToArray())
 				if (!go.m_Destroyed && go.transform.m_Parent == null) go.DestroyNow();
 		}
@@ -117,6 +122,25 @@ namespace UnityEngine
 			Time.ResetClock();
 			Application.ResetQuit();
 			SceneManagement.SceneManager.ResetScenes();
+		}
+
+		/// <summary>Calls the static [RuntimeInitializeOnLoadMethod] methods of an assembly that have the given load type, as Unity does at startup.</summary>
+		public static void RunInitializeOnLoadMethods(Assembly assembly, RuntimeInitializeLoadType loadType)
+		{
+			Type[] types;
+			try { types = assembly.GetTypes(); }
+			catch (ReflectionTypeLoadException e) { types = e.Types; }
+			foreach (Type t in types)
+			{
+				if (t == null) continue;
+				foreach (MethodInfo m in t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+				{
+					RuntimeInitializeOnLoadMethodAttribute a = (RuntimeInitializeOnLoadMethodAttribute)Attribute.GetCustomAttribute(m, typeof(RuntimeInitializeOnLoadMethodAttribute));
+					if (a == null || a.loadType != loadType || m.GetParameters().Length != 0 || m.ContainsGenericParameters) continue;
+					try { m.Invoke(null, null); }
+					catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
+				}
+			}
 		}
 
 		/// <summary>Runs an action at the next frame's Update phase (used by the stand-ins for deferred work).</summary>
