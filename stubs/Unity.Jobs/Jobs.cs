@@ -29,28 +29,15 @@ namespace Unity.Jobs
 
 	public static class IJobForExtensions
 	{
-		/// <summary>Runs Execute for every index from 0 to arrayLength - 1 now, in order, and returns a completed handle.</summary>
-		public static JobHandle Schedule<T>(this T jobData, int arrayLength, JobHandle dependency) where T : struct, IJobFor
-		{
-			dependency.Complete();
-			Run(jobData, arrayLength);
-			return default;
-		}
-
-		/// <summary>As Schedule: the batches all run now, in order, on this thread.</summary>
+		/// <summary>Runs Execute for every index from 0 to arrayLength - 1 now, in order, on this thread, and returns a completed handle.</summary>
 		public static JobHandle ScheduleParallel<T>(this T jobData, int arrayLength, int innerloopBatchCount, JobHandle dependency) where T : struct, IJobFor
 		{
 			dependency.Complete();
-			Run(jobData, arrayLength);
-			return default;
-		}
-
-		public static void Run<T>(this T jobData, int arrayLength) where T : struct, IJobFor
-		{
 			for (int i = 0; i < arrayLength; i++)
 			{
 				jobData.Execute(i);
 			}
+			return default;
 		}
 	}
 }

@@ -6,7 +6,7 @@ namespace UnityEngine.InputSystem
 	{
 		internal object m_Value;
 
-		public InputValue(object value = null)
+		internal InputValue(object value)
 		{
 			m_Value = value;
 		}
