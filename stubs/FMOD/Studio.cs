@@ -1,13 +1,14 @@
 // Stands in for FMOD Studio's API (FMOD.Studio): events, descriptions, buses, VCAs and the Studio system. No audio device: events hold their parameters and playback state and play nowhere.
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
+using UnityEngine;
 
 namespace FMOD.Studio
 {
-	/// <summary>What an event is. No banks ship, so an event is known by its path or guid only: it is 2D, a one-shot, and its timeline is empty (length 0).</summary>
+	/// <summary>What an event is. No banks ship, so an event is known by its path or guid only: it is 2D, a one-shot, and its timeline is empty (length 0), so once started it plays out by the next frame.</summary>
 	internal sealed class EventData
 	{
+		public IntPtr handle;
 		public string path;
 		public GUID guid;
 		public int lengthMs;
@@ -24,8 +25,9 @@ namespace FMOD.Studio
 		public bool paused;
 		public float volume = 1f;
 		public float pitch = 1f;
-		public int timelineStartMs;
-		public readonly Stopwatch clock = new Stopwatch();
+		public int timelineAtStart;
+		public float playStart;
+		public int startFrame;
 		public ATTRIBUTES_3D attributes;
 		public IntPtr userData;
 		public EVENT_CALLBACK callback;
@@ -39,6 +41,7 @@ namespace FMOD.Studio
 	{
 		static long nextHandle = 1;
 		public static readonly Dictionary<IntPtr, InstanceData> instances = new Dictionary<IntPtr, InstanceData>();
+		public static readonly HashSet<IntPtr> released = new HashSet<IntPtr>();
 		public static readonly Dictionary<IntPtr, EventData> descriptions = new Dictionary<IntPtr, EventData>();
 		public static readonly Dictionary<string, IntPtr> descriptionByKey = new Dictionary<string, IntPtr>(StringComparer.OrdinalIgnoreCase);
 		public static readonly Dictionary<string, PARAMETER_ID> globalParameterIds = new Dictionary<string, PARAMETER_ID>(StringComparer.OrdinalIgnoreCase);
@@ -52,7 +55,7 @@ namespace FMOD.Studio
 			if (!descriptionByKey.TryGetValue(key, out IntPtr h))
 			{
 				h = NewHandle();
-				descriptions[h] = new EventData { path = path, guid = guid };
+				descriptions[h] = new EventData { handle = h, path = path, guid = guid };
 				descriptionByKey[key] = h;
 			}
 			return new EventDescription { handle = h };
@@ -76,12 +79,12 @@ namespace FMOD.Studio
 			return name != null && name.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) ? name.Substring(prefix.Length) : name ?? "";
 		}
 
-		/// <summary>Brings an instance's state up to date: a one-shot stops by itself once its timeline is past its length; a released instance that has stopped is freed.</summary>
+		/// <summary>Brings an instance's state up to date: a one-shot stops by itself once a frame has passed since its start and its timeline is past its length; a released instance that has stopped is freed.</summary>
 		public static InstanceData Get(IntPtr handle)
 		{
 			if (handle == IntPtr.Zero || !instances.TryGetValue(handle, out InstanceData data))
 				return null;
-			if (data.state == PLAYBACK_STATE.PLAYING && data.desc.oneShot && TimelineMs(data) >= data.desc.lengthMs)
+			if (data.state == PLAYBACK_STATE.PLAYING && data.desc.oneShot && !data.paused && Time.frameCount > data.startFrame && TimelineMs(data) >= data.desc.lengthMs)
 				SetStopped(handle, data);
 			if (data.released && data.state == PLAYBACK_STATE.STOPPED)
 			{
@@ -91,21 +94,34 @@ namespace FMOD.Studio
 			return data;
 		}
 
-		public static int TimelineMs(InstanceData data) => data.timelineStartMs + (int)data.clock.ElapsedMilliseconds;
+		/// <summary>Where the timeline is (ms), on the game's unscaled clock.</summary>
+		public static int TimelineMs(InstanceData data)
+		{
+			if (data.state == PLAYBACK_STATE.STOPPED || data.paused)
+				return data.timelineAtStart;
+			return data.timelineAtStart + (int)((Time.unscaledTime - data.playStart) * 1000f);
+		}
 
 		public static void SetStopped(IntPtr handle, InstanceData data)
 		{
-			data.clock.Reset();
-			data.timelineStartMs = 0;
+			data.timelineAtStart = 0;
 			bool wasPlaying = data.state != PLAYBACK_STATE.STOPPED;
 			data.state = PLAYBACK_STATE.STOPPED;
 			if (wasPlaying)
 				Fire(handle, data, EVENT_CALLBACK_TYPE.STOPPED);
 		}
 
+		/// <summary>Frees the released instances that have stopped playing (nothing else looks at a released handle).</summary>
+		public static void Sweep()
+		{
+			foreach (IntPtr h in new List<IntPtr>(released))
+				Get(h);
+		}
+
 		public static void Free(IntPtr handle, InstanceData data)
 		{
 			instances.Remove(handle);
+			released.Remove(handle);
 			Fire(handle, data, EVENT_CALLBACK_TYPE.DESTROYED);
 		}
 
@@ -163,9 +179,7 @@ namespace FMOD.Studio
 			InstanceData d = Registry.Get(handle);
 			if (d == null)
 				return RESULT.ERR_INVALID_HANDLE;
-			foreach (KeyValuePair<IntPtr, EventData> kv in Registry.descriptions)
-				if (kv.Value == d.desc)
-					description.handle = kv.Key;
+			description.handle = d.desc.handle;
 			return RESULT.OK;
 		}
 
@@ -176,7 +190,8 @@ namespace FMOD.Studio
 				return RESULT.ERR_INVALID_HANDLE;
 			bool restart = d.state != PLAYBACK_STATE.STOPPED;
 			d.state = PLAYBACK_STATE.PLAYING;
-			d.clock.Restart();
+			d.playStart = Time.unscaledTime;
+			d.startFrame = Time.frameCount;
 			Registry.Fire(handle, d, restart ? EVENT_CALLBACK_TYPE.RESTARTED : EVENT_CALLBACK_TYPE.STARTED);
 			Registry.Get(handle);
 			return RESULT.OK;
@@ -199,6 +214,7 @@ namespace FMOD.Studio
 			if (d == null)
 				return RESULT.ERR_INVALID_HANDLE;
 			d.released = true;
+			Registry.released.Add(handle);
 			Registry.Get(handle);
 			return RESULT.OK;
 		}
@@ -218,8 +234,13 @@ namespace FMOD.Studio
 			InstanceData d = Registry.Get(handle);
 			if (d == null)
 				return RESULT.ERR_INVALID_HANDLE;
+			if (paused == d.paused)
+				return RESULT.OK;
+			if (paused)
+				d.timelineAtStart = Registry.TimelineMs(d);
+			else
+				d.playStart = Time.unscaledTime;
 			d.paused = paused;
-			if (paused) d.clock.Stop(); else if (d.state == PLAYBACK_STATE.PLAYING) d.clock.Start();
 			return RESULT.OK;
 		}
 
@@ -268,12 +289,8 @@ namespace FMOD.Studio
 			InstanceData d = Registry.Get(handle);
 			if (d == null)
 				return RESULT.ERR_INVALID_HANDLE;
-			d.timelineStartMs = position;
-			if (d.state == PLAYBACK_STATE.PLAYING)
-				d.clock.Restart();
-			else
-				d.clock.Reset();
-			Registry.Get(handle);
+			d.timelineAtStart = position;
+			d.playStart = Time.unscaledTime;
 			return RESULT.OK;
 		}
 

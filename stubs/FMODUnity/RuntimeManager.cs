@@ -31,6 +31,7 @@ namespace FMODUnity
 
 		static EventInstance NewInstance(EventDescription description)
 		{
+			Registry.Sweep();
 			IntPtr h = Registry.NewHandle();
 			Registry.instances[h] = new InstanceData { desc = Registry.descriptions[description.handle] };
 			return new EventInstance { handle = h };
