@@ -13,7 +13,11 @@ namespace UnityEngine.EventSystems
 		// The first active EventSystem, or null when none is active.
 		public static EventSystem current
 		{
-			get { return s_Systems.Count > 0 ? s_Systems[0] : null; }
+			get
+			{
+				s_Systems.RemoveAll(s => s == null);
+				return s_Systems.Count > 0 ? s_Systems[0] : null;
+			}
 		}
 
 		public GameObject currentSelectedGameObject
