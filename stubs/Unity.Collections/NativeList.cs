@@ -59,6 +59,7 @@ namespace Unity.Collections
 			set => Resize(value, NativeArrayOptions.ClearMemory);
 		}
 
+		/// <summary>Elements there is room for before the memory must grow.</summary>
 		public int Capacity
 		{
 			get => Data->Capacity;
@@ -125,7 +126,7 @@ namespace Unity.Collections
 		}
 
 		/// <summary>Sets Length, growing the memory when needed.</summary>
-		public void Resize(int length, NativeArrayOptions options)
+		void Resize(int length, NativeArrayOptions options)
 		{
 			if (length < 0)
 			{
@@ -193,11 +194,6 @@ namespace Unity.Collections
 		public NativeArray<T> AsArray()
 		{
 			return NativeArray<T>.View(Data->Ptr, m_ListData->Length);
-		}
-
-		public T[] ToArray()
-		{
-			return AsSpan().ToArray();
 		}
 
 		public NativeArray<T>.Enumerator GetEnumerator()

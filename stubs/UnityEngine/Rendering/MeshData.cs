@@ -164,8 +164,6 @@ namespace UnityEngine
 			public bool HasVertexAttribute(VertexAttribute attr) { return B.Find(attr) >= 0; }
 			public int GetVertexAttributeStream(VertexAttribute attr) { int i = B.Find(attr); return i < 0 ? -1 : B.layout[i].stream; }
 			public int GetVertexAttributeOffset(VertexAttribute attr) { return B.Offset(attr); }
-			public int GetVertexAttributeDimension(VertexAttribute attr) { int i = B.Find(attr); return i < 0 ? 0 : B.layout[i].dimension; }
-			public VertexAttributeFormat GetVertexAttributeFormat(VertexAttribute attr) { int i = B.Find(attr); return i < 0 ? VertexAttributeFormat.Float32 : B.layout[i].format; }
 			public int GetVertexBufferStride(int stream) { return stream >= 0 && stream < B.strides.Length ? B.strides[stream] : 0; }
 
 			/// <summary>The raw stream as elements of T; writing to it changes the data.</summary>
@@ -185,7 +183,12 @@ namespace UnityEngine
 			}
 
 			public void SetVertexBufferParams(int vertexCount, params VertexAttributeDescriptor[] attributes) { B.SetVertexLayout(vertexCount, attributes); }
-			public void SetVertexBufferParams(int vertexCount, NativeArray<VertexAttributeDescriptor> attributes) { B.SetVertexLayout(vertexCount, attributes.ToArray()); }
+			public void SetVertexBufferParams(int vertexCount, NativeArray<VertexAttributeDescriptor> attributes)
+			{
+				var a = new VertexAttributeDescriptor[attributes.Length];
+				for (int i = 0; i < a.Length; i++) a[i] = attributes[i];
+				B.SetVertexLayout(vertexCount, a);
+			}
 			public void SetIndexBufferParams(int indexCount, IndexFormat format) { B.SetIndexLayout(indexCount, format); }
 
 			public SubMeshDescriptor GetSubMesh(int index) { return B.subMeshes[index]; }
