@@ -98,7 +98,7 @@ public struct AssemblerInstance : IMachineInstance<AssemblerInstance, AssemblerD
     {
       Debug.LogErrorFormat("Target recipe \"{0}\" has no outputs??", targetRecipe.uniqueId);
     }
-    else if (targetRecipe.craftingMethod != SchematicsRecipeData.CraftingMethod.Assembly)
+    else if (targetRecipe.craftingMethod != CraftingMethod.Assembler)
     {
       Debug.LogErrorFormat("Target recipe \"{0}\" ({1}) not craftable in assembler!", targetRecipe.outputTypes[0].displayName, targetRecipe.uniqueId);
     }

@@ -76,7 +76,7 @@ public class GameState
 	public HashSet<int> shownQuestTasks = new();
 	public HashSet<int> omniseekerDiscoveredFrequencies = new();
 	/// <summary>
-	/// Indexed by Menu_NavigationType cast to int, so the length must cover every value of that
+	/// Indexed by CarouselMenu.CarouselMenuType cast to int, so the length must cover every value of that
 	/// enum that gets refreshed.
 	/// </summary>
 	public int[] newMenuNotificationCount = new int[9];
@@ -618,7 +618,7 @@ public class GameState
 			}
 		}
 
-		newMenuNotificationCount[(int)Menu_NavigationType.Databank] = count;
+		newMenuNotificationCount[(int)CarouselMenu.CarouselMenuType.Databank] = count;
 		return count;
 	}
 
@@ -631,7 +631,7 @@ public class GameState
 			if (availableUnlocks[i].ShouldShowNotification())
 				newTechCount++;
 		}
-		newMenuNotificationCount[(int)Menu_NavigationType.Research] = newTechCount;
+		newMenuNotificationCount[(int)CarouselMenu.CarouselMenuType.TechTree] = newTechCount;
 	}
 
 	public void RefreshNumNewJournalEntries()
@@ -665,7 +665,7 @@ public class GameState
 					acknowledgableQuestCount++;
 			}
 		}
-		newMenuNotificationCount[(int)Menu_NavigationType.Journal] = acknowledgableQuestCount;
+		newMenuNotificationCount[(int)CarouselMenu.CarouselMenuType.Journal] = acknowledgableQuestCount;
 	}
 
 	public void RefreshNumNewLogEntries()
@@ -677,7 +677,7 @@ public class GameState
 				unacknowledgedEntryCount++;
 		}
 
-		newMenuNotificationCount[(int)Menu_NavigationType.Log] = unacknowledgedEntryCount;
+		newMenuNotificationCount[(int)CarouselMenu.CarouselMenuType.Log] = unacknowledgedEntryCount;
 	}
 
 	public void RefreshNumNewCraftingRecipes()
@@ -693,7 +693,7 @@ public class GameState
 					newCraftingRecipeCount++;
 			}
 		}
-		newMenuNotificationCount[(int)Menu_NavigationType.Crafting] = newCraftingRecipeCount;
+		newMenuNotificationCount[(int)CarouselMenu.CarouselMenuType.Crafting] = newCraftingRecipeCount;
 	}
 }
 

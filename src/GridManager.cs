@@ -4,7 +4,7 @@ using System.Runtime.CompilerServices;
 using FMODUnity;
 using UnityEngine;
 
-public class GridManager : MonoBehaviour
+public partial class GridManager : MonoBehaviour
 {
     /// <summary>
     /// Stores the two corners of a protected box as plain ints, so the range test reads fields

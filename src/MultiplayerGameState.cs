@@ -687,10 +687,10 @@ public class MultiplayerGameState
 
         // list of taken teams (IDs) so new players assigned only to unused teams
         List<EMultiplayerTeam> teams = new(teamToNexusId.Keys);
-        // With no team nexus at all, everyone falls back to a single Team1.
+        // With no team nexus at all, everyone falls back to a single Team_1.
         if(teams.Count == 0)
         {
-            teams.Add(EMultiplayerTeam.Team1);
+            teams.Add(EMultiplayerTeam.Team_1);
         }
 
         // sort teams as keys are not sorted

@@ -88,7 +88,7 @@ public class PlanterMachineList : MachineInstanceList<PlanterInstance, PlanterDe
         var genericRef = commonInfo.CreateGenericRef();
 
         // Ports are rebuilt only while meshes are shown and some port rebuild is pending.
-        if(showMeshes && isFullPortsUpdate != FullPortsUpdateType.None) {
+        if(showMeshes && isFullPortsUpdate != PortTypesUpdate.None) {
             ref var gridInfo = ref curInst.GetGridInfoRef(ref curInst);
             PropStreaming.MachinePortManager
                 .UpdateMachinePorts(updateMode, typeEnum, in genericRef, curInst.myDef, worldMatrices,

@@ -52,7 +52,7 @@ public struct PowerConduitNode
 		index = newIndex;
 		powerNetwork = -1;
 		myRef = GenericMachineInstanceRef.INVALID_REFERENCE;
-		diagonals = DiagonalsConnections.NONE;
+		diagonals = DiagonalsConnections.None;
 		connectedPowerNodes = new HashSet<int>();
 		diagonalConnections = new HashSet<int>();
 		connectedMachines = new List<GenericMachineInstanceRef>();
@@ -91,7 +91,7 @@ public struct PowerConduitNode
 	public void Clear()
 	{
 		myRef = GenericMachineInstanceRef.INVALID_REFERENCE;
-		diagonals = DiagonalsConnections.NONE;
+		diagonals = DiagonalsConnections.None;
 		connectedPowerNodes.Clear();
 		diagonalConnections.Clear();
 		connectedMachines.Clear();
@@ -126,7 +126,7 @@ public struct PowerConduitNode
 		dims = gridInfo.Dimensions;
 		connectedPowerNodes.Clear();
 		connectedMachines.Clear();
-		diagonals = DiagonalsConnections.NONE;
+		diagonals = DiagonalsConnections.None;
 		// Stairs, and structures whose variation snaps as stairs, connect along the low-Y/low-Z
 		// and high-Y/high-Z edges before rotation.
 		if (machineRef._typeIndex == MachineTypeEnum.Stairs)

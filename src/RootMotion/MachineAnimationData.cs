@@ -381,7 +381,7 @@ namespace MachineAnimations{
 
 
 			//Apply translation to position
-			if(animatedAxes == CurveAxes.None){ //common case, both are on, no need to mask or pull trnaslation
+			if(animatedAxes == CurveAxes.NONE){ //common case, both are on, no need to mask or pull trnaslation
 				xfm.localPosition = positionStart + translation;
 			} else {
 				// Axes named in animatedAxes keep their current position, so another animation can
@@ -459,7 +459,7 @@ namespace MachineAnimations{
 			}
 			
 			Vector3 worldPosition;
-			if(animatedAxes == CurveAxes.None){ //common case, both are on, no need to mask or pull trnaslation
+			if(animatedAxes == CurveAxes.NONE){ //common case, both are on, no need to mask or pull trnaslation
 				worldPosition = positionStart + translation;
 			} else {
 				Vector3 animatedTranslation = xfm.localPosition;

@@ -1,0 +1,8 @@
+/// <summary>
+/// Whether an axle port is joined to another axle.
+/// </summary>
+public enum AxlePortStatus
+{
+	Connected,
+	Closed
+}

@@ -1,0 +1,9 @@
+/// <summary>
+/// The type of a game-mode setting value.
+/// </summary>
+public enum EGameModeSettingValueType
+{
+	Bool,
+	Int,
+	Float
+}

@@ -1,0 +1,9 @@
+/// <summary>
+/// The axis a face is perpendicular to.
+/// </summary>
+public enum FaceAxis
+{
+	X,
+	Y,
+	Z
+}
