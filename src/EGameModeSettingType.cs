@@ -1,0 +1,42 @@
+/// <summary>
+/// A game-mode setting. GameModeSettings.Values is indexed by it, and saves keep it as an int.
+/// </summary>
+public enum EGameModeSettingType
+{
+	None,
+	General_AllResourcesNoRecipe,
+	General_AllResourcesFreeCrafting,
+	General_BBNoRecipe,
+	General_BBFreeCrafting,
+	General_NoQuests,
+	General_NoScanRequirements,
+	General_Permabuild,
+	General_AllDoorsUnlocked,
+	General_CatSounds,
+	General_CoreCostMultiplier,
+	General_CoreEnergyCostMultiplier,
+	General_CraftingCostMultiplier,
+	General_SmelterRecipeCostMultiplier,
+	General_FuelConsumptionMultiplier,
+	General_PTRepairCostMultiplier,
+	General_PTRepairEnergyCostMultiplier,
+	Machines_InsertersBaseStackSize,
+	Machines_ResearchCoresPoints,
+	Machines_ResearchCoresClusterEfficiency,
+	Player_BaseSpeedMultiplier,
+	Player_Encumbrance,
+	Player_HoverpackAlwaysAvailable,
+	Player_RailrunnerAlwaysAvailable,
+	Player_MoleBitsAlwaysAvailable,
+	Player_MoleHeatCostPerVoxel,
+	Player_MoleSpeedMultiplier,
+	Player_LowGravityMode,
+	Player_BigHeadMode,
+	Player_RagdollMode,
+	World_InfiniteOre,
+	World_OrePerVoxel,
+	World_DarkMode,
+	World_Map,
+	PowerQuantity,
+	ResourceQuantity
+}
