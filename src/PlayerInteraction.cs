@@ -439,7 +439,7 @@ public class PlayerInteraction : MonoBehaviour
         // Because we don't want to instantiate a prefab in the PropManager and because this check
         // literally CANNOT be a macro I've relegated it to fire AFTER the Frobbable checks.
         else if (MachineColliderManager.gameObjectToColliderInformation.TryGetValue(collider.gameObject, out var colliderInfo) 
-            && colliderInfo.InteractionType != MachineColliderInteractionType.None)
+            && colliderInfo.InteractionType != InteractableType.None)
         {
             // This allocates a new wrapper each time the check runs.
             return new NoMonoBehaviourInteraction(colliderInfo.InteractionType, collider.gameObject, colliderInfo.MachineInstanceRef);
