@@ -1,8 +1,7 @@
 /// <summary>
-/// One audio source of a machine, baked from its prefab: the transform it follows.
+/// One audio source of a machine, baked from its prefab (an element of BakedMachineData.audioData).
 /// </summary>
 [System.Serializable]
 public struct BakedAudioData
 {
-	public int matrixIndex;
 }

@@ -1,8 +1,7 @@
 /// <summary>
-/// One port visual of a machine, baked from its prefab: the transform it follows.
+/// One port of a machine, baked from its prefab (an element of BakedMachineData.portData).
 /// </summary>
 [System.Serializable]
 public struct BakedPortData
 {
-	public int matrixIndex;
 }
