@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
+using FHG_Utils = RFLib.Utilities;
 
 /// <summary>
 /// An axle port also has an animation on whether it's closed or not.

@@ -1,4 +1,4 @@
-using WELVEREL_Utils;
+using static WELVEREL_Utils;
 using UnityEngine;
 
 /// <summary>

@@ -1,5 +1,6 @@
 using UnityEngine;
 using TMPro;
+using FHG_Utils = RFLib.Utilities;
 
 public class DropdownOptionUI : MouseInteraction
 {

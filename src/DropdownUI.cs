@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
+using FHG_Utils = RFLib.Utilities;
 
 /// <summary>
 /// Pooled dropdown list: options are reused between InitList calls, and while open the list can be

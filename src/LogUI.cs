@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using WELVEREL_Utils;
+using static WELVEREL_Utils;
 using TMPro;
 using Unity.Mathematics;
 using UnityEngine;
@@ -212,7 +212,7 @@ public class LogUI : CarouselMenu
 	public override void Open()
 	{
 		HardRefresh();
-		WELVEREL_Utils.WELVEREL_Utils.ToggleInteractable(canvasGroup, true);
+		WELVEREL_Utils.ToggleInteractable(canvasGroup, true);
 		base.Open();
 	}
 
@@ -227,7 +227,7 @@ public class LogUI : CarouselMenu
 	{
 		if (isOpen && closeCarousel)
 			Player.instance.audio.pauseMenuClose.PlayRandomClip(true);
-		WELVEREL_Utils.WELVEREL_Utils.ToggleInteractable(canvasGroup, false);
+		WELVEREL_Utils.ToggleInteractable(canvasGroup, false);
 		base.Close(closeCarousel);
 	}
 
@@ -562,19 +562,19 @@ public class LogUI : CarouselMenu
 				{
 					// After the first repeat, steps come every 0.1 s divided by stick magnitude; a
 					// half-pushed stick (0.5) repeats every 0.2 s, a full push every 0.1 s.
-					if (WELVEREL_Utils.WELVEREL_Utils.UnscaledTimeElapsed(leftJoystickStartTime,
+					if (WELVEREL_Utils.UnscaledTimeElapsed(leftJoystickStartTime,
 							    0.1f / InputHandler.instance.UIPrimaryAxes.magnitude) >= 1.0f)
 					{
 						// Carrying the overshoot past the interval into the new start time keeps
 						// the repeat rate steady even when frames land late.
 						leftJoystickStartTime = Time.unscaledTime -
-						                        (WELVEREL_Utils.WELVEREL_Utils.UnscaledTimeElapsed(leftJoystickStartTime,
+						                        (WELVEREL_Utils.UnscaledTimeElapsed(leftJoystickStartTime,
 							                         0.1f / InputHandler.instance.UIPrimaryAxes.magnitude) - 1.0f) *
 						                        0.1f / InputHandler.instance.UIPrimaryAxes.magnitude;
 						shouldProcessNav = true;
 					}
 				}
-				else if (WELVEREL_Utils.WELVEREL_Utils.UnscaledTimeElapsed(leftJoystickStartTime,
+				else if (WELVEREL_Utils.UnscaledTimeElapsed(leftJoystickStartTime,
 					         0.24f / InputHandler.instance.UIPrimaryAxes.magnitude) >= 1.0f)
 				{
 					leftJoystickStartTime = Time.unscaledTime;

@@ -1,6 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
-using WELVEREL_Utils;
+using static WELVEREL_Utils;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Assertions;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using WELVEREL_Utils;
+using static WELVEREL_Utils;
 
 public class MonorailDepotInspector : InspectorItem
 {

@@ -6,6 +6,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.Events;
 using UnityEngine.UI;
+using FHG_Utils = RFLib.Utilities;
 
 public class NewGameUI : MonoBehaviour
 {

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using WELVEREL_Utils;
+using static WELVEREL_Utils;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Serialization;
 using NaughtyAttributes;
+using FHG_Utils = RFLib.Utilities;
 
 [RequireComponent(typeof(Rigidbody))]
 public class PlayerFirstPersonController : MonoBehaviour

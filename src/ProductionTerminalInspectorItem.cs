@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
-using WELVEREL_Utils;
+using static WELVEREL_Utils;
 
 public class ProductionTerminalInspectorItem : InspectorItem
 {

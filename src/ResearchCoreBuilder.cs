@@ -387,7 +387,7 @@ public class ResearchCoreBuilder : ProceduralBuilder
             // follows the floor level of the start.
             if (myCurrentPerspective == PlayerBuilder.Perspective.FirstPerson || myCurrentPerspective == PlayerBuilder.Perspective.ThirdPerson)
             {
-                Plane currentPlane = WELVEREL_Utils.GetPlaneFromNormal(GetPos(0), Vector3.up);
+                Vector4 currentPlane = WELVEREL_Utils.GetPlaneFromNormal(GetPos(0), Vector3.up);
                 if (WELVEREL_Utils.GetPlaneIntersect(currentPlane, Player.instance.cam.transform.position, Player.instance.cam.transform.forward, out Vector3 planeIntersect))
                 {
                     float planeIntersectDist = WELVEREL_Utils.Distance(Player.instance.cam.transform.position, planeIntersect);

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
+using FHG_Utils = RFLib.Utilities;
 
 /// <summary>
 /// One save-slot entry: shows version, date, playtime and name, recolours for highlight and custom

@@ -1,5 +1,6 @@
 using UnityEngine;
 using UnityEngine.UI;
+using FHG_Utils = RFLib.Utilities;
 
 /// <summary>
 /// Saving indicator: fades in over fadeTime, holds for at least minimumHoldTime, then fades out

@@ -1,7 +1,7 @@
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using WELVEREL_Utils;
+using static WELVEREL_Utils;
 
 public class SolarPanelInspector : InspectorItem
 {

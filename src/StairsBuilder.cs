@@ -382,7 +382,7 @@ public class StairsBuilder : ProceduralBuilder
 			Vector3 pos = endPoint;
 			if( myCurrentPerspective == PlayerBuilder.Perspective.FirstPerson || myCurrentPerspective == PlayerBuilder.Perspective.ThirdPerson )
 			{
-				Plane p = WELVEREL_Utils.GetPlaneFromNormal( GetPos( 0 ), Vector3.up );
+				Vector4 p = WELVEREL_Utils.GetPlaneFromNormal( GetPos( 0 ), Vector3.up );
 				if( WELVEREL_Utils.GetPlaneIntersect( p, Player.instance.cam.transform.position, Player.instance.cam.transform.forward, out Vector3 myPlanePos ) )
 				{
 					float mag1 = WELVEREL_Utils.Distance( Player.instance.cam.transform.position, myPlanePos );
