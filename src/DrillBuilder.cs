@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
+using Multiplayer.Actions.NetworkActions;
 
 /// <summary>
 /// This handles calculating if a build is valid or not and provides the necessary data to build the object

@@ -2,6 +2,7 @@ using System;
 using UnityEngine;
 using System.Collections.Generic;
 using static WELVEREL_Utils;
+using Multiplayer.Actions.NetworkActions;
 using HighVoltageCable = MachineInstanceRef<HighVoltageCableInstance>;
 
 public class HighVoltageCableBuilder : ProceduralBuilder

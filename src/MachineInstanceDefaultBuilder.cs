@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using Rewired;
 using TMPro;
+using Multiplayer.Actions.NetworkActions;
 
 /// <summary>
 /// This is the default placement tool. It validates placement every frame and packages a

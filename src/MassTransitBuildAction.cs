@@ -1,5 +1,6 @@
 using Mirror;
 using System.Collections.Generic;
+using Multiplayer.Actions.NetworkActions;
 
 public class MassTransitBuildAction : BuildMachineAction
 {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
+using Multiplayer.Actions.NetworkActions;
 
 /// <summary>
 /// Builder for monorail poles, depots and the rails between them. It switches its current placement

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using static WELVEREL_Utils;
+using Multiplayer.Actions.NetworkActions;
 
 public class MultiPlaceBuilder : ProceduralBuilder
 {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Mirror;
 using UnityEngine;
+using Multiplayer.Actions.NetworkActions;
 
 public class NetworkMessageRelay : NetworkBehaviour
 {

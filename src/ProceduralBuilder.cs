@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
+using Multiplayer.Actions.NetworkActions;
 
 /// <summary>
 /// Base for the placement tools: holds the hologram preview, the grid placement being planned and

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Multiplayer.Actions.NetworkActions;
 
 
 public class ResearchCoreBuildAction : BuildMachineAction

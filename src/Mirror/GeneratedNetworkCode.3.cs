@@ -1,5 +1,6 @@
 using Mirror;
 using UnityEngine;
+using Multiplayer.Actions.NetworkActions;
 
 namespace Mirror {
     public static partial class GeneratedNetworkCode {

@@ -1,3 +1,4 @@
+using Multiplayer.Actions.NetworkActions;
 namespace Mirror
 {
     public static partial class GeneratedNetworkCode

@@ -227,7 +227,7 @@ namespace Mirror {
             return (global::MainReceiverInfo.ReceiverInteraction)reader.ReadInt();
         }
 
-        public static void _Write_CompleteResourceGateAction(NetworkWriter writer, global::CompleteResourceGateAction value) {
+        public static void _Write_CompleteResourceGateAction(NetworkWriter writer, global::Multiplayer.Actions.NetworkActions.CompleteResourceGateAction value) {
             if (value == null) {
                 writer.WriteBool(false);
                 return;
@@ -238,7 +238,7 @@ namespace Mirror {
             _Write_TerrainNetworkAction_002EActionType(writer, value.actionType);
         }
 
-        public static void _Write_CompleteResourceGateInfo(NetworkWriter writer, global::CompleteResourceGateInfo value) {
+        public static void _Write_CompleteResourceGateInfo(NetworkWriter writer, global::Multiplayer.Actions.NetworkActions.CompleteResourceGateInfo value) {
             if (value == null) {
                 writer.WriteBool(false);
                 return;
@@ -252,22 +252,22 @@ namespace Mirror {
             _Write_TerrainNetworkAction_002EActionType(writer, value.actionType);
         }
 
-        public static global::CompleteResourceGateAction _Read_CompleteResourceGateAction(NetworkReader reader) {
+        public static global::Multiplayer.Actions.NetworkActions.CompleteResourceGateAction _Read_CompleteResourceGateAction(NetworkReader reader) {
             if (!reader.ReadBool()) {
                 return null;
             }
-            global::CompleteResourceGateAction value = new global::CompleteResourceGateAction();
+            global::Multiplayer.Actions.NetworkActions.CompleteResourceGateAction value = new global::Multiplayer.Actions.NetworkActions.CompleteResourceGateAction();
             value.info = _Read_CompleteResourceGateInfo(reader);
             value.actionID = reader.ReadString();
             value.actionType = _Read_TerrainNetworkAction_002EActionType(reader);
             return value;
         }
 
-        public static global::CompleteResourceGateInfo _Read_CompleteResourceGateInfo(NetworkReader reader) {
+        public static global::Multiplayer.Actions.NetworkActions.CompleteResourceGateInfo _Read_CompleteResourceGateInfo(NetworkReader reader) {
             if (!reader.ReadBool()) {
                 return null;
             }
-            global::CompleteResourceGateInfo value = new global::CompleteResourceGateInfo();
+            global::Multiplayer.Actions.NetworkActions.CompleteResourceGateInfo value = new global::Multiplayer.Actions.NetworkActions.CompleteResourceGateInfo();
             value.machineId = reader.ReadUInt();
             value.unlockLevel = reader.ReadInt();
             value.tick = reader.ReadInt();
@@ -277,7 +277,7 @@ namespace Mirror {
             return value;
         }
 
-        public static void _Write_CompleteRepairElevatorAction(NetworkWriter writer, global::CompleteRepairElevatorAction value) {
+        public static void _Write_CompleteRepairElevatorAction(NetworkWriter writer, global::Multiplayer.Actions.NetworkActions.CompleteRepairElevatorAction value) {
             if (value == null) {
                 writer.WriteBool(false);
                 return;
@@ -288,7 +288,7 @@ namespace Mirror {
             _Write_TerrainNetworkAction_002EActionType(writer, value.actionType);
         }
 
-        public static void _Write_CompleteRepairElevatorInfo(NetworkWriter writer, global::CompleteRepairElevatorInfo value) {
+        public static void _Write_CompleteRepairElevatorInfo(NetworkWriter writer, global::Multiplayer.Actions.NetworkActions.CompleteRepairElevatorInfo value) {
             if (value == null) {
                 writer.WriteBool(false);
                 return;
@@ -302,22 +302,22 @@ namespace Mirror {
             _Write_TerrainNetworkAction_002EActionType(writer, value.actionType);
         }
 
-        public static global::CompleteRepairElevatorAction _Read_CompleteRepairElevatorAction(NetworkReader reader) {
+        public static global::Multiplayer.Actions.NetworkActions.CompleteRepairElevatorAction _Read_CompleteRepairElevatorAction(NetworkReader reader) {
             if (!reader.ReadBool()) {
                 return null;
             }
-            global::CompleteRepairElevatorAction value = new global::CompleteRepairElevatorAction();
+            global::Multiplayer.Actions.NetworkActions.CompleteRepairElevatorAction value = new global::Multiplayer.Actions.NetworkActions.CompleteRepairElevatorAction();
             value.info = _Read_CompleteRepairElevatorInfo(reader);
             value.actionID = reader.ReadString();
             value.actionType = _Read_TerrainNetworkAction_002EActionType(reader);
             return value;
         }
 
-        public static global::CompleteRepairElevatorInfo _Read_CompleteRepairElevatorInfo(NetworkReader reader) {
+        public static global::Multiplayer.Actions.NetworkActions.CompleteRepairElevatorInfo _Read_CompleteRepairElevatorInfo(NetworkReader reader) {
             if (!reader.ReadBool()) {
                 return null;
             }
-            global::CompleteRepairElevatorInfo value = new global::CompleteRepairElevatorInfo();
+            global::Multiplayer.Actions.NetworkActions.CompleteRepairElevatorInfo value = new global::Multiplayer.Actions.NetworkActions.CompleteRepairElevatorInfo();
             value.machineId = reader.ReadUInt();
             value.unlockLevel = reader.ReadInt();
             value.tick = reader.ReadInt();
@@ -327,7 +327,7 @@ namespace Mirror {
             return value;
         }
 
-        public static void _Write_CheatUpgradeAction(NetworkWriter writer, global::CheatUpgradeAction value) {
+        public static void _Write_CheatUpgradeAction(NetworkWriter writer, global::Multiplayer.Actions.NetworkActions.CheatUpgradeAction value) {
             if (value == null) {
                 writer.WriteBool(false);
                 return;
@@ -338,7 +338,7 @@ namespace Mirror {
             _Write_TerrainNetworkAction_002EActionType(writer, value.actionType);
         }
 
-        public static void _Write_CheatUpgradeInfo(NetworkWriter writer, global::CheatUpgradeInfo value) {
+        public static void _Write_CheatUpgradeInfo(NetworkWriter writer, global::Multiplayer.Actions.NetworkActions.CheatUpgradeInfo value) {
             if (value == null) {
                 writer.WriteBool(false);
                 return;
@@ -352,22 +352,22 @@ namespace Mirror {
             _Write_TerrainNetworkAction_002EActionType(writer, value.actionType);
         }
 
-        public static global::CheatUpgradeAction _Read_CheatUpgradeAction(NetworkReader reader) {
+        public static global::Multiplayer.Actions.NetworkActions.CheatUpgradeAction _Read_CheatUpgradeAction(NetworkReader reader) {
             if (!reader.ReadBool()) {
                 return null;
             }
-            global::CheatUpgradeAction value = new global::CheatUpgradeAction();
+            global::Multiplayer.Actions.NetworkActions.CheatUpgradeAction value = new global::Multiplayer.Actions.NetworkActions.CheatUpgradeAction();
             value.info = _Read_CheatUpgradeInfo(reader);
             value.actionID = reader.ReadString();
             value.actionType = _Read_TerrainNetworkAction_002EActionType(reader);
             return value;
         }
 
-        public static global::CheatUpgradeInfo _Read_CheatUpgradeInfo(NetworkReader reader) {
+        public static global::Multiplayer.Actions.NetworkActions.CheatUpgradeInfo _Read_CheatUpgradeInfo(NetworkReader reader) {
             if (!reader.ReadBool()) {
                 return null;
             }
-            global::CheatUpgradeInfo value = new global::CheatUpgradeInfo();
+            global::Multiplayer.Actions.NetworkActions.CheatUpgradeInfo value = new global::Multiplayer.Actions.NetworkActions.CheatUpgradeInfo();
             value.machineId = reader.ReadUInt();
             value.unlockLevel = reader.ReadInt();
             value.tick = reader.ReadInt();
