@@ -238,7 +238,7 @@ namespace Mirror {
             _Write_TerrainNetworkAction_002EActionType(writer, value.actionType);
         }
 
-        public static void _Write_CompleteResourceGateInfo(NetworkWriter writer, global::Multiplayer.Actions.NetworkActions.CompleteResourceGateInfo value) {
+        public static void _Write_CompleteResourceGateInfo(NetworkWriter writer, global::CompleteResourceGateInfo value) {
             if (value == null) {
                 writer.WriteBool(false);
                 return;
@@ -263,11 +263,11 @@ namespace Mirror {
             return value;
         }
 
-        public static global::Multiplayer.Actions.NetworkActions.CompleteResourceGateInfo _Read_CompleteResourceGateInfo(NetworkReader reader) {
+        public static global::CompleteResourceGateInfo _Read_CompleteResourceGateInfo(NetworkReader reader) {
             if (!reader.ReadBool()) {
                 return null;
             }
-            global::Multiplayer.Actions.NetworkActions.CompleteResourceGateInfo value = new global::Multiplayer.Actions.NetworkActions.CompleteResourceGateInfo();
+            global::CompleteResourceGateInfo value = new global::CompleteResourceGateInfo();
             value.machineId = reader.ReadUInt();
             value.unlockLevel = reader.ReadInt();
             value.tick = reader.ReadInt();
