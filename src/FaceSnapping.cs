@@ -255,7 +255,7 @@ public class FaceSnapping{
     bool IsValidObjectType(in FaceSnapRuleSet rule)
     {
         // A block whose type is None never matches any rule.
-        if(Builder.CurrentBuilderInfo.GetObjectType(Builder.CurrentGridPlacementInfo.variationIndex) == BuildObjectType.None)
+        if(Builder.CurrentBuilderInfo.GetObjectType(Builder.CurrentGridPlacementInfo.variationIndex) == BuilderInfo.SnapObjectType.None)
             return false;
         return rule.buildObjectType.HasFlag(Builder.CurrentBuilderInfo.GetObjectType(Builder.CurrentGridPlacementInfo.variationIndex));
     }

@@ -501,7 +501,7 @@ public class PlayerBuilder : MonoBehaviour {
         // SMARTSNAP
         if (SmartSnapEnabled && 
               _targetSnapAgainstMachineRef.MyBuilderInfo.GetFaceSnapDataProfile(_targetSnapAgainstMachineRef.GetCommonInfo().variationIndex) != null 
-              && CurrentBuilderInfo.GetObjectType(CurrentBuilder.currentVariationIndex) != SnappableObject.DevTypes.None) {
+              && CurrentBuilderInfo.GetObjectType(CurrentBuilder.currentVariationIndex) != BuilderInfo.SnapObjectType.None) {
           if (_faceSnapping.FaceSnap()) {
             regularSnap = false;
           }

@@ -2091,7 +2091,7 @@ public class PlayerQuestSystem : MonoBehaviour
 				return null;
 			}
 			// Belt prompts only appear once at least two belt pieces are placed.
-			if (Player.instance.builder.CurrentBuilderInfo.builderType == BuilderType.Conveyor && (Player.instance.builder.CurrentBuilder as ConveyorBuilder).curBeltCount < 2)
+			if (Player.instance.builder.CurrentBuilderInfo.builderType == BuilderInfo.BuilderType.ConveyorBuilder && (Player.instance.builder.CurrentBuilder as ConveyorBuilder).curBeltCount < 2)
 			{
 				return null;
 			}
