@@ -76,9 +76,9 @@ public abstract class BuilderInfo : ResourceInfo
 		Stairs = 1 << 1
 	}
 
-	[Header("Builder")]
 	public virtual BuilderType builderType => BuilderType.MachineInstanceDefaultBuilder;
 
+	[Header("Builder")]
 	public BuildModeMask buildModes = BuildModeMask.Default;
 
 	public SnapObjectType objectType;

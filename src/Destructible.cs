@@ -34,4 +34,10 @@ public abstract class Destructible : MonoBehaviour
 
     [EditInPrefabModeOnly, SerializeField]
     protected List<DestructibleReward> _rewards = new List<DestructibleReward>();
+
+    public virtual bool interactable => false;
+
+    public virtual MachineBasedLogisticsObject logisticsObject => null;
+
+    public virtual string interactButtonPromptOverride => null;
 }

@@ -6,6 +6,8 @@ public interface IMachineInstance<T> : IUntypedMachineInstance where T : struct,
 {
 	FunctionContainerForMachineInstance<T> funcStruct { get; }
 
+	void CopyFrom(in T other);
+
 	ref CommonMachineInfo GetCommonInfoRef(ref T inst);
 
 	ref GridInfo GetGridInfoRef(ref T inst);

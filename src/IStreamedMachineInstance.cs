@@ -18,11 +18,11 @@ public interface IStreamedMachineInstance
 }
 
 /// <summary>
-/// MachineType must be unmanaged; MachineDef must be the MachineDefinition built over that same
+/// MachineType must be a struct; MachineDef must be the MachineDefinition built over that same
 /// pair.
 /// </summary>
 public interface ITypedStreamedMachineInstance<MachineType, MachineDef> : IStreamedMachineInstance
-    where MachineType : unmanaged, IMachineInstance<MachineType, MachineDef>, IMachineInstance<MachineType>
+    where MachineType : struct, IMachineInstance<MachineType, MachineDef>, IMachineInstance<MachineType>
     where MachineDef : MachineDefinition<MachineType, MachineDef>
 {
     void InitForMachineVisuals(MachineVisuals<MachineType, MachineDef> vis, ref MachineType inst);
