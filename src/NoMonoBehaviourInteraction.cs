@@ -1,5 +1,6 @@
 using System;
 using UnityEngine;
+using Multiplayer.Actions.NetworkActions;
 
 /// <summary>
 /// Plain-class version of the interactions, for machines that have no MonoBehaviour;

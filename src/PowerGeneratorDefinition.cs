@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
+using Multiplayer.Actions.NetworkActions;
 
 public class PowerGeneratorDefinition : MachineDefinition<PowerGeneratorInstance, PowerGeneratorDefinition> {
 

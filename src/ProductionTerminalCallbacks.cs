@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
+using Multiplayer.Actions.NetworkActions;
 
 public class ProductionTerminalCallbacks : MonoBehaviour, IInteractable {
 	[Serializable]

@@ -5,6 +5,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
+using Multiplayer.Actions.NetworkActions;
 
 /// <summary>
 /// Central registry and driver for game menus. Menus register themselves into fixed-index lists,
