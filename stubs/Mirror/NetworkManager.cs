@@ -35,6 +35,21 @@ namespace Mirror
 			Transport.activeTransport = transport;
 		}
 
+		/// <summary>Quitting stops whatever is running, as Unity's NetworkManager does.</summary>
+		void OnApplicationQuit()
+		{
+			StopClient();
+			StopServer();
+		}
+
+		void OnDestroy()
+		{
+			if (singleton != this) return;
+			StopClient();
+			StopServer();
+			singleton = null;
+		}
+
 		/// <summary>Server and local client in this process: the host's player is spawned through OnServerAddPlayer.</summary>
 		public void StartHost()
 		{
