@@ -35,6 +35,21 @@ namespace Mirror
 			Transport.activeTransport = transport;
 		}
 
+		/// <summary>Quitting stops whatever is running, as Unity's NetworkManager does.</summary>
+		void OnApplicationQuit()
+		{
+			StopClient();
+			StopServer();
+		}
+
+		void OnDestroy()
+		{
+			if (singleton != this) return;
+			StopClient();
+			StopServer();
+			singleton = null;
+		}
+
 		/// <summary>Server and local client in this process: the host's player is spawned through OnServerAddPlayer.</summary>
 		public void StartHost()
 		{
@@ -47,8 +62,6 @@ namespace Mirror
 			SetupServer();
 			NetworkClient.ConnectHost();
 			NetworkClient.OnDisconnectedEvent = OnClientDisconnect;
-			OnStartHost();
-			OnStartClient();
 
 			LocalConnectionToClient local = NetworkServer.localConnection;
 			if (authenticator != null)
@@ -75,19 +88,7 @@ namespace Mirror
 				authenticator.OnServerAuthenticated = null;
 				authenticator.OnStartServer();
 			}
-			OnStartServer();
 			NetworkServer.SpawnObjects();
-		}
-
-		public void StartServer()
-		{
-			if (NetworkServer.active)
-			{
-				Debug.LogWarning("Server already started.");
-				return;
-			}
-			Transport.activeTransport = transport;
-			SetupServer();
 		}
 
 		/// <summary>Connects to networkAddress through the transport; when nobody answers the client stops again.</summary>
@@ -101,22 +102,19 @@ namespace Mirror
 			Transport.activeTransport = transport;
 			if (authenticator != null) authenticator.OnStartClient();
 			NetworkClient.OnDisconnectedEvent = OnClientDisconnect;
-			OnStartClient();
 			NetworkClient.Connect(networkAddress);
 		}
 
 		public void StopHost()
 		{
-			OnStopHost();
 			StopClient();
 			StopServer();
 		}
 
-		public void StopServer()
+		void StopServer()
 		{
 			if (!NetworkServer.active) return;
 			if (authenticator != null) authenticator.OnStopServer();
-			OnStopServer();
 			NetworkServer.Shutdown();
 		}
 
@@ -125,7 +123,6 @@ namespace Mirror
 			if (NetworkClient.connectState == ConnectState.None) return;
 			if (authenticator != null) authenticator.OnStopClient();
 			NetworkClient.OnDisconnectedEvent = null;
-			OnStopClient();
 			NetworkClient.Shutdown();
 		}
 
@@ -143,23 +140,17 @@ namespace Mirror
 		}
 
 		/// <summary>Called on the client once connected (and authenticated): readies it and asks for a player.</summary>
-		public virtual void OnClientConnect()
+		void OnClientConnect()
 		{
 			if (!NetworkClient.ready) NetworkClient.Ready();
 			if (autoCreatePlayer) NetworkClient.AddPlayer();
 		}
 
 		/// <summary>Called on the client when the connection ends or could not be made.</summary>
-		public virtual void OnClientDisconnect()
+		void OnClientDisconnect()
 		{
 			StopClient();
 		}
 
-		public virtual void OnStartHost() { }
-		public virtual void OnStartServer() { }
-		public virtual void OnStartClient() { }
-		public virtual void OnStopHost() { }
-		public virtual void OnStopServer() { }
-		public virtual void OnStopClient() { }
 	}
 }
