@@ -33,7 +33,7 @@ namespace Mirror
             writer.WriteString(value.senderDisplayNameRichText);
             // actionType is written both here and again on the enclosing action, so each copy must
             // be kept in step by whoever builds the record.
-            GeneratedNetworkCode.css(writer, value.actionType);
+            GeneratedNetworkCode._Write_NetworkActionType(writer, value.actionType);
         }
         /// <summary>
         /// No null flag is written, so every port connection costs the same fixed number of bytes
@@ -83,7 +83,7 @@ namespace Mirror
             result.recipeId = reader.ReadInt();
             result.destroyPropsOnBuild = reader.ReadBool();
             result.actionID = reader.ReadString();
-            result.actionType = GeneratedNetworkCode.cst(reader);
+            result.actionType = GeneratedNetworkCode._Read_NetworkActionType(reader);
             return result;
         }
         /// <summary>
@@ -108,7 +108,7 @@ namespace Mirror
             result.tick = reader.ReadInt();
             result.actionID = reader.ReadString();
             result.senderDisplayNameRichText = reader.ReadString();
-            result.actionType = GeneratedNetworkCode.cst(reader);
+            result.actionType = GeneratedNetworkCode._Read_NetworkActionType(reader);
             return result;
         }
         public static global::MessagableHVCPortConnection _Read_MessagableHVCPortConnection(NetworkReader reader)
@@ -156,7 +156,7 @@ namespace Mirror
             writer.WriteInt(value.recipeId);
             writer.WriteBool(value.destroyPropsOnBuild);
             writer.WriteString(value.actionID);
-            GeneratedNetworkCode.css(writer, value.actionType);
+            GeneratedNetworkCode._Write_NetworkActionType(writer, value.actionType);
         }
 
         /// <summary>
@@ -178,8 +178,8 @@ namespace Mirror
             writer.WriteUInt(value.erasedCableId);
             // cableIds and cableConnections use the same list helper, and cableConnectionSides
             // follows them; the reader reads them back in this same order.
-            GeneratedNetworkCode.csx(writer, value.cableIds);
-            GeneratedNetworkCode.csx(writer, value.cableConnections);
+            GeneratedNetworkCode._Write_UIntList(writer, value.cableIds);
+            GeneratedNetworkCode._Write_UIntList(writer, value.cableConnections);
             GeneratedNetworkCode._Write_BoolList(writer, value.cableConnectionSides);
             writer.WriteVector3Int(value.minGridPos);
             writer.WriteInt(value.rotation);
@@ -190,7 +190,7 @@ namespace Mirror
             writer.WriteInt(value.tick);
             writer.WriteString(value.actionID);
             writer.WriteString(value.senderDisplayNameRichText);
-            GeneratedNetworkCode.css(writer, value.actionType);
+            GeneratedNetworkCode._Write_NetworkActionType(writer, value.actionType);
         }
 
         /// <summary>
@@ -214,7 +214,7 @@ namespace Mirror
             result.recipeId = reader.ReadInt();
             result.destroyPropsOnBuild = reader.ReadBool();
             result.actionID = reader.ReadString();
-            result.actionType = GeneratedNetworkCode.cst(reader);
+            result.actionType = GeneratedNetworkCode._Read_NetworkActionType(reader);
             return result;
         }
 
@@ -234,8 +234,8 @@ namespace Mirror
             result.nextCableChainPoint = reader.ReadVector3Int();
             result.useCableChain = reader.ReadBool();
             result.erasedCableId = reader.ReadUInt();
-            result.cableIds = GeneratedNetworkCode.ctb(reader);
-            result.cableConnections = GeneratedNetworkCode.ctb(reader);
+            result.cableIds = GeneratedNetworkCode._Read_UIntList(reader);
+            result.cableConnections = GeneratedNetworkCode._Read_UIntList(reader);
             result.cableConnectionSides = GeneratedNetworkCode._Read_BoolList(reader);
             result.minGridPos = reader.ReadVector3Int();
             result.rotation = reader.ReadInt();
@@ -246,7 +246,7 @@ namespace Mirror
             result.tick = reader.ReadInt();
             result.actionID = reader.ReadString();
             result.senderDisplayNameRichText = reader.ReadString();
-            result.actionType = GeneratedNetworkCode.cst(reader);
+            result.actionType = GeneratedNetworkCode._Read_NetworkActionType(reader);
             return result;
         }
 
@@ -272,7 +272,7 @@ namespace Mirror
             writer.WriteInt(value.recipeId);
             writer.WriteBool(value.destroyPropsOnBuild);
             writer.WriteString(value.actionID);
-            GeneratedNetworkCode.css(writer, value.actionType);
+            GeneratedNetworkCode._Write_NetworkActionType(writer, value.actionType);
         }
         /// <summary>
         /// The chain info writes two connection ids, depot details, then three lists before the
@@ -294,13 +294,13 @@ namespace Mirror
             // Locations go before cableIds and machineIds; the reader uses the same order, and
             // nothing here checks that the three lists have matching lengths.
             GeneratedNetworkCode._Write_Vector3IntList(writer, value.machineLocations);
-            GeneratedNetworkCode.csx(writer, value.cableIds);
-            GeneratedNetworkCode.csx(writer, value.machineIds);
+            GeneratedNetworkCode._Write_UIntList(writer, value.cableIds);
+            GeneratedNetworkCode._Write_UIntList(writer, value.machineIds);
             writer.WriteInt(value.machineType);
             writer.WriteInt(value.tick);
             writer.WriteString(value.actionID);
             writer.WriteString(value.senderDisplayNameRichText);
-            GeneratedNetworkCode.css(writer, value.actionType);
+            GeneratedNetworkCode._Write_NetworkActionType(writer, value.actionType);
         }
         public static void _Write_Vector3IntList(NetworkWriter writer, System.Collections.Generic.List<UnityEngine.Vector3Int> value)
         {
@@ -319,7 +319,7 @@ namespace Mirror
             result.recipeId = reader.ReadInt();
             result.destroyPropsOnBuild = reader.ReadBool();
             result.actionID = reader.ReadString();
-            result.actionType = GeneratedNetworkCode.cst(reader);
+            result.actionType = GeneratedNetworkCode._Read_NetworkActionType(reader);
             return result;
         }
         /// <summary>
@@ -339,13 +339,13 @@ namespace Mirror
             result.finalDepotType = reader.ReadInt();
             result.finalDepotRotation = reader.ReadInt();
             result.machineLocations = GeneratedNetworkCode._Read_Vector3IntList(reader);
-            result.cableIds = GeneratedNetworkCode.ctb(reader);
-            result.machineIds = GeneratedNetworkCode.ctb(reader);
+            result.cableIds = GeneratedNetworkCode._Read_UIntList(reader);
+            result.machineIds = GeneratedNetworkCode._Read_UIntList(reader);
             result.machineType = reader.ReadInt();
             result.tick = reader.ReadInt();
             result.actionID = reader.ReadString();
             result.senderDisplayNameRichText = reader.ReadString();
-            result.actionType = GeneratedNetworkCode.cst(reader);
+            result.actionType = GeneratedNetworkCode._Read_NetworkActionType(reader);
             return result;
         }
         public static System.Collections.Generic.List<UnityEngine.Vector3Int> _Read_Vector3IntList(NetworkReader reader)
@@ -366,7 +366,7 @@ namespace Mirror
             writer.WriteInt(value.recipeId);
             writer.WriteBool(value.destroyPropsOnBuild);
             writer.WriteString(value.actionID);
-            GeneratedNetworkCode.css(writer, value.actionType);
+            GeneratedNetworkCode._Write_NetworkActionType(writer, value.actionType);
         }
         /// <summary>
         /// A research core is described by two corners and a rotation plus the ids of the machines
@@ -385,12 +385,12 @@ namespace Mirror
             writer.WriteVector3Int(value.startCorner);
             writer.WriteVector3Int(value.endCorner);
             writer.WriteInt(value.rotation);
-            GeneratedNetworkCode.csx(writer, value.machineIds);
+            GeneratedNetworkCode._Write_UIntList(writer, value.machineIds);
             writer.WriteInt(value.machineType);
             writer.WriteInt(value.tick);
             writer.WriteString(value.actionID);
             writer.WriteString(value.senderDisplayNameRichText);
-            GeneratedNetworkCode.css(writer, value.actionType);
+            GeneratedNetworkCode._Write_NetworkActionType(writer, value.actionType);
         }
         public static global::ResearchCoreBuildAction _Read_ResearchCoreBuildAction(NetworkReader reader)
         {
@@ -405,7 +405,7 @@ namespace Mirror
             result.recipeId = reader.ReadInt();
             result.destroyPropsOnBuild = reader.ReadBool();
             result.actionID = reader.ReadString();
-            result.actionType = GeneratedNetworkCode.cst(reader);
+            result.actionType = GeneratedNetworkCode._Read_NetworkActionType(reader);
             return result;
         }
         public static global::ResearchCoreBuildInfo _Read_ResearchCoreBuildInfo(NetworkReader reader)
@@ -418,12 +418,12 @@ namespace Mirror
             result.startCorner = reader.ReadVector3Int();
             result.endCorner = reader.ReadVector3Int();
             result.rotation = reader.ReadInt();
-            result.machineIds = GeneratedNetworkCode.ctb(reader);
+            result.machineIds = GeneratedNetworkCode._Read_UIntList(reader);
             result.machineType = reader.ReadInt();
             result.tick = reader.ReadInt();
             result.actionID = reader.ReadString();
             result.senderDisplayNameRichText = reader.ReadString();
-            result.actionType = GeneratedNetworkCode.cst(reader);
+            result.actionType = GeneratedNetworkCode._Read_NetworkActionType(reader);
             return result;
         }
         public static void _Write_ExplosiveBuildAction(NetworkWriter writer, global::ExplosiveBuildAction value)
@@ -440,7 +440,7 @@ namespace Mirror
             writer.WriteInt(value.recipeId);
             writer.WriteBool(value.destroyPropsOnBuild);
             writer.WriteString(value.actionID);
-            GeneratedNetworkCode.css(writer, value.actionType);
+            GeneratedNetworkCode._Write_NetworkActionType(writer, value.actionType);
         }
         /// <summary>
         /// Explosives send three float vectors before the grid position; these use WriteVector3,
@@ -468,7 +468,7 @@ namespace Mirror
             writer.WriteInt(value.tick);
             writer.WriteString(value.actionID);
             writer.WriteString(value.senderDisplayNameRichText);
-            GeneratedNetworkCode.css(writer, value.actionType);
+            GeneratedNetworkCode._Write_NetworkActionType(writer, value.actionType);
         }
         public static global::ExplosiveBuildAction _Read_ExplosiveBuildAction(NetworkReader reader)
         {
@@ -483,7 +483,7 @@ namespace Mirror
             result.recipeId = reader.ReadInt();
             result.destroyPropsOnBuild = reader.ReadBool();
             result.actionID = reader.ReadString();
-            result.actionType = GeneratedNetworkCode.cst(reader);
+            result.actionType = GeneratedNetworkCode._Read_NetworkActionType(reader);
             return result;
         }
         /// <summary>
@@ -509,7 +509,7 @@ namespace Mirror
             result.tick = reader.ReadInt();
             result.actionID = reader.ReadString();
             result.senderDisplayNameRichText = reader.ReadString();
-            result.actionType = GeneratedNetworkCode.cst(reader);
+            result.actionType = GeneratedNetworkCode._Read_NetworkActionType(reader);
             return result;
         }
         public static void _Write_MultiPlaceBuildAction(NetworkWriter writer, global::MultiPlaceBuildAction value)
@@ -526,7 +526,7 @@ namespace Mirror
             writer.WriteInt(value.recipeId);
             writer.WriteBool(value.destroyPropsOnBuild);
             writer.WriteString(value.actionID);
-            GeneratedNetworkCode.css(writer, value.actionType);
+            GeneratedNetworkCode._Write_NetworkActionType(writer, value.actionType);
         }
         /// <summary>
         /// Multi-placement adds buildMode and variationIndex between rotation and the machine id
@@ -545,12 +545,12 @@ namespace Mirror
             writer.WriteInt(value.rotation);
             writer.WriteInt(value.buildMode);
             writer.WriteInt(value.variationIndex);
-            GeneratedNetworkCode.csx(writer, value.machineIds);
+            GeneratedNetworkCode._Write_UIntList(writer, value.machineIds);
             writer.WriteInt(value.machineType);
             writer.WriteInt(value.tick);
             writer.WriteString(value.actionID);
             writer.WriteString(value.senderDisplayNameRichText);
-            GeneratedNetworkCode.css(writer, value.actionType);
+            GeneratedNetworkCode._Write_NetworkActionType(writer, value.actionType);
         }
         public static global::MultiPlaceBuildAction _Read_MultiPlaceBuildAction(NetworkReader reader)
         {
@@ -565,7 +565,7 @@ namespace Mirror
             result.recipeId = reader.ReadInt();
             result.destroyPropsOnBuild = reader.ReadBool();
             result.actionID = reader.ReadString();
-            result.actionType = GeneratedNetworkCode.cst(reader);
+            result.actionType = GeneratedNetworkCode._Read_NetworkActionType(reader);
             return result;
         }
         /// <summary>
@@ -583,12 +583,12 @@ namespace Mirror
             result.rotation = reader.ReadInt();
             result.buildMode = reader.ReadInt();
             result.variationIndex = reader.ReadInt();
-            result.machineIds = GeneratedNetworkCode.ctb(reader);
+            result.machineIds = GeneratedNetworkCode._Read_UIntList(reader);
             result.machineType = reader.ReadInt();
             result.tick = reader.ReadInt();
             result.actionID = reader.ReadString();
             result.senderDisplayNameRichText = reader.ReadString();
-            result.actionType = GeneratedNetworkCode.cst(reader);
+            result.actionType = GeneratedNetworkCode._Read_NetworkActionType(reader);
             return result;
         }
         /// <summary>
@@ -605,7 +605,7 @@ namespace Mirror
             writer.WriteBool(true);
             GeneratedNetworkCode._Write_MemoryTreeCoreBuildInfo(writer, value.info);
             writer.WriteString(value.actionID);
-            GeneratedNetworkCode.css(writer, value.actionType);
+            GeneratedNetworkCode._Write_NetworkActionType(writer, value.actionType);
         }
         /// <summary>
         /// Sends the pending core array, then tick, ids and action type.
@@ -622,7 +622,7 @@ namespace Mirror
             writer.WriteInt(value.tick);
             writer.WriteString(value.actionID);
             writer.WriteString(value.senderDisplayNameRichText);
-            GeneratedNetworkCode.css(writer, value.actionType);
+            GeneratedNetworkCode._Write_NetworkActionType(writer, value.actionType);
         }
         /// <summary>
         /// Mirror's WriteArray writes a count, then each element through the registered writer for
@@ -666,7 +666,7 @@ namespace Mirror
             global::MemoryTreeCoreBuildAction result = new global::MemoryTreeCoreBuildAction();
             result.info = GeneratedNetworkCode._Read_MemoryTreeCoreBuildInfo(reader);
             result.actionID = reader.ReadString();
-            result.actionType = GeneratedNetworkCode.cst(reader);
+            result.actionType = GeneratedNetworkCode._Read_NetworkActionType(reader);
             return result;
         }
         /// <summary>
@@ -683,7 +683,7 @@ namespace Mirror
             result.tick = reader.ReadInt();
             result.actionID = reader.ReadString();
             result.senderDisplayNameRichText = reader.ReadString();
-            result.actionType = GeneratedNetworkCode.cst(reader);
+            result.actionType = GeneratedNetworkCode._Read_NetworkActionType(reader);
             return result;
         }
         /// <summary>
@@ -727,7 +727,7 @@ namespace Mirror
             writer.WriteBool(true);
             GeneratedNetworkCode._Write_MemoryTreeCanBuildInfo(writer, value.info);
             writer.WriteString(value.actionID);
-            GeneratedNetworkCode.css(writer, value.actionType);
+            GeneratedNetworkCode._Write_NetworkActionType(writer, value.actionType);
         }
         /// <summary>
         /// Carries a memory tree id and a single canBuild flag plus the common tail.
@@ -745,7 +745,7 @@ namespace Mirror
             writer.WriteInt(value.tick);
             writer.WriteString(value.actionID);
             writer.WriteString(value.senderDisplayNameRichText);
-            GeneratedNetworkCode.css(writer, value.actionType);
+            GeneratedNetworkCode._Write_NetworkActionType(writer, value.actionType);
         }
         public static global::MemoryTreeCanBuildAction _Read_MemoryTreeCanBuildAction(NetworkReader reader)
         {
@@ -756,7 +756,7 @@ namespace Mirror
             global::MemoryTreeCanBuildAction result = new global::MemoryTreeCanBuildAction();
             result.info = GeneratedNetworkCode._Read_MemoryTreeCanBuildInfo(reader);
             result.actionID = reader.ReadString();
-            result.actionType = GeneratedNetworkCode.cst(reader);
+            result.actionType = GeneratedNetworkCode._Read_NetworkActionType(reader);
             return result;
         }
         /// <summary>
@@ -774,7 +774,7 @@ namespace Mirror
             result.tick = reader.ReadInt();
             result.actionID = reader.ReadString();
             result.senderDisplayNameRichText = reader.ReadString();
-            result.actionType = GeneratedNetworkCode.cst(reader);
+            result.actionType = GeneratedNetworkCode._Read_NetworkActionType(reader);
             return result;
         }
     }

@@ -30,7 +30,7 @@ namespace Mirror {
             // Only the writer name is shown here, so the width of the action type on the wire is
             // fixed by that helper; its matching reader must keep the same width or everything
             // after it misaligns.
-            WriteActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
         public static void _Write_RotateMachineInfo(NetworkWriter writer, RotateMachineInfo value)
         {
@@ -53,7 +53,7 @@ namespace Mirror {
             writer.WriteInt(value.tick);
             writer.WriteString(value.actionID);
             writer.WriteString(value.senderDisplayNameRichText);
-            WriteActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
         
         /// <summary>
@@ -74,7 +74,7 @@ namespace Mirror {
             _RotateMachineAction.info = _Read_RotateMachineInfo(reader);
             _RotateMachineAction.amount = reader.ReadInt();
             _RotateMachineAction.actionID = reader.ReadString();
-            _RotateMachineAction.actionType = ReadActionType(reader);
+            _RotateMachineAction.actionType = _Read_NetworkActionType(reader);
             return _RotateMachineAction;
         }
         public static RotateMachineInfo _Read_RotateMachineInfo(NetworkReader reader)
@@ -89,7 +89,7 @@ namespace Mirror {
             _RotateMachineInfo.tick = reader.ReadInt();
             _RotateMachineInfo.actionID = reader.ReadString();
             _RotateMachineInfo.senderDisplayNameRichText = reader.ReadString();
-            _RotateMachineInfo.actionType = ReadActionType(reader);
+            _RotateMachineInfo.actionType = _Read_NetworkActionType(reader);
             return _RotateMachineInfo;
         }
         
@@ -116,7 +116,7 @@ namespace Mirror {
             _Write_SwapVariantInfo(writer, value.info);
             writer.WriteInt(value.variantIndex);
             writer.WriteString(value.actionID);
-            WriteActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
         public static void _Write_SwapVariantInfo(NetworkWriter writer, SwapVariantInfo value)
         {
@@ -134,7 +134,7 @@ namespace Mirror {
             writer.WriteInt(value.tick);
             writer.WriteString(value.actionID);
             writer.WriteString(value.senderDisplayNameRichText);
-            WriteActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
         
         public static SwapVariantAction _Read_SwapVariantAction(NetworkReader reader)
@@ -144,7 +144,7 @@ namespace Mirror {
             _SwapVariantAction.info = _Read_SwapVariantInfo(reader);
             _SwapVariantAction.variantIndex = reader.ReadInt();
             _SwapVariantAction.actionID = reader.ReadString();
-            _SwapVariantAction.actionType = ReadActionType(reader);
+            _SwapVariantAction.actionType = _Read_NetworkActionType(reader);
             return _SwapVariantAction;
         }
         public static SwapVariantInfo _Read_SwapVariantInfo(NetworkReader reader)
@@ -156,7 +156,7 @@ namespace Mirror {
             _SwapVariantInfo.tick = reader.ReadInt();
             _SwapVariantInfo.actionID = reader.ReadString();
             _SwapVariantInfo.senderDisplayNameRichText = reader.ReadString();
-            _SwapVariantInfo.actionType = ReadActionType(reader);
+            _SwapVariantInfo.actionType = _Read_NetworkActionType(reader);
             return _SwapVariantInfo;
         }
         
@@ -173,7 +173,7 @@ namespace Mirror {
             }
             _Write_ReplaceInfo(writer, value.info);
             writer.WriteString(value.actionID);
-            WriteActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
         public static void _Write_ReplaceInfo(NetworkWriter writer, ReplaceInfo value)
         {
@@ -191,14 +191,14 @@ namespace Mirror {
             // read them in this same order.
             writer.WriteUInt(value.machineInstanceID);
             writer.WriteInt(value.replaceOptionIndex);
-            // Only the writer name is shown here; ReadUlongArray must decode exactly the element
+            // Only the writer name is shown here; _Read_UIntList must decode exactly the element
             // width and count that this helper encodes.
-            WriteUlongArray(writer, value.machineIDsToReplace);
+            _Write_UIntList(writer, value.machineIDsToReplace);
             WriteClientChangeInfoArray(writer, value.machinesToBuildOnClient);
             writer.WriteInt(value.tick);
             writer.WriteString(value.actionID);
             writer.WriteString(value.senderDisplayNameRichText);
-            WriteActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
         
         /// <summary>
@@ -229,7 +229,7 @@ namespace Mirror {
             ReplaceAction _ReplaceAction = new ReplaceAction();
             _ReplaceAction.info = _Read_ReplaceInfo(reader);
             _ReplaceAction.actionID = reader.ReadString();
-            _ReplaceAction.actionType = ReadActionType(reader);
+            _ReplaceAction.actionType = _Read_NetworkActionType(reader);
             return _ReplaceAction;
         }
         public static ReplaceInfo _Read_ReplaceInfo(NetworkReader reader)
@@ -238,12 +238,12 @@ namespace Mirror {
             ReplaceInfo _ReplaceInfo = new ReplaceInfo();
             _ReplaceInfo.machineInstanceID = reader.ReadUInt();
             _ReplaceInfo.replaceOptionIndex = reader.ReadInt();
-            _ReplaceInfo.machineIDsToReplace = ReadUlongArray(reader);
+            _ReplaceInfo.machineIDsToReplace = _Read_UIntList(reader);
             _ReplaceInfo.machinesToBuildOnClient = ReadClientChangeInfoArray(reader);
             _ReplaceInfo.tick = reader.ReadInt();
             _ReplaceInfo.actionID = reader.ReadString();
             _ReplaceInfo.senderDisplayNameRichText = reader.ReadString();
-            _ReplaceInfo.actionType = ReadActionType(reader);
+            _ReplaceInfo.actionType = _Read_NetworkActionType(reader);
             return _ReplaceInfo;
         }
         
@@ -281,7 +281,7 @@ namespace Mirror {
             }
             _Write_ShootInfo(writer, value.info);
             writer.WriteString(value.actionID);
-            WriteActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
         public static void _Write_ShootInfo(NetworkWriter writer, ShootInfo value)
         {
@@ -311,7 +311,7 @@ namespace Mirror {
             writer.WriteInt(value.tick);
             writer.WriteString(value.actionID);
             writer.WriteString(value.senderDisplayNameRichText);
-            WriteActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
         
         /// <summary>
@@ -368,7 +368,7 @@ namespace Mirror {
             ShootAction _ShootAction = new ShootAction();
             _ShootAction.info = _Read_ShootInfo(reader);
             _ShootAction.actionID = reader.ReadString();
-            _ShootAction.actionType = ReadActionType(reader);
+            _ShootAction.actionType = _Read_NetworkActionType(reader);
             return _ShootAction;
         }
         public static ShootInfo _Read_ShootInfo(NetworkReader reader)
@@ -386,7 +386,7 @@ namespace Mirror {
             _ShootInfo.tick = reader.ReadInt();
             _ShootInfo.actionID = reader.ReadString();
             _ShootInfo.senderDisplayNameRichText = reader.ReadString();
-            _ShootInfo.actionType = ReadActionType(reader);
+            _ShootInfo.actionType = _Read_NetworkActionType(reader);
             return _ShootInfo;
         }
         
@@ -448,7 +448,7 @@ namespace Mirror {
             }
             _Write_SetNexusTeamInfo(writer, value.info);
             writer.WriteString(value.actionID);
-            WriteActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
         public static void _Write_SetNexusTeamInfo(NetworkWriter writer, SetNexusTeamInfo value)
         {
@@ -469,7 +469,7 @@ namespace Mirror {
             writer.WriteInt(value.tick);
             writer.WriteString(value.actionID);
             writer.WriteString(value.senderDisplayNameRichText);
-            WriteActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
         
         public static void _Write_ENexusActionType(NetworkWriter writer, ENexusActionType value)
@@ -483,7 +483,7 @@ namespace Mirror {
             SetNexusTeamAction _SetNexusTeamAction = new SetNexusTeamAction();
             _SetNexusTeamAction.info = _Read_SetNexusTeamInfo(reader);
             _SetNexusTeamAction.actionID = reader.ReadString();
-            _SetNexusTeamAction.actionType = ReadActionType(reader);
+            _SetNexusTeamAction.actionType = _Read_NetworkActionType(reader);
             return _SetNexusTeamAction;
         }
         public static SetNexusTeamInfo _Read_SetNexusTeamInfo(NetworkReader reader)
@@ -496,7 +496,7 @@ namespace Mirror {
             _SetNexusTeamInfo.tick = reader.ReadInt();
             _SetNexusTeamInfo.actionID = reader.ReadString();
             _SetNexusTeamInfo.senderDisplayNameRichText = reader.ReadString();
-            _SetNexusTeamInfo.actionType = ReadActionType(reader);
+            _SetNexusTeamInfo.actionType = _Read_NetworkActionType(reader);
             return _SetNexusTeamInfo;
         }
         
@@ -518,7 +518,7 @@ namespace Mirror {
             }
             _Write_MultiplayerGameLootNexusInfo(writer, value.info);
             writer.WriteString(value.actionID);
-            WriteActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
         public static void _Write_MultiplayerGameLootNexusInfo(NetworkWriter writer, MultiplayerGameLootNexusInfo value)
         {
@@ -540,7 +540,7 @@ namespace Mirror {
             writer.WriteInt(value.tick);
             writer.WriteString(value.actionID);
             writer.WriteString(value.senderDisplayNameRichText);
-            WriteActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
         
         public static MultiplayerGameLootNexusAction _Read_MultiplayerGameLootNexusAction(NetworkReader reader)
@@ -549,7 +549,7 @@ namespace Mirror {
             MultiplayerGameLootNexusAction _MultiplayerGameLootNexusAction = new MultiplayerGameLootNexusAction();
             _MultiplayerGameLootNexusAction.info = _Read_MultiplayerGameLootNexusInfo(reader);
             _MultiplayerGameLootNexusAction.actionID = reader.ReadString();
-            _MultiplayerGameLootNexusAction.actionType = ReadActionType(reader);
+            _MultiplayerGameLootNexusAction.actionType = _Read_NetworkActionType(reader);
             return _MultiplayerGameLootNexusAction;
         }
         public static MultiplayerGameLootNexusInfo _Read_MultiplayerGameLootNexusInfo(NetworkReader reader)
@@ -563,7 +563,7 @@ namespace Mirror {
             _MultiplayerGameLootNexusInfo.tick = reader.ReadInt();
             _MultiplayerGameLootNexusInfo.actionID = reader.ReadString();
             _MultiplayerGameLootNexusInfo.senderDisplayNameRichText = reader.ReadString();
-            _MultiplayerGameLootNexusInfo.actionType = ReadActionType(reader);
+            _MultiplayerGameLootNexusInfo.actionType = _Read_NetworkActionType(reader);
             return _MultiplayerGameLootNexusInfo;
         }
         
@@ -580,7 +580,7 @@ namespace Mirror {
             }
             _Write_MultiplayerGameInfo(writer, value.info);
             writer.WriteString(value.actionID);
-            WriteActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
         public static void _Write_MultiplayerGameInfo(NetworkWriter writer, MultiplayerGameInfo value)
         {
@@ -603,7 +603,7 @@ namespace Mirror {
             writer.WriteInt(value.tick);
             writer.WriteString(value.actionID);
             writer.WriteString(value.senderDisplayNameRichText);
-            WriteActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
         
         public static void _Write_EMultiplayerActionType(NetworkWriter writer, EMultiplayerActionType value)
@@ -617,7 +617,7 @@ namespace Mirror {
             MultiplayerGameAction _MultiplayerGameAction = new MultiplayerGameAction();
             _MultiplayerGameAction.info = _Read_MultiplayerGameInfo(reader);
             _MultiplayerGameAction.actionID = reader.ReadString();
-            _MultiplayerGameAction.actionType = ReadActionType(reader);
+            _MultiplayerGameAction.actionType = _Read_NetworkActionType(reader);
             return _MultiplayerGameAction;
         }
         public static MultiplayerGameInfo _Read_MultiplayerGameInfo(NetworkReader reader)
@@ -630,7 +630,7 @@ namespace Mirror {
             _MultiplayerGameInfo.tick = reader.ReadInt();
             _MultiplayerGameInfo.actionID = reader.ReadString();
             _MultiplayerGameInfo.senderDisplayNameRichText = reader.ReadString();
-            _MultiplayerGameInfo.actionType = ReadActionType(reader);
+            _MultiplayerGameInfo.actionType = _Read_NetworkActionType(reader);
             return _MultiplayerGameInfo;
         }
         
@@ -652,7 +652,7 @@ namespace Mirror {
             }
             _Write_EraseMachineInfo(writer, value.info);
             writer.WriteString(value.actionID);
-            WriteActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
         public static void _Write_EraseMachineInfo(NetworkWriter writer, EraseMachineInfo value)
         {
@@ -671,7 +671,7 @@ namespace Mirror {
             writer.WriteInt(value.tick);
             writer.WriteString(value.actionID);
             writer.WriteString(value.senderDisplayNameRichText);
-            WriteActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
         
         public static EraseMachineAction _Read_EraseMachineAction(NetworkReader reader)
@@ -680,7 +680,7 @@ namespace Mirror {
             EraseMachineAction _EraseMachineAction = new EraseMachineAction();
             _EraseMachineAction.info = _Read_EraseMachineInfo(reader);
             _EraseMachineAction.actionID = reader.ReadString();
-            _EraseMachineAction.actionType = ReadActionType(reader);
+            _EraseMachineAction.actionType = _Read_NetworkActionType(reader);
             return _EraseMachineAction;
         }
         public static EraseMachineInfo _Read_EraseMachineInfo(NetworkReader reader)
@@ -691,7 +691,7 @@ namespace Mirror {
             _EraseMachineInfo.tick = reader.ReadInt();
             _EraseMachineInfo.actionID = reader.ReadString();
             _EraseMachineInfo.senderDisplayNameRichText = reader.ReadString();
-            _EraseMachineInfo.actionType = ReadActionType(reader);
+            _EraseMachineInfo.actionType = _Read_NetworkActionType(reader);
             return _EraseMachineInfo;
         }
         
@@ -708,7 +708,7 @@ namespace Mirror {
             }
             _Write_ChangeFilterInfo(writer, value.info);
             writer.WriteString(value.actionID);
-            WriteActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
         public static void _Write_ChangeFilterInfo(NetworkWriter writer, ChangeFilterInfo value)
         {
@@ -729,7 +729,7 @@ namespace Mirror {
             writer.WriteInt(value.tick);
             writer.WriteString(value.actionID);
             writer.WriteString(value.senderDisplayNameRichText);
-            WriteActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
         
         public static void _Write_MachineTypeEnum(NetworkWriter writer, MachineTypeEnum value)
@@ -743,7 +743,7 @@ namespace Mirror {
             ChangeFilterAction _ChangeFilterAction = new ChangeFilterAction();
             _ChangeFilterAction.info = _Read_ChangeFilterInfo(reader);
             _ChangeFilterAction.actionID = reader.ReadString();
-            _ChangeFilterAction.actionType = ReadActionType(reader);
+            _ChangeFilterAction.actionType = _Read_NetworkActionType(reader);
             return _ChangeFilterAction;
         }
         public static ChangeFilterInfo _Read_ChangeFilterInfo(NetworkReader reader)
@@ -756,7 +756,7 @@ namespace Mirror {
             _ChangeFilterInfo.tick = reader.ReadInt();
             _ChangeFilterInfo.actionID = reader.ReadString();
             _ChangeFilterInfo.senderDisplayNameRichText = reader.ReadString();
-            _ChangeFilterInfo.actionType = ReadActionType(reader);
+            _ChangeFilterInfo.actionType = _Read_NetworkActionType(reader);
             return _ChangeFilterInfo;
         }
         
@@ -778,7 +778,7 @@ namespace Mirror {
             }
             _Write_HarvestPlantInfo(writer, value.info);
             writer.WriteString(value.actionID);
-            WriteActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
         public static void _Write_HarvestPlantInfo(NetworkWriter writer, HarvestPlantInfo value)
         {
@@ -798,7 +798,7 @@ namespace Mirror {
             writer.WriteInt(value.tick);
             writer.WriteString(value.actionID);
             writer.WriteString(value.senderDisplayNameRichText);
-            WriteActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
         
         public static HarvestPlantAction _Read_HarvestPlantAction(NetworkReader reader)
@@ -807,7 +807,7 @@ namespace Mirror {
             HarvestPlantAction _HarvestPlantAction = new HarvestPlantAction();
             _HarvestPlantAction.info = _Read_HarvestPlantInfo(reader);
             _HarvestPlantAction.actionID = reader.ReadString();
-            _HarvestPlantAction.actionType = ReadActionType(reader);
+            _HarvestPlantAction.actionType = _Read_NetworkActionType(reader);
             return _HarvestPlantAction;
         }
         public static HarvestPlantInfo _Read_HarvestPlantInfo(NetworkReader reader)
@@ -819,7 +819,7 @@ namespace Mirror {
             _HarvestPlantInfo.tick = reader.ReadInt();
             _HarvestPlantInfo.actionID = reader.ReadString();
             _HarvestPlantInfo.senderDisplayNameRichText = reader.ReadString();
-            _HarvestPlantInfo.actionType = ReadActionType(reader);
+            _HarvestPlantInfo.actionType = _Read_NetworkActionType(reader);
             return _HarvestPlantInfo;
         }
         
@@ -836,7 +836,7 @@ namespace Mirror {
             }
             _Write_ActivatePowerInfo(writer, value.info);
             writer.WriteString(value.actionID);
-            WriteActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
         public static void _Write_ActivatePowerInfo(NetworkWriter writer, ActivatePowerInfo value)
         {
@@ -855,7 +855,7 @@ namespace Mirror {
             writer.WriteInt(value.tick);
             writer.WriteString(value.actionID);
             writer.WriteString(value.senderDisplayNameRichText);
-            WriteActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
         
         public static ActivatePowerAction _Read_ActivatePowerAction(NetworkReader reader)
@@ -864,7 +864,7 @@ namespace Mirror {
             ActivatePowerAction _ActivatePowerAction = new ActivatePowerAction();
             _ActivatePowerAction.info = _Read_ActivatePowerInfo(reader);
             _ActivatePowerAction.actionID = reader.ReadString();
-            _ActivatePowerAction.actionType = ReadActionType(reader);
+            _ActivatePowerAction.actionType = _Read_NetworkActionType(reader);
             return _ActivatePowerAction;
         }
         public static ActivatePowerInfo _Read_ActivatePowerInfo(NetworkReader reader)
@@ -875,7 +875,7 @@ namespace Mirror {
             _ActivatePowerInfo.tick = reader.ReadInt();
             _ActivatePowerInfo.actionID = reader.ReadString();
             _ActivatePowerInfo.senderDisplayNameRichText = reader.ReadString();
-            _ActivatePowerInfo.actionType = ReadActionType(reader);
+            _ActivatePowerInfo.actionType = _Read_NetworkActionType(reader);
             return _ActivatePowerInfo;
         }
         
@@ -896,7 +896,7 @@ namespace Mirror {
             }
             _Write_TakeAllInfo(writer, value.info);
             writer.WriteString(value.actionID);
-            WriteActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
     }
 }

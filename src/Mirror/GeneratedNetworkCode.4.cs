@@ -22,7 +22,7 @@ namespace Mirror
             NetworkWriterExtensions.WriteBool(writer, true);
             
             // Serialize all fields
-            WriteUIntArray(writer, value.machineIDs);
+            WriteUintArray(writer, value.machineIDs);
             
             // The tick, actionID, sender display name and action type trail every info type in
             // this class, always in this order. Keeping that common tail identical makes each
@@ -30,7 +30,7 @@ namespace Mirror
             NetworkWriterExtensions.WriteInt(writer, value.tick);
             NetworkWriterExtensions.WriteString(writer, value.actionID);
             NetworkWriterExtensions.WriteString(writer, value.senderDisplayNameRichText);
-            WriteActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
 
         /// <summary>
@@ -52,7 +52,7 @@ namespace Mirror
             // The action's actionID is a separate field from info.actionID. Both travel on the
             // wire, so both must be read to keep the stream aligned.
             takeAllAction.actionID = NetworkReaderExtensions.ReadString(reader);
-            takeAllAction.actionType = ReadActionType(reader);
+            takeAllAction.actionType = _Read_NetworkActionType(reader);
             return takeAllAction;
         }
 
@@ -71,13 +71,13 @@ namespace Mirror
             TakeAllInfo takeAllInfo = new TakeAllInfo();
             
             // Deserialize all fields
-            takeAllInfo.machineIDs = ReadUIntArray(reader);
+            takeAllInfo.machineIDs = ReadUintArray(reader);
             
             // The tick is read as a 32-bit int, matching WriteInt on the sending side.
             takeAllInfo.tick = NetworkReaderExtensions.ReadInt(reader);
             takeAllInfo.actionID = NetworkReaderExtensions.ReadString(reader);
             takeAllInfo.senderDisplayNameRichText = NetworkReaderExtensions.ReadString(reader);
-            takeAllInfo.actionType = ReadActionType(reader);
+            takeAllInfo.actionType = _Read_NetworkActionType(reader);
             return takeAllInfo;
         }
 
@@ -98,7 +98,7 @@ namespace Mirror
             NetworkWriterExtensions.WriteBool(writer, true);
             _Write_HitDestructibleInfo(writer, value.info);
             NetworkWriterExtensions.WriteString(writer, value.actionID);
-            WriteActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
 
         /// <summary>
@@ -125,7 +125,7 @@ namespace Mirror
             NetworkWriterExtensions.WriteInt(writer, value.tick);
             NetworkWriterExtensions.WriteString(writer, value.actionID);
             NetworkWriterExtensions.WriteString(writer, value.senderDisplayNameRichText);
-            WriteActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
 
         /// <summary>
@@ -173,7 +173,7 @@ namespace Mirror
             HitDestructibleAction hitDestructibleAction = new HitDestructibleAction();
             hitDestructibleAction.info = _Read_HitDestructibleInfo(reader);
             hitDestructibleAction.actionID = NetworkReaderExtensions.ReadString(reader);
-            hitDestructibleAction.actionType = ReadActionType(reader);
+            hitDestructibleAction.actionType = _Read_NetworkActionType(reader);
             return hitDestructibleAction;
         }
 
@@ -197,7 +197,7 @@ namespace Mirror
             hitDestructibleInfo.tick = NetworkReaderExtensions.ReadInt(reader);
             hitDestructibleInfo.actionID = NetworkReaderExtensions.ReadString(reader);
             hitDestructibleInfo.senderDisplayNameRichText = NetworkReaderExtensions.ReadString(reader);
-            hitDestructibleInfo.actionType = ReadActionType(reader);
+            hitDestructibleInfo.actionType = _Read_NetworkActionType(reader);
             return hitDestructibleInfo;
         }
 
@@ -244,7 +244,7 @@ namespace Mirror
             _Write_HitVoxelInfo(writer, value.info);
             NetworkWriterExtensions.WriteInt(writer, value.previousMaterial);
             NetworkWriterExtensions.WriteString(writer, value.actionID);
-            WriteActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
 
         /// <summary>
@@ -269,7 +269,7 @@ namespace Mirror
             NetworkWriterExtensions.WriteInt(writer, value.tick);
             NetworkWriterExtensions.WriteString(writer, value.actionID);
             NetworkWriterExtensions.WriteString(writer, value.senderDisplayNameRichText);
-            WriteActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
 
         /// <summary>
@@ -286,7 +286,7 @@ namespace Mirror
             hitVoxelAction.info = _Read_HitVoxelInfo(reader);
             hitVoxelAction.previousMaterial = NetworkReaderExtensions.ReadInt(reader);
             hitVoxelAction.actionID = NetworkReaderExtensions.ReadString(reader);
-            hitVoxelAction.actionType = ReadActionType(reader);
+            hitVoxelAction.actionType = _Read_NetworkActionType(reader);
             return hitVoxelAction;
         }
 
@@ -307,7 +307,7 @@ namespace Mirror
             hitVoxelInfo.tick = NetworkReaderExtensions.ReadInt(reader);
             hitVoxelInfo.actionID = NetworkReaderExtensions.ReadString(reader);
             hitVoxelInfo.senderDisplayNameRichText = NetworkReaderExtensions.ReadString(reader);
-            hitVoxelInfo.actionType = ReadActionType(reader);
+            hitVoxelInfo.actionType = _Read_NetworkActionType(reader);
             return hitVoxelInfo;
         }
 
@@ -324,7 +324,7 @@ namespace Mirror
             NetworkWriterExtensions.WriteBool(writer, true);
             _Write_RepairInfo(writer, value.info);
             NetworkWriterExtensions.WriteString(writer, value.actionID);
-            WriteActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
 
         /// <summary>
@@ -345,7 +345,7 @@ namespace Mirror
             NetworkWriterExtensions.WriteInt(writer, value.tick);
             NetworkWriterExtensions.WriteString(writer, value.actionID);
             NetworkWriterExtensions.WriteString(writer, value.senderDisplayNameRichText);
-            WriteActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
 
         /// <summary>
@@ -360,7 +360,7 @@ namespace Mirror
             RepairAction repairAction = new RepairAction();
             repairAction.info = _Read_RepairInfo(reader);
             repairAction.actionID = NetworkReaderExtensions.ReadString(reader);
-            repairAction.actionType = ReadActionType(reader);
+            repairAction.actionType = _Read_NetworkActionType(reader);
             return repairAction;
         }
 
@@ -379,7 +379,7 @@ namespace Mirror
             repairInfo.tick = NetworkReaderExtensions.ReadInt(reader);
             repairInfo.actionID = NetworkReaderExtensions.ReadString(reader);
             repairInfo.senderDisplayNameRichText = NetworkReaderExtensions.ReadString(reader);
-            repairInfo.actionType = ReadActionType(reader);
+            repairInfo.actionType = _Read_NetworkActionType(reader);
             return repairInfo;
         }
 
@@ -396,7 +396,7 @@ namespace Mirror
             NetworkWriterExtensions.WriteBool(writer, true);
             _Write_CheatInfo(writer, value.info);
             NetworkWriterExtensions.WriteString(writer, value.actionID);
-            WriteActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
 
         /// <summary>
@@ -417,7 +417,7 @@ namespace Mirror
             NetworkWriterExtensions.WriteInt(writer, value.tick);
             NetworkWriterExtensions.WriteString(writer, value.actionID);
             NetworkWriterExtensions.WriteString(writer, value.senderDisplayNameRichText);
-            WriteActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
 
         /// <summary>
@@ -450,7 +450,7 @@ namespace Mirror
             CheatAction cheatAction = new CheatAction();
             cheatAction.info = _Read_CheatInfo(reader);
             cheatAction.actionID = NetworkReaderExtensions.ReadString(reader);
-            cheatAction.actionType = ReadActionType(reader);
+            cheatAction.actionType = _Read_NetworkActionType(reader);
             return cheatAction;
         }
 
@@ -469,7 +469,7 @@ namespace Mirror
             cheatInfo.tick = NetworkReaderExtensions.ReadInt(reader);
             cheatInfo.actionID = NetworkReaderExtensions.ReadString(reader);
             cheatInfo.senderDisplayNameRichText = NetworkReaderExtensions.ReadString(reader);
-            cheatInfo.actionType = ReadActionType(reader);
+            cheatInfo.actionType = _Read_NetworkActionType(reader);
             return cheatInfo;
         }
 
@@ -507,7 +507,7 @@ namespace Mirror
             NetworkWriterExtensions.WriteInt(writer, value.amount);
             _Write_CraftInfo(writer, value.info);
             NetworkWriterExtensions.WriteString(writer, value.actionID);
-            WriteActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
 
         /// <summary>
@@ -532,7 +532,7 @@ namespace Mirror
             NetworkWriterExtensions.WriteInt(writer, value.tick);
             NetworkWriterExtensions.WriteString(writer, value.actionID);
             NetworkWriterExtensions.WriteString(writer, value.senderDisplayNameRichText);
-            WriteActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
 
         /// <summary>
@@ -576,7 +576,7 @@ namespace Mirror
             craftAction.amount = NetworkReaderExtensions.ReadInt(reader);
             craftAction.info = _Read_CraftInfo(reader);
             craftAction.actionID = NetworkReaderExtensions.ReadString(reader);
-            craftAction.actionType = ReadActionType(reader);
+            craftAction.actionType = _Read_NetworkActionType(reader);
             return craftAction;
         }
 
@@ -597,7 +597,7 @@ namespace Mirror
             craftInfo.tick = NetworkReaderExtensions.ReadInt(reader);
             craftInfo.actionID = NetworkReaderExtensions.ReadString(reader);
             craftInfo.senderDisplayNameRichText = NetworkReaderExtensions.ReadString(reader);
-            craftInfo.actionType = ReadActionType(reader);
+            craftInfo.actionType = _Read_NetworkActionType(reader);
             return craftInfo;
         }
 
@@ -640,7 +640,7 @@ namespace Mirror
             NetworkWriterExtensions.WriteBool(writer, true);
             _Write_ScanInfo(writer, value.info);
             NetworkWriterExtensions.WriteString(writer, value.actionID);
-            WriteActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
 
         /// <summary>
@@ -663,7 +663,7 @@ namespace Mirror
             NetworkWriterExtensions.WriteInt(writer, value.tick);
             NetworkWriterExtensions.WriteString(writer, value.actionID);
             NetworkWriterExtensions.WriteString(writer, value.senderDisplayNameRichText);
-            WriteActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
 
         /// <summary>
@@ -678,7 +678,7 @@ namespace Mirror
             ScanAction scanAction = new ScanAction();
             scanAction.info = _Read_ScanInfo(reader);
             scanAction.actionID = NetworkReaderExtensions.ReadString(reader);
-            scanAction.actionType = ReadActionType(reader);
+            scanAction.actionType = _Read_NetworkActionType(reader);
             return scanAction;
         }
 
@@ -697,7 +697,7 @@ namespace Mirror
             scanInfo.tick = NetworkReaderExtensions.ReadInt(reader);
             scanInfo.actionID = NetworkReaderExtensions.ReadString(reader);
             scanInfo.senderDisplayNameRichText = NetworkReaderExtensions.ReadString(reader);
-            scanInfo.actionType = ReadActionType(reader);
+            scanInfo.actionType = _Read_NetworkActionType(reader);
             return scanInfo;
         }
 
@@ -714,7 +714,7 @@ namespace Mirror
             NetworkWriterExtensions.WriteBool(writer, true);
             _Write_UnlockTechInfo(writer, value.info);
             NetworkWriterExtensions.WriteString(writer, value.actionID);
-            WriteActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
 
         /// <summary>
@@ -734,7 +734,7 @@ namespace Mirror
             NetworkWriterExtensions.WriteInt(writer, value.tick);
             NetworkWriterExtensions.WriteString(writer, value.actionID);
             NetworkWriterExtensions.WriteString(writer, value.senderDisplayNameRichText);
-            WriteActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
 
         /// <summary>
@@ -749,7 +749,7 @@ namespace Mirror
             UnlockTechAction unlockTechAction = new UnlockTechAction();
             unlockTechAction.info = _Read_UnlockTechInfo(reader);
             unlockTechAction.actionID = NetworkReaderExtensions.ReadString(reader);
-            unlockTechAction.actionType = ReadActionType(reader);
+            unlockTechAction.actionType = _Read_NetworkActionType(reader);
             return unlockTechAction;
         }
 
@@ -768,7 +768,7 @@ namespace Mirror
             unlockTechInfo.tick = NetworkReaderExtensions.ReadInt(reader);
             unlockTechInfo.actionID = NetworkReaderExtensions.ReadString(reader);
             unlockTechInfo.senderDisplayNameRichText = NetworkReaderExtensions.ReadString(reader);
-            unlockTechInfo.actionType = ReadActionType(reader);
+            unlockTechInfo.actionType = _Read_NetworkActionType(reader);
             return unlockTechInfo;
         }
 
@@ -785,7 +785,7 @@ namespace Mirror
             NetworkWriterExtensions.WriteBool(writer, true);
             _Write_DeactivateTechInfo(writer, value.info);
             NetworkWriterExtensions.WriteString(writer, value.actionID);
-            WriteActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
 
         /// <summary>
@@ -804,7 +804,7 @@ namespace Mirror
             NetworkWriterExtensions.WriteInt(writer, value.tick);
             NetworkWriterExtensions.WriteString(writer, value.actionID);
             NetworkWriterExtensions.WriteString(writer, value.senderDisplayNameRichText);
-            WriteActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
 
         /// <summary>
@@ -819,7 +819,7 @@ namespace Mirror
             DeactivateTechAction deactivateTechAction = new DeactivateTechAction();
             deactivateTechAction.info = _Read_DeactivateTechInfo(reader);
             deactivateTechAction.actionID = NetworkReaderExtensions.ReadString(reader);
-            deactivateTechAction.actionType = ReadActionType(reader);
+            deactivateTechAction.actionType = _Read_NetworkActionType(reader);
             return deactivateTechAction;
         }
 
@@ -837,7 +837,7 @@ namespace Mirror
             deactivateTechInfo.tick = NetworkReaderExtensions.ReadInt(reader);
             deactivateTechInfo.actionID = NetworkReaderExtensions.ReadString(reader);
             deactivateTechInfo.senderDisplayNameRichText = NetworkReaderExtensions.ReadString(reader);
-            deactivateTechInfo.actionType = ReadActionType(reader);
+            deactivateTechInfo.actionType = _Read_NetworkActionType(reader);
             return deactivateTechInfo;
         }
 
@@ -863,7 +863,7 @@ namespace Mirror
             // _Read_SlotTransferMode at the same point.
             _Write_SlotTransferMode(writer, value.mode);
             NetworkWriterExtensions.WriteString(writer, value.actionID);
-            WriteActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
 
         /// <summary>
@@ -881,7 +881,7 @@ namespace Mirror
             NetworkWriterExtensions.WriteInt(writer, value.tick);
             NetworkWriterExtensions.WriteString(writer, value.actionID);
             NetworkWriterExtensions.WriteString(writer, value.senderDisplayNameRichText);
-            WriteActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
 
         /// <summary>
@@ -903,7 +903,7 @@ namespace Mirror
             modifyMouseBufferAction.clearBuffer = NetworkReaderExtensions.ReadBool(reader);
             modifyMouseBufferAction.mode = _Read_SlotTransferMode(reader);
             modifyMouseBufferAction.actionID = NetworkReaderExtensions.ReadString(reader);
-            modifyMouseBufferAction.actionType = ReadActionType(reader);
+            modifyMouseBufferAction.actionType = _Read_NetworkActionType(reader);
             return modifyMouseBufferAction;
         }
 
@@ -920,7 +920,7 @@ namespace Mirror
             emptyNetworkInfo.tick = NetworkReaderExtensions.ReadInt(reader);
             emptyNetworkInfo.actionID = NetworkReaderExtensions.ReadString(reader);
             emptyNetworkInfo.senderDisplayNameRichText = NetworkReaderExtensions.ReadString(reader);
-            emptyNetworkInfo.actionType = ReadActionType(reader);
+            emptyNetworkInfo.actionType = _Read_NetworkActionType(reader);
             return emptyNetworkInfo;
         }
 
@@ -937,7 +937,7 @@ namespace Mirror
             NetworkWriterExtensions.WriteBool(writer, true);
             _Write_InteractInfo(writer, value.info);
             NetworkWriterExtensions.WriteString(writer, value.actionID);
-            WriteActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
 
         /// <summary>
@@ -957,7 +957,7 @@ namespace Mirror
             NetworkWriterExtensions.WriteInt(writer, value.tick);
             NetworkWriterExtensions.WriteString(writer, value.actionID);
             NetworkWriterExtensions.WriteString(writer, value.senderDisplayNameRichText);
-            WriteActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
 
         /// <summary>
@@ -972,7 +972,7 @@ namespace Mirror
             InteractAction interactAction = new InteractAction();
             interactAction.info = _Read_InteractInfo(reader);
             interactAction.actionID = NetworkReaderExtensions.ReadString(reader);
-            interactAction.actionType = ReadActionType(reader);
+            interactAction.actionType = _Read_NetworkActionType(reader);
             return interactAction;
         }
 
@@ -991,7 +991,7 @@ namespace Mirror
             interactInfo.tick = NetworkReaderExtensions.ReadInt(reader);
             interactInfo.actionID = NetworkReaderExtensions.ReadString(reader);
             interactInfo.senderDisplayNameRichText = NetworkReaderExtensions.ReadString(reader);
-            interactInfo.actionType = ReadActionType(reader);
+            interactInfo.actionType = _Read_NetworkActionType(reader);
             return interactInfo;
         }
 
@@ -1008,7 +1008,7 @@ namespace Mirror
             NetworkWriterExtensions.WriteBool(writer, true);
             _Write_ActivateMachineInfo(writer, value.info);
             NetworkWriterExtensions.WriteString(writer, value.actionID);
-            WriteActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
 
         /// <summary>
@@ -1026,7 +1026,7 @@ namespace Mirror
             NetworkWriterExtensions.WriteInt(writer, value.tick);
             NetworkWriterExtensions.WriteString(writer, value.actionID);
             NetworkWriterExtensions.WriteString(writer, value.senderDisplayNameRichText);
-            WriteActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
 
         /// <summary>
@@ -1041,7 +1041,7 @@ namespace Mirror
             ActivateMachineAction activateMachineAction = new ActivateMachineAction();
             activateMachineAction.info = _Read_ActivateMachineInfo(reader);
             activateMachineAction.actionID = NetworkReaderExtensions.ReadString(reader);
-            activateMachineAction.actionType = ReadActionType(reader);
+            activateMachineAction.actionType = _Read_NetworkActionType(reader);
             return activateMachineAction;
         }
 
@@ -1059,7 +1059,7 @@ namespace Mirror
             activateMachineInfo.tick = NetworkReaderExtensions.ReadInt(reader);
             activateMachineInfo.actionID = NetworkReaderExtensions.ReadString(reader);
             activateMachineInfo.senderDisplayNameRichText = NetworkReaderExtensions.ReadString(reader);
-            activateMachineInfo.actionType = ReadActionType(reader);
+            activateMachineInfo.actionType = _Read_NetworkActionType(reader);
             return activateMachineInfo;
         }
 
@@ -1076,7 +1076,7 @@ namespace Mirror
             NetworkWriterExtensions.WriteBool(writer, true);
             _Write_MOLEActionInfo(writer, value.info);
             NetworkWriterExtensions.WriteString(writer, value.actionID);
-            WriteActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
 
         /// <summary>
@@ -1107,7 +1107,7 @@ namespace Mirror
             NetworkWriterExtensions.WriteInt(writer, value.tick);
             NetworkWriterExtensions.WriteString(writer, value.actionID);
             NetworkWriterExtensions.WriteString(writer, value.senderDisplayNameRichText);
-            WriteActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
 
         /// <summary>
@@ -1138,7 +1138,7 @@ namespace Mirror
             MOLEAction moleAction = new MOLEAction();
             moleAction.info = _Read_MOLEActionInfo(reader);
             moleAction.actionID = NetworkReaderExtensions.ReadString(reader);
-            moleAction.actionType = ReadActionType(reader);
+            moleAction.actionType = _Read_NetworkActionType(reader);
             return moleAction;
         }
     }

@@ -27,7 +27,7 @@ namespace Mirror {
             // copy must be kept in step on its own.
             value.actionID = reader.ReadString();
             value.senderDisplayNameRichText = reader.ReadString();
-            value.actionType = _Read_TerrainNetworkAction_002EActionType(reader);
+            value.actionType = _Read_NetworkActionType(reader);
             return value;
         }
 
@@ -42,6 +42,14 @@ namespace Mirror {
 
         public static global::MOLEActionInfo.Shape _Read_MOLEActionInfo_002EShape(NetworkReader reader) {
             return (global::MOLEActionInfo.Shape)reader.ReadInt();
+        }
+
+        public static void _Write_ConveyorBuilder_002EConveyorShape(NetworkWriter writer, global::ConveyorBuilder.ConveyorShape value) {
+            writer.WriteInt((int)value);
+        }
+
+        public static global::ConveyorBuilder.ConveyorShape _Read_ConveyorBuilder_002EConveyorShape(NetworkReader reader) {
+            return (global::ConveyorBuilder.ConveyorShape)reader.ReadInt();
         }
 
         /// <summary>
@@ -59,7 +67,7 @@ namespace Mirror {
             // after it, so both are sent even when they match.
             _Write_SortInventoryInfo(writer, value.info);
             writer.WriteString(value.actionID);
-            _Write_TerrainNetworkAction_002EActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
 
         public static void _Write_SortInventoryInfo(NetworkWriter writer, global::SortInventoryInfo value) {
@@ -73,7 +81,7 @@ namespace Mirror {
             writer.WriteInt(value.tick);
             writer.WriteString(value.actionID);
             writer.WriteString(value.senderDisplayNameRichText);
-            _Write_TerrainNetworkAction_002EActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
 
         /// <summary>
@@ -87,7 +95,7 @@ namespace Mirror {
             global::SortInventoryAction value = new global::SortInventoryAction();
             value.info = _Read_SortInventoryInfo(reader);
             value.actionID = reader.ReadString();
-            value.actionType = _Read_TerrainNetworkAction_002EActionType(reader);
+            value.actionType = _Read_NetworkActionType(reader);
             return value;
         }
 
@@ -105,7 +113,7 @@ namespace Mirror {
             value.tick = reader.ReadInt();
             value.actionID = reader.ReadString();
             value.senderDisplayNameRichText = reader.ReadString();
-            value.actionType = _Read_TerrainNetworkAction_002EActionType(reader);
+            value.actionType = _Read_NetworkActionType(reader);
             return value;
         }
 
@@ -122,7 +130,7 @@ namespace Mirror {
             writer.WriteBool(true);
             _Write_UpgradeProductionTerminalInfo(writer, value.info);
             writer.WriteString(value.actionID);
-            _Write_TerrainNetworkAction_002EActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
 
         public static void _Write_UpgradeProductionTerminalInfo(NetworkWriter writer, global::UpgradeProductionTerminalInfo value) {
@@ -136,7 +144,7 @@ namespace Mirror {
             writer.WriteInt(value.tick);
             writer.WriteString(value.actionID);
             writer.WriteString(value.senderDisplayNameRichText);
-            _Write_TerrainNetworkAction_002EActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
 
         public static global::UpgradeProductionTerminalAction _Read_UpgradeProductionTerminalAction(NetworkReader reader) {
@@ -146,7 +154,7 @@ namespace Mirror {
             global::UpgradeProductionTerminalAction value = new global::UpgradeProductionTerminalAction();
             value.info = _Read_UpgradeProductionTerminalInfo(reader);
             value.actionID = reader.ReadString();
-            value.actionType = _Read_TerrainNetworkAction_002EActionType(reader);
+            value.actionType = _Read_NetworkActionType(reader);
             return value;
         }
 
@@ -160,7 +168,7 @@ namespace Mirror {
             value.tick = reader.ReadInt();
             value.actionID = reader.ReadString();
             value.senderDisplayNameRichText = reader.ReadString();
-            value.actionType = _Read_TerrainNetworkAction_002EActionType(reader);
+            value.actionType = _Read_NetworkActionType(reader);
             return value;
         }
 
@@ -172,7 +180,7 @@ namespace Mirror {
             writer.WriteBool(true);
             _Write_MainReceiverInfo(writer, value.info);
             writer.WriteString(value.actionID);
-            _Write_TerrainNetworkAction_002EActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
 
         public static void _Write_MainReceiverInfo(NetworkWriter writer, global::MainReceiverInfo value) {
@@ -187,7 +195,7 @@ namespace Mirror {
             writer.WriteInt(value.tick);
             writer.WriteString(value.actionID);
             writer.WriteString(value.senderDisplayNameRichText);
-            _Write_TerrainNetworkAction_002EActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
 
         /// <summary>
@@ -205,7 +213,7 @@ namespace Mirror {
             global::MainReceiverAction value = new global::MainReceiverAction();
             value.info = _Read_MainReceiverInfo(reader);
             value.actionID = reader.ReadString();
-            value.actionType = _Read_TerrainNetworkAction_002EActionType(reader);
+            value.actionType = _Read_NetworkActionType(reader);
             return value;
         }
 
@@ -219,7 +227,7 @@ namespace Mirror {
             value.tick = reader.ReadInt();
             value.actionID = reader.ReadString();
             value.senderDisplayNameRichText = reader.ReadString();
-            value.actionType = _Read_TerrainNetworkAction_002EActionType(reader);
+            value.actionType = _Read_NetworkActionType(reader);
             return value;
         }
 
@@ -235,7 +243,7 @@ namespace Mirror {
             writer.WriteBool(true);
             _Write_CompleteResourceGateInfo(writer, value.info);
             writer.WriteString(value.actionID);
-            _Write_TerrainNetworkAction_002EActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
 
         public static void _Write_CompleteResourceGateInfo(NetworkWriter writer, global::CompleteResourceGateInfo value) {
@@ -249,7 +257,7 @@ namespace Mirror {
             writer.WriteInt(value.tick);
             writer.WriteString(value.actionID);
             writer.WriteString(value.senderDisplayNameRichText);
-            _Write_TerrainNetworkAction_002EActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
 
         public static global::Multiplayer.Actions.NetworkActions.CompleteResourceGateAction _Read_CompleteResourceGateAction(NetworkReader reader) {
@@ -259,7 +267,7 @@ namespace Mirror {
             global::Multiplayer.Actions.NetworkActions.CompleteResourceGateAction value = new global::Multiplayer.Actions.NetworkActions.CompleteResourceGateAction();
             value.info = _Read_CompleteResourceGateInfo(reader);
             value.actionID = reader.ReadString();
-            value.actionType = _Read_TerrainNetworkAction_002EActionType(reader);
+            value.actionType = _Read_NetworkActionType(reader);
             return value;
         }
 
@@ -273,7 +281,7 @@ namespace Mirror {
             value.tick = reader.ReadInt();
             value.actionID = reader.ReadString();
             value.senderDisplayNameRichText = reader.ReadString();
-            value.actionType = _Read_TerrainNetworkAction_002EActionType(reader);
+            value.actionType = _Read_NetworkActionType(reader);
             return value;
         }
 
@@ -285,7 +293,7 @@ namespace Mirror {
             writer.WriteBool(true);
             _Write_CompleteRepairElevatorInfo(writer, value.info);
             writer.WriteString(value.actionID);
-            _Write_TerrainNetworkAction_002EActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
 
         public static void _Write_CompleteRepairElevatorInfo(NetworkWriter writer, global::Multiplayer.Actions.NetworkActions.CompleteRepairElevatorInfo value) {
@@ -299,7 +307,7 @@ namespace Mirror {
             writer.WriteInt(value.tick);
             writer.WriteString(value.actionID);
             writer.WriteString(value.senderDisplayNameRichText);
-            _Write_TerrainNetworkAction_002EActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
 
         public static global::Multiplayer.Actions.NetworkActions.CompleteRepairElevatorAction _Read_CompleteRepairElevatorAction(NetworkReader reader) {
@@ -309,7 +317,7 @@ namespace Mirror {
             global::Multiplayer.Actions.NetworkActions.CompleteRepairElevatorAction value = new global::Multiplayer.Actions.NetworkActions.CompleteRepairElevatorAction();
             value.info = _Read_CompleteRepairElevatorInfo(reader);
             value.actionID = reader.ReadString();
-            value.actionType = _Read_TerrainNetworkAction_002EActionType(reader);
+            value.actionType = _Read_NetworkActionType(reader);
             return value;
         }
 
@@ -323,7 +331,7 @@ namespace Mirror {
             value.tick = reader.ReadInt();
             value.actionID = reader.ReadString();
             value.senderDisplayNameRichText = reader.ReadString();
-            value.actionType = _Read_TerrainNetworkAction_002EActionType(reader);
+            value.actionType = _Read_NetworkActionType(reader);
             return value;
         }
 
@@ -335,7 +343,7 @@ namespace Mirror {
             writer.WriteBool(true);
             _Write_CheatUpgradeInfo(writer, value.info);
             writer.WriteString(value.actionID);
-            _Write_TerrainNetworkAction_002EActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
 
         public static void _Write_CheatUpgradeInfo(NetworkWriter writer, global::Multiplayer.Actions.NetworkActions.CheatUpgradeInfo value) {
@@ -349,7 +357,7 @@ namespace Mirror {
             writer.WriteInt(value.tick);
             writer.WriteString(value.actionID);
             writer.WriteString(value.senderDisplayNameRichText);
-            _Write_TerrainNetworkAction_002EActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
 
         public static global::Multiplayer.Actions.NetworkActions.CheatUpgradeAction _Read_CheatUpgradeAction(NetworkReader reader) {
@@ -359,7 +367,7 @@ namespace Mirror {
             global::Multiplayer.Actions.NetworkActions.CheatUpgradeAction value = new global::Multiplayer.Actions.NetworkActions.CheatUpgradeAction();
             value.info = _Read_CheatUpgradeInfo(reader);
             value.actionID = reader.ReadString();
-            value.actionType = _Read_TerrainNetworkAction_002EActionType(reader);
+            value.actionType = _Read_NetworkActionType(reader);
             return value;
         }
 
@@ -373,7 +381,7 @@ namespace Mirror {
             value.tick = reader.ReadInt();
             value.actionID = reader.ReadString();
             value.senderDisplayNameRichText = reader.ReadString();
-            value.actionType = _Read_TerrainNetworkAction_002EActionType(reader);
+            value.actionType = _Read_NetworkActionType(reader);
             return value;
         }
 
@@ -389,7 +397,7 @@ namespace Mirror {
             writer.WriteBool(true);
             _Write_TempConveyorInfo(writer, value.info);
             writer.WriteString(value.actionID);
-            _Write_TerrainNetworkAction_002EActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
 
         public static void _Write_TempConveyorInfo(NetworkWriter writer, global::TempConveyorInfo value) {
@@ -407,7 +415,7 @@ namespace Mirror {
             writer.WriteInt(value.tick);
             writer.WriteString(value.actionID);
             writer.WriteString(value.senderDisplayNameRichText);
-            _Write_TerrainNetworkAction_002EActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
 
         /// <summary>
@@ -440,7 +448,7 @@ namespace Mirror {
             global::TempConveyorAction value = new global::TempConveyorAction();
             value.info = _Read_TempConveyorInfo(reader);
             value.actionID = reader.ReadString();
-            value.actionType = _Read_TerrainNetworkAction_002EActionType(reader);
+            value.actionType = _Read_NetworkActionType(reader);
             return value;
         }
 
@@ -455,7 +463,7 @@ namespace Mirror {
             value.tick = reader.ReadInt();
             value.actionID = reader.ReadString();
             value.senderDisplayNameRichText = reader.ReadString();
-            value.actionType = _Read_TerrainNetworkAction_002EActionType(reader);
+            value.actionType = _Read_NetworkActionType(reader);
             return value;
         }
 
@@ -492,7 +500,7 @@ namespace Mirror {
             writer.WriteBool(true);
             _Write_UnlockDatabankEntryInfo(writer, value.info);
             writer.WriteString(value.actionID);
-            _Write_TerrainNetworkAction_002EActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
 
         public static void _Write_UnlockDatabankEntryInfo(NetworkWriter writer, global::UnlockDatabankEntryInfo value) {
@@ -505,7 +513,7 @@ namespace Mirror {
             writer.WriteInt(value.tick);
             writer.WriteString(value.actionID);
             writer.WriteString(value.senderDisplayNameRichText);
-            _Write_TerrainNetworkAction_002EActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
 
         public static global::UnlockDatabankEntryAction _Read_UnlockDatabankEntryAction(NetworkReader reader) {
@@ -515,7 +523,7 @@ namespace Mirror {
             global::UnlockDatabankEntryAction value = new global::UnlockDatabankEntryAction();
             value.info = _Read_UnlockDatabankEntryInfo(reader);
             value.actionID = reader.ReadString();
-            value.actionType = _Read_TerrainNetworkAction_002EActionType(reader);
+            value.actionType = _Read_NetworkActionType(reader);
             return value;
         }
 
@@ -528,7 +536,7 @@ namespace Mirror {
             value.tick = reader.ReadInt();
             value.actionID = reader.ReadString();
             value.senderDisplayNameRichText = reader.ReadString();
-            value.actionType = _Read_TerrainNetworkAction_002EActionType(reader);
+            value.actionType = _Read_NetworkActionType(reader);
             return value;
         }
 
@@ -542,12 +550,12 @@ namespace Mirror {
                 return;
             }
             writer.WriteBool(true);
-            _Write_System_002EInt32_005B_005D(writer, value.questIDs);
+            WriteIntArray(writer, value.questIDs);
             writer.WriteInt(value.numStarted);
             writer.WriteInt(value.tick);
             writer.WriteString(value.actionID);
             writer.WriteString(value.senderDisplayNameRichText);
-            _Write_TerrainNetworkAction_002EActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
 
         public static global::QuestStatusInfo _Read_QuestStatusInfo(NetworkReader reader) {
@@ -555,12 +563,12 @@ namespace Mirror {
                 return null;
             }
             global::QuestStatusInfo value = new global::QuestStatusInfo();
-            value.questIDs = _Read_System_002EInt32_005B_005D(reader);
+            value.questIDs = ReadIntArray(reader);
             value.numStarted = reader.ReadInt();
             value.tick = reader.ReadInt();
             value.actionID = reader.ReadString();
             value.senderDisplayNameRichText = reader.ReadString();
-            value.actionType = _Read_TerrainNetworkAction_002EActionType(reader);
+            value.actionType = _Read_NetworkActionType(reader);
             return value;
         }
 
@@ -579,7 +587,7 @@ namespace Mirror {
             _Write_QuestStatusAction_002EClientAuthQuests(writer, value.questCompleted);
             writer.WriteInt(value.extraData);
             writer.WriteString(value.actionID);
-            _Write_TerrainNetworkAction_002EActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
 
         public static void _Write_QuestStatusAction_002EClientAuthQuests(NetworkWriter writer, global::QuestStatusAction.ClientAuthQuests value) {
@@ -599,7 +607,7 @@ namespace Mirror {
             value.questCompleted = _Read_QuestStatusAction_002EClientAuthQuests(reader);
             value.extraData = reader.ReadInt();
             value.actionID = reader.ReadString();
-            value.actionType = _Read_TerrainNetworkAction_002EActionType(reader);
+            value.actionType = _Read_NetworkActionType(reader);
             return value;
         }
 
@@ -615,7 +623,7 @@ namespace Mirror {
             writer.WriteBool(true);
             _Write_ExplodeActionInfo(writer, value.info);
             writer.WriteString(value.actionID);
-            _Write_TerrainNetworkAction_002EActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
 
         public static void _Write_ExplodeActionInfo(NetworkWriter writer, global::ExplodeActionInfo value) {
@@ -626,11 +634,11 @@ namespace Mirror {
             writer.WriteBool(true);
             // explosiveIDs is a length-prefixed uint array and comes before tick, so a long array
             // pushes every later field further along the stream.
-            _Write_System_002EUInt32_005B_005D(writer, value.explosiveIDs);
+            WriteUintArray(writer, value.explosiveIDs);
             writer.WriteInt(value.tick);
             writer.WriteString(value.actionID);
             writer.WriteString(value.senderDisplayNameRichText);
-            _Write_TerrainNetworkAction_002EActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
 
         public static global::ExplodeAction _Read_ExplodeAction(NetworkReader reader) {
@@ -640,7 +648,7 @@ namespace Mirror {
             global::ExplodeAction value = new global::ExplodeAction();
             value.info = _Read_ExplodeActionInfo(reader);
             value.actionID = reader.ReadString();
-            value.actionType = _Read_TerrainNetworkAction_002EActionType(reader);
+            value.actionType = _Read_NetworkActionType(reader);
             return value;
         }
 
@@ -649,11 +657,11 @@ namespace Mirror {
                 return null;
             }
             global::ExplodeActionInfo value = new global::ExplodeActionInfo();
-            value.explosiveIDs = _Read_System_002EUInt32_005B_005D(reader);
+            value.explosiveIDs = ReadUintArray(reader);
             value.tick = reader.ReadInt();
             value.actionID = reader.ReadString();
             value.senderDisplayNameRichText = reader.ReadString();
-            value.actionType = _Read_TerrainNetworkAction_002EActionType(reader);
+            value.actionType = _Read_NetworkActionType(reader);
             return value;
         }
 
@@ -669,7 +677,7 @@ namespace Mirror {
             writer.WriteBool(true);
             _Write_ResizeStorageLimitInfo(writer, value.info);
             writer.WriteString(value.actionID);
-            _Write_TerrainNetworkAction_002EActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
 
         public static void _Write_ResizeStorageLimitInfo(NetworkWriter writer, global::ResizeStorageLimitInfo value) {
@@ -683,7 +691,7 @@ namespace Mirror {
             writer.WriteInt(value.tick);
             writer.WriteString(value.actionID);
             writer.WriteString(value.senderDisplayNameRichText);
-            _Write_TerrainNetworkAction_002EActionType(writer, value.actionType);
+            _Write_NetworkActionType(writer, value.actionType);
         }
 
         public static global::ResizeStorageLimitAction _Read_ResizeStorageLimitAction(NetworkReader reader) {
@@ -693,7 +701,7 @@ namespace Mirror {
             global::ResizeStorageLimitAction value = new global::ResizeStorageLimitAction();
             value.info = _Read_ResizeStorageLimitInfo(reader);
             value.actionID = reader.ReadString();
-            value.actionType = _Read_TerrainNetworkAction_002EActionType(reader);
+            value.actionType = _Read_NetworkActionType(reader);
             return value;
         }
 
@@ -707,7 +715,7 @@ namespace Mirror {
             value.tick = reader.ReadInt();
             value.actionID = reader.ReadString();
             value.senderDisplayNameRichText = reader.ReadString();
-            value.actionType = _Read_TerrainNetworkAction_002EActionType(reader);
+            value.actionType = _Read_NetworkActionType(reader);
             return value;
         }
 
@@ -755,6 +763,10 @@ namespace Mirror {
 
         public static void _Write_System_002ECollections_002EGeneric_002EList_00601_003CSystem_002EInt32_003E(NetworkWriter writer, System.Collections.Generic.List<int> value) {
             writer.WriteList(value);
+        }
+
+        public static System.Collections.Generic.List<int> _Read_System_002ECollections_002EGeneric_002EList_00601_003CSystem_002EInt32_003E(NetworkReader reader) {
+            return reader.ReadList<int>();
         }
 
         /// <summary>
