@@ -7,7 +7,8 @@ namespace Voxeland5
 {
 	/// <summary>
 	/// The terrain's blocks, one byte each (a block type index; emptyByte is air, maxByte is no
-	/// type). Blocks written are kept in areas of 32 blocks a side; the rest come from the generator.
+	/// type). Blocks written are kept in cubic areas of areaSize blocks a side (32 when areaSize is
+	/// over 64), fixed at the first write; the rest come from the generator.
 	/// </summary>
 	public class Data : ScriptableObject
 	{
@@ -16,12 +17,11 @@ namespace Voxeland5
 		public const byte emptyByte = 254;
 		public const byte maxByte = 255;
 
-		const int blockSize = 32;
-
 		public int areaSize = 512;
 		public Generator generator = new Generator();
 
 		Dictionary<Coord, byte[]> areas = new Dictionary<Coord, byte[]>();
+		int side;
 
 		void Awake()
 		{
@@ -79,31 +79,34 @@ namespace Voxeland5
 		public void FillPlanar(int level, byte type)
 		{
 			areas.Clear();
+			side = 0;
 			generator.generatorType = Generator.GeneratorType.Planar;
 			generator.planarGen.level = level;
 			generator.planarGen.blockType = type;
 		}
 
-		static Coord AreaOf(int x, int y, int z, out int index)
+		Coord AreaOf(int x, int y, int z, out int index)
 		{
+			if (side == 0)
+				side = areaSize > 0 && areaSize <= 64 ? areaSize : 32;
 			int ax = FloorDiv(x), ay = FloorDiv(y), az = FloorDiv(z);
-			index = (x - ax * blockSize) + ((y - ay * blockSize) + (z - az * blockSize) * blockSize) * blockSize;
+			index = (x - ax * side) + ((y - ay * side) + (z - az * side) * side) * side;
 			return new Coord(ax, ay, az);
 		}
 
-		static int FloorDiv(int v)
+		int FloorDiv(int v)
 		{
-			return v >= 0 ? v / blockSize : (v - blockSize + 1) / blockSize;
+			return v >= 0 ? v / side : (v - side + 1) / side;
 		}
 
 		byte[] NewArea(Coord key)
 		{
-			var blocks = new byte[blockSize * blockSize * blockSize];
+			var blocks = new byte[side * side * side];
 			int i = 0;
-			for (int z = 0; z < blockSize; z++)
-				for (int y = 0; y < blockSize; y++)
-					for (int x = 0; x < blockSize; x++, i++)
-						blocks[i] = generator.Generate(key.x * blockSize + x, key.y * blockSize + y, key.z * blockSize + z);
+			for (int z = 0; z < side; z++)
+				for (int y = 0; y < side; y++)
+					for (int x = 0; x < side; x++, i++)
+						blocks[i] = generator.Generate(key.x * side + x, key.y * side + y, key.z * side + z);
 			areas.Add(key, blocks);
 			return blocks;
 		}
