@@ -68,10 +68,15 @@ namespace CommandTerminal
 			Echo(type.ToString(), text);
 		}
 
-		/// <summary>Copies a terminal line to the game's log (errors as warnings, so a typo is not a game error).</summary>
+		/// <summary>
+		/// Copies a terminal line to the game's log: a failing command (exception, assert) as an
+		/// error, a mistyped one (Error, Warning) as a warning.
+		/// </summary>
 		internal static void Echo(string type, string text)
 		{
-			if (type == "Error" || type == "Exception" || type == "Assert")
+			if (type == "Exception" || type == "Assert")
+				Debug.LogError("[Terminal] " + type + ": " + text);
+			else if (type == "Error" || type == "Warning")
 				Debug.LogWarning("[Terminal] " + type + ": " + text);
 			else
 				Debug.Log("[Terminal] " + text);
