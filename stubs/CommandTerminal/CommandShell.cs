@@ -18,9 +18,7 @@ namespace CommandTerminal
 		{
 			public Action<CommandArg[]> proc;
 			public string name;
-			public int minArgCount;
-			public int maxArgCount;
-			public string hint;
+			public RegisterCommandAttribute attribute;
 			public object info;
 		}
 
@@ -30,9 +28,6 @@ namespace CommandTerminal
 
 		/// <summary>Each command under its name (upper case), as the game's CommandInfo (name, help, hint, aliases, min_arg_count, max_arg_count, proc, autocompleteProc).</summary>
 		public Dictionary<string, dynamic> Commands { get { return commands; } }
-
-		/// <summary>The last error issued while running the current line; null when none.</summary>
-		internal string IssuedErrorMessage { get; private set; }
 
 		/// <summary>
 		/// Registers the [RegisterCommand] methods of every loaded assembly that uses this one, and
@@ -108,13 +103,8 @@ namespace CommandTerminal
 			{
 				proc = (Action<CommandArg[]>)Delegate.CreateDelegate(typeof(Action<CommandArg[]>), method),
 				name = names[0].ToUpperInvariant(),
-				minArgCount = attribute.MinArgCount,
-				maxArgCount = attribute.MaxArgCount,
-				hint = attribute.Hint
+				attribute = attribute
 			};
-			var aliases = new List<string>();
-			for (int i = 1; i < names.Length; i++)
-				aliases.Add(names[i].ToUpperInvariant());
 
 			Action<string, List<string>> autocompleteProc = null;
 			if (!string.IsNullOrEmpty(attribute.AutocompleteMethod))
@@ -131,13 +121,14 @@ namespace CommandTerminal
 				Terminal.LogAs("Error", "Command {0} is already defined", command.name);
 				return;
 			}
-			var usedAliases = new List<string>();
-			foreach (var alias in aliases)
+			var aliases = new List<string>();
+			for (int i = 1; i < names.Length; i++)
 			{
-				if (byName.ContainsKey(alias) || alias == command.name)
+				string alias = names[i].ToUpperInvariant();
+				if (byName.ContainsKey(alias) || alias == command.name || aliases.Contains(alias))
 					Terminal.LogAs("Error", "Alias {0} of command {1} is already defined", alias, command.name);
 				else
-					usedAliases.Add(alias);
+					aliases.Add(alias);
 			}
 
 			command.info = GameTypes.Create("CommandTerminal.CommandInfo", new Dictionary<string, object>
@@ -145,14 +136,14 @@ namespace CommandTerminal
 				{ "proc", command.proc },
 				{ "autocompleteProc", autocompleteProc },
 				{ "name", command.name },
-				{ "min_arg_count", command.minArgCount },
-				{ "max_arg_count", command.maxArgCount },
+				{ "min_arg_count", attribute.MinArgCount },
+				{ "max_arg_count", attribute.MaxArgCount },
 				{ "help", attribute.Help },
 				{ "hint", attribute.Hint },
-				{ "aliases", usedAliases }
+				{ "aliases", aliases }
 			});
 			byName.Add(command.name, command);
-			foreach (var alias in usedAliases)
+			foreach (var alias in aliases)
 				byName.Add(alias, command);
 			commands.Add(command.name, command.info);
 		}
@@ -170,7 +161,6 @@ namespace CommandTerminal
 		/// <summary>Runs every command of the line in turn; errors are logged and the next command still runs.</summary>
 		public void RunCommand(string line)
 		{
-			IssuedErrorMessage = null;
 			if (string.IsNullOrWhiteSpace(line))
 				return;
 			foreach (var command in SplitCommands(line))
@@ -193,40 +183,34 @@ namespace CommandTerminal
 				return;
 			}
 
-			int count = arguments == null ? 0 : arguments.Length;
-			if (count < info.minArgCount)
+			int count = arguments.Length, min = info.attribute.MinArgCount, max = info.attribute.MaxArgCount;
+			string usage = string.IsNullOrEmpty(info.attribute.Hint) ? "" : "\nUsage: " + info.attribute.Hint;
+			if (count < min)
 			{
-				IssueErrorMessage("{0} requires at least {1} argument{2}, {3} given{4}", info.name, info.minArgCount, info.minArgCount == 1 ? "" : "s", count, Usage(info));
+				IssueErrorMessage("{0} requires at least {1} argument{2}, {3} given{4}", info.name, min, min == 1 ? "" : "s", count, usage);
 				return;
 			}
-			if (info.maxArgCount > -1 && count > info.maxArgCount)
+			if (max > -1 && count > max)
 			{
-				IssueErrorMessage("{0} takes at most {1} argument{2}, {3} given{4}", info.name, info.maxArgCount, info.maxArgCount == 1 ? "" : "s", count, Usage(info));
+				IssueErrorMessage("{0} takes at most {1} argument{2}, {3} given{4}", info.name, max, max == 1 ? "" : "s", count, usage);
 				return;
 			}
 
 			try
 			{
-				info.proc(arguments ?? new CommandArg[0]);
+				info.proc(arguments);
 			}
 			catch (Exception e)
 			{
-				IssuedErrorMessage = e.Message;
 				Terminal.Buffer.HandleLog(string.Format("{0}: {1}", info.name, e.Message), e.StackTrace, "Exception");
 				Terminal.Echo("Exception", e.ToString());
 			}
 		}
 
-		/// <summary>Logs an error and keeps it as IssuedErrorMessage.</summary>
+		/// <summary>Logs a mistake in a typed command as an Error line.</summary>
 		internal void IssueErrorMessage(string format, params object[] message)
 		{
-			IssuedErrorMessage = message == null || message.Length == 0 ? format : string.Format(format, message);
-			Terminal.LogAs("Error", "{0}", IssuedErrorMessage);
-		}
-
-		static string Usage(Command info)
-		{
-			return string.IsNullOrEmpty(info.hint) ? "" : "\nUsage: " + info.hint;
+			Terminal.LogAs("Error", format, message);
 		}
 
 		static List<string> SplitCommands(string line)
