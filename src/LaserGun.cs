@@ -1,7 +1,5 @@
 using Mirror;
-using PlayerInput;
 using Rewired;
-using Rewired.Integration.UnityUI;
 using Rewired.UI;
 using System.Collections.Generic;
 using System.Linq;

@@ -2,7 +2,7 @@ namespace MessagePack.Formatters
 {
     using global::MessagePack;
     
-    public sealed class SaveState_PlayerSaveInfoFormatter : global::MessagePack.IMessagePackFormatter<global::SaveState.PlayerSaveInfo>
+    public sealed class SaveState_PlayerSaveInfoFormatter : global::MessagePack.Formatters.IMessagePackFormatter<global::SaveState.PlayerSaveInfo>
     {
         /// <summary>
         /// Each span is a complete pre-encoded map key, header included, so Serialize can copy it
