@@ -38,10 +38,9 @@ namespace Rewired.UI.ControlMapper
 			onScreenClosed?.Invoke();
 		}
 
-		/// <summary>Rebuilds the screen from the current options; closes it if open.</summary>
+		/// <summary>Rebuilds the screen from the current options. There is no screen content here (the options are read where they are held), so nothing needs rebuilding.</summary>
 		public void Reset()
 		{
-			Close(false);
 		}
 
 		/// <summary>Enables or disables the player's maps in a category (-1: any player, category or layout).</summary>
