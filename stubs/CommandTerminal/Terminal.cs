@@ -12,8 +12,12 @@ namespace CommandTerminal
 	{
 		static readonly CommandLog buffer = new CommandLog(512);
 		static readonly CommandHistory history = new CommandHistory();
-		static CommandShell shell;
-		static readonly object shellLock = new object();
+		static readonly Lazy<CommandShell> shell = new Lazy<CommandShell>(() =>
+		{
+			var created = new CommandShell();
+			created.RegisterCommands();
+			return created;
+		});
 
 		int state;
 
@@ -21,25 +25,7 @@ namespace CommandTerminal
 		public static CommandHistory History { get { return history; } }
 
 		/// <summary>Built on first use, when it registers every [RegisterCommand] method.</summary>
-		public static CommandShell Shell
-		{
-			get
-			{
-				if (shell == null)
-				{
-					lock (shellLock)
-					{
-						if (shell == null)
-						{
-							var created = new CommandShell();
-							shell = created;
-							created.RegisterCommands();
-						}
-					}
-				}
-				return shell;
-			}
-		}
+		public static CommandShell Shell { get { return shell.Value; } }
 
 		public bool IsClosed { get { return state == 0; } }
 
