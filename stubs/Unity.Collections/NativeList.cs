@@ -59,19 +59,6 @@ namespace Unity.Collections
 			set => Resize(value, NativeArrayOptions.ClearMemory);
 		}
 
-		public int Capacity
-		{
-			get => Data->Capacity;
-			set
-			{
-				if (value < Data->Length)
-				{
-					throw new ArgumentOutOfRangeException(nameof(value), "Capacity must be >= Length");
-				}
-				SetCapacity(value);
-			}
-		}
-
 		public T this[int index]
 		{
 			get
@@ -86,13 +73,6 @@ namespace Unity.Collections
 			}
 		}
 
-		/// <summary>The element at index, by reference.</summary>
-		public ref T ElementAt(int index)
-		{
-			CheckIndex(index);
-			return ref m_ListData->Ptr[index];
-		}
-
 		void CheckIndex(int index)
 		{
 			if ((uint)index >= (uint)Data->Length)
@@ -101,9 +81,14 @@ namespace Unity.Collections
 			}
 		}
 
-		void SetCapacity(int capacity)
+		/// <summary>Makes room for capacity elements (at least Length) without changing Length.</summary>
+		public void SetCapacity(int capacity)
 		{
-			var d = m_ListData;
+			var d = Data;
+			if (capacity < d->Length)
+			{
+				throw new ArgumentOutOfRangeException(nameof(capacity), "Capacity must be >= Length");
+			}
 			if (capacity == d->Capacity)
 			{
 				return;
@@ -127,7 +112,7 @@ namespace Unity.Collections
 		}
 
 		/// <summary>Sets Length, growing the memory when needed.</summary>
-		public void Resize(int length, NativeArrayOptions options)
+		void Resize(int length, NativeArrayOptions options)
 		{
 			if (length < 0)
 			{
@@ -197,9 +182,15 @@ namespace Unity.Collections
 			return NativeArray<T>.View(Data->Ptr, m_ListData->Length);
 		}
 
-		public T[] ToArray()
+		public NativeArray<T>.Enumerator GetEnumerator()
 		{
-			return AsSpan().ToArray();
+			return new NativeArray<T>.Enumerator(AsArray());
+		}
+
+		/// <summary>The list's current elements as an array view, as AsArray.</summary>
+		public static implicit operator NativeArray<T>(NativeList<T> list)
+		{
+			return list.AsArray();
 		}
 
 		internal Span<T> AsSpan()

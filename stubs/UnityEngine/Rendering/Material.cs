@@ -6,12 +6,9 @@ namespace UnityEngine
 		ShaderPropertyStore m_Props;
 		internal ShaderPropertyStore props { get { return ShaderPropertyStore.For(ref m_Props, this); } }
 		static readonly int colorId = Shader.PropertyToID("_Color");
-		static readonly int mainTexId = Shader.PropertyToID("_MainTex");
 
 		public Shader shader { get; set; }
-		public int renderQueue { get; set; } = -1;
-		public bool enableInstancing { get; set; }
-		public int passCount { get { return 1; } }
+		const int passCount = 1;
 
 		Material() { }
 
@@ -21,20 +18,27 @@ namespace UnityEngine
 		{
 			if (source == null) return;
 			shader = source.shader;
-			renderQueue = source.renderQueue;
-			enableInstancing = source.enableInstancing;
 			props.CopyFrom(source.props);
 			name = source.name;
 		}
 
 		public Color color { get { return GetColor(colorId); } set { SetColor(colorId, value); } }
-		public Texture mainTexture { get { return GetTexture(mainTexId); } set { SetTexture(mainTexId, value); } }
 
-		public string[] shaderKeywords { get { return props.Keywords; } set { props.SetKeywords(value); } }
+		/// <summary>Whether a float value is held for this property.</summary>
+		public bool HasFloat(string name) { return HasFloat(Shader.PropertyToID(name)); }
+		public bool HasFloat(int nameID) { return props.Has(nameID) && props.Get<object>(nameID) is float; }
 
-		public void CopyPropertiesFromMaterial(Material mat)
+		/// <summary>Readies a pass for immediate drawing: true when the material has a shader (it has one pass).</summary>
+		public bool SetPass(int pass) { return shader != null && pass >= 0 && pass < passCount; }
+
+		/// <summary>Held in the texture's "_ST" vector (scale in x and y, offset in z and w), as shaders read it.</summary>
+		public void SetTextureOffset(string name, Vector2 value)
 		{
-			if (mat != null) props.CopyFrom(mat.props);
+			int id = Shader.PropertyToID(name + "_ST");
+			Vector4 st = props.Has(id) ? props.Get<Vector4>(id) : new Vector4(1f, 1f, 0f, 0f);
+			st.z = value.x;
+			st.w = value.y;
+			props.Set(id, st);
 		}
 
 		public bool HasProperty(string name) { return props.Has(Shader.PropertyToID(name)); }
@@ -62,8 +66,6 @@ namespace UnityEngine
 
 		public void SetMatrix(string name, Matrix4x4 value) { props.Set(Shader.PropertyToID(name), value); }
 		public void SetMatrix(int nameID, Matrix4x4 value) { props.Set(nameID, value); }
-		public Matrix4x4 GetMatrix(string name) { return props.Get<Matrix4x4>(Shader.PropertyToID(name)); }
-		public Matrix4x4 GetMatrix(int nameID) { return props.Get<Matrix4x4>(nameID); }
 
 		public void SetTexture(string name, Texture value) { props.Set(Shader.PropertyToID(name), value); }
 		public void SetTexture(int nameID, Texture value) { props.Set(nameID, value); }
