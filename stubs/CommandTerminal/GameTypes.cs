@@ -1,4 +1,4 @@
-// Stands in for the CommandTerminal plug-in (its records CommandInfo, LogItem, TerminalLogType, which src/CommandTerminal defines).
+// Stands in for the CommandTerminal plug-in (how it reaches its records CommandInfo, LogItem and TerminalLogType, which src/CommandTerminal defines).
 using System;
 using System.Collections.Concurrent;
 using System.Dynamic;

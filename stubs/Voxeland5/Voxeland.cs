@@ -65,11 +65,6 @@ namespace Voxeland5
 			instances.Remove(this);
 		}
 
-		void OnDestroy()
-		{
-			instances.Remove(this);
-		}
-
 		/// <summary>Runs the finished work's callbacks; rebuilt chunks need no switching in, as none is drawn.</summary>
 		public void Update()
 		{
