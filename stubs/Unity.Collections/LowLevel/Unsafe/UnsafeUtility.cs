@@ -62,6 +62,12 @@ namespace Unity.Collections.LowLevel.Unsafe
 			return SysUnsafe.AsPointer(ref output);
 		}
 
+		/// <summary>The element at index of an array of T that starts at ptr, by reference.</summary>
+		public static ref T ArrayElementAsRef<T>(void* ptr, int index) where T : struct
+		{
+			return ref SysUnsafe.AsRef<T>((byte*)ptr + (long)index * SysUnsafe.SizeOf<T>());
+		}
+
 		public static void CopyStructureToPtr<T>(ref T input, void* ptr) where T : struct
 		{
 			SysUnsafe.Write(ptr, input);
