@@ -6,7 +6,6 @@ namespace FIMSpace.Graph
 	public enum EPortPinType
 	{
 		Input,
-		Output,
 	}
 
 	public enum EPortValueDisplay

@@ -12,7 +12,6 @@ namespace FIMSpace.Generating.Planner.Nodes
 		{
 			Uncategorized,
 			WholeFieldPlacement,
-			CellsManipulation,
 		}
 
 		public bool wasCreated;

@@ -16,17 +16,13 @@ namespace FMOD
 	[Flags]
 	public enum MODE : uint
 	{
-		DEFAULT = 0x00000000,
 		LOOP_OFF = 0x00000001,
-		LOOP_NORMAL = 0x00000002,
 		CREATESTREAM = 0x00000080,
 	}
 
 	public enum TIMEUNIT : uint
 	{
 		MS = 0x00000001,
-		PCM = 0x00000002,
-		PCMBYTES = 0x00000004,
 	}
 
 	public struct GUID : IEquatable<GUID>
@@ -56,15 +52,12 @@ namespace FMOD
 	public struct ATTRIBUTES_3D
 	{
 		public VECTOR position;
-		public VECTOR velocity;
 		public VECTOR forward;
 		public VECTOR up;
 	}
 
 	public struct CREATESOUNDEXINFO
 	{
-		public int cbsize;
-		public uint length;
 		public Delegate pcmreadcallback;
 		public Delegate pcmsetposcallback;
 		public Delegate nonblockcallback;
@@ -78,10 +71,7 @@ namespace FMOD
 
 	public struct DSP_METERING_INFO
 	{
-		public int numsamples;
 		public float[] peaklevel;
-		public float[] rmslevel;
-		public short numchannels;
 	}
 
 	/// <summary>A loaded sound. Nothing loads here, so every handle is empty.</summary>
@@ -130,7 +120,7 @@ namespace FMOD
 
 		public RESULT getMeteringInfo(int inputInfo, out DSP_METERING_INFO outputInfo)
 		{
-			outputInfo = new DSP_METERING_INFO { peaklevel = new float[32], rmslevel = new float[32] };
+			outputInfo = new DSP_METERING_INFO { peaklevel = new float[32] };
 			return RESULT.ERR_INVALID_HANDLE;
 		}
 	}

@@ -397,10 +397,7 @@ namespace FMOD.Studio
 			parameter = default(PARAMETER_DESCRIPTION);
 			if (string.IsNullOrEmpty(name))
 				return RESULT.ERR_INVALID_PARAM;
-			parameter.name = Registry.NormalizeParameterName(name);
 			parameter.id = Registry.GlobalParameterId(name);
-			parameter.maximum = float.MaxValue;
-			parameter.minimum = float.MinValue;
 			return RESULT.OK;
 		}
 

@@ -12,22 +12,16 @@ namespace FMOD.Studio
 	public enum PLAYBACK_STATE
 	{
 		PLAYING,
-		SUSTAINING,
 		STOPPED,
-		STARTING,
-		STOPPING,
 	}
 
 	[Flags]
 	public enum EVENT_CALLBACK_TYPE : uint
 	{
-		CREATED = 0x00000001,
 		DESTROYED = 0x00000002,
-		STARTING = 0x00000004,
 		STARTED = 0x00000008,
 		RESTARTED = 0x00000010,
 		STOPPED = 0x00000020,
-		START_FAILED = 0x00000040,
 		CREATE_PROGRAMMER_SOUND = 0x00000080,
 		DESTROY_PROGRAMMER_SOUND = 0x00000100,
 		ALL = 0xFFFFFFFF,
@@ -47,11 +41,7 @@ namespace FMOD.Studio
 
 	public struct PARAMETER_DESCRIPTION
 	{
-		public string name;
 		public PARAMETER_ID id;
-		public float minimum;
-		public float maximum;
-		public float defaultvalue;
 	}
 
 	public struct SOUND_INFO
@@ -64,7 +54,6 @@ namespace FMOD.Studio
 
 	public struct PROGRAMMER_SOUND_PROPERTIES
 	{
-		public IntPtr name;
 		public IntPtr sound;
 		public int subsoundIndex;
 	}

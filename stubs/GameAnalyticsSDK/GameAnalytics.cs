@@ -5,8 +5,6 @@ namespace GameAnalyticsSDK
 	{
 		Undefined,
 		Start,
-		Complete,
-		Fail,
 	}
 
 	public static class GameAnalytics

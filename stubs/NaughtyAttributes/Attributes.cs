@@ -89,7 +89,6 @@ namespace NaughtyAttributes
 	{
 		Always,
 		Editor,
-		Playmode,
 	}
 
 	[AttributeUsage(AttributeTargets.Method)]

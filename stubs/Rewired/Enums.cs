@@ -6,7 +6,6 @@ namespace Rewired
 		Keyboard,
 		Mouse,
 		Joystick,
-		Custom,
 	}
 
 	public enum AxisRange

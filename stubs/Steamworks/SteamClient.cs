@@ -47,16 +47,11 @@ namespace Steamworks
 	{
 		None = 0,
 		OK = 1,
-		Fail = 2,
-		NoConnection = 3,
 	}
 
 	public enum ConnectionState
 	{
 		None = 0,
-		Connecting = 1,
-		FindingRoute = 2,
-		Connected = 3,
 		ClosedByPeer = 4,
 		ProblemDetectedLocally = 5,
 	}

@@ -4,9 +4,6 @@ namespace XInputDotNetPure
 	public enum PlayerIndex
 	{
 		One,
-		Two,
-		Three,
-		Four,
 	}
 
 	public static class GamePad
