@@ -49,16 +49,9 @@ namespace CommandTerminal
 			{
 				var field = type.GetField(pair.Key, BindingFlags.Public | BindingFlags.Instance);
 				if (field != null)
-					field.SetValue(record, ConvertTo(pair.Value, field.FieldType));
+					field.SetValue(record, pair.Value);
 			}
 			return record;
-		}
-
-		static object ConvertTo(object value, Type target)
-		{
-			if (value is Enum e && target.IsEnum && value.GetType() != target)
-				return Enum.Parse(target, e.ToString());
-			return value;
 		}
 
 		/// <summary>The TerminalLogType value of that name, or the name itself when the game is absent.</summary>
