@@ -14,6 +14,8 @@ namespace FMOD.Studio
 		public int lengthMs;
 		public bool is3D;
 		public bool oneShot = true;
+		public float minDistance = 1f;
+		public float maxDistance = 20f;
 	}
 
 	/// <summary>The state of one live event instance.</summary>
@@ -31,9 +33,7 @@ namespace FMOD.Studio
 		public ATTRIBUTES_3D attributes;
 		public IntPtr userData;
 		public EVENT_CALLBACK callback;
-		public EVENT_CALLBACK_TYPE callbackMask;
 		public readonly Dictionary<string, float> parametersByName = new Dictionary<string, float>(StringComparer.OrdinalIgnoreCase);
-		public readonly Dictionary<PARAMETER_ID, float> parametersById = new Dictionary<PARAMETER_ID, float>();
 	}
 
 	/// <summary>Handle tables for the Studio stand-in.</summary>
@@ -127,7 +127,7 @@ namespace FMOD.Studio
 
 		public static void Fire(IntPtr handle, InstanceData data, EVENT_CALLBACK_TYPE type)
 		{
-			if (data.callback != null && (data.callbackMask & type) != 0)
+			if (data.callback != null)
 				data.callback(type, handle, IntPtr.Zero);
 		}
 	}
@@ -279,8 +279,8 @@ namespace FMOD.Studio
 		public RESULT getMinMaxDistance(out float min, out float max)
 		{
 			InstanceData d = Registry.Get(handle);
-			min = 1f;
-			max = 20f;
+			min = d != null ? d.desc.minDistance : 0f;
+			max = d != null ? d.desc.maxDistance : 0f;
 			return d == null ? RESULT.ERR_INVALID_HANDLE : RESULT.OK;
 		}
 
@@ -312,15 +312,6 @@ namespace FMOD.Studio
 			return RESULT.OK;
 		}
 
-		public RESULT setParameterByID(PARAMETER_ID id, float value, bool ignoreseekspeed = false)
-		{
-			InstanceData d = Registry.Get(handle);
-			if (d == null)
-				return RESULT.ERR_INVALID_HANDLE;
-			d.parametersById[id] = value;
-			return RESULT.OK;
-		}
-
 		public RESULT setUserData(IntPtr userdata)
 		{
 			InstanceData d = Registry.Get(handle);
@@ -330,13 +321,13 @@ namespace FMOD.Studio
 			return RESULT.OK;
 		}
 
-		public RESULT setCallback(EVENT_CALLBACK callback, EVENT_CALLBACK_TYPE callbackmask = EVENT_CALLBACK_TYPE.ALL)
+		/// <summary>The callback is told when the event starts, restarts, stops and is freed.</summary>
+		public RESULT setCallback(EVENT_CALLBACK callback)
 		{
 			InstanceData d = Registry.Get(handle);
 			if (d == null)
 				return RESULT.ERR_INVALID_HANDLE;
 			d.callback = callback;
-			d.callbackMask = callbackmask;
 			return RESULT.OK;
 		}
 
@@ -409,7 +400,7 @@ namespace FMOD.Studio
 			return RESULT.OK;
 		}
 
-		public RESULT setParameterByName(string name, float value, bool ignoreseekspeed = false)
+		public RESULT setParameterByName(string name, float value)
 		{
 			if (string.IsNullOrEmpty(name))
 				return RESULT.ERR_INVALID_PARAM;

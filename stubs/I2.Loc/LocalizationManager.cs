@@ -74,7 +74,7 @@ namespace I2.Loc
 			return new List<string>(languages);
 		}
 
-		public static List<string> GetAllLanguagesCode(bool allowRegions = true, bool SkipDisabled = true)
+		public static List<string> GetAllLanguagesCode()
 		{
 			return new List<string>(languageCodes);
 		}
@@ -87,9 +87,9 @@ namespace I2.Loc
 		}
 
 		/// <summary>The name of a known language code (null when unknown).</summary>
-		public static string GetLanguageFromCode(string Code, bool exactMatch = true)
+		public static string GetLanguageFromCode(string Code)
 		{
-			int i = languageCodes.FindIndex(c => exactMatch ? string.Equals(c, Code, StringComparison.OrdinalIgnoreCase) : Code != null && Code.StartsWith(c, StringComparison.OrdinalIgnoreCase));
+			int i = languageCodes.FindIndex(c => string.Equals(c, Code, StringComparison.OrdinalIgnoreCase));
 			return i >= 0 ? languages[i] : null;
 		}
 	}

@@ -8,7 +8,7 @@ namespace Steamworks
 		public static bool IsValid => false;
 
 		/// <summary>Throws: Steam is not running on this machine.</summary>
-		public static void Init(uint appid, bool asyncCallbacks = true)
+		public static void Init(uint appid)
 		{
 			throw new Exception("Steam is not running");
 		}

@@ -14,7 +14,7 @@ namespace Steamworks
 		public static IEnumerable<Friend> GetFriends() => Array.Empty<Friend>();
 
 		/// <summary>The overlay is part of the Steam client, which is not running.</summary>
-		public static void OpenWebOverlay(string url, bool modal = false)
+		public static void OpenWebOverlay(string url)
 		{
 		}
 	}
@@ -40,11 +40,11 @@ namespace Steamworks
 		/// <summary>Called when a user asks to open a P2P session. Never called: no one can reach this machine through Steam.</summary>
 		public static Action<SteamId> OnP2PSessionRequest;
 
-		public static bool IsP2PPacketAvailable(int channel = 0) => false;
+		public static bool IsP2PPacketAvailable() => false;
 
-		public static P2Packet? ReadP2PPacket(int channel = 0) => null;
+		public static P2Packet? ReadP2PPacket() => null;
 
-		public static bool SendP2PPacket(SteamId steamid, byte[] data, int length = -1, int nChannel = 0) => false;
+		public static bool SendP2PPacket(SteamId steamid, byte[] data, int length) => false;
 
 		public static bool AcceptP2PSessionWithUser(SteamId user) => false;
 
