@@ -20,7 +20,6 @@ namespace UnityEngine
 		static Dictionary<string, List<string>> s_Index;
 		static readonly Dictionary<string, Object> s_Loaded = new Dictionary<string, Object>(StringComparer.OrdinalIgnoreCase);
 		static readonly Dictionary<string, List<Object>> s_Registered = new Dictionary<string, List<Object>>(StringComparer.OrdinalIgnoreCase);
-		static readonly Dictionary<string, Type> s_Types = new Dictionary<string, Type>();
 
 		/// <summary>The folder assets are read from.</summary>
 		public static string rootFolder
@@ -61,6 +60,17 @@ namespace UnityEngine
 			go.m_SceneHandle = 0;
 			Register(name, go);
 			return go;
+		}
+
+		/// <summary>
+		/// Sets fields of an object (a component the start builds, say) from JSON, the way asset files are read:
+		/// fields by name, UnityEngine.Object fields by asset name.
+		/// </summary>
+		public static void Apply(object target, string json)
+		{
+			if (target == null || string.IsNullOrEmpty(json)) return;
+			using (JsonDocument doc = JsonDocument.Parse(json, Options))
+				FieldSerializer.ReadInto(target, target.GetType(), doc.RootElement, ResolveByName);
 		}
 
 		public static T Load<T>(string name) where T : Object { return (T)Load(name, typeof(T)); }
@@ -219,24 +229,6 @@ namespace UnityEngine
 			return FieldSerializer.ResolveInstanceId(value, type);
 		}
 
-		internal static Type FindType(string name)
-		{
-			Type t;
-			lock (s_Types)
-				if (s_Types.TryGetValue(name, out t)) return t;
-			foreach (Assembly a in AppDomain.CurrentDomain.GetAssemblies())
-			{
-				t = a.GetType(name, false);
-				if (t != null) break;
-				Type[] types;
-				try { types = a.GetTypes(); }
-				catch (ReflectionTypeLoadException e) { types = e.Types; }
-				foreach (Type x in types)
-					if (x != null && x.Name == name && typeof(Object).IsAssignableFrom(x)) { t = x; break; }
-				if (t != null) break;
-			}
-			lock (s_Types) s_Types[name] = t;
-			return t;
-		}
+		internal static Type FindType(string name) { return FieldSerializer.FindType(name, typeof(Object)); }
 	}
 }

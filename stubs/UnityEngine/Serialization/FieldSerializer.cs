@@ -35,6 +35,14 @@ namespace UnityEngine
 			return t.IsSerializable;
 		}
 
+		// A [SerializeReference] field: a class or interface, or a list/array of them (the value's own type is written as "$type").
+		static bool IsReferenceSlot(Type t)
+		{
+			if (t.IsArray) t = t.GetElementType();
+			else if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) t = t.GetGenericArguments()[0];
+			return (t.IsClass || t.IsInterface) && !typeof(Object).IsAssignableFrom(t) && !typeof(Delegate).IsAssignableFrom(t);
+		}
+
 		internal static FieldInfo[] Fields(Type type)
 		{
 			FieldInfo[] result;
@@ -50,7 +58,7 @@ namespace UnityEngine
 				{
 					if (f.IsNotSerialized || (f.IsInitOnly && !stub)) continue;
 					if (!stub && !f.IsPublic && !f.IsDefined(typeof(SerializeField), true) && !f.IsDefined(typeof(SerializeReference), true)) continue;
-					if (!IsSerializableType(f.FieldType)) continue;
+					if (!IsSerializableType(f.FieldType) && !(f.IsDefined(typeof(SerializeReference), true) && IsReferenceSlot(f.FieldType))) continue;
 					list.Add(f);
 				}
 			}
@@ -139,8 +147,19 @@ namespace UnityEngine
 			}
 			if (v == null)
 			{
+				if (t.IsAbstract || t.IsInterface) { sb.Append("null"); return; }
 				try { v = Activator.CreateInstance(t, true); }
 				catch (Exception) { sb.Append("{}"); return; }
+			}
+			Type rt = v.GetType();
+			if (rt != t && !t.IsValueType)
+			{
+				StringBuilder inner = new StringBuilder();
+				WriteObject(inner, v, rt, pretty, level);
+				sb.Append("{\"$type\":");
+				WriteString(sb, rt.FullName);
+				sb.Append(inner.Length > 2 ? "," : "").Append(inner.ToString(1, inner.Length - 1));
+				return;
 			}
 			WriteObject(sb, v, t, pretty, level);
 		}
@@ -169,6 +188,34 @@ namespace UnityEngine
 		}
 
 		// ----- reading -----
+
+		static readonly Dictionary<string, Type> s_Types = new Dictionary<string, Type>();
+
+		// A type by full or simple name that is assignable to baseType, searched in every loaded assembly.
+		internal static Type FindType(string name, Type baseType)
+		{
+			string key = baseType.FullName + "|" + name;
+			Type t;
+			lock (s_Types)
+				if (s_Types.TryGetValue(key, out t)) return t;
+			foreach (Assembly a in AppDomain.CurrentDomain.GetAssemblies())
+			{
+				Type x = a.GetType(name, false);
+				if (x != null && baseType.IsAssignableFrom(x)) { t = x; break; }
+			}
+			if (t == null)
+				foreach (Assembly a in AppDomain.CurrentDomain.GetAssemblies())
+				{
+					Type[] types;
+					try { types = a.GetTypes(); }
+					catch (ReflectionTypeLoadException e) { types = e.Types; }
+					foreach (Type x in types)
+						if (x != null && x.Name == name && baseType.IsAssignableFrom(x)) { t = x; break; }
+					if (t != null) break;
+				}
+			lock (s_Types) s_Types[key] = t;
+			return t;
+		}
 
 		/// <summary>Resolves a JSON value standing for a reference to a UnityEngine.Object of the given type.</summary>
 		internal delegate Object ReferenceResolver(JsonElement value, Type type);
@@ -252,7 +299,16 @@ namespace UnityEngine
 				foreach (object x in items) list.Add(x);
 				return list;
 			}
+			if (v.ValueKind == JsonValueKind.Null && !t.IsValueType) return null;
 			if (v.ValueKind != JsonValueKind.Object || depth > 10) return current;
+			if (v.TryGetProperty("$type", out JsonElement tn) && tn.ValueKind == JsonValueKind.String)
+			{
+				Type concrete = FindType(tn.GetString(), t);
+				if (concrete == null) throw new ArgumentException("unknown \"$type\" " + tn.GetString() + " for " + t.Name);
+				if (current == null || current.GetType() != concrete) current = null;
+				t = concrete;
+			}
+			if (t.IsAbstract || t.IsInterface) return current;
 			object target = current ?? Activator.CreateInstance(t, true);
 			ReadInto(target, t, v, refs);
 			return target;
