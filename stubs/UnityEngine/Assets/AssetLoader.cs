@@ -84,7 +84,15 @@ namespace UnityEngine
 			List<Object> reg;
 			if (s_Registered.TryGetValue(key, out reg))
 				foreach (Object o in reg)
+				{
 					if (o && type.IsInstanceOfType(o)) return o;
+					// a reference to a prefab's component, as Unity allows
+					if (o is GameObject go && typeof(Component).IsAssignableFrom(type))
+					{
+						Component c = go.GetComponent(type);
+						if (c) return c;
+					}
+				}
 			List<string> files;
 			if (!Index().TryGetValue(key, out files)) return null;
 			foreach (string file in files)
