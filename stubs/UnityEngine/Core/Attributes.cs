@@ -120,9 +120,6 @@ namespace UnityEngine
 	[AttributeUsage(AttributeTargets.Method)]
 	public sealed class ImageEffectOpaque : Attribute { }
 
-	[AttributeUsage(AttributeTargets.Class, Inherited = false)]
-	public sealed class DisallowMultipleComponent : Attribute { }
-
 	public enum RuntimeInitializeLoadType
 	{
 		AfterSceneLoad = 0,
