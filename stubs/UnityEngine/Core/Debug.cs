@@ -1,4 +1,4 @@
-// Stands in for Unity's UnityEngine.Debug: log lines to the console (or Debug.output); drawing does nothing.
+// Stands in for Unity's UnityEngine.Debug: log lines to the console (or Debug.output) and the player log file; drawing does nothing.
 using System;
 
 namespace UnityEngine
@@ -17,11 +17,37 @@ namespace UnityEngine
 		/// <summary>Where log lines go; Console.Out by default (settable by the start or tests).</summary>
 		public static System.IO.TextWriter output { get; set; }
 
+		static System.IO.StreamWriter s_File;
+		static string s_FilePath;
+
+		// A line goes to the console (or Debug.output) and to the player log, Application.consoleLogPath.
+		static void WriteLine(string line)
+		{
+			lock (typeof(Debug))
+			{
+				(output ?? Console.Out).WriteLine(line);
+				try
+				{
+					string path = Application.consoleLogPath;
+					if (s_File == null || s_FilePath != path)
+					{
+						if (s_File != null) s_File.Dispose();
+						s_FilePath = path;
+						s_File = new System.IO.StreamWriter(path, false) { AutoFlush = true };
+					}
+					s_File.WriteLine(line);
+				}
+				catch (Exception)
+				{
+					s_File = null;
+				}
+			}
+		}
+
 		internal static void Write(LogType type, string message, string stack)
 		{
 			string prefix = type == LogType.Log ? "" : type == LogType.Warning ? "[Warning] " : type == LogType.Exception ? "[Exception] " : "[" + type + "] ";
-			System.IO.TextWriter w = output ?? Console.Out;
-			lock (typeof(Debug)) w.WriteLine(prefix + message);
+			WriteLine(prefix + message);
 		}
 
 		static string Str(object o) { return o == null ? "Null" : o.ToString(); }
@@ -45,11 +71,7 @@ namespace UnityEngine
 		{
 			if (exception == null) return;
 			Write(LogType.Exception, exception.GetType().Name + ": " + exception.Message, exception.StackTrace);
-			if (exception.StackTrace != null)
-			{
-				System.IO.TextWriter w = output ?? Console.Out;
-				lock (typeof(Debug)) w.WriteLine(exception.StackTrace);
-			}
+			if (exception.StackTrace != null) WriteLine(exception.StackTrace);
 		}
 
 		// Drawing in the scene view: nothing to draw here.
