@@ -42,7 +42,15 @@ namespace UnityEngine
 		}
 
 		public static string streamingAssetsPath { get { return Path.Combine(dataPath, "StreamingAssets"); } }
-		public static string temporaryCachePath { get { return Path.Combine(Path.GetTempPath(), "unity-standin-cache"); } }
+		public static string temporaryCachePath
+		{
+			get
+			{
+				string path = Path.Combine(Path.GetTempPath(), "game-cache");
+				Directory.CreateDirectory(path);
+				return path;
+			}
+		}
 		public static string consoleLogPath { get { return Path.Combine(persistentDataPath, "Player.log"); } }
 
 		public static bool isPlaying { get { return true; } }
