@@ -64,7 +64,6 @@ namespace UnityEngine
 		}
 
 		public void Stop() { Stop(true, ParticleSystemStopBehavior.StopEmitting); }
-		public void Stop(bool withChildren) { Stop(withChildren, ParticleSystemStopBehavior.StopEmitting); }
 
 		/// <summary>Either way no particle is left alive (none was ever made), so the system is stopped at once.</summary>
 		public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
@@ -119,14 +118,7 @@ namespace UnityEngine
 				return n;
 			}
 
-			public void SetBursts(Burst[] bursts) { SetBursts(bursts, bursts != null ? bursts.Length : 0); }
-
-			public void SetBursts(Burst[] bursts, int size)
-			{
-				var b = new Burst[System.Math.Max(0, size)];
-				if (bursts != null) System.Array.Copy(bursts, b, System.Math.Min(size, bursts.Length));
-				ps.m_Bursts = b;
-			}
+			public void SetBursts(Burst[] bursts) { ps.m_Bursts = bursts != null ? (Burst[])bursts.Clone() : new Burst[0]; }
 		}
 
 		/// <summary>A view onto the system's emitter shape.</summary>

@@ -34,8 +34,6 @@ namespace UnityEngine
 			}
 
 			public float constant { get { return constantMax; } set { constantMax = value; } }
-
-			public static implicit operator MinMaxCurve(float constant) { return new MinMaxCurve(constant); }
 		}
 
 		public struct MinMaxGradient
@@ -59,24 +57,12 @@ namespace UnityEngine
 			}
 
 			public Color color { get { return colorMax; } set { colorMax = value; } }
-
-			public static implicit operator MinMaxGradient(Color color) { return new MinMaxGradient(color); }
 		}
 
 		public struct Burst
 		{
 			public float time;
 			public MinMaxCurve count;
-			public float probability;
-
-			public Burst(float time, short count) : this(time, new MinMaxCurve(count)) { }
-
-			public Burst(float time, MinMaxCurve count)
-			{
-				this.time = time;
-				this.count = count;
-				probability = 1f;
-			}
 		}
 	}
 }

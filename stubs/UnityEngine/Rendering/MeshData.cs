@@ -182,7 +182,6 @@ namespace UnityEngine
 				return NativeArray<T>.View(b.indices, bytes / Unsafe.SizeOf<T>());
 			}
 
-			public void SetVertexBufferParams(int vertexCount, params VertexAttributeDescriptor[] attributes) { B.SetVertexLayout(vertexCount, attributes); }
 			public void SetVertexBufferParams(int vertexCount, NativeArray<VertexAttributeDescriptor> attributes)
 			{
 				var a = new VertexAttributeDescriptor[attributes.Length];
@@ -208,7 +207,7 @@ namespace UnityEngine
 
 			internal MeshDataArray(MeshDataBuffers[] buffers) { m_Buffers = buffers; }
 
-			public int Length { get { return m_Buffers != null ? m_Buffers.Length : 0; } }
+			internal int Length { get { return m_Buffers != null ? m_Buffers.Length : 0; } }
 
 			public MeshData this[int index] { get { return new MeshData(m_Buffers[index]); } }
 
@@ -220,15 +219,6 @@ namespace UnityEngine
 		}
 
 		public static MeshDataArray AcquireReadOnlyMeshData(Mesh mesh) { return new MeshDataArray(new[] { mesh.ToBuffers() }); }
-
-		public static MeshDataArray AcquireReadOnlyMeshData(Mesh[] meshes)
-		{
-			var b = new MeshDataBuffers[meshes.Length];
-			for (int i = 0; i < b.Length; i++) b[i] = meshes[i].ToBuffers();
-			return new MeshDataArray(b);
-		}
-
-		public static MeshDataArray AcquireReadOnlyMeshData(List<Mesh> meshes) { return AcquireReadOnlyMeshData(meshes.ToArray()); }
 
 		public static MeshDataArray AllocateWritableMeshData(int meshCount)
 		{
@@ -247,7 +237,7 @@ namespace UnityEngine
 			ApplyAndDisposeWritableMeshData(data, meshes.ToArray(), flags);
 		}
 
-		public static void ApplyAndDisposeWritableMeshData(MeshDataArray data, Mesh[] meshes, MeshUpdateFlags flags = MeshUpdateFlags.Default)
+		static void ApplyAndDisposeWritableMeshData(MeshDataArray data, Mesh[] meshes, MeshUpdateFlags flags)
 		{
 			if (meshes.Length != data.Length)
 				throw new ArgumentException($"{meshes.Length} meshes given for {data.Length} mesh data");

@@ -21,33 +21,6 @@ namespace UnityEngine
 		}
 
 		public bool enabled { get { return m_Enabled; } set { m_Enabled = value; } }
-		internal Bounds localBounds;
-
-		/// <summary>World bounds; the mesh's bounds moved to the object's position when a mesh is known.</summary>
-		public virtual Bounds bounds
-		{
-			get
-			{
-				var t = transform;
-				var local = localBounds;
-				if (t == null) return local;
-				return TransformBounds(local, t.localToWorldMatrix);
-			}
-		}
-
-		internal static Bounds TransformBounds(Bounds b, Matrix4x4 m)
-		{
-			Vector3 c = m.MultiplyPoint3x4(b.center);
-			Vector3 e = b.extents;
-			Vector3 ax = m.MultiplyVector(new Vector3(e.x, 0, 0));
-			Vector3 ay = m.MultiplyVector(new Vector3(0, e.y, 0));
-			Vector3 az = m.MultiplyVector(new Vector3(0, 0, e.z));
-			Vector3 ext = new Vector3(
-				System.Math.Abs(ax.x) + System.Math.Abs(ay.x) + System.Math.Abs(az.x),
-				System.Math.Abs(ax.y) + System.Math.Abs(ay.y) + System.Math.Abs(az.y),
-				System.Math.Abs(ax.z) + System.Math.Abs(ay.z) + System.Math.Abs(az.z));
-			return new Bounds(c, ext * 2f);
-		}
 
 		public Material sharedMaterial
 		{
