@@ -87,11 +87,12 @@ namespace Unity.Collections
 			return m_Buffer == null ? Span<T>.Empty : new Span<T>(m_Buffer, m_Length);
 		}
 
+		/// <summary>Gives the memory back. Nothing happens for an array that was never created (or that this copy already disposed).</summary>
 		public void Dispose()
 		{
 			if (m_Buffer == null)
 			{
-				throw new ObjectDisposedException("The NativeArray is not created or has already been disposed.");
+				return;
 			}
 			if (m_AllocatorLabel.ToAllocator == Allocator.None || m_AllocatorLabel.ToAllocator == Allocator.Invalid)
 			{

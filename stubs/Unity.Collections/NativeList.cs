@@ -217,9 +217,14 @@ namespace Unity.Collections
 			return Data->Ptr;
 		}
 
+		/// <summary>Gives the memory back. Nothing happens for a list that was never created (or that this copy already disposed).</summary>
 		public void Dispose()
 		{
-			var d = Data;
+			if (m_ListData == null)
+			{
+				return;
+			}
+			var d = m_ListData;
 			var allocator = d->Allocator;
 			AllocatorManager.Free(allocator, d->Ptr);
 			AllocatorManager.Free(allocator, d);
