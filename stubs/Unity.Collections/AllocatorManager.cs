@@ -50,7 +50,7 @@ namespace Unity.Collections
 		/// <summary>Frame counter for Temp memory; the engine core's frame count.</summary>
 		static int CurrentFrame => UnityEngine.Time.frameCount;
 
-		public const int DefaultAlignment = 16;
+		internal const int DefaultAlignment = 16;
 
 		internal static AllocatorHandle Register<T>(T* allocator) where T : unmanaged, IAllocator
 		{
@@ -102,7 +102,7 @@ namespace Unity.Collections
 		}
 
 		/// <summary>Takes bytes from the allocator named by handle.</summary>
-		public static void* Allocate(AllocatorHandle handle, long bytes, int alignment = DefaultAlignment)
+		internal static void* Allocate(AllocatorHandle handle, long bytes, int alignment = DefaultAlignment)
 		{
 			if (bytes < 0)
 			{
@@ -136,7 +136,7 @@ namespace Unity.Collections
 		}
 
 		/// <summary>Gives bytes back to the allocator named by handle.</summary>
-		public static void Free(AllocatorHandle handle, void* pointer)
+		internal static void Free(AllocatorHandle handle, void* pointer)
 		{
 			if (pointer == null)
 			{
