@@ -59,6 +59,13 @@ namespace Unity.Collections
 			set => Resize(value, NativeArrayOptions.ClearMemory);
 		}
 
+		/// <summary>Elements there is room for before the memory must grow.</summary>
+		public int Capacity
+		{
+			get => Data->Capacity;
+			set => SetCapacity(value);
+		}
+
 		public T this[int index]
 		{
 			get
@@ -71,6 +78,13 @@ namespace Unity.Collections
 				CheckIndex(index);
 				m_ListData->Ptr[index] = value;
 			}
+		}
+
+		/// <summary>The element at index, by reference.</summary>
+		public ref T ElementAt(int index)
+		{
+			CheckIndex(index);
+			return ref m_ListData->Ptr[index];
 		}
 
 		void CheckIndex(int index)
@@ -203,9 +217,14 @@ namespace Unity.Collections
 			return Data->Ptr;
 		}
 
+		/// <summary>Gives the memory back. Nothing happens for a list that was never created (or that this copy already disposed).</summary>
 		public void Dispose()
 		{
-			var d = Data;
+			if (m_ListData == null)
+			{
+				return;
+			}
+			var d = m_ListData;
 			var allocator = d->Allocator;
 			AllocatorManager.Free(allocator, d->Ptr);
 			AllocatorManager.Free(allocator, d);
