@@ -6,7 +6,7 @@ public static partial class EXTENSIONS_ForMachineTypeEnum
 	/// Wraps a generic reference in the typed reference matching its kind. NONE, Floor and
 	/// Accumulator have no case, so they log an error and return null.
 	/// </summary>
-	public static IMachineInstanceRef GenerateReference(in GenericMachineInstanceRef genericRef)
+	public static IMachineInstanceRef GenerateReference(this in GenericMachineInstanceRef genericRef)
 	{
 		// Keep these cases in step with VerifyType so a built reference's type also passes
 		// verification.

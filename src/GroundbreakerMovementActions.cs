@@ -1,16 +1,25 @@
+using UnityEngine.InputSystem;
+
 /// <summary>
 /// The movement input actions of the game, as the Input System generates them from the game's
-/// action asset: the Player map, which is read while enabled.
+/// action asset: the Player map with its Look action, read while the map is enabled.
 /// </summary>
 public class GroundbreakerMovementActions
 {
 	public class PlayerActions
 	{
-		public bool enabled { get; private set; }
+		private readonly InputActionMap m_Map = new InputActionMap("Player");
+
+		public PlayerActions()
+		{
+			Look = m_Map.AddAction("Look");
+		}
+
+		public InputAction Look { get; }
 
 		public void Enable()
 		{
-			enabled = true;
+			m_Map.Enable();
 		}
 	}
 

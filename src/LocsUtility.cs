@@ -91,7 +91,7 @@ public static class LocsUtility
 		return translation;
 	}
 
-	public static string TranslateString(string toTranslate, Object context = null)
+	public static string TranslateString(this string toTranslate, Object context = null)
 	{
 		return TranslateStringFromHash(LookupHashString(toTranslate), toTranslate, context);
 	}

@@ -9,6 +9,7 @@ using PropStreaming;
 using TMPro;
 using Unity.Collections;
 using Unity.Collections.LowLevel.Unsafe;
+using Unity.Mathematics;
 using UnityEngine;
 using UnityEngine.Rendering;
 
@@ -26,7 +27,7 @@ public static class WELVEREL_Utils
 	public static class Utils
 	{
 		public static float Min(float a, float b) => WELVEREL_Utils.Min(a, b);
-		public static int RoundToInt(float value) => WELVEREL_Utils.RoundToInt(value);
+		public static int RoundToInt(this float value) => WELVEREL_Utils.RoundToInt(value);
 		public static void SetLocFormatString(TMP_Text text, string format, params object[] args) => WELVEREL_Utils.SetLocFormatString(text, format, args);
 		public static void SetTextIfChanged(TMP_Text text, string value) => WELVEREL_Utils.SetTextIfChanged(text, value);
 		public static void ToggleActive(GameObject obj, bool active) => WELVEREL_Utils.ToggleActive(obj, active);
@@ -185,11 +186,24 @@ public static class WELVEREL_Utils
 	public static int Abs(int value) => value < 0 ? -value : value;
 	public static int CeilToInt(float value) => (int)Math.Ceiling(value);
 	public static int FloorToInt(float value) => (int)Math.Floor(value);
-	public static int RoundToInt(float value) => (int)Math.Round(value, MidpointRounding.ToEven);
-	public static int Sqr(int value) => value * value;
-	public static float Sqr(float value) => value * value;
+	public static int RoundToInt(this float value) => (int)Math.Round(value, MidpointRounding.ToEven);
+	public static int Sqr(this int value) => value * value;
+	public static float Sqr(this float value) => value * value;
 	public static float Min(float a, float b) => a < b ? a : b;
 	public static float Max(float a, float b) => a > b ? a : b;
+	/// <summary>
+	/// Integer division rounded down, also for negative values: -1 divided by 30 is -1.
+	/// </summary>
+	public static int DivideAndTakeFloor(this int value, int divisor)
+	{
+		int quotient = value / divisor;
+		return (value % divisor != 0 && ((value < 0) != (divisor < 0))) ? quotient - 1 : quotient;
+	}
+
+	public static int3 AsInt3(this in Vector3Int v) => new int3(v.x, v.y, v.z);
+
+	public static Vector3 ToVector3(this in Vector3Int v) => new Vector3(v.x, v.y, v.z);
+
 	public static int Sign(float value) => value > 0f ? 1 : (value < 0f ? -1 : 0);
 
 	public static float Remap(float value, float fromMin, float fromMax, float toMin, float toMax)
@@ -199,7 +213,7 @@ public static class WELVEREL_Utils
 
 	public static float Distance(in Vector3 a, in Vector3 b) => Mathf.Sqrt(SqrDistance(in a, in b));
 
-	public static float SqrDistance(in Vector3 a, in Vector3 b)
+	public static float SqrDistance(this in Vector3 a, in Vector3 b)
 	{
 		float x = a.x - b.x, y = a.y - b.y, z = a.z - b.z;
 		return x * x + y * y + z * z;
@@ -225,7 +239,7 @@ public static class WELVEREL_Utils
 		return Abs(a.x - b.x) + Abs(a.y - b.y) + Abs(a.z - b.z);
 	}
 
-	public static float Dot(in Vector3 a, in Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
+	public static float Dot(this in Vector3 a, in Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
 
 	public static Vector3 Cross(in Vector3 a, in Vector3 b)
 	{
@@ -249,20 +263,20 @@ public static class WELVEREL_Utils
 	}
 
 	public static Vector3 LerpClamped(in Vector3 a, in Vector3 b, float t) => Vector3.Lerp(a, b, t);
-	public static Vector3 LerpUnclamped(in Vector3 a, in Vector3 b, float t) => Vector3.LerpUnclamped(a, b, t);
+	public static Vector3 LerpUnclamped(this in Vector3 a, in Vector3 b, float t) => Vector3.LerpUnclamped(a, b, t);
 
 	public static float GetVolume(in Vector3 scale) => scale.x * scale.y * scale.z;
 
 	/// <summary>
 	/// The point at t on the cubic Bezier curve through a, with handles b and c, to d.
 	/// </summary>
-	public static Vector3 Bezier(in Vector3 a, in Vector3 b, in Vector3 c, in Vector3 d, float t)
+	public static Vector3 Bezier(this in Vector3 a, in Vector3 b, in Vector3 c, in Vector3 d, float t)
 	{
 		float u = 1f - t;
 		return u * u * u * a + 3f * u * u * t * b + 3f * u * t * t * c + t * t * t * d;
 	}
 
-	public static Vector3 BezierTangent(in Vector3 a, in Vector3 b, in Vector3 c, in Vector3 d, float t)
+	public static Vector3 BezierTangent(this in Vector3 a, in Vector3 b, in Vector3 c, in Vector3 d, float t)
 	{
 		float u = 1f - t;
 		return 3f * u * u * (b - a) + 6f * u * t * (c - b) + 3f * t * t * (d - c);
@@ -312,15 +326,17 @@ public static class WELVEREL_Utils
 		}
 	}
 
-	public static void RotateVectorXZ(int yaw, ref Vector3 v) => RotateXZ(yaw, ref v);
-
-	public static void RotateVectorXZ(int yaw, ref Vector3Int v)
+	public static void RotateXZ(int yaw, ref Vector3Int v)
 	{
 		int x = v.x, z = v.z;
 		RotateXZ(yaw, ref x, ref z);
 		v.x = x;
 		v.z = z;
 	}
+
+	public static void RotateVectorXZ(int yaw, ref Vector3 v) => RotateXZ(yaw, ref v);
+
+	public static void RotateVectorXZ(int yaw, ref Vector3Int v) => RotateXZ(yaw, ref v);
 
 	/// <summary>
 	/// The world axis closest to the vector, as a unit vector.
@@ -358,7 +374,7 @@ public static class WELVEREL_Utils
 	/// The plane through point with the given normal, as (normal, distance) with
 	/// dot(normal, p) + distance = 0 for every p on it.
 	/// </summary>
-	public static Vector4 GetPlaneFromNormal(in Vector3 point, in Vector3 normal)
+	public static Vector4 GetPlaneFromNormal(this in Vector3 point, in Vector3 normal)
 	{
 		Vector3 n = normal.normalized;
 		return new Vector4(n.x, n.y, n.z, -Dot(in n, in point));
@@ -368,7 +384,7 @@ public static class WELVEREL_Utils
 	/// Where the ray from origin along direction meets the plane, if it does (in front of the
 	/// origin only).
 	/// </summary>
-	public static bool GetPlaneIntersect(in Vector4 plane, in Vector3 origin, in Vector3 direction, out Vector3 hit)
+	public static bool GetPlaneIntersect(this in Vector4 plane, in Vector3 origin, in Vector3 direction, out Vector3 hit)
 	{
 		Vector3 n = new Vector3(plane.x, plane.y, plane.z);
 		float denominator = Dot(in n, in direction);
@@ -529,7 +545,7 @@ public static class WELVEREL_Utils
 	/// <summary>
 	/// The grid corner nearest to a position.
 	/// </summary>
-	public static Vector3Int GetNearestVoxel(Vector3 position)
+	public static Vector3Int GetNearestVoxel(this Vector3 position)
 	{
 		return new Vector3Int(RoundToInt(position.x), RoundToInt(position.y), RoundToInt(position.z));
 	}
@@ -537,7 +553,7 @@ public static class WELVEREL_Utils
 	/// <summary>
 	/// The unit direction out of the box from min to max (inclusive) toward pos, per axis.
 	/// </summary>
-	public static Vector3Int DirectionFromBounds(in Vector3Int pos, in Vector3Int min, in Vector3Int max)
+	public static Vector3Int DirectionFromBounds(this in Vector3Int pos, in Vector3Int min, in Vector3Int max)
 	{
 		return new Vector3Int(
 			pos.x < min.x ? -1 : (pos.x > max.x ? 1 : 0),
@@ -584,7 +600,7 @@ public static class WELVEREL_Utils
 	/// <summary>
 	/// Fills coords with every cell the machine's footprint covers.
 	/// </summary>
-	public static void GetAllCoordsNonAlloc(in GridInfo gridInfo, ref List<Vector3Int> coords)
+	public static void GetAllCoordsNonAlloc(this in GridInfo gridInfo, ref List<Vector3Int> coords)
 	{
 		if (coords == null) coords = new List<Vector3Int>();
 		coords.Clear();
@@ -655,7 +671,7 @@ public static class WELVEREL_Utils
 		bounds.Encapsulate((Vector3)(gridInfo.MaxInt + Vector3Int.one));
 	}
 
-	public static int OrientationEnumToRotation(ProceduralBuilder.AutoOrientationDirection direction)
+	public static int OrientationEnumToRotation(this ProceduralBuilder.AutoOrientationDirection direction)
 	{
 		switch (direction)
 		{
@@ -714,12 +730,12 @@ public static class WELVEREL_Utils
 
 	#region Matrices and transforms
 
-	public static Matrix4x4 GetTRSMatrixOptimized(in Vector3 position, in Quaternion rotation)
+	public static Matrix4x4 GetTRSMatrixOptimized(this in Vector3 position, in Quaternion rotation)
 	{
 		return Matrix4x4.TRS(position, rotation, Vector3.one);
 	}
 
-	public static Matrix4x4 GetTRSMatrixOptimized(in Vector3 position, in Quaternion rotation, in Vector3 scale)
+	public static Matrix4x4 GetTRSMatrixOptimized(this in Vector3 position, in Quaternion rotation, in Vector3 scale)
 	{
 		return Matrix4x4.TRS(position, rotation, scale);
 	}
@@ -742,7 +758,7 @@ public static class WELVEREL_Utils
 			new Vector3(matrix.m02, matrix.m12, matrix.m22).magnitude);
 	}
 
-	public static Matrix4x4 GetTranslationMatrix(in Vector3 position) => Matrix4x4.Translate(position);
+	public static Matrix4x4 GetTranslationMatrix(this in Vector3 position) => Matrix4x4.Translate(position);
 
 	public static Matrix4x4 GetRotationMatrix(in Quaternion rotation) => Matrix4x4.Rotate(rotation);
 
@@ -839,9 +855,20 @@ public static class WELVEREL_Utils
 		return default;
 	}
 
-	public static T First<T>(List<T> list) => list[0];
+	public static T First<T>(this List<T> list) => list[0];
 
-	public static T Last<T>(List<T> list) => list[list.Count - 1];
+	public static T Last<T>(this List<T> list) => list[list.Count - 1];
+
+	/// <summary>
+	/// Adds the item unless the list already holds it.
+	/// </summary>
+	public static void AddUnique<T>(this List<T> list, T item)
+	{
+		if (!list.Contains(item))
+		{
+			list.Add(item);
+		}
+	}
 
 	public static unsafe ref T GetElementByRef<T>(this NativeArray<T> array, int index) where T : struct
 	{
@@ -986,9 +1013,13 @@ public static class WELVEREL_Utils
 		return (mask.value & (1 << layer)) != 0;
 	}
 
-	public static VertexAttributeDescriptor[] GetVertexAttributes(Mesh mesh)
+	/// <summary>
+	/// The mesh's vertex layout as a temporary native array, as the mesh jobs take it.
+	/// </summary>
+	public static NativeArray<VertexAttributeDescriptor> GetVertexAttributes(Mesh mesh)
 	{
-		return mesh.GetVertexAttributes();
+		VertexAttributeDescriptor[] attributes = mesh.GetVertexAttributes();
+		return CreateNativeArrayFromSubarray(attributes, attributes.Length);
 	}
 
 	#endregion

@@ -157,7 +157,7 @@ namespace Multiplayer.Actions.NetworkActions
                         if (amountLeft > 0)
                         {
                             // need to refund amount left over to player
-                            Debug.LogError($"Failed to find space for {amountLeft}/{removedResCount} '{removedResId.GetResInfoFromId()}' at slot {ingredientIndex} when changing recipe to '{newSchematic}' for {assembler.CreateRef<AssemblerInstance>()}");
+                            Debug.LogError($"Failed to find space for {amountLeft}/{removedResCount} '{GetResInfoFromId(removedResId)}' at slot {ingredientIndex} when changing recipe to '{newSchematic}' for {assembler.CreateRef<AssemblerInstance>()}");
                             itemsRemoved.Add(new InventorySaveInfo.ResourceStackSaveInfo()
                             {
                                 count = amountLeft,
