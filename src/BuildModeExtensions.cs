@@ -21,6 +21,11 @@ public static class BuildModeExtensions
 			|| mode == BuilderInfo.BuildMode.HorizontalLineForcedX || mode == BuilderInfo.BuildMode.HorizontalLineForcedZ;
 	}
 
+	public static bool IsVertical(this BuilderInfo.BuildMode mode)
+	{
+		return mode == BuilderInfo.BuildMode.VerticalPlane || mode == BuilderInfo.BuildMode.VerticalLine;
+	}
+
 	public static bool IsDiagonal(this BuilderInfo.BuildMode mode)
 	{
 		return mode == BuilderInfo.BuildMode.DiagonalPlane || mode == BuilderInfo.BuildMode.DiagonalLine;

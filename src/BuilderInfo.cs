@@ -76,6 +76,35 @@ public abstract class BuilderInfo : ResourceInfo
 		Stairs = 1 << 1
 	}
 
+	/// <summary>
+	/// One variation of a definition: its name and icon, and what makes it available (redacted
+	/// ones never are; otherwise a scan of the variation and the unlock, where asked for).
+	/// </summary>
+	[Serializable]
+	public struct VariationInfo
+	{
+		public string name;
+		public Sprite icon;
+		public bool isRedacted;
+		public bool requireScan;
+		public Unlock requiredUnlock;
+	}
+
+	/// <summary>
+	/// The power settings in force this game: the definition's own, overridden by the game-mode
+	/// settings (InitOverrideSettings). Generators consume a negative amount.
+	/// </summary>
+	public struct RuntimePowerSettings
+	{
+		public int kWPowerConsumption;
+		public bool isPowered;
+
+		public int GetPowerConsumption()
+		{
+			return kWPowerConsumption;
+		}
+	}
+
 	public virtual BuilderType builderType => BuilderType.MachineInstanceDefaultBuilder;
 
 	[Header("Builder")]
@@ -90,6 +119,71 @@ public abstract class BuilderInfo : ResourceInfo
 	/// </summary>
 	[NonSerialized]
 	public int indexAmongMyType;
+
+	/// <summary>
+	/// The position of this definition among all buildable definitions (GameDefines numbers them).
+	/// </summary>
+	[NonSerialized]
+	public int buildableUID;
+
+	[Header("Grid")]
+	public Vector3Int dimensions = Vector3Int.one;
+	public int gridClearance;
+	public List<PortInfo> ports = new List<PortInfo>();
+	public ModifyOperationData[] voxelFootprintData = new ModifyOperationData[0];
+	public VariationIndex[] voxelFootprintVariationIndices = new VariationIndex[0];
+	public int maxNumOverlappingVoxels;
+	public bool sinkInTerrain;
+	public bool alignToTerrain;
+	public bool snapToBottomWhenNoGroundBelow;
+	public int snapRotationCheckOffset;
+	/// <summary>
+	/// Where the machine's aim point sits relative to its bottom centre, before rotation.
+	/// </summary>
+	public Vector3 offsetFromBottomCenter;
+	public FaceSnapDataProfile faceSnapDataProfile;
+	public int maxMultiplaceRange = 20;
+
+	[Header("Machine")]
+	public int machineTier;
+	public List<Vector2Int> inventorySizes = new List<Vector2Int>();
+	public int kWPowerConsumption;
+	public bool isPowered;
+	[NonSerialized]
+	public RuntimePowerSettings runtimePowerSettings;
+	public ReplaceGroup replaceGroup;
+
+	[Header("Variations")]
+	public VariationInfo[] variationData = new VariationInfo[0];
+	[NonSerialized]
+	public bool[][] lightVariationMask = new bool[0][];
+	[NonSerialized]
+	public bool[] colliderVariationFlags = new bool[0];
+
+	[Header("Visuals")]
+	public MachineBasedLogisticsObject rawBuilderPrefab;
+	public BakedMachineData bakedData;
+	public HologramPreviewData hologramData;
+	public PooledBuildEffectData buildEffectData;
+	public Texture2D[] crossSectionAtlas = new Texture2D[0];
+	public float buildDuration = 1f;
+	public float buildDurationLog = 2f;
+	public float minLightDistance = 20f;
+	public float maxLightDistance = 60f;
+	[NonSerialized]
+	public bool updatedMaterialProps;
+
+	[Header("Audio")]
+	public MachineFMODSource[] audioSources = new MachineFMODSource[0];
+	[NonSerialized]
+	public List<bool> isOneShot = new List<bool>();
+	public float audioRange = 50f;
+
+	public MachineBasedLogisticsObject builderPrefab => rawBuilderPrefab;
+
+	public int numVariations => variationData == null ? 0 : variationData.Length;
+
+	public bool hasVariations => numVariations > 0;
 
 	public abstract MachineTypeEnum GetInstanceType();
 
@@ -126,12 +220,72 @@ public abstract class BuilderInfo : ResourceInfo
 
 	public virtual string GetInteractString()
 	{
-		return displayName;
+		return "Inspect";
 	}
 
 	public virtual SnapObjectType GetObjectType(int variationIndex)
 	{
 		return objectType;
+	}
+
+	/// <summary>
+	/// Whether the definition has this variation and it is not redacted; the tech tree decides
+	/// separately whether the player has it yet.
+	/// </summary>
+	public bool IsVariantAvailable(int variationIndex)
+	{
+		return variationIndex >= 0 && variationIndex < numVariations && !variationData[variationIndex].isRedacted;
+	}
+
+	public FaceSnapDataProfile GetFaceSnapDataProfile(int variationIndex)
+	{
+		return faceSnapDataProfile;
+	}
+
+	/// <summary>
+	/// The aim-point offset turned by the footprint's yaw.
+	/// </summary>
+	public Vector3 GetRotatedOffsetFromBottomCenter(ref GridInfo gridInfo)
+	{
+		return gridInfo.Rotation * offsetFromBottomCenter;
+	}
+
+	/// <summary>
+	/// The icon of a variation, or the definition's own sprite when it has none.
+	/// </summary>
+	public Sprite GetIcon(int variationIndex = -1)
+	{
+		if (variationIndex >= 0 && variationIndex < numVariations && variationData[variationIndex].icon != null)
+		{
+			return variationData[variationIndex].icon;
+		}
+		return sprite;
+	}
+
+	public string GetDisplayName(int variationIndex = -1)
+	{
+		if (variationIndex >= 0 && variationIndex < numVariations && !string.IsNullOrEmpty(variationData[variationIndex].name))
+		{
+			return variationData[variationIndex].name;
+		}
+		return displayName;
+	}
+
+	/// <summary>
+	/// Whether the replace tool can swap this machine for another: only with a replace group.
+	/// </summary>
+	public bool CanBeReplaced()
+	{
+		return replaceGroup != null;
+	}
+
+	/// <summary>
+	/// What interacting with a machine of this kind through its generic collider does. A
+	/// definition with such an interaction overrides it; the others (structures, whose prompt is
+	/// hidden) have none.
+	/// </summary>
+	public virtual void InteractAction()
+	{
 	}
 
 	/// <summary>

@@ -4,6 +4,8 @@
 /// </summary>
 public interface IMachineDefinition
 {
+	MachineTypeEnum GetInstanceType();
+
 	void Register(MachineManager machineManager);
 
 	void InitOverrideSettings();
