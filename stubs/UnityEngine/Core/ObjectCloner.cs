@@ -60,7 +60,7 @@ namespace UnityEngine
 			td.m_LocalPosition = ts.m_LocalPosition;
 			td.m_LocalRotation = ts.m_LocalRotation;
 			td.m_LocalScale = ts.m_LocalScale;
-			CopyFields(ts, td, map, ts.GetType(), true);
+			CopyFields(ts, td, map, ts.GetType());
 			foreach (Component c in src.m_Components)
 			{
 				if (c is Transform || c.m_Destroyed) continue;
@@ -117,7 +117,7 @@ namespace UnityEngine
 			return result;
 		}
 
-		static void CopyFields(object src, object dst, Dictionary<Object, Object> map, Type type, bool skipCore = false)
+		static void CopyFields(object src, object dst, Dictionary<Object, Object> map, Type type)
 		{
 			foreach (FieldInfo f in SerializedFields(type))
 			{
@@ -127,7 +127,10 @@ namespace UnityEngine
 					object v = f.GetValue(src);
 					f.SetValue(dst, stub ? Remap(v, map) : CopyValue(v, map, 0));
 				}
-				catch (Exception) { }
+				catch (Exception e)
+				{
+					Debug.LogWarning("Instantiate: field " + type.Name + "." + f.Name + " not copied: " + e.Message);
+				}
 			}
 		}
 
