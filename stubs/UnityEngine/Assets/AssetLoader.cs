@@ -225,7 +225,10 @@ namespace UnityEngine
 				string name = root.TryGetProperty("$name", out JsonElement nm) && nm.ValueKind == JsonValueKind.String ? nm.GetString() : Path.GetFileNameWithoutExtension(file);
 				asset.name = name;
 				s_Loaded[file] = asset;
-				FieldSerializer.ReadInto(asset, type, root, ResolveByName);
+				string prevWarn = FieldSerializer.s_WarnUnknownIn;
+				FieldSerializer.s_WarnUnknownIn = "Asset " + Path.GetFileName(file);
+				try { FieldSerializer.ReadInto(asset, type, root, ResolveByName); }
+				finally { FieldSerializer.s_WarnUnknownIn = prevWarn; }
 				if (asset is ScriptableObject so) so.CallAwake();
 				return asset;
 			}
@@ -233,7 +236,14 @@ namespace UnityEngine
 
 		static Object ResolveByName(JsonElement value, Type type)
 		{
-			if (value.ValueKind == JsonValueKind.String) return Load(value.GetString(), type);
+			if (value.ValueKind == JsonValueKind.String)
+			{
+				Object o = Load(value.GetString(), type);
+				// art (sprites, meshes, prefabs) may be missing on purpose; data assets should be there
+				if (o == null && typeof(ScriptableObject).IsAssignableFrom(type) && value.GetString().Length > 0)
+					Debug.LogWarning((FieldSerializer.s_WarnUnknownIn ?? "Asset") + ": no " + type.Name + " asset named '" + value.GetString() + "'");
+				return o;
+			}
 			return FieldSerializer.ResolveInstanceId(value, type);
 		}
 

@@ -230,9 +230,21 @@ namespace UnityEngine
 			return null;
 		}
 
+		/// <summary>When set (by the asset loader), JSON keys that name no serialized field are reported.</summary>
+		[ThreadStatic] internal static string s_WarnUnknownIn;
+
 		internal static void ReadInto(object target, Type type, JsonElement json, ReferenceResolver refs)
 		{
 			if (json.ValueKind != JsonValueKind.Object) return;
+			if (s_WarnUnknownIn != null)
+				foreach (JsonProperty p in json.EnumerateObject())
+				{
+					if (p.Name.StartsWith("$")) continue;
+					bool known = false;
+					foreach (FieldInfo f in Fields(type))
+						if (f.Name == p.Name || Array.Exists((Serialization.FormerlySerializedAsAttribute[])f.GetCustomAttributes(typeof(Serialization.FormerlySerializedAsAttribute), false), a => a.oldName == p.Name)) { known = true; break; }
+					if (!known) Debug.LogWarning(s_WarnUnknownIn + ": " + type.Name + " has no serialized field '" + p.Name + "'");
+				}
 			foreach (FieldInfo f in Fields(type))
 			{
 				JsonElement v;
