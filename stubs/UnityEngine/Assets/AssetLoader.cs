@@ -69,8 +69,14 @@ namespace UnityEngine
 		public static void Apply(object target, string json)
 		{
 			if (target == null || string.IsNullOrEmpty(json)) return;
-			using (JsonDocument doc = JsonDocument.Parse(json, Options))
-				FieldSerializer.ReadInto(target, target.GetType(), doc.RootElement, ResolveByName);
+			string prevWarn = FieldSerializer.s_WarnUnknownIn;
+			FieldSerializer.s_WarnUnknownIn = "Apply to " + target.GetType().Name;
+			try
+			{
+				using (JsonDocument doc = JsonDocument.Parse(json, Options))
+					FieldSerializer.ReadInto(target, target.GetType(), doc.RootElement, ResolveByName);
+			}
+			finally { FieldSerializer.s_WarnUnknownIn = prevWarn; }
 		}
 
 		public static T Load<T>(string name) where T : Object { return (T)Load(name, typeof(T)); }
