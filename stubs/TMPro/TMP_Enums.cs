@@ -8,12 +8,12 @@ namespace TMPro
 	{
 		Normal = 0,
 		Bold = 1,
-		Strikethrough = 64
+		Strikethrough = 2
 	}
 
 	public enum HorizontalAlignmentOptions
 	{
-		Left = 1,
-		Right = 4
+		Left,
+		Right
 	}
 }

@@ -3,8 +3,8 @@ namespace UnityEngine
 {
 	public enum RenderMode
 	{
-		ScreenSpaceOverlay = 0,
-		WorldSpace = 2
+		ScreenSpaceOverlay,
+		WorldSpace
 	}
 
 	[RequireComponent(typeof(RectTransform))]
