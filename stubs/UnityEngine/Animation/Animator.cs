@@ -38,5 +38,8 @@ namespace UnityEngine
 		public void SetTrigger(int id) { Own(); m_Triggers.Add(id); }
 		public void ResetTrigger(string name) { ResetTrigger(StringToHash(name)); }
 		public void ResetTrigger(int id) { Own(); m_Triggers.Remove(id); }
+
+		/// <summary>Stops playback: the animator is disabled (its parameters are kept).</summary>
+		public void Stop() { enabled = false; }
 	}
 }
