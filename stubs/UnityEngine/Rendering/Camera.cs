@@ -56,21 +56,8 @@ namespace UnityEngine
 
 		// Projection: the camera looks along its local +Z; a viewport point is (0..1, 0..1, distance along the view axis).
 
-		static Vector3 Rotate(Quaternion q, Vector3 v)
-		{
-			float x = q.x * 2f, y = q.y * 2f, z = q.z * 2f;
-			float xx = q.x * x, yy = q.y * y, zz = q.z * z, xy = q.x * y, xz = q.x * z, yz = q.y * z;
-			float wx = q.w * x, wy = q.w * y, wz = q.w * z;
-			return new Vector3(
-				(1f - (yy + zz)) * v.x + (xy - wz) * v.y + (xz + wy) * v.z,
-				(xy + wz) * v.x + (1f - (xx + zz)) * v.y + (yz - wx) * v.z,
-				(xz - wy) * v.x + (yz + wx) * v.y + (1f - (xx + yy)) * v.z);
-		}
-
-		static Quaternion Conjugate(Quaternion q) { return new Quaternion(-q.x, -q.y, -q.z, q.w); }
-
-		Vector3 CameraPosition { get { var t = transform; return t != null ? t.position : new Vector3(); } }
-		Quaternion CameraRotation { get { var t = transform; return t != null ? t.rotation : new Quaternion(0f, 0f, 0f, 1f); } }
+		Vector3 CameraPosition { get { var t = transform; return t != null ? t.position : Vector3.zero; } }
+		Quaternion CameraRotation { get { var t = transform; return t != null ? t.rotation : Quaternion.identity; } }
 
 		float HalfHeightAt(float distance)
 		{
@@ -79,8 +66,7 @@ namespace UnityEngine
 
 		public Vector3 WorldToViewportPoint(Vector3 position)
 		{
-			Vector3 p = CameraPosition;
-			Vector3 local = Rotate(Conjugate(CameraRotation), new Vector3(position.x - p.x, position.y - p.y, position.z - p.z));
+			Vector3 local = Quaternion.Inverse(CameraRotation) * (position - CameraPosition);
 			float d = local.z;
 			float halfH = HalfHeightAt(System.Math.Abs(d) > 1e-7f ? d : 1e-7f);
 			float halfW = halfH * aspect;
@@ -93,9 +79,7 @@ namespace UnityEngine
 			float halfH = HalfHeightAt(d);
 			float halfW = halfH * aspect;
 			Vector3 local = new Vector3((position.x - 0.5f) * 2f * halfW, (position.y - 0.5f) * 2f * halfH, d);
-			Vector3 w = Rotate(CameraRotation, local);
-			Vector3 p = CameraPosition;
-			return new Vector3(p.x + w.x, p.y + w.y, p.z + w.z);
+			return CameraPosition + CameraRotation * local;
 		}
 
 		public Vector3 WorldToScreenPoint(Vector3 position)
@@ -108,8 +92,7 @@ namespace UnityEngine
 		public Ray ViewportPointToRay(Vector3 position)
 		{
 			Vector3 origin = ViewportToWorldPoint(new Vector3(position.x, position.y, nearClipPlane));
-			Vector3 p = CameraPosition;
-			return new Ray(origin, new Vector3(origin.x - p.x, origin.y - p.y, origin.z - p.z));
+			return new Ray(origin, origin - CameraPosition);
 		}
 	}
 }
