@@ -27,7 +27,7 @@ public static class WELVEREL_Utils
 	public static class Utils
 	{
 		public static float Min(float a, float b) => WELVEREL_Utils.Min(a, b);
-		public static int RoundToInt(this float value) => WELVEREL_Utils.RoundToInt(value);
+		public static int RoundToInt(float value) => WELVEREL_Utils.RoundToInt(value);
 		public static void SetLocFormatString(TMP_Text text, string format, params object[] args) => WELVEREL_Utils.SetLocFormatString(text, format, args);
 		public static void SetTextIfChanged(TMP_Text text, string value) => WELVEREL_Utils.SetTextIfChanged(text, value);
 		public static void ToggleActive(GameObject obj, bool active) => WELVEREL_Utils.ToggleActive(obj, active);
@@ -36,7 +36,7 @@ public static class WELVEREL_Utils
 
 	#region UI
 
-	public static void ToggleActive(this GameObject obj, bool active)
+	public static void ToggleActive(GameObject obj, bool active)
 	{
 		if (obj != null && obj.activeSelf != active)
 		{
@@ -44,7 +44,7 @@ public static class WELVEREL_Utils
 		}
 	}
 
-	public static void ToggleAlpha(this CanvasGroup group, bool visible)
+	public static void ToggleAlpha(CanvasGroup group, bool visible)
 	{
 		group.alpha = visible ? 1f : 0f;
 	}
@@ -70,14 +70,14 @@ public static class WELVEREL_Utils
 	/// <summary>
 	/// Shows or hides a group whole: visible, interactable and hit by the pointer, or none of them.
 	/// </summary>
-	public static void ToggleEverything(this CanvasGroup group, bool on)
+	public static void ToggleEverything(CanvasGroup group, bool on)
 	{
 		group.alpha = on ? 1f : 0f;
 		group.interactable = on;
 		group.blocksRaycasts = on;
 	}
 
-	public static void SetTextIfChanged(this TMP_Text text, string value)
+	public static void SetTextIfChanged(TMP_Text text, string value)
 	{
 		if (text.text != value)
 		{
@@ -88,13 +88,13 @@ public static class WELVEREL_Utils
 	/// <summary>
 	/// Translates the format, then fills it with the arguments.
 	/// </summary>
-	public static void SetLocFormatString(this TMP_Text text, string format, params object[] args)
+	public static void SetLocFormatString(TMP_Text text, string format, params object[] args)
 	{
 		string translated = LocsUtility.TranslateString(format);
 		text.SetTextIfChanged(args == null || args.Length == 0 ? translated : string.Format(translated, args));
 	}
 
-	public static void SetLocFormatStringFromHash(this TMP_Text text, string hash, params object[] args)
+	public static void SetLocFormatStringFromHash(TMP_Text text, string hash, params object[] args)
 	{
 		string translated = LocsUtility.TranslateStringFromHash(hash);
 		text.SetTextIfChanged(args == null || args.Length == 0 ? translated : string.Format(translated, args));
@@ -186,23 +186,23 @@ public static class WELVEREL_Utils
 	public static int Abs(int value) => value < 0 ? -value : value;
 	public static int CeilToInt(float value) => (int)Math.Ceiling(value);
 	public static int FloorToInt(float value) => (int)Math.Floor(value);
-	public static int RoundToInt(this float value) => (int)Math.Round(value, MidpointRounding.ToEven);
-	public static int Sqr(this int value) => value * value;
-	public static float Sqr(this float value) => value * value;
+	public static int RoundToInt(float value) => (int)Math.Round(value, MidpointRounding.ToEven);
+	public static int Sqr(int value) => value * value;
+	public static float Sqr(float value) => value * value;
 	public static float Min(float a, float b) => a < b ? a : b;
 	public static float Max(float a, float b) => a > b ? a : b;
 	/// <summary>
 	/// Integer division rounded down, also for negative values: -1 divided by 30 is -1.
 	/// </summary>
-	public static int DivideAndTakeFloor(this int value, int divisor)
+	public static int DivideAndTakeFloor(int value, int divisor)
 	{
 		int quotient = value / divisor;
 		return (value % divisor != 0 && ((value < 0) != (divisor < 0))) ? quotient - 1 : quotient;
 	}
 
-	public static int3 AsInt3(this in Vector3Int v) => new int3(v.x, v.y, v.z);
+	public static int3 AsInt3(in Vector3Int v) => new int3(v.x, v.y, v.z);
 
-	public static Vector3 ToVector3(this in Vector3Int v) => new Vector3(v.x, v.y, v.z);
+	public static Vector3 ToVector3(in Vector3Int v) => new Vector3(v.x, v.y, v.z);
 
 	public static int Sign(float value) => value > 0f ? 1 : (value < 0f ? -1 : 0);
 
@@ -213,7 +213,7 @@ public static class WELVEREL_Utils
 
 	public static float Distance(in Vector3 a, in Vector3 b) => Mathf.Sqrt(SqrDistance(in a, in b));
 
-	public static float SqrDistance(this in Vector3 a, in Vector3 b)
+	public static float SqrDistance(in Vector3 a, in Vector3 b)
 	{
 		float x = a.x - b.x, y = a.y - b.y, z = a.z - b.z;
 		return x * x + y * y + z * z;
@@ -239,7 +239,7 @@ public static class WELVEREL_Utils
 		return Abs(a.x - b.x) + Abs(a.y - b.y) + Abs(a.z - b.z);
 	}
 
-	public static float Dot(this in Vector3 a, in Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
+	public static float Dot(in Vector3 a, in Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
 
 	public static Vector3 Cross(in Vector3 a, in Vector3 b)
 	{
@@ -252,31 +252,31 @@ public static class WELVEREL_Utils
 	public static Matrix4x4 Multiply(in Matrix4x4 a, in Matrix4x4 b) => a * b;
 
 	public static Vector2 YZ(in Vector3 v) => new Vector2(v.y, v.z);
-	public static Vector3 NoY(this Vector3 v) => new Vector3(v.x, 0f, v.z);
+	public static Vector3 NoY(Vector3 v) => new Vector3(v.x, 0f, v.z);
 
 	/// <summary>
 	/// The unit direction from one point to another.
 	/// </summary>
-	public static Vector3 DirectionTo(this in Vector3 from, in Vector3 to)
+	public static Vector3 DirectionTo(in Vector3 from, in Vector3 to)
 	{
 		return Subtract(in to, in from).normalized;
 	}
 
 	public static Vector3 LerpClamped(in Vector3 a, in Vector3 b, float t) => Vector3.Lerp(a, b, t);
-	public static Vector3 LerpUnclamped(this in Vector3 a, in Vector3 b, float t) => Vector3.LerpUnclamped(a, b, t);
+	public static Vector3 LerpUnclamped(in Vector3 a, in Vector3 b, float t) => Vector3.LerpUnclamped(a, b, t);
 
 	public static float GetVolume(in Vector3 scale) => scale.x * scale.y * scale.z;
 
 	/// <summary>
 	/// The point at t on the cubic Bezier curve through a, with handles b and c, to d.
 	/// </summary>
-	public static Vector3 Bezier(this in Vector3 a, in Vector3 b, in Vector3 c, in Vector3 d, float t)
+	public static Vector3 Bezier(in Vector3 a, in Vector3 b, in Vector3 c, in Vector3 d, float t)
 	{
 		float u = 1f - t;
 		return u * u * u * a + 3f * u * u * t * b + 3f * u * t * t * c + t * t * t * d;
 	}
 
-	public static Vector3 BezierTangent(this in Vector3 a, in Vector3 b, in Vector3 c, in Vector3 d, float t)
+	public static Vector3 BezierTangent(in Vector3 a, in Vector3 b, in Vector3 c, in Vector3 d, float t)
 	{
 		float u = 1f - t;
 		return 3f * u * u * (b - a) + 6f * u * t * (c - b) + 3f * t * t * (d - c);
@@ -360,12 +360,12 @@ public static class WELVEREL_Utils
 		return axis.z > 0 ? Direction_6Way.Forward : Direction_6Way.Back;
 	}
 
-	public static void TakeMin(this ref Vector3Int value, in Vector3Int other)
+	public static void TakeMin(ref Vector3Int value, in Vector3Int other)
 	{
 		value = Vector3Int.Min(value, other);
 	}
 
-	public static void TakeMax(this ref Vector3Int value, in Vector3Int other)
+	public static void TakeMax(ref Vector3Int value, in Vector3Int other)
 	{
 		value = Vector3Int.Max(value, other);
 	}
@@ -374,7 +374,7 @@ public static class WELVEREL_Utils
 	/// The plane through point with the given normal, as (normal, distance) with
 	/// dot(normal, p) + distance = 0 for every p on it.
 	/// </summary>
-	public static Vector4 GetPlaneFromNormal(this in Vector3 point, in Vector3 normal)
+	public static Vector4 GetPlaneFromNormal(in Vector3 point, in Vector3 normal)
 	{
 		Vector3 n = normal.normalized;
 		return new Vector4(n.x, n.y, n.z, -Dot(in n, in point));
@@ -384,7 +384,7 @@ public static class WELVEREL_Utils
 	/// Where the ray from origin along direction meets the plane, if it does (in front of the
 	/// origin only).
 	/// </summary>
-	public static bool GetPlaneIntersect(this in Vector4 plane, in Vector3 origin, in Vector3 direction, out Vector3 hit)
+	public static bool GetPlaneIntersect(in Vector4 plane, in Vector3 origin, in Vector3 direction, out Vector3 hit)
 	{
 		Vector3 n = new Vector3(plane.x, plane.y, plane.z);
 		float denominator = Dot(in n, in direction);
@@ -532,12 +532,12 @@ public static class WELVEREL_Utils
 
 	#region Voxels and grid
 
-	public static Vector3Int GetVoxel(this Vector3 position)
+	public static Vector3Int GetVoxel(Vector3 position)
 	{
 		return new Vector3Int(FloorToInt(position.x), FloorToInt(position.y), FloorToInt(position.z));
 	}
 
-	public static Vector3 FromVoxel(this Vector3Int voxel)
+	public static Vector3 FromVoxel(Vector3Int voxel)
 	{
 		return new Vector3(voxel.x + 0.5f, voxel.y + 0.5f, voxel.z + 0.5f);
 	}
@@ -545,7 +545,7 @@ public static class WELVEREL_Utils
 	/// <summary>
 	/// The grid corner nearest to a position.
 	/// </summary>
-	public static Vector3Int GetNearestVoxel(this Vector3 position)
+	public static Vector3Int GetNearestVoxel(Vector3 position)
 	{
 		return new Vector3Int(RoundToInt(position.x), RoundToInt(position.y), RoundToInt(position.z));
 	}
@@ -553,7 +553,7 @@ public static class WELVEREL_Utils
 	/// <summary>
 	/// The unit direction out of the box from min to max (inclusive) toward pos, per axis.
 	/// </summary>
-	public static Vector3Int DirectionFromBounds(this in Vector3Int pos, in Vector3Int min, in Vector3Int max)
+	public static Vector3Int DirectionFromBounds(in Vector3Int pos, in Vector3Int min, in Vector3Int max)
 	{
 		return new Vector3Int(
 			pos.x < min.x ? -1 : (pos.x > max.x ? 1 : 0),
@@ -600,14 +600,14 @@ public static class WELVEREL_Utils
 	/// <summary>
 	/// Fills coords with every cell the machine's footprint covers.
 	/// </summary>
-	public static void GetAllCoordsNonAlloc(this in GridInfo gridInfo, ref List<Vector3Int> coords)
+	public static void GetAllCoordsNonAlloc(in GridInfo gridInfo, ref List<Vector3Int> coords)
 	{
 		if (coords == null) coords = new List<Vector3Int>();
 		coords.Clear();
 		AddVoxelsInBounds(coords, gridInfo.MinInt, gridInfo.MaxInt);
 	}
 
-	public static void SetYawRotation(this ref GridInfo gridInfo, in int yaw)
+	public static void SetYawRotation(ref GridInfo gridInfo, in int yaw)
 	{
 		gridInfo.yawRot = yaw;
 	}
@@ -616,7 +616,7 @@ public static class WELVEREL_Utils
 	/// Places the footprint so that its bottom centre lands as near as the grid allows to the
 	/// given point.
 	/// </summary>
-	public static void SetBottomCenter(this ref GridInfo gridInfo, in Vector3 bottomCenter)
+	public static void SetBottomCenter(ref GridInfo gridInfo, in Vector3 bottomCenter)
 	{
 		gridInfo.minPos = GetNearestMinPosFromBottomCenter(in gridInfo, bottomCenter);
 	}
@@ -660,7 +660,7 @@ public static class WELVEREL_Utils
 	/// <summary>
 	/// Grows the bounds to cover every cell of the machine.
 	/// </summary>
-	public static void EncapsulateMachine(this ref Bounds bounds, GenericMachineInstanceRef machine)
+	public static void EncapsulateMachine(ref Bounds bounds, GenericMachineInstanceRef machine)
 	{
 		if (!machine.IsValid())
 		{
@@ -671,7 +671,7 @@ public static class WELVEREL_Utils
 		bounds.Encapsulate((Vector3)(gridInfo.MaxInt + Vector3Int.one));
 	}
 
-	public static int OrientationEnumToRotation(this ProceduralBuilder.AutoOrientationDirection direction)
+	public static int OrientationEnumToRotation(ProceduralBuilder.AutoOrientationDirection direction)
 	{
 		switch (direction)
 		{
@@ -698,7 +698,7 @@ public static class WELVEREL_Utils
 	/// The machine a world object belongs to: through the streamed collider it is, or the machine
 	/// object above it; the invalid reference when there is none.
 	/// </summary>
-	public static GenericMachineInstanceRef FindMachineRef(this GameObject obj)
+	public static GenericMachineInstanceRef FindMachineRef(GameObject obj)
 	{
 		if (obj == null)
 		{
@@ -715,7 +715,7 @@ public static class WELVEREL_Utils
 	/// <summary>
 	/// The outermost machine object among the transform and its parents, or null.
 	/// </summary>
-	public static MachineBasedLogisticsObject FindRootmostMachineBasedLogisticsObject(this Transform xfm)
+	public static MachineBasedLogisticsObject FindRootmostMachineBasedLogisticsObject(Transform xfm)
 	{
 		MachineBasedLogisticsObject found = null;
 		for (Transform cur = xfm; cur != null; cur = cur.parent)
@@ -730,22 +730,22 @@ public static class WELVEREL_Utils
 
 	#region Matrices and transforms
 
-	public static Matrix4x4 GetTRSMatrixOptimized(this in Vector3 position, in Quaternion rotation)
+	public static Matrix4x4 GetTRSMatrixOptimized(in Vector3 position, in Quaternion rotation)
 	{
 		return Matrix4x4.TRS(position, rotation, Vector3.one);
 	}
 
-	public static Matrix4x4 GetTRSMatrixOptimized(this in Vector3 position, in Quaternion rotation, in Vector3 scale)
+	public static Matrix4x4 GetTRSMatrixOptimized(in Vector3 position, in Quaternion rotation, in Vector3 scale)
 	{
 		return Matrix4x4.TRS(position, rotation, scale);
 	}
 
-	public static Vector3 GetPositionFast(this in Matrix4x4 matrix)
+	public static Vector3 GetPositionFast(in Matrix4x4 matrix)
 	{
 		return new Vector3(matrix.m03, matrix.m13, matrix.m23);
 	}
 
-	public static void GetPositionFast(this in Matrix4x4 matrix, out Vector3 position)
+	public static void GetPositionFast(in Matrix4x4 matrix, out Vector3 position)
 	{
 		position = new Vector3(matrix.m03, matrix.m13, matrix.m23);
 	}
@@ -758,7 +758,7 @@ public static class WELVEREL_Utils
 			new Vector3(matrix.m02, matrix.m12, matrix.m22).magnitude);
 	}
 
-	public static Matrix4x4 GetTranslationMatrix(this in Vector3 position) => Matrix4x4.Translate(position);
+	public static Matrix4x4 GetTranslationMatrix(in Vector3 position) => Matrix4x4.Translate(position);
 
 	public static Matrix4x4 GetRotationMatrix(in Quaternion rotation) => Matrix4x4.Rotate(rotation);
 
@@ -855,14 +855,14 @@ public static class WELVEREL_Utils
 		return default;
 	}
 
-	public static T First<T>(this List<T> list) => list[0];
+	public static T First<T>(List<T> list) => list[0];
 
-	public static T Last<T>(this List<T> list) => list[list.Count - 1];
+	public static T Last<T>(List<T> list) => list[list.Count - 1];
 
 	/// <summary>
 	/// Adds the item unless the list already holds it.
 	/// </summary>
-	public static void AddUnique<T>(this List<T> list, T item)
+	public static void AddUnique<T>(List<T> list, T item)
 	{
 		if (!list.Contains(item))
 		{
@@ -870,7 +870,7 @@ public static class WELVEREL_Utils
 		}
 	}
 
-	public static unsafe ref T GetElementByRef<T>(this NativeArray<T> array, int index) where T : struct
+	public static unsafe ref T GetElementByRef<T>(NativeArray<T> array, int index) where T : struct
 	{
 		return ref UnsafeUtility.ArrayElementAsRef<T>(array.GetUnsafePtr(), index);
 	}
@@ -991,7 +991,7 @@ public static class WELVEREL_Utils
 		return fixedText;
 	}
 
-	public static string FullPath(this Transform xfm)
+	public static string FullPath(Transform xfm)
 	{
 		return xfm.parent == null ? xfm.name : FullPath(xfm.parent) + "/" + xfm.name;
 	}
