@@ -831,7 +831,7 @@ public static class WELVEREL_Utils
 		Array.Copy(source, target, source.Length);
 	}
 
-	public static void CopySimpleStructArray<T>(ref List<T> target, List<T> source)
+	public static void CopySimpleStructArray<T>(ref List<T> target, in List<T> source)
 	{
 		if (source == null)
 		{
@@ -841,6 +841,48 @@ public static class WELVEREL_Utils
 		if (target == null) target = new List<T>(source.Count);
 		target.Clear();
 		target.AddRange(source);
+	}
+
+	public static void CopySimpleStructArray<T>(ref HashSet<T> target, in HashSet<T> source)
+	{
+		if (source == null)
+		{
+			target = null;
+			return;
+		}
+		if (target == null) target = new HashSet<T>();
+		target.Clear();
+		target.UnionWith(source);
+	}
+
+	public static void CopySimpleStructArray<T>(ref Queue<T> target, in Queue<T> source)
+	{
+		if (source == null)
+		{
+			target = null;
+			return;
+		}
+		if (target == null) target = new Queue<T>(source.Count);
+		target.Clear();
+		foreach (T item in source)
+		{
+			target.Enqueue(item);
+		}
+	}
+
+	public static void CopySimpleStructArray<K, V>(ref Dictionary<K, V> target, in Dictionary<K, V> source)
+	{
+		if (source == null)
+		{
+			target = null;
+			return;
+		}
+		if (target == null) target = new Dictionary<K, V>(source.Count);
+		target.Clear();
+		foreach (KeyValuePair<K, V> pair in source)
+		{
+			target[pair.Key] = pair.Value;
+		}
 	}
 
 	/// <summary>

@@ -45,11 +45,6 @@ public static class WELVEREL_UtilsExtensions
 		WELVEREL_Utils.SetLocFormatStringFromHash(text, hash, args);
 	}
 
-	public static int RoundToInt(this float value)
-	{
-		return WELVEREL_Utils.RoundToInt(value);
-	}
-
 	public static int Sqr(this int value)
 	{
 		return WELVEREL_Utils.Sqr(value);
