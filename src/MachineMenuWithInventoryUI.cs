@@ -8,6 +8,8 @@ using UnityEngine;
 /// </summary>
 public abstract class MachineMenuWithInventoryUI<T> : MachineMenuUI<T> where T : struct, IMachineInstance<T>
 {
+    public const int INVENTORY_MENUS_NO_SELECTION = -2;
+    public const int INVENTORY_MENUS_PLAYER = -1;
     [SerializeField] protected bool playerInventoryShouldCycle = true;
     [SerializeField] protected JoystickNavContainer inventoryMenus;
     [SerializeField] protected MouseInteraction menuBackdrop;
