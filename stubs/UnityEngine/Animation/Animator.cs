@@ -10,8 +10,6 @@ namespace UnityEngine
 		HashSet<int> m_Triggers = new HashSet<int>();
 		int m_OwnerId; // the instance id of the object these tables belong to (a field-by-field clone carries the original's)
 
-		public float speed { get; set; } = 1f;
-
 		/// <summary>The same id Shader.PropertyToID would give: a stable number per name.</summary>
 		public static int StringToHash(string name) { return Shader.PropertyToID(name); }
 
@@ -40,5 +38,8 @@ namespace UnityEngine
 		public void SetTrigger(int id) { Own(); m_Triggers.Add(id); }
 		public void ResetTrigger(string name) { ResetTrigger(StringToHash(name)); }
 		public void ResetTrigger(int id) { Own(); m_Triggers.Remove(id); }
+
+		/// <summary>Stops playback: the animator is disabled (its parameters are kept).</summary>
+		public void Stop() { enabled = false; }
 	}
 }

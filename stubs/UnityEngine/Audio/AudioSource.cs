@@ -21,11 +21,11 @@ namespace UnityEngine
 		float m_StartTime;
 		float m_StartOffset;
 		float m_OneShotEnd = float.NegativeInfinity;
+		[SerializeField] bool m_Loop;
 
 		public AudioClip clip { get; set; }
 		public float volume { get; set; } = 1f;
 		public float pitch { get; set; } = 1f;
-		public bool loop { get; set; }
 		public bool mute { get; set; }
 		public float spatialBlend { get; set; }
 		public float maxDistance { get; set; } = 500f;
@@ -34,11 +34,11 @@ namespace UnityEngine
 
 		float ClipLength { get { return clip != null ? clip.length : 0f; } }
 
-		float Elapsed { get { return (Now - m_StartTime) * System.Math.Abs(pitch) + m_StartOffset; } }
+		float Elapsed { get { return m_Paused ? m_StartOffset : (Now - m_StartTime) * System.Math.Abs(pitch) + m_StartOffset; } }
 
 		void UpdateState()
 		{
-			if (m_Playing && !m_Paused && !loop && Elapsed >= ClipLength)
+			if (m_Playing && !m_Paused && !m_Loop && Elapsed >= ClipLength)
 				m_Playing = false;
 		}
 
@@ -60,7 +60,7 @@ namespace UnityEngine
 				if (!m_Playing) return 0f;
 				float len = ClipLength;
 				float t = Elapsed;
-				return len > 0f ? (loop ? t % len : System.Math.Min(t, len)) : 0f;
+				return len > 0f ? (m_Loop ? t % len : System.Math.Min(t, len)) : 0f;
 			}
 			set
 			{
@@ -77,8 +77,6 @@ namespace UnityEngine
 			m_StartTime = Now;
 			m_StartOffset = 0f;
 		}
-
-		public void Play(ulong delay) { Play(); }
 
 		public void Stop()
 		{
@@ -101,17 +99,14 @@ namespace UnityEngine
 			m_StartTime = Now;
 		}
 
-		public void PlayOneShot(AudioClip clip) { PlayOneShot(clip, 1f); }
-
-		public void PlayOneShot(AudioClip clip, float volumeScale)
+		/// <summary>Plays the clip once alongside the current one: isPlaying holds until it would have ended.</summary>
+		public void PlayOneShot(AudioClip clip)
 		{
 			if (clip == null) return;
 			m_OneShotEnd = System.Math.Max(m_OneShotEnd, Now + clip.length / System.Math.Max(1e-6f, System.Math.Abs(pitch)));
 		}
 
 		/// <summary>Unity makes a temporary object that plays the clip once; there is no sound to make.</summary>
-		public static void PlayClipAtPoint(AudioClip clip, Vector3 position) { PlayClipAtPoint(clip, position, 1f); }
-
-		public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume) { }
+		public static void PlayClipAtPoint(AudioClip clip, Vector3 position) { }
 	}
 }

@@ -21,7 +21,25 @@ namespace UnityEngine
 			get { return m_Callbacks ?? (m_Callbacks = Lifecycle.For(GetType())); }
 		}
 
-		public bool useGUILayout { get; set; }
+		Action[] m_Phase;
+
+		// FixedUpdate (0), Update (1) and LateUpdate (2) bound to this instance, or null when the script has none.
+		internal Action PhaseCallback(int phase)
+		{
+			if (m_Phase == null)
+			{
+				Lifecycle.Callbacks cb = Callbacks;
+				m_Phase = new Action[] { Bind(cb.FixedUpdate), Bind(cb.Update), Bind(cb.LateUpdate) };
+			}
+			return m_Phase[phase];
+		}
+
+		Action Bind(MethodInfo m)
+		{
+			if (m == null) return null;
+			if (m.ReturnType == typeof(void)) return (Action)Delegate.CreateDelegate(typeof(Action), this, m);
+			return () => m.Invoke(this, null);
+		}
 
 		public static void print(object message) { Debug.Log(message); }
 
@@ -91,15 +109,5 @@ namespace UnityEngine
 		{
 			PlayerLoopRunner.AddInvoke(this, methodName, time, -1f);
 		}
-
-		public void InvokeRepeating(string methodName, float time, float repeatRate)
-		{
-			PlayerLoopRunner.AddInvoke(this, methodName, time, repeatRate);
-		}
-
-		public void CancelInvoke() { PlayerLoopRunner.CancelInvoke(this, null); }
-		public void CancelInvoke(string methodName) { PlayerLoopRunner.CancelInvoke(this, methodName); }
-		public bool IsInvoking() { return PlayerLoopRunner.IsInvoking(this, null); }
-		public bool IsInvoking(string methodName) { return PlayerLoopRunner.IsInvoking(this, methodName); }
 	}
 }

@@ -45,15 +45,15 @@ namespace UnityEngine
 				while (Time.StepFixed())
 				{
 					fixedSteps++;
-					ForEach(cb => cb.FixedUpdate);
+					ForEach(0);
 					ResumeCoroutines(CoroutinePhase.FixedUpdate);
 				}
 				RunStarts();
-				ForEach(cb => cb.Update);
+				ForEach(1);
 				RunInvokes();
 				ResumeCoroutines(CoroutinePhase.Update);
 				RunFrameActions();
-				ForEach(cb => cb.LateUpdate);
+				ForEach(2);
 				ResumeCoroutines(CoroutinePhase.EndOfFrame);
 				ProcessDestroys();
 			}
@@ -94,12 +94,11 @@ namespace UnityEngine
 			Shutdown();
 		}
 
-		/// <summary>What Unity does on quitting: OnApplicationQuit on every script, Application.quitting, then every object destroyed.</summary>
+		/// <summary>What Unity does on quitting: OnApplicationQuit on every script, PlayerPrefs saved, then every object destroyed.</summary>
 		public static void Shutdown()
 		{
 			foreach (MonoBehaviour mb in s_Behaviours.ToArray())
 				if (!mb.m_Destroyed) Lifecycle.Call(mb, mb.Callbacks.OnApplicationQuit);
-			Application.RaiseQuitting();
 			try { PlayerPrefs.Save(); }
 			catch (Exception e) { Debug.LogException(e); }
 			foreach (GameObject go in ObjectRegistry.gameObjects.ToArray())
@@ -179,13 +178,16 @@ namespace UnityEngine
 			return new List<MonoBehaviour>(s_Behaviours);
 		}
 
-		static void ForEach(Func<Lifecycle.Callbacks, MethodInfo> pick)
+		// phase 0 = FixedUpdate, 1 = Update, 2 = LateUpdate
+		static void ForEach(int phase)
 		{
 			foreach (MonoBehaviour mb in Snapshot())
 			{
-				MethodInfo m = pick(mb.Callbacks);
-				if (m == null || !mb.m_Started || mb.m_Destroyed || !mb.isActiveAndEnabled) continue;
-				Lifecycle.Call(mb, m);
+				if (!mb.m_Started || mb.m_Destroyed || !mb.isActiveAndEnabled) continue;
+				Action a = mb.PhaseCallback(phase);
+				if (a == null) continue;
+				try { a(); }
+				catch (Exception e) { Debug.LogException(e, mb); }
 			}
 		}
 
@@ -231,11 +233,6 @@ namespace UnityEngine
 		internal static void CancelInvoke(MonoBehaviour mb, string method)
 		{
 			s_Invokes.RemoveAll(e => ReferenceEquals(e.target, mb) && (method == null || e.method == method));
-		}
-
-		internal static bool IsInvoking(MonoBehaviour mb, string method)
-		{
-			return s_Invokes.Exists(e => ReferenceEquals(e.target, mb) && (method == null || e.method == method));
 		}
 
 		static void RunInvokes()
