@@ -8,7 +8,6 @@ using static BiomeBounds;
 using NaughtyAttributes;
 using System.Collections;
 using System.Runtime.CompilerServices;
-using Voxels.GPU.Simple;
 using Voxels.Occlusion;
 
 public class VoxelManager : MonoBehaviour

@@ -16,6 +16,8 @@ namespace Voxels.Occlusion
 		public byte[] colFlagData;
 		public int startingChunk;
 		public int numColumnsPerChunk;
+		// Chunk columns dug into since the last RebuildAllModifiedChunks.
+		private HashSet<int> modifiedColumns;
 
 		public void Init(int newStartingChunk, int newNumColumnsPerChunk)
 		{
@@ -23,6 +25,7 @@ namespace Voxels.Occlusion
 			numColumnsPerChunk = newNumColumnsPerChunk;
 			occlusionFlags = new OcclusionChunkInfo[0];
 			colFlagData = new byte[0];
+			modifiedColumns = new HashSet<int>();
 		}
 
 		private int BytesPerChunk
@@ -52,10 +55,42 @@ namespace Voxels.Occlusion
 			{
 				colFlagData[byteIndex] &= (byte)~(1 << (bit % 8));
 			}
-			if (occlusionFlags != null && colIndex < occlusionFlags.Length)
+			if (modifiedColumns == null)
 			{
-				occlusionFlags[colIndex] = OcclusionChunkInfo.GetEmptyInfo();
+				modifiedColumns = new HashSet<int>();
 			}
+			modifiedColumns.Add(colIndex);
+		}
+
+		/// <summary>
+		/// Recomputes the flags of every chunk column dug into since the last rebuild: a column with
+		/// an open sub-column becomes see-through, one still filled keeps its flags.
+		/// </summary>
+		public void RebuildAllModifiedChunks()
+		{
+			if (modifiedColumns == null || modifiedColumns.Count == 0)
+			{
+				return;
+			}
+			int bits = numColumnsPerChunk * numColumnsPerChunk;
+			foreach (int colIndex in modifiedColumns)
+			{
+				if (occlusionFlags == null || colIndex >= occlusionFlags.Length)
+				{
+					continue;
+				}
+				int firstByte = colIndex * BytesPerChunk;
+				bool hasOpenColumn = colFlagData == null || firstByte + BytesPerChunk > colFlagData.Length;
+				for (int bit = 0; bit < bits && !hasOpenColumn; bit++)
+				{
+					hasOpenColumn = (colFlagData[firstByte + bit / 8] & (1 << (bit % 8))) == 0;
+				}
+				if (hasOpenColumn)
+				{
+					occlusionFlags[colIndex] = OcclusionChunkInfo.GetEmptyInfo();
+				}
+			}
+			modifiedColumns.Clear();
 		}
 
 		/// <summary>
