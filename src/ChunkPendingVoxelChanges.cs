@@ -60,7 +60,7 @@ public struct ChunkPendingVoxelChanges
     /// changes and the terrain data, before the entry is registered, so reads that look at the
     /// pending entries meanwhile don't see a blank one.
     /// </summary>
-    public ref ModifiedCoordData GetOrAdd(in int coordIndex)
+    public ref ModifiedCoordData GetOrAdd(int coordIndex)
     {
         if (modifiedCoordIndices == null)
         {

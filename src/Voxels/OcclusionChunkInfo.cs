@@ -23,6 +23,10 @@ namespace Voxels.Occlusion
 		public bool backToLeft => (val & BACK_TO_LEFT) != 0;
 		public bool backToRight => (val & BACK_TO_RIGHT) != 0;
 		public bool leftToRight => (val & LEFT_TO_RIGHT) != 0;
+		/// <summary>
+		/// No pair of faces can see through the column.
+		/// </summary>
+		public bool isCompletelyObstructed => (val & ALL) == 0;
 
 		public static OcclusionChunkInfo GetEmptyInfo()
 		{
