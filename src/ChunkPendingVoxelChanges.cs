@@ -32,14 +32,32 @@ public struct ChunkPendingVoxelChanges
     }
 
     /// <summary>
+    /// Arrays and lookup exist even when this struct was never initialised or was copied in
+    /// without its lookup.
+    /// </summary>
+    private void EnsureInit()
+    {
+        if (modifiedCoordIndices == null || coordData == null || originalCoordData == null)
+        {
+            Init();
+            return;
+        }
+        if (entryLookup == null)
+        {
+            entryLookup = new Dictionary<int, int>();
+            for (int i = 0; i < numModifiedCoords; i++)
+            {
+                entryLookup[modifiedCoordIndices[i]] = i;
+            }
+        }
+    }
+
+    /// <summary>
     /// Starts over for the given chunk, forgetting every entry.
     /// </summary>
     public void SetForChunk(in int newChunkId)
     {
-        if (modifiedCoordIndices == null)
-        {
-            Init();
-        }
+        EnsureInit();
         chunkId = newChunkId;
         numModifiedCoords = 0;
         madeChanges = false;
@@ -62,10 +80,7 @@ public struct ChunkPendingVoxelChanges
     /// </summary>
     public ref ModifiedCoordData GetOrAdd(int coordIndex)
     {
-        if (modifiedCoordIndices == null)
-        {
-            Init();
-        }
+        EnsureInit();
         if (entryLookup.TryGetValue(coordIndex, out int entry))
         {
             return ref coordData[entry];

@@ -48,8 +48,10 @@ public class FakeNetworkAuthenticator : NetworkAuthenticator
     {
         Debug.Log($"[FakeNetworkAuthenticator] {conn} authenticated as {msg.uid}");
         conn.authenticationData = msg.uid;
-        conn.Send(new AuthResponseMessage());
+        // Accepted before answering, so whatever the client sends once it hears back finds the
+        // connection already authenticated.
         ServerAccept(conn);
+        conn.Send(new AuthResponseMessage());
     }
 
     private void OnAuthResponseMessage(AuthResponseMessage msg)
