@@ -76,7 +76,13 @@ public abstract class BuilderInfo : ResourceInfo
 		Stairs = 1 << 1
 	}
 
-	public virtual BuilderType builderType => BuilderType.MachineInstanceDefaultBuilder;
+	/// <summary>
+	/// Which builder the definition's asset names; a conveyor definition names the ConveyorBuilder.
+	/// </summary>
+	[SerializeField]
+	protected BuilderType _builderType = BuilderType.MachineInstanceDefaultBuilder;
+
+	public virtual BuilderType builderType => _builderType;
 
 	[Header("Builder")]
 	public BuildModeMask buildModes = BuildModeMask.Default;

@@ -311,7 +311,7 @@ public class NetworkedPlayer : NetworkBehaviour
                     beltDatas = new TempBeltData[0]
                 }
             };
-            action.Process(this);
+            action.Process(this, false);
         }
     }
 

@@ -7,6 +7,7 @@ using UnityEngine;
 using static WELVEREL_Utils;
 using UnityEngine.Serialization;
 using UnityEngine.Windows;
+using Multiplayer.Actions.NetworkActions;
 
 /// <summary>
 /// Per-frame driver for building and erasing: each Update picks the active builder, raycasts from

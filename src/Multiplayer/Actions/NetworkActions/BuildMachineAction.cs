@@ -61,7 +61,7 @@ namespace Multiplayer.Actions.NetworkActions
                 simpleInfo.recipeId = recipeId;
             }
             
-            bool success = CheckForResources(player, isHost, cheating) && Player.instance.builder.BuildFromNetworkData(info);
+            bool success = CheckForResources(player, isHost, cheating) && Player.instance.builder.BuildFromNetworkData(info, false);
 
             if (!success)
             {
