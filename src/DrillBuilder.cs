@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 using Multiplayer.Actions.NetworkActions;
+using static GridManager;
 
 /// <summary>
 /// This handles calculating if a build is valid or not and provides the necessary data to build the object

@@ -3,6 +3,7 @@ using UnityEngine;
 using Rewired;
 using TMPro;
 using Multiplayer.Actions.NetworkActions;
+using static GridManager;
 
 /// <summary>
 /// This is the default placement tool. It validates placement every frame and packages a

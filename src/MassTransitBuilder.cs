@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using Multiplayer.Actions.NetworkActions;
+using static GridManager;
 
 /// <summary>
 /// Builder for monorail poles, depots and the rails between them. It switches its current placement

@@ -1,6 +1,7 @@
 using System;
 using MessagePack;
 using UnityEngine;
+using static GridManager;
 
 [Serializable]
 public struct PortConnection

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using FMODUnity;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using static GridManager;
 
 public class PowerGeneratorBuilder : MachineInstanceDefaultBuilder {
     private PowerGeneratorDefinition myDef => curBuilderInfo as PowerGeneratorDefinition;

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
+using static GridManager;
 
 /// <summary>
 /// Places water wheels: levels them to water, snaps them to open axle ports and shows connector
