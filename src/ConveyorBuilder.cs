@@ -975,6 +975,18 @@ public class ConveyorBuilder : ProceduralBuilder
                     continue;
                 }
 
+                // A belt this machine already holds under the id (the host receiving its own
+                // build back) is not built twice.
+                if (id != 0 && MachineManager.instance.GetGenericRefFromId(id, out GenericMachineInstanceRef existing) && existing.IsValid())
+                {
+                    numBuilt++;
+                    if (built != null)
+                    {
+                        built.Add(existing);
+                    }
+                    continue;
+                }
+
                 Vector3Int pos = GetBeltPosition(chain, i);
                 bool fits = true;
                 if (isVertical && !forceBuild)
