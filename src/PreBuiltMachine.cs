@@ -78,7 +78,7 @@ public class PreBuiltMachine : MonoBehaviour
                 // machine is left untouched and not counted.
                 if(protectionStatus != 0)
                 {
-                    ref GridManager gridManager = ref GridManager.instance;
+                    GridManager gridManager = GridManager.instance;
                     if (gridManager.TryGetMachine(in pos, out GenericMachineInstanceRef machineInstance))
                     {
                         ref CommonMachineInfo commonInfo = ref machineInstance.GetCommonInfo();
@@ -191,7 +191,7 @@ public class PreBuiltMachine : MonoBehaviour
                             {
                                 case MachineTypeEnum.Assembler:
                                     AssemblerInstance assemblerInstance = validBuiltMachine.Get<AssemblerInstance>();
-                                    ResourceRecipe recipe = GameDefines.instance.GetDefaultAssemblerRecipeForResource(filterOrRecipeType.uniqueId);
+                                    SchematicsRecipeData recipe = GameDefines.instance.GetDefaultAssemblerRecipeForResource(filterOrRecipeType.uniqueId);
                                     assemblerInstance.SetRecipe(recipe);
                                     break;
                                 case MachineTypeEnum.Inserter:
