@@ -513,18 +513,18 @@ public static class WELVEREL_Utils
 	}
 
 	/// <summary>
-	/// Whether a cube of the given half size around center is at least partly inside all four
+	/// Whether a box of the given half size around center is at least partly inside all four
 	/// planes.
 	/// </summary>
-	public static bool VisibleInFrustrum(in Vector4 p0, in Vector4 p1, in Vector4 p2, in Vector4 p3, in Vector3 center, float halfSize)
+	public static bool VisibleInFrustrum(in Vector4 p0, in Vector4 p1, in Vector4 p2, in Vector4 p3, in Vector3 center, in Vector3 halfSize)
 	{
 		return InFrontOf(in p0, in center, halfSize) && InFrontOf(in p1, in center, halfSize)
 			&& InFrontOf(in p2, in center, halfSize) && InFrontOf(in p3, in center, halfSize);
 	}
 
-	private static bool InFrontOf(in Vector4 plane, in Vector3 center, float halfSize)
+	private static bool InFrontOf(in Vector4 plane, in Vector3 center, in Vector3 halfSize)
 	{
-		float radius = halfSize * (Abs(plane.x) + Abs(plane.y) + Abs(plane.z));
+		float radius = halfSize.x * Abs(plane.x) + halfSize.y * Abs(plane.y) + halfSize.z * Abs(plane.z);
 		return plane.x * center.x + plane.y * center.y + plane.z * center.z + plane.w >= -radius;
 	}
 
@@ -535,6 +535,13 @@ public static class WELVEREL_Utils
 	public static Vector3Int GetVoxel(Vector3 position)
 	{
 		return new Vector3Int(FloorToInt(position.x), FloorToInt(position.y), FloorToInt(position.z));
+	}
+
+	public static void GetVoxel(in Vector3 position, out int x, out int y, out int z)
+	{
+		x = FloorToInt(position.x);
+		y = FloorToInt(position.y);
+		z = FloorToInt(position.z);
 	}
 
 	public static Vector3 FromVoxel(Vector3Int voxel)
