@@ -5,6 +5,7 @@ using TMPro;
 using static WELVEREL_Utils;
 using UnityEngine.UI;
 using Mirror;
+using Multiplayer.Actions.NetworkActions;
 
 public class AssemblerUI : MachineMenuWithInventoryUI<AssemblerInstance>
 {
@@ -172,7 +173,7 @@ public class AssemblerUI : MachineMenuWithInventoryUI<AssemblerInstance>
     MKBInventoryButtonPrompts mkbButtonPrompts;
 
     /// <summary>
-    /// Rules for a valid recipe: it must be a Use recipe, need no higher tier than this machine,
+    /// Rules for a valid recipe: it must be an Assembler recipe, need no higher tier than this machine,
     /// have no more ingredients than maxIngredients, and produce exactly one output type. Null
     /// recipes are rejected.
     /// </summary>
@@ -180,7 +181,7 @@ public class AssemblerUI : MachineMenuWithInventoryUI<AssemblerInstance>
     {
         ref var asm = ref _myMachineRef.Get();
         return recipe != null &&                                 // must be valid recipe
-                recipe.craftingMethod == CraftingMethodType.Use && // only use recipes
+                recipe.craftingMethod == CraftingMethod.Assembler && // only assembler recipes
                 recipe.craftTierRequired <= asm.myDef.machineTier && // must be <= machine tier. 
                 recipe.ingTypes.Length <= asm.maxIngredients &&      // input count must be <= machine
                 recipe.outputTypes.Length == 1;                     // assembler can't do multiple outputs (yet).

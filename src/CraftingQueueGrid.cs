@@ -92,7 +92,7 @@ public class CraftingQueueGrid : MonoBehaviour
                         displayIcon.UpdateIcon(displayInfo.sprite, resCount.quantity - currentCraftable.curCount, Mathf.Min(1.0f, currentCraftableTime / recipe.duration));
                         firstItemChecked = false;
                     } else {
-                        displayIcon.UpdateIcon(displayInfo.sprite, resCount.quantity);
+                        displayIcon.UpdateIcon(displayInfo.sprite, resCount.quantity, 0f);
                     }
 
                     WELVEREL_Utils.ToggleActive(displayIcon.gameObject, true);

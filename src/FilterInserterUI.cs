@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
+using Multiplayer.Actions.NetworkActions;
 
 /// <summary>
 /// Menu for choosing which resource a filter inserter passes.

@@ -124,11 +124,11 @@ public class GameSettingsUIItem : MonoBehaviour
 		// with override off.
 		if (item.ControlType == EGameModeSettingControlType.Checkbox && item.DefaultValue == 1f)
 		{
-			m_overrideToggle.Set(isOn: true);
+			m_overrideToggle.Set(state: true);
 		}
 		else
 		{
-			m_overrideToggle.Set(isOn: false);
+			m_overrideToggle.Set(state: false);
 		}
 		m_overrideToggle.OnToggle += OnOverrideToggleChanged;
 		if (item.ControlType == EGameModeSettingControlType.Slider)

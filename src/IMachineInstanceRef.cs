@@ -32,6 +32,8 @@ public interface IMachineInstanceRef : System.IEquatable<IMachineInstanceRef>
 
 	ref Inventory[] GetInventoriesList();
 
+	ref Inventory GetInventory(int inventoryNum);
+
 	bool ValidateAddResources(int resId, int inventoryIndex, out int slotNum, AddResourceValidationType validationType);
 
 	bool AddResourcesAtPosition(int resId, out int remainder, in Vector3Int posToAddAt, int count = 1);

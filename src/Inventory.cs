@@ -12,6 +12,9 @@ using UnityEngine;
 [Serializable]
 public struct Inventory
 {
+	/// <summary>The inventory index the menus and grids use for the player's own inventory (the Player = -1 of their index enums).</summary>
+	public const int PLAYER_INV_IND = -1;
+
 	/// <summary>
 	/// Only player inventories set this, and the expand, refresh and add/remove callbacks
 	/// dereference it only when isPlayer is true.
@@ -390,7 +393,7 @@ public struct Inventory
 		numSlots = myWrapper.tableDimensions.x * myWrapper.numRows;
 		Array.Resize(ref myStacks, numSlots);
 		// Array.Resize fills new slots with default structs, so they must be set up as empty here.
-		for (int i = prevNumSlots; i < numSlots; ++i) myStacks[i].InitAsEmpty();
+		for (int i = prevNumSlots; i < numSlots; ++i) myStacks[i].InitAsEmpty(true);
 	}
 
 	public void EnsureMinNumberOfSlotsForPlayer(int minNumberOfSlotsToShow)
@@ -407,7 +410,7 @@ public struct Inventory
 		myWrapper.numRows = Mathf.Max(prevNumRowCount, Mathf.CeilToInt(numSlots / myWrapper.tableDimensions.x));
 
 		Array.Resize(ref myStacks, numSlots);
-		for (int i = prevNumSlots; i < numSlots; ++i) myStacks[i].InitAsEmpty();
+		for (int i = prevNumSlots; i < numSlots; ++i) myStacks[i].InitAsEmpty(true);
 		myWrapper.RefreshUI();
 	}
 	

@@ -442,11 +442,11 @@ public class InventoryAndCraftingUI : CarouselMenu
                         {
 
                             Player.instance.audio.setHotbarEntry.PlayRandomClip();
-                            // resetCooldown is true only for the primary key set.
+                            // isPrimary is true only for the primary key set.
                             Player.instance.toolbar.SetResForCurrentToolbar(
                                     assignedTo, 
                                     assigning.uniqueId,
-                                    resetCooldown: !first);
+                                    isPrimary: !first);
                             
                         }
                     }

@@ -229,12 +229,12 @@ public class InventoryGridUI : BaseResourceGridUI
             return;
         }
 
-        // The Withdrawal branch cannot be reached here, because empty hands already returned.
+        // The Half branch cannot be reached here, because empty hands already returned.
         SlotTransferMode mode = isLeftClick
-            ? SlotTransferMode.Swap
+            ? SlotTransferMode.All
             : (isHoldingResource
-                ? SlotTransferMode.Deposit
-                : SlotTransferMode.Withdrawal);
+                ? SlotTransferMode.Single
+                : SlotTransferMode.Half);
         
         // try to find a compatible input
         bool canTransfer = curMachine.ValidateAddResources(MouseCursorBuffer.instance.uiStack.id, 0, out _,
@@ -250,7 +250,7 @@ public class InventoryGridUI : BaseResourceGridUI
         }
         else
         {
-            MouseCursorBuffer.instance.TryTransferToMyInventorySlot(mode);
+            MouseCursorBuffer.instance.TryTransferToMyInventory(mode);
         }
     }
 
@@ -263,11 +263,11 @@ public class InventoryGridUI : BaseResourceGridUI
         }
 
         SlotTransferMode mode = isLeftClick
-            ? SlotTransferMode.Swap
+            ? SlotTransferMode.All
             : (isHoldingResource
-                ? SlotTransferMode.Deposit
-                : SlotTransferMode.Withdrawal);
-        MouseCursorBuffer.instance.TryTransferToMyInventorySlot(mode);
+                ? SlotTransferMode.Single
+                : SlotTransferMode.Half);
+        MouseCursorBuffer.instance.TryTransferToMyInventory(mode);
     }
 
     public void HandleClickSlot(int index, bool isLeftClick)
@@ -285,10 +285,10 @@ public class InventoryGridUI : BaseResourceGridUI
         bool isHoldingResource = !MouseCursorBuffer.instance.uiStack.isEmpty;
 
         SlotTransferMode mode = isLeftClick
-            ? SlotTransferMode.Swap
+            ? SlotTransferMode.All
             : (isHoldingResource
-                ? SlotTransferMode.Deposit
-                : SlotTransferMode.Withdrawal);
+                ? SlotTransferMode.Single
+                : SlotTransferMode.Half);
 
         // Inventory slots are reached through the UI's adjusted index; anything outside [0,
         // numSlots) cannot be read and counts as no access.
@@ -340,10 +340,10 @@ public class InventoryGridUI : BaseResourceGridUI
                         invSlot = transferTargetInventory;
                     }
                     SlotTransferMode transferMode = isCtrl 
-                        ? SlotTransferMode.DepositExactAmount 
+                        ? SlotTransferMode.AllTypeForInventory 
                         : (isLeftClick
-                            ? SlotTransferMode.Swap
-                            : SlotTransferMode.Withdrawal
+                            ? SlotTransferMode.All
+                            : SlotTransferMode.Half
                         );
                     int numTransferred = Inventory.TransferResourcesWithPlayer(curMachine.CastToInterface(), isPlayerInventory, 
                         invSlot, 

@@ -245,7 +245,7 @@ public class InventoryNavigator : MachineMenuWithInventoryUI<ChestInstance> {
 		// Slot limits are allowed only when the machine ref is valid and its definition allows
 		// limiting; otherwise every limit button and prompt is hidden.
 		canUseSlotLimits = _myMachineRef.IsValid() && _myMachineRef.Get()._myDef.canLimit;
-		UIManager.instance.OpenMenu(this, hardOpen:true);
+		UIManager.instance.OpenMenu(this, true);
 	}
 
 	public void Refresh(bool hardRefresh = false) {

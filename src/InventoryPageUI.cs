@@ -124,7 +124,7 @@ public class InventoryPageUI : MonoBehaviour {
         // Matching by world Y rather than row index keeps the cursor level when the two grids have
         // different row counts or spacing.
         var closestCoord = combinedMenuUI.recipePage.GetClosestSlotCoordFromYPosition(selectedInvPos.y);
-        combinedMenuUI.SwitchFocus(recipeFocus: false, cacheSelection: true);
+        combinedMenuUI.SwitchFocus(setCoords: false, returnToLastCoord: true);
         combinedMenuUI.recipePage.SetCoords(closestCoord);
     }
 

@@ -59,7 +59,7 @@ public class InventoryResourceSlotUI : MouseInteraction {
             WELVEREL_Utils.ToggleActive(slotLimitSelector.gameObject, on);
         }
     }
-    public virtual void Set(ResourceInfo info, int quantity, bool grayedOut = false, bool xedOut = false) {
+    public virtual void Set(ResourceInfo info, int quantity = 0, bool grayedOut = false, bool xedOut = false) {
         var setValidResource = info != null;
         // Icons are only reassigned when the resource id changes, and text only when the id or
         // quantity changes, to avoid rebuilding UI each refresh.

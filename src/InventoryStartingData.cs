@@ -50,7 +50,7 @@ public class InventoryStartingData
 				}
             } else {
                 inv.AddResources(stack.info.uniqueId, stack.count, true);
-                if (isPlayer && stack.info.equippable && !inv.HasResources(stack.info)) {
+                if (isPlayer && stack.info.equippable && !inv.HasResources(stack.info, 1)) {
                     sendScheamticWindow = true;
                 }
             }

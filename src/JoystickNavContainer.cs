@@ -320,7 +320,7 @@ public class JoystickNavContainer
             }
         }
     }
-    public void RefreshAll(bool hardRefresh)
+    public void RefreshAll(bool hardRefresh = false)
     {
         for (int tableInd = 0; tableInd < invs.Count; tableInd++)
         {

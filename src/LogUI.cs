@@ -73,7 +73,7 @@ public class LogUI : CarouselMenu
 			var isCollapsed = CardCollapsed(categoryCard.currentInfo);
 
 			orderedCardList.Add(categoryCard);
-			categoryCard.Refresh(softRefresh: false, isNew: newFlagCategories.Contains(categoryCard.currentInfo.day));
+			categoryCard.Refresh(hardRefresh: false, showNewFlag: newFlagCategories.Contains(categoryCard.currentInfo.day));
 			for (var i = 0; i < entryCards.Count; i++)
 			{
 				var card = entryCards[i];
@@ -88,7 +88,7 @@ public class LogUI : CarouselMenu
 					offsetY -= (card.GetHeight() + spacing);
 					orderedCardList.Add(card);
 				}
-				card.Refresh(softRefresh: false, isNew: newFlagEntries.Contains(card.currentLogEntryInfo.id));
+				card.Refresh(hardRefresh: false, showNewFlag: newFlagEntries.Contains(card.currentLogEntryInfo.id));
 			}
 			// For an expanded day this passes the running offset, which is negative and measured
 			// from the top of the container, not from the card itself.
@@ -184,7 +184,7 @@ public class LogUI : CarouselMenu
 			var categoryCard = logCategoryPool.MakeNewCard(new LogCategoryInfo(key));
 			categoryCard.SetOffset(offsetY);
 			offsetY -= (cardHeight + spacing);
-			categoryCard.Refresh(softRefresh: true, isNew: newFlagCategories.Contains(key));
+			categoryCard.Refresh(hardRefresh: true, showNewFlag: newFlagCategories.Contains(key));
 
 			if (cachedSelectedCategory != null && categoryCard.currentInfo.day == cachedSelectedCategory.day)
 				selectedCard = categoryCard;
@@ -199,7 +199,7 @@ public class LogUI : CarouselMenu
 				logEntryCard.SetOffset(offsetY);
 				offsetY -= (logEntryCard.GetHeight() + spacing);
 
-				logEntryCard.Refresh(softRefresh: true, isNew: newFlagEntries.Contains(sortedCategoryLogEntries[i].id));
+				logEntryCard.Refresh(hardRefresh: true, showNewFlag: newFlagEntries.Contains(sortedCategoryLogEntries[i].id));
 
 
 				if (cachedSelectedEntry != null && logEntryCard.currentLogEntryInfo.id == cachedSelectedEntry.id)

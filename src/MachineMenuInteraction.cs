@@ -1,4 +1,5 @@
 using UnityEngine;
+using Multiplayer.Actions.NetworkActions;
 
 public class MachineMenuInteraction : MonoBehaviour, IInteractable
 {

@@ -21,7 +21,7 @@ public class MainMenuItem : MouseInteraction{
 	/// </summary>
 	public void Init(bool grayOut = false, System.Action mouseEnterCallback = null, System.Action mouseExitCallback = null, System.Action mouseClickCallback = null){
 		this.grayOut = grayOut;
-		SetCallbacks(mouseEnterCallback: mouseEnterCallback, mouseExitCallback: mouseExitCallback, mouseClickCallback: mouseClickCallback);
+		SetCallbacks(mouseEnterCB: mouseEnterCallback, mouseExitCB: mouseExitCallback, mouseLeftClickCB: mouseClickCallback);
         Select(false);
     }
 

@@ -1104,7 +1104,7 @@ public class MainMenuUI : MonoBehaviour
 				WELVEREL_Utils.SetTextIfChanged(this.versionNum, "32-BIT PROCESS! THIS WILL CRASH v" + FlowManager.instance.versionSetting.version);
 				return;
 			}
-			if (FlowManager.instance.versionSetting.buildType == BuildChoice.ALPHA)
+			if (FlowManager.instance.versionSetting.buildType == BuildVersionSetting.BuildType.Development)
 			{
 				WELVEREL_Utils.SetTextIfChanged(this.versionNum, "v" + FlowManager.instance.versionSetting.version + "_" + SaveState.GetBuildVersionInfo());
 				return;

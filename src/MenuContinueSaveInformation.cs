@@ -25,7 +25,7 @@ public class MenuContinueSaveInformation : MonoBehaviour
             customModeSetup[i].Graphic.color = customRuleset ? customModeSetup[i].Color : customModeSetup[i].DefaultColor;
         }
 
-        saveFileNameLabel.text = SaveState.GetSaveFileDisplayName(saveMetaData);
+        saveFileNameLabel.text = SaveState.GetSaveFileDisplayName(saveMetaData, true);
         gameModeLabel.text = SaveState.GetPresetNameFromSaveMeta(saveMetaData);
         SaveState.GetSaveFileDateTime(saveMetaData, out string dateString, out string timeString);
         // The date and time go on two lines of the same label.

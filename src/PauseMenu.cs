@@ -241,7 +241,7 @@ public class PauseMenu : UIMenu
 
         if (versionNum != null)
         {
-            if (FlowManager.instance.versionSetting.buildType == VersionSetting.BuildType.Dev)
+            if (FlowManager.instance.versionSetting.buildType == BuildVersionSetting.BuildType.Development)
             {
                 versionNum.SetTextIfChanged("v" + FlowManager.instance.versionSetting.version + "_" + SaveState.GetBuildVersionInfo());
             }
@@ -355,9 +355,9 @@ public class PauseMenu : UIMenu
             // parent applies.
             newEntry.xfm.anchoredPosition = new Vector2(0, -saveEntries.Count * height);
             newEntry.Setup(slot, !FlowManager.instance.useController,
-                onHighlight: () => HighlightSlot(slotIndex, justHighlight: true),
-                onUnhighlight: () => HighlightSlot(-1, justHighlight: true),
-                onSelect: () =>
+                mouseEnterCallback: () => HighlightSlot(slotIndex, justHighlight: true),
+                mouseExitCallback: () => HighlightSlot(-1, justHighlight: true),
+                onClickCallback: () =>
                 {
                     // Selecting the slot that is already displayed collapses its save list.
                     // Selecting any other slot opens that slot's list.
@@ -373,7 +373,7 @@ public class PauseMenu : UIMenu
                         HighlightSlot(slotIndex);
                         ListSavesFromSlot(slotEntries[slotSelectionIndex].slot);
                     }
-                }, onAltFireOne:null, onAltFireTwo:null);
+                }, deleteSaveCB:null, rightClickCB:null);
             slotEntries.Add(newEntry);
         }
 
@@ -557,7 +557,7 @@ public class PauseMenu : UIMenu
 
         if (FlowManager.instance.useController && !subMenuOpen && gameModeSettingsUI != null && SaveState.instance.HasCustomGameSettings)
         {
-            if (InputHandler.instance.GetSecondaryRepeatingUINavigationInput(out var dir, speedup: true))
+            if (InputHandler.instance.GetSecondaryRepeatingUINavigationInput(out var dir, withAcceleration: true))
             {
                 // Each repeat scrolls the settings panel by about 80 units of content, turned into
                 // a normalized step. Example: with content 800 tall, one step is 0.1.

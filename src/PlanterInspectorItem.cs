@@ -59,7 +59,7 @@ public class PlanterInspectorItem : InspectorItem
 
             PlanterInstance.PlantSlot curSlot = curPlanter.plantSlots[i];
             // A negative plantId is treated as no plant, even when the state is not empty.
-            if (curSlot.state != PlanterInstance.PlantSlot.State.empty && curSlot.plantId >= 0)
+            if (curSlot.state != PlanterInstance.PlantState.Empty && curSlot.plantId >= 0)
             {
                 ResourceInfo resInfo = SaveState.GetResInfoFromId(curSlot.plantId);
                 planterSlots[i].SetSlot(resInfo.sprite, curSlot.progress);

@@ -233,7 +233,7 @@ public class PlanterUI : MachineMenuWithInventoryUI<PlanterInstance>
                 }
                 SlotTransferMode slotTransferMode = InputHandler.instance.GetInventoryTransferAction;
                 // A plain click is not handled here, so only the other transfer modes move items.
-                if (slotTransferMode == SlotTransferMode.Action_Click)
+                if (slotTransferMode == SlotTransferMode.None)
                 {
                     return;
                 }
@@ -277,7 +277,7 @@ public class PlanterUI : MachineMenuWithInventoryUI<PlanterInstance>
                     {
                         ResourceStack resStack = selectedStack;
                         resStack.id = plantSlot.GetSeedId();
-                        if (Inventory.TransferResourcesWithPlayer(_myMachineRef, isSource: false, 0, selectedIndex, slotTransferMode, in resStack) > 0)
+                        if (Inventory.TransferResourcesWithPlayer(_myMachineRef, fromPlayer: false, 0, selectedIndex, slotTransferMode, in resStack) > 0)
                         {
                             Player.instance.audio.transferItems.PlayRandomClip(true);
                         }
@@ -307,7 +307,7 @@ public class PlanterUI : MachineMenuWithInventoryUI<PlanterInstance>
         // Called for its effect only; the return value is discarded.
         planter.GetOutputInventory();
         GenericMachineInstanceRef machineRef = GetGenericMachineRef();
-        inventoryMenus.SetInventoryRef(ref planter, machineRef);
+        inventoryMenus.SetInventoryRef(ref planter, machineRef, (int)PlanterInventoryIndices.Output);
         inventoryMenus.SetPlayerInventoryRef(machineRef);
         Refresh(true);
         base.OnOpen();

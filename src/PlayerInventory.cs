@@ -141,9 +141,9 @@ public class PlayerInventory : InventoryWrapper
                     {
                         myInvUpdated = true;
                         Debug.Log("Conflict between network and local inventories. Local inventory:");
-                        NetworkedPlayer.DisplayInventory(this);
+                        NetworkedPlayer.DisplayInventory(this, false);
                         Debug.Log("Server inventory:");
-                        NetworkedPlayer.DisplayInventory(Player.instance.networkedPlayer.networkedInventory.Values);
+                        NetworkedPlayer.DisplayInventory(Player.instance.networkedPlayer.networkedInventory.Values, false);
                         // We have a different resource in this slot! Despawn it and then add the new stack.
                         myInv.RemoveResourcesFromSlot(slotIndex, myInvStacks[slotIndex].count);
                         myInv.AddResourcesToSlot(slot.resID, slotIndex, out _, slot.quantity, true);
@@ -203,7 +203,7 @@ public class PlayerInventory : InventoryWrapper
             // Only equippable resources get selected. Buildables are just placed on the toolbar
             // key.
             if (isEquippable)
-                Player.instance.toolbar.Select(firstFreeSpace.y, consume: false, firstFreeSpace.x);
+                Player.instance.toolbar.Select(firstFreeSpace.y, showArrow: false, firstFreeSpace.x);
         }
     }
 

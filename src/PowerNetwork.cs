@@ -513,7 +513,7 @@ public class PowerNetwork
 		return PowerState.instance.powerNetworks[id];
 	}
 
-	public static bool HasNetwork(int id, bool requireMachines)
+	public static bool HasNetwork(int id, bool requireMachines = false)
 	{
 		if (id < 0 || id >= PowerState.instance.powerNetworks.Length || PowerState.instance.availablePowerNetworkSlots.Contains(id))
 		{

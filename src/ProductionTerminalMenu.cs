@@ -180,7 +180,7 @@ public class ProductionTerminalMenu : MachineMenuWithInventoryUI<ProductionTermi
         inputInventoryUI = inventoryMenus.GetUIForInventoryIndex(0).ui;
         // The dropbox gets the same hover handlers as the inventory backdrop, plus the backdrop
         // click handlers for right and left click.
-        resourceDropbox.SetCallbacks(MouseHoverInventory, MouseExitHoverInventory, InventoryGridUI.MakeClickBackdropFunction(GetGenericMachineRef), InventoryGridUI.MakeClickBackdropFunction(GetGenericMachineRef, rightClick: false));
+        resourceDropbox.SetCallbacks(MouseHoverInventory, MouseExitHoverInventory, InventoryGridUI.MakeClickBackdropFunction(GetGenericMachineRef, true), InventoryGridUI.MakeClickBackdropFunction(GetGenericMachineRef, isLeftClick: false));
         inputInventoryUI.gridComponent.downNavUI = playerInventoryUI.gridComponent;
         inputInventoryUI.gridComponent.Init(inventoryMenus);
     }
@@ -320,7 +320,7 @@ public class ProductionTerminalMenu : MachineMenuWithInventoryUI<ProductionTermi
             if (!resourceStack.isEmpty)
             {
                 SlotTransferMode slotTransferMode = InputHandler.instance.GetInventoryTransferAction;
-                if (slotTransferMode != SlotTransferMode.Action_Click)
+                if (slotTransferMode != SlotTransferMode.None)
                 {
                     int slotIndex = selectedIndex;
                     int inventoryIndex = (int)currentInventoryIndex;
@@ -397,7 +397,7 @@ public class ProductionTerminalMenu : MachineMenuWithInventoryUI<ProductionTermi
         // Called for its effect only; the return value is discarded.
         primaryTerminal.GetInputInventory();
         inventoryMenus.SetPlayerInventoryRef(GetGenericMachineRef());
-        inventoryMenus.SetInventoryRef(ref primaryTerminal, genericMachineInstanceRef);
+        inventoryMenus.SetInventoryRef(ref primaryTerminal, genericMachineInstanceRef, (int)ProductionTerminalInventoryIndices.Input);
         UIManager.instance.OpenMenu(this);
     }
 
@@ -462,7 +462,7 @@ public class ProductionTerminalMenu : MachineMenuWithInventoryUI<ProductionTermi
         if (!MouseCursorBuffer.instance.uiStack.isEmpty)
         {
             WELVEREL_Utils.ToggleAlpha(dropboxHighlight, ProductionTerminalFilter(SaveState.GetIdForResInfo(MouseCursorBuffer.instance.uiStack.info)));
-            mouseUpgradeButton.ToggleInteraction(state: false);
+            mouseUpgradeButton.ToggleInteraction(interactionOn: false);
         }
     }
 
@@ -471,8 +471,8 @@ public class ProductionTerminalMenu : MachineMenuWithInventoryUI<ProductionTermi
     /// </summary>
     private void MouseExitHoverInventory()
     {
-        WELVEREL_Utils.ToggleAlpha(dropboxHighlight, state: false);
-        mouseUpgradeButton.ToggleInteraction(state: true);
+        WELVEREL_Utils.ToggleAlpha(dropboxHighlight, visible: false);
+        mouseUpgradeButton.ToggleInteraction(interactionOn: true);
     }
 
     public void OpenDiscordRoleLink()

@@ -56,7 +56,7 @@ public class ProductionTerminalUpgradeButton : MouseInteraction
     {
         int pTerminalTierLevel = repairLevel + 1;
 
-        if (prodTerminalConfig.discoveryGrantedTier != ActionTokens.UnlocksEnum.ProdTierOne)
+        if (prodTerminalConfig.discoveryGrantedTier != TechTreeState.ResearchTier.Tier0)
         {
             pTerminalTierLevel += 1;
         }

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using Action = System.Action;
 using UnityEngine;
 using TMPro;
+using Multiplayer.Actions.NetworkActions;
 
 /// <summary>
 /// Menu for a lift repaired by dropping the required resources, and energy where set, into its
@@ -364,7 +365,7 @@ public class RepairableElevatorUI : MachineMenuWithInventoryUI<RepairableElevato
         inventoryMenus.SetPlayerInventoryRef(GetGenericMachineRef());
         inventoryMenus.SetInventoryRef(ref repairableElevator, repairableElevatorRef, 0);
 
-        UIManager.instance.OpenMenu(this, overrideContainer: true, queryForDependents: true);
+        UIManager.instance.OpenMenu(this, true, true);
     }
 
     /// <summary>

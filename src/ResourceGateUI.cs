@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using Action = System.Action;
 using UnityEngine;
 using TMPro;
+using Multiplayer.Actions.NetworkActions;
 
 /// <summary>
 /// Menu for a gate opened by dropping the required resources into its single input inventory; it
@@ -339,7 +340,7 @@ public class ResourceGateUI : MachineMenuWithInventoryUI<ResourceGateInstance>
         inventoryMenus.SetPlayerInventoryRef(GetGenericMachineRef());
         inventoryMenus.SetInventoryRef(ref resourceGateInstance, resourceGateRef, 0);
 
-        UIManager.instance.OpenMenu(this, overrideContainer: true, queryForDependents: true);
+        UIManager.instance.OpenMenu(this, true, true);
     }
 
     /// <summary>

@@ -1338,7 +1338,7 @@ public class SettingsMenu : MonoBehaviour
 
 		if(Player.instance != null)
         {
-            Player.instance.outlinePrePassCam.prePass.ConfigureOutlineSettings(forceNotEditor: false);
+            Player.instance.outlinePrePassCam.prePass.ConfigureOutlineSettings(forceEnableOff: false);
         }
 
 		if (instance != null)

@@ -54,9 +54,9 @@ public class TechTreeCategoryButton : MouseInteraction
         UpdateNotificationState();
 
         SetCallbacks(
-            BECOME_HOVER: () => { SetHoverState(true); },
-            UNHOVER: () => { SetHoverState(false); },
-            CLICK: () =>
+            mouseEnterCB: () => { SetHoverState(true); },
+            mouseExitCB: () => { SetHoverState(false); },
+            mouseLeftClickCB: () =>
             {
                 // Grayed-out buttons still get hover callbacks, but clicks never switch the grid.
                 if (!grayedOut)

@@ -95,7 +95,7 @@ public class TeleporterUI : UIMenu
 
     public void RefreshTeleportersList()
     {
-        MachineList<TeleporterPadInstance, TeleporterPadDefinition> teleporterList =
+        MachineInstanceList<TeleporterPadInstance, TeleporterPadDefinition> teleporterList =
             MachineManager.instance.GetMachineList<TeleporterPadInstance, TeleporterPadDefinition>(MachineTypeEnum
                 .TeleporterPad);
         // The list is rebuilt only when the set of active pads changes.

@@ -15,6 +15,16 @@ public static class WELVEREL_UtilsExtensions
 		return WELVEREL_Utils.RoundToInt(value);
 	}
 
+	public static float Abs(this float value)
+	{
+		return WELVEREL_Utils.Abs(value);
+	}
+
+	public static int Abs(this int value)
+	{
+		return WELVEREL_Utils.Abs(value);
+	}
+
 	public static void ToggleActive(this GameObject obj, bool active)
 	{
 		WELVEREL_Utils.ToggleActive(obj, active);

@@ -75,7 +75,7 @@ public class ReplaceModeCursorUI : MonoBehaviour {
   private void LateUpdate() {
     // Any of these conditions hides every part of the panel and resets the cached index, so
     // reopening the tool always redraws the option list.
-    if (Player.instance == null || Player.instance.builder.CurrentConstructionMode != ProceduralBuilder.ConstructionMode.Protos || !ReplaceTool.IsSelected || UIManager.instance.anyMenuOpen) {
+    if (Player.instance == null || Player.instance.builder.CurrentConstructionMode != PlayerBuilder.ConstructionMode.Construction || !ReplaceTool.IsSelected || UIManager.instance.anyMenuOpen) {
       _lastSelectedOptionIndex = -1;
       header.SetActive(false);
       content.SetActive(false);
