@@ -40,7 +40,8 @@ namespace GPUInstancer
 				this.owner = owner;
 			}
 
-			public void SetData(NativeArray<Matrix4x4> data)
+			/// <summary>Copies matrices given as Matrix4x4 or as any struct of the same 64-byte layout (float4x4).</summary>
+			public unsafe void SetData<T>(NativeArray<T> data) where T : struct
 			{
 				if (owner.instanceDataArray.Length < data.Length)
 				{
@@ -49,8 +50,10 @@ namespace GPUInstancer
 					owner.instanceDataArray = grown;
 					owner.bufferSize = data.Length;
 				}
-				for (int i = 0; i < data.Length; i++)
-					owner.instanceDataArray[i] = data[i];
+				if (data.Length == 0)
+					return;
+				fixed (Matrix4x4* target = owner.instanceDataArray)
+					Unity.Collections.LowLevel.Unsafe.UnsafeUtility.MemCpy(target, Unity.Collections.LowLevel.Unsafe.NativeArrayUnsafeUtility.GetUnsafePtr(data), (long)data.Length * sizeof(Matrix4x4));
 			}
 		}
 	}
