@@ -42,7 +42,7 @@ public class DefaultStreamedMachineInstance<T, V> :
     data.commonData.isOnState = MachineIsOnState.All;
     if (data.hasMachineVisuals)
     {
-      defaultStreamedMachineInstance.myVisuals.streamedInstData = (IStreamedMachineInstance) defaultStreamedMachineInstance;
+      defaultStreamedMachineInstance.myVisuals.streamedInstData = (ITypedStreamedMachineInstance<T, V>) defaultStreamedMachineInstance;
       data.hologramData = defaultStreamedMachineInstance.myVisuals.GenerateHologramData(ref data);
     }
     else
@@ -74,7 +74,7 @@ public class DefaultStreamedMachineInstance<T, V> :
   {
     ref StreamedMachineData<T, V> visualsData = ref this.arrayRef[this.index];
     this.myVisuals = vis;
-    this.myVisuals.streamedInstData = (IStreamedMachineInstance) this;
+    this.myVisuals.streamedInstData = (ITypedStreamedMachineInstance<T, V>) this;
     this.myVisuals.streamedHologram = visualsData.hologramData;
     this.OnEnable(ref visualsData);
     this.OnBuild(ref visualsData.commonData);
@@ -85,7 +85,7 @@ public class DefaultStreamedMachineInstance<T, V> :
   {
     if ((object) this.myVisuals != null)
     {
-      this.myVisuals.streamedInstData = (IStreamedMachineInstance) null;
+      this.myVisuals.streamedInstData = (ITypedStreamedMachineInstance<T, V>) null;
       this.myVisuals.streamedHologram = (StreamedHologramData) null;
     }
     this.myVisuals = (MachineVisuals<T, V>) null;
@@ -146,7 +146,7 @@ public class DefaultStreamedMachineInstance<T, V> :
     if (!(isErasing || showMeshes != common.showGPUIMeshes))
       return;
     common.showGPUIMeshes = showMeshes;
-    data.hologramData.SetMaterial(isErasing ? StreamedHologramData.MaterialType.HighlightErase : StreamedHologramData.MaterialType.Normal, false, false, true);
+    data.hologramData.SetMaterial(isErasing ? StreamedHologramData.MaterialType.Deconstruct : StreamedHologramData.MaterialType.None, false, false, true);
     data.hologramData.SyncHologramTransform(false, true);
     if (data.myInstRef._typeIndex != MachineTypeEnum.HighVoltageCable)
       return;

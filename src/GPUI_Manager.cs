@@ -46,6 +46,13 @@ public class GPUI_Manager
         /// Same as 16, the next bit after StaticMeshes.
         /// </summary>
         DrawPorts = 1 << 4,
+        /// <summary>
+        /// Starting marks of a computed mode, above the update kinds: Uninitialized when something
+        /// changed and the kinds are still to be added, NoMeshNeedsUpdate when nothing did. No update
+        /// kind tests them, and validUpdateModes masks them off.
+        /// </summary>
+        Uninitialized = 1 << 5,
+        NoMeshNeedsUpdate = 1 << 6,
 
         AllMaps = DynamicMaps | StaticMaps,
         AllMeshes = DynamicMeshes | StaticMeshes | DrawPorts,

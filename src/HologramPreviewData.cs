@@ -1184,6 +1184,22 @@ public class HologramPreviewData : ScriptableObject
         }
     }
 
+    /// <summary>
+    /// Shows or hides the junction box preview at the start (startHVCConnectorSet) or the end
+    /// (endHVCConnectorSet) of the cable for this source, through skipsArray like the other
+    /// per-source toggles.
+    /// </summary>
+    public void SetHvcVisibility(IHologramRenderable renderable, bool isStart, bool visibility)
+    {
+        int registeredIndex = registeredSources.IndexOf(renderable);
+        int[] hvcIndices = isStart ? startHVCConnectorSet : endHVCConnectorSet;
+        if (registeredIndex >= 0 && hvcIndices != null) {
+            for (int i = 0; i < hvcIndices.Length; i++) {
+                renderableInstances[hvcIndices[i]].skipsArray[registeredIndex] = !visibility;
+            }
+        }
+    }
+
     public void SetHvcEndTransform(IHologramRenderable renderable, Matrix4x4 trsMatrix)
     {
         int registeredIndex = registeredSources.IndexOf(renderable);

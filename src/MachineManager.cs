@@ -832,7 +832,7 @@ public class MachineManager
         // Static buffers are left alone; only dynamic mesh buffers are emptied and written out.
         for (int i = 0; i < GPUI_Manager.instance.allMeshDatas.Count; i++)
         {
-            if (GPUI_Manager.instance.allMeshDatas[i].updateType != GPUI_Manager.ClearBufferType.Static)
+            if (GPUI_Manager.instance.allMeshDatas[i].updateType != GPUI_Manager.ClearBufferType.StaticMachineMesh)
             {
                 GPUI_Manager.instance.allMeshDatas[i].ResetCount();
                 GPUI_Manager.instance.allMeshDatas[i].WriteOutChanges();

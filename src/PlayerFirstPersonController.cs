@@ -807,8 +807,8 @@ public class PlayerFirstPersonController : MonoBehaviour
 						switch (beltShape)
 						{
 							case ConveyorInstance.BeltShape.Straight:
-							case ConveyorInstance.BeltShape.Corner:
-							case ConveyorInstance.BeltShape.LoopCorner:
+							case ConveyorInstance.BeltShape.Clockwise:
+							case ConveyorInstance.BeltShape.Counterclockwise:
 								{
 									m_DesiredHorizontalSpeed = ci.beltSpeed;
 									m_DesiredHorizontalVelocity = FHG_Utils.DirectionTo(in ci.bezStart, in ci.bezEnd).NoY() * m_DesiredHorizontalSpeed;
@@ -816,8 +816,8 @@ public class PlayerFirstPersonController : MonoBehaviour
 									ridingBelt = true;
 								}
 								break;
-							case ConveyorInstance.BeltShape.RampUp:
-							case ConveyorInstance.BeltShape.RampDown:
+							case ConveyorInstance.BeltShape.Up:
+							case ConveyorInstance.BeltShape.Down:
                                 {
 									m_DesiredHorizontalSpeed = ci.beltSpeed;
 									m_DesiredHorizontalVelocity = FHG_Utils.DirectionTo(in ci.bezStart, in ci.bezEnd).NoY() * m_DesiredHorizontalSpeed;

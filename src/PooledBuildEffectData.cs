@@ -136,6 +136,30 @@ public class PooledBuildEffectData : ScriptableObject
 		edgesMain.startSize = bottomSmokeEdgesStartSize;
 	}
 
+	/// <summary>
+	/// Starts an effect taken from this pool for a building of the given type, building it up or
+	/// tearing it down.
+	/// </summary>
+	public void SetupBuildEffect(in PoolableBuildEffect buildEffect, BuilderInfo info, bool isErasing)
+	{
+		if (buildEffect != null)
+		{
+			buildEffect.SetupEffect(isErasing, in info, this);
+		}
+	}
+
+	/// <summary>
+	/// Moves an effect on to the given progress (0 at the start, 1 when done), before this asset's
+	/// progress curve is applied by the effect.
+	/// </summary>
+	public void UpdateBuildEffect(in PoolableBuildEffect buildEffect, BuilderInfo info, float progress)
+	{
+		if (buildEffect != null)
+		{
+			buildEffect.UpdateEffect(in progress, in info, this);
+		}
+	}
+
 	public void SetupBeltBuildEffectExtraInfo(in PoolableBuildEffect buildEffect, int numBelts, int beltIndex, bool buildBackwards, MachineInstanceRef<ConveyorInstance> instRef)
 	{
 		// The cast throws unless the effect is a belt effect; subchain length is always 1 here.

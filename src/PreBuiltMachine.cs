@@ -130,7 +130,7 @@ public class PreBuiltMachine : MonoBehaviour
                             {
                                 count = 1,
                                 rotation = rotation,
-                                shape = isUpDiagonal ? ConveyorInstance.BeltShape.Up_Diagonal_Side : ConveyorInstance.BeltShape.Down_Diagonal_Side,
+                                shape = isUpDiagonal ? ConveyorInstance.BeltShape.Up : ConveyorInstance.BeltShape.Down,
                                 start = buildPos
                             }
                         },

@@ -24,6 +24,26 @@ namespace Voxels.Occlusion
 		public bool backToRight => (val & BACK_TO_RIGHT) != 0;
 		public bool leftToRight => (val & LEFT_TO_RIGHT) != 0;
 
+		/// <summary>
+		/// No pair of faces can be seen through.
+		/// </summary>
+		public bool isCompletelyObstructed => val == 0;
+
+		/// <summary>
+		/// The pairs joined by one passage that reaches the given faces.
+		/// </summary>
+		public static OcclusionChunkInfo FromFaces(bool front, bool back, bool left, bool right)
+		{
+			byte v = 0;
+			if (front && back) { v |= FRONT_TO_BACK; }
+			if (front && left) { v |= FRONT_TO_LEFT; }
+			if (front && right) { v |= FRONT_TO_RIGHT; }
+			if (back && left) { v |= BACK_TO_LEFT; }
+			if (back && right) { v |= BACK_TO_RIGHT; }
+			if (left && right) { v |= LEFT_TO_RIGHT; }
+			return new OcclusionChunkInfo { val = v };
+		}
+
 		public static OcclusionChunkInfo GetEmptyInfo()
 		{
 			return new OcclusionChunkInfo { val = ALL };
