@@ -21,9 +21,9 @@ public class ExplosiveVisuals : MachineVisuals<ExplosiveInstance, ExplosiveDefin
         MyType.isOneShot.Clear();
         // Order is idle loop, then rock burst, then explosion, matching the ExplosiveAudioSrcs
         // enum.
-        HelperAudioBuilder(list, activeAudio, isOneShot: false);
-        HelperAudioBuilder(list, rockBurst, isOneShot: true);
-        HelperAudioBuilder(list, explosion, isOneShot: true);
+        HelperAudioBuilder(list, activeAudio, makeOneShot: false);
+        HelperAudioBuilder(list, rockBurst, makeOneShot: true);
+        HelperAudioBuilder(list, explosion, makeOneShot: true);
         audioSources = list.ToArray();
     }
 

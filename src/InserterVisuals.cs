@@ -58,9 +58,9 @@ public class InserterVisuals : MachineVisuals<InserterInstance, InserterDefiniti
         {
             // Null sources add neither a source nor a flag. Later indices move down, so callers
             // cannot assume fixed slots.
-            if (src != null)
+            if (!src.IsNull)
             {
-                totalActiveSources.Add(new MachineFMODSource(src.BuildMachineEmitterRef(MyType, this), src.GetNonLoopingID()));
+                totalActiveSources.Add(new MachineFMODSource { fmod = src, isOneShot = isOneShot });
                 MyType.isOneShot.Add(isOneShot);
             }
         }

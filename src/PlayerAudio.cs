@@ -300,8 +300,8 @@ public class PlayerAudio : MonoBehaviour
 
     public FMODAudioSource GetActionSoundType(PlayerAction action, SoundType soundType)
     {
-        // None is treated as Metal, so actions without a surface use the metal entry.
-        if(soundType == SoundType.None)
+        // Default is treated as Metal, so actions without a surface use the metal entry.
+        if(soundType == SoundType.Default)
         {
             soundType = SoundType.Metal;
         }

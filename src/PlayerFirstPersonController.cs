@@ -852,38 +852,38 @@ public class PlayerFirstPersonController : MonoBehaviour
     {
 		if (PlayerInWater)
 		{
-			Player.instance.audio.GetActionSoundType(PlayerAction.JumpTakeOff, SoundType.Water).PlayRandomClip(ragdoll: true);
+			Player.instance.audio.GetActionSoundType(PlayerAction.JumpTakeOff, SoundType.Water).PlayRandomClip(true);
 		}
 		else if (hasContextualSound)
 		{
-			Player.instance.audio.GetActionSoundType(PlayerAction.JumpTakeOff, currentWalkingContextualSfx).PlayRandomClip(ragdoll: true);
+			Player.instance.audio.GetActionSoundType(PlayerAction.JumpTakeOff, currentWalkingContextualSfx).PlayRandomClip(true);
 		}
 		else if (currentWalkingVoxType != null)
         {
-			Player.instance.audio.GetActionSoundType(PlayerAction.JumpTakeOff, currentWalkingVoxType.soundType).PlayRandomClip(ragdoll: true);
+			Player.instance.audio.GetActionSoundType(PlayerAction.JumpTakeOff, currentWalkingVoxType.soundType).PlayRandomClip(true);
 		}
 		else
         {
-			Player.instance.audio.GetActionSoundType(PlayerAction.JumpTakeOff, SoundType.Default).PlayRandomClip(ragdoll: true);
+			Player.instance.audio.GetActionSoundType(PlayerAction.JumpTakeOff, SoundType.Default).PlayRandomClip(true);
 		}
     }
 	private void JumpLandSfx()
     {
 		if (PlayerInWater)
 		{
-			Player.instance.audio.GetActionSoundType(PlayerAction.JumpLand, SoundType.Water).PlayRandomClip(ragdoll: true);
+			Player.instance.audio.GetActionSoundType(PlayerAction.JumpLand, SoundType.Water).PlayRandomClip(true);
 		}
 		else if (hasContextualSound)
 		{
-			Player.instance.audio.GetActionSoundType(PlayerAction.JumpLand, currentWalkingContextualSfx).PlayRandomClip(ragdoll: true);
+			Player.instance.audio.GetActionSoundType(PlayerAction.JumpLand, currentWalkingContextualSfx).PlayRandomClip(true);
 		}
 		else if (currentWalkingVoxType != null)
         {
-			Player.instance.audio.GetActionSoundType(PlayerAction.JumpLand, currentWalkingVoxType.soundType).PlayRandomClip(ragdoll: true);
+			Player.instance.audio.GetActionSoundType(PlayerAction.JumpLand, currentWalkingVoxType.soundType).PlayRandomClip(true);
 		}
 		else if (m_IsGrounded)
         {
-			Player.instance.audio.GetActionSoundType(PlayerAction.JumpLand, SoundType.Default).PlayRandomClip(ragdoll: true);
+			Player.instance.audio.GetActionSoundType(PlayerAction.JumpLand, SoundType.Default).PlayRandomClip(true);
 		}
     }
 	private void WalkSfx()
@@ -891,22 +891,22 @@ public class PlayerFirstPersonController : MonoBehaviour
 		if (PlayerInWater)
 		{
 			var playerAction = isRunning ? PlayerAction.Run : PlayerAction.Walk;
-			Player.instance.audio.GetActionSoundType(playerAction, SoundType.Water).PlayRandomClip(ragdoll: true);
+			Player.instance.audio.GetActionSoundType(playerAction, SoundType.Water).PlayRandomClip(true);
 		}
 		else if (hasContextualSound)
 		{
 			var playerAction = isRunning ? PlayerAction.Run : PlayerAction.Walk;
-			Player.instance.audio.GetActionSoundType(playerAction, currentWalkingContextualSfx).PlayRandomClip(ragdoll: true);
+			Player.instance.audio.GetActionSoundType(playerAction, currentWalkingContextualSfx).PlayRandomClip(true);
 		}
 		else if (currentWalkingVoxType != null)
         {
 			var playerAction = isRunning ? PlayerAction.Run : PlayerAction.Walk;
-			Player.instance.audio.GetActionSoundType(playerAction, currentWalkingVoxType.soundType).PlayRandomClip(ragdoll: true);
+			Player.instance.audio.GetActionSoundType(playerAction, currentWalkingVoxType.soundType).PlayRandomClip(true);
 		}
 		else if (m_IsGrounded && !isJumping)
 		{
 			var playerAction = isRunning ? PlayerAction.Run : PlayerAction.Walk;
-			Player.instance.audio.GetActionSoundType(playerAction, SoundType.Default).PlayRandomClip(ragdoll: true);
+			Player.instance.audio.GetActionSoundType(playerAction, SoundType.Default).PlayRandomClip(true);
 		}
 	}
 

@@ -124,7 +124,7 @@ public class ResearchCoreBuilder : ProceduralBuilder
             {
                 if (!Player.instance.cheats.infiniteCrafting && !Player.instance.inventory.HasResources(currentType, currentNumUnits))
                 {
-                    Player.instance.audio.buildError.PlayRandomClip(isNonDirectional: true);
+                    Player.instance.audio.buildError.PlayRandomClip(true);
                     UIManager.instance.hud.constructableCursor.StartRecipeNameShakeAnim();
                 }
                 else if (root.CanBuildHere)
@@ -140,11 +140,11 @@ public class ResearchCoreBuilder : ProceduralBuilder
                     // grid.
                     coreBuildInfo.endCorner = coreBuildInfo.startCorner;
                     Reassemble();
-                    Player.instance.audio.secondaryBuildClick.PlayRandomClip(isNonDirectional: true);
+                    Player.instance.audio.secondaryBuildClick.PlayRandomClip(true);
                 }
                 else
                 {
-                    Player.instance.audio.buildError.PlayRandomClip(isNonDirectional: true);
+                    Player.instance.audio.buildError.PlayRandomClip(true);
                 }
             }
             else
@@ -153,12 +153,12 @@ public class ResearchCoreBuilder : ProceduralBuilder
                 // be built. It can therefore ask for more resources than Build will take away.
                 if (canBuildHere == true && (Player.instance.inventory.HasResources(currentType, currentNumUnits) || Player.instance.cheats.infiniteCrafting))
                 {
-                    Player.instance.audio.buildClick.PlayRandomClip(isNonDirectional: true);
+                    Player.instance.audio.buildClick.PlayRandomClip(true);
                     return true;
                 }
                 else
                 {
-                    Player.instance.audio.buildError.PlayRandomClip(isNonDirectional: true);
+                    Player.instance.audio.buildError.PlayRandomClip(true);
                     if (!Player.instance.cheats.infiniteCrafting && !Player.instance.inventory.HasResources(currentType, currentNumUnits))
                     {
                         UIManager.instance.hud.constructableCursor.StartRecipeNameShakeAnim();
@@ -334,7 +334,7 @@ public class ResearchCoreBuilder : ProceduralBuilder
                 if (coreUnits.Count > 0)
                 {
                     useEndPoint = false;
-                    Player.instance.audio.buildGoBack.PlayRandomClip(isNonDirectional: true);
+                    Player.instance.audio.buildGoBack.PlayRandomClip(true);
                 }
                 else
                 {

@@ -273,7 +273,7 @@ namespace PropStreaming
             // previous machine, which this overwrites.
             gameObjectToColliderInformation[colliderGameObject] = new ColliderInformation()
             {
-                SoundType = bakedColliderData.hasSound ? bakedColliderData.soundType : SoundType.Commodity,
+                SoundType = bakedColliderData.hasSound ? bakedColliderData.soundType : SoundType.Default,
                 InteractionType = interactableType,
                 MachineInstanceRef = instRef
             };

@@ -702,7 +702,7 @@ namespace PropStreaming
             // A negative variation index falls back to variation 0.
             variationIndex = variationIndex < 0 ? 0 : variationIndex;
             ref bool[] variationMask = ref builderInfo.lightVariationMask[variationIndex];
-            ref bool hasVariations = ref builderInfo.hasVariations;
+            bool hasVariations = builderInfo.hasVariations;
 
             for (int i = 0; i < bakedData.Length; i++)
             {

@@ -239,7 +239,7 @@ namespace PropStreaming
                 return;
             }
 
-            VoxelManager.GetChunkAndIndex(coord.x, coord.y, coord.z, out var chunkId, out var coordId);
+            VoxelManager.GetChunkAndIndex(coord.x, coord.y, coord.z, out var chunkId, out int coordId);
 
             var chunkIndex = GetChunkIndex(in chunkId);
             // Uses > rather than >=, so chunkIndex == _tempDicts.Length is not caught by this
@@ -272,7 +272,7 @@ namespace PropStreaming
         /// </summary>
         public bool GetFrillListForCoord(in Vector3Int coord, ref List<InstanceLookup> frillList)
         {
-            VoxelManager.GetChunkAndIndex(coord.x, coord.y, coord.z, out var chunkId, out var coordId);
+            VoxelManager.GetChunkAndIndex(coord.x, coord.y, coord.z, out var chunkId, out int coordId);
             var chunkIndex = GetChunkIndex(in chunkId);
             if (chunkIndex < 0)
             {
@@ -313,7 +313,7 @@ namespace PropStreaming
         /// </summary>
         public bool RemoveFrillAt(in Vector3Int coord, in InstanceLookup frill)
         {
-            VoxelManager.GetChunkAndIndex(coord.x, coord.y, coord.z, out var chunkId, out var coordId);
+            VoxelManager.GetChunkAndIndex(coord.x, coord.y, coord.z, out var chunkId, out int coordId);
             var chunkIndex = GetChunkIndex(in chunkId);
 
             if (!hasExported)
@@ -392,7 +392,7 @@ namespace PropStreaming
         /// </summary>
         public void RemoveAllAtCoord(in Vector3Int coord)
         {
-            VoxelManager.GetChunkAndIndex(coord.x, coord.y, coord.z, out var chunkId, out var coordId);
+            VoxelManager.GetChunkAndIndex(coord.x, coord.y, coord.z, out var chunkId, out int coordId);
             var chunkIndex = GetChunkIndex(in chunkId);
             if (chunkIndex < 0)
             {
