@@ -6,8 +6,7 @@ namespace Voxels.Occlusion
 	/// Occlusion state of the level's chunk columns: occlusionFlags holds one OcclusionChunkInfo per
 	/// chunk column, and colFlagData one bit per sub-column (numColumnsPerChunk squared bits per
 	/// chunk column, rounded up to whole bytes) that is set while the sub-column is filled. Digging
-	/// a voxel opens its sub-column and marks its chunk column modified; RebuildAllModifiedChunks
-	/// then works out, for each modified column, which of its faces the open sub-columns join.
+	/// a voxel opens its sub-column, and a chunk column with an open sub-column can be seen through.
 	/// </summary>
 	public struct OcclusionCalculation
 	{
@@ -17,6 +16,7 @@ namespace Voxels.Occlusion
 		public byte[] colFlagData;
 		public int startingChunk;
 		public int numColumnsPerChunk;
+		// Chunk columns dug into since the last RebuildAllModifiedChunks.
 		private HashSet<int> modifiedColumns;
 
 		public void Init(int newStartingChunk, int newNumColumnsPerChunk)
@@ -63,10 +63,8 @@ namespace Voxels.Occlusion
 		}
 
 		/// <summary>
-		/// Recomputes the flags of every chunk column dug since the last rebuild. Open sub-columns
-		/// that touch each other form a passage; a passage reaching two faces lets the column be
-		/// seen through between them. Faces follow the column array: +z is front, -z back, +x right
-		/// and -x left; sub-columns are indexed x + z * numColumnsPerChunk as in UpdateOcclusionForDig.
+		/// Recomputes the flags of every chunk column dug into since the last rebuild: a column with
+		/// an open sub-column becomes see-through, one still filled keeps its flags.
 		/// </summary>
 		public void RebuildAllModifiedChunks()
 		{
@@ -74,70 +72,25 @@ namespace Voxels.Occlusion
 			{
 				return;
 			}
-			int n = numColumnsPerChunk;
-			int cells = n * n;
-			bool[] visited = new bool[cells];
-			Stack<int> stack = new Stack<int>();
+			int bits = numColumnsPerChunk * numColumnsPerChunk;
 			foreach (int colIndex in modifiedColumns)
 			{
 				if (occlusionFlags == null || colIndex >= occlusionFlags.Length)
 				{
 					continue;
 				}
-				int baseByte = colIndex * BytesPerChunk;
-				System.Array.Clear(visited, 0, cells);
-				byte result = 0;
-				for (int startCell = 0; startCell < cells; startCell++)
+				int firstByte = colIndex * BytesPerChunk;
+				bool hasOpenColumn = colFlagData == null || firstByte + BytesPerChunk > colFlagData.Length;
+				for (int bit = 0; bit < bits && !hasOpenColumn; bit++)
 				{
-					if (visited[startCell] || IsFilled(baseByte, startCell))
-					{
-						continue;
-					}
-					bool front = false, back = false, left = false, right = false;
-					visited[startCell] = true;
-					stack.Push(startCell);
-					while (stack.Count > 0)
-					{
-						int cell = stack.Pop();
-						int x = cell % n;
-						int z = cell / n;
-						front |= z == n - 1;
-						back |= z == 0;
-						right |= x == n - 1;
-						left |= x == 0;
-						if (x > 0) { Visit(baseByte, cell - 1, visited, stack); }
-						if (x < n - 1) { Visit(baseByte, cell + 1, visited, stack); }
-						if (z > 0) { Visit(baseByte, cell - n, visited, stack); }
-						if (z < n - 1) { Visit(baseByte, cell + n, visited, stack); }
-					}
-					result |= OcclusionChunkInfo.FromFaces(front, back, left, right).val;
+					hasOpenColumn = (colFlagData[firstByte + bit / 8] & (1 << (bit % 8))) == 0;
 				}
-				occlusionFlags[colIndex] = new OcclusionChunkInfo { val = result };
+				if (hasOpenColumn)
+				{
+					occlusionFlags[colIndex] = OcclusionChunkInfo.GetEmptyInfo();
+				}
 			}
 			modifiedColumns.Clear();
-		}
-
-		private void Visit(int baseByte, int cell, bool[] visited, Stack<int> stack)
-		{
-			if (!visited[cell] && !IsFilled(baseByte, cell))
-			{
-				visited[cell] = true;
-				stack.Push(cell);
-			}
-		}
-
-		/// <summary>
-		/// A sub-column whose bit lies beyond the stored data counts as open, as columns beyond the
-		/// loaded flags count as empty.
-		/// </summary>
-		private bool IsFilled(int baseByte, int cell)
-		{
-			int byteIndex = baseByte + cell / 8;
-			if (colFlagData == null || byteIndex >= colFlagData.Length)
-			{
-				return false;
-			}
-			return (colFlagData[byteIndex] & (1 << (cell % 8))) != 0;
 		}
 
 		/// <summary>
