@@ -876,7 +876,7 @@ public class MultiPlaceBuilder : ProceduralBuilder
 
 	public static bool CheckCanBuild(ref GridInfo gridInfo, GridManager gm, VoxelManager vm, BuilderInfo curBuilderInfo, int currentVariationIndex)
 	{
-		if (!gm.CheckBuildableAt(ref gridInfo))
+		if (!gm.CheckBuildableAt(ref gridInfo, GridManager.CheckOptions.STRUCTURE_DEFAULT))
 		{
 			return false;
 		}

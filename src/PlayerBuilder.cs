@@ -1858,7 +1858,7 @@ public class PlayerBuilder : MonoBehaviour {
       if (!pool.GetInstanceAndData(s.colliderInstanceID, out checkInstRef, out snapD)) {
         continue;
       }
-      if (snapD.snapLayer != SnapPointData.SnapLayers.Type1 && snapD.snapLayer != SnapPointData.SnapLayers.StairsToFloors) {
+      if (snapD.snapLayer != SnapPointData.SnapLayers.Floor && snapD.snapLayer != SnapPointData.SnapLayers.StairsToFloors) {
         continue;
       }
       if (TestFloorSnapPointsHelper(in s, in snapD, checkInstRef)) {
@@ -1925,7 +1925,7 @@ public class PlayerBuilder : MonoBehaviour {
 
     return true;
   }
-  public bool GetNearestSnapHitForStairs(out SnapPointHitData nearestHit, SnapPointData.SnapLayers filter, float minDistance = 0f) {
+  public bool GetNearestSnapHitForStairs(out SnapPointHitData nearestHit, SnapPointData.SnapLayers filter, float minDistance = 0f, float customDistLeeway = 0.01f) {
     List<SnapPointHitData> validHits = new List<SnapPointHitData>();
     SnapPointPool pool = FactorySimManager.instance.snapCubePool;
 
@@ -1955,7 +1955,7 @@ public class PlayerBuilder : MonoBehaviour {
     }
 
     nearestHit = validHits[0];
-    float minDist = 0.01f;
+    float minDist = customDistLeeway;
 
     GenericMachineInstanceRef mblo = GenericMachineInstanceRef.INVALID_REFERENCE;
     if (HasRaycastHit) {
@@ -2062,7 +2062,7 @@ public class PlayerBuilder : MonoBehaviour {
       if (!EyeDropperInteractionTarget.IsValid())
         return false;
       // Only unprotected machines can be eyedropped. Resources tied to debug tech are excluded.
-      if (EyeDropperInteractionTarget.GetCommonInfo().protectionStatus != CommonInfo.ProtectionStatus.Unprotected)
+      if (EyeDropperInteractionTarget.GetCommonInfo().protectionStatus != ProtectionStatus.None)
         return false;
 
       ResourceInfo curRes = SaveState.GetResInfoFromId(EyeDropperInteractionTarget.GetCommonInfo().resId);

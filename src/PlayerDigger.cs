@@ -597,7 +597,8 @@ public class PlayerDigger : MonoBehaviour {
                 // do dig or fill
                 Vector3Int vecCoord = new Vector3Int(x, bestYCoord, z);
                 bool didVoxOperation = isDig || fillVal != Data.emptyByte;
-                didVoxOperation = didVoxOperation && DoVoxOperation(isDig, vecCoord, vx, vy, vz, biome, ref matrix, fillVal, fillMaterial.uniqueId, digPower, miningTier, trackResources, false, ref digResultInfo.resourceCounts, out bool voxelIsProtected);
+                bool voxelIsProtected = false;
+                didVoxOperation = didVoxOperation && DoVoxOperation(isDig, vecCoord, vx, vy, vz, biome, ref matrix, fillVal, fillMaterial.uniqueId, digPower, miningTier, trackResources, false, ref digResultInfo.resourceCounts, out voxelIsProtected);
                 digResultInfo.hitProtectedVoxel = digResultInfo.hitProtectedVoxel || voxelIsProtected;
                 if (didVoxOperation) {
                     digResultInfo.coordsModified.Add(vecCoord);

@@ -334,7 +334,7 @@ public class PlayerFirstPersonController : MonoBehaviour
 			return;
 		}
 
-		if (Player.instance.cheats.freeCameraMode)
+		if (Player.instance.cheats.freeCameraMode != PlayerCheats.FreeCameraMode.Normal)
 		{
 			Player.instance.camController.FixedUpdateRefresh();
 			return;
@@ -428,7 +428,7 @@ public class PlayerFirstPersonController : MonoBehaviour
 		maxNumEncumberedSlots = FHG_Utils.FloorToInt(newSlotCount * 0.25f);
 		UIManager.instance.hud.SetEncumberedWarning(numEncumberedSlots > 0);
 
-		if (Player.instance.cheats.freeCameraMode)
+		if (Player.instance.cheats.freeCameraMode != PlayerCheats.FreeCameraMode.Normal)
 		{
 			Player.instance.camController.LateUpdateRefresh();
 			return;
@@ -479,7 +479,7 @@ public class PlayerFirstPersonController : MonoBehaviour
 
     private void LateFixedUpdate()
     {
-        if (Player.instance.cheats.freeCameraMode)
+        if (Player.instance.cheats.freeCameraMode != PlayerCheats.FreeCameraMode.Normal)
         {
             return;
         }

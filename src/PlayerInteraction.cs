@@ -390,7 +390,7 @@ public class PlayerInteraction : MonoBehaviour
                         PowerNetwork powerNetworkTopLevel;
                         if (powerRef.hvNetwork >= 0)
                         {
-                            PowerNetwork powerNet = PowerState.instance.GetParentPowerNetworkForHighVoltage(powerRef.hvNetwork);
+                            int powerNet = PowerState.instance.GetParentPowerNetworkForHighVoltage(powerRef.hvNetwork);
                             powerNetworkTopLevel = PowerNetwork.GetTopLevelParentNetwork(powerNet);
                         }
                         else

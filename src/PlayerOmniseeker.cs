@@ -286,12 +286,12 @@ public class PlayerOmniseeker : MonoBehaviour
 		hud.Close();
 		isOn = false;
 		HUD hUD = UIManager.instance.hud;
-		hUD.SetButtonSetVisible("Omniseeker", isVisible: false);
+		hUD.SetButtonSetVisible("Omniseeker", visible: false);
 		if (info.stepValues.Length > 1)
 		{
-			hUD.SetButtonSetVisible("Omniseeker_Step", isVisible: false);
+			hUD.SetButtonSetVisible("Omniseeker_Step", visible: false);
 		}
-		hUD.SetButtonSetVisible("Omniseeker_FreqSelect", isVisible: false);
+		hUD.SetButtonSetVisible("Omniseeker_FreqSelect", visible: false);
 		hUD.RefreshButtonMappingVisibility();
 	}
 
@@ -393,19 +393,19 @@ public class PlayerOmniseeker : MonoBehaviour
 		{
 			if (info.stepValues.Length > 1)
 			{
-				hUD.SetButtonSetVisible("Omniseeker_Step", isVisible: true);
+				hUD.SetButtonSetVisible("Omniseeker_Step", visible: true);
 			}
-			hUD.SetButtonSetVisible("Omniseeker_FreqSelect", isVisible: true);
-			hUD.SetButtonSetVisible("Omniseeker", isVisible: false);
+			hUD.SetButtonSetVisible("Omniseeker_FreqSelect", visible: true);
+			hUD.SetButtonSetVisible("Omniseeker", visible: false);
 		}
 		else
 		{
 			if (info.stepValues.Length > 1)
 			{
-				hUD.SetButtonSetVisible("Omniseeker_Step", isVisible: false);
+				hUD.SetButtonSetVisible("Omniseeker_Step", visible: false);
 			}
-			hUD.SetButtonSetVisible("Omniseeker_FreqSelect", isVisible: false);
-			hUD.SetButtonSetVisible("Omniseeker", isVisible: true);
+			hUD.SetButtonSetVisible("Omniseeker_FreqSelect", visible: false);
+			hUD.SetButtonSetVisible("Omniseeker", visible: true);
 		}
 		hUD.RefreshButtonMappingVisibility();
 	}
@@ -1062,7 +1062,7 @@ public class PlayerOmniseeker : MonoBehaviour
 	{
 		if (InputHandler.instance.SetFrequencyMode)
 		{
-			hud.SetFrequenceSelectMode(frequencySelect: true);
+			hud.SetFrequenceSelectMode(isEnabled: true);
 			if (InputHandler.instance.MouseScrollBackwards)
 			{
 				FrequencyPanLeft();
@@ -1079,7 +1079,7 @@ public class PlayerOmniseeker : MonoBehaviour
 		}
 		else
 		{
-			hud.SetFrequenceSelectMode(frequencySelect: false);
+			hud.SetFrequenceSelectMode(isEnabled: false);
 		}
 	}
 

@@ -2082,7 +2082,7 @@ public class PlayerQuestSystem : MonoBehaviour
 		}
 		if (builderInfoSpecifier != null)
 		{
-			if (Player.instance.builder.CurrentConstructionMode != ConstructionMode.Build)
+			if (Player.instance.builder.CurrentConstructionMode != PlayerBuilder.ConstructionMode.Construction)
 			{
 				return null;
 			}

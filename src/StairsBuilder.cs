@@ -417,7 +417,7 @@ public class StairsBuilder : ProceduralBuilder
 		GridInfo myNewGridInfo = new GridInfo();
 		info.InitGridInfo( ref myNewGridInfo, currentVariationIndex, true );
 		myNewGridInfo.minPos = pos;
-		return gm.CheckBuildableAt( ref myNewGridInfo );
+		return gm.CheckBuildableAt( ref myNewGridInfo, GridManager.CheckOptions.ALL );
 	}
 
 	public static void GetOffsetDirections( int yaw, Vector3Int startToEndDiff,

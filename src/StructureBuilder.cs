@@ -62,7 +62,7 @@ public class StructureBuilder : MachineInstanceDefaultBuilder
 
 		bool voxOk = curBuilderInfo.sinkInTerrain || toVox <= curBuilderInfo.maxNumOverlappingVoxels;
 
-		return gm.CheckBuildableAt( ref gridInfo ) && voxOk;
+		return gm.CheckBuildableAt( ref gridInfo, CheckOptions.STRUCTURE_DEFAULT ) && voxOk;
 	}
 
 	public bool CheckBuildHasLEqualVoxelOverlapAndNoAABBGridOverlap( ref GridInfo gridInfo, int thresholdVoxelCount )

@@ -213,7 +213,7 @@ public class TerrainManipulator_AddMode : TerrainManipulatorMode
 
             if (shouldPlaySound == true)
             {
-                PerlinScreenShake.instance.AddTrauma(0.35f, isScopeDecreased: true);
+                PerlinScreenShake.instance.AddTrauma(0.35f, true);
             }
 
             // Heat cost equals the number of voxels in the target set.

@@ -63,7 +63,7 @@ public class TerrainManipulator_FillMode : TerrainManipulatorMode
         {
             InputHandler.ShakeController(0.4f, 0.4f, 0.25f);
             // Screen shake plays once, on the first frame of use.
-            PerlinScreenShake.instance.AddTrauma(0.35f, isScopeDecreased: true);
+            PerlinScreenShake.instance.AddTrauma(0.35f, true);
             startUsingTime = Time.time;
         }
 

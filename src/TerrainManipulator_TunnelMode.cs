@@ -974,7 +974,7 @@ public class TerrainManipulator_TunnelMode : TerrainManipulatorMode
                     break;
             }
 
-            IAction action = new MOLEAction()
+            NetworkAction action = new MOLEAction()
             { // sets the MOLE action...since this is a networking game, the action is being sent to the server first before being validated on the client side
                 info = new MOLEActionInfo()
                 { //gets some relative dimensional info of the mesh to figure out how much of the terrain to affect as well as target the center (aiming the mesh at where you are looking, pretty much)

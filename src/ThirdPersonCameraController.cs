@@ -121,7 +121,7 @@ public class ThirdPersonCameraController : MonoBehaviour
             float clippedLateral2Dist = GetWeightedAverageHitDistance(maxDist, pitchPivot.position, pitchPositiveForward, pitchPositiveUp);
             float clippedLateral3Dist = GetWeightedAverageHitDistance(maxDist, pitchPivot.position, pitchPositiveForward, -pitchPositiveUp);
             float pitchForwardClippedDist = maxDist; 
-            if(Physics.Raycast(pitchPivot.position, pitchPositiveForward, out RaycastHit pitchHit, maxDist, (int)collisionDetection, triggerInteraction: QueryTriggerInteraction.Ignore)) {
+            if(Physics.Raycast(pitchPivot.position, pitchPositiveForward, out RaycastHit pitchHit, maxDist, (int)collisionDetection, queryTriggerInteraction: QueryTriggerInteraction.Ignore)) {
                 pitchForwardClippedDist = pitchHit.distance;
             }
             // The initial zoom is set directly to the shortest clipped distance, without
@@ -232,7 +232,7 @@ public class ThirdPersonCameraController : MonoBehaviour
         float pitchForwardClippedDist = maxDist;
 
         bool didHit = false;
-        if(Physics.Raycast(pitchPivot.position, pitchPositiveForward, out RaycastHit pitchHit, maxDist, (int)collisionDetection, triggerInteraction: QueryTriggerInteraction.Ignore)) {
+        if(Physics.Raycast(pitchPivot.position, pitchPositiveForward, out RaycastHit pitchHit, maxDist, (int)collisionDetection, queryTriggerInteraction: QueryTriggerInteraction.Ignore)) {
             pitchForwardClippedDist = pitchHit.distance;
             didHit = true;
         }
@@ -285,7 +285,7 @@ public class ThirdPersonCameraController : MonoBehaviour
             // obstacles are detected before the main axis reaches them.
             float startLengthMultiplier = currentlyHit ? 1 : Mathf.Lerp(1, lengthMultiplier, 1 - weight);
             Vector3 currentDirection = Vector3.RotateTowards(startDirection, endDirection, i * radDiff / rayCount * Mathf.Deg2Rad, 0);
-            if(Physics.Raycast(origin, currentDirection, out RaycastHit hit, currentlyCalculatingDepth * startLengthMultiplier, (int)collisionDetection, triggerInteraction: QueryTriggerInteraction.Ignore)){
+            if(Physics.Raycast(origin, currentDirection, out RaycastHit hit, currentlyCalculatingDepth * startLengthMultiplier, (int)collisionDetection, queryTriggerInteraction: QueryTriggerInteraction.Ignore)){
                 if(!alteredLastValue && i > 0 && canRecurse) {
                     float lastWeightAmount = GetWeightedAverageHitDistance(camDistance, origin, lastDirection, currentDirection, weight, lastWeight, weight * contributingWeight, lastLengthModifier, debug, false);
                     float weightedAmount = weight * lastWeightAmount;
@@ -343,7 +343,7 @@ public class ThirdPersonCameraController : MonoBehaviour
                 continue;
             float startLengthMultiplier = currentlyHit ? 1 : Mathf.Lerp(1, lengthMultiplier, 1 - weight);
             Vector3 currentDirection = Vector3.RotateTowards(startDirection, endDirection, i * radDiff / rayCount * Mathf.Deg2Rad, 0);
-            if(Physics.Raycast(origin, currentDirection, out RaycastHit hit, currentlyCalculatingDepth * startLengthMultiplier, (int)collisionDetection, triggerInteraction: QueryTriggerInteraction.Ignore)) {
+            if(Physics.Raycast(origin, currentDirection, out RaycastHit hit, currentlyCalculatingDepth * startLengthMultiplier, (int)collisionDetection, queryTriggerInteraction: QueryTriggerInteraction.Ignore)) {
                 currentlyCalculatingDepth = hit.distance;
                 currentlyHit = true;
             }

@@ -240,6 +240,7 @@ public static class WELVEREL_Utils
 	}
 
 	public static float Dot(in Vector3 a, in Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
+	public static int Dot(in Vector3Int a, in Vector3Int b) => a.x * b.x + a.y * b.y + a.z * b.z;
 
 	public static Vector3 Cross(in Vector3 a, in Vector3 b)
 	{
@@ -626,6 +627,15 @@ public static class WELVEREL_Utils
 	public static void SetBottomCenter(ref GridInfo gridInfo, in Vector3 bottomCenter)
 	{
 		gridInfo.minPos = GetNearestMinPosFromBottomCenter(in gridInfo, bottomCenter);
+	}
+
+	/// <summary>
+	/// Places the footprint so that its top centre lands as near as the grid allows to the given
+	/// point: the footprint hangs below it, its full height down.
+	/// </summary>
+	public static void SetTopCenter(ref GridInfo gridInfo, in Vector3 topCenter)
+	{
+		gridInfo.minPos = GetNearestMinPosFromBottomCenter(in gridInfo, topCenter - new Vector3(0f, gridInfo.Dimensions.y, 0f));
 	}
 
 	public static Vector3Int GetNearestMinPosFromBottomCenter(in GridInfo gridInfo, Vector3 bottomCenter)
