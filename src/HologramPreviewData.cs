@@ -1187,13 +1187,14 @@ public class HologramPreviewData : ScriptableObject
     /// <summary>
     /// Shows or hides the junction box preview at the start (startHVCConnectorSet) or the end
     /// (endHVCConnectorSet) of the cable for this source, through skipsArray like the other
-    /// per-source toggles.
+    /// per-source toggles; skipsArray only exists when useSkips is set, so without it the junction
+    /// boxes always show.
     /// </summary>
     public void SetHvcVisibility(IHologramRenderable renderable, bool isStart, bool visibility)
     {
         int registeredIndex = registeredSources.IndexOf(renderable);
         int[] hvcIndices = isStart ? startHVCConnectorSet : endHVCConnectorSet;
-        if (registeredIndex >= 0 && hvcIndices != null) {
+        if (registeredIndex >= 0 && useSkips && hvcIndices != null) {
             for (int i = 0; i < hvcIndices.Length; i++) {
                 renderableInstances[hvcIndices[i]].skipsArray[registeredIndex] = !visibility;
             }

@@ -11,6 +11,7 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using Debug = UnityEngine.Debug;
 using Mirror;
+using Multiplayer.Actions.NetworkActions;
 
 public class PlayerConsoleCheats
 {
@@ -849,7 +850,7 @@ Pressing Shift+Enter when running a command will prevent the Terminal from autom
         }
 
         // Debug spawns
-        foreach ((string location, _) in GameState.instance.debugSpawnLocations)
+        foreach ((string location, var _) in GameState.instance.debugSpawnLocations)
         {
             targets += $"{debug}{location}\n";
         }
