@@ -334,7 +334,7 @@ public class PlayerFirstPersonController : MonoBehaviour
 			return;
 		}
 
-		if (Player.instance.cheats.freeCameraMode)
+		if (Player.instance.cheats.freeCameraMode != PlayerCheats.FreeCameraMode.Normal)
 		{
 			Player.instance.camController.FixedUpdateRefresh();
 			return;
@@ -428,7 +428,7 @@ public class PlayerFirstPersonController : MonoBehaviour
 		maxNumEncumberedSlots = FHG_Utils.FloorToInt(newSlotCount * 0.25f);
 		UIManager.instance.hud.SetEncumberedWarning(numEncumberedSlots > 0);
 
-		if (Player.instance.cheats.freeCameraMode)
+		if (Player.instance.cheats.freeCameraMode != PlayerCheats.FreeCameraMode.Normal)
 		{
 			Player.instance.camController.LateUpdateRefresh();
 			return;
@@ -479,7 +479,7 @@ public class PlayerFirstPersonController : MonoBehaviour
 
     private void LateFixedUpdate()
     {
-        if (Player.instance.cheats.freeCameraMode)
+        if (Player.instance.cheats.freeCameraMode != PlayerCheats.FreeCameraMode.Normal)
         {
             return;
         }
@@ -807,8 +807,8 @@ public class PlayerFirstPersonController : MonoBehaviour
 						switch (beltShape)
 						{
 							case ConveyorInstance.BeltShape.Straight:
-							case ConveyorInstance.BeltShape.Corner:
-							case ConveyorInstance.BeltShape.LoopCorner:
+							case ConveyorInstance.BeltShape.Clockwise:
+							case ConveyorInstance.BeltShape.Counterclockwise:
 								{
 									m_DesiredHorizontalSpeed = ci.beltSpeed;
 									m_DesiredHorizontalVelocity = FHG_Utils.DirectionTo(in ci.bezStart, in ci.bezEnd).NoY() * m_DesiredHorizontalSpeed;
@@ -816,8 +816,8 @@ public class PlayerFirstPersonController : MonoBehaviour
 									ridingBelt = true;
 								}
 								break;
-							case ConveyorInstance.BeltShape.RampUp:
-							case ConveyorInstance.BeltShape.RampDown:
+							case ConveyorInstance.BeltShape.Up:
+							case ConveyorInstance.BeltShape.Down:
                                 {
 									m_DesiredHorizontalSpeed = ci.beltSpeed;
 									m_DesiredHorizontalVelocity = FHG_Utils.DirectionTo(in ci.bezStart, in ci.bezEnd).NoY() * m_DesiredHorizontalSpeed;
@@ -852,38 +852,38 @@ public class PlayerFirstPersonController : MonoBehaviour
     {
 		if (PlayerInWater)
 		{
-			Player.instance.audio.GetActionSoundType(PlayerAction.JumpTakeOff, SoundType.Water).PlayRandomClip(ragdoll: true);
+			Player.instance.audio.GetActionSoundType(PlayerAction.JumpTakeOff, SoundType.Water).PlayRandomClip(true);
 		}
 		else if (hasContextualSound)
 		{
-			Player.instance.audio.GetActionSoundType(PlayerAction.JumpTakeOff, currentWalkingContextualSfx).PlayRandomClip(ragdoll: true);
+			Player.instance.audio.GetActionSoundType(PlayerAction.JumpTakeOff, currentWalkingContextualSfx).PlayRandomClip(true);
 		}
 		else if (currentWalkingVoxType != null)
         {
-			Player.instance.audio.GetActionSoundType(PlayerAction.JumpTakeOff, currentWalkingVoxType.soundType).PlayRandomClip(ragdoll: true);
+			Player.instance.audio.GetActionSoundType(PlayerAction.JumpTakeOff, currentWalkingVoxType.soundType).PlayRandomClip(true);
 		}
 		else
         {
-			Player.instance.audio.GetActionSoundType(PlayerAction.JumpTakeOff, SoundType.Default).PlayRandomClip(ragdoll: true);
+			Player.instance.audio.GetActionSoundType(PlayerAction.JumpTakeOff, SoundType.Default).PlayRandomClip(true);
 		}
     }
 	private void JumpLandSfx()
     {
 		if (PlayerInWater)
 		{
-			Player.instance.audio.GetActionSoundType(PlayerAction.JumpLand, SoundType.Water).PlayRandomClip(ragdoll: true);
+			Player.instance.audio.GetActionSoundType(PlayerAction.JumpLand, SoundType.Water).PlayRandomClip(true);
 		}
 		else if (hasContextualSound)
 		{
-			Player.instance.audio.GetActionSoundType(PlayerAction.JumpLand, currentWalkingContextualSfx).PlayRandomClip(ragdoll: true);
+			Player.instance.audio.GetActionSoundType(PlayerAction.JumpLand, currentWalkingContextualSfx).PlayRandomClip(true);
 		}
 		else if (currentWalkingVoxType != null)
         {
-			Player.instance.audio.GetActionSoundType(PlayerAction.JumpLand, currentWalkingVoxType.soundType).PlayRandomClip(ragdoll: true);
+			Player.instance.audio.GetActionSoundType(PlayerAction.JumpLand, currentWalkingVoxType.soundType).PlayRandomClip(true);
 		}
 		else if (m_IsGrounded)
         {
-			Player.instance.audio.GetActionSoundType(PlayerAction.JumpLand, SoundType.Default).PlayRandomClip(ragdoll: true);
+			Player.instance.audio.GetActionSoundType(PlayerAction.JumpLand, SoundType.Default).PlayRandomClip(true);
 		}
     }
 	private void WalkSfx()
@@ -891,22 +891,22 @@ public class PlayerFirstPersonController : MonoBehaviour
 		if (PlayerInWater)
 		{
 			var playerAction = isRunning ? PlayerAction.Run : PlayerAction.Walk;
-			Player.instance.audio.GetActionSoundType(playerAction, SoundType.Water).PlayRandomClip(ragdoll: true);
+			Player.instance.audio.GetActionSoundType(playerAction, SoundType.Water).PlayRandomClip(true);
 		}
 		else if (hasContextualSound)
 		{
 			var playerAction = isRunning ? PlayerAction.Run : PlayerAction.Walk;
-			Player.instance.audio.GetActionSoundType(playerAction, currentWalkingContextualSfx).PlayRandomClip(ragdoll: true);
+			Player.instance.audio.GetActionSoundType(playerAction, currentWalkingContextualSfx).PlayRandomClip(true);
 		}
 		else if (currentWalkingVoxType != null)
         {
 			var playerAction = isRunning ? PlayerAction.Run : PlayerAction.Walk;
-			Player.instance.audio.GetActionSoundType(playerAction, currentWalkingVoxType.soundType).PlayRandomClip(ragdoll: true);
+			Player.instance.audio.GetActionSoundType(playerAction, currentWalkingVoxType.soundType).PlayRandomClip(true);
 		}
 		else if (m_IsGrounded && !isJumping)
 		{
 			var playerAction = isRunning ? PlayerAction.Run : PlayerAction.Walk;
-			Player.instance.audio.GetActionSoundType(playerAction, SoundType.Default).PlayRandomClip(ragdoll: true);
+			Player.instance.audio.GetActionSoundType(playerAction, SoundType.Default).PlayRandomClip(true);
 		}
 	}
 
