@@ -65,15 +65,6 @@ public static class WELVEREL_UtilsExtensions
 		return WELVEREL_Utils.Sqr(value);
 	}
 
-	public static float Abs(this float value)
-	{
-		return WELVEREL_Utils.Abs(value);
-	}
-
-	public static int Abs(this int value)
-	{
-		return WELVEREL_Utils.Abs(value);
-	}
 
 	public static int Sign(this float value)
 	{
