@@ -8,119 +8,119 @@ public static class ShaderIDManager
 {
 	private static bool initialized;
 
-	public static int AltModeOn;
+	public static int AltModeOn { get; private set; }
 
-	public static int AltModePerimeterHardness;
+	public static int AltModePerimeterHardness { get; private set; }
 
-	public static int AltModeRange;
+	public static int AltModeRange { get; private set; }
 
-	public static int BoundsHeight;
+	public static int BoundsHeight { get; private set; }
 
-	public static int BoundsRadius;
+	public static int BoundsRadius { get; private set; }
 
-	public static int BuildEffectSubchainLength;
+	public static int BuildEffectSubchainLength { get; private set; }
 
-	public static int BuildEffectUVBackwards;
+	public static int BuildEffectUVBackwards { get; private set; }
 
-	public static int BuildEffectUVOffset;
+	public static int BuildEffectUVOffset { get; private set; }
 
-	public static int BuildEffectUVRescale;
+	public static int BuildEffectUVRescale { get; private set; }
 
-	public static int BumpMap;
+	public static int BumpMap { get; private set; }
 
-	public static int BumpScale;
+	public static int BumpScale { get; private set; }
 
-	public static int BumpStrength;
+	public static int BumpStrength { get; private set; }
 
-	public static int CameraDitherFade;
+	public static int CameraDitherFade { get; private set; }
 
-	public static int Cutoff;
+	public static int Cutoff { get; private set; }
 
-	public static int DetailMask;
+	public static int DetailMask { get; private set; }
 
-	public static int EndPoint;
+	public static int EndPoint { get; private set; }
 
-	public static int FaceCulling;
+	public static int FaceCulling { get; private set; }
 
-	public static int GlobalDeconstructOn;
+	public static int GlobalDeconstructOn { get; private set; }
 
-	public static int GlobalDeconstructPosition;
+	public static int GlobalDeconstructPosition { get; private set; }
 
-	public static int GlobalDeconstructRange;
+	public static int GlobalDeconstructRange { get; private set; }
 
-	public static int GlobalFollowPosition;
+	public static int GlobalFollowPosition { get; private set; }
 
-	public static int GlobalGridVisibility;
+	public static int GlobalGridVisibility { get; private set; }
 
-	public static int GlobalObjectDimensions;
+	public static int GlobalObjectDimensions { get; private set; }
 
-	public static int GlobalObjectPosition;
+	public static int GlobalObjectPosition { get; private set; }
 
-	public static int GlobalPlacementError;
+	public static int GlobalPlacementError { get; private set; }
 
-	public static int GlobalTMIntensity;
+	public static int GlobalTMIntensity { get; private set; }
 
-	public static int GlobalTMLightPosition;
+	public static int GlobalTMLightPosition { get; private set; }
 
-	public static int Intensity;
+	public static int Intensity { get; private set; }
 
-	public static int InteractionAmplitude;
+	public static int InteractionAmplitude { get; private set; }
 
-	public static int IsErasing;
+	public static int IsErasing { get; private set; }
 
-	public static int LayerReactValue;
+	public static int LayerReactValue { get; private set; }
 
-	public static int MAP_PlayerPosition;
+	public static int MAP_PlayerPosition { get; private set; }
 
-	public static int MAP_Range;
+	public static int MAP_Range { get; private set; }
 
-	public static int MainTex;
+	public static int MainTex { get; private set; }
 
-	public static int MotionAmplitude_20;
+	public static int MotionAmplitude_20 { get; private set; }
 
-	public static int MotionAmplitude_21;
+	public static int MotionAmplitude_21 { get; private set; }
 
-	public static int MotionAmplitude_32;
+	public static int MotionAmplitude_32 { get; private set; }
 
-	public static int MotionMask;
+	public static int MotionMask { get; private set; }
 
-	public static int MotionScale_10;
+	public static int MotionScale_10 { get; private set; }
 
-	public static int MotionScale_21;
+	public static int MotionScale_21 { get; private set; }
 
-	public static int MotionScale_32;
+	public static int MotionScale_32 { get; private set; }
 
-	public static int MotionSpeed_10;
+	public static int MotionSpeed_10 { get; private set; }
 
-	public static int MotionSpeed_21;
+	public static int MotionSpeed_21 { get; private set; }
 
-	public static int MotionSpeed_32;
+	public static int MotionSpeed_32 { get; private set; }
 
-	public static int MotionVariation_10;
+	public static int MotionVariation_10 { get; private set; }
 
-	public static int MotionVariation_20;
+	public static int MotionVariation_20 { get; private set; }
 
-	public static int MotionVariation_32;
+	public static int MotionVariation_32 { get; private set; }
 
-	public static int PaladinVolume;
+	public static int PaladinVolume { get; private set; }
 
-	public static int PerimeterBoost;
+	public static int PerimeterBoost { get; private set; }
 
-	public static int Progress;
+	public static int Progress { get; private set; }
 
-	public static int SparksVolume;
+	public static int SparksVolume { get; private set; }
 
-	public static int StartPoint;
+	public static int StartPoint { get; private set; }
 
-	public static int UseFlutter;
+	public static int UseFlutter { get; private set; }
 
-	public static int UseRolling;
+	public static int UseRolling { get; private set; }
 
-	public static int UseSwaying;
+	public static int UseSwaying { get; private set; }
 
-	public static int VariationMask;
+	public static int VariationMask { get; private set; }
 
-	public static int WindSwayStrength;
+	public static int WindSwayStrength { get; private set; }
 
 	static ShaderIDManager()
 	{
