@@ -20,7 +20,7 @@ public class PickaxeInfo : EquippableResourceInfo
 	private Animator armsAnimator => Player.instance.fpcontroller.armsAnimator;
 
 	/// <summary>
-	/// The first swing starts through OnHold, which runs on the press frame too.
+	/// A press starts the swing at once; OnHold keeps it going.
 	/// </summary>
 	public override void OnPress()
 	{
@@ -78,12 +78,18 @@ public class PickaxeInfo : EquippableResourceInfo
 	}
 
 	/// <summary>
-	/// A release that never reached OnRelease (use let go while a menu or erase mode held the
-	/// input) still stops the swinging.
+	/// While selected the arms hold the pickaxe out (also when its equipment registered after the
+	/// selection), and a release that never reached OnRelease (use let go while a menu or erase
+	/// mode held the input) still stops the swinging.
 	/// </summary>
 	public override void OnUpdate(bool isSelected)
 	{
-		if (isSelected && !InputHandler.instance.Use)
+		if (!isSelected || pickaxe == null)
+		{
+			return;
+		}
+		armsAnimator.SetBool("pickaxeOut", true);
+		if (!InputHandler.instance.Use)
 		{
 			SetSwinging(false);
 		}

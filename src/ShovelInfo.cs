@@ -17,7 +17,7 @@ public class ShovelInfo : EquippableResourceInfo
 	private Animator armsAnimator => Player.instance.fpcontroller.armsAnimator;
 
 	/// <summary>
-	/// The first swing starts through OnHold, which runs on the press frame too.
+	/// A press starts the swing at once; OnHold keeps it going.
 	/// </summary>
 	public override void OnPress()
 	{
@@ -75,12 +75,18 @@ public class ShovelInfo : EquippableResourceInfo
 	}
 
 	/// <summary>
-	/// A release that never reached OnRelease (use let go while a menu or erase mode held the
-	/// input) still stops the swinging.
+	/// While selected the arms hold the shovel out (also when its equipment registered after the
+	/// selection), and a release that never reached OnRelease (use let go while a menu or erase
+	/// mode held the input) still stops the swinging.
 	/// </summary>
 	public override void OnUpdate(bool isSelected)
 	{
-		if (isSelected && !InputHandler.instance.Use)
+		if (!isSelected || shovel == null)
+		{
+			return;
+		}
+		armsAnimator.SetBool("shovelOut", true);
+		if (!InputHandler.instance.Use)
 		{
 			SetSwinging(false);
 		}
