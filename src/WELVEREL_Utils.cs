@@ -240,6 +240,7 @@ public static class WELVEREL_Utils
 	}
 
 	public static float Dot(in Vector3 a, in Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
+	public static int Dot(in Vector3Int a, in Vector3Int b) => a.x * b.x + a.y * b.y + a.z * b.z;
 
 	public static Vector3 Cross(in Vector3 a, in Vector3 b)
 	{
@@ -513,18 +514,18 @@ public static class WELVEREL_Utils
 	}
 
 	/// <summary>
-	/// Whether a cube of the given half size around center is at least partly inside all four
+	/// Whether a box of the given half size around center is at least partly inside all four
 	/// planes.
 	/// </summary>
-	public static bool VisibleInFrustrum(in Vector4 p0, in Vector4 p1, in Vector4 p2, in Vector4 p3, in Vector3 center, float halfSize)
+	public static bool VisibleInFrustrum(in Vector4 p0, in Vector4 p1, in Vector4 p2, in Vector4 p3, in Vector3 center, in Vector3 halfSize)
 	{
 		return InFrontOf(in p0, in center, halfSize) && InFrontOf(in p1, in center, halfSize)
 			&& InFrontOf(in p2, in center, halfSize) && InFrontOf(in p3, in center, halfSize);
 	}
 
-	private static bool InFrontOf(in Vector4 plane, in Vector3 center, float halfSize)
+	private static bool InFrontOf(in Vector4 plane, in Vector3 center, in Vector3 halfSize)
 	{
-		float radius = halfSize * (Abs(plane.x) + Abs(plane.y) + Abs(plane.z));
+		float radius = halfSize.x * Abs(plane.x) + halfSize.y * Abs(plane.y) + halfSize.z * Abs(plane.z);
 		return plane.x * center.x + plane.y * center.y + plane.z * center.z + plane.w >= -radius;
 	}
 
@@ -535,6 +536,13 @@ public static class WELVEREL_Utils
 	public static Vector3Int GetVoxel(Vector3 position)
 	{
 		return new Vector3Int(FloorToInt(position.x), FloorToInt(position.y), FloorToInt(position.z));
+	}
+
+	public static void GetVoxel(in Vector3 position, out int x, out int y, out int z)
+	{
+		x = FloorToInt(position.x);
+		y = FloorToInt(position.y);
+		z = FloorToInt(position.z);
 	}
 
 	public static Vector3 FromVoxel(Vector3Int voxel)
@@ -619,6 +627,15 @@ public static class WELVEREL_Utils
 	public static void SetBottomCenter(ref GridInfo gridInfo, in Vector3 bottomCenter)
 	{
 		gridInfo.minPos = GetNearestMinPosFromBottomCenter(in gridInfo, bottomCenter);
+	}
+
+	/// <summary>
+	/// Places the footprint so that its top centre lands as near as the grid allows to the given
+	/// point: the footprint hangs below it, its full height down.
+	/// </summary>
+	public static void SetTopCenter(ref GridInfo gridInfo, in Vector3 topCenter)
+	{
+		gridInfo.minPos = GetNearestMinPosFromBottomCenter(in gridInfo, topCenter - new Vector3(0f, gridInfo.Dimensions.y, 0f));
 	}
 
 	public static Vector3Int GetNearestMinPosFromBottomCenter(in GridInfo gridInfo, Vector3 bottomCenter)
