@@ -80,7 +80,7 @@ public class OnBuildMachineOverLifetime : SimpleIfCondition
     private BuilderInfo builderInfo;
     [Tooltip("If set to NONE will use the Builder Info instead.\nMust have one or the other set!")]
     [SerializeField]
-    private MachineTypeEnum machineType = MachineTypeEnum.None;
+    private MachineTypeEnum machineType = MachineTypeEnum.NONE;
 
     [Tooltip("Condition will be true if the player built at least (equal or greater) this amount of the given machine type")]
     [SerializeField]
@@ -100,7 +100,7 @@ public class OnBuildMachineOverLifetime : SimpleIfCondition
     /// </summary>
     public override bool Evaluate(List<ProgressionCondition> otherConditions)
     {
-        if(machineType != MachineTypeEnum.None)
+        if(machineType != MachineTypeEnum.NONE)
         {
             // The count defaults to 0, so an unchanged count passes as soon as this is evaluated.
             return PlayerQuestSystem.instance.GetMachinesBuiltOverLifetime(machineType) >= count;

@@ -8,7 +8,7 @@ public static class Extension_TechTree
 		{
 			return 16;
 		}
-		if (tier != TechTreeState.ResearchTier.None)
+		if (tier != TechTreeState.ResearchTier.NONE)
 		{
 			for (int i = 0; i < 32; i++)
 			{

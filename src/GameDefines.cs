@@ -637,9 +637,9 @@ public class GameDefines : ScriptableObject
                                     MachineTypeEnum.Structure;
             if (allResourcesNoCost || isFreelyUnlocked)
             {
-                // Recipes whose output is marked NotAvailable in the tech tree are never freely
+                // Recipes whose output has no required tier in the tech tree are never freely
                 // unlocked, even when every resource has no cost.
-                if (recipe.outputTypes[0].unlock.requiredTier > TechTreeState.ResearchTier.NotAvailable)
+                if (recipe.outputTypes[0].unlock.requiredTier > TechTreeState.ResearchTier.NONE)
                 {
                     // These flags are only ever set to true here. They are cleared when
                     // InitRecipeData reallocates the arrays.

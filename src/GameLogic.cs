@@ -284,11 +284,11 @@ public class GameState
 		}
 		TechTreeState.coreEffiencyMultipliers[0] = 1.0f + upgradeStates[47].floatVal;
 		TechTreeState.coreEffiencyMultipliers[2] = 1.0f + upgradeStates[24].floatVal;
-		// Both VoltageRegulator and LaserLightWall read upgrade slot 32.
-		PowerNetwork.powerConsumptionMultipliers[(int)MachineTypeEnum.VoltageRegulator] = 1.0f - upgradeStates[32].floatVal;
-		PowerNetwork.powerConsumptionMultipliers[(int)MachineTypeEnum.PlasmaTurret] = 1.0f - upgradeStates[30].floatVal;
-		PowerNetwork.powerConsumptionMultipliers[(int)MachineTypeEnum.LaserLightStanding] = 1.0f - upgradeStates[31].floatVal;
-		PowerNetwork.powerConsumptionMultipliers[(int)MachineTypeEnum.LaserLightWall] = 1.0f - upgradeStates[32].floatVal;
+		// Each electric machine reads its own power-consumption upgrade slot, 29 to 32.
+		PowerNetwork.powerConsumptionMultipliers[(int)MachineTypeEnum.Drill] = 1.0f - upgradeStates[29].floatVal;
+		PowerNetwork.powerConsumptionMultipliers[(int)MachineTypeEnum.Thresher] = 1.0f - upgradeStates[30].floatVal;
+		PowerNetwork.powerConsumptionMultipliers[(int)MachineTypeEnum.Smelter] = 1.0f - upgradeStates[31].floatVal;
+		PowerNetwork.powerConsumptionMultipliers[(int)MachineTypeEnum.Assembler] = 1.0f - upgradeStates[32].floatVal;
 	}
 
 	//called by PrepForStateRefresh to update all crank gens to consume less energy if toggled on

@@ -504,7 +504,7 @@ public class MachineInstanceList<T, V> : ITypedMachineList<T>, IMachineList
     private readonly List<int> _sortedIndices = new List<int>();
 
     public void ScheduleVisibilityCalculationJobs(NativeArray<bool> isMapVisible, NativeArray<bool> isVisible, NativeArray<bool> isColliderVisible, ref VisibilityData changedIndices) {
-        if (typeEnum == MachineTypeEnum.None) {
+        if (typeEnum == MachineTypeEnum.NONE) {
             return;
         }
 
@@ -555,7 +555,7 @@ public class MachineInstanceList<T, V> : ITypedMachineList<T>, IMachineList
     }
 
     public void ScheduleUpdateIndicesJobs(ref VisibilityData changedIndices) {
-        if (typeEnum == MachineTypeEnum.None) {
+        if (typeEnum == MachineTypeEnum.NONE) {
             return;
         }
         changedIndices.MapDependency = ScheduleUpdateIndicesJob(
@@ -749,7 +749,7 @@ public class MachineInstanceList<T, V> : ITypedMachineList<T>, IMachineList
     }
 
     public void ClearAllVisuals() {
-        if (typeEnum == MachineTypeEnum.None) {
+        if (typeEnum == MachineTypeEnum.NONE) {
             return;
         }
 
@@ -1029,7 +1029,7 @@ public class MachineInstanceList<T, V> : ITypedMachineList<T>, IMachineList
     }
 
     public virtual void UpdateHologramAnims(in float dt) {
-        if (typeEnum == MachineTypeEnum.None) {
+        if (typeEnum == MachineTypeEnum.NONE) {
             return;
         }
 

@@ -93,10 +93,8 @@ public class MachineManager
                 switch ((MachineTypeEnum)i)
                 {
                     case MachineTypeEnum.ResourceGate:
-                    case MachineTypeEnum.CrudeGenerator:
                     case MachineTypeEnum.Floor:
                     case MachineTypeEnum.LightningRod:
-                    case MachineTypeEnum.Spectator:
                     case MachineTypeEnum.Nexus:
                         break;
                     default:
@@ -581,8 +579,6 @@ public class MachineManager
             switch ((MachineTypeEnum)i)
             {
                 case MachineTypeEnum.NONE:
-                case MachineTypeEnum.Constructor:
-                case MachineTypeEnum.PowerSpawner:
                 case MachineTypeEnum.LightningRod:
                     continue;
                 //skip updating transfer-only lists, their interactions are run elsewhere and do not
@@ -700,13 +696,13 @@ public class MachineManager
 	    // PortType value.
 	    var requiresRebuild = new bool[_portTypeUpdates.Length];
 	    
-	    // Slot 7 is checked directly for mining belt ports; train ports are never forced here, and
-	    // axles rebuild when requested or when a station or depot changed its ports.
-	    requiresRebuild[(int)PortType.MiningBelt] = typeBasedLists[7].NeedsToUpdatePorts();
-	    requiresRebuild[(int)PortType.Train] = false;
-	    forceAxlesToRebuild = forceAxlesToRebuild || typeBasedLists[(int)MachineTypeEnum.TrainStation].NeedsToUpdatePorts() ||
+	    // Slot 7 is checked directly for inserter ports; conveyor ports are never forced here, and
+	    // axles rebuild when requested or when a transit pole or depot changed its ports.
+	    requiresRebuild[(int)PortType.Inserter] = typeBasedLists[7].NeedsToUpdatePorts();
+	    requiresRebuild[(int)PortType.Conveyor] = false;
+	    forceAxlesToRebuild = forceAxlesToRebuild || typeBasedLists[(int)MachineTypeEnum.TransitPole].NeedsToUpdatePorts() ||
 	                          typeBasedLists[(int)MachineTypeEnum.TransitDepot].NeedsToUpdatePorts();
-	    requiresRebuild[(int)PortType.TrainRoadPath] = forceAxlesToRebuild;
+	    requiresRebuild[(int)PortType.Axle] = forceAxlesToRebuild;
 
 	    for (int i = 1, iLen = typeBasedLists.Length; i < iLen; i++)
 	    {

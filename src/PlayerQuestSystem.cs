@@ -1390,7 +1390,7 @@ public class PlayerQuestSystem : MonoBehaviour
 		{
 			for (int i = 0; i < this.insertersThatGaveResourcesThisFrame.Count; i++)
 			{
-				if (this.insertersThatGaveResourcesThisFrame[i].resourceGivenThisFrame == targetResource.uniqueId && (giveTo == MachineTypeEnum.None || this.insertersThatGaveResourcesThisFrame[i].giveResourceContainer.typeIndex == giveTo))
+				if (this.insertersThatGaveResourcesThisFrame[i].resourceGivenThisFrame == targetResource.uniqueId && (giveTo == MachineTypeEnum.NONE || this.insertersThatGaveResourcesThisFrame[i].giveResourceContainer.typeIndex == giveTo))
 				{
 					return true;
 				}
@@ -1405,7 +1405,7 @@ public class PlayerQuestSystem : MonoBehaviour
 		{
 			for (int i = 0; i < this.insertersThatTookResourcesThisFrame.Count; i++)
 			{
-				if (this.insertersThatTookResourcesThisFrame[i].resourceTakenThisFrame == targetResource.uniqueId && (takeFrom == MachineTypeEnum.None || this.insertersThatTookResourcesThisFrame[i].takeResourceContainer.typeIndex == takeFrom))
+				if (this.insertersThatTookResourcesThisFrame[i].resourceTakenThisFrame == targetResource.uniqueId && (takeFrom == MachineTypeEnum.NONE || this.insertersThatTookResourcesThisFrame[i].takeResourceContainer.typeIndex == takeFrom))
 				{
 					return true;
 				}

@@ -302,14 +302,14 @@ public struct ProductionTerminalInstance : IMachineInstance<ProductionTerminalIn
         {
             myConfig.tiers[i].repairLevel = i;
             
-            if (myConfig.tiers[i].unlockedTier != TechTreeState.EResearchTypes.None)
+            if (myConfig.tiers[i].unlockedTier != TechTreeState.ResearchTier.NONE)
             {
                 TechTreeState.instance.TieTierToTerminalName(myConfig.tiers[i].unlockedTier, myConfig.displayName);
             }
             GameState.instance.resourceGateLookupByConfigType[myConfig.tiers[i].uniqueId] = this.CreateGenericRef();
         }
 
-        if (myConfig.discoveryGrantedTier != TechTreeState.EResearchTypes.None)
+        if (myConfig.discoveryGrantedTier != TechTreeState.ResearchTier.NONE)
         {
             TechTreeState.instance.TieTierToTerminalName(myConfig.discoveryGrantedTier, myConfig.displayName);
         }
@@ -358,7 +358,7 @@ public struct ProductionTerminalInstance : IMachineInstance<ProductionTerminalIn
                     }
                 });
                 
-                if(myConfig.discoveryGrantedTier != TechTreeState.EResearchTypes.None)
+                if(myConfig.discoveryGrantedTier != TechTreeState.ResearchTier.NONE)
                 {
                     TechTreeState.instance.MarkResearchTiersAvailable(myConfig.discoveryGrantedTier);
                 }

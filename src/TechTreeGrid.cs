@@ -200,8 +200,8 @@ public class TechTreeGrid : MonoBehaviour
             return false;
         }
 
-        //always show core tech and contacts, even if there isn't anything unlocked
-        if (category <= Unlock.TechCategory.Contacts)
+        //always show terraforming, the first category, even if there isn't anything unlocked
+        if (category <= Unlock.TechCategory.Terraforming)
         {
             return true;
         }
@@ -422,12 +422,12 @@ public class TechTreeGrid : MonoBehaviour
     public void RefreshState(Unlock selectedUnlock = null)
     {
         TechTreeState.ResearchTier maxTier = TechTreeState.instance.GetMaxDiscoveredTier();
-        // The lowest displayed tier is TierU, so early tiers stay visible even before anything is
+        // The lowest displayed tier is Tier1, so early tiers stay visible even before anything is
         // discovered. Discovered techs in the current category can raise the maximum further.
-        _maxDisplayedTier = (maxTier == TechTreeState.ResearchTier.NoTech ? 0 : maxTier.ToIndex());
-        if (_maxDisplayedTier < (int)TechTreeState.ResearchTier.TierU)
+        _maxDisplayedTier = (maxTier == TechTreeState.ResearchTier.NONE ? 0 : maxTier.ToIndex());
+        if (_maxDisplayedTier < (int)TechTreeState.ResearchTier.Tier1)
         {
-            _maxDisplayedTier = (int)TechTreeState.ResearchTier.TierU;
+            _maxDisplayedTier = (int)TechTreeState.ResearchTier.Tier1;
         }
 
         var mapping = categoryContainers[(int)_curCategory].categoryMapping;
@@ -505,7 +505,7 @@ public class TechTreeGrid : MonoBehaviour
             tier = TechTreeState.instance.unlockStates[newCursor].unlockRef.requiredTier;
         }
 
-        if (tier != TechTreeState.ResearchTier.NoTech)
+        if (tier != TechTreeState.ResearchTier.NONE)
         {
             _lastSelectedTier = Extension_TechTree.ToIndex(tier);
             _parentUi.SelectQuickScrollButtonByTier(tier);

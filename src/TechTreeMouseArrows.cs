@@ -11,9 +11,9 @@ public class TechTreeMouseArrows : MouseInteraction
     /// </summary>
     public void Set(Action clickCallback)
     {
-        SetCallbacks(mouseEnter: () => { ToggleHighlight(true); },
-            mouseExit: () => { ToggleHighlight(false); },
-            buttonLeftDown: clickCallback);
+        SetCallbacks(mouseEnterCB: () => { ToggleHighlight(true); },
+            mouseExitCB: () => { ToggleHighlight(false); },
+            mouseLeftClickCB: clickCallback);
     }
 
     public void ToggleHighlight(bool on)

@@ -1457,11 +1457,11 @@ public class TechTreeState
         var state = GameState.instance;
         // Each multiplier is the upgrade value plus the free-core bonus computed in the last
         // HandleEndOfFrame, so these bonuses lag one frame behind.
-        DrillInstance.miningSpeedMultiplier = state.upgradeStates[(int)GameDefines.UpgradeType.TECH_CORES_MINING_SPEED_MODIFIER].floatVal + freeCoresMining;
-        AssemblerInstance.assemblerSpeedMultiplier = state.upgradeStates[(int)GameDefines.UpgradeType.TECH_CORES_ASSEMBLING_SPEED_MODIFIER].floatVal + freeCoresAssembling;
-        SmelterInstance.smelterSpeedMultiplier = state.upgradeStates[(int)GameDefines.UpgradeType.TECH_CORES_SMELTING_SPEED_MODIFIER].floatVal + freeCoresSmelting;
-        ThresherInstance.thresherSpeedMultiplier = state.upgradeStates[((int)GameDefines.UpgradeType.TECH_CORES_THRESHING_SPEED_MODIFIER)].floatVal + freeCoresThreshing;
-        PowerState.instance.powerOutputMultiplier = state.upgradeStates[((int)GameDefines.UpgradeType.TECH_CORES_POWER_OUTPUT_MODIFIER)].floatVal + freeCoresPowerOutput;
+        DrillInstance.miningSpeedMultiplier = state.upgradeStates[(int)UpgradeType.MiningDrillSpeed].floatVal + freeCoresMining;
+        AssemblerInstance.assemblerSpeedMultiplier = state.upgradeStates[(int)UpgradeType.AssemblerSpeed].floatVal + freeCoresAssembling;
+        SmelterInstance.smelterSpeedMultiplier = state.upgradeStates[(int)UpgradeType.SmelterSpeed].floatVal + freeCoresSmelting;
+        ThresherInstance.thresherSpeedMultiplier = state.upgradeStates[((int)UpgradeType.ThresherSpeed)].floatVal + freeCoresThreshing;
+        PowerState.instance.powerOutputMultiplier = state.upgradeStates[((int)UpgradeType.PowerOutput)].floatVal + freeCoresPowerOutput;
         // Placed-core totals are cleared every frame and must be re-added through
         // MarkResearchCoresAvailable before they are read again. Debug cores live in their own
         // list and are not cleared.
@@ -1513,11 +1513,11 @@ public class TechTreeState
         // The upgrade value is treated as a percentage per free core. For example, 3 free cores at
         // a value of 5 give 3 × 5 × 0.01 = 0.15, which is added to the speed multiplier on the
         // next frame.
-        freeCoresAssembling = freeCores * upgrades[(int)GameDefines.UpgradeType.TECH_CORES_ASSEMBLING_SPEED_MODIFIER].floatVal * 0.01f;
-        freeCoresMining = freeCores * upgrades[(int)GameDefines.UpgradeType.TECH_CORES_MINING_SPEED_MODIFIER].floatVal  * 0.01f;
-        freeCoresPowerOutput = freeCores * upgrades[(int)GameDefines.UpgradeType.TECH_CORES_POWER_OUTPUT_MODIFIER].floatVal  * 0.01f;
-        freeCoresSmelting = freeCores * upgrades[(int)GameDefines.UpgradeType.TECH_CORES_SMELTING_SPEED_MODIFIER].floatVal * 0.01f;
-        freeCoresThreshing = freeCores * upgrades[(int)GameDefines.UpgradeType.TECH_CORES_THRESHING_SPEED_MODIFIER].floatVal  * 0.01f;
+        freeCoresAssembling = freeCores * upgrades[(int)UpgradeType.FreeCoresUtilizationAssembling].floatVal * 0.01f;
+        freeCoresMining = freeCores * upgrades[(int)UpgradeType.FreeCoresUtilizationMining].floatVal  * 0.01f;
+        freeCoresPowerOutput = freeCores * upgrades[(int)UpgradeType.FreeCoresUtilizationPowerOutput].floatVal  * 0.01f;
+        freeCoresSmelting = freeCores * upgrades[(int)UpgradeType.FreeCoresUtilizationSmelting].floatVal * 0.01f;
+        freeCoresThreshing = freeCores * upgrades[(int)UpgradeType.FreeCoresUtilizationThreshing].floatVal  * 0.01f;
     }
 
     public void TieTierToTerminalName(ResearchTier tier, string name)

@@ -12,7 +12,7 @@ public class WaterWheelBuilder : MachineInstanceDefaultBuilder
     // Update is called once per frame
     public override void OnUpdate()
     {
-        if (myHolo == null || newBuildInfo.machineType == MachineTypeEnum.Invalid)
+        if (myHolo == null || newBuildInfo.machineType == MachineTypeEnum.NONE)
             return;
 
         var aimCoord = currentAimTarget;

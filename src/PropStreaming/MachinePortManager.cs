@@ -40,7 +40,7 @@ namespace PropStreaming {
         /// Indexed by machine type, then keyed by the instance ref hash. The list order matches the
         /// baked portData order, which UpdateMachinePorts relies on when it indexes tempPorts[i].
         /// </summary>
-        private static Dictionary<int, List<Port>>[] instanceHashToPorts = new Dictionary<int, List<Port>>[(int) MachineTypeEnum.NumTypes];
+        private static Dictionary<int, List<Port>>[] instanceHashToPorts = new Dictionary<int, List<Port>>[(int) MachineTypeEnum.NUMBER_OF_TYPES];
 
         private static List<int> tempInstancesToRemove = new List<int>();
         /// <summary>
@@ -67,7 +67,7 @@ namespace PropStreaming {
             }
 
             setup = true;
-            for (int i = 0, iLen = (int) MachineTypeEnum.NumTypes; i < iLen; i++) {
+            for (int i = 0, iLen = (int) MachineTypeEnum.NUMBER_OF_TYPES; i < iLen; i++) {
                 instanceHashToPorts[i] = new Dictionary<int, List<Port>>();
             }
 
@@ -120,7 +120,7 @@ namespace PropStreaming {
                 allPorts[i].Clear();
             }
 
-            int iLen = (int) MachineTypeEnum.NumTypes;
+            int iLen = (int) MachineTypeEnum.NUMBER_OF_TYPES;
             for (int i = 0; i < iLen; i++) {
                 instanceHashToPorts[i].Clear();
             }
