@@ -3,8 +3,8 @@ using UnityEngine;
 
 /// <summary>
 /// A reference to one machine instance whatever its type: its type, id and index in its list,
-/// whether it still points at a live machine, its shared parts, and the resource exchange the
-/// inserters and the player use on it.
+/// whether it still points at a live machine, its shared parts, its repair and removal, and the
+/// resource exchange the inserters and the player use on it.
 /// </summary>
 public interface IMachineInstanceRef : System.IEquatable<IMachineInstanceRef>
 {
@@ -13,6 +13,10 @@ public interface IMachineInstanceRef : System.IEquatable<IMachineInstanceRef>
 	uint instanceId { get; }
 
 	MachineTypeEnum typeIndex { get; }
+
+	BuilderInfo builderInfo { get; }
+
+	bool IsDamaged { get; }
 
 	bool IsValid();
 
@@ -24,13 +28,23 @@ public interface IMachineInstanceRef : System.IEquatable<IMachineInstanceRef>
 
 	GenericMachineInstanceRef AsGeneric();
 
+	void Repair();
+
+	void Deconstruct();
+
 	ref CommonMachineInfo GetCommonInfo();
 
 	ref GridInfo GetGridInfo();
 
 	ref PowerInfo GetPowerInfo();
 
+	ref Inventory GetInventory(int inventoryNum);
+
 	ref Inventory[] GetInventoriesList();
+
+	void RefreshInventoryState();
+
+	bool AddResources(int resId, out int remainder, int count = 1);
 
 	bool ValidateAddResources(int resId, int inventoryIndex, out int slotNum, AddResourceValidationType validationType);
 
