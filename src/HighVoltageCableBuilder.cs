@@ -289,7 +289,7 @@ public class HighVoltageCableBuilder : ProceduralBuilder
             for (int i = 0; i < ports.Length; i++)
             {
                 HVCPortConnection port = ports[i];
-                if (port.status != HVCPortConnection.PortStatus.AVAILABLE) continue;
+                if (port.status != HVCPortStatus.Available) continue;
                 
                 {
                     //DEBUG:
@@ -476,7 +476,7 @@ public class HighVoltageCableBuilder : ProceduralBuilder
                     {
                         Vector3 splitterPlacement = hvc.startSplitter.portConns[i].cableAttachPos.ToVector3();
                         var dist = WELVEREL_Utils.Distance(splitterPlacement, currentAimHit.point);
-                        if (hvc.startSplitter.portConns[i].status == HVCPortConnection.PortStatus.AVAILABLE && dist < closestSplitterDist)
+                        if (hvc.startSplitter.portConns[i].status == HVCPortStatus.Available && dist < closestSplitterDist)
                         {
                             closestSplitterDist = dist;
                             closestIndex = i;
@@ -500,7 +500,7 @@ public class HighVoltageCableBuilder : ProceduralBuilder
                     {
                         Vector3 splitterPlacement = hvc.endSplitter.portConns[i].cableAttachPos.ToVector3();
                         float dist = WELVEREL_Utils.Distance(splitterPlacement, currentAimHit.point);
-                        if (hvc.endSplitter.portConns[i].status == HVCPortConnection.PortStatus.AVAILABLE && dist < closestSplitterDist)
+                        if (hvc.endSplitter.portConns[i].status == HVCPortStatus.Available && dist < closestSplitterDist)
                         {
                             closestSplitterDist = dist;
                             closestIndex = i;

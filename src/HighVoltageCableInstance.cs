@@ -222,6 +222,76 @@ public partial struct HighVoltageCableInstance
 
 		PowerState.instance.HandleNewHvcConnection(ref this);
 	}
+
+	/// <summary>
+	/// True when this end still sits on a machine's port that holds this cable: the owner exists, is
+	/// not this cable's own junction box, and its port at portIndex is in use by this cable at the
+	/// same attach position.
+	/// </summary>
+	public bool CheckConnectionStillValid(bool isStart)
+	{
+		ref var conn = ref (isStart ? ref startConn : ref endConn);
+		if (!TryGetOwnerPort(in conn, out var ownerPort))
+		{
+			return false;
+		}
+
+		return ownerPort.status == HVCPortStatus.InUse &&
+		       ownerPort.connectedCable.instanceId == commonInfo.instanceId &&
+		       ownerPort.cableAttachPos == conn.cableAttachPos;
+	}
+
+	/// <summary>
+	/// Connects this end to the port it was placed on: the owner's port at portIndex, which must
+	/// still be at the same attach position and facing, and be free or already hold this cable.
+	/// The end then takes the port's data and both sides are marked in use. Returns false, changing
+	/// nothing, when there is no such port (a free end, a missing owner, or this cable's own box).
+	/// </summary>
+	public bool TryConnectToPort(bool isStart)
+	{
+		ref var conn = ref (isStart ? ref startConn : ref endConn);
+		if (!TryGetOwnerPort(in conn, out var ownerPort))
+		{
+			return false;
+		}
+
+		if (ownerPort.cableAttachPos != conn.cableAttachPos || ownerPort.rotation != conn.rotation)
+		{
+			return false;
+		}
+
+		if (ownerPort.status == HVCPortStatus.Disabled ||
+		    (ownerPort.status == HVCPortStatus.InUse && ownerPort.connectedCable.instanceId != commonInfo.instanceId))
+		{
+			return false;
+		}
+
+		conn = ownerPort;
+		conn.ConnectCableToPort(this.CreateRef<HighVoltageCableInstance>(), isStart, true);
+		return true;
+	}
+
+	/// <summary>
+	/// Reads the port record that the given end names on its owner; false when the owner is unset,
+	/// gone, this cable itself, or has no port at that index.
+	/// </summary>
+	private bool TryGetOwnerPort(in HVCPortConnection conn, out HVCPortConnection ownerPort)
+	{
+		ownerPort = default;
+		if (!conn.owner.IsValid() || conn.owner.instanceId == commonInfo.instanceId || !conn.owner.Verify())
+		{
+			return false;
+		}
+
+		var ownerPorts = conn.owner.GetGridInfo().hvcPorts;
+		if (ownerPorts == null || conn.portIndex < 0 || conn.portIndex >= ownerPorts.Length)
+		{
+			return false;
+		}
+
+		ownerPort = ownerPorts[conn.portIndex];
+		return true;
+	}
 	
 	[System.NonSerialized]
 	static System.Collections.Generic.List<Vector3Int> _cachedCoordList = new ();
@@ -237,8 +307,8 @@ public partial struct HighVoltageCableInstance
 		startConn.SetFrom(buildInfo.startConnection);
 		endConn.SetFrom(buildInfo.endConnection);
 		var genRef = this.CreateGenericRef<HighVoltageCableInstance>();
-		startSplitter.Configure(buildInfo.startConnection.minSplitterPos, isStart: true, genRef);
-		endSplitter.Configure(buildInfo.endConnection.minSplitterPos, isStart: false, genRef);
+		startSplitter.Configure(buildInfo.startConnection.minSplitterPos, isStartSplitter: true, genRef);
+		endSplitter.Configure(buildInfo.endConnection.minSplitterPos, isStartSplitter: false, genRef);
 		this.distance = WELVEREL_Utils.Distance(buildInfo.startConnection.cableAttachPos, buildInfo.endConnection.cableAttachPos);
 	}
 
@@ -425,6 +495,66 @@ public partial struct HighVoltageCableInstance
 		}
 
 		return toReturn;
+	}
+
+	/// <summary>
+	/// Hands the junction box that portConn belongs to (ports 0-3 the start box, 4-7 the end box)
+	/// from one cable to the cable attached at that port: every other cable on the box is moved to
+	/// the same slot of the receiving cable's box at that end and re-pointed at it, the receiving
+	/// cable takes the box over, and the giving cable drops it. The networks of the cables left on
+	/// the box are joined, since the box links them again.
+	/// </summary>
+	private static void TransferSplitterData(ref HVCPortConnection portConn, ref HighVoltageCableInstance from, ref HighVoltageCableInstance to)
+	{
+		bool fromStart = portConn.portIndex < 4;
+		bool toStart = portConn.attachedToCableStart;
+		ref var fromBox = ref (fromStart ? ref from.startSplitter : ref from.endSplitter);
+		ref var toBox = ref (toStart ? ref to.startSplitter : ref to.endSplitter);
+		var toGenericRef = to.CreateGenericRef<HighVoltageCableInstance>();
+		int toNetwork = to.powerInfo.hvNetwork;
+
+		for (int i = 0; i < fromBox.portConns.Length && i < toBox.portConns.Length; ++i)
+		{
+			ref var fromPort = ref fromBox.portConns[i];
+			var otherCable = fromPort.connectedCable;
+			if (fromPort.status != HVCPortStatus.InUse || !otherCable.Verify() ||
+			    otherCable.instanceId == from.commonInfo.instanceId || otherCable.instanceId == to.commonInfo.instanceId)
+			{
+				continue;
+			}
+
+			ref var otherInst = ref otherCable.Get();
+			ref var otherEnd = ref (fromPort.attachedToCableStart ? ref otherInst.startConn : ref otherInst.endConn);
+			otherEnd.owner = toGenericRef;
+			otherEnd.isSplitterConnection = true;
+			otherEnd.splitterIndex = i;
+			otherEnd.portIndex = i + (toStart ? 0 : 4);
+			toBox.portConns[i].ConnectCableToPort(otherCable, fromPort.attachedToCableStart, false);
+
+			int otherNetwork = otherInst.powerInfo.hvNetwork;
+			if (toNetwork >= 0 && otherNetwork >= 0 && otherNetwork != toNetwork)
+			{
+				var powerState = PowerState.instance;
+				var joined = new System.Collections.Generic.List<GenericMachineInstanceRef>(powerState.hvNetworks[otherNetwork].machines);
+				powerState.MarkHighVoltageNetworkEmpty(otherNetwork);
+				foreach (var machine in joined)
+				{
+					powerState.hvNetworks[toNetwork].Register(ref machine.GetPowerInfo(), machine);
+				}
+			}
+		}
+
+		to.AddSplitterData(toStart);
+
+		if (fromStart)
+		{
+			from.hasStartSplitter = false;
+		}
+		else
+		{
+			from.hasEndSplitter = false;
+		}
+		from.RefreshSplitterGridInfo();
 	}
 
 	//If a neighboring machine gets deconstructed, we need to update the splitter state as it was removed

@@ -78,6 +78,71 @@ public class HighVoltageNetwork
         }
     }
 
+    /// <summary>
+    /// Takes a machine that is going away out of this network and splits what was joined through
+    /// it. Cables on its ports are told it is gone (a cable's own junction box is handed over by
+    /// the cable itself, so a broken cable tells no one). Of the parts still reached from its
+    /// neighbours, the first keeps this network and every other part moves to a new one; with no
+    /// part left the network is freed. A machine that is not in this network is left alone, so a
+    /// second call for the same machine does nothing.
+    /// </summary>
+    public void HandleBreak(GenericMachineInstanceRef machineRef)
+    {
+        if (!machines.Contains(machineRef)) {
+            return;
+        }
+        RemoveInternal(machineRef);
+
+        var neighbors = new List<GenericMachineInstanceRef>();
+        bool isCable = machineRef.typeIndex == MachineTypeEnum.HighVoltageCable;
+        if (isCable) {
+            ref HighVoltageCableInstance cableInstance = ref machineRef.Get<HighVoltageCableInstance>();
+            if (!cableInstance.hasStartSplitter && cableInstance.startConn.owner.IsValid()) {
+                neighbors.Add(cableInstance.startConn.owner);
+            }
+            if (!cableInstance.hasEndSplitter && cableInstance.endConn.owner.IsValid()) {
+                neighbors.Add(cableInstance.endConn.owner);
+            }
+        }
+
+        HVCPortConnection[] connections = machineRef.MyGridInfo.hvcPorts;
+        for (int index = 0; index < connections.Length; index++) {
+            var cable = connections[index].connectedCable;
+            if (connections[index].status != HVCPortStatus.InUse || cable.instanceId == machineRef.instanceId) {
+                continue;
+            }
+            neighbors.Add(cable.AsGeneric());
+            if (!isCable && cable.Verify()) {
+                cable.Get().HandleConnectedMachineDeconstruction(machineRef.instanceId);
+            }
+        }
+
+        var placed = new HashSet<GenericMachineInstanceRef>();
+        bool keptThisNetwork = false;
+        foreach (var neighbor in neighbors) {
+            if (placed.Contains(neighbor) || !machines.Contains(neighbor)) {
+                continue;
+            }
+            TrackConnections(neighbor, in machineRef);
+            placed.UnionWith(cachedMachineSet);
+            if (!keptThisNetwork) {
+                keptThisNetwork = true;
+                continue;
+            }
+
+            HighVoltageNetwork newNetwork = PowerState.instance.CreateNewHighVoltageNetwork();
+            foreach (var partMachine in cachedMachineSet) {
+                RemoveInternal(partMachine);
+                newNetwork.Register(ref partMachine.GetPowerInfo(), partMachine);
+            }
+        }
+
+        if (machines.Count == 0) {
+            PowerState.instance.MarkHighVoltageNetworkEmpty(id);
+        }
+        RefreshDebugList();
+    }
+
     public void ExpandFrom(GenericMachineInstanceRef machineRef)
     {
         ExpandFrom(machineRef, GenericMachineInstanceRef.INVALID_REFERENCE, ExpandMode.ExpandAndRegister);
@@ -135,7 +200,7 @@ public class HighVoltageNetwork
                 continue;
             }
 
-            ref HighVoltageCableInstance cableInstance = ref connection.connectedCable;
+            ref var cableInstance = ref connection.connectedCable;
             ExpandFrom(cableInstance.AsGeneric(), excluding, mode);
         }
     }

@@ -294,6 +294,96 @@ public struct HVCPortConnection
         }
     }
 
+    /// <summary>
+    /// Marks this port as holding the given cable by its start or end. With updateOwnerPort the
+    /// owner's own record of the port (portIndex in its grid info and, for a cable's junction box,
+    /// the box's slot) is marked too.
+    /// </summary>
+    public void ConnectCableToPort(MachineInstanceRef<HighVoltageCableInstance> cable, bool isCableStart, bool updateOwnerPort)
+    {
+        this.status = HVCPortStatus.InUse;
+        this.connectedCable = cable;
+        this.attachedToCableStart = isCableStart;
+
+        if (updateOwnerPort)
+        {
+            SetOwnerPorts(HVCPortStatus.InUse, cable, isCableStart, cable.instanceId, false);
+        }
+    }
+
+    /// <summary>
+    /// Drops the link to the given cable from this record, from the owner's record of the port and
+    /// from the cable's own end, so neither side keeps pointing at the other. A port that holds
+    /// another cable, or none, is left as it is.
+    /// </summary>
+    public void ClearConnForInst(uint cableInstanceId)
+    {
+        if (status != HVCPortStatus.InUse || connectedCable.instanceId != cableInstanceId)
+        {
+            return;
+        }
+
+        var cable = connectedCable;
+        bool isCableStart = attachedToCableStart;
+        this.status = HVCPortStatus.Available;
+        this.connectedCable = MachineInstanceRef<HighVoltageCableInstance>.INVALID_REFERENCE;
+
+        SetOwnerPorts(HVCPortStatus.Available, MachineInstanceRef<HighVoltageCableInstance>.INVALID_REFERENCE, isCableStart, cableInstanceId, true);
+
+        if (cable.Verify())
+        {
+            ref var cableInst = ref cable.Get();
+            ref var cableEnd = ref (isCableStart ? ref cableInst.startConn : ref cableInst.endConn);
+            if (cableEnd.status == HVCPortStatus.InUse && cableEnd.connectedCable.instanceId == cableInstanceId &&
+                cableEnd.owner.instanceId == owner.instanceId)
+            {
+                cableEnd.status = HVCPortStatus.Available;
+                cableEnd.connectedCable = MachineInstanceRef<HighVoltageCableInstance>.INVALID_REFERENCE;
+            }
+        }
+    }
+
+    /// <summary>
+    /// Writes the link into the owner's port at portIndex and, when the owner is a cable, into the
+    /// junction box slot that its grid info mirrors (ports 0-3 are the start box, 4-7 the end box).
+    /// With onlyIfHeldBy, a record is changed only while it holds that cable.
+    /// </summary>
+    private void SetOwnerPorts(HVCPortStatus newStatus, MachineInstanceRef<HighVoltageCableInstance> cable, bool isCableStart, uint heldCableId, bool onlyIfHeldBy)
+    {
+        if (!owner.IsValid() || !owner.Verify() || portIndex < 0)
+        {
+            return;
+        }
+
+        ref var ownerPorts = ref owner.GetGridInfo().hvcPorts;
+        if (ownerPorts != null && portIndex < ownerPorts.Length)
+        {
+            SetPortRecord(ref ownerPorts[portIndex], newStatus, cable, isCableStart, heldCableId, onlyIfHeldBy);
+        }
+
+        if (owner.typeIndex == MachineTypeEnum.HighVoltageCable)
+        {
+            ref var ownerCable = ref owner.Get<HighVoltageCableInstance>();
+            ref var box = ref (portIndex < 4 ? ref ownerCable.startSplitter : ref ownerCable.endSplitter);
+            if (box.portConns != null && portIndex % 4 < box.portConns.Length)
+            {
+                SetPortRecord(ref box.portConns[portIndex % 4], newStatus, cable, isCableStart, heldCableId, onlyIfHeldBy);
+            }
+        }
+    }
+
+    private static void SetPortRecord(ref HVCPortConnection port, HVCPortStatus newStatus, MachineInstanceRef<HighVoltageCableInstance> cable, bool isCableStart, uint heldCableId, bool onlyIfHeldBy)
+    {
+        if (onlyIfHeldBy && (port.status != HVCPortStatus.InUse || port.connectedCable.instanceId != heldCableId))
+        {
+            return;
+        }
+
+        port.status = newStatus;
+        port.connectedCable = cable;
+        port.attachedToCableStart = isCableStart;
+    }
+
     #endregion SETTERS
     
     #region VALIDATION
@@ -337,7 +427,7 @@ public struct HVCPortConnection
                 for (int z = 0; z < 2; z++)
                 {
                     portRange.z = minPos.z + z;
-                    if (!gridManager.CheckEmptySpaceAt(portRange, CheckOptions.CheckProtected))
+                    if (!gridManager.CheckEmptySpaceAt(portRange, GridManager.CheckOptions.CheckProtected))
                     {
                         return false;
                     }
