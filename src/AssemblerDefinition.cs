@@ -99,13 +99,13 @@ public class AssemblerDefinition : MachineDefinition<AssemblerInstance, Assemble
         UpdateAnims(ref streamedData, ref inst, ref state, dynamicLocalMatrices);
         bool hasRecipe = inst.targetRecipe != null && inst.isCrafting && inst.powerInfo.powerSatisfaction > .25f;
         // At full progress the machine only counts as crafting if the output has room; otherwise
-        // it is shown as blocked.
+        // it is shown as paused.
         bool isCrafting = hasRecipe && (inst.progress < .99999f || inst.HasSpaceToCraftOutput());
         streamedData.ToggleOnOff(isCrafting);
         {
             MachineStatus status;
             if (inst.targetRecipe != null && !inst.powerInfo.showPowerWarning)
-                status = isCrafting ? MachineStatus.Working : MachineStatus.BlockedOnOutput;
+                status = isCrafting ? MachineStatus.Working : MachineStatus.Paused;
             else if (inst.targetRecipe == null)
                 status = MachineStatus.NoRecipeSet;
             else if (inst.powerInfo.showPowerWarning)

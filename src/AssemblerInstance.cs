@@ -152,7 +152,7 @@ public struct AssemblerInstance : IMachineInstance<AssemblerInstance, AssemblerD
         PlayerQuestSystem.instance.OnCraftResource(targetRecipe.outputTypes[0].uniqueId, amount);
         inv.AddResources(targetRecipe.outputTypes[0], amount);
         // Quest credit for assembler crafts is given only to machines with no protection status.
-        if (commonInfo.protectionStatus == MachineProtectionStatus.None)
+        if (commonInfo.protectionStatus == ProtectionStatus.None)
         {
           PlayerQuestSystem.instance.OnAssemblerCraft(targetRecipe.outputTypes[0], amount);
           PlayerQuestSystem.instance.OnCraftRecipe(targetRecipe);

@@ -119,7 +119,7 @@ public struct BlastSmelterInstance : IMachineInstance<BlastSmelterInstance, Blas
                             }
                             // The quest hook fires for every output type even when the add was
                             // skipped for lack of room.
-                            if (commonInfo.protectionStatus == BuildableProtectionStatus.Public)
+                            if (commonInfo.protectionStatus == ProtectionStatus.None)
                                 PlayerQuestSystem.instance.OnSmelterCraft(targetRecipe.outputTypes[j], targetRecipe.outputQuantities[j]);
                         }
                     }

@@ -466,7 +466,7 @@ public class ConveyorHologramData : StreamedHologramData {
     {
         ref var commonData = ref streamedInstanceRef.GetCommonData();
 
-        commonData.machineStatus = (int)EMachineStatus.None;
+        commonData.machineStatus = (int)MachineStatus.None;
         commonData.isOnState = MachineIsOnState.None;
 
         // When loading or moving between scenes the build animation is skipped.

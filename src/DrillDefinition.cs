@@ -133,7 +133,7 @@ public class DrillDefinition : MachineDefinition<DrillInstance, DrillDefinition>
         newInstance.digDimensions = digDimensions;
         newInstance.digRate = runtimeSettings.digRate;
         newInstance.digPower = digPower;
-        newInstance.invalidVoxelType = global::DrillStatus.Running;
+        newInstance.invalidVoxelType = DrillInstance.DrillStatus.ValidTarget;
         newInstance.progress = 0;
         newInstance.fuelLeft = 0;
         newInstance.explosiveCooldown = 0;
@@ -250,7 +250,7 @@ public class DrillDefinition : MachineDefinition<DrillInstance, DrillDefinition>
             targetResource = SaveState.GetResInfoFromId(inst.GetOutputInventory().GetFirstResourceType());
         }
 
-        if (inst.invalidVoxelType != DrillStatus.Running)
+        if (inst.invalidVoxelType != DrillInstance.DrillStatus.ValidTarget)
         {
             retVal = MachineStatus.GenericError;
         }

@@ -415,7 +415,7 @@ public struct DrillInstance : IMachineInstance<DrillInstance, DrillDefinition>
 
 		if (drillTargetInfo != null && voxelType.isOre)
 		{
-			if (commonInfo.protectionStatus == ProtectionMachine.ProtectionInfo.InsideProtectedZoneStatus.Enabled)
+			if (commonInfo.protectionStatus == ProtectionStatus.None)
 			{
 				PlayerQuestSystem.instance.OnDrillSuccess(drillTargetInfo);
 			}

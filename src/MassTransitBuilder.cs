@@ -440,7 +440,7 @@ public class MassTransitBuilder : ProceduralBuilder
         }
 
         // The pole or depot could not be built, so no rail may be attached to it.
-        if (endPt.type == CableEndPoint.MachineType.NONE && !isCable)
+        if (endPt.type == MachineTypeEnum.NONE && !isCable)
         {
             return false;
         }
@@ -491,14 +491,14 @@ public class MassTransitBuilder : ProceduralBuilder
             if (isCable)
             {
                 SetCableConnectionFromId(ref endPt, buildInfo.cableConnections[1], buildInfo.cableConnectionSides[1]);
-                if (endPt.type == CableEndPoint.MachineType.NONE || startPt.type == CableEndPoint.MachineType.NONE)
+                if (endPt.type == MachineTypeEnum.NONE || startPt.type == MachineTypeEnum.NONE)
                 {
                     Debug.LogError($"Invalid connections for cable: {buildInfo.cableConnections[0]}=>{buildInfo.cableConnections[1]}");
                     return false;
                 }
             }
 
-            if (startPt.type != CableEndPoint.MachineType.NONE)
+            if (startPt.type != MachineTypeEnum.NONE)
             {
                 // A replay reuses the first recorded rail id. A first build passes 0 and records
                 // the id it gets back.
@@ -574,7 +574,7 @@ public class MassTransitBuilder : ProceduralBuilder
             }
         }
 
-        if (highlightedCableConn.type != CableEndPoint.MachineType.NONE)
+        if (highlightedCableConn.type != MachineTypeEnum.NONE)
         {
             if(result)
             {
@@ -1078,7 +1078,7 @@ public class MassTransitBuilder : ProceduralBuilder
             newBuildInfo.rotation = lastRotation;
             newBuildInfo.overrideHeight = curPoleHeight;
 
-            if (highlightedCableConn.type != CableEndPoint.MachineType.NONE)
+            if (highlightedCableConn.type != MachineTypeEnum.NONE)
             {
                 myHolo.AbandonHologramPreview();
             }
@@ -1123,7 +1123,7 @@ public class MassTransitBuilder : ProceduralBuilder
 
                 Vector3 endCablePt;
                 Vector3 endControlPt;
-                if (highlightedCableConn.type != CableEndPoint.MachineType.NONE)
+                if (highlightedCableConn.type != MachineTypeEnum.NONE)
                 {
                     cableTarget = highlightedCableConn.GetAttachPoint();
 

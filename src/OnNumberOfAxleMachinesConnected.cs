@@ -32,9 +32,9 @@ public class OnNumberOfAxleMachinesConnected : SimpleIfCondition
         {
             listing.RunFunctionOnAllActive((ref PowerGeneratorInstance g) =>
             {
-                // Machines still under construction are skipped, so blueprints do not count toward
+                // Protected (pre-built) machines are skipped, so only the player's own count toward
                 // the goal.
-                if ((g.commonInfo.protectionStatus & MachineProtectionStatus.UnderConstruction) > 0)
+                if ((g.commonInfo.protectionStatus & ProtectionStatus.Protected) > 0)
                 {
                     return;
                 }
@@ -61,7 +61,7 @@ public class OnNumberOfAxleMachinesConnected : SimpleIfCondition
         {
             listing2.RunFunctionOnAllActive((ref WaterWheelInstance w) =>
             {
-                if ((w.commonInfo.protectionStatus & MachineProtectionStatus.UnderConstruction) > 0)
+                if ((w.commonInfo.protectionStatus & ProtectionStatus.Protected) > 0)
                 {
                     return;
                 }

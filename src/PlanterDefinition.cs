@@ -140,7 +140,7 @@ public class PlanterDefinition : MachineDefinition<PlanterInstance, PlanterDefin
         else
         {
             resInfo = SaveState.GetResInfoFromId(seedId);
-            machineStatus = isActive ? MachineStatus.Working : MachineStatus.NoResources;
+            machineStatus = isActive ? MachineStatus.Working : MachineStatus.Paused;
         }
 
         streamedData.RefreshOverlayMode(machineStatus, resInfo);

@@ -189,7 +189,7 @@ public struct SmelterInstance : IMachineInstance<SmelterInstance, SmelterDefinit
             {
                 // Quest credit is skipped for machines with any protection status, but the
                 // products are still created below.
-                if (commonInfo.protectionStatus == MachineProtectionStatus.None)
+                if (commonInfo.protectionStatus == ProtectionStatus.None)
                 {
                     for (int i = 0; i < targetRecipe.outputQuantities.Length && i < targetRecipe.outputTypes.Length; i++)
                     {

@@ -106,7 +106,7 @@ public class ThresherDefinition : MachineDefinition<ThresherInstance, ThresherDe
 		var inputResource = SaveState.GetResInfoFromId(inst.GetInputInventory().GetFirstResourceType());
 		if (inputResource != null && !inst.powerInfo.showPowerWarning && (!inst.myDef.usesFuel || inst.hasFuel))
 		{
-			displayStatus = inst.isOn ? MachineStatus.Working : MachineStatus.NotWorking;
+			displayStatus = inst.isOn ? MachineStatus.Working : MachineStatus.Paused;
 		}
 		else if (inst.myDef.usesFuel && !inst.hasFuel)
 		{
