@@ -849,7 +849,7 @@ Pressing Shift+Enter when running a command will prevent the Terminal from autom
         }
 
         // Debug spawns
-        foreach ((string location, _) in GameState.instance.debugSpawnLocations)
+        foreach (var (location, _) in GameState.instance.debugSpawnLocations)
         {
             targets += $"{debug}{location}\n";
         }

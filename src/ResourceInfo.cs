@@ -32,6 +32,11 @@ public class ResourceInfo : UniqueIdScriptableObject
 		}
 	}
 
+	/// <summary>
+	/// The resource id of an unassigned (empty) stack or slot; every real id is above it.
+	/// </summary>
+	public const int UNASSIGNED = -1;
+
 	[NonSerialized]
 	public GameObject model3D;
 

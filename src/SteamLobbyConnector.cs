@@ -206,12 +206,12 @@ public class SteamLobbyConnector : LobbyConnector
             {
                 joinedLobby.Value.SetPrivate();
             }
-            else if (NetworkConnector.instance.playerLobbyPreference == NetworkConnector.LobbyType.LocalOnly)
+            else if (NetworkConnector.instance.playerLobbyPreference == NetworkConnector.LobbyType.Private)
             {
                 LeaveLobby();
             }
         }
-        else if (NetworkConnector.IsHost && NetworkConnector.instance.playerLobbyPreference != NetworkConnector.LobbyType.LocalOnly)
+        else if (NetworkConnector.IsHost && NetworkConnector.instance.playerLobbyPreference != NetworkConnector.LobbyType.Private)
         {
             StartLobby();
         }
@@ -269,7 +269,7 @@ public class SteamLobbyConnector : LobbyConnector
 
     public void StartLobby()
     {
-        if (NetworkConnector.instance.playerLobbyPreference == NetworkConnector.LobbyType.LocalOnly) return;
+        if (NetworkConnector.instance.playerLobbyPreference == NetworkConnector.LobbyType.Private) return;
         
         if (!joinedLobby.HasValue || !joinedLobby.HasValue)
         {
