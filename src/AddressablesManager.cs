@@ -217,6 +217,19 @@ public class AddressablesManager : MonoBehaviour
         return assetBundleHandles[(int)index].Loaded;
     }
 
+    /// <summary>
+    /// The asset a reference points at, once its group has finished loading it; null while it is
+    /// not loaded or when it is not a T.
+    /// </summary>
+    public T GetLoadedAsset<T>(AssetReference assetRef) where T : UnityEngine.Object
+    {
+        if (assetRef != null && GUIDToLoadedAsset.TryGetValue(assetRef.AssetGUID, out UnityEngine.Object asset))
+        {
+            return asset as T;
+        }
+        return null;
+    }
+
     public List<AddressableIndex> GetLoadedIndices()
     {
         List<AddressableIndex> retVal = new List<AddressableIndex>();

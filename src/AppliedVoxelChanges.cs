@@ -266,7 +266,7 @@ public class AppliedVoxelChanges
     /// </summary>
     public void GetVoxelData(in int x, in int y, in int z, ref ModifiedCoordData data)
     {
-        VoxelManager.GetChunkAndIndex(in x, in y, in z, out var chunkId, out var index);
+        VoxelManager.GetChunkAndIndex(in x, in y, in z, out var chunkId, out int index);
         if (modifiedChunks.TryGetValue(chunkId, out AppliedChunkDataChanges dat))
         {
             if (dat.HasClearedVoxel(index))

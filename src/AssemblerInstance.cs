@@ -217,7 +217,7 @@ public struct AssemblerInstance : IMachineInstance<AssemblerInstance, AssemblerD
   List<ResourceStack> GetAllResourcesOnDeconstruct()
   {
     var resourcesToEmit = new List<ResourceStack>();
-    resourcesToEmit.Add(ResourceStack.CreateSimpleStack(commonInfo.resId));
+    resourcesToEmit.Add(ResourceStack.CreateSimpleStack(commonInfo.resId, 1));
     for (int i = 0; i < numInventories; i++)
       resourcesToEmit.AddRange(this.GetInventory(i).myStacks);
     // Ingredients already taken for a craft in progress are refunded on deconstruction.

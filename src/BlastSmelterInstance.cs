@@ -207,7 +207,7 @@ public struct BlastSmelterInstance : IMachineInstance<BlastSmelterInstance, Blas
     {
         var inInvent = GetInputInventory();
         var allResourceIds = inInvent.GetAllResourceTypeIds();
-        var recipes = GameDefines.instance.GetValidBlastSmelterRecipes(allResourceIds, myDef.machineTier, inInvent.numSlots);
+        var recipes = GameDefines.instance.GetValidBlastSmelterRecipes(allResourceIds, myDef.machineTier, inInvent.numSlots, true);
         if (recipes.Count == 1)
         {
             targetRecipe = recipes[0];
@@ -255,7 +255,7 @@ public struct BlastSmelterInstance : IMachineInstance<BlastSmelterInstance, Blas
                 // would be after insertion.
                 allResourceIds.Add(resId);
             }
-            var recipes = GameDefines.instance.GetValidBlastSmelterRecipes(allResourceIds, myDef.machineTier, inInvent.numSlots);
+            var recipes = GameDefines.instance.GetValidBlastSmelterRecipes(allResourceIds, myDef.machineTier, inInvent.numSlots, true);
             canTakeResource = recipes.Count > 0;
             if (recipes.Count == 1)
             {
@@ -393,7 +393,7 @@ public struct BlastSmelterInstance : IMachineInstance<BlastSmelterInstance, Blas
         {
             allResourceIds.Add(resId);
         }
-        var recipes = GameDefines.instance.GetValidBlastSmelterRecipes(allResourceIds, myDef.machineTier, inInvent.numSlots);
+        var recipes = GameDefines.instance.GetValidBlastSmelterRecipes(allResourceIds, myDef.machineTier, inInvent.numSlots, true);
         // Several matching recipes still allow the add, just without choosing a target.
         if (recipes.Count == 1)
         {
@@ -418,7 +418,7 @@ public struct BlastSmelterInstance : IMachineInstance<BlastSmelterInstance, Blas
     {
         newTarget = null;
         // Takes the first recipe matching this single resource even when several match.
-        var recipes = GameDefines.instance.GetValidBlastSmelterRecipesForSingle(resId, myDef.machineTier, GetInputInventory().numSlots);
+        var recipes = GameDefines.instance.GetValidBlastSmelterRecipesForSingle(resId, myDef.machineTier, GetInputInventory().numSlots, true);
         if (recipes.Count > 0)
         {
             newTarget = recipes[0];

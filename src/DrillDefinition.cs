@@ -71,9 +71,9 @@ public class DrillDefinition : MachineDefinition<DrillInstance, DrillDefinition>
     protected override FunctionContainerForMachineInstance<DrillInstance> CreateResourceContainerImplementation()
     {
         FunctionContainerForMachineInstance<DrillInstance> retVal = CreateDefaultResourceContainerImplementation(
-            inputInvSize:        0,
-            outputInvSize:       -1, //infinite
-            fuelInvSize:         runtimePowerSettings.isPowered ? -1 : 1);
+            outputInventory:     0,
+            inputInventory:      -1, //none
+            fuelInventory:       runtimePowerSettings.isPowered ? -1 : 1);
 
         retVal.validateAddResources = DrillInstance.ValidateAddResources;
         retVal.addResources = DrillInstance.AddResources;

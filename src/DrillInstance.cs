@@ -709,6 +709,14 @@ public struct DrillInstance : IMachineInstance<DrillInstance, DrillDefinition>
 
 public class DrillVisuals : MachineVisuals<DrillInstance, DrillDefinition>
 {
+	/// <summary>
+	/// The drill's animated parts; Bottom, the first, is the main one that the blast clip plays on.
+	/// </summary>
+	public enum DrillAnims
+	{
+		Bottom
+	}
+
 	private bool isDiggingOre => (cachedInstance.voxTypeDiggingNow != null && cachedInstance.voxTypeDiggingNow.isOre);
     [SerializeField] private float baseScale = 0.01f;
     [SerializeField, Min(0.000000001f)] private float scaleMultiplier = 1f;

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Mirror;
+using UnityEngine;
 
 [System.Serializable]
 public class ExplodeAction : NetworkAction {

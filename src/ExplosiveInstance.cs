@@ -91,7 +91,7 @@ public struct ExplosiveInstance : IMachineInstance<ExplosiveInstance, ExplosiveD
     {
         var output = new List<ResourceStack>();
         if (!detonated)
-            output.Add(ResourceStack.CreateSimpleStack(commonInfo.resId));
+            output.Add(ResourceStack.CreateSimpleStack(commonInfo.resId, 1));
         return output;
     }
 

@@ -753,7 +753,7 @@ public class FlowManager : MonoBehaviour
             foreach (Unlock unlockedUnlock in curLevel.startingUnlockedUnlocks)
             {
                 TechTreeState.instance.MarkTechScanned(unlockedUnlock.uniqueId);
-                TechTreeState.instance.UnlockTech(unlockedUnlock.uniqueId);
+                TechTreeState.instance.UnlockTech(unlockedUnlock.uniqueId, false);
             }
 
             TechTreeState.instance.MarkResearchTiersAvailable(curLevel.startingResearchTiers);

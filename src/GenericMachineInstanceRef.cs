@@ -509,19 +509,19 @@ public readonly struct GenericMachineInstanceRef : IEquatable<GenericMachineInst
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public ref CommonMachineInfo GetCommonInfo()
     {
-        return ref MachineManager.instance.GetCommonInfo(in this);
+        return ref MachineManager.instance.GetCommonInfo(this);
     }
     
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public ref GridInfo GetGridInfo()
     {
-        return ref MachineManager.instance.GetGridInfo(in this);
+        return ref MachineManager.instance.GetGridInfo(this);
     }
     
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public ref PowerInfo GetPowerInfo()
     {
-        return ref MachineManager.instance.GetPowerInfo(in this);
+        return ref MachineManager.instance.GetPowerInfo(this);
     }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]

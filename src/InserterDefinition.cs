@@ -20,8 +20,8 @@ public class InserterDefinition : MachineDefinition<InserterInstance, InserterDe
     /// <summary>
     /// Chooses when the sound plays relative to the arm animation.
     /// </summary>
-    public InserterInstance.InserterSoundTiming rotateToGiveSoundTiming = InserterInstance.InserterSoundTiming.AfterAnim;
-    public InserterInstance.InserterSoundTiming rotateToTakeSoundTiming = InserterInstance.InserterSoundTiming.AfterAnim;
+    public InserterInstance.InserterSoundTiming rotateToGiveSoundTiming = new InserterInstance.InserterSoundTiming();
+    public InserterInstance.InserterSoundTiming rotateToTakeSoundTiming = new InserterInstance.InserterSoundTiming();
 
     [Tooltip("Only applies to Burner Inserters")]
     [Min(0.0000000001f)]
@@ -86,7 +86,7 @@ public class InserterDefinition : MachineDefinition<InserterInstance, InserterDe
         runtimeSettings.additionalStackSize = GameState.instance.gameModeSettings.GetIntValue(EGameModeSettingType.Machines_InsertersBaseStackSize) - 3;
 
 
-        GameModeSettings settings = GameState.instance.gameModeSettings;
+        GameInstanceSettings settings = GameState.instance.gameModeSettings;
         Dictionary<EGameModeFieldName, EGameModeSettingType> machineSettings;
         // Machines with no entry in the override lookup keep the defaults copied above.
         if (!settings.machineSettingsLookup.TryGetValue(uniqueId, out machineSettings))

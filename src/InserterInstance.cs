@@ -714,7 +714,7 @@ public struct InserterInstance : IMachineInstance<InserterInstance, InserterDefi
 
 	private void FeedSelf()
 	{
-		GetFuelInventory().AddResources(currentHeldResType, currentHeldStackCount, instant: true);
+		GetFuelInventory().AddResources(currentHeldResType, currentHeldStackCount, autoEquip: true);
 		ClearHeldItem();
 		armState = ArmState.SwingingToTake;
 	}

@@ -100,7 +100,7 @@ public class MOLEAction : NetworkAction
 
                 foreach (var propLookup in digResultInfo.propsModified)
                 {
-                    if (!destructableLookups.Contains(propLookup) && propManager.GetPropData(in propLookup, out var data))
+                    if (!destructableLookups.Contains(propLookup) && propManager.GetPropData(in propLookup, out SpawnData data))
                     {
                         impactPoint = WELVEREL_Utils.GetPositionFast(data.matrix) + .5f * Vector3.one;
                         impactPointsList.Add(impactPoint);

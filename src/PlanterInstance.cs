@@ -104,7 +104,7 @@ public struct PlanterInstance : IMachineInstance<PlanterInstance, PlanterDefinit
 
                 // The seed in the matching output slot is swapped for one grown plant.
                 inv.RemoveResourcesFromSlot(j, SlotTransferMode.All);
-                inv.AddResourcesToSlot(plant.plantId, j, out _);
+                inv.AddResourcesToSlot(plant.plantId, j, out _, 1);
                 PlayerQuestSystem.instance.OnGrowPlant(plant.plantId);
             }
             
@@ -306,7 +306,7 @@ public struct PlanterInstance : IMachineInstance<PlanterInstance, PlanterDefinit
                 if(plant.state != PlantState.Empty)
                     continue;
                 plant.InitForRecipe(recipe);
-                inv.AddResourcesToSlot(resId, i, out _);
+                inv.AddResourcesToSlot(resId, i, out _, 1);
                 remainder--;
             }
             return remainder < count;

@@ -367,7 +367,7 @@ public struct ProductionTerminalInstance : IMachineInstance<ProductionTerminalIn
                 {
                     if (unlock != null)
                     {
-                        TechTreeState.instance.UnlockTech(unlock.uniqueId);
+                        TechTreeState.instance.UnlockTech(unlock.uniqueId, false);
                     }
                 }
             }
@@ -555,7 +555,7 @@ public struct ProductionTerminalInstance : IMachineInstance<ProductionTerminalIn
                     var tech = technologies[i];
                     if (tech != null)
                     {
-                        TechTreeState.instance.UnlockTech(tech.uniqueId);
+                        TechTreeState.instance.UnlockTech(tech.uniqueId, false);
                     }
                     else
                     {

@@ -343,7 +343,7 @@ public struct SmelterInstance : IMachineInstance<SmelterInstance, SmelterDefinit
         var inputTypes = inputInventory.GetAllResourceTypeIds();
         // The recipe is only switched when the current inputs match exactly one recipe; an
         // ambiguous or empty match keeps a recipe that is already crafting.
-        var newTargets = GameDefines.instance.GetValidSmelterRecipes(inputTypes, myDef.machineTier, inputInventory.numSlots);
+        var newTargets = GameDefines.instance.GetValidSmelterRecipes(inputTypes, myDef.machineTier, inputInventory.numSlots, true);
         var targetCnt = newTargets.Count;
         if (targetCnt == 1)
         {
@@ -420,7 +420,7 @@ public struct SmelterInstance : IMachineInstance<SmelterInstance, SmelterDefinit
         if (!containsResId) //Add if not originally present
             inputTypes.Add(resId);
 
-        var newTargets = GameDefines.instance.GetValidSmelterRecipes(inputTypes, myDef.machineTier, inputInventory.numSlots);
+        var newTargets = GameDefines.instance.GetValidSmelterRecipes(inputTypes, myDef.machineTier, inputInventory.numSlots, true);
         canTakeResource = newTargets.Count > 0;
         if (newTargets.Count == 1)
         {
@@ -585,7 +585,7 @@ public struct SmelterInstance : IMachineInstance<SmelterInstance, SmelterDefinit
         if (!containsResId) //Add if not originally present
             inputTypes.Add(resId);
 
-        var newTargets = GameDefines.instance.GetValidSmelterRecipes(inputTypes, myDef.machineTier, inputInventory.numSlots);
+        var newTargets = GameDefines.instance.GetValidSmelterRecipes(inputTypes, myDef.machineTier, inputInventory.numSlots, true);
 
         if (newTargets.Count == 1)
         {
@@ -614,7 +614,7 @@ public struct SmelterInstance : IMachineInstance<SmelterInstance, SmelterDefinit
     private bool CanTakeResourceHelper(int resId, out SchematicsRecipeData newTarget)
     {
         newTarget = null;
-        var newTargets = GameDefines.instance.GetValidSmelterRecipesForSingle(resId, myDef.machineTier, GetInputInventory().numSlots);
+        var newTargets = GameDefines.instance.GetValidSmelterRecipesForSingle(resId, myDef.machineTier, GetInputInventory().numSlots, true);
         if (newTargets.Count > 0)
         {
             newTarget = newTargets[0];
