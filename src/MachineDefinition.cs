@@ -552,7 +552,7 @@ public abstract class MachineDefinition<T,V> : BuilderInfo, IMachineDefinition
         // This forces CreateResourceContainerImplementation to run again on the next InitInstance.
         funcContainer.hasInit = false; // need to recreate funcs
         CacheUpdateDelegates();
-        machineManager.Register(this as V);
+        machineManager.Register<T, V>(this as V);
         if (rawBuilderPrefab != null)
         {
             // The flag becomes true if at least one light has static parameters.

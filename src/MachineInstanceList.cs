@@ -1181,7 +1181,7 @@ public class MachineInstanceList<T, V> : ITypedMachineList<T>, IMachineList
         bool updatedMeshes = (localMatrixUpdateData.UpdateMode & GPUI_Manager.MachineGpuiUpdateType.AllMeshes) != 0;
         // Colliders for instances that left collision range are removed before new ones are set
         // up, so an index in both the added and removed lists is rebuilt rather than left removed.
-        MachineColliderManager.RemoveColliders(changedIndices.RemovedCollisionIndices, myArray);
+        MachineColliderManager.RemoveColliders<T, V>(changedIndices.RemovedCollisionIndices, myArray);
 
         localMatrixUpdateData.ResourceMatrixData =
             CollectionHelper.CreateNativeArray<StreamedMatrixData>(allMyResTypes.Count, GameLogic.PerFrameAllocator.Handle);
@@ -1396,8 +1396,8 @@ public class MachineInstanceList<T, V> : ITypedMachineList<T>, IMachineList
                          Debug.LogError($"Recipe id {assembler.targetRecipe.uniqueId} attached to assembler has no outputs");
                      else
                          GPUI_Manager.instance.DrawConveyorResource(
-                             resourceTypeId: assembler.targetRecipe.outputTypes[0].uniqueId,
-                             worldMatrix: dynamicMatrixSpan[resAnimMatrixIndex]);
+                             resType: assembler.targetRecipe.outputTypes[0].uniqueId,
+                             baseXfm: dynamicMatrixSpan[resAnimMatrixIndex]);
                  }
              }
              

@@ -1,7 +1,6 @@
 using System;
 using NaughtyAttributes;
 using UnityEngine;
-using static MachineAnimations.AnimRepeater;
 
 
 namespace MachineAnimations
