@@ -38,9 +38,9 @@ public interface IMachineInstanceRef : System.IEquatable<IMachineInstanceRef>
 
 	ref PowerInfo GetPowerInfo();
 
-	ref Inventory GetInventory(int inventoryNum);
-
 	ref Inventory[] GetInventoriesList();
+
+	ref Inventory GetInventory(int inventoryNum);
 
 	void RefreshInventoryState();
 

@@ -15,6 +15,16 @@ public static class WELVEREL_UtilsExtensions
 		return WELVEREL_Utils.RoundToInt(value);
 	}
 
+	public static float Abs(this float value)
+	{
+		return WELVEREL_Utils.Abs(value);
+	}
+
+	public static int Abs(this int value)
+	{
+		return WELVEREL_Utils.Abs(value);
+	}
+
 	public static void ToggleActive(this GameObject obj, bool active)
 	{
 		WELVEREL_Utils.ToggleActive(obj, active);
@@ -53,6 +63,12 @@ public static class WELVEREL_UtilsExtensions
 	public static float Sqr(this float value)
 	{
 		return WELVEREL_Utils.Sqr(value);
+	}
+
+
+	public static int Sign(this float value)
+	{
+		return WELVEREL_Utils.Sign(value);
 	}
 
 	public static int DivideAndTakeFloor(this int value, int divisor)
