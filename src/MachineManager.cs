@@ -555,7 +555,7 @@ public class MachineManager
     public void ProcessClientActionsForTick(int tickNum, Queue<NetworkActionInfo> _actionsToProcess)
     {
 	    var action = _actionsToProcess.Dequeue();
-	    Player.instance.networkedPlayer.ClearPendingAction(action.actionID);
+	    Player.instance.networkedPlayer.ClearPendingAction(action.actionID, true);
 	    action.ProcessOnClient();
     }
     

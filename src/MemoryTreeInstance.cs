@@ -345,7 +345,7 @@ public struct MemoryTreeInstance : IMachineInstance<MemoryTreeInstance, MemoryTr
 
             if (!foundPending &&
                 !foundPending &&
-                mgr.CheckBuildableAt(corePlaces[i], corePlaces[i] + Vector3Int.one))
+                mgr.CheckBuildableAt(corePlaces[i], corePlaces[i] + Vector3Int.one, 0, GridManager.CheckOptions.ALL))
             {
                 place = corePlaces[i];
                 startSearchAt = i + 1;

@@ -29,7 +29,7 @@ public class MemoryTreeMachineList : MachineInstanceList<MemoryTreeInstance, Mem
             }
         }
         
-        if (!GridManager.instance.CheckBuildableAt(place, place + Vector3Int.one))
+        if (!GridManager.instance.CheckBuildableAt(place, place + Vector3Int.one, 0, GridManager.CheckOptions.ALL))
         {
             return false;
         }
@@ -191,9 +191,8 @@ public class MemoryTreeMachineList : MachineInstanceList<MemoryTreeInstance, Mem
             {
                 SimpleBuildInfo buildInfo = new SimpleBuildInfo();
                 buildInfo.machineId = core.machineId;
-                // The core type value is cast directly to a machine type, so both enums must share
-                // their values.
-                buildInfo.machineType = (MachineTypeEnum)core.coreType;
+                // A build's machine type is the definition's resource id, which coreType holds.
+                buildInfo.machineType = core.coreType;
                 buildInfo.minGridPos = core.place;
                 buildInfo.rotation = 0;
                 // Rotation 0 and variation -1 keep the placement the same on every player.

@@ -289,7 +289,7 @@ public class MouseCursorBuffer
 			// The cursor display is refreshed only when the shown amount or type changes, not
 			// every frame.
 			if(uiCount!=prevCount || type !=prevType)
-			    UIManager.instance.cursorUI.SetCursorResourceStack(in uiStack);
+			    UIManager.instance.cursorUI.SetCursorResourceStack(uiStack);
             
 
             prevType = type;

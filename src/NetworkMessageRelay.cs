@@ -339,7 +339,7 @@ public class NetworkMessageRelay : NetworkBehaviour
     [TargetRpc]
     public void SendFailure(NetworkConnection target, string actionID)
     {
-        Player.instance.networkedPlayer.ClearPendingAction(actionID);
+        Player.instance.networkedPlayer.ClearPendingAction(actionID, false);
     }
 
     [TargetRpc]
@@ -1000,7 +1000,7 @@ public class NetworkMessageRelay : NetworkBehaviour
     {
         if (MouseCursorBuffer.instance.type == newBuffer.resID || newBuffer.quantity <= 0)
         {
-            UIManager.instance.mouseCursor.HandleCountChange(newBuffer.quantity);
+            UIManager.instance.mouseCursor.HandleCountChange(newBuffer.quantity, true);
         }
         else
         {

@@ -12,7 +12,7 @@ public class PedestalInteraction : MonoBehaviour, IInteractable
     [Space(10)]
     [FormerlySerializedAs("humLoop")][SerializeField] private AudioSource humLoopOld = null;
     [SerializeField] private SyncAudioSource humLoop = null;
-    [SerializeField] private FMODAudioSource interactSound = null;
+    [SerializeField] private FMODAudioSource interactSound = default;
     private Collider col = null;
 
     [SerializeField] private GameObject recipeDisk = null;

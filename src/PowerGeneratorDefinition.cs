@@ -21,7 +21,7 @@ public class PowerGeneratorDefinition : MachineDefinition<PowerGeneratorInstance
     }
     protected override FunctionContainerForMachineInstance<PowerGeneratorInstance> CreateResourceContainerImplementation() {
         FunctionContainerForMachineInstance<PowerGeneratorInstance> impl = CreateDefaultResourceContainerImplementation();
-        impl.getCurEfficiency = impl.CreateGetCurEfficiency();
+        impl.getCurEfficiency = impl.CreateGetCurEfficiency(runtimePowerSettings.isPowered);
         if (usesFuel) {
             impl.addResources = PowerGeneratorInstance.AddResources;
         }

@@ -68,7 +68,7 @@ public class ProductionTerminalDefinition : MachineDefinition<ProductionTerminal
 		// Empty takeAll and peek lists below mean resources handed to a terminal can never be
 		// pulled back out.
 		FunctionContainerForMachineInstance<ProductionTerminalInstance> impl = CreateDefaultResourceContainerImplementation(0, 0, -1);
-		impl.getCurEfficiency = impl.CreateGetCurEfficiency();
+		impl.getCurEfficiency = impl.CreateGetCurEfficiency(runtimePowerSettings.isPowered);
 		impl.validateAddResources = ProductionTerminalInstance.ValidateAddResources;
 		impl.addResources = ProductionTerminalInstance.AddResources;
 		impl.takeAll = (ref ProductionTerminalInstance machine) => new List<ResourceStack>();

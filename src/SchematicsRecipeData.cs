@@ -68,6 +68,79 @@ public class SchematicsRecipeData : UniqueIdScriptableObject
 	}
 
 	/// <summary>
+	/// The raw resources one craft of this recipe comes down to: each ingredient that the player
+	/// can craft by hand (a known assembler recipe) is broken into its own ingredients, in whole
+	/// recipe cycles as hand crafting runs them, until only resources without a hand recipe are
+	/// left. Equal resources are added together, in the order they are first met.
+	/// </summary>
+	public List<ResourceStack> GetRawIngredients()
+	{
+		var rawIngredients = new List<ResourceStack>();
+		float baseDuration = 0f;
+		BreakDownToRaw(rawIngredients, ref baseDuration, new HashSet<int>());
+		return rawIngredients;
+	}
+
+	/// <summary>
+	/// Seconds the player takes to hand craft one cycle of this recipe from raw resources: this
+	/// recipe's time plus that of every intermediate hand craft counted by GetRawIngredients, at
+	/// the player's crafting speed.
+	/// </summary>
+	public float GetHandCraftDurationFromRaw()
+	{
+		float baseDuration = duration;
+		BreakDownToRaw(new List<ResourceStack>(), ref baseDuration, new HashSet<int>());
+		return baseDuration * Player.instance.crafting.playerSlowDown / GameState.instance.playerCraftingSpeed;
+	}
+
+	/// <summary>
+	/// Adds this recipe's ingredients for one cycle, broken down to raw, to rawIngredients, and the
+	/// time of every intermediate craft to baseDuration. expanding holds the resources being broken
+	/// down on the current path, so a recipe loop ends by counting the repeated resource as raw.
+	/// </summary>
+	private void BreakDownToRaw(List<ResourceStack> rawIngredients, ref float baseDuration, HashSet<int> expanding)
+	{
+		for (int i = 0; i < ingTypes.Length && i < runtimeIngQuantities.Length; i++)
+		{
+			AddRawIngredient(ingTypes[i], runtimeIngQuantities[i], rawIngredients, ref baseDuration, expanding);
+		}
+	}
+
+	private static void AddRawIngredient(ResourceInfo resource, int quantity, List<ResourceStack> rawIngredients, ref float baseDuration, HashSet<int> expanding)
+	{
+		if (resource == null || quantity <= 0)
+		{
+			return;
+		}
+
+		if (!expanding.Contains(resource.uniqueId) &&
+		    PlayerCrafting.GetHandcraftingRecipe(resource, out SchematicsRecipeData handRecipe) &&
+		    handRecipe.outputQuantities.Length > 0 && handRecipe.outputQuantities[0] > 0)
+		{
+			// E.g. 5 wanted at 2 per cycle takes 3 cycles of the ingredient's recipe.
+			int numCycles = Mathf.CeilToInt(quantity / (float)handRecipe.outputQuantities[0]);
+			baseDuration += handRecipe.duration * numCycles;
+			expanding.Add(resource.uniqueId);
+			for (int i = 0; i < handRecipe.ingTypes.Length && i < handRecipe.runtimeIngQuantities.Length; i++)
+			{
+				AddRawIngredient(handRecipe.ingTypes[i], handRecipe.runtimeIngQuantities[i] * numCycles, rawIngredients, ref baseDuration, expanding);
+			}
+			expanding.Remove(resource.uniqueId);
+			return;
+		}
+
+		for (int i = 0; i < rawIngredients.Count; i++)
+		{
+			if (rawIngredients[i].id == resource.uniqueId)
+			{
+				rawIngredients[i] = ResourceStack.CreateSimpleStack(resource.uniqueId, rawIngredients[i].count + quantity);
+				return;
+			}
+		}
+		rawIngredients.Add(ResourceStack.CreateSimpleStack(resource.uniqueId, quantity));
+	}
+
+	/// <summary>
 	/// The ingredient slot that takes a resource, or -1 when the recipe does not use it.
 	/// </summary>
 	public int GetIngredientIndex(int resId)

@@ -1452,6 +1452,69 @@ public class TechTreeState
         }
     }
 
+    /// <summary>
+    /// Copies the whole research state into dest, which keeps its own collections: lists, sets and
+    /// arrays are refilled, the per-unlock states are copied slot by slot, and the inner lists of
+    /// the category mapping and the recipe header sets are copied one by one.
+    /// </summary>
+    public void CopyTo(ref TechTreeState dest)
+    {
+        if (dest == null)
+        {
+            dest = new TechTreeState();
+        }
+
+        dest.curTier = curTier;
+        WELVEREL_Utils.CopySimpleStructArray(ref dest.debugResearchCores, in debugResearchCores);
+        WELVEREL_Utils.CopySimpleStructArray(ref dest.totalResearchCores, in totalResearchCores);
+        WELVEREL_Utils.CopySimpleStructArray(ref dest.usedResearchCores, in usedResearchCores);
+        WELVEREL_Utils.CopySimpleStructArray(ref dest.unlockedTechs, in unlockedTechs);
+        WELVEREL_Utils.CopySimpleStructArray(ref dest.unlockStates, in unlockStates);
+        WELVEREL_Utils.CopySimpleStructArray(ref dest.knownResourcesArray, in knownResourcesArray);
+        WELVEREL_Utils.CopySimpleStructArray(ref dest.knownRecipesArray, in knownRecipesArray);
+        WELVEREL_Utils.CopySimpleStructArray(ref dest.newlyDiscoveredRecipes, in newlyDiscoveredRecipes);
+        WELVEREL_Utils.CopySimpleStructArray(ref dest.knownResources, in knownResources);
+        WELVEREL_Utils.CopySimpleStructArray(ref dest.knownRecipes, in knownRecipes);
+        WELVEREL_Utils.CopySimpleStructArray(ref dest.tierList, in tierList);
+        WELVEREL_Utils.CopySimpleStructArray(ref dest.coreTechIndices, in coreTechIndices);
+        WELVEREL_Utils.CopySimpleStructArray(ref dest.tierToTerminalNameDict, in tierToTerminalNameDict);
+
+        if (dest.knownRecipeHeaders == null || dest.knownRecipeHeaders.Length != knownRecipeHeaders.Length)
+        {
+            dest.knownRecipeHeaders = new HashSet<SchematicsSubHeader>[knownRecipeHeaders.Length];
+        }
+        for (int i = 0; i < knownRecipeHeaders.Length; i++)
+        {
+            WELVEREL_Utils.CopySimpleStructArray(ref dest.knownRecipeHeaders[i], in knownRecipeHeaders[i]);
+        }
+
+        if (dest.categoryMapping == null)
+        {
+            dest.categoryMapping = new List<List<int>>(categoryMapping.Count);
+        }
+        while (dest.categoryMapping.Count > categoryMapping.Count)
+        {
+            dest.categoryMapping.RemoveAt(dest.categoryMapping.Count - 1);
+        }
+        for (int i = 0; i < categoryMapping.Count; i++)
+        {
+            if (i == dest.categoryMapping.Count)
+            {
+                dest.categoryMapping.Add(null);
+            }
+            var destMapping = dest.categoryMapping[i];
+            WELVEREL_Utils.CopySimpleStructArray(ref destMapping, categoryMapping[i]);
+            dest.categoryMapping[i] = destMapping;
+        }
+
+        dest.freeCores = freeCores;
+        dest.freeCoresMining = freeCoresMining;
+        dest.freeCoresSmelting = freeCoresSmelting;
+        dest.freeCoresThreshing = freeCoresThreshing;
+        dest.freeCoresPowerOutput = freeCoresPowerOutput;
+        dest.freeCoresAssembling = freeCoresAssembling;
+    }
+
     public void ResetAtStartOfFrame()
     {
         var state = GameState.instance;
