@@ -44,7 +44,7 @@ public class RotateMachineAction : NetworkAction
             return false;
         }
 
-        if(info.behaviorType == RotateMachineInfo.SpecialBehavior.Normal)
+        if(info.behaviorType == RotateMachineInfo.SpecialBehavior.Rotate)
         {
             if(!machine.CanRotate())
             {

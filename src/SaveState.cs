@@ -35,7 +35,7 @@ public class SaveState
 
         /// <summary>
         /// This decides whether the running build may load this save. Invalid saves and saves from
-        /// a newer format are always refused. A Default build, or an exact version match, always
+        /// a newer format are always refused. A Development build, or an exact version match, always
         /// accepts. Developmental versions are refused otherwise. Experimental saves load only on
         /// an Experimental build within the range from minSupportedVersion to the current version.
         /// An Experimental build accepts any production save.
@@ -47,7 +47,7 @@ public class SaveState
             if(saveFmt > TARGET_SAVE_FORMAT)
                 return false;
             BuildVersionSetting bvs = FlowManager.instance.versionSetting;
-            if(bvs.version.Equals(version) || bvs.buildType == BuildVersionSetting.BuildType.Default)
+            if(bvs.version.Equals(version) || bvs.buildType == BuildVersionSetting.BuildType.Development)
                 return true;
             
             if(BuildVersionSetting.IsVersionDevelopmental(version))
@@ -83,7 +83,7 @@ public class SaveState
 
         public bool IsCustomGame()
         {
-            return presetModified || preset != (int)GameModePreset.PresetType.Normal;
+            return presetModified || preset != GameModePreset.ID_STANDARD;
         }
     }
 

@@ -140,8 +140,8 @@ public class SettingsTab : MonoBehaviour
 				v2.y = yPos;
 				setting.UI.xfm.anchoredPosition = v2;				
 				// Rows tied to a specific screen are greyed out unless that screen is current;
-				// NONE means always usable.
-				bool greyedOut = setting.targetScreenType != FlowManager.ScreenType.NONE && FlowManager.instance.currentScreen != setting.targetScreenType;
+				// Any means always usable.
+				bool greyedOut = setting.targetScreenType != FlowManager.ScreenType.Any && FlowManager.instance.currentScreen != setting.targetScreenType;
 				// The index check skips padding only after the last array entry, so a disabled
 				// last row still leaves trailing padding after the previous enabled one.
 				yPos -= settingHeight + ( ( i != settings.Length - 1 ) ? settingPadding : 0 );

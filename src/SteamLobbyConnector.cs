@@ -81,7 +81,7 @@ public class SteamLobbyConnector : LobbyConnector
         {
             NetworkConnector.Disconnect();
             Debug.Log("Client failed to connect. Showing disconnect screen");
-            UIManager.instance.OpenMenu(UIManager.instance.disconnectScreen, restoreParents: true, openImmediate: true);
+            UIManager.instance.OpenMenu(UIManager.instance.disconnectScreen, true, true);
         }
     }
 

@@ -182,8 +182,8 @@ public class StructureMachineList : MachineInstanceList<StructureInstance, Struc
 		}
 
 		MachineColliderManager.AddCollider<StructureInstance, StructureDefinition>(addedColliderIndex, ref myArray,
-			ref visualsList, ref visualsIndexMapping, colliderMask, addRigidbody: true,
-			worldMatrixOverrides: worldMatrices);
+			ref visualsList, ref visualsIndexMapping, colliderMask, useColliderAllowFlags: true,
+			worldMatrices: worldMatrices);
 	}
 
 	/// <summary>
@@ -227,7 +227,7 @@ public class StructureMachineList : MachineInstanceList<StructureInstance, Struc
 					}
 					else
 					{
-						var val = colliderVariations[i] == VariationIndex.All ||
+						var val = colliderVariations[i] == VariationIndex.Everything ||
 						          colliderVariations[i].HasFlag(curFlag);
 						machineDef.colliderVariationFlags[i + offset] = val;
 					}
@@ -253,7 +253,7 @@ public class StructureMachineList : MachineInstanceList<StructureInstance, Struc
 			var list = new List<bool>();
 			for (var j = 0; j < machineDef.builderPrefab._lightVariationAssignment.Count; j++)
 			{
-				var val = machineDef.builderPrefab._lightVariationAssignment[j] == VariationIndex.All ||
+				var val = machineDef.builderPrefab._lightVariationAssignment[j] == VariationIndex.Everything ||
 				          machineDef.builderPrefab._lightVariationAssignment[j].HasFlag(flag);
 				list.Add(val);
 			}

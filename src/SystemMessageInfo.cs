@@ -112,7 +112,7 @@ public class CollectionSystemMessage : SystemMessageInfo
     /// </summary>
     public override string ToString()
     {
-        var count = Player.instance.inventory.GetResourceCount(resource.uniqueId, space: false);
+        var count = Player.instance.inventory.GetResourceCount(resource.uniqueId, useRemappedInfo: false);
         // Clients add this frame's amount to the inventory count.
         if (NetworkConnector.IsClient)
             count += addedThisFrame;

@@ -257,7 +257,7 @@ public struct ThresherInstance : IMachineInstance<ThresherInstance, ThresherDefi
 						output.AddResources(info, toStore);
 					}
 
-					PlayerQuestSystem.instance.OnThreshPlant(curSchematic.ingTypes[0]);
+					PlayerQuestSystem.instance.OnThreshPlant(curSchematic.ingTypes[0], 1);
 					PlayerQuestSystem.instance.OnCraftRecipe(curSchematic);
 					
 					if (HasPlantsToThresh() && TakePlantsToThresh())

@@ -279,7 +279,7 @@ public struct TransitDepotInstance : IMachineInstance<TransitDepotInstance, Tran
             }
         }
         ref Inventory output = ref GetOutputInventory();
-        int[] resourcesInInventory = output.GetAllResourceTypeIds();
+        var resourcesInInventory = output.GetAllResourceTypeIds();
         foreach(int resId in resourcesInInventory)
         {
             int resAmount = output.TryRemoveResources(resId, output.GetResourceCount(resId, false));
@@ -555,7 +555,7 @@ public struct TransitDepotInstance : IMachineInstance<TransitDepotInstance, Tran
                 beltPos = maxPos,
                 resType = res.id
             };
-            belt.AddResAt(in data, 0);
+            belt.AddResAt(data, 0);
             output.RemoveResourcesFromSlot(resSlot, 1);
             maxPos -= minBeltDist;
         }

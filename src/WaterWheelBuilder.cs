@@ -13,7 +13,7 @@ public class WaterWheelBuilder : MachineInstanceDefaultBuilder
     // Update is called once per frame
     public override void OnUpdate()
     {
-        if (myHolo == null || newBuildInfo.machineType == MachineTypeEnum.NONE)
+        if (myHolo == null || newBuildInfo.machineType == -1)
             return;
 
         var aimCoord = currentAimTarget;
