@@ -8,7 +8,7 @@ namespace Unity.Collections
 	public static unsafe class AllocatorManager
 	{
 		/// <summary>Names an allocator: a built-in one (its Allocator value) or a registered custom one (index from Allocator.FirstUserIndex).</summary>
-		public struct AllocatorHandle : IEquatable<AllocatorHandle>
+		public struct AllocatorHandle
 		{
 			public ushort Index;
 			public ushort Version;
@@ -21,11 +21,6 @@ namespace Unity.Collections
 			public Allocator ToAllocator => (Allocator)Index;
 			public bool IsCustomAllocator => Index >= (ushort)Allocator.FirstUserIndex;
 
-			public bool Equals(AllocatorHandle other) => Index == other.Index && Version == other.Version;
-			public override bool Equals(object obj) => obj is AllocatorHandle h && Equals(h);
-			public override int GetHashCode() => Index | (Version << 16);
-			public static bool operator ==(AllocatorHandle a, AllocatorHandle b) => a.Equals(b);
-			public static bool operator !=(AllocatorHandle a, AllocatorHandle b) => !a.Equals(b);
 			public override string ToString() => IsCustomAllocator ? $"Custom allocator {Index}" : ToAllocator.ToString();
 		}
 
@@ -53,9 +48,9 @@ namespace Unity.Collections
 		static int s_tempFrame = int.MinValue;
 
 		/// <summary>Frame counter for Temp memory; the engine core's frame count.</summary>
-		static int CurrentFrame => 0; // TEMP until stub-core Time lands
+		static int CurrentFrame => UnityEngine.Time.frameCount;
 
-		public const int DefaultAlignment = 16;
+		internal const int DefaultAlignment = 16;
 
 		internal static AllocatorHandle Register<T>(T* allocator) where T : unmanaged, IAllocator
 		{
@@ -107,7 +102,7 @@ namespace Unity.Collections
 		}
 
 		/// <summary>Takes bytes from the allocator named by handle.</summary>
-		public static void* Allocate(AllocatorHandle handle, long bytes, int alignment = DefaultAlignment)
+		internal static void* Allocate(AllocatorHandle handle, long bytes, int alignment = DefaultAlignment)
 		{
 			if (bytes < 0)
 			{
@@ -141,7 +136,7 @@ namespace Unity.Collections
 		}
 
 		/// <summary>Gives bytes back to the allocator named by handle.</summary>
-		public static void Free(AllocatorHandle handle, void* pointer)
+		internal static void Free(AllocatorHandle handle, void* pointer)
 		{
 			if (pointer == null)
 			{

@@ -59,17 +59,11 @@ namespace Unity.Collections
 			set => Resize(value, NativeArrayOptions.ClearMemory);
 		}
 
+		/// <summary>Elements there is room for before the memory must grow.</summary>
 		public int Capacity
 		{
 			get => Data->Capacity;
-			set
-			{
-				if (value < Data->Length)
-				{
-					throw new ArgumentOutOfRangeException(nameof(value), "Capacity must be >= Length");
-				}
-				SetCapacity(value);
-			}
+			set => SetCapacity(value);
 		}
 
 		public T this[int index]
@@ -101,9 +95,14 @@ namespace Unity.Collections
 			}
 		}
 
-		void SetCapacity(int capacity)
+		/// <summary>Makes room for capacity elements (at least Length) without changing Length.</summary>
+		public void SetCapacity(int capacity)
 		{
-			var d = m_ListData;
+			var d = Data;
+			if (capacity < d->Length)
+			{
+				throw new ArgumentOutOfRangeException(nameof(capacity), "Capacity must be >= Length");
+			}
 			if (capacity == d->Capacity)
 			{
 				return;
@@ -127,7 +126,7 @@ namespace Unity.Collections
 		}
 
 		/// <summary>Sets Length, growing the memory when needed.</summary>
-		public void Resize(int length, NativeArrayOptions options)
+		void Resize(int length, NativeArrayOptions options)
 		{
 			if (length < 0)
 			{
@@ -197,9 +196,15 @@ namespace Unity.Collections
 			return NativeArray<T>.View(Data->Ptr, m_ListData->Length);
 		}
 
-		public T[] ToArray()
+		public NativeArray<T>.Enumerator GetEnumerator()
 		{
-			return AsSpan().ToArray();
+			return new NativeArray<T>.Enumerator(AsArray());
+		}
+
+		/// <summary>The list's current elements as an array view, as AsArray.</summary>
+		public static implicit operator NativeArray<T>(NativeList<T> list)
+		{
+			return list.AsArray();
 		}
 
 		internal Span<T> AsSpan()
@@ -212,9 +217,14 @@ namespace Unity.Collections
 			return Data->Ptr;
 		}
 
+		/// <summary>Gives the memory back. Nothing happens for a list that was never created (or that this copy already disposed).</summary>
 		public void Dispose()
 		{
-			var d = Data;
+			if (m_ListData == null)
+			{
+				return;
+			}
+			var d = m_ListData;
 			var allocator = d->Allocator;
 			AllocatorManager.Free(allocator, d->Ptr);
 			AllocatorManager.Free(allocator, d);

@@ -7,7 +7,7 @@ namespace UnityEngine.Rendering.PostProcessing
 	public sealed class PropertySheet
 	{
 		public MaterialPropertyBlock properties { get; private set; }
-		public Material material { get; private set; }
+		internal readonly Material material;
 
 		internal PropertySheet(Material material)
 		{
@@ -15,9 +15,6 @@ namespace UnityEngine.Rendering.PostProcessing
 			properties = new MaterialPropertyBlock();
 		}
 
-		public void ClearKeywords() { if (material != null) material.shaderKeywords = new string[0]; }
-		public void EnableKeyword(string keyword) { if (material != null) material.EnableKeyword(keyword); }
-		public void DisableKeyword(string keyword) { if (material != null) material.DisableKeyword(keyword); }
 	}
 
 	/// <summary>One property sheet per shader, made on first request.</summary>
@@ -36,8 +33,6 @@ namespace UnityEngine.Rendering.PostProcessing
 			}
 			return sheet;
 		}
-
-		public void Release() { m_Sheets.Clear(); }
 	}
 
 	public sealed class PostProcessRenderContext
@@ -47,8 +42,6 @@ namespace UnityEngine.Rendering.PostProcessing
 		public RenderTargetIdentifier source { get; set; }
 		public RenderTargetIdentifier destination { get; set; }
 		public PropertySheetFactory propertySheets { get; internal set; } = new PropertySheetFactory();
-		public int width { get; set; }
-		public int height { get; set; }
 	}
 
 	public static class RuntimeUtilities

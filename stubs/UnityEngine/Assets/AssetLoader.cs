@@ -20,7 +20,6 @@ namespace UnityEngine
 		static Dictionary<string, List<string>> s_Index;
 		static readonly Dictionary<string, Object> s_Loaded = new Dictionary<string, Object>(StringComparer.OrdinalIgnoreCase);
 		static readonly Dictionary<string, List<Object>> s_Registered = new Dictionary<string, List<Object>>(StringComparer.OrdinalIgnoreCase);
-		static readonly Dictionary<string, Type> s_Types = new Dictionary<string, Type>();
 
 		/// <summary>The folder assets are read from.</summary>
 		public static string rootFolder
@@ -50,6 +49,36 @@ namespace UnityEngine
 			list.Insert(0, asset);
 		}
 
+		/// <summary>
+		/// Makes a prefab asset: a GameObject outside every scene that never wakes up or updates, registered under
+		/// its name; build its children and components, then Instantiate it like a Unity prefab.
+		/// </summary>
+		public static GameObject CreatePrefab(string name)
+		{
+			GameObject go = new GameObject(name);
+			go.m_IsPrefabAsset = true;
+			go.m_SceneHandle = 0;
+			Register(name, go);
+			return go;
+		}
+
+		/// <summary>
+		/// Sets fields of an object (a component the start builds, say) from JSON, the way asset files are read:
+		/// fields by name, UnityEngine.Object fields by asset name.
+		/// </summary>
+		public static void Apply(object target, string json)
+		{
+			if (target == null || string.IsNullOrEmpty(json)) return;
+			string prevWarn = FieldSerializer.s_WarnUnknownIn;
+			FieldSerializer.s_WarnUnknownIn = "Apply to " + target.GetType().Name;
+			try
+			{
+				using (JsonDocument doc = JsonDocument.Parse(json, Options))
+					FieldSerializer.ReadInto(target, target.GetType(), doc.RootElement, ResolveByName);
+			}
+			finally { FieldSerializer.s_WarnUnknownIn = prevWarn; }
+		}
+
 		public static T Load<T>(string name) where T : Object { return (T)Load(name, typeof(T)); }
 
 		/// <summary>The asset with that name (or path relative to the root, without extension) of that type, or null.</summary>
@@ -61,7 +90,15 @@ namespace UnityEngine
 			List<Object> reg;
 			if (s_Registered.TryGetValue(key, out reg))
 				foreach (Object o in reg)
+				{
 					if (o && type.IsInstanceOfType(o)) return o;
+					// a reference to a prefab's component, as Unity allows
+					if (o is GameObject go && typeof(Component).IsAssignableFrom(type))
+					{
+						Component c = go.GetComponent(type);
+						if (c) return c;
+					}
+				}
 			List<string> files;
 			if (!Index().TryGetValue(key, out files)) return null;
 			foreach (string file in files)
@@ -194,7 +231,10 @@ namespace UnityEngine
 				string name = root.TryGetProperty("$name", out JsonElement nm) && nm.ValueKind == JsonValueKind.String ? nm.GetString() : Path.GetFileNameWithoutExtension(file);
 				asset.name = name;
 				s_Loaded[file] = asset;
-				FieldSerializer.ReadInto(asset, type, root, ResolveByName);
+				string prevWarn = FieldSerializer.s_WarnUnknownIn;
+				FieldSerializer.s_WarnUnknownIn = "Asset " + Path.GetFileName(file);
+				try { FieldSerializer.ReadInto(asset, type, root, ResolveByName); }
+				finally { FieldSerializer.s_WarnUnknownIn = prevWarn; }
 				if (asset is ScriptableObject so) so.CallAwake();
 				return asset;
 			}
@@ -202,28 +242,17 @@ namespace UnityEngine
 
 		static Object ResolveByName(JsonElement value, Type type)
 		{
-			if (value.ValueKind == JsonValueKind.String) return Load(value.GetString(), type);
+			if (value.ValueKind == JsonValueKind.String)
+			{
+				Object o = Load(value.GetString(), type);
+				// art (sprites, meshes, prefabs) may be missing on purpose; data assets should be there
+				if (o == null && typeof(ScriptableObject).IsAssignableFrom(type) && value.GetString().Length > 0)
+					Debug.LogWarning((FieldSerializer.s_WarnUnknownIn ?? "Asset") + ": no " + type.Name + " asset named '" + value.GetString() + "'");
+				return o;
+			}
 			return FieldSerializer.ResolveInstanceId(value, type);
 		}
 
-		internal static Type FindType(string name)
-		{
-			Type t;
-			lock (s_Types)
-				if (s_Types.TryGetValue(name, out t)) return t;
-			foreach (Assembly a in AppDomain.CurrentDomain.GetAssemblies())
-			{
-				t = a.GetType(name, false);
-				if (t != null) break;
-				Type[] types;
-				try { types = a.GetTypes(); }
-				catch (ReflectionTypeLoadException e) { types = e.Types; }
-				foreach (Type x in types)
-					if (x != null && x.Name == name && typeof(Object).IsAssignableFrom(x)) { t = x; break; }
-				if (t != null) break;
-			}
-			lock (s_Types) s_Types[name] = t;
-			return t;
-		}
+		internal static Type FindType(string name) { return FieldSerializer.FindType(name, typeof(Object)); }
 	}
 }

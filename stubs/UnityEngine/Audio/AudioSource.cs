@@ -1,62 +1,44 @@
-// Stands in for Unity's UnityEngine audio (AudioSource, AudioClip, AudioListener): settings and play state held; no sound is made.
+// Stands in for Unity's UnityEngine audio (AudioSource, AudioClip): settings and play state held; no sound is made.
 namespace UnityEngine
 {
-	public enum AudioRolloffMode { Logarithmic = 0, Linear = 1, Custom = 2 }
-
 	public sealed class AudioClip : Object
 	{
 		AudioClip() { }
 
-		public int samples { get; private set; }
-		public int channels { get; private set; }
-		public int frequency { get; private set; }
+		// Set by the asset data: the clip's sample count and samples per second.
+		[SerializeField] int m_Samples;
+		[SerializeField] int m_Frequency = 44100;
 
 		/// <summary>Seconds: samples over frequency.</summary>
-		public float length { get { return frequency > 0 ? (float)samples / frequency : 0f; } }
-
-		public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
-		{
-			var c = new AudioClip();
-			c.name = name;
-			c.samples = lengthSamples;
-			c.channels = channels;
-			c.frequency = frequency;
-			return c;
-		}
+		public float length { get { return m_Frequency > 0 ? (float)m_Samples / m_Frequency : 0f; } }
 	}
 
-	public class AudioBehaviour : Behaviour { }
-
 	/// <summary>Plays a clip in game time: a non-looping clip ends by itself after its length.</summary>
-	public sealed class AudioSource : AudioBehaviour
+	public sealed class AudioSource : Behaviour
 	{
 		bool m_Playing;
 		bool m_Paused;
 		float m_StartTime;
 		float m_StartOffset;
 		float m_OneShotEnd = float.NegativeInfinity;
+		[SerializeField] bool m_Loop;
 
 		public AudioClip clip { get; set; }
 		public float volume { get; set; } = 1f;
 		public float pitch { get; set; } = 1f;
-		public bool loop { get; set; }
 		public bool mute { get; set; }
-		public bool playOnAwake { get; set; } = true;
 		public float spatialBlend { get; set; }
-		public float minDistance { get; set; } = 1f;
 		public float maxDistance { get; set; } = 500f;
-		public int priority { get; set; } = 128;
-		public AudioRolloffMode rolloffMode { get; set; }
 
 		static float Now { get { return Time.unscaledTime; } }
 
 		float ClipLength { get { return clip != null ? clip.length : 0f; } }
 
-		float Elapsed { get { return (Now - m_StartTime) * System.Math.Abs(pitch) + m_StartOffset; } }
+		float Elapsed { get { return m_Paused ? m_StartOffset : (Now - m_StartTime) * System.Math.Abs(pitch) + m_StartOffset; } }
 
 		void UpdateState()
 		{
-			if (m_Playing && !m_Paused && !loop && Elapsed >= ClipLength)
+			if (m_Playing && !m_Paused && !m_Loop && Elapsed >= ClipLength)
 				m_Playing = false;
 		}
 
@@ -78,7 +60,7 @@ namespace UnityEngine
 				if (!m_Playing) return 0f;
 				float len = ClipLength;
 				float t = Elapsed;
-				return len > 0f ? (loop ? t % len : System.Math.Min(t, len)) : 0f;
+				return len > 0f ? (m_Loop ? t % len : System.Math.Min(t, len)) : 0f;
 			}
 			set
 			{
@@ -95,8 +77,6 @@ namespace UnityEngine
 			m_StartTime = Now;
 			m_StartOffset = 0f;
 		}
-
-		public void Play(ulong delay) { Play(); }
 
 		public void Stop()
 		{
@@ -119,23 +99,14 @@ namespace UnityEngine
 			m_StartTime = Now;
 		}
 
-		public void PlayOneShot(AudioClip clip) { PlayOneShot(clip, 1f); }
-
-		public void PlayOneShot(AudioClip clip, float volumeScale)
+		/// <summary>Plays the clip once alongside the current one: isPlaying holds until it would have ended.</summary>
+		public void PlayOneShot(AudioClip clip)
 		{
 			if (clip == null) return;
 			m_OneShotEnd = System.Math.Max(m_OneShotEnd, Now + clip.length / System.Math.Max(1e-6f, System.Math.Abs(pitch)));
 		}
 
 		/// <summary>Unity makes a temporary object that plays the clip once; there is no sound to make.</summary>
-		public static void PlayClipAtPoint(AudioClip clip, Vector3 position) { PlayClipAtPoint(clip, position, 1f); }
-
-		public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume) { }
-	}
-
-	public sealed class AudioListener : AudioBehaviour
-	{
-		public static float volume { get; set; } = 1f;
-		public static bool pause { get; set; }
+		public static void PlayClipAtPoint(AudioClip clip, Vector3 position) { }
 	}
 }

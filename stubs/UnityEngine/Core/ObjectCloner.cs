@@ -1,4 +1,5 @@
 // Stands in for Unity's Instantiate: clones a GameObject tree with its components (serialized fields copied, references inside the tree remapped) or an asset.
+#pragma warning disable SYSLIB0050
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -59,7 +60,7 @@ namespace UnityEngine
 			td.m_LocalPosition = ts.m_LocalPosition;
 			td.m_LocalRotation = ts.m_LocalRotation;
 			td.m_LocalScale = ts.m_LocalScale;
-			CopyFields(ts, td, map, ts.GetType(), true);
+			CopyFields(ts, td, map, ts.GetType());
 			foreach (Component c in src.m_Components)
 			{
 				if (c is Transform || c.m_Destroyed) continue;
@@ -107,6 +108,7 @@ namespace UnityEngine
 					if (f.IsInitOnly && !stub) continue;
 					if (f.IsNotSerialized && !stub) continue;
 					if (!stub && !f.IsPublic && !f.IsDefined(typeof(SerializeField), true) && !f.IsDefined(typeof(SerializeReference), true)) continue;
+					if (!stub && !f.IsDefined(typeof(SerializeReference), true) && !FieldSerializer.IsSerializableType(f.FieldType)) continue;
 					list.Add(f);
 				}
 			}
@@ -115,7 +117,7 @@ namespace UnityEngine
 			return result;
 		}
 
-		static void CopyFields(object src, object dst, Dictionary<Object, Object> map, Type type, bool skipCore = false)
+		static void CopyFields(object src, object dst, Dictionary<Object, Object> map, Type type)
 		{
 			foreach (FieldInfo f in SerializedFields(type))
 			{
@@ -125,7 +127,10 @@ namespace UnityEngine
 					object v = f.GetValue(src);
 					f.SetValue(dst, stub ? Remap(v, map) : CopyValue(v, map, 0));
 				}
-				catch (Exception) { }
+				catch (Exception e)
+				{
+					Debug.LogWarning("Instantiate: field " + type.Name + "." + f.Name + " not copied: " + e.Message);
+				}
 			}
 		}
 

@@ -28,6 +28,8 @@ namespace UnityEngine
 		/// <summary>Number of frames run so far.</summary>
 		public static int framesRun { get; private set; }
 
+		internal static int fixedSteps;
+
 		/// <summary>True while a frame is running.</summary>
 		public static bool inFrame { get; private set; }
 
@@ -42,15 +44,16 @@ namespace UnityEngine
 				RunStarts();
 				while (Time.StepFixed())
 				{
-					ForEach(cb => cb.FixedUpdate);
+					fixedSteps++;
+					ForEach(0);
 					ResumeCoroutines(CoroutinePhase.FixedUpdate);
 				}
 				RunStarts();
-				ForEach(cb => cb.Update);
+				ForEach(1);
 				RunInvokes();
 				ResumeCoroutines(CoroutinePhase.Update);
 				RunFrameActions();
-				ForEach(cb => cb.LateUpdate);
+				ForEach(2);
 				ResumeCoroutines(CoroutinePhase.EndOfFrame);
 				ProcessDestroys();
 			}
@@ -91,12 +94,11 @@ namespace UnityEngine
 			Shutdown();
 		}
 
-		/// <summary>What Unity does on quitting: OnApplicationQuit on every script, Application.quitting, then every object destroyed.</summary>
+		/// <summary>What Unity does on quitting: OnApplicationQuit on every script, PlayerPrefs saved, then every object destroyed.</summary>
 		public static void Shutdown()
 		{
 			foreach (MonoBehaviour mb in s_Behaviours.ToArray())
 				if (!mb.m_Destroyed) Lifecycle.Call(mb, mb.Callbacks.OnApplicationQuit);
-			Application.RaiseQuitting();
 			try { PlayerPrefs.Save(); }
 			catch (Exception e) { Debug.LogException(e); }
 			foreach (GameObject go in ObjectRegistry.gameObjects.ToArray())
@@ -119,6 +121,25 @@ namespace UnityEngine
 			Time.ResetClock();
 			Application.ResetQuit();
 			SceneManagement.SceneManager.ResetScenes();
+		}
+
+		/// <summary>Calls the static [RuntimeInitializeOnLoadMethod] methods of an assembly that have the given load type, as Unity does at startup.</summary>
+		public static void RunInitializeOnLoadMethods(Assembly assembly, RuntimeInitializeLoadType loadType)
+		{
+			Type[] types;
+			try { types = assembly.GetTypes(); }
+			catch (ReflectionTypeLoadException e) { types = e.Types; }
+			foreach (Type t in types)
+			{
+				if (t == null) continue;
+				foreach (MethodInfo m in t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+				{
+					RuntimeInitializeOnLoadMethodAttribute a = (RuntimeInitializeOnLoadMethodAttribute)Attribute.GetCustomAttribute(m, typeof(RuntimeInitializeOnLoadMethodAttribute));
+					if (a == null || a.loadType != loadType || m.GetParameters().Length != 0 || m.ContainsGenericParameters) continue;
+					try { m.Invoke(null, null); }
+					catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
+				}
+			}
 		}
 
 		/// <summary>Runs an action at the next frame's Update phase (used by the stand-ins for deferred work).</summary>
@@ -157,13 +178,16 @@ namespace UnityEngine
 			return new List<MonoBehaviour>(s_Behaviours);
 		}
 
-		static void ForEach(Func<Lifecycle.Callbacks, MethodInfo> pick)
+		// phase 0 = FixedUpdate, 1 = Update, 2 = LateUpdate
+		static void ForEach(int phase)
 		{
 			foreach (MonoBehaviour mb in Snapshot())
 			{
-				MethodInfo m = pick(mb.Callbacks);
-				if (m == null || !mb.m_Started || mb.m_Destroyed || !mb.isActiveAndEnabled) continue;
-				Lifecycle.Call(mb, m);
+				if (!mb.m_Started || mb.m_Destroyed || !mb.isActiveAndEnabled) continue;
+				Action a = mb.PhaseCallback(phase);
+				if (a == null) continue;
+				try { a(); }
+				catch (Exception e) { Debug.LogException(e, mb); }
 			}
 		}
 
@@ -209,11 +233,6 @@ namespace UnityEngine
 		internal static void CancelInvoke(MonoBehaviour mb, string method)
 		{
 			s_Invokes.RemoveAll(e => ReferenceEquals(e.target, mb) && (method == null || e.method == method));
-		}
-
-		internal static bool IsInvoking(MonoBehaviour mb, string method)
-		{
-			return s_Invokes.Exists(e => ReferenceEquals(e.target, mb) && (method == null || e.method == method));
 		}
 
 		static void RunInvokes()

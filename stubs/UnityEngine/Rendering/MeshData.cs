@@ -164,8 +164,6 @@ namespace UnityEngine
 			public bool HasVertexAttribute(VertexAttribute attr) { return B.Find(attr) >= 0; }
 			public int GetVertexAttributeStream(VertexAttribute attr) { int i = B.Find(attr); return i < 0 ? -1 : B.layout[i].stream; }
 			public int GetVertexAttributeOffset(VertexAttribute attr) { return B.Offset(attr); }
-			public int GetVertexAttributeDimension(VertexAttribute attr) { int i = B.Find(attr); return i < 0 ? 0 : B.layout[i].dimension; }
-			public VertexAttributeFormat GetVertexAttributeFormat(VertexAttribute attr) { int i = B.Find(attr); return i < 0 ? VertexAttributeFormat.Float32 : B.layout[i].format; }
 			public int GetVertexBufferStride(int stream) { return stream >= 0 && stream < B.strides.Length ? B.strides[stream] : 0; }
 
 			/// <summary>The raw stream as elements of T; writing to it changes the data.</summary>
@@ -184,8 +182,12 @@ namespace UnityEngine
 				return NativeArray<T>.View(b.indices, bytes / Unsafe.SizeOf<T>());
 			}
 
-			public void SetVertexBufferParams(int vertexCount, params VertexAttributeDescriptor[] attributes) { B.SetVertexLayout(vertexCount, attributes); }
-			public void SetVertexBufferParams(int vertexCount, NativeArray<VertexAttributeDescriptor> attributes) { B.SetVertexLayout(vertexCount, attributes.ToArray()); }
+			public void SetVertexBufferParams(int vertexCount, NativeArray<VertexAttributeDescriptor> attributes)
+			{
+				var a = new VertexAttributeDescriptor[attributes.Length];
+				for (int i = 0; i < a.Length; i++) a[i] = attributes[i];
+				B.SetVertexLayout(vertexCount, a);
+			}
 			public void SetIndexBufferParams(int indexCount, IndexFormat format) { B.SetIndexLayout(indexCount, format); }
 
 			public SubMeshDescriptor GetSubMesh(int index) { return B.subMeshes[index]; }
@@ -205,7 +207,7 @@ namespace UnityEngine
 
 			internal MeshDataArray(MeshDataBuffers[] buffers) { m_Buffers = buffers; }
 
-			public int Length { get { return m_Buffers != null ? m_Buffers.Length : 0; } }
+			internal int Length { get { return m_Buffers != null ? m_Buffers.Length : 0; } }
 
 			public MeshData this[int index] { get { return new MeshData(m_Buffers[index]); } }
 
@@ -217,15 +219,6 @@ namespace UnityEngine
 		}
 
 		public static MeshDataArray AcquireReadOnlyMeshData(Mesh mesh) { return new MeshDataArray(new[] { mesh.ToBuffers() }); }
-
-		public static MeshDataArray AcquireReadOnlyMeshData(Mesh[] meshes)
-		{
-			var b = new MeshDataBuffers[meshes.Length];
-			for (int i = 0; i < b.Length; i++) b[i] = meshes[i].ToBuffers();
-			return new MeshDataArray(b);
-		}
-
-		public static MeshDataArray AcquireReadOnlyMeshData(List<Mesh> meshes) { return AcquireReadOnlyMeshData(meshes.ToArray()); }
 
 		public static MeshDataArray AllocateWritableMeshData(int meshCount)
 		{
@@ -244,7 +237,7 @@ namespace UnityEngine
 			ApplyAndDisposeWritableMeshData(data, meshes.ToArray(), flags);
 		}
 
-		public static void ApplyAndDisposeWritableMeshData(MeshDataArray data, Mesh[] meshes, MeshUpdateFlags flags = MeshUpdateFlags.Default)
+		static void ApplyAndDisposeWritableMeshData(MeshDataArray data, Mesh[] meshes, MeshUpdateFlags flags)
 		{
 			if (meshes.Length != data.Length)
 				throw new ArgumentException($"{meshes.Length} meshes given for {data.Length} mesh data");
@@ -281,9 +274,7 @@ namespace UnityEngine
 			int at = 0;
 			foreach (var s in m_SubMeshes)
 			{
-				var d = new SubMeshDescriptor(at, s.Length);
-				d.vertexCount = n;
-				b.subMeshes.Add(d);
+				b.subMeshes.Add(new SubMeshDescriptor(at, s.Length));
 				foreach (int idx in s) b.WriteIndex(at++, idx);
 			}
 			return b;

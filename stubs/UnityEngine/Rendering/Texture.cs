@@ -1,4 +1,4 @@
-// Stands in for Unity's UnityEngine textures (Texture, Texture2D, Texture2DArray, RenderTexture): sizes and settings held, no pixels on a GPU.
+// Stands in for Unity's UnityEngine textures (Texture, Texture2D, Texture2DArray, RenderTexture) and ShaderVariantCollection: sizes and settings held, no pixels on a GPU.
 using UnityEngine.Experimental.Rendering;
 
 namespace UnityEngine
@@ -7,40 +7,31 @@ namespace UnityEngine
 
 	public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Shadowmap = 3, RGB565 = 4, ARGB4444 = 5, ARGB1555 = 6, Default = 7, ARGB2101010 = 8, DefaultHDR = 9, ARGB64 = 10, ARGBFloat = 11, RGFloat = 12, RGHalf = 13, RFloat = 14, RHalf = 15, R8 = 16 }
 
-	public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
-
-	public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
-
 	public partial class Texture : Object
 	{
-		protected int m_Width;
-		protected int m_Height;
+		[SerializeField] internal int m_Width;
+		[SerializeField] internal int m_Height;
 
-		public virtual int width { get { return m_Width; } set { m_Width = value; } }
-		public virtual int height { get { return m_Height; } set { m_Height = value; } }
-		public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
-		public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
+		public int width { get { return m_Width; } }
+		public int height { get { return m_Height; } }
 		public int anisoLevel { get; set; } = 1;
 		public float mipMapBias { get; set; }
 
 		/// <summary>The size of one texel: one over width and height.</summary>
-		public Vector2 texelSize { get { return new Vector2(width > 0 ? 1f / width : 0f, height > 0 ? 1f / height : 0f); } }
+		public Vector2 texelSize { get { return new Vector2(m_Width > 0 ? 1f / m_Width : 0f, m_Height > 0 ? 1f / m_Height : 0f); } }
 	}
 
 	public sealed partial class Texture2D : Texture
 	{
-		public TextureFormat format { get; private set; }
-		public int mipmapCount { get; private set; }
-		Texture2D() { }
+		internal TextureFormat format;
 
-		public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
+		Texture2D() { }
 
 		public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
 		{
 			m_Width = width;
 			m_Height = height;
 			format = textureFormat;
-			mipmapCount = mipChain ? 1 + (int)System.Math.Floor(System.Math.Log(System.Math.Max(1, System.Math.Max(width, height)), 2)) : 1;
 		}
 
 		/// <summary>Copies from the active render target into this texture; nothing is ever drawn, so there is nothing to copy.</summary>
@@ -48,44 +39,27 @@ namespace UnityEngine
 
 		/// <summary>Uploads to the GPU; there is none, the pixels stay as they are.</summary>
 		public void Apply() { }
-		public void Apply(bool updateMipmaps) { }
-		public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
 	}
 
 	public sealed partial class Texture2DArray : Texture
 	{
-		public int depth { get; private set; }
-		public TextureFormat format { get; private set; }
-
 		Texture2DArray() { }
-
-		public Texture2DArray(int width, int height, int depth, TextureFormat textureFormat, bool mipChain)
-		{
-			m_Width = width;
-			m_Height = height;
-			this.depth = depth;
-			format = textureFormat;
-		}
 	}
 
 	public sealed class ShaderVariantCollection : Object
 	{
-		public int shaderCount { get { return 0; } }
-		public int variantCount { get { return 0; } }
-		public bool isWarmedUp { get; private set; }
-		public void WarmUp() { isWarmedUp = true; }
+		ShaderVariantCollection() { }
 	}
 
 	public partial class RenderTexture : Texture
 	{
 		static readonly System.Collections.Generic.List<RenderTexture> temporaryPool = new System.Collections.Generic.List<RenderTexture>();
 
-		public int depth { get; set; }
-		public RenderTextureFormat format { get; set; }
-		public GraphicsFormat graphicsFormat { get; set; }
+		internal int depth;
+		internal RenderTextureFormat format;
+		internal GraphicsFormat graphicsFormat;
+
 		public int antiAliasing { get; set; } = 1;
-		public bool enableRandomWrite { get; set; }
-		bool created;
 
 		/// <summary>The render target that reads and draws go to; null is the screen.</summary>
 		public static RenderTexture active { get; set; }
@@ -114,30 +88,27 @@ namespace UnityEngine
 			this.format = RenderTextureFormat.ARGB32;
 		}
 
-		public bool Create() { created = true; return true; }
-		public bool IsCreated() { return created; }
-		public void Release() { created = false; }
+		/// <summary>Frees the GPU memory; there is none. The texture stays usable, as in Unity.</summary>
+		public void Release() { if (active == this) active = null; }
 
-		public static RenderTexture GetTemporary(int width, int height) { return GetTemporary(width, height, 0); }
-
-		public static RenderTexture GetTemporary(int width, int height, int depthBuffer)
+		/// <summary>A texture of that size from the pool of released temporaries, or a new one.</summary>
+		public static RenderTexture GetTemporary(int width, int height)
 		{
 			for (int i = 0; i < temporaryPool.Count; i++)
 			{
 				var rt = temporaryPool[i];
-				if (rt != null && rt.width == width && rt.height == height && rt.depth == depthBuffer)
+				if (rt != null && rt.m_Width == width && rt.m_Height == height)
 				{
 					temporaryPool.RemoveAt(i);
 					return rt;
 				}
 			}
-			return new RenderTexture(width, height, depthBuffer);
+			return new RenderTexture(width, height, 0);
 		}
 
 		public static void ReleaseTemporary(RenderTexture temp)
 		{
-			if (temp == null) return;
-			if (active == temp) active = null;
+			if (temp == null || temporaryPool.Contains(temp)) return;
 			temp.Release();
 			temporaryPool.Add(temp);
 		}
