@@ -64,9 +64,16 @@ namespace UnityEngine
 			set { Vector2 ap = anchoredPosition; m_Pivot = value; anchoredPosition = ap; }
 		}
 
+		// A root canvas drawn over the screen is sized to the screen, as Unity drives it.
 		public Vector2 sizeDelta
 		{
-			get { return m_SizeDelta; }
+			get
+			{
+				Canvas c = GetComponent<Canvas>();
+				if (c != null && c.renderMode == RenderMode.ScreenSpaceOverlay && (parent == null || parent.GetComponentInParent<Canvas>() == null))
+					return new Vector2(Screen.width, Screen.height);
+				return m_SizeDelta;
+			}
 			set { m_SizeDelta = value; }
 		}
 
@@ -76,8 +83,9 @@ namespace UnityEngine
 			get
 			{
 				Rect pr = ParentRect();
-				float w = pr.width * (m_AnchorMax.x - m_AnchorMin.x) + m_SizeDelta.x;
-				float h = pr.height * (m_AnchorMax.y - m_AnchorMin.y) + m_SizeDelta.y;
+				Vector2 sd = sizeDelta;
+				float w = pr.width * (m_AnchorMax.x - m_AnchorMin.x) + sd.x;
+				float h = pr.height * (m_AnchorMax.y - m_AnchorMin.y) + sd.y;
 				return new Rect(-m_Pivot.x * w, -m_Pivot.y * h, w, h);
 			}
 		}
@@ -87,14 +95,14 @@ namespace UnityEngine
 			get
 			{
 				Vector2 ap = anchoredPosition;
-				return new Vector2(ap.x - m_SizeDelta.x * m_Pivot.x, ap.y - m_SizeDelta.y * m_Pivot.y);
+				return new Vector2(ap.x - sizeDelta.x * m_Pivot.x, ap.y - sizeDelta.y * m_Pivot.y);
 			}
 			set
 			{
 				Vector2 old = offsetMin;
 				Vector2 d = new Vector2(value.x - old.x, value.y - old.y);
 				Vector2 ap = anchoredPosition;
-				m_SizeDelta = new Vector2(m_SizeDelta.x - d.x, m_SizeDelta.y - d.y);
+				sizeDelta = new Vector2(sizeDelta.x - d.x, sizeDelta.y - d.y);
 				anchoredPosition = new Vector2(ap.x + d.x * (1f - m_Pivot.x), ap.y + d.y * (1f - m_Pivot.y));
 			}
 		}
@@ -104,14 +112,14 @@ namespace UnityEngine
 			get
 			{
 				Vector2 ap = anchoredPosition;
-				return new Vector2(ap.x + m_SizeDelta.x * (1f - m_Pivot.x), ap.y + m_SizeDelta.y * (1f - m_Pivot.y));
+				return new Vector2(ap.x + sizeDelta.x * (1f - m_Pivot.x), ap.y + sizeDelta.y * (1f - m_Pivot.y));
 			}
 			set
 			{
 				Vector2 old = offsetMax;
 				Vector2 d = new Vector2(value.x - old.x, value.y - old.y);
 				Vector2 ap = anchoredPosition;
-				m_SizeDelta = new Vector2(m_SizeDelta.x + d.x, m_SizeDelta.y + d.y);
+				sizeDelta = new Vector2(sizeDelta.x + d.x, sizeDelta.y + d.y);
 				anchoredPosition = new Vector2(ap.x + d.x * m_Pivot.x, ap.y + d.y * m_Pivot.y);
 			}
 		}
@@ -120,9 +128,9 @@ namespace UnityEngine
 		{
 			Rect pr = ParentRect();
 			if (axis == Axis.Horizontal)
-				m_SizeDelta = new Vector2(size - pr.width * (m_AnchorMax.x - m_AnchorMin.x), m_SizeDelta.y);
+				sizeDelta = new Vector2(size - pr.width * (m_AnchorMax.x - m_AnchorMin.x), sizeDelta.y);
 			else
-				m_SizeDelta = new Vector2(m_SizeDelta.x, size - pr.height * (m_AnchorMax.y - m_AnchorMin.y));
+				sizeDelta = new Vector2(sizeDelta.x, size - pr.height * (m_AnchorMax.y - m_AnchorMin.y));
 		}
 	}
 }
