@@ -104,6 +104,11 @@ namespace UnityEngine.UI
 			m_VerticalScrollbar.Set(verticalNormalizedPosition, false);
 		}
 
+		protected virtual void OnEnable()
+		{
+			Hook();
+		}
+
 		// As in Unity, the bar follows the content each frame.
 		protected virtual void LateUpdate()
 		{
