@@ -71,9 +71,9 @@ public class DrillDefinition : MachineDefinition<DrillInstance, DrillDefinition>
     protected override FunctionContainerForMachineInstance<DrillInstance> CreateResourceContainerImplementation()
     {
         FunctionContainerForMachineInstance<DrillInstance> retVal = CreateDefaultResourceContainerImplementation(
-            inputInvSize:        0,
-            outputInvSize:       -1, //infinite
-            fuelInvSize:         runtimePowerSettings.isPowered ? -1 : 1);
+            outputInventory:     0,
+            inputInventory:      -1, //none
+            fuelInventory:       runtimePowerSettings.isPowered ? -1 : 1);
 
         retVal.validateAddResources = DrillInstance.ValidateAddResources;
         retVal.addResources = DrillInstance.AddResources;
@@ -133,7 +133,7 @@ public class DrillDefinition : MachineDefinition<DrillInstance, DrillDefinition>
         newInstance.digDimensions = digDimensions;
         newInstance.digRate = runtimeSettings.digRate;
         newInstance.digPower = digPower;
-        newInstance.invalidVoxelType = global::DrillStatus.Running;
+        newInstance.invalidVoxelType = DrillInstance.DrillStatus.ValidTarget;
         newInstance.progress = 0;
         newInstance.fuelLeft = 0;
         newInstance.explosiveCooldown = 0;
@@ -250,7 +250,7 @@ public class DrillDefinition : MachineDefinition<DrillInstance, DrillDefinition>
             targetResource = SaveState.GetResInfoFromId(inst.GetOutputInventory().GetFirstResourceType());
         }
 
-        if (inst.invalidVoxelType != DrillStatus.Running)
+        if (inst.invalidVoxelType != DrillInstance.DrillStatus.ValidTarget)
         {
             retVal = MachineStatus.GenericError;
         }

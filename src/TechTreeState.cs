@@ -1452,16 +1452,79 @@ public class TechTreeState
         }
     }
 
+    /// <summary>
+    /// Copies the whole research state into dest, which keeps its own collections: lists, sets and
+    /// arrays are refilled, the per-unlock states are copied slot by slot, and the inner lists of
+    /// the category mapping and the recipe header sets are copied one by one.
+    /// </summary>
+    public void CopyTo(ref TechTreeState dest)
+    {
+        if (dest == null)
+        {
+            dest = new TechTreeState();
+        }
+
+        dest.curTier = curTier;
+        WELVEREL_Utils.CopySimpleStructArray(ref dest.debugResearchCores, in debugResearchCores);
+        WELVEREL_Utils.CopySimpleStructArray(ref dest.totalResearchCores, in totalResearchCores);
+        WELVEREL_Utils.CopySimpleStructArray(ref dest.usedResearchCores, in usedResearchCores);
+        WELVEREL_Utils.CopySimpleStructArray(ref dest.unlockedTechs, in unlockedTechs);
+        WELVEREL_Utils.CopySimpleStructArray(ref dest.unlockStates, in unlockStates);
+        WELVEREL_Utils.CopySimpleStructArray(ref dest.knownResourcesArray, in knownResourcesArray);
+        WELVEREL_Utils.CopySimpleStructArray(ref dest.knownRecipesArray, in knownRecipesArray);
+        WELVEREL_Utils.CopySimpleStructArray(ref dest.newlyDiscoveredRecipes, in newlyDiscoveredRecipes);
+        WELVEREL_Utils.CopySimpleStructArray(ref dest.knownResources, in knownResources);
+        WELVEREL_Utils.CopySimpleStructArray(ref dest.knownRecipes, in knownRecipes);
+        WELVEREL_Utils.CopySimpleStructArray(ref dest.tierList, in tierList);
+        WELVEREL_Utils.CopySimpleStructArray(ref dest.coreTechIndices, in coreTechIndices);
+        WELVEREL_Utils.CopySimpleStructArray(ref dest.tierToTerminalNameDict, in tierToTerminalNameDict);
+
+        if (dest.knownRecipeHeaders == null || dest.knownRecipeHeaders.Length != knownRecipeHeaders.Length)
+        {
+            dest.knownRecipeHeaders = new HashSet<SchematicsSubHeader>[knownRecipeHeaders.Length];
+        }
+        for (int i = 0; i < knownRecipeHeaders.Length; i++)
+        {
+            WELVEREL_Utils.CopySimpleStructArray(ref dest.knownRecipeHeaders[i], in knownRecipeHeaders[i]);
+        }
+
+        if (dest.categoryMapping == null)
+        {
+            dest.categoryMapping = new List<List<int>>(categoryMapping.Count);
+        }
+        while (dest.categoryMapping.Count > categoryMapping.Count)
+        {
+            dest.categoryMapping.RemoveAt(dest.categoryMapping.Count - 1);
+        }
+        for (int i = 0; i < categoryMapping.Count; i++)
+        {
+            if (i == dest.categoryMapping.Count)
+            {
+                dest.categoryMapping.Add(null);
+            }
+            var destMapping = dest.categoryMapping[i];
+            WELVEREL_Utils.CopySimpleStructArray(ref destMapping, categoryMapping[i]);
+            dest.categoryMapping[i] = destMapping;
+        }
+
+        dest.freeCores = freeCores;
+        dest.freeCoresMining = freeCoresMining;
+        dest.freeCoresSmelting = freeCoresSmelting;
+        dest.freeCoresThreshing = freeCoresThreshing;
+        dest.freeCoresPowerOutput = freeCoresPowerOutput;
+        dest.freeCoresAssembling = freeCoresAssembling;
+    }
+
     public void ResetAtStartOfFrame()
     {
         var state = GameState.instance;
         // Each multiplier is the upgrade value plus the free-core bonus computed in the last
         // HandleEndOfFrame, so these bonuses lag one frame behind.
-        DrillInstance.miningSpeedMultiplier = state.upgradeStates[(int)GameDefines.UpgradeType.TECH_CORES_MINING_SPEED_MODIFIER].floatVal + freeCoresMining;
-        AssemblerInstance.assemblerSpeedMultiplier = state.upgradeStates[(int)GameDefines.UpgradeType.TECH_CORES_ASSEMBLING_SPEED_MODIFIER].floatVal + freeCoresAssembling;
-        SmelterInstance.smelterSpeedMultiplier = state.upgradeStates[(int)GameDefines.UpgradeType.TECH_CORES_SMELTING_SPEED_MODIFIER].floatVal + freeCoresSmelting;
-        ThresherInstance.thresherSpeedMultiplier = state.upgradeStates[((int)GameDefines.UpgradeType.TECH_CORES_THRESHING_SPEED_MODIFIER)].floatVal + freeCoresThreshing;
-        PowerState.instance.powerOutputMultiplier = state.upgradeStates[((int)GameDefines.UpgradeType.TECH_CORES_POWER_OUTPUT_MODIFIER)].floatVal + freeCoresPowerOutput;
+        DrillInstance.miningSpeedMultiplier = state.upgradeStates[(int)UpgradeType.MiningDrillSpeed].floatVal + freeCoresMining;
+        AssemblerInstance.assemblerSpeedMultiplier = state.upgradeStates[(int)UpgradeType.AssemblerSpeed].floatVal + freeCoresAssembling;
+        SmelterInstance.smelterSpeedMultiplier = state.upgradeStates[(int)UpgradeType.SmelterSpeed].floatVal + freeCoresSmelting;
+        ThresherInstance.thresherSpeedMultiplier = state.upgradeStates[((int)UpgradeType.ThresherSpeed)].floatVal + freeCoresThreshing;
+        PowerState.instance.powerOutputMultiplier = state.upgradeStates[((int)UpgradeType.PowerOutput)].floatVal + freeCoresPowerOutput;
         // Placed-core totals are cleared every frame and must be re-added through
         // MarkResearchCoresAvailable before they are read again. Debug cores live in their own
         // list and are not cleared.
@@ -1513,11 +1576,11 @@ public class TechTreeState
         // The upgrade value is treated as a percentage per free core. For example, 3 free cores at
         // a value of 5 give 3 × 5 × 0.01 = 0.15, which is added to the speed multiplier on the
         // next frame.
-        freeCoresAssembling = freeCores * upgrades[(int)GameDefines.UpgradeType.TECH_CORES_ASSEMBLING_SPEED_MODIFIER].floatVal * 0.01f;
-        freeCoresMining = freeCores * upgrades[(int)GameDefines.UpgradeType.TECH_CORES_MINING_SPEED_MODIFIER].floatVal  * 0.01f;
-        freeCoresPowerOutput = freeCores * upgrades[(int)GameDefines.UpgradeType.TECH_CORES_POWER_OUTPUT_MODIFIER].floatVal  * 0.01f;
-        freeCoresSmelting = freeCores * upgrades[(int)GameDefines.UpgradeType.TECH_CORES_SMELTING_SPEED_MODIFIER].floatVal * 0.01f;
-        freeCoresThreshing = freeCores * upgrades[(int)GameDefines.UpgradeType.TECH_CORES_THRESHING_SPEED_MODIFIER].floatVal  * 0.01f;
+        freeCoresAssembling = freeCores * upgrades[(int)UpgradeType.FreeCoresUtilizationAssembling].floatVal * 0.01f;
+        freeCoresMining = freeCores * upgrades[(int)UpgradeType.FreeCoresUtilizationMining].floatVal  * 0.01f;
+        freeCoresPowerOutput = freeCores * upgrades[(int)UpgradeType.FreeCoresUtilizationPowerOutput].floatVal  * 0.01f;
+        freeCoresSmelting = freeCores * upgrades[(int)UpgradeType.FreeCoresUtilizationSmelting].floatVal * 0.01f;
+        freeCoresThreshing = freeCores * upgrades[(int)UpgradeType.FreeCoresUtilizationThreshing].floatVal  * 0.01f;
     }
 
     public void TieTierToTerminalName(ResearchTier tier, string name)
