@@ -321,7 +321,10 @@ namespace UnityEngine
 				t = concrete;
 			}
 			if (t.IsAbstract || t.IsInterface) return current;
-			object target = current ?? Activator.CreateInstance(t, true);
+			// A class without a parameterless constructor is made blank, as Unity's serializer does.
+			object target = current ?? (t.IsValueType || t.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null
+				? Activator.CreateInstance(t, true)
+				: System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(t));
 			ReadInto(target, t, v, refs);
 			return target;
 		}
