@@ -117,7 +117,7 @@ public class NetworkConnector : MonoBehaviour
         Platform.Init();
 
         lobbyConnector = Platform.mgr.CreateLobbyConnector();
-	    lobbyConnector.Awake();
+	    if (lobbyConnector != null) lobbyConnector.Awake();
     }
 
     private void Start()

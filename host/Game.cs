@@ -1,0 +1,135 @@
+// The start as a library: boots the game the way Unity would (first scene, player loop) for the program and the tests.
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+namespace Host
+{
+	/// <summary>
+	/// Boots the game headless: data folder, assets folder, scene builders, the first scene, then frames. What a player
+	/// would click on the main menu and the loading screen is done by calling the game's own methods behind those
+	/// controls (<see cref="NewGame"/>, <see cref="LoadSlot"/>).
+	/// </summary>
+	public static class Game
+	{
+		/// <summary>Frames run since boot.</summary>
+		public static int Frame => PlayerLoopRunner.framesRun;
+
+		/// <summary>
+		/// Points the game at its data folder and the assets, registers the scene builders and queues the first scene
+		/// (built on the first frame). Call once per process, or again after <see cref="Shutdown"/> (tests).
+		/// </summary>
+		public static void Boot(string dataFolder = "./userdata", string assetsFolder = null)
+		{
+			PlayerLoopRunner.Reset();
+			string data = Path.GetFullPath(dataFolder ?? "./userdata");
+			Directory.CreateDirectory(data);
+			Application.persistentDataPath = data;
+			AssetLoader.rootFolder = assetsFolder ?? GameAssets.FindAssetsFolder();
+			AssetLoader.Clear();
+			Debug.Log("[Host] data folder " + data + ", assets " + AssetLoader.rootFolder);
+
+			// Steam is not running here. Platform.Init keeps a manager that already exists, and the game's own
+			// fallback for a machine without a platform client is GenericPlatform; it is put in place before Init.
+			PropertyInfo mgr = typeof(Platform).GetProperty("mgr", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
+			if (Platform.mgr == null) mgr.GetSetMethod(true).Invoke(null, new object[] { new GenericPlatform() });
+
+			GameAssets.MakeReferencedPrefabs();
+			Scenes.RegisterAll();
+
+			Assembly game = typeof(FlowManager).Assembly;
+			foreach (RuntimeInitializeLoadType t in new[] { RuntimeInitializeLoadType.SubsystemRegistration, RuntimeInitializeLoadType.AfterAssembliesLoaded, RuntimeInitializeLoadType.BeforeSplashScreen, RuntimeInitializeLoadType.BeforeSceneLoad })
+				PlayerLoopRunner.RunInitializeOnLoadMethods(game, t);
+			SceneManager.LoadScene(Scenes.STARTUP_SCENE_NAME);
+			PlayerLoopRunner.Post(() => PlayerLoopRunner.RunInitializeOnLoadMethods(game, RuntimeInitializeLoadType.AfterSceneLoad));
+		}
+
+		/// <summary>Runs n frames (fewer if the game quits).</summary>
+		public static void RunFrames(int n) { PlayerLoopRunner.RunFrames(n); }
+
+		/// <summary>Runs frames until the condition holds (or maxFrames ran, or the game quit); returns whether it holds.</summary>
+		public static bool RunUntil(Func<bool> condition, int maxFrames) { return PlayerLoopRunner.RunUntil(condition, maxFrames); }
+
+		public static bool quitRequested => Application.quitRequested;
+
+		/// <summary>The main menu is up: its scene loaded, no transition running, its script started.</summary>
+		public static bool AtMainMenu
+		{
+			get
+			{
+				MainMenuUI menu = UnityEngine.Object.FindObjectOfType<MainMenuUI>();
+				return menu != null && !FlowManager.isTransitioning && FlowManager.instance != null
+					&& FlowManager.instance.currentScreen == FlowManager.ScreenType.MainMenu && SceneManager.GetSceneByName(FlowManager.MAIN_MENU_SCENE_NAME).isLoaded
+					&& Wiring.Get<bool>(menu, "m_Started");
+			}
+		}
+
+		/// <summary>In the game: the game screen loaded, the loading screen dismissed, the host running.</summary>
+		public static bool InGame =>
+			FlowManager.instance != null && !FlowManager.isTransitioning && FlowManager.instance.currentScreen == FlowManager.ScreenType.Game
+			&& LoadingUI.instance == null && MachineManager.instance != null && Mirror.NetworkServer.active;
+
+		public static bool WaitForMainMenu(int maxFrames = 600) { return RunUntil(() => AtMainMenu, maxFrames); }
+
+		/// <summary>
+		/// The main menu's New Game with the default preset and map: opens the new-game screen and presses its start
+		/// button (the game's own listeners run); then waits for the loading screen and confirms it as a key press would.
+		/// Returns whether the game is running within maxFrames.
+		/// </summary>
+		public static bool NewGame(int maxFrames = 3000)
+		{
+			if (!WaitForMainMenu(maxFrames)) { Debug.LogError("[Host] the main menu did not come up"); return false; }
+			MainMenuUI menu = UnityEngine.Object.FindObjectOfType<MainMenuUI>();
+			Debug.Log("[Host] New Game");
+			Wiring.Call(menu, "NewGame");
+			NewGameUI newGame = Wiring.Get<NewGameUI>(menu, "newGameMenu");
+			UnityEngine.UI.Button start = Wiring.Get<UnityEngine.UI.Button>(newGame, "m_startGameButton");
+			start.onClick.Invoke();
+			return ConfirmLoading(maxFrames);
+		}
+
+		/// <summary>Load Game on that slot's newest save (what clicking it in the main menu's save list does).</summary>
+		public static bool LoadSlot(int slot, int maxFrames = 3000)
+		{
+			if (!WaitForMainMenu(maxFrames)) { Debug.LogError("[Host] the main menu did not come up"); return false; }
+			MainMenuUI menu = UnityEngine.Object.FindObjectOfType<MainMenuUI>();
+			SaveState.GetAllSaves(null);
+			SaveState.SaveMetadata newest = SaveState.GetSavesInSlot(slot).OrderByDescending(m => m.time).FirstOrDefault();
+			if (newest == null)
+			{
+				Debug.LogError("[Host] no save in slot " + slot + " under " + Application.persistentDataPath);
+				return false;
+			}
+			Debug.Log("[Host] Load Game: slot " + slot + ", " + newest.absolutePath);
+			Wiring.Call(menu, "LoadSave", newest, null);
+			return ConfirmLoading(maxFrames);
+		}
+
+		/// <summary>
+		/// Waits for the loading screen to show that loading finished, then confirms it as any key would (LoadingUI.Update:
+		/// confirmedLoad and the music's cue), and runs until the game is in.
+		/// </summary>
+		static bool ConfirmLoading(int maxFrames)
+		{
+			bool finished = RunUntil(() => LoadingUI.instance != null && Wiring.Get<bool>(LoadingUI.instance, "_loaded"), maxFrames);
+			if (!finished)
+			{
+				Debug.LogError("[Host] the loading screen did not finish loading");
+				return false;
+			}
+			Debug.Log("[Host] loading finished; confirming the loading screen");
+			LoadingUI.instance.confirmedLoad = true;
+			DJManager.instance.OnFinishInit();
+			bool inGame = RunUntil(() => InGame, maxFrames);
+			if (inGame) Debug.Log("[Host] in game at frame " + Frame + ", sim tick " + MachineManager.instance.curTick);
+			else Debug.LogError("[Host] the game did not start running");
+			return inGame;
+		}
+
+		/// <summary>What quitting does: OnApplicationQuit, PlayerPrefs saved, every object destroyed.</summary>
+		public static void Shutdown() { PlayerLoopRunner.Shutdown(); }
+	}
+}

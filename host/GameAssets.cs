@@ -1,0 +1,175 @@
+// The start's access to the game data under assets/ (read by the engine stand-in's AssetLoader) and the art-less prefabs it makes in code.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text.Json;
+using UnityEngine;
+
+namespace Host
+{
+	/// <summary>
+	/// Finds the assets folder, hands out the data assets the scenes are wired with, and makes the prefabs the data
+	/// names but that have no art here (machine visuals, conveyor items ...): a GameObject holding the component the
+	/// referencing field asks for.
+	/// </summary>
+	public static class GameAssets
+	{
+		static readonly Assembly s_Game = typeof(FlowManager).Assembly;
+
+		/// <summary>The repo's assets/ folder: next to the executable or above it, else under the working folder or above.</summary>
+		public static string FindAssetsFolder()
+		{
+			foreach (string start in new[] { AppContext.BaseDirectory, Directory.GetCurrentDirectory() })
+			{
+				for (DirectoryInfo d = new DirectoryInfo(start); d != null; d = d.Parent)
+				{
+					string candidate = Path.Combine(d.FullName, "assets");
+					if (Directory.Exists(candidate) && File.Exists(Path.Combine(d.FullName, "Game.slnx"))) return candidate;
+				}
+			}
+			foreach (string start in new[] { AppContext.BaseDirectory, Directory.GetCurrentDirectory() })
+				for (DirectoryInfo d = new DirectoryInfo(start); d != null; d = d.Parent)
+				{
+					string candidate = Path.Combine(d.FullName, "assets");
+					if (Directory.Exists(candidate)) return candidate;
+				}
+			return Path.Combine(Directory.GetCurrentDirectory(), "assets");
+		}
+
+		/// <summary>The asset of that type named like the type, else the first one of that type; null (and a warning) if none.</summary>
+		public static T One<T>(string name = null) where T : UnityEngine.Object
+		{
+			T found = AssetLoader.Load<T>(name ?? typeof(T).Name);
+			if (found == null)
+			{
+				T[] all = AssetLoader.LoadAll<T>();
+				if (all.Length > 0) found = all[0];
+			}
+			if (found == null) Debug.LogWarning("[Host] no " + typeof(T).Name + " asset" + (name != null ? " named '" + name + "'" : "") + " under " + AssetLoader.rootFolder);
+			return found;
+		}
+
+		/// <summary>The asset of that type, or a new blank instance of it (fields at Unity's defaults) when the data has none.</summary>
+		public static T OneOrBlank<T>() where T : ScriptableObject
+		{
+			T[] all = AssetLoader.LoadAll<T>();
+			T found = AssetLoader.Load<T>(typeof(T).Name) ?? (all.Length > 0 ? all[0] : null);
+			if (found != null) return found;
+			found = ScriptableObject.CreateInstance<T>();
+			found.name = typeof(T).Name;
+			Wiring.Defaults(found);
+			AssetLoader.Register(found.name, found);
+			return found;
+		}
+
+		/// <summary>
+		/// Before any data asset is read: every name a data file gives to a field holding a GameObject or a component, when
+		/// no asset of that name exists, becomes a prefab made here (GameObject + that component), so the reference resolves.
+		/// A field typed with an abstract machine visual gets the visual class that matches the definition's type.
+		/// </summary>
+		public static void MakeReferencedPrefabs()
+		{
+			string root = AssetLoader.rootFolder;
+			if (!Directory.Exists(root)) return;
+			HashSet<string> assetNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+			List<(string file, JsonElement json, Type type)> docs = new List<(string, JsonElement, Type)>();
+			foreach (string file in Directory.GetFiles(root, "*.json", SearchOption.AllDirectories))
+			{
+				assetNames.Add(Path.GetFileNameWithoutExtension(file));
+				try
+				{
+					JsonDocument doc = JsonDocument.Parse(File.ReadAllText(file), new JsonDocumentOptions { AllowTrailingCommas = true, CommentHandling = JsonCommentHandling.Skip });
+					JsonElement r = doc.RootElement;
+					if (r.ValueKind != JsonValueKind.Object) continue;
+					if (r.TryGetProperty("$name", out JsonElement n) && n.ValueKind == JsonValueKind.String) assetNames.Add(n.GetString());
+					Type t = r.TryGetProperty("$type", out JsonElement tn) && tn.ValueKind == JsonValueKind.String ? FindType(tn.GetString()) : null;
+					if (t != null) docs.Add((file, r, t));
+				}
+				catch (Exception) { }
+			}
+			foreach (var d in docs) MakeFor(d.json, d.type, assetNames, 0);
+		}
+
+		static void MakeFor(JsonElement json, Type type, HashSet<string> assetNames, int depth)
+		{
+			if (json.ValueKind != JsonValueKind.Object || depth > 6) return;
+			foreach (FieldInfo f in Wiring.Fields(type))
+			{
+				if (!json.TryGetProperty(f.Name, out JsonElement v)) continue;
+				Type ft = f.FieldType;
+				Type et = ft.IsArray ? ft.GetElementType() : ft.IsGenericType && ft.GetGenericTypeDefinition() == typeof(List<>) ? ft.GetGenericArguments()[0] : ft;
+				if (et == typeof(GameObject) || typeof(Component).IsAssignableFrom(et))
+				{
+					foreach (string name in Names(v))
+					{
+						if (assetNames.Contains(name) || AssetLoader.Load(name, typeof(GameObject)) != null) continue;
+						Type comp = et == typeof(GameObject) ? null : ConcreteFor(et, type);
+						if (et != typeof(GameObject) && comp == null) continue;
+						MakePrefab(name, comp);
+					}
+				}
+				else if (!typeof(UnityEngine.Object).IsAssignableFrom(et) && et.IsClass && et != typeof(string))
+				{
+					if (v.ValueKind == JsonValueKind.Array) foreach (JsonElement e in v.EnumerateArray()) MakeFor(e, et, assetNames, depth + 1);
+					else MakeFor(v, et, assetNames, depth + 1);
+				}
+			}
+		}
+
+		static IEnumerable<string> Names(JsonElement v)
+		{
+			if (v.ValueKind == JsonValueKind.String) { if (v.GetString().Length > 0) yield return v.GetString(); }
+			else if (v.ValueKind == JsonValueKind.Array)
+				foreach (JsonElement e in v.EnumerateArray())
+					if (e.ValueKind == JsonValueKind.String && e.GetString().Length > 0) yield return e.GetString();
+		}
+
+		/// <summary>A prefab asset with one component (and its fields at Unity's defaults, parts filled in).</summary>
+		public static GameObject MakePrefab(string name, Type component)
+		{
+			GameObject go = AssetLoader.CreatePrefab(name);
+			if (component != null)
+			{
+				Component c = go.AddComponent(component);
+				Wiring.Fill(c, 1);
+			}
+			return go;
+		}
+
+		/// <summary>The concrete component class for a field type: itself, or for a machine visual the one made for that definition.</summary>
+		public static Type ConcreteFor(Type fieldType, Type owner)
+		{
+			if (!fieldType.IsAbstract) return fieldType;
+			if (fieldType == typeof(MachineBasedLogisticsObject) || fieldType.IsAssignableFrom(typeof(MachineBasedLogisticsObject)))
+			{
+				Type v = VisualsFor(owner);
+				if (v != null) return v;
+			}
+			return s_Game.GetTypes().FirstOrDefault(t => !t.IsAbstract && fieldType.IsAssignableFrom(t) && !t.ContainsGenericParameters);
+		}
+
+		/// <summary>The MachineVisuals&lt;T, V&gt; class whose V is that definition type (or one of its bases).</summary>
+		public static Type VisualsFor(Type definition)
+		{
+			for (Type d = definition; d != null && d != typeof(ScriptableObject); d = d.BaseType)
+				foreach (Type t in s_Game.GetTypes())
+				{
+					if (t.IsAbstract || t.ContainsGenericParameters) continue;
+					for (Type b = t.BaseType; b != null; b = b.BaseType)
+						if (b.IsGenericType && b.GetGenericTypeDefinition() == typeof(MachineVisuals<,>) && b.GetGenericArguments()[1] == d) return t;
+				}
+			return null;
+		}
+
+		public static Type FindType(string name)
+		{
+			Type t = s_Game.GetType(name);
+			if (t != null) return t;
+			foreach (Type x in s_Game.GetTypes()) if (x.Name == name || x.FullName == name) return x;
+			foreach (Type x in typeof(UnityEngine.Object).Assembly.GetTypes()) if (x.Name == name || x.FullName == name) return x;
+			return null;
+		}
+	}
+}

@@ -1,0 +1,414 @@
+// The start's scene builders: what each scene the game loads by name holds, made with the game's own components.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using GPUInstancer;
+using Mirror;
+using Mirror.FizzySteam;
+using PropStreaming;
+using TMPro;
+using UnityEngine;
+using UnityEngine.AddressableAssets;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using UnityEngine.Video;
+using Voxeland5;
+using static Host.Wiring;
+
+namespace Host
+{
+	/// <summary>
+	/// One builder per scene name (FlowManager's constants, the UI scene list, the level's scenes). Each makes the scene's
+	/// root objects inactive, adds the game's components, wires their serialized fields with the data from assets/, and
+	/// wakes them, as loading the scene would in Unity. Only what the game's flow waits for and the jobs use.
+	/// </summary>
+	public static class Scenes
+	{
+		public const string STARTUP_SCENE_NAME = "Startup";
+
+		/// <summary>Registers every builder. Scene names from the data (UI scene list, levels) are read from the assets.</summary>
+		public static void RegisterAll()
+		{
+			SceneManager.RegisterSceneBuilder(STARTUP_SCENE_NAME, BuildStartup);
+			SceneManager.RegisterSceneBuilder(FlowManager.LOADING_SCENE_NAME, BuildLoading);
+			SceneManager.RegisterSceneBuilder(FlowManager.MAIN_MENU_SCENE_NAME, BuildMainMenu);
+			SceneManager.RegisterSceneBuilder(FlowManager.GAME_SCENE_NAME, BuildPlayerScene);
+			SceneManager.RegisterSceneBuilder(FlowManager.VOXELAND_SCENE_NAME, BuildVoxelandScene);
+			SceneManager.RegisterSceneBuilder(FlowManager.UI_SCENE_NAME, BuildUIScene);
+			SceneList uiList = GameAssets.One<SceneList>();
+			if (uiList != null && uiList.sceneNames != null)
+				foreach (string n in uiList.sceneNames)
+					if (!SceneManager.HasSceneBuilder(n)) SceneManager.RegisterSceneBuilder(n, () => BuildExtraUIScene(n));
+			foreach (LevelDefinition level in AssetLoader.LoadAll<LevelDefinition>())
+				if (level.levelScenes != null)
+					for (int i = 0; i < level.levelScenes.Count; i++)
+					{
+						string n = level.levelScenes[i];
+						bool first = i == 0;
+						LevelDefinition l = level;
+						if (!SceneManager.HasSceneBuilder(n)) SceneManager.RegisterSceneBuilder(n, () => BuildLevelScene(l, n, first));
+					}
+		}
+
+		// ----- Startup: the first scene; the objects that live for the whole run -----
+
+		static void BuildStartup()
+		{
+			Explicit.UnionWith(new[] { typeof(FlowManager), typeof(InputHandler), typeof(AudioManager), typeof(AddressablesManager),
+				typeof(NetworkConnector), typeof(TechNetworkManager), typeof(NetworkMessageRelay), typeof(Player), typeof(GameLogic),
+				typeof(UIManager), typeof(VoxelManager), typeof(FactorySimManager), typeof(LoadingUI), typeof(MainMenuUI), typeof(Voxeland) });
+
+			// The splash's own script: loads the main menu and initialises the platform.
+			GameObject splash = Obj("Startup Scene");
+			StartupScene startup = Add<StartupScene>(splash);
+			Fill(startup);
+
+			// FlowManager with the audio manager and input handler it hands out.
+			GameObject flowGo = Obj("FlowManager");
+			FlowManager flow = Add<FlowManager>(flowGo);
+			AudioManager audio = Add<AudioManager>(Obj("AudioManager", flowGo.transform, true));
+			Field(audio, "_audioDefines", GameAssets.OneOrBlank<AudioDefines>());
+			InputHandler input = Add<InputHandler>(Obj("InputHandler", flowGo.transform, true));
+			input.controlDefines = GameAssets.OneOrBlank<ControlDefines>();
+			Fill(input, 0);
+			Field(flow, "_audioManager", audio);
+			Field(flow, "_inputHandler", input);
+			flow.versionSetting = GameAssets.OneOrBlank<BuildVersionSetting>();
+			flow.gameModeSettings = GameAssets.One<GameModeSetting>();
+			LevelDefinition level = DefaultLevel(flow.gameModeSettings);
+			flow.defaultLevel = level;
+			flow.curLevel = level;
+			flow.altLevels = AssetLoader.LoadAll<LevelDefinition>().Where(l => l != level).ToList();
+			flow.uiScenes = GameAssets.OneOrBlank<SceneList>();
+			Fill(flow, 0);
+
+			// Asset groups: the level's biome and voxel data are what the game asks the addressables for.
+			GameObject addrGo = Obj("AddressablesManager");
+			AddressablesManager addr = Add<AddressablesManager>(addrGo);
+			addr.loadOnStart = AddressableIndex.BootMainMenu;
+			Field(addr, "addressableGroupData", AddressableGroups());
+
+			// Networking: single player is a host on this machine.
+			GameObject connGo = Obj("NetworkConnector");
+			Add<NetworkConnector>(connGo);
+
+			GameObject netGo = Obj("NetworkManager");
+			TechNetworkManager net = netGo.AddComponent<TechNetworkManager>();
+			Defaults(net);
+			net.customTransportPrefab = TransportPrefab();
+			net.playerPrefab = NetworkedPlayerPrefab();
+			net.authenticator = Add<FakeNetworkAuthenticator>(netGo);
+
+			foreach (GameObject go in new[] { flowGo, addrGo, connGo, netGo, splash }) go.SetActive(true);
+		}
+
+		static LevelDefinition DefaultLevel(GameModeSetting settings)
+		{
+			if (settings != null && settings.Presets != null && settings.Presets.Count > 0 && settings.Presets[0] != null)
+			{
+				LevelDefinition m = settings.Presets[0].GetMapToUse();
+				if (m != null) return m;
+			}
+			if (settings != null && settings.MapsToSelectFrom != null && settings.MapsToSelectFrom.Count > 0) return settings.MapsToSelectFrom[0];
+			return GameAssets.One<LevelDefinition>();
+		}
+
+		/// <summary>The baked addressable groups: the data's own if it has them, else each level's biome and voxel data in its groups.</summary>
+		static AddressableGroupRuntimeData AddressableGroups()
+		{
+			AddressableGroupRuntimeData data = AssetLoader.LoadAll<AddressableGroupRuntimeData>().FirstOrDefault();
+			if (data != null && data.bakedReferences != null && data.bakedReferences.Length >= 7) return data;
+			data = ScriptableObject.CreateInstance<AddressableGroupRuntimeData>();
+			data.name = "AddressableGroupRuntimeData";
+			List<(AssetReference, AssetReferenceType)>[] groups = new List<(AssetReference, AssetReferenceType)>[7];
+			for (int i = 0; i < 7; i++) groups[i] = new List<(AssetReference, AssetReferenceType)>();
+			HashSet<string> seen = new HashSet<string>();
+			foreach (LevelDefinition level in AssetLoader.LoadAll<LevelDefinition>())
+			{
+				if (level.biome != null && seen.Add(level.biome.name))
+					groups[(int)level.biomeAddressableGroup].Add((new AssetReference(level.biome.name), AssetReferenceType.BiomeDefinition));
+				string vox = VoxelDataName(level);
+				if (vox != null && seen.Add(vox))
+					groups[(int)level.voxelAddressableGroup].Add((new AssetReference(vox), AssetReferenceType.CompressedVoxelData));
+			}
+			data.bakedReferences = new AddressableGroupRuntimeData.BakedLoadData[7];
+			for (int i = 0; i < 7; i++)
+				data.bakedReferences[i] = new AddressableGroupRuntimeData.BakedLoadData
+				{
+					references = groups[i].Select(g => g.Item1).ToArray(),
+					types = groups[i].Select(g => g.Item2).ToArray(),
+				};
+			return data;
+		}
+
+		/// <summary>The level's voxel data asset: named after the level ("&lt;level&gt; Voxels"), else the only one there is.</summary>
+		static string VoxelDataName(LevelDefinition level)
+		{
+			CompressedVoxelData[] all = AssetLoader.LoadAll<CompressedVoxelData>();
+			CompressedVoxelData named = all.FirstOrDefault(v => v.name == level.name + " Voxels");
+			if (named != null) return named.name;
+			return all.Length > 0 ? all[0].name : null;
+		}
+
+		static GameObject TransportPrefab()
+		{
+			GameObject p = AssetLoader.CreatePrefab("FizzyFacepunch Transport");
+			p.AddComponent<FizzyFacepunch>();
+			return p;
+		}
+
+		/// <summary>The networked player: identity, NetworkedPlayer, and its third-person body with a name display.</summary>
+		static GameObject NetworkedPlayerPrefab()
+		{
+			GameObject p = AssetLoader.CreatePrefab("NetworkedPlayer");
+			p.AddComponent<NetworkIdentity>();
+			NetworkedPlayer np = p.AddComponent<NetworkedPlayer>();
+			Defaults(np);
+			GameObject body = new GameObject("NetworkedThirdPerson");
+			body.transform.SetParent(p.transform, false);
+			NetworkedThirdPerson tp = body.AddComponent<NetworkedThirdPerson>();
+			Fill(tp, 0);
+			np.display = tp;
+			Fill(np, 0);
+			return p;
+		}
+
+		// ----- Loading -----
+
+		static void BuildLoading()
+		{
+			GameObject root = Obj("Loading Canvas");
+			root.AddComponent<RectTransform>();
+			Add<Canvas>(root);
+			LoadingUI ui = Add<LoadingUI>(root);
+			ui.cg = root.GetComponent<CanvasGroup>();
+			// The intro film: a video player with its synced audio source, playing the level's cinematic clip.
+			GameObject video = Obj("Cinematic Video", root.transform);
+			VideoPlayer player = video.AddComponent<VideoPlayer>();
+			player.clip = AssetLoader.LoadAll<VideoClip>().FirstOrDefault();
+			Add<FMODVideoSource>(video);
+			Field(ui, "cinematicVideo", player);
+			Fill(ui, 1);
+			root.SetActive(true);
+		}
+
+		// ----- Main Menu -----
+
+		static void BuildMainMenu()
+		{
+			GameObject root = Obj("Main Menu Canvas");
+			root.AddComponent<RectTransform>();
+			Add<Canvas>(root);
+			MainMenuUI menu = Add<MainMenuUI>(root);
+
+			// Save list rows are made from these prefabs.
+			GameObject saveRow = AssetLoader.CreatePrefab("Save Entry");
+			saveRow.AddComponent<RectTransform>();
+			SaveDescriptionUI saveUI = saveRow.AddComponent<SaveDescriptionUI>();
+			Fill(saveUI, 1);
+			Field(menu, "saveEntryPrefab", saveUI);
+			GameObject slotRow = AssetLoader.CreatePrefab("Slot Entry");
+			slotRow.AddComponent<RectTransform>();
+			SlotUI slotUI = slotRow.AddComponent<SlotUI>();
+			Fill(slotUI, 1);
+			Field(menu, "slotEntryPrefab", slotUI);
+
+			// The entries of the main menu, in MainMenuOptions order.
+			MainMenuItem[] items = new MainMenuItem[8];
+			string[] labels = { "Continue", "New Game", "Load Game", "Join Multiplayer", "Friends", "Settings", "Credits", "Exit Game" };
+			for (int i = 0; i < items.Length; i++)
+			{
+				MainMenuItem item = Add<MainMenuItem>(Obj(labels[i], root.transform, true));
+				Fill(item, 1);
+				items[i] = item;
+			}
+			Field(menu, "menuSelections", items);
+
+			// New game: preset buttons, dropdowns for preset and map, settings tabs.
+			NewGameUI newGame = Add<NewGameUI>(Obj("New Game", root.transform, true));
+			GameObject presetButton = AssetLoader.CreatePrefab("New Game Preset Button");
+			presetButton.AddComponent<RectTransform>();
+			Fill(presetButton.AddComponent<NewGameUIPresetButton>(), 1);
+			Field(newGame, "m_presetButtonPrefab", presetButton);
+			GameObject tab = AssetLoader.CreatePrefab("Game Settings Tab");
+			tab.AddComponent<RectTransform>();
+			Fill(tab.AddComponent<GameSettingsUITab>(), 1);
+			Field(newGame, "m_tabPrefab", tab);
+			GameObject panel = AssetLoader.CreatePrefab("Game Settings Panel");
+			panel.AddComponent<RectTransform>();
+			GameSettingsUIContent content = panel.AddComponent<GameSettingsUIContent>();
+			GameObject settingItem = AssetLoader.CreatePrefab("Game Settings Item");
+			settingItem.AddComponent<RectTransform>();
+			Fill(settingItem.AddComponent<GameSettingsUIItem>(), 1);
+			Field(content, "itemPrefab", settingItem);
+			Fill(content, 1);
+			Field(newGame, "m_panelPrefab", panel);
+			Field(newGame, "m_presetDropdown", Dropdown("Preset Dropdown", newGame.transform));
+			Field(newGame, "m_mapDropdown", Dropdown("Map Dropdown", newGame.transform));
+			Fill(newGame, 1);
+			Field(menu, "newGameMenu", newGame);
+
+			Fill(menu, 2);
+			root.SetActive(true);
+		}
+
+		static DropdownUI Dropdown(string name, Transform parent)
+		{
+			DropdownUI d = Add<DropdownUI>(Obj(name, parent, true));
+			GameObject option = AssetLoader.CreatePrefab(name + " Option");
+			option.AddComponent<RectTransform>();
+			Fill(option.AddComponent<DropdownOptionUI>(), 1);
+			Field(d, "listOptionPrefab", option.GetComponent<DropdownOptionUI>());
+			Fill(d, 1);
+			return d;
+		}
+
+		// ----- Player Scene: the player, the game's logic and simulation managers -----
+
+		static void BuildPlayerScene()
+		{
+			// Game logic with the data definitions, the grid, quests and digging.
+			GameObject logicGo = Obj("GameLogic");
+			GameLogic logic = Add<GameLogic>(logicGo);
+			logic.gameDefines = GameAssets.One<GameDefines>();
+			logic.gridManager = Add<GridManager>(logicGo);
+			logic.questSystem = Add<PlayerQuestSystem>(logicGo);
+			logic.questSystem.tutorialDefines = GameAssets.OneOrBlank<TutorialDefines>();
+			Fill(logic.questSystem, 0);
+			logic.digger = Add<PlayerDigger>(logicGo);
+			Fill(logic.digger, 0);
+			logic.gpuiPrefabManager = Add<GPUInstancerPrefabManager>(Obj("GPUI Prefab Manager", logicGo.transform, true));
+			logic.gpuiMapPrefabManager = Add<GPUInstancerPrefabManager>(Obj("GPUI Map Prefab Manager", logicGo.transform, true));
+			Fill(logic, 0);
+
+			// The simulation and the world's streaming managers.
+			GameObject simGo = Obj("FactorySimManager");
+			Add<FactorySimManager>(simGo);
+			GameObject propGo = Obj("PropManager");
+			Fill(Add<PropManager>(propGo), 0);
+			GameObject occGo = Obj("VoxelChunkOcclusionManager");
+			Fill(Add<VoxelChunkOcclusionManager>(occGo), 0);
+			GameObject billboardGo = Obj("GPUIOverlayBillboardManager");
+			Fill(Add<GPUIOverlayBillboardManager>(billboardGo), 0);
+			GameObject relayGo = Obj("NetworkMessageRelay");
+			relayGo.AddComponent<NetworkIdentity>();
+			Add<NetworkMessageRelay>(relayGo);
+			GameObject conveyorGo = Obj("ConveyorResourceManager");
+			Fill(Add<ConveyorResourceManager>(conveyorGo), 0);
+
+			GameObject playerGo = BuildPlayer();
+
+			foreach (GameObject go in new[] { logicGo, simGo, propGo, occGo, billboardGo, conveyorGo, relayGo, playerGo }) go.SetActive(true);
+		}
+
+		/// <summary>The player: its parts on one object, the first-person controller with the main camera, the UI and map cameras.</summary>
+		static GameObject BuildPlayer()
+		{
+			GameObject playerGo = Obj("Player");
+			Player player = Add<Player>(playerGo);
+
+			// Parts the player's code reaches through Player.
+			player.data = Add<PlayerData>(playerGo);
+			player.interaction = Add<PlayerInteraction>(playerGo);
+			player.crafting = Add<PlayerCrafting>(playerGo);
+			player.equipment = Add<PlayerEquipment>(playerGo);
+			player.audio = Add<PlayerAudio>(playerGo);
+			player.toolbar = Add<PlayerToolbar>(playerGo);
+			player.omniseeker = Add<PlayerOmniseeker>(playerGo);
+			player.builder = Add<PlayerBuilder>(playerGo);
+			player.cheats = Add<PlayerCheats>(playerGo);
+			player.inspector = Add<PlayerInspector>(playerGo);
+			player.ik = Add<PlayerIK>(playerGo);
+			player.djManager = Add<DJManager>(playerGo);
+			player.overlayMode = Add<OverlayModeManager>(playerGo);
+
+			// The body that moves, with the camera rig under it; the main camera is tagged as Unity's would be.
+			GameObject body = Obj("First Person Controller", playerGo.transform, true);
+			player.fpcontroller = Add<PlayerFirstPersonController>(body);
+			GameObject rig = Obj("Camera Rig", body.transform, true);
+			player.camController = Add<FirstPersonCameraController>(rig);
+			GameObject camGo = Obj("Main Camera", rig.transform, true);
+			camGo.tag = "MainCamera";
+			player.cam = camGo.AddComponent<Camera>();
+			player.camController.cam = player.cam;
+			Field(player.fpcontroller, "_camController", player.camController);
+			player.fpcontroller.cam = player.cam;
+
+			GameObject uiCamGo = Obj("UI Camera", playerGo.transform, true);
+			player.uiCamera = uiCamGo.AddComponent<Camera>();
+			GameObject mapGo = Obj("Map Camera", playerGo.transform, true);
+			player.mapCam = Add<MapCameraController>(mapGo);
+			player.mapCam.cam = mapGo.AddComponent<Camera>();
+			player.mapCam.mainController = player.camController;
+
+			foreach (Component c in playerGo.GetComponents<Component>()) if (c is MonoBehaviour mb) Fill(mb, 2);
+			Fill(player.fpcontroller, 2);
+			Fill(player.camController, 2);
+			Fill(player.mapCam, 2);
+			return playerGo;
+		}
+
+		// ----- Voxeland Scene: the voxel manager and its terrain prefab -----
+
+		static void BuildVoxelandScene()
+		{
+			GameObject root = Obj("VoxelManager");
+			VoxelManager vm = Add<VoxelManager>(root);
+			GameObject prefab = AssetLoader.CreatePrefab("Voxeland");
+			prefab.SetActive(false);
+			Voxeland vox = prefab.AddComponent<Voxeland>();
+			Field(vm, "_prefabVoxeland", vox);
+			Field(vm, "cracks", Add<VoxelCracksManager>(Obj("Voxel Cracks", root.transform, true)));
+			Field(vm, "_actionUIManager", Add<VoxelActionUIManager>(Obj("Voxel Action UI", root.transform, true)));
+			Fill(vm, 1);
+			root.SetActive(true);
+		}
+
+		// ----- UI: the in-game interface -----
+
+		static void BuildUIScene()
+		{
+			GameObject root = Obj("UI Manager");
+			root.AddComponent<RectTransform>();
+			UIManager ui = Add<UIManager>(root);
+			Fill(ui, 2);
+			root.SetActive(true);
+		}
+
+		/// <summary>A scene from the UI scene list: menus loaded beside the game (none is needed by the flow).</summary>
+		static void BuildExtraUIScene(string name)
+		{
+			Obj(name + " Root", null, true);
+		}
+
+		// ----- Level scenes: the biome (terrain extent, biome and voxel data) and the spawn points -----
+
+		static void BuildLevelScene(LevelDefinition level, string sceneName, bool main)
+		{
+			if (!main)
+			{
+				Obj(sceneName + " Root", null, true);
+				return;
+			}
+			GameObject biomeGo = Obj(level.DisplayName != null && level.DisplayName.Length > 0 ? level.DisplayName : level.name);
+			Biome biome = Add<Biome>(biomeGo);
+			biome.biomeDefRef = new AssetReference(level.biome != null ? level.biome.name : "");
+			biome.voxDataRef = new AssetReference(VoxelDataName(level) ?? "");
+			CompressedVoxelData data = AssetLoader.Load<CompressedVoxelData>(biome.voxDataRef.AssetGUID);
+			if (data != null && data.xNum > 0)
+			{
+				biome.terrainSize = data.xNum * VoxelManager.CHUNK_SIZE;
+				biome.terrainHeight = data.yNum * VoxelManager.CHUNK_SIZE;
+			}
+			biome.cachedSortOrder = 0;
+
+			// Spawn on top of the middle of the terrain.
+			GameObject spawnGo = Obj("Player Spawn");
+			spawnGo.transform.position = new Vector3(biome.terrainSize * 0.5f, biome.terrainHeight * 0.75f, biome.terrainSize * 0.5f);
+			Add<PlayerSpawnLocation>(spawnGo);
+
+			biomeGo.SetActive(true);
+			spawnGo.SetActive(true);
+		}
+	}
+}
