@@ -147,7 +147,8 @@ namespace Host
 			CompressedVoxelData[] all = AssetLoader.LoadAll<CompressedVoxelData>();
 			CompressedVoxelData named = all.FirstOrDefault(v => v.name == level.name + " Voxels");
 			if (named != null) return named.name;
-			return all.Length > 0 ? all[0].name : null;
+			if (all.Length > 0) return all[0].name;
+			return GameAssets.MakeFlatVoxelData(level)?.name;
 		}
 
 		static GameObject TransportPrefab()
@@ -273,7 +274,7 @@ namespace Host
 			logic.gameDefines = GameAssets.One<GameDefines>();
 			logic.gridManager = Add<GridManager>(logicGo);
 			logic.questSystem = Add<PlayerQuestSystem>(logicGo);
-			logic.questSystem.tutorialDefines = GameAssets.OneOrBlank<TutorialDefines>();
+			Field(logic.questSystem, "_tutorialDefines", GameAssets.OneOrBlank<TutorialDefines>());
 			Fill(logic.questSystem, 0);
 			logic.digger = Add<PlayerDigger>(logicGo);
 			Fill(logic.digger, 0);
@@ -296,7 +297,10 @@ namespace Host
 			GameObject conveyorGo = Obj("ConveyorResourceManager");
 			Fill(Add<ConveyorResourceManager>(conveyorGo), 0);
 
-			GameObject playerGo = BuildPlayer();
+			SkipInterfaceTypes = true;
+			GameObject playerGo;
+			try { playerGo = BuildPlayer(); }
+			finally { SkipInterfaceTypes = false; }
 
 			foreach (GameObject go in new[] { logicGo, simGo, propGo, occGo, billboardGo, conveyorGo, relayGo, playerGo }) go.SetActive(true);
 		}
@@ -330,7 +334,7 @@ namespace Host
 			GameObject camGo = Obj("Main Camera", rig.transform, true);
 			camGo.tag = "MainCamera";
 			player.cam = camGo.AddComponent<Camera>();
-			player.camController.cam = player.cam;
+			Field(player.camController, "cam", player.cam);
 			Field(player.fpcontroller, "_camController", player.camController);
 			player.fpcontroller.cam = player.cam;
 
@@ -339,7 +343,7 @@ namespace Host
 			GameObject mapGo = Obj("Map Camera", playerGo.transform, true);
 			player.mapCam = Add<MapCameraController>(mapGo);
 			player.mapCam.cam = mapGo.AddComponent<Camera>();
-			player.mapCam.mainController = player.camController;
+			Field(player.mapCam, "mainController", player.camController);
 
 			foreach (Component c in playerGo.GetComponents<Component>()) if (c is MonoBehaviour mb) Fill(mb, 2);
 			Fill(player.fpcontroller, 2);
@@ -395,16 +399,27 @@ namespace Host
 			biome.biomeDefRef = new AssetReference(level.biome != null ? level.biome.name : "");
 			biome.voxDataRef = new AssetReference(VoxelDataName(level) ?? "");
 			CompressedVoxelData data = AssetLoader.Load<CompressedVoxelData>(biome.voxDataRef.AssetGUID);
-			if (data != null && data.xNum > 0)
+			SavedVoxelDataCollection extent = default;
+			byte[] packed = data != null ? Get<byte[]>(data, "compressedData") : null;
+			if (packed != null && packed.Length > 0)
+				using (var ms = new System.IO.MemoryStream(packed))
+				using (var gz = new System.IO.Compression.GZipStream(ms, System.IO.Compression.CompressionMode.Decompress))
+				{
+					byte[] head = new byte[6];
+					gz.ReadExactly(head, 0, 6);
+					extent.xNum = head[3];
+					extent.yNum = head[4];
+				}
+			if (extent.xNum > 0)
 			{
-				biome.terrainSize = data.xNum * VoxelManager.CHUNK_SIZE;
-				biome.terrainHeight = data.yNum * VoxelManager.CHUNK_SIZE;
+				biome.terrainSize = extent.xNum * VoxelManager.CHUNK_SIZE;
+				biome.terrainHeight = extent.yNum * VoxelManager.CHUNK_SIZE;
 			}
 			biome.cachedSortOrder = 0;
 
-			// Spawn on top of the middle of the terrain.
+			// Spawn above the middle of the terrain, on the ground layer of generated terrain.
 			GameObject spawnGo = Obj("Player Spawn");
-			spawnGo.transform.position = new Vector3(biome.terrainSize * 0.5f, biome.terrainHeight * 0.75f, biome.terrainSize * 0.5f);
+			spawnGo.transform.position = new Vector3(biome.terrainSize * 0.5f, GameAssets.GroundHeight + 1f, biome.terrainSize * 0.5f);
 			Add<PlayerSpawnLocation>(spawnGo);
 
 			biomeGo.SetActive(true);

@@ -23,6 +23,15 @@ namespace Host
 		/// <summary>Types never made on the fly: the builders place them (singletons and heavy systems).</summary>
 		public static readonly HashSet<Type> Explicit = new HashSet<Type>();
 
+		/// <summary>
+		/// While set, the game's interface parts (menus, "...UI" views) are not made on the fly: outside the UI scenes a field
+		/// of that kind points into another scene, which the game links at run time itself.
+		/// </summary>
+		public static bool SkipInterfaceTypes;
+
+		/// <summary>Log every game part made on the fly (environment HOST_VERBOSE=1).</summary>
+		public static bool Verbose = Environment.GetEnvironmentVariable("HOST_VERBOSE") == "1";
+
 		/// <summary>A new object, inactive unless asked, under a parent (or a root of the scene being built).</summary>
 		public static GameObject Obj(string name, Transform parent = null, bool active = false)
 		{
@@ -210,7 +219,15 @@ namespace Host
 			if (t.Assembly == s_Engine || t.Namespace == "TMPro" || (t.Namespace != null && t.Namespace.StartsWith("UnityEngine"))) return true;
 			if (!allowGame) return false;
 			if (IsSingleton(t)) return false;
+			if (SkipInterfaceTypes && IsInterfaceType(t)) return false;
 			return true;
+		}
+
+		static bool IsInterfaceType(Type t)
+		{
+			if (t.Name.EndsWith("UI") || t.Name.EndsWith("Menu") || t.Name.EndsWith("HUD") || t.Name == "HUD") return true;
+			for (Type b = t; b != null; b = b.BaseType) if (b.Name == "UIMenu") return true;
+			return false;
 		}
 
 		/// <summary>
@@ -266,6 +283,7 @@ namespace Host
 			bool game = !(t.Assembly == s_Engine || t.Namespace == "TMPro" || (t.Namespace != null && t.Namespace.StartsWith("UnityEngine")));
 			Component c = go.AddComponent(t);
 			if (c == null) return null;
+			if (game && Verbose) Debug.Log("[Host] made " + t.Name + " for " + (parent != null ? parent.name + "." : "prefab ") + fieldName);
 			Defaults(c);
 			FillInto(c, go.transform, game ? gameDepth - 1 : gameDepth, 0);
 			return c;

@@ -200,7 +200,7 @@ public class HighVoltageNetwork
                 continue;
             }
 
-            ref var cableInstance = ref connection.connectedCable;
+            var cableInstance = connection.connectedCable;
             ExpandFrom(cableInstance.AsGeneric(), excluding, mode);
         }
     }

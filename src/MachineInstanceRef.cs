@@ -112,7 +112,7 @@ public readonly struct MachineInstanceRef<T> : IMachineInstanceRef, IResourceCon
     /// Private so that typed references with arbitrary values come only from Cast, which checks the
     /// type first.
     /// </summary>
-    MachineInstanceRef(int newIndex, uint newInstanceId, MachineTypeEnum newTypeIndex)
+    internal MachineInstanceRef(int newIndex, uint newInstanceId, MachineTypeEnum newTypeIndex)
     {
         _index = newIndex;
         _instanceId = newInstanceId;

@@ -131,7 +131,9 @@ public struct MessagableHVCPortConnection
 public struct HVCPortConnection
 {
     public HVCPortStatus status;
-    public MachineInstanceRef<HighVoltageCableInstance> connectedCable;
+    // Held untyped: a typed reference back into a machine struct from inside its own layout is a layout cycle the .NET type loader rejects.
+    GenericMachineInstanceRef _connectedCable;
+    public MachineInstanceRef<HighVoltageCableInstance> connectedCable { get => new MachineInstanceRef<HighVoltageCableInstance>(_connectedCable._index, _connectedCable._instanceId, _connectedCable._typeIndex); set => _connectedCable = GenericMachineInstanceRef.Create(in value); }
     public GenericMachineInstanceRef owner;
     public bool attachedToCableStart;
     // For Splitters, the port doesn't have an inherent position about it (pos/rot)
@@ -234,7 +236,7 @@ public struct HVCPortConnection
 
         if (msg.hasCableRef)
         {
-            MachineManager.instance.GetRefFromId<HighVoltageCableInstance>(msg.cableId, out this.connectedCable);
+            MachineManager.instance.GetRefFromId<HighVoltageCableInstance>(msg.cableId, out MachineInstanceRef<HighVoltageCableInstance> cable); this.connectedCable = cable;
         }
         else
         {

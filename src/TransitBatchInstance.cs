@@ -12,8 +12,10 @@ public struct TransitBatchInstance
     public int index;
     public int cableIndex; // which cable they are on
 
-    public MachineInstanceRef<TransitDepotInstance> targetDepot;
-    public MachineInstanceRef<TransitDepotInstance> sourceDepot;
+    // Held untyped: a typed reference back into a machine struct from inside its own layout is a layout cycle the .NET type loader rejects.
+    GenericMachineInstanceRef _targetDepot, _sourceDepot;
+    public MachineInstanceRef<TransitDepotInstance> targetDepot { get => new MachineInstanceRef<TransitDepotInstance>(_targetDepot._index, _targetDepot._instanceId, _targetDepot._typeIndex); set => _targetDepot = GenericMachineInstanceRef.Create(in value); }
+    public MachineInstanceRef<TransitDepotInstance> sourceDepot { get => new MachineInstanceRef<TransitDepotInstance>(_sourceDepot._index, _sourceDepot._instanceId, _sourceDepot._typeIndex); set => _sourceDepot = GenericMachineInstanceRef.Create(in value); }
     public MachineInstanceRef<TransitCableInstance> currentCable;
     // runtime values
     public float curDistance;
@@ -214,8 +216,8 @@ public struct TransitBatchInstance
         isDirectionFlipped = batchData.isDirectionFlipped;
         isMovingUpstream = batchData.isLeftSide;
         maxCapacity = batchData.maxCapacity;
-        MachineManager.instance.GetRefFromId(batchData.sourceDepot.instanceId, out sourceDepot);
-        MachineManager.instance.GetRefFromId(batchData.targetDepot.instanceId, out targetDepot);
+        MachineManager.instance.GetRefFromId(batchData.sourceDepot.instanceId, out MachineInstanceRef<TransitDepotInstance> source); sourceDepot = source;
+        MachineManager.instance.GetRefFromId(batchData.targetDepot.instanceId, out MachineInstanceRef<TransitDepotInstance> target); targetDepot = target;
     }
 
     public void Reset(int newMaxCapacity)
