@@ -95,7 +95,7 @@ namespace Host
 		static void MakeFor(JsonElement json, Type type, HashSet<string> assetNames, int depth)
 		{
 			if (json.ValueKind != JsonValueKind.Object || depth > 6) return;
-			foreach (FieldInfo f in Wiring.Fields(type))
+			foreach (FieldInfo f in Wiring.Fields(type, true))
 			{
 				if (!json.TryGetProperty(f.Name, out JsonElement v)) continue;
 				Type ft = f.FieldType;
@@ -107,7 +107,8 @@ namespace Host
 						if (assetNames.Contains(name) || AssetLoader.Load(name, typeof(GameObject)) != null) continue;
 						Type comp = et == typeof(GameObject) ? null : ConcreteFor(et, type);
 						if (et != typeof(GameObject) && comp == null) continue;
-						MakePrefab(name, comp);
+						GameObject made = MakePrefab(name, comp);
+						if (f.Name.IndexOf("ConveyorResourcePrefab", StringComparison.OrdinalIgnoreCase) >= 0) AddInstancing(made);
 					}
 				}
 				else if (!typeof(UnityEngine.Object).IsAssignableFrom(et) && et.IsClass && et != typeof(string))
@@ -136,6 +137,23 @@ namespace Host
 				Wiring.Fill(c, 1);
 			}
 			return go;
+		}
+
+		/// <summary>A prefab drawn by GPU instancing: a GPUInstancerPrefab with its own prototype pointing back at the prefab.</summary>
+		public static GameObject InstancedPrefab(string name)
+		{
+			GameObject go = AssetLoader.CreatePrefab(name);
+			AddInstancing(go);
+			return go;
+		}
+
+		public static void AddInstancing(GameObject go)
+		{
+			GPUInstancer.GPUInstancerPrefab gp = go.AddComponent<GPUInstancer.GPUInstancerPrefab>();
+			GPUInstancer.GPUInstancerPrefabPrototype proto = ScriptableObject.CreateInstance<GPUInstancer.GPUInstancerPrefabPrototype>();
+			proto.name = go.name + " Prototype";
+			proto.prefabObject = go;
+			gp.prefabPrototype = proto;
 		}
 
 		/// <summary>The concrete component class for a field type: itself, or for a machine visual the one made for that definition.</summary>

@@ -54,6 +54,7 @@ namespace Host
 
 		static void BuildStartup()
 		{
+			ConveyorResourcePlaceholders();
 			Explicit.UnionWith(new[] { typeof(FlowManager), typeof(InputHandler), typeof(AudioManager), typeof(AddressablesManager),
 				typeof(NetworkConnector), typeof(TechNetworkManager), typeof(NetworkMessageRelay), typeof(Player), typeof(GameLogic),
 				typeof(UIManager), typeof(VoxelManager), typeof(FactorySimManager), typeof(LoadingUI), typeof(MainMenuUI), typeof(Voxeland) });
@@ -68,6 +69,10 @@ namespace Host
 			FlowManager flow = Add<FlowManager>(flowGo);
 			AudioManager audio = Add<AudioManager>(Obj("AudioManager", flowGo.transform, true));
 			Field(audio, "_audioDefines", GameAssets.OneOrBlank<AudioDefines>());
+			// The input manager's rule sets: the base "Interaction" set the input handler turns on.
+			Rewired.ControllerMapEnabler.RuleSet interaction = new Rewired.ControllerMapEnabler.RuleSet { enabled = true, tag = "Interaction" };
+			interaction.rules.Add(new Rewired.ControllerMapEnabler.Rule());
+			Rewired.ReInput.players.GetPlayer(0).controllers.maps.mapEnabler.ruleSets.Add(interaction);
 			InputHandler input = Add<InputHandler>(Obj("InputHandler", flowGo.transform, true));
 			input.controlDefines = GameAssets.OneOrBlank<ControlDefines>();
 			Fill(input, 0);
@@ -100,6 +105,28 @@ namespace Host
 			net.authenticator = Add<FakeNetworkAuthenticator>(netGo);
 
 			foreach (GameObject go in new[] { flowGo, addrGo, connGo, netGo, splash }) go.SetActive(true);
+		}
+
+		/// <summary>
+		/// A resource with no conveyor model of its own rides the belts as the shared placeholder: a prefab whose name
+		/// starts with "Placeholder" carrying its GPU-instancing prototype (GPUI_Manager makes one draw group of it).
+		/// </summary>
+		static void ConveyorResourcePlaceholders()
+		{
+			GameDefines defines = GameAssets.One<GameDefines>();
+			if (defines == null || defines.resources == null) return;
+			GameObject placeholder = null;
+			foreach (ResourceInfo res in defines.resources)
+			{
+				if (res == null) continue;
+				if (res.rawConveyorResourcePrefab == null)
+				{
+					if (placeholder == null) placeholder = GameAssets.InstancedPrefab("Placeholder Conveyor Resource");
+					res.rawConveyorResourcePrefab = placeholder;
+				}
+				else if (res.rawConveyorResourcePrefab.GetComponent<GPUInstancerPrefab>() == null)
+					GameAssets.AddInstancing(res.rawConveyorResourcePrefab);
+			}
 		}
 
 		static LevelDefinition DefaultLevel(GameModeSetting settings)
@@ -242,6 +269,16 @@ namespace Host
 			settingItem.AddComponent<RectTransform>();
 			Fill(settingItem.AddComponent<GameSettingsUIItem>(), 1);
 			Field(content, "itemPrefab", settingItem);
+			// a sub-category header is a label; the item list is laid out by a fitter and a layout group
+			GameObject header = AssetLoader.CreatePrefab("Game Settings Header");
+			header.AddComponent<RectTransform>();
+			Obj("Label", header.transform, true).AddComponent<TextMeshProUGUI>();
+			Field(content, "subCategoryPrefab", header);
+			GameObject itemsParent = Obj("Items", panel.transform, true);
+			itemsParent.AddComponent<RectTransform>();
+			itemsParent.AddComponent<ContentSizeFitter>();
+			itemsParent.AddComponent<HorizontalLayoutGroup>();
+			Field(content, "itemsParent", itemsParent.GetComponent<RectTransform>());
 			Fill(content, 1);
 			Field(newGame, "m_panelPrefab", panel);
 			Field(newGame, "m_presetDropdown", Dropdown("Preset Dropdown", newGame.transform));

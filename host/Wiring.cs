@@ -18,6 +18,7 @@ namespace Host
 	{
 		static readonly Assembly s_Engine = typeof(UnityEngine.Object).Assembly;
 		static readonly Dictionary<Type, FieldInfo[]> s_Fields = new Dictionary<Type, FieldInfo[]>();
+		static readonly Dictionary<Type, FieldInfo[]> s_FieldsWithEngine = new Dictionary<Type, FieldInfo[]>();
 		static int s_PrefabSeq;
 
 		/// <summary>Types never made on the fly: the builders place them (singletons and heavy systems).</summary>
@@ -37,7 +38,12 @@ namespace Host
 		{
 			GameObject go = new GameObject(name);
 			if (!active) go.SetActive(false);
-			if (parent != null) go.transform.SetParent(parent, false);
+			if (parent != null)
+			{
+				go.transform.SetParent(parent, false);
+				// interface objects are laid out by RectTransforms all the way down
+				if (parent is RectTransform) go.AddComponent<RectTransform>();
+			}
 			return go;
 		}
 
@@ -125,14 +131,18 @@ namespace Host
 		}
 
 		/// <summary>The fields Unity would serialize on that type (public or [SerializeField], of a serializable type).</summary>
-		public static FieldInfo[] Fields(Type type)
+		public static FieldInfo[] Fields(Type type) { return Fields(type, false); }
+
+		/// <summary>The serialized fields, with those declared by the engine's own classes when asked.</summary>
+		public static FieldInfo[] Fields(Type type, bool withEngine)
 		{
 			FieldInfo[] result;
-			if (s_Fields.TryGetValue(type, out result)) return result;
+			Dictionary<Type, FieldInfo[]> cache = withEngine ? s_FieldsWithEngine : s_Fields;
+			if (cache.TryGetValue(type, out result)) return result;
 			List<FieldInfo> list = new List<FieldInfo>();
 			for (Type t = type; t != null && !IsCore(t); t = t.BaseType)
 			{
-				if (t.Assembly == s_Engine) continue;
+				if (t.Assembly == s_Engine && !withEngine) continue;
 				foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
 				{
 					if (f.IsNotSerialized || f.IsInitOnly || f.IsLiteral) continue;
@@ -142,7 +152,7 @@ namespace Host
 				}
 			}
 			result = list.ToArray();
-			s_Fields[type] = result;
+			cache[type] = result;
 			return result;
 		}
 
@@ -252,7 +262,7 @@ namespace Host
 					if (cur != null) continue;
 					bool prefab = f.Name.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0;
 					if (!Fillable(t, gameDepth > 0)) continue;
-					UnityEngine.Object made = MakePart(t, f.Name, prefab ? null : parent, prefab, gameDepth);
+					UnityEngine.Object made = MakePart(t, f.Name, prefab ? null : parent, prefab, gameDepth, parent is RectTransform);
 					if (made != null) f.SetValue(obj, made);
 				}
 				else if (!t.IsArray && !(t.IsGenericType) && t.IsClass && t != typeof(string))
@@ -263,7 +273,7 @@ namespace Host
 			}
 		}
 
-		static UnityEngine.Object MakePart(Type t, string fieldName, Transform parent, bool prefab, int gameDepth)
+		static UnityEngine.Object MakePart(Type t, string fieldName, Transform parent, bool prefab, int gameDepth, bool parentIsUI)
 		{
 			string name = fieldName.TrimStart('_');
 			if (name.StartsWith("m_")) name = name.Substring(2);
@@ -273,6 +283,7 @@ namespace Host
 			{
 				go = new GameObject(name);
 				go.transform.SetParent(parent, false);
+				if (parent is RectTransform) go.AddComponent<RectTransform>();
 			}
 			if (t == typeof(GameObject)) return go;
 			if (typeof(Transform).IsAssignableFrom(t))
@@ -280,6 +291,7 @@ namespace Host
 				if (t != typeof(Transform)) go.AddComponent(t);
 				return go.transform;
 			}
+			if (prefab && parentIsUI) go.AddComponent<RectTransform>();
 			bool game = !(t.Assembly == s_Engine || t.Namespace == "TMPro" || (t.Namespace != null && t.Namespace.StartsWith("UnityEngine")));
 			Component c = go.AddComponent(t);
 			if (c == null) return null;
