@@ -135,8 +135,23 @@ namespace Host
 			{
 				Component c = go.AddComponent(component);
 				Wiring.Fill(c, 1);
+				if (c is MachineBasedLogisticsObject visual && visual.animData != null && visual.animData.animationData == null)
+					visual.animData.animationData = BlankClip();
 			}
 			return go;
+		}
+
+		static MachineAnimations.AnimClipScriptableObject s_BlankClip;
+
+		/// <summary>A machine animation with no keyframes (the baked clips are art): plays, moves nothing.</summary>
+		public static MachineAnimations.AnimClipScriptableObject BlankClip()
+		{
+			if (s_BlankClip != null) return s_BlankClip;
+			s_BlankClip = ScriptableObject.CreateInstance<MachineAnimations.AnimClipScriptableObject>();
+			s_BlankClip.name = "Blank Machine Animation";
+			Wiring.Defaults(s_BlankClip);
+			if (s_BlankClip.frameRate <= 0) s_BlankClip.frameRate = 30;
+			return s_BlankClip;
 		}
 
 		/// <summary>A prefab drawn by GPU instancing: a GPUInstancerPrefab with its own prototype pointing back at the prefab.</summary>

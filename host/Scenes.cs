@@ -286,6 +286,10 @@ namespace Host
 			Fill(newGame, 1);
 			Field(menu, "newGameMenu", newGame);
 
+			SettingsMenu settings = Add<SettingsMenu>(Obj("Settings Menu", root.transform, true));
+			Fill(settings, 1);
+			Field(menu, "settingsMenu", settings);
+
 			Fill(menu, 2);
 			root.SetActive(true);
 		}
@@ -327,7 +331,9 @@ namespace Host
 			GameObject occGo = Obj("VoxelChunkOcclusionManager");
 			Fill(Add<VoxelChunkOcclusionManager>(occGo), 0);
 			GameObject billboardGo = Obj("GPUIOverlayBillboardManager");
-			Fill(Add<GPUIOverlayBillboardManager>(billboardGo), 0);
+			GPUIOverlayBillboardManager billboards = Add<GPUIOverlayBillboardManager>(billboardGo);
+			billboards.prefab = GameAssets.InstancedPrefab("Overlay Billboard").GetComponent<GPUInstancerPrefab>();
+			Fill(billboards, 0);
 			GameObject relayGo = Obj("NetworkMessageRelay");
 			relayGo.AddComponent<NetworkIdentity>();
 			Add<NetworkMessageRelay>(relayGo);

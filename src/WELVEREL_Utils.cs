@@ -916,7 +916,8 @@ public static class WELVEREL_Utils
 
 	public static T First<T>(List<T> list) => list[0];
 
-	public static T Last<T>(List<T> list) => list[list.Count - 1];
+	/// <summary>The last element, or the default when the list is empty (UIManager.focusedMenu is null with no menu open).</summary>
+	public static T Last<T>(List<T> list) => list.Count > 0 ? list[list.Count - 1] : default;
 
 	/// <summary>
 	/// Adds the item unless the list already holds it.
