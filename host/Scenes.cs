@@ -286,12 +286,53 @@ namespace Host
 			Fill(newGame, 1);
 			Field(menu, "newGameMenu", newGame);
 
-			SettingsMenu settings = Add<SettingsMenu>(Obj("Settings Menu", root.transform, true));
-			Fill(settings, 1);
-			Field(menu, "settingsMenu", settings);
+			Field(menu, "settingsMenu", BuildSettingsMenu(root.transform));
 
 			Fill(menu, 2);
 			root.SetActive(true);
+		}
+
+		/// <summary>
+		/// The settings screen: one row per option the game keeps (SettingsMenu's defaults table names them; a default of
+		/// "0"/"1" is a toggle, a decimal a slider, anything else a dropdown), grouped in the four category tabs.
+		/// </summary>
+		static SettingsMenu BuildSettingsMenu(Transform parent)
+		{
+			SettingsMenu settings = Add<SettingsMenu>(Obj("Settings Menu", parent, true));
+			string[] defaults = (string[])typeof(SettingsMenu).GetField("SettingsDefaults", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+			string unused = (string)typeof(SettingsMenu).GetField("UNUSED", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+			SettingsMenu.SettingsCategory[] categories = (SettingsMenu.SettingsCategory[])Enum.GetValues(typeof(SettingsMenu.SettingsCategory));
+			List<SettingsMenu.GameSetting>[] rows = categories.Select(_ => new List<SettingsMenu.GameSetting>()).ToArray();
+			List<SettingsTab> tabs = new List<SettingsTab>();
+			foreach (SettingsMenu.SettingsCategory category in categories)
+			{
+				SettingsTab tab = Add<SettingsTab>(Obj(category + " Tab", settings.transform, true));
+				Fill(tab, 1);
+				tabs.Add(tab);
+			}
+			for (int i = 0; i < (int)SettingsOptions.Exit && i < defaults.Length; i++)
+			{
+				SettingsOptions option = (SettingsOptions)i;
+				// the resolution list is kept outside the defaults table but still has its dropdown
+				if (defaults[i] == unused && option != SettingsOptions.Resolutions) continue;
+				string d = defaults[i];
+				GameSettingUI.SettingType type = d == "0" || d == "1" ? GameSettingUI.SettingType.Toggle
+					: float.TryParse(d, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out _) ? GameSettingUI.SettingType.Slider
+					: GameSettingUI.SettingType.Dropdown;
+				string n = option.ToString();
+				SettingsMenu.SettingsCategory category = n.StartsWith("Volume") || n.StartsWith("Music") ? SettingsMenu.SettingsCategory.Audio
+					: n.Contains("Sensitivity") || n.StartsWith("YInversion") || n.StartsWith("Controller") || n.StartsWith("InputMode") || n.StartsWith("Lookinput") ? SettingsMenu.SettingsCategory.Input
+					: n.Contains("Quality") || n.Contains("Screen") || n.Contains("Fov") || n.Contains("Resolution") || n is "Fullscreen" or "VSync" or "Bloom" or "GammaSlider" or "GraphicsPreset" or "AmbientOcclusion" or "ImageEnhancement" or "AnisotropicTextures" or "Antialiasing" or "FramerateLimiter" ? SettingsMenu.SettingsCategory.Video
+					: SettingsMenu.SettingsCategory.Gameplay;
+				GameSettingUI ui = Add<GameSettingUI>(Obj(n, tabs[(int)category].transform, true));
+				ui.settingType = type;
+				Fill(ui, 2);
+				rows[(int)category].Add(new SettingsMenu.GameSetting { setting = option, targetPlatforms = Platform.CurrentPlatform(), category = category, targetScreenType = FlowManager.ScreenType.Any, UI = ui });
+			}
+			settings.settingCategories = categories.Select(c => new SettingsMenu.GameSettingCategory { category = c, settings = rows[(int)c].ToArray() }).ToArray();
+			Field(settings, "tabs", tabs);
+			Fill(settings, 1);
+			return settings;
 		}
 
 		static DropdownUI Dropdown(string name, Transform parent)
@@ -327,7 +368,13 @@ namespace Host
 			GameObject simGo = Obj("FactorySimManager");
 			Add<FactorySimManager>(simGo);
 			GameObject propGo = Obj("PropManager");
-			Fill(Add<PropManager>(propGo), 0);
+			PropManager props = Add<PropManager>(propGo);
+			GameObject tempRenderer = AssetLoader.CreatePrefab("Temp Renderer");
+			TempRenderer tr = tempRenderer.AddComponent<TempRenderer>();
+			tr.mf = tempRenderer.AddComponent<MeshFilter>();
+			tr.mr = tempRenderer.AddComponent<MeshRenderer>();
+			props.rendererManager.tempRendererPrefab = tr;
+			Fill(props, 1);
 			GameObject occGo = Obj("VoxelChunkOcclusionManager");
 			Fill(Add<VoxelChunkOcclusionManager>(occGo), 0);
 			GameObject billboardGo = Obj("GPUIOverlayBillboardManager");
@@ -417,7 +464,22 @@ namespace Host
 		{
 			GameObject root = Obj("UI Manager");
 			root.AddComponent<RectTransform>();
+			Add<Canvas>(root);
 			UIManager ui = Add<UIManager>(root);
+			// The interface's parts register themselves with the UI manager when they wake (its run-time fields), and
+			// every menu of the game is one of them: one of each.
+			System.Reflection.Assembly game = typeof(UIManager).Assembly;
+			List<Type> parts = new List<Type>();
+			foreach (System.Reflection.FieldInfo f in typeof(UIManager).GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic))
+				if (f.IsNotSerialized && typeof(MonoBehaviour).IsAssignableFrom(f.FieldType) && !f.FieldType.IsAbstract && !parts.Contains(f.FieldType)) parts.Add(f.FieldType);
+			foreach (Type t in game.GetTypes().Where(t => !t.IsAbstract && typeof(UIMenu).IsAssignableFrom(t)).OrderBy(t => t.Name))
+				if (!parts.Contains(t)) parts.Add(t);
+			foreach (Type t in parts)
+			{
+				GameObject go = Obj(t.Name, root.transform, true);
+				Component c = go.AddComponent(t);
+				Fill(c, 2);
+			}
 			Fill(ui, 2);
 			root.SetActive(true);
 		}
@@ -425,7 +487,12 @@ namespace Host
 		/// <summary>A scene from the UI scene list: menus loaded beside the game (none is needed by the flow).</summary>
 		static void BuildExtraUIScene(string name)
 		{
-			Obj(name + " Root", null, true);
+			GameObject root = Obj(name + " Root");
+			root.AddComponent<RectTransform>();
+			// the options menu opened from the pause menu
+			if (name.IndexOf("Option", StringComparison.OrdinalIgnoreCase) >= 0 || name.IndexOf("Setting", StringComparison.OrdinalIgnoreCase) >= 0)
+				BuildSettingsMenu(root.transform);
+			root.SetActive(true);
 		}
 
 		// ----- Level scenes: the biome (terrain extent, biome and voxel data) and the spawn points -----

@@ -213,11 +213,17 @@ namespace Host
 			for (Type b = t; b != null && b != typeof(MonoBehaviour); b = b.BaseType)
 			{
 				foreach (FieldInfo f in b.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-					if (f.FieldType == b && !f.Name.Contains("k__")) return true;
+					if (f.FieldType == b && IsInstanceName(f.Name)) return true;
 				foreach (PropertyInfo p in b.GetProperties(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-					if (p.PropertyType == b) return true;
+					if (p.PropertyType == b && IsInstanceName(p.Name)) return true;
 			}
 			return false;
+		}
+
+		static bool IsInstanceName(string n)
+		{
+			n = n.ToLowerInvariant();
+			return n.Contains("instance") || n.Contains("singleton");
 		}
 
 		static bool Fillable(Type t, bool allowGame)
@@ -229,6 +235,8 @@ namespace Host
 			if (t.Assembly == s_Engine || t.Namespace == "TMPro" || (t.Namespace != null && t.Namespace.StartsWith("UnityEngine"))) return true;
 			if (!allowGame) return false;
 			if (IsSingleton(t)) return false;
+			// networked objects are spawned and linked by the network layer at run time
+			if (typeof(Mirror.NetworkBehaviour).IsAssignableFrom(t)) return false;
 			if (SkipInterfaceTypes && IsInterfaceType(t)) return false;
 			return true;
 		}
@@ -261,7 +269,11 @@ namespace Host
 					UnityEngine.Object cur = (UnityEngine.Object)f.GetValue(obj);
 					if (cur != null) continue;
 					bool prefab = f.Name.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0;
-					if (!Fillable(t, gameDepth > 0)) continue;
+					if (!Fillable(t, gameDepth > 0))
+					{
+						if (Verbose && typeof(Component).IsAssignableFrom(t)) Debug.Log("[Host] left empty: " + parent.name + "." + f.Name + " (" + t.Name + ")");
+						continue;
+					}
 					UnityEngine.Object made = MakePart(t, f.Name, prefab ? null : parent, prefab, gameDepth, parent is RectTransform);
 					if (made != null) f.SetValue(obj, made);
 				}
