@@ -230,27 +230,11 @@ namespace Host
 			MainMenuUI menu = Add<MainMenuUI>(root);
 
 			// Save list rows are made from these prefabs.
-			GameObject saveRow = AssetLoader.CreatePrefab("Save Entry");
-			saveRow.AddComponent<RectTransform>();
-			SaveDescriptionUI saveUI = saveRow.AddComponent<SaveDescriptionUI>();
-			Fill(saveUI, 1);
-			Field(menu, "saveEntryPrefab", saveUI);
-			GameObject slotRow = AssetLoader.CreatePrefab("Slot Entry");
-			slotRow.AddComponent<RectTransform>();
-			SlotUI slotUI = slotRow.AddComponent<SlotUI>();
-			Fill(slotUI, 1);
-			Field(menu, "slotEntryPrefab", slotUI);
+			Field(menu, "saveEntryPrefab", SaveEntryPrefab());
+			Field(menu, "slotEntryPrefab", SlotEntryPrefab());
 
 			// The entries of the main menu, in MainMenuOptions order.
-			MainMenuItem[] items = new MainMenuItem[8];
-			string[] labels = { "Continue", "New Game", "Load Game", "Join Multiplayer", "Friends", "Settings", "Credits", "Exit Game" };
-			for (int i = 0; i < items.Length; i++)
-			{
-				MainMenuItem item = Add<MainMenuItem>(Obj(labels[i], root.transform, true));
-				Fill(item, 1);
-				items[i] = item;
-			}
-			Field(menu, "menuSelections", items);
+			Field(menu, "menuSelections", MenuItems(root.transform, new[] { "Continue", "New Game", "Load Game", "Join Multiplayer", "Friends", "Settings", "Credits", "Exit Game" }));
 
 			// New game: preset buttons, dropdowns for preset and map, settings tabs.
 			NewGameUI newGame = Add<NewGameUI>(Obj("New Game", root.transform, true));
@@ -333,6 +317,37 @@ namespace Host
 			Field(settings, "tabs", tabs);
 			Fill(settings, 1);
 			return settings;
+		}
+
+		static SaveDescriptionUI SaveEntryPrefab()
+		{
+			GameObject row = AssetLoader.Load<GameObject>("Save Entry") ?? AssetLoader.CreatePrefab("Save Entry");
+			if (row.GetComponent<SaveDescriptionUI>() != null) return row.GetComponent<SaveDescriptionUI>();
+			row.AddComponent<RectTransform>();
+			SaveDescriptionUI ui = row.AddComponent<SaveDescriptionUI>();
+			Fill(ui, 1);
+			return ui;
+		}
+
+		static SlotUI SlotEntryPrefab()
+		{
+			GameObject row = AssetLoader.Load<GameObject>("Slot Entry") ?? AssetLoader.CreatePrefab("Slot Entry");
+			if (row.GetComponent<SlotUI>() != null) return row.GetComponent<SlotUI>();
+			row.AddComponent<RectTransform>();
+			SlotUI ui = row.AddComponent<SlotUI>();
+			Fill(ui, 1);
+			return ui;
+		}
+
+		static MainMenuItem[] MenuItems(Transform parent, string[] labels)
+		{
+			MainMenuItem[] items = new MainMenuItem[labels.Length];
+			for (int i = 0; i < items.Length; i++)
+			{
+				items[i] = Add<MainMenuItem>(Obj(labels[i], parent, true));
+				Fill(items[i], 1);
+			}
+			return items;
 		}
 
 		static DropdownUI Dropdown(string name, Transform parent)
@@ -478,9 +493,18 @@ namespace Host
 			{
 				GameObject go = Obj(t.Name, root.transform, true);
 				Component c = go.AddComponent(t);
-				Fill(c, 2);
+				Defaults(c);
+				if (c is PauseMenu pause)
+				{
+					// the pause menu's own settings screen, its entries in PauseMenuOptions order, its save list rows
+					Field(pause, "_settingsMenu", BuildSettingsMenu(go.transform));
+					Field(pause, "menuSelections", MenuItems(go.transform, Enum.GetNames(typeof(PauseMenu.PauseMenuOptions))));
+					Field(pause, "saveEntryPrefab", SaveEntryPrefab());
+					Field(pause, "slotEntryPrefab", SlotEntryPrefab());
+				}
+				Fill(c, UIDepth);
 			}
-			Fill(ui, 2);
+			Fill(ui, UIDepth);
 			root.SetActive(true);
 		}
 
@@ -489,11 +513,11 @@ namespace Host
 		{
 			GameObject root = Obj(name + " Root");
 			root.AddComponent<RectTransform>();
-			// the options menu opened from the pause menu
-			if (name.IndexOf("Option", StringComparison.OrdinalIgnoreCase) >= 0 || name.IndexOf("Setting", StringComparison.OrdinalIgnoreCase) >= 0)
-				BuildSettingsMenu(root.transform);
 			root.SetActive(true);
 		}
+
+		/// <summary>How deep the interface's own nested views are made (menus hold pages hold rows hold slots).</summary>
+		const int UIDepth = 5;
 
 		// ----- Level scenes: the biome (terrain extent, biome and voxel data) and the spawn points -----
 

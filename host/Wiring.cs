@@ -220,6 +220,11 @@ namespace Host
 			return false;
 		}
 
+		static bool IsEngine(Type t)
+		{
+			return t.Assembly == s_Engine || t.Namespace == "TMPro" || (t.Namespace != null && t.Namespace.StartsWith("UnityEngine"));
+		}
+
 		static bool IsInstanceName(string n)
 		{
 			n = n.ToLowerInvariant();
@@ -234,7 +239,6 @@ namespace Host
 			if (Explicit.Contains(t)) return false;
 			if (t.Assembly == s_Engine || t.Namespace == "TMPro" || (t.Namespace != null && t.Namespace.StartsWith("UnityEngine"))) return true;
 			if (!allowGame) return false;
-			if (IsSingleton(t)) return false;
 			// networked objects are spawned and linked by the network layer at run time
 			if (typeof(Mirror.NetworkBehaviour).IsAssignableFrom(t)) return false;
 			if (SkipInterfaceTypes && IsInterfaceType(t)) return false;
@@ -273,6 +277,14 @@ namespace Host
 					{
 						if (Verbose && typeof(Component).IsAssignableFrom(t)) Debug.Log("[Host] left empty: " + parent.name + "." + f.Name + " (" + t.Name + ")");
 						continue;
+					}
+					// the designer links the one part of that kind the scene (or prefab) already has
+					if (!prefab && typeof(Component).IsAssignableFrom(t) && !IsEngine(t))
+					{
+						// (a part on the root object itself, or the only one of a kind that keeps a static instance)
+						Component existing = parent.root.GetComponent(t);
+						if (existing == null && IsSingleton(t)) existing = parent.root.GetComponentInChildren(t, true) ?? (Component)UnityEngine.Object.FindObjectOfType(t, true);
+						if (existing != null) { f.SetValue(obj, existing); continue; }
 					}
 					UnityEngine.Object made = MakePart(t, f.Name, prefab ? null : parent, prefab, gameDepth, parent is RectTransform);
 					if (made != null) f.SetValue(obj, made);
