@@ -3,12 +3,13 @@ using Host;
 using UnityEngine;
 
 // The start: plays Unity's part (loads the first scene, runs the player loop) for the headless game.
-// Usage: host [--data DIR] [--frames N] [new | load SLOT]
+// Usage: host [--data DIR] [--assets DIR] [--frames N] [new | load SLOT]
 public static class Program
 {
 	public static int Main(string[] args)
 	{
 		string data = "./userdata";
+		string assets = null;
 		int frames = 0;
 		string command = null;
 		int slot = 0;
@@ -18,6 +19,9 @@ public static class Program
 			{
 				case "--data":
 					data = args[++i];
+					break;
+				case "--assets":
+					assets = args[++i];
 					break;
 				case "--frames":
 					frames = int.Parse(args[++i]);
@@ -31,7 +35,7 @@ public static class Program
 					break;
 				case "-h":
 				case "--help":
-					Console.WriteLine("usage: host [--data DIR] [--frames N] [new | load SLOT]");
+					Console.WriteLine("usage: host [--data DIR] [--assets DIR] [--frames N] [new | load SLOT]");
 					return 0;
 				default:
 					Console.Error.WriteLine("unknown argument: " + args[i]);
@@ -39,7 +43,7 @@ public static class Program
 			}
 		}
 
-		Game.Boot(data);
+		Game.Boot(data, assets);
 		int start = Game.Frame;
 		bool ok = true;
 		if (command == "new") ok = Game.NewGame(frames > 0 ? frames : 3000);

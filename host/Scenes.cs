@@ -485,8 +485,9 @@ namespace Host
 			// every menu of the game is one of them: one of each.
 			System.Reflection.Assembly game = typeof(UIManager).Assembly;
 			List<Type> parts = new List<Type>();
-			foreach (System.Reflection.FieldInfo f in typeof(UIManager).GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic))
-				if (f.IsNotSerialized && typeof(MonoBehaviour).IsAssignableFrom(f.FieldType) && !f.FieldType.IsAbstract && !parts.Contains(f.FieldType)) parts.Add(f.FieldType);
+			foreach (Type holder in new[] { typeof(UIManager), typeof(HUD) })
+				foreach (System.Reflection.FieldInfo f in holder.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic))
+					if (f.IsNotSerialized && typeof(MonoBehaviour).IsAssignableFrom(f.FieldType) && !f.FieldType.IsAbstract && !parts.Contains(f.FieldType)) parts.Add(f.FieldType);
 			foreach (Type t in game.GetTypes().Where(t => !t.IsAbstract && typeof(UIMenu).IsAssignableFrom(t)).OrderBy(t => t.Name))
 				if (!parts.Contains(t)) parts.Add(t);
 			foreach (Type t in parts)
@@ -502,6 +503,8 @@ namespace Host
 					Field(pause, "saveEntryPrefab", SaveEntryPrefab());
 					Field(pause, "slotEntryPrefab", SlotEntryPrefab());
 				}
+				// the notification bar has an icon per carousel menu
+				if (c is NotificationUI bar) FillArray(bar, "icons", game.GetTypes().Count(t => !t.IsAbstract && typeof(CarouselMenu).IsAssignableFrom(t)), UIDepth);
 				Fill(c, UIDepth);
 			}
 			Fill(ui, UIDepth);

@@ -109,6 +109,22 @@ namespace Host
 			throw new MissingMethodException(target.GetType().Name, name);
 		}
 
+		/// <summary>Fills an array field of a component type with that many children holding the element component.</summary>
+		public static void FillArray(Component owner, string field, int count, int gameDepth = 2)
+		{
+			FieldInfo f = FindField(owner.GetType(), field);
+			Type et = f.FieldType.GetElementType();
+			Array arr = Array.CreateInstance(et, count);
+			for (int i = 0; i < count; i++)
+			{
+				GameObject go = Obj(field + " " + i, owner.transform, true);
+				Component c = go.AddComponent(et);
+				Fill(c, gameDepth);
+				arr.SetValue(c, i);
+			}
+			f.SetValue(owner, arr);
+		}
+
 		// ----- Unity's deserialization defaults -----
 
 		static bool IsCore(Type t)
@@ -284,7 +300,12 @@ namespace Host
 						// (a part on the root object itself, or the only one of a kind that keeps a static instance)
 						Component existing = parent.root.GetComponent(t);
 						if (existing == null && IsSingleton(t)) existing = parent.root.GetComponentInChildren(t, true) ?? (Component)UnityEngine.Object.FindObjectOfType(t, true);
-						if (existing != null) { f.SetValue(obj, existing); continue; }
+						if (existing != null)
+						{
+							if (Verbose) Debug.Log("[Host] linked " + parent.name + "." + f.Name + " to " + existing.name);
+							f.SetValue(obj, existing);
+							continue;
+						}
 					}
 					UnityEngine.Object made = MakePart(t, f.Name, prefab ? null : parent, prefab, gameDepth, parent is RectTransform);
 					if (made != null) f.SetValue(obj, made);
