@@ -503,6 +503,10 @@ namespace Host
 					Field(pause, "saveEntryPrefab", SaveEntryPrefab());
 					Field(pause, "slotEntryPrefab", SlotEntryPrefab());
 				}
+				// each menu registers itself with the UI manager when it starts (none is a child of another menu's prefab)
+				if (c is UIMenu uiMenu) Field(uiMenu, "_inSeparateScene", true);
+				// each carousel menu takes its slot in the carousel by its type
+				if (c is CarouselMenu carousel) carousel.menuType = CarouselType(t);
 				// the notification bar has an icon per carousel menu
 				if (c is NotificationUI bar) FillArray(bar, "icons", game.GetTypes().Count(t => !t.IsAbstract && typeof(CarouselMenu).IsAssignableFrom(t)), UIDepth);
 				Fill(c, UIDepth);
@@ -517,6 +521,15 @@ namespace Host
 			GameObject root = Obj(name + " Root");
 			root.AddComponent<RectTransform>();
 			root.SetActive(true);
+		}
+
+		static CarouselMenu.CarouselMenuType CarouselType(Type menu)
+		{
+			if (menu == typeof(InventoryAndCraftingUI)) return CarouselMenu.CarouselMenuType.Crafting;
+			if (menu == typeof(MapMenuUI)) return CarouselMenu.CarouselMenuType.Echosketch;
+			foreach (CarouselMenu.CarouselMenuType k in Enum.GetValues(typeof(CarouselMenu.CarouselMenuType)))
+				if (k != CarouselMenu.CarouselMenuType.None && menu.Name.StartsWith(k.ToString())) return k;
+			return CarouselMenu.CarouselMenuType.Guide;
 		}
 
 		/// <summary>How deep the interface's own nested views are made (menus hold pages hold rows hold slots).</summary>

@@ -236,6 +236,16 @@ namespace Host
 			return false;
 		}
 
+		static Component Ancestor(Transform from, Type t)
+		{
+			for (Transform x = from; x != null; x = x.parent)
+			{
+				Component c = x.GetComponent(t);
+				if (c != null) return c;
+			}
+			return null;
+		}
+
 		static bool IsEngine(Type t)
 		{
 			return t.Assembly == s_Engine || t.Namespace == "TMPro" || (t.Namespace != null && t.Namespace.StartsWith("UnityEngine"));
@@ -297,8 +307,8 @@ namespace Host
 					// the designer links the one part of that kind the scene (or prefab) already has
 					if (!prefab && typeof(Component).IsAssignableFrom(t) && !IsEngine(t))
 					{
-						// (a part on the root object itself, or the only one of a kind that keeps a static instance)
-						Component existing = parent.root.GetComponent(t);
+						// (the owner up the hierarchy, a part on the root object itself, or the only one of a kind that keeps a static instance)
+						Component existing = Ancestor(parent, t) ?? parent.root.GetComponent(t);
 						if (existing == null && IsSingleton(t)) existing = parent.root.GetComponentInChildren(t, true) ?? (Component)UnityEngine.Object.FindObjectOfType(t, true);
 						if (existing != null)
 						{
