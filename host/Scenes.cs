@@ -228,6 +228,7 @@ namespace Host
 			root.AddComponent<RectTransform>();
 			Add<Canvas>(root);
 			MainMenuUI menu = Add<MainMenuUI>(root);
+			Add<UnityEngine.EventSystems.EventSystem>(Obj("EventSystem", root.transform, true));
 
 			// Save list rows are made from these prefabs.
 			Field(menu, "saveEntryPrefab", SaveEntryPrefab());
@@ -481,6 +482,7 @@ namespace Host
 			root.AddComponent<RectTransform>();
 			Add<Canvas>(root);
 			UIManager ui = Add<UIManager>(root);
+			Add<UnityEngine.EventSystems.EventSystem>(Obj("EventSystem", root.transform, true));
 			// The interface's parts register themselves with the UI manager when they wake (its run-time fields), and
 			// every menu of the game is one of them: one of each.
 			System.Reflection.Assembly game = typeof(UIManager).Assembly;
