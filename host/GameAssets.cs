@@ -89,10 +89,23 @@ namespace Host
 				}
 				catch (Exception) { }
 			}
-			foreach (var d in docs) MakeFor(d.json, d.type, assetNames, 0);
+			// every prefab exists (bare) before any is given its parts, as filling them may read data that names the others
+			List<(GameObject go, Type comp, bool instanced)> made = new List<(GameObject, Type, bool)>();
+			foreach (var d in docs) MakeFor(d.json, d.type, assetNames, 0, made);
+			foreach (var m in made)
+			{
+				if (m.comp != null)
+				{
+					Component c = m.go.AddComponent(m.comp);
+					Wiring.Fill(c, 1);
+					if (c is MachineBasedLogisticsObject visual && visual.animData != null && visual.animData.animationData == null)
+						visual.animData.animationData = BlankClip();
+				}
+				if (m.instanced) AddInstancing(m.go);
+			}
 		}
 
-		static void MakeFor(JsonElement json, Type type, HashSet<string> assetNames, int depth)
+		static void MakeFor(JsonElement json, Type type, HashSet<string> assetNames, int depth, List<(GameObject go, Type comp, bool instanced)> made)
 		{
 			if (json.ValueKind != JsonValueKind.Object || depth > 6) return;
 			foreach (FieldInfo f in Wiring.Fields(type, true))
@@ -104,17 +117,19 @@ namespace Host
 				{
 					foreach (string name in Names(v))
 					{
-						if (assetNames.Contains(name) || AssetLoader.Load(name, typeof(GameObject)) != null) continue;
+						if (assetNames.Contains(name)) continue;
 						Type comp = et == typeof(GameObject) ? null : ConcreteFor(et, type);
 						if (et != typeof(GameObject) && comp == null) continue;
-						GameObject made = MakePrefab(name, comp);
-						if (f.Name.IndexOf("ConveyorResourcePrefab", StringComparison.OrdinalIgnoreCase) >= 0) AddInstancing(made);
+						assetNames.Add(name);
+						GameObject go = AssetLoader.CreatePrefab(name);
+						if (Wiring.Verbose) Debug.Log("[Host] prefab '" + name + "'" + (comp != null ? " with " + comp.Name : ""));
+						made.Add((go, comp, f.Name.IndexOf("ConveyorResourcePrefab", StringComparison.OrdinalIgnoreCase) >= 0));
 					}
 				}
 				else if (!typeof(UnityEngine.Object).IsAssignableFrom(et) && et.IsClass && et != typeof(string))
 				{
-					if (v.ValueKind == JsonValueKind.Array) foreach (JsonElement e in v.EnumerateArray()) MakeFor(e, et, assetNames, depth + 1);
-					else MakeFor(v, et, assetNames, depth + 1);
+					if (v.ValueKind == JsonValueKind.Array) foreach (JsonElement e in v.EnumerateArray()) MakeFor(e, et, assetNames, depth + 1, made);
+					else MakeFor(v, et, assetNames, depth + 1, made);
 				}
 			}
 		}
@@ -131,6 +146,7 @@ namespace Host
 		public static GameObject MakePrefab(string name, Type component)
 		{
 			GameObject go = AssetLoader.CreatePrefab(name);
+			if (Wiring.Verbose) Debug.Log("[Host] prefab '" + name + "'" + (component != null ? " with " + component.Name : ""));
 			if (component != null)
 			{
 				Component c = go.AddComponent(component);

@@ -298,6 +298,17 @@ namespace Host
 				{
 					UnityEngine.Object cur = (UnityEngine.Object)f.GetValue(obj);
 					if (cur != null) continue;
+					// a data asset the designer picked: the one asset of that type the data has
+					if (typeof(ScriptableObject).IsAssignableFrom(t) && t.Assembly != s_Engine)
+					{
+						UnityEngine.Object[] all = AssetLoader.LoadAll(t);
+						if (all.Length == 1)
+						{
+							if (Verbose) Debug.Log("[Host] linked " + parent.name + "." + f.Name + " to asset " + all[0].name);
+							f.SetValue(obj, all[0]);
+						}
+						continue;
+					}
 					bool prefab = f.Name.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0;
 					if (!Fillable(t, gameDepth > 0))
 					{
