@@ -125,8 +125,17 @@ namespace Host
 			DJManager.instance.OnFinishInit();
 			bool inGame = RunUntil(() => InGame, maxFrames);
 			if (inGame) Debug.Log("[Host] in game at frame " + Frame + ", sim tick " + MachineManager.instance.curTick);
-			else Debug.LogError("[Host] the game did not start running");
+			else Debug.LogError("[Host] the game did not start running: " + State());
 			return inGame;
+		}
+
+		/// <summary>Where the flow stands (for the log when it stalls).</summary>
+		public static string State()
+		{
+			LoadingUI l = LoadingUI.instance;
+			return "transitioning " + FlowManager.isTransitioning + ", screen " + (FlowManager.instance != null ? FlowManager.instance.currentScreen.ToString() : "-")
+				+ ", loading screen " + (l != null ? "up (cinematic " + l.isCinematicPlaying + " " + Wiring.Get<object>(l, "currentCinematicState") + ")" : "gone")
+				+ ", machines " + (MachineManager.instance != null) + ", server " + Mirror.NetworkServer.active + ", time scale " + Time.timeScale;
 		}
 
 		/// <summary>What quitting does: OnApplicationQuit, PlayerPrefs saved, every object destroyed.</summary>

@@ -55,6 +55,7 @@ namespace Host
 		static void BuildStartup()
 		{
 			ConveyorResourcePlaceholders();
+			MachineVisualsForUnnamed();
 			Explicit.UnionWith(new[] { typeof(FlowManager), typeof(InputHandler), typeof(AudioManager), typeof(AddressablesManager),
 				typeof(NetworkConnector), typeof(TechNetworkManager), typeof(NetworkMessageRelay), typeof(Player), typeof(GameLogic),
 				typeof(UIManager), typeof(VoxelManager), typeof(FactorySimManager), typeof(LoadingUI), typeof(MainMenuUI), typeof(Voxeland) });
@@ -126,6 +127,18 @@ namespace Host
 				}
 				else if (res.rawConveyorResourcePrefab.GetComponent<GPUInstancerPrefab>() == null)
 					GameAssets.AddInstancing(res.rawConveyorResourcePrefab);
+			}
+		}
+
+		/// <summary>A machine definition whose data names no visual prefab gets the visuals made for its type (art-less).</summary>
+		static void MachineVisualsForUnnamed()
+		{
+			foreach (BuilderInfo info in AssetLoader.LoadAll<BuilderInfo>())
+			{
+				if (info.rawBuilderPrefab != null) continue;
+				Type visuals = GameAssets.VisualsFor(info.GetType()) ?? GameAssets.ConcreteFor(typeof(MachineBasedLogisticsObject), info.GetType());
+				if (visuals == null) continue;
+				info.rawBuilderPrefab = (MachineBasedLogisticsObject)GameAssets.MakePrefab(info.name + " Prefab", visuals).GetComponent(visuals);
 			}
 		}
 
@@ -455,6 +468,23 @@ namespace Host
 			Fill(player.fpcontroller, 2);
 			Fill(player.camController, 2);
 			Fill(player.mapCam, 2);
+
+			// The tools the player carries: one of each, each bound to its tool data (PickaxeInfo for the pickaxe ...);
+			// they register with PlayerEquipment when they wake.
+			System.Reflection.Assembly game = typeof(Player).Assembly;
+			foreach (Type t in game.GetTypes().Where(t => !t.IsAbstract && typeof(Equipment).IsAssignableFrom(t)).OrderBy(t => t.Name))
+			{
+				Equipment e = (Equipment)playerGo.GetComponentInChildren(t, true);
+				if (e == null)
+				{
+					e = (Equipment)Obj(t.Name, playerGo.transform, true).AddComponent(t);
+					Fill(e, 1);
+				}
+				if (e.info != null) continue;
+				Type infoType = game.GetType(t.Name + "Info");
+				EquippableResourceInfo info = infoType != null ? (EquippableResourceInfo)AssetLoader.LoadAll(infoType).FirstOrDefault() : null;
+				if (info != null) Field(e, "_info", info);
+			}
 			return playerGo;
 		}
 
