@@ -209,6 +209,10 @@ namespace Host
 			body.transform.SetParent(p.transform, false);
 			NetworkedThirdPerson tp = body.AddComponent<NetworkedThirdPerson>();
 			Fill(tp, 0);
+			// one suit colour (players pick by join order)
+			PlayerColorPalette palette = ScriptableObject.CreateInstance<PlayerColorPalette>();
+			palette.name = "Player Color Palette";
+			tp.colors.Add(palette);
 			np.display = tp;
 			Fill(np, 0);
 			return p;
@@ -385,6 +389,11 @@ namespace Host
 			logic.gameDefines = GameAssets.One<GameDefines>();
 			logic.gridManager = Add<GridManager>(logicGo);
 			logic.questSystem = Add<PlayerQuestSystem>(logicGo);
+			// the tutorial highlight: a canvas over the interface holding the highlight frame
+			GameObject highlight = Obj("Tutorial Highlight", logicGo.transform, true);
+			highlight.AddComponent<RectTransform>();
+			Field(logic.questSystem, "_highlightCanvas", highlight.AddComponent<Canvas>());
+			Field(logic.questSystem, "_highlightElement", Obj("Highlight", highlight.transform, true).GetComponent<RectTransform>());
 			Field(logic.questSystem, "_tutorialDefines", GameAssets.OneOrBlank<TutorialDefines>());
 			Fill(logic.questSystem, 0);
 			logic.digger = Add<PlayerDigger>(logicGo);
@@ -522,6 +531,9 @@ namespace Host
 					if (f.IsNotSerialized && typeof(MonoBehaviour).IsAssignableFrom(f.FieldType) && !f.FieldType.IsAbstract && !parts.Contains(f.FieldType)) parts.Add(f.FieldType);
 			foreach (Type t in game.GetTypes().Where(t => !t.IsAbstract && typeof(UIMenu).IsAssignableFrom(t)).OrderBy(t => t.Name))
 				if (!parts.Contains(t)) parts.Add(t);
+			// the carousel header first: the carousel menus reach it as they register
+			parts.Remove(typeof(CarouselUI));
+			parts.Insert(0, typeof(CarouselUI));
 			foreach (Type t in parts)
 			{
 				GameObject go = Obj(t.Name, root.transform, true);
@@ -544,6 +556,14 @@ namespace Host
 				Fill(c, UIDepth);
 			}
 			Fill(ui, UIDepth);
+			// the player's own inventory grid: the grid the inventory pages navigate and the inventory window shows
+			foreach (InventoryPageUI page in root.GetComponentsInChildren<InventoryPageUI>(true))
+			{
+				JoystickNavContainer nav = Get<JoystickNavContainer>(page, "inventoryNav");
+				if (nav != null && nav.invs.Count == 0) nav.invs.Add(PlayerGrid(page.transform));
+			}
+			foreach (PlayerInventoryUI window in root.GetComponentsInChildren<PlayerInventoryUI>(true))
+				if (Get<BaseResourceGridUI>(window, "playerInventoryGridUI") == null) Field(window, "playerInventoryGridUI", PlayerGrid(window.transform));
 			root.SetActive(true);
 		}
 
@@ -553,6 +573,14 @@ namespace Host
 			GameObject root = Obj(name + " Root");
 			root.AddComponent<RectTransform>();
 			root.SetActive(true);
+		}
+
+		static InventoryGridUI PlayerGrid(Transform parent)
+		{
+			InventoryGridUI grid = Add<InventoryGridUI>(Obj("Player Inventory Grid", parent, true));
+			Field(grid, "_inventoryIndex", Inventory.PLAYER_INV_IND);
+			Fill(grid, UIDepth);
+			return grid;
 		}
 
 		static CarouselMenu.CarouselMenuType CarouselType(Type menu)
