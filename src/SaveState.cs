@@ -1630,10 +1630,8 @@ public class SaveState
         string saveData;
         if(firstNewLine > 0)
         {
-            // Substring length firstNewLine-1 drops the character just before '\n', which assumes
-            // "\r\n" line endings. ConvertSaveToString writes with AppendLine, which produces them
-            // on Windows.
-            string firstLine = saveString.Substring(0, firstNewLine-1);
+            // ConvertSaveToString writes with AppendLine: "\r\n" on Windows, "\n" elsewhere.
+            string firstLine = saveString.Substring(0, firstNewLine).TrimEnd('\r');
             try{
             localMetaData = MessagePackSerializer.Deserialize<SaveMetadata>(
                 MessagePackSerializer.ConvertFromJson(firstLine, lz4Options), lz4Options);

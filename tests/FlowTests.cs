@@ -1,0 +1,286 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Host;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using Xunit;
+
+// The game's flow from the start: main menu, new game, save, load, pause, quit, settings, game-mode settings.
+// Each test brings the game (booted once for the class) to where it needs it, the way a player would.
+public class FlowFixture : IDisposable
+{
+	public readonly string data = Path.Combine(Path.GetTempPath(), "game-flow-" + Path.GetRandomFileName());
+	public readonly bool menuAtLaunch, continueGreyAtLaunch, loadGreyAtLaunch;
+	public readonly int slotsAtLaunch;
+
+	public FlowFixture()
+	{
+		Game.Boot(data);
+		menuAtLaunch = Game.WaitForMainMenu();
+		if (!menuAtLaunch) return;
+		MainMenuItem[] items = Wiring.Get<MainMenuItem[]>(Flow.Menu, "menuSelections");
+		continueGreyAtLaunch = items[(int)MainMenuUI.MainMenuOptions.Continue].grayOut;
+		loadGreyAtLaunch = items[(int)MainMenuUI.MainMenuOptions.LoadGame].grayOut;
+		slotsAtLaunch = Wiring.Get<List<SlotUI>>(Flow.Menu, "slotEntries").Count;
+	}
+
+	public void Dispose()
+	{
+		Game.Shutdown();
+		try { Directory.Delete(data, true); } catch (IOException) { }
+	}
+}
+
+/// <summary>What the player's clicks call, and the waits between them.</summary>
+static class Flow
+{
+	public static MainMenuUI Menu => UnityEngine.Object.FindObjectOfType<MainMenuUI>();
+	public static PauseMenu Pause => UIManager.instance.pauseMenu;
+
+	public static void Click(MouseInteraction item) => item.OnPointerClick(new PointerEventData(null) { button = PointerEventData.InputButton.Left });
+	public static void ClickMenu(MainMenuUI.MainMenuOptions o) => Click(Wiring.Get<MainMenuItem[]>(Menu, "menuSelections")[(int)o]);
+	public static void ClickPause(PauseMenu.PauseMenuOptions o) => Click(Wiring.Get<MainMenuItem[]>(Pause, "menuSelections")[(int)o]);
+
+	/// <summary>The loading screen's wait and its confirm (the host's own steps after a menu choice).</summary>
+	public static bool ConfirmLoading() => (bool)typeof(Game).GetMethod("ConfirmLoading", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { 3000 });
+
+	public static void InGame()
+	{
+		if (Game.InGame) return;
+		Assert.True(Game.NewGame(), "new game running: " + Game.State());
+	}
+
+	public static void AtMenu()
+	{
+		if (Game.AtMainMenu) return;
+		FlowManager.QuitToMainMenu();
+		Assert.True(Game.WaitForMainMenu(), "back at the main menu");
+	}
+
+	public static void Confirm(ConfirmPopupUI popup) => Wiring.Get<UnityEngine.UI.Button>(popup, "confirmButton").onClick.Invoke();
+
+	public static void WaitSaved() => Assert.True(Game.RunUntil(() => !SaveState.isSaving, 300), "save finished");
+
+	public static string[] Saves(string data) => Directory.GetFiles(data, "*.dat", SearchOption.AllDirectories).Select(Path.GetFileName).OrderBy(n => n).ToArray();
+}
+
+[Collection("Game")]
+public class FlowTests : IClassFixture<FlowFixture>
+{
+	readonly FlowFixture f;
+	public FlowTests(FlowFixture f) { this.f = f; }
+
+	[Fact]
+	public void LaunchShowsTheMainMenuWithNothingToContinue()
+	{
+		Assert.True(f.menuAtLaunch, "\"Main Menu\" up");
+		Assert.True(f.continueGreyAtLaunch, "Continue greyed out with no save");
+		Assert.True(f.loadGreyAtLaunch, "Load Game greyed out with no save");
+		Assert.Equal(0, f.slotsAtLaunch);
+	}
+
+	[Fact]
+	public void CustomNewGameAppliesThePresetMapAndSettings()
+	{
+		Flow.AtMenu();
+		Flow.ClickMenu(MainMenuUI.MainMenuOptions.NewGame);
+		NewGameUI ng = Wiring.Get<NewGameUI>(Flow.Menu, "newGameMenu");
+		Assert.True(ng.IsOpen);
+		// Custom: the last preset button; preset "Relaxed" and the first map from the dropdowns; fuel use at 200 %
+		Wiring.Get<List<NewGameUIPresetButton>>(ng, "_uiPresetButtons").Last().SelectPreset();
+		Wiring.Get<DropdownUI>(ng, "m_presetDropdown").Set(1);
+		if (Flow.Menu.ConfirmSubMenu.isOpen) Flow.Confirm(Flow.Menu.ConfirmSubMenu); // "change preset?"
+		Wiring.Get<DropdownUI>(ng, "m_mapDropdown").Set(0);
+		GameSettingsUIItem fuel = ng.GetComponentsInChildren<GameSettingsUIItem>(true).First(i => i.SettingsItem.Setting == EGameModeSettingType.General_FuelConsumptionMultiplier);
+		fuel.TryToggleOverrideByPlayer();
+		Wiring.Get<SliderUI>(fuel, "m_settingsSlider").Set(200f);
+		Wiring.Get<UnityEngine.UI.Button>(ng, "m_startGameButton").onClick.Invoke();
+		// a modified preset asks first (no achievements): confirm
+		ConfirmPopupUI popup = Flow.Menu.ConfirmSubMenu;
+		Assert.True(popup.isOpen, "the confirm popup");
+		Flow.Confirm(popup);
+		Assert.True(Flow.ConfirmLoading(), "in game: " + Game.State());
+
+		GameInstanceSettings gm = GameState.instance.gameModeSettings;
+		Assert.Equal(200, gm.GetIntValue(EGameModeSettingType.General_FuelConsumptionMultiplier));
+		Assert.Equal(50, gm.GetIntValue(EGameModeSettingType.General_CraftingCostMultiplier)); // Relaxed
+		DrillDefinition drill = GameDefines.instance.resources.OfType<DrillDefinition>().First();
+		Assert.Equal(drill.fuelConsumptionRate * 2f, drill.runtimeSettings.fuelConsumptionRate, 3);
+		Assert.Equal(1, SaveState.instance.metadata.preset);
+		Assert.True(SaveState.instance.metadata.presetModified);
+		Assert.Contains(SaveState.instance.gameModeSettings, s => s.settingType == (int)EGameModeSettingType.General_FuelConsumptionMultiplier && s.settingValue == 200f);
+		// starting inventory and unlocks given, the simulation ticking
+		Assert.True(Player.instance.inventory.GetResourceCount(FlowManager.instance.curLevel.startingResources.startingResources.First().info) > 0);
+		Assert.All(FlowManager.instance.curLevel.startingUnlockedUnlocks, u => Assert.True(TechTreeState.instance.IsUnlockActive(u.uniqueId)));
+		int tick = MachineManager.instance.curTick;
+		Game.RunFrames(30);
+		Assert.True(MachineManager.instance.curTick > tick, "the simulation ticks");
+	}
+
+	[Fact]
+	public void PauseMenuSaveAndAutosaveWriteDatFiles()
+	{
+		Flow.InGame();
+		string world = SaveState.instance.metadata.worldName;
+		Flow.Pause.Open();
+		Flow.ClickPause(PauseMenu.PauseMenuOptions.SaveGame);
+		Flow.WaitSaved();
+		Assert.Contains(Flow.Saves(Path.Combine(f.data, SaveState.instance.metadata.worldName)), n => n.StartsWith("save_"));
+		Flow.Pause.Close();
+
+		// autosave every 3 s of play with the fast-autosave cheat: the first two free names in turn
+		SettingsMenu.autoSaveEnabled = true;
+		Player.instance.cheats.fastAutoSave = true;
+		try
+		{
+			string dir = Path.Combine(f.data, SaveState.instance.metadata.worldName);
+			Assert.True(Game.RunUntil(() => File.Exists(Path.Combine(dir, "autosave2.dat")) && !SaveState.isSaving, 900), "two autosaves");
+			Assert.True(File.Exists(Path.Combine(dir, "autosave1.dat")));
+		}
+		finally { Player.instance.cheats.fastAutoSave = false; }
+	}
+
+	[Fact]
+	public void ContinueBringsBackTheSavedGame()
+	{
+		Flow.InGame();
+		Vector3 pos = new Vector3(41f, GameAssets.GroundHeight + 2f, 37f);
+		Player.instance.fpcontroller.transform.position = pos;
+		ResourceInfo res = GameDefines.instance.resources.First(r => r != null && !(r is BuilderInfo));
+		int before = Player.instance.inventory.GetResourceCount(res);
+		Player.instance.inventory.AddResources(res, 7);
+		int slot = SaveState.currentSlot;
+		SaveState.QuickSave();
+		Flow.WaitSaved();
+		Player.instance.inventory.TryRemoveResources(res, before + 7);
+
+		// quit to the main menu: the save is listed and Continue is on
+		Flow.Pause.Open();
+		Flow.ClickPause(PauseMenu.PauseMenuOptions.MainMenu);
+		Assert.True(Game.WaitForMainMenu(), "main menu");
+		Assert.False(Wiring.Get<MainMenuItem[]>(Flow.Menu, "menuSelections")[0].grayOut, "Continue on");
+		Assert.Contains(Wiring.Get<List<SlotUI>>(Flow.Menu, "slotEntries"), s => s.slot == slot);
+
+		Flow.ClickMenu(MainMenuUI.MainMenuOptions.Continue);
+		Assert.True(Flow.ConfirmLoading(), "loaded: " + Game.State());
+		Assert.Equal(slot, SaveState.currentSlot);
+		Assert.Equal(slot, SaveState.instance.metadata.slot);
+		Assert.True(Vector3.Distance(pos, Player.instance.fpcontroller.transform.position) < 1f, "position back: " + Player.instance.fpcontroller.transform.position);
+		Assert.Equal(before + 7, Player.instance.inventory.GetResourceCount(res));
+		Assert.All(FlowManager.instance.curLevel.startingUnlockedUnlocks, u => Assert.True(TechTreeState.instance.IsUnlockActive(u.uniqueId)));
+	}
+
+	[Fact]
+	public void DeletedSaveLeavesTheList()
+	{
+		Flow.InGame();
+		SaveState.QuickSave();
+		Flow.WaitSaved();
+		int slot = SaveState.currentSlot;
+		Flow.AtMenu();
+		MainMenuUI menu = Flow.Menu;
+		int count = SaveState.GetSavesInSlot(slot).Count;
+		Flow.ClickMenu(MainMenuUI.MainMenuOptions.LoadGame);
+		List<SlotUI> slots = Wiring.Get<List<SlotUI>>(menu, "slotEntries");
+		Flow.Click(slots.First(s => s.slot == slot).GetComponent<MouseInteraction>() ?? (MouseInteraction)Wiring.Get<object>(slots.First(s => s.slot == slot), "mouseInteraction"));
+		List<SaveDescriptionUI> rows = Wiring.Get<List<SaveDescriptionUI>>(menu, "saveEntries");
+		Assert.Equal(count, rows.Count);
+		SaveState.SaveMetadata doomed = Wiring.Get<List<SaveState.SaveMetadata>>(menu, "allSaves")[0];
+		Wiring.Call(menu, "OpenConfirmDeleteSave", doomed);
+		DeleteSavePopup popup = Wiring.Get<DeleteSavePopup>(menu, "deleteSavePopup");
+		Assert.True(popup.open);
+		popup.DeleteSave();
+		Assert.False(File.Exists(doomed.absolutePath));
+		Assert.Equal(count - 1, SaveState.GetSavesInSlot(slot).Count);
+		Assert.DoesNotContain(SaveState.GetSavesInSlot(slot), s => s.absolutePath == doomed.absolutePath);
+	}
+
+	[Fact]
+	public void PauseRespawnAndQuitToMenu()
+	{
+		Flow.InGame();
+		Flow.Pause.Open();
+		Assert.True(Flow.Pause.paused);
+		Assert.Equal(0f, Time.timeScale);
+
+		Vector3 spawn = GameState.instance.GetSpawnInfoClosestToPlayer().pos;
+		Player.instance.fpcontroller.transform.position = spawn + new Vector3(60f, 0f, 60f);
+		Flow.ClickPause(PauseMenu.PauseMenuOptions.Respawn);
+		Assert.False(Flow.Pause.paused);
+		Assert.Equal(1f, Time.timeScale);
+		Assert.True(Game.RunUntil(() => Vector3.Distance(spawn, Player.instance.fpcontroller.transform.position) < 2f, 300), "respawned at " + spawn);
+
+		Flow.Pause.Open();
+		Flow.ClickPause(PauseMenu.PauseMenuOptions.MainMenu);
+		Assert.True(Game.WaitForMainMenu(), "main menu");
+		Assert.True(Player.instance == null, "the player is gone");
+		Assert.False(Mirror.NetworkServer.active, "the host stopped");
+	}
+}
+
+// Leaving the game from the main menu; ends the process's player loop, so it runs on its own boot.
+[Collection("Game")]
+public class ExitTests
+{
+	[Fact]
+	public void ExitFromTheMainMenuQuits()
+	{
+		string data = Path.Combine(Path.GetTempPath(), "game-exit-" + Path.GetRandomFileName());
+		try
+		{
+			Game.Boot(data);
+			Assert.True(Game.WaitForMainMenu());
+			Flow.ClickMenu(MainMenuUI.MainMenuOptions.ExitGame);
+			Assert.True(Game.quitRequested, "quit requested");
+			Assert.True(FlowManager.isQuitting, "FlowManager.OnStartQuit ran");
+		}
+		finally
+		{
+			Game.Shutdown();
+			FlowManager.isQuitting = false;
+			try { Directory.Delete(data, true); } catch (IOException) { }
+		}
+	}
+}
+
+// Settings from the main menu's settings screen: kept in PlayerPrefs, applied through the callbacks, kept after a restart.
+[Collection("Game")]
+public class SettingsTests
+{
+	static GameSettingUI Row(SettingsOptions o) => Flow.Menu.GetComponentsInChildren<GameSettingUI>(true).First(r => r.name == o.ToString());
+
+	[Fact]
+	public void SettingsAreKeptAndApplied()
+	{
+		string data = Path.Combine(Path.GetTempPath(), "game-settings-" + Path.GetRandomFileName());
+		try
+		{
+			Game.Boot(data);
+			Assert.True(Game.WaitForMainMenu());
+			Flow.ClickMenu(MainMenuUI.MainMenuOptions.Settings);
+			bool autosave = SettingsMenu.autoSaveEnabled;
+			Row(SettingsOptions.Autosave).toggle.Toggle();
+			Row(SettingsOptions.MouseSensitivity).slider.Set(0.25f);
+			Assert.Equal(!autosave, SettingsMenu.autoSaveEnabled);
+			Assert.Equal(!autosave, SettingsMenu.GetBoolSettingValue(SettingsOptions.Autosave));
+			Assert.Equal(0.25f, SettingsMenu.GetFloatSettingValue(SettingsOptions.MouseSensitivity), 3);
+			string prefs = File.ReadAllText(Path.Combine(data, "PlayerPrefs.json"));
+			Game.Shutdown();
+
+			// a restart reads them back
+			SettingsMenu.autoSaveEnabled = autosave;
+			Game.Boot(data);
+			Assert.True(Game.WaitForMainMenu());
+			Assert.Equal(!autosave, SettingsMenu.autoSaveEnabled);
+			Assert.Equal(0.25f, Row(SettingsOptions.MouseSensitivity).slider.slider.value, 3);
+		}
+		finally
+		{
+			Game.Shutdown();
+			try { Directory.Delete(data, true); } catch (IOException) { }
+		}
+	}
+}
