@@ -55,6 +55,7 @@ namespace Host
 		static void BuildStartup()
 		{
 			ConveyorResourcePlaceholders();
+			PortPrefabs();
 			MachineVisualsForUnnamed();
 			Explicit.UnionWith(new[] { typeof(FlowManager), typeof(InputHandler), typeof(AudioManager), typeof(AddressablesManager),
 				typeof(NetworkConnector), typeof(TechNetworkManager), typeof(NetworkMessageRelay), typeof(Player), typeof(GameLogic),
@@ -140,6 +141,23 @@ namespace Host
 				if (visuals == null) continue;
 				info.rawBuilderPrefab = (MachineBasedLogisticsObject)GameAssets.MakePrefab(info.name + " Prefab", visuals).GetComponent(visuals);
 			}
+		}
+
+		/// <summary>The machine port visuals GameDefines names: each prefab holds its port visual with its instanced meshes.</summary>
+		static void PortPrefabs()
+		{
+			GameDefines defines = GameAssets.One<GameDefines>();
+			if (defines == null) return;
+			if (defines.inserterPortPrefab != null && defines.inserterPortPrefab.GetComponent<InserterPortVisuals>() == null)
+				Fill(defines.inserterPortPrefab.AddComponent<InserterPortVisuals>(), 1);
+			if (defines.axlePortPrefab != null && defines.axlePortPrefab.GetComponent<AxlePortVisuals>() == null)
+			{
+				AxlePortVisuals axle = defines.axlePortPrefab.AddComponent<AxlePortVisuals>();
+				axle.extensionConnectorGpuis = new[] { new GpuiPrefabSettings() };
+				Fill(axle, 1);
+			}
+			if (defines.highVoltageCablePortPrefab != null && defines.highVoltageCablePortPrefab.GetComponent<HvcPortVisuals>() == null)
+				Fill(defines.highVoltageCablePortPrefab.AddComponent<HvcPortVisuals>(), 1);
 		}
 
 		static LevelDefinition DefaultLevel(GameModeSetting settings)

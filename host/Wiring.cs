@@ -361,6 +361,13 @@ namespace Host
 			bool game = !(t.Assembly == s_Engine || t.Namespace == "TMPro" || (t.Namespace != null && t.Namespace.StartsWith("UnityEngine")));
 			Component c = go.AddComponent(t);
 			if (c == null) return null;
+			// an instanced prefab carries its prototype, which points back at it
+			if (c is GPUInstancer.GPUInstancerPrefab gp && gp.prefabPrototype == null)
+			{
+				gp.prefabPrototype = ScriptableObject.CreateInstance<GPUInstancer.GPUInstancerPrefabPrototype>();
+				gp.prefabPrototype.name = go.name + " Prototype";
+				gp.prefabPrototype.prefabObject = go;
+			}
 			if (game && Verbose) Debug.Log("[Host] made " + t.Name + " for " + (parent != null ? parent.name + "." : "prefab ") + fieldName);
 			Defaults(c);
 			FillInto(c, go.transform, game ? gameDepth - 1 : gameDepth, 0);
