@@ -491,6 +491,8 @@ namespace Host
 			player.mapCam.cam = mapGo.AddComponent<Camera>();
 			Field(player.mapCam, "mainController", player.camController);
 
+			// the music: one biome playlist (silent here) for the one biome
+			player.djManager.biomePlaylists = new[] { new FMODAudioSource() };
 			foreach (Component c in playerGo.GetComponents<Component>()) if (c is MonoBehaviour mb) Fill(mb, 2);
 			Fill(player.fpcontroller, 2);
 			Fill(player.camController, 2);
@@ -565,6 +567,8 @@ namespace Host
 					Field(pause, "saveEntryPrefab", SaveEntryPrefab());
 					Field(pause, "slotEntryPrefab", SlotEntryPrefab());
 				}
+				// the save icon's animation: one (blank) frame
+				if (c is SaveNotification saving) Field(saving, "frames", new Sprite[1]);
 				// each menu registers itself with the UI manager when it starts (none is a child of another menu's prefab)
 				if (c is UIMenu uiMenu) Field(uiMenu, "_inSeparateScene", true);
 				// each carousel menu takes its slot in the carousel by its type
