@@ -55,6 +55,7 @@ namespace Host
 		static void BuildStartup()
 		{
 			ConveyorResourcePlaceholders();
+			PortPrefabs();
 			MachineVisualsForUnnamed();
 			Explicit.UnionWith(new[] { typeof(FlowManager), typeof(InputHandler), typeof(AudioManager), typeof(AddressablesManager),
 				typeof(NetworkConnector), typeof(TechNetworkManager), typeof(NetworkMessageRelay), typeof(Player), typeof(GameLogic),
@@ -140,6 +141,23 @@ namespace Host
 				if (visuals == null) continue;
 				info.rawBuilderPrefab = (MachineBasedLogisticsObject)GameAssets.MakePrefab(info.name + " Prefab", visuals).GetComponent(visuals);
 			}
+		}
+
+		/// <summary>The machine port visuals GameDefines names: each prefab holds its port visual with its instanced meshes.</summary>
+		static void PortPrefabs()
+		{
+			GameDefines defines = GameAssets.One<GameDefines>();
+			if (defines == null) return;
+			if (defines.inserterPortPrefab != null && defines.inserterPortPrefab.GetComponent<InserterPortVisuals>() == null)
+				Fill(defines.inserterPortPrefab.AddComponent<InserterPortVisuals>(), 1);
+			if (defines.axlePortPrefab != null && defines.axlePortPrefab.GetComponent<AxlePortVisuals>() == null)
+			{
+				AxlePortVisuals axle = defines.axlePortPrefab.AddComponent<AxlePortVisuals>();
+				axle.extensionConnectorGpuis = new[] { new GpuiPrefabSettings() };
+				Fill(axle, 1);
+			}
+			if (defines.highVoltageCablePortPrefab != null && defines.highVoltageCablePortPrefab.GetComponent<HvcPortVisuals>() == null)
+				Fill(defines.highVoltageCablePortPrefab.AddComponent<HvcPortVisuals>(), 1);
 		}
 
 		static LevelDefinition DefaultLevel(GameModeSetting settings)
@@ -473,6 +491,8 @@ namespace Host
 			player.mapCam.cam = mapGo.AddComponent<Camera>();
 			Field(player.mapCam, "mainController", player.camController);
 
+			// the music: one biome playlist (silent here) for the one biome
+			player.djManager.biomePlaylists = new[] { new FMODAudioSource() };
 			foreach (Component c in playerGo.GetComponents<Component>()) if (c is MonoBehaviour mb) Fill(mb, 2);
 			Fill(player.fpcontroller, 2);
 			Fill(player.camController, 2);
@@ -547,6 +567,8 @@ namespace Host
 					Field(pause, "saveEntryPrefab", SaveEntryPrefab());
 					Field(pause, "slotEntryPrefab", SlotEntryPrefab());
 				}
+				// the save icon's animation: one (blank) frame
+				if (c is SaveNotification saving) Field(saving, "frames", new Sprite[1]);
 				// each menu registers itself with the UI manager when it starts (none is a child of another menu's prefab)
 				if (c is UIMenu uiMenu) Field(uiMenu, "_inSeparateScene", true);
 				// each carousel menu takes its slot in the carousel by its type
