@@ -480,6 +480,10 @@ namespace Host
 			GameObject camGo = Obj("Main Camera", rig.transform, true);
 			camGo.tag = "MainCamera";
 			player.cam = camGo.AddComponent<Camera>();
+			// the black overlay in front of the camera that a respawn fades through
+			CameraOverlayFadeIn overlay = Add<CameraOverlayFadeIn>(Obj("Camera Overlay", camGo.transform, true));
+			Field(overlay, "fadeTime", 0.5f);
+			Fill(overlay, 1);
 			Field(player.camController, "cam", player.cam);
 			Field(player.fpcontroller, "_camController", player.camController);
 			player.fpcontroller.cam = player.cam;

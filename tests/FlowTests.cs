@@ -40,7 +40,12 @@ static class Flow
 	public static MainMenuUI Menu => UnityEngine.Object.FindObjectOfType<MainMenuUI>();
 	public static PauseMenu Pause => UIManager.instance.pauseMenu;
 
-	public static void Click(MouseInteraction item) => item.OnPointerClick(new PointerEventData(null) { button = PointerEventData.InputButton.Left });
+	/// <summary>The pointer comes over the item, then clicks it.</summary>
+	public static void Click(MouseInteraction item)
+	{
+		item.OnPointerEnter(new PointerEventData(null));
+		item.OnPointerClick(new PointerEventData(null) { button = PointerEventData.InputButton.Left });
+	}
 	public static void ClickMenu(MainMenuUI.MainMenuOptions o) => Click(Wiring.Get<MainMenuItem[]>(Menu, "menuSelections")[(int)o]);
 	public static void ClickPause(PauseMenu.PauseMenuOptions o) => Click(Wiring.Get<MainMenuItem[]>(Pause, "menuSelections")[(int)o]);
 
