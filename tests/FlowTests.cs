@@ -6,6 +6,7 @@ using System.Reflection;
 using Host;
 using UnityEngine;
 using UnityEngine.EventSystems;
+using Multiplayer.Actions.NetworkActions;
 using Xunit;
 
 // The game's flow from the start: main menu, new game, save, load, pause, quit, settings, game-mode settings.
@@ -123,6 +124,20 @@ public class FlowTests : IClassFixture<FlowFixture>
 		int tick = MachineManager.instance.curTick;
 		Game.RunFrames(30);
 		Assert.True(MachineManager.instance.curTick > tick, "the simulation ticks");
+
+		// kept in the save: saved, back to the menu (defaults again), then the save picked from the Load Game list
+		SaveState.QuickSave();
+		Flow.WaitSaved();
+		int slot = SaveState.currentSlot;
+		string file = "save_" + SaveState.instance.metadata.time + ".dat";
+		Flow.AtMenu();
+		Flow.ClickMenu(MainMenuUI.MainMenuOptions.LoadGame);
+		Flow.Click(Wiring.Get<List<SlotUI>>(Flow.Menu, "slotEntries").First(e => e.slot == slot));
+		Flow.Click(Wiring.Get<List<SaveDescriptionUI>>(Flow.Menu, "saveEntries").First(e => Wiring.Get<SaveState.SaveMetadata>(e, "mySave").fileName == file));
+		Assert.True(Flow.ConfirmLoading(), "loaded: " + Game.State());
+		Assert.Equal(200, GameState.instance.gameModeSettings.GetIntValue(EGameModeSettingType.General_FuelConsumptionMultiplier));
+		Assert.Equal(drill.fuelConsumptionRate * 2f, drill.runtimeSettings.fuelConsumptionRate, 3);
+		Assert.True(SaveState.instance.metadata.presetModified);
 	}
 
 	[Fact]
@@ -201,6 +216,37 @@ public class FlowTests : IClassFixture<FlowFixture>
 		Assert.False(File.Exists(doomed.absolutePath));
 		Assert.Equal(count - 1, SaveState.GetSavesInSlot(slot).Count);
 		Assert.DoesNotContain(SaveState.GetSavesInSlot(slot), s => s.absolutePath == doomed.absolutePath);
+	}
+
+	[Fact]
+	public void ReplayPlaysTheRecordedHostActions()
+	{
+		// a fresh game saved at once: the replay's ticks count from the save's own tick (a loaded game starts at tick 0)
+		Flow.AtMenu();
+		Flow.InGame();
+		SaveState.QuickSave();
+		Flow.WaitSaved();
+		SaveState.SaveMetadata md = SaveState.instance.metadata;
+		int slot = SaveState.currentSlot;
+		string file = "save_" + md.time + ".dat";
+		// the host's recorded actions, one JSON line each: the "O" cheat (a stack of each raw resource) a few ticks in
+		CheatAction cheat = new CheatAction { info = new CheatInfo { keyPressed = KeyCode.O, tick = SaveState.instance.startTick + 5 } };
+		string line = JsonUtility.ToJson(new SaveState.SerializedHostAction { type = NetworkAction.NetworkActionType.Cheat, actionStr = JsonUtility.ToJson(cheat), networkID = "host" });
+		File.WriteAllText(Path.Combine(f.data, md.worldName, md.mpActionsFile.Substring(1) + "host.json"), line + "\n");
+		Flow.AtMenu();
+
+		// the save's replay list (what the save row's replay callback opens), then its one entry
+		SaveState.SaveMetadata save = SaveState.GetSavesInSlot(slot).First(m => m.fileName == file);
+		Flow.Menu.OpenLoadReplayData(save);
+		LoadReplayPopup popup = Wiring.Get<LoadReplayPopup>(Flow.Menu, "loadReplayPopup");
+		Assert.True(popup.open);
+		Game.RunFrames(1);
+		ReplayOption option = Assert.Single(popup.GetComponentsInChildren<ReplayOption>(true));
+		option.OnClick();
+		Assert.True(Flow.ConfirmLoading(), "replay loaded: " + Game.State());
+		Assert.True(FlowManager.isReplayMode);
+		int items = Player.instance.inventory.myInv.GetTotalResourceCount();
+		Assert.True(Game.RunUntil(() => Player.instance.inventory.myInv.GetTotalResourceCount() > items, 120), "the recorded cheat ran");
 	}
 
 	[Fact]
