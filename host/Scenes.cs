@@ -153,8 +153,11 @@ namespace Host
 			if (defines.axlePortPrefab != null && defines.axlePortPrefab.GetComponent<AxlePortVisuals>() == null)
 			{
 				AxlePortVisuals axle = defines.axlePortPrefab.AddComponent<AxlePortVisuals>();
-				axle.extensionConnectorGpuis = new[] { new GpuiPrefabSettings() };
 				Fill(axle, 1);
+				GpuiPrefabSettings extension = new GpuiPrefabSettings();
+				Defaults(extension);
+				extension.prefab = GameAssets.InstancedPrefab("Axle Extension Connector").GetComponent<GPUInstancerPrefab>();
+				axle.extensionConnectorGpuis = new[] { extension };
 			}
 			if (defines.highVoltageCablePortPrefab != null && defines.highVoltageCablePortPrefab.GetComponent<HvcPortVisuals>() == null)
 				Fill(defines.highVoltageCablePortPrefab.AddComponent<HvcPortVisuals>(), 1);
