@@ -18,9 +18,11 @@ namespace Host
 	{
 		static readonly Assembly s_Game = typeof(FlowManager).Assembly;
 
-		/// <summary>The repo's assets/ folder: next to the executable or above it, else under the working folder or above.</summary>
+		/// <summary>The repo's assets/ folder (or GAME_ASSETS): next to the executable or above it, else under the working folder or above.</summary>
 		public static string FindAssetsFolder()
 		{
+			string env = Environment.GetEnvironmentVariable("GAME_ASSETS");
+			if (!string.IsNullOrEmpty(env) && Directory.Exists(env)) return env;
 			foreach (string start in new[] { AppContext.BaseDirectory, Directory.GetCurrentDirectory() })
 			{
 				for (DirectoryInfo d = new DirectoryInfo(start); d != null; d = d.Parent)
@@ -100,6 +102,8 @@ namespace Host
 					Wiring.Fill(c, 1);
 					if (c is MachineBasedLogisticsObject visual && visual.animData != null && visual.animData.animationData == null)
 						visual.animData.animationData = BlankClip();
+					// a planter shows four plant slots (all at the machine's own matrix here)
+					if (c is PlanterVisuals planter && planter.plantMeshMatrixIndices.Count < 4) planter.plantMeshMatrixIndices.AddRange(new int[4 - planter.plantMeshMatrixIndices.Count]);
 				}
 				if (m.instanced) AddInstancing(m.go);
 			}
