@@ -100,10 +100,7 @@ namespace Host
 				{
 					Component c = m.go.AddComponent(m.comp);
 					Wiring.Fill(c, 1);
-					if (c is MachineBasedLogisticsObject visual && visual.animData != null && visual.animData.animationData == null)
-						visual.animData.animationData = BlankClip();
-					// a planter shows four plant slots (all at the machine's own matrix here)
-					if (c is PlanterVisuals planter && planter.plantMeshMatrixIndices.Count < 4) planter.plantMeshMatrixIndices.AddRange(new int[4 - planter.plantMeshMatrixIndices.Count]);
+					FinishVisual(c);
 				}
 				if (m.instanced) AddInstancing(m.go);
 			}
@@ -155,10 +152,18 @@ namespace Host
 			{
 				Component c = go.AddComponent(component);
 				Wiring.Fill(c, 1);
-				if (c is MachineBasedLogisticsObject visual && visual.animData != null && visual.animData.animationData == null)
-					visual.animData.animationData = BlankClip();
+				FinishVisual(c);
 			}
 			return go;
+		}
+
+		/// <summary>A machine visual's art-less parts: a blank animation; a planter's four plant slots (at the machine's own matrix).</summary>
+		static void FinishVisual(Component c)
+		{
+			if (c is MachineBasedLogisticsObject visual && visual.animData != null && visual.animData.animationData == null)
+				visual.animData.animationData = BlankClip();
+			if (c is PlanterVisuals planter && planter.plantMeshMatrixIndices.Count < 4)
+				planter.plantMeshMatrixIndices.AddRange(new int[4 - planter.plantMeshMatrixIndices.Count]);
 		}
 
 		static MachineAnimations.AnimClipScriptableObject s_BlankClip;
