@@ -74,7 +74,12 @@ namespace Host
 			FlowManager.instance != null && !FlowManager.isTransitioning && FlowManager.instance.currentScreen == FlowManager.ScreenType.Game
 			&& LoadingUI.instance == null && MachineManager.instance != null && Mirror.NetworkServer.active;
 
-		public static bool WaitForMainMenu(int maxFrames = 600) { return RunUntil(() => AtMainMenu, maxFrames); }
+		public static bool WaitForMainMenu(int maxFrames = 600)
+		{
+			bool up = RunUntil(() => AtMainMenu, maxFrames);
+			if (up) Debug.Log("[Host] main menu up at frame " + Frame + ", " + SaveState.GetAllSaves(null).Count + " save(s) listed");
+			return up;
+		}
 
 		/// <summary>
 		/// The main menu's New Game with the default preset and map: opens the new-game screen and presses its start
@@ -122,11 +127,11 @@ namespace Host
 				Debug.LogError("[Host] the loading screen did not finish loading");
 				return false;
 			}
-			Debug.Log("[Host] loading finished; confirming the loading screen");
+			Debug.Log("[Host] game screen loaded at frame " + Frame + "; confirming the loading screen");
 			LoadingUI.instance.confirmedLoad = true;
 			DJManager.instance.OnFinishInit();
 			bool inGame = RunUntil(() => InGame, maxFrames);
-			if (inGame) Debug.Log("[Host] in game at frame " + Frame + ", sim tick " + MachineManager.instance.curTick);
+			if (inGame) Debug.Log("[Host] loading screen dismissed, in game at frame " + Frame + ", sim tick " + MachineManager.instance.curTick);
 			else Debug.LogError("[Host] the game did not start running: " + State());
 			return inGame;
 		}

@@ -48,6 +48,7 @@ public static class Program
 		bool ok = true;
 		if (command == "new") ok = Game.NewGame(frames > 0 ? frames : 3000);
 		else if (command == "load") ok = Game.LoadSlot(slot, frames > 0 ? frames : 3000);
+		else Game.WaitForMainMenu(frames > 0 ? frames : 3000);
 
 		// The rest of the frames asked for (all of them when only the menu runs), or until the game quits.
 		if (frames > 0) Game.RunFrames(Math.Max(0, frames - (Game.Frame - start)));
