@@ -219,6 +219,30 @@ public class FlowTests : IClassFixture<FlowFixture>
 	}
 
 	[Fact]
+	public void SavesFromANewerFormatOrUnreadableAreNotLoaded()
+	{
+		Flow.AtMenu();
+		string dir = Path.Combine(f.data, "handmade");
+		Directory.CreateDirectory(dir);
+		string Meta(int fmt, int slot) => "{\"build\":\"x\",\"version\":\"" + FlowManager.instance.versionSetting.version + "\",\"saveFmt\":" + fmt
+			+ ",\"time\":\"2020_01_01_00_00_00\",\"playTime\":5,\"mpActionsFile\":\"\",\"worldName\":\"handmade\",\"slot\":" + slot + ",\"preset\":0,\"presetModified\":false}";
+		File.WriteAllText(Path.Combine(dir, "newer.dat"), Meta(SaveState.TARGET_SAVE_FORMAT + 1, 901) + "\nAAAA");
+		File.WriteAllText(Path.Combine(dir, "broken.dat"), Meta(SaveState.TARGET_SAVE_FORMAT, 902) + "\nnot a save body");
+		Wiring.Call(Flow.Menu, "HardRefreshSaves");
+		List<SlotUI> slots = Wiring.Get<List<SlotUI>>(Flow.Menu, "slotEntries");
+		Assert.DoesNotContain(slots, s => s.slot == 901);
+		Assert.Contains(slots, s => s.slot == 902);
+
+		// the unreadable one is listed, but picking it loads nothing
+		Flow.ClickMenu(MainMenuUI.MainMenuOptions.LoadGame);
+		Flow.Click(slots.First(s => s.slot == 902));
+		Flow.Click(Assert.Single(Wiring.Get<List<SaveDescriptionUI>>(Flow.Menu, "saveEntries")));
+		Assert.False(FlowManager.isTransitioning, "no load started");
+		Game.RunFrames(3);
+		Assert.True(Game.AtMainMenu);
+	}
+
+	[Fact]
 	public void ReplayPlaysTheRecordedHostActions()
 	{
 		// a fresh game saved at once: the replay's ticks count from the save's own tick (a loaded game starts at tick 0)
