@@ -1,0 +1,664 @@
+// The start's scene builders: what each scene the game loads by name holds, made with the game's own components.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using GPUInstancer;
+using Mirror;
+using Mirror.FizzySteam;
+using PropStreaming;
+using TMPro;
+using UnityEngine;
+using UnityEngine.AddressableAssets;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using UnityEngine.Video;
+using Voxeland5;
+using static Host.Wiring;
+
+namespace Host
+{
+	/// <summary>
+	/// One builder per scene name (FlowManager's constants, the UI scene list, the level's scenes). Each makes the scene's
+	/// root objects inactive, adds the game's components, wires their serialized fields with the data from assets/, and
+	/// wakes them, as loading the scene would in Unity. Only what the game's flow waits for and the jobs use.
+	/// </summary>
+	public static class Scenes
+	{
+		public const string STARTUP_SCENE_NAME = "Startup";
+
+		/// <summary>Registers every builder. Scene names from the data (UI scene list, levels) are read from the assets.</summary>
+		public static void RegisterAll()
+		{
+			SceneManager.RegisterSceneBuilder(STARTUP_SCENE_NAME, BuildStartup);
+			SceneManager.RegisterSceneBuilder(FlowManager.LOADING_SCENE_NAME, BuildLoading);
+			SceneManager.RegisterSceneBuilder(FlowManager.MAIN_MENU_SCENE_NAME, BuildMainMenu);
+			SceneManager.RegisterSceneBuilder(FlowManager.GAME_SCENE_NAME, BuildPlayerScene);
+			SceneManager.RegisterSceneBuilder(FlowManager.VOXELAND_SCENE_NAME, BuildVoxelandScene);
+			SceneManager.RegisterSceneBuilder(FlowManager.UI_SCENE_NAME, BuildUIScene);
+			SceneList uiList = GameAssets.One<SceneList>();
+			if (uiList != null && uiList.sceneNames != null)
+				foreach (string n in uiList.sceneNames)
+					if (!SceneManager.HasSceneBuilder(n)) SceneManager.RegisterSceneBuilder(n, () => BuildExtraUIScene(n));
+			foreach (LevelDefinition level in AssetLoader.LoadAll<LevelDefinition>())
+				if (level.levelScenes != null)
+					for (int i = 0; i < level.levelScenes.Count; i++)
+					{
+						string n = level.levelScenes[i];
+						bool first = i == 0;
+						LevelDefinition l = level;
+						if (!SceneManager.HasSceneBuilder(n)) SceneManager.RegisterSceneBuilder(n, () => BuildLevelScene(l, n, first));
+					}
+		}
+
+		// ----- Startup: the first scene; the objects that live for the whole run -----
+
+		static void BuildStartup()
+		{
+			ConveyorResourcePlaceholders();
+			PortPrefabs();
+			MachineVisualsForUnnamed();
+			Explicit.UnionWith(new[] { typeof(FlowManager), typeof(InputHandler), typeof(AudioManager), typeof(AddressablesManager),
+				typeof(NetworkConnector), typeof(TechNetworkManager), typeof(NetworkMessageRelay), typeof(Player), typeof(GameLogic),
+				typeof(UIManager), typeof(VoxelManager), typeof(FactorySimManager), typeof(LoadingUI), typeof(MainMenuUI), typeof(Voxeland) });
+
+			// The splash's own script: loads the main menu and initialises the platform.
+			GameObject splash = Obj("Startup Scene");
+			StartupScene startup = Add<StartupScene>(splash);
+			Fill(startup);
+
+			// FlowManager with the audio manager and input handler it hands out.
+			GameObject flowGo = Obj("FlowManager");
+			FlowManager flow = Add<FlowManager>(flowGo);
+			AudioManager audio = Add<AudioManager>(Obj("AudioManager", flowGo.transform, true));
+			Field(audio, "_audioDefines", GameAssets.OneOrBlank<AudioDefines>());
+			// The input manager's rule sets: the base "Interaction" set the input handler turns on.
+			Rewired.ControllerMapEnabler.RuleSet interaction = new Rewired.ControllerMapEnabler.RuleSet { enabled = true, tag = "Interaction" };
+			interaction.rules.Add(new Rewired.ControllerMapEnabler.Rule());
+			Rewired.ReInput.players.GetPlayer(0).controllers.maps.mapEnabler.ruleSets.Add(interaction);
+			InputHandler input = Add<InputHandler>(Obj("InputHandler", flowGo.transform, true));
+			input.controlDefines = GameAssets.OneOrBlank<ControlDefines>();
+			Fill(input, 0);
+			Field(flow, "_audioManager", audio);
+			Field(flow, "_inputHandler", input);
+			flow.versionSetting = GameAssets.OneOrBlank<BuildVersionSetting>();
+			flow.gameModeSettings = GameAssets.One<GameModeSetting>();
+			LevelDefinition level = DefaultLevel(flow.gameModeSettings);
+			flow.defaultLevel = level;
+			flow.curLevel = level;
+			flow.altLevels = AssetLoader.LoadAll<LevelDefinition>().Where(l => l != level).ToList();
+			flow.uiScenes = GameAssets.OneOrBlank<SceneList>();
+			Fill(flow, 0);
+
+			// Asset groups: the level's biome and voxel data are what the game asks the addressables for.
+			GameObject addrGo = Obj("AddressablesManager");
+			AddressablesManager addr = Add<AddressablesManager>(addrGo);
+			addr.loadOnStart = AddressableIndex.BootMainMenu;
+			Field(addr, "addressableGroupData", AddressableGroups());
+
+			// Networking: single player is a host on this machine.
+			GameObject connGo = Obj("NetworkConnector");
+			Add<NetworkConnector>(connGo);
+
+			GameObject netGo = Obj("NetworkManager");
+			TechNetworkManager net = netGo.AddComponent<TechNetworkManager>();
+			Defaults(net);
+			net.customTransportPrefab = TransportPrefab();
+			net.playerPrefab = NetworkedPlayerPrefab();
+			net.authenticator = Add<FakeNetworkAuthenticator>(netGo);
+
+			foreach (GameObject go in new[] { flowGo, addrGo, connGo, netGo, splash }) go.SetActive(true);
+		}
+
+		/// <summary>
+		/// A resource with no conveyor model of its own rides the belts as the shared placeholder: a prefab whose name
+		/// starts with "Placeholder" carrying its GPU-instancing prototype (GPUI_Manager makes one draw group of it).
+		/// </summary>
+		static void ConveyorResourcePlaceholders()
+		{
+			GameDefines defines = GameAssets.One<GameDefines>();
+			if (defines == null || defines.resources == null) return;
+			GameObject placeholder = null;
+			foreach (ResourceInfo res in defines.resources)
+			{
+				if (res == null) continue;
+				if (res.rawConveyorResourcePrefab == null)
+				{
+					if (placeholder == null) placeholder = GameAssets.InstancedPrefab("Placeholder Conveyor Resource");
+					res.rawConveyorResourcePrefab = placeholder;
+				}
+				else if (res.rawConveyorResourcePrefab.GetComponent<GPUInstancerPrefab>() == null)
+					GameAssets.AddInstancing(res.rawConveyorResourcePrefab);
+			}
+		}
+
+		/// <summary>A machine definition whose data names no visual prefab gets the visuals made for its type (art-less).</summary>
+		static void MachineVisualsForUnnamed()
+		{
+			foreach (BuilderInfo info in AssetLoader.LoadAll<BuilderInfo>())
+			{
+				if (info.rawBuilderPrefab != null) continue;
+				Type visuals = GameAssets.VisualsFor(info.GetType()) ?? GameAssets.ConcreteFor(typeof(MachineBasedLogisticsObject), info.GetType());
+				if (visuals == null) continue;
+				info.rawBuilderPrefab = (MachineBasedLogisticsObject)GameAssets.MakePrefab(info.name + " Prefab", visuals).GetComponent(visuals);
+			}
+		}
+
+		/// <summary>The machine port visuals GameDefines names: each prefab holds its port visual with its instanced meshes.</summary>
+		static void PortPrefabs()
+		{
+			GameDefines defines = GameAssets.One<GameDefines>();
+			if (defines == null) return;
+			if (defines.inserterPortPrefab != null && defines.inserterPortPrefab.GetComponent<InserterPortVisuals>() == null)
+				Fill(defines.inserterPortPrefab.AddComponent<InserterPortVisuals>(), 1);
+			if (defines.axlePortPrefab != null && defines.axlePortPrefab.GetComponent<AxlePortVisuals>() == null)
+			{
+				AxlePortVisuals axle = defines.axlePortPrefab.AddComponent<AxlePortVisuals>();
+				Fill(axle, 1);
+				GpuiPrefabSettings extension = new GpuiPrefabSettings();
+				Defaults(extension);
+				extension.prefab = GameAssets.InstancedPrefab("Axle Extension Connector").GetComponent<GPUInstancerPrefab>();
+				axle.extensionConnectorGpuis = new[] { extension };
+			}
+			if (defines.highVoltageCablePortPrefab != null && defines.highVoltageCablePortPrefab.GetComponent<HvcPortVisuals>() == null)
+				Fill(defines.highVoltageCablePortPrefab.AddComponent<HvcPortVisuals>(), 1);
+		}
+
+		static LevelDefinition DefaultLevel(GameModeSetting settings)
+		{
+			if (settings != null && settings.Presets != null && settings.Presets.Count > 0 && settings.Presets[0] != null)
+			{
+				LevelDefinition m = settings.Presets[0].GetMapToUse();
+				if (m != null) return m;
+			}
+			if (settings != null && settings.MapsToSelectFrom != null && settings.MapsToSelectFrom.Count > 0) return settings.MapsToSelectFrom[0];
+			return GameAssets.One<LevelDefinition>();
+		}
+
+		/// <summary>The baked addressable groups: the data's own if it has them, else each level's biome and voxel data in its groups.</summary>
+		static AddressableGroupRuntimeData AddressableGroups()
+		{
+			AddressableGroupRuntimeData data = AssetLoader.LoadAll<AddressableGroupRuntimeData>().FirstOrDefault();
+			if (data != null && data.bakedReferences != null && data.bakedReferences.Length >= 7) return data;
+			data = ScriptableObject.CreateInstance<AddressableGroupRuntimeData>();
+			data.name = "AddressableGroupRuntimeData";
+			List<(AssetReference, AssetReferenceType)>[] groups = new List<(AssetReference, AssetReferenceType)>[7];
+			for (int i = 0; i < 7; i++) groups[i] = new List<(AssetReference, AssetReferenceType)>();
+			HashSet<string> seen = new HashSet<string>();
+			foreach (LevelDefinition level in AssetLoader.LoadAll<LevelDefinition>())
+			{
+				if (level.biome != null && seen.Add(level.biome.name))
+					groups[(int)level.biomeAddressableGroup].Add((new AssetReference(level.biome.name), AssetReferenceType.BiomeDefinition));
+				string vox = VoxelDataName(level);
+				if (vox != null && seen.Add(vox))
+					groups[(int)level.voxelAddressableGroup].Add((new AssetReference(vox), AssetReferenceType.CompressedVoxelData));
+			}
+			data.bakedReferences = new AddressableGroupRuntimeData.BakedLoadData[7];
+			for (int i = 0; i < 7; i++)
+				data.bakedReferences[i] = new AddressableGroupRuntimeData.BakedLoadData
+				{
+					references = groups[i].Select(g => g.Item1).ToArray(),
+					types = groups[i].Select(g => g.Item2).ToArray(),
+				};
+			return data;
+		}
+
+		/// <summary>The level's voxel data asset: named after the level ("&lt;level&gt; Voxels"), else the only one there is.</summary>
+		static string VoxelDataName(LevelDefinition level)
+		{
+			CompressedVoxelData[] all = AssetLoader.LoadAll<CompressedVoxelData>();
+			CompressedVoxelData named = all.FirstOrDefault(v => v.name == level.name + " Voxels");
+			if (named != null) return named.name;
+			if (all.Length > 0) return all[0].name;
+			return GameAssets.MakeFlatVoxelData(level)?.name;
+		}
+
+		static GameObject TransportPrefab()
+		{
+			GameObject p = AssetLoader.CreatePrefab("FizzyFacepunch Transport");
+			p.AddComponent<FizzyFacepunch>();
+			return p;
+		}
+
+		/// <summary>The networked player: identity, NetworkedPlayer, and its third-person body with a name display.</summary>
+		static GameObject NetworkedPlayerPrefab()
+		{
+			GameObject p = AssetLoader.CreatePrefab("NetworkedPlayer");
+			p.AddComponent<NetworkIdentity>();
+			NetworkedPlayer np = p.AddComponent<NetworkedPlayer>();
+			Defaults(np);
+			GameObject body = new GameObject("NetworkedThirdPerson");
+			body.transform.SetParent(p.transform, false);
+			NetworkedThirdPerson tp = body.AddComponent<NetworkedThirdPerson>();
+			Fill(tp, 0);
+			// one suit colour (players pick by join order)
+			PlayerColorPalette palette = ScriptableObject.CreateInstance<PlayerColorPalette>();
+			palette.name = "Player Color Palette";
+			tp.colors.Add(palette);
+			np.display = tp;
+			Fill(np, 0);
+			return p;
+		}
+
+		// ----- Loading -----
+
+		static void BuildLoading()
+		{
+			GameObject root = Obj("Loading Canvas");
+			root.AddComponent<RectTransform>();
+			Add<Canvas>(root);
+			LoadingUI ui = Add<LoadingUI>(root);
+			ui.cg = root.GetComponent<CanvasGroup>();
+			// The intro film: a video player with its synced audio source, playing the level's cinematic clip.
+			GameObject video = Obj("Cinematic Video", root.transform);
+			VideoPlayer player = video.AddComponent<VideoPlayer>();
+			player.clip = AssetLoader.LoadAll<VideoClip>().FirstOrDefault();
+			Add<FMODVideoSource>(video);
+			Field(ui, "cinematicVideo", player);
+			Fill(ui, 1);
+			root.SetActive(true);
+		}
+
+		// ----- Main Menu -----
+
+		static void BuildMainMenu()
+		{
+			GameObject root = Obj("Main Menu Canvas");
+			root.AddComponent<RectTransform>();
+			Add<Canvas>(root);
+			MainMenuUI menu = Add<MainMenuUI>(root);
+			Add<UnityEngine.EventSystems.EventSystem>(Obj("EventSystem", root.transform, true));
+
+			// Save list rows are made from these prefabs.
+			Field(menu, "saveEntryPrefab", SaveEntryPrefab());
+			Field(menu, "slotEntryPrefab", SlotEntryPrefab());
+
+			// The entries of the main menu, in MainMenuOptions order.
+			Field(menu, "menuSelections", MenuItems(root.transform, new[] { "Continue", "New Game", "Load Game", "Join Multiplayer", "Friends", "Settings", "Credits", "Exit Game" }));
+
+			// New game: preset buttons, dropdowns for preset and map, settings tabs.
+			NewGameUI newGame = Add<NewGameUI>(Obj("New Game", root.transform, true));
+			GameObject presetButton = AssetLoader.CreatePrefab("New Game Preset Button");
+			presetButton.AddComponent<RectTransform>();
+			Fill(presetButton.AddComponent<NewGameUIPresetButton>(), 1);
+			Field(newGame, "m_presetButtonPrefab", presetButton);
+			GameObject tab = AssetLoader.CreatePrefab("Game Settings Tab");
+			tab.AddComponent<RectTransform>();
+			Fill(tab.AddComponent<GameSettingsUITab>(), 1);
+			Field(newGame, "m_tabPrefab", tab);
+			GameObject panel = AssetLoader.CreatePrefab("Game Settings Panel");
+			panel.AddComponent<RectTransform>();
+			GameSettingsUIContent content = panel.AddComponent<GameSettingsUIContent>();
+			GameObject settingItem = AssetLoader.CreatePrefab("Game Settings Item");
+			settingItem.AddComponent<RectTransform>();
+			Fill(settingItem.AddComponent<GameSettingsUIItem>(), 1);
+			Field(content, "itemPrefab", settingItem);
+			// a sub-category header is a label; the item list is laid out by a fitter and a layout group
+			GameObject header = AssetLoader.CreatePrefab("Game Settings Header");
+			header.AddComponent<RectTransform>();
+			Obj("Label", header.transform, true).AddComponent<TextMeshProUGUI>();
+			Field(content, "subCategoryPrefab", header);
+			GameObject itemsParent = Obj("Items", panel.transform, true);
+			itemsParent.AddComponent<RectTransform>();
+			itemsParent.AddComponent<ContentSizeFitter>();
+			itemsParent.AddComponent<HorizontalLayoutGroup>();
+			Field(content, "itemsParent", itemsParent.GetComponent<RectTransform>());
+			Fill(content, 1);
+			Field(newGame, "m_panelPrefab", panel);
+			Field(newGame, "m_presetDropdown", Dropdown("Preset Dropdown", newGame.transform));
+			Field(newGame, "m_mapDropdown", Dropdown("Map Dropdown", newGame.transform));
+			Fill(newGame, 1);
+			Field(menu, "newGameMenu", newGame);
+
+			Field(menu, "settingsMenu", BuildSettingsMenu(root.transform));
+
+			Fill(menu, 2);
+			root.SetActive(true);
+		}
+
+		/// <summary>
+		/// The settings screen: one row per option the game keeps (SettingsMenu's defaults table names them; a default of
+		/// "0"/"1" is a toggle, a decimal a slider, anything else a dropdown), grouped in the four category tabs.
+		/// </summary>
+		static SettingsMenu BuildSettingsMenu(Transform parent)
+		{
+			SettingsMenu settings = Add<SettingsMenu>(Obj("Settings Menu", parent, true));
+			string[] defaults = (string[])typeof(SettingsMenu).GetField("SettingsDefaults", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+			string unused = (string)typeof(SettingsMenu).GetField("UNUSED", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+			SettingsMenu.SettingsCategory[] categories = (SettingsMenu.SettingsCategory[])Enum.GetValues(typeof(SettingsMenu.SettingsCategory));
+			List<SettingsMenu.GameSetting>[] rows = categories.Select(_ => new List<SettingsMenu.GameSetting>()).ToArray();
+			List<SettingsTab> tabs = new List<SettingsTab>();
+			foreach (SettingsMenu.SettingsCategory category in categories)
+			{
+				SettingsTab tab = Add<SettingsTab>(Obj(category + " Tab", settings.transform, true));
+				Fill(tab, 1);
+				tabs.Add(tab);
+			}
+			for (int i = 0; i < (int)SettingsOptions.Exit && i < defaults.Length; i++)
+			{
+				SettingsOptions option = (SettingsOptions)i;
+				// the resolution list is kept outside the defaults table but still has its dropdown
+				if (defaults[i] == unused && option != SettingsOptions.Resolutions) continue;
+				string d = defaults[i];
+				GameSettingUI.SettingType type = d == "0" || d == "1" ? GameSettingUI.SettingType.Toggle
+					: float.TryParse(d, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out _) ? GameSettingUI.SettingType.Slider
+					: GameSettingUI.SettingType.Dropdown;
+				string n = option.ToString();
+				SettingsMenu.SettingsCategory category = n.StartsWith("Volume") || n.StartsWith("Music") ? SettingsMenu.SettingsCategory.Audio
+					: n.Contains("Sensitivity") || n.StartsWith("YInversion") || n.StartsWith("Controller") || n.StartsWith("InputMode") || n.StartsWith("Lookinput") ? SettingsMenu.SettingsCategory.Input
+					: n.Contains("Quality") || n.Contains("Screen") || n.Contains("Fov") || n.Contains("Resolution") || n is "Fullscreen" or "VSync" or "Bloom" or "GammaSlider" or "GraphicsPreset" or "AmbientOcclusion" or "ImageEnhancement" or "AnisotropicTextures" or "Antialiasing" or "FramerateLimiter" ? SettingsMenu.SettingsCategory.Video
+					: SettingsMenu.SettingsCategory.Gameplay;
+				GameSettingUI ui = Add<GameSettingUI>(Obj(n, tabs[(int)category].transform, true));
+				ui.settingType = type;
+				Fill(ui, 2);
+				rows[(int)category].Add(new SettingsMenu.GameSetting { setting = option, targetPlatforms = Platform.CurrentPlatform(), category = category, targetScreenType = FlowManager.ScreenType.Any, UI = ui });
+			}
+			settings.settingCategories = categories.Select(c => new SettingsMenu.GameSettingCategory { category = c, settings = rows[(int)c].ToArray() }).ToArray();
+			Field(settings, "tabs", tabs);
+			Fill(settings, 1);
+			return settings;
+		}
+
+		static SaveDescriptionUI SaveEntryPrefab()
+		{
+			GameObject row = AssetLoader.Load<GameObject>("Save Entry") ?? AssetLoader.CreatePrefab("Save Entry");
+			if (row.GetComponent<SaveDescriptionUI>() != null) return row.GetComponent<SaveDescriptionUI>();
+			row.AddComponent<RectTransform>();
+			SaveDescriptionUI ui = row.AddComponent<SaveDescriptionUI>();
+			Fill(ui, 1);
+			return ui;
+		}
+
+		static SlotUI SlotEntryPrefab()
+		{
+			GameObject row = AssetLoader.Load<GameObject>("Slot Entry") ?? AssetLoader.CreatePrefab("Slot Entry");
+			if (row.GetComponent<SlotUI>() != null) return row.GetComponent<SlotUI>();
+			row.AddComponent<RectTransform>();
+			SlotUI ui = row.AddComponent<SlotUI>();
+			Fill(ui, 1);
+			return ui;
+		}
+
+		static MainMenuItem[] MenuItems(Transform parent, string[] labels)
+		{
+			MainMenuItem[] items = new MainMenuItem[labels.Length];
+			for (int i = 0; i < items.Length; i++)
+			{
+				items[i] = Add<MainMenuItem>(Obj(labels[i], parent, true));
+				Fill(items[i], 1);
+			}
+			return items;
+		}
+
+		static DropdownUI Dropdown(string name, Transform parent)
+		{
+			DropdownUI d = Add<DropdownUI>(Obj(name, parent, true));
+			GameObject option = AssetLoader.CreatePrefab(name + " Option");
+			option.AddComponent<RectTransform>();
+			Fill(option.AddComponent<DropdownOptionUI>(), 1);
+			Field(d, "listOptionPrefab", option.GetComponent<DropdownOptionUI>());
+			Fill(d, 1);
+			return d;
+		}
+
+		// ----- Player Scene: the player, the game's logic and simulation managers -----
+
+		static void BuildPlayerScene()
+		{
+			// Game logic with the data definitions, the grid, quests and digging.
+			GameObject logicGo = Obj("GameLogic");
+			GameLogic logic = Add<GameLogic>(logicGo);
+			logic.gameDefines = GameAssets.One<GameDefines>();
+			logic.gridManager = Add<GridManager>(logicGo);
+			logic.questSystem = Add<PlayerQuestSystem>(logicGo);
+			// the tutorial highlight: a canvas over the interface holding the highlight frame
+			GameObject highlight = Obj("Tutorial Highlight", logicGo.transform, true);
+			highlight.AddComponent<RectTransform>();
+			Field(logic.questSystem, "_highlightCanvas", highlight.AddComponent<Canvas>());
+			Field(logic.questSystem, "_highlightElement", Obj("Highlight", highlight.transform, true).GetComponent<RectTransform>());
+			Field(logic.questSystem, "_tutorialDefines", GameAssets.OneOrBlank<TutorialDefines>());
+			Fill(logic.questSystem, 0);
+			logic.digger = Add<PlayerDigger>(logicGo);
+			Fill(logic.digger, 0);
+			logic.gpuiPrefabManager = Add<GPUInstancerPrefabManager>(Obj("GPUI Prefab Manager", logicGo.transform, true));
+			logic.gpuiMapPrefabManager = Add<GPUInstancerPrefabManager>(Obj("GPUI Map Prefab Manager", logicGo.transform, true));
+			Fill(logic, 0);
+
+			// The simulation and the world's streaming managers.
+			GameObject simGo = Obj("FactorySimManager");
+			Add<FactorySimManager>(simGo);
+			GameObject propGo = Obj("PropManager");
+			PropManager props = Add<PropManager>(propGo);
+			GameObject tempRenderer = AssetLoader.CreatePrefab("Temp Renderer");
+			TempRenderer tr = tempRenderer.AddComponent<TempRenderer>();
+			tr.mf = tempRenderer.AddComponent<MeshFilter>();
+			tr.mr = tempRenderer.AddComponent<MeshRenderer>();
+			props.rendererManager.tempRendererPrefab = tr;
+			Fill(props, 1);
+			GameObject occGo = Obj("VoxelChunkOcclusionManager");
+			Fill(Add<VoxelChunkOcclusionManager>(occGo), 0);
+			GameObject billboardGo = Obj("GPUIOverlayBillboardManager");
+			GPUIOverlayBillboardManager billboards = Add<GPUIOverlayBillboardManager>(billboardGo);
+			billboards.prefab = GameAssets.InstancedPrefab("Overlay Billboard").GetComponent<GPUInstancerPrefab>();
+			Fill(billboards, 0);
+			GameObject relayGo = Obj("NetworkMessageRelay");
+			relayGo.AddComponent<NetworkIdentity>();
+			Add<NetworkMessageRelay>(relayGo);
+			GameObject conveyorGo = Obj("ConveyorResourceManager");
+			Fill(Add<ConveyorResourceManager>(conveyorGo), 0);
+
+			SkipInterfaceTypes = true;
+			GameObject playerGo;
+			try { playerGo = BuildPlayer(); }
+			finally { SkipInterfaceTypes = false; }
+
+			foreach (GameObject go in new[] { logicGo, simGo, propGo, occGo, billboardGo, conveyorGo, relayGo, playerGo }) go.SetActive(true);
+		}
+
+		/// <summary>The player: its parts on one object, the first-person controller with the main camera, the UI and map cameras.</summary>
+		static GameObject BuildPlayer()
+		{
+			GameObject playerGo = Obj("Player");
+			Player player = Add<Player>(playerGo);
+
+			// Parts the player's code reaches through Player.
+			player.data = Add<PlayerData>(playerGo);
+			player.interaction = Add<PlayerInteraction>(playerGo);
+			player.crafting = Add<PlayerCrafting>(playerGo);
+			player.equipment = Add<PlayerEquipment>(playerGo);
+			player.audio = Add<PlayerAudio>(playerGo);
+			player.toolbar = Add<PlayerToolbar>(playerGo);
+			player.omniseeker = Add<PlayerOmniseeker>(playerGo);
+			player.builder = Add<PlayerBuilder>(playerGo);
+			player.cheats = Add<PlayerCheats>(playerGo);
+			player.inspector = Add<PlayerInspector>(playerGo);
+			player.ik = Add<PlayerIK>(playerGo);
+			player.djManager = Add<DJManager>(playerGo);
+			player.overlayMode = Add<OverlayModeManager>(playerGo);
+
+			// The body that moves, with the camera rig under it; the main camera is tagged as Unity's would be.
+			GameObject body = Obj("First Person Controller", playerGo.transform, true);
+			player.fpcontroller = Add<PlayerFirstPersonController>(body);
+			GameObject rig = Obj("Camera Rig", body.transform, true);
+			player.camController = Add<FirstPersonCameraController>(rig);
+			GameObject camGo = Obj("Main Camera", rig.transform, true);
+			camGo.tag = "MainCamera";
+			player.cam = camGo.AddComponent<Camera>();
+			Field(player.camController, "cam", player.cam);
+			Field(player.fpcontroller, "_camController", player.camController);
+			player.fpcontroller.cam = player.cam;
+
+			GameObject uiCamGo = Obj("UI Camera", playerGo.transform, true);
+			player.uiCamera = uiCamGo.AddComponent<Camera>();
+			GameObject mapGo = Obj("Map Camera", playerGo.transform, true);
+			player.mapCam = Add<MapCameraController>(mapGo);
+			player.mapCam.cam = mapGo.AddComponent<Camera>();
+			Field(player.mapCam, "mainController", player.camController);
+
+			// the music: one biome playlist (silent here) for the one biome
+			player.djManager.biomePlaylists = new[] { new FMODAudioSource() };
+			foreach (Component c in playerGo.GetComponents<Component>()) if (c is MonoBehaviour mb) Fill(mb, 2);
+			Fill(player.fpcontroller, 2);
+			Fill(player.camController, 2);
+			Fill(player.mapCam, 2);
+
+			// The tools the player carries: one of each, each bound to its tool data (PickaxeInfo for the pickaxe ...);
+			// they register with PlayerEquipment when they wake.
+			System.Reflection.Assembly game = typeof(Player).Assembly;
+			foreach (Type t in game.GetTypes().Where(t => !t.IsAbstract && typeof(Equipment).IsAssignableFrom(t)).OrderBy(t => t.Name))
+			{
+				Equipment e = (Equipment)playerGo.GetComponentInChildren(t, true);
+				if (e == null)
+				{
+					e = (Equipment)Obj(t.Name, playerGo.transform, true).AddComponent(t);
+					Fill(e, 1);
+				}
+				if (e.info != null) continue;
+				Type infoType = game.GetType(t.Name + "Info");
+				EquippableResourceInfo info = infoType != null ? (EquippableResourceInfo)AssetLoader.LoadAll(infoType).FirstOrDefault() : null;
+				if (info != null) Field(e, "_info", info);
+			}
+			return playerGo;
+		}
+
+		// ----- Voxeland Scene: the voxel manager and its terrain prefab -----
+
+		static void BuildVoxelandScene()
+		{
+			GameObject root = Obj("VoxelManager");
+			VoxelManager vm = Add<VoxelManager>(root);
+			GameObject prefab = AssetLoader.CreatePrefab("Voxeland");
+			prefab.SetActive(false);
+			Voxeland vox = prefab.AddComponent<Voxeland>();
+			Field(vm, "_prefabVoxeland", vox);
+			Field(vm, "cracks", Add<VoxelCracksManager>(Obj("Voxel Cracks", root.transform, true)));
+			Field(vm, "_actionUIManager", Add<VoxelActionUIManager>(Obj("Voxel Action UI", root.transform, true)));
+			Fill(vm, 1);
+			root.SetActive(true);
+		}
+
+		// ----- UI: the in-game interface -----
+
+		static void BuildUIScene()
+		{
+			GameObject root = Obj("UI Manager");
+			root.AddComponent<RectTransform>();
+			Add<Canvas>(root);
+			UIManager ui = Add<UIManager>(root);
+			Add<UnityEngine.EventSystems.EventSystem>(Obj("EventSystem", root.transform, true));
+			// The interface's parts register themselves with the UI manager when they wake (its run-time fields), and
+			// every menu of the game is one of them: one of each.
+			System.Reflection.Assembly game = typeof(UIManager).Assembly;
+			List<Type> parts = new List<Type>();
+			foreach (Type holder in new[] { typeof(UIManager), typeof(HUD) })
+				foreach (System.Reflection.FieldInfo f in holder.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic))
+					if (f.IsNotSerialized && typeof(MonoBehaviour).IsAssignableFrom(f.FieldType) && !f.FieldType.IsAbstract && !parts.Contains(f.FieldType)) parts.Add(f.FieldType);
+			foreach (Type t in game.GetTypes().Where(t => !t.IsAbstract && typeof(UIMenu).IsAssignableFrom(t)).OrderBy(t => t.Name))
+				if (!parts.Contains(t)) parts.Add(t);
+			// the carousel header first: the carousel menus reach it as they register
+			parts.Remove(typeof(CarouselUI));
+			parts.Insert(0, typeof(CarouselUI));
+			foreach (Type t in parts)
+			{
+				GameObject go = Obj(t.Name, root.transform, true);
+				Component c = go.AddComponent(t);
+				Defaults(c);
+				if (c is PauseMenu pause)
+				{
+					// the pause menu's own settings screen, its entries in PauseMenuOptions order, its save list rows
+					Field(pause, "_settingsMenu", BuildSettingsMenu(go.transform));
+					Field(pause, "menuSelections", MenuItems(go.transform, Enum.GetNames(typeof(PauseMenu.PauseMenuOptions))));
+					Field(pause, "saveEntryPrefab", SaveEntryPrefab());
+					Field(pause, "slotEntryPrefab", SlotEntryPrefab());
+				}
+				// the save icon's animation: one (blank) frame
+				if (c is SaveNotification saving) Field(saving, "frames", new Sprite[1]);
+				// each menu registers itself with the UI manager when it starts (none is a child of another menu's prefab)
+				if (c is UIMenu uiMenu) Field(uiMenu, "_inSeparateScene", true);
+				// each carousel menu takes its slot in the carousel by its type
+				if (c is CarouselMenu carousel) carousel.menuType = CarouselType(t);
+				// the notification bar has an icon per carousel menu
+				if (c is NotificationUI bar) FillArray(bar, "icons", game.GetTypes().Count(t => !t.IsAbstract && typeof(CarouselMenu).IsAssignableFrom(t)), UIDepth);
+				Fill(c, UIDepth);
+			}
+			Fill(ui, UIDepth);
+			// the player's own inventory grid: the grid the inventory pages navigate and the inventory window shows
+			foreach (InventoryPageUI page in root.GetComponentsInChildren<InventoryPageUI>(true))
+			{
+				JoystickNavContainer nav = Get<JoystickNavContainer>(page, "inventoryNav");
+				if (nav != null && nav.invs.Count == 0) nav.invs.Add(PlayerGrid(page.transform));
+			}
+			foreach (PlayerInventoryUI window in root.GetComponentsInChildren<PlayerInventoryUI>(true))
+				if (Get<BaseResourceGridUI>(window, "playerInventoryGridUI") == null) Field(window, "playerInventoryGridUI", PlayerGrid(window.transform));
+			root.SetActive(true);
+		}
+
+		/// <summary>A scene from the UI scene list: menus loaded beside the game (none is needed by the flow).</summary>
+		static void BuildExtraUIScene(string name)
+		{
+			GameObject root = Obj(name + " Root");
+			root.AddComponent<RectTransform>();
+			root.SetActive(true);
+		}
+
+		static InventoryGridUI PlayerGrid(Transform parent)
+		{
+			InventoryGridUI grid = Add<InventoryGridUI>(Obj("Player Inventory Grid", parent, true));
+			Field(grid, "_inventoryIndex", Inventory.PLAYER_INV_IND);
+			Fill(grid, UIDepth);
+			return grid;
+		}
+
+		static CarouselMenu.CarouselMenuType CarouselType(Type menu)
+		{
+			if (menu == typeof(InventoryAndCraftingUI)) return CarouselMenu.CarouselMenuType.Crafting;
+			if (menu == typeof(MapMenuUI)) return CarouselMenu.CarouselMenuType.Echosketch;
+			foreach (CarouselMenu.CarouselMenuType k in Enum.GetValues(typeof(CarouselMenu.CarouselMenuType)))
+				if (k != CarouselMenu.CarouselMenuType.None && menu.Name.StartsWith(k.ToString())) return k;
+			return CarouselMenu.CarouselMenuType.Guide;
+		}
+
+		/// <summary>How deep the interface's own nested views are made (menus hold pages hold rows hold slots).</summary>
+		const int UIDepth = 5;
+
+		// ----- Level scenes: the biome (terrain extent, biome and voxel data) and the spawn points -----
+
+		static void BuildLevelScene(LevelDefinition level, string sceneName, bool main)
+		{
+			if (!main)
+			{
+				Obj(sceneName + " Root", null, true);
+				return;
+			}
+			GameObject biomeGo = Obj(level.DisplayName != null && level.DisplayName.Length > 0 ? level.DisplayName : level.name);
+			Biome biome = Add<Biome>(biomeGo);
+			biome.biomeDefRef = new AssetReference(level.biome != null ? level.biome.name : "");
+			biome.voxDataRef = new AssetReference(VoxelDataName(level) ?? "");
+			CompressedVoxelData data = AssetLoader.Load<CompressedVoxelData>(biome.voxDataRef.AssetGUID);
+			SavedVoxelDataCollection extent = default;
+			byte[] packed = data != null ? Get<byte[]>(data, "compressedData") : null;
+			if (packed != null && packed.Length > 0)
+				using (var ms = new System.IO.MemoryStream(packed))
+				using (var gz = new System.IO.Compression.GZipStream(ms, System.IO.Compression.CompressionMode.Decompress))
+				{
+					byte[] head = new byte[6];
+					gz.ReadExactly(head, 0, 6);
+					extent.xNum = head[3];
+					extent.yNum = head[4];
+				}
+			if (extent.xNum > 0)
+			{
+				biome.terrainSize = extent.xNum * VoxelManager.CHUNK_SIZE;
+				biome.terrainHeight = extent.yNum * VoxelManager.CHUNK_SIZE;
+			}
+			biome.cachedSortOrder = 0;
+
+			// Spawn above the middle of the terrain, on the ground layer of generated terrain.
+			GameObject spawnGo = Obj("Player Spawn");
+			spawnGo.transform.position = new Vector3(biome.terrainSize * 0.5f, GameAssets.GroundHeight + 1f, biome.terrainSize * 0.5f);
+			Add<PlayerSpawnLocation>(spawnGo);
+
+			biomeGo.SetActive(true);
+			spawnGo.SetActive(true);
+		}
+	}
+}
