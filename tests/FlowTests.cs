@@ -205,17 +205,19 @@ public class FlowTests : IClassFixture<FlowFixture>
 		int count = SaveState.GetSavesInSlot(slot).Count;
 		Flow.ClickMenu(MainMenuUI.MainMenuOptions.LoadGame);
 		List<SlotUI> slots = Wiring.Get<List<SlotUI>>(menu, "slotEntries");
-		Flow.Click(slots.First(s => s.slot == slot).GetComponent<MouseInteraction>() ?? (MouseInteraction)Wiring.Get<object>(slots.First(s => s.slot == slot), "mouseInteraction"));
+		Flow.Click(slots.First(s => s.slot == slot));
 		List<SaveDescriptionUI> rows = Wiring.Get<List<SaveDescriptionUI>>(menu, "saveEntries");
 		Assert.Equal(count, rows.Count);
-		SaveState.SaveMetadata doomed = Wiring.Get<List<SaveState.SaveMetadata>>(menu, "allSaves")[0];
-		Wiring.Call(menu, "OpenConfirmDeleteSave", doomed);
+		// the row's X button, then the popup's delete
+		SaveState.SaveMetadata doomed = Wiring.Get<SaveState.SaveMetadata>(rows[0], "mySave");
+		rows[0].OpenDeleteSavePopup();
 		DeleteSavePopup popup = Wiring.Get<DeleteSavePopup>(menu, "deleteSavePopup");
 		Assert.True(popup.open);
 		popup.DeleteSave();
 		Assert.False(File.Exists(doomed.absolutePath));
 		Assert.Equal(count - 1, SaveState.GetSavesInSlot(slot).Count);
 		Assert.DoesNotContain(SaveState.GetSavesInSlot(slot), s => s.absolutePath == doomed.absolutePath);
+		Assert.Equal(count - 1, Wiring.Get<List<SaveDescriptionUI>>(menu, "saveEntries").Count);
 	}
 
 	[Fact]
