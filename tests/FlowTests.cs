@@ -327,6 +327,7 @@ public class ExitTests
 [Collection("Game")]
 public class SettingsTests
 {
+	static string Key(SettingsOptions o) => ((string[])typeof(SettingsMenu).GetField("SettingsOptionsKeys", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static).GetValue(null))[(int)o];
 	static GameSettingUI Row(SettingsOptions o) => Flow.Menu.GetComponentsInChildren<GameSettingUI>(true).First(r => r.name == o.ToString());
 
 	[Fact]
@@ -344,7 +345,12 @@ public class SettingsTests
 			Assert.Equal(!autosave, SettingsMenu.autoSaveEnabled);
 			Assert.Equal(!autosave, SettingsMenu.GetBoolSettingValue(SettingsOptions.Autosave));
 			Assert.Equal(0.25f, SettingsMenu.GetFloatSettingValue(SettingsOptions.MouseSensitivity), 3);
-			string prefs = File.ReadAllText(Path.Combine(data, "PlayerPrefs.json"));
+			// kept in the PlayerPrefs file
+			using (System.Text.Json.JsonDocument prefs = System.Text.Json.JsonDocument.Parse(File.ReadAllText(Path.Combine(data, "PlayerPrefs.json"))))
+			{
+				Assert.Equal(autosave ? 0 : 1, prefs.RootElement.GetProperty(Key(SettingsOptions.Autosave)).GetProperty("v").GetInt32());
+				Assert.Equal(0.25f, prefs.RootElement.GetProperty(Key(SettingsOptions.MouseSensitivity)).GetProperty("v").GetSingle(), 3);
+			}
 			Game.Shutdown();
 
 			// a restart reads them back
