@@ -24,6 +24,14 @@ namespace Host
 		/// </summary>
 		public static void Boot(string dataFolder = "./userdata", string assetsFolder = null)
 		{
+			// The game keeps state in statics, as it may in Unity where a process runs one game: a second boot in
+			// the same process (tests) reuses the running engine, back at the main menu, with the new data folder.
+			if (s_Booted)
+			{
+				Reuse(dataFolder);
+				return;
+			}
+			s_Booted = true;
 			PlayerLoopRunner.Reset();
 			// HOST_FIRSTCHANCE=1: print where every null reference is thrown (the logged trace can hide inlined frames)
 			if (Environment.GetEnvironmentVariable("HOST_FIRSTCHANCE") == "1")
@@ -146,7 +154,40 @@ namespace Host
 				+ ", machines " + (MachineManager.instance != null) + ", server " + Mirror.NetworkServer.active + ", time scale " + Time.timeScale;
 		}
 
-		/// <summary>What quitting does: OnApplicationQuit, PlayerPrefs saved, every object destroyed.</summary>
-		public static void Shutdown() { PlayerLoopRunner.Shutdown(); }
+		static bool s_Booted;
+
+		/// <summary>A boot after the first in this process: the data folder changes and the game returns to the main menu.</summary>
+		static void Reuse(string dataFolder)
+		{
+			string data = Path.GetFullPath(dataFolder ?? "./userdata");
+			Directory.CreateDirectory(data);
+			Application.persistentDataPath = data;
+			typeof(Application).GetMethod("ResetQuit", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
+			FlowManager.isQuitting = false;
+			Debug.Log("[Host] data folder " + data);
+			if (!AtMainMenu)
+			{
+				RunUntil(() => !FlowManager.isTransitioning, 3000);
+				if (FlowManager.instance.currentScreen != FlowManager.ScreenType.MainMenu) FlowManager.QuitToMainMenu();
+			}
+			WaitForMainMenu(3000);
+		}
+
+		/// <summary>
+		/// Leaves the game for the next <see cref="Boot"/> of this process (tests): back to the main menu, the engine kept
+		/// running, as the game's statics outlive a teardown.
+		/// </summary>
+		public static void Shutdown()
+		{
+			if (FlowManager.instance != null && !Application.quitRequested)
+			{
+				RunUntil(() => !FlowManager.isTransitioning, 3000);
+				if (FlowManager.instance.currentScreen != FlowManager.ScreenType.MainMenu) FlowManager.QuitToMainMenu();
+				WaitForMainMenu(3000);
+			}
+		}
+
+		/// <summary>What quitting does: OnApplicationQuit, PlayerPrefs saved, every object destroyed (the program's end).</summary>
+		public static void Exit() { PlayerLoopRunner.Shutdown(); }
 	}
 }

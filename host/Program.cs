@@ -55,7 +55,7 @@ public static class Program
 		else while (!Game.quitRequested) Game.RunFrames(1);
 
 		if (MachineManager.instance != null) Debug.Log("[Host] frame " + Game.Frame + ", sim tick " + MachineManager.instance.curTick);
-		Game.Shutdown();
+		Game.Exit();
 		return ok ? 0 : 1;
 	}
 }
