@@ -162,7 +162,8 @@ namespace Host
 			string data = Path.GetFullPath(dataFolder ?? "./userdata");
 			Directory.CreateDirectory(data);
 			Application.persistentDataPath = data;
-			typeof(Application).GetMethod("ResetQuit", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
+			// the quit request is withdrawn; the game's quit handlers (FlowManager.OnStartQuit) stay registered
+			typeof(Application).GetProperty("quitRequested").GetSetMethod(true).Invoke(null, new object[] { false });
 			FlowManager.isQuitting = false;
 			Debug.Log("[Host] data folder " + data);
 			if (!AtMainMenu)

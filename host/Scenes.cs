@@ -45,9 +45,8 @@ namespace Host
 					{
 						string n = level.levelScenes[i];
 						bool first = i == 0;
-						// the level asset is looked up by name when the scene is built: a later boot reloads the assets
-						string l = level.name;
-						if (!SceneManager.HasSceneBuilder(n)) SceneManager.RegisterSceneBuilder(n, () => BuildLevelScene(AssetLoader.Load<LevelDefinition>(l), n, first));
+						LevelDefinition l = level;
+						if (!SceneManager.HasSceneBuilder(n)) SceneManager.RegisterSceneBuilder(n, () => BuildLevelScene(l, n, first));
 					}
 		}
 

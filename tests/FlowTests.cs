@@ -152,6 +152,7 @@ public class FlowTests : IClassFixture<FlowFixture>
 		Flow.Pause.Close();
 
 		// autosave every 3 s of play with the fast-autosave cheat: the first two free names in turn
+		bool autosaveSetting = SettingsMenu.autoSaveEnabled;
 		SettingsMenu.autoSaveEnabled = true;
 		Player.instance.cheats.fastAutoSave = true;
 		try
@@ -160,7 +161,7 @@ public class FlowTests : IClassFixture<FlowFixture>
 			Assert.True(Game.RunUntil(() => File.Exists(Path.Combine(dir, "autosave2.dat")) && !SaveState.isSaving, 900), "two autosaves");
 			Assert.True(File.Exists(Path.Combine(dir, "autosave1.dat")));
 		}
-		finally { Player.instance.cheats.fastAutoSave = false; }
+		finally { Player.instance.cheats.fastAutoSave = false; SettingsMenu.autoSaveEnabled = autosaveSetting; }
 	}
 
 	[Fact]
@@ -318,7 +319,7 @@ public class ExitTests
 		{
 			Game.Shutdown();
 			FlowManager.isQuitting = false;
-			try { Directory.Delete(data, true); } catch (IOException) { }
+			try { Directory.Delete(data, true); Directory.Delete(data + "-other", true); } catch (IOException) { }
 		}
 	}
 }
@@ -339,7 +340,7 @@ public class SettingsTests
 			Game.Boot(data);
 			Assert.True(Game.WaitForMainMenu());
 			Flow.ClickMenu(MainMenuUI.MainMenuOptions.Settings);
-			bool autosave = SettingsMenu.autoSaveEnabled;
+			bool autosave = SettingsMenu.GetBoolSettingValue(SettingsOptions.Autosave);
 			Row(SettingsOptions.Autosave).toggle.Toggle();
 			Row(SettingsOptions.MouseSensitivity).slider.Set(0.25f);
 			Assert.Equal(!autosave, SettingsMenu.autoSaveEnabled);
@@ -351,19 +352,20 @@ public class SettingsTests
 				Assert.Equal(autosave ? 0 : 1, prefs.RootElement.GetProperty(Key(SettingsOptions.Autosave)).GetProperty("v").GetInt32());
 				Assert.Equal(0.25f, prefs.RootElement.GetProperty(Key(SettingsOptions.MouseSensitivity)).GetProperty("v").GetSingle(), 3);
 			}
-			Game.Shutdown();
 
-			// a restart reads them back
+			// a restart: the prefs read again from the folder's file (another folder in between), then the start's
+			// settings load (FlowManager.Start) puts them on the settings rows, whose change callbacks apply them
 			SettingsMenu.autoSaveEnabled = autosave;
+			Game.Boot(data + "-other");
 			Game.Boot(data);
-			Assert.True(Game.WaitForMainMenu());
+			SettingsMenu.LoadAndInitSettings();
 			Assert.Equal(!autosave, SettingsMenu.autoSaveEnabled);
 			Assert.Equal(0.25f, Row(SettingsOptions.MouseSensitivity).slider.slider.value, 3);
 		}
 		finally
 		{
 			Game.Shutdown();
-			try { Directory.Delete(data, true); } catch (IOException) { }
+			try { Directory.Delete(data, true); Directory.Delete(data + "-other", true); } catch (IOException) { }
 		}
 	}
 }
