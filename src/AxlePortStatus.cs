@@ -3,6 +3,6 @@
 /// </summary>
 public enum AxlePortStatus
 {
-	Connected,
-	Closed
+	Closed,
+	Connected
 }
