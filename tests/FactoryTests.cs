@@ -96,4 +96,113 @@ public class FactoryTests : IClassFixture<FactoryGame>
 		o.WriteLine("net " + asm.GetPowerInfo().powerNetwork + " sat " + asm.PowerSatisfaction + " in " + Count(asm, 1, "Iron Ingot") + " gen " + gen.Get<PowerGeneratorInstance>().curPowerDuration);
 		Assert.Equal(2, Count(asm, 0, "Iron Frame"));
 	}
+
+	[Fact]
+	public void DrillDigsOreWithFuel()
+	{
+		// a pit dug beside the iron vein (x, z 8-13, y 14-19): the drill faces its wall
+		for (int x = 9; x <= 10; x++) for (int y = 16; y <= 19; y++) for (int z = 6; z <= 7; z++) VoxelManager.instance.ModifyVoxelAt(new Vector3Int(x, y, z), null);
+		var drill = Build("Mining Drill", new Vector3Int(9, 16, 6));
+		Give(drill, "Biobrick", 1);
+		Game.RunUntil(() => Count(drill, 0, "Iron Ore") >= 2, 900);
+		o.WriteLine("out " + Count(drill, 0, "Iron Ore") + " on " + drill.Get<DrillInstance>().isOn + " coord " + drill.Get<DrillInstance>().currentCoordinate + " st " + drill.Get<DrillInstance>().invalidVoxelType + " fuel " + drill.Get<DrillInstance>().hasFuel + " dmg " + drill.IsDamaged + " pw " + drill.UsesPowerSystem + " tick " + drill.Get<DrillInstance>().commonInfo.buildTick + " isEmpty " + drill.GetInventory(1).isEmpty + " " + drill.Get<DrillInstance>().fuelLeft + " fuelinv " + Count(drill, 1, "Biobrick") + " idx " + drill.Get<DrillInstance>().coordIndex + "/" + drill.Get<DrillInstance>().maxCoordIndex + " vox " + VoxelManager.instance.GetVoxelType(drill.Get<DrillInstance>().currentCoordinate)?.name);
+		Assert.True(Count(drill, 0, "Iron Ore") >= 2);
+	}
+
+	/// <summary>A strip of metal floor (a power conduit) along x at ground level with a cranked generator on its start.</summary>
+	static GenericMachineInstanceRef CrankedStrip(int x0, int x1, int z)
+	{
+		for (int x = x0; x <= x1; x++) Build("Metal Floor", new Vector3Int(x, 20, z));
+		var gen = Build("Crank Generator", new Vector3Int(x0, 21, z));
+		PowerGeneratorDefinition.ActivateCrank(gen.Cast<PowerGeneratorInstance>());
+		Game.RunFrames(3);
+		return gen;
+	}
+
+	[Fact]
+	public void ThresherThreshesPlantsWithFuel()
+	{
+		var thresher = Build("Thresher", new Vector3Int(4, 20, 46));
+		Give(thresher, "Kindlevine", 2);
+		Give(thresher, "Biobrick", 1);
+		Game.RunUntil(() => Count(thresher, 0, "Kindlevine Seed") >= 2, 900);
+		Assert.Equal(2, Count(thresher, 0, "Kindlevine Seed"));
+		Assert.Equal(0, Count(thresher, 1, "Kindlevine"));
+		Assert.True(thresher.Get<ThresherInstance>().currentFuelInfo != null || Count(thresher, 2, "Kindlevine Stems") > 0, "burning or refuelled with stems");
+	}
+
+	[Fact]
+	public void PlanterGrowsSeedsOnPowerAndIsHarvested()
+	{
+		var def = Asset<PlanterDefinition>("Planter");
+		float efficiency = def.runtimeSettings.craftingEfficiency;
+		def.runtimeSettings.craftingEfficiency = 30f; // as the planter-speed game-mode setting does, so 60 s grow in 2
+		try
+		{
+			CrankedStrip(4, 7, 50);
+			var planter = Build("Planter", new Vector3Int(6, 21, 50));
+			Give(planter, "Kindlevine Seed", 1);
+			Assert.Equal(PlanterInstance.PlantState.Growing, planter.Get<PlanterInstance>().plantSlots[0].state);
+			Assert.True(Game.RunUntil(() => planter.Get<PlanterInstance>().plantSlots[0].state == PlanterInstance.PlantState.Harvestable, 300), "grown");
+			Assert.Equal(1, Count(planter, 0, "Kindlevine"));
+			int before = Player.instance.inventory.GetResourceCount(Id("Kindlevine"));
+			NetworkMessageRelay.instance.SendNetworkAction(new HarvestPlantAction { info = new HarvestPlantInfo { machineID = planter.instanceId, plantIndex = 0 } });
+			Game.RunFrames(3);
+			Assert.Equal(before + 1, Player.instance.inventory.GetResourceCount(Id("Kindlevine")));
+			Assert.Equal(PlanterInstance.PlantState.Empty, planter.Get<PlanterInstance>().plantSlots[0].state);
+		}
+		finally { def.runtimeSettings.craftingEfficiency = efficiency; }
+	}
+
+	[Fact]
+	public void ChestStoresWhatThePlayerPutsIn()
+	{
+		var chest = Build("Container", new Vector3Int(12, 20, 46));
+		Give(chest, "Copper Ore", 30);
+		Assert.Equal(30, Count(chest, 0, "Copper Ore"));
+	}
+
+	[Fact]
+	public void TechUnlockedWithCoresAndDeactivationRefunds()
+	{
+		var tech = TechTreeState.instance;
+		var unlock = Asset<Unlock>("Unlock Blast Smelting");
+		var steel = Asset<SchematicsRecipeData>("Recipe Steel Slab");
+		Assert.False(tech.IsRecipeKnown(steel));
+		CrankedStrip(20, 26, 54);
+		NetworkMessageRelay.instance.SendNetworkAction(new ResearchCoreBuildAction
+		{
+			info = new ResearchCoreBuildInfo { machineType = Id("Research Core 480nm (Blue)"), startCorner = new Vector3Int(22, 21, 54), endCorner = new Vector3Int(26, 21, 54) },
+			resourceCostID = Id("Research Core 480nm (Blue)"), resourceCostAmount = 5, recipeId = -1,
+		});
+		Player.instance.inventory.myInv.AddResources(Id("Research Core 480nm (Blue)"), 5);
+		Game.RunFrames(10);
+		int cores = tech.NumCoresAvailable(ResearchCoreDefinition.CoreType.Blue);
+		o.WriteLine("cores " + cores);
+		Assert.True(cores >= 10, "cores available: " + cores);
+
+		NetworkMessageRelay.instance.SendNetworkAction(new UnlockTechAction { info = new UnlockTechInfo { unlockID = unlock.uniqueId, drawPower = true } });
+		Game.RunFrames(3);
+		Assert.True(tech.IsRecipeKnown(steel), "recipe known");
+		Assert.Equal(cores - 10, tech.NumCoresAvailable(ResearchCoreDefinition.CoreType.Blue));
+
+		NetworkMessageRelay.instance.SendNetworkAction(new DeactivateTechAction { info = new DeactivateTechInfo { unlockID = unlock.uniqueId } });
+		Game.RunFrames(3);
+		Assert.False(tech.IsRecipeKnown(steel), "recipe forgotten");
+		Assert.Equal(cores, tech.NumCoresAvailable(ResearchCoreDefinition.CoreType.Blue));
+	}
+
+	[Fact]
+	public void BlastSmelterMakesSteelOnceResearched()
+	{
+		TechTreeState.instance.UnlockTech(Asset<Unlock>("Unlock Blast Smelting").uniqueId, false, false);
+		var blast = Build("Blast Smelter", new Vector3Int(30, 20, 50));
+		Give(blast, "Iron Ore", 4);
+		Give(blast, "Limestone", 2);
+		Give(blast, "Biobrick", 1);
+		Game.RunUntil(() => Count(blast, 0, "Steel Slab") >= 1, 600);
+		o.WriteLine("steel " + Count(blast, 0, "Steel Slab") + " ore " + Count(blast, 1, "Iron Ore") + " fuel " + Count(blast, 2, "Biobrick"));
+		Assert.True(Count(blast, 0, "Steel Slab") >= 1);
+		Assert.Equal(0, Count(blast, 2, "Biobrick"));
+	}
 }
