@@ -125,7 +125,9 @@ public class FactoryTests : IClassFixture<FactoryGame>
 		var thresher = Build("Thresher", new Vector3Int(4, 20, 46));
 		Give(thresher, "Kindlevine", 2);
 		Give(thresher, "Biobrick", 1);
+		o.WriteLine("in " + Count(thresher, 1, "Kindlevine") + " fuel " + Count(thresher, 2, "Biobrick") + " crafting " + thresher.Get<ThresherInstance>().isCrafting);
 		Game.RunUntil(() => Count(thresher, 0, "Kindlevine Seed") >= 2, 900);
+		o.WriteLine("in " + Count(thresher, 1, "Kindlevine") + " fuel " + Count(thresher, 2, "Biobrick") + " crafting " + thresher.Get<ThresherInstance>().isCrafting + " " + thresher.Get<ThresherInstance>().progress + " out " + string.Join(",", Array.ConvertAll(thresher.GetInventory(0).myStacks, st => st.isEmpty ? "-" : st.info.name + st.count)));
 		Assert.Equal(2, Count(thresher, 0, "Kindlevine Seed"));
 		Assert.Equal(0, Count(thresher, 1, "Kindlevine"));
 		Assert.True(thresher.Get<ThresherInstance>().currentFuelInfo != null || Count(thresher, 2, "Kindlevine Stems") > 0, "burning or refuelled with stems");
@@ -195,14 +197,19 @@ public class FactoryTests : IClassFixture<FactoryGame>
 	[Fact]
 	public void BlastSmelterMakesSteelOnceResearched()
 	{
-		TechTreeState.instance.UnlockTech(Asset<Unlock>("Unlock Blast Smelting").uniqueId, false, false);
+		int unlock = Asset<Unlock>("Unlock Blast Smelting").uniqueId;
+		TechTreeState.instance.UnlockTech(unlock, false, false);
+		try
+		{
 		var blast = Build("Blast Smelter", new Vector3Int(30, 20, 50));
 		Give(blast, "Iron Ore", 4);
 		Give(blast, "Limestone", 2);
-		Give(blast, "Biobrick", 1);
+		Give(blast, "Mining Charge", 1);
 		Game.RunUntil(() => Count(blast, 0, "Steel Slab") >= 1, 600);
 		o.WriteLine("steel " + Count(blast, 0, "Steel Slab") + " ore " + Count(blast, 1, "Iron Ore") + " fuel " + Count(blast, 2, "Biobrick"));
 		Assert.True(Count(blast, 0, "Steel Slab") >= 1);
-		Assert.Equal(0, Count(blast, 2, "Biobrick"));
+		Assert.Equal(0, Count(blast, 2, "Mining Charge"));
+		}
+		finally { TechTreeState.instance.DeactivateTech(unlock); }
 	}
 }
