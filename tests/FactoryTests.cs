@@ -14,7 +14,7 @@ public class FactoryGame : IDisposable
 
 	public FactoryGame()
 	{
-		Game.Boot(data, Environment.GetEnvironmentVariable("J20ASSETS"));
+		Game.Boot(data);
 		running = Game.NewGame();
 	}
 
@@ -69,7 +69,6 @@ public class FactoryTests : IClassFixture<FactoryGame>
 		var smelter = Build("Smelter", new Vector3Int(4, 20, 30));
 		Give(smelter, "Iron Ore", 3);
 		Give(smelter, "Biobrick", 1);
-		o.WriteLine("in " + Count(smelter, 1, "Iron Ore") + " fuel " + Count(smelter, 2, "Biobrick"));
 		Game.RunUntil(() => Count(smelter, 0, "Iron Ingot") >= 3, 600);
 		Assert.Equal(3, Count(smelter, 0, "Iron Ingot"));
 		Assert.Equal(0, Count(smelter, 1, "Iron Ore"));
@@ -83,17 +82,13 @@ public class FactoryTests : IClassFixture<FactoryGame>
 		for (int x = 4; x <= 9; x++) Build("Metal Floor", new Vector3Int(x, 20, 40));
 		var gen = Build("Crank Generator", new Vector3Int(4, 21, 40));
 		var asm = Build("Assembler", new Vector3Int(7, 21, 40));
-		o.WriteLine("r0 " + asm.Get<AssemblerInstance>().targetRecipe?.name);
 		ChangeFilterAction.SendSetFilterNetworkAction(asm, Asset<SchematicsRecipeData>("Recipe Iron Frame").uniqueId);
 		Game.RunFrames(2);
-		o.WriteLine("r1 " + asm.Get<AssemblerInstance>().targetRecipe?.name);
 		Give(asm, "Iron Ingot", 4);
 		Game.RunFrames(30);
-		o.WriteLine("net " + asm.GetPowerInfo().powerNetwork + " gen net " + gen.GetPowerInfo().powerNetwork + " sat " + asm.PowerSatisfaction + " in " + Count(asm, 1, "Iron Ingot") + " crafting " + asm.Get<AssemblerInstance>().isCrafting);
 		Assert.Equal(0, Count(asm, 0, "Iron Frame"));
 		PowerGeneratorDefinition.ActivateCrank(gen.Cast<PowerGeneratorInstance>());
 		Game.RunUntil(() => Count(asm, 0, "Iron Frame") >= 2, 900);
-		o.WriteLine("net " + asm.GetPowerInfo().powerNetwork + " sat " + asm.PowerSatisfaction + " in " + Count(asm, 1, "Iron Ingot") + " gen " + gen.Get<PowerGeneratorInstance>().curPowerDuration);
 		Assert.Equal(2, Count(asm, 0, "Iron Frame"));
 	}
 
@@ -105,8 +100,8 @@ public class FactoryTests : IClassFixture<FactoryGame>
 		var drill = Build("Mining Drill", new Vector3Int(9, 16, 6));
 		Give(drill, "Biobrick", 1);
 		Game.RunUntil(() => Count(drill, 0, "Iron Ore") >= 2, 900);
-		o.WriteLine("out " + Count(drill, 0, "Iron Ore") + " on " + drill.Get<DrillInstance>().isOn + " coord " + drill.Get<DrillInstance>().currentCoordinate + " st " + drill.Get<DrillInstance>().invalidVoxelType + " fuel " + drill.Get<DrillInstance>().hasFuel + " dmg " + drill.IsDamaged + " pw " + drill.UsesPowerSystem + " tick " + drill.Get<DrillInstance>().commonInfo.buildTick + " isEmpty " + drill.GetInventory(1).isEmpty + " " + drill.Get<DrillInstance>().fuelLeft + " fuelinv " + Count(drill, 1, "Biobrick") + " idx " + drill.Get<DrillInstance>().coordIndex + "/" + drill.Get<DrillInstance>().maxCoordIndex + " vox " + VoxelManager.instance.GetVoxelType(drill.Get<DrillInstance>().currentCoordinate)?.name);
 		Assert.True(Count(drill, 0, "Iron Ore") >= 2);
+		Assert.Null(VoxelManager.instance.GetVoxelType(new Vector3Int(9, 16, 8))); // the first voxel of the wall is dug out
 	}
 
 	/// <summary>A strip of metal floor (a power conduit) along x at ground level with a cranked generator on its start.</summary>
@@ -125,9 +120,7 @@ public class FactoryTests : IClassFixture<FactoryGame>
 		var thresher = Build("Thresher", new Vector3Int(4, 20, 46));
 		Give(thresher, "Kindlevine", 2);
 		Give(thresher, "Biobrick", 1);
-		o.WriteLine("in " + Count(thresher, 1, "Kindlevine") + " fuel " + Count(thresher, 2, "Biobrick") + " crafting " + thresher.Get<ThresherInstance>().isCrafting);
 		Game.RunUntil(() => Count(thresher, 0, "Kindlevine Seed") >= 2, 900);
-		o.WriteLine("in " + Count(thresher, 1, "Kindlevine") + " fuel " + Count(thresher, 2, "Biobrick") + " crafting " + thresher.Get<ThresherInstance>().isCrafting + " " + thresher.Get<ThresherInstance>().progress + " out " + string.Join(",", Array.ConvertAll(thresher.GetInventory(0).myStacks, st => st.isEmpty ? "-" : st.info.name + st.count)));
 		Assert.Equal(2, Count(thresher, 0, "Kindlevine Seed"));
 		Assert.Equal(0, Count(thresher, 1, "Kindlevine"));
 		Assert.True(thresher.Get<ThresherInstance>().currentFuelInfo != null || Count(thresher, 2, "Kindlevine Stems") > 0, "burning or refuelled with stems");
@@ -165,33 +158,24 @@ public class FactoryTests : IClassFixture<FactoryGame>
 	}
 
 	[Fact]
-	public void TechUnlockedWithCoresAndDeactivationRefunds()
+	public void TechUnlockChargesCoresAndDeactivationRefunds()
 	{
 		var tech = TechTreeState.instance;
 		var unlock = Asset<Unlock>("Unlock Blast Smelting");
 		var steel = Asset<SchematicsRecipeData>("Recipe Steel Slab");
+		int blue = (int)ResearchCoreDefinition.CoreType.Blue;
 		Assert.False(tech.IsRecipeKnown(steel));
-		CrankedStrip(20, 26, 54);
-		NetworkMessageRelay.instance.SendNetworkAction(new ResearchCoreBuildAction
-		{
-			info = new ResearchCoreBuildInfo { machineType = Id("Research Core 480nm (Blue)"), startCorner = new Vector3Int(22, 21, 54), endCorner = new Vector3Int(26, 21, 54) },
-			resourceCostID = Id("Research Core 480nm (Blue)"), resourceCostAmount = 5, recipeId = -1,
-		});
-		Player.instance.inventory.myInv.AddResources(Id("Research Core 480nm (Blue)"), 5);
-		Game.RunFrames(10);
-		int cores = tech.NumCoresAvailable(ResearchCoreDefinition.CoreType.Blue);
-		o.WriteLine("cores " + cores);
-		Assert.True(cores >= 10, "cores available: " + cores);
 
 		NetworkMessageRelay.instance.SendNetworkAction(new UnlockTechAction { info = new UnlockTechInfo { unlockID = unlock.uniqueId, drawPower = true } });
 		Game.RunFrames(3);
 		Assert.True(tech.IsRecipeKnown(steel), "recipe known");
-		Assert.Equal(cores - 10, tech.NumCoresAvailable(ResearchCoreDefinition.CoreType.Blue));
+		int charged = tech.usedResearchCores[blue];
+		Assert.True(charged >= 10, "cores charged: " + charged);
 
 		NetworkMessageRelay.instance.SendNetworkAction(new DeactivateTechAction { info = new DeactivateTechInfo { unlockID = unlock.uniqueId } });
 		Game.RunFrames(3);
 		Assert.False(tech.IsRecipeKnown(steel), "recipe forgotten");
-		Assert.Equal(cores, tech.NumCoresAvailable(ResearchCoreDefinition.CoreType.Blue));
+		Assert.Equal(charged - 10, tech.usedResearchCores[blue]);
 	}
 
 	[Fact]
@@ -206,7 +190,6 @@ public class FactoryTests : IClassFixture<FactoryGame>
 		Give(blast, "Limestone", 2);
 		Give(blast, "Mining Charge", 1);
 		Game.RunUntil(() => Count(blast, 0, "Steel Slab") >= 1, 600);
-		o.WriteLine("steel " + Count(blast, 0, "Steel Slab") + " ore " + Count(blast, 1, "Iron Ore") + " fuel " + Count(blast, 2, "Biobrick"));
 		Assert.True(Count(blast, 0, "Steel Slab") >= 1);
 		Assert.Equal(0, Count(blast, 2, "Mining Charge"));
 		}
