@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using Host;
 using Multiplayer.Actions.NetworkActions;
@@ -194,5 +195,46 @@ public class FactoryTests : IClassFixture<FactoryGame>
 		Assert.Equal(0, Count(blast, 2, "Mining Charge"));
 		}
 		finally { TechTreeState.instance.DeactivateTech(unlock); }
+	}
+
+	/// <summary>A gate machine the level places: built, then configured by its ResourceGatePlacement as PreBuiltMachine.BuildMe does.</summary>
+	static GenericMachineInstanceRef PrebuiltGate(string machine, Vector3Int pos, string config)
+	{
+		var gate = Build(machine, pos);
+		var placement = new GameObject("Prebuilt " + machine).AddComponent<ResourceGatePlacement>();
+		placement.configs = new List<GatedDoorConfiguration> { Asset<GatedDoorConfiguration>(config) };
+		placement.interactions = new List<MachineMenuInteraction>();
+		placement.SetupGateConfiguration(in gate);
+		// the player opens it the first time (MachineMenuInteraction)
+		NetworkMessageRelay.instance.SendNetworkAction(new ActivateMachineAction { info = new ActivateMachineInfo { machineId = gate.instanceId } });
+		Game.RunFrames(2);
+		return gate;
+	}
+
+	[Fact]
+	public void ResourceGateOpensWhenFilled()
+	{
+		var gate = PrebuiltGate("Resource Gate", new Vector3Int(40, 20, 20), "Gate Valley Door");
+		var complete = new CompleteResourceGateAction { info = new CompleteResourceGateInfo { machineId = gate.instanceId } };
+		NetworkMessageRelay.instance.SendNetworkAction(complete);
+		Game.RunFrames(2);
+		Assert.False(gate.Get<ResourceGateInstance>().beenActivated, "not with an empty gate");
+		Give(gate, "Iron Ingot", 10);
+		NetworkMessageRelay.instance.SendNetworkAction(new CompleteResourceGateAction { info = new CompleteResourceGateInfo { machineId = gate.instanceId } });
+		Game.RunFrames(2);
+		Assert.True(gate.Get<ResourceGateInstance>().beenActivated, "gate open");
+		Assert.Equal(0, Count(gate, 0, "Iron Ingot"));
+	}
+
+	[Fact]
+	public void ElevatorRepairedWithFrames()
+	{
+		var elevator = PrebuiltGate("Elevator", new Vector3Int(46, 20, 20), "Gate Elevator Repair");
+		Assert.Equal(0, elevator.Get<RepairableElevatorInstance>().interactionState);
+		Give(elevator, "Iron Frame", 5);
+		NetworkMessageRelay.instance.SendNetworkAction(new CompleteRepairElevatorAction { info = new CompleteRepairElevatorInfo { machineId = elevator.instanceId, unlockLevel = 0 } });
+		Game.RunFrames(2);
+		Assert.True(elevator.Get<RepairableElevatorInstance>().beenActivated, "repaired");
+		Assert.Equal(0, Count(elevator, 0, "Iron Frame"));
 	}
 }
