@@ -237,4 +237,19 @@ public class FactoryTests : IClassFixture<FactoryGame>
 		Assert.True(elevator.Get<RepairableElevatorInstance>().beenActivated, "repaired");
 		Assert.Equal(0, Count(elevator, 0, "Iron Frame"));
 	}
+
+	[Fact]
+	public void WaterWheelTurnsGeneratorThroughItsAxle()
+	{
+		for (int x = 26; x <= 31; x++) Build("Metal Floor", new Vector3Int(x, 20, 57));
+		var gen = Build("Crank Generator", new Vector3Int(30, 21, 57));
+		var wheel = Build("Water Wheel", new Vector3Int(33, 20, 56)); // its axle port meets the generator's across one cell
+		var asm = Build("Assembler", new Vector3Int(26, 21, 57));
+		ChangeFilterAction.SendSetFilterNetworkAction(asm, Asset<SchematicsRecipeData>("Recipe Iron Frame").uniqueId);
+		Give(asm, "Iron Ingot", 2);
+		Assert.True(Game.RunUntil(() => Count(asm, 0, "Iron Frame") >= 1, 600), "assembler ran on the wheel's power");
+		var group = gen.Get<PowerGeneratorInstance>().axleConnector.connectionGroup;
+		Assert.Equal(1, group.numberOfWaterWheels);
+		Assert.Equal(0f, gen.Get<PowerGeneratorInstance>().curPowerDuration); // never cranked
+	}
 }
