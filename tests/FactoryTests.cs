@@ -5,7 +5,6 @@ using Host;
 using Multiplayer.Actions.NetworkActions;
 using UnityEngine;
 using Xunit;
-using Xunit.Abstractions;
 
 // One new game for the whole class: the start's builders, the main menu's New Game, then the player's part on the game's objects.
 public class FactoryGame : IDisposable
@@ -28,11 +27,8 @@ public class FactoryGame : IDisposable
 
 public class FactoryTests : IClassFixture<FactoryGame>
 {
-	readonly ITestOutputHelper o;
-
-	public FactoryTests(FactoryGame game, ITestOutputHelper o)
+	public FactoryTests(FactoryGame game)
 	{
-		this.o = o;
 		Assert.True(game.running, "new game running");
 	}
 
@@ -251,5 +247,16 @@ public class FactoryTests : IClassFixture<FactoryGame>
 		var group = gen.Get<PowerGeneratorInstance>().axleConnector.connectionGroup;
 		Assert.Equal(1, group.numberOfWaterWheels);
 		Assert.Equal(0f, gen.Get<PowerGeneratorInstance>().curPowerDuration); // never cranked
+	}
+
+	[Fact]
+	public void AccumulatorStoresSurplusPower()
+	{
+		CrankedStrip(40, 43, 46);
+		var acc = Build("Accumulator", new Vector3Int(43, 21, 46));
+		Game.RunFrames(60);
+		float stored = acc.Get<AccumulatorInstance>().storedEnergy;
+		Assert.True(stored > 0f, "charged: " + stored);
+		Assert.True(PowerNetwork.GetNetwork(acc.GetPowerInfo().powerNetwork)._totalAccumEnergy > 0f);
 	}
 }
