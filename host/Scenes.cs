@@ -405,6 +405,7 @@ namespace Host
 			// The simulation and the world's streaming managers.
 			GameObject simGo = Obj("FactorySimManager");
 			Add<FactorySimManager>(simGo);
+			Add<PooledBuildEffectSystemManager>(simGo); // the build and erase effects' pools
 			GameObject propGo = Obj("PropManager");
 			PropManager props = Add<PropManager>(propGo);
 			GameObject tempRenderer = AssetLoader.CreatePrefab("Temp Renderer");

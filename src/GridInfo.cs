@@ -307,7 +307,7 @@ public struct GridInfo {
                         if (connectedInsPort.conn.typeIndex != MachineTypeEnum.Inserter || !connectedInsPort.conn.Verify()) {
                             // Nothing needed to be done here
                         } else {
-                            var inserter = connectedInsPort.conn.Get<InserterInstance>(); // should... never be null
+                            ref var inserter = ref connectedInsPort.conn.Get<InserterInstance>(); // should... never be null
                             inserter.needRefreshConnections = true;
                         }
                     }
@@ -347,7 +347,7 @@ public struct GridInfo {
                     if (connectedInsPort.conn.typeIndex != MachineTypeEnum.Inserter || !connectedInsPort.conn.Verify()) {
                         // Nothing needed to be done here
                     } else {
-                        var inserter = connectedInsPort.conn.Get<InserterInstance>(); // should... never be null
+                        ref var inserter = ref connectedInsPort.conn.Get<InserterInstance>(); // should... never be null
                         
                         inserter.needRefreshConnections = true;
                     }

@@ -988,7 +988,7 @@ public partial class GridManager : MonoBehaviour
         {
             foreach (MachineInstanceRef<InserterInstance> inserterRef in currentInserters)
             {
-                InserterInstance inserter = inserterRef.Get();
+                ref InserterInstance inserter = ref inserterRef.Get();
                 inserter.RefreshConnections();
             }
         }

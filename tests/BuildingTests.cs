@@ -1,0 +1,169 @@
+using System;
+using System.IO;
+using Host;
+using Multiplayer.Actions.NetworkActions;
+using UnityEngine;
+using Xunit;
+using Xunit.Abstractions;
+
+// One new game for the class: building, erasing and changing machines, belts, inserters, terrain tools, explosives.
+public class BuildingGame : IDisposable
+{
+	public readonly string data = Path.Combine(Path.GetTempPath(), "game-tests-" + Path.GetRandomFileName());
+	public readonly bool running;
+
+	public BuildingGame()
+	{
+		Game.Boot(data);
+		running = Game.NewGame(1500);
+		if (!running && LoadingUI.instance != null) { Wiring.Field(LoadingUI.instance, "currentCinematicState", Enum.Parse(Wiring.Get<object>(LoadingUI.instance, "currentCinematicState").GetType(), "ExitingFadeIn")); running = Game.RunUntil(() => Game.InGame, 1500); } // TEMP
+		Player.instance.cheats.infiniteCrafting = false;
+	}
+
+	public void Dispose()
+	{
+		Game.Shutdown();
+		try { Directory.Delete(data, true); } catch (IOException) { }
+	}
+}
+
+public class BuildingTests : IClassFixture<BuildingGame>
+{
+	readonly BuildingGame game;
+	readonly ITestOutputHelper output;
+	public BuildingTests(BuildingGame game, ITestOutputHelper output) { this.game = game; this.output = output; Assert.True(game.running, "new game running"); }
+
+	static InventoryWrapper Inv => Player.instance.inventory;
+
+	// What PlayerBuilder.OnBuild sends for a click, then the frames that let the host run it.
+	static void Send(NetworkAction action, int frames = 5)
+	{
+		NetworkMessageRelay.instance.SendNetworkAction(action);
+		Game.RunFrames(frames);
+	}
+
+	static ResourceInfo Res(string name) => System.Linq.Enumerable.First(GameDefines.instance.resources, r => r.name == name);
+
+	// What PlayerBuilder.OnBuild sends for one machine placed by the default builder.
+	static SimpleBuildAction BuildAction(string machine, Vector3Int at, int rotation = 0, int recipeId = -1)
+	{
+		ResourceInfo def = Res(machine);
+		return new SimpleBuildAction { info = new SimpleBuildInfo { machineType = def.uniqueId, minGridPos = at, rotation = rotation, variationIndex = -1 }, resourceCostID = def.uniqueId, resourceCostAmount = 1, recipeId = recipeId };
+	}
+
+	static GenericMachineInstanceRef MachineAt(Vector3Int at) { GridManager.instance.TryGetMachine(at, out var r); return r; }
+
+	[Fact]
+	public void BuildThenEraseASmelter()
+	{
+		Vector3Int at = new Vector3Int(12, 20, 12);
+		Inv.AddResources(Res("Smelter"), 1);
+		int before = Inv.GetResourceCount(Res("Smelter"));
+		Send(BuildAction("Smelter", at));
+		GenericMachineInstanceRef smelter = MachineAt(at);
+		Assert.True(smelter.IsValid(), "smelter on the grid");
+		Assert.Equal(MachineTypeEnum.Smelter, smelter.typeIndex);
+		Assert.Equal(before - 1, Inv.GetResourceCount(Res("Smelter")));
+
+		Send(new EraseMachineAction { info = new EraseMachineInfo { machineIDs = new[] { smelter.instanceId } } });
+		Assert.False(MachineManager.instance.GetGenericRefFromId(smelter.instanceId, out _), "smelter gone");
+		Assert.False(MachineAt(at).IsValid());
+		Assert.Equal(before, Inv.GetResourceCount(Res("Smelter")));
+	}
+
+	static GenericMachineInstanceRef Build(string machine, Vector3Int at, int rotation = 0)
+	{
+		Inv.AddResources(Res(machine), 1);
+		Send(BuildAction(machine, at, rotation));
+		GenericMachineInstanceRef r = MachineAt(at);
+		Assert.True(r.IsValid(), machine + " built at " + at);
+		return r;
+	}
+
+	// What ConveyorBuilder.GenerateNetworkData sends for a straight run of belts.
+	static ConveyorBuildAction BeltAction(Vector3Int start, int count, int rotation)
+	{
+		ResourceInfo belt = Res("Conveyor Belt");
+		var info = new ConveyorBuildInfo { machineType = belt.uniqueId, machineIds = new System.Collections.Generic.List<uint>() };
+		info.chainData.Add(new ConveyorBuildInfo.ChainData { start = start, count = count, rotation = rotation, shape = ConveyorInstance.BeltShape.Straight });
+		return new ConveyorBuildAction { info = info, resourceCostID = belt.uniqueId, resourceCostAmount = count };
+	}
+
+	static ref Inventory Inventory(GenericMachineInstanceRef m, int i = 0) => ref m.GetCommonInfo().inventories[i];
+
+	// Container -> inserter -> belt -> inserter -> container, along +z at column x.
+	(GenericMachineInstanceRef from, GenericMachineInstanceRef to, GenericMachineInstanceRef take) Line(int x, string takeInserter)
+	{
+		GenericMachineInstanceRef from = Build("Container", new Vector3Int(x, 20, 10));
+		GenericMachineInstanceRef take = Build(takeInserter, new Vector3Int(x, 20, 12));
+		Inv.AddResources(Res("Conveyor Belt"), 5);
+		int belts = Inv.GetResourceCount(Res("Conveyor Belt"));
+		Send(BeltAction(new Vector3Int(x, 20, 13), 5, 0));
+		Assert.Equal(belts - 5, Inv.GetResourceCount(Res("Conveyor Belt")));
+		Assert.Equal(MachineTypeEnum.Conveyor, MachineAt(new Vector3Int(x, 20, 17)).typeIndex);
+		Build("Inserter", new Vector3Int(x, 20, 18));
+		GenericMachineInstanceRef to = Build("Container", new Vector3Int(x, 20, 19));
+		return (from, to, take);
+	}
+
+	[Fact]
+	public void BeltCarriesOreFromOneContainerToTheNext()
+	{
+		var (from, to, _) = Line(16, "Inserter");
+		Inventory(from).AddResources(Res("Iron Ore").uniqueId, 3);
+		Game.RunFrames(400);
+		Assert.Equal(3, Inventory(to).GetResourceCount(Res("Iron Ore").uniqueId));
+		Assert.Equal(0, Inventory(from).GetResourceCount(Res("Iron Ore").uniqueId));
+	}
+
+	[Fact]
+	public void FilterInserterTakesOnlyItsFilter()
+	{
+		var (from, to, filter) = Line(20, "Filter Inserter");
+		ChangeFilterAction.SendSetFilterNetworkAction(filter, Res("Copper Ore").uniqueId);
+		Game.RunFrames(5);
+		Assert.Equal(Res("Copper Ore").uniqueId, filter.Get<InserterInstance>().filterType);
+		Inventory(from).AddResources(Res("Iron Ore").uniqueId, 2);
+		Inventory(from).AddResources(Res("Copper Ore").uniqueId, 2);
+		Game.RunFrames(400);
+		Assert.Equal(2, Inventory(to).GetResourceCount(Res("Copper Ore").uniqueId));
+		Assert.Equal(0, Inventory(to).GetResourceCount(Res("Iron Ore").uniqueId));
+		Assert.Equal(2, Inventory(from).GetResourceCount(Res("Iron Ore").uniqueId));
+	}
+
+	[Fact]
+	public void AssemblerRecipeIsSetByTheFilterAction()
+	{
+		GenericMachineInstanceRef assembler = Build("Assembler", new Vector3Int(30, 20, 14));
+		SchematicsRecipeData wire = GameDefines.instance.GetSchematicsRecipeDataById(3);
+		ChangeFilterAction.SendSetFilterNetworkAction(assembler, wire.uniqueId);
+		Game.RunFrames(5);
+		Assert.Same(wire, assembler.Get<AssemblerInstance>().targetRecipe);
+	}
+
+	[Fact]
+	public void RotateTurnsAnInserterAndSwapsItsEnds()
+	{
+		GenericMachineInstanceRef inserter = Build("Inserter", new Vector3Int(34, 20, 14));
+		inserter.IssueRotateCommand(true);
+		Game.RunFrames(5);
+		Assert.Equal(90, inserter.GetGridInfo().yawRot);
+		inserter.IssueRotateCommand(false);
+		inserter.IssueRotateCommand(false);
+		Game.RunFrames(5);
+		Assert.Equal(270, inserter.GetGridInfo().yawRot);
+	}
+
+	[Fact]
+	public void Explore()
+	{
+		var (from, to, take) = Line(24, "Inserter");
+		Inventory(from).AddResources(Res("Iron Ore").uniqueId, 3);
+		for (int k = 0; k < 6; k++)
+		{
+			Game.RunFrames(50);
+			var a = take.Get<InserterInstance>(); var b = MachineAt(new Vector3Int(24, 20, 18)).Get<InserterInstance>();
+			output.WriteLine($"tick {MachineManager.instance.curTick} A: take {a.hasTakeObj} give {a.hasGiveObj} conv {a.giveObjIsConveyor} state {a.armState} {a.animState} held {a.currentHeldResType} spots {a.connectionSpots?[0]} {a.connectionSpots?[1]} | B: take {b.hasTakeObj} {b.takeObjIsConveyor} give {b.hasGiveObj} state {b.armState} held {b.currentHeldResType} | from {Inventory(from).GetResourceCount(Res("Iron Ore").uniqueId)} to {Inventory(to).GetResourceCount(Res("Iron Ore").uniqueId)}");
+		}
+	}
+}
