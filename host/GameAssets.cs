@@ -94,11 +94,14 @@ namespace Host
 			// every prefab exists (bare) before any is given its parts, as filling them may read data that names the others
 			List<(GameObject go, Type comp, bool instanced)> made = new List<(GameObject, Type, bool)>();
 			foreach (var d in docs) MakeFor(d.json, d.type, assetNames, 0, made);
-			foreach (var m in made)
+			// every prefab has its component before any part is filled, as the data loaded while filling names them
+			List<Component> comps = made.Select(m => m.comp != null ? m.go.AddComponent(m.comp) : null).ToList();
+			for (int i = 0; i < made.Count; i++)
 			{
+				var m = made[i];
 				if (m.comp != null)
 				{
-					Component c = m.go.AddComponent(m.comp);
+					Component c = comps[i];
 					Wiring.Fill(c, 1);
 					FinishVisual(c);
 				}

@@ -157,13 +157,9 @@ public class BuildingTests : IClassFixture<BuildingGame>
 	[Fact]
 	public void Explore()
 	{
-		var (from, to, take) = Line(24, "Inserter");
-		Inventory(from).AddResources(Res("Iron Ore").uniqueId, 3);
-		for (int k = 0; k < 6; k++)
-		{
-			Game.RunFrames(50);
-			var a = take.Get<InserterInstance>(); var b = MachineAt(new Vector3Int(24, 20, 18)).Get<InserterInstance>();
-			output.WriteLine($"tick {MachineManager.instance.curTick} A: take {a.hasTakeObj} give {a.hasGiveObj} conv {a.giveObjIsConveyor} state {a.armState} {a.animState} held {a.currentHeldResType} spots {a.connectionSpots?[0]} {a.connectionSpots?[1]} | B: take {b.hasTakeObj} {b.takeObjIsConveyor} give {b.hasGiveObj} state {b.armState} held {b.currentHeldResType} | from {Inventory(from).GetResourceCount(Res("Iron Ore").uniqueId)} to {Inventory(to).GetResourceCount(Res("Iron Ore").uniqueId)}");
-		}
+		var d = GameDefines.instance.pooledBuildEffectData[0];
+		output.WriteLine("prefab " + (d.buildEffectPrefab == null) + " " + (object)d.buildEffectPrefab);
+		var go = AssetLoader.Load<GameObject>("Build Effect Prefab");
+		output.WriteLine("go " + go + " " + (go != null ? go.GetComponent<PoolableBuildEffect>() + "" : ""));
 	}
 }
