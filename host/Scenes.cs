@@ -419,6 +419,7 @@ namespace Host
 			Fill(logic.questSystem, 0);
 			logic.digger = Add<PlayerDigger>(logicGo);
 			Fill(logic.digger, 0);
+			logic.digger.playerFillMaterial = GameAssets.One<VoxelMaterial>("Voxel Soil");
 			logic.gpuiPrefabManager = Add<GPUInstancerPrefabManager>(Obj("GPUI Prefab Manager", logicGo.transform, true));
 			logic.gpuiMapPrefabManager = Add<GPUInstancerPrefabManager>(Obj("GPUI Map Prefab Manager", logicGo.transform, true));
 			Fill(logic, 0);
@@ -657,9 +658,15 @@ namespace Host
 			GameObject spawnGo = Obj("Player Spawn");
 			spawnGo.transform.position = new Vector3(biome.terrainSize * 0.5f, GameAssets.GroundHeight + 1f, biome.terrainSize * 0.5f);
 			Add<PlayerSpawnLocation>(spawnGo);
+			// A protected area (the terrain tools and explosives leave it be): x and z 40..49, y 10..29.
+			GameObject zoneGo = Obj("Protected Area");
+			zoneGo.transform.position = new Vector3(45f, 20f, 45f);
+			zoneGo.transform.localScale = new Vector3(10f, 20f, 10f);
+			Add<ProtectionZone>(zoneGo);
 
 			biomeGo.SetActive(true);
 			spawnGo.SetActive(true);
+			zoneGo.SetActive(true);
 		}
 	}
 }

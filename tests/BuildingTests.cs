@@ -154,6 +154,76 @@ public class BuildingTests : IClassFixture<BuildingGame>
 		Assert.Equal(270, inserter.GetGridInfo().yawRot);
 	}
 
+	static int Solid(Vector3Int min, Vector3Int max) => VoxelManager.instance.GetVoxelCountInSpace(min, max);
+
+	// What TerrainManipulator_TunnelMode sends for a cube tunnel.
+	static MOLEAction Tunnel(Vector3Int min, Vector3Int max) => new MOLEAction { info = new MOLEActionInfo {
+		centerPt = (Vector3)(min + max) * 0.5f, currentSize = max.x - min.x + 1, shape = MOLEActionInfo.Shape.Cube, type = TerrainManipulator.Mode.Tunnel, intMin = min, intMax = max } };
+
+	[Fact]
+	public void MoleTunnelDigsTheBox()
+	{
+		Vector3Int min = new Vector3Int(4, 17, 4), max = new Vector3Int(6, 19, 6);
+		Assert.Equal(27, Solid(min, max));
+		Send(Tunnel(min, max));
+		Assert.Equal(0, Solid(min, max));
+	}
+
+	[Fact]
+	public void MoleAddFillsAirAndSubtractTakesItAway()
+	{
+		Vector3 centre = new Vector3(8.5f, 21.5f, 30.5f);
+		Vector3Int min = new Vector3Int(7, 20, 29), max = new Vector3Int(10, 23, 32);
+		Assert.Equal(0, Solid(min, max));
+		Send(new MOLEAction { info = new MOLEActionInfo { centerPt = centre, currentSize = 3, shape = MOLEActionInfo.Shape.Cube, type = TerrainManipulator.Mode.Add } });
+		int added = Solid(min, max);
+		Assert.True(added > 0, "voxels added");
+		Send(new MOLEAction { info = new MOLEActionInfo { centerPt = centre, currentSize = 3, shape = MOLEActionInfo.Shape.Cube, type = TerrainManipulator.Mode.Subtract } });
+		Assert.True(Solid(min, max) < added, "voxels taken away");
+	}
+
+	[Fact]
+	public void MoleLeavesAProtectedAreaAndAnInvalidShapeAlone()
+	{
+		Vector3Int min = new Vector3Int(44, 17, 44), max = new Vector3Int(46, 19, 46);
+		Send(Tunnel(min, max));
+		Assert.Equal(27, Solid(min, max));
+		// a flatten with a sphere is refused before any voxel is touched
+		Vector3Int free = new Vector3Int(4, 17, 24);
+		Send(new MOLEAction { info = new MOLEActionInfo { centerPt = free + new Vector3(1, 1, 1), currentSize = 3, shape = MOLEActionInfo.Shape.Sphere, type = TerrainManipulator.Mode.Flatten, intMin = free, intMax = free + new Vector3Int(2, 2, 2) } });
+		Assert.Equal(27, Solid(free, free + new Vector3Int(2, 2, 2)));
+	}
+
+	[Fact]
+	public void MiningChargeBlowsACraterAndIsUsedUp()
+	{
+		ResourceInfo charge = Res("Mining Charge");
+		Vector3Int at = new Vector3Int(20, 20, 30);
+		Inv.AddResources(charge, 1);
+		int before = Inv.GetResourceCount(charge);
+		int below = Solid(new Vector3Int(18, 15, 28), new Vector3Int(22, 19, 32));
+		Send(new ExplosiveBuildAction { info = new ExplosiveBuildInfo { machineType = charge.uniqueId, minGridPos = at, variationIndex = -1, blastDirection = Vector3.down }, resourceCostID = charge.uniqueId, resourceCostAmount = 1, recipeId = -1 });
+		GenericMachineInstanceRef placed = MachineAt(at);
+		Assert.Equal(MachineTypeEnum.Explosive, placed.typeIndex);
+		Assert.Equal(before - 1, Inv.GetResourceCount(charge));
+		placed.Get<ExplosiveInstance>().Detonate();
+		Game.RunFrames(5);
+		Assert.True(Solid(new Vector3Int(18, 15, 28), new Vector3Int(22, 19, 32)) < below, "crater");
+		Assert.False(MachineManager.instance.GetGenericRefFromId(placed.instanceId, out _), "charge gone");
+	}
+
+	[Fact]
+	public void StairsAreBuiltFromTheirAction()
+	{
+		ResourceInfo stairs = Res("Stairs");
+		Inv.AddResources(stairs, 2);
+		int before = Inv.GetResourceCount(stairs);
+		Vector3Int at = new Vector3Int(30, 20, 30);
+		Send(new StairsBuildAction { info = new StairsBuildInfo { machineType = stairs.uniqueId, startCorner = at, dragDiff = Vector3Int.zero, rotation = 0, machineIds = new System.Collections.Generic.List<uint>() }, resourceCostID = stairs.uniqueId, resourceCostAmount = 1 });
+		Assert.Equal(MachineTypeEnum.Stairs, MachineAt(at).typeIndex);
+		Assert.Equal(before - 1, Inv.GetResourceCount(stairs));
+	}
+
 	[Fact]
 	public void Explore()
 	{
