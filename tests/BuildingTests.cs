@@ -225,6 +225,67 @@ public class BuildingTests : IClassFixture<BuildingGame>
 	}
 
 	[Fact]
+	public void MultiPlaceLaysARowOfFloorsAndTakesOneEach()
+	{
+		ResourceInfo floor = Res("Metal Floor");
+		Inv.AddResources(floor, 5);
+		int before = Inv.GetResourceCount(floor);
+		var info = new MultiPlaceBuildInfo { machineType = floor.uniqueId, startCorner = new Vector3Int(4, 20, 50), endCorner = new Vector3Int(7, 20, 50), rotation = 0,
+			buildMode = (int)BuilderInfo.BuildMode.HorizontalLine, variationIndex = -1, machineIds = new System.Collections.Generic.List<uint>() };
+		Send(new MultiPlaceBuildAction { info = info, resourceCostID = floor.uniqueId, resourceCostAmount = 4 });
+		for (int x = 4; x <= 7; x++) Assert.Equal(MachineTypeEnum.Structure, MachineAt(new Vector3Int(x, 20, 50)).typeIndex);
+		Assert.Equal(before - 4, Inv.GetResourceCount(floor));
+	}
+
+	[Fact]
+	public void EyedroppedRecipeComesWithTheNewAssembler()
+	{
+		SchematicsRecipeData wire = GameDefines.instance.GetSchematicsRecipeDataById(3);
+		Vector3Int at = new Vector3Int(30, 20, 20);
+		Inv.AddResources(Res("Assembler"), 1);
+		Send(BuildAction("Assembler", at, 0, wire.uniqueId));
+		Assert.Same(wire, MachineAt(at).Get<AssemblerInstance>().targetRecipe);
+	}
+
+	[Fact]
+	public void ReplaceSwapsAnInserterForAFilterInserter()
+	{
+		Vector3Int at = new Vector3Int(36, 20, 20);
+		GenericMachineInstanceRef inserter = Build("Inserter", at);
+		Inv.AddResources(Res("Filter Inserter"), 1);
+		int filters = Inv.GetResourceCount(Res("Filter Inserter")), plain = Inv.GetResourceCount(Res("Inserter"));
+		Send(new ReplaceAction { info = new ReplaceInfo { machineInstanceID = inserter.instanceId, replaceOptionIndex = 1, machineIDsToReplace = new System.Collections.Generic.List<uint> { inserter.instanceId } } });
+		GenericMachineInstanceRef now = MachineAt(at);
+		Assert.Equal(Res("Filter Inserter").uniqueId, now.GetCommonInfo().resId);
+		Assert.Equal(filters - 1, Inv.GetResourceCount(Res("Filter Inserter")));
+		Assert.Equal(plain + 1, Inv.GetResourceCount(Res("Inserter")));
+	}
+
+	[Fact]
+	public void SwapVariantIsRefusedForAMachineWithoutVariants()
+	{
+		GenericMachineInstanceRef inserter = Build("Inserter", new Vector3Int(38, 20, 20));
+		inserter.IssueSwapVariationCommand(1);
+		Game.RunFrames(5);
+		Assert.True(inserter.GetCommonInfo().variationIndex <= 0);
+	}
+
+	[Fact]
+	public void MemoryTreeFindsRoomAndItsCoresAreBuilt()
+	{
+		GenericMachineInstanceRef tree = Build("Memory Tree", new Vector3Int(10, 20, 40));
+		Game.RunFrames(5);
+		Assert.True(tree.Get<MemoryTreeInstance>().canBuild, "room for cores (MemoryTreeCanBuildAction)");
+		Assert.True(tree.Get<MemoryTreeInstance>().FindCorePlace(out Vector3Int place));
+		ResearchCoreDefinition core = (ResearchCoreDefinition)Res("Research Core 480nm (Blue)");
+		// what MemoryTreeMachineList sends for the cores its trees grew
+		var pending = new MemoryTreeInstance.PendingCore { place = place, machineId = MachineManager.instance.CreateNewInstanceId(), memoryTreeId = tree.instanceId, coreType = core.uniqueId, type = core.coreType };
+		Send(new MemoryTreeCoreBuildAction { info = new MemoryTreeCoreBuildInfo { cores = new[] { pending } } });
+		Assert.True(MachineManager.instance.GetGenericRefFromId(pending.machineId, out var built), "core built");
+		Assert.Equal(core.uniqueId, built.GetCommonInfo().resId);
+	}
+
+	[Fact]
 	public void Explore()
 	{
 		var d = GameDefines.instance.pooledBuildEffectData[0];
