@@ -15,8 +15,7 @@ public class BuildingGame : IDisposable
 	public BuildingGame()
 	{
 		Game.Boot(data);
-		running = Game.NewGame(1500);
-		if (!running && LoadingUI.instance != null) { Wiring.Field(LoadingUI.instance, "currentCinematicState", Enum.Parse(Wiring.Get<object>(LoadingUI.instance, "currentCinematicState").GetType(), "ExitingFadeIn")); running = Game.RunUntil(() => Game.InGame, 1500); } // TEMP
+		running = Game.NewGame();
 		Player.instance.cheats.infiniteCrafting = false;
 	}
 
@@ -111,7 +110,7 @@ public class BuildingTests : IClassFixture<BuildingGame>
 	{
 		var (from, to, _) = Line(16, "Inserter");
 		Inventory(from).AddResources(Res("Iron Ore").uniqueId, 3);
-		Game.RunFrames(400);
+		Game.RunUntil(() => Inventory(to).GetResourceCount(Res("Iron Ore").uniqueId) == 3, 600);
 		Assert.Equal(3, Inventory(to).GetResourceCount(Res("Iron Ore").uniqueId));
 		Assert.Equal(0, Inventory(from).GetResourceCount(Res("Iron Ore").uniqueId));
 	}
@@ -125,7 +124,8 @@ public class BuildingTests : IClassFixture<BuildingGame>
 		Assert.Equal(Res("Copper Ore").uniqueId, filter.Get<InserterInstance>().filterType);
 		Inventory(from).AddResources(Res("Iron Ore").uniqueId, 2);
 		Inventory(from).AddResources(Res("Copper Ore").uniqueId, 2);
-		Game.RunFrames(400);
+		Game.RunUntil(() => Inventory(to).GetResourceCount(Res("Copper Ore").uniqueId) == 2, 600);
+		Game.RunFrames(120);
 		Assert.Equal(2, Inventory(to).GetResourceCount(Res("Copper Ore").uniqueId));
 		Assert.Equal(0, Inventory(to).GetResourceCount(Res("Iron Ore").uniqueId));
 		Assert.Equal(2, Inventory(from).GetResourceCount(Res("Iron Ore").uniqueId));
@@ -285,12 +285,15 @@ public class BuildingTests : IClassFixture<BuildingGame>
 		Assert.Equal(core.uniqueId, built.GetCommonInfo().resId);
 	}
 
+	// The drill's builder sends the default builder's action; the drill's definition makes its own instance.
 	[Fact]
-	public void Explore()
+	public void DrillBuilderPlacesADrill()
 	{
-		var d = GameDefines.instance.pooledBuildEffectData[0];
-		output.WriteLine("prefab " + (d.buildEffectPrefab == null) + " " + (object)d.buildEffectPrefab);
-		var go = AssetLoader.Load<GameObject>("Build Effect Prefab");
-		output.WriteLine("go " + go + " " + (go != null ? go.GetComponent<PoolableBuildEffect>() + "" : ""));
+		Vector3Int at = new Vector3Int(44, 20, 4);
+		Inv.AddResources(Res("Mining Drill"), 1);
+		int before = Inv.GetResourceCount(Res("Mining Drill"));
+		Send(BuildAction("Mining Drill", at));
+		Assert.Equal(MachineTypeEnum.Drill, MachineAt(at).typeIndex);
+		Assert.Equal(before - 1, Inv.GetResourceCount(Res("Mining Drill")));
 	}
 }
