@@ -4,7 +4,6 @@ using Host;
 using Multiplayer.Actions.NetworkActions;
 using UnityEngine;
 using Xunit;
-using Xunit.Abstractions;
 
 // One new game for the class: building, erasing and changing machines, belts, inserters, terrain tools, explosives.
 public class BuildingGame : IDisposable
@@ -29,8 +28,7 @@ public class BuildingGame : IDisposable
 public class BuildingTests : IClassFixture<BuildingGame>
 {
 	readonly BuildingGame game;
-	readonly ITestOutputHelper output;
-	public BuildingTests(BuildingGame game, ITestOutputHelper output) { this.game = game; this.output = output; Assert.True(game.running, "new game running"); }
+	public BuildingTests(BuildingGame game) { this.game = game; Assert.True(game.running, "new game running"); }
 
 	static InventoryWrapper Inv => Player.instance.inventory;
 
@@ -103,6 +101,22 @@ public class BuildingTests : IClassFixture<BuildingGame>
 		Build("Inserter", new Vector3Int(x, 20, 18));
 		GenericMachineInstanceRef to = Build("Container", new Vector3Int(x, 20, 19));
 		return (from, to, take);
+	}
+
+	[Fact]
+	public void BuildIsRefusedWithoutTheItemOrOnAnOccupiedSpot()
+	{
+		ResourceInfo chest = Res("Container");
+		Inv.myInv.TryRemoveResources(chest.uniqueId, Inv.GetResourceCount(chest));
+		Vector3Int at = new Vector3Int(8, 20, 20);
+		Send(BuildAction("Container", at));
+		Assert.False(MachineAt(at).IsValid(), "nothing built without the item");
+
+		GenericMachineInstanceRef first = Build("Container", at);
+		Inv.AddResources(chest, 1);
+		Send(BuildAction("Container", at + new Vector3Int(1, 0, 1)));
+		Assert.Equal(first.instanceId, MachineAt(at + new Vector3Int(1, 0, 1)).instanceId);
+		Assert.Equal(1, Inv.GetResourceCount(chest));
 	}
 
 	[Fact]
@@ -295,5 +309,21 @@ public class BuildingTests : IClassFixture<BuildingGame>
 		Send(BuildAction("Mining Drill", at));
 		Assert.Equal(MachineTypeEnum.Drill, MachineAt(at).typeIndex);
 		Assert.Equal(before - 1, Inv.GetResourceCount(Res("Mining Drill")));
+	}
+
+	// A belt preview: the sender's own is not drawn again; another player's preview is drawn as belt holograms until it is cleared.
+	[Fact]
+	public void BeltPreviewsAreDrawnForOtherPlayers()
+	{
+		var belts = new ConveyorBuilder.TempBeltData[3];
+		for (int i = 0; i < 3; i++) belts[i] = new ConveyorBuilder.TempBeltData { pos = new Vector3Int(26, 20, 40 + i), shape = ConveyorBuilder.ConveyorShape.Straight };
+		ConveyorBuilder builder = (ConveyorBuilder)Player.instance.builder.GetBuilderForType(BuilderInfo.BuilderType.ConveyorBuilder);
+		var previews = Wiring.Get<System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<ConveyorHologramData>>>(builder, "networkBeltPreviews");
+		Send(new TempConveyorAction { info = new TempConveyorInfo { beltDatas = belts, canBuildHere = true } });
+		Assert.Empty(previews); // the host's own preview is not drawn twice
+		new TempConveyorInfo { beltDatas = belts, canBuildHere = true, ownerID = "friend" }.ProcessOnClient();
+		Assert.Equal(3, previews["friend"].Count);
+		new TempConveyorInfo { beltDatas = new ConveyorBuilder.TempBeltData[0], ownerID = "friend" }.ProcessOnClient();
+		Assert.False(previews.ContainsKey("friend"));
 	}
 }
