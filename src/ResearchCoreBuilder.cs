@@ -280,6 +280,7 @@ public class ResearchCoreBuilder : ProceduralBuilder
             }
 
             newInstance.commonInfo.instanceId = isInitialized ? buildInfo.machineIds[unit] : 0;
+            newVisuals.MyCoreObject = definition.BuildTypedInstance(ref newInstance);
             if (!isInitialized)
             {
                 buildInfo.machineIds.Add(newVisuals.MyCoreObject.instanceId);

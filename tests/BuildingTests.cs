@@ -326,4 +326,17 @@ public class BuildingTests : IClassFixture<BuildingGame>
 		new TempConveyorInfo { beltDatas = new ConveyorBuilder.TempBeltData[0], ownerID = "friend" }.ProcessOnClient();
 		Assert.False(previews.ContainsKey("friend"));
 	}
+
+	[Fact]
+	public void ResearchCoresArePlacedInASquare()
+	{
+		ResourceInfo core = Res("Research Core 480nm (Blue)");
+		Inv.AddResources(core, 4);
+		int before = Inv.GetResourceCount(core);
+		var info = new ResearchCoreBuildInfo { machineType = core.uniqueId, startCorner = new Vector3Int(4, 20, 54), endCorner = new Vector3Int(5, 20, 55), machineIds = new System.Collections.Generic.List<uint>() };
+		Send(new ResearchCoreBuildAction { info = info, resourceCostID = core.uniqueId, resourceCostAmount = 4 });
+		Assert.Equal(MachineTypeEnum.ResearchCore, MachineAt(new Vector3Int(4, 20, 54)).typeIndex);
+		Assert.Equal(MachineTypeEnum.ResearchCore, MachineAt(new Vector3Int(5, 20, 55)).typeIndex);
+		Assert.Equal(before - 4, Inv.GetResourceCount(core));
+	}
 }
