@@ -33,7 +33,6 @@ namespace Host
 			}
 			s_Booted = true;
 			PlayerLoopRunner.Reset();
-			MachineManager.instance = null; // as in a fresh process: a game run before (tests) left its disposed machine lists
 			// HOST_FIRSTCHANCE=1: print where every null reference is thrown (the logged trace can hide inlined frames)
 			if (Environment.GetEnvironmentVariable("HOST_FIRSTCHANCE") == "1")
 				AppDomain.CurrentDomain.FirstChanceException += (o, e) => { if (e.Exception is NullReferenceException) Console.WriteLine("[first chance] " + e.Exception.TargetSite + "\n" + Environment.StackTrace); };

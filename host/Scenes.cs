@@ -45,8 +45,8 @@ namespace Host
 					{
 						string n = level.levelScenes[i];
 						bool first = i == 0;
-						string ln = level.name; // looked up when built: a later boot (tests) has fresh assets
-						if (!SceneManager.HasSceneBuilder(n)) SceneManager.RegisterSceneBuilder(n, () => BuildLevelScene(AssetLoader.Load<LevelDefinition>(ln), n, first));
+						LevelDefinition l = level;
+						if (!SceneManager.HasSceneBuilder(n)) SceneManager.RegisterSceneBuilder(n, () => BuildLevelScene(l, n, first));
 					}
 		}
 
