@@ -252,8 +252,8 @@ public class FactoryTests : IClassFixture<FactoryGame>
 	[Fact]
 	public void AccumulatorStoresSurplusPower()
 	{
-		CrankedStrip(40, 43, 46);
-		var acc = Build("Accumulator", new Vector3Int(43, 21, 46));
+		CrankedStrip(52, 55, 46);
+		var acc = Build("Accumulator", new Vector3Int(55, 21, 46));
 		Game.RunFrames(60);
 		float stored = acc.Get<AccumulatorInstance>().storedEnergy;
 		Assert.True(stored > 0f, "charged: " + stored);

@@ -340,7 +340,7 @@ public class SettingsTests
 			Game.Boot(data);
 			Assert.True(Game.WaitForMainMenu());
 			Flow.ClickMenu(MainMenuUI.MainMenuOptions.Settings);
-			bool autosave = SettingsMenu.GetBoolSettingValue(SettingsOptions.Autosave);
+			bool autosave = Row(SettingsOptions.Autosave).toggle.IsOn;
 			Row(SettingsOptions.Autosave).toggle.Toggle();
 			Row(SettingsOptions.MouseSensitivity).slider.Set(0.25f);
 			Assert.Equal(!autosave, SettingsMenu.autoSaveEnabled);
