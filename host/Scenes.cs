@@ -79,6 +79,8 @@ namespace Host
 			Fill(input, 0);
 			Field(flow, "_audioManager", audio);
 			Field(flow, "_inputHandler", input);
+			AudioScene.Events(flow);
+			AudioScene.Events(flowGo.AddComponent(typeof(FlowManager).Assembly.GetType("VOPlaybackManager")));
 			flow.versionSetting = GameAssets.OneOrBlank<BuildVersionSetting>();
 			flow.gameModeSettings = GameAssets.One<GameModeSetting>();
 			LevelDefinition level = DefaultLevel(flow.gameModeSettings);
@@ -445,6 +447,7 @@ namespace Host
 			player.crafting = Add<PlayerCrafting>(playerGo);
 			player.equipment = Add<PlayerEquipment>(playerGo);
 			player.audio = Add<PlayerAudio>(playerGo);
+			AudioScene.Events(player.audio);
 			player.toolbar = Add<PlayerToolbar>(playerGo);
 			player.omniseeker = Add<PlayerOmniseeker>(playerGo);
 			player.builder = Add<PlayerBuilder>(playerGo);
@@ -452,6 +455,7 @@ namespace Host
 			player.inspector = Add<PlayerInspector>(playerGo);
 			player.ik = Add<PlayerIK>(playerGo);
 			player.djManager = Add<DJManager>(playerGo);
+			AudioScene.Events(player.djManager);
 			player.overlayMode = Add<OverlayModeManager>(playerGo);
 
 			// The body that moves, with the camera rig under it; the main camera is tagged as Unity's would be.

@@ -1,0 +1,203 @@
+using System;
+using System.IO;
+using System.Linq;
+using CommandTerminal;
+using Host;
+using Xunit;
+
+// One new game booted through the start's own builders, shared by the tests of this class.
+public sealed class QuestConsoleGame : IDisposable
+{
+	public readonly string data = Path.Combine(Path.GetTempPath(), "game-tests-" + Path.GetRandomFileName());
+	public readonly bool running;
+	// The main menu's music: its event instance once the menu is up.
+	public readonly FMOD.Studio.EventInstance titleMusic;
+
+	public QuestConsoleGame()
+	{
+		Game.Boot(data);
+		if (Game.WaitForMainMenu()) titleMusic = FlowManager.instance.titleMusic.eventInstance;
+		running = Game.NewGame();
+	}
+
+	public void Dispose()
+	{
+		Game.Shutdown();
+		try { Directory.Delete(data, true); } catch (IOException) { }
+	}
+}
+
+// Quests, databank and main receiver; scanning; console commands; audio and music.
+public class QuestConsoleTests : IClassFixture<QuestConsoleGame>
+{
+	readonly QuestConsoleGame game;
+
+	public QuestConsoleTests(QuestConsoleGame game) { this.game = game; Assert.True(game.running, "new game running"); }
+
+	// The FMOD stand-in's live event instances: the event (its path, or its guid's first word), playback state, released.
+	static System.Collections.Generic.List<(string ev, FMOD.Studio.PLAYBACK_STATE state, bool released)> Events()
+	{
+		static object F(object o, string n) => o.GetType().GetField(n).GetValue(o);
+		var list = new System.Collections.Generic.List<(string, FMOD.Studio.PLAYBACK_STATE, bool)>();
+		Type registry = typeof(FMOD.Studio.EventInstance).Assembly.GetType("FMOD.Studio.Registry");
+		foreach (System.Collections.DictionaryEntry e in (System.Collections.IDictionary)registry.GetField("instances").GetValue(null))
+		{
+			object desc = F(e.Value, "desc");
+			list.Add(((string)F(desc, "path") ?? ((FMOD.GUID)F(desc, "guid")).Data1.ToString(), (FMOD.Studio.PLAYBACK_STATE)F(e.Value, "state"), (bool)F(e.Value, "released")));
+		}
+		return list;
+	}
+
+	static FMOD.Studio.PLAYBACK_STATE State(FMOD.Studio.EventInstance i) { i.getPlaybackState(out var s); return s; }
+
+	static T Asset<T>(string name) where T : UniqueIdScriptableObject
+		=> GameDefines.instance.GetType().GetFields().Select(f => f.GetValue(GameDefines.instance)).OfType<System.Collections.IEnumerable>()
+			.SelectMany(l => l.OfType<T>()).First(a => a.name == name);
+
+	static void Send(NetworkAction action) { NetworkMessageRelay.instance.SendNetworkAction(action); Game.RunFrames(10); }
+
+	// What the console shows last.
+	static string LastLine => Terminal.Buffer.Logs.Last().message;
+
+	static string Run(string line) { PlayerConsoleCheats.RunCommand(line); Game.RunFrames(10); return LastLine; }
+
+	[Fact]
+	public void QuestCompletesOnPickupAndRewards()
+	{
+		PlayerQuestSystem quests = PlayerQuestSystem.instance;
+		QuestData mine = quests.IdToQuestData(1);
+		Assert.True(quests.IsQuestActive(mine));
+		Assert.Contains(GameState.instance.discoveredDatabankEntries, e => e.name == "Databank Arrival");
+		ResourceInfo ingot = Asset<ResourceInfo>("Iron Ingot");
+		int ingots = Player.instance.inventory.GetResourceCount(ingot);
+
+		Player.instance.inventory.AddResources(Asset<ResourceInfo>("Scrap Ore"), 3);
+		Game.RunFrames(200);
+
+		Assert.True(quests.IsQuestCompleted(mine));
+		Assert.Equal(ingots + 5, Player.instance.inventory.GetResourceCount(ingot));
+	}
+
+	[Fact]
+	public void QuestStatusActionRecordsWhatTheClientDid()
+	{
+		Send(new QuestStatusAction { questCompleted = QuestStatusAction.ClientAuthQuests.OpenMenu, extraData = (int)QuestStatusAction.QuestMenus.Map });
+		Assert.True(PlayerQuestSystem.instance.HasOpenedMenu(QuestStatusAction.QuestMenus.Map));
+		Assert.False(new QuestStatusAction { questCompleted = QuestStatusAction.ClientAuthQuests.OpenMenu, extraData = 99 }.ProcessOnHost(null));
+	}
+
+	[Fact]
+	public void DatabankEntryUnlocksOnceAndOnlyForKnownIds()
+	{
+		DatabankEntryData drill = Asset<DatabankEntryData>("Databank Drill");
+		Assert.DoesNotContain(drill, GameState.instance.discoveredDatabankEntries);
+		Send(new UnlockDatabankEntryAction { info = new UnlockDatabankEntryInfo { databankEntryID = drill.uniqueId } });
+		Assert.Contains(drill, GameState.instance.discoveredDatabankEntries);
+		Assert.False(new UnlockDatabankEntryAction { info = new UnlockDatabankEntryInfo { databankEntryID = drill.uniqueId } }.ProcessOnHost(null));
+		Assert.False(new UnlockDatabankEntryAction { info = new UnlockDatabankEntryInfo { databankEntryID = 9999 } }.ProcessOnHost(null));
+	}
+
+	[Fact]
+	public void MainReceiverQueuesAndPlaysSignals()
+	{
+		NarrativeEntryData welcome = Asset<NarrativeEntryData>("Narrative Welcome");
+		Send(new MainReceiverAction { info = new MainReceiverInfo { interaction = MainReceiverInfo.ReceiverInteraction.Queue, signalID = welcome.uniqueId } });
+		Send(new MainReceiverAction { info = new MainReceiverInfo { interaction = MainReceiverInfo.ReceiverInteraction.Queue, signalID = welcome.uniqueId } });
+		Assert.Single(MainReceiver.queuedEntries);
+		Send(new MainReceiverAction { info = new MainReceiverInfo { interaction = MainReceiverInfo.ReceiverInteraction.Dequeue } });
+		Assert.Empty(MainReceiver.queuedEntries);
+	}
+
+	[Fact]
+	public void ConsoleAddsResourcesAndReportsMistakes()
+	{
+		ResourceInfo ingot = Asset<ResourceInfo>("Iron Ingot");
+		int before = Player.instance.inventory.GetResourceCount(ingot);
+		Assert.Equal("Added item: " + ingot.displayName + " x7", Run("add \"Iron Ingot\" 7"));
+		Assert.Equal(before + 7, Player.instance.inventory.GetResourceCount(ingot));
+		Assert.StartsWith("Couldn't find item: nothing", Run("add nothing"));
+		Assert.Equal("Command NOSUCH could not be found", Run("nosuch"));
+		Assert.StartsWith("UPGRADE requires at least 2 arguments", Run("upgrade x"));
+		Assert.Equal("Invalid upgrade type: x", Run("upgrade x 1"));
+	}
+
+	[Fact]
+	public void ConsoleSetsKeyItemsCoresAndUpgrades()
+	{
+		KeyItemData core = Asset<KeyItemData>("Key Paladin Core");
+		Run("ki \"Key Paladin Core\" true");
+		Assert.True(GameState.instance.CheckForKeyItem(core));
+		Run("ki \"Key Paladin Core\"");
+		Assert.False(GameState.instance.CheckForKeyItem(core));
+		Run("givecores 5");
+		Assert.All(Host.Wiring.Get<System.Collections.Generic.List<int>>(TechTreeState.instance, "debugResearchCores"), n => Assert.Equal(5, n));
+		UpgradeType upgrade = Enum.GetValues<UpgradeType>()[0];
+		Run("upgrade " + upgrade + " 150");
+		var state = GameState.instance.upgradeStates[(int)upgrade];
+		Assert.True(state.isIntUpgrade ? state.intVal == 150 : state.floatVal == 1.5f);
+		Assert.Equal("Active Quests (" + PlayerQuestSystem.instance.activeQuestIds.Count + "):", Terminal.Buffer.Logs[^2].message is string m && Run("qa") != null ? Terminal.Buffer.Logs[^2].message : "");
+	}
+
+	// Every command once, with arguments of the form its hint shows: none may throw.
+	[Fact]
+	public void EveryCommandRunsWithoutThrowing()
+	{
+		string[] lines =
+		{
+			"help", "help add", "help iron", "alltech", "scanall", "upgrade " + Enum.GetValues<UpgradeType>()[0] + " 150",
+			"gms", "gms overrides", "gms " + Enum.GetValues<EGameModeSettingType>()[1] + " default", "gms " + Enum.GetValues<EGameModeSettingType>()[1] + " 1", "gms default",
+			"gmp Relaxed", "autosave_speed true", "autosave_speed", "hud", "hud", "key_item \"Key Elevator Pass\"", "cs", "setlang fr", "setlang",
+			"search iron ore", "tp", "tplist", "copylog", "song_skip", "audio_event \"event:/SFX/Test\"", "vo \"Narrative Welcome\"",
+			"add all ore", "add \"Iron Ingot\" 5 true", "fill_inventory", "clear_inventory", "givecores", "takecores", "toolbars_clear", "qa", "qc", "tws 2", "twi 1",
+			"mpp", "mp_start 0", "mp_end", "lr", "lun", "lup", "ld", "lk", "ln", "la",
+		};
+		var failures = new System.Collections.Generic.List<string>();
+		foreach (string line in lines)
+		{
+			int count = Terminal.Buffer.Logs.Count;
+			PlayerConsoleCheats.RunCommand(line);
+			Game.RunFrames(5);
+			failures.AddRange(Terminal.Buffer.Logs.Skip(count).Where(l => l.type.ToString() == "Exception").Select(l => line + ": " + (string)l.message + " @ " + ((string)l.stack_trace).Split('\n')[0]));
+		}
+		Assert.True(failures.Count == 0, string.Join("\n", failures));
+	}
+
+	[Fact]
+	public void MainMenuMusicPlaysUntilTheGameStarts()
+	{
+		Assert.True(game.titleMusic.isValid() || game.titleMusic.handle != IntPtr.Zero, "title music created at the main menu");
+		Assert.False(game.titleMusic.isValid(), "title music stopped and released once the game is confirmed");
+		Assert.False(FlowManager.instance.titleMusic.eventInstance.isValid());
+	}
+
+	[Fact]
+	public void DJPlaysBiomeMusicAndQuestMusic()
+	{
+		DJManager dj = DJManager.instance;
+		Run("song_skip");
+		Assert.True(dj.biomePlaylists[0].IsPlaying, "no zone playlist: the biome playlist plays");
+		Assert.Contains(Events(), e => e.ev == "1002" && e.state == FMOD.Studio.PLAYBACK_STATE.PLAYING);
+
+		var quest = new FMODUnity.EventReference { Guid = new FMOD.GUID { Data1 = 4242 } };
+		dj.PlayAudio(quest);
+		Assert.False(dj.biomePlaylists[0].IsPlaying, "the biome music stops for the quest's");
+		Assert.Contains(Events(), e => e.ev == "4242" && e.state == FMOD.Studio.PLAYBACK_STATE.PLAYING);
+		Game.RunFrames(5);
+		Assert.True(dj.biomePlaylists[0].IsPlaying, "a one-shot quest cue ends and the biome music comes back");
+		dj.StopAudio(quest);
+		Assert.DoesNotContain(Events(), e => e.ev == "4242" && !e.released);
+	}
+
+	[Fact]
+	public void OneShotsVoiceOverAndConsoleEvents()
+	{
+		AudioManager.instance.PlayOneShotpAtPos("buildClick", new UnityEngine.Vector3(1, 2, 3));
+		Assert.Contains(Events(), e => e.ev == "2001" && e.state == FMOD.Studio.PLAYBACK_STATE.PLAYING && e.released);
+		Assert.Null(AudioManager.instance.GetAudioClip("nothing"));
+
+		PlayerConsoleCheats.RunCommand("ae \"event:/SFX/Machine SFX/Power Loss\"");
+		Assert.Contains(Events(), e => e.ev == "event:/SFX/Machine SFX/Power Loss" && e.state == FMOD.Studio.PLAYBACK_STATE.PLAYING && e.released);
+
+		Assert.StartsWith("Playing voice over for narrative entry: Narrative Welcome", Run("vo \"Narrative Welcome\""));
+	}
+}
