@@ -476,7 +476,6 @@ namespace Host
 			player.inspector = Add<PlayerInspector>(playerGo);
 			player.ik = Add<PlayerIK>(playerGo);
 			player.djManager = Add<DJManager>(playerGo);
-			AudioScene.Events(player.djManager);
 			player.overlayMode = Add<OverlayModeManager>(playerGo);
 
 			// The body that moves, with the camera rig under it; the main camera is tagged as Unity's would be.
@@ -500,6 +499,11 @@ namespace Host
 
 			// the music: one biome playlist (silent here) for the one biome
 			player.djManager.biomePlaylists = new[] { new FMODAudioSource() };
+			AudioScene.Events(player.djManager);
+			// the screen's fade to black around a respawn or teleport (it turns its own object off between fades)
+			CameraOverlayFadeIn fade = Add<CameraOverlayFadeIn>(Obj("Camera Overlay Fade", playerGo.transform, true));
+			Field(fade, "fadeTime", 0.5f);
+			Fill(fade, 1);
 			foreach (Component c in playerGo.GetComponents<Component>()) if (c is MonoBehaviour mb) Fill(mb, 2);
 			Fill(player.fpcontroller, 2);
 			Fill(player.camController, 2);

@@ -50,7 +50,7 @@ public class QuestConsoleTests : IClassFixture<QuestConsoleGame>
 
 	static FMOD.Studio.PLAYBACK_STATE State(FMOD.Studio.EventInstance i) { i.getPlaybackState(out var s); return s; }
 
-	static T Asset<T>(string name) where T : UniqueIdScriptableObject
+	internal static T Asset<T>(string name) where T : UniqueIdScriptableObject
 		=> GameDefines.instance.GetType().GetFields().Select(f => f.GetValue(GameDefines.instance)).OfType<System.Collections.IEnumerable>()
 			.SelectMany(l => l.OfType<T>()).First(a => a.name == name);
 
@@ -59,7 +59,7 @@ public class QuestConsoleTests : IClassFixture<QuestConsoleGame>
 	// What the console shows last.
 	static string LastLine => Terminal.Buffer.Logs.Last().message;
 
-	static string Run(string line) { PlayerConsoleCheats.RunCommand(line); Game.RunFrames(10); return LastLine; }
+	internal static string Run(string line) { PlayerConsoleCheats.RunCommand(line); Game.RunFrames(10); return LastLine; }
 
 	[Fact]
 	public void QuestCompletesOnPickupAndRewards()
@@ -107,6 +107,55 @@ public class QuestConsoleTests : IClassFixture<QuestConsoleGame>
 		Send(new MainReceiverAction { info = new MainReceiverInfo { interaction = MainReceiverInfo.ReceiverInteraction.Dequeue } });
 		Assert.Empty(MainReceiver.queuedEntries);
 	}
+
+	[Fact]
+	public void MainMenuMusicPlaysUntilTheGameStarts()
+	{
+		Assert.True(game.titleMusic.isValid() || game.titleMusic.handle != IntPtr.Zero, "title music created at the main menu");
+		Assert.False(game.titleMusic.isValid(), "title music stopped and released once the game is confirmed");
+		Assert.False(FlowManager.instance.titleMusic.eventInstance.isValid());
+	}
+
+	[Fact]
+	public void DJPlaysBiomeMusicAndQuestMusic()
+	{
+		DJManager dj = DJManager.instance;
+		Run("song_skip");
+		Assert.True(dj.biomePlaylists[0].IsPlaying, "no zone playlist: the biome playlist plays");
+		Assert.Contains(Events(), e => e.ev == "1002" && e.state == FMOD.Studio.PLAYBACK_STATE.PLAYING);
+
+		var quest = new FMODUnity.EventReference { Guid = new FMOD.GUID { Data1 = 4242 } };
+		dj.PlayAudio(quest);
+		Assert.False(dj.biomePlaylists[0].IsPlaying, "the biome music stops for the quest's");
+		Assert.Contains(Events(), e => e.ev == "4242" && e.state == FMOD.Studio.PLAYBACK_STATE.PLAYING);
+		Game.RunFrames(5);
+		Assert.True(dj.biomePlaylists[0].IsPlaying, "a one-shot quest cue ends and the biome music comes back");
+		dj.StopAudio(quest);
+		Assert.DoesNotContain(Events(), e => e.ev == "4242" && !e.released);
+	}
+
+	[Fact]
+	public void OneShotsVoiceOverAndConsoleEvents()
+	{
+		AudioManager.instance.PlayOneShotpAtPos("buildClick", new UnityEngine.Vector3(1, 2, 3));
+		Assert.Contains(Events(), e => e.ev == "2001" && e.state == FMOD.Studio.PLAYBACK_STATE.PLAYING && e.released);
+		Assert.Null(AudioManager.instance.GetAudioClip("nothing"));
+
+		PlayerConsoleCheats.RunCommand("ae \"event:/SFX/Machine SFX/Power Loss\"");
+		Assert.Contains(Events(), e => e.ev == "event:/SFX/Machine SFX/Power Loss" && e.state == FMOD.Studio.PLAYBACK_STATE.PLAYING && e.released);
+
+		Assert.StartsWith("Playing voice over for narrative entry: Narrative Welcome", Run("vo \"Narrative Welcome\""));
+	}
+}
+
+// Console commands, on a game of their own (they fill and clear the inventory the quests watch).
+public class ConsoleCommandTests : IClassFixture<QuestConsoleGame>
+{
+	public ConsoleCommandTests(QuestConsoleGame game) { Assert.True(game.running, "new game running"); }
+
+	static T Asset<T>(string name) where T : UniqueIdScriptableObject => QuestConsoleTests.Asset<T>(name);
+
+	static string Run(string line) => QuestConsoleTests.Run(line);
 
 	[Fact]
 	public void ConsoleAddsResourcesAndReportsMistakes()
@@ -160,44 +209,5 @@ public class QuestConsoleTests : IClassFixture<QuestConsoleGame>
 			failures.AddRange(Terminal.Buffer.Logs.Skip(count).Where(l => l.type.ToString() == "Exception").Select(l => line + ": " + (string)l.message + " @ " + ((string)l.stack_trace).Split('\n')[0]));
 		}
 		Assert.True(failures.Count == 0, string.Join("\n", failures));
-	}
-
-	[Fact]
-	public void MainMenuMusicPlaysUntilTheGameStarts()
-	{
-		Assert.True(game.titleMusic.isValid() || game.titleMusic.handle != IntPtr.Zero, "title music created at the main menu");
-		Assert.False(game.titleMusic.isValid(), "title music stopped and released once the game is confirmed");
-		Assert.False(FlowManager.instance.titleMusic.eventInstance.isValid());
-	}
-
-	[Fact]
-	public void DJPlaysBiomeMusicAndQuestMusic()
-	{
-		DJManager dj = DJManager.instance;
-		Run("song_skip");
-		Assert.True(dj.biomePlaylists[0].IsPlaying, "no zone playlist: the biome playlist plays");
-		Assert.Contains(Events(), e => e.ev == "1002" && e.state == FMOD.Studio.PLAYBACK_STATE.PLAYING);
-
-		var quest = new FMODUnity.EventReference { Guid = new FMOD.GUID { Data1 = 4242 } };
-		dj.PlayAudio(quest);
-		Assert.False(dj.biomePlaylists[0].IsPlaying, "the biome music stops for the quest's");
-		Assert.Contains(Events(), e => e.ev == "4242" && e.state == FMOD.Studio.PLAYBACK_STATE.PLAYING);
-		Game.RunFrames(5);
-		Assert.True(dj.biomePlaylists[0].IsPlaying, "a one-shot quest cue ends and the biome music comes back");
-		dj.StopAudio(quest);
-		Assert.DoesNotContain(Events(), e => e.ev == "4242" && !e.released);
-	}
-
-	[Fact]
-	public void OneShotsVoiceOverAndConsoleEvents()
-	{
-		AudioManager.instance.PlayOneShotpAtPos("buildClick", new UnityEngine.Vector3(1, 2, 3));
-		Assert.Contains(Events(), e => e.ev == "2001" && e.state == FMOD.Studio.PLAYBACK_STATE.PLAYING && e.released);
-		Assert.Null(AudioManager.instance.GetAudioClip("nothing"));
-
-		PlayerConsoleCheats.RunCommand("ae \"event:/SFX/Machine SFX/Power Loss\"");
-		Assert.Contains(Events(), e => e.ev == "event:/SFX/Machine SFX/Power Loss" && e.state == FMOD.Studio.PLAYBACK_STATE.PLAYING && e.released);
-
-		Assert.StartsWith("Playing voice over for narrative entry: Narrative Welcome", Run("vo \"Narrative Welcome\""));
 	}
 }
