@@ -39,6 +39,7 @@ namespace Host
 			if (uiList != null && uiList.sceneNames != null)
 				foreach (string n in uiList.sceneNames)
 					if (!SceneManager.HasSceneBuilder(n)) SceneManager.RegisterSceneBuilder(n, () => BuildExtraUIScene(n));
+			HashSet<string> levelScenes = new HashSet<string>(); // the first level to name a scene builds it; an earlier boot's builder (holding its own, destroyed level) is replaced
 			foreach (LevelDefinition level in AssetLoader.LoadAll<LevelDefinition>())
 				if (level.levelScenes != null)
 					for (int i = 0; i < level.levelScenes.Count; i++)
@@ -46,7 +47,7 @@ namespace Host
 						string n = level.levelScenes[i];
 						bool first = i == 0;
 						LevelDefinition l = level;
-						if (!SceneManager.HasSceneBuilder(n)) SceneManager.RegisterSceneBuilder(n, () => BuildLevelScene(l, n, first));
+						if (levelScenes.Add(n)) SceneManager.RegisterSceneBuilder(n, () => BuildLevelScene(l, n, first));
 					}
 		}
 

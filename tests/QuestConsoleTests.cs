@@ -28,6 +28,7 @@ public sealed class QuestConsoleGame : IDisposable
 }
 
 // Quests, databank and main receiver; scanning; console commands; audio and music.
+[Collection("Game")]
 public class QuestConsoleTests : IClassFixture<QuestConsoleGame>
 {
 	readonly QuestConsoleGame game;
@@ -149,6 +150,7 @@ public class QuestConsoleTests : IClassFixture<QuestConsoleGame>
 }
 
 // Console commands, on a game of their own (they fill and clear the inventory the quests watch).
+[Collection("Game")]
 public class ConsoleCommandTests : IClassFixture<QuestConsoleGame>
 {
 	public ConsoleCommandTests(QuestConsoleGame game) { Assert.True(game.running, "new game running"); }
