@@ -39,6 +39,10 @@ namespace Host
 			PropertyInfo mgr = typeof(Platform).GetProperty("mgr", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
 			if (Platform.mgr == null) mgr.GetSetMethod(true).Invoke(null, new object[] { new GenericPlatform() });
 
+			// The game's id lookups are built once from the data; a new boot (tests) reads its data afresh.
+			foreach (string cache in new[] { "resDictionary", "questDataDict", "databankEntryDict", "narrativeEntryDict" })
+				typeof(SaveState).GetField(cache, BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+
 			GameAssets.MakeReferencedPrefabs();
 			Scenes.RegisterAll();
 

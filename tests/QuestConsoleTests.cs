@@ -58,7 +58,7 @@ public class QuestConsoleTests : IClassFixture<QuestConsoleGame>
 	static void Send(NetworkAction action) { NetworkMessageRelay.instance.SendNetworkAction(action); Game.RunFrames(10); }
 
 	// What the console shows last.
-	static string LastLine => Terminal.Buffer.Logs.Last().message;
+	static string LastLine => Terminal.Buffer.Logs.Count > 0 ? Terminal.Buffer.Logs.Last().message : "";
 
 	internal static string Run(string line) { PlayerConsoleCheats.RunCommand(line); Game.RunFrames(10); return LastLine; }
 
