@@ -25,6 +25,7 @@ namespace Host
 		public static void Boot(string dataFolder = "./userdata", string assetsFolder = null)
 		{
 			PlayerLoopRunner.Reset();
+			// HOST_FIRSTCHANCE=1: print where every null reference is thrown (the logged trace can hide inlined frames)
 			if (Environment.GetEnvironmentVariable("HOST_FIRSTCHANCE") == "1")
 				AppDomain.CurrentDomain.FirstChanceException += (o, e) => { if (e.Exception is NullReferenceException) Console.WriteLine("[first chance] " + e.Exception.TargetSite + "\n" + Environment.StackTrace); };
 			string data = Path.GetFullPath(dataFolder ?? "./userdata");
@@ -78,7 +79,12 @@ namespace Host
 			FlowManager.instance != null && !FlowManager.isTransitioning && FlowManager.instance.currentScreen == FlowManager.ScreenType.Game
 			&& LoadingUI.instance == null && MachineManager.instance != null && Mirror.NetworkServer.active;
 
-		public static bool WaitForMainMenu(int maxFrames = 600) { return RunUntil(() => AtMainMenu, maxFrames); }
+		public static bool WaitForMainMenu(int maxFrames = 600)
+		{
+			bool up = RunUntil(() => AtMainMenu, maxFrames);
+			if (up) Debug.Log("[Host] main menu up at frame " + Frame + ", " + SaveState.GetAllSaves(null).Count + " save(s) listed");
+			return up;
+		}
 
 		/// <summary>
 		/// The main menu's New Game with the default preset and map: opens the new-game screen and presses its start
@@ -126,11 +132,11 @@ namespace Host
 				Debug.LogError("[Host] the loading screen did not finish loading");
 				return false;
 			}
-			Debug.Log("[Host] loading finished; confirming the loading screen");
+			Debug.Log("[Host] game screen loaded at frame " + Frame + "; confirming the loading screen");
 			LoadingUI.instance.confirmedLoad = true;
 			DJManager.instance.OnFinishInit();
 			bool inGame = RunUntil(() => InGame, maxFrames);
-			if (inGame) Debug.Log("[Host] in game at frame " + Frame + ", sim tick " + MachineManager.instance.curTick);
+			if (inGame) Debug.Log("[Host] loading screen dismissed, in game at frame " + Frame + ", sim tick " + MachineManager.instance.curTick);
 			else Debug.LogError("[Host] the game did not start running: " + State());
 			return inGame;
 		}
