@@ -660,6 +660,7 @@ namespace Host
 				biome.terrainHeight = extent.yNum * VoxelManager.CHUNK_SIZE;
 			}
 			biome.cachedSortOrder = 0;
+			ScanProps.Build(new Vector3(biome.terrainSize * 0.5f, GameAssets.GroundHeight + 1f, biome.terrainSize * 0.5f));
 
 			// Spawn above the middle of the terrain, on the ground layer of generated terrain.
 			GameObject spawnGo = Obj("Player Spawn");

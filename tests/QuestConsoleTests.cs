@@ -110,6 +110,24 @@ public class QuestConsoleTests : IClassFixture<QuestConsoleGame>
 	}
 
 	[Fact]
+	public void ScansCountTowardUnlocksAndFragmentsAreTakenAndDetected()
+	{
+		var unlocks = TechTreeState.instance.unlockStates;
+		int tech = Asset<Unlock>("Unlock Inventory Expansion").uniqueId;
+		int scans = unlocks[tech].scansCompleted;
+		Send(new ScanAction { info = new ScanInfo { lookup = ScanProps.techLookup } });
+		Assert.Equal(scans + 1, unlocks[tech].scansCompleted);
+		Assert.True(unlocks[tech].isDiscovered);
+
+		// the sonar's sweep finds the fragment; scanning takes it from the world
+		Assert.Contains(ScanProps.fragmentLookup, ScannableData.FindFragmentsWithinRadius(Player.instance.fpcontroller.transform.position, 20f));
+		Send(new ScanAction { info = new ScanInfo { lookup = ScanProps.fragmentLookup } });
+		Assert.True(unlocks[Asset<Unlock>("Unlock Advanced Power").uniqueId].isDiscovered);
+		Assert.False(PropStreaming.PropManager.instance.GetPropData(ScanProps.fragmentLookup, out _, out var fragment) && fragment.isAlive, "fragment gone");
+		Assert.False(new ScanInfo { lookup = new PropStreaming.InstanceLookup { typeID = 999 } }.ScanFragment(out _, ""));
+	}
+
+	[Fact]
 	public void MainMenuMusicPlaysUntilTheGameStarts()
 	{
 		Assert.True(game.titleMusic.isValid() || game.titleMusic.handle != IntPtr.Zero, "title music created at the main menu");
