@@ -119,12 +119,40 @@ public class QuestConsoleTests : IClassFixture<QuestConsoleGame>
 		Assert.Equal(scans + 1, unlocks[tech].scansCompleted);
 		Assert.True(unlocks[tech].isDiscovered);
 
-		// the sonar's sweep finds the fragment; scanning takes it from the world
-		Assert.Contains(ScanProps.fragmentLookup, ScannableData.FindFragmentsWithinRadius(Player.instance.fpcontroller.transform.position, 20f));
+		// a sonar scanner built near it detects the fragment; scanning takes it from the world
+		PropStreaming.PropManager.instance.GetPropData(ScanProps.fragmentLookup, out PropStreaming.SpawnData spawn, out _);
+		Build("Sonar Scanner", UnityEngine.Vector3Int.FloorToInt(spawn.matrix.GetPosition()) + new UnityEngine.Vector3Int(3, 0, 0));
+		Game.RunFrames(120);
+		Assert.True(PropStreaming.PropManager.instance.GetPropData(ScanProps.fragmentLookup, out _, out var found) && found.isDetected, "sonar detected the fragment");
 		Send(new ScanAction { info = new ScanInfo { lookup = ScanProps.fragmentLookup } });
 		Assert.True(unlocks[Asset<Unlock>("Unlock Advanced Power").uniqueId].isDiscovered);
 		Assert.False(PropStreaming.PropManager.instance.GetPropData(ScanProps.fragmentLookup, out _, out var fragment) && fragment.isAlive, "fragment gone");
 		Assert.False(new ScanInfo { lookup = new PropStreaming.InstanceLookup { typeID = 999 } }.ScanFragment(out _, ""));
+	}
+
+	// What PlayerBuilder sends for one machine placed by the default builder (the machine taken from the inventory).
+	static void Build(string machine, UnityEngine.Vector3Int at)
+	{
+		ResourceInfo def = Asset<ResourceInfo>(machine);
+		Player.instance.inventory.AddResources(def, 1);
+		Send(new SimpleBuildAction { info = new SimpleBuildInfo { machineType = def.uniqueId, minGridPos = at, variationIndex = -1 }, resourceCostID = def.uniqueId, resourceCostAmount = 1 });
+	}
+
+	[Fact]
+	public void BeaconsAndQuestSignalsKeepWaypoints()
+	{
+		var beacons = Host.Wiring.Get<System.Collections.IDictionary>(WaypointManager.instance, "beaconWaypoints");
+		int count = beacons.Count;
+		Build("Beacon", new UnityEngine.Vector3Int(34, 20, 34));
+		Assert.Equal(count + 1, beacons.Count);
+
+		QuestData quest = PlayerQuestSystem.instance.IdToQuestData(2);
+		var quests = Host.Wiring.Get<System.Collections.IDictionary>(WaypointManager.instance, "questWaypoints");
+		WaypointManager.instance.OnAddQuestBeacon(new UnityEngine.Vector3(1, 20, 1), quest);
+		WaypointManager.instance.OnAddQuestBeacon(new UnityEngine.Vector3(2, 20, 2), quest);
+		Assert.Single(quests);
+		WaypointManager.instance.OnRemoveQuestBeacon(quest);
+		Assert.Empty(quests);
 	}
 
 	[Fact]
