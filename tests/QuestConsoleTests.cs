@@ -69,6 +69,7 @@ public class QuestConsoleTests : IClassFixture<QuestConsoleGame>
 		QuestData mine = quests.IdToQuestData(1);
 		Assert.True(quests.IsQuestActive(mine));
 		Assert.Contains(GameState.instance.discoveredDatabankEntries, e => e.name == "Databank Arrival");
+		Assert.True(GameState.instance.newMenuNotificationCount[(int)CarouselMenu.CarouselMenuType.Journal] > 0, "the journal counts the new quest");
 		ResourceInfo ingot = Asset<ResourceInfo>("Iron Ingot");
 		int ingots = Player.instance.inventory.GetResourceCount(ingot);
 
@@ -232,7 +233,8 @@ public class ConsoleCommandTests : IClassFixture<QuestConsoleGame>
 		Run("upgrade " + upgrade + " 150");
 		var state = GameState.instance.upgradeStates[(int)upgrade];
 		Assert.True(state.isIntUpgrade ? state.intVal == 150 : state.floatVal == 1.5f);
-		Assert.Equal("Active Quests (" + PlayerQuestSystem.instance.activeQuestIds.Count + "):", Terminal.Buffer.Logs[^2].message is string m && Run("qa") != null ? Terminal.Buffer.Logs[^2].message : "");
+		Run("qa");
+		Assert.Contains(Terminal.Buffer.Logs, l => (string)l.message == "Active Quests (" + PlayerQuestSystem.instance.activeQuestIds.Count + "):");
 	}
 
 	// Every command once, with arguments of the form its hint shows: none may throw.
