@@ -43,6 +43,8 @@ namespace Host
 			// The game's id lookups are built once from the data; a new boot (tests) reads its data afresh.
 			foreach (string cache in new[] { "resDictionary", "questDataDict", "databankEntryDict", "narrativeEntryDict" })
 				typeof(SaveState).GetField(cache, BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+			// and the last boot's machines (their native lists freed at quit) are not reset again by the new simulation
+			MachineManager.instance = null;
 
 			GameAssets.MakeReferencedPrefabs();
 			Scenes.RegisterAll();

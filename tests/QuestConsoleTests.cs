@@ -157,6 +157,15 @@ public class QuestConsoleTests : IClassFixture<QuestConsoleGame>
 	}
 
 	[Fact]
+	public void OmniseekerDiscoversAVeinsFrequencyNearby()
+	{
+		Assert.DoesNotContain(100, GameState.instance.omniseekerDiscoveredFrequencies);
+		Player.instance.fpcontroller.transform.position = new UnityEngine.Vector3(10.5f, 21f, 10.5f);
+		Game.RunFrames(300);
+		Assert.Contains(100, GameState.instance.omniseekerDiscoveredFrequencies);
+	}
+
+	[Fact]
 	public void MainMenuMusicPlaysUntilTheGameStarts()
 	{
 		Assert.True(game.titleMusic.isValid() || game.titleMusic.handle != IntPtr.Zero, "title music created at the main menu");
