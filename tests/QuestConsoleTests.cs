@@ -5,18 +5,19 @@ using CommandTerminal;
 using Host;
 using Xunit;
 
-// One new game booted through the start's own builders, shared by the tests of this class.
+// One new game booted through the start's own builders, shared by the tests of a class.
 public sealed class QuestConsoleGame : IDisposable
 {
 	public readonly string data = Path.Combine(Path.GetTempPath(), "game-tests-" + Path.GetRandomFileName());
 	public readonly bool running;
 	// The main menu's music: its event instance once the menu is up.
 	public readonly FMOD.Studio.EventInstance titleMusic;
+	public readonly bool titlePlaying;
 
 	public QuestConsoleGame()
 	{
 		Game.Boot(data);
-		if (Game.WaitForMainMenu()) titleMusic = FlowManager.instance.titleMusic.eventInstance;
+		if (Game.WaitForMainMenu()) { titleMusic = FlowManager.instance.titleMusic.eventInstance; titlePlaying = FlowManager.instance.titleMusic.IsPlaying; }
 		running = Game.NewGame();
 	}
 
@@ -48,8 +49,6 @@ public class QuestConsoleTests : IClassFixture<QuestConsoleGame>
 		}
 		return list;
 	}
-
-	static FMOD.Studio.PLAYBACK_STATE State(FMOD.Studio.EventInstance i) { i.getPlaybackState(out var s); return s; }
 
 	internal static T Asset<T>(string name) where T : UniqueIdScriptableObject
 		=> GameDefines.instance.GetType().GetFields().Select(f => f.GetValue(GameDefines.instance)).OfType<System.Collections.IEnumerable>()
@@ -168,7 +167,8 @@ public class QuestConsoleTests : IClassFixture<QuestConsoleGame>
 	[Fact]
 	public void MainMenuMusicPlaysUntilTheGameStarts()
 	{
-		Assert.True(game.titleMusic.isValid() || game.titleMusic.handle != IntPtr.Zero, "title music created at the main menu");
+		Assert.NotEqual(IntPtr.Zero, game.titleMusic.handle);
+		Assert.True(game.titlePlaying, "title music started at the main menu");
 		Assert.False(game.titleMusic.isValid(), "title music stopped and released once the game is confirmed");
 		Assert.False(FlowManager.instance.titleMusic.eventInstance.isValid());
 	}
@@ -255,7 +255,7 @@ public class ConsoleCommandTests : IClassFixture<QuestConsoleGame>
 			"help", "help add", "help iron", "alltech", "scanall", "upgrade " + Enum.GetValues<UpgradeType>()[0] + " 150",
 			"gms", "gms overrides", "gms " + Enum.GetValues<EGameModeSettingType>()[1] + " default", "gms " + Enum.GetValues<EGameModeSettingType>()[1] + " 1", "gms default",
 			"gmp Relaxed", "autosave_speed true", "autosave_speed", "hud", "hud", "key_item \"Key Elevator Pass\"", "cs", "setlang fr", "setlang",
-			"search iron ore", "tp", "tplist", "copylog", "song_skip", "audio_event \"event:/SFX/Test\"", "vo \"Narrative Welcome\"",
+			"search iron ore", "tp", "tplist", "copylog", "openlog", "opensave", "song_skip", "audio_event \"event:/SFX/Test\"", "vo \"Narrative Welcome\"",
 			"add all ore", "add \"Iron Ingot\" 5 true", "fill_inventory", "clear_inventory", "givecores", "takecores", "toolbars_clear", "qa", "qc", "tws 2", "twi 1",
 			"mpp", "mp_start 0", "mp_end", "lr", "lun", "lup", "ld", "lk", "ln", "la",
 		};
