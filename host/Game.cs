@@ -41,6 +41,9 @@ namespace Host
 			Application.persistentDataPath = data;
 			AssetLoader.rootFolder = assetsFolder ?? GameAssets.FindAssetsFolder();
 			AssetLoader.Clear();
+			// the quest, databank and narrative id lookups are built once from the data: a reboot (tests) reads its own data
+			foreach (string cache in new[] { "questDataDict", "databankEntryDict", "narrativeEntryDict" })
+				typeof(SaveState).GetField(cache, BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
 			Debug.Log("[Host] data folder " + data + ", assets " + AssetLoader.rootFolder);
 
 			// Steam is not running here. Platform.Init keeps a manager that already exists, and the game's own
@@ -48,12 +51,9 @@ namespace Host
 			PropertyInfo mgr = typeof(Platform).GetProperty("mgr", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
 			if (Platform.mgr == null) mgr.GetSetMethod(true).Invoke(null, new object[] { new GenericPlatform() });
 
-			// The game's id lookups are built once from the data; a new boot (tests) reads its data afresh.
-			foreach (string cache in new[] { "resDictionary", "questDataDict", "databankEntryDict", "narrativeEntryDict" })
-				typeof(SaveState).GetField(cache, BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
-			// and the last boot's machines (their native lists freed at quit) are not reset again by the new simulation
+			// a new process would start with the game's static caches empty (a reboot in the tests reuses this one)
+			typeof(SaveState).GetField("resDictionary", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
 			MachineManager.instance = null;
-
 			GameAssets.MakeReferencedPrefabs();
 			Scenes.RegisterAll();
 

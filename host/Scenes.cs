@@ -39,7 +39,8 @@ namespace Host
 			if (uiList != null && uiList.sceneNames != null)
 				foreach (string n in uiList.sceneNames)
 					if (!SceneManager.HasSceneBuilder(n)) SceneManager.RegisterSceneBuilder(n, () => BuildExtraUIScene(n));
-			HashSet<string> levelScenes = new HashSet<string>(); // the first level to name a scene builds it; an earlier boot's builder (holding its own, destroyed level) is replaced
+			// a level scene is built from this boot's level (a builder left from an earlier boot holds a destroyed one)
+			HashSet<string> levelScenes = new HashSet<string>();
 			foreach (LevelDefinition level in AssetLoader.LoadAll<LevelDefinition>())
 				if (level.levelScenes != null)
 					for (int i = 0; i < level.levelScenes.Count; i++)
