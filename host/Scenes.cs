@@ -39,6 +39,8 @@ namespace Host
 			if (uiList != null && uiList.sceneNames != null)
 				foreach (string n in uiList.sceneNames)
 					if (!SceneManager.HasSceneBuilder(n)) SceneManager.RegisterSceneBuilder(n, () => BuildExtraUIScene(n));
+			// a level scene is built from this boot's level (a builder left from an earlier boot holds a destroyed one)
+			HashSet<string> levelScenes = new HashSet<string>();
 			foreach (LevelDefinition level in AssetLoader.LoadAll<LevelDefinition>())
 				if (level.levelScenes != null)
 					for (int i = 0; i < level.levelScenes.Count; i++)
@@ -46,7 +48,7 @@ namespace Host
 						string n = level.levelScenes[i];
 						bool first = i == 0;
 						LevelDefinition l = level;
-						if (!SceneManager.HasSceneBuilder(n)) SceneManager.RegisterSceneBuilder(n, () => BuildLevelScene(l, n, first));
+						if (levelScenes.Add(n)) SceneManager.RegisterSceneBuilder(n, () => BuildLevelScene(l, n, first));
 					}
 		}
 
@@ -80,6 +82,8 @@ namespace Host
 			Fill(input, 0);
 			Field(flow, "_audioManager", audio);
 			Field(flow, "_inputHandler", input);
+			AudioScene.Events(flow);
+			AudioScene.Events(flowGo.AddComponent(typeof(FlowManager).Assembly.GetType("VOPlaybackManager")));
 			flow.versionSetting = GameAssets.OneOrBlank<BuildVersionSetting>();
 			flow.gameModeSettings = GameAssets.One<GameModeSetting>();
 			LevelDefinition level = DefaultLevel(flow.gameModeSettings);
@@ -468,6 +472,7 @@ namespace Host
 			player.crafting = Add<PlayerCrafting>(playerGo);
 			player.equipment = Add<PlayerEquipment>(playerGo);
 			player.audio = Add<PlayerAudio>(playerGo);
+			AudioScene.Events(player.audio);
 			player.toolbar = Add<PlayerToolbar>(playerGo);
 			player.omniseeker = Add<PlayerOmniseeker>(playerGo);
 			player.builder = Add<PlayerBuilder>(playerGo);
@@ -502,6 +507,11 @@ namespace Host
 
 			// the music: one biome playlist (silent here) for the one biome
 			player.djManager.biomePlaylists = new[] { new FMODAudioSource() };
+			AudioScene.Events(player.djManager);
+			// the screen's fade to black around a respawn or teleport (it turns its own object off between fades)
+			CameraOverlayFadeIn fade = Add<CameraOverlayFadeIn>(Obj("Camera Overlay Fade", playerGo.transform, true));
+			Field(fade, "fadeTime", 0.5f);
+			Fill(fade, 1);
 			foreach (Component c in playerGo.GetComponents<Component>()) if (c is MonoBehaviour mb) Fill(mb, 2);
 			Fill(player.fpcontroller, 2);
 			Fill(player.camController, 2);
@@ -657,6 +667,7 @@ namespace Host
 				biome.terrainHeight = extent.yNum * VoxelManager.CHUNK_SIZE;
 			}
 			biome.cachedSortOrder = 0;
+			ScanProps.Build(new Vector3(biome.terrainSize * 0.5f, GameAssets.GroundHeight + 1f, biome.terrainSize * 0.5f));
 
 			// Spawn above the middle of the terrain, on the ground layer of generated terrain.
 			GameObject spawnGo = Obj("Player Spawn");
