@@ -398,6 +398,7 @@ namespace Host
 			Fill(logic.questSystem, 0);
 			logic.digger = Add<PlayerDigger>(logicGo);
 			Fill(logic.digger, 0);
+			logic.digger.playerFillMaterial = GameAssets.One<VoxelMaterial>("Voxel Soil");
 			logic.gpuiPrefabManager = Add<GPUInstancerPrefabManager>(Obj("GPUI Prefab Manager", logicGo.transform, true));
 			logic.gpuiMapPrefabManager = Add<GPUInstancerPrefabManager>(Obj("GPUI Map Prefab Manager", logicGo.transform, true));
 			Fill(logic, 0);
