@@ -52,6 +52,98 @@ public class PlayerTests : IClassFixture<PlayerGameFixture>
 		Assert.True(p.inventory.GetResourceCount(iron) > before);
 	}
 
+	static ResourceInfo Res(string name) => AssetLoader.Load<ResourceInfo>(name);
+
+	[Fact]
+	public void HandCraftTakesIngredientsAndAddsOutputAfterTheCraftTime()
+	{
+		var inv = Player.instance.inventory;
+		ResourceInfo ingot = Res("Copper Ingot"), wire = Res("Copper Wire");
+		int ingots = inv.GetResourceCount(ingot), wires = inv.GetResourceCount(wire);
+		Send(new CraftAction { info = new CraftInfo(), resID = wire.uniqueId, amount = 1 });
+		Assert.Equal(ingots - 1, inv.GetResourceCount(ingot));
+		Assert.Equal(wires, inv.GetResourceCount(wire));
+		Assert.True(Game.RunUntil(() => inv.GetResourceCount(wire) == wires + 2, 300), "wire after the craft time");
+		Assert.True(Player.instance.crafting.craftingQueue.isEmpty);
+	}
+
+	[Fact]
+	public void CancelledCraftGivesTheIngredientsBack()
+	{
+		var inv = Player.instance.inventory;
+		ResourceInfo ingot = Res("Iron Ingot"), frame = Res("Iron Frame");
+		int ingots = inv.GetResourceCount(ingot), frames = inv.GetResourceCount(frame);
+		Send(new CraftAction { info = new CraftInfo(), resID = frame.uniqueId, amount = 3 });
+		Assert.Equal(ingots - 6, inv.GetResourceCount(ingot));
+		Send(new CraftAction { info = new CraftInfo(), clear = true });
+		Assert.Equal(ingots, inv.GetResourceCount(ingot));
+		Assert.Equal(frames, inv.GetResourceCount(frame));
+		Assert.True(Player.instance.crafting.craftingQueue.isEmpty);
+	}
+
+	[Fact]
+	public void CraftWithoutIngredientsOrNegativeAmountFails()
+	{
+		var inv = Player.instance.inventory;
+		ResourceInfo frame = Res("Iron Frame");
+		int ingots = inv.GetResourceCount(Res("Iron Ingot"));
+		Send(new CraftAction { info = new CraftInfo(), resID = frame.uniqueId, amount = -1 });
+		Send(new CraftAction { info = new CraftInfo(), resID = frame.uniqueId, amount = ingots });
+		Assert.Equal(ingots, inv.GetResourceCount(Res("Iron Ingot")));
+		Assert.True(Player.instance.crafting.craftingQueue.isEmpty);
+	}
+
+	[Fact]
+	public void KeyItemsAreKeptOnceAndConsumed()
+	{
+		var key = AssetLoader.Load<KeyItemData>("Key Elevator Pass");
+		GameState.instance.AddKeyItem(key);
+		GameState.instance.AddKeyItem(key);
+		Assert.True(GameState.instance.CheckForKeyItem(key));
+		GameState.instance.ConsumeKeyItem(key);
+		Assert.False(GameState.instance.CheckForKeyItem(key));
+	}
+
+	[Fact]
+	public void SortConsolidatesThePlayerInventory()
+	{
+		var inv = Player.instance.inventory;
+		ref Inventory raw = ref inv.myInv;
+		ResourceInfo ore = Res("Iron Ore");
+		int total = inv.GetResourceCount(ore);
+		int last = raw.myStacks.Length - 1;
+		raw.AddResourcesToSlot(ore.uniqueId, last, out _, 1);
+		Assert.Equal(ore.uniqueId, raw.myStacks[last].info?.uniqueId);
+		Send(new SortInventoryAction { info = new SortInventoryInfo { inventoryIndex = -1 } });
+		Assert.True(raw.myStacks[last].isEmpty);
+		Assert.Equal(total + 1, inv.GetResourceCount(ore));
+		Assert.Equal(1, raw.myStacks.Count(st => !st.isEmpty && st.info == ore));
+	}
+
+	[Fact]
+	public void ToolbarSelectsTheEquipmentInItsSlot()
+	{
+		var p = Player.instance;
+		ResourceInfo pick = Res("Mining Pick");
+		int slot = p.toolbar.GetInfoSetIndex(pick);
+		o.WriteLine("pick slot " + slot);
+		Assert.True(slot >= 0);
+		p.toolbar.Select(slot);
+		Tick();
+		Assert.Equal(pick, p.toolbar.selectedInfo);
+		Assert.NotNull(p.equipment.GetEquipment<Pickaxe>(p.toolbar.selectedInfo));
+	}
+
+	[Fact]
+	public void TeleportMovesThePlayerAboveThePad()
+	{
+		var pad = new Vector3(20, 20, 30);
+		UIManager.instance.teleporterMenu.TeleportTo(MachineInstanceRef<TeleporterPadInstance>.INVALID_REFERENCE, pad);
+		Tick(2);
+		o.WriteLine("player at " + Player.instance.fpcontroller.transform.position);
+		Assert.Equal(pad + 3f * Vector3.up, Player.instance.fpcontroller.transform.position);
+	}
+
 	[Fact]
 	public void Probe()
 	{
