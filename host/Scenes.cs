@@ -557,6 +557,10 @@ namespace Host
 				Fill(c, UIDepth);
 			}
 			Fill(ui, UIDepth);
+			// the teleporter menu is no MachineMenuUI (it registers as a plain menu): the scene puts it in its machine type's slot
+			List<UIMenu> machineMenus = Get<List<UIMenu>>(ui, "machineMenus");
+			while (machineMenus.Count <= (int)MachineTypeEnum.TeleporterPad) machineMenus.Add(null);
+			machineMenus[(int)MachineTypeEnum.TeleporterPad] = root.GetComponentInChildren<TeleporterUI>(true);
 			// the player's own inventory grid: the grid the inventory pages navigate and the inventory window shows
 			foreach (InventoryPageUI page in root.GetComponentsInChildren<InventoryPageUI>(true))
 			{
