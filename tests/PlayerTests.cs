@@ -144,6 +144,43 @@ public class PlayerTests : IClassFixture<PlayerGameFixture>
 		Assert.Equal(pad + 3f * Vector3.up, Player.instance.fpcontroller.transform.position);
 	}
 
+	/// <summary>A container built on the ground as the player's builder sends it; its id.</summary>
+	uint BuildChest(Vector3Int at)
+	{
+		var list = MachineManager.instance.GetMachineList<ChestInstance, ChestDefinition>(MachineTypeEnum.Chest);
+		int count = list.curCount;
+		ResourceInfo container = Res("Container");
+		Send(new SimpleBuildAction { info = new SimpleBuildInfo { machineType = container.uniqueId, minGridPos = at, variationIndex = -1 },
+			resourceCostID = container.uniqueId, resourceCostAmount = 1 });
+		Assert.Equal(count + 1, list.curCount);
+		return list.myArray[count].commonInfo.instanceId;
+	}
+
+	[Fact]
+	public void ChestTakesAStackFromThePlayerGivesItBackAndLimitsItsSlots()
+	{
+		var inv = Player.instance.inventory;
+		uint id = BuildChest(new Vector3Int(40, 20, 20));
+		Assert.True(MachineManager.instance.GetRefFromId(id, out MachineInstanceRef<ChestInstance> chest));
+		ResourceInfo ore = Res("Copper Ore");
+		int ores = inv.GetResourceCount(ore);
+		int slot = Array.FindIndex(inv.myInv.myStacks, st => st.info == ore);
+		// a click on the stack in the player's grid while the chest is open
+		Inventory.TransferResourcesWithPlayer(chest, true, 0, slot, SlotTransferMode.All, inv.myInv.myStacks[slot]);
+		Tick();
+		int moved = chest.Get().GetInventory().GetResourceCount(ore.uniqueId);
+		o.WriteLine("moved " + moved + " of " + ores);
+		Assert.True(moved > 0);
+		Assert.Equal(ores - moved, inv.GetResourceCount(ore));
+
+		Send(new ResizeStorageLimitAction { info = new ResizeStorageLimitInfo { machineID = id, targetLimit = 4 } });
+		Assert.Equal(4, chest.Get().restrictInputToSlots);
+
+		Send(new TakeAllAction { info = new TakeAllInfo { machineIDs = new[] { id } } });
+		Assert.Equal(0, chest.Get().GetInventory().GetResourceCount(ore.uniqueId));
+		Assert.Equal(ores, inv.GetResourceCount(ore));
+	}
+
 	[Fact]
 	public void Probe()
 	{
