@@ -182,6 +182,26 @@ public class PlayerTests : IClassFixture<PlayerGameFixture>
 	}
 
 	[Fact]
+	public void MouseBufferMovesAStackToAnotherSlot()
+	{
+		var inv = Player.instance.inventory;
+		ResourceInfo brick = Res("Biobrick");
+		int count = inv.GetResourceCount(brick);
+		int from = Array.FindIndex(inv.myInv.myStacks, st => st.info == brick);
+		int to = Array.FindLastIndex(inv.myInv.myStacks, st => st.isEmpty);
+		MouseCursorBuffer.instance.TryPickUpFromMyInventory(from, SlotTransferMode.All);
+		Tick();
+		o.WriteLine("buffer " + MouseCursorBuffer.instance.uiStack.count + " from " + from + " to " + to);
+		Assert.True(inv.myInv.myStacks[from].isEmpty);
+		Assert.Equal(count, MouseCursorBuffer.instance.uiStack.count);
+		MouseCursorBuffer.instance.TryTransferToMyInventorySlot(SlotTransferMode.All, to);
+		Tick();
+		Assert.Equal(brick, inv.myInv.myStacks[to].info);
+		Assert.Equal(count, inv.myInv.myStacks[to].count);
+		Assert.True(MouseCursorBuffer.instance.uiStack.isEmpty);
+	}
+
+	[Fact]
 	public void Probe()
 	{
 		var p = Player.instance;
