@@ -657,6 +657,7 @@ namespace Host
 
 			biomeGo.SetActive(true);
 			spawnGo.SetActive(true);
+			LevelObjects.Build(spawnGo.transform.position);
 		}
 	}
 }

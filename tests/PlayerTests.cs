@@ -202,6 +202,45 @@ public class PlayerTests : IClassFixture<PlayerGameFixture>
 	}
 
 	[Fact]
+	public void PickupGivesItsRewardAndIsRemoved()
+	{
+		var inv = Player.instance.inventory;
+		ResourceInfo scrap = Res("Scrap Ore");
+		int before = inv.GetResourceCount(scrap);
+		Interaction pickup = Interaction.registry[LevelObjects.PICKUP_ID];
+		pickup.Interact();
+		Tick();
+		Assert.Equal(before + 3, inv.GetResourceCount(scrap));
+		Assert.True(pickup == null, "pickup removed");
+	}
+
+	[Fact]
+	public void DoorOpensOnlyWithTheKeyItemAndConsumesIt()
+	{
+		var key = AssetLoader.Load<KeyItemData>("Key Elevator Pass");
+		Interaction door = Interaction.registry[LevelObjects.DOOR_ID];
+		GameObject panel = Wiring.Get<GameObject>(door, "_toggleObject");
+		door.Interact();
+		Tick();
+		Assert.True(panel.activeSelf, "closed without the key");
+		GameState.instance.AddKeyItem(key);
+		door.Interact();
+		Tick();
+		Assert.False(panel.activeSelf, "opened with the key");
+		Assert.False(GameState.instance.CheckForKeyItem(key), "key consumed");
+	}
+
+	[Fact]
+	public void PedestalIsUsedOnce()
+	{
+		PedestalInteraction pedestal = UnityEngine.Object.FindObjectOfType<PedestalInteraction>();
+		GameObject disk = Wiring.Get<GameObject>(pedestal, "recipeDisk");
+		pedestal.Interact();
+		Assert.True(Game.RunUntil(() => !disk.activeSelf, 200), "disk taken after its animation");
+		Assert.True(Wiring.Get<bool>(pedestal, "interacted"));
+	}
+
+	[Fact]
 	public void Probe()
 	{
 		var p = Player.instance;
