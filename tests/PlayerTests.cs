@@ -241,6 +241,33 @@ public class PlayerTests : IClassFixture<PlayerGameFixture>
 	}
 
 	[Fact]
+	public void HoverPackLiftsThePlayerOnJump()
+	{
+		var fpc = Player.instance.fpcontroller;
+		Stilts pack = Player.instance.equipment.hoverPack;
+		GameState.instance.gameModeSettings.Values[(int)EGameModeSettingType.Player_HoverpackAlwaysAvailable].BoolValue = true;
+		try
+		{
+			Rigidbody body = Wiring.Get<Rigidbody>(fpc, "m_Rigidbody");
+			// the jump key on the ground jumps; pressed again in the air it starts the hover pack
+			Wiring.Field(fpc, "jumpDownThisFixedFrame", true);
+			Tick(1);
+			o.WriteLine("active " + pack.active + " velocity " + body.velocity + " pos " + body.position);
+			Assert.False(pack.active);
+			Assert.True(body.velocity.y > 0, "jumped");
+			Wiring.Field(fpc, "jumpDownThisFixedFrame", true);
+			Tick(1);
+			o.WriteLine("active " + pack.active + " velocity " + body.velocity + " pos " + body.position);
+			Assert.True(pack.active);
+			Assert.Equal(pack.raiseSpeed, body.velocity.y, 3);
+		}
+		finally
+		{
+			GameState.instance.gameModeSettings.Values[(int)EGameModeSettingType.Player_HoverpackAlwaysAvailable].BoolValue = false;
+		}
+	}
+
+	[Fact]
 	public void Probe()
 	{
 		var p = Player.instance;
