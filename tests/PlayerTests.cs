@@ -268,6 +268,20 @@ public class PlayerTests : IClassFixture<PlayerGameFixture>
 	}
 
 	[Fact]
+	public void VehicleSwapsTheBodyForTheVehicleAndBack()
+	{
+		var fpc = Player.instance.fpcontroller;
+		Collider body = Wiring.Get<Collider>(fpc, "bodyCollider"), vehicle = Wiring.Get<Collider>(fpc, "pvCollider");
+		fpc.ToggleVehicle();
+		Tick(1);
+		Assert.True(vehicle.enabled && !body.enabled);
+		Assert.Equal(Wiring.Get<float>(fpc, "vehicleDrag"), Wiring.Get<Rigidbody>(fpc, "m_Rigidbody").drag);
+		fpc.ToggleVehicle();
+		Tick(1);
+		Assert.True(body.enabled && !vehicle.enabled);
+	}
+
+	[Fact]
 	public void Probe()
 	{
 		var p = Player.instance;
