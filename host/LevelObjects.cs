@@ -43,9 +43,40 @@ namespace Host
 			// the pedestal's mesh with its glow material slot
 			Get<MeshRenderer>(pedestal, "pedestalMR").materials = new Material[1];
 
+			Prop("Boulders", "Destructible Boulder", 1, spawn + new Vector3(4, 0, 4));
+			Prop("Kindlevine Plants", "Destructible Kindlevine Plant", 2, spawn + new Vector3(-4, 0, 4));
+
 			pickupGo.SetActive(true);
 			doorGo.SetActive(true);
 			pedestalGo.SetActive(true);
+		}
+
+		/// <summary>One destructible prop of that data, placed in the streamed props as a level's baked frill data is.</summary>
+		static void Prop(string name, string destructible, ushort typeId, Vector3 pos)
+		{
+			GameObject go = Obj(name);
+			StreamableData data = Add<StreamableData>(go);
+			data.displayName = name;
+			data.uniqueID = typeId;
+			data.isDestructible = true;
+			data.destructibleData = AssetLoader.Load<DestructibleData>(destructible);
+			data.hasFrobbable = true;
+			data.boundsSize = data.destructibleData.boundsSize;
+			data.boundsCenter = data.destructibleData.boundsCenter;
+			Matrix4x4 matrix = Matrix4x4.TRS(pos, Quaternion.identity, Vector3.one);
+			data.collisionData = new[] { new StreamableData.ColliderData { colliderType = 0, colliderSize = data.boundsSize, colliderOffset = data.boundsCenter, matrix = matrix, rot = Quaternion.identity, scale = Vector3.one } };
+			int chunk = VoxelManager.GetChunkId(pos);
+			data.registeredID = "Valley " + name;
+			data.spawnDataCollections = new[] { new PropStreaming.SpawnDataCollection {
+				spawnData = new[] { new PropStreaming.SpawnData { matrix = matrix, rot = Quaternion.identity, scale = 1f,
+					lookup = new PropStreaming.InstanceLookup { chunkID = chunk, typeID = typeId, instanceIndex = 0 },
+					// it stands on the voxel below it (digging that breaks it too); building over it is not checked here
+					voxelAssoc = new VoxelAssociations { surfaceVoxels = new[] { Vector3Int.FloorToInt(pos) + Vector3Int.down }, buildVoxels = new Vector3Int[0] } } },
+				propStates = new[] { new PropStreaming.PropState { currentHealth = (byte)data.destructibleData.startHealth, isAlive = true } },
+				streamableData = data,
+				collisionData = data.collisionData,
+				chunkIDs = new[] { chunk } } };
+			go.SetActive(true);
 		}
 	}
 }

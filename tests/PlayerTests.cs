@@ -282,6 +282,43 @@ public class PlayerTests : IClassFixture<PlayerGameFixture>
 	}
 
 	[Fact]
+	public void PickaxeHitsBreakABoulderForItsReward()
+	{
+		var pm = PropStreaming.PropManager.instance;
+		var inv = Player.instance.inventory;
+		var pick = Player.instance.equipment.GetComponentInChildren<Pickaxe>(true);
+		StreamableData boulders = GameObject.Find("Boulders").GetComponent<StreamableData>();
+		PropStreaming.SpawnData spawn = boulders.spawnDataCollections[0].spawnData[0];
+		ResourceInfo limestone = Res("Limestone");
+		int before = inv.GetResourceCount(limestone);
+		for (int i = 0; i < 5 && pm.GetPropState(spawn.lookup, out var state) && state.isAlive; i++)
+		{
+			o.WriteLine("hit " + i + " health " + state.currentHealth);
+			Send(new HitDestructibleAction { info = new HitDestructibleInfo { hitStrength = pick.strength, impactPos = new[] { spawn.matrix.GetPosition() }, impactRadius = 1, propLookups = new[] { spawn.lookup } } });
+		}
+		Assert.True(pm.GetPropState(spawn.lookup, out var end));
+		Assert.False(end.isAlive, "boulder broken");
+		Assert.Equal(before + 5, inv.GetResourceCount(limestone));
+	}
+
+	[Fact]
+	public void PropProbe()
+	{
+		var pm = PropStreaming.PropManager.instance;
+		o.WriteLine("types " + string.Join(",", pm.propDataLookup.Keys));
+		StreamableData boulders = GameObject.Find("Boulders").GetComponent<StreamableData>();
+		var sp = boulders.spawnDataCollections[0].spawnData[0];
+		int ci = VoxelManager.ConvertChunkIdToColumnArrayIndex(sp.lookup.chunkID);
+		var arr = Wiring.Get<PropStreaming.ChunkData[]>(pm, "chunkDataArray");
+		o.WriteLine("chunk " + sp.lookup.chunkID + " idx " + ci + " of " + VoxelManager.GetNumChunks() + " arr " + arr?.Length + " el " + (arr?[ci] != null));
+		if (arr?[ci] != null) o.WriteLine("pd " + arr[ci].prefabData.Count + " lookup " + (arr[ci].prefabLookup == null ? "null" : string.Join(",", arr[ci].prefabLookup.Keys)));
+		o.WriteLine("state " + pm.GetPropState(sp.lookup, out var st0) + " " + st0.isAlive + " " + st0.currentHealth + " lookup " + (Player.instance.audio.actionSoundTypeLookup == null));
+		try { boulders.destructibleData.OnBreak(sp.lookup, 1, 1, Vector3.zero, true); } catch (Exception e) { o.WriteLine("onbreak " + e); }
+		try { o.WriteLine("dmg " + pm.DamageProp(sp.lookup, 5, 1, Vector3.zero, true)); } catch (Exception e) { o.WriteLine(e.ToString()); }
+		foreach (var f in UnityEngine.Object.FindObjectsOfType<Frobbable>()) o.WriteLine("frob " + f.name + " " + f.lookup + " at " + f.transform.position);
+	}
+
+	[Fact]
 	public void Probe()
 	{
 		var p = Player.instance;
