@@ -42,6 +42,8 @@ namespace Host
 			Fill(pedestal, 1);
 			// the pedestal's mesh with its glow material slot
 			Get<MeshRenderer>(pedestal, "pedestalMR").materials = new Material[1];
+			// its hum is an FMOD event (an art-less one)
+			Get<SyncAudioSource>(pedestal, "humLoop").audioParams.eventReference = new FMODUnity.EventReference { Guid = new FMOD.GUID { Data1 = 1 } };
 
 			Prop("Boulders", "Destructible Boulder", 1, spawn + new Vector3(4, 0, 4));
 			Prop("Kindlevine Plants", "Destructible Kindlevine Plant", 2, spawn + new Vector3(-4, 0, 4));
@@ -74,7 +76,6 @@ namespace Host
 					voxelAssoc = new VoxelAssociations { surfaceVoxels = new[] { Vector3Int.FloorToInt(pos) + Vector3Int.down }, buildVoxels = new Vector3Int[0] } } },
 				propStates = new[] { new PropStreaming.PropState { currentHealth = (byte)data.destructibleData.startHealth, isAlive = true } },
 				streamableData = data,
-				collisionData = data.collisionData,
 				chunkIDs = new[] { chunk } } };
 			go.SetActive(true);
 		}

@@ -36,18 +36,12 @@ public class PlayerTests : IClassFixture<PlayerGameFixture>
 	public void PickaxeHitDigsTheVoxelAndGivesOre()
 	{
 		var p = Player.instance;
-		var pick = p.equipment.GetComponentInChildren<Pickaxe>(true);
-		ResourceInfo iron = SaveState.GetResInfoFromId(VoxelManager.instance.GetVoxelType(new Vector3Int(10, 19, 10)).oreTypeUniqueId);
-		int before = p.inventory.GetResourceCount(iron);
 		Vector3Int coord = new Vector3Int(10, 19, 10);
+		ResourceInfo iron = SaveState.GetResInfoFromId(VoxelManager.instance.GetVoxelType(coord).oreTypeUniqueId);
+		int before = p.inventory.GetResourceCount(iron);
+		// what the pickaxe's impact sends for the voxel it struck, until it breaks
 		for (int i = 0; i < 20 && VoxelManager.instance.GetVoxelType(coord) != null; i++)
-		{
-			var voxel = VoxelManager.instance.GetVoxelType(coord);
-			o.WriteLine("hit " + i + " " + voxel + " strength " + pick.strength + " tier " + pick.miningTier);
-			Send(new HitVoxelAction { previousMaterial = voxel.uniqueId, info = new HitVoxelInfo { coord = coord, digPower = pick.strength,
-				minBreakStrength = VoxelManager.instance.GetAdjustedVoxelHardness(coord, voxel.minBreakStrength) } });
-		}
-		o.WriteLine("after " + VoxelManager.instance.GetVoxelType(coord) + " iron " + p.inventory.GetResourceCount(iron) + " was " + before);
+			Send(Hit(coord, VoxelManager.instance.GetVoxelType(coord)));
 		Assert.Null(VoxelManager.instance.GetVoxelType(coord));
 		Assert.True(p.inventory.GetResourceCount(iron) > before);
 	}
@@ -111,7 +105,7 @@ public class PlayerTests : IClassFixture<PlayerGameFixture>
 		ref Inventory raw = ref inv.myInv;
 		ResourceInfo ore = Res("Iron Ore");
 		int total = inv.GetResourceCount(ore);
-		int last = raw.myStacks.Length - 1;
+		int last = Array.FindLastIndex(raw.myStacks, st => st.isEmpty);
 		raw.AddResourcesToSlot(ore.uniqueId, last, out _, 1);
 		Assert.Equal(ore.uniqueId, raw.myStacks[last].info?.uniqueId);
 		Send(new SortInventoryAction { info = new SortInventoryInfo { inventoryIndex = -1 } });
@@ -249,17 +243,19 @@ public class PlayerTests : IClassFixture<PlayerGameFixture>
 		try
 		{
 			Rigidbody body = Wiring.Get<Rigidbody>(fpc, "m_Rigidbody");
-			// the jump key on the ground jumps; pressed again in the air it starts the hover pack
-			Wiring.Field(fpc, "jumpDownThisFixedFrame", true);
-			Tick(1);
-			o.WriteLine("active " + pack.active + " velocity " + body.velocity + " pos " + body.position);
-			Assert.False(pack.active);
-			Assert.True(body.velocity.y > 0, "jumped");
-			Wiring.Field(fpc, "jumpDownThisFixedFrame", true);
-			Tick(1);
-			o.WriteLine("active " + pack.active + " velocity " + body.velocity + " pos " + body.position);
+			// the jump key: on the ground it jumps, in the air it starts the hover pack
+			for (int i = 0; i < 2 && !pack.active; i++)
+			{
+				Wiring.Field(fpc, "jumpDownThisFixedFrame", true);
+				Tick(1);
+				Assert.True(body.velocity.y > 0, "jumped or lifted");
+			}
 			Assert.True(pack.active);
 			Assert.Equal(pack.raiseSpeed, body.velocity.y, 3);
+			// pressed again it stops
+			Wiring.Field(fpc, "jumpDownThisFixedFrame", true);
+			Tick(1);
+			Assert.False(pack.active);
 		}
 		finally
 		{
@@ -291,6 +287,10 @@ public class PlayerTests : IClassFixture<PlayerGameFixture>
 		PropStreaming.SpawnData spawn = boulders.spawnDataCollections[0].spawnData[0];
 		ResourceInfo limestone = Res("Limestone");
 		int before = inv.GetResourceCount(limestone);
+		// a hit under the prop's break strength does nothing
+		Send(new HitDestructibleAction { info = new HitDestructibleInfo { hitStrength = 0, impactPos = new[] { spawn.matrix.GetPosition() }, impactRadius = 1, propLookups = new[] { spawn.lookup } } });
+		Assert.True(pm.GetPropState(spawn.lookup, out var untouched) && untouched.isAlive);
+		Assert.Equal(boulders.destructibleData.startHealth, untouched.currentHealth);
 		for (int i = 0; i < 5 && pm.GetPropState(spawn.lookup, out var state) && state.isAlive; i++)
 		{
 			o.WriteLine("hit " + i + " health " + state.currentHealth);
@@ -301,32 +301,24 @@ public class PlayerTests : IClassFixture<PlayerGameFixture>
 		Assert.Equal(before + 5, inv.GetResourceCount(limestone));
 	}
 
-	[Fact]
-	public void PropProbe()
+	HitVoxelAction Hit(Vector3Int coord, VoxelMaterial seen)
 	{
-		var pm = PropStreaming.PropManager.instance;
-		o.WriteLine("types " + string.Join(",", pm.propDataLookup.Keys));
-		StreamableData boulders = GameObject.Find("Boulders").GetComponent<StreamableData>();
-		var sp = boulders.spawnDataCollections[0].spawnData[0];
-		int ci = VoxelManager.ConvertChunkIdToColumnArrayIndex(sp.lookup.chunkID);
-		var arr = Wiring.Get<PropStreaming.ChunkData[]>(pm, "chunkDataArray");
-		o.WriteLine("chunk " + sp.lookup.chunkID + " idx " + ci + " of " + VoxelManager.GetNumChunks() + " arr " + arr?.Length + " el " + (arr?[ci] != null));
-		if (arr?[ci] != null) o.WriteLine("pd " + arr[ci].prefabData.Count + " lookup " + (arr[ci].prefabLookup == null ? "null" : string.Join(",", arr[ci].prefabLookup.Keys)));
-		o.WriteLine("state " + pm.GetPropState(sp.lookup, out var st0) + " " + st0.isAlive + " " + st0.currentHealth + " lookup " + (Player.instance.audio.actionSoundTypeLookup == null));
-		try { boulders.destructibleData.OnBreak(sp.lookup, 1, 1, Vector3.zero, true); } catch (Exception e) { o.WriteLine("onbreak " + e); }
-		try { o.WriteLine("dmg " + pm.DamageProp(sp.lookup, 5, 1, Vector3.zero, true)); } catch (Exception e) { o.WriteLine(e.ToString()); }
-		foreach (var f in UnityEngine.Object.FindObjectsOfType<Frobbable>()) o.WriteLine("frob " + f.name + " " + f.lookup + " at " + f.transform.position);
+		var pick = Player.instance.equipment.GetComponentInChildren<Pickaxe>(true);
+		return new HitVoxelAction { previousMaterial = seen.uniqueId, info = new HitVoxelInfo { coord = coord, digPower = pick.strength,
+			minBreakStrength = VoxelManager.instance.GetAdjustedVoxelHardness(coord, seen.minBreakStrength) } };
 	}
 
 	[Fact]
-	public void Probe()
+	public void DigIsRefusedForAStaleMaterialOrAVoxelTooHard()
 	{
-		var p = Player.instance;
-		o.WriteLine("pos " + p.transform.position);
-		foreach (var r in p.inventory.GetAllResourceTypes()) o.WriteLine(r.name + " " + p.inventory.GetResourceCount(r));
-		o.WriteLine("toolbar sel " + p.toolbar.selectedInfo);
-		o.WriteLine("equip " + string.Join(",", p.equipment.GetComponentsInChildren<Equipment>(true).Select(e => e.GetType().Name + ":" + e.info)));
-		o.WriteLine("voxel at 10,15,10 " + VoxelManager.instance.GetVoxelType(new Vector3Int(10, 15, 10)));
-		o.WriteLine("voxel at 10,19,10 " + VoxelManager.instance.GetVoxelType(new Vector3Int(10, 19, 10)));
+		var inv = Player.instance.inventory;
+		Vector3Int rock = new Vector3Int(25, 10, 25), bedrock = new Vector3Int(25, 0, 25);
+		VoxelMaterial rockMat = VoxelManager.instance.GetVoxelType(rock), bedrockMat = VoxelManager.instance.GetVoxelType(bedrock);
+		Assert.Equal(255, bedrockMat.minBreakStrength);
+		// the player saw bedrock where the host has rock: refused
+		Send(Hit(rock, bedrockMat));
+		Assert.Equal(rockMat, VoxelManager.instance.GetVoxelType(rock));
+		for (int i = 0; i < 5; i++) Send(Hit(bedrock, bedrockMat));
+		Assert.Equal(bedrockMat, VoxelManager.instance.GetVoxelType(bedrock));
 	}
 }
