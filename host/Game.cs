@@ -25,6 +25,9 @@ namespace Host
 		public static void Boot(string dataFolder = "./userdata", string assetsFolder = null)
 		{
 			PlayerLoopRunner.Reset();
+			// the game's once-per-run lookup of resources by id (a Unity run starts without it): a later Boot in this
+			// process (tests) builds it again from this boot's assets
+			typeof(SaveState).GetField("resDictionary", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
 			// HOST_FIRSTCHANCE=1: print where every null reference is thrown (the logged trace can hide inlined frames)
 			if (Environment.GetEnvironmentVariable("HOST_FIRSTCHANCE") == "1")
 				AppDomain.CurrentDomain.FirstChanceException += (o, e) => { if (e.Exception is NullReferenceException) Console.WriteLine("[first chance] " + e.Exception.TargetSite + "\n" + Environment.StackTrace); };
@@ -147,6 +150,12 @@ namespace Host
 		}
 
 		/// <summary>What quitting does: OnApplicationQuit, PlayerPrefs saved, every object destroyed.</summary>
-		public static void Shutdown() { PlayerLoopRunner.Shutdown(); }
+		public static void Shutdown()
+		{
+			// a running game is first left through the pause menu's quit (the game's own teardown), so a later Boot in
+			// this process (tests) finds no state of this game
+			if (InGame) { FlowManager.QuitToMainMenu(); WaitForMainMenu(3000); }
+			PlayerLoopRunner.Shutdown();
+		}
 	}
 }

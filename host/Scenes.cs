@@ -45,8 +45,9 @@ namespace Host
 					{
 						string n = level.levelScenes[i];
 						bool first = i == 0;
-						LevelDefinition l = level;
-						if (!SceneManager.HasSceneBuilder(n)) SceneManager.RegisterSceneBuilder(n, () => BuildLevelScene(l, n, first));
+						// the level is looked up when the scene is built: a builder kept from an earlier boot (tests) reads this boot's assets
+						string ln = level.name;
+						if (!SceneManager.HasSceneBuilder(n)) SceneManager.RegisterSceneBuilder(n, () => BuildLevelScene(AssetLoader.Load<LevelDefinition>(ln), n, first));
 					}
 		}
 

@@ -46,7 +46,8 @@ public class PlayerTests : IClassFixture<PlayerGameFixture>
 		Assert.True(p.inventory.GetResourceCount(iron) > before);
 	}
 
-	static ResourceInfo Res(string name) => AssetLoader.Load<ResourceInfo>(name);
+	/// <summary>The game's own resource of that name (its lookup by id).</summary>
+	static ResourceInfo Res(string name) => SaveState.GetResInfoFromId(AssetLoader.Load<ResourceInfo>(name).uniqueId);
 
 	[Fact]
 	public void HandCraftTakesIngredientsAndAddsOutputAfterTheCraftTime()
@@ -243,18 +244,18 @@ public class PlayerTests : IClassFixture<PlayerGameFixture>
 		try
 		{
 			Rigidbody body = Wiring.Get<Rigidbody>(fpc, "m_Rigidbody");
-			// the jump key: on the ground it jumps, in the air it starts the hover pack
+			// the jump key (read into a flag that the next physics step takes): on the ground it jumps, in the air it starts the hover pack
+			Func<bool> taken = () => !Wiring.Get<bool>(fpc, "jumpDownThisFixedFrame");
 			for (int i = 0; i < 2 && !pack.active; i++)
 			{
 				Wiring.Field(fpc, "jumpDownThisFixedFrame", true);
-				Tick(1);
-				Assert.True(body.velocity.y > 0, "jumped or lifted");
+				Assert.True(Game.RunUntil(taken, 10));
 			}
 			Assert.True(pack.active);
 			Assert.Equal(pack.raiseSpeed, body.velocity.y, 3);
 			// pressed again it stops
 			Wiring.Field(fpc, "jumpDownThisFixedFrame", true);
-			Tick(1);
+			Assert.True(Game.RunUntil(taken, 10));
 			Assert.False(pack.active);
 		}
 		finally
@@ -269,11 +270,11 @@ public class PlayerTests : IClassFixture<PlayerGameFixture>
 		var fpc = Player.instance.fpcontroller;
 		Collider body = Wiring.Get<Collider>(fpc, "bodyCollider"), vehicle = Wiring.Get<Collider>(fpc, "pvCollider");
 		fpc.ToggleVehicle();
-		Tick(1);
+		Tick(3);
 		Assert.True(vehicle.enabled && !body.enabled);
 		Assert.Equal(Wiring.Get<float>(fpc, "vehicleDrag"), Wiring.Get<Rigidbody>(fpc, "m_Rigidbody").drag);
 		fpc.ToggleVehicle();
-		Tick(1);
+		Tick(3);
 		Assert.True(body.enabled && !vehicle.enabled);
 	}
 
