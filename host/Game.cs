@@ -24,10 +24,15 @@ namespace Host
 		/// </summary>
 		public static void Boot(string dataFolder = "./userdata", string assetsFolder = null)
 		{
+			// The game keeps state in statics, as it may in Unity where a process runs one game: a second boot in
+			// the same process (tests) reuses the running engine, back at the main menu, with the new data folder.
+			if (s_Booted)
+			{
+				Reuse(dataFolder);
+				return;
+			}
+			s_Booted = true;
 			PlayerLoopRunner.Reset();
-			// the game's once-per-run lookup of resources by id (a Unity run starts without it): a later Boot in this
-			// process (tests) builds it again from this boot's assets
-			typeof(SaveState).GetField("resDictionary", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
 			// HOST_FIRSTCHANCE=1: print where every null reference is thrown (the logged trace can hide inlined frames)
 			if (Environment.GetEnvironmentVariable("HOST_FIRSTCHANCE") == "1")
 				AppDomain.CurrentDomain.FirstChanceException += (o, e) => { if (e.Exception is NullReferenceException) Console.WriteLine("[first chance] " + e.Exception.TargetSite + "\n" + Environment.StackTrace); };
@@ -149,13 +154,40 @@ namespace Host
 				+ ", machines " + (MachineManager.instance != null) + ", server " + Mirror.NetworkServer.active + ", time scale " + Time.timeScale;
 		}
 
-		/// <summary>What quitting does: OnApplicationQuit, PlayerPrefs saved, every object destroyed.</summary>
+		static bool s_Booted;
+
+		/// <summary>A boot after the first in this process: the data folder changes and the game returns to the main menu.</summary>
+		static void Reuse(string dataFolder)
+		{
+			string data = Path.GetFullPath(dataFolder ?? "./userdata");
+			Directory.CreateDirectory(data);
+			Application.persistentDataPath = data;
+			typeof(Application).GetMethod("ResetQuit", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
+			FlowManager.isQuitting = false;
+			Debug.Log("[Host] data folder " + data);
+			if (!AtMainMenu)
+			{
+				RunUntil(() => !FlowManager.isTransitioning, 3000);
+				if (FlowManager.instance.currentScreen != FlowManager.ScreenType.MainMenu) FlowManager.QuitToMainMenu();
+			}
+			WaitForMainMenu(3000);
+		}
+
+		/// <summary>
+		/// Leaves the game for the next <see cref="Boot"/> of this process (tests): back to the main menu, the engine kept
+		/// running, as the game's statics outlive a teardown.
+		/// </summary>
 		public static void Shutdown()
 		{
-			// a running game is first left through the pause menu's quit (the game's own teardown), so a later Boot in
-			// this process (tests) finds no state of this game
-			if (InGame) { FlowManager.QuitToMainMenu(); WaitForMainMenu(3000); }
-			PlayerLoopRunner.Shutdown();
+			if (FlowManager.instance != null && !Application.quitRequested)
+			{
+				RunUntil(() => !FlowManager.isTransitioning, 3000);
+				if (FlowManager.instance.currentScreen != FlowManager.ScreenType.MainMenu) FlowManager.QuitToMainMenu();
+				WaitForMainMenu(3000);
+			}
 		}
+
+		/// <summary>What quitting does: OnApplicationQuit, PlayerPrefs saved, every object destroyed (the program's end).</summary>
+		public static void Exit() { PlayerLoopRunner.Shutdown(); }
 	}
 }
