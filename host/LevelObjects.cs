@@ -1,0 +1,83 @@
+// The level's interactables: what the level scene holds for the player to pick up, open and use.
+using System.Collections.Generic;
+using UnityEngine;
+using static Host.Wiring;
+
+namespace Host
+{
+	/// <summary>
+	/// The world objects of the level's first scene that the player interacts with: a pickup, a door opened with a key
+	/// item, and a research pedestal. Each near the spawn point, made inactive and activated with the scene.
+	/// </summary>
+	public static class LevelObjects
+	{
+		public const string PICKUP_ID = "Valley Scrap Pickup", DOOR_ID = "Valley Door";
+
+		public static void Build(Vector3 spawn)
+		{
+			GameObject pickupGo = Obj("Scrap Pickup");
+			pickupGo.transform.position = spawn + new Vector3(2, 0, 0);
+			Add<SphereCollider>(pickupGo);
+			Interaction pickup = Add<Interaction>(pickupGo);
+			Fill(pickup, 1);
+			pickup.registeredID = PICKUP_ID;
+			Field(pickup, "_interactionType", Interaction.InteractionType.Pickup);
+			Field(pickup, "_rewards", new List<Reward> { new Reward { info = AssetLoader.Load<ResourceInfo>("Scrap Ore"), quantity = 3 } });
+
+			GameObject doorGo = Obj("Door");
+			doorGo.transform.position = spawn + new Vector3(0, 0, 4);
+			Add<BoxCollider>(doorGo);
+			Interaction door = Add<Interaction>(doorGo);
+			Fill(door, 1);
+			door.registeredID = DOOR_ID;
+			Field(door, "_interactionType", Interaction.InteractionType.ToggleObject);
+			Field(door, "_toggleObject", Obj("Door Panel", doorGo.transform, true));
+			door.keyItemRequired = AssetLoader.Load<KeyItemData>("Key Elevator Pass");
+			door.consumesKeyItem = true;
+
+			GameObject pedestalGo = Obj("Research Pedestal");
+			pedestalGo.transform.position = spawn + new Vector3(-3, 0, 0);
+			Add<BoxCollider>(pedestalGo);
+			PedestalInteraction pedestal = Add<PedestalInteraction>(pedestalGo);
+			Fill(pedestal, 1);
+			// the pedestal's mesh with its glow material slot
+			Get<MeshRenderer>(pedestal, "pedestalMR").materials = new Material[1];
+			// its hum is an FMOD event (an art-less one)
+			Get<SyncAudioSource>(pedestal, "humLoop").audioParams.eventReference = new FMODUnity.EventReference { Guid = new FMOD.GUID { Data1 = 1 } };
+
+			Prop("Boulders", "Destructible Boulder", 1, spawn + new Vector3(4, 0, 4));
+			Prop("Kindlevine Plants", "Destructible Kindlevine Plant", 2, spawn + new Vector3(-4, 0, 4));
+
+			pickupGo.SetActive(true);
+			doorGo.SetActive(true);
+			pedestalGo.SetActive(true);
+		}
+
+		/// <summary>One destructible prop of that data, placed in the streamed props as a level's baked frill data is.</summary>
+		static void Prop(string name, string destructible, ushort typeId, Vector3 pos)
+		{
+			GameObject go = Obj(name);
+			StreamableData data = Add<StreamableData>(go);
+			data.displayName = name;
+			data.uniqueID = typeId;
+			data.isDestructible = true;
+			data.destructibleData = AssetLoader.Load<DestructibleData>(destructible);
+			data.hasFrobbable = true;
+			data.boundsSize = data.destructibleData.boundsSize;
+			data.boundsCenter = data.destructibleData.boundsCenter;
+			Matrix4x4 matrix = Matrix4x4.TRS(pos, Quaternion.identity, Vector3.one);
+			data.collisionData = new[] { new StreamableData.ColliderData { colliderType = 0, colliderSize = data.boundsSize, colliderOffset = data.boundsCenter, matrix = matrix, rot = Quaternion.identity, scale = Vector3.one } };
+			int chunk = VoxelManager.GetChunkId(pos);
+			data.registeredID = "Valley " + name;
+			data.spawnDataCollections = new[] { new PropStreaming.SpawnDataCollection {
+				spawnData = new[] { new PropStreaming.SpawnData { matrix = matrix, rot = Quaternion.identity, scale = 1f,
+					lookup = new PropStreaming.InstanceLookup { chunkID = chunk, typeID = typeId, instanceIndex = 0 },
+					// it stands on the voxel below it (digging that breaks it too); building over it is not checked here
+					voxelAssoc = new VoxelAssociations { surfaceVoxels = new[] { Vector3Int.FloorToInt(pos) + Vector3Int.down }, buildVoxels = new Vector3Int[0] } } },
+				propStates = new[] { new PropStreaming.PropState { currentHealth = (byte)data.destructibleData.startHealth, isAlive = true } },
+				streamableData = data,
+				chunkIDs = new[] { chunk } } };
+			go.SetActive(true);
+		}
+	}
+}

@@ -1,0 +1,325 @@
+using System;
+using System.IO;
+using System.Linq;
+using Host;
+using UnityEngine;
+using Xunit;
+using Xunit.Abstractions;
+
+public class PlayerGameFixture : IDisposable
+{
+	public readonly string data = Path.Combine(Path.GetTempPath(), "game-tests-" + Path.GetRandomFileName());
+	public readonly bool running;
+	public PlayerGameFixture()
+	{
+		Game.Boot(data);
+		running = Game.NewGame();
+	}
+	public void Dispose()
+	{
+		Game.Shutdown();
+		try { Directory.Delete(data, true); } catch (IOException) { }
+	}
+}
+
+public class PlayerTests : IClassFixture<PlayerGameFixture>
+{
+	readonly PlayerGameFixture game;
+	readonly ITestOutputHelper o;
+	public PlayerTests(PlayerGameFixture f, ITestOutputHelper o) { game = f; this.o = o; Assert.True(f.running, "new game running"); }
+
+	static void Tick(int frames = 10) { Game.RunFrames(frames); }
+
+	static void Send(NetworkAction a) { NetworkMessageRelay.instance.SendNetworkAction(a); Tick(); }
+
+	[Fact]
+	public void PickaxeHitDigsTheVoxelAndGivesOre()
+	{
+		var p = Player.instance;
+		Vector3Int coord = new Vector3Int(10, 19, 10);
+		ResourceInfo iron = SaveState.GetResInfoFromId(VoxelManager.instance.GetVoxelType(coord).oreTypeUniqueId);
+		int before = p.inventory.GetResourceCount(iron);
+		// what the pickaxe's impact sends for the voxel it struck, until it breaks
+		for (int i = 0; i < 20 && VoxelManager.instance.GetVoxelType(coord) != null; i++)
+			Send(Hit(coord, VoxelManager.instance.GetVoxelType(coord)));
+		Assert.Null(VoxelManager.instance.GetVoxelType(coord));
+		Assert.True(p.inventory.GetResourceCount(iron) > before);
+	}
+
+	/// <summary>The game's own resource of that name (its lookup by id).</summary>
+	static ResourceInfo Res(string name) => SaveState.GetResInfoFromId(AssetLoader.Load<ResourceInfo>(name).uniqueId);
+
+	[Fact]
+	public void HandCraftTakesIngredientsAndAddsOutputAfterTheCraftTime()
+	{
+		var inv = Player.instance.inventory;
+		ResourceInfo ingot = Res("Copper Ingot"), wire = Res("Copper Wire");
+		int ingots = inv.GetResourceCount(ingot), wires = inv.GetResourceCount(wire);
+		Send(new CraftAction { info = new CraftInfo(), resID = wire.uniqueId, amount = 1 });
+		Assert.Equal(ingots - 1, inv.GetResourceCount(ingot));
+		Assert.Equal(wires, inv.GetResourceCount(wire));
+		Assert.True(Game.RunUntil(() => inv.GetResourceCount(wire) == wires + 2, 300), "wire after the craft time");
+		Assert.True(Player.instance.crafting.craftingQueue.isEmpty);
+	}
+
+	[Fact]
+	public void CancelledCraftGivesTheIngredientsBack()
+	{
+		var inv = Player.instance.inventory;
+		ResourceInfo ingot = Res("Iron Ingot"), frame = Res("Iron Frame");
+		int ingots = inv.GetResourceCount(ingot), frames = inv.GetResourceCount(frame);
+		Send(new CraftAction { info = new CraftInfo(), resID = frame.uniqueId, amount = 3 });
+		Assert.Equal(ingots - 6, inv.GetResourceCount(ingot));
+		Send(new CraftAction { info = new CraftInfo(), clear = true });
+		Assert.Equal(ingots, inv.GetResourceCount(ingot));
+		Assert.Equal(frames, inv.GetResourceCount(frame));
+		Assert.True(Player.instance.crafting.craftingQueue.isEmpty);
+	}
+
+	[Fact]
+	public void CraftWithoutIngredientsOrNegativeAmountFails()
+	{
+		var inv = Player.instance.inventory;
+		ResourceInfo frame = Res("Iron Frame");
+		int ingots = inv.GetResourceCount(Res("Iron Ingot"));
+		Send(new CraftAction { info = new CraftInfo(), resID = frame.uniqueId, amount = -1 });
+		Send(new CraftAction { info = new CraftInfo(), resID = frame.uniqueId, amount = ingots });
+		Assert.Equal(ingots, inv.GetResourceCount(Res("Iron Ingot")));
+		Assert.True(Player.instance.crafting.craftingQueue.isEmpty);
+	}
+
+	[Fact]
+	public void KeyItemsAreKeptOnceAndConsumed()
+	{
+		var key = AssetLoader.Load<KeyItemData>("Key Elevator Pass");
+		GameState.instance.AddKeyItem(key);
+		GameState.instance.AddKeyItem(key);
+		Assert.True(GameState.instance.CheckForKeyItem(key));
+		GameState.instance.ConsumeKeyItem(key);
+		Assert.False(GameState.instance.CheckForKeyItem(key));
+	}
+
+	[Fact]
+	public void SortConsolidatesThePlayerInventory()
+	{
+		var inv = Player.instance.inventory;
+		ref Inventory raw = ref inv.myInv;
+		ResourceInfo ore = Res("Iron Ore");
+		int total = inv.GetResourceCount(ore);
+		int last = Array.FindLastIndex(raw.myStacks, st => st.isEmpty);
+		raw.AddResourcesToSlot(ore.uniqueId, last, out _, 1);
+		Assert.Equal(ore.uniqueId, raw.myStacks[last].info?.uniqueId);
+		Send(new SortInventoryAction { info = new SortInventoryInfo { inventoryIndex = -1 } });
+		Assert.True(raw.myStacks[last].isEmpty);
+		Assert.Equal(total + 1, inv.GetResourceCount(ore));
+		Assert.Equal(1, raw.myStacks.Count(st => !st.isEmpty && st.info == ore));
+	}
+
+	[Fact]
+	public void ToolbarSelectsTheEquipmentInItsSlot()
+	{
+		var p = Player.instance;
+		ResourceInfo pick = Res("Mining Pick");
+		int slot = p.toolbar.GetInfoSetIndex(pick);
+		o.WriteLine("pick slot " + slot);
+		Assert.True(slot >= 0);
+		p.toolbar.Select(slot);
+		Tick();
+		Assert.Equal(pick, p.toolbar.selectedInfo);
+		Assert.NotNull(p.equipment.GetEquipment<Pickaxe>(p.toolbar.selectedInfo));
+	}
+
+	[Fact]
+	public void TeleportMovesThePlayerAboveThePad()
+	{
+		var pad = new Vector3(20, 20, 30);
+		UIManager.instance.teleporterMenu.TeleportTo(MachineInstanceRef<TeleporterPadInstance>.INVALID_REFERENCE, pad);
+		Tick(2);
+		o.WriteLine("player at " + Player.instance.fpcontroller.transform.position);
+		Assert.Equal(pad + 3f * Vector3.up, Player.instance.fpcontroller.transform.position);
+	}
+
+	/// <summary>A container built on the ground as the player's builder sends it; its id.</summary>
+	uint BuildChest(Vector3Int at)
+	{
+		var list = MachineManager.instance.GetMachineList<ChestInstance, ChestDefinition>(MachineTypeEnum.Chest);
+		int count = list.curCount;
+		ResourceInfo container = Res("Container");
+		Send(new SimpleBuildAction { info = new SimpleBuildInfo { machineType = container.uniqueId, minGridPos = at, variationIndex = -1 },
+			resourceCostID = container.uniqueId, resourceCostAmount = 1 });
+		Assert.Equal(count + 1, list.curCount);
+		return list.myArray[count].commonInfo.instanceId;
+	}
+
+	[Fact]
+	public void ChestTakesAStackFromThePlayerGivesItBackAndLimitsItsSlots()
+	{
+		var inv = Player.instance.inventory;
+		uint id = BuildChest(new Vector3Int(40, 20, 20));
+		Assert.True(MachineManager.instance.GetRefFromId(id, out MachineInstanceRef<ChestInstance> chest));
+		ResourceInfo ore = Res("Copper Ore");
+		int ores = inv.GetResourceCount(ore);
+		int slot = Array.FindIndex(inv.myInv.myStacks, st => st.info == ore);
+		// a click on the stack in the player's grid while the chest is open
+		Inventory.TransferResourcesWithPlayer(chest, true, 0, slot, SlotTransferMode.All, inv.myInv.myStacks[slot]);
+		Tick();
+		int moved = chest.Get().GetInventory().GetResourceCount(ore.uniqueId);
+		o.WriteLine("moved " + moved + " of " + ores);
+		Assert.True(moved > 0);
+		Assert.Equal(ores - moved, inv.GetResourceCount(ore));
+
+		Send(new ResizeStorageLimitAction { info = new ResizeStorageLimitInfo { machineID = id, targetLimit = 4 } });
+		Assert.Equal(4, chest.Get().restrictInputToSlots);
+
+		Send(new TakeAllAction { info = new TakeAllInfo { machineIDs = new[] { id } } });
+		Assert.Equal(0, chest.Get().GetInventory().GetResourceCount(ore.uniqueId));
+		Assert.Equal(ores, inv.GetResourceCount(ore));
+	}
+
+	[Fact]
+	public void MouseBufferMovesAStackToAnotherSlot()
+	{
+		var inv = Player.instance.inventory;
+		ResourceInfo brick = Res("Biobrick");
+		int count = inv.GetResourceCount(brick);
+		int from = Array.FindIndex(inv.myInv.myStacks, st => st.info == brick);
+		int to = Array.FindLastIndex(inv.myInv.myStacks, st => st.isEmpty);
+		MouseCursorBuffer.instance.TryPickUpFromMyInventory(from, SlotTransferMode.All);
+		Tick();
+		o.WriteLine("buffer " + MouseCursorBuffer.instance.uiStack.count + " from " + from + " to " + to);
+		Assert.True(inv.myInv.myStacks[from].isEmpty);
+		Assert.Equal(count, MouseCursorBuffer.instance.uiStack.count);
+		MouseCursorBuffer.instance.TryTransferToMyInventorySlot(SlotTransferMode.All, to);
+		Tick();
+		Assert.Equal(brick, inv.myInv.myStacks[to].info);
+		Assert.Equal(count, inv.myInv.myStacks[to].count);
+		Assert.True(MouseCursorBuffer.instance.uiStack.isEmpty);
+	}
+
+	[Fact]
+	public void PickupGivesItsRewardAndIsRemoved()
+	{
+		var inv = Player.instance.inventory;
+		ResourceInfo scrap = Res("Scrap Ore");
+		int before = inv.GetResourceCount(scrap);
+		Interaction pickup = Interaction.registry[LevelObjects.PICKUP_ID];
+		pickup.Interact();
+		Tick();
+		Assert.Equal(before + 3, inv.GetResourceCount(scrap));
+		Assert.True(pickup == null, "pickup removed");
+	}
+
+	[Fact]
+	public void DoorOpensOnlyWithTheKeyItemAndConsumesIt()
+	{
+		var key = AssetLoader.Load<KeyItemData>("Key Elevator Pass");
+		Interaction door = Interaction.registry[LevelObjects.DOOR_ID];
+		GameObject panel = Wiring.Get<GameObject>(door, "_toggleObject");
+		door.Interact();
+		Tick();
+		Assert.True(panel.activeSelf, "closed without the key");
+		GameState.instance.AddKeyItem(key);
+		door.Interact();
+		Tick();
+		Assert.False(panel.activeSelf, "opened with the key");
+		Assert.False(GameState.instance.CheckForKeyItem(key), "key consumed");
+	}
+
+	[Fact]
+	public void PedestalIsUsedOnce()
+	{
+		PedestalInteraction pedestal = UnityEngine.Object.FindObjectOfType<PedestalInteraction>();
+		GameObject disk = Wiring.Get<GameObject>(pedestal, "recipeDisk");
+		pedestal.Interact();
+		Assert.True(Game.RunUntil(() => !disk.activeSelf, 200), "disk taken after its animation");
+		Assert.True(Wiring.Get<bool>(pedestal, "interacted"));
+	}
+
+	[Fact]
+	public void HoverPackLiftsThePlayerOnJump()
+	{
+		var fpc = Player.instance.fpcontroller;
+		Stilts pack = Player.instance.equipment.hoverPack;
+		GameState.instance.gameModeSettings.Values[(int)EGameModeSettingType.Player_HoverpackAlwaysAvailable].BoolValue = true;
+		try
+		{
+			Rigidbody body = Wiring.Get<Rigidbody>(fpc, "m_Rigidbody");
+			// the jump key (read into a flag that the next physics step takes): on the ground it jumps, in the air it starts the hover pack
+			Func<bool> taken = () => !Wiring.Get<bool>(fpc, "jumpDownThisFixedFrame");
+			for (int i = 0; i < 2 && !pack.active; i++)
+			{
+				Wiring.Field(fpc, "jumpDownThisFixedFrame", true);
+				Assert.True(Game.RunUntil(taken, 10));
+			}
+			Assert.True(pack.active);
+			Assert.Equal(pack.raiseSpeed, body.velocity.y, 3);
+			// pressed again it stops
+			Wiring.Field(fpc, "jumpDownThisFixedFrame", true);
+			Assert.True(Game.RunUntil(taken, 10));
+			Assert.False(pack.active);
+		}
+		finally
+		{
+			GameState.instance.gameModeSettings.Values[(int)EGameModeSettingType.Player_HoverpackAlwaysAvailable].BoolValue = false;
+		}
+	}
+
+	[Fact]
+	public void VehicleSwapsTheBodyForTheVehicleAndBack()
+	{
+		var fpc = Player.instance.fpcontroller;
+		Collider body = Wiring.Get<Collider>(fpc, "bodyCollider"), vehicle = Wiring.Get<Collider>(fpc, "pvCollider");
+		fpc.ToggleVehicle();
+		Tick(3);
+		Assert.True(vehicle.enabled && !body.enabled);
+		Assert.Equal(Wiring.Get<float>(fpc, "vehicleDrag"), Wiring.Get<Rigidbody>(fpc, "m_Rigidbody").drag);
+		fpc.ToggleVehicle();
+		Tick(3);
+		Assert.True(body.enabled && !vehicle.enabled);
+	}
+
+	[Fact]
+	public void PickaxeHitsBreakABoulderForItsReward()
+	{
+		var pm = PropStreaming.PropManager.instance;
+		var inv = Player.instance.inventory;
+		var pick = Player.instance.equipment.GetComponentInChildren<Pickaxe>(true);
+		StreamableData boulders = GameObject.Find("Boulders").GetComponent<StreamableData>();
+		PropStreaming.SpawnData spawn = boulders.spawnDataCollections[0].spawnData[0];
+		ResourceInfo limestone = Res("Limestone");
+		int before = inv.GetResourceCount(limestone);
+		// a hit under the prop's break strength does nothing
+		Send(new HitDestructibleAction { info = new HitDestructibleInfo { hitStrength = 0, impactPos = new[] { spawn.matrix.GetPosition() }, impactRadius = 1, propLookups = new[] { spawn.lookup } } });
+		Assert.True(pm.GetPropState(spawn.lookup, out var untouched) && untouched.isAlive);
+		Assert.Equal(boulders.destructibleData.startHealth, untouched.currentHealth);
+		for (int i = 0; i < 5 && pm.GetPropState(spawn.lookup, out var state) && state.isAlive; i++)
+		{
+			o.WriteLine("hit " + i + " health " + state.currentHealth);
+			Send(new HitDestructibleAction { info = new HitDestructibleInfo { hitStrength = pick.strength, impactPos = new[] { spawn.matrix.GetPosition() }, impactRadius = 1, propLookups = new[] { spawn.lookup } } });
+		}
+		Assert.True(pm.GetPropState(spawn.lookup, out var end));
+		Assert.False(end.isAlive, "boulder broken");
+		Assert.Equal(before + 5, inv.GetResourceCount(limestone));
+	}
+
+	HitVoxelAction Hit(Vector3Int coord, VoxelMaterial seen)
+	{
+		var pick = Player.instance.equipment.GetComponentInChildren<Pickaxe>(true);
+		return new HitVoxelAction { previousMaterial = seen.uniqueId, info = new HitVoxelInfo { coord = coord, digPower = pick.strength,
+			minBreakStrength = VoxelManager.instance.GetAdjustedVoxelHardness(coord, seen.minBreakStrength) } };
+	}
+
+	[Fact]
+	public void DigIsRefusedForAStaleMaterialOrAVoxelTooHard()
+	{
+		var inv = Player.instance.inventory;
+		Vector3Int rock = new Vector3Int(25, 10, 25), bedrock = new Vector3Int(25, 0, 25);
+		VoxelMaterial rockMat = VoxelManager.instance.GetVoxelType(rock), bedrockMat = VoxelManager.instance.GetVoxelType(bedrock);
+		Assert.Equal(255, bedrockMat.minBreakStrength);
+		// the player saw bedrock where the host has rock: refused
+		Send(Hit(rock, bedrockMat));
+		Assert.Equal(rockMat, VoxelManager.instance.GetVoxelType(rock));
+		for (int i = 0; i < 5; i++) Send(Hit(bedrock, bedrockMat));
+		Assert.Equal(bedrockMat, VoxelManager.instance.GetVoxelType(bedrock));
+	}
+}
