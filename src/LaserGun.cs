@@ -84,9 +84,9 @@ public class LaserGun : Equipment
     public bool CanFire => State == EState.ReadyToFire || (State == EState.Invincible && NormalisedCooldown >= 1.0f);
 
     /// <summary>
-    /// Empty override that replaces the base Start behaviour.
+    /// Registers the gun with PlayerEquipment, where the shot and game code look it up.
     /// </summary>
-    protected override void Start() { }
+    protected override void Start() { base.Start(); }
 
     /// <summary>
     /// Locking is ignored while already locked, so the countdown is not restarted, and while

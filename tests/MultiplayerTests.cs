@@ -37,6 +37,43 @@ public class MultiplayerTests : IClassFixture<MultiplayerFixture>
 	readonly ITestOutputHelper output;
 	public MultiplayerTests(MultiplayerFixture f, ITestOutputHelper o) { game = f; output = o; }
 
+	static ResourceInfo Res(string name) => GameDefines.instance.resources.First(r => r.name == name);
+	static MultiplayerGameState Mp => MultiplayerGameState.instance;
+
+	static void Send(NetworkAction a, int frames = 3) { NetworkMessageRelay.instance.SendNetworkAction(a); Game.RunFrames(frames); }
+
+	/// <summary>What PlayerBuilder sends for one nexus placed by the default builder; returns the machine.</summary>
+	static GenericMachineInstanceRef BuildNexus(Vector3Int at)
+	{
+		ResourceInfo def = Res("Nexus");
+		Player.instance.inventory.AddResources(def, 1);
+		Send(new SimpleBuildAction { info = new SimpleBuildInfo { machineType = def.uniqueId, minGridPos = at, variationIndex = -1 }, resourceCostID = def.uniqueId, resourceCostAmount = 1 });
+		Assert.True(GridManager.instance.TryGetMachine(at, out GenericMachineInstanceRef m), "nexus built");
+		return m;
+	}
+
+	[Fact]
+	public void MiniGame()
+	{
+		Assert.True(game.running);
+		GenericMachineInstanceRef home = BuildNexus(new Vector3Int(12, 20, 12));
+		GenericMachineInstanceRef loot = BuildNexus(new Vector3Int(20, 20, 12));
+		output.WriteLine("built " + home.typeIndex + " " + loot.typeIndex);
+		home.Get<NexusInstance>().NetworkAction_SetTeam(EMultiplayerTeam.Team_1);
+		Game.RunFrames(3);
+		output.WriteLine("teams " + home.Get<NexusInstance>().team + " " + loot.Get<NexusInstance>().team);
+		Player.instance.toolbar.SetToolbarKey(0, GameDefines.instance.LaserGunInfo);
+		Player.instance.toolbar.Select(0);
+		output.WriteLine("selected " + Player.instance.toolbar.selectedInfo + " gun " + Player.instance.equipment.GetEquipment<LaserGun>(GameDefines.instance.LaserGunInfo));
+		PlayerConsoleCheats.RunCommand("mp_start Loot Rush");
+		for (int i = 0; i < 10; i++) { Game.RunFrames(60); output.WriteLine(Mp.CurrentState + " " + Mp.IsLocalPlayerInGame + " " + string.Join(",", Mp.RuntimeState.Players?.Select(p => p.PlayerNetId + ":" + p.Team + ":" + p.Points) ?? new string[0])); }
+		Player.instance.fpcontroller.TeleportToSpawnInfo(new PlayerSpawnInfo { pos = loot.Get<NexusInstance>().gridInfo.BottomCenter + Vector3.up * 0.5f, rot = Quaternion.identity });
+		for (int i = 0; i < 6; i++) { Game.RunFrames(60); output.WriteLine(Mp.CurrentState + " " + string.Join(",", Mp.RuntimeState.Players?.Select(p => p.PlayerNetId + ":" + p.Team + ":" + p.Points) ?? new string[0])); }
+		PlayerConsoleCheats.RunCommand("mp_end");
+		Game.RunFrames(10);
+		output.WriteLine(Mp.CurrentState + " " + Mp.LastGameResult.Result + " " + Mp.LastGameResult.WinningTeam);
+	}
+
 	[Fact]
 	public void Explore()
 	{
