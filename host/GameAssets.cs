@@ -94,16 +94,21 @@ namespace Host
 			// every prefab exists (bare) before any is given its parts, as filling them may read data that names the others
 			List<(GameObject go, Type comp, bool instanced)> made = new List<(GameObject, Type, bool)>();
 			foreach (var d in docs) MakeFor(d.json, d.type, assetNames, 0, made);
+			// and each has its component before any is filled, so data read while filling finds every prefab's component
+			foreach (var m in made) if (m.comp != null) m.go.AddComponent(m.comp);
 			foreach (var m in made)
 			{
 				if (m.comp != null)
 				{
-					Component c = m.go.AddComponent(m.comp);
+					Component c = m.go.GetComponent(m.comp);
 					Wiring.Fill(c, 1);
 					FinishVisual(c);
 				}
 				if (m.instanced) AddInstancing(m.go);
 			}
+			// the nexus's team marker: its icon sprite under a pivot that turns with the machine
+			GameObject marker = AssetLoader.Load<GameObject>("Nexus Team Indicator");
+			if (marker != null && marker.GetComponentInChildren<SpriteRenderer>(true) == null) new GameObject("Team Icon").AddComponent<SpriteRenderer>().transform.SetParent(marker.transform, false);
 		}
 
 		static void MakeFor(JsonElement json, Type type, HashSet<string> assetNames, int depth, List<(GameObject go, Type comp, bool instanced)> made)

@@ -3,7 +3,7 @@ namespace UnityEngine
 {
 	public partial class LineRenderer : Renderer
 	{
-		Vector3[] m_Positions = new Vector3[0];
+		Vector3[] m_Positions = { new Vector3(0f, 0f, 0f), new Vector3(0f, 0f, 1f) }; // a new LineRenderer has two points, as in Unity
 		int m_OwnerId; // the instance id of the object these tables belong to (a field-by-field clone carries the original's)
 
 		Vector3[] Positions
