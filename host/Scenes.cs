@@ -581,6 +581,8 @@ namespace Host
 				Fill(c, UIDepth);
 			}
 			Fill(ui, UIDepth);
+			// the mini-games HUD has a score panel per team
+			foreach (MultiplayerGamesHUD mpHud in root.GetComponentsInChildren<MultiplayerGamesHUD>(true)) FillArray(mpHud, "m_uiTeams", 4, UIDepth);
 			// the player's own inventory grid: the grid the inventory pages navigate and the inventory window shows
 			foreach (InventoryPageUI page in root.GetComponentsInChildren<InventoryPageUI>(true))
 			{
