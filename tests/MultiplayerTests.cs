@@ -27,12 +27,7 @@ public class MultiplayerFixture : IDisposable
 				Game.RunFrames(5);
 				backAtMenuAfterJoin = Game.WaitForMainMenu(3000) && !NetworkClient.active && !NetworkServer.active && !NetworkConnector.IsClient;
 			});
-		running = Game.NewGame(1500);
-		if (!running && LoadingUI.instance != null && LoadingUI.instance.isCinematicPlaying) // TEMP: the start does not end the cinematic yet (host-scenes)
-		{
-			Wiring.Field(LoadingUI.instance, "currentCinematicState", Enum.Parse(Wiring.FindField(typeof(LoadingUI), "currentCinematicState").FieldType, "ExitingFadeIn"));
-			running = Game.RunUntil(() => Game.InGame, 1500);
-		}
+		running = Game.NewGame();
 	}
 
 	/// <summary>A team nexus (Team_1) and a loot nexus, built once by what PlayerBuilder sends, the team set as the nexus key does.</summary>
@@ -198,6 +193,24 @@ public class MultiplayerTests : IClassFixture<MultiplayerFixture>
 		// after the game: looting is refused, teams can change again
 		Send(new MultiplayerGameLootNexusAction { info = new MultiplayerGameLootNexusInfo { playerID = Me.netId, nexusID = loot.Get<NexusInstance>().commonInfo.instanceId } });
 		Assert.Equal(6, Mp.RuntimeState.Players[0].Points);
+	}
+
+	[Fact]
+	public void Shots_OutsideAGame_LockTheGunOfThePlayerHit_UnknownPlayersAreRefused()
+	{
+		LaserGun gun = Player.instance.equipment.GetEquipment<LaserGun>(GameDefines.instance.LaserGunInfo);
+		Assert.False(Mp.IsGameRunning);
+		gun.ResetState();
+		string log = Logged(() => Send(new ShootAction { info = new ShootInfo { hitType = ShootInfo.EHitType.Player, hitData = "999" } }));
+		Assert.Contains("Player with given id doesn't exist: 999", log);
+		Assert.Equal(LaserGun.EState.ReadyToFire, gun.State);
+		Send(new ShootAction { info = new ShootInfo { hitType = ShootInfo.EHitType.Player, hitData = Me.netId.ToString() } });
+		Assert.Equal(LaserGun.EState.Locked, gun.State);
+		// locked for lockDuration, then invincible (a second hit does not lock it again), then ready
+		Assert.True(Game.RunUntil(() => gun.State == LaserGun.EState.Invincible, 120));
+		Send(new ShootAction { info = new ShootInfo { hitType = ShootInfo.EHitType.Player, hitData = Me.netId.ToString() } });
+		Assert.Equal(LaserGun.EState.Invincible, gun.State);
+		Assert.True(Game.RunUntil(() => gun.State == LaserGun.EState.ReadyToFire, 300));
 	}
 
 	[Fact]
