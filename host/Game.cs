@@ -48,9 +48,6 @@ namespace Host
 			PropertyInfo mgr = typeof(Platform).GetProperty("mgr", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
 			if (Platform.mgr == null) mgr.GetSetMethod(true).Invoke(null, new object[] { new GenericPlatform() });
 
-			// a new process would start with the game's static caches empty (a reboot in the tests reuses this one)
-			typeof(SaveState).GetField("resDictionary", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
-			MachineManager.instance = null;
 			GameAssets.MakeReferencedPrefabs();
 			Scenes.RegisterAll();
 

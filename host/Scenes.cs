@@ -39,8 +39,6 @@ namespace Host
 			if (uiList != null && uiList.sceneNames != null)
 				foreach (string n in uiList.sceneNames)
 					if (!SceneManager.HasSceneBuilder(n)) SceneManager.RegisterSceneBuilder(n, () => BuildExtraUIScene(n));
-			// a level scene is built from this boot's level (a builder left from an earlier boot holds a destroyed one)
-			HashSet<string> levelScenes = new HashSet<string>();
 			foreach (LevelDefinition level in AssetLoader.LoadAll<LevelDefinition>())
 				if (level.levelScenes != null)
 					for (int i = 0; i < level.levelScenes.Count; i++)
@@ -48,7 +46,7 @@ namespace Host
 						string n = level.levelScenes[i];
 						bool first = i == 0;
 						LevelDefinition l = level;
-						if (levelScenes.Add(n)) SceneManager.RegisterSceneBuilder(n, () => BuildLevelScene(l, n, first));
+						if (!SceneManager.HasSceneBuilder(n)) SceneManager.RegisterSceneBuilder(n, () => BuildLevelScene(l, n, first));
 					}
 		}
 
