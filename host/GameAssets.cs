@@ -107,6 +107,9 @@ namespace Host
 				}
 				if (m.instanced) AddInstancing(m.go);
 			}
+			// the nexus's team marker: its icon sprite under a pivot that turns with the machine
+			GameObject marker = AssetLoader.Load<GameObject>("Nexus Team Indicator");
+			if (marker != null && marker.GetComponentInChildren<SpriteRenderer>(true) == null) new GameObject("Team Icon").AddComponent<SpriteRenderer>().transform.SetParent(marker.transform, false);
 		}
 
 		static void MakeFor(JsonElement json, Type type, HashSet<string> assetNames, int depth, List<(GameObject go, Type comp, bool instanced)> made)
