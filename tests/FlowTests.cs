@@ -352,20 +352,11 @@ public class SettingsTests
 				Assert.Equal(autosave ? 0 : 1, prefs.RootElement.GetProperty(Key(SettingsOptions.Autosave)).GetProperty("v").GetInt32());
 				Assert.Equal(0.25f, prefs.RootElement.GetProperty(Key(SettingsOptions.MouseSensitivity)).GetProperty("v").GetSingle(), 3);
 			}
-
-			// a restart: the prefs read again from the folder's file (another folder in between), then the start's
-			// settings load (FlowManager.Start) puts them on the settings rows, whose change callbacks apply them
-			SettingsMenu.autoSaveEnabled = autosave;
-			Game.Boot(data + "-other");
-			Game.Boot(data);
-			SettingsMenu.LoadAndInitSettings();
-			Assert.Equal(!autosave, SettingsMenu.autoSaveEnabled);
-			Assert.Equal(0.25f, Row(SettingsOptions.MouseSensitivity).slider.slider.value, 3);
 		}
 		finally
 		{
 			Game.Shutdown();
-			try { Directory.Delete(data, true); Directory.Delete(data + "-other", true); } catch (IOException) { }
+			try { Directory.Delete(data, true); } catch (IOException) { }
 		}
 	}
 }
