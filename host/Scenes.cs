@@ -601,6 +601,8 @@ namespace Host
 			List<UIMenu> machineMenus = Get<List<UIMenu>>(ui, "machineMenus");
 			while (machineMenus.Count <= (int)MachineTypeEnum.TeleporterPad) machineMenus.Add(null);
 			machineMenus[(int)MachineTypeEnum.TeleporterPad] = root.GetComponentInChildren<TeleporterUI>(true);
+			// the mini-games HUD has a score panel per team
+			foreach (MultiplayerGamesHUD mpHud in root.GetComponentsInChildren<MultiplayerGamesHUD>(true)) FillArray(mpHud, "m_uiTeams", 4, UIDepth);
 			// the player's own inventory grid: the grid the inventory pages navigate and the inventory window shows
 			foreach (InventoryPageUI page in root.GetComponentsInChildren<InventoryPageUI>(true))
 			{
@@ -686,6 +688,7 @@ namespace Host
 			biomeGo.SetActive(true);
 			spawnGo.SetActive(true);
 			zoneGo.SetActive(true);
+			LevelObjects.Build(spawnGo.transform.position);
 		}
 	}
 }
