@@ -73,7 +73,8 @@ namespace Host
 			FlowManager flow = Add<FlowManager>(flowGo);
 			AudioManager audio = Add<AudioManager>(Obj("AudioManager", flowGo.transform, true));
 			Field(audio, "_audioDefines", GameAssets.OneOrBlank<AudioDefines>());
-			// The input manager's rule sets: the base "Interaction" set the input handler turns on.
+			// The input manager: its actions and default maps (then the user's saved maps), and its rule sets: the base "Interaction" set the input handler turns on.
+			Rewired.ReInput.Initialize(AssetLoader.Load<TextAsset>("RewiredInputManager").text);
 			Rewired.ControllerMapEnabler.RuleSet interaction = new Rewired.ControllerMapEnabler.RuleSet { enabled = true, tag = "Interaction" };
 			interaction.rules.Add(new Rewired.ControllerMapEnabler.Rule());
 			Rewired.ReInput.players.GetPlayer(0).controllers.maps.mapEnabler.ruleSets.Add(interaction);

@@ -277,6 +277,35 @@ public class FlowTests : IClassFixture<FlowFixture>
 	}
 
 	[Fact]
+	public void RemappedKeyIsShownSavedAndReadBack()
+	{
+		Flow.InGame();
+		Rewired.UI.ControlMapper.ControlMapper mapper = InputHandler.instance.controlMapper;
+		CarouselMenu tech = UIManager.instance.carouselUI.carouselMenus.Select(c => c.myMenu).First(m => m.menuType == CarouselMenu.CarouselMenuType.TechTree);
+		TMPro.TextMeshProUGUI hudKey = Wiring.Get<TMPro.TextMeshProUGUI>(tech.menuIconUI, "keyText");
+		Assert.Equal("[T]", hudKey.text);
+		try
+		{
+			// the settings' controls tab: remap; the tech tree's key field, then Y; the mapper's Done (closes, saving)
+			UnityEngine.Object.FindObjectOfType<SettingsMenu>(true).OpenControlRemapping();
+			Assert.True(mapper.isOpen);
+			mapper.AssignKeyboardKey(136, 14, KeyCode.Y);
+			mapper.Close(true);
+			Assert.Equal("[Y]", hudKey.text);
+			Assert.Contains("RewiredUserData", File.ReadAllText(Path.Combine(f.data, "PlayerPrefs.json")));
+			// the next start's input manager: the default maps, then the saved ones
+			Rewired.ReInput.Initialize(AssetLoader.Load<TextAsset>("RewiredInputManager").text);
+			Assert.Equal("Y", InputHandler.instance.GetMenuInput(CarouselMenu.CarouselMenuType.TechTree));
+		}
+		finally
+		{
+			mapper.Open();
+			mapper.AssignKeyboardKey(136, 14, KeyCode.T);
+			mapper.Close(true);
+		}
+	}
+
+	[Fact]
 	public void PauseRespawnAndQuitToMenu()
 	{
 		Flow.InGame();
@@ -351,6 +380,37 @@ public class SettingsTests
 			{
 				Assert.Equal(autosave ? 0 : 1, prefs.RootElement.GetProperty(Key(SettingsOptions.Autosave)).GetProperty("v").GetInt32());
 				Assert.Equal(0.25f, prefs.RootElement.GetProperty(Key(SettingsOptions.MouseSensitivity)).GetProperty("v").GetSingle(), 3);
+			}
+		}
+		finally
+		{
+			Game.Shutdown();
+			try { Directory.Delete(data, true); } catch (IOException) { }
+		}
+	}
+
+	[Fact]
+	public void SettingsAreAppliedAfterARealRestart()
+	{
+		string data = Path.Combine(Path.GetTempPath(), "game-restart-" + Path.GetRandomFileName());
+		try
+		{
+			Game.Boot(data);
+			Assert.True(Game.WaitForMainMenu());
+			Flow.ClickMenu(MainMenuUI.MainMenuOptions.Settings);
+			Row(SettingsOptions.Fullscreen).dropdown.Set("Windowed");
+			Assert.Equal(FullScreenMode.Windowed, Screen.fullScreenMode);
+			Game.Shutdown();
+			// the second run: the host as a process of its own on the same data folder, up to the main menu
+			System.Diagnostics.ProcessStartInfo start = new System.Diagnostics.ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+			foreach (string a in new[] { typeof(Game).Assembly.Location, "--data", data, "--assets", AssetLoader.rootFolder, "--frames", "20" }) start.ArgumentList.Add(a);
+			using (System.Diagnostics.Process run = System.Diagnostics.Process.Start(start))
+			{
+				System.Threading.Tasks.Task<string> err = run.StandardError.ReadToEndAsync();
+				string log = run.StandardOutput.ReadToEnd();
+				run.WaitForExit();
+				Assert.Contains("Setting resolution 1920 1080 Windowed", log);
+				Assert.DoesNotContain("Setting resolution 1920 1080 ExclusiveFullScreen", log);
 			}
 		}
 		finally

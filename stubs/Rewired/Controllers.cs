@@ -1,4 +1,5 @@
 // Stands in for Rewired's controllers, maps and actions (Rewired): plain holders; nothing is connected.
+using System;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -25,12 +26,14 @@ namespace Rewired
 		public Vector2 screenPosition => default(Vector2);
 	}
 
+	[Serializable]
 	public sealed class InputAction
 	{
 		public int id;
 		public string name;
 	}
 
+	[Serializable]
 	public sealed class ActionElementMap
 	{
 		public int actionId;
@@ -39,6 +42,7 @@ namespace Rewired
 		public KeyCode keyCode;
 	}
 
+	[Serializable]
 	public class ControllerMap
 	{
 		public bool enabled;

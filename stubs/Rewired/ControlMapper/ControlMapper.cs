@@ -1,4 +1,4 @@
-// Stands in for Rewired's Control Mapper (Rewired.UI.ControlMapper): the remapping screen; opens and closes, holds its options, never waits for input (no controller).
+// Stands in for Rewired's Control Mapper (Rewired.UI.ControlMapper): the remapping screen; opens and closes (saving through the user data store), holds its options, remaps a keyboard key; never waits for input (no controller).
 using System;
 using UnityEngine;
 
@@ -35,7 +35,23 @@ namespace Rewired.UI.ControlMapper
 			if (!open)
 				return;
 			open = false;
+			if (save)
+				ReInput.userDataStore.Save();
 			onScreenClosed?.Invoke();
+		}
+
+		/// <summary>The player's remap on the open screen: an action's keyboard field in a map category clicked, then a key pressed. The action's binding in the player's first enabled keyboard map of that category takes the key (made when it has none).</summary>
+		public void AssignKeyboardKey(int actionId, int categoryId, KeyCode key)
+		{
+			if (!open)
+				return;
+			ControllerMap map = ReInput.players.GetPlayer(0).controllers.maps.All.Find(m => m.enabled && m.controllerType == ControllerType.Keyboard && m.categoryId == categoryId);
+			if (map == null)
+				return;
+			ActionElementMap aem = map.GetFirstElementMapWithAction(actionId);
+			if (aem == null)
+				map.elementMaps.Add(aem = new ActionElementMap { actionId = actionId });
+			aem.keyCode = key;
 		}
 
 		/// <summary>Rebuilds the screen from the current options. There is no screen content here (the options are read where they are held), so nothing needs rebuilding.</summary>
