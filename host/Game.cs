@@ -178,9 +178,9 @@ namespace Host
 				if (FlowManager.instance.currentScreen != FlowManager.ScreenType.MainMenu) FlowManager.QuitToMainMenu();
 			}
 			WaitForMainMenu(3000);
-			// what a start on this data folder loads from its PlayerPrefs: the settings (FlowManager.Start) and the saved key bindings
-			SettingsMenu.LoadAndInitSettings();
+			// what a start on this data folder loads from its PlayerPrefs: the saved key bindings, then the settings (FlowManager.Start)
 			Rewired.ReInput.Initialize(AssetLoader.Load<TextAsset>("RewiredInputManager").text);
+			SettingsMenu.LoadAndInitSettings();
 		}
 
 		/// <summary>

@@ -284,25 +284,16 @@ public class FlowTests : IClassFixture<FlowFixture>
 		CarouselMenu tech = UIManager.instance.carouselUI.carouselMenus.Select(c => c.myMenu).First(m => m.menuType == CarouselMenu.CarouselMenuType.TechTree);
 		TMPro.TextMeshProUGUI hudKey = Wiring.Get<TMPro.TextMeshProUGUI>(tech.menuIconUI, "keyText");
 		Assert.Equal("[T]", hudKey.text);
-		try
-		{
-			// the settings' controls tab: remap; the tech tree's key field, then Y; the mapper's Done (closes, saving)
-			UnityEngine.Object.FindObjectOfType<SettingsMenu>(true).OpenControlRemapping();
-			Assert.True(mapper.isOpen);
-			mapper.AssignKeyboardKey(136, 14, KeyCode.Y);
-			mapper.Close(true);
-			Assert.Equal("[Y]", hudKey.text);
-			Assert.Contains("RewiredUserData", File.ReadAllText(Path.Combine(f.data, "PlayerPrefs.json")));
-			// the next start's input manager: the default maps, then the saved ones
-			Rewired.ReInput.Initialize(AssetLoader.Load<TextAsset>("RewiredInputManager").text);
-			Assert.Equal("Y", InputHandler.instance.GetMenuInput(CarouselMenu.CarouselMenuType.TechTree));
-		}
-		finally
-		{
-			mapper.Open();
-			mapper.AssignKeyboardKey(136, 14, KeyCode.T);
-			mapper.Close(true);
-		}
+		// the settings' controls tab: remap; the tech tree's key field, then Y; the mapper's Done (closes, saving)
+		UnityEngine.Object.FindObjectOfType<SettingsMenu>(true).OpenControlRemapping();
+		Assert.True(mapper.isOpen);
+		mapper.AssignKeyboardKey(136, 14, KeyCode.Y);
+		mapper.Close(true);
+		Assert.Equal("[Y]", hudKey.text);
+		Assert.Contains("\"keyCode\":" + (int)KeyCode.Y, SettingsTests.SavedBindings(f.data));
+		// the next start's input manager: the default maps, then the saved ones
+		Rewired.ReInput.Initialize(AssetLoader.Load<TextAsset>("RewiredInputManager").text);
+		Assert.Equal("Y", InputHandler.instance.GetMenuInput(CarouselMenu.CarouselMenuType.TechTree));
 	}
 
 	[Fact]
@@ -359,6 +350,12 @@ public class SettingsTests
 {
 	static string Key(SettingsOptions o) => ((string[])typeof(SettingsMenu).GetField("SettingsOptionsKeys", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static).GetValue(null))[(int)o];
 	static GameSettingUI Row(SettingsOptions o) => Flow.Menu.GetComponentsInChildren<GameSettingUI>(true).First(r => r.name == o.ToString());
+	/// <summary>The key bindings the input manager's user data store keeps in the PlayerPrefs file (JSON).</summary>
+	public static string SavedBindings(string data)
+	{
+		using (System.Text.Json.JsonDocument prefs = System.Text.Json.JsonDocument.Parse(File.ReadAllText(Path.Combine(data, "PlayerPrefs.json"))))
+			return prefs.RootElement.GetProperty("RewiredUserData_Player0_Maps").GetProperty("v").GetString();
+	}
 
 	[Fact]
 	public void SettingsAreKeptAndApplied()
@@ -400,6 +397,10 @@ public class SettingsTests
 			Flow.ClickMenu(MainMenuUI.MainMenuOptions.Settings);
 			Row(SettingsOptions.Fullscreen).dropdown.Set("Windowed");
 			Assert.Equal(FullScreenMode.Windowed, Screen.fullScreenMode);
+			// and a key: the tech tree's on Y (the control mapper's remap, then Done)
+			Wiring.Get<SettingsMenu>(Flow.Menu, "settingsMenu").OpenControlRemapping();
+			InputHandler.instance.controlMapper.AssignKeyboardKey(136, 14, KeyCode.Y);
+			InputHandler.instance.controlMapper.Close(true);
 			Game.Shutdown();
 			// the second run: the host as a process of its own on the same data folder, up to the main menu
 			System.Diagnostics.ProcessStartInfo start = new System.Diagnostics.ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
@@ -411,6 +412,8 @@ public class SettingsTests
 				run.WaitForExit();
 				Assert.Contains("Setting resolution 1920 1080 Windowed", log);
 				Assert.DoesNotContain("Setting resolution 1920 1080 ExclusiveFullScreen", log);
+				// the settings applied at its start save its key bindings again (the mouse sensitivity's callback): the remapped key was read back
+				Assert.Contains("\"keyCode\":" + (int)KeyCode.Y, SavedBindings(data));
 			}
 		}
 		finally
