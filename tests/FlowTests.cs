@@ -412,7 +412,7 @@ public class SettingsTests
 				run.WaitForExit();
 				Assert.Contains("Setting resolution 1920 1080 Windowed", log);
 				Assert.DoesNotContain("Setting resolution 1920 1080 ExclusiveFullScreen", log);
-				// the settings applied at its start save its key bindings again (the mouse sensitivity's callback): the remapped key was read back
+				// the settings applied at its start save its key bindings again (the sensitivity callbacks): the remapped key was read back
 				Assert.Contains("\"keyCode\":" + (int)KeyCode.Y, SavedBindings(data));
 			}
 		}
