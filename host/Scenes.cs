@@ -490,6 +490,7 @@ namespace Host
 			GameObject camGo = Obj("Main Camera", rig.transform, true);
 			camGo.tag = "MainCamera";
 			player.cam = camGo.AddComponent<Camera>();
+			Add<PerlinScreenShake>(camGo); // the camera's shake (build and erase effects, tools)
 			// the black overlay in front of the camera that a respawn fades through
 			CameraOverlayFadeIn overlay = Add<CameraOverlayFadeIn>(Obj("Camera Overlay", camGo.transform, true));
 			Field(overlay, "fadeTime", 0.5f);
@@ -500,10 +501,19 @@ namespace Host
 
 			GameObject uiCamGo = Obj("UI Camera", playerGo.transform, true);
 			player.uiCamera = uiCamGo.AddComponent<Camera>();
-			GameObject mapGo = Obj("Map Camera", playerGo.transform, true);
+			// the map's camera rig follows the player's body: yaw pivot, pitch pivot, then the camera pulled back by the zoom
+			GameObject mapGo = Obj("Map Camera Rig", playerGo.transform, true);
 			player.mapCam = Add<MapCameraController>(mapGo);
-			player.mapCam.cam = mapGo.AddComponent<Camera>();
+			CameraRig mapRig = Add<CameraRig>(mapGo);
+			mapRig.followXfm = body.transform;
+			Field(player.camController, "mapCamRig", mapRig);
+			Transform yaw = Obj("Yaw Pivot", mapGo.transform, true).transform;
+			Transform pitch = Obj("Pitch Pivot", yaw, true).transform;
+			Field(player.mapCam, "yawPivot", yaw);
+			Field(player.mapCam, "pitchPivot", pitch);
+			player.mapCam.cam = Obj("Map Camera", pitch, true).AddComponent<Camera>();
 			Field(player.mapCam, "mainController", player.camController);
+			Field(player.mapCam, "maxPitchAngle", 90f); // looks straight down, as it starts and rests
 
 			// the music: one biome playlist (silent here) for the one biome
 			player.djManager.biomePlaylists = new[] { new FMODAudioSource() };
@@ -597,6 +607,8 @@ namespace Host
 				Fill(c, UIDepth);
 			}
 			Fill(ui, UIDepth);
+			// the map's canvas (no menu: it waits for the map menu, then turns the map camera on)
+			Fill(Add<MapHUD>(Obj("MapHUD", root.transform, true)), UIDepth);
 			// the teleporter menu is no MachineMenuUI (it registers as a plain menu): the scene puts it in its machine type's slot
 			List<UIMenu> machineMenus = Get<List<UIMenu>>(ui, "machineMenus");
 			while (machineMenus.Count <= (int)MachineTypeEnum.TeleporterPad) machineMenus.Add(null);

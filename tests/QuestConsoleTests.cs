@@ -36,16 +36,17 @@ public class QuestConsoleTests : IClassFixture<QuestConsoleGame>
 
 	public QuestConsoleTests(QuestConsoleGame game) { this.game = game; Assert.True(game.running, "new game running"); }
 
-	// The FMOD stand-in's live event instances: the event (its path, or its guid's first word), playback state, released.
-	static System.Collections.Generic.List<(string ev, FMOD.Studio.PLAYBACK_STATE state, bool released)> Events()
+	// The FMOD stand-in's live event instances: the event (its path, or its guid's first word), playback state, released, 3D position.
+	static System.Collections.Generic.List<(string ev, FMOD.Studio.PLAYBACK_STATE state, bool released, UnityEngine.Vector3 pos)> Events()
 	{
 		static object F(object o, string n) => o.GetType().GetField(n).GetValue(o);
-		var list = new System.Collections.Generic.List<(string, FMOD.Studio.PLAYBACK_STATE, bool)>();
+		var list = new System.Collections.Generic.List<(string, FMOD.Studio.PLAYBACK_STATE, bool, UnityEngine.Vector3)>();
 		Type registry = typeof(FMOD.Studio.EventInstance).Assembly.GetType("FMOD.Studio.Registry");
 		foreach (System.Collections.DictionaryEntry e in (System.Collections.IDictionary)registry.GetField("instances").GetValue(null))
 		{
 			object desc = F(e.Value, "desc");
-			list.Add(((string)F(desc, "path") ?? ((FMOD.GUID)F(desc, "guid")).Data1.ToString(), (FMOD.Studio.PLAYBACK_STATE)F(e.Value, "state"), (bool)F(e.Value, "released")));
+			FMOD.VECTOR p = ((FMOD.ATTRIBUTES_3D)F(e.Value, "attributes")).position;
+			list.Add(((string)F(desc, "path") ?? ((FMOD.GUID)F(desc, "guid")).Data1.ToString(), (FMOD.Studio.PLAYBACK_STATE)F(e.Value, "state"), (bool)F(e.Value, "released"), new UnityEngine.Vector3(p.x, p.y, p.z)));
 		}
 		return list;
 	}
@@ -145,6 +146,9 @@ public class QuestConsoleTests : IClassFixture<QuestConsoleGame>
 		int count = beacons.Count;
 		Build("Beacon", new UnityEngine.Vector3Int(34, 20, 34));
 		Assert.Equal(count + 1, beacons.Count);
+		GridManager.instance.TryGetMachine(new UnityEngine.Vector3Int(34, 20, 34), out GenericMachineInstanceRef beacon);
+		Send(new EraseMachineAction { info = new EraseMachineInfo { machineIDs = new[] { beacon.instanceId } } });
+		Assert.Equal(count, beacons.Count);
 
 		QuestData quest = PlayerQuestSystem.instance.IdToQuestData(2);
 		var quests = Host.Wiring.Get<System.Collections.IDictionary>(WaypointManager.instance, "questWaypoints");
@@ -202,6 +206,58 @@ public class QuestConsoleTests : IClassFixture<QuestConsoleGame>
 		Assert.Contains(Events(), e => e.ev == "event:/SFX/Machine SFX/Power Loss" && e.state == FMOD.Studio.PLAYBACK_STATE.PLAYING && e.released);
 
 		Assert.StartsWith("Playing voice over for narrative entry: Narrative Welcome", Run("vo \"Narrative Welcome\""));
+	}
+
+	[Fact]
+	public void MapOpensOnThePlayer()
+	{
+		MapMenuUI map = UIManager.instance.mapMenu;
+		map.Open(); // what the map key calls (UIManager: InputHandler.OpenMap)
+		Player.instance.fpcontroller.transform.position = new UnityEngine.Vector3(20f, 21f, 25f);
+		Game.RunFrames(5);
+		Assert.True(map.isOpen && Player.instance.mapCam.cam.gameObject.activeInHierarchy, "map open, its camera on");
+		Assert.True(PlayerQuestSystem.instance.HasOpenedMenu(QuestStatusAction.QuestMenus.Map));
+		// the map is drawn around the player, within the echosketch range
+		Assert.True(UnityEngine.Vector3.Distance(new UnityEngine.Vector3(20f, 21f, 25f), UnityEngine.Shader.GetGlobalVector("_MAP_PlayerPosition")) < 0.01f);
+		Assert.Equal(GameState.instance.upgradeStates[(int)UpgradeType.EchosketchRange].intVal, UnityEngine.Shader.GetGlobalFloat("_MAP_Range"));
+		map.Close(true);
+		Assert.False(map.isOpen);
+	}
+
+	[Fact]
+	public void RunningMachineSoundsAndErasedOneReleasesIt()
+	{
+		UnityEngine.Vector3Int at = new UnityEngine.Vector3Int(4, 20, 30);
+		Player.instance.fpcontroller.transform.position = new UnityEngine.Vector3(10f, 21f, 30f); // in sight and hearing of it
+		Build("Smelter", at);
+		GridManager.instance.TryGetMachine(at, out GenericMachineInstanceRef smelter);
+		foreach (string res in new[] { "Iron Ore", "Biobrick" })
+		{
+			ResourceInfo info = Asset<ResourceInfo>(res);
+			Player.instance.inventory.AddResources(info, 1);
+			Inventory.TransferResourcesWithPlayer(smelter.CastToInterface(), true, -1, -1, SlotTransferMode.Single, ResourceStack.CreateSimpleStack(info.uniqueId, 1));
+		}
+		UnityEngine.Vector3 center = smelter.GetGridInfo().Center;
+		Assert.True(Game.RunUntil(() => Events().Any(e => e.ev == "4001" && e.state == FMOD.Studio.PLAYBACK_STATE.PLAYING && e.pos == center), 300), "its sound plays at the smelter while it smelts");
+		Assert.True(Game.RunUntil(() => Events().Any(e => e.ev == "4001" && e.state == FMOD.Studio.PLAYBACK_STATE.STOPPED && !e.released), 900), "and stops when the ore is done");
+		Assert.Equal(1, smelter.GetInventory(0).GetResourceCount(Asset<ResourceInfo>("Iron Ingot")));
+		Send(new EraseMachineAction { info = new EraseMachineInfo { machineIDs = new[] { smelter.instanceId } } });
+		Assert.DoesNotContain(Events(), e => e.ev == "4001");
+	}
+
+	[Fact]
+	public void VoiceLinePlaysForTheSparksSpeaker()
+	{
+		DialogueEntryPopupUI popup = UIManager.instance.dialoguePopup;
+		NarrativeEntryData welcome = Asset<NarrativeEntryData>("Narrative Welcome"); // Sparks; its key is in the audio table, 2500 ms
+		popup.OnTriggerNarrativeEntry(welcome, false);
+		Assert.True(Game.RunUntil(() => Host.Wiring.Get<FMOD.Studio.EventInstance>(popup, "voInstance").isValid(), 600), "voice line started");
+		FMOD.Studio.EventInstance line = Host.Wiring.Get<FMOD.Studio.EventInstance>(popup, "voInstance");
+		Assert.Equal(2.5f + welcome.durationOnScreen, Host.Wiring.Get<float>(popup, "voTrackLength"));
+		Assert.Contains(Events(), e => e.ev == "1102" && e.state == FMOD.Studio.PLAYBACK_STATE.PLAYING);
+		Game.RunFrames(200);
+		Assert.Equal(FMOD.RESULT.OK, line.getPlaybackState(out FMOD.Studio.PLAYBACK_STATE state));
+		Assert.Equal(FMOD.Studio.PLAYBACK_STATE.STOPPED, state);
 	}
 }
 

@@ -1,4 +1,4 @@
-// Stands in for FMOD's core API (FMOD): results, sounds, channel groups, DSPs; no audio device, so nothing loads or plays.
+// Stands in for FMOD's core API (FMOD): results, sounds, channel groups, DSPs; no audio device: only the audio table's sounds load (as their length), nothing plays.
 using System;
 
 namespace FMOD
@@ -74,27 +74,63 @@ namespace FMOD
 		public float[] peaklevel;
 	}
 
-	/// <summary>A loaded sound. Nothing loads here, so every handle is empty.</summary>
+	/// <summary>A loaded sound: a line of the audio table (its length held), else an empty handle.</summary>
 	public struct Sound
 	{
 		public IntPtr handle;
 
+		/// <summary>The table's sound is its own only sub-sound.</summary>
 		public RESULT getSubSound(int index, out Sound subsound)
 		{
 			subsound = default(Sound);
-			return RESULT.ERR_INVALID_HANDLE;
+			if (!AudioTable.lengths.TryGetValue(handle, out uint ms) || index != 0)
+				return RESULT.ERR_INVALID_HANDLE;
+			subsound = AudioTable.New(ms);
+			return RESULT.OK;
 		}
 
 		public RESULT getLength(out uint length, TIMEUNIT lengthtype)
 		{
-			length = 0;
-			return RESULT.ERR_INVALID_HANDLE;
+			return AudioTable.lengths.TryGetValue(handle, out length) ? RESULT.OK : RESULT.ERR_INVALID_HANDLE;
 		}
 
 		public RESULT release()
 		{
+			AudioTable.lengths.Remove(handle);
 			handle = IntPtr.Zero;
 			return RESULT.OK;
+		}
+	}
+
+	/// <summary>
+	/// The audio table the programmer sounds (voice lines) come from: the text asset "FMODAudioTable", a JSON object of
+	/// key: length in ms. No audio ships, so a sound is its length.
+	/// </summary>
+	internal static class AudioTable
+	{
+		public static readonly global::System.Collections.Generic.Dictionary<IntPtr, uint> lengths = new global::System.Collections.Generic.Dictionary<IntPtr, uint>();
+		static long nextHandle = 1L << 40;
+
+		public static bool TryGet(string key, out uint ms)
+		{
+			ms = 0;
+			UnityEngine.TextAsset table = UnityEngine.AssetLoader.Load<UnityEngine.TextAsset>("FMODAudioTable");
+			if (table == null || string.IsNullOrEmpty(key))
+				return false;
+			using (global::System.Text.Json.JsonDocument doc = global::System.Text.Json.JsonDocument.Parse(table.text))
+			{
+				if (!doc.RootElement.TryGetProperty(key, out global::System.Text.Json.JsonElement v))
+					return false;
+				ms = v.GetUInt32();
+				return true;
+			}
+		}
+
+		public static Sound New(uint ms)
+		{
+			Sound sound = new Sound { handle = new IntPtr(nextHandle++) };
+			lengths[sound.handle] = ms;
+			return sound;
 		}
 	}
 
@@ -125,7 +161,7 @@ namespace FMOD
 		}
 	}
 
-	/// <summary>The core system. There are no sound files, so creating a sound finds nothing.</summary>
+	/// <summary>The core system. No sound files ship: a sound is made for a key of the audio table only.</summary>
 	public struct System
 	{
 		public IntPtr handle;
@@ -133,7 +169,10 @@ namespace FMOD
 		public RESULT createSound(string name, MODE mode, ref CREATESOUNDEXINFO exinfo, out Sound sound)
 		{
 			sound = default(Sound);
-			return RESULT.ERR_FILE_NOTFOUND;
+			if (!AudioTable.TryGet(name, out uint ms))
+				return RESULT.ERR_FILE_NOTFOUND;
+			sound = AudioTable.New(ms);
+			return RESULT.OK;
 		}
 	}
 }

@@ -33,6 +33,8 @@ namespace FMOD.Studio
 		public ATTRIBUTES_3D attributes;
 		public IntPtr userData;
 		public EVENT_CALLBACK callback;
+		public IntPtr programmerSound;
+		public uint programmerSoundMs;
 		public readonly Dictionary<string, float> parametersByName = new Dictionary<string, float>(StringComparer.OrdinalIgnoreCase);
 	}
 
@@ -84,7 +86,7 @@ namespace FMOD.Studio
 		{
 			if (handle == IntPtr.Zero || !instances.TryGetValue(handle, out InstanceData data))
 				return null;
-			if (data.state == PLAYBACK_STATE.PLAYING && data.desc.oneShot && !data.paused && Time.frameCount > data.startFrame && TimelineMs(data) >= data.desc.lengthMs)
+			if (data.state == PLAYBACK_STATE.PLAYING && data.desc.oneShot && !data.paused && Time.frameCount > data.startFrame && TimelineMs(data) >= Math.Max(data.desc.lengthMs, (int)data.programmerSoundMs))
 				SetStopped(handle, data);
 			if (data.released && data.state == PLAYBACK_STATE.STOPPED)
 			{
@@ -107,8 +109,36 @@ namespace FMOD.Studio
 			data.timelineAtStart = 0;
 			bool wasPlaying = data.state != PLAYBACK_STATE.STOPPED;
 			data.state = PLAYBACK_STATE.STOPPED;
+			if (data.programmerSound != IntPtr.Zero)
+			{
+				ProgrammerSound(handle, data, EVENT_CALLBACK_TYPE.DESTROY_PROGRAMMER_SOUND);
+				data.programmerSound = IntPtr.Zero;
+				data.programmerSoundMs = 0;
+			}
 			if (wasPlaying)
 				Fire(handle, data, EVENT_CALLBACK_TYPE.STOPPED);
+		}
+
+		/// <summary>
+		/// An event the game calls back on holds a programmer instrument (its voice lines): on start it asks the callback for
+		/// its sound and plays as long as that sound; on stop it hands the sound back.
+		/// </summary>
+		public static void ProgrammerSound(IntPtr handle, InstanceData data, EVENT_CALLBACK_TYPE type)
+		{
+			PROGRAMMER_SOUND_PROPERTIES props = new PROGRAMMER_SOUND_PROPERTIES { sound = data.programmerSound, subsoundIndex = -1 };
+			IntPtr p = global::System.Runtime.InteropServices.Marshal.AllocHGlobal(global::System.Runtime.InteropServices.Marshal.SizeOf<PROGRAMMER_SOUND_PROPERTIES>());
+			try
+			{
+				global::System.Runtime.InteropServices.Marshal.StructureToPtr(props, p, false);
+				data.callback(type, handle, p);
+				props = global::System.Runtime.InteropServices.Marshal.PtrToStructure<PROGRAMMER_SOUND_PROPERTIES>(p);
+			}
+			finally { global::System.Runtime.InteropServices.Marshal.FreeHGlobal(p); }
+			if (type == EVENT_CALLBACK_TYPE.CREATE_PROGRAMMER_SOUND && AudioTable.lengths.TryGetValue(props.sound, out uint ms))
+			{
+				data.programmerSound = props.sound;
+				data.programmerSoundMs = ms;
+			}
 		}
 
 		/// <summary>Frees the released instances that have stopped playing (nothing else looks at a released handle).</summary>
@@ -193,6 +223,8 @@ namespace FMOD.Studio
 			d.playStart = Time.unscaledTime;
 			d.startFrame = Time.frameCount;
 			Registry.Fire(handle, d, restart ? EVENT_CALLBACK_TYPE.RESTARTED : EVENT_CALLBACK_TYPE.STARTED);
+			if (d.callback != null && d.programmerSound == IntPtr.Zero)
+				Registry.ProgrammerSound(handle, d, EVENT_CALLBACK_TYPE.CREATE_PROGRAMMER_SOUND);
 			Registry.Get(handle);
 			return RESULT.OK;
 		}
@@ -378,7 +410,7 @@ namespace FMOD.Studio
 		}
 	}
 
-	/// <summary>The Studio system: global parameters (held by name and id), buses and VCAs. No banks or sound tables ship.</summary>
+	/// <summary>The Studio system: global parameters (held by name and id), buses and VCAs, the audio table's keys. No banks ship.</summary>
 	public struct System
 	{
 		public IntPtr handle;
@@ -408,11 +440,14 @@ namespace FMOD.Studio
 			return RESULT.OK;
 		}
 
-		/// <summary>No audio tables ship, so no key is found.</summary>
+		/// <summary>A key of the audio table (see FMOD.AudioTable): the sound to create is the key itself, its only sub-sound.</summary>
 		public RESULT getSoundInfo(string key, out SOUND_INFO info)
 		{
 			info = default(SOUND_INFO);
-			return RESULT.ERR_EVENT_NOTFOUND;
+			if (!AudioTable.TryGet(key, out _))
+				return RESULT.ERR_EVENT_NOTFOUND;
+			info.name_or_data = key;
+			return RESULT.OK;
 		}
 
 		public RESULT getMemoryUsage(out MEMORY_USAGE memoryusage)
