@@ -48,9 +48,33 @@ namespace Host
 			Prop("Boulders", "Destructible Boulder", 1, spawn + new Vector3(4, 0, 4));
 			Prop("Kindlevine Plants", "Destructible Kindlevine Plant", 2, spawn + new Vector3(-4, 0, 4));
 
+			// a solar crystal: solar panels within its radius make power
+			GameObject crystalGo = Obj("Solar Crystal");
+			crystalGo.transform.position = new Vector3(18f, 21f, 18f); // on the ground (y 20)
+			SolarEntity crystal = Add<SolarEntity>(crystalGo);
+			crystal.powerRadius = 6f;
+			crystal.powerOutput = 40f;
+
+			// the box lightning strikes in (its scale in voxels): x 50..59, y 15..34, z 20..29
+			GameObject stormGo = Obj("Lightning Bounds");
+			stormGo.transform.position = new Vector3(55f, 25f, 25f);
+			stormGo.transform.localScale = new Vector3(10f, 20f, 10f);
+			Fill(Add<LightningBounds>(stormGo), 1);
+
+			// the level's production terminal (assets/Level/ValleySceneObjects.txt), built by FlowManager as the level loads
+			GameObject terminalGo = Obj("Prebuilt Production Terminal");
+			PreBuiltMachine terminal = Add<PreBuiltMachine>(terminalGo);
+			terminal.machineType = AssetLoader.Load<BuilderInfo>("Production Terminal");
+			terminal.pos = new Vector3Int(26, 20, 4);
+			terminal.protectionStatus = ProtectionStatus.Protected | ProtectionStatus.RestrictedInventory;
+			terminal.prodTerminalConfig = AssetLoader.Load<ProdTerminalConfig>("Terminal Valley");
+
 			pickupGo.SetActive(true);
 			doorGo.SetActive(true);
 			pedestalGo.SetActive(true);
+			crystalGo.SetActive(true);
+			stormGo.SetActive(true);
+			terminalGo.SetActive(true);
 		}
 
 		/// <summary>One destructible prop of that data, placed in the streamed props as a level's baked frill data is.</summary>
