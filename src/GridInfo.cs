@@ -323,7 +323,7 @@ public struct GridInfo {
                     // A cable's own ports are not reset here, which stops it from connecting to
                     // itself.
                     if (info.GetInstanceType() != MachineTypeEnum.HighVoltageCable) { // no connecting to ourself
-                        hvcPort.SetFrom(portInfo, in myRef, in minPos, in dims, yawRot, false, 0, i);
+                        hvcPort.SetFrom(portInfo, in myRef, in minPos, in dims, yawRot, false, 0, hvcPortIdx - 1);
                     }
                     break;
             }

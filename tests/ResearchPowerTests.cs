@@ -129,14 +129,39 @@ public class ResearchPowerTests : IClassFixture<ResearchPowerGame>
 	public void ProductionTerminalUpgradesToTier1()
 	{
 		Assert.True(GridManager.instance.TryGetMachine(new Vector3Int(26, 20, 4), out GenericMachineInstanceRef terminal), "the level's terminal");
-		// the player opens it (ProductionTerminalCallbacks.Interact)
-		Send(new ActivateMachineAction { info = new ActivateMachineInfo { machineId = terminal.instanceId } });
 		ref var pt = ref terminal.Get<ProductionTerminalInstance>();
-		Console.WriteLine($"state={pt.interactionState} energy={pt.targetEnergyRequirement} cur={pt.curEnergyAvailable} req={pt.resourcesRequired?.Length} primary={pt.primary.instanceId} me={terminal.instanceId}");
+		// the player opens it (ProductionTerminalCallbacks.Interact): tier 1 asks 10 frames, 20 wires and 1 MJ over high voltage
+		Send(new ActivateMachineAction { info = new ActivateMachineInfo { machineId = terminal.instanceId } });
+		Assert.Equal(0, pt.interactionState);
 		Give(terminal, "Iron Frame", 10);
 		Give(terminal, "Copper Wire", 20);
-		Console.WriteLine($"frames={terminal.GetInventory(0).GetResourceCount(Id("Iron Frame"))} wire={terminal.GetInventory(0).GetResourceCount(Id("Copper Wire"))} check={pt.CheckForRequiredResources()}");
-		Send(new UpgradeProductionTerminalAction { info = new UpgradeProductionTerminalInfo { machineId = terminal.instanceId, unlockLevel = pt.interactionState } });
-		Assert.Equal(1, terminal.Get<ProductionTerminalInstance>().interactionState);
+
+		// two cranked generators and two accumulators, its voltage stepper cabled to the terminal's port (what HighVoltageCableBuilder sends)
+		for (int x = 32; x <= 40; x++) Build("Metal Floor", new Vector3Int(x, 20, 10));
+		foreach (int x in new[] { 32, 34 }) PowerGeneratorDefinition.ActivateCrank(Build("Crank Generator", new Vector3Int(x, 21, 10)).Cast<PowerGeneratorInstance>());
+		Build("Accumulator", new Vector3Int(39, 21, 10));
+		Build("Accumulator", new Vector3Int(40, 21, 10));
+		var stepper = Build("Voltage Stepper", new Vector3Int(36, 21, 10));
+		int cable = Id("High Voltage Cable");
+		Inv.AddResources(cable, 1);
+		var info = new HvcBuildInfo { machineType = cable };
+		info.SetStartConnection(stepper.MyGridInfo.hvcPorts[0]);
+		info.SetEndConnection(terminal.MyGridInfo.hvcPorts[0]);
+		Send(new HVCBuildAction { info = info, resourceCostID = cable, resourceCostAmount = 1, recipeId = -1 });
+		Assert.True(terminal.GetPowerInfo().hvNetwork >= 0, "terminal on the high-voltage network");
+
+		var upgrade = new UpgradeProductionTerminalAction { info = new UpgradeProductionTerminalInfo { machineId = terminal.instanceId, unlockLevel = 0 } };
+		Send(upgrade);
+		Assert.Equal(0, pt.interactionState); // not charged yet
+		Assert.True(Game.RunUntil(() => terminal.Get<ProductionTerminalInstance>().curEnergyAvailable >= 1000, 1500), "charged: " + pt.curEnergyAvailable);
+		float stored = PowerState.instance.GetCurrentAccumulatorEnergy();
+		// the menu's upgrade button (ProductionTerminalMenu)
+		Send(new UpgradeProductionTerminalAction { info = new UpgradeProductionTerminalInfo { machineId = terminal.instanceId, unlockLevel = 0 } }, 1);
+		ref var after = ref terminal.Get<ProductionTerminalInstance>();
+		Assert.Equal(1, after.interactionState);
+		Assert.True(TechTreeState.instance.HasTier(TechTreeState.ResearchTier.Tier1), "tier 1 researchable");
+		Assert.Equal(0, terminal.GetInventory(0).GetResourceCount(Id("Iron Frame")));
+		Assert.Equal(0, terminal.GetInventory(0).GetResourceCount(Id("Copper Wire")));
+		Assert.True(PowerState.instance.GetCurrentAccumulatorEnergy() < stored - 900, "1 MJ drawn: " + stored + " -> " + PowerState.instance.GetCurrentAccumulatorEnergy());
 	}
 }
