@@ -71,7 +71,6 @@ public class ResearchPowerTests : IClassFixture<ResearchPowerGame>
 		Send(new ResearchCoreBuildAction { info = new ResearchCoreBuildInfo { machineType = core.uniqueId, startCorner = new Vector3Int(10, 20, 4), endCorner = new Vector3Int(11, 20, 4) }, resourceCostID = core.uniqueId, resourceCostAmount = 2 });
 		Assert.True(GridManager.instance.TryGetMachine(new Vector3Int(11, 20, 4), out var placed) && placed.typeIndex == MachineTypeEnum.ResearchCore, "cores on the grid");
 		Assert.Equal(cores - 2, Inv.GetResourceCount(core.uniqueId));
-		Console.WriteLine("available " + tech.NumCoresAvailable(ResearchCoreDefinition.CoreType.Blue) + " energy " + PowerState.instance.GetCurrentAccumulatorEnergy());
 
 		// the tech tree's research button (TechTreeGrid)
 		Assert.True(tech.TryResearchTech(unlock), "can research");
@@ -109,7 +108,7 @@ public class ResearchPowerTests : IClassFixture<ResearchPowerGame>
 	[Fact]
 	public void LightningRodTakesTheStrike()
 	{
-		// a copper spire in the level's lightning bounds: conductive voxels with a gap between, found as the terrain loads
+		// a copper spire in the level's lightning bounds (conductive voxels with a gap between), then the scan VoxelManager runs on the loaded terrain
 		var copper = Asset<VoxelMaterial>("Voxel Copper Vein");
 		VoxelManager.instance.ModifyVoxelAt(new Vector3Int(55, 19, 25), copper);
 		VoxelManager.instance.ModifyVoxelAt(new Vector3Int(55, 27, 25), copper);
@@ -129,10 +128,9 @@ public class ResearchPowerTests : IClassFixture<ResearchPowerGame>
 	public void ProductionTerminalUpgradesToTier1()
 	{
 		Assert.True(GridManager.instance.TryGetMachine(new Vector3Int(26, 20, 4), out GenericMachineInstanceRef terminal), "the level's terminal");
-		ref var pt = ref terminal.Get<ProductionTerminalInstance>();
 		// the player opens it (ProductionTerminalCallbacks.Interact): tier 1 asks 10 frames, 20 wires and 1 MJ over high voltage
 		Send(new ActivateMachineAction { info = new ActivateMachineInfo { machineId = terminal.instanceId } });
-		Assert.Equal(0, pt.interactionState);
+		Assert.Equal(0, terminal.Get<ProductionTerminalInstance>().interactionState);
 		Give(terminal, "Iron Frame", 10);
 		Give(terminal, "Copper Wire", 20);
 
@@ -150,15 +148,14 @@ public class ResearchPowerTests : IClassFixture<ResearchPowerGame>
 		Send(new HVCBuildAction { info = info, resourceCostID = cable, resourceCostAmount = 1, recipeId = -1 });
 		Assert.True(terminal.GetPowerInfo().hvNetwork >= 0, "terminal on the high-voltage network");
 
-		var upgrade = new UpgradeProductionTerminalAction { info = new UpgradeProductionTerminalInfo { machineId = terminal.instanceId, unlockLevel = 0 } };
-		Send(upgrade);
-		Assert.Equal(0, pt.interactionState); // not charged yet
-		Assert.True(Game.RunUntil(() => terminal.Get<ProductionTerminalInstance>().curEnergyAvailable >= 1000, 1500), "charged: " + pt.curEnergyAvailable);
-		float stored = PowerState.instance.GetCurrentAccumulatorEnergy();
 		// the menu's upgrade button (ProductionTerminalMenu)
-		Send(new UpgradeProductionTerminalAction { info = new UpgradeProductionTerminalInfo { machineId = terminal.instanceId, unlockLevel = 0 } }, 1);
-		ref var after = ref terminal.Get<ProductionTerminalInstance>();
-		Assert.Equal(1, after.interactionState);
+		UpgradeProductionTerminalAction Upgrade() => new UpgradeProductionTerminalAction { info = new UpgradeProductionTerminalInfo { machineId = terminal.instanceId, unlockLevel = 0 } };
+		Send(Upgrade());
+		Assert.Equal(0, terminal.Get<ProductionTerminalInstance>().interactionState); // not charged yet
+		Assert.True(Game.RunUntil(() => terminal.Get<ProductionTerminalInstance>().curEnergyAvailable >= 1000, 1500), "charged");
+		float stored = PowerState.instance.GetCurrentAccumulatorEnergy();
+		Send(Upgrade(), 1);
+		Assert.Equal(1, terminal.Get<ProductionTerminalInstance>().interactionState);
 		Assert.True(TechTreeState.instance.HasTier(TechTreeState.ResearchTier.Tier1), "tier 1 researchable");
 		Assert.Equal(0, terminal.GetInventory(0).GetResourceCount(Id("Iron Frame")));
 		Assert.Equal(0, terminal.GetInventory(0).GetResourceCount(Id("Copper Wire")));
