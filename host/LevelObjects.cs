@@ -7,7 +7,8 @@ namespace Host
 {
 	/// <summary>
 	/// The world objects of the level's first scene that the player interacts with: a pickup, a door opened with a key
-	/// item, and a research pedestal. Each near the spawn point, made inactive and activated with the scene.
+	/// item, and a research pedestal near the spawn point; a solar crystal, the lightning bounds and the prebuilt
+	/// production terminal. Each made inactive and activated with the scene.
 	/// </summary>
 	public static class LevelObjects
 	{
