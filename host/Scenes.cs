@@ -487,6 +487,7 @@ namespace Host
 			player.fpcontroller = Add<PlayerFirstPersonController>(body);
 			GameObject rig = Obj("Camera Rig", body.transform, true);
 			player.camController = Add<FirstPersonCameraController>(rig);
+			Add<PerlinScreenShake>(Obj("Screen Shake", rig.transform, true)); // the screen shake that builds, the M.O.L.E. and blasts add to
 			GameObject camGo = Obj("Main Camera", rig.transform, true);
 			camGo.tag = "MainCamera";
 			player.cam = camGo.AddComponent<Camera>();
