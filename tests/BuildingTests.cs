@@ -175,12 +175,14 @@ public class BuildingTests : IClassFixture<BuildingGame>
 		centerPt = (Vector3)(min + max) * 0.5f, currentSize = max.x - min.x + 1, shape = MOLEActionInfo.Shape.Cube, type = TerrainManipulator.Mode.Tunnel, intMin = min, intMax = max } };
 
 	[Fact]
-	public void MoleTunnelDigsTheBox()
+	public void MoleTunnelDigsTheBoxForItsDirt()
 	{
 		Vector3Int min = new Vector3Int(4, 17, 4), max = new Vector3Int(6, 19, 6);
+		int dirt = Inv.GetResourceCount(Res("Dirt"));
 		Assert.Equal(27, Solid(min, max));
 		Send(Tunnel(min, max));
 		Assert.Equal(0, Solid(min, max));
+		Assert.Equal(dirt + 27, Inv.GetResourceCount(Res("Dirt"))); // one dirt a soil voxel
 	}
 
 	[Fact]
@@ -297,6 +299,61 @@ public class BuildingTests : IClassFixture<BuildingGame>
 		Send(new MemoryTreeCoreBuildAction { info = new MemoryTreeCoreBuildInfo { cores = new[] { pending } } });
 		Assert.True(MachineManager.instance.GetGenericRefFromId(pending.machineId, out var built), "core built");
 		Assert.Equal(core.uniqueId, built.GetCommonInfo().resId);
+	}
+
+	// A machine damaged (as a lightning strike leaves it) is repaired by what a repair kit's use sends, for one kit; without a kit it stays damaged.
+	[Fact]
+	public void RepairKitRepairsADamagedMachine()
+	{
+		ResourceInfo kit = Res("Repair Kit");
+		Assert.Same(kit, Player.instance.equipment.repairKit.info);
+		GenericMachineInstanceRef smelter = Build("Smelter", new Vector3Int(52, 20, 20));
+		smelter.Damage();
+		Send(new RepairAction { info = new RepairInfo { machineID = smelter.instanceId } });
+		Assert.True(smelter.IsDamaged, "no kit, no repair");
+		Inv.AddResources(kit, 2);
+		Send(new RepairAction { info = new RepairInfo { machineID = smelter.instanceId } });
+		Assert.False(smelter.IsDamaged, "repaired");
+		Assert.Equal(1, Inv.GetResourceCount(kit));
+	}
+
+	// A memory tree on a cranked generator's floor turns a core from its inventory into a research core above it.
+	[Fact]
+	public void PoweredMemoryTreeGrowsACore()
+	{
+		var def = (MemoryTreeDefinition)Res("Memory Tree");
+		float interval = def.coreBuildInterval;
+		def.coreBuildInterval = 0.5f;
+		try
+		{
+			for (int x = 48; x <= 53; x++) Build("Metal Floor", new Vector3Int(x, 20, 24));
+			GenericMachineInstanceRef gen = Build("Crank Generator", new Vector3Int(48, 21, 24));
+			GenericMachineInstanceRef tree = Build("Memory Tree", new Vector3Int(50, 21, 24));
+			ResourceInfo core = Res("Research Core 480nm (Blue)");
+			Inventory(tree).AddResources(core.uniqueId, 1);
+			Vector3Int place = tree.Get<MemoryTreeInstance>().corePlaces[0];
+			Game.RunFrames(60);
+			Assert.False(MachineAt(place).IsValid(), "no growth without power");
+			PowerGeneratorDefinition.ActivateCrank(gen.Cast<PowerGeneratorInstance>());
+			Assert.True(Game.RunUntil(() => MachineAt(place).IsValid(), 300), "core grown");
+			Assert.Equal(core.uniqueId, MachineAt(place).GetCommonInfo().resId);
+			Assert.Equal(0, Inventory(tree).GetResourceCount(core.uniqueId));
+		}
+		finally { def.coreBuildInterval = interval; }
+	}
+
+	// Building and erasing logs no exception (the build effect, the machine visuals).
+	[Fact]
+	public void BuildingLogsNoException()
+	{
+		string log = MultiplayerTests.Logged(() =>
+		{
+			Inv.AddResources(Res("Assembler"), 1);
+			Send(BuildAction("Assembler", new Vector3Int(52, 20, 34), 0, 3), 60);
+			GenericMachineInstanceRef inserter = Build("Inserter", new Vector3Int(52, 20, 38));
+			Send(new EraseMachineAction { info = new EraseMachineInfo { machineIDs = new[] { inserter.instanceId } } }, 60);
+		});
+		Assert.DoesNotContain("[Exception]", log);
 	}
 
 	// The drill's builder sends the default builder's action; the drill's definition makes its own instance.
