@@ -170,6 +170,8 @@ namespace Host
 				visual.animData.animationData = BlankClip();
 			if (c is PlanterVisuals planter && planter.plantMeshMatrixIndices.Count < 4)
 				planter.plantMeshMatrixIndices.AddRange(new int[4 - planter.plantMeshMatrixIndices.Count]);
+			if (c is StructureVisuals structure && structure._colliderVariationAssignment.Length == 0) // the one collider of its baked data, in every variation
+				structure._colliderVariationAssignment = new[] { VariationIndex.Everything };
 			if (c is ConveyorVisuals belt) // one shape visual per belt shape, each with the one build effect and hologram the data has
 				for (int i = belt.visuals.Count; i < (int)ConveyorInstance.BeltShape.NumTypes; i++) { BeltShapeVisuals v = Wiring.Make<BeltShapeVisuals>(((ConveyorInstance.BeltShape)i) + " Belt", c.transform); v.beltShape = (ConveyorInstance.BeltShape)i; Wiring.Fill(v, 1); belt.visuals.Add(v); }
 		}
