@@ -173,7 +173,12 @@ namespace Host
 			if (c is StructureVisuals structure && structure._colliderVariationAssignment.Length == 0) // the one collider of its baked data, in every variation
 				structure._colliderVariationAssignment = new[] { VariationIndex.Everything };
 			if (c is ConveyorVisuals belt) // one shape visual per belt shape, each with the one build effect and hologram the data has
+			{
 				for (int i = belt.visuals.Count; i < (int)ConveyorInstance.BeltShape.NumTypes; i++) { BeltShapeVisuals v = Wiring.Make<BeltShapeVisuals>(((ConveyorInstance.BeltShape)i) + " Belt", c.transform); v.beltShape = (ConveyorInstance.BeltShape)i; Wiring.Fill(v, 1); belt.visuals.Add(v); }
+				// a static mesh per shape, the vertical belt's pieces after it (ConveyorMachineList's VERT_ offsets)
+				GPUInstancer.GPUInstancerPrefab mesh = InstancedPrefab("Belt Mesh").GetComponent<GPUInstancer.GPUInstancerPrefab>();
+				if (belt.gpuiStaticMeshes.Length == 0) belt.gpuiStaticMeshes = Enumerable.Range(0, (int)ConveyorInstance.BeltShape.Vertical + 6).Select(i => new GpuiPrefabSettings { prefab = mesh, matrixIndex = 0 }).ToArray();
+			}
 		}
 
 		static MachineAnimations.AnimClipScriptableObject s_BlankClip;
