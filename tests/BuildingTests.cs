@@ -342,17 +342,24 @@ public class BuildingTests : IClassFixture<BuildingGame>
 		finally { def.coreBuildInterval = interval; }
 	}
 
-	// Building and erasing logs no exception (the build effect, the machine visuals).
+	// Building and erasing logs no exception (the build effect, the machine visuals of the art-less prefabs).
 	[Fact]
 	public void BuildingLogsNoException()
 	{
 		string log = MultiplayerTests.Logged(() =>
 		{
-			Inv.AddResources(Res("Assembler"), 1);
-			Send(BuildAction("Assembler", new Vector3Int(52, 20, 34), 0, 3), 60);
+			foreach (string m in new[] { "Assembler", "Metal Floor", "Mining Drill", "Water Wheel", "Blast Smelter" }) Inv.AddResources(Res(m), 1);
+			Inv.AddResources(Res("Conveyor Belt"), 3);
+			NetworkMessageRelay.instance.SendNetworkAction(BuildAction("Assembler", new Vector3Int(50, 20, 34), 0, 3));
+			NetworkMessageRelay.instance.SendNetworkAction(BuildAction("Metal Floor", new Vector3Int(50, 20, 38)));
+			NetworkMessageRelay.instance.SendNetworkAction(BuildAction("Mining Drill", new Vector3Int(54, 20, 34)));
+			NetworkMessageRelay.instance.SendNetworkAction(BuildAction("Water Wheel", new Vector3Int(54, 20, 38)));
+			NetworkMessageRelay.instance.SendNetworkAction(BuildAction("Blast Smelter", new Vector3Int(50, 20, 41)));
+			Send(BeltAction(new Vector3Int(56, 20, 41), 3, 0), 60);
 			GenericMachineInstanceRef inserter = Build("Inserter", new Vector3Int(52, 20, 38));
 			Send(new EraseMachineAction { info = new EraseMachineInfo { machineIDs = new[] { inserter.instanceId } } }, 60);
 		});
+		Assert.Equal(MachineTypeEnum.BlastSmelter, MachineAt(new Vector3Int(50, 20, 41)).typeIndex);
 		Assert.DoesNotContain("[Exception]", log);
 	}
 
