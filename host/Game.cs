@@ -146,9 +146,21 @@ namespace Host
 			LoadingUI.instance.confirmedLoad = true;
 			DJManager.instance.OnFinishInit();
 			bool inGame = RunUntil(() => InGame, maxFrames);
+			if (inGame) TerrainChunks();
 			if (inGame) Debug.Log("[Host] loading screen dismissed, in game at frame " + Frame + ", sim tick " + MachineManager.instance.curTick);
 			else Debug.LogError("[Host] the game did not start running: " + State());
 			return inGame;
+		}
+
+		/// <summary>
+		/// The terrain's chunks as Voxeland builds them around the player from its cache: each gets the game's voxel state
+		/// through the game's own hook (VoxelManager.CopyOverStateDataToVoxeland), and the terrain's colliders follow it.
+		/// </summary>
+		static void TerrainChunks()
+		{
+			VoxelManager vm = VoxelManager.instance;
+			vm.GetChunksForRegion(Wiring.Get<Vector3Int>(vm, "_voxBoundsMin"), Wiring.Get<Vector3Int>(vm, "_voxBoundsMax"), out System.Collections.Generic.List<int> ids);
+			foreach (int id in ids) vm.CopyOverStateDataToVoxeland(id);
 		}
 
 		/// <summary>Where the flow stands (for the log when it stalls).</summary>

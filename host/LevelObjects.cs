@@ -66,7 +66,8 @@ namespace Host
 			data.boundsSize = data.destructibleData.boundsSize;
 			data.boundsCenter = data.destructibleData.boundsCenter;
 			Matrix4x4 matrix = Matrix4x4.TRS(pos, Quaternion.identity, Vector3.one);
-			data.collisionData = new[] { new StreamableData.ColliderData { colliderType = 0, colliderSize = data.boundsSize, colliderOffset = data.boundsCenter, matrix = matrix, rot = Quaternion.identity, scale = Vector3.one } };
+			// the collider's matrix is its place on the prop (the prop's own matrix places it in the world)
+			data.collisionData = new[] { new StreamableData.ColliderData { colliderType = 0, colliderSize = data.boundsSize, colliderOffset = data.boundsCenter, matrix = Matrix4x4.identity, rot = Quaternion.identity, scale = Vector3.one } };
 			int chunk = VoxelManager.GetChunkId(pos);
 			data.registeredID = "Valley " + name;
 			data.spawnDataCollections = new[] { new PropStreaming.SpawnDataCollection {

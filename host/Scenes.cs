@@ -440,6 +440,13 @@ namespace Host
 			tr.mr = tempRenderer.AddComponent<MeshRenderer>();
 			props.rendererManager.tempRendererPrefab = tr;
 			Fill(props, 1);
+			// the frob and prop collider pools' prefabs: one shape each, on the object itself; frobs tagged as the tools look for
+			props.frobManager.boxFrobPrefab = ShapePrefab<Frobbable, BoxCollider>("Box Frob", "boxCollider");
+			props.frobManager.sphereFrobPrefab = ShapePrefab<Frobbable, SphereCollider>("Sphere Frob", "sphereCollider");
+			props.frobManager.capsuleFrobPrefab = ShapePrefab<Frobbable, CapsuleCollider>("Capsule Frob", "capsuleCollider");
+			props.frobManager.boxColliderPrefab = ShapePrefab<StreamedPropCollider, BoxCollider>("Box Prop Collider", "boxCollider");
+			props.frobManager.sphereColliderPrefab = ShapePrefab<StreamedPropCollider, SphereCollider>("Sphere Prop Collider", "sphereCollider");
+			props.frobManager.capsuleColliderPrefab = ShapePrefab<StreamedPropCollider, CapsuleCollider>("Capsule Prop Collider", "capsuleCollider");
 			GameObject occGo = Obj("VoxelChunkOcclusionManager");
 			Fill(Add<VoxelChunkOcclusionManager>(occGo), 0);
 			GameObject billboardGo = Obj("GPUIOverlayBillboardManager");
@@ -459,6 +466,18 @@ namespace Host
 
 			foreach (GameObject go in new[] { logicGo, simGo, propGo, occGo, billboardGo, conveyorGo, relayGo, playerGo }) go.SetActive(true);
 		}
+
+		static T ShapePrefab<T, TShape>(string name, string shapeField) where T : Component where TShape : Collider
+		{
+			GameObject go = AssetLoader.CreatePrefab(name);
+			if (typeof(T) == typeof(Frobbable)) go.tag = "Frobbable";
+			T part = go.AddComponent<T>();
+			Field(part, shapeField, go.AddComponent<TShape>());
+			return part;
+		}
+
+		/// <summary>The layers the scene gives the physics queries: the terrain on Default, machines on Constructable, props on Destructible.</summary>
+		static readonly int s_AimMask = LayerMask.GetMask("Default", "Destructible", "Player Ignored Destructible", "Constructable");
 
 		/// <summary>The player: its parts on one object, the first-person controller with the main camera, the UI and map cameras.</summary>
 		static GameObject BuildPlayer()
@@ -487,6 +506,8 @@ namespace Host
 			player.fpcontroller = Add<PlayerFirstPersonController>(body);
 			GameObject rig = Obj("Camera Rig", body.transform, true);
 			player.camController = Add<FirstPersonCameraController>(rig);
+			// the screen shake of hits and blasts (it moves its own object, beside the camera here)
+			Fill(Add<PerlinScreenShake>(Obj("Screen Shake", rig.transform, true)), 1);
 			GameObject camGo = Obj("Main Camera", rig.transform, true);
 			camGo.tag = "MainCamera";
 			player.cam = camGo.AddComponent<Camera>();
@@ -514,6 +535,17 @@ namespace Host
 			Fill(fade, 1);
 			foreach (Component c in playerGo.GetComponents<Component>()) if (c is MonoBehaviour mb) Fill(mb, 2);
 			Fill(player.fpcontroller, 2);
+			// the player's body is on the Player layer; what it stands on, aims at, builds on and snaps to
+			foreach (Collider c in body.GetComponentsInChildren<Collider>(true)) c.gameObject.layer = LayerMask.NameToLayer("Player");
+			Field(player.fpcontroller, "groundLayer", (LayerMask)LayerMask.GetMask("Default", "Destructible", "Constructable"));
+			Field(player.fpcontroller, "aimLayer", (LayerMask)s_AimMask);
+			Field(player.builder, "_defaultMask", (LayerMask)s_AimMask);
+			Field(player.builder, "_snapMask", (LayerMask)LayerMask.GetMask("Snap"));
+			Field(player.builder, "buildableMask", (LayerMask)LayerMask.GetMask("Constructable"));
+			Field(player.interaction, "defaultMask", (LayerMask)s_AimMask);
+			Field(player.interaction, "buildableMask", (LayerMask)LayerMask.GetMask("Constructable"));
+			// the arms model's animation events (the tools' swing and impact) reach the game through this
+			Add<AnimatorEventCallbacks>(player.fpcontroller.armsAnimator.gameObject);
 			Fill(player.camController, 2);
 			Fill(player.mapCam, 2);
 
@@ -542,8 +574,8 @@ namespace Host
 		{
 			GameObject root = Obj("VoxelManager");
 			VoxelManager vm = Add<VoxelManager>(root);
+			// an active prefab, as in the project: the terrain the voxel manager makes from it wakes (its chunk colliders)
 			GameObject prefab = AssetLoader.CreatePrefab("Voxeland");
-			prefab.SetActive(false);
 			Voxeland vox = prefab.AddComponent<Voxeland>();
 			Field(vm, "_prefabVoxeland", vox);
 			Field(vm, "cracks", Add<VoxelCracksManager>(Obj("Voxel Cracks", root.transform, true)));

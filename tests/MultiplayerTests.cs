@@ -168,13 +168,12 @@ public class MultiplayerTests : IClassFixture<MultiplayerFixture>
 		Send(new SetNexusTeamAction { info = new SetNexusTeamInfo { machineID = home.Get<NexusInstance>().commonInfo.instanceId, nexusActionType = ENexusActionType.SetTeam, team = EMultiplayerTeam.Team_2 } });
 		Assert.Equal(EMultiplayerTeam.Team_1, home.Get<NexusInstance>().team);
 
-		// the trigger: a shot fired (it hits nothing here), then a shot on an object scores
-
+		// the trigger: a shot fired at the ground it aims at scores
+		Player.instance.cam.transform.rotation = Quaternion.LookRotation(Vector3.down);
+		Game.RunFrames(2);
 		gun.OnPress();
 		Assert.Equal(LaserGun.EState.OnCooldown, gun.State);
 		Game.RunFrames(3);
-		Assert.Equal(0, Mp.RuntimeState.Players[0].Points);
-		Send(new ShootAction { info = new ShootInfo { hitType = ShootInfo.EHitType.DefaultHit, origin = Vector3.zero, target = Vector3.forward } });
 		Assert.Equal(1, Mp.RuntimeState.Players[0].Points);
 
 		// standing in the loot nexus for its loot time loots it

@@ -32,20 +32,6 @@ public class PlayerTests : IClassFixture<PlayerGameFixture>
 
 	static void Send(NetworkAction a) { NetworkMessageRelay.instance.SendNetworkAction(a); Tick(); }
 
-	[Fact]
-	public void PickaxeHitDigsTheVoxelAndGivesOre()
-	{
-		var p = Player.instance;
-		Vector3Int coord = new Vector3Int(10, 19, 10);
-		ResourceInfo iron = SaveState.GetResInfoFromId(VoxelManager.instance.GetVoxelType(coord).oreTypeUniqueId);
-		int before = p.inventory.GetResourceCount(iron);
-		// what the pickaxe's impact sends for the voxel it struck, until it breaks
-		for (int i = 0; i < 20 && VoxelManager.instance.GetVoxelType(coord) != null; i++)
-			Send(Hit(coord, VoxelManager.instance.GetVoxelType(coord)));
-		Assert.Null(VoxelManager.instance.GetVoxelType(coord));
-		Assert.True(p.inventory.GetResourceCount(iron) > before);
-	}
-
 	/// <summary>The game's own resource of that name (its lookup by id).</summary>
 	static ResourceInfo Res(string name) => SaveState.GetResInfoFromId(AssetLoader.Load<ResourceInfo>(name).uniqueId);
 
@@ -278,12 +264,47 @@ public class PlayerTests : IClassFixture<PlayerGameFixture>
 		Assert.True(body.enabled && !vehicle.enabled);
 	}
 
+	/// <summary>
+	/// The player at eye, looking at target, the pickaxe selected and use pressed (what PlayerEquipment does on the press);
+	/// then the swing's impact event, as the arms animation fires it, until done holds.
+	/// </summary>
+	static void Swing(Vector3 eye, Vector3 target, Func<bool> done)
+	{
+		var p = Player.instance;
+		p.fpcontroller.transform.position = eye;
+		Tick(2);
+		p.toolbar.Select(p.toolbar.GetInfoSetIndex(Res("Mining Pick")));
+		Tick(2);
+		p.cam.transform.rotation = Quaternion.LookRotation(target - p.cam.transform.position);
+		Tick(2);
+		Assert.True(p.fpcontroller.hasCamHit, "the camera's aim meets " + target);
+		p.toolbar.selectedEquippableResource.OnPress();
+		Assert.True(p.fpcontroller.armsAnimator.GetBool("pickaxeOn"), "the arms swing");
+		var events = p.fpcontroller.armsAnimator.GetComponent<AnimatorEventCallbacks>();
+		for (int i = 0; i < 20 && !done(); i++)
+		{
+			Wiring.Call(events, "OnPickaxeImpact");
+			Tick();
+		}
+	}
+
 	[Fact]
-	public void PickaxeHitsBreakABoulderForItsReward()
+	public void PickaxeSwungAtTheGroundDigsTheVoxelItAimsAt()
+	{
+		var inv = Player.instance.inventory;
+		Vector3Int coord = new Vector3Int(11, 19, 11);
+		ResourceInfo iron = SaveState.GetResInfoFromId(VoxelManager.instance.GetVoxelType(coord).oreTypeUniqueId);
+		int before = inv.GetResourceCount(iron);
+		Swing(new Vector3(11.5f, 22f, 8.5f), new Vector3(11.5f, 20f, 11.5f), () => VoxelManager.instance.GetVoxelType(coord) == null);
+		Assert.Null(VoxelManager.instance.GetVoxelType(coord));
+		Assert.True(inv.GetResourceCount(iron) > before);
+	}
+
+	[Fact]
+	public void PickaxeSwungAtABoulderBreaksItForItsReward()
 	{
 		var pm = PropStreaming.PropManager.instance;
 		var inv = Player.instance.inventory;
-		var pick = Player.instance.equipment.GetComponentInChildren<Pickaxe>(true);
 		StreamableData boulders = GameObject.Find("Boulders").GetComponent<StreamableData>();
 		PropStreaming.SpawnData spawn = boulders.spawnDataCollections[0].spawnData[0];
 		ResourceInfo limestone = Res("Limestone");
@@ -292,11 +313,8 @@ public class PlayerTests : IClassFixture<PlayerGameFixture>
 		Send(new HitDestructibleAction { info = new HitDestructibleInfo { hitStrength = 0, impactPos = new[] { spawn.matrix.GetPosition() }, impactRadius = 1, propLookups = new[] { spawn.lookup } } });
 		Assert.True(pm.GetPropState(spawn.lookup, out var untouched) && untouched.isAlive);
 		Assert.Equal(boulders.destructibleData.startHealth, untouched.currentHealth);
-		for (int i = 0; i < 5 && pm.GetPropState(spawn.lookup, out var state) && state.isAlive; i++)
-		{
-			o.WriteLine("hit " + i + " health " + state.currentHealth);
-			Send(new HitDestructibleAction { info = new HitDestructibleInfo { hitStrength = pick.strength, impactPos = new[] { spawn.matrix.GetPosition() }, impactRadius = 1, propLookups = new[] { spawn.lookup } } });
-		}
+		Vector3 at = spawn.matrix.GetPosition() + boulders.boundsCenter;
+		Swing(at + new Vector3(4, 0, 4), at, () => pm.GetPropState(spawn.lookup, out var s) && !s.isAlive);
 		Assert.True(pm.GetPropState(spawn.lookup, out var end));
 		Assert.False(end.isAlive, "boulder broken");
 		Assert.Equal(before + 5, inv.GetResourceCount(limestone));

@@ -8,7 +8,7 @@ namespace Voxeland5
 	/// <summary>
 	/// A voxel terrain. Its blocks are kept in data (block coordinates are relative to the
 	/// object's position); chunks are reported loaded as soon as they are asked for, and no mesh
-	/// is built.
+	/// is built: the chunks' colliders are one ChunkCollider that the physics queries walk.
 	/// </summary>
 	public class Voxeland : MonoBehaviour
 	{
@@ -52,6 +52,9 @@ namespace Voxeland5
 			// A copy made by Instantiate keeps the data and settings but gets its own chunks and block type list.
 			chunks = new Dictionary<Coord, Chunk>();
 			landTypes = landTypes == null ? new BlockTypeList() : landTypes.Copy();
+			if (GetComponent<ChunkCollider>() == null) gameObject.AddComponent<ChunkCollider>();
+			// a terrain outlives the scene it was made in (the loading screen's); its owner destroys the ones left over
+			DontDestroyOnLoad(gameObject);
 		}
 
 		void OnEnable()

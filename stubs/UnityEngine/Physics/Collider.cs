@@ -1,14 +1,26 @@
-// Stands in for Unity's UnityEngine.Collider and its shapes: they hold their shape values and answer bounds and closest points from them.
+// Stands in for Unity's UnityEngine.Collider and its shapes: they hold their shape values and answer bounds, closest points and ray and sphere casts from them.
+using System.Collections.Generic;
+
 namespace UnityEngine
 {
 	public partial class Collider : Component
 	{
 		bool m_Enabled = true;
 
+		// The colliders made and not switched off since; the physics queries test those enabled on active objects.
+		internal static readonly HashSet<Collider> s_Enabled = new HashSet<Collider>();
+
+		protected Collider() { s_Enabled.Add(this); }
+
 		public bool enabled
 		{
 			get { return m_Enabled; }
-			set { m_Enabled = value; }
+			set
+			{
+				m_Enabled = value;
+				if (value) s_Enabled.Add(this);
+				else s_Enabled.Remove(this);
+			}
 		}
 
 		public bool isTrigger { get; set; }
@@ -46,7 +58,65 @@ namespace UnityEngine
 		public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
 		{
 			hitInfo = default(RaycastHit);
-			return false;
+			if (!Cast(ray.origin, ray.direction.normalized, 0f, maxDistance, out float d, out Vector3 p, out Vector3 n, out bool inside) || inside) return false;
+			hitInfo = new RaycastHit { point = p, normal = n, distance = d, collider = this };
+			return true;
+		}
+
+		/// <summary>
+		/// Where a sphere of that radius (0: a ray) moving from origin along dir (unit) first touches the shape within
+		/// maxDistance: its distance, the touching point and the surface normal there. inside: it starts overlapping.
+		/// This base tests the shape's local box (box colliders, meshes without triangles).
+		/// </summary>
+		internal virtual bool Cast(Vector3 origin, Vector3 dir, float radius, float maxDistance, out float distance, out Vector3 point, out Vector3 normal, out bool inside)
+		{
+			Bounds lb = LocalBox();
+			Transform t = transform;
+			Vector3 s = t.lossyScale;
+			Vector3 h = Vector3.Scale(lb.extents, new Vector3(Mathf.Abs(s.x), Mathf.Abs(s.y), Mathf.Abs(s.z))) + Vector3.one * radius;
+			Quaternion r = t.rotation, inv = Quaternion.Inverse(r);
+			Vector3 c = t.TransformPoint(lb.center);
+			Vector3 o = inv * (origin - c), d = inv * dir;
+			distance = 0f; point = origin; normal = Vector3.zero; inside = false;
+			float tmin = float.NegativeInfinity, tmax = float.PositiveInfinity;
+			Vector3 n = Vector3.zero;
+			for (int i = 0; i < 3; i++)
+			{
+				if (Mathf.Abs(d[i]) < 1e-8f)
+				{
+					if (Mathf.Abs(o[i]) > h[i]) return false;
+					continue;
+				}
+				float t1 = (-h[i] - o[i]) / d[i], t2 = (h[i] - o[i]) / d[i];
+				if (t1 > t2) { float x = t1; t1 = t2; t2 = x; }
+				if (t1 > tmin) { tmin = t1; n = Vector3.zero; n[i] = d[i] > 0 ? -1f : 1f; }
+				if (t2 < tmax) tmax = t2;
+				if (tmin > tmax || tmax < 0f) return false;
+			}
+			if (tmin < 0f) { inside = true; return true; }
+			if (tmin > maxDistance) return false;
+			distance = tmin;
+			normal = r * n;
+			point = origin + dir * tmin - normal * radius;
+			return true;
+		}
+
+		/// <summary>A ray or a moving sphere against a sphere (centre c, radius rad), as Cast.</summary>
+		internal static bool SphereCast(Vector3 origin, Vector3 dir, float radius, float maxDistance, Vector3 c, float rad, out float distance, out Vector3 point, out Vector3 normal, out bool inside)
+		{
+			distance = 0f; point = origin; normal = Vector3.zero; inside = false;
+			float big = rad + radius;
+			Vector3 oc = origin - c;
+			float b = Vector3.Dot(oc, dir), cc = Vector3.Dot(oc, oc) - big * big;
+			if (cc < 0f) { inside = true; return true; }
+			float disc = b * b - cc;
+			if (disc < 0f || b > 0f) return false;
+			float t = -b - Mathf.Sqrt(disc);
+			if (t > maxDistance) return false;
+			distance = t;
+			normal = (origin + dir * t - c) / big;
+			point = c + normal * rad;
+			return true;
 		}
 	}
 
@@ -64,6 +134,14 @@ namespace UnityEngine
 		public float radius { get; set; } = 0.5f;
 
 		internal override Bounds LocalBox() { return new Bounds(center, Vector3.one * (radius * 2f)); }
+
+		internal override bool Cast(Vector3 origin, Vector3 dir, float castRadius, float maxDistance, out float distance, out Vector3 point, out Vector3 normal, out bool inside)
+		{
+			Transform t = transform;
+			Vector3 s = t.lossyScale;
+			float r = radius * Mathf.Max(Mathf.Abs(s.x), Mathf.Max(Mathf.Abs(s.y), Mathf.Abs(s.z)));
+			return SphereCast(origin, dir, castRadius, maxDistance, t.TransformPoint(center), r, out distance, out point, out normal, out inside);
+		}
 
 		public override Vector3 ClosestPoint(Vector3 position)
 		{
@@ -94,6 +172,51 @@ namespace UnityEngine
 			return new Bounds(center, size);
 		}
 
+		internal override bool Cast(Vector3 origin, Vector3 dir, float castRadius, float maxDistance, out float distance, out Vector3 point, out Vector3 normal, out bool inside)
+		{
+			Transform t = transform;
+			Vector3 s = t.lossyScale;
+			Vector3 axis = direction == 0 ? Vector3.right : direction == 1 ? Vector3.up : Vector3.forward;
+			float across = direction == 0 ? Mathf.Max(Mathf.Abs(s.y), Mathf.Abs(s.z)) : direction == 1 ? Mathf.Max(Mathf.Abs(s.x), Mathf.Abs(s.z)) : Mathf.Max(Mathf.Abs(s.x), Mathf.Abs(s.y));
+			float along = Mathf.Abs(s[direction]);
+			float r = radius * across;
+			float half = Mathf.Max(0f, height * along * 0.5f - r);
+			Vector3 c = t.TransformPoint(center), w = t.TransformDirection(axis);
+			Vector3 a = c - w * half, b = c + w * half;
+			// the ray against the cylinder around a..b, then the nearer end sphere
+			float big = r + castRadius;
+			Vector3 ba = b - a, oa = origin - a;
+			float baba = Vector3.Dot(ba, ba), bard = Vector3.Dot(ba, dir), baoa = Vector3.Dot(ba, oa), rdoa = Vector3.Dot(dir, oa), oaoa = Vector3.Dot(oa, oa);
+			float k = baba > 0f ? Mathf.Clamp01(baoa / baba) : 0f;
+			if ((origin - (a + ba * k)).sqrMagnitude < big * big)
+			{
+				distance = 0f; point = origin; normal = Vector3.zero; inside = true;
+				return true;
+			}
+			float qa = baba - bard * bard, qb = baba * rdoa - baoa * bard, qc = baba * oaoa - baoa * baoa - big * big * baba;
+			float hh = qb * qb - qa * qc;
+			if (qa > 1e-8f && hh >= 0f)
+			{
+				float tt = (-qb - Mathf.Sqrt(hh)) / qa;
+				float y = baoa + tt * bard;
+				if (y > 0f && y < baba && tt >= 0f && tt <= maxDistance)
+				{
+					Vector3 hit = origin + dir * tt, axisPt = a + ba * (y / baba);
+					distance = tt; inside = false;
+					normal = (hit - axisPt) / big;
+					point = axisPt + normal * r;
+					return true;
+				}
+			}
+			bool ha = SphereCast(origin, dir, castRadius, maxDistance, a, r, out float da, out Vector3 pa, out Vector3 na, out _);
+			bool hb = SphereCast(origin, dir, castRadius, maxDistance, b, r, out float db, out Vector3 pb, out Vector3 nb, out _);
+			inside = false;
+			if (ha && (!hb || da <= db)) { distance = da; point = pa; normal = na; return true; }
+			if (hb) { distance = db; point = pb; normal = nb; return true; }
+			distance = 0f; point = origin; normal = Vector3.zero;
+			return false;
+		}
+
 		public override Vector3 ClosestPoint(Vector3 position)
 		{
 			Transform t = transform;
@@ -116,5 +239,36 @@ namespace UnityEngine
 		public Mesh sharedMesh { get; set; }
 
 		internal override Bounds LocalBox() { return sharedMesh != null ? sharedMesh.bounds : base.LocalBox(); }
+
+		/// <summary>Against the mesh's triangles (either side) when it has them, else its bounds; a moving sphere stops its radius short of the face.</summary>
+		internal override bool Cast(Vector3 origin, Vector3 dir, float radius, float maxDistance, out float distance, out Vector3 point, out Vector3 normal, out bool inside)
+		{
+			int[] tris = sharedMesh != null ? sharedMesh.triangles : null;
+			if (tris == null || tris.Length < 3) return base.Cast(origin, dir, radius, maxDistance, out distance, out point, out normal, out inside);
+			Vector3[] v = sharedMesh.vertices;
+			Transform t = transform;
+			for (int i = 0; i < v.Length; i++) v[i] = t.TransformPoint(v[i]);
+			distance = float.PositiveInfinity; point = origin; normal = Vector3.zero; inside = false;
+			for (int i = 0; i + 2 < tris.Length; i += 3)
+			{
+				Vector3 p0 = v[tris[i]], e1 = v[tris[i + 1]] - p0, e2 = v[tris[i + 2]] - p0;
+				Vector3 pv = Vector3.Cross(dir, e2);
+				float det = Vector3.Dot(e1, pv);
+				if (Mathf.Abs(det) < 1e-10f) continue;
+				Vector3 tv = origin - p0;
+				float u = Vector3.Dot(tv, pv) / det;
+				if (u < 0f || u > 1f) continue;
+				Vector3 qv = Vector3.Cross(tv, e1);
+				float w = Vector3.Dot(dir, qv) / det;
+				if (w < 0f || u + w > 1f) continue;
+				float tt = Vector3.Dot(e2, qv) / det;
+				Vector3 n = Vector3.Cross(e1, e2).normalized;
+				if (Vector3.Dot(n, dir) > 0f) n = -n;
+				float stop = Mathf.Max(0f, tt - radius / Mathf.Max(1e-4f, -Vector3.Dot(n, dir)));
+				if (tt < 0f || stop > maxDistance || stop >= distance) continue;
+				distance = stop; point = origin + dir * tt; normal = n;
+			}
+			return !float.IsPositiveInfinity(distance);
+		}
 	}
 }
