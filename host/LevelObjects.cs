@@ -7,7 +7,8 @@ namespace Host
 {
 	/// <summary>
 	/// The world objects of the level's first scene that the player interacts with: a pickup, a door opened with a key
-	/// item, and a research pedestal. Each near the spawn point, made inactive and activated with the scene.
+	/// item, and a research pedestal. Each near the spawn point, tagged as the player's aim looks for, made inactive and
+	/// activated with the scene.
 	/// </summary>
 	public static class LevelObjects
 	{
@@ -18,6 +19,7 @@ namespace Host
 			GameObject pickupGo = Obj("Scrap Pickup");
 			pickupGo.transform.position = spawn + new Vector3(2, 0, 0);
 			Add<SphereCollider>(pickupGo);
+			pickupGo.tag = "IInteractable";
 			Interaction pickup = Add<Interaction>(pickupGo);
 			Fill(pickup, 1);
 			pickup.registeredID = PICKUP_ID;
@@ -27,6 +29,7 @@ namespace Host
 			GameObject doorGo = Obj("Door");
 			doorGo.transform.position = spawn + new Vector3(0, 0, 4);
 			Add<BoxCollider>(doorGo);
+			doorGo.tag = "IInteractable";
 			Interaction door = Add<Interaction>(doorGo);
 			Fill(door, 1);
 			door.registeredID = DOOR_ID;
@@ -38,6 +41,7 @@ namespace Host
 			GameObject pedestalGo = Obj("Research Pedestal");
 			pedestalGo.transform.position = spawn + new Vector3(-3, 0, 0);
 			Add<BoxCollider>(pedestalGo);
+			pedestalGo.tag = "IInteractable";
 			PedestalInteraction pedestal = Add<PedestalInteraction>(pedestalGo);
 			Fill(pedestal, 1);
 			// the pedestal's mesh with its glow material slot

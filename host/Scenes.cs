@@ -535,12 +535,14 @@ namespace Host
 			Fill(fade, 1);
 			foreach (Component c in playerGo.GetComponents<Component>()) if (c is MonoBehaviour mb) Fill(mb, 2);
 			Fill(player.fpcontroller, 2);
-			// the player's body is on the Player layer; what it stands on, aims at, builds on and snaps to
+			// the player's body is on the Player layer; what it stands on, aims at, builds on (how far, through which camera) and snaps to
 			foreach (Collider c in body.GetComponentsInChildren<Collider>(true)) c.gameObject.layer = LayerMask.NameToLayer("Player");
 			Field(player.fpcontroller, "groundLayer", (LayerMask)LayerMask.GetMask("Default", "Destructible", "Constructable"));
 			Field(player.fpcontroller, "aimLayer", (LayerMask)s_AimMask);
 			Field(player.builder, "_defaultMask", (LayerMask)s_AimMask);
 			Field(player.builder, "_snapMask", (LayerMask)LayerMask.GetMask("Snap"));
+			Field(player.builder, "_buildAimRange", 15f);
+			Field(player.builder, "cam", player.cam);
 			Field(player.builder, "buildableMask", (LayerMask)LayerMask.GetMask("Constructable"));
 			Field(player.interaction, "defaultMask", (LayerMask)s_AimMask);
 			Field(player.interaction, "buildableMask", (LayerMask)LayerMask.GetMask("Constructable"));
