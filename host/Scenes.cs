@@ -511,6 +511,11 @@ namespace Host
 			GameObject camGo = Obj("Main Camera", rig.transform, true);
 			camGo.tag = "MainCamera";
 			player.cam = camGo.AddComponent<Camera>();
+			// the player's headlamp (the game lights the one of this name when it starts) and its light
+			Headlamp lamp = Add<Headlamp>(Obj("Good Headlamp", camGo.transform, true));
+			GameObject beam = Obj("Headlamp Light", lamp.transform, true);
+			beam.AddComponent<Light>();
+			Field(lamp, "mainObj", beam);
 			// the black overlay in front of the camera that a respawn fades through
 			CameraOverlayFadeIn overlay = Add<CameraOverlayFadeIn>(Obj("Camera Overlay", camGo.transform, true));
 			Field(overlay, "fadeTime", 0.5f);

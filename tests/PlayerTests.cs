@@ -251,6 +251,14 @@ public class PlayerTests : IClassFixture<PlayerGameFixture>
 	}
 
 	[Fact]
+	public void TheHeadlampIsLitOnceTheGameStarts()
+	{
+		Headlamp lamp = Player.instance.GetComponentInChildren<Headlamp>(true);
+		Assert.True(lamp.isOn && lamp.enabled);
+		Assert.True(Wiring.Get<GameObject>(lamp, "mainObj").activeInHierarchy, "its light shines");
+	}
+
+	[Fact]
 	public void VehicleSwapsTheBodyForTheVehicleAndBack()
 	{
 		var fpc = Player.instance.fpcontroller;
