@@ -10,10 +10,25 @@ public class RepairKit : Equipment
     protected override void OnUpdate() { }
 
     public void OnSwing()
-    { }
+    {
+        Player.instance.audio.pickaxeSwing.PlayRandomClip(true);
+    }
 
+    /// <summary>
+    /// Repairs the damaged machine the camera aims at within range: sends the repair (which takes one kit) and shows
+    /// the heal effect there; nothing happens for no hit, a farther one, or a machine that is not damaged.
+    /// </summary>
     public void OnUse()
-    { }
+    {
+        var hit = Player.instance.fpcontroller.camHit;
+        if (!Player.instance.fpcontroller.hasCamHit || hit.distance > range)
+            return;
+        GenericMachineInstanceRef machine = hit.collider.gameObject.FindMachineRef();
+        if (!machine.IsValid() || !machine.IsDamaged)
+            return;
+        NetworkMessageRelay.instance.SendNetworkAction(new RepairAction { info = new RepairInfo { machineID = machine.instanceId } });
+        Instantiate(healVFXPrefab, hit.point, Quaternion.identity).Play();
+    }
 
     /// <summary>
     /// Removes one kit, and once none are left it calls info.OnUnequip.

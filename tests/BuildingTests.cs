@@ -301,20 +301,34 @@ public class BuildingTests : IClassFixture<BuildingGame>
 		Assert.Equal(core.uniqueId, built.GetCommonInfo().resId);
 	}
 
-	// A machine damaged (as a lightning strike leaves it) is repaired by what a repair kit's use sends, for one kit; without a kit it stays damaged.
+	// A damaged machine (as a lightning strike leaves it) in front of the player, the repair kit selected: the press swings the
+	// arms, whose use event repairs the machine aimed at for one kit; without a kit it stays damaged.
 	[Fact]
-	public void RepairKitRepairsADamagedMachine()
+	public void RepairKitPressRepairsTheDamagedMachineAimedAt()
 	{
+		var p = Player.instance;
 		ResourceInfo kit = Res("Repair Kit");
-		Assert.Same(kit, Player.instance.equipment.repairKit.info);
-		GenericMachineInstanceRef smelter = Build("Smelter", new Vector3Int(52, 20, 20));
-		smelter.Damage();
-		Send(new RepairAction { info = new RepairInfo { machineID = smelter.instanceId } });
-		Assert.True(smelter.IsDamaged, "no kit, no repair");
+		GenericMachineInstanceRef floor = Build("Metal Floor", new Vector3Int(52, 20, 20));
+		floor.Damage();
 		Inv.AddResources(kit, 2);
-		Send(new RepairAction { info = new RepairInfo { machineID = smelter.instanceId } });
-		Assert.False(smelter.IsDamaged, "repaired");
+		p.fpcontroller.transform.position = new Vector3(52.5f, 21.5f, 17f);
+		p.toolbar.SetToolbarKey(p.toolbar.toolbarCapacity - 1, kit);
+		p.toolbar.Select(p.toolbar.toolbarCapacity - 1);
+		Game.RunFrames(2);
+		p.cam.transform.rotation = Quaternion.LookRotation(new Vector3(52.5f, 20.5f, 20.5f) - p.cam.transform.position);
+		Game.RunFrames(2);
+		p.toolbar.selectedEquippableResource.OnPress();
+		Assert.True(p.fpcontroller.armsAnimator.GetBool("repairKitOn"), "the arms use the kit");
+		var events = p.fpcontroller.armsAnimator.GetComponent<AnimatorEventCallbacks>();
+		Wiring.Call(events, "OnRepairKitUse");
+		Game.RunFrames(5);
+		Assert.False(floor.IsDamaged, "repaired");
 		Assert.Equal(1, Inv.GetResourceCount(kit));
+		Inv.TryRemoveResources(kit, 1);
+		floor.Damage();
+		Wiring.Call(events, "OnRepairKitUse");
+		Game.RunFrames(5);
+		Assert.True(floor.IsDamaged, "no kit, no repair");
 	}
 
 	// A memory tree on a cranked generator's floor turns a core from its inventory into a research core above it.
