@@ -1,0 +1,149 @@
+using System;
+using System.IO;
+using Host;
+using Multiplayer.Actions.NetworkActions;
+using UnityEngine;
+using Xunit;
+
+// One new game for the class: voltage steppers, high-voltage cables and the mass transit line, built as the player's builders send them.
+public class TransitGame : IDisposable
+{
+	readonly string data = Path.Combine(Path.GetTempPath(), "game-tests-" + Path.GetRandomFileName());
+	public bool running;
+
+	public TransitGame()
+	{
+		Game.Boot(data);
+		running = Game.NewGame();
+	}
+
+	public void Dispose()
+	{
+		Game.Shutdown();
+		try { Directory.Delete(data, true); } catch (IOException) { }
+	}
+}
+
+public class TransitTests : IClassFixture<TransitGame>
+{
+	public TransitTests(TransitGame game) { Assert.True(game.running, "new game running"); }
+
+	static T Asset<T>(string name) where T : UnityEngine.Object => AssetLoader.Load<T>(name);
+	static int Id(string name) => Asset<ResourceInfo>(name).uniqueId;
+	static GenericMachineInstanceRef At(Vector3Int pos) { GridManager.instance.TryGetMachine(pos, out GenericMachineInstanceRef m); return m; }
+
+	/// <summary>What PlayerBuilder.OnBuild sends for one machine of the default builder.</summary>
+	static GenericMachineInstanceRef Build(string machine, Vector3Int pos, int rotation = 0)
+	{
+		Player.instance.inventory.myInv.AddResources(Id(machine), 1);
+		NetworkMessageRelay.instance.SendNetworkAction(new SimpleBuildAction
+		{
+			info = new SimpleBuildInfo { machineType = Id(machine), minGridPos = pos, rotation = rotation, variationIndex = -1 },
+			resourceCostID = Id(machine), resourceCostAmount = 1, recipeId = -1,
+		});
+		Game.RunFrames(3);
+		Assert.True(At(pos).IsValid(), machine + " built at " + pos);
+		return At(pos);
+	}
+
+	static void Floors(int x0, int x1, int z) { for (int x = x0; x <= x1; x++) Build("Metal Floor", new Vector3Int(x, 20, z)); }
+
+	static void Crank(GenericMachineInstanceRef gen) => PowerGeneratorDefinition.ActivateCrank(gen.Cast<PowerGeneratorInstance>());
+
+	/// <summary>The cable the player draws from one machine's high-voltage port to another's: the builder's start and end set on the ports its preview snapped to, then what PlayerBuilder.OnBuild sends.</summary>
+	static GenericMachineInstanceRef Cable(GenericMachineInstanceRef from, GenericMachineInstanceRef to)
+	{
+		var builder = (HighVoltageCableBuilder)Player.instance.builder.GetBuilderForType(BuilderInfo.BuilderType.HighVoltageCableBuilder);
+		builder.newBuildInfo.machineType = Id("High Voltage Cable");
+		builder.newBuildInfo.SetStartConnection(from.GetGridInfo().hvcPorts[0]);
+		builder.newBuildInfo.SetEndConnection(to.GetGridInfo().hvcPorts[0]);
+		Player.instance.inventory.myInv.AddResources(Id("High Voltage Cable"), 1);
+		BuildMachineAction action = builder.GenerateNetworkData();
+		action.resourceCostID = Id("High Voltage Cable");
+		action.resourceCostAmount = builder.currentNumUnits;
+		NetworkMessageRelay.instance.SendNetworkAction(action);
+		Game.RunFrames(3);
+		return from.GetGridInfo().hvcPorts[0].connectedCable.AsGeneric();
+	}
+
+	[Fact]
+	public void HighVoltageCableBetweenSteppersPowersTheFarSide()
+	{
+		Floors(4, 8, 30);
+		Crank(Build("Crank Generator", new Vector3Int(4, 21, 30)));
+		var near = Build("Voltage Stepper", new Vector3Int(7, 21, 30));
+		Floors(4, 8, 16);
+		var far = Build("Voltage Stepper", new Vector3Int(7, 21, 16), 180); // its port faces the near one's
+		var asm = Build("Assembler", new Vector3Int(4, 21, 16));
+		ChangeFilterAction.SendSetFilterNetworkAction(asm, Asset<SchematicsRecipeData>("Recipe Iron Frame").uniqueId);
+		Player.instance.inventory.myInv.AddResources(Id("Iron Ingot"), 2);
+		var ingots = ResourceStack.CreateSimpleStack(Id("Iron Ingot"), 2);
+		Inventory.TransferResourcesWithPlayer(asm.CastToInterface(), true, -1, -1, SlotTransferMode.All, in ingots);
+		Game.RunFrames(30);
+		Assert.Equal(0f, asm.GetPowerInfo().powerSatisfaction);
+		Assert.False(far.Get<VoltageStepperInstance>().isOn);
+
+		var cable = Cable(near, far);
+		Assert.Equal(MachineTypeEnum.HighVoltageCable, cable.typeIndex);
+		int hv = cable.GetPowerInfo().hvNetwork;
+		Assert.True(hv >= 0, "cable in a high-voltage network");
+		Assert.Equal(hv, near.GetPowerInfo().hvNetwork);
+		Assert.Equal(hv, far.GetPowerInfo().hvNetwork);
+		Assert.Equal(2, HighVoltageNetwork.GetNetwork(hv).voltageSteppers.Count);
+		Assert.Equal(PowerNetwork.GetNetwork(near.GetPowerInfo().powerNetwork).parentNetwork, PowerNetwork.GetNetwork(far.GetPowerInfo().powerNetwork).parentNetwork);
+		Assert.True(Game.RunUntil(() => asm.GetInventory(0).GetResourceCount(Id("Iron Frame")) >= 1, 600), "the assembler ran on power carried over the cable");
+		Assert.True(far.Get<VoltageStepperInstance>().isSteppingVoltage);
+		Assert.True(cable.Get<HighVoltageCableInstance>().isOn);
+	}
+
+	/// <summary>What MassTransitBuilder.GenerateNetworkData sends for a pole or depot, chained from the piece the player clicked or built last.</summary>
+	static GenericMachineInstanceRef Transit(string machine, Vector3Int pos, GenericMachineInstanceRef from = default, int height = 0)
+	{
+		var info = new MassTransitBuildInfo { machineType = Id(machine), minGridPos = pos, variationIndex = 0, overrideHeight = height, nextCableChainPoint = pos };
+		if (from.IsValid())
+		{
+			info.cableStartPoint = from.GetGridInfo().minPos;
+			info.cableConnections.Add(from.instanceId);
+			info.cableConnectionSides.Add(true);
+		}
+		Player.instance.inventory.myInv.AddResources(Id(machine), 1);
+		Player.instance.inventory.myInv.AddResources(Id("Monorail Track"), 1);
+		NetworkMessageRelay.instance.SendNetworkAction(new MassTransitBuildAction { info = info, resourceCostID = Id(machine), resourceCostAmount = 1 });
+		Game.RunFrames(3);
+		Assert.True(At(pos).IsValid(), machine + " built at " + pos);
+		return At(pos);
+	}
+
+	[Fact]
+	public void TransitLineCarriesGoodsFromDepotToDepot()
+	{
+		var builder = (MassTransitBuilder)Player.instance.builder.GetBuilderForType(BuilderInfo.BuilderType.MassTransitBuilder);
+		StreamedHologramData preview = null;
+		builder.UpdatePlaceableInstanceVisibility(true, builder.depotDef, ref preview); // the player picks the depot
+		Floors(4, 26, 56);
+		Crank(Build("Crank Generator", new Vector3Int(9, 21, 56)));
+		Build("Accumulator", new Vector3Int(12, 21, 56)); // a batch leaves on an energy spike drawn from accumulators
+		var a = Transit("Monorail Depot", new Vector3Int(4, 21, 56));
+		var pole = Transit("Monorail Pole", new Vector3Int(15, 21, 56), a, 4);
+		var b = Transit("Monorail Depot", new Vector3Int(22, 21, 56), pole);
+		Assert.Equal(MachineTypeEnum.TransitPole, pole.typeIndex);
+		Assert.True(pole.Get<TransitPoleInstance>().frontCable.IsValid() && pole.Get<TransitPoleInstance>().backCable.IsValid(), "a rail on each side of the pole");
+		Assert.True(a.Get<TransitDepotInstance>().pairedDepot.instanceId == b.instanceId, "depots paired over the line");
+		Assert.Equal(2, b.Get<TransitDepotInstance>().cables.Length);
+
+		Player.instance.inventory.myInv.AddResources(Id("Iron Ore"), 3);
+		var ore = ResourceStack.CreateSimpleStack(Id("Iron Ore"), 3);
+		Inventory.TransferResourcesWithPlayer(a.CastToInterface(), true, -1, -1, SlotTransferMode.All, in ore);
+		Game.RunFrames(2);
+		Assert.Equal(3, a.GetInventory(1).GetResourceCount(Id("Iron Ore")));
+		float speed = Player.instance.cheats.simSpeed;
+		Player.instance.cheats.simSpeed = 16f; // the sim-speed cheat: the lifts' animations take half a minute
+		try
+		{
+			Assert.True(Game.RunUntil(() => b.GetInventory(0).GetResourceCount(Id("Iron Ore")) == 3, 600), "unloaded at the far depot");
+		}
+		finally { Player.instance.cheats.simSpeed = speed; }
+		Assert.Equal(0, a.GetInventory(1).GetResourceCount(Id("Iron Ore")));
+		Assert.False(a.Get<TransitDepotInstance>().packingBatch.isActive);
+	}
+}
