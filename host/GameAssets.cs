@@ -163,13 +163,18 @@ namespace Host
 			return go;
 		}
 
-		/// <summary>A machine visual's art-less parts: a blank animation; a planter's four plant slots (at the machine's own matrix).</summary>
+		/// <summary>A machine visual's art-less parts: a blank animation (a depot's two lifts too); a planter's four plant slots (at the machine's own matrix); a rail's track mesh an empty mesh to bend.</summary>
 		static void FinishVisual(Component c)
 		{
 			if (c is MachineBasedLogisticsObject visual && visual.animData != null && visual.animData.animationData == null)
 				visual.animData.animationData = BlankClip();
 			if (c is PlanterVisuals planter && planter.plantMeshMatrixIndices.Count < 4)
 				planter.plantMeshMatrixIndices.AddRange(new int[4 - planter.plantMeshMatrixIndices.Count]);
+			if (c is TransitDepotVisuals depot)
+				foreach (var lift in new[] { depot.leftAnimData, depot.rightAnimData })
+					if (lift != null && lift.animationData == null) lift.animationData = BlankClip();
+			if (c is TransitCableVisuals rail && rail.myTrackMesh != null && rail.myTrackMesh.inputMesh == null)
+				rail.myTrackMesh.inputMesh = new Mesh();
 		}
 
 		static MachineAnimations.AnimClipScriptableObject s_BlankClip;

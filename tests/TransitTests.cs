@@ -50,18 +50,28 @@ public class TransitTests : IClassFixture<TransitGame>
 
 	static void Crank(GenericMachineInstanceRef gen) => PowerGeneratorDefinition.ActivateCrank(gen.Cast<PowerGeneratorInstance>());
 
+	/// <summary>The player puts the item on the toolbar's first key and selects it (null: the key emptied); the builder comes up in the next frame.</summary>
+	static void Pick(string item)
+	{
+		Player.instance.toolbar.SetToolbarKey(0, item == null ? null : Asset<ResourceInfo>(item));
+		Player.instance.toolbar.Select(0);
+		Game.RunFrames(2);
+	}
+
 	/// <summary>The cable the player draws from one machine's high-voltage port to another's: the builder's start and end set on the ports its preview snapped to, then what PlayerBuilder.OnBuild sends.</summary>
 	static GenericMachineInstanceRef Cable(GenericMachineInstanceRef from, GenericMachineInstanceRef to)
 	{
-		var builder = (HighVoltageCableBuilder)Player.instance.builder.GetBuilderForType(BuilderInfo.BuilderType.HighVoltageCableBuilder);
-		builder.newBuildInfo.machineType = Id("High Voltage Cable");
+		Player.instance.inventory.myInv.AddResources(Id("High Voltage Cable"), 1);
+		Pick("High Voltage Cable");
+		var builder = (HighVoltageCableBuilder)Player.instance.builder.CurrentBuilder;
+		Assert.Equal(Id("High Voltage Cable"), builder.newBuildInfo.machineType);
 		builder.newBuildInfo.SetStartConnection(from.GetGridInfo().hvcPorts[0]);
 		builder.newBuildInfo.SetEndConnection(to.GetGridInfo().hvcPorts[0]);
-		Player.instance.inventory.myInv.AddResources(Id("High Voltage Cable"), 1);
 		BuildMachineAction action = builder.GenerateNetworkData();
 		action.resourceCostID = Id("High Voltage Cable");
 		action.resourceCostAmount = builder.currentNumUnits;
 		NetworkMessageRelay.instance.SendNetworkAction(action);
+		Pick(null);
 		Game.RunFrames(3);
 		return from.GetGridInfo().hvcPorts[0].connectedCable.AsGeneric();
 	}
@@ -94,6 +104,28 @@ public class TransitTests : IClassFixture<TransitGame>
 		Assert.True(Game.RunUntil(() => asm.GetInventory(0).GetResourceCount(Id("Iron Frame")) >= 1, 600), "the assembler ran on power carried over the cable");
 		Assert.True(far.Get<VoltageStepperInstance>().isSteppingVoltage);
 		Assert.True(cable.Get<HighVoltageCableInstance>().isOn);
+	}
+
+	[Fact]
+	public void ErasingTheHighVoltageCableCutsTheFarSide()
+	{
+		Floors(30, 34, 30);
+		Crank(Build("Crank Generator", new Vector3Int(30, 21, 30)));
+		var near = Build("Voltage Stepper", new Vector3Int(33, 21, 30));
+		Floors(30, 34, 16);
+		var far = Build("Voltage Stepper", new Vector3Int(33, 21, 16), 180);
+		var asm = Build("Assembler", new Vector3Int(30, 21, 16));
+		var cable = Cable(near, far);
+		Game.RunFrames(5);
+		Assert.Equal(1f, asm.GetPowerInfo().powerSatisfaction);
+
+		NetworkMessageRelay.instance.SendNetworkAction(new EraseMachineAction { info = new EraseMachineInfo { machineIDs = new[] { cable.instanceId } } });
+		Game.RunFrames(5);
+		Assert.False(MachineManager.instance.GetGenericRefFromId(cable.instanceId, out _), "cable gone");
+		Assert.Equal(HVCPortStatus.Available, near.GetGridInfo().hvcPorts[0].status);
+		Assert.NotEqual(near.GetPowerInfo().hvNetwork, far.GetPowerInfo().hvNetwork);
+		Assert.Equal(0f, asm.GetPowerInfo().powerSatisfaction);
+		Assert.False(far.Get<VoltageStepperInstance>().isOn);
 	}
 
 	/// <summary>What MassTransitBuilder.GenerateNetworkData sends for a pole or depot, chained from the piece the player clicked or built last.</summary>
@@ -145,5 +177,37 @@ public class TransitTests : IClassFixture<TransitGame>
 		finally { Player.instance.cheats.simSpeed = speed; }
 		Assert.Equal(0, a.GetInventory(1).GetResourceCount(Id("Iron Ore")));
 		Assert.False(a.Get<TransitDepotInstance>().packingBatch.isActive);
+	}
+
+	[Fact]
+	public void ErasedRailUnpairsTheDepotsAndANewRailPairsThemAgain()
+	{
+		var builder = (MassTransitBuilder)Player.instance.builder.GetBuilderForType(BuilderInfo.BuilderType.MassTransitBuilder);
+		StreamedHologramData preview = null;
+		builder.UpdatePlaceableInstanceVisibility(true, builder.depotDef, ref preview);
+		var a = Transit("Monorail Depot", new Vector3Int(4, 21, 4));
+		var pole = Transit("Monorail Pole", new Vector3Int(15, 21, 4), a, 4);
+		var b = Transit("Monorail Depot", new Vector3Int(22, 21, 4), pole);
+		Assert.True(b.Get<TransitDepotInstance>().hasPair || Game.RunUntil(() => b.Get<TransitDepotInstance>().hasPair, 5));
+		var rail = b.Get<TransitDepotInstance>().cables[0].cableRef;
+
+		NetworkMessageRelay.instance.SendNetworkAction(new EraseMachineAction { info = new EraseMachineInfo { machineIDs = new[] { rail.instanceId } } });
+		Game.RunFrames(5);
+		Assert.False(MachineManager.instance.GetGenericRefFromId(rail.instanceId, out _), "rail gone");
+		Assert.False(a.Get<TransitDepotInstance>().pairedDepot.IsValid());
+		Assert.False(b.Get<TransitDepotInstance>().pairedDepot.IsValid());
+		Assert.Single(a.Get<TransitDepotInstance>().cables);
+		Assert.Empty(b.Get<TransitDepotInstance>().cables);
+
+		// the player clicks the pole, then the depot, with the rail selected
+		var info = new MassTransitBuildInfo { machineType = Id("Monorail Track"), variationIndex = 0, cableStartPoint = pole.GetGridInfo().minPos, nextCableChainPoint = b.GetGridInfo().minPos };
+		info.cableConnections.Add(pole.instanceId); info.cableConnectionSides.Add(false);
+		info.cableConnections.Add(b.instanceId); info.cableConnectionSides.Add(true);
+		Player.instance.inventory.myInv.AddResources(Id("Monorail Track"), 1);
+		NetworkMessageRelay.instance.SendNetworkAction(new MassTransitBuildAction { info = info, resourceCostID = Id("Monorail Track"), resourceCostAmount = 0 });
+		Game.RunFrames(3);
+		Assert.Equal(b.instanceId, a.Get<TransitDepotInstance>().pairedDepot.instanceId);
+		Assert.Equal(a.instanceId, b.Get<TransitDepotInstance>().pairedDepot.instanceId);
+		Assert.Equal(2, b.Get<TransitDepotInstance>().cables.Length);
 	}
 }
