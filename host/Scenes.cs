@@ -432,6 +432,9 @@ namespace Host
 			GameObject simGo = Obj("FactorySimManager");
 			Add<FactorySimManager>(simGo);
 			Add<PooledBuildEffectSystemManager>(simGo); // the build and erase effects' pools
+			HighVoltageCablePool hvcPool = Add<HighVoltageCablePool>(simGo); // the high-voltage cables' wires (and their previews)
+			Fill(hvcPool, 2);
+			hvcPool.prefab.cableMesh = new Mesh(); // the wire's art: an empty mesh to bend
 			GameObject propGo = Obj("PropManager");
 			PropManager props = Add<PropManager>(propGo);
 			GameObject tempRenderer = AssetLoader.CreatePrefab("Temp Renderer");

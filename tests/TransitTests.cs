@@ -149,15 +149,14 @@ public class TransitTests : IClassFixture<TransitGame>
 	[Fact]
 	public void TransitLineCarriesGoodsFromDepotToDepot()
 	{
-		var builder = (MassTransitBuilder)Player.instance.builder.GetBuilderForType(BuilderInfo.BuilderType.MassTransitBuilder);
-		StreamedHologramData preview = null;
-		builder.UpdatePlaceableInstanceVisibility(true, builder.depotDef, ref preview); // the player picks the depot
 		Floors(4, 26, 56);
 		Crank(Build("Crank Generator", new Vector3Int(9, 21, 56)));
 		Build("Accumulator", new Vector3Int(12, 21, 56)); // a batch leaves on an energy spike drawn from accumulators
+		Pick("Monorail Depot");
 		var a = Transit("Monorail Depot", new Vector3Int(4, 21, 56));
 		var pole = Transit("Monorail Pole", new Vector3Int(15, 21, 56), a, 4);
 		var b = Transit("Monorail Depot", new Vector3Int(22, 21, 56), pole);
+		Pick(null);
 		Assert.Equal(MachineTypeEnum.TransitPole, pole.typeIndex);
 		Assert.True(pole.Get<TransitPoleInstance>().frontCable.IsValid() && pole.Get<TransitPoleInstance>().backCable.IsValid(), "a rail on each side of the pole");
 		Assert.True(a.Get<TransitDepotInstance>().pairedDepot.instanceId == b.instanceId, "depots paired over the line");
@@ -182,9 +181,7 @@ public class TransitTests : IClassFixture<TransitGame>
 	[Fact]
 	public void ErasedRailUnpairsTheDepotsAndANewRailPairsThemAgain()
 	{
-		var builder = (MassTransitBuilder)Player.instance.builder.GetBuilderForType(BuilderInfo.BuilderType.MassTransitBuilder);
-		StreamedHologramData preview = null;
-		builder.UpdatePlaceableInstanceVisibility(true, builder.depotDef, ref preview);
+		Pick("Monorail Depot");
 		var a = Transit("Monorail Depot", new Vector3Int(4, 21, 4));
 		var pole = Transit("Monorail Pole", new Vector3Int(15, 21, 4), a, 4);
 		var b = Transit("Monorail Depot", new Vector3Int(22, 21, 4), pole);
@@ -199,12 +196,15 @@ public class TransitTests : IClassFixture<TransitGame>
 		Assert.Single(a.Get<TransitDepotInstance>().cables);
 		Assert.Empty(b.Get<TransitDepotInstance>().cables);
 
-		// the player clicks the pole, then the depot, with the rail selected
+		// the player picks the rail, clicks the pole, then the depot
+		Pick("Monorail Track");
+		Assert.IsType<MassTransitBuilder>(Player.instance.builder.CurrentBuilder);
 		var info = new MassTransitBuildInfo { machineType = Id("Monorail Track"), variationIndex = 0, cableStartPoint = pole.GetGridInfo().minPos, nextCableChainPoint = b.GetGridInfo().minPos };
 		info.cableConnections.Add(pole.instanceId); info.cableConnectionSides.Add(false);
 		info.cableConnections.Add(b.instanceId); info.cableConnectionSides.Add(true);
 		Player.instance.inventory.myInv.AddResources(Id("Monorail Track"), 1);
-		NetworkMessageRelay.instance.SendNetworkAction(new MassTransitBuildAction { info = info, resourceCostID = Id("Monorail Track"), resourceCostAmount = 0 });
+		NetworkMessageRelay.instance.SendNetworkAction(new MassTransitBuildAction { info = info, resourceCostID = Id("Monorail Track"), resourceCostAmount = 1 });
+		Pick(null);
 		Game.RunFrames(3);
 		Assert.Equal(b.instanceId, a.Get<TransitDepotInstance>().pairedDepot.instanceId);
 		Assert.Equal(a.instanceId, b.Get<TransitDepotInstance>().pairedDepot.instanceId);
