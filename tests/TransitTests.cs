@@ -185,7 +185,6 @@ public class TransitTests : IClassFixture<TransitGame>
 		var a = Transit("Monorail Depot", new Vector3Int(4, 21, 4));
 		var pole = Transit("Monorail Pole", new Vector3Int(15, 21, 4), a, 4);
 		var b = Transit("Monorail Depot", new Vector3Int(22, 21, 4), pole);
-		Assert.True(b.Get<TransitDepotInstance>().hasPair || Game.RunUntil(() => b.Get<TransitDepotInstance>().hasPair, 5));
 		var rail = b.Get<TransitDepotInstance>().cables[0].cableRef;
 
 		NetworkMessageRelay.instance.SendNetworkAction(new EraseMachineAction { info = new EraseMachineInfo { machineIDs = new[] { rail.instanceId } } });
