@@ -128,6 +128,48 @@ public class TransitTests : IClassFixture<TransitGame>
 		Assert.False(far.Get<VoltageStepperInstance>().isOn);
 	}
 
+	[Fact]
+	public void CableToTheGroundEndsInAJunctionBoxThatIsHandedOnWhenItsCableIsErased()
+	{
+		Floors(40, 44, 30);
+		Crank(Build("Crank Generator", new Vector3Int(40, 21, 30)));
+		var near = Build("Voltage Stepper", new Vector3Int(43, 21, 30));
+		Floors(40, 44, 12);
+		var far = Build("Voltage Stepper", new Vector3Int(43, 21, 12), 180);
+		var asm = Build("Assembler", new Vector3Int(40, 21, 12));
+		Player.instance.inventory.myInv.AddResources(Id("High Voltage Cable"), 2);
+		Pick("High Voltage Cable");
+		var builder = (HighVoltageCableBuilder)Player.instance.builder.CurrentBuilder;
+		builder.newBuildInfo.SetStartConnection(near.GetGridInfo().hvcPorts[0]);
+		builder.newBuildInfo.SetEndConnection(new Vector3Int(44, 21, 21), 0); // aimed at the ground
+		NetworkMessageRelay.instance.SendNetworkAction(builder.GenerateNetworkData());
+		Game.RunFrames(3);
+		var first = near.GetGridInfo().hvcPorts[0].connectedCable.AsGeneric();
+		Assert.True(first.Get<HighVoltageCableInstance>().hasEndSplitter, "a junction box at the free end");
+		Vector3Int box = first.Get<HighVoltageCableInstance>().endConn.minSplitterPos;
+		Assert.Equal(first.instanceId, At(box).instanceId);
+		HVCPortConnection boxPort = first.GetGridInfo().hvcPorts[6]; // the box's free port facing the far stepper
+		Assert.Equal(HVCPortStatus.Available, boxPort.status);
+		builder.newBuildInfo.SetStartConnection(boxPort);
+		builder.newBuildInfo.SetEndConnection(far.GetGridInfo().hvcPorts[0]);
+		NetworkMessageRelay.instance.SendNetworkAction(builder.GenerateNetworkData());
+		Pick(null);
+		Game.RunFrames(5);
+		var second = far.GetGridInfo().hvcPorts[0].connectedCable.AsGeneric();
+		Assert.False(second.Get<HighVoltageCableInstance>().hasStartSplitter, "plugged into the box");
+		Assert.Equal(near.GetPowerInfo().hvNetwork, far.GetPowerInfo().hvNetwork);
+		Assert.Equal(1f, asm.GetPowerInfo().powerSatisfaction);
+
+		NetworkMessageRelay.instance.SendNetworkAction(new EraseMachineAction { info = new EraseMachineInfo { machineIDs = new[] { first.instanceId } } });
+		Game.RunFrames(5);
+		Assert.True(second.Get<HighVoltageCableInstance>().hasStartSplitter, "the box handed to the cable left on it");
+		Assert.Equal(second.instanceId, At(box).instanceId); // the box's cells now the second cable's
+		Assert.Equal(HVCPortStatus.Available, near.GetGridInfo().hvcPorts[0].status);
+		Assert.Equal(far.GetPowerInfo().hvNetwork, second.GetPowerInfo().hvNetwork);
+		Assert.NotEqual(near.GetPowerInfo().hvNetwork, far.GetPowerInfo().hvNetwork);
+		Assert.Equal(0f, asm.GetPowerInfo().powerSatisfaction);
+	}
+
 	/// <summary>What MassTransitBuilder.GenerateNetworkData sends for a pole or depot, chained from the piece the player clicked or built last.</summary>
 	static GenericMachineInstanceRef Transit(string machine, Vector3Int pos, GenericMachineInstanceRef from = default, int height = 0)
 	{
