@@ -194,11 +194,14 @@ public class TransitTests : IClassFixture<TransitGame>
 		Floors(4, 26, 56);
 		Crank(Build("Crank Generator", new Vector3Int(9, 21, 56)));
 		Build("Accumulator", new Vector3Int(12, 21, 56)); // a batch leaves on an energy spike drawn from accumulators
+		int depots = Player.instance.inventory.GetResourceCount(Id("Monorail Depot")), rails = Player.instance.inventory.GetResourceCount(Id("Monorail Track"));
 		Pick("Monorail Depot");
 		var a = Transit("Monorail Depot", new Vector3Int(4, 21, 56));
 		var pole = Transit("Monorail Pole", new Vector3Int(15, 21, 56), a, 4);
 		var b = Transit("Monorail Depot", new Vector3Int(22, 21, 56), pole);
 		Pick(null);
+		Assert.Equal(depots, Player.instance.inventory.GetResourceCount(Id("Monorail Depot"))); // two given, two built
+		Assert.Equal(rails + 1, Player.instance.inventory.GetResourceCount(Id("Monorail Track"))); // three given, two laid
 		Assert.Equal(MachineTypeEnum.TransitPole, pole.typeIndex);
 		Assert.True(pole.Get<TransitPoleInstance>().frontCable.IsValid() && pole.Get<TransitPoleInstance>().backCable.IsValid(), "a rail on each side of the pole");
 		Assert.True(a.Get<TransitDepotInstance>().pairedDepot.instanceId == b.instanceId, "depots paired over the line");
