@@ -163,7 +163,7 @@ namespace Host
 			return go;
 		}
 
-		/// <summary>A machine visual's art-less parts: a blank animation (a depot's two lifts too); a planter's four plant slots (at the machine's own matrix); a rail's track mesh an empty mesh to bend.</summary>
+		/// <summary>A machine visual's art-less parts: a blank animation (a depot's two lifts too); a planter's four plant slots (at the machine's own matrix); a rail's track mesh an empty mesh to bend and its generator's chain (spline, path, spots, colliders by the pool).</summary>
 		static void FinishVisual(Component c)
 		{
 			if (c is MachineBasedLogisticsObject visual && visual.animData != null && visual.animData.animationData == null)
@@ -183,7 +183,22 @@ namespace Host
 				foreach (var lift in new[] { depot.leftAnimData, depot.rightAnimData })
 					if (lift != null && lift.animationData == null) lift.animationData = BlankClip();
 			if (c is TransitCableVisuals rail && rail.myTrackMesh != null && rail.myTrackMesh.inputMesh == null)
-				rail.myTrackMesh.inputMesh = new Mesh();
+			{
+				MonorailTrackMesh track = rail.myTrackMesh;
+				track.inputMesh = new Mesh();
+				// its generator as the prefab chains it: the spline through the rail's four points, its path, a spot at each path point, a collider made there by the pool (a one-metre box on the machines' layer)
+				foreach (Component point in new Component[] { track.startPt, track.controlPtA, track.controlPtB, track.endPt })
+					point.transform.SetParent(track.curvySpline.transform, false);
+				foreach (Component module in new Component[] { track.buildPath, track.buildVolumeSpots, track.curvyCreateColliders })
+					module.transform.SetParent(track.curvyGenerator.transform, false);
+				track.buildPath.Spline = track.curvySpline;
+				track.buildVolumeSpots.Path = track.buildPath;
+				track.curvyCreateColliders.Spots = track.buildVolumeSpots;
+				track.curvyCreateColliders.Pool = track.curvyPrefabPool;
+				track.curvyPrefabPool.Prefab = AssetLoader.CreatePrefab("Rail Collider");
+				track.curvyPrefabPool.Prefab.layer = LayerMask.NameToLayer("Constructable");
+				track.curvyPrefabPool.Prefab.AddComponent<BoxCollider>();
+			}
 		}
 
 		static MachineAnimations.AnimClipScriptableObject s_BlankClip;

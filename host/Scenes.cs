@@ -510,6 +510,11 @@ namespace Host
 			player.fpcontroller = Add<PlayerFirstPersonController>(body);
 			GameObject rig = Obj("Camera Rig", body.transform, true);
 			player.camController = Add<FirstPersonCameraController>(rig);
+			// the rig both controllers move the camera with and cast from: it follows the body (and leaves it when it starts)
+			CameraRig camRig = Add<CameraRig>(rig);
+			camRig.followXfm = body.transform;
+			Field(player.camController, "camRig", camRig);
+			Field(player.fpcontroller, "_camRig", camRig);
 			// the screen shake of hits and blasts (it moves its own object, beside the camera here)
 			Fill(Add<PerlinScreenShake>(Obj("Screen Shake", rig.transform, true)), 1);
 			GameObject camGo = Obj("Main Camera", rig.transform, true);

@@ -254,4 +254,43 @@ public class TransitTests : IClassFixture<TransitGame>
 		Assert.Equal(a.instanceId, b.Get<TransitDepotInstance>().pairedDepot.instanceId);
 		Assert.Equal(2, b.Get<TransitDepotInstance>().cables.Length);
 	}
+	/// <summary>The player holds jump in the air (the long hold as the controller reads it) for a few frames: hooked on a rail or not.</summary>
+	static bool HoldJump(PlayerFirstPersonController fpc)
+	{
+		for (int i = 0; i < 5 && !fpc.IsAttachedToRail; i++)
+		{
+			Wiring.Field(fpc, "jumpLongHeldThisFrame", true);
+			Game.RunFrames(1);
+		}
+		return fpc.IsAttachedToRail;
+	}
+
+	[Fact]
+	public void RailRunnerHooksOnTheRailAboveRidesItAndLetsGoOnJump()
+	{
+		Pick("Monorail Depot");
+		var a = Transit("Monorail Depot", new Vector3Int(4, 21, 44));
+		var b = Transit("Monorail Depot", new Vector3Int(22, 21, 44), a);
+		Pick(null);
+		ref TransitCableInstance rail = ref b.Get<TransitDepotInstance>().cables[0].cableRef.Get();
+		var fpc = Player.instance.fpcontroller;
+		Vector3 above = rail.GetNonDirectionalPosAlongCable(rail.distance / 2, true, false, out _);
+		fpc.transform.position = above + 3f * Vector3.down; // in the air under the rail's middle
+		Game.RunFrames(5);
+		Assert.False(HoldJump(fpc), "no rail runner, no hook");
+
+		Player.instance.inventory.myInv.AddResources(GameDefines.instance.zipGrinderResource.uniqueId, 1);
+		Assert.True(HoldJump(fpc), "hooked on the rail");
+		ref RailRunnerState ride = ref GameState.instance.zipGrinderState;
+		Vector3 hooked = ride.curAttachPos;
+		Game.RunFrames(120);
+		Assert.True(ride.isConnected);
+		Assert.Equal(ride.curAttachPos + Wiring.Get<Vector3>(fpc, "playerCableOffset"), fpc.transform.position);
+		Assert.True(Vector3.Distance(hooked, ride.curAttachPos) > 1f, "carried along the rail");
+
+		Wiring.Field(fpc, "jumpDownThisFixedFrame", true);
+		Game.RunFrames(2);
+		Assert.False(fpc.IsAttachedToRail || ride.isConnected, "let go");
+	}
 }
+

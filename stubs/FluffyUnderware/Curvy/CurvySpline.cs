@@ -1,4 +1,4 @@
-// Stands in for Curvy Splines' spline components (FluffyUnderware.Curvy): a spline and its control points; they hold their handles and which points are dirty, and draw nothing.
+// Stands in for Curvy Splines' spline components (FluffyUnderware.Curvy): a spline and its control points; they hold their handles and which points are dirty, and draw nothing; a generator's path module reads the curve through them.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -13,6 +13,9 @@ namespace FluffyUnderware.Curvy
 	public class CurvySpline : MonoBehaviour
 	{
 		readonly Dictionary<CurvySplineSegment, SplineDirtyingType> dirty = new Dictionary<CurvySplineSegment, SplineDirtyingType>();
+
+		/// <summary>The control points: the segments under the spline's object, in order; each pair is a cubic Bezier through the first's out handle and the second's in handle.</summary>
+		internal CurvySplineSegment[] ControlPoints => GetComponentsInChildren<CurvySplineSegment>(true);
 
 		/// <summary>Marks a control point for the next Refresh (Everything wins over OnlyApproximation).</summary>
 		public void SetDirty(CurvySplineSegment dirtyControlPoint, SplineDirtyingType dirtyingType)
@@ -31,22 +34,22 @@ namespace FluffyUnderware.Curvy
 		}
 	}
 
-	/// <summary>A control point. Its Bezier handles are held as world positions.</summary>
+	/// <summary>A control point. Its Bezier handles are set and read as world positions and kept relative to the point (a handle never set sits on the point).</summary>
 	public class CurvySplineSegment : MonoBehaviour
 	{
-		Vector3 handleInPosition;
-		Vector3 handleOutPosition;
+		Vector3 handleIn;
+		Vector3 handleOut;
 
 		public Vector3 HandleInPosition
 		{
-			get => handleInPosition;
-			set => handleInPosition = value;
+			get => transform.position + handleIn;
+			set => handleIn = value - transform.position;
 		}
 
 		public Vector3 HandleOutPosition
 		{
-			get => handleOutPosition;
-			set => handleOutPosition = value;
+			get => transform.position + handleOut;
+			set => handleOut = value - transform.position;
 		}
 	}
 

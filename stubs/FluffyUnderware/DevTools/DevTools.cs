@@ -1,4 +1,4 @@
-// Stands in for Curvy's DevTools (FluffyUnderware.DevTools): a prefab pool component and line math.
+// Stands in for Curvy's DevTools (FluffyUnderware.DevTools): a prefab pool (makes copies of its prefab and hands each to its create action) and line math.
 using System;
 using UnityEngine;
 
@@ -8,6 +8,17 @@ namespace FluffyUnderware.DevTools
 	{
 		/// <summary>Called with each object the pool creates.</summary>
 		public Action<GameObject> createAction;
+
+		/// <summary>What the pool makes copies of (the prefab's link).</summary>
+		public GameObject Prefab;
+
+		/// <summary>A new copy of Prefab under parent, handed to createAction.</summary>
+		internal GameObject Create(Transform parent)
+		{
+			GameObject made = (GameObject)Instantiate(Prefab, parent);
+			createAction?.Invoke(made);
+			return made;
+		}
 	}
 
 	public static class DTMath
