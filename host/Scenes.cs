@@ -510,8 +510,8 @@ namespace Host
 			player.fpcontroller = Add<PlayerFirstPersonController>(body);
 			GameObject rig = Obj("Camera Rig", body.transform, true);
 			player.camController = Add<FirstPersonCameraController>(rig);
-			// the rig both controllers move the camera with and cast from: it follows the body (and leaves it when it starts)
-			CameraRig camRig = Add<CameraRig>(rig);
+			// the camera rig both controllers step and cast from: it follows the body (and leaves it when it starts); the camera stays on the body here
+			CameraRig camRig = Add<CameraRig>(Obj("Camera Follow", body.transform, true));
 			camRig.followXfm = body.transform;
 			Field(player.camController, "camRig", camRig);
 			Field(player.fpcontroller, "_camRig", camRig);

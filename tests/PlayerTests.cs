@@ -253,7 +253,7 @@ public class PlayerTests : IClassFixture<PlayerGameFixture>
 	[Fact]
 	public void TheHeadlampIsLitOnceTheGameStarts()
 	{
-		Headlamp lamp = Player.instance.cam.GetComponentInChildren<Headlamp>(true);
+		Headlamp lamp = Player.instance.GetComponentInChildren<Headlamp>(true);
 		Assert.True(lamp.isOn && lamp.enabled);
 		Assert.True(Wiring.Get<GameObject>(lamp, "mainObj").activeInHierarchy, "its light shines");
 	}
