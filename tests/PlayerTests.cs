@@ -272,6 +272,72 @@ public class PlayerTests : IClassFixture<PlayerGameFixture>
 		Assert.True(body.enabled && !vehicle.enabled);
 	}
 
+	[Fact]
+	public void FlashlightGivenSelectedAndPressedSwitchesItsLight()
+	{
+		var p = Player.instance;
+		ResourceInfo item = Res("Flashlight");
+		Assert.True(p.inventory.AddResources(item, 1));
+		int slot = p.toolbar.GetInfoSetIndex(item);
+		Assert.True(slot >= 0, "put on the toolbar");
+		p.toolbar.Select(slot);
+		Tick();
+		Flashlight f = p.equipment.GetEquipment<Flashlight>(item);
+		Assert.True(f.isOn && f.isActive, "taken out");
+		GameObject light = Wiring.Get<GameObject>(f, "lightObj");
+		var events = p.fpcontroller.armsAnimator.GetComponent<AnimatorEventCallbacks>();
+		// use pressed (PlayerEquipment's press on the selected item), then the arms' click event
+		p.toolbar.selectedEquippableResource.OnPress();
+		Assert.False(p.fpcontroller.armsAnimator.GetBool("flashlightOn"), "the arms switch it off");
+		Wiring.Call(events, "OnFlashlightClick");
+		Assert.False(light.activeSelf, "dark");
+		p.toolbar.selectedEquippableResource.OnPress();
+		Wiring.Call(events, "OnFlashlightClick");
+		Assert.True(light.activeInHierarchy, "lit again");
+	}
+
+	[Fact]
+	public void VehicleOnTheToolbarIsGotInto()
+	{
+		var p = Player.instance;
+		var fpc = p.fpcontroller;
+		Assert.False(p.equipment.vehicle.equippedToToolbar);
+		Assert.True(p.inventory.AddResources(Res("Personal Vehicle"), 1));
+		Assert.True(p.equipment.vehicle.equippedToToolbar, "on the toolbar: interact held gets in");
+		// what the long interact press calls (PlayerFirstPersonController.LateUpdate), then the long cancel press
+		fpc.ToggleVehicle();
+		Tick(3);
+		Assert.True(Wiring.Get<Collider>(fpc, "pvCollider").enabled, "riding");
+		fpc.ToggleVehicle();
+		Tick(3);
+		Assert.True(Wiring.Get<Collider>(fpc, "bodyCollider").enabled, "on foot");
+	}
+
+	[Fact]
+	public void HoverPackWornFromTheInventoryHoldsTheStiltHeight()
+	{
+		var p = Player.instance;
+		var fpc = p.fpcontroller;
+		Stilts pack = p.equipment.hoverPack;
+		ResourceInfo item = Res("Hover Pack");
+		Assert.False(GameState.instance.CanUseHoverPack(), "not owned");
+		Assert.True(p.inventory.AddResources(item, 1));
+		Assert.True(p.toolbar.GetInfoSetIndex(item) < 0, "worn, not put on the toolbar");
+		Func<bool> taken = () => !Wiring.Get<bool>(fpc, "jumpDownThisFixedFrame");
+		for (int i = 0; i < 2 && !pack.active; i++)
+		{
+			Wiring.Field(fpc, "jumpDownThisFixedFrame", true);
+			Assert.True(Game.RunUntil(taken, 10));
+		}
+		Assert.True(pack.active);
+		Assert.Equal(Wiring.Get<float>(fpc, "fallHeight") + pack.stiltHeight, Wiring.Get<float>(fpc, "heightWithStilts"), 3);
+		Assert.Equal(pack.raiseSpeed, Wiring.Get<Rigidbody>(fpc, "m_Rigidbody").velocity.y, 3);
+		// taken off, the pack lets go
+		p.inventory.TryRemoveResources(item, 1);
+		Tick(3);
+		Assert.False(pack.active);
+	}
+
 	/// <summary>
 	/// The player at eye, looking at target, the pickaxe selected and use pressed (what PlayerEquipment does on the press);
 	/// then the swing's impact event, as the arms animation fires it, until done holds.
