@@ -567,8 +567,8 @@ namespace Host
 					e = (Equipment)Obj(t.Name, playerGo.transform, true).AddComponent(t);
 					Fill(e, 1);
 				}
-				// the flashlight model's material slots, the lens (the one its click swaps) among them
-				if (e is Flashlight) Get<MeshRenderer>(e, "mr").sharedMaterials = new Material[Get<int>(e, "materialIndex") + 1];
+				// the flashlight model (its light in it) and the model's material slots, the lens (the one its click swaps) among them
+				if (e is Flashlight) { Get<GameObject>(e, "lightObj").transform.SetParent(Get<GameObject>(e, "mainObj").transform, false); Get<MeshRenderer>(e, "mr").sharedMaterials = new Material[Get<int>(e, "materialIndex") + 1]; }
 				if (e.info != null) continue;
 				Type infoType = game.GetType(t.Name + "Info");
 				EquippableResourceInfo info = infoType != null ? (EquippableResourceInfo)AssetLoader.LoadAll(infoType).FirstOrDefault() : null;

@@ -294,6 +294,10 @@ public class PlayerTests : IClassFixture<PlayerGameFixture>
 		p.toolbar.selectedEquippableResource.OnPress();
 		Wiring.Call(events, "OnFlashlightClick");
 		Assert.True(light.activeInHierarchy, "lit again");
+		// another item selected: the flashlight is put away, its light with it
+		p.toolbar.Select(p.toolbar.GetInfoSetIndex(Res("Mining Pick")));
+		Tick();
+		Assert.False(f.isOn || light.activeInHierarchy, "put away");
 	}
 
 	[Fact]
