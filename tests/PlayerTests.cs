@@ -278,9 +278,8 @@ public class PlayerTests : IClassFixture<PlayerGameFixture>
 		var p = Player.instance;
 		ResourceInfo item = Res("Flashlight");
 		Assert.True(p.inventory.AddResources(item, 1));
-		int slot = p.toolbar.GetInfoSetIndex(item);
-		Assert.True(slot >= 0, "put on the toolbar");
-		p.toolbar.Select(slot);
+		// given, the game puts it in the toolbar's first free slot and selects it
+		Assert.Equal(item, p.toolbar.selectedInfo);
 		Tick();
 		Flashlight f = p.equipment.GetEquipment<Flashlight>(item);
 		Assert.True(f.isOn && f.isActive, "taken out");
@@ -294,8 +293,8 @@ public class PlayerTests : IClassFixture<PlayerGameFixture>
 		p.toolbar.selectedEquippableResource.OnPress();
 		Wiring.Call(events, "OnFlashlightClick");
 		Assert.True(light.activeInHierarchy, "lit again");
-		// another item selected: the flashlight is put away, its light with it
-		p.toolbar.Select(p.toolbar.GetInfoSetIndex(Res("Mining Pick")));
+		// another item selected (on the first row, where the pick is): the flashlight is put away, its light with it
+		p.toolbar.Select(p.toolbar.GetInfoSetIndex(Res("Mining Pick")), false, 0);
 		Tick();
 		Assert.False(f.isOn || light.activeInHierarchy, "put away");
 	}
@@ -308,6 +307,8 @@ public class PlayerTests : IClassFixture<PlayerGameFixture>
 		Assert.False(p.equipment.vehicle.equippedToToolbar);
 		Assert.True(p.inventory.AddResources(Res("Personal Vehicle"), 1));
 		Assert.True(p.equipment.vehicle.equippedToToolbar, "on the toolbar: interact held gets in");
+		// (given, it was selected on the second row; the pick on the first row again, for the other tests)
+		p.toolbar.Select(p.toolbar.GetInfoSetIndex(Res("Mining Pick")), false, 0);
 		// what the long interact press calls (PlayerFirstPersonController.LateUpdate), then the long cancel press
 		fpc.ToggleVehicle();
 		Tick(3);
