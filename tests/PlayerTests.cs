@@ -328,6 +328,9 @@ public class PlayerTests : IClassFixture<PlayerGameFixture>
 		Assert.False(GameState.instance.CanUseHoverPack(), "not owned");
 		Assert.True(p.inventory.AddResources(item, 1));
 		Assert.True(p.toolbar.GetInfoSetIndex(item) < 0, "worn, not put on the toolbar");
+		// 2 m over the ground (its top at y 20), in the air
+		fpc.transform.position = new Vector3(50, 22, 10);
+		Tick(2);
 		Func<bool> taken = () => !Wiring.Get<bool>(fpc, "jumpDownThisFixedFrame");
 		for (int i = 0; i < 2 && !pack.active; i++)
 		{
@@ -336,6 +339,9 @@ public class PlayerTests : IClassFixture<PlayerGameFixture>
 		}
 		Assert.True(pack.active);
 		Assert.Equal(Wiring.Get<float>(fpc, "fallHeight") + pack.stiltHeight, Wiring.Get<float>(fpc, "heightWithStilts"), 3);
+		// with the ground in reach it holds the player up, rising at its speed, against gravity
+		Tick(5);
+		Assert.True(pack.active);
 		Assert.Equal(pack.raiseSpeed, Wiring.Get<Rigidbody>(fpc, "m_Rigidbody").velocity.y, 3);
 		// taken off, the pack lets go
 		p.inventory.TryRemoveResources(item, 1);
