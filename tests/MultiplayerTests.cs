@@ -104,7 +104,8 @@ public class MultiplayerTests : IClassFixture<MultiplayerFixture>
 		Assert.Contains($"Received Initial Save data {parts - 1}/{parts}", log);
 		SaveState rebuilt = Wiring.Get<SaveState>(FlowManager.instance, "_saveToLoad");
 		Assert.NotNull(rebuilt);
-		Assert.Equal(SaveState.instance.lastSerializedValue.Length, rebuilt.SaveAsString().Length);
+		Assert.Equal(SaveState.instance.buildings.Count, rebuilt.buildings.Count);
+		Assert.Equal(SaveState.instance.machineIndexNum, rebuilt.machineIndexNum);
 		Wiring.Field(FlowManager.instance, "_saveToLoad", null);
 	}
 
@@ -120,7 +121,10 @@ public class MultiplayerTests : IClassFixture<MultiplayerFixture>
 		Assert.False(flow.LoadInitialSaveDataFromServer(parts[2], 2, 3));
 		Assert.False(flow.LoadInitialSaveDataFromServer(parts[0], 0, 3));
 		Assert.True(flow.LoadInitialSaveDataFromServer(parts[1], 1, 3));
-		Assert.Equal(save.Length, Wiring.Get<SaveState>(flow, "_saveToLoad").SaveAsString().Length);
+		// the rebuilt save holds what was sent (re-serializing it would differ: its play time restarts from zero)
+		SaveState rebuilt = Wiring.Get<SaveState>(flow, "_saveToLoad");
+		Assert.Equal(SaveState.instance.buildings.Count, rebuilt.buildings.Count);
+		Assert.Equal(SaveState.instance.machineIndexNum, rebuilt.machineIndexNum);
 		Wiring.Field(flow, "_saveToLoad", null);
 	}
 
