@@ -272,6 +272,83 @@ public class PlayerTests : IClassFixture<PlayerGameFixture>
 		Assert.True(body.enabled && !vehicle.enabled);
 	}
 
+	[Fact]
+	public void FlashlightGivenSelectedAndPressedSwitchesItsLight()
+	{
+		var p = Player.instance;
+		ResourceInfo item = Res("Flashlight");
+		Assert.True(p.inventory.AddResources(item, 1));
+		// given, the game puts it in the toolbar's first free slot and selects it
+		Assert.Equal(item, p.toolbar.selectedInfo);
+		Tick();
+		Flashlight f = p.equipment.GetEquipment<Flashlight>(item);
+		Assert.True(f.isOn && f.isActive, "taken out");
+		GameObject light = Wiring.Get<GameObject>(f, "lightObj");
+		var events = p.fpcontroller.armsAnimator.GetComponent<AnimatorEventCallbacks>();
+		// use pressed (PlayerEquipment's press on the selected item), then the arms' click event
+		p.toolbar.selectedEquippableResource.OnPress();
+		Assert.False(p.fpcontroller.armsAnimator.GetBool("flashlightOn"), "the arms switch it off");
+		Wiring.Call(events, "OnFlashlightClick");
+		Assert.False(light.activeSelf, "dark");
+		p.toolbar.selectedEquippableResource.OnPress();
+		Wiring.Call(events, "OnFlashlightClick");
+		Assert.True(light.activeInHierarchy, "lit again");
+		// another item selected (on the first row, where the pick is): the flashlight is put away, its light with it
+		p.toolbar.Select(p.toolbar.GetInfoSetIndex(Res("Mining Pick")), false, 0);
+		Tick();
+		Assert.False(f.isOn || light.activeInHierarchy, "put away");
+	}
+
+	[Fact]
+	public void VehicleOnTheToolbarIsGotInto()
+	{
+		var p = Player.instance;
+		var fpc = p.fpcontroller;
+		Assert.False(p.equipment.vehicle.equippedToToolbar);
+		Assert.True(p.inventory.AddResources(Res("Personal Vehicle"), 1));
+		Assert.True(p.equipment.vehicle.equippedToToolbar, "on the toolbar: interact held gets in");
+		// (given, it was selected on the second row; the pick on the first row again, for the other tests)
+		p.toolbar.Select(p.toolbar.GetInfoSetIndex(Res("Mining Pick")), false, 0);
+		// what the long interact press calls (PlayerFirstPersonController.LateUpdate), then the long cancel press
+		fpc.ToggleVehicle();
+		Tick(3);
+		Assert.True(Wiring.Get<Collider>(fpc, "pvCollider").enabled, "riding");
+		fpc.ToggleVehicle();
+		Tick(3);
+		Assert.True(Wiring.Get<Collider>(fpc, "bodyCollider").enabled, "on foot");
+	}
+
+	[Fact]
+	public void HoverPackWornFromTheInventoryHoldsTheStiltHeight()
+	{
+		var p = Player.instance;
+		var fpc = p.fpcontroller;
+		Stilts pack = p.equipment.hoverPack;
+		ResourceInfo item = Res("Hover Pack");
+		Assert.False(GameState.instance.CanUseHoverPack(), "not owned");
+		Assert.True(p.inventory.AddResources(item, 1));
+		Assert.True(p.toolbar.GetInfoSetIndex(item) < 0, "worn, not put on the toolbar");
+		// 2 m over the ground (its top at y 20), in the air
+		fpc.transform.position = new Vector3(50, 22, 10);
+		Tick(2);
+		Func<bool> taken = () => !Wiring.Get<bool>(fpc, "jumpDownThisFixedFrame");
+		for (int i = 0; i < 2 && !pack.active; i++)
+		{
+			Wiring.Field(fpc, "jumpDownThisFixedFrame", true);
+			Assert.True(Game.RunUntil(taken, 10));
+		}
+		Assert.True(pack.active);
+		Assert.Equal(Wiring.Get<float>(fpc, "fallHeight") + pack.stiltHeight, Wiring.Get<float>(fpc, "heightWithStilts"), 3);
+		// with the ground in reach it holds the player up, rising at its speed, against gravity
+		Tick(5);
+		Assert.True(pack.active);
+		Assert.Equal(pack.raiseSpeed, Wiring.Get<Rigidbody>(fpc, "m_Rigidbody").velocity.y, 3);
+		// taken off, the pack lets go
+		p.inventory.TryRemoveResources(item, 1);
+		Tick(3);
+		Assert.False(pack.active);
+	}
+
 	/// <summary>
 	/// The player at eye, looking at target, the pickaxe selected and use pressed (what PlayerEquipment does on the press);
 	/// then the swing's impact event, as the arms animation fires it, until done holds.
