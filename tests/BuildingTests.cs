@@ -1,28 +1,13 @@
 using System;
-using System.IO;
 using Host;
 using Multiplayer.Actions.NetworkActions;
 using UnityEngine;
 using Xunit;
 
 // One new game for the class: building, erasing and changing machines, belts, inserters, terrain tools, explosives.
-public class BuildingGame : IDisposable
+public class BuildingGame : NewGameFixture
 {
-	public readonly string data = Path.Combine(Path.GetTempPath(), "game-tests-" + Path.GetRandomFileName());
-	public readonly bool running;
-
-	public BuildingGame()
-	{
-		Game.Boot(data);
-		running = Game.NewGame();
-		Player.instance.cheats.infiniteCrafting = false;
-	}
-
-	public void Dispose()
-	{
-		Game.Shutdown();
-		try { Directory.Delete(data, true); } catch (IOException) { }
-	}
+	public BuildingGame() { Player.instance.cheats.infiniteCrafting = false; }
 }
 
 public class BuildingTests : IClassFixture<BuildingGame>

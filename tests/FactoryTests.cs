@@ -1,33 +1,13 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using Host;
 using Multiplayer.Actions.NetworkActions;
 using UnityEngine;
 using Xunit;
 
-// One new game for the whole class: the start's builders, the main menu's New Game, then the player's part on the game's objects.
-public class FactoryGame : IDisposable
+public class FactoryTests : IClassFixture<NewGameFixture>
 {
-	readonly string data = Path.Combine(Path.GetTempPath(), "game-tests-" + Path.GetRandomFileName());
-	public bool running;
-
-	public FactoryGame()
-	{
-		Game.Boot(data);
-		running = Game.NewGame();
-	}
-
-	public void Dispose()
-	{
-		Game.Shutdown();
-		try { Directory.Delete(data, true); } catch (IOException) { }
-	}
-}
-
-public class FactoryTests : IClassFixture<FactoryGame>
-{
-	public FactoryTests(FactoryGame game)
+	public FactoryTests(NewGameFixture game)
 	{
 		Assert.True(game.running, "new game running");
 	}
@@ -36,7 +16,7 @@ public class FactoryTests : IClassFixture<FactoryGame>
 	static int Id(string name) => Asset<ResourceInfo>(name).uniqueId;
 
 	/// <summary>What PlayerBuilder.OnBuild sends when the player places a machine (no eyedropped recipe); the host runs it on the next tick.</summary>
-	static GenericMachineInstanceRef Build(string machine, Vector3Int pos, int rotation = 0)
+	internal static GenericMachineInstanceRef Build(string machine, Vector3Int pos, int rotation = 0)
 	{
 		Player.instance.inventory.myInv.AddResources(Id(machine), 1);
 		NetworkMessageRelay.instance.SendNetworkAction(new SimpleBuildAction

@@ -1,32 +1,15 @@
 using System;
-using System.IO;
 using System.Linq;
 using Host;
 using UnityEngine;
 using Xunit;
 using Xunit.Abstractions;
 
-public class PlayerGameFixture : IDisposable
+public class PlayerTests : IClassFixture<NewGameFixture>
 {
-	public readonly string data = Path.Combine(Path.GetTempPath(), "game-tests-" + Path.GetRandomFileName());
-	public readonly bool running;
-	public PlayerGameFixture()
-	{
-		Game.Boot(data);
-		running = Game.NewGame();
-	}
-	public void Dispose()
-	{
-		Game.Shutdown();
-		try { Directory.Delete(data, true); } catch (IOException) { }
-	}
-}
-
-public class PlayerTests : IClassFixture<PlayerGameFixture>
-{
-	readonly PlayerGameFixture game;
+	readonly NewGameFixture game;
 	readonly ITestOutputHelper o;
-	public PlayerTests(PlayerGameFixture f, ITestOutputHelper o) { game = f; this.o = o; Assert.True(f.running, "new game running"); }
+	public PlayerTests(NewGameFixture f, ITestOutputHelper o) { game = f; this.o = o; Assert.True(f.running, "new game running"); }
 
 	static void Tick(int frames = 10) { Game.RunFrames(frames); }
 

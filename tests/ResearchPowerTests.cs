@@ -1,32 +1,13 @@
 using System;
-using System.IO;
 using Host;
 using Multiplayer.Actions.NetworkActions;
 using UnityEngine;
 using Xunit;
 
-// One new game for the class: research with placed cores, the production terminal's upgrade, solar power, the lightning rod.
-public class ResearchPowerGame : IDisposable
+// Research with placed cores, the production terminal's upgrade, solar power, the lightning rod.
+public class ResearchPowerTests : IClassFixture<NewGameFixture>
 {
-	readonly string data = Path.Combine(Path.GetTempPath(), "game-tests-" + Path.GetRandomFileName());
-	public bool running;
-
-	public ResearchPowerGame()
-	{
-		Game.Boot(data);
-		running = Game.NewGame();
-	}
-
-	public void Dispose()
-	{
-		Game.Shutdown();
-		try { Directory.Delete(data, true); } catch (IOException) { }
-	}
-}
-
-public class ResearchPowerTests : IClassFixture<ResearchPowerGame>
-{
-	public ResearchPowerTests(ResearchPowerGame game) { Assert.True(game.running, "new game running"); }
+	public ResearchPowerTests(NewGameFixture game) { Assert.True(game.running, "new game running"); }
 
 	static T Asset<T>(string name) where T : UnityEngine.Object => AssetLoader.Load<T>(name);
 	static int Id(string name) => Asset<ResourceInfo>(name).uniqueId;
@@ -39,13 +20,7 @@ public class ResearchPowerTests : IClassFixture<ResearchPowerGame>
 	}
 
 	/// <summary>What PlayerBuilder.OnBuild sends for one machine of the default builder.</summary>
-	static GenericMachineInstanceRef Build(string machine, Vector3Int pos)
-	{
-		Inv.AddResources(Id(machine), 1);
-		Send(new SimpleBuildAction { info = new SimpleBuildInfo { machineType = Id(machine), minGridPos = pos, variationIndex = -1 }, resourceCostID = Id(machine), resourceCostAmount = 1, recipeId = -1 });
-		Assert.True(GridManager.instance.TryGetMachine(pos, out GenericMachineInstanceRef built), machine + " built at " + pos);
-		return built;
-	}
+	static GenericMachineInstanceRef Build(string machine, Vector3Int pos) => FactoryTests.Build(machine, pos);
 
 	/// <summary>Metal floor along x with a cranked generator on its start and an accumulator on its end.</summary>
 	static GenericMachineInstanceRef ChargedAccumulator(int x0, int x1, int z)

@@ -1,50 +1,20 @@
 using System;
-using System.IO;
 using Host;
 using Multiplayer.Actions.NetworkActions;
 using UnityEngine;
 using Xunit;
 
-// One new game for the class: voltage steppers, high-voltage cables and the mass transit line, built as the player's builders send them.
-public class TransitGame : IDisposable
+// Voltage steppers, high-voltage cables and the mass transit line, built as the player's builders send them.
+public class TransitTests : IClassFixture<NewGameFixture>
 {
-	readonly string data = Path.Combine(Path.GetTempPath(), "game-tests-" + Path.GetRandomFileName());
-	public bool running;
-
-	public TransitGame()
-	{
-		Game.Boot(data);
-		running = Game.NewGame();
-	}
-
-	public void Dispose()
-	{
-		Game.Shutdown();
-		try { Directory.Delete(data, true); } catch (IOException) { }
-	}
-}
-
-public class TransitTests : IClassFixture<TransitGame>
-{
-	public TransitTests(TransitGame game) { Assert.True(game.running, "new game running"); }
+	public TransitTests(NewGameFixture game) { Assert.True(game.running, "new game running"); }
 
 	static T Asset<T>(string name) where T : UnityEngine.Object => AssetLoader.Load<T>(name);
 	static int Id(string name) => Asset<ResourceInfo>(name).uniqueId;
 	static GenericMachineInstanceRef At(Vector3Int pos) { GridManager.instance.TryGetMachine(pos, out GenericMachineInstanceRef m); return m; }
 
 	/// <summary>What PlayerBuilder.OnBuild sends for one machine of the default builder.</summary>
-	static GenericMachineInstanceRef Build(string machine, Vector3Int pos, int rotation = 0)
-	{
-		Player.instance.inventory.myInv.AddResources(Id(machine), 1);
-		NetworkMessageRelay.instance.SendNetworkAction(new SimpleBuildAction
-		{
-			info = new SimpleBuildInfo { machineType = Id(machine), minGridPos = pos, rotation = rotation, variationIndex = -1 },
-			resourceCostID = Id(machine), resourceCostAmount = 1, recipeId = -1,
-		});
-		Game.RunFrames(3);
-		Assert.True(At(pos).IsValid(), machine + " built at " + pos);
-		return At(pos);
-	}
+	static GenericMachineInstanceRef Build(string machine, Vector3Int pos, int rotation = 0) => FactoryTests.Build(machine, pos, rotation);
 
 	static void Floors(int x0, int x1, int z) { for (int x = x0; x <= x1; x++) Build("Metal Floor", new Vector3Int(x, 20, z)); }
 
