@@ -274,8 +274,8 @@ namespace Host
 			Add<UnityEngine.EventSystems.EventSystem>(Obj("EventSystem", root.transform, true));
 
 			// Save list rows are made from these prefabs.
-			Field(menu, "saveEntryPrefab", SaveEntryPrefab());
-			Field(menu, "slotEntryPrefab", SlotEntryPrefab());
+			Field(menu, "saveEntryPrefab", EntryPrefab<SaveDescriptionUI>("Save Entry"));
+			Field(menu, "slotEntryPrefab", EntryPrefab<SlotUI>("Slot Entry"));
 
 			// The entries of the main menu, in MainMenuOptions order.
 			Field(menu, "menuSelections", MenuItems(root.transform, new[] { "Continue", "New Game", "Load Game", "Join Multiplayer", "Friends", "Settings", "Credits", "Exit Game" }));
@@ -363,22 +363,13 @@ namespace Host
 			return settings;
 		}
 
-		static SaveDescriptionUI SaveEntryPrefab()
+		// a save list's row prefab ("Save Entry", "Slot Entry"), made once with its UI component
+		static T EntryPrefab<T>(string name) where T : Component
 		{
-			GameObject row = AssetLoader.Load<GameObject>("Save Entry") ?? AssetLoader.CreatePrefab("Save Entry");
-			if (row.GetComponent<SaveDescriptionUI>() != null) return row.GetComponent<SaveDescriptionUI>();
+			GameObject row = AssetLoader.Load<GameObject>(name) ?? AssetLoader.CreatePrefab(name);
+			if (row.GetComponent<T>() != null) return row.GetComponent<T>();
 			row.AddComponent<RectTransform>();
-			SaveDescriptionUI ui = row.AddComponent<SaveDescriptionUI>();
-			Fill(ui, 1);
-			return ui;
-		}
-
-		static SlotUI SlotEntryPrefab()
-		{
-			GameObject row = AssetLoader.Load<GameObject>("Slot Entry") ?? AssetLoader.CreatePrefab("Slot Entry");
-			if (row.GetComponent<SlotUI>() != null) return row.GetComponent<SlotUI>();
-			row.AddComponent<RectTransform>();
-			SlotUI ui = row.AddComponent<SlotUI>();
+			T ui = row.AddComponent<T>();
 			Fill(ui, 1);
 			return ui;
 		}
@@ -642,8 +633,8 @@ namespace Host
 					// the pause menu's own settings screen, its entries in PauseMenuOptions order, its save list rows
 					Field(pause, "_settingsMenu", BuildSettingsMenu(go.transform));
 					Field(pause, "menuSelections", MenuItems(go.transform, Enum.GetNames(typeof(PauseMenu.PauseMenuOptions))));
-					Field(pause, "saveEntryPrefab", SaveEntryPrefab());
-					Field(pause, "slotEntryPrefab", SlotEntryPrefab());
+					Field(pause, "saveEntryPrefab", EntryPrefab<SaveDescriptionUI>("Save Entry"));
+					Field(pause, "slotEntryPrefab", EntryPrefab<SlotUI>("Slot Entry"));
 				}
 				// the save icon's animation: one (blank) frame
 				if (c is SaveNotification saving) Field(saving, "frames", new Sprite[1]);
