@@ -46,11 +46,6 @@ namespace Host
 				typeof(SaveState).GetField(cache, BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
 			Debug.Log("[Host] data folder " + data + ", assets " + AssetLoader.rootFolder);
 
-			// Steam is not running here. Platform.Init keeps a manager that already exists, and the game's own
-			// fallback for a machine without a platform client is GenericPlatform; it is put in place before Init.
-			PropertyInfo mgr = typeof(Platform).GetProperty("mgr", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
-			if (Platform.mgr == null) mgr.GetSetMethod(true).Invoke(null, new object[] { new GenericPlatform() });
-
 			// a new process would start with the game's static caches empty (a reboot in the tests reuses this one)
 			typeof(SaveState).GetField("resDictionary", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
 			MachineManager.instance = null;

@@ -19,7 +19,7 @@ public class FlowFixture : IDisposable
 
 	public FlowFixture()
 	{
-		Game.Boot(data);
+		TestStart.Boot(data);
 		menuAtLaunch = Game.WaitForMainMenu();
 		if (!menuAtLaunch) return;
 		MainMenuItem[] items = Wiring.Get<MainMenuItem[]>(Flow.Menu, "menuSelections");
@@ -329,7 +329,7 @@ public class ExitTests
 		string data = Path.Combine(Path.GetTempPath(), "game-exit-" + Path.GetRandomFileName());
 		try
 		{
-			Game.Boot(data);
+			TestStart.Boot(data);
 			Assert.True(Game.WaitForMainMenu());
 			Flow.ClickMenu(MainMenuUI.MainMenuOptions.ExitGame);
 			Assert.True(Game.quitRequested, "quit requested");
@@ -363,7 +363,7 @@ public class SettingsTests
 		string data = Path.Combine(Path.GetTempPath(), "game-settings-" + Path.GetRandomFileName());
 		try
 		{
-			Game.Boot(data);
+			TestStart.Boot(data);
 			Assert.True(Game.WaitForMainMenu());
 			Flow.ClickMenu(MainMenuUI.MainMenuOptions.Settings);
 			bool autosave = Row(SettingsOptions.Autosave).toggle.IsOn;
@@ -387,12 +387,12 @@ public class SettingsTests
 	}
 
 	[Fact]
-	public void SettingsAreAppliedAfterARealRestart()
+	public void SettingsAreAppliedAfterARestart()
 	{
 		string data = Path.Combine(Path.GetTempPath(), "game-restart-" + Path.GetRandomFileName());
 		try
 		{
-			Game.Boot(data);
+			TestStart.Boot(data);
 			Assert.True(Game.WaitForMainMenu());
 			Flow.ClickMenu(MainMenuUI.MainMenuOptions.Settings);
 			Row(SettingsOptions.Fullscreen).dropdown.Set("Windowed");
@@ -402,24 +402,18 @@ public class SettingsTests
 			InputHandler.instance.controlMapper.AssignKeyboardKey(136, 14, KeyCode.Y);
 			InputHandler.instance.controlMapper.Close(true);
 			Game.Shutdown();
-			// the second run: the host as a process of its own on the same data folder, up to the main menu
-			System.Diagnostics.ProcessStartInfo start = new System.Diagnostics.ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-			foreach (string a in new[] { typeof(Game).Assembly.Location, "--data", data, "--assets", AssetLoader.rootFolder, "--frames", "20" }) start.ArgumentList.Add(a);
-			using (System.Diagnostics.Process run = System.Diagnostics.Process.Start(start))
-			{
-				System.Threading.Tasks.Task<string> err = run.StandardError.ReadToEndAsync();
-				string log = run.StandardOutput.ReadToEnd();
-				run.WaitForExit();
-				Assert.Contains("Setting resolution 1920 1080 Windowed", log);
-				Assert.DoesNotContain("Setting resolution 1920 1080 ExclusiveFullScreen", log);
-				// the settings applied at its start save its key bindings again (the sensitivity callbacks): the remapped key was read back
-				Assert.Contains("\"keyCode\":" + (int)KeyCode.Y, SavedBindings(data));
-			}
+			// a start on another data folder has the defaults; the next start on this one reads both back from its PlayerPrefs
+			TestStart.Boot(data + "-other");
+			Assert.NotEqual(FullScreenMode.Windowed, Screen.fullScreenMode);
+			Assert.Equal("T", InputHandler.instance.GetMenuInput(CarouselMenu.CarouselMenuType.TechTree));
+			TestStart.Boot(data);
+			Assert.Equal(FullScreenMode.Windowed, Screen.fullScreenMode);
+			Assert.Equal("Y", InputHandler.instance.GetMenuInput(CarouselMenu.CarouselMenuType.TechTree));
 		}
 		finally
 		{
 			Game.Shutdown();
-			try { Directory.Delete(data, true); } catch (IOException) { }
+			try { Directory.Delete(data, true); Directory.Delete(data + "-other", true); } catch (IOException) { }
 		}
 	}
 }

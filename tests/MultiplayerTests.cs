@@ -18,7 +18,7 @@ public class MultiplayerFixture : IDisposable
 
 	public MultiplayerFixture()
 	{
-		Game.Boot(data);
+		TestStart.Boot(data);
 		// first the main menu's Join Multiplayer: the remote host (the Steam transport) never answers
 		if (Game.WaitForMainMenu())
 			joinLog = MultiplayerTests.Logged(() =>

@@ -10,7 +10,7 @@ public class NewGameFixture : IDisposable
 
 	public NewGameFixture()
 	{
-		Game.Boot(data);
+		TestStart.Boot(data);
 		running = Game.NewGame();
 	}
 

@@ -11,7 +11,7 @@ public class NewGameTests
 		string data = Path.Combine(Path.GetTempPath(), "game-tests-" + Path.GetRandomFileName());
 		try
 		{
-			Game.Boot(data);
+			TestStart.Boot(data);
 			Assert.True(Game.WaitForMainMenu(), "main menu");
 			Assert.True(Game.NewGame(), "new game running");
 			Assert.True(VoxelManager.finishedInit, "world loaded");

@@ -16,7 +16,7 @@ public sealed class QuestConsoleGame : IDisposable
 
 	public QuestConsoleGame()
 	{
-		Game.Boot(data);
+		TestStart.Boot(data);
 		if (Game.WaitForMainMenu()) { titleMusic = FlowManager.instance.titleMusic.eventInstance; titlePlaying = FlowManager.instance.titleMusic.IsPlaying; }
 		running = Game.NewGame();
 	}

@@ -13,8 +13,8 @@ namespace Steamworks
 			throw new Exception("Steam is not running");
 		}
 
-		/// <summary>False: without Steam there is no launcher to restart the game through.</summary>
-		public static bool RestartAppIfNecessary(uint appid) => false;
+		/// <summary>True: no platform client launched the game, so it must be restarted through one.</summary>
+		public static bool RestartAppIfNecessary(uint appid) => true;
 
 		/// <summary>Not signed in: the empty id.</summary>
 		public static SteamId SteamId => default(SteamId);
