@@ -644,6 +644,8 @@ namespace Host
 				if (c is CarouselMenu carousel) carousel.menuType = CarouselType(t);
 				// the notification bar has an icon per carousel menu
 				if (c is NotificationUI bar) FillArray(bar, "icons", game.GetTypes().Count(t => !t.IsAbstract && typeof(CarouselMenu).IsAssignableFrom(t)), UIDepth);
+				// the variants bar: a slot for each variant of the builder with the most
+				if (t.Name == "VariantsUI") FillArray(c, "m_items", GameAssets.One<GameDefines>().resources.OfType<BuilderInfo>().Max(b => b.numVariations), UIDepth);
 				Fill(c, UIDepth);
 			}
 			Fill(ui, UIDepth);
@@ -663,6 +665,61 @@ namespace Host
 			}
 			foreach (PlayerInventoryUI window in root.GetComponentsInChildren<PlayerInventoryUI>(true))
 				if (Get<BaseResourceGridUI>(window, "playerInventoryGridUI") == null) Field(window, "playerInventoryGridUI", PlayerGrid(window.transform));
+			// each machine screen with inventories: a grid for each of the machine's inventories it shows (its "...InventoryIndices"
+			// from 0 up; the player's grid is the inventory window's), and its button prompts' layout group
+			foreach (MonoBehaviour menu in root.GetComponentsInChildren<MonoBehaviour>(true))
+			{
+				Type shown = menu.GetType().GetNestedTypes().FirstOrDefault(n => n.IsEnum && n.Name.EndsWith("InventoryIndices"));
+				if (shown != null)
+					foreach (int i in Enum.GetValues(shown))
+						if (i >= 0) Get<JoystickNavContainer>(menu, "inventoryMenus").invs.Add(InventoryGrid(menu.transform, i));
+			}
+			// the assembler's recipe picker
+			foreach (AssemblerUI assembler in root.GetComponentsInChildren<AssemblerUI>(true))
+			{
+				PickerResourceGrid picker = Add<PickerResourceGrid>(Obj("Recipe Picker Grid", assembler.transform, true));
+				Fill(picker, UIDepth);
+				Get<JoystickNavContainer>(assembler, "pickerMenus").invs.Add(picker);
+			}
+			foreach (Component prompts in root.GetComponentsInChildren<ControllerInventoryButtonPrompts>(true).Concat<Component>(root.GetComponentsInChildren<MKBInventoryButtonPrompts>(true)))
+				Add<FastLayoutGroup>(prompts.gameObject);
+			foreach (RecipePageUI page in root.GetComponentsInChildren<RecipePageUI>(true)) RecipeTabs(page);
+			foreach (TechTreeUI tech in root.GetComponentsInChildren<TechTreeUI>(true))
+			{
+				// a production terminal's group, laid out in the tree's scroll view
+				GameObject group = Get<GameObject>(tech, "productionTerminalGroupPrefab");
+				group.AddComponent<RectTransform>();
+				Fill(group.AddComponent<TechTreePTGroup>(), 1);
+				TechTreeGrid grid = Get<TechTreeGrid>(tech, "gridUI");
+				ScrollRect view = Add<ScrollRect>(grid.gameObject);
+				view.viewport = Get<RectTransform>(grid, "viewport");
+				view.content = Get<RectTransform>(grid, "scrollContent");
+				Get<RectTransform>(tech, "productionTerinalGroupParent").SetParent(view.content, false);
+			}
+			// the journal's task card shows its pin as an image
+			foreach (JournalUI journal in root.GetComponentsInChildren<JournalUI>(true))
+				Get<CanvasGroup>(Get<JournalTaskEntryCard>(journal, "entryCardPrefab"), "pinnedImage").gameObject.AddComponent<Image>();
+			// the pause menu's list of a custom game's overrides: a row (backdrop, name, value) and the list's scrollbar
+			foreach (OverriddenGameModeSettingsUI overrides in root.GetComponentsInChildren<OverriddenGameModeSettingsUI>(true))
+			{
+				GameObject row = Get<GameObject>(overrides, "m_itemPrefab");
+				row.AddComponent<RectTransform>();
+				row.AddComponent<Image>();
+				foreach (string label in new[] { "Name", "Value" }) Obj(label, row.transform, true).AddComponent<TextMeshProUGUI>();
+				ScrollRect scroll = Get<ScrollRect>(overrides, "m_scrollRect");
+				scroll.verticalScrollbar = Add<Scrollbar>(Obj("Scrollbar", scroll.transform, true));
+			}
+			// the M.O.L.E.'s mode menu: a row (label, its buttons' layout group) and a button (image, label)
+			foreach (MoleUI mole in root.GetComponentsInChildren<MoleUI>(true))
+			{
+				mole.rowPrefab.AddComponent<RectTransform>();
+				Obj("Label", mole.rowPrefab.transform, true).AddComponent<TextMeshProUGUI>();
+				Obj("Buttons", mole.rowPrefab.transform, true).AddComponent<HorizontalLayoutGroup>();
+				mole.buttonPrefab.AddComponent<RectTransform>();
+				Button button = mole.buttonPrefab.AddComponent<Button>();
+				button.image = mole.buttonPrefab.AddComponent<Image>();
+				Obj("Label", mole.buttonPrefab.transform, true).AddComponent<TextMeshProUGUI>();
+			}
 			root.SetActive(true);
 		}
 
@@ -674,12 +731,31 @@ namespace Host
 			root.SetActive(true);
 		}
 
-		static InventoryGridUI PlayerGrid(Transform parent)
+		static InventoryGridUI PlayerGrid(Transform parent) { return InventoryGrid(parent, Inventory.PLAYER_INV_IND); }
+
+		/// <summary>A grid of one inventory (by its index: the player's, or one of a machine's).</summary>
+		static InventoryGridUI InventoryGrid(Transform parent, int index)
 		{
-			InventoryGridUI grid = Add<InventoryGridUI>(Obj("Player Inventory Grid", parent, true));
-			Field(grid, "_inventoryIndex", Inventory.PLAYER_INV_IND);
+			InventoryGridUI grid = Add<InventoryGridUI>(Obj("Inventory Grid " + index, parent, true));
+			Field(grid, "_inventoryIndex", index);
 			Fill(grid, UIDepth);
 			return grid;
+		}
+
+		/// <summary>The recipe page's category tabs: one per recipe header, in the headers' order (a tab's index is its header's).</summary>
+		static void RecipeTabs(RecipePageUI page)
+		{
+			System.Collections.IList units = Get<System.Collections.IList>(Get<TabFilterUI>(page, "filterUI"), "filterUnits");
+			foreach (SchematicsHeader header in GameAssets.One<GameDefines>().schematicsHeaderEntries.OrderBy(h => h.order))
+			{
+				GameObject tab = Obj(header.title + " Tab", page.transform, true);
+				object unit = Activator.CreateInstance(units.GetType().GetGenericArguments()[0], true);
+				Field(unit, "filterType", header);
+				Field(unit, "_mainXfm", tab.transform);
+				Field(unit, "_mouseInteraction", Add<MouseInteraction>(tab));
+				foreach (string mask in new[] { "selectedMask", "leftUnselectedMask", "rightUnselectedMask" }) Field(unit, mask, Add<CanvasGroup>(Obj(mask, tab.transform, true)));
+				units.Add(unit);
+			}
 		}
 
 		static CarouselMenu.CarouselMenuType CarouselType(Type menu)
