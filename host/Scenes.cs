@@ -576,11 +576,11 @@ namespace Host
 					e = (Equipment)Obj(t.Name, playerGo.transform, true).AddComponent(t);
 					Fill(e, 1);
 				}
-				// the flashlight model (its light in it) and the model's material slots, the lens (the one its click swaps) among them
 				// the M.O.L.E.'s bit sizes in the modes its menu offers (tunnel, flatten): 3 and 5 voxels wide
 				if (e is TerrainManipulator mole)
 					foreach (TerrainManipulatorMode mode in new TerrainManipulatorMode[] { mole.tunnelMode, mole.flattenMode })
 						mode.dimensionsOptions = new[] { 3, 5 }.Select(n => new TerrainManipulatorMode.DimensionOption { dimensions = new Vector3Int(n, n, n), namedSprite = new NamedSprite { displayName = n + "x" + n } }).ToList();
+				// the flashlight model (its light in it) and the model's material slots, the lens (the one its click swaps) among them
 				if (e is Flashlight) { Get<GameObject>(e, "lightObj").transform.SetParent(Get<GameObject>(e, "mainObj").transform, false); Get<MeshRenderer>(e, "mr").sharedMaterials = new Material[Get<int>(e, "materialIndex") + 1]; }
 				if (e.info != null) continue;
 				Type infoType = game.GetType(t.Name + "Info");
@@ -694,10 +694,9 @@ namespace Host
 				GameObject group = Get<GameObject>(tech, "productionTerminalGroupPrefab");
 				group.AddComponent<RectTransform>();
 				Fill(group.AddComponent<TechTreePTGroup>(), 1);
-				TechTreeGrid grid = Get<TechTreeGrid>(tech, "gridUI");
-				ScrollRect view = Add<ScrollRect>(grid.gameObject);
-				view.viewport = Get<RectTransform>(grid, "viewport");
-				view.content = Get<RectTransform>(grid, "scrollContent");
+				ScrollRect view = Add<ScrollRect>(tech.GridUI.gameObject);
+				view.viewport = Get<RectTransform>(tech.GridUI, "viewport");
+				view.content = Get<RectTransform>(tech.GridUI, "scrollContent");
 				Get<RectTransform>(tech, "productionTerinalGroupParent").SetParent(view.content, false);
 			}
 			// the journal's task card shows its pin as an image
@@ -720,8 +719,7 @@ namespace Host
 				Obj("Label", mole.rowPrefab.transform, true).AddComponent<TextMeshProUGUI>();
 				Obj("Buttons", mole.rowPrefab.transform, true).AddComponent<HorizontalLayoutGroup>();
 				mole.buttonPrefab.AddComponent<RectTransform>();
-				Button button = mole.buttonPrefab.AddComponent<Button>();
-				button.image = mole.buttonPrefab.AddComponent<Image>();
+				mole.buttonPrefab.AddComponent<Button>().image = mole.buttonPrefab.AddComponent<Image>();
 				Obj("Label", mole.buttonPrefab.transform, true).AddComponent<TextMeshProUGUI>();
 			}
 			root.SetActive(true);
