@@ -163,13 +163,14 @@ namespace Host
 			return go;
 		}
 
-		/// <summary>A machine visual's art-less parts: a blank animation (a depot's two lifts too); a planter's four plant slots (at the machine's own matrix); a rail's track mesh an empty mesh to bend and its generator's chain (spline, path, spots, colliders by the pool).</summary>
+		/// <summary>A machine visual's art-less parts: a blank animation (a depot's two lifts too); a planter's four plant slots (at the machine's own matrix); a high-voltage cable's end connector on its own matrix; a rail's track mesh an empty mesh to bend and its generator's chain (spline, path, spots, colliders by the pool).</summary>
 		static void FinishVisual(Component c)
 		{
 			if (c is MachineBasedLogisticsObject visual && visual.animData != null && visual.animData.animationData == null)
 				visual.animData.animationData = BlankClip();
 			if (c is PlanterVisuals planter && planter.plantMeshMatrixIndices.Count < 4)
 				planter.plantMeshMatrixIndices.AddRange(new int[4 - planter.plantMeshMatrixIndices.Count]);
+			if (c is HighVoltageCableVisuals cable) cable.endConnIndex = 1; // the end connector moves its baked data's second matrix (the start its first)
 			if (c is StructureVisuals structure && structure._colliderVariationAssignment.Length == 0) // the one collider of its baked data, in every variation
 				structure._colliderVariationAssignment = new[] { VariationIndex.Everything };
 			if (c is ConveyorVisuals belt) // one shape visual per belt shape, each with the one build effect and hologram the data has
@@ -199,6 +200,24 @@ namespace Host
 				track.curvyPrefabPool.Prefab.layer = LayerMask.NameToLayer("Constructable");
 				track.curvyPrefabPool.Prefab.AddComponent<BoxCollider>();
 			}
+		}
+
+		/// <summary>
+		/// A machine whose baked data has no collider gets its own copy with one, as baking its prefab would: a box of the
+		/// machine's size on the Constructable layer, tagged and marked for what interacting does (a chest's inventory, a
+		/// charge's detonation, else the machine's screen).
+		/// </summary>
+		public static void MachineCollider(BuilderInfo info)
+		{
+			if (info.bakedData == null || info.bakedData.colliderData.Length > 0) return;
+			BakedMachineData baked = UnityEngine.Object.Instantiate(info.bakedData);
+			baked.name = info.name + " Baked Data";
+			if (baked.matrices.Length == 0) baked.matrices = new[] { new MachineMatrices.MatrixInstData { localMatrix = Unity.Mathematics.float4x4.identity, parentIndex = -1 } };
+			bool chest = info is ChestDefinition, charge = info is ExplosiveDefinition;
+			baked.colliderData = new[] { new BakedColliderData { colliderType = PropStreaming.MachineColliderManager.ColliderType.Box, colliderOffset = new Vector3(0, info.dimensions.y * 0.5f, 0),
+				colliderSize = info.dimensions, colliderTag = "IInteractable", colliderLayer = LayerMask.NameToLayer("Constructable"),
+				hasInventoryInteractable = chest, hasExplosiveInteractable = charge, hasMenuInteractable = !chest && !charge } };
+			info.bakedData = baked;
 		}
 
 		static MachineAnimations.AnimClipScriptableObject s_BlankClip;

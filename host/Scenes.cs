@@ -136,11 +136,16 @@ namespace Host
 			}
 		}
 
-		/// <summary>A machine definition whose data names no visual prefab gets the visuals made for its type (art-less).</summary>
+		/// <summary>
+		/// A machine definition whose data names no visual prefab gets the visuals made for its type (art-less); a prefab
+		/// several definitions name (Inserter and Filter Inserter) is the first one's; each machine gets its collider.
+		/// </summary>
 		static void MachineVisualsForUnnamed()
 		{
 			foreach (BuilderInfo info in AssetLoader.LoadAll<BuilderInfo>())
 			{
+				GameAssets.MachineCollider(info);
+				if (info.rawBuilderPrefab != null && info.rawBuilderPrefab.BuildInfoType == null) Field(info.rawBuilderPrefab, "_type", info);
 				if (info.rawBuilderPrefab != null) continue;
 				Type visuals = GameAssets.VisualsFor(info.GetType()) ?? GameAssets.ConcreteFor(typeof(MachineBasedLogisticsObject), info.GetType());
 				if (visuals == null) continue;
@@ -556,6 +561,9 @@ namespace Host
 			Field(player.builder, "_defaultMask", (LayerMask)s_AimMask);
 			Field(player.builder, "_snapMask", (LayerMask)LayerMask.GetMask("Snap"));
 			Field(player.builder, "_buildAimRange", 15f);
+			// a machine aimed at is reached as far as the player interacts; in erase mode as far as building reaches
+			Field(player.builder, "_defaultBuildingInteractionRange", player.interaction.interactionRange);
+			Field(player.builder, "_eraseModeInteractionRange", 15f);
 			Field(player.builder, "cam", player.cam);
 			Field(player.builder, "buildableMask", (LayerMask)LayerMask.GetMask("Constructable"));
 			Field(player.interaction, "defaultMask", (LayerMask)s_AimMask);

@@ -218,8 +218,7 @@ public class MachineInstanceList<T, V> : ITypedMachineList<T>, IMachineList
                 usesPrefabInstances = false;
                 break;
             default:
-                // Both branches clear the flag, so every type starts without prefab instances.
-                usesPrefabInstances = false;
+                usesPrefabInstances = true;
                 break;
         }
 

@@ -98,6 +98,19 @@ public class ResearchCoreBuilder : ProceduralBuilder
         get { return !useEndPoint; }
     }
 
+    /// <summary>
+    /// The preview's root is a copy of the core's visuals bound to the builder's hologram; the
+    /// root of an earlier preview goes.
+    /// </summary>
+    public override void CreateNewInstance(BuilderInfo newType)
+    {
+        if (myVisuals != null)
+            Destroy(myVisuals.gameObject);
+        base.CreateNewInstance(newType);
+        myVisuals = Instantiate(newType.builderPrefab, transform);
+        myVisuals.streamedHologram = myHolo;
+    }
+
     public override void OnReset()
     {
         canBuildHere = false;
@@ -507,6 +520,7 @@ public class ResearchCoreBuilder : ProceduralBuilder
     {
         ResearchCoreDefinition curResType = currentType;
         ResearchCoreVisuals newResInst = coreUnitPool.GetNewInstance();
+        newResInst.streamedHologram = myHolo;
         ResearchCoreInstance newInst = curResType.CreateBaseInstance();
         newResInst.cachedInstance = newInst;
         coreUnits.Add(newInst);

@@ -21,7 +21,7 @@ public class TransitTests : IClassFixture<NewGameFixture>
 	static void Crank(GenericMachineInstanceRef gen) => PowerGeneratorDefinition.ActivateCrank(gen.Cast<PowerGeneratorInstance>());
 
 	/// <summary>The player puts the item on the toolbar's first key and selects it (null: the key emptied); the builder comes up in the next frame.</summary>
-	static void Pick(string item)
+	internal static void Pick(string item)
 	{
 		Player.instance.toolbar.SetToolbarKey(0, item == null ? null : Asset<ResourceInfo>(item));
 		Player.instance.toolbar.Select(0);
@@ -29,7 +29,7 @@ public class TransitTests : IClassFixture<NewGameFixture>
 	}
 
 	/// <summary>The cable the player draws from one machine's high-voltage port to another's: the builder's start and end set on the ports its preview snapped to, then what PlayerBuilder.OnBuild sends.</summary>
-	static GenericMachineInstanceRef Cable(GenericMachineInstanceRef from, GenericMachineInstanceRef to)
+	internal static GenericMachineInstanceRef Cable(GenericMachineInstanceRef from, GenericMachineInstanceRef to)
 	{
 		Player.instance.inventory.myInv.AddResources(Id("High Voltage Cable"), 1);
 		Pick("High Voltage Cable");

@@ -1,0 +1,140 @@
+using System.Collections.Generic;
+using Host;
+using Multiplayer.Actions.NetworkActions;
+using UnityEngine;
+using Xunit;
+
+// Machines in the world as the player meets them: their visuals, aimed at and opened or set off, placed, turned and erased
+// through the player's builder.
+public class MachineAimTests : IClassFixture<NewGameFixture>
+{
+	public MachineAimTests(NewGameFixture game) { Assert.True(game.running, "new game running"); }
+
+	static ResourceInfo Res(string name) => SaveState.GetResInfoFromId(AssetLoader.Load<ResourceInfo>(name).uniqueId);
+	static GenericMachineInstanceRef At(Vector3Int pos) { GridManager.instance.TryGetMachine(pos, out GenericMachineInstanceRef m); return m; }
+
+	/// <summary>The player stands at eye and looks at target.</summary>
+	static void Aim(Vector3 eye, Vector3 target)
+	{
+		var p = Player.instance;
+		p.fpcontroller.transform.position = eye;
+		Game.RunFrames(2);
+		p.cam.transform.rotation = Quaternion.LookRotation(target - p.cam.transform.position);
+		Game.RunFrames(3);
+	}
+
+	/// <summary>The use key with a builder up (PlayerBuilder.ProcessInput): a press the builder takes is sent by OnBuild.</summary>
+	static void Press()
+	{
+		if (Player.instance.builder.CurrentBuilder.OnBuildPress()) Wiring.Call(Player.instance.builder, "OnBuild");
+		Game.RunFrames(5);
+	}
+
+	[Fact]
+	public void MachinesInViewAreUpdatedThroughTheirVisuals()
+	{
+		string log = MultiplayerTests.Logged(() =>
+		{
+			FactoryTests.Build("Solar Panel", new Vector3Int(30, 20, 40));
+			Aim(new Vector3(31, 21.5f, 36), new Vector3(31, 20.5f, 41));
+			Game.RunFrames(30);
+		});
+		Assert.Single(UnityEngine.Object.FindObjectsOfType<SolarPanelVisuals>());
+		Assert.DoesNotContain("Can't update", log);
+	}
+
+	[Fact]
+	public void AimedChestAndSmelterAskForTheirScreensAndAnAimedChargeGoesOff()
+	{
+		var p = Player.instance;
+		var smelter = FactoryTests.Build("Smelter", new Vector3Int(12, 20, 12));
+		var chest = FactoryTests.Build("Container", new Vector3Int(16, 20, 12));
+		Aim(new Vector3(13, 21.5f, 8), new Vector3(13, 21, 13));
+		var aimed = Assert.IsType<NoMonoBehaviourInteraction>(p.interaction.GetTargetInteractable());
+		Assert.Equal((InteractableType.MachineMenuInteraction, smelter), (aimed.InteractionType, aimed.myMachineRef));
+		Aim(new Vector3(17, 21.5f, 8), new Vector3(17, 21, 13));
+		aimed = Assert.IsType<NoMonoBehaviourInteraction>(p.interaction.GetTargetInteractable());
+		Assert.Equal((InteractableType.InventoryInteraction, chest), (aimed.InteractionType, aimed.myMachineRef));
+
+		ResourceInfo charge = Res("Mining Charge");
+		p.inventory.AddResources(charge, 1);
+		NetworkMessageRelay.instance.SendNetworkAction(new ExplosiveBuildAction { info = new ExplosiveBuildInfo { machineType = charge.uniqueId, minGridPos = new Vector3Int(20, 20, 12), variationIndex = -1, blastDirection = Vector3.down }, resourceCostID = charge.uniqueId, resourceCostAmount = 1, recipeId = -1 });
+		Game.RunFrames(5);
+		Assert.Equal(MachineTypeEnum.Explosive, At(new Vector3Int(20, 20, 12)).typeIndex);
+		Aim(new Vector3(20.5f, 21.5f, 8), new Vector3(20.5f, 20.5f, 12.5f));
+		Assert.Equal("Detonate", p.interaction.GetTargetInteractable().interactButtonPromptOverride);
+		p.interaction.GetTargetInteractable().Interact();
+		Game.RunFrames(5);
+		Assert.False(At(new Vector3Int(20, 20, 12)).IsValid(), "the charge went off");
+	}
+
+	[Fact]
+	public void InsertersArePlacedThroughTheBuilder()
+	{
+		foreach ((string name, int x) in new[] { ("Inserter", 24), ("Filter Inserter", 26) })
+		{
+			Player.instance.inventory.AddResources(Res(name), 1);
+			TransitTests.Pick(name);
+			Aim(new Vector3(x + 0.5f, 22, 10), new Vector3(x + 0.5f, 20, 14.5f));
+			Press();
+			Assert.Equal(Res(name).uniqueId, At(new Vector3Int(x, 20, 14)).GetCommonInfo().resId);
+		}
+		TransitTests.Pick(null);
+	}
+
+	[Fact]
+	public void AnAimedMachineIsTurnedAndErasedThroughTheBuilder()
+	{
+		var p = Player.instance;
+		var smelter = FactoryTests.Build("Smelter", new Vector3Int(12, 20, 20));
+		int before = p.inventory.GetResourceCount(Res("Smelter"));
+		Aim(new Vector3(13, 21.5f, 16), new Vector3(13, 21, 21));
+		Assert.Equal(smelter, p.builder.TargetInteractionMachineRef);
+		// the rotate key on the machine aimed at (PlayerBuilder.ProcessInput)
+		p.builder.TargetInteractionMachineRef.IssueRotateCommand(true, p.interaction.GetTargetMachineColliderIndex());
+		Game.RunFrames(5);
+		Assert.Equal(90, smelter.GetGridInfo().yawRot);
+		// the erase key toggles erase mode; the machine aimed at is marked, and the use key's release erases it
+		Wiring.Field(p.builder, "_constructionMode", PlayerBuilder.ConstructionMode.Deconstruction);
+		Game.RunFrames(3);
+		var marked = Wiring.Get<List<GenericMachineInstanceRef>>(p.builder, "targetDeconstructables");
+		Assert.Equal(smelter, Assert.Single(marked));
+		NetworkMessageRelay.instance.SendNetworkAction(new EraseMachineAction { info = new EraseMachineInfo { machineIDs = marked.ConvertAll(m => m.instanceId).ToArray() } });
+		Game.RunFrames(5);
+		p.builder.ExitEraseMode();
+		Assert.False(At(new Vector3Int(12, 20, 20)).IsValid(), "erased");
+		Assert.Equal(before + 1, p.inventory.GetResourceCount(Res("Smelter")));
+	}
+
+	[Fact]
+	public void CoresAreBuiltFromTheBuilder()
+	{
+		ResourceInfo core = Res("Research Core 480nm (Blue)");
+		Player.instance.inventory.AddResources(core, 4);
+		int before = Player.instance.inventory.GetResourceCount(core);
+		string log = MultiplayerTests.Logged(() =>
+		{
+			// the first press sets the grid's corner, the drag stretches its preview, the second press builds it
+			TransitTests.Pick(core.name);
+			Aim(new Vector3(30.5f, 22, 20), new Vector3(30.5f, 20, 24.5f));
+			Press();
+			Aim(new Vector3(30.5f, 22, 20), new Vector3(31.5f, 20, 25.5f));
+			Press();
+			TransitTests.Pick(null);
+		});
+		Assert.DoesNotContain("[Exception]", log);
+		for (int x = 30; x <= 31; x++) for (int z = 24; z <= 25; z++) Assert.Equal(MachineTypeEnum.ResearchCore, At(new Vector3Int(x, 20, z)).typeIndex);
+		Assert.Equal(before - 4, Player.instance.inventory.GetResourceCount(core));
+	}
+
+	[Fact]
+	public void AHighVoltageCablesEndIsAimedAt()
+	{
+		for (int x = 4; x <= 8; x++) { FactoryTests.Build("Metal Floor", new Vector3Int(x, 20, 30)); FactoryTests.Build("Metal Floor", new Vector3Int(x, 20, 16)); }
+		var near = FactoryTests.Build("Voltage Stepper", new Vector3Int(7, 21, 30));
+		var far = FactoryTests.Build("Voltage Stepper", new Vector3Int(7, 21, 16), 180);
+		var cable = TransitTests.Cable(near, far);
+		Aim(new Vector3(7, 21.5f, 12), new Vector3(7, 21.5f, 16));
+		Assert.Equal(cable, Player.instance.builder.TargetInteractionMachineRef);
+	}
+}
