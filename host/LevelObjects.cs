@@ -8,11 +8,12 @@ namespace Host
 	/// <summary>
 	/// The world objects of the level's first scene that the player interacts with: a pickup, a door opened with a key
 	/// item, and a research pedestal near the spawn point, tagged as the player's aim looks for; a solar crystal, the
-	/// lightning bounds and the prebuilt production terminal. Each made inactive and activated with the scene.
+	/// lightning bounds, the prebuilt production terminal, resource gate and elevator, a hatch and a log terminal, and a pond.
+	/// Each made inactive and activated with the scene.
 	/// </summary>
 	public static class LevelObjects
 	{
-		public const string PICKUP_ID = "Valley Scrap Pickup", DOOR_ID = "Valley Door";
+		public const string PICKUP_ID = "Valley Scrap Pickup", DOOR_ID = "Valley Door", HATCH_ID = "Valley Hatch", LOG_ID = "Valley Log Terminal";
 
 		public static void Build(Vector3 spawn)
 		{
@@ -49,6 +50,10 @@ namespace Host
 			// its hum is an FMOD event (an art-less one)
 			Get<SyncAudioSource>(pedestal, "humLoop").audioParams.eventReference = new FMODUnity.EventReference { Guid = new FMOD.GUID { Data1 = 1 } };
 
+			// a hatch whose animator the player toggles, and a log terminal that plays a dialogue
+			Field(Interactable("Hatch", HATCH_ID, Interaction.InteractionType.ToggleAnimator, spawn + new Vector3(0, 0, -4)), "_toggleAnimator", Obj("Hatch Lid", null, true).AddComponent<Animator>());
+			Field(Interactable("Log Terminal", LOG_ID, Interaction.InteractionType.TriggerDialogue, spawn + new Vector3(5, 0, 0)), "_dialogue", AssetLoader.Load<NarrativeEntryData>("Narrative Crash Log"));
+
 			Prop("Boulders", "Destructible Boulder", 1, spawn + new Vector3(4, 0, 4));
 			Prop("Kindlevine Plants", "Destructible Kindlevine Plant", 2, spawn + new Vector3(-4, 0, 4));
 
@@ -73,12 +78,67 @@ namespace Host
 			terminal.protectionStatus = ProtectionStatus.Protected | ProtectionStatus.RestrictedInventory;
 			terminal.prodTerminalConfig = AssetLoader.Load<ProdTerminalConfig>("Terminal Valley");
 
+			// the level's resource gate and elevator (assets/Level/ValleySceneObjects.txt)
+			Gate("Prebuilt Resource Gate", "Resource Gate", new Vector3Int(40, 20, 30), "Gate Valley Door");
+			Gate("Prebuilt Elevator", "Elevator", new Vector3Int(6, 20, 40), "Gate Elevator Repair");
+
+			// a pond for water wheels: a layer of water on the ground (y 20) over x 32..37, z 54..59, registered with the grid
+			// before it stamps the level's water (GridManager.Init)
+			LakePolygon pond = Add<LakePolygon>(Obj("Pond", null, true));
+			for (int x = 32; x <= 37; x++)
+				for (int z = 54; z <= 59; z++) pond.waterVoxels.Add(new Vector3Int(x, 20, z));
+			GridManager.instance.RegisterLake(pond);
+
 			pickupGo.SetActive(true);
 			doorGo.SetActive(true);
 			pedestalGo.SetActive(true);
 			crystalGo.SetActive(true);
 			stormGo.SetActive(true);
 			terminalGo.SetActive(true);
+		}
+
+		/// <summary>An interactable of that kind the player's aim finds (tagged, with a collider), active.</summary>
+		static Interaction Interactable(string name, string id, Interaction.InteractionType type, Vector3 pos)
+		{
+			GameObject go = Obj(name);
+			go.transform.position = pos;
+			Add<BoxCollider>(go);
+			go.tag = "IInteractable";
+			Interaction interaction = Add<Interaction>(go);
+			Fill(interaction, 1);
+			interaction.registeredID = id;
+			Field(interaction, "_interactionType", type);
+			go.SetActive(true);
+			return interaction;
+		}
+
+		/// <summary>
+		/// A gate machine the level builds as it loads (its PreBuiltMachine, which then removes its object), configured by its
+		/// ResourceGatePlacement, and the panel in front of it the player presses to open the gate's menu.
+		/// </summary>
+		static void Gate(string name, string machine, Vector3Int pos, string config)
+		{
+			GameObject go = Obj(name);
+			PreBuiltMachine prebuilt = Add<PreBuiltMachine>(go);
+			prebuilt.machineType = AssetLoader.Load<BuilderInfo>(machine);
+			prebuilt.pos = pos;
+			prebuilt.protectionStatus = ProtectionStatus.Protected;
+			ResourceGatePlacement placement = Add<ResourceGatePlacement>(go);
+			placement.prebuilt = prebuilt;
+			prebuilt.gateComponent = placement;
+			placement.configs = new List<GatedDoorConfiguration> { AssetLoader.Load<GatedDoorConfiguration>(config) };
+			GameObject panel = Obj(name + " Panel", null, true);
+			panel.transform.position = pos + new Vector3(0.5f, 1.5f, -0.5f);
+			Add<BoxCollider>(panel);
+			panel.tag = "IInteractable";
+			placement.interactions = new List<MachineMenuInteraction> { Add<MachineMenuInteraction>(panel) };
+			go.SetActive(true);
+		}
+
+		/// <summary>One box collider of that size and centre, on the prop (the prop's own matrix places it in the world).</summary>
+		internal static StreamableData.ColliderData[] Box(Vector3 size, Vector3 center)
+		{
+			return new[] { new StreamableData.ColliderData { colliderType = 0, colliderSize = size, colliderOffset = center, matrix = Matrix4x4.identity, rot = Quaternion.identity, scale = Vector3.one } };
 		}
 
 		/// <summary>One destructible prop of that data, placed in the streamed props as a level's baked frill data is.</summary>
@@ -94,15 +154,14 @@ namespace Host
 			data.boundsSize = data.destructibleData.boundsSize;
 			data.boundsCenter = data.destructibleData.boundsCenter;
 			Matrix4x4 matrix = Matrix4x4.TRS(pos, Quaternion.identity, Vector3.one);
-			// the collider's matrix is its place on the prop (the prop's own matrix places it in the world)
-			data.collisionData = new[] { new StreamableData.ColliderData { colliderType = 0, colliderSize = data.boundsSize, colliderOffset = data.boundsCenter, matrix = Matrix4x4.identity, rot = Quaternion.identity, scale = Vector3.one } };
+			data.collisionData = Box(data.boundsSize, data.boundsCenter);
 			int chunk = VoxelManager.GetChunkId(pos);
 			data.registeredID = "Valley " + name;
 			data.spawnDataCollections = new[] { new PropStreaming.SpawnDataCollection {
 				spawnData = new[] { new PropStreaming.SpawnData { matrix = matrix, rot = Quaternion.identity, scale = 1f,
 					lookup = new PropStreaming.InstanceLookup { chunkID = chunk, typeID = typeId, instanceIndex = 0 },
-					// it stands on the voxel below it (digging that breaks it too); building over it is not checked here
-					voxelAssoc = new VoxelAssociations { surfaceVoxels = new[] { Vector3Int.FloorToInt(pos) + Vector3Int.down }, buildVoxels = new Vector3Int[0] } } },
+					// it stands on the voxel below it (digging that breaks it too) and fills the voxels of its bounds (as a frill's are found)
+					voxelAssoc = new VoxelAssociations { surfaceVoxels = new[] { Vector3Int.FloorToInt(pos) + Vector3Int.down }, buildVoxels = new List<Vector3Int>(VoxelManager.GetVoxelsInBounds(data.GetBounds(matrix, 1f), 0.5f)).ToArray() } } },
 				propStates = new[] { new PropStreaming.PropState { currentHealth = (byte)data.destructibleData.startHealth, isAlive = true } },
 				streamableData = data,
 				chunkIDs = new[] { chunk } } };

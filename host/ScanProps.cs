@@ -27,6 +27,8 @@ namespace Host
 			data.hasFrobbable = true;
 			data.isScannable = true;
 			data.scannableData = AssetLoader.Load<ScannableData>(scannable);
+			// the frob a held scan meets: a box of the scannable's bounds
+			data.collisionData = LevelObjects.Box(data.scannableData.boundsSize, data.scannableData.boundsCenter);
 			Matrix4x4 matrix = Matrix4x4.TRS(pos, Quaternion.identity, Vector3.one);
 			int chunk = VoxelManager.GetChunkId(pos);
 			data.registeredID = "Valley " + name;

@@ -435,6 +435,9 @@ namespace Host
 			tr.mr = tempRenderer.AddComponent<MeshRenderer>();
 			props.rendererManager.tempRendererPrefab = tr;
 			Fill(props, 1);
+			// prop colliders load by the camera's distance to their chunk column's centre: a column is 30 x 30, so a prop in its
+			// far corner lies 21.2 m from it; 30 m loads it for a player a few metres off on any side (and every column from the spawn)
+			props.frobRange = 30f;
 			// the frob and prop collider pools' prefabs: one shape each, on the object itself; frobs tagged as the tools look for
 			props.frobManager.boxFrobPrefab = ShapePrefab<Frobbable, BoxCollider>("Box Frob", "boxCollider");
 			props.frobManager.sphereFrobPrefab = ShapePrefab<Frobbable, SphereCollider>("Sphere Frob", "sphereCollider");

@@ -30,7 +30,7 @@ public class FactoryTests : IClassFixture<NewGameFixture>
 	}
 
 	/// <summary>A shift-click on a stack of the player's inventory with the machine's screen open.</summary>
-	static void Give(GenericMachineInstanceRef machine, string res, int count)
+	internal static void Give(GenericMachineInstanceRef machine, string res, int count)
 	{
 		Player.instance.inventory.myInv.AddResources(Id(res), count);
 		var stack = ResourceStack.CreateSimpleStack(Id(res), count);
@@ -56,9 +56,9 @@ public class FactoryTests : IClassFixture<NewGameFixture>
 	[Fact]
 	public void CrankedGeneratorPowersAssemblerOverFloors()
 	{
-		for (int x = 4; x <= 9; x++) Build("Metal Floor", new Vector3Int(x, 20, 40));
-		var gen = Build("Crank Generator", new Vector3Int(4, 21, 40));
-		var asm = Build("Assembler", new Vector3Int(7, 21, 40));
+		for (int x = 4; x <= 9; x++) Build("Metal Floor", new Vector3Int(x, 20, 36));
+		var gen = Build("Crank Generator", new Vector3Int(4, 21, 36));
+		var asm = Build("Assembler", new Vector3Int(7, 21, 36));
 		ChangeFilterAction.SendSetFilterNetworkAction(asm, Asset<SchematicsRecipeData>("Recipe Iron Frame").uniqueId);
 		Game.RunFrames(2);
 		Give(asm, "Iron Ingot", 4);

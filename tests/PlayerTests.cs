@@ -336,7 +336,7 @@ public class PlayerTests : IClassFixture<NewGameFixture>
 	/// The player at eye, looking at target, the pickaxe selected and use pressed (what PlayerEquipment does on the press);
 	/// then the swing's impact event, as the arms animation fires it, until done holds.
 	/// </summary>
-	static void Swing(Vector3 eye, Vector3 target, Func<bool> done)
+	internal static void Swing(Vector3 eye, Vector3 target, Func<bool> done)
 	{
 		var p = Player.instance;
 		p.fpcontroller.transform.position = eye;

@@ -101,9 +101,9 @@ public class TransitTests : IClassFixture<NewGameFixture>
 	[Fact]
 	public void CableToTheGroundEndsInAJunctionBoxThatIsHandedOnWhenItsCableIsErased()
 	{
-		Floors(40, 44, 30);
-		Crank(Build("Crank Generator", new Vector3Int(40, 21, 30)));
-		var near = Build("Voltage Stepper", new Vector3Int(43, 21, 30));
+		Floors(40, 44, 27);
+		Crank(Build("Crank Generator", new Vector3Int(40, 21, 27)));
+		var near = Build("Voltage Stepper", new Vector3Int(43, 21, 27));
 		Floors(40, 44, 12);
 		var far = Build("Voltage Stepper", new Vector3Int(43, 21, 12), 180);
 		var asm = Build("Assembler", new Vector3Int(40, 21, 12));

@@ -1,0 +1,187 @@
+using System.Linq;
+using Host;
+using Multiplayer.Actions.NetworkActions;
+using UnityEngine;
+using Xunit;
+
+// The level's objects and data from a new game: water, gates, interactables, scannables and props, recipes, the M.O.L.E.'s setting.
+public class LevelTests : IClassFixture<NewGameFixture>
+{
+	public LevelTests(NewGameFixture f) { Assert.True(f.running, "new game running"); }
+
+	static ResourceInfo Res(string name) => SaveState.GetResInfoFromId(AssetLoader.Load<ResourceInfo>(name).uniqueId);
+
+	static Vector3 Spawn => UnityEngine.Object.FindObjectOfType<PlayerSpawnLocation>(true).transform.position;
+
+	/// <summary>The player's eye at eye, the camera turned to target, then a few frames for the aim to settle.</summary>
+	static void Aim(Vector3 eye, Vector3 target)
+	{
+		var p = Player.instance;
+		p.fpcontroller.transform.position = eye;
+		Game.RunFrames(2);
+		p.cam.transform.rotation = Quaternion.LookRotation(target - p.cam.transform.position);
+		Game.RunFrames(3);
+	}
+
+	/// <summary>The item put on the toolbar's last key and that key pressed.</summary>
+	static void Select(ResourceInfo item)
+	{
+		var p = Player.instance;
+		p.toolbar.SetToolbarKey(p.toolbar.toolbarCapacity - 1, item);
+		p.toolbar.Select(p.toolbar.toolbarCapacity - 1);
+		Game.RunFrames(2);
+	}
+
+	/// <summary>The interact press (PlayerInteraction.ProcessInput) on what the aim from eye to target meets.</summary>
+	static void Interact(Vector3 eye, Vector3 target)
+	{
+		Aim(eye, target);
+		IInteractable aimed = Player.instance.interaction.GetTargetInteractable();
+		Assert.True(aimed != null, "the aim meets an interactable at " + target);
+		aimed.Interact();
+		Game.RunFrames(3);
+	}
+
+	[Fact]
+	public void WaterWheelBuiltOnThePondByTheBuilderTurnsItsGenerator()
+	{
+		for (int x = 26; x <= 31; x++) FactoryTests.Build("Metal Floor", new Vector3Int(x, 20, 57));
+		var gen = FactoryTests.Build("Crank Generator", new Vector3Int(30, 21, 57));
+		var p = Player.instance;
+		ResourceInfo wheel = Res("Water Wheel");
+		Assert.True(p.inventory.AddResources(wheel, 1));
+		Select(wheel);
+		// aimed at the pond beside the generator: the builder's press, then what PlayerBuilder.OnBuild sends
+		Aim(new Vector3(33.5f, 23f, 52f), new Vector3(33.5f, 20f, 57.5f));
+		Vector3Int at = p.builder.CurrentGridPlacementInfo.minPos;
+		Assert.True(p.builder.CurrentBuilder.OnBuildPress(), "a valid spot on the water at " + at);
+		Wiring.Call(p.builder, "OnBuild");
+		Game.RunFrames(30);
+		Assert.True(GridManager.instance.TryGetMachine(at, out GenericMachineInstanceRef built) && built.typeIndex == MachineTypeEnum.WaterWheel, "wheel built at " + at);
+		var g = gen.Get<PowerGeneratorInstance>();
+		Assert.Equal(1, g.axleConnector.connectionGroup.numberOfWaterWheels);
+		Assert.True(g.powerInfo.curPowerConsumption < 0 && g.curPowerDuration == 0, "the uncranked generator makes power: " + g.powerInfo.curPowerConsumption);
+	}
+
+	/// <summary>
+	/// The level's gate machine at its grid place, opened by the press on the panel before it: the panel is aimed at and
+	/// is the gate's. The gate's screen throws as it opens (the UI scene gives machine screens no inventory grid), so what
+	/// the press and the screen send follow: the first opening, the cost shift-clicked in, the screen's button.
+	/// </summary>
+	static GenericMachineInstanceRef OpenGate(Vector3Int pos, string cost, int count)
+	{
+		Assert.True(GridManager.instance.TryGetMachine(pos, out GenericMachineInstanceRef gate), "the level's gate at " + pos);
+		Aim(pos + new Vector3(0.5f, 1.5f, -3f), pos + new Vector3(0.5f, 1.5f, -0.5f));
+		var panel = Player.instance.interaction.GetTargetInteractable() as MachineMenuInteraction;
+		Assert.True(panel != null && panel.myMachineRef.instanceId == gate.instanceId, "the panel aimed at opens the gate");
+		NetworkMessageRelay.instance.SendNetworkAction(new ActivateMachineAction { info = new ActivateMachineInfo { machineId = gate.instanceId } });
+		FactoryTests.Give(gate, cost, count);
+		Assert.Equal(count, gate.GetInventory(0).GetResourceCount(Res(cost).uniqueId));
+		return gate;
+	}
+
+	[Fact]
+	public void GateOpensWithItsCostAndTheElevatorIsRepaired()
+	{
+		var gate = OpenGate(new Vector3Int(40, 20, 30), "Iron Ingot", 10);
+		NetworkMessageRelay.instance.SendNetworkAction(new CompleteResourceGateAction { info = new CompleteResourceGateInfo { machineId = gate.instanceId, unlockLevel = 1 } });
+		Game.RunFrames(3);
+		Assert.True(gate.Get<ResourceGateInstance>().beenActivated, "gate open");
+		Assert.Equal(0, gate.GetInventory(0).GetResourceCount(Res("Iron Ingot").uniqueId));
+		var elevator = OpenGate(new Vector3Int(6, 20, 40), "Iron Frame", 5);
+		NetworkMessageRelay.instance.SendNetworkAction(new CompleteRepairElevatorAction { info = new CompleteRepairElevatorInfo { machineId = elevator.instanceId, unlockLevel = 0 } });
+		Game.RunFrames(3);
+		Assert.True(elevator.Get<RepairableElevatorInstance>().beenActivated, "elevator repaired");
+	}
+
+	[Fact]
+	public void EachPlacedInteractableAnswersTheInteractPress()
+	{
+		Vector3 s = Spawn;
+		Interaction hatch = Interaction.registry[LevelObjects.HATCH_ID], log = Interaction.registry[LevelObjects.LOG_ID];
+		Interact(s + new Vector3(0, 0.5f, -2), hatch.transform.position);
+		Assert.Equal(SaveState.InteractionState.Toggled, SaveState.instance.voxeland.interactedObjects[LevelObjects.HATCH_ID]);
+		NarrativeEntryData entry = Wiring.Get<NarrativeEntryData>(log, "_dialogue");
+		Assert.False(UIManager.instance.dialoguePopup.IsPlayingOrQueued(entry));
+		Interact(s + new Vector3(3, 0.5f, 0), log.transform.position);
+		Assert.True(UIManager.instance.dialoguePopup.IsPlayingOrQueued(entry), "the dialogue plays");
+	}
+
+	[Fact]
+	public void HeldScanOnAScannableCounts()
+	{
+		var unlocks = TechTreeState.instance.unlockStates;
+		int tech = AssetLoader.Load<Unlock>("Unlock Inventory Expansion").uniqueId, scans = unlocks[tech].scansCompleted;
+		Select(Res("Scanner"));
+		PropStreaming.PropManager.instance.GetPropData(ScanProps.techLookup, out PropStreaming.SpawnData spawn, out _);
+		Vector3 at = spawn.matrix.GetPosition() + Vector3.up * 0.5f;
+		Aim(at + new Vector3(0, 0.5f, -2), at);
+		// use held: the scanner's hold each frame until the scan completes
+		for (int i = 0; i < 200 && unlocks[tech].scansCompleted == scans; i++)
+		{
+			Player.instance.toolbar.selectedEquippableResource.OnHold();
+			Game.RunFrames(1);
+		}
+		Assert.Equal(scans + 1, unlocks[tech].scansCompleted);
+	}
+
+	[Fact]
+	public void OmniseekerFindsTheBoulderAhead()
+	{
+		StreamableData boulders = GameObject.Find("Boulders").GetComponent<StreamableData>();
+		Vector3 at = boulders.spawnDataCollections[0].spawnData[0].matrix.GetPosition();
+		// the player at the level's edge, over 30 voxels before the boulder (out of the tool's discovery radius), facing it
+		// (+z, as the player starts)
+		Player.instance.fpcontroller.transform.position = new Vector3(at.x, at.y + 1, 0.5f);
+		Player.instance.cam.transform.rotation = Quaternion.identity;
+		Game.RunFrames(2);
+		// the boulders' frequency unknown again (the start found it near the spawn, by the tool's discovery radius)
+		GameState.instance.omniseekerDiscoveredFrequencies.Remove(300);
+		Select(Res("Omniseeker"));
+		// the frequency key held: the step key once (100s), the wheel up three times (300, the boulders' frequency)
+		PlayerOmniseeker seeker = Player.instance.omniseeker;
+		Wiring.Call(seeker, "StepValueDown");
+		for (int i = 0; i < 3; i++) Wiring.Call(seeker, "FrequencyPanRight");
+		Assert.True(Game.RunUntil(() => GameState.instance.omniseekerDiscoveredFrequencies.Contains(300), 120), "the seek meets the boulder");
+	}
+
+	// What the crafting page lists for the thresh recipe (RecipePageUI.Refresh reads the recipe's display resources; the
+	// page itself has no category tabs yet in the UI scene, so it lists nothing): its thresher-made outputs, no phantom.
+	[Fact]
+	public void CraftingPageListsTheThreshRecipesOutputs()
+	{
+		SchematicsRecipeData thresh = AssetLoader.Load<SchematicsRecipeData>("Recipe Thresh Kindlevine");
+		var shown = new System.Collections.Generic.List<ResourceInfo>();
+		Assert.True(GameDefines.instance.GetDisplayResourcesForRecipe(thresh.uniqueId, shown));
+		Assert.Equal(new[] { "Kindlevine Stems", "Plantmatter" }, shown.Select(r => r.name).OrderBy(n => n));
+	}
+
+	// The M.O.L.E.'s heat step after a dig (what each of its modes calls with the voxels it took) reads the heat cost setting:
+	// no setting error, and the heat rises by the cost per voxel. (The held tool reaches no dig yet: its view camera and
+	// bit sizes are the player scene's.)
+	[Fact]
+	public void MoleHeatReadsItsCostSettingWithoutError()
+	{
+		Select(Res("M.O.L.E."));
+		TerrainManipulator mole = Player.instance.equipment.GetComponentInChildren<TerrainManipulator>(true);
+		int heat = mole.pctHeatUsed;
+		string log = MultiplayerTests.Logged(() => mole.UseHeat(10));
+		Assert.DoesNotContain("[Error]", log);
+		Assert.True(mole.pctHeatUsed > heat, "heated: " + heat + " -> " + mole.pctHeatUsed);
+	}
+
+	[Fact]
+	public void BoulderAndPlantAreStruckFromTheSpawnSide()
+	{
+		var pm = PropStreaming.PropManager.instance;
+		foreach (string name in new[] { "Boulders", "Kindlevine Plants" })
+		{
+			StreamableData props = GameObject.Find(name).GetComponent<StreamableData>();
+			PropStreaming.SpawnData spawn = props.spawnDataCollections[0].spawnData[0];
+			Vector3 at = spawn.matrix.GetPosition() + props.boundsCenter, toSpawn = Spawn - at;
+			toSpawn.y = 0;
+			PlayerTests.Swing(at + toSpawn.normalized * 3, at, () => pm.GetPropState(spawn.lookup, out var s) && !s.isAlive);
+			Assert.True(pm.GetPropState(spawn.lookup, out var end) && !end.isAlive, name + " broken");
+		}
+	}
+}
