@@ -47,8 +47,7 @@ public class LaserGunInfo : EquippableResourceInfo
 	public AnimationCurve ownHitAnimationCurve = AnimationCurve.Linear(0f, 0f, 1f, 1f);
 
 	/// <summary>
-	/// The player's own gun. The LaserGun keeps out of the equipment lookup (it does not register
-	/// in Start), so the player's equipment reference is the fallback.
+	/// The player's own gun.
 	/// </summary>
 	private LaserGun laserGun
 	{
@@ -58,12 +57,7 @@ public class LaserGunInfo : EquippableResourceInfo
 			{
 				return null;
 			}
-			LaserGun gun = Player.instance.equipment.GetEquipment<LaserGun>(this);
-			if (gun == null)
-			{
-				gun = Player.instance.equipment.laserGun;
-			}
-			return gun;
+			return Player.instance.equipment.GetEquipment<LaserGun>(this);
 		}
 	}
 

@@ -109,8 +109,9 @@ public readonly struct MachineInstanceRef<T> : IMachineInstanceRef, IResourceCon
     }
 
     /// <summary>
-    /// Private so that typed references with arbitrary values come only from Cast, which checks the
-    /// type first.
+    /// Internal so that typed references with arbitrary values come only from Cast, which checks the
+    /// type first, and from the properties that hold a typed reference untyped (the transit depots,
+    /// the high-voltage port's cable), which were typed when stored.
     /// </summary>
     internal MachineInstanceRef(int newIndex, uint newInstanceId, MachineTypeEnum newTypeIndex)
     {

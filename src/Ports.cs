@@ -131,9 +131,19 @@ public struct MessagableHVCPortConnection
 public struct HVCPortConnection
 {
     public HVCPortStatus status;
-    // Held untyped: a typed reference back into a machine struct from inside its own layout is a layout cycle the .NET type loader rejects.
+    /// <summary>
+    /// The connected cable, held untyped: a typed reference back into a machine struct from inside
+    /// its own layout is a layout cycle the .NET type loader rejects.
+    /// </summary>
     GenericMachineInstanceRef _connectedCable;
-    public MachineInstanceRef<HighVoltageCableInstance> connectedCable { get => new MachineInstanceRef<HighVoltageCableInstance>(_connectedCable._index, _connectedCable._instanceId, _connectedCable._typeIndex); set => _connectedCable = GenericMachineInstanceRef.Create(in value); }
+    /// <summary>
+    /// The connected cable, typed again from _connectedCable.
+    /// </summary>
+    public MachineInstanceRef<HighVoltageCableInstance> connectedCable
+    {
+        get => new MachineInstanceRef<HighVoltageCableInstance>(_connectedCable._index, _connectedCable._instanceId, _connectedCable._typeIndex);
+        set => _connectedCable = GenericMachineInstanceRef.Create(in value);
+    }
     public GenericMachineInstanceRef owner;
     public bool attachedToCableStart;
     // For Splitters, the port doesn't have an inherent position about it (pos/rot)

@@ -10,9 +10,7 @@ public class RepairKit : Equipment
     protected override void OnUpdate() { }
 
     public void OnSwing()
-    {
-        Player.instance.audio.pickaxeSwing.PlayRandomClip(true);
-    }
+    { }
 
     /// <summary>
     /// Repairs the damaged machine the camera aims at within range: sends the repair (which takes one kit) and shows

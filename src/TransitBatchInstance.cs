@@ -12,10 +12,31 @@ public struct TransitBatchInstance
     public int index;
     public int cableIndex; // which cable they are on
 
-    // Held untyped: a typed reference back into a machine struct from inside its own layout is a layout cycle the .NET type loader rejects.
-    GenericMachineInstanceRef _targetDepot, _sourceDepot;
-    public MachineInstanceRef<TransitDepotInstance> targetDepot { get => new MachineInstanceRef<TransitDepotInstance>(_targetDepot._index, _targetDepot._instanceId, _targetDepot._typeIndex); set => _targetDepot = GenericMachineInstanceRef.Create(in value); }
-    public MachineInstanceRef<TransitDepotInstance> sourceDepot { get => new MachineInstanceRef<TransitDepotInstance>(_sourceDepot._index, _sourceDepot._instanceId, _sourceDepot._typeIndex); set => _sourceDepot = GenericMachineInstanceRef.Create(in value); }
+    /// <summary>
+    /// The depot the batch goes to, held untyped: a typed reference back into a machine struct
+    /// from inside its own layout is a layout cycle the .NET type loader rejects.
+    /// </summary>
+    GenericMachineInstanceRef _targetDepot;
+    /// <summary>
+    /// The depot the batch comes from, held untyped as _targetDepot is.
+    /// </summary>
+    GenericMachineInstanceRef _sourceDepot;
+    /// <summary>
+    /// The depot the batch goes to, typed again from _targetDepot.
+    /// </summary>
+    public MachineInstanceRef<TransitDepotInstance> targetDepot
+    {
+        get => new MachineInstanceRef<TransitDepotInstance>(_targetDepot._index, _targetDepot._instanceId, _targetDepot._typeIndex);
+        set => _targetDepot = GenericMachineInstanceRef.Create(in value);
+    }
+    /// <summary>
+    /// The depot the batch comes from, typed again from _sourceDepot.
+    /// </summary>
+    public MachineInstanceRef<TransitDepotInstance> sourceDepot
+    {
+        get => new MachineInstanceRef<TransitDepotInstance>(_sourceDepot._index, _sourceDepot._instanceId, _sourceDepot._typeIndex);
+        set => _sourceDepot = GenericMachineInstanceRef.Create(in value);
+    }
     public MachineInstanceRef<TransitCableInstance> currentCable;
     // runtime values
     public float curDistance;

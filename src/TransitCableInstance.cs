@@ -14,10 +14,31 @@ public struct TransitCableInstance : IMachineInstance<TransitCableInstance, Tran
     public TransitCableDefinition _myDef;
     public CableEndPoint[] endPoints;
     public List<Vector3Int> occupiedSpaces;
-    // Held untyped: a typed reference back into a machine struct from inside its own layout is a layout cycle the .NET type loader rejects.
-    GenericMachineInstanceRef _primaryDepot, _secondaryDepot;
-    public MachineInstanceRef<TransitDepotInstance> primaryDepot { get => new MachineInstanceRef<TransitDepotInstance>(_primaryDepot._index, _primaryDepot._instanceId, _primaryDepot._typeIndex); set => _primaryDepot = GenericMachineInstanceRef.Create(in value); }
-    public MachineInstanceRef<TransitDepotInstance> secondaryDepot { get => new MachineInstanceRef<TransitDepotInstance>(_secondaryDepot._index, _secondaryDepot._instanceId, _secondaryDepot._typeIndex); set => _secondaryDepot = GenericMachineInstanceRef.Create(in value); }
+    /// <summary>
+    /// The primary depot, held untyped: a typed reference back into a machine struct from inside its
+    /// own layout is a layout cycle the .NET type loader rejects.
+    /// </summary>
+    GenericMachineInstanceRef _primaryDepot;
+    /// <summary>
+    /// The secondary depot, held untyped as _primaryDepot is.
+    /// </summary>
+    GenericMachineInstanceRef _secondaryDepot;
+    /// <summary>
+    /// The primary depot, typed again from _primaryDepot.
+    /// </summary>
+    public MachineInstanceRef<TransitDepotInstance> primaryDepot
+    {
+        get => new MachineInstanceRef<TransitDepotInstance>(_primaryDepot._index, _primaryDepot._instanceId, _primaryDepot._typeIndex);
+        set => _primaryDepot = GenericMachineInstanceRef.Create(in value);
+    }
+    /// <summary>
+    /// The secondary depot, typed again from _secondaryDepot.
+    /// </summary>
+    public MachineInstanceRef<TransitDepotInstance> secondaryDepot
+    {
+        get => new MachineInstanceRef<TransitDepotInstance>(_secondaryDepot._index, _secondaryDepot._instanceId, _secondaryDepot._typeIndex);
+        set => _secondaryDepot = GenericMachineInstanceRef.Create(in value);
+    }
     public Vector3 attachPointA;
     public Vector3 controlPointA;
     public Vector3 controlAIn;

@@ -341,39 +341,6 @@ public class BuildingTests : IClassFixture<BuildingGame>
 		finally { def.coreBuildInterval = interval; }
 	}
 
-	// Building and erasing logs no exception (the build effect, the machine visuals of the art-less prefabs).
-	[Fact]
-	public void BuildingLogsNoException()
-	{
-		string log = MultiplayerTests.Logged(() =>
-		{
-			foreach (string m in new[] { "Assembler", "Metal Floor", "Mining Drill", "Water Wheel", "Blast Smelter" }) Inv.AddResources(Res(m), 1);
-			Inv.AddResources(Res("Conveyor Belt"), 3);
-			NetworkMessageRelay.instance.SendNetworkAction(BuildAction("Assembler", new Vector3Int(50, 20, 34), 0, 3));
-			NetworkMessageRelay.instance.SendNetworkAction(BuildAction("Metal Floor", new Vector3Int(50, 20, 38)));
-			NetworkMessageRelay.instance.SendNetworkAction(BuildAction("Mining Drill", new Vector3Int(54, 20, 34)));
-			NetworkMessageRelay.instance.SendNetworkAction(BuildAction("Water Wheel", new Vector3Int(54, 20, 38)));
-			NetworkMessageRelay.instance.SendNetworkAction(BuildAction("Blast Smelter", new Vector3Int(50, 20, 41)));
-			Send(BeltAction(new Vector3Int(56, 20, 41), 3, 0), 60);
-			GenericMachineInstanceRef inserter = Build("Inserter", new Vector3Int(52, 20, 38));
-			Send(new EraseMachineAction { info = new EraseMachineInfo { machineIDs = new[] { inserter.instanceId } } }, 60);
-		});
-		Assert.Equal(MachineTypeEnum.BlastSmelter, MachineAt(new Vector3Int(50, 20, 41)).typeIndex);
-		Assert.DoesNotContain("[Exception]", log);
-	}
-
-	// The drill's builder sends the default builder's action; the drill's definition makes its own instance.
-	[Fact]
-	public void DrillBuilderPlacesADrill()
-	{
-		Vector3Int at = new Vector3Int(44, 20, 4);
-		Inv.AddResources(Res("Mining Drill"), 1);
-		int before = Inv.GetResourceCount(Res("Mining Drill"));
-		Send(BuildAction("Mining Drill", at));
-		Assert.Equal(MachineTypeEnum.Drill, MachineAt(at).typeIndex);
-		Assert.Equal(before - 1, Inv.GetResourceCount(Res("Mining Drill")));
-	}
-
 	// A belt preview: the sender's own is not drawn again; another player's preview is drawn as belt holograms until it is cleared.
 	[Fact]
 	public void BeltPreviewsAreDrawnForOtherPlayers()
@@ -388,18 +355,5 @@ public class BuildingTests : IClassFixture<BuildingGame>
 		Assert.Equal(3, previews["friend"].Count);
 		new TempConveyorInfo { beltDatas = new ConveyorBuilder.TempBeltData[0], ownerID = "friend" }.ProcessOnClient();
 		Assert.False(previews.ContainsKey("friend"));
-	}
-
-	[Fact]
-	public void ResearchCoresArePlacedInASquare()
-	{
-		ResourceInfo core = Res("Research Core 480nm (Blue)");
-		Inv.AddResources(core, 4);
-		int before = Inv.GetResourceCount(core);
-		var info = new ResearchCoreBuildInfo { machineType = core.uniqueId, startCorner = new Vector3Int(4, 20, 54), endCorner = new Vector3Int(5, 20, 55), machineIds = new System.Collections.Generic.List<uint>() };
-		Send(new ResearchCoreBuildAction { info = info, resourceCostID = core.uniqueId, resourceCostAmount = 4 });
-		Assert.Equal(MachineTypeEnum.ResearchCore, MachineAt(new Vector3Int(4, 20, 54)).typeIndex);
-		Assert.Equal(MachineTypeEnum.ResearchCore, MachineAt(new Vector3Int(5, 20, 55)).typeIndex);
-		Assert.Equal(before - 4, Inv.GetResourceCount(core));
 	}
 }

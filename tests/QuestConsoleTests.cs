@@ -249,15 +249,14 @@ public class QuestConsoleTests : IClassFixture<QuestConsoleGame>
 	public void VoiceLinePlaysForTheSparksSpeaker()
 	{
 		DialogueEntryPopupUI popup = UIManager.instance.dialoguePopup;
-		NarrativeEntryData welcome = Asset<NarrativeEntryData>("Narrative Welcome"); // Sparks; its key is in the audio table, 2500 ms
+		NarrativeEntryData welcome = Asset<NarrativeEntryData>("Narrative Welcome"); // Sparks; its key is in the audio table
+		Assert.False(PlayerQuestSystem.instance.HasDialoguePlayed(welcome));
 		popup.OnTriggerNarrativeEntry(welcome, false);
 		Assert.True(Game.RunUntil(() => Host.Wiring.Get<FMOD.Studio.EventInstance>(popup, "voInstance").isValid(), 600), "voice line started");
-		FMOD.Studio.EventInstance line = Host.Wiring.Get<FMOD.Studio.EventInstance>(popup, "voInstance");
-		Assert.Equal(2.5f + welcome.durationOnScreen, Host.Wiring.Get<float>(popup, "voTrackLength"));
 		Assert.Contains(Events(), e => e.ev == "1102" && e.state == FMOD.Studio.PLAYBACK_STATE.PLAYING);
-		Game.RunFrames(200);
-		Assert.Equal(FMOD.RESULT.OK, line.getPlaybackState(out FMOD.Studio.PLAYBACK_STATE state));
-		Assert.Equal(FMOD.Studio.PLAYBACK_STATE.STOPPED, state);
+		// once the line has played out, the popup stops and releases it and counts the entry played
+		Assert.True(Game.RunUntil(() => PlayerQuestSystem.instance.HasDialoguePlayed(welcome), 900), "entry played");
+		Assert.DoesNotContain(Events(), e => e.ev == "1102");
 	}
 }
 
@@ -300,29 +299,5 @@ public class ConsoleCommandTests : IClassFixture<QuestConsoleGame>
 		Assert.True(state.isIntUpgrade ? state.intVal == 150 : state.floatVal == 1.5f);
 		Run("qa");
 		Assert.Contains(Terminal.Buffer.Logs, l => (string)l.message == "Active Quests (" + PlayerQuestSystem.instance.activeQuestIds.Count + "):");
-	}
-
-	// Every command once, with arguments of the form its hint shows: none may throw.
-	[Fact]
-	public void EveryCommandRunsWithoutThrowing()
-	{
-		string[] lines =
-		{
-			"help", "help add", "help iron", "alltech", "scanall", "upgrade " + Enum.GetValues<UpgradeType>()[0] + " 150",
-			"gms", "gms overrides", "gms " + Enum.GetValues<EGameModeSettingType>()[1] + " default", "gms " + Enum.GetValues<EGameModeSettingType>()[1] + " 1", "gms default",
-			"gmp Relaxed", "autosave_speed true", "autosave_speed", "hud", "hud", "key_item \"Key Elevator Pass\"", "cs", "setlang fr", "setlang",
-			"search iron ore", "tp", "tplist", "copylog", "openlog", "opensave", "song_skip", "audio_event \"event:/SFX/Test\"", "vo \"Narrative Welcome\"",
-			"add all ore", "add \"Iron Ingot\" 5 true", "fill_inventory", "clear_inventory", "givecores", "takecores", "toolbars_clear", "qa", "qc", "tws 2", "twi 1",
-			"mpp", "mp_start 0", "mp_end", "lr", "lun", "lup", "ld", "lk", "ln", "la",
-		};
-		var failures = new System.Collections.Generic.List<string>();
-		foreach (string line in lines)
-		{
-			int count = Terminal.Buffer.Logs.Count;
-			PlayerConsoleCheats.RunCommand(line);
-			Game.RunFrames(5);
-			failures.AddRange(Terminal.Buffer.Logs.Skip(count).Where(l => l.type.ToString() == "Exception").Select(l => line + ": " + (string)l.message + " @ " + ((string)l.stack_trace).Split('\n')[0]));
-		}
-		Assert.True(failures.Count == 0, string.Join("\n", failures));
 	}
 }

@@ -1,4 +1,4 @@
-// Stands in for I2 Localization's LocalizationManager (I2.Loc): no language files ship, so the only language is the one the terms are written in (English) and translating returns the term itself; the current language can be set and read.
+// Stands in for I2 Localization's LocalizationManager (I2.Loc): no language files ship, so the only language is the one the game's texts are written in (English) and every term is missing (null, as I2 answers for a missing term); the current language can be set and read.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -63,10 +63,10 @@ namespace I2.Loc
 			}
 		}
 
-		/// <summary>The term itself: there are no translations.</summary>
+		/// <summary>Null, as I2 answers for a term it has no translation of: there are no translations.</summary>
 		public static string GetTranslation(string Term, bool FixForRTL = true, int maxLineLengthForRTL = 0, bool ignoreRTLnumbers = true, bool applyParameters = false, GameObject localParametersRoot = null, string overrideLanguage = null, bool allowLocalizedParameters = true)
 		{
-			return Term;
+			return null;
 		}
 
 		public static List<string> GetAllLanguages(bool SkipDisabled = true)

@@ -6,7 +6,7 @@ namespace Voxeland5
 	/// <summary>
 	/// The collision surface of a terrain's chunks, on the terrain's object (its layer and tag): every solid block as a
 	/// unit cube (block x spans x..x+1 from the terrain's position), met from the empty side only, as a surface mesh is.
-	/// A moving sphere stops its radius short of the face it meets.
+	/// A moving sphere stops its radius short of the face it meets; an overlap meets any solid block.
 	/// </summary>
 	public class ChunkCollider : MeshCollider
 	{
@@ -52,6 +52,25 @@ namespace Voxeland5
 				}
 				wasSolid = solid;
 			}
+		}
+
+		/// <summary>Against the solid blocks (unit cubes, as Cast meets them) in the query's bounds.</summary>
+		internal override bool Overlaps(OverlapShape s)
+		{
+			Voxeland land = GetComponent<Voxeland>();
+			if (land == null || land.data == null) return false;
+			Vector3 o = transform.position;
+			Bounds b = s.bounds;
+			Vector3Int min = Vector3Int.FloorToInt(b.min - o), max = Vector3Int.FloorToInt(b.max - o);
+			for (int x = min.x; x <= max.x; x++)
+				for (int y = min.y; y <= max.y; y++)
+					for (int z = min.z; z <= max.z; z++)
+					{
+						if (land.data.GetBlock(x, y, z) >= Data.emptyByte) continue;
+						Bounds cube = new Bounds(o + new Vector3(x + 0.5f, y + 0.5f, z + 0.5f), Vector3.one);
+						if (s.Meets(cube.ClosestPoint)) return true;
+					}
+			return false;
 		}
 
 		static float Next(float origin, int cell, int step, float direction)

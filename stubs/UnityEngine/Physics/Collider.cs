@@ -1,4 +1,4 @@
-// Stands in for Unity's UnityEngine.Collider and its shapes: they hold their shape values and answer bounds, closest points and ray and sphere casts from them.
+// Stands in for Unity's UnityEngine.Collider and its shapes: they hold their shape values and answer bounds, closest points, ray and sphere casts and overlap tests from them.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -100,6 +100,9 @@ namespace UnityEngine
 			point = origin + dir * tmin - normal * radius;
 			return true;
 		}
+
+		/// <summary>Whether the shape meets an overlap query's shape. This base takes the shape as solid and convex, by its ClosestPoint (boxes, spheres, capsules, meshes without triangles).</summary>
+		internal virtual bool Overlaps(OverlapShape s) { return s.Meets(ClosestPoint); }
 
 		/// <summary>A ray or a moving sphere against a sphere (centre c, radius rad), as Cast.</summary>
 		internal static bool SphereCast(Vector3 origin, Vector3 dir, float radius, float maxDistance, Vector3 c, float rad, out float distance, out Vector3 point, out Vector3 normal, out bool inside)
@@ -269,6 +272,88 @@ namespace UnityEngine
 				distance = stop; point = origin + dir * tt; normal = n;
 			}
 			return !float.IsPositiveInfinity(distance);
+		}
+
+		/// <summary>Against the mesh's triangles (its surface) when it has them, else its bounds, as Cast.</summary>
+		internal override bool Overlaps(OverlapShape s)
+		{
+			int[] tris = sharedMesh != null ? sharedMesh.triangles : null;
+			if (tris == null || tris.Length < 3) return base.Overlaps(s);
+			Vector3[] v = sharedMesh.vertices;
+			Transform t = transform;
+			for (int i = 0; i < v.Length; i++) v[i] = t.TransformPoint(v[i]);
+			for (int i = 0; i + 2 < tris.Length; i += 3)
+			{
+				Vector3 a = v[tris[i]], b = v[tris[i + 1]], c = v[tris[i + 2]];
+				if (s.Meets(p => OnTriangle(p, a, b, c))) return true;
+			}
+			return false;
+		}
+
+		/// <summary>The triangle's point nearest p: p's foot on its plane when that falls inside it, else the nearest point of its edges.</summary>
+		static Vector3 OnTriangle(Vector3 p, Vector3 a, Vector3 b, Vector3 c)
+		{
+			Vector3 n = Vector3.Cross(b - a, c - a);
+			if (n.sqrMagnitude > 1e-12f)
+			{
+				Vector3 q = p - n * (Vector3.Dot(p - a, n) / n.sqrMagnitude);
+				if (Vector3.Dot(Vector3.Cross(b - a, q - a), n) >= 0f && Vector3.Dot(Vector3.Cross(c - b, q - b), n) >= 0f && Vector3.Dot(Vector3.Cross(a - c, q - c), n) >= 0f) return q;
+			}
+			Vector3 best = OnSegment(p, a, b);
+			foreach (Vector3 e in new[] { OnSegment(p, b, c), OnSegment(p, c, a) })
+				if ((e - p).sqrMagnitude < (best - p).sqrMagnitude) best = e;
+			return best;
+		}
+
+		static Vector3 OnSegment(Vector3 p, Vector3 a, Vector3 b)
+		{
+			Vector3 ab = b - a;
+			return ab.sqrMagnitude > 0f ? a + ab * Mathf.Clamp01(Vector3.Dot(p - a, ab) / ab.sqrMagnitude) : a;
+		}
+	}
+
+	/// <summary>An overlap query's shape: the points within radius of a box (centre, half sizes, rotation); a sphere is a box of no size.</summary>
+	internal struct OverlapShape
+	{
+		public Vector3 center;
+		public Vector3 half;
+		public Quaternion rotation;
+		public float radius;
+
+		/// <summary>The world box around it.</summary>
+		public Bounds bounds
+		{
+			get
+			{
+				Vector3 x = rotation * new Vector3(half.x, 0f, 0f), y = rotation * new Vector3(0f, half.y, 0f), z = rotation * new Vector3(0f, 0f, half.z);
+				Vector3 e = new Vector3(Mathf.Abs(x.x) + Mathf.Abs(y.x) + Mathf.Abs(z.x), Mathf.Abs(x.y) + Mathf.Abs(y.y) + Mathf.Abs(z.y), Mathf.Abs(x.z) + Mathf.Abs(y.z) + Mathf.Abs(z.z));
+				return new Bounds(center, (e + Vector3.one * radius) * 2f);
+			}
+		}
+
+		/// <summary>Its point nearest p (p itself when inside).</summary>
+		public Vector3 Closest(Vector3 p)
+		{
+			Vector3 l = Quaternion.Inverse(rotation) * (p - center);
+			Vector3 b = center + rotation * new Vector3(Mathf.Clamp(l.x, -half.x, half.x), Mathf.Clamp(l.y, -half.y, half.y), Mathf.Clamp(l.z, -half.z, half.z));
+			Vector3 d = p - b;
+			return d.magnitude <= radius ? p : b + d.normalized * radius;
+		}
+
+		/// <summary>
+		/// Whether it meets a convex shape, given that shape's point nearest any point: taking the nearest point on each
+		/// in turn closes in on a shared point when they meet, on the nearest pair when they are apart.
+		/// </summary>
+		public bool Meets(System.Func<Vector3, Vector3> closest)
+		{
+			Vector3 x = center;
+			for (int i = 0; i < 32; i++)
+			{
+				Vector3 y = closest(x);
+				x = Closest(y);
+				if ((x - y).sqrMagnitude < 1e-6f) return true;
+			}
+			return false;
 		}
 	}
 }

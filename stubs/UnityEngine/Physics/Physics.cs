@@ -1,4 +1,4 @@
-// Stands in for Unity's UnityEngine.Physics: ray and sphere casts test every enabled collider on an active object (layer mask and trigger flag as asked); overlaps find nothing; nothing is simulated.
+// Stands in for Unity's UnityEngine.Physics: ray and sphere casts and sphere and box overlaps test every enabled collider on an active object (layer mask and trigger flag as asked); nothing is simulated.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -36,19 +36,36 @@ namespace UnityEngine
 			float len = direction.magnitude;
 			if (len < 1e-8f || float.IsNaN(len)) return hits;
 			Vector3 dir = direction / len;
-			bool triggers = q == QueryTriggerInteraction.Collide || (q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
-			Collider.s_Enabled.RemoveWhere(c => c.m_Destroyed);
-			foreach (Collider c in Collider.s_Enabled)
+			foreach (Collider c in Candidates(layerMask, q))
 			{
-				if (!c.enabled || (c.isTrigger && !triggers)) continue;
-				GameObject go = c.gameObject;
-				if ((layerMask & (1 << go.layer)) == 0 || !go.activeInHierarchy) continue;
 				if (!c.Cast(origin, dir, radius, maxDistance, out float d, out Vector3 p, out Vector3 n, out bool inside)) continue;
 				if (inside && !withInside) continue;
 				hits.Add(inside ? new RaycastHit { point = Vector3.zero, normal = -dir, distance = 0f, collider = c } : new RaycastHit { point = p, normal = n, distance = d, collider = c });
 			}
 			hits.Sort((a, b) => a.distance.CompareTo(b.distance));
 			return hits;
+		}
+
+		/// <summary>The enabled colliders of active objects in the layer mask, triggers as asked: those a query tests.</summary>
+		static List<Collider> Candidates(int layerMask, QueryTriggerInteraction q)
+		{
+			bool triggers = q == QueryTriggerInteraction.Collide || (q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
+			Collider.s_Enabled.RemoveWhere(c => c.m_Destroyed);
+			List<Collider> found = new List<Collider>();
+			foreach (Collider c in Collider.s_Enabled)
+			{
+				GameObject go = c.gameObject;
+				if (c.enabled && (!c.isTrigger || triggers) && (layerMask & (1 << go.layer)) != 0 && go.activeInHierarchy) found.Add(c);
+			}
+			return found;
+		}
+
+		/// <summary>The colliders that meet the points within radius of the box (centre, half sizes, rotation).</summary>
+		static Collider[] Overlap(Vector3 center, Vector3 half, Quaternion rotation, float radius, int layerMask, QueryTriggerInteraction q)
+		{
+			OverlapShape s = new OverlapShape { center = center, half = half, rotation = rotation, radius = radius };
+			Bounds b = s.bounds;
+			return Candidates(layerMask, q).FindAll(c => c.bounds.Intersects(b) && c.Overlaps(s)).ToArray();
 		}
 
 		static bool First(List<RaycastHit> hits, out RaycastHit hitInfo)
@@ -79,8 +96,8 @@ namespace UnityEngine
 		public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) { return Cast(origin, direction, radius, maxDistance, layerMask, queryTriggerInteraction, true).ToArray(); }
 		public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) { return SphereCastAll(ray.origin, radius, ray.direction, maxDistance, layerMask, queryTriggerInteraction); }
 
-		public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) { return new Collider[0]; }
-		public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) { return new Collider[0]; }
-		public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents) { return new Collider[0]; }
+		public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) { return Overlap(position, Vector3.zero, Quaternion.identity, radius, layerMask, queryTriggerInteraction); }
+		public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) { return Overlap(center, halfExtents, orientation, 0f, layerMask, queryTriggerInteraction); }
+		public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents) { return OverlapBox(center, halfExtents, Quaternion.identity); }
 	}
 }
