@@ -253,10 +253,11 @@ public class QuestConsoleTests : IClassFixture<QuestConsoleGame>
 		Assert.False(PlayerQuestSystem.instance.HasDialoguePlayed(welcome));
 		popup.OnTriggerNarrativeEntry(welcome, false);
 		Assert.True(Game.RunUntil(() => Host.Wiring.Get<FMOD.Studio.EventInstance>(popup, "voInstance").isValid(), 600), "voice line started");
+		FMOD.Studio.EventInstance line = Host.Wiring.Get<FMOD.Studio.EventInstance>(popup, "voInstance");
 		Assert.Contains(Events(), e => e.ev == "1102" && e.state == FMOD.Studio.PLAYBACK_STATE.PLAYING);
 		// once the line has played out, the popup stops and releases it and counts the entry played
 		Assert.True(Game.RunUntil(() => PlayerQuestSystem.instance.HasDialoguePlayed(welcome), 900), "entry played");
-		Assert.DoesNotContain(Events(), e => e.ev == "1102");
+		Assert.False(line.isValid(), "line stopped and released");
 	}
 }
 
