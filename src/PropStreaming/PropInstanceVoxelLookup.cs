@@ -295,8 +295,7 @@ namespace PropStreaming
             {
                 return false;
             }
-            // The loop stops before maxIndex, so it never reads the last array slot.
-            for (int i = index; i < maxIndex; ++i)
+            for (int i = index; i <= maxIndex; ++i)
             {
                 if (chunkBasedData[chunkIndex][i].indexInChunk != compressedCoordId)
                 {
@@ -347,7 +346,7 @@ namespace PropStreaming
             }
             // Once the match is found, each later slot is shifted left by one to close the gap.
             var foundLookupIndex = false;
-            for (int i = index; i < maxIndex; ++i)
+            for (int i = index; i <= maxIndex; ++i)
             {
                 if (!foundLookupIndex)
                 {
@@ -367,7 +366,7 @@ namespace PropStreaming
 
                 // The last slot that gets shifted becomes INVALID_INDEX, and the array keeps its
                 // length.
-                if (i + 1 < maxIndex)
+                if (i + 1 <= maxIndex)
                 {
                     if (chunkBasedData[chunkIndex][i].indexInChunk == INVALID_INDEX)
                     {
@@ -416,7 +415,7 @@ namespace PropStreaming
                 return;
             }
             var numFound = 0;
-            for (int i = index; i < maxIndex; ++i)
+            for (int i = index; i <= maxIndex; ++i)
             {
                 if (chunkBasedData[chunkIndex][i].indexInChunk != compressedCoordId)
                 {
@@ -426,9 +425,9 @@ namespace PropStreaming
             }
             // Shifts the remainder left by numFound. For example, with three matches at index 2,
             // slot 2 takes slot 5. Vacated tail slots become INVALID_INDEX.
-            for (int i = index; i < maxIndex; ++i)
+            for (int i = index; i <= maxIndex; ++i)
             {
-                if (i + numFound < maxIndex)
+                if (i + numFound <= maxIndex)
                 {
                     if (chunkBasedData[chunkIndex][i].indexInChunk == INVALID_INDEX)
                     {
