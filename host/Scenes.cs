@@ -235,6 +235,8 @@ namespace Host
 			body.transform.SetParent(p.transform, false);
 			NetworkedThirdPerson tp = body.AddComponent<NetworkedThirdPerson>();
 			Fill(tp, 0);
+			// its body on the Player layer: the local player's own aims pass it, the laser gun adds the layer to hit other players
+			foreach (Collider c in body.GetComponentsInChildren<Collider>(true)) c.gameObject.layer = LayerMask.NameToLayer("Player");
 			// one suit colour (players pick by join order)
 			PlayerColorPalette palette = ScriptableObject.CreateInstance<PlayerColorPalette>();
 			palette.name = "Player Color Palette";
@@ -496,11 +498,20 @@ namespace Host
 			player.djManager = Add<DJManager>(playerGo);
 			player.overlayMode = Add<OverlayModeManager>(playerGo);
 
-			// The body that moves, with the camera rig under it; the main camera is tagged as Unity's would be.
-			GameObject body = Obj("First Person Controller", playerGo.transform, true);
+			// The body that moves is the player's own object (the game reads the player's place from it), the camera rig under
+			// it; the main camera is tagged as Unity's would be.
+			GameObject body = playerGo;
 			player.fpcontroller = Add<PlayerFirstPersonController>(body);
 			GameObject rig = Obj("Camera Rig", body.transform, true);
+			rig.transform.localPosition = 1.6f * Vector3.up; // the view at eye height over the feet
 			player.camController = Add<FirstPersonCameraController>(rig);
+			// the pivots the camera controller turns (yaw, then pitch under it), from straight up to straight down; the camera under them
+			Transform yawPivot = Obj("Yaw Pivot", rig.transform, true).transform;
+			Transform pitchPivot = Obj("Pitch Pivot", yawPivot, true).transform;
+			Field(player.camController, "yawPivot", yawPivot);
+			Field(player.camController, "pitchPivot", pitchPivot);
+			Field(player.camController, "minPitchAngle", -90f);
+			Field(player.camController, "maxPitchAngle", 90f);
 			// the camera rig both controllers step and cast from: it follows the body (and leaves it when it starts); the camera stays on the body here
 			CameraRig camRig = Add<CameraRig>(Obj("Camera Follow", body.transform, true));
 			camRig.followXfm = body.transform;
@@ -508,9 +519,13 @@ namespace Host
 			Field(player.fpcontroller, "_camRig", camRig);
 			// the screen shake of hits and blasts (it moves its own object, beside the camera here)
 			Fill(Add<PerlinScreenShake>(Obj("Screen Shake", rig.transform, true)), 1);
-			GameObject camGo = Obj("Main Camera", rig.transform, true);
+			GameObject camGo = Obj("Main Camera", pitchPivot, true);
 			camGo.tag = "MainCamera";
 			player.cam = camGo.AddComponent<Camera>();
+			// the aim source and the still camera (the M.O.L.E.'s aim) are the view; the field of view the settings set is on both cameras
+			Field(player.fpcontroller, "playerAimSource", camGo.transform);
+			player.stillCam = Obj("Still Camera", camGo.transform, true).AddComponent<Camera>();
+			player.camController.fovChildren = new[] { player.cam, player.stillCam };
 			// the player's headlamp (the game lights the one of this name when it starts) and its light
 			Headlamp lamp = Add<Headlamp>(Obj("Good Headlamp", camGo.transform, true));
 			GameObject beam = Obj("Headlamp Light", lamp.transform, true);
@@ -583,6 +598,18 @@ namespace Host
 				EquippableResourceInfo info = infoType != null ? (EquippableResourceInfo)AssetLoader.LoadAll(infoType).FirstOrDefault() : null;
 				if (info != null) Field(e, "_info", info);
 			}
+			// the M.O.L.E.'s modes: their bit sizes (the first is taken when a mode is chosen) and the plane their aim locks to (the ground's)
+			TerrainManipulator mole = playerGo.GetComponentInChildren<TerrainManipulator>(true);
+			var ground = new TerrainManipulatorMode.LockPlaneConfiguration { normal = Vector3.up, up = Vector3.forward };
+			foreach (TerrainManipulatorMode mode in new TerrainManipulatorMode[] { mole.addMode, mole.subtractMode, mole.flattenMode, mole.tunnelMode, mole.slopedTunnelMode, mole.fillMode })
+				mode.dimensionsOptions = new[] { 3, 5 }.Select(n => new TerrainManipulatorMode.DimensionOption { dimensions = n * Vector3Int.one, namedSprite = new NamedSprite { displayName = n + "x" + n } }).ToList();
+			Field(mole.addMode, "lockPlaneConfigurations", new List<TerrainManipulatorMode.LockPlaneConfiguration> { ground });
+			Field(mole.subtractMode, "lockPlaneConfigurations", new List<TerrainManipulatorMode.LockPlaneConfiguration> { ground });
+			Field(mole.tunnelMode, "lockPlaneConfiguration", ground);
+			Field(mole.flattenMode, "lockPlaneConfiguration", ground);
+			// the tunnel's molten-rock effect (a plug-in part the wiring leaves bare) holds its particles
+			RFX1_ParticleGravityPoint molten = Get<RFX1_ParticleGravityPoint>(mole.tunnelMode, "moltenRockPrefab");
+			molten.ps = molten.gameObject.AddComponent<ParticleSystem>();
 			return playerGo;
 		}
 
@@ -710,6 +737,7 @@ namespace Host
 			CompressedVoxelData data = AssetLoader.Load<CompressedVoxelData>(biome.voxDataRef.AssetGUID);
 			SavedVoxelDataCollection extent = default;
 			byte[] packed = data != null ? Get<byte[]>(data, "compressedData") : null;
+			float ground = GameAssets.GroundHeight;
 			if (packed != null && packed.Length > 0)
 				using (var ms = new System.IO.MemoryStream(packed))
 				using (var gz = new System.IO.Compression.GZipStream(ms, System.IO.Compression.CompressionMode.Decompress))
@@ -718,6 +746,22 @@ namespace Host
 					gz.ReadExactly(head, 0, 6);
 					extent.xNum = head[3];
 					extent.yNum = head[4];
+					extent.zNum = head[5];
+					// the ground in the middle column: the top of its highest solid voxel (each chunk: 2 length bytes, then its
+					// gzipped material bytes, x + y*n + z*n*n)
+					const int n = VoxelManager.CHUNK_SIZE;
+					int mid = extent.xNum * n / 2, c = mid / n, m = mid % n;
+					byte[] blocks = null;
+					for (int i = 0; i < extent.xNum * extent.yNum * extent.zNum; i++)
+					{
+						gz.ReadExactly(head, 0, 2);
+						byte[] chunk = new byte[head[0] + (head[1] << 8)];
+						gz.ReadExactly(chunk, 0, chunk.Length);
+						if (chunk.Length == 0 || i % extent.xNum != c || i / (extent.xNum * extent.yNum) != c) continue;
+						WELVEREL_Utils.DecompressByteArray(chunk, ref blocks, n * n * n);
+						for (int y = 0; y < n; y++)
+							if (blocks[m + y * n + m * n * n] < Voxeland5.Data.emptyByte) ground = i / extent.xNum % extent.yNum * n + y + 1;
+					}
 				}
 			if (extent.xNum > 0)
 			{
@@ -725,11 +769,11 @@ namespace Host
 				biome.terrainHeight = extent.yNum * VoxelManager.CHUNK_SIZE;
 			}
 			biome.cachedSortOrder = 0;
-			ScanProps.Build(new Vector3(biome.terrainSize * 0.5f, GameAssets.GroundHeight + 1f, biome.terrainSize * 0.5f));
+			ScanProps.Build(new Vector3(biome.terrainSize * 0.5f, ground, biome.terrainSize * 0.5f));
 
-			// Spawn above the middle of the terrain, on the ground layer of generated terrain.
+			// Spawn in the middle of the terrain, on its ground.
 			GameObject spawnGo = Obj("Player Spawn");
-			spawnGo.transform.position = new Vector3(biome.terrainSize * 0.5f, GameAssets.GroundHeight + 1f, biome.terrainSize * 0.5f);
+			spawnGo.transform.position = new Vector3(biome.terrainSize * 0.5f, ground, biome.terrainSize * 0.5f);
 			Add<PlayerSpawnLocation>(spawnGo);
 			// A protected area (the terrain tools and explosives leave it be): x and z 40..49, y 10..29.
 			GameObject zoneGo = Obj("Protected Area");

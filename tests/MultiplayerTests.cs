@@ -180,8 +180,8 @@ public class MultiplayerTests : IClassFixture<MultiplayerFixture>
 		Game.RunFrames(3);
 		Assert.Equal(1, Mp.RuntimeState.Players[0].Points);
 
-		// standing in the loot nexus for its loot time loots it
-		Player.instance.transform.position = loot.Get<NexusInstance>().gridInfo.BottomCenter + Vector3.up * 0.5f;
+		// walked into the loot nexus: standing in it for its loot time loots it
+		Player.instance.fpcontroller.transform.position = loot.Get<NexusInstance>().gridInfo.BottomCenter + Vector3.up * 0.5f;
 		Assert.True(Game.RunUntil(() => Mp.RuntimeState.Players[0].Points == 6, 400), "looted: " + Mp.RuntimeState.Players[0].Points);
 		Assert.False(loot.Get<NexusInstance>()._hasPoints);
 		Assert.Equal(6, Mp.GetTeamScores()[EMultiplayerTeam.Team_1]);

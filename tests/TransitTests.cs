@@ -79,9 +79,9 @@ public class TransitTests : IClassFixture<NewGameFixture>
 	[Fact]
 	public void ErasingTheHighVoltageCableCutsTheFarSide()
 	{
-		Floors(30, 34, 30);
-		Crank(Build("Crank Generator", new Vector3Int(30, 21, 30)));
-		var near = Build("Voltage Stepper", new Vector3Int(33, 21, 30));
+		Floors(30, 34, 26); // beside the player standing at the spawn (30, 20, 30)
+		Crank(Build("Crank Generator", new Vector3Int(30, 21, 26)));
+		var near = Build("Voltage Stepper", new Vector3Int(33, 21, 26));
 		Floors(30, 34, 16);
 		var far = Build("Voltage Stepper", new Vector3Int(33, 21, 16), 180);
 		var asm = Build("Assembler", new Vector3Int(30, 21, 16));
