@@ -602,10 +602,6 @@ namespace Host
 					e = (Equipment)Obj(t.Name, playerGo.transform, true).AddComponent(t);
 					Fill(e, 1);
 				}
-				// the M.O.L.E.'s bit sizes in the modes its menu offers (tunnel, flatten): 3 and 5 voxels wide
-				if (e is TerrainManipulator mole)
-					foreach (TerrainManipulatorMode mode in new TerrainManipulatorMode[] { mole.tunnelMode, mole.flattenMode })
-						mode.dimensionsOptions = new[] { 3, 5 }.Select(n => new TerrainManipulatorMode.DimensionOption { dimensions = new Vector3Int(n, n, n), namedSprite = new NamedSprite { displayName = n + "x" + n } }).ToList();
 				// the flashlight model (its light in it) and the model's material slots, the lens (the one its click swaps) among them
 				if (e is Flashlight) { Get<GameObject>(e, "lightObj").transform.SetParent(Get<GameObject>(e, "mainObj").transform, false); Get<MeshRenderer>(e, "mr").sharedMaterials = new Material[Get<int>(e, "materialIndex") + 1]; }
 				if (e.info != null) continue;
