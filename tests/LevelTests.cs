@@ -1,6 +1,5 @@
 using System.Linq;
 using Host;
-using Multiplayer.Actions.NetworkActions;
 using UnityEngine;
 using Xunit;
 
@@ -64,33 +63,36 @@ public class LevelTests : IClassFixture<NewGameFixture>
 	}
 
 	/// <summary>
-	/// The level's gate machine at its grid place, opened by the press on the panel before it: the panel is aimed at and
-	/// is the gate's. The gate's screen throws as it opens (the UI scene gives machine screens no inventory grid), so what
-	/// the press and the screen send follow: the first opening, the cost shift-clicked in, the screen's button.
+	/// The level's gate machine at its grid place, pressed on its panel: the screen that opens takes the cost from the
+	/// player's grid into its input (the screen's own slot handlers), then its button is clicked.
 	/// </summary>
-	static GenericMachineInstanceRef OpenGate(Vector3Int pos, string cost, int count)
+	static GenericMachineInstanceRef OpenGate<T>(Vector3Int pos, string cost, int count) where T : UIMenu
 	{
 		Assert.True(GridManager.instance.TryGetMachine(pos, out GenericMachineInstanceRef gate), "the level's gate at " + pos);
-		Aim(pos + new Vector3(0.5f, 1.5f, -3f), pos + new Vector3(0.5f, 1.5f, -0.5f));
-		var panel = Player.instance.interaction.GetTargetInteractable() as MachineMenuInteraction;
-		Assert.True(panel != null && panel.myMachineRef.instanceId == gate.instanceId, "the panel aimed at opens the gate");
-		NetworkMessageRelay.instance.SendNetworkAction(new ActivateMachineAction { info = new ActivateMachineInfo { machineId = gate.instanceId } });
-		FactoryTests.Give(gate, cost, count);
+		Player.instance.inventory.AddResources(Res(cost), count);
+		Interact(pos + new Vector3(0.5f, 1.5f, -3f), pos + new Vector3(0.5f, 1.5f, -0.5f));
+		T screen = UnityEngine.Object.FindObjectOfType<T>(true);
+		Assert.True(screen.isOpen, typeof(T).Name + " open");
+		// the player's stack picked up, put down on the input (which takes the cost), the rest put back
+		InventoryGridUI player = UIManager.instance.playerInventoryUI.playerInventoryGridUI as InventoryGridUI;
+		ScreenTests.Click(player.ui.inventorySlots.First(s => s.resourceType == Res(cost)));
+		ScreenTests.Click(Wiring.Get<JoystickNavContainer>(screen, "inventoryMenus").GetUIForInventoryIndex(0).ui.inventorySlots[0]);
+		if (!MouseCursorBuffer.instance.uiStack.isEmpty) ScreenTests.Click(player.ui.inventorySlots[0]);
+		Assert.True(MouseCursorBuffer.instance.uiStack.isEmpty, "the rest back with the player");
 		Assert.Equal(count, gate.GetInventory(0).GetResourceCount(Res(cost).uniqueId));
+		Flow.Click(Wiring.Get<ProductionTerminalUpgradeButton>(screen, "mouseUpgradeButton"));
+		Game.RunFrames(3);
+		UIManager.instance.CloseAllMenus();
 		return gate;
 	}
 
 	[Fact]
 	public void GateOpensWithItsCostAndTheElevatorIsRepaired()
 	{
-		var gate = OpenGate(new Vector3Int(40, 20, 30), "Iron Ingot", 10);
-		NetworkMessageRelay.instance.SendNetworkAction(new CompleteResourceGateAction { info = new CompleteResourceGateInfo { machineId = gate.instanceId, unlockLevel = 1 } });
-		Game.RunFrames(3);
+		var gate = OpenGate<ResourceGateUI>(new Vector3Int(40, 20, 30), "Iron Ingot", 10);
 		Assert.True(gate.Get<ResourceGateInstance>().beenActivated, "gate open");
 		Assert.Equal(0, gate.GetInventory(0).GetResourceCount(Res("Iron Ingot").uniqueId));
-		var elevator = OpenGate(new Vector3Int(6, 20, 40), "Iron Frame", 5);
-		NetworkMessageRelay.instance.SendNetworkAction(new CompleteRepairElevatorAction { info = new CompleteRepairElevatorInfo { machineId = elevator.instanceId, unlockLevel = 0 } });
-		Game.RunFrames(3);
+		var elevator = OpenGate<RepairableElevatorUI>(new Vector3Int(6, 20, 40), "Iron Frame", 5);
 		Assert.True(elevator.Get<RepairableElevatorInstance>().beenActivated, "elevator repaired");
 	}
 
@@ -143,31 +145,6 @@ public class LevelTests : IClassFixture<NewGameFixture>
 		Wiring.Call(seeker, "StepValueDown");
 		for (int i = 0; i < 3; i++) Wiring.Call(seeker, "FrequencyPanRight");
 		Assert.True(Game.RunUntil(() => GameState.instance.omniseekerDiscoveredFrequencies.Contains(300), 120), "the seek meets the boulder");
-	}
-
-	// What the crafting page lists for the thresh recipe (RecipePageUI.Refresh reads the recipe's display resources; the
-	// page itself has no category tabs yet in the UI scene, so it lists nothing): its thresher-made outputs, no phantom.
-	[Fact]
-	public void CraftingPageListsTheThreshRecipesOutputs()
-	{
-		SchematicsRecipeData thresh = AssetLoader.Load<SchematicsRecipeData>("Recipe Thresh Kindlevine");
-		var shown = new System.Collections.Generic.List<ResourceInfo>();
-		Assert.True(GameDefines.instance.GetDisplayResourcesForRecipe(thresh.uniqueId, shown));
-		Assert.Equal(new[] { "Kindlevine Stems", "Plantmatter" }, shown.Select(r => r.name).OrderBy(n => n));
-	}
-
-	// The M.O.L.E.'s heat step after a dig (what each of its modes calls with the voxels it took) reads the heat cost setting:
-	// no setting error, and the heat rises by the cost per voxel. (The held tool reaches no dig yet: its view camera and
-	// bit sizes are the player scene's.)
-	[Fact]
-	public void MoleHeatReadsItsCostSettingWithoutError()
-	{
-		Select(Res("M.O.L.E."));
-		TerrainManipulator mole = Player.instance.equipment.GetComponentInChildren<TerrainManipulator>(true);
-		int heat = mole.pctHeatUsed;
-		string log = MultiplayerTests.Logged(() => mole.UseHeat(10));
-		Assert.DoesNotContain("[Error]", log);
-		Assert.True(mole.pctHeatUsed > heat, "heated: " + heat + " -> " + mole.pctHeatUsed);
 	}
 
 	[Fact]

@@ -72,7 +72,7 @@ public class PlayerWorldTests : IClassFixture<NewGameFixture>
 
 	/// <summary>
 	/// The M.O.L.E. selected, each mode chosen (what its mode picker sets) and use held: the voxels around where the player
-	/// looks are dug (-1) or filled (+1), with no error from the tool.
+	/// looks are dug (-1) or filled (+1), each dig heating the tool, with no error from the tool or its settings.
 	/// </summary>
 	[Fact]
 	public void MoleHeldInEachModeWorksWhereThePlayerLooks()
@@ -93,13 +93,15 @@ public class PlayerWorldTests : IClassFixture<NewGameFixture>
 				Look(at, pitch, 90f);
 				tm.SetCurrentMode(mode);
 				Vector3Int aim = Vector3Int.FloorToInt(p.fpcontroller.camHit.point);
-				int before = Solid(aim);
+				int before = Solid(aim), heat = tm.pctHeatUsed;
 				for (int i = 0; i < 300 && Solid(aim) == before; i++) { p.toolbar.selectedEquippableResource.OnHold(); Tick(1); }
 				p.toolbar.selectedEquippableResource.OnRelease();
 				o.WriteLine(mode + " at " + aim + ": " + before + " -> " + Solid(aim) + " solid");
 				Assert.Equal(sign, System.Math.Sign(Solid(aim) - before));
+				Assert.True(tm.pctHeatUsed > heat, mode + " heats the tool");
 			}
 		});
 		Assert.DoesNotContain("at TerrainManipulator", log);
+		Assert.DoesNotContain("Trying to get", log); // a game-mode setting read as another type (GameModeSettings)
 	}
 }

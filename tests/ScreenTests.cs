@@ -13,7 +13,7 @@ public class ScreenTests : IClassFixture<NewGameFixture>
 	static ResourceStack[] Stacks => Player.instance.inventory.myInv.myStacks;
 
 	/// <summary>The player's click on a slot of a screen's grid, then the frames for the host to answer.</summary>
-	static void Click(InventoryResourceSlotUI slot)
+	internal static void Click(InventoryResourceSlotUI slot)
 	{
 		Flow.Click(slot);
 		Game.RunFrames(3);
