@@ -63,7 +63,7 @@ public class BuildingTests : IClassFixture<BuildingGame>
 	}
 
 	// What ConveyorBuilder.GenerateNetworkData sends for a straight run of belts.
-	static ConveyorBuildAction BeltAction(Vector3Int start, int count, int rotation)
+	internal static ConveyorBuildAction BeltAction(Vector3Int start, int count, int rotation)
 	{
 		ResourceInfo belt = Res("Conveyor Belt");
 		var info = new ConveyorBuildInfo { machineType = belt.uniqueId, machineIds = new System.Collections.Generic.List<uint>() };

@@ -94,7 +94,9 @@ public class MachineAimTests : IClassFixture<NewGameFixture>
 		p.builder.TargetInteractionMachineRef.IssueRotateCommand(true, p.interaction.GetTargetMachineColliderIndex());
 		Game.RunFrames(5);
 		Assert.Equal(90, smelter.GetGridInfo().yawRot);
-		// the erase key toggles erase mode; the machine aimed at is marked, and the use key's release erases it
+		// the erase key toggles erase mode where the game lets it; the machine aimed at is marked, and the use key's release
+		// erases it (both inline in PlayerBuilder.ProcessInput, which reads the keys: no handler of their own to call)
+		Assert.True(p.interaction.canEnterEraseMode, "erase mode may be entered");
 		Wiring.Field(p.builder, "_constructionMode", PlayerBuilder.ConstructionMode.Deconstruction);
 		Game.RunFrames(3);
 		var marked = Wiring.Get<List<GenericMachineInstanceRef>>(p.builder, "targetDeconstructables");
@@ -104,6 +106,34 @@ public class MachineAimTests : IClassFixture<NewGameFixture>
 		p.builder.ExitEraseMode();
 		Assert.False(At(new Vector3Int(12, 20, 20)).IsValid(), "erased");
 		Assert.Equal(before + 1, p.inventory.GetResourceCount(Res("Smelter")));
+	}
+
+	[Fact]
+	public void AnAimedMachineIsReplacedAndAnAimedBeltSwappedToAHubThroughTheBuilder()
+	{
+		var p = Player.instance;
+		var filter = FactoryTests.Build("Filter Inserter", new Vector3Int(36, 20, 20));
+		Aim(new Vector3(36.5f, 21.5f, 16), new Vector3(36.5f, 20.5f, 20.5f));
+		Assert.Equal(filter, p.builder.TargetInteractionMachineRef);
+		// the Replace Tool taken out follows the aim; the use key's first press starts its box, the second swaps for its first option
+		TransitTests.Pick("Replace Tool");
+		p.toolbar.selectedEquippableResource.OnPress();
+		Game.RunFrames(3);
+		p.toolbar.selectedEquippableResource.OnPress();
+		Game.RunFrames(5);
+		TransitTests.Pick(null);
+		Assert.Equal(Res("Inserter").uniqueId, At(new Vector3Int(36, 20, 20)).GetCommonInfo().resId);
+
+		// the variant key on the belt aimed at (PlayerBuilder.ProcessInput: a belt's variant is sent as it is, the host toggles it)
+		NetworkMessageRelay.instance.SendNetworkAction(BuildingTests.BeltAction(new Vector3Int(40, 20, 20), 1, 0));
+		Game.RunFrames(5);
+		Aim(new Vector3(40.5f, 21.5f, 16), new Vector3(40.5f, 20.2f, 20.5f));
+		var belt = p.builder.TargetInteractionMachineRef;
+		Assert.Equal(MachineTypeEnum.Conveyor, belt.typeIndex);
+		Assert.True(p.interaction.canChangeVariantsOfInteractable && belt.CanChangeVariant(), "the variant key reaches the belt");
+		belt.IssueSwapVariationCommand(belt.MyGridInfo.variationIndex);
+		Game.RunFrames(5);
+		Assert.True(belt.Get<ConveyorInstance>().isHub, "a hub");
 	}
 
 	[Fact]
