@@ -756,6 +756,17 @@ namespace Host
 				mole.buttonPrefab.AddComponent<Button>().image = mole.buttonPrefab.AddComponent<Image>();
 				Obj("Label", mole.buttonPrefab.transform, true).AddComponent<TextMeshProUGUI>();
 			}
+			// the HUD inspector's panels: the label and value rows and the meters their code indexes
+			foreach (InspectorUI hud in root.GetComponentsInChildren<InspectorUI>(true))
+			{
+				foreach ((string panel, int rows) in new[] { ("inserterInspector", 3), ("generatorInspector", 3), ("waterWheelInspector", 2), ("monorailDepotInspector", 2) })
+					foreach (string texts in new[] { "labels", "values" }) FillArray(Get<Component>(hud, panel), texts, rows, UIDepth);
+				foreach (Component meter in new[] { Get<Component>(hud, "monorailDepotInspector"), Get<AccumulatorInspector>(hud, "accumulatorInspector").machineStats })
+				{
+					Field(meter, "meters", new[] { Obj("Meter", meter.transform, true) });
+					FillArray(meter, "meterFills", 1, UIDepth);
+				}
+			}
 			root.SetActive(true);
 		}
 

@@ -14,7 +14,7 @@ public class MachineAimTests : IClassFixture<NewGameFixture>
 	static GenericMachineInstanceRef At(Vector3Int pos) { GridManager.instance.TryGetMachine(pos, out GenericMachineInstanceRef m); return m; }
 
 	/// <summary>The player stands at eye and looks at target.</summary>
-	static void Aim(Vector3 eye, Vector3 target)
+	internal static void Aim(Vector3 eye, Vector3 target)
 	{
 		var p = Player.instance;
 		p.fpcontroller.transform.position = eye;
