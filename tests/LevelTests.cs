@@ -3,7 +3,7 @@ using Host;
 using UnityEngine;
 using Xunit;
 
-// The level's objects and data from a new game: water, gates, interactables, scannables and props, recipes, the M.O.L.E.'s setting.
+// The level's objects and data from a new game: water, gates, interactables, scannables and props.
 public class LevelTests : IClassFixture<NewGameFixture>
 {
 	public LevelTests(NewGameFixture f) { Assert.True(f.running, "new game running"); }
@@ -12,15 +12,7 @@ public class LevelTests : IClassFixture<NewGameFixture>
 
 	static Vector3 Spawn => UnityEngine.Object.FindObjectOfType<PlayerSpawnLocation>(true).transform.position;
 
-	/// <summary>The player's eye at eye, the camera turned to target, then a few frames for the aim to settle.</summary>
-	static void Aim(Vector3 eye, Vector3 target)
-	{
-		var p = Player.instance;
-		p.fpcontroller.transform.position = eye;
-		Game.RunFrames(2);
-		p.cam.transform.rotation = Quaternion.LookRotation(target - p.cam.transform.position);
-		Game.RunFrames(3);
-	}
+	static void Aim(Vector3 eye, Vector3 target) => MachineAimTests.Aim(eye, target);
 
 	/// <summary>The item put on the toolbar's last key and that key pressed.</summary>
 	static void Select(ResourceInfo item)

@@ -20,7 +20,7 @@ public class PlayerWorldTests : IClassFixture<NewGameFixture>
 	{
 		Player.instance.fpcontroller.transform.position = at;
 		Player.instance.camController.SlamToEulerRotation(new Vector3(pitch, yaw, 0f));
-		Tick(2);
+		Tick(3); // the turn is made in a frame's late update; the aim is cast in a fixed step after it (not every frame has one)
 	}
 
 	/// <summary>Where the game puts the player (a new game, a respawn): feet on the top face of the level's ground.</summary>
