@@ -44,18 +44,9 @@ public class MachineAimTests : IClassFixture<NewGameFixture>
 	}
 
 	[Fact]
-	public void AimedChestAndSmelterAskForTheirScreensAndAnAimedChargeGoesOff()
+	public void AnAimedChargeGoesOff()
 	{
 		var p = Player.instance;
-		var smelter = FactoryTests.Build("Smelter", new Vector3Int(12, 20, 12));
-		var chest = FactoryTests.Build("Container", new Vector3Int(16, 20, 12));
-		Aim(new Vector3(13, 21.5f, 8), new Vector3(13, 21, 13));
-		var aimed = Assert.IsType<NoMonoBehaviourInteraction>(p.interaction.GetTargetInteractable());
-		Assert.Equal((InteractableType.MachineMenuInteraction, smelter), (aimed.InteractionType, aimed.myMachineRef));
-		Aim(new Vector3(17, 21.5f, 8), new Vector3(17, 21, 13));
-		aimed = Assert.IsType<NoMonoBehaviourInteraction>(p.interaction.GetTargetInteractable());
-		Assert.Equal((InteractableType.InventoryInteraction, chest), (aimed.InteractionType, aimed.myMachineRef));
-
 		ResourceInfo charge = Res("Mining Charge");
 		p.inventory.AddResources(charge, 1);
 		NetworkMessageRelay.instance.SendNetworkAction(new ExplosiveBuildAction { info = new ExplosiveBuildInfo { machineType = charge.uniqueId, minGridPos = new Vector3Int(20, 20, 12), variationIndex = -1, blastDirection = Vector3.down }, resourceCostID = charge.uniqueId, resourceCostAmount = 1, recipeId = -1 });

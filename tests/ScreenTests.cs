@@ -30,6 +30,14 @@ public class ScreenTests : IClassFixture<NewGameFixture>
 		return count;
 	}
 
+	/// <summary>The player's interact on a machine aimed at from 4 m before it.</summary>
+	static void Interact(GenericMachineInstanceRef machine)
+	{
+		Vector3 at = machine.GetGridInfo().BottomCenter + Vector3.up;
+		MachineAimTests.Aim(at - 4 * Vector3.forward + 0.5f * Vector3.up, at);
+		Player.instance.interaction.GetTargetInteractable().Interact();
+	}
+
 	[Fact]
 	public void InventoryListsTheRecipesByTabAndMovesAStackBetweenItsSlots()
 	{
@@ -57,7 +65,7 @@ public class ScreenTests : IClassFixture<NewGameFixture>
 	{
 		ResourceInfo ore = Res("Iron Ore");
 		GenericMachineInstanceRef chest = FactoryTests.Build("Container", new Vector3Int(4, 20, 30));
-		new NoMonoBehaviourInteraction(InteractableType.InventoryInteraction, null, chest).Interact(); // the player's interact on the chest
+		Interact(chest);
 		InventoryNavigator chestMenu = UIManager.instance.inventoryAndStorageMenu;
 		Assert.True(chestMenu.isOpen);
 		InventoryGridUI player = UIManager.instance.playerInventoryUI.playerInventoryGridUI as InventoryGridUI;
@@ -69,7 +77,7 @@ public class ScreenTests : IClassFixture<NewGameFixture>
 
 		Player.instance.inventory.AddResources(ore, 3);
 		GenericMachineInstanceRef smelter = FactoryTests.Build("Smelter", new Vector3Int(8, 20, 30));
-		new NoMonoBehaviourInteraction(InteractableType.MachineMenuInteraction, null, smelter).Interact();
+		Interact(smelter);
 		SmelterUI smelterMenu = UnityEngine.Object.FindObjectOfType<SmelterUI>(true);
 		Assert.True(smelterMenu.isOpen);
 		moved = Move(ore, player, Wiring.Get<JoystickNavContainer>(smelterMenu, "inventoryMenus").GetUIForInventoryIndex((int)SmelterUI.SmelterInventoryIndices.Input).ui.inventorySlots[0]);
@@ -81,7 +89,7 @@ public class ScreenTests : IClassFixture<NewGameFixture>
 	public void AssemblerScreenOpensInItsPickerAndSetsThePickedRecipe()
 	{
 		GenericMachineInstanceRef asm = FactoryTests.Build("Assembler", new Vector3Int(12, 20, 30));
-		new NoMonoBehaviourInteraction(InteractableType.MachineMenuInteraction, null, asm).Interact();
+		Interact(asm);
 		Assert.True(UIManager.instance.assemblerMenu.isOpen);
 		SchematicsRecipeData frame = AssetLoader.Load<SchematicsRecipeData>("Recipe Iron Frame");
 		PickerResourceGrid picker = UIManager.instance.assemblerMenu.GetComponentInChildren<PickerResourceGrid>();
