@@ -101,6 +101,13 @@ namespace UnityEngine
 			return true;
 		}
 
+		/// <summary>The point of the segment a-b nearest p.</summary>
+		internal static Vector3 OnSegment(Vector3 p, Vector3 a, Vector3 b)
+		{
+			Vector3 ab = b - a;
+			return ab.sqrMagnitude > 0f ? a + ab * Mathf.Clamp01(Vector3.Dot(p - a, ab) / ab.sqrMagnitude) : a;
+		}
+
 		/// <summary>Whether the shape meets an overlap query's shape. This base takes the shape as solid and convex, by its ClosestPoint (boxes, spheres, capsules, meshes without triangles).</summary>
 		internal virtual bool Overlaps(OverlapShape s) { return s.Meets(ClosestPoint); }
 
@@ -226,10 +233,7 @@ namespace UnityEngine
 			Vector3 p = t.InverseTransformPoint(position);
 			Vector3 axis = direction == 0 ? Vector3.right : direction == 1 ? Vector3.up : Vector3.forward;
 			float half = Mathf.Max(0f, height * 0.5f - radius);
-			Vector3 a = center - axis * half, b = center + axis * half;
-			Vector3 ab = b - a;
-			float k = ab.sqrMagnitude > 0f ? Mathf.Clamp01(Vector3.Dot(p - a, ab) / ab.sqrMagnitude) : 0f;
-			Vector3 onAxis = a + ab * k;
+			Vector3 onAxis = OnSegment(p, center - axis * half, center + axis * half);
 			Vector3 d = p - onAxis;
 			Vector3 local = d.magnitude <= radius ? p : onAxis + d.normalized * radius;
 			return t.TransformPoint(local);
@@ -303,12 +307,6 @@ namespace UnityEngine
 			foreach (Vector3 e in new[] { OnSegment(p, b, c), OnSegment(p, c, a) })
 				if ((e - p).sqrMagnitude < (best - p).sqrMagnitude) best = e;
 			return best;
-		}
-
-		static Vector3 OnSegment(Vector3 p, Vector3 a, Vector3 b)
-		{
-			Vector3 ab = b - a;
-			return ab.sqrMagnitude > 0f ? a + ab * Mathf.Clamp01(Vector3.Dot(p - a, ab) / ab.sqrMagnitude) : a;
 		}
 	}
 
