@@ -865,11 +865,11 @@ namespace Host
 				biome.terrainHeight = extent.yNum * VoxelManager.CHUNK_SIZE;
 			}
 			biome.cachedSortOrder = 0;
-			ScanProps.Build(new Vector3(biome.terrainSize * 0.5f, ground, biome.terrainSize * 0.5f));
-
 			// Spawn in the middle of the terrain, on its ground.
+			Vector3 spawn = new Vector3(biome.terrainSize * 0.5f, ground, biome.terrainSize * 0.5f);
+			ScanProps.Build(spawn);
 			GameObject spawnGo = Obj("Player Spawn");
-			spawnGo.transform.position = new Vector3(biome.terrainSize * 0.5f, ground, biome.terrainSize * 0.5f);
+			spawnGo.transform.position = spawn;
 			Add<PlayerSpawnLocation>(spawnGo);
 			// A protected area (the terrain tools and explosives leave it be): x and z 40..49, y 10..29.
 			GameObject zoneGo = Obj("Protected Area");
