@@ -8,7 +8,7 @@ public class LevelTests : IClassFixture<NewGameFixture>
 {
 	public LevelTests(NewGameFixture f) { Assert.True(f.running, "new game running"); }
 
-	static ResourceInfo Res(string name) => SaveState.GetResInfoFromId(AssetLoader.Load<ResourceInfo>(name).uniqueId);
+	static ResourceInfo Res(string name) => PlayerTests.Res(name);
 
 	static Vector3 Spawn => UnityEngine.Object.FindObjectOfType<PlayerSpawnLocation>(true).transform.position;
 

@@ -10,7 +10,7 @@ public class MachineAimTests : IClassFixture<NewGameFixture>
 {
 	public MachineAimTests(NewGameFixture game) { Assert.True(game.running, "new game running"); }
 
-	static ResourceInfo Res(string name) => SaveState.GetResInfoFromId(AssetLoader.Load<ResourceInfo>(name).uniqueId);
+	static ResourceInfo Res(string name) => PlayerTests.Res(name);
 	static GenericMachineInstanceRef At(Vector3Int pos) { GridManager.instance.TryGetMachine(pos, out GenericMachineInstanceRef m); return m; }
 
 	/// <summary>The player stands at eye and looks at target.</summary>

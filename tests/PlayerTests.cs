@@ -16,7 +16,7 @@ public class PlayerTests : IClassFixture<NewGameFixture>
 	static void Send(NetworkAction a) { NetworkMessageRelay.instance.SendNetworkAction(a); Tick(); }
 
 	/// <summary>The game's own resource of that name (its lookup by id).</summary>
-	static ResourceInfo Res(string name) => SaveState.GetResInfoFromId(AssetLoader.Load<ResourceInfo>(name).uniqueId);
+	internal static ResourceInfo Res(string name) => SaveState.GetResInfoFromId(AssetLoader.Load<ResourceInfo>(name).uniqueId);
 
 	[Fact]
 	public void HandCraftTakesIngredientsAndAddsOutputAfterTheCraftTime()

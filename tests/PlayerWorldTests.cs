@@ -13,7 +13,7 @@ public class PlayerWorldTests : IClassFixture<NewGameFixture>
 
 	static void Tick(int frames = 10) { Game.RunFrames(frames); }
 
-	static ResourceInfo Res(string name) => SaveState.GetResInfoFromId(AssetLoader.Load<ResourceInfo>(name).uniqueId);
+	static ResourceInfo Res(string name) => PlayerTests.Res(name);
 
 	/// <summary>The player's body at a place, the view turned by the camera controller (as mouse look turns it).</summary>
 	static void Look(Vector3 at, float pitch, float yaw)

@@ -9,7 +9,7 @@ public class ScreenTests : IClassFixture<NewGameFixture>
 {
 	public ScreenTests(NewGameFixture f) { Assert.True(f.running, "new game running"); }
 
-	static ResourceInfo Res(string name) => SaveState.GetResInfoFromId(AssetLoader.Load<ResourceInfo>(name).uniqueId);
+	static ResourceInfo Res(string name) => PlayerTests.Res(name);
 	static ResourceStack[] Stacks => Player.instance.inventory.myInv.myStacks;
 
 	/// <summary>The player's click on a slot of a screen's grid, then the frames for the host to answer.</summary>
