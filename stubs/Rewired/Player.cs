@@ -1,4 +1,6 @@
-// Stands in for Rewired's Player (Rewired): one player's actions. No controller is connected, so no button is pressed and every axis reads zero.
+// Stands in for Rewired's Player (Rewired): one player's actions. No controller is connected: the buttons and axes read what a
+// test's or try's own call holds (Press, Release, SetAxis), as a device's reading would; nothing in the program presses them.
+using System;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -15,18 +17,63 @@ namespace Rewired
 			this.id = id;
 		}
 
-		public bool GetButton(int actionId) => false;
-		public bool GetButtonDown(int actionId) => false;
-		public bool GetButtonUp(int actionId) => false;
-		public bool GetButtonLongPressDown(int actionId) => false;
-		public bool GetButtonTimedPress(int actionId, float time) => false;
-		public bool GetButtonTimedPressDown(int actionId, float time) => false;
-		public bool GetButtonTimedPressUp(int actionId, float time) => false;
-		public bool GetButtonTimedPressUp(int actionId, float time, float expireIn) => false;
-		public double GetButtonTimePressed(int actionId) => 0d;
-		public float GetAxis(int actionId) => 0f;
-		public Vector2 GetAxis2D(int xAxisActionId, int yAxisActionId) => default(Vector2);
-		public Vector2 GetAxis2DRaw(int xAxisActionId, int yAxisActionId) => default(Vector2);
+		/// <summary>The seconds a press must be held to count as a long press.</summary>
+		const float LongPressTime = 1f;
+
+		/// <summary>One button's reading: held or not since frame (the first frame that reads the change), pressed at time; the hold before it.</summary>
+		sealed class ButtonState
+		{
+			public bool held, wasHeld;
+			public int frame;
+			public float pressTime, heldFor;
+		}
+
+		readonly Dictionary<int, ButtonState> buttons = new Dictionary<int, ButtonState>();
+		readonly Dictionary<int, float> axes = new Dictionary<int, float>();
+
+		/// <summary>Holds the action's button down from the next frame on (a test's or try's own call: the device's part).</summary>
+		public void Press(int actionId) { Set(actionId, true); }
+
+		/// <summary>Lets the action's button go from the next frame on.</summary>
+		public void Release(int actionId) { Set(actionId, false); }
+
+		/// <summary>Sets the action's axis reading (kept until set again).</summary>
+		public void SetAxis(int actionId, float value) { axes[actionId] = value; }
+
+		void Set(int actionId, bool held)
+		{
+			if (!buttons.TryGetValue(actionId, out ButtonState b)) buttons[actionId] = b = new ButtonState();
+			b.wasHeld = Held(b);
+			if (b.wasHeld == held) return;
+			if (!held) b.heldFor = Time.unscaledTime + Time.captureDeltaTime - b.pressTime;
+			else b.pressTime = Time.unscaledTime + Time.captureDeltaTime;
+			b.held = held;
+			b.frame = Time.frameCount + 1;
+		}
+
+		static bool Held(ButtonState b) => Time.frameCount >= b.frame ? b.held : b.wasHeld;
+		ButtonState State(int actionId) => buttons.TryGetValue(actionId, out ButtonState b) ? b : null;
+		bool Changed(int actionId, bool held, out ButtonState b) { b = State(actionId); return b != null && b.held == held && Time.frameCount == b.frame; }
+
+		/// <summary>The seconds the button has been held, with the hold read at frame's end (0 when not held).</summary>
+		float HeldFor(int actionId, int framesAgo = 0)
+		{
+			ButtonState b = State(actionId);
+			return b != null && Held(b) ? Time.unscaledTime - framesAgo * Time.unscaledDeltaTime - b.pressTime : -1f;
+		}
+
+		public bool GetButton(int actionId) { ButtonState b = State(actionId); return b != null && Held(b); }
+		public bool GetButtonDown(int actionId) => Changed(actionId, true, out _);
+		public bool GetButtonUp(int actionId) => Changed(actionId, false, out _);
+		public bool GetButtonLongPressDown(int actionId) => GetButtonTimedPressDown(actionId, LongPressTime);
+		public bool GetButtonTimedPress(int actionId, float time) => HeldFor(actionId) >= time;
+		public bool GetButtonTimedPressDown(int actionId, float time) => HeldFor(actionId) >= time && (GetButtonDown(actionId) || HeldFor(actionId, 1) < time);
+		public bool GetButtonTimedPressUp(int actionId, float time) => Changed(actionId, false, out ButtonState b) && b.heldFor >= time;
+		public bool GetButtonTimedPressUp(int actionId, float time, float expireIn) => Changed(actionId, false, out ButtonState b) && b.heldFor >= time && b.heldFor <= time + expireIn;
+		public double GetButtonTimePressed(int actionId) => Math.Max(0f, HeldFor(actionId));
+		public float GetAxis(int actionId) => axes.TryGetValue(actionId, out float v) ? v : 0f;
+		public Vector2 GetAxis2D(int xAxisActionId, int yAxisActionId) => new Vector2(GetAxis(xAxisActionId), GetAxis(yAxisActionId));
+		public Vector2 GetAxis2DRaw(int xAxisActionId, int yAxisActionId) => GetAxis2D(xAxisActionId, yAxisActionId);
 
 		/// <summary>The player's controllers and maps. Keyboard and mouse are there but never used, and no joystick is connected.</summary>
 		public sealed class ControllerHelper
