@@ -44,7 +44,7 @@ namespace Rewired
 		{
 			if (!buttons.TryGetValue(actionId, out ButtonState b)) buttons[actionId] = b = new ButtonState();
 			b.wasHeld = Held(b);
-			if (b.wasHeld == held) return;
+			if (b.wasHeld == held) { b.held = held; b.frame = 0; return; } // a change no frame has read yet is taken back
 			if (!held) b.heldFor = Time.unscaledTime + Time.captureDeltaTime - b.pressTime;
 			else b.pressTime = Time.unscaledTime + Time.captureDeltaTime;
 			b.held = held;
