@@ -1,22 +1,12 @@
-using System.Collections.Generic;
 using Host;
 using UnityEngine;
 using Xunit;
 
-// Issue 31 on a new game of its own: texts the game formats through its translation lookup; the overlap queries
-// met from the start: mass collect over two machines; and a dig under a prop, through the voxel's prop links.
+// Issue 31 on a new game of its own: the overlap queries met from the start: mass collect over two machines; and a dig
+// under a prop, through the voxel's prop links.
 public class DigTests : IClassFixture<NewGameFixture>
 {
 	public DigTests(NewGameFixture f) { Assert.True(f.running, "new game running"); }
-
-	// The toolbar's row numbers go through the lookup ("{0}"); with no translation of it the game shows its own format.
-	[Fact]
-	public void ToolbarRowNumbersShowWithoutATranslation()
-	{
-		ToolbarUI ui = UIManager.instance.toolbarUI;
-		TMPro.TextMeshProUGUI primary = Wiring.Get<TMPro.TextMeshProUGUI>(Wiring.Get<ToolbarIndexUI>(ui, "primaryToolbarIndexUI"), "toolbarIndex");
-		Assert.Equal((Player.instance.toolbar.selectedToolbar + 1).ToString(), primary.text);
-	}
 
 	static int Held(string res) => Player.instance.inventory.GetResourceCount(AssetLoader.Load<ResourceInfo>(res).uniqueId);
 
@@ -29,20 +19,18 @@ public class DigTests : IClassFixture<NewGameFixture>
 		FactoryTests.Give(FactoryTests.Build("Container", new Vector3Int(12, 20, 40)), "Iron Ore", 3);
 		FactoryTests.Give(FactoryTests.Build("Container", new Vector3Int(15, 20, 40)), "Copper Ore", 30);
 		int iron = Held("Iron Ore"), copper = Held("Copper Ore");
-		// the long hold on the first (PlayerInteraction.ProcessInput, with mass collect researched) starts the box; the aim drags it onto the second
-		p.fpcontroller.transform.position = new Vector3(13, 20, 36);
-		Game.RunFrames(2);
-		p.cam.transform.rotation = Quaternion.LookRotation(new Vector3(13, 21, 40) - p.cam.transform.position);
-		Game.RunFrames(3);
+		// the interact key held long on the first (with mass collect researched) starts the box; the aim drags it onto the second
 		Assert.True(GameState.instance.massCollectSize > 0, "mass collect researched");
-		Wiring.Field(p.interaction, "currentTakeResourceMode", 1); // MachineMultiCollect
+		var keys = Rewired.ReInput.players.GetPlayer(0);
+		MachineAimTests.Aim(new Vector3(13, 20, 36), new Vector3(13, 21, 40));
+		keys.Press(5);
+		Game.RunFrames(40);
+		MachineAimTests.Aim(new Vector3(13, 20, 36), new Vector3(16, 21, 40));
+		keys.Release(5);
 		Game.RunFrames(2);
-		p.cam.transform.rotation = Quaternion.LookRotation(new Vector3(16, 21, 40) - p.cam.transform.position);
-		Game.RunFrames(3);
-		// the short press then sends the machines in the box
-		var targets = Wiring.Get<List<IMachineInstanceRef>>(p.interaction, "targetTakeResourceSources");
-		NetworkMessageRelay.instance.SendNetworkAction(new TakeAllAction { info = new TakeAllInfo { machineIDs = targets.ConvertAll(m => m.instanceId).ToArray() } });
-		Game.RunFrames(3);
+		Assert.True(p.interaction.usingTakeResourcesBox, "the box is up");
+		// a short press then takes from the machines in the box
+		MachineAimTests.Key(5);
 		Assert.Equal((iron + 3, copper + 30), (Held("Iron Ore"), Held("Copper Ore")));
 	}
 

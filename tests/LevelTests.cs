@@ -42,12 +42,11 @@ public class LevelTests : IClassFixture<NewGameFixture>
 		ResourceInfo wheel = Res("Water Wheel");
 		Assert.True(p.inventory.AddResources(wheel, 1));
 		Select(wheel);
-		// aimed at the pond beside the generator: the builder's press, then what PlayerBuilder.OnBuild sends
+		// aimed at the pond beside the generator, the use key
 		Aim(new Vector3(33.5f, 23f, 52f), new Vector3(33.5f, 20f, 57.5f));
 		Vector3Int at = p.builder.CurrentGridPlacementInfo.minPos;
-		Assert.True(p.builder.CurrentBuilder.OnBuildPress(), "a valid spot on the water at " + at);
-		Wiring.Call(p.builder, "OnBuild");
-		Game.RunFrames(30);
+		MachineAimTests.Key(69);
+		Game.RunFrames(25);
 		Assert.True(GridManager.instance.TryGetMachine(at, out GenericMachineInstanceRef built) && built.typeIndex == MachineTypeEnum.WaterWheel, "wheel built at " + at);
 		var g = gen.Get<PowerGeneratorInstance>();
 		Assert.Equal(1, g.axleConnector.connectionGroup.numberOfWaterWheels);

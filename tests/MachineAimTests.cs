@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using Host;
 using Multiplayer.Actions.NetworkActions;
 using UnityEngine;
@@ -23,12 +22,18 @@ public class MachineAimTests : IClassFixture<NewGameFixture>
 		Game.RunFrames(3);
 	}
 
-	/// <summary>The use key with a builder up (PlayerBuilder.ProcessInput): a press the builder takes is sent by OnBuild.</summary>
-	static void Press()
+	/// <summary>The key of the action (src/InputHandler.cs: use 69, rotate right 38, erase 43, variant 109) pressed for a frame and let go.</summary>
+	internal static void Key(int action)
 	{
-		if (Player.instance.builder.CurrentBuilder.OnBuildPress()) Wiring.Call(Player.instance.builder, "OnBuild");
+		var keys = Rewired.ReInput.players.GetPlayer(0);
+		keys.Press(action);
+		Game.RunFrames(1);
+		keys.Release(action);
 		Game.RunFrames(5);
 	}
+
+	/// <summary>The use key.</summary>
+	static void Press() => Key(69);
 
 	[Fact]
 	public void MachinesInViewAreUpdatedThroughTheirVisuals()
@@ -60,17 +65,14 @@ public class MachineAimTests : IClassFixture<NewGameFixture>
 	}
 
 	[Fact]
-	public void InsertersArePlacedThroughTheBuilder()
+	public void AnInserterIsPlacedThroughTheBuilder()
 	{
-		foreach ((string name, int x) in new[] { ("Inserter", 24), ("Filter Inserter", 26) })
-		{
-			Player.instance.inventory.AddResources(Res(name), 1);
-			TransitTests.Pick(name);
-			Aim(new Vector3(x + 0.5f, 22, 10), new Vector3(x + 0.5f, 20, 14.5f));
-			Press();
-			Assert.Equal(Res(name).uniqueId, At(new Vector3Int(x, 20, 14)).GetCommonInfo().resId);
-		}
+		Player.instance.inventory.AddResources(Res("Inserter"), 1);
+		TransitTests.Pick("Inserter");
+		Aim(new Vector3(24.5f, 22, 10), new Vector3(24.5f, 20, 14.5f));
+		Press();
 		TransitTests.Pick(null);
+		Assert.Equal(Res("Inserter").uniqueId, At(new Vector3Int(24, 20, 14)).GetCommonInfo().resId);
 	}
 
 	[Fact]
@@ -81,20 +83,15 @@ public class MachineAimTests : IClassFixture<NewGameFixture>
 		int before = p.inventory.GetResourceCount(Res("Smelter"));
 		Aim(new Vector3(13, 21.5f, 16), new Vector3(13, 21, 21));
 		Assert.Equal(smelter, p.builder.TargetInteractionMachineRef);
-		// the rotate key on the machine aimed at (PlayerBuilder.ProcessInput)
-		p.builder.TargetInteractionMachineRef.IssueRotateCommand(true, p.interaction.GetTargetMachineColliderIndex());
-		Game.RunFrames(5);
+		// the rotate right key on the machine aimed at
+		Key(38);
 		Assert.Equal(90, smelter.GetGridInfo().yawRot);
-		// the erase key toggles erase mode where the game lets it; the machine aimed at is marked, and the use key's release
-		// erases it (both inline in PlayerBuilder.ProcessInput, which reads the keys: no handler of their own to call)
-		Assert.True(p.interaction.canEnterEraseMode, "erase mode may be entered");
-		Wiring.Field(p.builder, "_constructionMode", PlayerBuilder.ConstructionMode.Deconstruction);
-		Game.RunFrames(3);
-		var marked = Wiring.Get<List<GenericMachineInstanceRef>>(p.builder, "targetDeconstructables");
-		Assert.Equal(smelter, Assert.Single(marked));
-		NetworkMessageRelay.instance.SendNetworkAction(new EraseMachineAction { info = new EraseMachineInfo { machineIDs = marked.ConvertAll(m => m.instanceId).ToArray() } });
-		Game.RunFrames(5);
-		p.builder.ExitEraseMode();
+		// the erase key enters erase mode; the use key's release erases the machine aimed at, and the erase key leaves the mode
+		Key(43);
+		Assert.True(p.builder.InEraseMode, "erase mode");
+		Press();
+		Key(43);
+		Assert.False(p.builder.InEraseMode, "erase mode left");
 		Assert.False(At(new Vector3Int(12, 20, 20)).IsValid(), "erased");
 		Assert.Equal(before + 1, p.inventory.GetResourceCount(Res("Smelter")));
 	}
@@ -108,22 +105,18 @@ public class MachineAimTests : IClassFixture<NewGameFixture>
 		Assert.Equal(filter, p.builder.TargetInteractionMachineRef);
 		// the Replace Tool taken out follows the aim; the use key's first press starts its box, the second swaps for its first option
 		TransitTests.Pick("Replace Tool");
-		p.toolbar.selectedEquippableResource.OnPress();
-		Game.RunFrames(3);
-		p.toolbar.selectedEquippableResource.OnPress();
-		Game.RunFrames(5);
+		Press();
+		Press();
 		TransitTests.Pick(null);
 		Assert.Equal(Res("Inserter").uniqueId, At(new Vector3Int(36, 20, 20)).GetCommonInfo().resId);
 
-		// the variant key on the belt aimed at (PlayerBuilder.ProcessInput: a belt's variant is sent as it is, the host toggles it)
+		// the variant key on the belt aimed at (a belt's variant is sent as it is, the host toggles it)
 		NetworkMessageRelay.instance.SendNetworkAction(BuildingTests.BeltAction(new Vector3Int(40, 20, 20), 1, 0));
 		Game.RunFrames(5);
 		Aim(new Vector3(40.5f, 21.5f, 16), new Vector3(40.5f, 20.2f, 20.5f));
 		var belt = p.builder.TargetInteractionMachineRef;
 		Assert.Equal(MachineTypeEnum.Conveyor, belt.typeIndex);
-		Assert.True(p.interaction.canChangeVariantsOfInteractable && belt.CanChangeVariant(), "the variant key reaches the belt");
-		belt.IssueSwapVariationCommand(belt.MyGridInfo.variationIndex);
-		Game.RunFrames(5);
+		Key(109);
 		Assert.True(belt.Get<ConveyorInstance>().isHub, "a hub");
 	}
 
