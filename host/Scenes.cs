@@ -586,8 +586,9 @@ namespace Host
 			Field(player.builder, "buildableMask", (LayerMask)LayerMask.GetMask("Constructable"));
 			Field(player.interaction, "defaultMask", (LayerMask)s_AimMask);
 			Field(player.interaction, "buildableMask", (LayerMask)LayerMask.GetMask("Constructable"));
-			// the arms model's animation events (the tools' swing and impact) reach the game through this
+			// the arms model's animation events (the tools' swing and impact) reach the game through this; its controller plays them
 			Add<AnimatorEventCallbacks>(player.fpcontroller.armsAnimator.gameObject);
+			player.fpcontroller.armsAnimator.runtimeAnimatorController = AssetLoader.Load<RuntimeAnimatorController>("Arms Animator");
 			Fill(player.camController, 2);
 			Fill(player.mapCam, 2);
 

@@ -5,7 +5,7 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-	/// <summary>Runs Unity's frame: Start, FixedUpdate, Update, coroutines, LateUpdate, end of frame, Destroy.</summary>
+	/// <summary>Runs Unity's frame: Start, FixedUpdate, Update, coroutines, animators, LateUpdate, end of frame, Destroy.</summary>
 	public static class PlayerLoopRunner
 	{
 		static readonly List<MonoBehaviour> s_Behaviours = new List<MonoBehaviour>();
@@ -53,6 +53,7 @@ namespace UnityEngine
 				RunInvokes();
 				ResumeCoroutines(CoroutinePhase.Update);
 				RunFrameActions();
+				Animator.UpdateAll(Time.deltaTime);
 				ForEach(2);
 				ResumeCoroutines(CoroutinePhase.EndOfFrame);
 				ProcessDestroys();
