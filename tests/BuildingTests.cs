@@ -302,16 +302,14 @@ public class BuildingTests : IClassFixture<BuildingGame>
 		Game.RunFrames(2);
 		p.cam.transform.rotation = Quaternion.LookRotation(new Vector3(52.5f, 20.5f, 20.5f) - p.cam.transform.position);
 		Game.RunFrames(2);
-		p.toolbar.selectedEquippableResource.OnPress();
-		Assert.True(p.fpcontroller.armsAnimator.GetBool("repairKitOn"), "the arms use the kit");
-		var events = p.fpcontroller.armsAnimator.GetComponent<AnimatorEventCallbacks>();
-		Wiring.Call(events, "OnRepairKitUse");
+		// use held through one swing of the arms: its use event repairs the floor
+		PlayerTests.UseHeld(45);
 		Game.RunFrames(5);
 		Assert.False(floor.IsDamaged, "repaired");
 		Assert.Equal(1, Inv.GetResourceCount(kit));
 		Inv.TryRemoveResources(kit, 1);
 		floor.Damage();
-		Wiring.Call(events, "OnRepairKitUse");
+		PlayerTests.UseHeld(45);
 		Game.RunFrames(5);
 		Assert.True(floor.IsDamaged, "no kit, no repair");
 	}

@@ -267,14 +267,13 @@ public class PlayerTests : IClassFixture<NewGameFixture>
 		Flashlight f = p.equipment.GetEquipment<Flashlight>(item);
 		Assert.True(f.isOn && f.isActive, "taken out");
 		GameObject light = Wiring.Get<GameObject>(f, "lightObj");
-		var events = p.fpcontroller.armsAnimator.GetComponent<AnimatorEventCallbacks>();
-		// use pressed (PlayerEquipment's press on the selected item), then the arms' click event
-		p.toolbar.selectedEquippableResource.OnPress();
+		// use pressed: the arms flip the switch, and their animation's click event switches the light
+		UseHeld(2);
 		Assert.False(p.fpcontroller.armsAnimator.GetBool("flashlightOn"), "the arms switch it off");
-		Wiring.Call(events, "OnFlashlightClick");
+		Tick(30);
 		Assert.False(light.activeSelf, "dark");
-		p.toolbar.selectedEquippableResource.OnPress();
-		Wiring.Call(events, "OnFlashlightClick");
+		UseHeld(2);
+		Tick(30);
 		Assert.True(light.activeInHierarchy, "lit again");
 		// another item selected (on the first row, where the pick is): the flashlight is put away, its light with it
 		p.toolbar.Select(p.toolbar.GetInfoSetIndex(Res("Mining Pick")), false, 0);
@@ -332,9 +331,19 @@ public class PlayerTests : IClassFixture<NewGameFixture>
 		Assert.False(pack.active);
 	}
 
+	/// <summary>Use (the key) held for that many frames, then let go.</summary>
+	internal static void UseHeld(int frames)
+	{
+		Rewired.Player keys = Rewired.ReInput.players.GetPlayer(0);
+		keys.Press(69);
+		try { Tick(frames); }
+		finally { keys.Release(69); }
+		Tick(1);
+	}
+
 	/// <summary>
-	/// The player at eye, looking at target, the pickaxe selected and use pressed (what PlayerEquipment does on the press);
-	/// then the swing's impact event, as the arms animation fires it, until done holds.
+	/// The player at eye, looking at target, the pickaxe selected and use held: the arms swing, and each swing's impact
+	/// event strikes, until done holds.
 	/// </summary>
 	internal static void Swing(Vector3 eye, Vector3 target, Func<bool> done)
 	{
@@ -346,14 +355,16 @@ public class PlayerTests : IClassFixture<NewGameFixture>
 		p.cam.transform.rotation = Quaternion.LookRotation(target - p.cam.transform.position);
 		Tick(2);
 		Assert.True(p.fpcontroller.hasCamHit, "the camera's aim meets " + target);
-		p.toolbar.selectedEquippableResource.OnPress();
-		Assert.True(p.fpcontroller.armsAnimator.GetBool("pickaxeOn"), "the arms swing");
-		var events = p.fpcontroller.armsAnimator.GetComponent<AnimatorEventCallbacks>();
-		for (int i = 0; i < 20 && !done(); i++)
+		Rewired.Player keys = Rewired.ReInput.players.GetPlayer(0);
+		keys.Press(69);
+		try
 		{
-			Wiring.Call(events, "OnPickaxeImpact");
-			Tick();
+			Tick(2);
+			Assert.True(p.fpcontroller.armsAnimator.GetBool("pickaxeOn"), "the arms swing");
+			Game.RunUntil(done, 1000); // some 20 swings
 		}
+		finally { keys.Release(69); }
+		Tick(2);
 	}
 
 	[Fact]
