@@ -169,13 +169,15 @@ namespace Host
 
 		static bool s_Booted;
 
-		/// <summary>A boot after the first in this process: the data folder changes and the game returns to the main menu.</summary>
+		/// <summary>A boot after the first in this process: the data folder changes and the game returns to the main menu (unless it quit at launch).</summary>
 		static void Reuse(string dataFolder)
 		{
 			string data = Path.GetFullPath(dataFolder ?? "./userdata");
 			Directory.CreateDirectory(data);
 			Application.persistentDataPath = data;
-			// the quit request is withdrawn; the game's quit handlers (FlowManager.OnStartQuit) stay registered
+			// the launch check's quit stays (the Steam platform in place quit for want of a client): this boot ends there too
+			if (Application.quitRequested && Platform.mgr is SteamPlatform) return;
+			// the quit request of the earlier run's end is withdrawn; the game's quit handlers (FlowManager.OnStartQuit) stay registered
 			typeof(Application).GetProperty("quitRequested").GetSetMethod(true).Invoke(null, new object[] { false });
 			FlowManager.isQuitting = false;
 			Debug.Log("[Host] data folder " + data);

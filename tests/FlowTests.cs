@@ -342,6 +342,34 @@ public class ExitTests
 			try { Directory.Delete(data, true); Directory.Delete(data + "-other", true); } catch (IOException) { }
 		}
 	}
+
+	/// <summary>Loads the game, the stand-ins and the start anew, as a process of its own would (their statics fresh).</summary>
+	class OwnProcess : System.Runtime.Loader.AssemblyLoadContext
+	{
+		protected override Assembly Load(AssemblyName name) =>
+			name.Name is "Assembly-CSharp" or "Stubs" or "Host" ? LoadFromAssemblyPath(Path.Combine(AppContext.BaseDirectory, name.Name + ".dll")) : null;
+	}
+
+	[Fact]
+	public void WithoutAPlatformClientTheGameQuitsAtLaunchAndAtAReboot()
+	{
+		string data = Path.Combine(Path.GetTempPath(), "game-launch-" + Path.GetRandomFileName());
+		try
+		{
+			// Game.Boot without TestStart, in a process where no platform is in place yet; then a second boot there
+			Type game = new OwnProcess().LoadFromAssemblyName(new AssemblyName("Host")).GetType("Host.Game");
+			for (int boot = 0; boot < 2; boot++)
+			{
+				game.GetMethod("Boot").Invoke(null, new object[] { data, null });
+				Assert.False((bool)game.GetMethod("WaitForMainMenu").Invoke(null, new object[] { 600 }), "main menu at boot " + boot);
+				Assert.True((bool)game.GetProperty("quitRequested").GetValue(null), "quit requested at boot " + boot);
+			}
+		}
+		finally
+		{
+			try { Directory.Delete(data, true); } catch (IOException) { }
+		}
+	}
 }
 
 // Settings from the main menu's settings screen: kept in PlayerPrefs, applied through the callbacks, kept after a restart.
