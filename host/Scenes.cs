@@ -137,11 +137,14 @@ namespace Host
 		}
 
 		/// <summary>
-		/// A machine definition whose data names no visual prefab gets the visuals made for its type (art-less); a prefab
-		/// several definitions name (Inserter and Filter Inserter) is the first one's; each machine gets its collider.
+		/// A machine definition whose data names no visual prefab gets the visuals made for its type (art-less); a prefab's
+		/// `_type` is the definition naming it, or for one several name (Inserter and Filter Inserter) the one stated with its
+		/// fields in assets/Machines/MachinePrefabs.txt; each machine gets its collider.
 		/// </summary>
 		static void MachineVisualsForUnnamed()
 		{
+			using (System.Text.Json.JsonDocument prefabs = System.Text.Json.JsonDocument.Parse(AssetLoader.Load<TextAsset>("MachinePrefabs").text))
+				foreach (System.Text.Json.JsonProperty prefab in prefabs.RootElement.EnumerateObject()) AssetLoader.Apply(AssetLoader.Load<MachineBasedLogisticsObject>(prefab.Name), prefab.Value.GetRawText());
 			foreach (BuilderInfo info in AssetLoader.LoadAll<BuilderInfo>())
 			{
 				GameAssets.MachineCollider(info);

@@ -253,6 +253,8 @@ public class BuildingTests : IClassFixture<BuildingGame>
 	{
 		Vector3Int at = new Vector3Int(36, 20, 20);
 		GenericMachineInstanceRef inserter = Build("Inserter", at);
+		// its visuals, the Inserter Prefab (which Filter Inserter names too), are made for the Inserter
+		Assert.Same(Res("Inserter"), inserter.Get<InserterInstance>().myDef.builderPrefab.BuildInfoType);
 		Inv.AddResources(Res("Filter Inserter"), 1);
 		int filters = Inv.GetResourceCount(Res("Filter Inserter")), plain = Inv.GetResourceCount(Res("Inserter"));
 		Send(new ReplaceAction { info = new ReplaceInfo { machineInstanceID = inserter.instanceId, replaceOptionIndex = 1, machineIDsToReplace = new System.Collections.Generic.List<uint> { inserter.instanceId } } });

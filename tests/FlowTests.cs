@@ -319,7 +319,7 @@ public class FlowTests : IClassFixture<FlowFixture>
 	}
 }
 
-// Leaving the game from the main menu; ends the process's player loop, so it runs on its own boot.
+// Leaving the game: from the main menu (ends the process's player loop, so it runs on its own boot), and at launch without a platform client.
 [Collection("Game")]
 public class ExitTests
 {
