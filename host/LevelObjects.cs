@@ -8,7 +8,7 @@ namespace Host
 	/// <summary>
 	/// The world objects of the level's first scene that the player interacts with: a pickup, a door opened with a key
 	/// item, and a research pedestal near the spawn point, tagged as the player's aim looks for; a solar crystal, the
-	/// lightning bounds, the prebuilt production terminal, resource gate and elevator, a hatch and a log terminal, and a pond.
+	/// lightning bounds, the panels of the level's gates, a hatch and a log terminal, and a pond.
 	/// Each made inactive and activated with the scene.
 	/// </summary>
 	public static class LevelObjects
@@ -70,18 +70,6 @@ namespace Host
 			stormGo.transform.localScale = new Vector3(10f, 20f, 10f);
 			Fill(Add<LightningBounds>(stormGo), 1);
 
-			// the level's production terminal (assets/Level/ValleySceneObjects.txt), built by FlowManager as the level loads
-			GameObject terminalGo = Obj("Prebuilt Production Terminal");
-			PreBuiltMachine terminal = Add<PreBuiltMachine>(terminalGo);
-			terminal.machineType = AssetLoader.Load<BuilderInfo>("Production Terminal");
-			terminal.pos = new Vector3Int(26, 20, 4);
-			terminal.protectionStatus = ProtectionStatus.Protected | ProtectionStatus.RestrictedInventory;
-			terminal.prodTerminalConfig = AssetLoader.Load<ProdTerminalConfig>("Terminal Valley");
-
-			// the level's resource gate and elevator (assets/Level/ValleySceneObjects.txt)
-			Gate("Prebuilt Resource Gate", "Resource Gate", new Vector3Int(40, 20, 30), "Gate Valley Door");
-			Gate("Prebuilt Elevator", "Elevator", new Vector3Int(6, 20, 40), "Gate Elevator Repair");
-
 			// a pond for water wheels: a layer of water on the ground (y 20) over x 32..37, z 54..59, registered with the grid
 			// before it stamps the level's water (GridManager.Init)
 			LakePolygon pond = Add<LakePolygon>(Obj("Pond", null, true));
@@ -94,7 +82,6 @@ namespace Host
 			pedestalGo.SetActive(true);
 			crystalGo.SetActive(true);
 			stormGo.SetActive(true);
-			terminalGo.SetActive(true);
 		}
 
 		/// <summary>An interactable of that kind the player's aim finds (tagged, with a collider), active.</summary>
@@ -113,26 +100,18 @@ namespace Host
 		}
 
 		/// <summary>
-		/// A gate machine the level builds as it loads (its PreBuiltMachine, which then removes its object), configured by its
-		/// ResourceGatePlacement, and the panel in front of it the player presses to open the gate's menu.
+		/// A gate machine of the level's scene objects (its PreBuiltMachine, built as the level loads, configured by its
+		/// ResourceGatePlacement): the two linked as the editor links them (OnValidate), and the panel in front of it the
+		/// player presses to open the gate's menu.
 		/// </summary>
-		static void Gate(string name, string machine, Vector3Int pos, string config)
+		public static void GatePanel(ResourceGatePlacement placement)
 		{
-			GameObject go = Obj(name);
-			PreBuiltMachine prebuilt = Add<PreBuiltMachine>(go);
-			prebuilt.machineType = AssetLoader.Load<BuilderInfo>(machine);
-			prebuilt.pos = pos;
-			prebuilt.protectionStatus = ProtectionStatus.Protected;
-			ResourceGatePlacement placement = Add<ResourceGatePlacement>(go);
-			placement.prebuilt = prebuilt;
-			prebuilt.gateComponent = placement;
-			placement.configs = new List<GatedDoorConfiguration> { AssetLoader.Load<GatedDoorConfiguration>(config) };
-			GameObject panel = Obj(name + " Panel", null, true);
-			panel.transform.position = pos + new Vector3(0.5f, 1.5f, -0.5f);
+			Call(placement, "OnValidate");
+			GameObject panel = Obj(placement.name + " Panel", null, true);
+			panel.transform.position = placement.prebuilt.pos + new Vector3(0.5f, 1.5f, -0.5f);
 			Add<BoxCollider>(panel);
 			panel.tag = "IInteractable";
 			placement.interactions = new List<MachineMenuInteraction> { Add<MachineMenuInteraction>(panel) };
-			go.SetActive(true);
 		}
 
 		/// <summary>One box collider of that size and centre, on the prop (the prop's own matrix places it in the world).</summary>

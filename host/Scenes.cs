@@ -829,61 +829,34 @@ namespace Host
 				Obj(sceneName + " Root", null, true);
 				return;
 			}
-			GameObject biomeGo = Obj(level.DisplayName != null && level.DisplayName.Length > 0 ? level.DisplayName : level.name);
-			Biome biome = Add<Biome>(biomeGo);
-			biome.biomeDefRef = new AssetReference(level.biome != null ? level.biome.name : "");
-			biome.voxDataRef = new AssetReference(VoxelDataName(level) ?? "");
-			CompressedVoxelData data = AssetLoader.Load<CompressedVoxelData>(biome.voxDataRef.AssetGUID);
-			SavedVoxelDataCollection extent = default;
-			byte[] packed = data != null ? Get<byte[]>(data, "compressedData") : null;
-			float ground = GameAssets.GroundHeight;
-			if (packed != null && packed.Length > 0)
-				using (var ms = new System.IO.MemoryStream(packed))
-				using (var gz = new System.IO.Compression.GZipStream(ms, System.IO.Compression.CompressionMode.Decompress))
+			// the scene's objects as the level's data lists them (assets/Level/<scene>SceneObjects.txt): the biome (terrain size,
+			// biome and voxel data), the spawn point and the prebuilt machines, each component's fields applied as the loader reads them
+			List<GameObject> objects = new List<GameObject>();
+			using (System.Text.Json.JsonDocument doc = System.Text.Json.JsonDocument.Parse(AssetLoader.Load<TextAsset>(sceneName + "SceneObjects").text))
+				foreach (System.Text.Json.JsonElement o in doc.RootElement.GetProperty("objects").EnumerateArray())
 				{
-					byte[] head = new byte[6];
-					gz.ReadExactly(head, 0, 6);
-					extent.xNum = head[3];
-					extent.yNum = head[4];
-					extent.zNum = head[5];
-					// the ground in the middle column: the top of its highest solid voxel (each chunk: 2 length bytes, then its
-					// gzipped material bytes, x + y*n + z*n*n)
-					const int n = VoxelManager.CHUNK_SIZE;
-					int mid = extent.xNum * n / 2, c = mid / n, m = mid % n;
-					byte[] blocks = null;
-					for (int i = 0; i < extent.xNum * extent.yNum * extent.zNum; i++)
+					GameObject go = Obj(o.GetProperty("name").GetString());
+					go.transform.position = JsonUtility.FromJson<Vector3>(o.GetProperty("position").GetRawText());
+					foreach (System.Text.Json.JsonElement c in o.GetProperty("components").EnumerateArray())
 					{
-						gz.ReadExactly(head, 0, 2);
-						byte[] chunk = new byte[head[0] + (head[1] << 8)];
-						gz.ReadExactly(chunk, 0, chunk.Length);
-						if (chunk.Length == 0 || i % extent.xNum != c || i / (extent.xNum * extent.yNum) != c) continue;
-						WELVEREL_Utils.DecompressByteArray(chunk, ref blocks, n * n * n);
-						for (int y = 0; y < n; y++)
-							if (blocks[m + y * n + m * n * n] < Voxeland5.Data.emptyByte) ground = i / extent.xNum % extent.yNum * n + y + 1;
+						Component component = go.AddComponent(GameAssets.FindType(c.GetProperty("$type").GetString()));
+						Defaults(component);
+						AssetLoader.Apply(component, c.GetRawText());
 					}
+					objects.Add(go);
 				}
-			if (extent.xNum > 0)
-			{
-				biome.terrainSize = extent.xNum * VoxelManager.CHUNK_SIZE;
-				biome.terrainHeight = extent.yNum * VoxelManager.CHUNK_SIZE;
-			}
-			biome.cachedSortOrder = 0;
-			// Spawn in the middle of the terrain, on its ground.
-			Vector3 spawn = new Vector3(biome.terrainSize * 0.5f, ground, biome.terrainSize * 0.5f);
+			Vector3 spawn = objects.First(go => go.GetComponent<PlayerSpawnLocation>() != null).transform.position;
 			ScanProps.Build(spawn);
-			GameObject spawnGo = Obj("Player Spawn");
-			spawnGo.transform.position = spawn;
-			Add<PlayerSpawnLocation>(spawnGo);
 			// A protected area (the terrain tools and explosives leave it be): x and z 40..49, y 10..29.
 			GameObject zoneGo = Obj("Protected Area");
 			zoneGo.transform.position = new Vector3(45f, 20f, 45f);
 			zoneGo.transform.localScale = new Vector3(10f, 20f, 10f);
 			Add<ProtectionZone>(zoneGo);
 
-			biomeGo.SetActive(true);
-			spawnGo.SetActive(true);
+			foreach (ResourceGatePlacement gate in objects.Select(go => go.GetComponent<ResourceGatePlacement>()).Where(g => g != null)) LevelObjects.GatePanel(gate);
+			foreach (GameObject go in objects) go.SetActive(true);
 			zoneGo.SetActive(true);
-			LevelObjects.Build(spawnGo.transform.position);
+			LevelObjects.Build(spawn);
 		}
 	}
 }

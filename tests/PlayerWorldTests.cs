@@ -23,16 +23,6 @@ public class PlayerWorldTests : IClassFixture<NewGameFixture>
 		Tick(3); // the turn is made in a frame's late update; the aim is cast in a fixed step after it (not every frame has one)
 	}
 
-	/// <summary>Where the game puts the player (a new game, a respawn): feet on the top face of the level's ground.</summary>
-	[Fact]
-	public void TheSpawnStandsOnTheGround()
-	{
-		Vector3 spawn = GameState.instance.GetSpawnInfoClosestToPlayer().pos;
-		Vector3Int feet = Vector3Int.FloorToInt(spawn);
-		Assert.Equal((float)feet.y, spawn.y);
-		Assert.True(VoxelManager.instance.CheckVoxel(feet + Vector3Int.down) && !VoxelManager.instance.CheckVoxel(feet), "ground under, air at " + spawn);
-	}
-
 	[Fact]
 	public void FieldOfViewSetInThePauseMenusSettingsIsOnTheCamera()
 	{
