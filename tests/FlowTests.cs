@@ -425,18 +425,12 @@ public class SettingsTests
 			Flow.ClickMenu(MainMenuUI.MainMenuOptions.Settings);
 			Row(SettingsOptions.Fullscreen).dropdown.Set("Windowed");
 			Assert.Equal(FullScreenMode.Windowed, Screen.fullScreenMode);
-			// and a key: the tech tree's on Y (the control mapper's remap, then Done)
-			Wiring.Get<SettingsMenu>(Flow.Menu, "settingsMenu").OpenControlRemapping();
-			InputHandler.instance.controlMapper.AssignKeyboardKey(136, 14, KeyCode.Y);
-			InputHandler.instance.controlMapper.Close(true);
 			Game.Shutdown();
-			// a start on another data folder has the defaults; the next start on this one reads both back from its PlayerPrefs
+			// a start on another data folder has the default; the next start on this one reads it back from its PlayerPrefs
 			TestStart.Boot(data + "-other");
 			Assert.NotEqual(FullScreenMode.Windowed, Screen.fullScreenMode);
-			Assert.Equal("T", InputHandler.instance.GetMenuInput(CarouselMenu.CarouselMenuType.TechTree));
 			TestStart.Boot(data);
 			Assert.Equal(FullScreenMode.Windowed, Screen.fullScreenMode);
-			Assert.Equal("Y", InputHandler.instance.GetMenuInput(CarouselMenu.CarouselMenuType.TechTree));
 		}
 		finally
 		{

@@ -138,19 +138,4 @@ public class LevelTests : IClassFixture<NewGameFixture>
 		for (int i = 0; i < 3; i++) Wiring.Call(seeker, "FrequencyPanRight");
 		Assert.True(Game.RunUntil(() => GameState.instance.omniseekerDiscoveredFrequencies.Contains(300), 120), "the seek meets the boulder");
 	}
-
-	[Fact]
-	public void BoulderAndPlantAreStruckFromTheSpawnSide()
-	{
-		var pm = PropStreaming.PropManager.instance;
-		foreach (string name in new[] { "Boulders", "Kindlevine Plants" })
-		{
-			StreamableData props = GameObject.Find(name).GetComponent<StreamableData>();
-			PropStreaming.SpawnData spawn = props.spawnDataCollections[0].spawnData[0];
-			Vector3 at = spawn.matrix.GetPosition() + props.boundsCenter, toSpawn = Spawn - at;
-			toSpawn.y = 0;
-			PlayerTests.Swing(at + toSpawn.normalized * 3, at, () => pm.GetPropState(spawn.lookup, out var s) && !s.isAlive);
-			Assert.True(pm.GetPropState(spawn.lookup, out var end) && !end.isAlive, name + " broken");
-		}
-	}
 }

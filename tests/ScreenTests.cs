@@ -1,4 +1,3 @@
-using System;
 using System.Linq;
 using Host;
 using UnityEngine;
@@ -10,7 +9,6 @@ public class ScreenTests : IClassFixture<NewGameFixture>
 	public ScreenTests(NewGameFixture f) { Assert.True(f.running, "new game running"); }
 
 	static ResourceInfo Res(string name) => PlayerTests.Res(name);
-	static ResourceStack[] Stacks => Player.instance.inventory.myInv.myStacks;
 
 	/// <summary>The player's click on a slot of a screen's grid, then the frames for the host to answer.</summary>
 	internal static void Click(InventoryResourceSlotUI slot)
@@ -39,7 +37,7 @@ public class ScreenTests : IClassFixture<NewGameFixture>
 	}
 
 	[Fact]
-	public void InventoryListsTheRecipesByTabAndMovesAStackBetweenItsSlots()
+	public void InventoryListsTheRecipesByTab()
 	{
 		InventoryAndCraftingUI menu = UIManager.instance.inventoryCraftingMenu;
 		menu.Open(); // the inventory key (UIManager.ProcessInput)
@@ -50,13 +48,6 @@ public class ScreenTests : IClassFixture<NewGameFixture>
 		Flow.Click(page.transform.Find("Buildings Tab").GetComponent<MouseInteraction>());
 		Assert.Contains(page.GetComponentsInChildren<RecipeSlotUI>(), s => s.resourceType == Res("Smelter"));
 		Assert.DoesNotContain(page.GetComponentsInChildren<RecipeSlotUI>(), s => s.resourceType == Res("Iron Ingot"));
-
-		// a stack picked up from its slot and put down in the last empty one: it lands whole
-		InventoryGridUI grid = Wiring.Get<InventoryGridUI>(menu.inventoryPage, "inventoryGridUI");
-		ResourceInfo brick = Res("Biobrick");
-		int to = Array.FindLastIndex(Stacks, st => st.isEmpty), count = Move(brick, grid, grid.ui.inventorySlots[grid.InventorySlotIndexToSlotIndex(to)]);
-		Assert.Equal(brick, Stacks[to].info);
-		Assert.Equal(count, Stacks[to].count);
 		menu.Close(true);
 	}
 

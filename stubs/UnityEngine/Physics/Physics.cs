@@ -98,6 +98,5 @@ namespace UnityEngine
 
 		public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) { return Overlap(position, Vector3.zero, Quaternion.identity, radius, layerMask, queryTriggerInteraction); }
 		public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) { return Overlap(center, halfExtents, orientation, 0f, layerMask, queryTriggerInteraction); }
-		public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents) { return OverlapBox(center, halfExtents, Quaternion.identity); }
 	}
 }
