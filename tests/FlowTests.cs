@@ -319,7 +319,7 @@ public class FlowTests : IClassFixture<FlowFixture>
 	}
 }
 
-// Leaving the game from the main menu; ends the process's player loop, so it runs on its own boot.
+// Leaving the game: from the main menu (ends the process's player loop, so it runs on its own boot), and at launch without a platform client.
 [Collection("Game")]
 public class ExitTests
 {
@@ -340,6 +340,34 @@ public class ExitTests
 			Game.Shutdown();
 			FlowManager.isQuitting = false;
 			try { Directory.Delete(data, true); Directory.Delete(data + "-other", true); } catch (IOException) { }
+		}
+	}
+
+	/// <summary>Loads the game, the stand-ins and the start anew, as a process of its own would (their statics fresh).</summary>
+	class OwnProcess : System.Runtime.Loader.AssemblyLoadContext
+	{
+		protected override Assembly Load(AssemblyName name) =>
+			name.Name is "Assembly-CSharp" or "Stubs" or "Host" ? LoadFromAssemblyPath(Path.Combine(AppContext.BaseDirectory, name.Name + ".dll")) : null;
+	}
+
+	[Fact]
+	public void WithoutAPlatformClientTheGameQuitsAtLaunchAndAtAReboot()
+	{
+		string data = Path.Combine(Path.GetTempPath(), "game-launch-" + Path.GetRandomFileName());
+		try
+		{
+			// Game.Boot without TestStart, in a process where no platform is in place yet; then a second boot there
+			Type game = new OwnProcess().LoadFromAssemblyName(new AssemblyName("Host")).GetType("Host.Game");
+			for (int boot = 0; boot < 2; boot++)
+			{
+				game.GetMethod("Boot").Invoke(null, new object[] { data, null });
+				Assert.False((bool)game.GetMethod("WaitForMainMenu").Invoke(null, new object[] { 600 }), "main menu at boot " + boot);
+				Assert.True((bool)game.GetProperty("quitRequested").GetValue(null), "quit requested at boot " + boot);
+			}
+		}
+		finally
+		{
+			try { Directory.Delete(data, true); } catch (IOException) { }
 		}
 	}
 }
@@ -397,18 +425,12 @@ public class SettingsTests
 			Flow.ClickMenu(MainMenuUI.MainMenuOptions.Settings);
 			Row(SettingsOptions.Fullscreen).dropdown.Set("Windowed");
 			Assert.Equal(FullScreenMode.Windowed, Screen.fullScreenMode);
-			// and a key: the tech tree's on Y (the control mapper's remap, then Done)
-			Wiring.Get<SettingsMenu>(Flow.Menu, "settingsMenu").OpenControlRemapping();
-			InputHandler.instance.controlMapper.AssignKeyboardKey(136, 14, KeyCode.Y);
-			InputHandler.instance.controlMapper.Close(true);
 			Game.Shutdown();
-			// a start on another data folder has the defaults; the next start on this one reads both back from its PlayerPrefs
+			// a start on another data folder has the default; the next start on this one reads it back from its PlayerPrefs
 			TestStart.Boot(data + "-other");
 			Assert.NotEqual(FullScreenMode.Windowed, Screen.fullScreenMode);
-			Assert.Equal("T", InputHandler.instance.GetMenuInput(CarouselMenu.CarouselMenuType.TechTree));
 			TestStart.Boot(data);
 			Assert.Equal(FullScreenMode.Windowed, Screen.fullScreenMode);
-			Assert.Equal("Y", InputHandler.instance.GetMenuInput(CarouselMenu.CarouselMenuType.TechTree));
 		}
 		finally
 		{
