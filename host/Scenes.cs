@@ -570,6 +570,17 @@ namespace Host
 			CameraOverlayFadeIn fade = Add<CameraOverlayFadeIn>(Obj("Camera Overlay Fade", playerGo.transform, true));
 			Field(fade, "fadeTime", 0.5f);
 			Fill(fade, 1);
+			// the builder's overlays (grid, markers, boxes): part of the player, linked by the builder's field; the erase and
+			// replace highlights are effects on the main camera
+			BuilderUI builderUI = Add<BuilderUI>(Obj("Builder UI", playerGo.transform, true));
+			EraseModePostProcess erase = Add<EraseModePostProcess>(camGo);
+			Field(erase, "camera", player.cam);
+			ReplaceModePostProcess replace = Add<ReplaceModePostProcess>(camGo);
+			Field(replace, "camera", player.cam);
+			Field(builderUI, "eraseModePostProcess", erase);
+			Field(builderUI, "replaceModePostProcess", replace);
+			Fill(builderUI, 1);
+			Field(player.builder, "_builderUI", builderUI);
 			foreach (Component c in playerGo.GetComponents<Component>()) if (c is MonoBehaviour mb) Fill(mb, 2);
 			Fill(player.fpcontroller, 2);
 			// the player's body is on the Player layer; what it stands on, aims at, builds on (how far, through which camera) and snaps to

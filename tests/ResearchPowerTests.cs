@@ -109,18 +109,13 @@ public class ResearchPowerTests : IClassFixture<NewGameFixture>
 		Give(terminal, "Iron Frame", 10);
 		Give(terminal, "Copper Wire", 20);
 
-		// two cranked generators and two accumulators, its voltage stepper cabled to the terminal's port (what HighVoltageCableBuilder sends)
+		// two cranked generators and two accumulators, its voltage stepper cabled to the terminal's port
 		for (int x = 32; x <= 40; x++) Build("Metal Floor", new Vector3Int(x, 20, 10));
 		foreach (int x in new[] { 32, 34 }) PowerGeneratorDefinition.ActivateCrank(Build("Crank Generator", new Vector3Int(x, 21, 10)).Cast<PowerGeneratorInstance>());
 		Build("Accumulator", new Vector3Int(39, 21, 10));
 		Build("Accumulator", new Vector3Int(40, 21, 10));
 		var stepper = Build("Voltage Stepper", new Vector3Int(36, 21, 10));
-		int cable = Id("High Voltage Cable");
-		Inv.AddResources(cable, 1);
-		var info = new HvcBuildInfo { machineType = cable };
-		info.SetStartConnection(stepper.MyGridInfo.hvcPorts[0]);
-		info.SetEndConnection(terminal.MyGridInfo.hvcPorts[0]);
-		Send(new HVCBuildAction { info = info, resourceCostID = cable, resourceCostAmount = 1, recipeId = -1 });
+		TransitTests.Cable(stepper, terminal);
 		Assert.True(terminal.GetPowerInfo().hvNetwork >= 0, "terminal on the high-voltage network");
 
 		// the menu's upgrade button (ProductionTerminalMenu)

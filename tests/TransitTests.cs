@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Host;
 using Multiplayer.Actions.NetworkActions;
 using UnityEngine;
@@ -28,22 +29,41 @@ public class TransitTests : IClassFixture<NewGameFixture>
 		Game.RunFrames(2);
 	}
 
-	/// <summary>The cable the player draws from one machine's high-voltage port to another's: the builder's start and end set on the ports its preview snapped to, then what PlayerBuilder.OnBuild sends.</summary>
-	internal static GenericMachineInstanceRef Cable(GenericMachineInstanceRef from, GenericMachineInstanceRef to)
+	/// <summary>The player draws a high-voltage cable from one machine's port (its first, or the one given) to another's first: the cable
+	/// in hand, aimed at the first port, the use key pressed (the start snaps to the port), then aimed at the second and pressed again.</summary>
+	internal static GenericMachineInstanceRef Cable(GenericMachineInstanceRef from, GenericMachineInstanceRef to, int fromPort = 0)
 	{
 		Player.instance.inventory.myInv.AddResources(Id("High Voltage Cable"), 1);
 		Pick("High Voltage Cable");
-		var builder = (HighVoltageCableBuilder)Player.instance.builder.CurrentBuilder;
-		Assert.Equal(Id("High Voltage Cable"), builder.newBuildInfo.machineType);
-		builder.newBuildInfo.SetStartConnection(from.GetGridInfo().hvcPorts[0]);
-		builder.newBuildInfo.SetEndConnection(to.GetGridInfo().hvcPorts[0]);
-		BuildMachineAction action = builder.GenerateNetworkData();
-		action.resourceCostID = Id("High Voltage Cable");
-		action.resourceCostAmount = builder.currentNumUnits;
-		NetworkMessageRelay.instance.SendNetworkAction(action);
+		AimAtPort(from, fromPort);
+		Use();
+		AimAtPort(to);
+		Use();
 		Pick(null);
 		Game.RunFrames(3);
-		return from.GetGridInfo().hvcPorts[0].connectedCable.AsGeneric();
+		return from.GetGridInfo().hvcPorts[fromPort].connectedCable.AsGeneric();
+	}
+
+	/// <summary>The player looks, from 4 m out in front of a machine's high-voltage port, at the machine's side low behind the port's
+	/// 2 x 2 space (where a cell of that space backs onto the machine).</summary>
+	static void AimAtPort(GenericMachineInstanceRef m, int index = 0)
+	{
+		HVCPortConnection port = m.GetGridInfo().hvcPorts[index];
+		Vector3Int facing = Vector3Int.RoundToInt(Quaternion.Euler(0f, port.rotation, 0f) * Vector3.forward);
+		Vector3Int cell = new[] { 0, 1, 2, 3 }.Select(i => port.minPos + new Vector3Int(i % 2, 0, i / 2))
+			.First(c => GridManager.instance.TryGetMachine(c - facing, out GenericMachineInstanceRef behind) && behind.instanceId == m.instanceId);
+		Vector3 side = cell + new Vector3(0.5f, 0.3f, 0.5f) - 0.5f * (Vector3)facing;
+		MachineAimTests.Aim(side + 4f * (Vector3)facing, side);
+	}
+
+	/// <summary>The use key (action 69) pressed for a frame and let go.</summary>
+	static void Use()
+	{
+		var keys = Rewired.ReInput.players.GetPlayer(0);
+		keys.Press(69);
+		Game.RunFrames(1);
+		keys.Release(69);
+		Game.RunFrames(5);
 	}
 
 	[Fact]
@@ -65,6 +85,8 @@ public class TransitTests : IClassFixture<NewGameFixture>
 
 		var cable = Cable(near, far);
 		Assert.Equal(MachineTypeEnum.HighVoltageCable, cable.typeIndex);
+		Assert.Equal(HVCPortStatus.InUse, near.GetGridInfo().hvcPorts[0].status);
+		Assert.Equal(HVCPortStatus.InUse, far.GetGridInfo().hvcPorts[0].status);
 		int hv = cable.GetPowerInfo().hvNetwork;
 		Assert.True(hv >= 0, "cable in a high-voltage network");
 		Assert.Equal(hv, near.GetPowerInfo().hvNetwork);
@@ -107,12 +129,14 @@ public class TransitTests : IClassFixture<NewGameFixture>
 		Floors(40, 44, 12);
 		var far = Build("Voltage Stepper", new Vector3Int(43, 21, 12), 180);
 		var asm = Build("Assembler", new Vector3Int(40, 21, 12));
-		Player.instance.inventory.myInv.AddResources(Id("High Voltage Cable"), 2);
+		// the first cable from the near stepper's port to the ground (aimed at it, in the far stepper's direction)
+		Player.instance.inventory.myInv.AddResources(Id("High Voltage Cable"), 1);
 		Pick("High Voltage Cable");
-		var builder = (HighVoltageCableBuilder)Player.instance.builder.CurrentBuilder;
-		builder.newBuildInfo.SetStartConnection(near.GetGridInfo().hvcPorts[0]);
-		builder.newBuildInfo.SetEndConnection(new Vector3Int(44, 21, 21), 0); // aimed at the ground
-		NetworkMessageRelay.instance.SendNetworkAction(builder.GenerateNetworkData());
+		AimAtPort(near);
+		Use();
+		MachineAimTests.Aim(new Vector3(44.5f, 21, 16), new Vector3(44.5f, 20, 20.5f));
+		Use();
+		Pick(null);
 		Game.RunFrames(3);
 		var first = near.GetGridInfo().hvcPorts[0].connectedCable.AsGeneric();
 		Assert.True(first.Get<HighVoltageCableInstance>().hasEndSplitter, "a junction box at the free end");
@@ -120,12 +144,7 @@ public class TransitTests : IClassFixture<NewGameFixture>
 		Assert.Equal(first.instanceId, At(box).instanceId);
 		HVCPortConnection boxPort = first.GetGridInfo().hvcPorts[6]; // the box's free port facing the far stepper
 		Assert.Equal(HVCPortStatus.Available, boxPort.status);
-		builder.newBuildInfo.SetStartConnection(boxPort);
-		builder.newBuildInfo.SetEndConnection(far.GetGridInfo().hvcPorts[0]);
-		NetworkMessageRelay.instance.SendNetworkAction(builder.GenerateNetworkData());
-		Pick(null);
-		Game.RunFrames(5);
-		var second = far.GetGridInfo().hvcPorts[0].connectedCable.AsGeneric();
+		var second = Cable(first, far, 6);
 		Assert.False(second.Get<HighVoltageCableInstance>().hasStartSplitter, "plugged into the box");
 		Assert.Equal(near.GetPowerInfo().hvNetwork, far.GetPowerInfo().hvNetwork);
 		Assert.Equal(1f, asm.GetPowerInfo().powerSatisfaction);
