@@ -219,7 +219,7 @@ public class FactoryTests : IClassFixture<NewGameFixture>
 	{
 		for (int x = 26; x <= 31; x++) Build("Metal Floor", new Vector3Int(x, 20, 57));
 		var gen = Build("Crank Generator", new Vector3Int(30, 21, 57));
-		var wheel = Build("Water Wheel", new Vector3Int(33, 20, 56)); // its axle port meets the generator's across one cell
+		var wheel = Build("Water Wheel", new Vector3Int(33, 20, 56), 270); // its axle port meets the generator's across one cell
 		var asm = Build("Assembler", new Vector3Int(26, 21, 57));
 		ChangeFilterAction.SendSetFilterNetworkAction(asm, Asset<SchematicsRecipeData>("Recipe Iron Frame").uniqueId);
 		Give(asm, "Iron Ingot", 2);
