@@ -36,9 +36,9 @@ public class TransitTests : IClassFixture<NewGameFixture>
 		Player.instance.inventory.myInv.AddResources(Id("High Voltage Cable"), 1);
 		Pick("High Voltage Cable");
 		AimAtPort(from, fromPort);
-		Use();
+		MachineAimTests.Key(69);
 		AimAtPort(to);
-		Use();
+		MachineAimTests.Key(69);
 		Pick(null);
 		Game.RunFrames(3);
 		return from.GetGridInfo().hvcPorts[fromPort].connectedCable.AsGeneric();
@@ -54,16 +54,6 @@ public class TransitTests : IClassFixture<NewGameFixture>
 			.First(c => GridManager.instance.TryGetMachine(c - facing, out GenericMachineInstanceRef behind) && behind.instanceId == m.instanceId);
 		Vector3 side = cell + new Vector3(0.5f, 0.3f, 0.5f) - 0.5f * (Vector3)facing;
 		MachineAimTests.Aim(side + 4f * (Vector3)facing, side);
-	}
-
-	/// <summary>The use key (action 69) pressed for a frame and let go.</summary>
-	static void Use()
-	{
-		var keys = Rewired.ReInput.players.GetPlayer(0);
-		keys.Press(69);
-		Game.RunFrames(1);
-		keys.Release(69);
-		Game.RunFrames(5);
 	}
 
 	[Fact]
@@ -133,9 +123,9 @@ public class TransitTests : IClassFixture<NewGameFixture>
 		Player.instance.inventory.myInv.AddResources(Id("High Voltage Cable"), 1);
 		Pick("High Voltage Cable");
 		AimAtPort(near);
-		Use();
+		MachineAimTests.Key(69);
 		MachineAimTests.Aim(new Vector3(44.5f, 21, 16), new Vector3(44.5f, 20, 20.5f));
-		Use();
+		MachineAimTests.Key(69);
 		Pick(null);
 		Game.RunFrames(3);
 		var first = near.GetGridInfo().hvcPorts[0].connectedCable.AsGeneric();
