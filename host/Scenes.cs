@@ -572,6 +572,15 @@ namespace Host
 			Fill(fade, 1);
 			foreach (Component c in playerGo.GetComponents<Component>()) if (c is MonoBehaviour mb) Fill(mb, 2);
 			Fill(player.fpcontroller, 2);
+			// the body: a 1.8 m capsule, its centre at the legs' height over the feet (the origin); the feet the controller stands on, cast
+			// from the centre of their sphere (its radius over the sole), and how far below them the ground is still stood on
+			CapsuleCollider capsule = Get<CapsuleCollider>(player.fpcontroller, "bodyCollider");
+			capsule.center = 0.9f * Vector3.up; capsule.height = 1.8f; capsule.radius = 0.4f;
+			List<Transform> feet = new List<Transform> { Obj("Feet", body.transform, true).transform };
+			feet[0].localPosition = Get<float>(player.fpcontroller, "groundSphereCastRadius") * Vector3.up;
+			Field(player.fpcontroller, "snapToGroundSources", feet);
+			Field(player.fpcontroller, "inclineRaycastSources", feet);
+			Field(player.fpcontroller, "groundSnapping", 0.3f);
 			// the player's body is on the Player layer; what it stands on, aims at, builds on (how far, through which camera) and snaps to
 			foreach (Collider c in body.GetComponentsInChildren<Collider>(true)) c.gameObject.layer = LayerMask.NameToLayer("Player");
 			Field(player.fpcontroller, "groundLayer", (LayerMask)LayerMask.GetMask("Default", "Destructible", "Constructable"));

@@ -205,6 +205,22 @@ public class PlayerTests : IClassFixture<NewGameFixture>
 	}
 
 	[Fact]
+	public void ThePlayerStandsOnTheGroundAtTheSpawnAndJumpsFromIt()
+	{
+		var fpc = Player.instance.fpcontroller;
+		fpc.transform.position = GameState.instance.GetSpawnInfoClosestToPlayer().pos;
+		Tick(3);
+		Assert.True(fpc.m_IsGrounded, "on the ground");
+		var input = Rewired.ReInput.players.GetPlayer(0);
+		input.Press(4);
+		try { Tick(2); }
+		finally { input.Release(4); }
+		Assert.False(fpc.m_IsGrounded, "off the ground");
+		Assert.True(Wiring.Get<Rigidbody>(fpc, "m_Rigidbody").velocity.y > 0f, "rising");
+		Tick(60);
+	}
+
+	[Fact]
 	public void HoverPackLiftsThePlayerOnJump()
 	{
 		var fpc = Player.instance.fpcontroller;
