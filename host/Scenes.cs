@@ -520,9 +520,9 @@ namespace Host
 			Field(player.camController, "pitchPivot", pitchPivot);
 			Field(player.camController, "minPitchAngle", -90f);
 			Field(player.camController, "maxPitchAngle", 90f);
-			// the camera rig both controllers step and cast from: it follows the body (and leaves it when it starts); the camera stays on the body here
+			// the camera rig both controllers step and cast from: it follows the view (and leaves the body when it starts); the camera stays on the body here
 			CameraRig camRig = Add<CameraRig>(Obj("Camera Follow", body.transform, true));
-			camRig.followXfm = body.transform;
+			camRig.followXfm = rig.transform;
 			Field(player.camController, "camRig", camRig);
 			Field(player.fpcontroller, "_camRig", camRig);
 			// the screen shake of hits and blasts (it moves its own object, beside the camera here)

@@ -239,13 +239,13 @@ public class TransitTests : IClassFixture<NewGameFixture>
 	public void RailRunnerHooksOnTheRailAboveRidesItAndLetsGoOnJump()
 	{
 		Pick("Monorail Depot");
-		var a = Transit("Monorail Depot", new Vector3Int(4, 21, 44));
-		var b = Transit("Monorail Depot", new Vector3Int(22, 21, 44), a);
+		var a = Transit("Monorail Depot", new Vector3Int(4, 26, 44));
+		var b = Transit("Monorail Depot", new Vector3Int(22, 26, 44), a);
 		Pick(null);
 		ref TransitCableInstance rail = ref b.Get<TransitDepotInstance>().cables[0].cableRef.Get();
 		var fpc = Player.instance.fpcontroller;
 		Vector3 above = rail.GetNonDirectionalPosAlongCable(rail.distance / 2, true, false, out _);
-		fpc.transform.position = above + 3f * Vector3.down; // in the air under the rail's middle
+		fpc.transform.position = above + 7f * Vector3.down; // in the air under the rail's middle: in the hook's reach (5 m, 1 m round) of the view, not of the feet
 		Game.RunFrames(5);
 		Assert.False(HoldJump(fpc), "no rail runner, no hook");
 
