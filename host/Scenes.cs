@@ -434,6 +434,15 @@ namespace Host
 			HighVoltageCablePool hvcPool = Add<HighVoltageCablePool>(simGo); // the high-voltage cables' wires (and their previews)
 			Fill(hvcPool, 2);
 			hvcPool.prefab.cableMesh = new Mesh(); // the wire's art: an empty mesh to bend
+			MonorailRailPool railPool = Add<MonorailRailPool>(simGo); // the rail previews (and their hologram materials)
+			Fill(railPool, 2);
+			StreamableMonorailRail rail = railPool.prefab;
+			rail.railMesh = new Mesh(); // the rail's art: an empty mesh to bend
+			// its generator as the prefab chains it: the spline through the rail's four points, its path, a spot at each path point
+			foreach (Component point in new Component[] { rail.startPt, rail.controlPtA, rail.controlPtB, rail.endPt }) point.transform.SetParent(rail.curvySpline.transform, false);
+			foreach (Component module in new Component[] { rail.buildPath, rail.buildVolumeSpots }) module.transform.SetParent(rail.curvyGenerator.transform, false);
+			rail.buildPath.Spline = rail.curvySpline;
+			rail.buildVolumeSpots.Path = rail.buildPath;
 			GameObject propGo = Obj("PropManager");
 			PropManager props = Add<PropManager>(propGo);
 			GameObject tempRenderer = AssetLoader.CreatePrefab("Temp Renderer");

@@ -224,6 +224,31 @@ public class TransitTests : IClassFixture<NewGameFixture>
 		Assert.Equal(a.instanceId, b.Get<TransitDepotInstance>().pairedDepot.instanceId);
 		Assert.Equal(2, b.Get<TransitDepotInstance>().cables.Length);
 	}
+
+	[Fact]
+	public void TheRailPreviewFromDepotToDepotIsDrawn()
+	{
+		Pick("Monorail Depot");
+		var a = Transit("Monorail Depot", new Vector3Int(40, 21, 50));
+		var b = Transit("Monorail Depot", new Vector3Int(50, 21, 50));
+		Pick("Monorail Track");
+		var use = Rewired.ReInput.players.GetPlayer(0);
+		string log = MultiplayerTests.Logged(() =>
+		{
+			// the rail in hand, aimed at the first depot, clicked, then aimed at the second
+			MachineAimTests.Aim(new Vector3(41.5f, 21, 45), a.GetGridInfo().Center);
+			use.Press(69);
+			Game.RunFrames(2);
+			use.Release(69);
+			MachineAimTests.Aim(new Vector3(51.5f, 21, 45), b.GetGridInfo().Center);
+		});
+		Assert.DoesNotContain("Exception", log);
+		StreamableMonorailRail preview = Array.Find(UnityEngine.Object.FindObjectsOfType<StreamableMonorailRail>(), r => r.railRenderer.enabled);
+		Assert.True(preview != null, "the rail drawn from depot to depot");
+		Assert.InRange(preview.transform.position.x, a.GetGridInfo().Center.x + 1, b.GetGridInfo().Center.x - 1);
+		Pick(null);
+	}
+
 	/// <summary>The player holds jump in the air (the long hold as the controller reads it) for a few frames: hooked on a rail or not.</summary>
 	static bool HoldJump(PlayerFirstPersonController fpc)
 	{
