@@ -204,8 +204,9 @@ namespace Host
 
 		/// <summary>
 		/// A machine whose baked data has no collider gets its own copy with one, as baking its prefab would: a box of the
-		/// machine's size on the Constructable layer, tagged and marked for what interacting does (a chest's inventory, a
-		/// charge's detonation, else the machine's screen).
+		/// machine's size over its mesh (along the mesh's up; a charge's mesh faces out of the surface along its forward) on the
+		/// Constructable layer, tagged and marked for what interacting does (a chest's inventory, a charge's detonation, else
+		/// the machine's screen).
 		/// </summary>
 		public static void MachineCollider(BuilderInfo info)
 		{
@@ -214,7 +215,7 @@ namespace Host
 			baked.name = info.name + " Baked Data";
 			if (baked.matrices.Length == 0) baked.matrices = new[] { new MachineMatrices.MatrixInstData { localMatrix = Unity.Mathematics.float4x4.identity, parentIndex = -1 } };
 			bool chest = info is ChestDefinition, charge = info is ExplosiveDefinition;
-			baked.colliderData = new[] { new BakedColliderData { colliderType = PropStreaming.MachineColliderManager.ColliderType.Box, colliderOffset = new Vector3(0, info.dimensions.y * 0.5f, 0),
+			baked.colliderData = new[] { new BakedColliderData { colliderType = PropStreaming.MachineColliderManager.ColliderType.Box, colliderOffset = charge ? new Vector3(0, 0, info.dimensions.z * 0.5f) : new Vector3(0, info.dimensions.y * 0.5f, 0),
 				colliderSize = info.dimensions, colliderTag = "IInteractable", colliderLayer = LayerMask.NameToLayer("Constructable"),
 				hasInventoryInteractable = chest, hasExplosiveInteractable = charge, hasMenuInteractable = !chest && !charge } };
 			info.bakedData = baked;

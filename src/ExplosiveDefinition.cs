@@ -26,7 +26,7 @@ public class ExplosiveDefinition : MachineDefinition<ExplosiveInstance, Explosiv
             // The root matrix maps the local offset into world space; the mesh rotation is the
             // grid rotation followed by the Euler orientation, matching the local transform set on
             // the visuals mesh.
-            meshPos = inst.gridInfo.ComputeRootMatrix() * inst.visualPositionOffset;
+            meshPos = inst.gridInfo.ComputeRootMatrix().MultiplyPoint(inst.visualPositionOffset);
             meshRot = inst.gridInfo.Rotation * Quaternion.Euler(inst.visualOrientation);
         }
     }

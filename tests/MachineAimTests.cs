@@ -47,12 +47,18 @@ public class MachineAimTests : IClassFixture<NewGameFixture>
 	public void AnAimedChargeGoesOff()
 	{
 		var p = Player.instance;
-		ResourceInfo charge = Res("Mining Charge");
-		p.inventory.AddResources(charge, 1);
-		NetworkMessageRelay.instance.SendNetworkAction(new ExplosiveBuildAction { info = new ExplosiveBuildInfo { machineType = charge.uniqueId, minGridPos = new Vector3Int(20, 20, 12), variationIndex = -1, blastDirection = Vector3.down }, resourceCostID = charge.uniqueId, resourceCostAmount = 1, recipeId = -1 });
-		Game.RunFrames(5);
-		Assert.Equal(MachineTypeEnum.Explosive, At(new Vector3Int(20, 20, 12)).typeIndex);
-		Aim(new Vector3(20.5f, 21.5f, 8), new Vector3(20.5f, 20.5f, 12.5f));
+		p.inventory.AddResources(Res("Mining Charge"), 1);
+		// stuck on the ground through the builder: drawn where it was aimed, facing up out of the ground
+		TransitTests.Pick("Mining Charge");
+		Aim(new Vector3(20.5f, 21.5f, 8), new Vector3(20.5f, 20f, 12.5f));
+		Press();
+		TransitTests.Pick(null);
+		GenericMachineInstanceRef charge = At(new Vector3Int(20, 20, 12));
+		Assert.Equal(MachineTypeEnum.Explosive, charge.typeIndex);
+		Assert.True(charge.GetStreamedMachineInstance(out IStreamedMachineInstance streamed));
+		StreamedHologramData drawn = ((DefaultStreamedMachineInstance<ExplosiveInstance, ExplosiveDefinition>)streamed).GetStreamedDataRef().hologramData;
+		// aimed at the top of the charge as drawn, the aim meets it
+		Aim(new Vector3(20.5f, 21.5f, 8), drawn.currentHologramPosition + drawn.currentHologramRotation * Vector3.forward * 0.75f);
 		Assert.Equal("Detonate", p.interaction.GetTargetInteractable().interactButtonPromptOverride);
 		p.interaction.GetTargetInteractable().Interact();
 		Game.RunFrames(5);
