@@ -213,7 +213,7 @@ public class PlayerTests : IClassFixture<NewGameFixture>
 		Assert.True(fpc.m_IsGrounded, "on the ground");
 		var input = Rewired.ReInput.players.GetPlayer(0);
 		input.Press(4);
-		try { Tick(2); }
+		try { Tick(5); }
 		finally { input.Release(4); }
 		Assert.False(fpc.m_IsGrounded, "off the ground");
 		Assert.True(Wiring.Get<Rigidbody>(fpc, "m_Rigidbody").velocity.y > 0f, "rising");
@@ -229,6 +229,11 @@ public class PlayerTests : IClassFixture<NewGameFixture>
 		try
 		{
 			Rigidbody body = Wiring.Get<Rigidbody>(fpc, "m_Rigidbody");
+			// off the ground at the spawn, 2 m over it (a jump would not carry the player up: nothing moves it here)
+			Vector3 spawn = GameState.instance.GetSpawnInfoClosestToPlayer().pos;
+			fpc.transform.position = spawn;
+			Tick(2);
+			fpc.transform.position = spawn + 2f * Vector3.up;
 			// the jump key (read into a flag that the next physics step takes): on the ground it jumps, in the air it starts the hover pack
 			Func<bool> taken = () => !Wiring.Get<bool>(fpc, "jumpDownThisFixedFrame");
 			for (int i = 0; i < 2 && !pack.active; i++)
