@@ -437,6 +437,15 @@ namespace Host
 			HighVoltageCablePool hvcPool = Add<HighVoltageCablePool>(simGo); // the high-voltage cables' wires (and their previews)
 			Fill(hvcPool, 2);
 			hvcPool.prefab.cableMesh = new Mesh(); // the wire's art: an empty mesh to bend
+			MonorailRailPool railPool = Add<MonorailRailPool>(simGo); // the rail previews (and their hologram materials)
+			Fill(railPool, 2);
+			StreamableMonorailRail rail = railPool.prefab;
+			rail.railMesh = new Mesh(); // the rail's art: an empty mesh to bend
+			// its generator as the prefab chains it: the spline through the rail's four points, its path, a spot at each path point
+			foreach (Component point in new Component[] { rail.startPt, rail.controlPtA, rail.controlPtB, rail.endPt }) point.transform.SetParent(rail.curvySpline.transform, false);
+			foreach (Component module in new Component[] { rail.buildPath, rail.buildVolumeSpots }) module.transform.SetParent(rail.curvyGenerator.transform, false);
+			rail.buildPath.Spline = rail.curvySpline;
+			rail.buildVolumeSpots.Path = rail.buildPath;
 			GameObject propGo = Obj("PropManager");
 			PropManager props = Add<PropManager>(propGo);
 			GameObject tempRenderer = AssetLoader.CreatePrefab("Temp Renderer");
@@ -523,9 +532,9 @@ namespace Host
 			Field(player.camController, "pitchPivot", pitchPivot);
 			Field(player.camController, "minPitchAngle", -90f);
 			Field(player.camController, "maxPitchAngle", 90f);
-			// the camera rig both controllers step and cast from: it follows the body (and leaves it when it starts); the camera stays on the body here
+			// the camera rig both controllers step and cast from: it follows the view (and leaves the body when it starts); the camera stays on the body here
 			CameraRig camRig = Add<CameraRig>(Obj("Camera Follow", body.transform, true));
-			camRig.followXfm = body.transform;
+			camRig.followXfm = rig.transform;
 			Field(player.camController, "camRig", camRig);
 			Field(player.fpcontroller, "_camRig", camRig);
 			// the screen shake of hits and blasts (it moves its own object, beside the camera here)
@@ -586,6 +595,15 @@ namespace Host
 			Field(player.builder, "_builderUI", builderUI);
 			foreach (Component c in playerGo.GetComponents<Component>()) if (c is MonoBehaviour mb) Fill(mb, 2);
 			Fill(player.fpcontroller, 2);
+			// the body: a 1.8 m capsule, its centre at the legs' height over the feet (the origin); the feet the controller stands on, cast
+			// from the centre of their sphere (its radius over the sole), and how far below them the ground is still stood on
+			CapsuleCollider capsule = Get<CapsuleCollider>(player.fpcontroller, "bodyCollider");
+			capsule.center = 0.9f * Vector3.up; capsule.height = 1.8f; capsule.radius = 0.4f;
+			List<Transform> feet = new List<Transform> { Obj("Feet", body.transform, true).transform };
+			feet[0].localPosition = Get<float>(player.fpcontroller, "groundSphereCastRadius") * Vector3.up;
+			Field(player.fpcontroller, "snapToGroundSources", feet);
+			Field(player.fpcontroller, "inclineRaycastSources", feet);
+			Field(player.fpcontroller, "groundSnapping", 0.3f);
 			// the player's body is on the Player layer; what it stands on, aims at, builds on (how far, through which camera) and snaps to
 			foreach (Collider c in body.GetComponentsInChildren<Collider>(true)) c.gameObject.layer = LayerMask.NameToLayer("Player");
 			Field(player.fpcontroller, "groundLayer", (LayerMask)LayerMask.GetMask("Default", "Destructible", "Constructable"));
