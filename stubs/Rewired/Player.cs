@@ -40,6 +40,9 @@ namespace Rewired
 		/// <summary>Sets the action's axis reading (kept until set again).</summary>
 		public void SetAxis(int actionId, float value) { axes[actionId] = value; }
 
+		/// <summary>Nothing held and every axis at rest, as when the input starts (the frame count starts again then).</summary>
+		internal void ReleaseAll() { buttons.Clear(); axes.Clear(); }
+
 		void Set(int actionId, bool held)
 		{
 			if (!buttons.TryGetValue(actionId, out ButtonState b)) buttons[actionId] = b = new ButtonState();

@@ -13,12 +13,13 @@ namespace Rewired
 		/// <summary>Keeps the players' remapped maps in PlayerPrefs.</summary>
 		public static UserDataStore userDataStore { get; } = new UserDataStore_PlayerPrefs();
 
-		/// <summary>What the Input Manager does when it starts: takes its data (JSON: the actions, and the default maps player 0 gets), then loads the user's saved maps.</summary>
+		/// <summary>What the Input Manager does when it starts: no button held, takes its data (JSON: the actions, and the default maps player 0 gets), then loads the user's saved maps.</summary>
 		public static void Initialize(string userDataJson)
 		{
 			UserData data = JsonUtility.FromJson<UserData>(userDataJson);
 			mapping.actions.Clear();
 			mapping.actions.AddRange(data.actions);
+			players.GetPlayer(0).ReleaseAll();
 			List<ControllerMap> maps = players.GetPlayer(0).controllers.maps.All;
 			maps.Clear();
 			maps.AddRange(data.maps);
