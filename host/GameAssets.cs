@@ -276,50 +276,6 @@ namespace Host
 			return null;
 		}
 
-		/// <summary>Height of the ground in terrain made by <see cref="MakeFlatVoxelData"/>.</summary>
-		public const int GroundHeight = VoxelManager.CHUNK_SIZE;
-
-		/// <summary>
-		/// When the data has no voxel data for a level: a flat terrain of 10 x 3 x 10 chunks whose bottom chunk layer is the
-		/// biome's first material and the rest empty, encoded as the game's own format (SavedVoxelDataCollection's byte
-		/// stream, gzipped) and registered as "&lt;level&gt; Voxels".
-		/// </summary>
-		public static CompressedVoxelData MakeFlatVoxelData(LevelDefinition level)
-		{
-			if (level == null || level.biome == null || level.biome.materials == null || level.biome.materials.Count == 0) return null;
-			const int size = VoxelManager.CHUNK_SIZE, perChunk = size * size * size, xNum = 10, yNum = 3, zNum = 10;
-			byte solid = level.biome.GetByteForMaterial(level.biome.materials[0]);
-			byte[] raw = new byte[perChunk];
-			Array.Fill(raw, solid);
-			WELVEREL_Utils.CompressByteArray(raw, out byte[] solidChunk, perChunk);
-			Array.Fill(raw, Voxeland5.Data.emptyByte);
-			WELVEREL_Utils.CompressByteArray(raw, out byte[] emptyChunk, perChunk);
-
-			SavedVoxelDataCollection col = new SavedVoxelDataCollection();
-			col.startingChunk = 128 + (128 << 8) + (128 << 16);
-			col.xNum = xNum;
-			col.yNum = yNum;
-			col.zNum = zNum;
-			col.rawData = new SavedVoxelDataCollection.ChunkData[xNum * yNum * zNum];
-			for (int z = 0; z < zNum; z++)
-				for (int y = 0; y < yNum; y++)
-					for (int x = 0; x < xNum; x++)
-						col.rawData[x + y * xNum + z * xNum * yNum].compressedBytes = y == 0 ? solidChunk : emptyChunk;
-
-			CompressedVoxelData data = ScriptableObject.CreateInstance<CompressedVoxelData>();
-			data.name = level.name + " Voxels";
-			using (MemoryStream ms = new MemoryStream())
-			{
-				using (System.IO.Compression.GZipStream gz = new System.IO.Compression.GZipStream(ms, System.IO.Compression.CompressionMode.Compress, true))
-					col.EncodeToByteStream(gz);
-				Wiring.Field(data, "compressedData", ms.ToArray());
-			}
-			data.filledChunksData = Array.Empty<byte>();
-			data.occlusionFlags = Array.Empty<byte>();
-			AssetLoader.Register(data.name, data);
-			return data;
-		}
-
 		public static Type FindType(string name)
 		{
 			Type t = s_Game.GetType(name);

@@ -221,8 +221,7 @@ namespace Host
 			CompressedVoxelData[] all = AssetLoader.LoadAll<CompressedVoxelData>();
 			CompressedVoxelData named = all.FirstOrDefault(v => v.name == level.name + " Voxels");
 			if (named != null) return named.name;
-			if (all.Length > 0) return all[0].name;
-			return GameAssets.MakeFlatVoxelData(level)?.name;
+			return all.Length > 0 ? all[0].name : null;
 		}
 
 		static GameObject TransportPrefab()

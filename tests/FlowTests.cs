@@ -168,7 +168,7 @@ public class FlowTests : IClassFixture<FlowFixture>
 	public void ContinueBringsBackTheSavedGame()
 	{
 		Flow.InGame();
-		Vector3 pos = new Vector3(41f, GameAssets.GroundHeight + 2f, 37f);
+		Vector3 pos = new Vector3(41f, 22f, 37f);
 		Player.instance.fpcontroller.transform.position = pos;
 		ResourceInfo res = GameDefines.instance.resources.First(r => r != null && !(r is BuilderInfo));
 		int before = Player.instance.inventory.GetResourceCount(res);
