@@ -234,18 +234,12 @@ public class PlayerTests : IClassFixture<NewGameFixture>
 			fpc.transform.position = spawn;
 			Tick(2);
 			fpc.transform.position = spawn + 2f * Vector3.up;
-			// the jump key (read into a flag that the next physics step takes): on the ground it jumps, in the air it starts the hover pack
-			Func<bool> taken = () => !Wiring.Get<bool>(fpc, "jumpDownThisFixedFrame");
-			for (int i = 0; i < 2 && !pack.active; i++)
-			{
-				Wiring.Field(fpc, "jumpDownThisFixedFrame", true);
-				Assert.True(Game.RunUntil(taken, 10));
-			}
+			// the jump key pressed in the air (read into a flag that the next physics step takes) starts the hover pack
+			MachineAimTests.Key(4);
 			Assert.True(pack.active);
 			Assert.Equal(pack.raiseSpeed, body.velocity.y, 3);
 			// pressed again it stops
-			Wiring.Field(fpc, "jumpDownThisFixedFrame", true);
-			Assert.True(Game.RunUntil(taken, 10));
+			MachineAimTests.Key(4);
 			Assert.False(pack.active);
 		}
 		finally
