@@ -234,6 +234,7 @@ public class PlayerTests : IClassFixture<NewGameFixture>
 			fpc.transform.position = spawn;
 			Tick(2);
 			fpc.transform.position = spawn + 2f * Vector3.up;
+			Tick(2); // a physics step finds it off the ground
 			// the jump key pressed in the air (read into a flag that the next physics step takes) starts the hover pack
 			MachineAimTests.Key(4);
 			Assert.True(pack.active);
@@ -328,12 +329,7 @@ public class PlayerTests : IClassFixture<NewGameFixture>
 		// 2 m over the ground (its top at y 20), in the air
 		fpc.transform.position = new Vector3(50, 22, 10);
 		Tick(2);
-		Func<bool> taken = () => !Wiring.Get<bool>(fpc, "jumpDownThisFixedFrame");
-		for (int i = 0; i < 2 && !pack.active; i++)
-		{
-			Wiring.Field(fpc, "jumpDownThisFixedFrame", true);
-			Assert.True(Game.RunUntil(taken, 10));
-		}
+		MachineAimTests.Key(4); // the jump key in the air
 		Assert.True(pack.active);
 		Assert.Equal(Wiring.Get<float>(fpc, "fallHeight") + pack.stiltHeight, Wiring.Get<float>(fpc, "heightWithStilts"), 3);
 		// with the ground in reach it holds the player up, rising at its speed, against gravity

@@ -258,14 +258,14 @@ public class TransitTests : IClassFixture<NewGameFixture>
 		Pick(null);
 	}
 
-	/// <summary>The player holds jump in the air (the long hold as the controller reads it) for a few frames: hooked on a rail or not.</summary>
+	/// <summary>The player holds the jump key in the air past a long hold (half a second): hooked on a rail or not.</summary>
 	static bool HoldJump(PlayerFirstPersonController fpc)
 	{
-		for (int i = 0; i < 5 && !fpc.IsAttachedToRail; i++)
-		{
-			Wiring.Field(fpc, "jumpLongHeldThisFrame", true);
-			Game.RunFrames(1);
-		}
+		var keys = Rewired.ReInput.players.GetPlayer(0);
+		keys.Press(4);
+		Game.RunUntil(() => fpc.IsAttachedToRail, 30);
+		keys.Release(4);
+		Game.RunFrames(2);
 		return fpc.IsAttachedToRail;
 	}
 
@@ -292,8 +292,7 @@ public class TransitTests : IClassFixture<NewGameFixture>
 		Assert.Equal(ride.curAttachPos + Wiring.Get<Vector3>(fpc, "playerCableOffset"), fpc.transform.position);
 		Assert.True(Vector3.Distance(hooked, ride.curAttachPos) > 1f, "carried along the rail");
 
-		Wiring.Field(fpc, "jumpDownThisFixedFrame", true);
-		Game.RunFrames(2);
+		MachineAimTests.Key(4);
 		Assert.False(fpc.IsAttachedToRail || ride.isConnected, "let go");
 	}
 }
