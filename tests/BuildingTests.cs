@@ -305,13 +305,13 @@ public class BuildingTests : IClassFixture<BuildingGame>
 		p.cam.transform.rotation = Quaternion.LookRotation(new Vector3(52.5f, 20.5f, 20.5f) - p.cam.transform.position);
 		Game.RunFrames(2);
 		// use held through one swing of the arms: its use event repairs the floor
-		PlayerTests.UseHeld(45);
+		MachineAimTests.Key(69, 45);
 		Game.RunFrames(5);
 		Assert.False(floor.IsDamaged, "repaired");
 		Assert.Equal(1, Inv.GetResourceCount(kit));
 		Inv.TryRemoveResources(kit, 1);
 		floor.Damage();
-		PlayerTests.UseHeld(45);
+		MachineAimTests.Key(69, 45);
 		Game.RunFrames(5);
 		Assert.True(floor.IsDamaged, "no kit, no repair");
 	}

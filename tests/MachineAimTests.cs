@@ -22,12 +22,12 @@ public class MachineAimTests : IClassFixture<NewGameFixture>
 		Game.RunFrames(3);
 	}
 
-	/// <summary>The key of the action (src/InputHandler.cs: use 69, rotate right 38, erase 43, variant 109) pressed for a frame and let go.</summary>
-	internal static void Key(int action)
+	/// <summary>The key of the action (src/InputHandler.cs: use 69, rotate right 38, erase 43, variant 109) held for that many frames (a press: one) and let go.</summary>
+	internal static void Key(int action, int frames = 1)
 	{
 		var keys = Rewired.ReInput.players.GetPlayer(0);
 		keys.Press(action);
-		Game.RunFrames(1);
+		Game.RunFrames(frames);
 		keys.Release(action);
 		Game.RunFrames(5);
 	}

@@ -284,11 +284,11 @@ public class PlayerTests : IClassFixture<NewGameFixture>
 		Assert.True(f.isOn && f.isActive, "taken out");
 		GameObject light = Wiring.Get<GameObject>(f, "lightObj");
 		// use pressed: the arms flip the switch, and their animation's click event switches the light
-		UseHeld(2);
+		MachineAimTests.Key(69, 2);
 		Assert.False(p.fpcontroller.armsAnimator.GetBool("flashlightOn"), "the arms switch it off");
 		Tick(30);
 		Assert.False(light.activeSelf, "dark");
-		UseHeld(2);
+		MachineAimTests.Key(69, 2);
 		Tick(30);
 		Assert.True(light.activeInHierarchy, "lit again");
 		// another item selected (on the first row, where the pick is): the flashlight is put away, its light with it
@@ -340,16 +340,6 @@ public class PlayerTests : IClassFixture<NewGameFixture>
 		p.inventory.TryRemoveResources(item, 1);
 		Tick(3);
 		Assert.False(pack.active);
-	}
-
-	/// <summary>Use (the key) held for that many frames, then let go.</summary>
-	internal static void UseHeld(int frames)
-	{
-		Rewired.Player keys = Rewired.ReInput.players.GetPlayer(0);
-		keys.Press(69);
-		try { Tick(frames); }
-		finally { keys.Release(69); }
-		Tick(1);
 	}
 
 	/// <summary>

@@ -241,14 +241,11 @@ public class TransitTests : IClassFixture<NewGameFixture>
 		var a = Transit("Monorail Depot", new Vector3Int(40, 21, 50));
 		var b = Transit("Monorail Depot", new Vector3Int(50, 21, 50));
 		Pick("Monorail Track");
-		var use = Rewired.ReInput.players.GetPlayer(0);
 		string log = MultiplayerTests.Logged(() =>
 		{
 			// the rail in hand, aimed at the first depot, clicked, then aimed at the second
 			MachineAimTests.Aim(new Vector3(41.5f, 21, 45), a.GetGridInfo().Center);
-			use.Press(69);
-			Game.RunFrames(2);
-			use.Release(69);
+			MachineAimTests.Key(69, 2);
 			MachineAimTests.Aim(new Vector3(51.5f, 21, 45), b.GetGridInfo().Center);
 		});
 		Assert.DoesNotContain("Exception", log);

@@ -58,7 +58,7 @@ namespace Rewired
 		ButtonState State(int actionId) => buttons.TryGetValue(actionId, out ButtonState b) ? b : null;
 		bool Changed(int actionId, bool held, out ButtonState b) { b = State(actionId); return b != null && b.held == held && Time.frameCount == b.frame; }
 
-		/// <summary>The seconds the button has been held, with the hold read at frame's end (0 when not held).</summary>
+		/// <summary>The seconds the button has been held framesAgo frames back (below 0 when not held now).</summary>
 		float HeldFor(int actionId, int framesAgo = 0)
 		{
 			ButtonState b = State(actionId);
