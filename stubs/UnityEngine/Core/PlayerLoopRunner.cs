@@ -106,7 +106,7 @@ namespace UnityEngine
 				if (!go.m_Destroyed && go.transform.m_Parent == null) go.DestroyNow();
 		}
 
-		/// <summary>Destroys every object and clears the loop, scenes, time and quit flag (for tests starting afresh).</summary>
+		/// <summary>Destroys every object and clears the loop, scenes, time, input and quit flag (for tests starting afresh).</summary>
 		public static void Reset()
 		{
 			foreach (GameObject go in ObjectRegistry.gameObjects.ToArray())
@@ -120,6 +120,7 @@ namespace UnityEngine
 			s_FrameActions.Clear();
 			framesRun = 0;
 			Time.ResetClock();
+			Input.ReleaseAll();
 			Application.ResetQuit();
 			SceneManagement.SceneManager.ResetScenes();
 		}
