@@ -35,7 +35,7 @@ public class PlayerWorldTests : IClassFixture<NewGameFixture>
 			row.slider.Set(88f);
 			Assert.Equal(88f, Player.instance.cam.fieldOfView);
 		}
-		finally { row.slider.Set(before); Flow.Pause.Close(); }
+		finally { row.slider.Set(before); Tick(1); Flow.Pause.Close(); Flow.Pause.Close(); } // a frame on, the first backs out of the settings, the second closes the menu
 	}
 
 	/// <summary>Selected and tuned to iron (its frequency keys: one step down wraps to 999, one up to 100), the omniseeker finds the vein 37 m off where the camera looks.</summary>
