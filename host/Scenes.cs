@@ -516,6 +516,9 @@ namespace Host
 			player.ik = Add<PlayerIK>(playerGo);
 			player.djManager = Add<DJManager>(playerGo);
 			player.overlayMode = Add<OverlayModeManager>(playerGo);
+			// the look input: the player's PlayerInput sends its Look action to the handler on the same object (OnLook)
+			player.altPlayerInput = Add<AltInputHandler>(playerGo);
+			player.altPlayerInput.playerInput = Add<UnityEngine.InputSystem.PlayerInput>(playerGo);
 
 			// The body that moves is the player's own object (the game reads the player's place from it), the camera rig under
 			// it; the main camera is tagged as Unity's would be.

@@ -1,6 +1,7 @@
 using System.Linq;
 using Host;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using Xunit;
 using Xunit.Abstractions;
 
@@ -21,6 +22,25 @@ public class PlayerWorldTests : IClassFixture<NewGameFixture>
 		Player.instance.fpcontroller.transform.position = at;
 		Player.instance.camController.SlamToEulerRotation(new Vector3(pitch, yaw, 0f));
 		Tick(3); // the turn is made in a frame's late update; the aim is cast in a fixed step after it (not every frame has one)
+	}
+
+	/// <summary>The mouse moved right and up (the player's Look action and OnLook message) turns the view right and up, and it holds still once the mouse stops.</summary>
+	[Fact]
+	public void MouseMovedRightAndUpTurnsTheViewThatWay()
+	{
+		Transform view = Player.instance.cam.transform;
+		Vector3 before = view.forward;
+		InputSystem.MoveMouse(new Vector2(2f, 1f)); // held: a move a frame
+		try
+		{
+			Tick(5);
+			Assert.True(view.forward.y > before.y, "looks up: " + before + " -> " + view.forward);
+			Assert.True(Vector3.Cross(before, view.forward).y > 0f, "turns right: " + before + " -> " + view.forward);
+		}
+		finally { InputSystem.MoveMouse(Vector2.zero); }
+		Vector3 stopped = view.forward;
+		Tick(3);
+		Assert.Equal(stopped, view.forward);
 	}
 
 	[Fact]

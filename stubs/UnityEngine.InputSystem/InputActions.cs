@@ -1,10 +1,10 @@
-// Stands in for Unity's Input System (InputAction, InputActionMap, InputActionAsset, InputActionReference): actions that hold their state; with no device they read nothing.
+// Stands in for Unity's Input System (InputAction, InputActionMap, InputActionAsset, InputActionReference): actions that hold their state; the Look action reads the mouse (InputSystem.MoveMouse), the others read nothing.
 using System;
 using System.Collections.Generic;
 
 namespace UnityEngine.InputSystem
 {
-	/// <summary>One action. No device drives it, so it reads the default value and is never triggered.</summary>
+	/// <summary>One action. Only the mouse drives one (the action named Look); none is triggered.</summary>
 	public class InputAction
 	{
 		public string name { get; }
@@ -25,10 +25,10 @@ namespace UnityEngine.InputSystem
 			enabled = false;
 		}
 
-		/// <summary>The current value of the action's controls: the default, as no control is actuated.</summary>
+		/// <summary>The current value of the action's controls: while enabled, the mouse's motion for Look; otherwise the default.</summary>
 		public TValue ReadValue<TValue>() where TValue : struct
 		{
-			return default;
+			return enabled && string.Equals(name, "Look", StringComparison.OrdinalIgnoreCase) && InputSystem.look is TValue value ? value : default;
 		}
 	}
 

@@ -121,6 +121,7 @@ namespace UnityEngine
 			framesRun = 0;
 			Time.ResetClock();
 			Input.ReleaseAll();
+			InputSystem.InputSystem.StopMouse();
 			Application.ResetQuit();
 			SceneManagement.SceneManager.ResetScenes();
 		}
