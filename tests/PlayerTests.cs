@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using Host;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using Xunit;
 using Xunit.Abstractions;
 
@@ -120,29 +121,54 @@ public class PlayerTests : IClassFixture<NewGameFixture>
 		return list.myArray[count].commonInfo.instanceId;
 	}
 
+	/// <summary>A click (left, or right) on the slot that shows that inventory slot in the grid, the key held from the frame before.</summary>
+	static void Click(InventoryUI grid, int slot, KeyCode key = KeyCode.None, bool right = false)
+	{
+		if (key != KeyCode.None) Input.PressKey(key);
+		Tick(1);
+		grid.GetSlot(slot).OnPointerClick(new PointerEventData(null) { button = right ? PointerEventData.InputButton.Right : PointerEventData.InputButton.Left });
+		if (key != KeyCode.None) Input.ReleaseKey(key);
+		Tick();
+	}
+
 	[Fact]
 	public void ChestTakesAStackFromThePlayerGivesItBackAndLimitsItsSlots()
 	{
 		var inv = Player.instance.inventory;
 		uint id = BuildChest(new Vector3Int(40, 20, 20));
 		Assert.True(MachineManager.instance.GetRefFromId(id, out MachineInstanceRef<ChestInstance> chest));
-		ResourceInfo ore = Res("Copper Ore");
-		int ores = inv.GetResourceCount(ore);
-		int slot = Array.FindIndex(inv.myInv.myStacks, st => st.info == ore);
-		// a click on the stack in the player's grid while the chest is open
-		Inventory.TransferResourcesWithPlayer(chest, true, 0, slot, SlotTransferMode.All, inv.myInv.myStacks[slot]);
-		Tick();
-		int moved = chest.Get().GetInventory().GetResourceCount(ore.uniqueId);
-		o.WriteLine("moved " + moved + " of " + ores);
-		Assert.True(moved > 0);
+		ResourceInfo ore = Res("Copper Ore"), iron = Res("Iron Ore");
+		int ores = inv.GetResourceCount(ore), irons = inv.GetResourceCount(iron);
+		// the interact key on the chest aimed at opens its screen: the player's grid and the chest's
+		MachineAimTests.Aim(new Vector3(41, 20, 16), new Vector3(41, 21, 20));
+		MachineAimTests.Key(5);
+		InventoryNavigator screen = UIManager.instance.inventoryAndStorageMenu;
+		Assert.True(screen.isOpen, "the chest's screen is open");
+		InventoryUI mine = UIManager.instance.playerInventoryUI.inventoryUI, its = Wiring.Get<JoystickNavContainer>(screen, "inventoryMenus").GetUIForInventoryIndex(0).ui;
+		// shift-clicks on the player's copper and iron stacks move them into the chest
+		Click(mine, Array.FindIndex(inv.myInv.myStacks, st => st.info == ore), KeyCode.LeftShift);
+		Click(mine, Array.FindIndex(inv.myInv.myStacks, st => st.info == iron), KeyCode.LeftShift);
+		ref Inventory held = ref chest.Get().GetInventory();
+		int moved = held.GetResourceCount(ore.uniqueId);
+		Assert.True(moved > 0 && held.GetResourceCount(iron.uniqueId) > 0, "both stacks in the chest");
 		Assert.Equal(ores - moved, inv.GetResourceCount(ore));
+		// half the copper picked up (a right-click) and put in another slot, then a ctrl-click on it brings every copper stack back
+		Click(its, 0, right: true);
+		Click(its, 2);
+		Assert.True(held.myStacks[0].info == ore && held.myStacks[2].info == ore, "two copper stacks");
+		Click(its, 2, KeyCode.LeftControl);
+		Assert.Equal(0, held.GetResourceCount(ore.uniqueId));
+		Assert.Equal(ores, inv.GetResourceCount(ore));
 
 		Send(new ResizeStorageLimitAction { info = new ResizeStorageLimitInfo { machineID = id, targetLimit = 4 } });
 		Assert.Equal(4, chest.Get().restrictInputToSlots);
 
 		Send(new TakeAllAction { info = new TakeAllInfo { machineIDs = new[] { id } } });
-		Assert.Equal(0, chest.Get().GetInventory().GetResourceCount(ore.uniqueId));
-		Assert.Equal(ores, inv.GetResourceCount(ore));
+		Assert.Equal(0, held.GetResourceCount(iron.uniqueId));
+		Assert.Equal(irons, inv.GetResourceCount(iron));
+		// the interact key closes the screen
+		MachineAimTests.Key(5);
+		Assert.False(screen.isOpen, "the chest's screen is closed");
 	}
 
 	[Fact]
