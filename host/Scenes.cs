@@ -573,6 +573,7 @@ namespace Host
 			player.mapCam.cam = Obj("Map Camera", pitch, true).AddComponent<Camera>();
 			Field(player.mapCam, "mainController", player.camController);
 			Field(player.mapCam, "maxPitchAngle", 90f); // looks straight down, as it starts and rests
+			Field(player.mapCam, "mouseSensitivity", 180f); // degrees a drag of the screen's height turns the map
 
 			// the music: one biome playlist (silent here) for the one biome
 			player.djManager.biomePlaylists = new[] { new FMODAudioSource() };
@@ -719,6 +720,10 @@ namespace Host
 				Fill(c, UIDepth);
 			}
 			Fill(ui, UIDepth);
+			// the map menu's view of the map: a press on it turns the map camera (its listener hands the press on)
+			Add<MapViewInputListener>(Obj("Map View", root.GetComponentInChildren<MapMenuUI>(true).transform, true));
+			// the cursor's canvas is the screen's size (the held stack's icon is placed on it by the pointer's screen position)
+			Get<RectTransform>(root.GetComponentInChildren<MouseUICanvas>(true), "canvas").sizeDelta = new Vector2(Screen.width, Screen.height);
 			// the map's canvas (no menu: it waits for the map menu, then turns the map camera on)
 			Fill(Add<MapHUD>(Obj("MapHUD", root.transform, true)), UIDepth);
 			// the teleporter menu is no MachineMenuUI (it registers as a plain menu): the scene puts it in its machine type's slot
