@@ -225,6 +225,39 @@ public class QuestConsoleTests : IClassFixture<QuestConsoleGame>
 	}
 
 	[Fact]
+	public void MapTurnsByADragAndZoomsByTheWheel()
+	{
+		MapCameraController mapCam = Player.instance.mapCam;
+		Player.instance.altPlayerInput.playerInput.SwitchCurrentControlScheme("KeyboardMouse"); // the player takes up keyboard and mouse
+		MachineAimTests.Key(150); // the map key
+		Assert.True(UIManager.instance.mapMenu.isOpen, "the map key opens the map");
+		// a press on the map view (the event system's call), then a drag right and up by a quarter of the screen's height
+		var view = UIManager.instance.GetComponentInChildren<MapViewInputListener>(true);
+		UnityEngine.Input.MovePointer(new UnityEngine.Vector3(960f, 540f));
+		view.OnPointerDown(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current));
+		UnityEngine.Input.MovePointer(new UnityEngine.Vector3(1230f, 810f));
+		Game.RunFrames(2);
+		UnityEngine.Vector3 yaw = Host.Wiring.Get<UnityEngine.Transform>(mapCam, "yawPivot").localEulerAngles, pitch = Host.Wiring.Get<UnityEngine.Transform>(mapCam, "pitchPivot").localEulerAngles;
+		Assert.True(yaw.y > 1f && yaw.y < 90f, "turned right: " + yaw);
+		Assert.True(pitch.x > 1f && pitch.x < 89f, "tilted up from straight down: " + pitch);
+		// the held stack's icon follows the pointer on the screen-sized cursor canvas
+		Assert.Equal(new UnityEngine.Vector2(1230f, 810f), Host.Wiring.Get<UnityEngine.RectTransform>(UIManager.instance.cursorUI, "cursor").anchoredPosition);
+		// let go: the pointer moves on and the map stays
+		view.OnPointerUp(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current));
+		UnityEngine.Input.MovePointer(new UnityEngine.Vector3(100f, 100f));
+		Game.RunFrames(2);
+		Assert.Equal(yaw, Host.Wiring.Get<UnityEngine.Transform>(mapCam, "yawPivot").localEulerAngles);
+		// the wheel turned up draws the camera in, towards the player
+		float far = -mapCam.cam.transform.localPosition.z;
+		UnityEngine.Input.Scroll(UnityEngine.Vector2.up);
+		Game.RunFrames(2);
+		Assert.True(-mapCam.cam.transform.localPosition.z < far, "zoomed in: " + mapCam.cam.transform.localPosition);
+		MachineAimTests.Key(150);
+		Assert.False(UIManager.instance.mapMenu.isOpen, "the map key closes it");
+		Player.instance.altPlayerInput.playerInput.SwitchCurrentControlScheme(null);
+	}
+
+	[Fact]
 	public void RunningMachineSoundsAndErasedOneReleasesIt()
 	{
 		UnityEngine.Vector3Int at = new UnityEngine.Vector3Int(4, 20, 30);
