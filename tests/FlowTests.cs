@@ -178,10 +178,14 @@ public class FlowTests : IClassFixture<FlowFixture>
 		Flow.WaitSaved();
 		Player.instance.inventory.TryRemoveResources(res, before + 7);
 
-		// quit to the main menu: the save is listed and Continue is on
-		Flow.Pause.Open();
-		Flow.ClickPause(PauseMenu.PauseMenuOptions.MainMenu);
-		Assert.True(Game.WaitForMainMenu(), "main menu");
+		// quit to the main menu, with nothing thrown on the way: the save is listed and Continue is on
+		string log = MultiplayerTests.Logged(() =>
+		{
+			Flow.Pause.Open();
+			Flow.ClickPause(PauseMenu.PauseMenuOptions.MainMenu);
+			Assert.True(Game.WaitForMainMenu(), "main menu");
+		});
+		Assert.DoesNotContain("[Exception]", log);
 		Assert.False(Wiring.Get<MainMenuItem[]>(Flow.Menu, "menuSelections")[0].grayOut, "Continue on");
 		Assert.Contains(Wiring.Get<List<SlotUI>>(Flow.Menu, "slotEntries"), s => s.slot == slot);
 

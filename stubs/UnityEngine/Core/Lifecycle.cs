@@ -148,6 +148,15 @@ namespace UnityEngine
 			else Deactivate(mb);
 		}
 
+		// Destroy with no delay switches the object's scripts off at once (OnDisable now, no more Update); the object goes at the end of the frame.
+		internal static void DisableForDestroy(Object obj)
+		{
+			if (obj is Behaviour b) b.enabled = false;
+			else if (obj is GameObject go)
+				foreach (Component c in ComponentsInTree(go, true))
+					if (c is Behaviour cb) cb.enabled = false;
+		}
+
 		internal static void ComponentDestroyed(Component c)
 		{
 			if (c.m_Destroyed) return;

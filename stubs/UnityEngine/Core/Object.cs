@@ -72,7 +72,10 @@ namespace UnityEngine
 			if (t > 0f)
 				PlayerLoopRunner.ScheduleDestroy(obj, Time.time + t);
 			else
+			{
 				PlayerLoopRunner.QueueDestroy(obj);
+				Lifecycle.DisableForDestroy(obj);
+			}
 		}
 
 		public static void DestroyImmediate(Object obj) { DestroyImmediate(obj, false); }
