@@ -20,11 +20,9 @@ namespace Rewired
 		/// <summary>The seconds a press must be held to count as a long press.</summary>
 		const float LongPressTime = 1f;
 
-		/// <summary>One button's reading: held or not since frame (the first frame that reads the change), pressed at time; the hold before it.</summary>
-		sealed class ButtonState
+		/// <summary>One button's reading (held, read from the next frame on, as a key's), pressed at time; the hold before it.</summary>
+		sealed class ButtonState : Input.KeyState
 		{
-			public bool held, wasHeld;
-			public int frame;
 			public float pressTime, heldFor;
 		}
 
@@ -46,26 +44,22 @@ namespace Rewired
 		void Set(int actionId, bool held)
 		{
 			if (!buttons.TryGetValue(actionId, out ButtonState b)) buttons[actionId] = b = new ButtonState();
-			b.wasHeld = Held(b);
-			if (b.wasHeld == held) { b.held = held; b.frame = 0; return; } // a change no frame has read yet is taken back
+			if (!b.Set(held)) return; // a change no frame has read yet is taken back
 			if (!held) b.heldFor = Time.unscaledTime + Time.captureDeltaTime - b.pressTime;
 			else b.pressTime = Time.unscaledTime + Time.captureDeltaTime;
-			b.held = held;
-			b.frame = Time.frameCount + 1;
 		}
 
-		static bool Held(ButtonState b) => Time.frameCount >= b.frame ? b.held : b.wasHeld;
 		ButtonState State(int actionId) => buttons.TryGetValue(actionId, out ButtonState b) ? b : null;
-		bool Changed(int actionId, bool held, out ButtonState b) { b = State(actionId); return b != null && b.held == held && Time.frameCount == b.frame; }
+		bool Changed(int actionId, bool held, out ButtonState b) { b = State(actionId); return b != null && b.Changed(held); }
 
 		/// <summary>The seconds the button has been held framesAgo frames back (below 0 when not held now).</summary>
 		float HeldFor(int actionId, int framesAgo = 0)
 		{
 			ButtonState b = State(actionId);
-			return b != null && Held(b) ? Time.unscaledTime - framesAgo * Time.unscaledDeltaTime - b.pressTime : -1f;
+			return b != null && b.held ? Time.unscaledTime - framesAgo * Time.unscaledDeltaTime - b.pressTime : -1f;
 		}
 
-		public bool GetButton(int actionId) { ButtonState b = State(actionId); return b != null && Held(b); }
+		public bool GetButton(int actionId) { ButtonState b = State(actionId); return b != null && b.held; }
 		public bool GetButtonDown(int actionId) => Changed(actionId, true, out _);
 		public bool GetButtonUp(int actionId) => Changed(actionId, false, out _);
 		public bool GetButtonLongPressDown(int actionId) => GetButtonTimedPressDown(actionId, LongPressTime);

@@ -6,11 +6,28 @@ namespace UnityEngine
 {
 	public static class Input
 	{
-		/// <summary>One key's reading: held or not from frame on (the first frame that reads the change), wasHeld before it.</summary>
-		sealed class KeyState
+		/// <summary>
+		/// One key's or button's reading as a device gives it: a change is read from the next frame on (changed that one frame);
+		/// one that no frame has read yet is taken back. Rewired's stand-in keeps its buttons in these too.
+		/// </summary>
+		internal class KeyState
 		{
-			public bool held, wasHeld;
-			public int frame;
+			bool m_Held, m_WasHeld;
+			int m_Frame; // the first frame that reads the change
+
+			/// <summary>Held (or let go) from the next frame on; false when that changes nothing a frame has read.</summary>
+			internal bool Set(bool held)
+			{
+				m_WasHeld = this.held;
+				m_Held = held;
+				m_Frame = m_WasHeld == held ? 0 : Time.frameCount + 1;
+				return m_Frame != 0;
+			}
+
+			internal bool held => Time.frameCount >= m_Frame ? m_Held : m_WasHeld;
+
+			/// <summary>Whether this frame reads the change to held (true: the press; false: the release).</summary>
+			internal bool Changed(bool to) => m_Held == to && Time.frameCount == m_Frame;
 		}
 
 		static readonly Dictionary<KeyCode, KeyState> s_Keys = new Dictionary<KeyCode, KeyState>();
@@ -45,22 +62,18 @@ namespace UnityEngine
 		static void Set(KeyCode key, bool held)
 		{
 			if (!s_Keys.TryGetValue(key, out KeyState k)) s_Keys[key] = k = new KeyState();
-			k.wasHeld = Held(k);
-			k.held = held;
-			k.frame = k.wasHeld == held ? 0 : Time.frameCount + 1; // a change no frame has read yet is taken back
+			k.Set(held);
 		}
 
-		static bool Held(KeyState k) => Time.frameCount >= k.frame ? k.held : k.wasHeld;
-
-		public static bool GetKey(KeyCode key) => s_Keys.TryGetValue(key, out KeyState k) && Held(k);
-		public static bool GetKeyDown(KeyCode key) => s_Keys.TryGetValue(key, out KeyState k) && k.held && Time.frameCount == k.frame;
+		public static bool GetKey(KeyCode key) => s_Keys.TryGetValue(key, out KeyState k) && k.held;
+		public static bool GetKeyDown(KeyCode key) => s_Keys.TryGetValue(key, out KeyState k) && k.Changed(true);
 		public static bool GetMouseButtonDown(int button) { return false; }
 
 		public static bool anyKey
 		{
 			get
 			{
-				foreach (KeyState k in s_Keys.Values) if (Held(k)) return true;
+				foreach (KeyState k in s_Keys.Values) if (k.held) return true;
 				return false;
 			}
 		}
@@ -69,7 +82,7 @@ namespace UnityEngine
 		{
 			get
 			{
-				foreach (KeyState k in s_Keys.Values) if (k.held && Time.frameCount == k.frame) return true;
+				foreach (KeyState k in s_Keys.Values) if (k.Changed(true)) return true;
 				return false;
 			}
 		}
