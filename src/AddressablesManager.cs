@@ -155,9 +155,16 @@ public class AddressablesManager : MonoBehaviour
                     op.Value.Completed += operation =>
                     {
                         handle.loadsRemaining--;
-                        // Add throws if the GUID is already present, for example when two loads of
-                        // the same asset both finish.
-                        GUIDToLoadedAsset.Add(assetToLoad.AssetGUID, operation.Result as UnityEngine.Object);
+                        // If the GUID is already present, for example when two loads of the same
+                        // asset both finish, the extra load is released so only one stays held.
+                        if (GUIDToLoadedAsset.ContainsKey(assetToLoad.AssetGUID))
+                        {
+                            Addressables.Release(operation);
+                        }
+                        else
+                        {
+                            GUIDToLoadedAsset.Add(assetToLoad.AssetGUID, operation.Result as UnityEngine.Object);
+                        }
 
                         if (handle.loadsRemaining == 0)
                         {
