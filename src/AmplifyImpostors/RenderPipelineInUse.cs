@@ -9,6 +9,6 @@ namespace AmplifyImpostors
 		LW = 1,
 		HD = 2,
 		URP = 3,
-		Custom = 3,
+		Custom = 4,
 	}
 }
