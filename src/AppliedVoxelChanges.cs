@@ -48,7 +48,7 @@ public class AppliedVoxelChanges
                 {
                     //dont save the integrity and type if it was removed by the player
                     //(aka it was dug out but modified via opening doors/mining ore)
-                    if (!chunkData.HasClearedVoxel(kvp2.Key))
+                    if (chunkData.HasClearedVoxel(kvp2.Key))
                         continue;
                 }
                 else if (noDestroyFlags[kvp2.Value.curVoxType])
@@ -111,7 +111,7 @@ public class AppliedVoxelChanges
             if (usesNewProceduralVoxelState)
             {
                 int cI = 0;
-                int byteCount = saveChunkData.modBytes.Count;
+                int byteCount = saveChunkData.modBytes?.Count ?? 0;
                 while (cI < byteCount)
                 {
                     int fullByte = saveChunkData.modBytes[cI++];
