@@ -9,6 +9,7 @@ public class AudioCollection : MonoBehaviour
 {
     [SerializeField] private List<AudioSource> audioSources;
     private List<float> maxVolumes;
+    private Coroutine fadeRoutine;
 
     private void Awake()
     {
@@ -50,12 +51,14 @@ public class AudioCollection : MonoBehaviour
     public void FadeIn(float duration)
     {
         Play();
-        StartCoroutine(Fade(0.0f, 1.0f, duration));
+        if (fadeRoutine != null) StopCoroutine(fadeRoutine);
+        fadeRoutine = StartCoroutine(Fade(0.0f, 1.0f, duration));
     }
 
     public void FadeOut(float duration)
     {
-        StartCoroutine(Fade(1.0f, 0.0f, duration));
+        if (fadeRoutine != null) StopCoroutine(fadeRoutine);
+        fadeRoutine = StartCoroutine(Fade(1.0f, 0.0f, duration));
     }
 
     /// <summary>
@@ -91,12 +94,12 @@ public class AudioCollection : MonoBehaviour
         {
             audioSources[i].volume = Mathf.Lerp(0, maxVolumes[i], newVolume);
 
-            // Zero mutes only playing sources; above zero unmutes only stopped ones.
+            // Zero mutes only playing sources; above zero unmutes them.
             if(newVolume <= 0 && audioSources[i].isPlaying)
             {
                 audioSources[i].mute = true;
             }
-            else if(newVolume > 0 && !audioSources[i].isPlaying)
+            else if(newVolume > 0)
             {
                 audioSources[i].mute = false;
             }
