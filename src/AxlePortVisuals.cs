@@ -36,9 +36,8 @@ public class AxlePortVisuals : PortVisuals
         if (gridInfo.axlePorts.Length <= portIndex) return;
         ref AxlePortConnection portData = ref gridInfo.axlePorts[portIndex];
 
-        // Only a change of status triggers a refresh. A new extension amount with the same status
-        // is not picked up.
-        if (portData.status != _curStatus)
+        // A change of status or of extension amount triggers a refresh.
+        if (portData.status != _curStatus || portData.extensionAmount != _extensionAmount)
         {
             _curStatus = portData.status;
             _extensionAmount = portData.extensionAmount;
