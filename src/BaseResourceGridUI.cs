@@ -308,13 +308,12 @@ public abstract class BaseResourceGridUI : MonoBehaviour
     {
         if (coords.x >= tableDimensions.x)
         {
-            // Caps at the dimension itself, one past the last valid column or row, not at
-            // dimension - 1.
-            coords.x = tableDimensions.x;
+            // Caps at dimension - 1, the last valid column or row.
+            coords.x = tableDimensions.x - 1;
         }
         if (coords.y >= tableDimensions.y)
         {
-            coords.y = tableDimensions.y;
+            coords.y = tableDimensions.y - 1;
         }
         else if (coords.y < 0)
         {
