@@ -100,8 +100,8 @@ public class BiomeBounds
     {
         var bb1 = biomeBounds[index];
         // A bound too thin to peel is marked external whole.
-        if (bb1.max.x - bb1.min.x < BORDER_OVERLAP || bb1.max.y - bb1.min.y < BORDER_OVERLAP ||
-            bb1.max.z - bb1.min.z < BORDER_OVERLAP)
+        if (bb1.max.x - bb1.min.x < 2*BORDER_OVERLAP || bb1.max.y - bb1.min.y < 2*BORDER_OVERLAP ||
+            bb1.max.z - bb1.min.z < 2*BORDER_OVERLAP)
         {
             bb1.borderType = BorderType.ExternalBorder;
             return;
@@ -136,7 +136,9 @@ public class BiomeBounds
         
         bb1.GetIntersect(bb2, out var cutMin, out var cutMax);
         
-        SplitBound(bb1, biomeBounds, cutMin, cutMax, index + 1, true, false);
+        var added = SplitBound(bb1, biomeBounds, cutMin, cutMax, index + 1, true, false);
+        if (otherIndex > index)
+            otherIndex += added;
         
         bb1.min = cutMin;
         bb1.max = cutMax;
