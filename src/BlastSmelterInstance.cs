@@ -176,13 +176,13 @@ public struct BlastSmelterInstance : IMachineInstance<BlastSmelterInstance, Blas
         }
     }
     /// <summary>
-    /// Takes the whole stack from fuel slot 0 as one charge; only fires while currentFuelInfo is
+    /// Takes one unit of the fuel in slot 0 as one charge; only fires while currentFuelInfo is
     /// null.
     /// </summary>
     bool ConsumeFuel()
     {
         ref var fuelVent = ref GetFuelInventory();
-        return currentFuelInfo == null && fuelVent.RemoveResourcesFromSlot(0, SlotTransferMode.All).count > 0;
+        return currentFuelInfo == null && fuelVent.RemoveResourcesFromSlot(0, SlotTransferMode.Single).count > 0;
     }
     /// <summary>
     /// lastFuel keeps the id of the last fuel seen and is left unchanged when the fuel slot
