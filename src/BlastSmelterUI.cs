@@ -281,9 +281,8 @@ public class BlastSmelterUI : MachineMenuWithInventoryUI<BlastSmelterInstance>
 		BlastSmelterInstance blastSmelterInstance = _myMachineRef.Get();
 		inventoryMenus.RefreshAll(hardRefresh);
 		inventoryMenus.RefreshSelectionState();
-		// selectedSlot is null when there is no current inventory view. Unlike DrillUI.Set, this
-		// code has no guard for that case.
-		if (selectedSlot.hasResourceSet)
+		// selectedSlot is null when there is no current inventory view. That case shows as empty.
+		if (selectedSlot != null && selectedSlot.hasResourceSet)
 		{
 			selectedInfoText.SetLocFormatString("{0} x{1}", new object[2]
 			{
@@ -295,7 +294,7 @@ public class BlastSmelterUI : MachineMenuWithInventoryUI<BlastSmelterInstance>
 		{
 			selectedInfoText.SetLocFormatString("(Empty)");
 		}
-		selectedInfoText.alpha = (selectedSlot.grayedOut ? 0.3f : 1f);
+		selectedInfoText.alpha = ((selectedSlot != null && selectedSlot.grayedOut) ? 0.3f : 1f);
 		// The fuel area is always shown, because this machine always takes explosives.
 		fuelMask.ToggleEverything(true);
 		// Ghost slots show missing recipe ingredients. Filling starts after the occupied slots.
