@@ -366,11 +366,26 @@ public class OnNumberOfPlayerBuiltBaseBuildingOccupiedVoxelsExist : ProgressionC
     public override int progressMax => amount;
 
     /// <summary>
-    /// This divides the plain player-built structure count by an area target and ignores the object
-    /// type, so it can differ from Evaluate.
+    /// This divides the player-built area of the chosen object type, capped at the target, by the
+    /// area target, matching what Evaluate checks.
     /// </summary>
     public override float Progress(List<ProgressionCondition> otherConditions)
     {
-        return Mathf.Clamp01((float)MachineManager.instance.GetMachineList(MachineTypeEnum.Structure).GetPlayerBuiltCount() / (float)amount);
+        return Mathf.Clamp01((float)PlayerBuiltAreaCappedAtAmount() / (float)amount);
+    }
+
+    private int PlayerBuiltAreaCappedAtAmount()
+    {
+        var list = MachineManager.instance.GetMachineList(MachineTypeEnum.Structure);
+        int low = 0, high = amount;
+        while (low < high)
+        {
+            int mid = low + (high - low + 1) / 2;
+            if (list.IsPlayerBuiltAreaGreaterThanOrEqualTo(objectType, mid))
+                low = mid;
+            else
+                high = mid - 1;
+        }
+        return low;
     }
 }
