@@ -310,14 +310,17 @@ public class BuilderUI : MonoBehaviour
 
     private void UpdateGridModifiers(bool hasGridAlignment)
     {
-        // Without a builder every pool is emptied; UpdateValues is not called here, so the GPU
-        // data keeps its last contents.
+        // Without a builder every pool is emptied and the empty sets are uploaded to the GPU data.
         if (!hasGridAlignment)
         {
             clearanceCubePool.ClearForFrame();
             inserterIconCubePool.ClearForFrame();
             invalidCubePool.ClearForFrame();
             specialCubePool.ClearForFrame();
+            clearanceCubePool.UpdateValues();
+            inserterIconCubePool.UpdateValues();
+            invalidCubePool.UpdateValues();
+            specialCubePool.UpdateValues();
             return;
         }
 
@@ -347,11 +350,11 @@ public class BuilderUI : MonoBehaviour
         _lastGridDim = gridInfo.Dimensions;
         if (_invalidFunc == null)
         {
-            // Cached lambdas capture this frame's builder and GridManager on first creation and
-            // keep using those captured references afterwards.
+            // Cached lambdas capture this frame's GridManager on first creation and keep using
+            // that reference afterwards; the current builder is read on every call.
             _invalidFunc = (Vector3Int currentIntPosition) =>
             {
-                return builder.CheckSingleCoordInvalid(VoxelManager.instance, currentIntPosition, _lastGridDim);
+                return Player.instance.builder.CurrentBuilder.CheckSingleCoordInvalid(VoxelManager.instance, currentIntPosition, _lastGridDim);
             };
         }
 
