@@ -44,6 +44,7 @@ public class ButtonPromptUI : MonoBehaviour {
     bool replaceStringPattern;
     bool useValueAssigns;
     string replacementText;
+    string displayedText;
     /// <summary>
     /// Every occurrence of this tag in the prompt text is replaced by the primary action's glyph
     /// string.
@@ -130,11 +131,14 @@ public class ButtonPromptUI : MonoBehaviour {
             if (glyph != null) {
                 // If the text was changed from outside since setup, the template is rebuilt from
                 // the new text first.
-                if (replacementText != promptText.text) { PrepareTextReplace(); }
-                // conversion.to is a format string taking {0} as the controller name and {1} as
-                // the glyph name.
-                string replaceText = string.Format(conversion.to, glyph.controllerName, glyph.glyphName);
-                promptText.SetTextIfChanged(string.Format(replacementText, replaceText));
+                if (displayedText != promptText.text) { PrepareTextReplace(); }
+                if (replaceStringPattern) {
+                    // conversion.to is a format string taking {0} as the controller name and {1} as
+                    // the glyph name.
+                    string replaceText = string.Format(conversion.to, glyph.controllerName, glyph.glyphName);
+                    displayedText = string.Format(replacementText, replaceText);
+                    promptText.SetTextIfChanged(displayedText);
+                }
             }
         }
 
@@ -143,6 +147,9 @@ public class ButtonPromptUI : MonoBehaviour {
         if (promptText && performStringReplacement) {
             if (GameDefines.instance == null) { Debug.LogWarning("Button Prompt unable to perform text replacement because GameDefines Instance is null.", this); return; }
 
+            displayedText = promptText.text;
+            replaceStringPattern = false;
+            useValueAssigns = false;
             int ctrlTagCount = 0;
             int initialIndex = 0;
             // Counts non-overlapping tags, moving past each match so the same tag is never counted
