@@ -15,6 +15,7 @@ public class CameraClippingPlaneCulling : MonoBehaviour
     private void LateUpdate()
     {
         if (Player.instance == null) return;
+        if (numCasts.x < 1 || numCasts.y < 1) return;
         
         // Step is chosen so the grid includes both viewport edges 0 and 1. numCasts below 2 gives
         // a zero or negative step.
