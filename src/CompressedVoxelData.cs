@@ -221,6 +221,17 @@ public struct SavedVoxelDataCollection {
 		}
 	}
 
+	private static void ReadFully(Stream stream, byte[] buffer, int count) {
+		int offset = 0;
+		while ( offset < count ) {
+			int read = stream.Read(buffer, offset, count - offset);
+			if ( read <= 0 ) {
+				break;
+			}
+			offset += read;
+		}
+	}
+
 	public static SavedVoxelDataCollection DecodeFromByteStream(Stream memStream) {
 		SavedVoxelDataCollection retVal = default;
 		// The cache and the unbreakable fill are built before parsing, so a stream that fails
@@ -231,14 +242,14 @@ public struct SavedVoxelDataCollection {
 
 		byte[] byteCache = new byte[sizeof(int)];
 		try {
-			memStream.Read(byteCache, 0, 3);
+			ReadFully(memStream, byteCache, 3);
 
 			//Gets the starting chunk and which direction the chunks banked form it.
 			retVal.startingChunk = byteCache[0] +
 				(byteCache[1] << 8) +
 				(byteCache[2] << 16);
 
-			memStream.Read(byteCache, 0, 3);
+			ReadFully(memStream, byteCache, 3);
 
 			retVal.xNum = byteCache[0];
 			retVal.yNum = byteCache[1];
@@ -248,10 +259,10 @@ public struct SavedVoxelDataCollection {
 
 			retVal.rawData = new ChunkData[retVal.xNum * retVal.yNum * retVal.zNum];
 			for ( int i = 0; i < numChunks; i++ ) {
-				memStream.Read(byteCache, 0, sizeof(short));
+				ReadFully(memStream, byteCache, sizeof(short));
 				int len = byteCache[0] + (byteCache[1] << 8);
 				byte[] buffer = new byte[len];
-				memStream.Read(buffer, 0, len);
+				ReadFully(memStream, buffer, len);
 				retVal.rawData[i] = new ChunkData() {
 					compressedBytes = buffer,
 					cachedBytes = null,
