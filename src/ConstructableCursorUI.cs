@@ -170,6 +170,8 @@ public class ConstructableCursorUI : MonoBehaviour
                 HideCraftMoreWarning();
                 return;
             }
+            WELVEREL_Utils.SetLocFormatString(errorMessage, insufficientResourcesMessage);
+            WELVEREL_Utils.ToggleAlpha(errorMessageGroup, true);
         } else if (info is EquippableResourceInfo && ((EquippableResourceInfo)info).consumable &&
                    !Player.instance.inventory.HasAnyOfResource(((EquippableResourceInfo)info).uniqueId)) {
             if (!isRefresh || lastSetCraftMoreMessage != info.uniqueId) {
