@@ -50,6 +50,7 @@ public class ConstructableResourceSlotUI : MonoBehaviour
 
         resourceIcon.sprite = null;
         resourceIcon.enabled = false;
+        notEnoughResourcesIcon.enabled = false;
 
         resourceAmount.text = "";
         resourceName.text   = "";
