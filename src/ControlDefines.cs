@@ -170,9 +170,9 @@ public class ControlDefines : ScriptableObject
         bool changedState = false;
         if (isMouseKeyboard == flowManager.useController)
         {
-            // The && binds tighter than ||, so pauseMenuOpen is read even when UIManager.instance
-            // is null.
-            if (flowManager.currentScreen == FlowManager.ScreenType.MainMenu || UIManager.instance != null && !UIManager.instance.anyMenuOpen || UIManager.instance.pauseMenuOpen)
+            // The menu flags are read only when UIManager.instance
+            // is not null.
+            if (flowManager.currentScreen == FlowManager.ScreenType.MainMenu || UIManager.instance != null && (!UIManager.instance.anyMenuOpen || UIManager.instance.pauseMenuOpen))
                 if (!FlowManager.isTransitioning)
                 {
                     flowManager.useController = !isMouseKeyboard;
