@@ -119,7 +119,7 @@ public class ConveyorDefinition : MachineDefinition<ConveyorInstance, ConveyorDe
     public override void InitOverrideSettings()
     {
         base.InitOverrideSettings();
-        runtimeSettings.beltSpeed = beltThroughputPerMinute;
+        runtimeSettings.beltSpeed = (beltThroughputPerMinute * 0.42f) / 60f;
         // Game mode overrides replace the default belt speed and power use for this machine.
         if (GameState.instance.gameModeSettings.machineSettingsLookup.TryGetValue(uniqueId, out var settingsToOverrideDic)) {
             if (settingsToOverrideDic.TryGetValue(EGameModeFieldName.Conveyor_BeltSpeed, out EGameModeSettingType gameModeSettingType)) {
