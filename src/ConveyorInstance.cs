@@ -421,9 +421,9 @@ public struct ConveyorInstance : IMachineInstance<ConveyorInstance, ConveyorDefi
                 belt_min_available_space = WELVEREL_Utils.Max(belt_min_available_space, pos + 0.42f);
                 index = i + 1;
             }
-            // Items at least one spacing below the current upper limit pull that limit down to one
+            // Items within one spacing below the current upper limit pull that limit down to one
             // spacing before themselves.
-            if (belt_max_available_space - pos >= 0.42f)
+            if (belt_max_available_space - pos <= 0.42f)
             {
                 belt_max_available_space = WELVEREL_Utils.Min(belt_max_available_space, pos - 0.42f);
             }
