@@ -286,7 +286,7 @@ public class CraftingQueue
                     queuedCraftable.processedOutput.Add(new QueuedCraftable.ResCount
                     {
                         resType  = resId,
-                        quantity = toReduceReturns,
+                        quantity = Mathf.Min(toCompleteCrafting, toReduceReturns),
                     });
                     
                     toReduceReturns -= toCompleteCrafting;
@@ -396,8 +396,8 @@ public class CraftingQueue
                             SchematicsRecipeData recipeData;
                             PlayerCrafting.GetHandcraftingRecipe(resInfo, out recipeData);
                             // The craft counts as made from raw resources when any consumed
-                            // resource id has no ResourceInfo.
-                            fromRawResources |= resInfo == null;
+                            // resource has no handcrafting recipe.
+                            fromRawResources |= recipeData == null;
                         }
                         
                         if (currentCrafting.output.Count > 0)
@@ -417,7 +417,7 @@ public class CraftingQueue
                         // next queue.
                         if (craftQueue.Count <= 1)
                         {
-                            foreach (KeyValuePair<int,int> ret in expectedReturns)
+                            foreach (KeyValuePair<int,int> ret in new List<KeyValuePair<int,int>>(expectedReturns))
                             {
                                 if (ret.Value > 0)
                                 {
