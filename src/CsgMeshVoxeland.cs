@@ -54,7 +54,7 @@ public class CsgMeshVoxeland : VoxelActionComponent
         }
         for (int i = 0; i < attachedColliders.Length; i++)
         {
-            CarveOutForCollider(attachedColliders[i], doPrep);
+            CarveOutForCollider(attachedColliders[i], doPrep || attachedColliders.Length > 1);
         }
 
         cachedTRSMatrix = transform.localToWorldMatrix;
@@ -193,7 +193,7 @@ public class CsgMeshVoxeland : VoxelActionComponent
                 Ray dataCheckRay = new Ray(new Vector3(x + 0.5f, overallMin.y - 0.5f, z + 0.5f), Vector3.up);
                 if (col.Raycast(dataCheckRay, out RaycastHit firstHit, extraHeight))
                 {
-                    long packedXZ = ((long)x << 32) + z;
+                    long packedXZ = ((long)x << 32) | (uint)z;
 
                     // Then, we are going down so we find the FIRST upward-facing triangle above the mesh in the voxel.
                     Ray backRay = new Ray(new Vector3(x + 0.5f, overallMax.y + 1.5f, z + 0.5f), Vector3.down);
@@ -321,6 +321,7 @@ public class CsgMeshVoxeland : VoxelActionComponent
                         if (emptyValue != Data.emptyByte)
                         {
                             absoluteLowestTile = y;
+                            break;
                         }
                     }
                     if (emptyValue == Data.emptyByte)
@@ -479,6 +480,7 @@ public class CsgMeshVoxeland : VoxelActionComponent
                         if (emptyValue != Data.emptyByte)
                         {
                             absoluteLowestTile = y;
+                            break;
                         }
                     }
                     if (emptyValue == Data.emptyByte)
@@ -554,7 +556,7 @@ public class CsgMeshVoxeland : VoxelActionComponent
     {
         int firstCoord = isX ? itr : test;
         int secondCoord = isX ? test : itr;
-        long packed = ((long)firstCoord << 32) + secondCoord;
+        long packed = ((long)firstCoord << 32) | (uint)secondCoord;
         if (!edges.ContainsKey(packed))
         {
             return false;
@@ -613,7 +615,7 @@ public class CsgMeshVoxeland : VoxelActionComponent
     {
         int firstCoord = isX ? itr : test;
         int secondCoord = isX ? test : itr;
-        long packed = ((long)firstCoord << 32) + secondCoord;
+        long packed = ((long)firstCoord << 32) | (uint)secondCoord;
         if (!walls.ContainsKey(packed))
         {
             walls[packed] = new HashSet<int>();
