@@ -373,7 +373,7 @@ public class CursorDotUI : MonoBehaviour
             cursorSetting = CursorSetting.EyeDropperPaste;
             isHighlighted = Player.instance.builder.CanPasteEyeDropRecipe;
         }
-        else
+        else if (Player.instance.interaction.GetTargetInteractable() == null)
         {
             isHighlighted = false;
             cursorSetting = CursorSetting.Default;
