@@ -166,7 +166,7 @@ public class DatabankUI : CarouselMenu
             if (entries.Count > 0)
             {
                 SetEntry(selectedEntry);
-                myKnowledgePanel.Set(entries[0].knowledgePanel);
+                myKnowledgePanel.Set(entries[Mathf.Clamp(selectedEntry, 0, entries.Count - 1)].knowledgePanel);
             }
             else
             {
