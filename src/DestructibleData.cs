@@ -144,7 +144,7 @@ public class DestructibleData : ScriptableObject
 
     public void Pickup(PropStreaming.InstanceLookup lookup)
     {
-        if (!PropStreaming.PropManager.instance.GetPropData(in lookup, out PropStreaming.PropState state))
+        if (!PropStreaming.PropManager.instance.GetPropState(in lookup, out PropStreaming.PropState state))
             return;
 
         // Hitting with at least the current health, raised to the minimum break strength if lower,
