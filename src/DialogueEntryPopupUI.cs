@@ -185,6 +185,7 @@ public class DialogueEntryPopupUI : MonoBehaviour {
 
     /// <summary> Clears out all queued dialogue entries </summary>
     public void Stop() {
+        queuedEntries.Clear();
         if (_showingMessage) {
             // Stopping the coroutine skips its own DialogueEntryPlayed call, so the cut-off entry
             // and its whole chain are reported as played here.
@@ -231,6 +232,7 @@ public class DialogueEntryPopupUI : MonoBehaviour {
     private void StartNarrativeString(NarrativeEntryData entryData) {
         _showingMessage = true;
         _currentEntryBeingShown = entryData;
+        voTrackLength = 0f;
         WELVEREL_Utils.SetLocFormatString(messageText, entryData.shortText);
 
         SpeakerInfo speakerInfo = GameDefines.instance.GetSpeakerInfo(entryData.speaker);
