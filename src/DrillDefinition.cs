@@ -102,7 +102,7 @@ public class DrillDefinition : MachineDefinition<DrillInstance, DrillDefinition>
         {
             // The setting can only switch fuel off; a drill that does not use fuel never starts
             // using it.
-            runtimeSettings.usesFuel = usesFuel && !gmSettings.GetBoolValue(type);
+            runtimeSettings.usesFuel = usesFuel && gmSettings.GetBoolValue(type);
         }
         if (machSettings.TryGetValue(EGameModeFieldName.Drill_DigsPerMinute, out type))
         {
