@@ -439,8 +439,8 @@ public struct DrillInstance : IMachineInstance<DrillInstance, DrillDefinition>
 				var list = fuelInventory.GetResourceStacks(drillTargetInfo.uniqueId);
 				if (list.Count > 0)
 				{
-					// Each matching fuel stack gets its own deposit, so several matching stacks
-					// produce several deposits in one dig.
+					// Only the first matching fuel stack decides where this dig's ore goes, so
+					// each dig makes a single deposit.
 					foreach(var rs in list)
 					{
 						if((10 - rs.count) >= 1)
@@ -451,6 +451,7 @@ public struct DrillInstance : IMachineInstance<DrillInstance, DrillDefinition>
 						{
 							outputInventory.AddResources(drillTargetInfo, orePerDig);
 						}
+						break;
 					}
 				}
 				else
