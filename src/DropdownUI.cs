@@ -85,13 +85,14 @@ public class DropdownUI : MonoBehaviour
         
         if( openButton != null )
         {
+            openButton.onClick.RemoveListener( OnPressOpenListButton );
             openButton.onClick.AddListener( OnPressOpenListButton );
         }
 
         listEntries.Clear();
-        // Clear empties the old list object, not the new one; the caller's list is then held by
-        // reference, so later changes to it affect Set and labels.
-        listEntries = list;
+        // Clear empties the previous internal copy; the caller's list is copied, so later changes
+        // to it do not affect Set and labels.
+        listEntries = new List<string>( list );
         int entryCount = listEntries.Count;
         while( options.Count > entryCount)
         {
