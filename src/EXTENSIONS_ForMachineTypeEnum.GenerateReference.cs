@@ -3,8 +3,8 @@ using UnityEngine;
 public static partial class EXTENSIONS_ForMachineTypeEnum
 {
 	/// <summary>
-	/// Wraps a generic reference in the typed reference matching its kind. NONE, Floor and
-	/// Accumulator have no case, so they log an error and return null.
+	/// Wraps a generic reference in the typed reference matching its kind. NONE and Floor
+	/// have no case, so they log an error and return null.
 	/// </summary>
 	public static IMachineInstanceRef GenerateReference(this in GenericMachineInstanceRef genericRef)
 	{
@@ -64,6 +64,10 @@ public static partial class EXTENSIONS_ForMachineTypeEnum
 				return new MachineInstanceRef<TransitPoleInstance>(genericRef);
 			case MachineTypeEnum.WaterWheel:
 				return new MachineInstanceRef<WaterWheelInstance>(genericRef);
+			case MachineTypeEnum.HighVoltageCable:
+				return new MachineInstanceRef<HighVoltageCableInstance>(genericRef);
+			case MachineTypeEnum.Accumulator:
+				return new MachineInstanceRef<AccumulatorInstance>(genericRef);
 			case MachineTypeEnum.VoltageStepper:
 				return new MachineInstanceRef<VoltageStepperInstance>(genericRef);
 			case MachineTypeEnum.Explosive:
