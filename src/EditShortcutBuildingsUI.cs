@@ -313,9 +313,8 @@ public class EditShortcutBuildingsUI : MonoBehaviour
             }
             
             // Wraps the row into [0, rows) so moving up from the top row lands on the bottom one.
-            // If the table has zero rows (no active slots), tableDimensions.y is 0 and this modulo
-            // throws DivideByZeroException.
-            this._selectedCoords.y = (this.selectedCoords.y + tableDimensions.y) % tableDimensions.y;
+            // If the table has zero rows (no active slots), the row stays at 0.
+            this._selectedCoords.y = tableDimensions.y > 0 ? (this.selectedCoords.y + tableDimensions.y) % tableDimensions.y : 0;
             // Wraps the column the same way over the fixed 8 columns, so Left from column 0 goes
             // to column 7.
             this._selectedCoords.x = (this.selectedCoords.x + tableDimensions.x) % tableDimensions.x;
