@@ -98,7 +98,7 @@ public class ExchangeMachineAction : NetworkAction {
 		if(!MachineManager.instance.GetRefFromId(info.machineID, out var machine)) {
 			Debug.LogWarning($"Tried to exchange inventory with an invalid machine!");
 			success = false;
-        } else if(info.quantity == 0) {
+        } else if(info.quantity <= 0) {
 			Debug.LogWarning($"Tried to exchange with machine with 0 quantity");
 			success = false;
 
