@@ -25,7 +25,7 @@ public class ExplodeActionInfo : NetworkActionInfo {
 				}
 
 				chargeInstance.detonated = true;
-				madeChanges = PlayerDigger.instance.ExplodeArea(
+				madeChanges |= PlayerDigger.instance.ExplodeArea(
 					chargeInstance.myDef.shape,
 					chargeInstance.myDef.explosionRadius,
 					chargeInstance.myDef.explosionDepth,
@@ -35,7 +35,7 @@ public class ExplodeActionInfo : NetworkActionInfo {
 					chargeInstance.gridInfo.Center,
 					chargeInstance.visualPositionOffset,
 					ref digResultInfo);
-				return;
+				continue;
 			}
 		}
 	}
