@@ -307,7 +307,7 @@ public class FaceSnapping{
         if(hitFace.faceAxis == FaceAxis.Y){
             return (WELVEREL_Utils.Abs(snapDirection_World.x) >= 0.5f && zEdgeIsEquals)
                 || (WELVEREL_Utils.Abs(snapDirection_World.z) >= 0.5f && xEdgeIsEquals)
-                || (WELVEREL_Utils.Abs(snapDirection_World.y) >= 0.5f && (xEdgeIsEquals || zEdgeIsEquals));
+                || (WELVEREL_Utils.Abs(snapDirection_World.y) >= 0.5f && (hitSize.x == hitSize.z ? (xEdgeIsEquals || zEdgeIsEquals) : (hitSize.x > hitSize.z ? xEdgeIsEquals : zEdgeIsEquals)));
         }else if(hitFace.faceAxis == FaceAxis.Z){
             return (WELVEREL_Utils.Abs(snapDirection_World.x) >= 0.5f && yEdgeIsEquals)
                 || (WELVEREL_Utils.Abs(snapDirection_World.y) >= 0.5f && xEdgeIsEquals)
