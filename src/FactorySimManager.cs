@@ -131,7 +131,7 @@ public class FactorySimManager : MonoBehaviour, IVoxelChunkOccludable
       return (offsetIndex * CHUNK_SIZE - offsetFromChunkBase).Sqr();
     }
     // negative side
-    return (offsetFromChunkBase + (1 + offsetIndex) * CHUNK_SIZE).Sqr();
+    return (offsetFromChunkBase + (-1 - offsetIndex) * CHUNK_SIZE).Sqr();
   }
 
   public const int CHUNK_SIZE = 30;
