@@ -202,7 +202,7 @@ public class FlowManager : MonoBehaviour
         }
         
         string str = combinedData.ToString();
-        // The buffer is emptied only after a complete assembly, so the next transfer starts from
+        // The buffer is emptied after a complete assembly, so the next transfer starts from
         // index 0.
         partialMessages.Clear();
 
@@ -503,6 +503,7 @@ public class FlowManager : MonoBehaviour
             // Handles initial replay condition when not running through the editor
             if (_joinAsClient && !isReplayMode)
             {
+                partialMessages.Clear();
                 NetworkConnector.ConnectAsClient();
 
                 // Wait for the save data from the host to arrive
