@@ -157,8 +157,8 @@ public class GPUI_Manager
                 continue;
             }
 
-            // A prototype that is already registered returns false, so the plant slot gets -1 even
-            // though a group exists for it. The plant settings are applied only on first
+            // A prototype that is already registered returns false, and the plant slot then uses
+            // the existing group. The plant settings are applied only on first
             // registration.
             if (CreateGroupHelper(plant.prototype, out var retGroup, $"Plant Mesh #{i}", plant.prototype))
             {
@@ -168,7 +168,7 @@ public class GPUI_Manager
             }
             else
             {
-                plantLookup[i] = -1;
+                plantLookup[i] = retGroup != null ? retGroup.groupId : -1;
             }
         }
 
@@ -340,9 +340,11 @@ public class GPUI_Manager
 
     public DataForGPUI CreateGroupConveyorResource(ResourceInfo res)
     {
-        // Throws when conveyorResourcePrefab is null or has no GPUInstancerPrefab component.
-        // GetComponent returns null, and .prefabPrototype on it fails.
-        var prototype = res.conveyorResourcePrefab.GetComponent<GPUInstancerPrefab>().prefabPrototype;
+        // Returns null when conveyorResourcePrefab is null or has no GPUInstancerPrefab component.
+        var gpuiPrefab = res.conveyorResourcePrefab != null ? res.conveyorResourcePrefab.GetComponent<GPUInstancerPrefab>() : null;
+        if (gpuiPrefab == null)
+            return null;
+        var prototype = gpuiPrefab.prefabPrototype;
         return CreateGroupHelper(prototype, out var retGroup, res.displayName, res)
             ? (retGroup.updateType = ClearBufferType.ConveyorResource, retGroup).Item2
             : retGroup;
