@@ -392,6 +392,11 @@ public class GameDefines : ScriptableObject
         _cachedRecipeLookupArray = new SchematicsRecipeData[maxRecipeId + 1];
         for (int i = schematicsRecipeEntries.Count - 1; i >= 0; i--)
         {
+            if (schematicsRecipeEntries[i] == null)
+            {
+                continue;
+            }
+
             _cachedRecipeLookupArray[schematicsRecipeEntries[i].uniqueId] = schematicsRecipeEntries[i];
         }
 
@@ -481,6 +486,10 @@ public class GameDefines : ScriptableObject
         for (int i = 0; i < schematicsRecipeEntries.Count; i++)
         {
             SchematicsRecipeData recipe = schematicsRecipeEntries[i];
+            if (recipe == null)
+            {
+                continue;
+            }
 
             // Thresher recipes are indexed by each output that is itself a thresher-method
             // resource. They are marked for display only after sorting, further down. Every other
@@ -615,6 +624,11 @@ public class GameDefines : ScriptableObject
         for (int i = 0; i < schematicsRecipeEntries.Count; i++)
         {
             SchematicsRecipeData recipe = schematicsRecipeEntries[i];
+            if (recipe == null)
+            {
+                continue;
+            }
+
             recipe.runtimeIngQuantities = new int[recipe.ingQuantities.Length];
             Array.Copy(recipe.ingQuantities,0, recipe.runtimeIngQuantities, 0, recipe.ingQuantities.Length);
 
@@ -1010,7 +1024,8 @@ public class GameDefines : ScriptableObject
                 continue;
             }
 
-            if (recipe.craftTierRequired <= tier && recipe.ingTypes.Length <= maxIngredients)
+            if (recipe.craftingMethod == craftMethod && recipe.craftTierRequired <= tier &&
+                recipe.ingTypes.Length <= maxIngredients)
             {
                 if (knownResourcesOnly)
                 {
@@ -1572,6 +1587,11 @@ public class GameDefines : ScriptableObject
             for (int i = 0; i < schematicsRecipeEntries.Count; i++)
             {
                 SchematicsRecipeData thisRecipe = schematicsRecipeEntries[i];
+                if (thisRecipe == null)
+                {
+                    continue;
+                }
+
                 CraftingMethod method = thisRecipe.craftingMethod;
 
                 if (thisRecipe.outputTypes.Length == 1)
