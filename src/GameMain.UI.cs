@@ -402,9 +402,9 @@ public class OmniseekerUI : UnityEngine.MonoBehaviour
 
             // Frequencies on the high side of the wrap are shifted down to sit on the same line as
             // the shifted lower bound.
-            if(x > this.currentLowerBound)
+            if(x >= this.currentLowerBound)
             {
-                x -= this.maxFreqValue;
+                x -= this.maxFreqValue + this.freqStep;
             }
         } else if(this.currentUpperBound < this.currentLowerBound)
         {
