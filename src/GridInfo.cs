@@ -189,7 +189,7 @@ public struct GridInfo {
             ref ModifyOperationData op = ref this.voxelFootprintModifyOperations[i];
             // An operation tagged 0 always applies; a tagged operation is skipped unless the
             // chosen variation's bit is among its tags.
-            op.skip = (int)info.voxelFootprintVariationIndices[i] != 0 && !v.HasFlag(info.voxelFootprintVariationIndices[i]);
+            op.skip = (int)info.voxelFootprintVariationIndices[i] != 0 && ((int)v & (int)info.voxelFootprintVariationIndices[i]) == 0;
         }
     }
 
