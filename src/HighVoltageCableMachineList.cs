@@ -220,7 +220,7 @@ public class HighVoltageCableMachineList : MachineInstanceList<HighVoltageCableI
             ref var groupsTmp = ref groupLookup[0];
             if (showGPUIMeshes)
             {
-                for (int j = 0; j < groupLookup.Length; j++)
+                for (int j = 0; j < groupsTmp.Length; j++)
                 {
                     // Groups 0 and 1 are always drawn; group 2 only with a start splitter and
                     // group 3 only with an end splitter, matching the collider flags.
