@@ -954,7 +954,14 @@ public class HologramPreviewData : ScriptableObject
                 break;
             case StreamedHologramData.MaterialType.BuildEffect:
                 for (int i = 0; i < renderableInstances.Length; i++) {
-                    if (useSkips) if (renderableInstances[i].skipsArray[registeredIndex]) continue;
+                    if (useSkips) if (renderableInstances[i].skipsArray[registeredIndex]) {
+                        if (renderableInstances[i].materialSet.hideOnBuildEffect) continue;
+                        // A skipped renderable still takes its fixed slot, holding a zero matrix
+                        // that draws nothing, so later slots stay paired with their source's data.
+                        arrayStartIndex = IncrementCountAndGetArrayIndex(i, ref renderableInstances[i].fixedBuildEffectCount, ref renderableInstances[i].activeFixedBuildEffectArrayCount, ref renderableInstances[i].fixedBuildEffectArrayCount, ref renderableInstances[i].fixedBuildEffectTrsMatrixArray, ref fixedBuildEffectPropBlockList);
+                        renderableInstances[i].fixedBuildEffectTrsMatrixArray[arrayStartIndex].Add(Matrix4x4.zero);
+                        continue;
+                    }
                     if (renderableInstances[i].materialSet.hideOnBuildEffect) continue;
                     // A fixed slot is reserved first for every visible renderable, including belt
                     // pieces. This keeps the per-renderable fixed count in step with the source
