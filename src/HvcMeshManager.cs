@@ -105,7 +105,7 @@ public class HvcMeshManager
             // The null checks cover objects Unity has already destroyed, such as on scene unload.
             foreach (var mesh in instance.meshes.Values)
             {
-                if (mesh.gameObject != null)
+                if (mesh != null && mesh.gameObject != null)
                 {
                     mesh.gameObject.ToggleActive(false);
                     UnityEngine.Object.Destroy(mesh.gameObject);
@@ -114,7 +114,7 @@ public class HvcMeshManager
             
             foreach (var mesh in instance.unused)
             {
-                if (mesh.gameObject != null)
+                if (mesh != null && mesh.gameObject != null)
                 {
                     mesh.gameObject.ToggleActive(false);
                     UnityEngine.Object.Destroy(mesh.gameObject);
