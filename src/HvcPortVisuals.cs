@@ -39,9 +39,11 @@ public class HvcPortVisuals : PortVisuals
     }
     public override void DrawForGPUI(in Matrix4x4[] worldMatrices, in Matrix4x4 baseMatrix)
     {
-        // This overload draws without checking groupId, so it needs a resolved group; with -1 the
+        // This overload skips the port when no group was resolved; with -1 the
         // index into allMeshDatas is invalid.
-        GPUI_Manager.instance.allMeshDatas[groupId].AppendWorldMatrix(baseMatrix * worldMatrices[gpui.matrixIndex]);
+        if(groupId >= 0) {
+            GPUI_Manager.instance.allMeshDatas[groupId].AppendWorldMatrix(baseMatrix * worldMatrices[gpui.matrixIndex]);
+        }
     }
     public override void DrawForGPUI(in Matrix4x4 baseMatrix)
     {
