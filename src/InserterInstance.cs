@@ -627,7 +627,7 @@ public struct InserterInstance : IMachineInstance<InserterInstance, InserterDefi
 		}
 		// For non-stack inserters this is 1 minus the held count, so a loaded one asks for 0.
 		int num = (isStack ? maxStackSize : 1) - currentHeldStackCount;
-		int num2 = ((currentHeldResType > 0) ? currentHeldResType : filterType);
+		int num2 = ((currentHeldResType >= 0) ? currentHeldResType : filterType);
 		if (!isFilter || num2 >= 0)
 		{
 			ResourceStack resourceStack;
