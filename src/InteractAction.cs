@@ -62,7 +62,7 @@ public class InteractAction : NetworkAction
                 {
                     var data = interaction.rewards[i];
 
-                    if (data.info == null)
+                    if (data == null || data.info == null)
                     {
                         UnityEngine.Debug.LogError(string.Format("Trying to award null resource as reward for {0}", data));
                         continue;
