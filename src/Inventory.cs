@@ -185,9 +185,12 @@ public struct Inventory
 			}
 		}
 
-		// An inventory that was emptied returns here without setting numConsolidatedSlots, so it
-		// keeps its previous value.
-		if (numItemsDic.Count == 0) return;
+		// An inventory that was emptied has no consolidated slots.
+		if (numItemsDic.Count == 0)
+		{
+			numConsolidatedSlots = 0;
+			return;
+		}
 
 		var tempUniqueResources = new List<ResourceInfo>();
 		foreach (int type in numItemsDic.Keys)
