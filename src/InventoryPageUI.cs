@@ -150,7 +150,7 @@ public class InventoryPageUI : MonoBehaviour {
         }
 
         // convert closest y coord to inventory index
-        closestSlotYCoord = Mathf.CeilToInt(((float)inventoryGridUI.SlotIndexToInventorySlotIndex((inventoryGridUI.tableDimensions.x - 1) * closestSlotYCoord))  / (float)inventoryGridUI.tableDimensions.x);
+        closestSlotYCoord = Mathf.CeilToInt(((float)inventoryGridUI.SlotIndexToInventorySlotIndex(inventoryGridUI.tableDimensions.x * closestSlotYCoord))  / (float)inventoryGridUI.tableDimensions.x);
 
         // return closest slot coord
         return new Vector2Int(inventoryGridUI.tableDimensions.x - 1, closestSlotYCoord);
