@@ -24,9 +24,9 @@ public class InventoryResourceSlotUI : MouseInteraction {
     [SerializeField] private CanvasGroup xCanvasGroup;
     
     /// <summary>
-    /// Starts at 0, not -1, so a fresh slot reports a resource until the first Set or Clear.
+    /// Starts at -1, so a fresh slot reports no resource until the first Set.
     /// </summary>
-    protected int _curResourceId = 0;
+    protected int _curResourceId = -1;
     public int curResourceId { get { return _curResourceId; } }
     public bool hasResourceSet { get { return _curResourceId != -1; } }
 
