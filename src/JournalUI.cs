@@ -684,10 +684,9 @@ public class JournalUI : CarouselMenu
             else if (selectedCard is JournalTaskEntryCard)
             {
                 JournalCategoryCard categoryCard = null;
-                TaskEntryInfo entryInfo = (selectedCard as JournalTaskEntryCard).currentInfo;
                 foreach (KeyValuePair<JournalCategoryCard, List<JournalTaskEntryCard>> categoryPair in currentlyDrawnCards)
                 {
-                    if (categoryPair.Key.currentInfo.label == entryInfo.category)
+                    if (categoryPair.Value.Contains((JournalTaskEntryCard)selectedCard))
                         categoryCard = categoryPair.Key;
                 }
 
