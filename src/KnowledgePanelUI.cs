@@ -152,10 +152,10 @@ public class KnowledgePanelUI : MonoBehaviour
         offsetY -= height;
 
         SetAlternatingBgColor(quoteImage);
-        // Both values are compared as signed y; when the stacked content extends past
-        // containerXfm's height, the quote is stretched so its bottom meets it. For example, with
-        // a container height of -600 and a quote at -500, the quote height becomes -600 + -500.
-        if (offsetY < containerXfm.sizeDelta.y)
+        // The container's bottom edge sits at the negated container height in signed y; when the
+        // stacked content ends short of it, the quote is stretched so its bottom meets it. For
+        // example, with a container height of 600 and a quote at -500, the quote height becomes 600 + -500.
+        if (offsetY > -containerXfm.sizeDelta.y)
         {
             quoteXfm.sizeDelta = new Vector2(quoteXfm.sizeDelta.x, containerXfm.sizeDelta.y + quoteXfm.anchoredPosition.y);
         }
