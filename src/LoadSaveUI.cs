@@ -34,9 +34,9 @@ public class LoadSaveUI : MonoBehaviour
             localXY = viewportBounds.InverseTransformPoint(xfm.TransformPoint(Vector2.up * (xfm.rect.yMax + 29.99f)));
             if (viewportBounds.rect.yMax < localXY.y)
             {
-                // This range is not clamped, so content no taller than the viewport makes the
-                // division produce a non-finite value.
-                float locXYMagnitude = contentBounds.rect.height - viewportBounds.rect.height;
+                // This range is clamped to at least 0.001 as well, so content no taller than the
+                // viewport keeps the division finite.
+                float locXYMagnitude = Mathf.Clamp(contentBounds.rect.height - viewportBounds.rect.height, 0.001f, float.MaxValue);
                 float locXYOffset = Mathf.Abs(contentBounds.InverseTransformPoint(xfm.TransformPoint(Vector2.up * xfm.rect.yMax)).y + 30);
 
                 ScrollLerpTo(scrollbar, scrollSpeed, (locXYMagnitude - locXYOffset) / locXYMagnitude);
