@@ -55,17 +55,17 @@ namespace MachineAnimations
 
             [Space(10)]
             public bool useScale = false;
-            [ShowIf("useRotation")]
+            [ShowIf("useScale")]
             public bool useXScale = false;
-            [ShowIf("useXRot")]
+            [ShowIf("useXScale")]
             public KeyFrameValue[] xScales;
-            [ShowIf("useRotation")]
+            [ShowIf("useScale")]
             public bool useYScale = false;
-            [ShowIf("useYRot")]
+            [ShowIf("useYScale")]
             public KeyFrameValue[] yScales;
-            [ShowIf("useRotation")]
+            [ShowIf("useScale")]
             public bool useZScale = false;
-            [ShowIf("useZRot")]
+            [ShowIf("useZScale")]
             public KeyFrameValue[] zScales;
 
             [ShowIf("usePosition")]
@@ -103,18 +103,21 @@ namespace MachineAnimations
                 // instead.
                 if (useRotation)
                 {
-                    Vector3 scales;
+                    Vector3 scales = localMat.lossyScale;
                     // Linear blend between the two cached frames: with betweenFrameTime 0.25,
                     // values 2 and 6 give 2*0.75 + 6*0.25 = 3.
-                    scales.x = useXScale
-                        ? cachedXScales[frameA] * (1 - betweenFrameTime) + cachedXScales[frameB] * betweenFrameTime
-                        : originalXScale;
-                    scales.y = useYScale
-                        ? cachedYScales[frameA] * (1 - betweenFrameTime) + cachedYScales[frameB] * betweenFrameTime
-                        : originalYScale;
-                    scales.z = useZScale
-                        ? cachedZScales[frameA] * (1 - betweenFrameTime) + cachedZScales[frameB] * betweenFrameTime
-                        : originalZScale;
+                    if (useScale)
+                    {
+                        scales.x = useXScale
+                            ? cachedXScales[frameA] * (1 - betweenFrameTime) + cachedXScales[frameB] * betweenFrameTime
+                            : originalXScale;
+                        scales.y = useYScale
+                            ? cachedYScales[frameA] * (1 - betweenFrameTime) + cachedYScales[frameB] * betweenFrameTime
+                            : originalYScale;
+                        scales.z = useZScale
+                            ? cachedZScales[frameA] * (1 - betweenFrameTime) + cachedZScales[frameB] * betweenFrameTime
+                            : originalZScale;
+                    }
                     Vector3 eulerAngles;
                     eulerAngles.x = useXRot
                         ? cachedXRotations[frameA] * (1f - betweenFrameTime) + cachedXRotations[frameB] * betweenFrameTime
