@@ -68,13 +68,11 @@ namespace MachineAnimations
             float cyclePos = cycleTime / this.cycleTime;
             if (loop == LoopType.PingPong)
             {
-                // The pingpong fold is applied only when cyclePos exceeds cycleTime, so it
-                // compares a normalised position against a duration.
-                if (cyclePos > this.cycleTime)
+                if (cycleTime > this.cycleTime)
                 {
-                    cyclePos = (2.0f * this.cycleTime) - cyclePos;
+                    cyclePos = (2.0f * this.cycleTime) - cycleTime;
 
-                    cyclePos = cyclePos / (this.cycleTime * 2.0f);
+                    cyclePos = cyclePos / this.cycleTime;
                 }
             }
 
@@ -96,11 +94,11 @@ namespace MachineAnimations
             float cyclePos = cycleTime / this.cycleTime;
             if (loop == LoopType.PingPong)
             {
-                if (cyclePos > this.cycleTime)
+                if (cycleTime > this.cycleTime)
                 {
-                    cyclePos = (2.0f * this.cycleTime) - cyclePos;
+                    cyclePos = (2.0f * this.cycleTime) - cycleTime;
 
-                    cyclePos = cyclePos / (this.cycleTime * 2.0f);
+                    cyclePos = cyclePos / this.cycleTime;
                 }
             }
 
