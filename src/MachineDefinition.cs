@@ -555,13 +555,13 @@ public abstract class MachineDefinition<T,V> : BuilderInfo, IMachineDefinition
         machineManager.Register<T, V>(this as V);
         if (rawBuilderPrefab != null)
         {
-            // The flag becomes true if at least one light has static parameters.
-            bool hasStaticLightParams = false;
+            // The flag stays true only if every light has static parameters.
+            bool hasStaticLightParams = true;
             foreach (var lightData in bakedData.lightData)
             {
-                if (lightData.isParamsStatic)
+                if (!lightData.isParamsStatic)
                 {
-                    hasStaticLightParams = true;
+                    hasStaticLightParams = false;
                 }
             }
             bakedData.allLightsStaticParams = hasStaticLightParams;
