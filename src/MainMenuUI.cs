@@ -798,7 +798,7 @@ public class MainMenuUI : MonoBehaviour
 				this.ConfirmMenuSelection();
 			}
 		}
-		if (InputHandler.instance.UIShortcut2Pressed && this.slotsHasFocus && this.inSaveColumn)
+		if (InputHandler.instance.UIShortcut2Pressed && this.slotsHasFocus && this.inSaveColumn && this.saveFileSelectionIndex >= 0)
 		{
 			this.preDeleteSave = this.saveFileSelectionIndex;
 			this.preDeleteSlot = this.slotDisplayed;
@@ -1268,11 +1268,8 @@ public class MainMenuUI : MonoBehaviour
 			int slotIndex = i;
 			int slot = slotList[slotIndex];
 			SlotUI slotUI = global::UnityEngine.Object.Instantiate<SlotUI>(this.slotEntryPrefab, this.xfmSlotEntries);
-			// This position is immediately overwritten by the next assignment, which uses the save
-			// entry count.
 			slotUI.xfm.anchoredPosition = new Vector2(0f, (float)(-(float)this.slotEntries.Count) * y);
 			slotUI.slot = slot;
-			slotUI.xfm.anchoredPosition = new Vector2(0f, (float)(-(float)this.saveEntries.Count) * y);
 			// Hover only highlights, with justHighlight set to true. Clicking also switches the
 			// displayed slot and lists its saves.
 			slotUI.Setup(slot, !FlowManager.instance.useController, delegate
