@@ -95,11 +95,20 @@ public class MainReceiver : MonoBehaviour, IInteractable
     {
         allReceivers.Add(this);
         lightRenderer.material = lightOff;
+        if (messageQueued)
+        {
+            StartCoroutine(Blink());
+        }
     }
 
     public void OnDisable()
     {
         allReceivers.Remove(this);
+        currentlyBlinking = false;
+        foreach(var l in lights)
+        {
+            l.gameObject.SetActive(false);
+        }
     }
 
     public void Interact()
