@@ -671,14 +671,14 @@ public class MassTransitBuilder : ProceduralBuilder
 
             if (currentPlacementType == MachineTypeEnum.TransitPole && originalPlacementType == MachineTypeEnum.TransitDepot)
             {
-                SetToDef(depotDef);
+                SetToDef(currentDepotType);
                 return false;
             }
 
             CancelCable();
             if (originalPlacementType == MachineTypeEnum.TransitDepot)
             {
-                SetToDef(depotDef);
+                SetToDef(currentDepotType);
             }
             return false;
         }
@@ -853,11 +853,11 @@ public class MassTransitBuilder : ProceduralBuilder
 
         if (currentPlacementType == MachineTypeEnum.TransitPole || canContinueAfterCable)
         {
-            SetToDef(poleDef);
+            SetToDef(poleDef, false);
         }
         else if (currentDepotType != null)
         {
-            SetToDef(depotDef);
+            SetToDef(currentDepotType);
             canContinueAfterCable = false;
         }
 
@@ -926,7 +926,7 @@ public class MassTransitBuilder : ProceduralBuilder
             switch (originalPlacementType)
             {
                 case MachineTypeEnum.TransitDepot:
-                    SetToDef(depotDef);
+                    SetToDef(currentDepotType);
                     break;
                 case MachineTypeEnum.TransitPole:
                     SetToDef(poleDef);
