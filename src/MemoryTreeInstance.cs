@@ -263,15 +263,17 @@ public struct MemoryTreeInstance : IMachineInstance<MemoryTreeInstance, MemoryTr
         float nextIncrement = 1;
 
         int layerIndex = -1;
+        int layerStart = 0;
         for (int i = 0; i < myDef.maxCores; ++i)
         {
-            if (i % layerMaxSize == 0)
+            if ((i - layerStart) % layerMaxSize == 0)
             {
+                layerStart = i;
                 ++layerIndex;
                 if (layerIndex == myDef.trunkHeight)
                 {
                     // The new layer size only affects the next layer boundary. The current layer
-                    // starts at index i, which is a multiple of the old size.
+                    // starts at index i, which is recorded in layerStart.
                     layerMaxSize = (myDef.headRadius * 2 + 1) * (myDef.headRadius * 2 + 1);
                 }
 
