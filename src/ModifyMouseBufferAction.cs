@@ -155,6 +155,12 @@ public class ModifyMouseBufferAction : NetworkAction
         }
     }
 
+    public override void Undo()
+    {
+        // A refused change gets no new count from the host, so the one still pending is dropped here.
+        MouseCursorBuffer.instance.HandleCountChange(MouseCursorBuffer.instance.count, false);
+    }
+
     public override string ToString()
     {
         return "ModifyMouseBufferAction: isPickup: " + isPickup + ", resID: " + resID + ", quantity: " + quantity + " clearBuffer: " + clearBuffer + " inventorySlot: " + inventorySlot;

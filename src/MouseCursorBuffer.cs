@@ -357,9 +357,8 @@ public class MouseCursorBuffer
 	//deltaCount is positive if expected to increase stack size
     bool DoChangeHeldStackSize(int deltaCount)
     {
-        // The pending change is reset as soon as the action is sent, so the next resize can go out
-        // before the server replies with a new count.
-        pendingCountChange = 0;
+        // The pending change stays until the server replies with a new count, so only one resize
+        // is in flight at a time.
 
         bool isActionValid = deltaCount != 0;
         bool isPlayerInventory = !sourceMachine.IsValid();
@@ -392,6 +391,8 @@ public class MouseCursorBuffer
             }
 
         }
+        if(!isActionValid)
+            pendingCountChange = 0;
         return isActionValid;
 
 
@@ -421,6 +422,7 @@ public class MouseCursorBuffer
         int delta = newCount - count;
 
         count = newCount;
+        pendingCountChange = 0;
         if( playerInitiated )
         {
             // Only a player-initiated drop to zero or below empties the cursor. A count that drops
