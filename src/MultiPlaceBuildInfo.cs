@@ -56,12 +56,13 @@ public class MultiPlaceBuildInfo : MultiBuildInfo
         GridManager instance = GridManager.instance;
         VoxelManager instance2 = VoxelManager.instance;
 
-        // Only the x and z counts are walked. Every candidate sits at the start height, and z
-        // advances once per full row of num.
+        // The x and z counts are walked per layer. z advances once per full row of num, and the
+        // height advances once per full layer of num * num3.
         for (int i = 0; i < num4; i++)
         {
             int posX = start.x + i % num * x;
-            int posZ = start.z + i / num * z;
+            int posZ = start.z + i / num % num3 * z;
+            posY = start.y + i / (num * num3) * y;
             GridInfo myGridInfo = new GridInfo
             {
                 dims = type.dimensions,
