@@ -201,20 +201,17 @@ public class MultiplayerGameState
     {
         IsLocalPlayerInGame = TryGetPlayerIndexById(Player.instance.networkedPlayer.netId, out int playerIndex);
 
-        // Spectators return early, so on their side the state never reaches Active and no runtime
-        // runner is created.
-        if (!IsLocalPlayerInGame)
+        // Spectators skip the gun setup, but still create the runtime runner and reach Active.
+        if (IsLocalPlayerInGame)
         {
-            return;
+            // The gun is reset before the team is set again, so the team from the countdown survives
+            // the reset.
+            Player.instance.equipment.laserGun.ResetState();
+
+            EMultiplayerTeam team = _gameRuntimeState.Players[playerIndex].Team;
+
+            Player.instance.equipment.laserGun.SetTeam(team);
         }
-
-        // The gun is reset before the team is set again, so the team from the countdown survives
-        // the reset.
-        Player.instance.equipment.laserGun.ResetState();
-
-        EMultiplayerTeam team = _gameRuntimeState.Players[playerIndex].Team;
-
-        Player.instance.equipment.laserGun.SetTeam(team);
 
         _gameRuntimeRunner = ActiveGameData.GetRuntimeState();
         _gameRuntimeRunner.OnGameStart(ActiveGameData, info);
