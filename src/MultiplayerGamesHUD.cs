@@ -179,9 +179,9 @@ public class MultiplayerGamesHUD : MonoBehaviour
 		{
 			EMultiplayerTeam key = item.Key;
 			UIMultiplayerGamesTeam value = item.Value;
-			// This destroys the team widgets from the previous game, and those are the same
-			// objects held in m_uiTeams.
-			Object.Destroy(value.gameObject);
+			// This hides the team widgets from the previous game; those are the same objects
+			// held in m_uiTeams and are reused below.
+			value.gameObject.SetActive(false);
 		}
 		_uiTeamsMap.Clear();
 		List<EMultiplayerTeam> list = new List<EMultiplayerTeam>(gameState.GetTeamScores().Keys);
