@@ -60,9 +60,15 @@ public class NameInputField : MonoBehaviour
 
 	public void ResetFocus()
 	{
-		// Clears wasFocused by hand so the next Update does not see a change and leaves the
-		// blocking flags untouched.
+		// Releases the blocking flags and hides the counter here, then clears wasFocused so the
+		// next Update does not see a change.
 		EventSystem.current.SetSelectedGameObject(null);
+		if (wasFocused)
+		{
+			InputHandler.instance.uiInputBlocked = false;
+			InputHandler.instance.playerInputBlocked = false;
+			WELVEREL_Utils.ToggleAlpha(characterLimitCG, false);
+		}
 		wasFocused = false;
 	}
 
