@@ -136,6 +136,9 @@ public class NetworkedThirdPerson : NetworkBehaviour
     {
         // The owning client never shows its own avatar, and others hide it when it spawns with
         // displayModel false, because the hook does not fire for the initial state.
+        SetColorPalette(networkColor, networkColor);
+        DisplayName(displayNameRaw, displayNameRaw);
+
         if(hasAuthority || displayModel == false)
         {
             foreach(GameObject gameObject in togglableObjects)
