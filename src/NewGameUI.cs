@@ -897,7 +897,7 @@ public class NewGameUI : MonoBehaviour
     private void GetOverridesFromSelectedSettings(List<SaveState.GameModeSettingSaveInfo> settingsOverride, out int presetId, out LevelDefinition levelToUse, out bool isPresetModified)
     {
         var preset = SelectedPreset;
-        var presetMap = preset.Map;
+        var presetMap = preset.Map != null ? preset.Map : FlowManager.instance.defaultLevel;
 
         settingsOverride.Clear();
         presetId = preset.uniqueId;
