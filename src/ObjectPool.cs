@@ -50,8 +50,8 @@ public class ObjectPool
 
     public void ExpandPool()
     {
-        // Grows by 20%, rounded up, capped at 50: 12 items add 3, 300 items add 50.
-        int amount = Mathf.Min(50, Mathf.CeilToInt(allItems.Count * 0.2f));
+        // Grows by 20%, rounded up, at least 1, capped at 50: 12 items add 3, 300 items add 50.
+        int amount = Mathf.Max(1, Mathf.Min(50, Mathf.CeilToInt(allItems.Count * 0.2f)));
         ExpandPool(amount);
     }
 
