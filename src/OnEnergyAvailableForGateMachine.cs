@@ -32,6 +32,7 @@ public class OnEnergyAvailableForGateMachine : ProgressionCondition
         {
             if (doorConfig == null || !GameState.instance.resourceGateLookupByConfigType.TryGetValue(doorConfig.uniqueId, out machineRef) || !machineRef.IsValid())
                 return false;
+            targetCount = doorConfig.energyReqInMJ;
         }
 
         return GetCurrentCount() >= targetCount;
