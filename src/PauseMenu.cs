@@ -350,10 +350,6 @@ public class PauseMenu : UIMenu
             var newEntry = Instantiate(slotEntryPrefab, xfmSlotEntries);
             newEntry.xfm.anchoredPosition = new Vector2(0, -slotEntries.Count * height);
             newEntry.slot = slot;
-            // This overwrites the position set two lines above. It uses saveEntries.Count, which
-            // was cleared earlier, so every slot row lands at y = 0 and relies on any layout the
-            // parent applies.
-            newEntry.xfm.anchoredPosition = new Vector2(0, -saveEntries.Count * height);
             newEntry.Setup(slot, !FlowManager.instance.useController,
                 mouseEnterCallback: () => HighlightSlot(slotIndex, justHighlight: true),
                 mouseExitCallback: () => HighlightSlot(-1, justHighlight: true),
@@ -611,7 +607,7 @@ public class PauseMenu : UIMenu
                 if ((slotsHasFocus || !subMenuOpen))  // if slots menu is open, or no submenu is open
                 {
                     hideSelectionForMouse = false;
-                    var prevIndex = slotsHasFocus ? saveFileSelectionIndex : menuSelectionIndex;
+                    var prevIndex = slotsHasFocus ? (inSaveColumn ? saveFileSelectionIndex : slotSelectionIndex) : menuSelectionIndex;
                     if (y > joystickThreshold) //if pushing UP
                     {
                         if (slotsHasFocus)
@@ -671,10 +667,9 @@ public class PauseMenu : UIMenu
                     slotSelectionIndex = Mathf.Clamp(slotSelectionIndex, 0, slotEntries.Count - 1);
                     saveFileSelectionIndex = Mathf.Clamp(saveFileSelectionIndex, 0, saveEntries.Count - 1);
 
-                    // When the slots list has focus, only the save-file index is compared. A move
-                    // inside the slot column therefore plays no tick and doesn't call
-                    // HighlightSlot here.
-                    var nextIndex = slotsHasFocus ? saveFileSelectionIndex : menuSelectionIndex;
+                    // When the slots list has focus, the index of the active column is compared, so
+                    // a move in either column plays a tick and updates its highlight.
+                    var nextIndex = slotsHasFocus ? (inSaveColumn ? saveFileSelectionIndex : slotSelectionIndex) : menuSelectionIndex;
                     if (prevIndex != nextIndex)
                     {
                         if (slotsHasFocus && inSaveColumn)
@@ -873,7 +868,8 @@ public class PauseMenu : UIMenu
         // selected save.
         if (saveFileSelectionIndex >= 0 && saveFileSelectionIndex < allSaves.Count)
         {
-            // The loading flag stays set from here on and blocks joystick and button input.
+            // The loading flag blocks joystick and button input. It is cleared again if the save
+            // can't be loaded.
             loading = true;
             Player.instance.audio.menuSnapshot.Stop(FMOD.Studio.STOP_MODE.ALLOWFADEOUT);
 
@@ -896,12 +892,14 @@ public class PauseMenu : UIMenu
                 else
                 {
                     FMODUnity.RuntimeManager.PlayOneShot(AudioDefines.instance.error.eventReference);
+                    loading = false;
                     return;
                 }
             }
             else
             {
                 Debug.LogError("Failed to load save file `" + allSaves[saveFileSelectionIndex].fileName + "`");
+                loading = false;
             }
         }
     }
