@@ -97,6 +97,11 @@ public class PlacementDefinition : ScriptableObject
     public bool generateSpawnGizmos;
 
     public PlacementInfoCard placementInfoCard = new PlacementInfoCard();
+
+    private void OnValidate()
+    {
+        showVoxMatsList = spawnOnVoxels && limitToMaterials;
+    }
 }
 
 [System.Serializable]
