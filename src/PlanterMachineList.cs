@@ -109,9 +109,9 @@ public class PlanterMachineList : MachineInstanceList<PlanterInstance, PlanterDe
                     // The matrix for slot i comes from this planter type's visuals, so slot order
                     // must match plantMeshMatrixIndices.
                     var plantMeshMatrixIndex = slotMatrixIndicesByResId[commonInfo.resId][i];
-                    // plantLookup is indexed here with the plantIndices value, the same array
+                    // dynamicGpuiForMachineType is indexed here with the plantIndices value, the same
                     // position that was filled while building plantIndices.
-                    gpuiMan.allMeshDatas[gpuiMan.plantLookup[plantGpuiIndex]]
+                    dynamicGpuiForMachineType[plantGpuiIndex]
                         .AppendWorldMatrix(worldMatrices[plantMeshMatrixIndex]);
                 }
             }
