@@ -118,6 +118,7 @@ public class PlayerDigger : MonoBehaviour {
         // before touching any chunk.
         if (fillVal >= Data.maxByte) {
             fillVal = biome.GetByteForMaterial(playerFillMaterial);
+            overrideFillMaterial = playerFillMaterial;
         }
         if (fillVal >= Data.maxByte) {
             Debug.LogError($"Couldn't find {overrideFillMaterial} in Biome {biome}!");
@@ -680,10 +681,9 @@ public class PlayerDigger : MonoBehaviour {
                         if (isSphere && xyzDist > rSquared)
                             continue;
 
-                        // This indexes with world coords, with no vy offset, unlike
-                        // DoVoxOperation. It therefore assumes the cube's offset is in the same
-                        // space as x, y and z.
-                        int matIndex = matrix.cube.GetPos(x, y, z);
+                        // This indexes with the same vx, vy, vz offsets as DoVoxOperation, so it
+                        // reads the voxel that DoVoxOperation edits.
+                        int matIndex = matrix.cube.GetPos(x - vx, y - vy, z - vz);
                         const float kFillThreshold = 0.65f;
                         const float kDigThreshold = 0.35f;
                         if (useAddition && smoothMatrixOut.array[matIndex] > kFillThreshold) {
@@ -842,9 +842,8 @@ public class PlayerDigger : MonoBehaviour {
                     SaveState.instance.AddDigAction(vecCoord);
                     mat[vecCoord.x - vx, vecCoord.y - vy, vecCoord.z - vz] = Data.emptyByte;
                     VoxelManager.instance.cracksManager.SetCracks(vecCoord, 0.0f);
-                    // If GetMaterialForByte returned null, dereferencing type here throws; only
-                    // the ore check above guards against null.
-                    if (type.oreTypeUniqueId != -1 && type.isOre) {
+                    // GetMaterialForByte can return null, so type is checked before use.
+                    if (type != null && type.oreTypeUniqueId != -1 && type.isOre) {
                         PlayerQuestSystem.instance.OnVeinDepleted(SaveState.GetResInfoFromId(type.oreTypeUniqueId));
                     }
                 }
