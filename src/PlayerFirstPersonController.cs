@@ -260,7 +260,7 @@ public class PlayerFirstPersonController : MonoBehaviour
     /// Speed factor between 1 and 1 - maxEncumbrancePercentage. Example: 5 encumbered slots of a
     /// maximum of 5, the curve giving 1, and cap 0.6 leaves 0.4 of normal speed.
     /// </summary>
-    private float encumbranceSlowDownMultiplier => 1 - Mathf.Clamp(encumbranceCurve.Evaluate(Mathf.Clamp01((float)numEncumberedSlots / maxNumEncumberedSlots)) * maxEncumbrancePercentage, 0, maxEncumbrancePercentage);
+    private float encumbranceSlowDownMultiplier => 1 - Mathf.Clamp(encumbranceCurve.Evaluate(Mathf.Clamp01((float)numEncumberedSlots / Mathf.Max(maxNumEncumberedSlots, 1))) * maxEncumbrancePercentage, 0, maxEncumbrancePercentage);
     #endregion FirstPersonVariables
 	bool runToggledOn = false;
 	const float k_GroundedRayDistance = 1f;
@@ -468,6 +468,10 @@ public class PlayerFirstPersonController : MonoBehaviour
 
 		if (curControls != ControlState.VEHICLE && Player.instance.equipment.vehicle.equippedToToolbar && InputHandler.instance.InteractLongDown)
 		{
+			if (curControls == ControlState.RAIL_RUNNER)
+			{
+				DeactivateRailRunner();
+			}
 			ToggleVehicle();
 		}
 
@@ -1354,7 +1358,7 @@ public class PlayerFirstPersonController : MonoBehaviour
 					}
 					if (bodyCollider.height > minPossibleHeightOffset &&  distance < 0)
 					{
-						float distanceToMinHeight = originalBodyColliderHeight - minPossibleHeightOffset;
+						float distanceToMinHeight = bodyCollider.height - minPossibleHeightOffset;
 						float heightAmount = Mathf.Clamp(distance, -distanceToMinHeight, 0);
 						bodyCollider.height += heightAmount;
 						bodyCollider.center += Vector3.up * heightAmount * 0.5f;
