@@ -372,6 +372,7 @@ public class PlayerQuestSystem : MonoBehaviour
 		this.failedToDrillMaterialThisFrame.Clear();
 		this.insertersThatGaveResourcesThisFrame.Clear();
 		this.insertersThatTookResourcesThisFrame.Clear();
+		this.filterInsertersSetThisFrame.Clear();
 		this.plantsGrowingThisFrame.Clear();
 		this.unlocksActivatedThisFrame.Clear();
 		this.questMarkersThisFrame.Clear();
