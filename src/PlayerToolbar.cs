@@ -1067,7 +1067,7 @@ public class PlayerToolbar : MonoBehaviour
 		{
 			if (this.GetResource(i) == null)
 			{
-				this.SetToolbarKey(i, info as EquippableResourceInfo, true);
+				this.SetToolbarKey(i, this.selectedToolbar, info as EquippableResourceInfo, true);
 				return;
 			}
 		}
