@@ -105,9 +105,8 @@ public class PoolableBeltBuildEffect : PoolableBuildEffect
 			fallingCubesPS.gameObject.SetActive(value: false);
 			turnedOffCubeParticles = true;
 		}
-		// Keeps moving the emitter along the belt while cubes are still due, but only once the
-		// system has no live particles.
-		if (startedCubeParticles && !killedCubeParticles && !fallingCubesPS.IsAlive() && instRef.IsValid() && !erasing)
+		// Keeps moving the emitter along the belt while cubes are still due.
+		if (startedCubeParticles && !killedCubeParticles && instRef.IsValid() && !erasing)
 		{
 			ConveyorInstance cubeConveyor = instRef.Get();
 			float cubeT = Mathf.Clamp01((progress - data.cubeParticleKillSwitchTiming * startProgress) / (data.cubeParticleKillSwitchTiming * (endProgress - startProgress)));
