@@ -214,11 +214,9 @@ public class PooledParticleData : ScriptableObject
                     }
                     else
                     {
-                        // This targets the root transform, not ps, so it runs once per child
-                        // system: with 3 systems and a multiplier of 2, the root grows by a factor
-                        // of 8.
-                        pps.transform.localScale *= scaleMultiplyModifier;
-                        pps.transform.localScale += scaleAddModifier * Vector3.one;
+                        // This targets each system's own transform, once per child system.
+                        ps.transform.localScale *= scaleMultiplyModifier;
+                        ps.transform.localScale += scaleAddModifier * Vector3.one;
                     }
                 }
             }
