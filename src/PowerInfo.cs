@@ -166,8 +166,10 @@ public struct PowerInfo
         if (this.powerNetwork >= 0) 
         {
             PowerNetwork network = PowerNetwork.GetNetwork(this.powerNetwork);
-            // GetNetwork's result is used without a null check, unlike in OnNetworkChange.
-            network.AddSpikeReference(in myRef, spikeRequest, spikeTick);
+            // GetNetwork's result is null checked, as in OnNetworkChange.
+            if (network != null) {
+                network.AddSpikeReference(in myRef, spikeRequest, spikeTick);
+            }
         }
     }
 
