@@ -439,10 +439,10 @@ public class PowerNetwork
 		}
 		bool hasEnergy = totalGenerated > allOrNothingUsage;
 		// Recorded before the accumulators change anything; positive means surplus.
-		_lastAccumDelta = totalGenerated - totalUsage;
+		_lastAccumDelta = totalGenerated - totalUsage - allOrNothingUsage;
 		if (allAccumulators.Count > 0)
 		{
-			UpdateAccumulatorEnergy(dt, totalGenerated - totalUsage, ref hasEnergy);
+			UpdateAccumulatorEnergy(dt, totalGenerated - totalUsage - allOrNothingUsage, ref hasEnergy);
 		}
 		// Satisfaction is what generation has left after all-or-nothing machines, as a share of
 		// scaled usage, capped at 1: 80/100 gives 0.8. With no scaled usage it is 1 or 0 depending
