@@ -87,6 +87,12 @@ public class PowerState
             destState.availablePowerNetworkSlots.Add(availablePowerNetworkSlot);
         }
 
+        destState.availableHighVoltageNetworkSlots.Clear();
+        foreach (var availableHighVoltageNetworkSlot in availableHighVoltageNetworkSlots)
+        {
+            destState.availableHighVoltageNetworkSlots.Add(availableHighVoltageNetworkSlot);
+        }
+
         if (destState.powerNetworks.Length != powerNetworks.Length)
         {
             System.Array.Resize(ref destState.powerNetworks, powerNetworks.Length);
@@ -589,11 +595,13 @@ public class PowerState
             int startingOriginIndex = WELVEREL_Utils.GetElement(adjacentToRemovedConduits);
             var myNetwork = allConduits[startingOriginIndex].powerNetwork;
             var conductiveNetwork = PowerNetwork.GetNetwork(myNetwork);
-            // Networks already emptied by a deletion are only freed here. Their start conduit
-            // stays in the set.
+            // Networks already emptied by a deletion are freed here if not yet free. Their start
+            // conduit is dropped from the set.
             if (conductiveNetwork.myConduits.Count == 0)
             {
-                MarkPowerNetworkEmpty(myNetwork);
+                if (!availablePowerNetworkSlots.Contains(myNetwork))
+                    MarkPowerNetworkEmpty(myNetwork);
+                adjacentToRemovedConduits.Remove(startingOriginIndex);
                 continue;
             }
             
