@@ -50,6 +50,10 @@ public class PreBuiltMachine : MonoBehaviour
     /// </summary>
     protected void Start()
     {
+        if (!Application.isPlaying)
+        {
+            return;
+        }
         if (usedForPreScriptedSequence)
         {
             gameObject.SetActive(false);
