@@ -17,6 +17,8 @@ public abstract class ProceduralBuilder : MonoBehaviour
 
     public StreamedHologramData myHolo;
     protected System.Func<Vector3Int, bool> _CheckSingleCoordSpecialDelegate;
+    private Vector3Int _specialCoordsDimensions;
+    private HashSet<Vector3Int> _specialCoordsInvalidCoords;
 
     public int currentVariationIndex;
     public virtual ref GridInfo curGridPlacement => ref myNewGridInfo;
@@ -266,11 +268,13 @@ public abstract class ProceduralBuilder : MonoBehaviour
 
     public virtual void UpdateAllSpecialCoords(BuilderUI builderUi, ref BuilderUI.CubeMarkerPool specialCubePool, Vector3Int gridObjIntPosition, Vector3Int objDimensions, HashSet<Vector3Int> invalidCoords)
     {
-        // The delegate is built once and captures the first call's objDimensions and
-        // invalidCoords; later calls reuse those captured values.
+        // The delegate is built once and reads the current call's objDimensions and
+        // invalidCoords from fields refreshed on every call.
+        _specialCoordsDimensions = objDimensions;
+        _specialCoordsInvalidCoords = invalidCoords;
         if(_CheckSingleCoordSpecialDelegate == null)
         {
-            _CheckSingleCoordSpecialDelegate = (Vector3Int currentIntPosition) => CheckSingleCoordSpecial(currentIntPosition, objDimensions, invalidCoords);
+            _CheckSingleCoordSpecialDelegate = (Vector3Int currentIntPosition) => CheckSingleCoordSpecial(currentIntPosition, _specialCoordsDimensions, _specialCoordsInvalidCoords);
         }
         builderUi.UpdateCubes(specialCubePool, gridObjIntPosition, _CheckSingleCoordSpecialDelegate);
         FilterSpecialCoords(specialCubePool.currentCoords, in objDimensions);
@@ -296,10 +300,11 @@ public abstract class ProceduralBuilder : MonoBehaviour
 
     /// <summary>
     /// Scans a box of ±max height by ±max radius voxels around the footprint's bottom centre; the
-    /// dictionary is not cleared first, so a coordinate already present makes Add throw.
+    /// dictionary is cleared first, so the map is rebuilt from scratch.
     /// </summary>
     public virtual void UpdateAutoOrientationCoords()
     {
+        currentAutoOrientationCoords.Clear();
         BuilderUI builderUi = Player.instance.builder.BuilderUI;
         int minHeight = builderUi.GetMaxGridHeight();
         int minRadius = builderUi.GetMaxGridRadius();
