@@ -110,7 +110,7 @@ public class ProductionTerminalDefinition : MachineDefinition<ProductionTerminal
 		ExtraProductionTerminalSaveData jsonData = new ExtraProductionTerminalSaveData();
 		jsonData.state = inst.interactionState;
 		jsonData.energy = inst.mostEnergyAvailable;
-		jsonData.configId = inst.myConfig.uniqueId;
+		if (inst.myConfig != null) { jsonData.configId = inst.myConfig.uniqueId; }
 		saveData.stateJson = JsonUtility.ToJson(jsonData);
 	}
 
