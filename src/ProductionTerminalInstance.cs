@@ -566,7 +566,7 @@ public struct ProductionTerminalInstance : IMachineInstance<ProductionTerminalIn
             }
 
             ref Inventory input = ref GetInputInventory();
-            for (int i = 0; i < resourcesRequired.Length; ++i)
+            for (int i = 0; consumeResources && i < resourcesRequired.Length; ++i)
             {
                 if (resourcesRequired[i].quantity > 0)
                 {
@@ -574,7 +574,7 @@ public struct ProductionTerminalInstance : IMachineInstance<ProductionTerminalIn
                 }
             }
 
-            if (targetEnergyRequirement > 0)
+            if (consumeResources && targetEnergyRequirement > 0)
             {
                 PopulateUniqueHVNetworks();
 
