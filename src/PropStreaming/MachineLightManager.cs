@@ -242,8 +242,8 @@ namespace PropStreaming
                     }
 
                     // Transform writes happen only on movement, and rotation is checked only for
-                    // spot lights. For a spot light that moved without turning,
-                    // cachedFastLightPosition keeps its old value.
+                    // spot lights. The spot light's cachedFastLightPosition is refreshed below
+                    // every update.
                     if (cachedPosition != pos)
                     {
                         lightInstance.xfm.position = pos;
@@ -315,11 +315,15 @@ namespace PropStreaming
                 active = shouldActivate;
                 cachedPosition = pos;
 
-                // Point lights use their own position for the fast light. Spot lights keep the
-                // forward-offset position set above.
+                // Point lights use their own position for the fast light. Spot lights use a
+                // position offset along their forward direction.
                 if (!data.isSpotLight)
                 {
                     cachedFastLightPosition = cachedPosition;
+                }
+                else if (hasFastLight)
+                {
+                    cachedFastLightPosition = pos + matrix.rotation * FORWARD_VECTOR;
                 }
             }
 
