@@ -141,7 +141,8 @@ namespace PropStreaming
                     if (instance[0].instRef.IsValid() && instance[0].instRef.GetStreamedMachineInstance(out var streamedMachineInstance))
                     {
                         ref var commonData = ref streamedMachineInstance.GetCommonData();
-                        commonData.particles[j].ForgetParticleSystem();
+                        if (particleData[j].childParticleData.Length > 0)
+                            commonData.particles[j].ForgetParticleSystem();
                         // Resetting both indices forces the next update of that machine to create
                         // fresh particles through the respawn path.
                         commonData.prevParticleStreamingIndex = -1; //Additional safety orange onions
@@ -270,12 +271,13 @@ namespace PropStreaming
         private static void CreateParticleProxyInstances(ref NestedParticleProxyPool proxyPool, in int particleType, ref BakedMachineParticleData[] bakedData, ref ParticleProxyInstance[] instancedProxies, ref StreamedMachineCommonData commonData, in GenericMachineInstanceRef machineRef)
         {
             proxyPool.InstantiateObjects(out instancedProxies);
+            if (instancedProxies.Length > 0)
+                instancedProxies[0].instRef = machineRef;
             if (bakedData[particleType].childParticleData.Length > 0)
             {
-                // Only the first proxy is bound to the machine, and only when child data exists;
-                // ClearIndex reads instRef from this same element.
+                // Only the first proxy is bound to the machine's particle system, and only when
+                // child data exists; ClearIndex reads instRef from this same element.
                 commonData.particles[particleType].AssignParticleSystem(instancedProxies[0].ps);
-                instancedProxies[0].instRef = machineRef;
             }
         }
 
