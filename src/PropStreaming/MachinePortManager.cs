@@ -110,6 +110,10 @@ namespace PropStreaming {
         /// rebuilds the pools and the GPUI ids.
         /// </summary>
         public static void Shutdown() {
+            if (!setup) {
+                return;
+            }
+
             int len = (int) PortType.NumTypes;
             for (int i = 0; i < len; i++) {
                 int pLen = allPorts[i].Count;
