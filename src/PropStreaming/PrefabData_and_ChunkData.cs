@@ -403,6 +403,10 @@ namespace PropStreaming {
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         private void UnregisterVoxelAssociations(int index, int hardnessLevel) {
+            if (spawnData[index].voxelAssoc.surfaceVoxels == null) {
+                return;
+            }
+
             for (int i = 0; i < spawnData[index].voxelAssoc.surfaceVoxels.Length; i++) {
                 VoxelManager.instance.UnregisterAssociatedFrillSurfaceVoxel(
                     in spawnData[index].voxelAssoc.surfaceVoxels[i],
