@@ -269,7 +269,7 @@ namespace PropStreaming
 
         /// <summary>
         /// Must be called before Init. InitAllFrillboxes turns the pending list into an array and
-        /// then sets it to null, so a later call would have no list to add to.
+        /// then starts a new empty list, so a later call is used by the next Init.
         /// </summary>
         public void RegisterStreamableCollection(in SpawnDataCollection[] spawnDataCollections, in string registeredID)
         {
@@ -332,7 +332,7 @@ namespace PropStreaming
             // Snapshots the pending collections. Both lists are released once registration is
             // done.
             registeredSpawnDataCollections = tempRegisteredSpawnDataCollections.ToArray();
-            tempRegisteredSpawnDataCollections = null;
+            tempRegisteredSpawnDataCollections = new List<SpawnDataCollection>();
 
             // Sorting by registered ID makes the registration order, and so the GPUI group indices
             // and the first entry kept in propDataLookup, independent of the order in which
@@ -347,6 +347,7 @@ namespace PropStreaming
             {
                 Register(registeredSpawnDataCollections[registeredSpawnDataCollectionIDs[i].collectionIndex]);
             }
+            registeredSpawnDataCollectionIDs.Clear();
 
             gpuiGroups = tempGpuiGroups.ToArray();
             registeredSpawnDataCollections = null;
@@ -375,10 +376,10 @@ namespace PropStreaming
 
                     if (spawnDataCollection.lightData != null && spawnDataCollection.lightData.Length > 0)
                     {
-                        // These chunk index guards check only the upper bound. On an out-of-range
+                        // These chunk index guards check both bounds. On an out-of-range
                         // index, `continue` also skips the collider and audio data for that chunk
                         // ID.
-                        if (chunkArrayIndex >= VoxelManager.GetNumChunks())
+                        if (chunkArrayIndex < 0 || chunkArrayIndex >= VoxelManager.GetNumChunks())
                         {
                             Debug.LogWarning($"Trying To Register {spawnDataCollection.lightData.Length} Lights at Chunk Index {chunkArrayIndex}/{VoxelManager.GetNumChunks()}");
                             continue;
@@ -389,7 +390,7 @@ namespace PropStreaming
 
                     if (spawnDataCollection.collisionData != null && spawnDataCollection.collisionData.Length > 0)
                     {
-                        if (chunkArrayIndex >= VoxelManager.GetNumChunks())
+                        if (chunkArrayIndex < 0 || chunkArrayIndex >= VoxelManager.GetNumChunks())
                         {
                             Debug.LogWarning($"Trying To Register {spawnDataCollection.collisionData.Length} Colliders at Chunk Index {chunkArrayIndex}/{VoxelManager.GetNumChunks()}");
                             continue;
@@ -399,7 +400,7 @@ namespace PropStreaming
 
                     if (spawnDataCollection.audioSourceData != null && spawnDataCollection.audioSourceData.Length > 0)
                     {
-                        if (chunkArrayIndex >= VoxelManager.GetNumChunks())
+                        if (chunkArrayIndex < 0 || chunkArrayIndex >= VoxelManager.GetNumChunks())
                         {
                             Debug.LogWarning($"Trying To Register {spawnDataCollection.audioSourceData.Length} Audio Sources at Chunk Index {chunkArrayIndex}/{VoxelManager.GetNumChunks()}");
                             continue;
