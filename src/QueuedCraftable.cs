@@ -102,7 +102,7 @@ public class QueuedCraftable {
             // Smelter recipes advance faster: dt 0.1 with multiplier 2 adds 0.2.
             timer += smelting ? dt * smeltingMultiplier : dt;
             // A loop so one large dt can finish several items or steps in a single call.
-            while (timer > this.GetCurRecipe().duration) {
+            while (this.GetCurRecipe() != null && timer > this._curRecipeToCraft.duration) {
                 // Only the first output quantity counts toward the step, so a recipe producing 2
                 // adds 2 to curCount.
                 int quantityMade = this._curRecipeToCraft.outputQuantities[0];
