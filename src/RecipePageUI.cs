@@ -599,7 +599,7 @@ public class RecipePageUI : MonoBehaviour
 			if (this._selectedCoords.x < 0)
 			{
 				this._selectedCoords.x = 0;
-				bool flag3 = this._slotsPool.Count > 0;
+				bool flag3 = this._slotsIndices.Count > 0;
 				if (flag3)
 				{
 					// _slotsIndices[selectedIndex] may be -1 here if the selection sits on a
@@ -802,7 +802,7 @@ public class RecipePageUI : MonoBehaviour
 			{
 				num = 1;
 			}
-			if (num > 0)
+			if (num > 0 && this.selectedResourceType != null)
 			{
 				this.TryCraftResource(this.selectedResourceType, num);
 			}
@@ -888,7 +888,7 @@ public class RecipePageUI : MonoBehaviour
 	/// </summary>
 	public Vector2Int GetClosestSlotCoordFromYPosition(float yPosition)
 	{
-		if (this._slotsPool.Count <= 0)
+		if (this._slotsIndices.Count <= 0)
 		{
 			return Vector2Int.zero;
 		}
