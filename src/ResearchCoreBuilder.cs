@@ -318,7 +318,7 @@ public class ResearchCoreBuilder : ProceduralBuilder
     private void PostBuild()
     {
         // Cores that got an id keep their preview object, which is detached from the pool.
-        // Previews for skipped cells are detached and then destroyed.
+        // Previews for skipped cells are detached and then destroyed, except the builder's root.
         ResearchCoreUnitPool pool = coreUnitPool;
         for (int index = 0; index < coreUnits.Count; index++)
         {
@@ -326,7 +326,7 @@ public class ResearchCoreBuilder : ProceduralBuilder
             {
                 pool.FreeInstanceFromPool(coreUnitVisuals[index]);
             }
-            else
+            else if (coreUnitVisuals[index] != rootObj)
             {
                 pool.FreeInstanceFromPool(coreUnitVisuals[index]);
                 Destroy(coreUnitVisuals[index].gameObject);
