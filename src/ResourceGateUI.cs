@@ -294,7 +294,7 @@ public class ResourceGateUI : MachineMenuWithInventoryUI<ResourceGateInstance>
 
                             if (transferFromPlayerInv)
                             {
-                                depositedResources.Add(selectedStack.info.uniqueId);
+                                depositedResources.Add(selStack.info.uniqueId);
                             }
                         }
                         else
