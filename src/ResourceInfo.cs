@@ -141,7 +141,7 @@ public class ResourceInfo : UniqueIdScriptableObject
 			{
 				if (num2 % num > 0)
 				{
-					num2++;
+					num2 += num - num2 % num;
 				}
 				num2 /= num;
 				if (num2 <= 0)
