@@ -102,6 +102,9 @@ namespace MachineAnimations{
 				windDownDuration = 1e-9f; //we cant use 0 since that results in an unstable simulation
 
 			
+			if(!isValid)
+				return;
+
 			CycleAnimState.Reset(ref floatData, ref boolData, floatIndex, boolIndex, initialCyclePos, cycleTime);
 		}
 
@@ -315,6 +318,9 @@ namespace MachineAnimations{
 			
 			originalRotation = Quaternion.Euler(rotationStart);
 			
+			if(!isValid)
+				return;
+
 			ShakerAnimState.Reset(ref floatData, ref boolData, floatIndex, boolIndex);
 			
 			xfm.localPosition = positionStart;
