@@ -84,9 +84,8 @@ public class ScanAction : NetworkAction
 
                         for (int i = 0; i < ingredientList.Count; i++)
                         {
-                            if (toAdd[i])
+                            if (toAdd[i] && inventory.AddResources(ingredientList[i], 1))
                             {
-                                inventory.AddResources(ingredientList[i], 1);
                                 changes.Add(ingredientList[i]);
                             }
                         }
