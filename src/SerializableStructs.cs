@@ -70,6 +70,7 @@ public class PendingVoxelChanges
         {
             decAmt = vm.chunkDepletion;
         }
+        int mineAmt = Math.Min(decAmt, originalIntegrity);
         if (vm.isOre && GameState.instance.gameModeSettings.GetBoolValue(EGameModeSettingType.World_InfiniteOre))
         {
             decAmt = 0; // infinite ore: mining never depletes it
@@ -91,7 +92,7 @@ public class PendingVoxelChanges
         else if (isOre)
         {
             // voxel mining only removes decAmt
-            numResourcesTaken = originalIntegrity - coordVal.integrity;
+            numResourcesTaken = mineAmt;
         }
         else if (newlyEmpty)
         {
