@@ -818,7 +818,7 @@ public class SettingsMenu : MonoBehaviour
 
 			// Horizontal input only steps sliders. For a toggle or dropdown, slider is null, so
 			// nothing happens.
-			if (shouldMove && FlowManager.instance.useController)
+			if (shouldMove && FlowManager.instance.useController && curSelection != SettingsOptions.Exit)
             {
                 settingsLookup[curSelection].UI.slider?.StepValue(Sign(trueVec.x));
             }
@@ -903,8 +903,9 @@ public class SettingsMenu : MonoBehaviour
 
 	public void NotifyVoxelandIsRebuilding(Voxeland voxeland)
 	{
-		// This stops every coroutine on the component, including a pending texture-quality change.
+		// This stops every coroutine on the component. A pending texture-quality change is started again.
 		StopAllCoroutines();
+		if (changingHighResTextureSettings) StartCoroutine(SetTextureQualitySetting(textureQualityOptionToValueMapping[GetStringSettingValue(SettingsOptions.TextureQuality)]));
 		StartCoroutine(WaitForVoxelandRebuild(voxeland));
 	}
 
@@ -1485,6 +1486,7 @@ public class SettingsMenu : MonoBehaviour
 		if (!containsNativeRes)
 		{
 			resList.Add(new Resolution() { height = curHeight, width = curWidth, refreshRate = Application.targetFrameRate });
+			containsResolutions.Add(GetResolutionString(curWidth, curHeight));
 		}
 		toReturn.AddRange(containsResolutions);
 		return toReturn;
@@ -2088,15 +2090,15 @@ public class SettingsMenu : MonoBehaviour
 			screenSizeY = 1f;
 		}
 
-		// The rect is inset equally from both sides. Size 0.9 gives anchors from 0.1 to 0.9.
+		// The rect is inset equally from both sides. Size 0.9 gives anchors from 0.05 to 0.95.
 		// Non-HUD rects shrink by scale instead of by vertical anchors.
-		anchorMin.x = (1f - screenSizeX);
-		anchorMax.x = screenSizeX;
+		anchorMin.x = (1f - screenSizeX) / 2f;
+		anchorMax.x = 1f - anchorMin.x;
 
 		if (isHudElement)
 		{
-			anchorMin.y = (1f - screenSizeY);
-			anchorMax.y = screenSizeY;
+			anchorMin.y = (1f - screenSizeY) / 2f;
+			anchorMax.y = 1f - anchorMin.y;
 		}
 
 		rectXfm.anchorMin = anchorMin;
