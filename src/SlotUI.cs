@@ -79,6 +79,7 @@ public class SlotUI : MouseInteraction
         // Uses the first save in the slot for date, playtime and preset; the slot must contain at
         // least one save.
         var saveMeta = SaveState.savesInSlot[slot][0];
+        this.slot = slot;
 
         isCustomGame = SaveState.IsSaveSlotForCustomMode(slot);
 
