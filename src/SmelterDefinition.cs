@@ -65,7 +65,7 @@ public class SmelterDefinition : MachineDefinition<SmelterInstance, SmelterDefin
             return;
 
         if (fieldsLookup.TryGetValue(EGameModeFieldName.Smelter_UsesFuel, out var settingType))
-            runtimeSettings.usesFuel = !settings.GetBoolValue(settingType);
+            runtimeSettings.usesFuel = settings.GetBoolValue(settingType);
         if (fieldsLookup.TryGetValue(EGameModeFieldName.Smelter_SpeedMultiplier, out settingType))
             runtimeSettings.craftingEfficiency *= settings.GetPercentageValue(settingType);
         if (fieldsLookup.TryGetValue(EGameModeFieldName.Smelter_PowerConsumption, out settingType))
