@@ -477,7 +477,7 @@ public struct SmelterInstance : IMachineInstance<SmelterInstance, SmelterDefinit
             int ingNdx = -1;
             for (int i = 0; i < targetRecipe.ingTypes.Length; i++)
             {
-                if (targetRecipe.ingTypes[i].uniqueId == resId)
+                if (targetRecipe.ingTypes[i] != null && targetRecipe.ingTypes[i].uniqueId == resId)
                 {
                     ingNdx = i;
                     break;
