@@ -285,7 +285,7 @@ public class SmelterUI : MachineMenuWithInventoryUI<SmelterInstance>
 		inventoryMenus.RefreshSelectionState();
 
 		//setting up selected info text
-		if (selectedSlot.hasResourceSet)
+		if (selectedSlot != null && selectedSlot.hasResourceSet)
 		{
 			WELVEREL_Utils.SetLocFormatString(selectedInfoText, "{0} x{1}", LocsUtility.TranslateString(selectedSlot.resourceType.displayName),
 				selectedSlot.resourceQuantity);
@@ -294,7 +294,7 @@ public class SmelterUI : MachineMenuWithInventoryUI<SmelterInstance>
 		{
 			WELVEREL_Utils.SetLocFormatString(selectedInfoText, "(Empty)");
 		}
-		selectedInfoText.alpha = (selectedSlot.grayedOut ? 0.3f : 1f);
+		selectedInfoText.alpha = (selectedSlot != null && selectedSlot.grayedOut ? 0.3f : 1f);
 		
 		//setting up fuel info
 		WELVEREL_Utils.ToggleEverything(fuelMask, curMachine.myDef.usesFuel);
