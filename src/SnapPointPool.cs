@@ -135,9 +135,9 @@ public class SnapPointPool
 		// The cursor entry is compared against the new key. Past the end of usedIndices, compare
 		// is forced to 1 so the code falls through to append.
 		int compare = this._nextIndex >= this.usedIndices.Count ? 1 : this.instances[this.usedIndices[this._nextIndex]].CompareTo(in compVal);
-		// Entries at the cursor that sort after the new key are released and dropped from
+		// Entries at the cursor that sort before the new key are released and dropped from
 		// usedIndices. The cursor stays put, so the next entry slides into its place.
-		while (compare > 0 && this._nextIndex < this.usedIndices.Count)
+		while (compare < 0 && this._nextIndex < this.usedIndices.Count)
 		{
 			this.ClearAt(this.usedIndices[this._nextIndex]);
 			this.usedIndices.RemoveAt(this._nextIndex); // wonky one, this removes from the used indices list
@@ -188,9 +188,9 @@ public class SnapPointPool
 		this.idToIndex[compVal.collider.GetInstanceID()] = finalIndex;
 
 
-        // A negative compare means the new key sorts before the cursor entry. Inserting at the
+        // A positive compare means the new key sorts before the cursor entry. Inserting at the
         // cursor keeps usedIndices in CompareTo order.
-        if (compare < 0)
+        if (compare > 0 && this._nextIndex < this.usedIndices.Count)
         {
 			this.usedIndices.Insert(this._nextIndex, finalIndex);  // no need for wonky sort method
 			this._nextIndex++;
