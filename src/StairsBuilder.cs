@@ -483,19 +483,21 @@ public class StairsBuilder : ProceduralBuilder
 	private void UpdateStartPoint( Vector3 placementPosition )
 	{
 		bool isInitial = false;
+		bool isSnapping = false;
 		if( Player.instance.builder.HasSnapRaycastHit )
 		{
 			//Prefer attaching stairs to other stairs for now
 			var gm = GridManager.instance;
 			bool hasStairHit = Player.instance.builder.GetNearestSnapHitForStairs( out PlayerBuilder.SnapPointHitData stairSnapPointHit, SnapPointData.SnapLayers.Stairs, customDistLeeway: 0.5f );
 			bool hasFloorHit = Player.instance.builder.GetNearestSnapHitForStairs( out PlayerBuilder.SnapPointHitData floorSnapPointHit, SnapPointData.SnapLayers.Floor, customDistLeeway: 0.5f );
-			if( hasStairHit && (!hasFloorHit || (hasFloorHit && floorSnapPointHit.distance + 0.5f < stairSnapPointHit.distance)) )
+			if( hasStairHit && (!hasFloorHit || (hasFloorHit && stairSnapPointHit.distance <= floorSnapPointHit.distance + 0.5f)) )
 			{
 				GenericMachineInstanceRef machineRef = stairSnapPointHit.instRef;
 				SnapPointData data = stairSnapPointHit.snapData;
 				ref GridInfo machineGridInfo = ref machineRef.GetGridInfo();
 
-				if( machineRef.Equals( lastSnapMachine ) || data.index != lastSnapIndex )
+				isSnapping = true;
+				if( !machineRef.Equals( lastSnapMachine ) || data.index != lastSnapIndex )
 				{
 					lastSnapMachine = machineRef;
 					lastSnapIndex = data.index;
@@ -520,7 +522,8 @@ public class StairsBuilder : ProceduralBuilder
 				Vector3 toTarget = toSnapPos - data.GetWorldPos( in machineGridInfo );
 				Vector3 forward = toSnapPos - Player.instance.cam.transform.position;
 
-				if( machineRef.Equals( lastSnapMachine ) || data.index != lastSnapIndex )
+				isSnapping = true;
+				if( !machineRef.Equals( lastSnapMachine ) || data.index != lastSnapIndex )
 				{
 					lastSnapMachine = machineRef;
 					lastSnapIndex = data.index;
@@ -574,7 +577,7 @@ public class StairsBuilder : ProceduralBuilder
 				}
 			}
 		}
-		if( isInitial == false )
+		if( isSnapping == false )
 		{
 			//Invalidate last snapped machine if not currently snapping
 			lastSnapMachine = GenericMachineInstanceRef.INVALID_REFERENCE;
