@@ -86,7 +86,8 @@ public class StringPatternDefines : ScriptableObject
         foreach (var patternPair in patternLookup)
         {
             toRemovePatternFrom = toRemovePatternFrom.Replace(patternPair.Key, "");
-            toRemovePatternFrom = toRemovePatternFrom.Replace(patternPair.Value, "");
+            if (!string.IsNullOrEmpty(patternPair.Value))
+                toRemovePatternFrom = toRemovePatternFrom.Replace(patternPair.Value, "");
         }
         return toRemovePatternFrom;
     }
