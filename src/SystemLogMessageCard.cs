@@ -111,10 +111,12 @@ public class SystemLogMessageCard : CardUI<SystemMessageInfo>
 
     public void StopFade()
     {
-        // The handle is not cleared here, so Fade will not start again until FadeOut itself
-        // finishes and resets it.
+        // The handle is cleared here, so Fade can start again on a reused card.
         if (fadeCoroutine != null)
+        {
             StopCoroutine(fadeCoroutine);
+            fadeCoroutine = null;
+        }
     }
 
     IEnumerator FadeOut()
