@@ -101,8 +101,8 @@ public class TechTreeDependencyLine : MonoBehaviour
                 //the dependency is off to the side, so the line rises from the bottom first
                 var riseLine = Instantiate(lineSegmentPrefab, lineParent);
                 riseLine.rectTransform.sizeDelta = new Vector2(lineWidth, bottomRise);
-                // Starts at the required node's top edge and reaches bottomRise above it.
-                riseLine.rectTransform.anchoredPosition = new Vector2(srcPos.x, srcPos.y + nodeHeight * 0.5f + bottomRise * 0.5f);
+                // Starts at the required node's edge facing the target and reaches bottomRise beyond it.
+                riseLine.rectTransform.anchoredPosition = new Vector2(srcPos.x, srcPos.y + (nodeHeight * 0.5f + bottomRise * 0.5f) * ySign);
                 _lineSegments.Add(riseLine);
 
                 //okay so we know this vertical line will be weird (doesn't go from one node to another), we have to push the second part up
@@ -110,7 +110,7 @@ public class TechTreeDependencyLine : MonoBehaviour
                 // Subtracts the rise already drawn; if the gap is under bottomRise plus the buffer
                 // the height goes negative.
                 upLine.rectTransform.sizeDelta = new Vector2(lineWidth, yLineLength - bottomRise - segmentLengthBuffer);
-                upLine.rectTransform.anchoredPosition = new Vector2(dstPos.x, Mathf.Lerp(srcPos.y + bottomRise, dstPos.y, 0.5f) - segmentLengthBuffer * 0.5f);
+                upLine.rectTransform.anchoredPosition = new Vector2(dstPos.x, Mathf.Lerp(srcPos.y + bottomRise * ySign, dstPos.y, 0.5f) - segmentLengthBuffer * 0.5f * ySign);
                 _lineSegments.Add(upLine);
             }
 
@@ -159,8 +159,8 @@ public class TechTreeDependencyLine : MonoBehaviour
             {
                 //coming from the bottom! there's a buffer added to X line too for dependencies that come from the bottom
                 newXLine.rectTransform.sizeDelta = new Vector2(Mathf.Abs(dx) + nodeWidth + lineWidth, lineWidth);
-                // Sits at the top of the rise so the bend joins cleanly.
-                newXLine.rectTransform.anchoredPosition = new Vector2(midVector.x, srcPos.y + nodeHeight * 0.5f + bottomRise);
+                // Sits at the end of the rise so the bend joins cleanly.
+                newXLine.rectTransform.anchoredPosition = new Vector2(midVector.x, srcPos.y + (nodeHeight * 0.5f + bottomRise) * ySign);
             }
 
             _lineSegments.Add(newXLine);
