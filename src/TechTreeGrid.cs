@@ -595,6 +595,10 @@ public class TechTreeGrid : MonoBehaviour
         }
 
         // _lastSelectedTier must be 0 or more here, otherwise indexing fails.
+        if (_lastSelectedTier < 0)
+        {
+            return false;
+        }
         Vector2Int bounds = tierIndices[_lastSelectedTier];
         if (bounds.x < 0)
         {
