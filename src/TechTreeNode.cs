@@ -217,8 +217,11 @@ public class TechTreeNode : MouseInteraction
 			{
 				this.CancelActivateDeactivate();
 			}
-			// Here mouseDownAt may be -1 if a cancel just happened. In that case mouseDownOn is
-			// false and this elapsed time is not used for completion.
+			if (!this.mouseDownOn)
+			{
+				return;
+			}
+			// Here the hold is still in progress, so mouseDownAt holds its start time.
 			float num = Time.time - this.mouseDownAt;
 			if (this.activateFill != null)
 			{
