@@ -165,12 +165,15 @@ public class TechTreeSidebar : MonoBehaviour
             moreUnlocksText.text = "";
         }
 
-        // Only the name, status and description are reset for a hidden unlock; the core,
-        // dependency and power widgets keep whatever the previous unlock set.
+        // For a hidden unlock the name, status and description are reset, and the core,
+        // dependency and power widgets are turned off.
         if (unlockIsHidden) {
             unlockName.SetLocFormatString(LOC_UKNOWN_NODE);
             unlockStatus.SetTextIfChanged("");
             unlockDescription.SetLocFormatString(LOC_UKNOWN_NODE);
+            unlockCoreReq.transform.parent.gameObject.SetActive(false);
+            dependenciesText.gameObject.SetActive(false);
+            powerRequired.transform.parent.gameObject.SetActive(false);
 
         }
         else {
