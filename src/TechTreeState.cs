@@ -505,8 +505,9 @@ public class TechTreeState
         // A variation index becomes a one-bit flag. For example, index 2 gives 0b100.
         var varIndex = (VariationIndex)(1 << variationIndex);
 
-        bool requiredVariantScanned = !info.variationData[variationIndex].requireScan || HasVariantBeenScanned(in info.unlock, varIndex);
-        bool hasRequiredUnlock = info.variationData[variationIndex].requiredUnlock == null || IsUnlockActive(info.variationData[variationIndex].requiredUnlock.uniqueId);
+        bool hasData = info.variationData != null && info.variationData.Length > variationIndex;
+        bool requiredVariantScanned = !hasData || !info.variationData[variationIndex].requireScan || HasVariantBeenScanned(in info.unlock, varIndex);
+        bool hasRequiredUnlock = !hasData || info.variationData[variationIndex].requiredUnlock == null || IsUnlockActive(info.variationData[variationIndex].requiredUnlock.uniqueId);
         
         return requiredVariantScanned && hasRequiredUnlock;
     }
@@ -1190,6 +1191,7 @@ public class TechTreeState
         for (int i = 0; i < unlockStates.Length; i++)
         {
             ref var state = ref unlockStates[i];
+            if (!state.exists) continue;
             // Techs that can be researched now, and techs still waiting for scans, are both
             // included.
             if (CanResearchTech(i) || state.scansCompleted < state.scansRequired)
