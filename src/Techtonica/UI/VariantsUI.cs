@@ -133,8 +133,8 @@ namespace Techtonica.UI
       
       WELVEREL_Utils.SetLocFormatString(m_selectedVariantName, variantData.name);
       
-      // Loops to numVariations, so m_items must have at least that many entries.
-      for (var i = 0; i < variationsCount; i++) {
+      // Loops to numVariations, limited to the number of slots in m_items.
+      for (var i = 0; i < Mathf.Min(variationsCount, m_items.Length); i++) {
         m_items[i].SetIsSelected(i == m_selectedVariantIndex);
       }
     }
