@@ -258,7 +258,7 @@ public class TeleporterUI : UIMenu
                 {
                     // After the first repeat, the interval is 0.1 seconds divided by tilt, so a
                     // full tilt repeats every 0.1 seconds and half tilt every 0.2.
-                    if (WELVEREL_Utils.UnscaledTimeElapsed(joystickStartTime, 0.1f / InputHandler.instance.UIPrimaryAxes.magnitude) >= 1f)
+                    if (WELVEREL_Utils.UnscaledTimeElapsed(joystickStartTime, 0.1f / Mathf.Abs(axisPos)) >= 1f)
                     {
                         // Carries over the time past the interval so the repeat rate stays steady
                         // over frames.
