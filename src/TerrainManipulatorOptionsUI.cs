@@ -99,8 +99,11 @@ public class TerrainManipulatorOptionsUI : UIMenu {
         }
 
         if (InputHandler.instance.UISecondaryAxes.magnitude > joystickThreshold) {
-            // If no modes are unlocked, this count is zero and the index math divides by zero.
+            // If no modes are unlocked, this count is zero and there is nothing to select.
             var calibratedIndex = Mathf.Min(validMenuOptions.Count, radialButtons.Count);
+            if (calibratedIndex == 0) {
+                return;
+            }
             var angleThreshold = 360f / calibratedIndex;
             
             // need to be +90 to account for start position being at the top
