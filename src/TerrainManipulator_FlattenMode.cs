@@ -734,20 +734,20 @@ public class TerrainManipulator_FlattenMode : TerrainManipulatorMode
         // 0.5 = 4.5.
         var shapeEven = currentDimensions.x % 2 == 0;
         float x = centerPt.x;
-        if (shapeEven && centerPt.x % 1.0f != 0.5f)
+        if (shapeEven && centerPt.x % 1.0f != 0f)
         {
             x = Mathf.Round(centerPt.x - 0.001f);
         }
-        else if (!shapeEven && centerPt.x % 1.0f != 0f)
+        else if (!shapeEven && centerPt.x % 1.0f != 0.5f)
         {
             x = Mathf.Round(centerPt.x - 0.501f) + 0.5f;
         }
         float z = centerPt.z;
-        if (shapeEven && centerPt.z % 1.0f != 0.5f)
+        if (shapeEven && centerPt.z % 1.0f != 0f)
         {
             z = Mathf.Round(centerPt.z - 0.001f);
         }
-        else if (!shapeEven && centerPt.z % 1.0f != 0f)
+        else if (!shapeEven && centerPt.z % 1.0f != 0.5f)
         {
             z = Mathf.Round(centerPt.z - 0.501f) + 0.5f;
         }
@@ -835,11 +835,11 @@ public class TerrainManipulator_FlattenMode : TerrainManipulatorMode
             ref var matrix = ref VoxelManager.instance.compressedVoxData.GetCachedMatData(cID);
             for (int x = chunkMin.x; x <= chunkMax.x; x++)
             {
-                var standardDistX = (x - xLayer.x).Sqr();
+                var standardDistX = (x - voxelMin.x).Sqr();
                 for (int z = chunkMin.z; z <= chunkMax.z; z++)
                 {
                     //is world pos in valid shape
-                    if (currentShape == TerrainManipulator_FlattenMode.Shape.Cube || (standardDistX + (z - xLayer.z).Sqr()) <= maxSqrDist)
+                    if (currentShape == TerrainManipulator_FlattenMode.Shape.Cube || (standardDistX + (z - voxelMin.z).Sqr()) <= maxSqrDist)
                     {
                         var xLayerData = matrix[x - voxXOffset, xLayer.y - voxYOffset, z - voxZOffset];
                         var isNotEmpty = xLayerData != Data.emptyByte;
@@ -870,7 +870,7 @@ public class TerrainManipulator_FlattenMode : TerrainManipulatorMode
                         else
                         {
                             //find first solid below xLayer and pad endLayer
-                            for (int y = xLayer.y - 1; y >= chunkMin.y; y--)
+                            for (int y = xLayer.y - 1; y >= chunkMin.y + voxYOffset; y--)
                             {
                                 if (matrix[x - voxXOffset, y - voxYOffset, z - voxZOffset] != Data.emptyByte)
                                 {
