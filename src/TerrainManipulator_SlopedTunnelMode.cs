@@ -191,7 +191,7 @@ public class TerrainManipulator_SlopedTunnelMode : TerrainManipulatorMode
         }
 
         Vector3 alignedCenter = GetGridAlignedCenter(centerPoint, useXAxis);
-        Vector3Int alignedCoordinate = new Vector3Int(Mathf.RoundToInt(alignedCenter.x), Mathf.RoundToInt(alignedCenter.y), Mathf.RoundToInt(alignedCenter.z));
+        Vector3Int alignedCoordinate = new Vector3Int(Mathf.FloorToInt(alignedCenter.x), Mathf.RoundToInt(alignedCenter.y), Mathf.FloorToInt(alignedCenter.z));
         Vector3 localAlignedOffset = alignedCenter - alignedCoordinate;
 
         Vector3Int refToAlignedCoordNorm = alignedCoordinate - referenceCoordinate;
@@ -413,7 +413,7 @@ public class TerrainManipulator_SlopedTunnelMode : TerrainManipulatorMode
         }
 
         Vector3 alignedCenter = GetGridAlignedCenter(centerPoint, useXAxis);
-        Vector3Int alignedCoordinate = new Vector3Int(Mathf.RoundToInt(alignedCenter.x), Mathf.RoundToInt(alignedCenter.y), Mathf.RoundToInt(alignedCenter.z));
+        Vector3Int alignedCoordinate = new Vector3Int(Mathf.FloorToInt(alignedCenter.x), Mathf.RoundToInt(alignedCenter.y), Mathf.FloorToInt(alignedCenter.z));
         Vector3 localAlignedOffset = alignedCenter - alignedCoordinate;
 
         Vector3Int refToAlignedCoordNorm = alignedCoordinate - referenceCoordinate;
