@@ -57,9 +57,16 @@ public class ThirdPersonDisplayAnimator : MonoBehaviour {
 
 		// Base sizes are captured once so collider scaling multiplies from the original size
 		// instead of compounding each frame.
-		colliderBaseHeight = capsuleCollider.height;
-		colliderBaseRadius = capsuleCollider.radius;
+		if (!colliderBaseCaptured) {
+			colliderBaseHeight = capsuleCollider.height;
+			colliderBaseRadius = capsuleCollider.radius;
+			colliderBaseCaptured = true;
+		}
+
+		lastPosition = transform.position;
 	}
+
+	private bool colliderBaseCaptured = false;
 
 	private void Update() {
 		UpdateSillyStuff();
