@@ -205,9 +205,9 @@ public class ThresherUI : MachineMenuWithInventoryUI<ThresherInstance>
                         Player.instance.audio.transferItems.PlayRandomClip();
                         if (transferringToPlayer)
                         {
-                            // The stack is read again after the transfer, so the id recorded is
-                            // whatever the slot holds now.
-                            depositedResources.Add(selectedStack.info.uniqueId);
+                            // The id recorded comes from the stack read before the transfer,
+                            // since the slot may be empty now.
+                            depositedResources.Add(curStack.info.uniqueId);
                         }
                     }
                     else
