@@ -80,7 +80,7 @@ public class TransitBatchVisuals : MonoBehaviour
             if (batch.currentLoad.Length > 0)
             {
                 ResourceInfo resInfo = SaveState.GetResInfoFromId(batch.currentLoad[0].typeId);
-                RefreshOverlayMode(true, resInfo);
+                RefreshOverlayMode(resInfo != null, resInfo);
             }
             else
             {
@@ -120,7 +120,7 @@ public class TransitBatchVisuals : MonoBehaviour
             {
                 var resInfo = SaveState.GetResInfoFromId(batch.currentLoad[0].typeId);
                 // The depot path hides the icon when the resource has no info or no sprite. The
-                // stalled path does not make this check.
+                // stalled path checks only for missing info.
                 if (resInfo != null && resInfo.sprite != null)
                 {
                     RefreshOverlayMode(true, resInfo);
