@@ -248,9 +248,9 @@ public struct TransitCableInstance : IMachineInstance<TransitCableInstance, Tran
         }
         else
         {
-            // The running sum is only continued once the map holds more than one entry. The first
-            // two leaves are each stored as their own piece length rather than a cumulative total.
-            if (leftDistanceMapping.Count > 1)
+            // The running sum is continued once the map holds an entry. The first leaf is stored
+            // as its own piece length, and each later leaf adds to the cumulative total.
+            if (leftDistanceMapping.Count > 0)
             {
                 leftDistanceMapping.Add(lThisDistance + leftDistanceMapping[leftDistanceMapping.Count - 1]);
                 rightDistanceMapping.Add(rThisDistance + rightDistanceMapping[rightDistanceMapping.Count - 1]);
@@ -653,7 +653,7 @@ public struct TransitCableInstance : IMachineInstance<TransitCableInstance, Tran
             var dir = controlPointA - attachPointA;
             if (!isOnLeft) dir *= -1f;
             rot = Quaternion.LookRotation(dir, Vector3.up);
-            var rightDir = rot * Vector3.right;
+            var rightDir = isOnLeft ? rot * Vector3.left : rot * Vector3.right;
             var posBasis = WELVEREL_Utils.LerpClamped(in attachPointA, in controlPointA, actualDist);
 
             var sideOffset = WELVEREL_Utils.Multiply(in rightDir, offset);
@@ -664,7 +664,7 @@ public struct TransitCableInstance : IMachineInstance<TransitCableInstance, Tran
             var dir = attachPointB - controlPointB;
             if (!isOnLeft) dir *= -1f;
             rot = Quaternion.LookRotation(dir, Vector3.up);
-            var rightDir = rot * Vector3.right;
+            var rightDir = isOnLeft ? rot * Vector3.left : rot * Vector3.right;
             var posBasis = WELVEREL_Utils.LerpClamped(in attachPointB, in controlPointB, distance - actualDist);
             var sideOffset = WELVEREL_Utils.Multiply(in rightDir, offset);
             return WELVEREL_Utils.Add(in posBasis, in sideOffset);
