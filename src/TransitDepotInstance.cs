@@ -1097,6 +1097,7 @@ public struct TransitDepotInstance : IMachineInstance<TransitDepotInstance, Tran
         if(curBatchUnpackIndex < 0 || curBatchUnpackIndex >= myBatches.Length)
         {
             Debug.LogError($"Trying to unpack index {curBatchUnpackIndex}/{myBatches.Length} for unpackingIndex {curBatchUnpackIndex} from queue for depot#{commonInfo.CreateGenericRef()}!");
+            this.curBatchUnpackIndex = -1;
             if(queuedBatches.Count > 0)
             {
                 StartUnpacking();
@@ -1148,6 +1149,7 @@ public struct TransitDepotInstance : IMachineInstance<TransitDepotInstance, Tran
         for(int i=0; i< toTrans.Length; i++)
         {
             this.GetOutputInventory().AddResources(toTrans[i].typeId, out remain, toTrans[i].count, true, true);
+            toTrans[i].count = remain;
             if(remain > 0)
             {
                 return false;
@@ -1570,6 +1572,7 @@ public struct TransitDepotInstance : IMachineInstance<TransitDepotInstance, Tran
                 // The moved entries give up their visuals, so each visual belongs to one slot
                 // only.
                 myBatches[i + curBatchArraySize].CopyFrom(in myBatches[i]);
+                myBatches[i + curBatchArraySize].index = i + curBatchArraySize;
                 myBatches[i].visuals = null;
                 myBatches[i].isActive = false;
                 myBatches[i].isVisible = false;
