@@ -118,13 +118,17 @@ public class TriggerZoneUpdater
 			{
 				entry.triggering = true;
 				entry.targetZone.playerInZone = true;
+                zones[i] = entry;
                 entry.targetZone.OnPlayerEnter();
+                continue;
 			}
 			else if (!shouldTriggerZone && entry.triggering)
 			{
 				entry.triggering = false;
 				entry.targetZone.playerInZone = false;
+                zones[i] = entry;
                 entry.targetZone.OnPlayerExit();
+                continue;
 			}
             // TriggerZoneEntry is a struct, so the changed copy must be written back or triggering
             // resets next frame.
