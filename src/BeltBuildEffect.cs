@@ -223,7 +223,7 @@ public class BeltBuildEffect : BuildEffect
         }
 
         // Run the cubes effect on the current belt, but also make sure that the cube system is still at the current belt's position
-        if (startedCubeParticles && !killedCubeParticles && !fallingCubesPS.IsAlive())
+        if (startedCubeParticles && !killedCubeParticles)
         {
             ConveyorInstance conveyorInst = instRef.Get();
             float particleProgress = Mathf.Clamp01((progress - (cubeParticleKillSwitchTiming * startProgress)) / (cubeParticleKillSwitchTiming * (endProgress - startProgress)));
