@@ -48,7 +48,7 @@ public class ResourceGateDefinition : MachineDefinition<ResourceGateInstance, Re
         var extraData = new ExtraResourceGateSaveData
         {
             interactionState = inst.interactionState,
-            configId = inst.myConfig.uniqueId,
+            configId = inst.myConfig != null ? inst.myConfig.uniqueId : -1,
         };
         saveData.stateJson = JsonUtility.ToJson(extraData);
     }
