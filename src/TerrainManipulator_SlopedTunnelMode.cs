@@ -354,12 +354,12 @@ public class TerrainManipulator_SlopedTunnelMode : TerrainManipulatorMode
         float snappedX = centerPt.x;
         // The -0.001 and -0.501 offsets push exact .5 ties downward, so rounding does not jump on
         // Mathf.Round's banker's rounding.
-        if (xEven && centerPt.x % 1.0f != 0.5f) snappedX = Mathf.Round(centerPt.x-0.001f);
-        else if (!xEven && centerPt.x % 1.0f != 0.0f) snappedX = Mathf.Round(centerPt.x-0.501f) + 0.5f;
+        if (xEven && centerPt.x % 1.0f != 0.0f) snappedX = Mathf.Round(centerPt.x-0.001f);
+        else if (!xEven && centerPt.x % 1.0f != 0.5f) snappedX = Mathf.Round(centerPt.x-0.501f) + 0.5f;
 
         float snappedZ = centerPt.z;
-        if (yEven && centerPt.z % 1.0f != 0.5f) snappedZ = Mathf.Round(centerPt.z-0.001f);
-        else if (!yEven && centerPt.z % 1.0f != 0.0f) snappedZ = Mathf.Round(centerPt.z-0.501f) + 0.5f;
+        if (yEven && centerPt.z % 1.0f != 0.0f) snappedZ = Mathf.Round(centerPt.z-0.001f);
+        else if (!yEven && centerPt.z % 1.0f != 0.5f) snappedZ = Mathf.Round(centerPt.z-0.501f) + 0.5f;
 
         return new Vector3(snappedX, Mathf.Round(centerPt.y), snappedZ);
     }
