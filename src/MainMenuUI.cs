@@ -585,8 +585,8 @@ public class MainMenuUI : MonoBehaviour
 					if (this.joystickUseShortWait)
 					{
 						// After the first repeat, the interval shrinks as the stick tilts further:
-						// 0.1 divided by the axis magnitude.
-						if (WELVEREL_Utils.UnscaledTimeElapsed(this.joystickStartTime, 0.1f / InputHandler.instance.UIPrimaryAxes.magnitude) >= 1f)
+						// 0.1 divided by the vertical tilt.
+						if (WELVEREL_Utils.UnscaledTimeElapsed(this.joystickStartTime, 0.1f / Mathf.Abs(verticalInput)) >= 1f)
 						{
 							// Keeps the time left over from the last repeat instead of resetting
 							// to now, so the repeat rate holds steady across frames. At full tilt
