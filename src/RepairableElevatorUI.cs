@@ -319,7 +319,7 @@ public class RepairableElevatorUI : MachineMenuWithInventoryUI<RepairableElevato
                             
                             if (transferFromPlayerInv)
                             {
-                                depositedResources.Add(selectedStack.info.uniqueId);
+                                depositedResources.Add(selStack.info.uniqueId);
                             }
                         }
                         else
