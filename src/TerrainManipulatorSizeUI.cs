@@ -92,7 +92,8 @@ public class TerrainManipulatorSizeUI : UIMenu
         {
             // Determine selected prop
             int count = Mathf.Min(validOptions.Count, radialButtons.Count);
-            // With zero options, count is 0 and the modulo below divides by zero.
+            // With zero options, count is 0 and there is nothing to select.
+            if (count == 0) return;
             float div = 360f / (float)count;
             // The y axis is negated so angles run clockwise. Adding 90 and subtracting half a
             // sector centres each sector on its button. With 4 options, div is 90, and straight up
