@@ -490,7 +490,7 @@ public class PlayerCrafting : MonoBehaviour {
             RecursiveCraft_Helper(ingRecipe.ingTypes[i], (ingRecipe.runtimeIngQuantities[i] * numCycles), ref targetCraftable);
         }
         
-        targetCraftable.AddCraftingStep(targetResourceId, numCycles);            // Add the child crafting process to the crafting queue
+        targetCraftable.AddCraftingStep(targetResourceId, numCycles * outputQuantity);            // Add the child crafting process to the crafting queue
     }
 
     
