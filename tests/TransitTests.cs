@@ -203,6 +203,40 @@ public class TransitTests : IClassFixture<NewGameFixture>
 	}
 
 	[Fact]
+	public void ABatchOfTwoKindsWaitingForRoomAtTheFarDepotIsUnloadedOnce()
+	{
+		Floors(4, 26, 52);
+		Crank(Build("Crank Generator", new Vector3Int(9, 21, 52)));
+		Build("Accumulator", new Vector3Int(12, 21, 52));
+		Pick("Monorail Depot");
+		var a = Transit("Monorail Depot", new Vector3Int(4, 21, 52));
+		var pole = Transit("Monorail Pole", new Vector3Int(15, 21, 52), a, 4);
+		var b = Transit("Monorail Depot", new Vector3Int(22, 21, 52), pole);
+		Pick(null);
+		for (int i = 0; i < 7; i++) b.GetInventory(0).AddResourcesToSlot(Id("Limestone"), i, out _, 1); // one slot of the far depot's output left free
+
+		foreach (string ore in new[] { "Iron Ore", "Copper Ore" })
+		{
+			Player.instance.inventory.myInv.AddResources(Id(ore), 3);
+			var stack = ResourceStack.CreateSimpleStack(Id(ore), 3);
+			Inventory.TransferResourcesWithPlayer(a.CastToInterface(), true, -1, -1, SlotTransferMode.All, in stack);
+			Game.RunFrames(2);
+		}
+		float speed = Player.instance.cheats.simSpeed;
+		Player.instance.cheats.simSpeed = 16f;
+		try
+		{
+			Assert.True(Game.RunUntil(() => b.GetInventory(0).GetResourceCount(Id("Iron Ore")) > 0, 600), "the iron unloaded into the free slot");
+			Game.RunFrames(60); // the copper doesn't fit: the depot retries
+			Assert.Equal(3, b.GetInventory(0).GetResourceCount(Id("Iron Ore")));
+			b.GetInventory(0).TryRemoveResources(Id("Limestone"), 1);
+			Assert.True(Game.RunUntil(() => b.GetInventory(0).GetResourceCount(Id("Copper Ore")) == 3, 600), "the copper unloaded once room was made");
+		}
+		finally { Player.instance.cheats.simSpeed = speed; }
+		Assert.Equal(3, b.GetInventory(0).GetResourceCount(Id("Iron Ore")));
+	}
+
+	[Fact]
 	public void ErasedRailUnpairsTheDepotsAndANewRailPairsThemAgain()
 	{
 		Pick("Monorail Depot");
