@@ -249,6 +249,34 @@ public class FlowTests : IClassFixture<FlowFixture>
 		Assert.True(Game.AtMainMenu);
 	}
 
+	// In the game, the pause menu's pick of an unreadable save loads nothing, and the menu's buttons still answer: submit tries it again.
+	[Fact]
+	public void PauseMenuButtonsStillAnswerAfterAnUnreadableSave()
+	{
+		Flow.InGame();
+		string dir = Path.Combine(f.data, "handmade-pause");
+		Directory.CreateDirectory(dir);
+		File.WriteAllText(Path.Combine(dir, "broken.dat"), "{\"build\":\"x\",\"version\":\"" + FlowManager.instance.versionSetting.version + "\",\"saveFmt\":" + SaveState.TARGET_SAVE_FORMAT
+			+ ",\"time\":\"2020_01_01_00_00_00\",\"playTime\":5,\"mpActionsFile\":\"\",\"worldName\":\"handmade-pause\",\"slot\":990,\"preset\":0,\"presetModified\":false}\nnot a save body");
+		try
+		{
+			// a save of the game's own first, so the menu lists the saves anew
+			SaveState.QuickSave();
+			Flow.WaitSaved();
+			Flow.Pause.Open();
+			Flow.ClickPause(PauseMenu.PauseMenuOptions.LoadGame);
+			Flow.Click(Wiring.Get<List<SlotUI>>(Flow.Pause, "slotEntries").First(s => s.slot == 990));
+			Assert.Contains("Failed to load save file", MultiplayerTests.Logged(() => Flow.Click(Assert.Single(Wiring.Get<List<SaveDescriptionUI>>(Flow.Pause, "saveEntries")))));
+			Assert.False(FlowManager.isTransitioning, "no load started");
+			Assert.Contains("Failed to load save file", MultiplayerTests.Logged(() => MachineAimTests.Key(59)));
+		}
+		finally
+		{
+			while (Flow.Pause.paused) Flow.Pause.Close(); // backs out of the save list and the slots, then closes
+			Directory.Delete(dir, true);
+		}
+	}
+
 	[Fact]
 	public void ReplayPlaysTheRecordedHostActions()
 	{
