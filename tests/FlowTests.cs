@@ -226,6 +226,27 @@ public class FlowTests : IClassFixture<FlowFixture>
 	}
 
 	[Fact]
+	public void DeleteShortcutAfterThePointerLeftTheSaveRowsDoesNothing()
+	{
+		Flow.InGame();
+		SaveState.QuickSave();
+		Flow.WaitSaved();
+		int slot = SaveState.currentSlot;
+		Flow.AtMenu();
+		MainMenuUI menu = Flow.Menu;
+		Flow.ClickMenu(MainMenuUI.MainMenuOptions.LoadGame);
+		Flow.Click(Wiring.Get<List<SlotUI>>(menu, "slotEntries").First(s => s.slot == slot));
+		// the pointer passes over a save row and leaves it, then the delete shortcut is pressed
+		SaveDescriptionUI row = Wiring.Get<List<SaveDescriptionUI>>(menu, "saveEntries")[0];
+		row.OnPointerEnter(new PointerEventData(null));
+		row.OnPointerExit(new PointerEventData(null));
+		var keys = Rewired.ReInput.players.GetPlayer(0);
+		string log = MultiplayerTests.Logged(() => { keys.Press(64); Game.RunFrames(2); keys.Release(64); Game.RunFrames(1); });
+		Assert.DoesNotContain("Exception", log);
+		Assert.False(Wiring.Get<DeleteSavePopup>(menu, "deleteSavePopup").open);
+	}
+
+	[Fact]
 	public void SavesFromANewerFormatOrUnreadableAreNotLoaded()
 	{
 		Flow.AtMenu();
