@@ -34,6 +34,30 @@ public class DigTests : IClassFixture<NewGameFixture>
 		Assert.Equal((iron + 3, copper + 30), (Held("Iron Ore"), Held("Copper Ore")));
 	}
 
+	// Mass collect over a box that also holds an accumulator between the two chests still takes both chests' stacks.
+	[Fact]
+	public void MassCollectOverAnAccumulatorTakesTheChestsStacks()
+	{
+		TechTreeState.instance.UnlockTech(AssetLoader.Load<Unlock>("Unlock Inventory Expansion").uniqueId, false, false);
+		FactoryTests.Give(FactoryTests.Build("Container", new Vector3Int(22, 20, 40)), "Iron Ore", 3);
+		FactoryTests.Build("Accumulator", new Vector3Int(24, 20, 40));
+		FactoryTests.Give(FactoryTests.Build("Container", new Vector3Int(25, 20, 40)), "Copper Ore", 30);
+		int iron = Held("Iron Ore"), copper = Held("Copper Ore");
+		var keys = Rewired.ReInput.players.GetPlayer(0);
+		string log = MultiplayerTests.Logged(() =>
+		{
+			MachineAimTests.Aim(new Vector3(23, 20, 36), new Vector3(23, 21, 40));
+			keys.Press(5);
+			Game.RunFrames(40);
+			MachineAimTests.Aim(new Vector3(23, 20, 36), new Vector3(26, 21, 40));
+			keys.Release(5);
+			Game.RunFrames(2);
+			MachineAimTests.Key(5);
+		});
+		Assert.DoesNotContain("[Exception]", log);
+		Assert.Equal((iron + 3, copper + 30), (Held("Iron Ore"), Held("Copper Ore")));
+	}
+
 	// The pickaxe dug into the ground where the plant stands: the voxel under it goes, and the plant with it.
 	[Fact]
 	public void DiggingTheVoxelUnderAPlantBreaksIt()
