@@ -88,6 +88,17 @@ public class FlowTests : IClassFixture<FlowFixture>
 		Assert.Equal(0, f.slotsAtLaunch);
 	}
 
+	// The settings' frame-rate limiter, listed more than once at their start, opens on one click of its button.
+	[Fact]
+	public void TheFrameRateLimiterDropdownOpensOnItsButton()
+	{
+		DropdownUI d = UnityEngine.Object.FindObjectOfType<SettingsMenu>(true).GetComponentsInChildren<GameSettingUI>(true).First(r => r.name == nameof(SettingsOptions.FramerateLimiter)).dropdown;
+		Wiring.Get<UnityEngine.UI.Button>(d, "openButton").onClick.Invoke();
+		bool opened = d.ShowingOptions;
+		if (opened) d.ToggleList(false); // a click beside the list closes it
+		Assert.True(opened, "opened");
+	}
+
 	[Fact]
 	public void CustomNewGameAppliesThePresetMapAndSettings()
 	{
