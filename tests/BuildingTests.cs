@@ -115,6 +115,16 @@ public class BuildingTests : IClassFixture<BuildingGame>
 	}
 
 	[Fact]
+	public void BeltRunsAtTheItemsAMinuteOfItsData()
+	{
+		Vector3Int at = new Vector3Int(40, 20, 36);
+		Inv.AddResources(Res("Conveyor Belt"), 1);
+		Send(BeltAction(at, 1, 0));
+		// the items a minute the machine stats show (MachineStats): the Conveyor Belt's 120
+		Assert.Equal(120.0, MachineAt(at).Get<ConveyorInstance>().beltSpeed / 0.42f * 60f, 1);
+	}
+
+	[Fact]
 	public void FilterInserterTakesOnlyItsFilter()
 	{
 		var (from, to, filter) = Line(20, "Filter Inserter");

@@ -173,6 +173,24 @@ public class FactoryTests : IClassFixture<NewGameFixture>
 		finally { TechTreeState.instance.DeactivateTech(unlock); }
 	}
 
+	[Fact]
+	public void BlastSmelterBurnsOneChargeABlast()
+	{
+		int unlock = Asset<Unlock>("Unlock Blast Smelting").uniqueId;
+		TechTreeState.instance.UnlockTech(unlock, false, false);
+		try
+		{
+		var blast = Build("Blast Smelter", new Vector3Int(36, 20, 50));
+		Give(blast, "Iron Ore", 2);
+		Give(blast, "Limestone", 1);
+		Give(blast, "Mining Charge", 3);
+		Game.RunUntil(() => Count(blast, 0, "Steel Slab") >= 1, 600);
+		Assert.Equal(1, Count(blast, 0, "Steel Slab"));
+		Assert.Equal(2, Count(blast, 2, "Mining Charge"));
+		}
+		finally { TechTreeState.instance.DeactivateTech(unlock); }
+	}
+
 	/// <summary>A gate machine the level places: built, then configured by its ResourceGatePlacement as PreBuiltMachine.BuildMe does.</summary>
 	static GenericMachineInstanceRef PrebuiltGate(string machine, Vector3Int pos, string config)
 	{
