@@ -253,7 +253,7 @@ public struct RepairableElevatorInstance : IMachineInstance<RepairableElevatorIn
     public void ProcessUpgrade(int startingState, bool consumeResources = true)
     {
         ref Inventory inv = ref GetInputInventory();
-        for (int i = 0; i < resourcesRequired.Length; i++)
+        for (int i = 0; consumeResources && i < resourcesRequired.Length; i++)
         {
             if (resourcesRequired[i].quantity > 0)
             {
@@ -261,7 +261,7 @@ public struct RepairableElevatorInstance : IMachineInstance<RepairableElevatorIn
             }
         }
 
-        if (targetEnergyRequirement > 0.0f)
+        if (consumeResources && targetEnergyRequirement > 0.0f)
             PowerState.instance.DrawAccumulatorPowerForHighVoltageNetwork(powerInfo.hvNetwork, targetEnergyRequirement);
 
         // The next stage is derived from startingState, not from the current interactionState.
