@@ -83,6 +83,8 @@ namespace MachineAnimations
         public void Reset(ref float[] floatData, ref bool[] boolData, bool isOn = false)
         {
             CheckIsValid();
+            if (!isValid)
+                return;
 
             // This only logs an out-of-range index; the write that follows will still throw.
             if (floatIndex < 0 || floatIndex + 1 >= floatData.Length)
