@@ -495,6 +495,9 @@ namespace PropStreaming
         private static UnityLightPool unityLightPool;
         public static void Shutdown()
         {
+            if (!setup)
+                return;
+
             trackers = null;
 
             // The pool's parent object owns every cloned light, so destroying it removes them all.
