@@ -311,7 +311,7 @@ public struct BlastSmelterInstance : IMachineInstance<BlastSmelterInstance, Blas
                 int matchInRecipeIndex = -1;
                 for (int i = 0; i < targetRecipe.ingTypes.Length; i++)
                 {
-                    if (targetRecipe.ingTypes[i].uniqueId == resId)
+                    if (targetRecipe.ingTypes[i] != null && targetRecipe.ingTypes[i].uniqueId == resId)
                     {
                         matchInRecipeIndex = i;
                         break;
