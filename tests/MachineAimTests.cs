@@ -147,6 +147,26 @@ public class MachineAimTests : IClassFixture<NewGameFixture>
 		Assert.Equal(before - 4, Player.instance.inventory.GetResourceCount(core));
 	}
 
+	// A second grid right after the first: the builder keeps its preview, so it builds and charges that one too.
+	[Fact]
+	public void TwoGridsOfCoresAreBuiltOneAfterTheOther()
+	{
+		ResourceInfo core = Res("Research Core 480nm (Blue)");
+		Player.instance.inventory.AddResources(core, 8);
+		int before = Player.instance.inventory.GetResourceCount(core);
+		TransitTests.Pick(core.name);
+		for (int x = 33; x <= 36; x += 3)
+		{
+			Aim(new Vector3(x + 0.5f, 22, 20), new Vector3(x + 0.5f, 20, 24.5f));
+			Press();
+			Aim(new Vector3(x + 0.5f, 22, 20), new Vector3(x + 1.5f, 20, 25.5f));
+			Press();
+		}
+		TransitTests.Pick(null);
+		for (int x = 36; x <= 37; x++) for (int z = 24; z <= 25; z++) Assert.Equal(MachineTypeEnum.ResearchCore, At(new Vector3Int(x, 20, z)).typeIndex);
+		Assert.Equal(before - 8, Player.instance.inventory.GetResourceCount(core));
+	}
+
 	[Fact]
 	public void AHighVoltageCablesEndIsAimedAt()
 	{
