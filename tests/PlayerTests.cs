@@ -406,6 +406,21 @@ public class PlayerTests : IClassFixture<NewGameFixture>
 		Assert.True(inv.GetResourceCount(iron) > before);
 	}
 
+	// With infinite ore on, the pickaxe swung at an ore vein still yields ore, and the vein stays.
+	[Fact]
+	public void PickaxeOnInfiniteOreStillYieldsOre()
+	{
+		var inv = Player.instance.inventory;
+		Vector3Int coord = new Vector3Int(9, 19, 9);
+		ResourceInfo iron = SaveState.GetResInfoFromId(VoxelManager.instance.GetVoxelType(coord).oreTypeUniqueId);
+		int before = inv.GetResourceCount(iron);
+		GameState.instance.gameModeSettings.Values[(int)EGameModeSettingType.World_InfiniteOre].BoolValue = true;
+		try { Swing(new Vector3(9.5f, 22f, 6.5f), new Vector3(9.5f, 20f, 9.5f), () => inv.GetResourceCount(iron) > before); }
+		finally { GameState.instance.gameModeSettings.Values[(int)EGameModeSettingType.World_InfiniteOre].BoolValue = false; }
+		Assert.True(inv.GetResourceCount(iron) > before, "ore mined");
+		Assert.NotNull(VoxelManager.instance.GetVoxelType(coord));
+	}
+
 	[Fact]
 	public void PickaxeSwungAtABoulderBreaksItForItsReward()
 	{
