@@ -585,8 +585,8 @@ public class MainMenuUI : MonoBehaviour
 					if (this.joystickUseShortWait)
 					{
 						// After the first repeat, the interval shrinks as the stick tilts further:
-						// 0.1 divided by the axis magnitude.
-						if (WELVEREL_Utils.UnscaledTimeElapsed(this.joystickStartTime, 0.1f / InputHandler.instance.UIPrimaryAxes.magnitude) >= 1f)
+						// 0.1 divided by the vertical tilt.
+						if (WELVEREL_Utils.UnscaledTimeElapsed(this.joystickStartTime, 0.1f / Mathf.Abs(verticalInput)) >= 1f)
 						{
 							// Keeps the time left over from the last repeat instead of resetting
 							// to now, so the repeat rate holds steady across frames. At full tilt
@@ -798,7 +798,7 @@ public class MainMenuUI : MonoBehaviour
 				this.ConfirmMenuSelection();
 			}
 		}
-		if (InputHandler.instance.UIShortcut2Pressed && this.slotsHasFocus && this.inSaveColumn)
+		if (InputHandler.instance.UIShortcut2Pressed && this.slotsHasFocus && this.inSaveColumn && this.saveFileSelectionIndex >= 0)
 		{
 			this.preDeleteSave = this.saveFileSelectionIndex;
 			this.preDeleteSlot = this.slotDisplayed;
@@ -1268,11 +1268,8 @@ public class MainMenuUI : MonoBehaviour
 			int slotIndex = i;
 			int slot = slotList[slotIndex];
 			SlotUI slotUI = global::UnityEngine.Object.Instantiate<SlotUI>(this.slotEntryPrefab, this.xfmSlotEntries);
-			// This position is immediately overwritten by the next assignment, which uses the save
-			// entry count.
 			slotUI.xfm.anchoredPosition = new Vector2(0f, (float)(-(float)this.slotEntries.Count) * y);
 			slotUI.slot = slot;
-			slotUI.xfm.anchoredPosition = new Vector2(0f, (float)(-(float)this.saveEntries.Count) * y);
 			// Hover only highlights, with justHighlight set to true. Clicking also switches the
 			// displayed slot and lists its saves.
 			slotUI.Setup(slot, !FlowManager.instance.useController, delegate

@@ -88,6 +88,17 @@ public class FlowTests : IClassFixture<FlowFixture>
 		Assert.Equal(0, f.slotsAtLaunch);
 	}
 
+	// The settings' frame-rate limiter, listed more than once at their start, opens on one click of its button.
+	[Fact]
+	public void TheFrameRateLimiterDropdownOpensOnItsButton()
+	{
+		DropdownUI d = UnityEngine.Object.FindObjectOfType<SettingsMenu>(true).GetComponentsInChildren<GameSettingUI>(true).First(r => r.name == nameof(SettingsOptions.FramerateLimiter)).dropdown;
+		Wiring.Get<UnityEngine.UI.Button>(d, "openButton").onClick.Invoke();
+		bool opened = d.ShowingOptions;
+		if (opened) d.ToggleList(false); // a click beside the list closes it
+		Assert.True(opened, "opened");
+	}
+
 	[Fact]
 	public void CustomNewGameAppliesThePresetMapAndSettings()
 	{
@@ -226,6 +237,27 @@ public class FlowTests : IClassFixture<FlowFixture>
 	}
 
 	[Fact]
+	public void DeleteShortcutAfterThePointerLeftTheSaveRowsDoesNothing()
+	{
+		Flow.InGame();
+		SaveState.QuickSave();
+		Flow.WaitSaved();
+		int slot = SaveState.currentSlot;
+		Flow.AtMenu();
+		MainMenuUI menu = Flow.Menu;
+		Flow.ClickMenu(MainMenuUI.MainMenuOptions.LoadGame);
+		Flow.Click(Wiring.Get<List<SlotUI>>(menu, "slotEntries").First(s => s.slot == slot));
+		// the pointer passes over a save row and leaves it, then the delete shortcut is pressed
+		SaveDescriptionUI row = Wiring.Get<List<SaveDescriptionUI>>(menu, "saveEntries")[0];
+		row.OnPointerEnter(new PointerEventData(null));
+		row.OnPointerExit(new PointerEventData(null));
+		var keys = Rewired.ReInput.players.GetPlayer(0);
+		string log = MultiplayerTests.Logged(() => { keys.Press(64); Game.RunFrames(2); keys.Release(64); Game.RunFrames(1); });
+		Assert.DoesNotContain("Exception", log);
+		Assert.False(Wiring.Get<DeleteSavePopup>(menu, "deleteSavePopup").open);
+	}
+
+	[Fact]
 	public void SavesFromANewerFormatOrUnreadableAreNotLoaded()
 	{
 		Flow.AtMenu();
@@ -247,6 +279,34 @@ public class FlowTests : IClassFixture<FlowFixture>
 		Assert.False(FlowManager.isTransitioning, "no load started");
 		Game.RunFrames(3);
 		Assert.True(Game.AtMainMenu);
+	}
+
+	// In the game, the pause menu's pick of an unreadable save loads nothing, and the menu's buttons still answer: submit tries it again.
+	[Fact]
+	public void PauseMenuButtonsStillAnswerAfterAnUnreadableSave()
+	{
+		Flow.InGame();
+		string dir = Path.Combine(f.data, "handmade-pause");
+		Directory.CreateDirectory(dir);
+		File.WriteAllText(Path.Combine(dir, "broken.dat"), "{\"build\":\"x\",\"version\":\"" + FlowManager.instance.versionSetting.version + "\",\"saveFmt\":" + SaveState.TARGET_SAVE_FORMAT
+			+ ",\"time\":\"2020_01_01_00_00_00\",\"playTime\":5,\"mpActionsFile\":\"\",\"worldName\":\"handmade-pause\",\"slot\":990,\"preset\":0,\"presetModified\":false}\nnot a save body");
+		try
+		{
+			// a save of the game's own first, so the menu lists the saves anew
+			SaveState.QuickSave();
+			Flow.WaitSaved();
+			Flow.Pause.Open();
+			Flow.ClickPause(PauseMenu.PauseMenuOptions.LoadGame);
+			Flow.Click(Wiring.Get<List<SlotUI>>(Flow.Pause, "slotEntries").First(s => s.slot == 990));
+			Assert.Contains("Failed to load save file", MultiplayerTests.Logged(() => Flow.Click(Assert.Single(Wiring.Get<List<SaveDescriptionUI>>(Flow.Pause, "saveEntries")))));
+			Assert.False(FlowManager.isTransitioning, "no load started");
+			Assert.Contains("Failed to load save file", MultiplayerTests.Logged(() => MachineAimTests.Key(59)));
+		}
+		finally
+		{
+			while (Flow.Pause.paused) Flow.Pause.Close(); // backs out of the save list and the slots, then closes
+			Directory.Delete(dir, true);
+		}
 	}
 
 	[Fact]
