@@ -5,7 +5,7 @@ namespace Mirror
 {
     public static partial class GeneratedNetworkCode
     {
-        public static List<int> cvl(NetworkReader reader)
+        public static List<int> ReadIntList(NetworkReader reader)
         {
             return NetworkReaderExtensions.ReadList<int>(reader);
         }
