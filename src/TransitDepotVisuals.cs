@@ -97,25 +97,25 @@ public class TransitDepotVisuals : MachineVisuals<TransitDepotInstance, TransitD
         List<ResourceStack> topStacks = source.GetTopResources(NUM_TO_SHOW);
         for (int i = 0; i < NUM_TO_SHOW; ++i)
         {
-            TransitBatchInstance.BatchInventoryData test;
+            TransitBatchInstance.BatchInventoryData slotData;
             if (i < topStacks.Count)
             {
-                test = new TransitBatchInstance.BatchInventoryData { count = topStacks[i].count, typeId = topStacks[i].id };
+                slotData = new TransitBatchInstance.BatchInventoryData { count = topStacks[i].count, typeId = topStacks[i].id };
             }
             else
             {
                 // A typeId of -1 marks an empty slot. The list keeps a fixed length of three, so
                 // readers can index it without checking its size.
-                test = new TransitBatchInstance.BatchInventoryData { count = 0, typeId = -1 };
+                slotData = new TransitBatchInstance.BatchInventoryData { count = 0, typeId = -1 };
             }
 
             if (list.Count > i)
             {
-                list[i] = test;
+                list[i] = slotData;
             }
             else
             {
-                list.Add(test);
+                list.Add(slotData);
             }
         }
     }
