@@ -134,34 +134,34 @@ public class PlayerOmniseeker : MonoBehaviour
 
 		public void Clear()
 		{
-			foreach (KeyValuePair<int, HashSet<Vector3Int>> item in resourceCoordLookup)
+			foreach (KeyValuePair<int, HashSet<Vector3Int>> entry in resourceCoordLookup)
 			{
-				item.Value.Clear();
+				entry.Value.Clear();
 			}
 			resourceCoordLookup.Clear();
-			foreach (KeyValuePair<int, HashSet<Vector3Int>> item2 in propCoordLookup)
+			foreach (KeyValuePair<int, HashSet<Vector3Int>> entry in propCoordLookup)
 			{
-				item2.Value.Clear();
+				entry.Value.Clear();
 			}
 			propCoordLookup.Clear();
-			foreach (KeyValuePair<int, HashSet<Vector3Int>> item3 in buildableCoordLookup)
+			foreach (KeyValuePair<int, HashSet<Vector3Int>> entry in buildableCoordLookup)
 			{
-				item3.Value.Clear();
+				entry.Value.Clear();
 			}
 			buildableCoordLookup.Clear();
-			foreach (KeyValuePair<int, HashSet<Vector3>> item4 in resourceDiscoverableCoords)
+			foreach (KeyValuePair<int, HashSet<Vector3>> entry in resourceDiscoverableCoords)
 			{
-				item4.Value.Clear();
+				entry.Value.Clear();
 			}
 			resourceDiscoverableCoords.Clear();
-			foreach (KeyValuePair<int, HashSet<Vector3>> item5 in propDiscoverableCoords)
+			foreach (KeyValuePair<int, HashSet<Vector3>> entry in propDiscoverableCoords)
 			{
-				item5.Value.Clear();
+				entry.Value.Clear();
 			}
 			propDiscoverableCoords.Clear();
-			foreach (KeyValuePair<int, HashSet<Vector3>> item6 in buildableDiscoverableCoords)
+			foreach (KeyValuePair<int, HashSet<Vector3>> entry in buildableDiscoverableCoords)
 			{
-				item6.Value.Clear();
+				entry.Value.Clear();
 			}
 			buildableDiscoverableCoords.Clear();
 		}
