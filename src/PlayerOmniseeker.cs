@@ -631,37 +631,37 @@ public class PlayerOmniseeker : MonoBehaviour
 
 	private ChunkToProcess GetClosestChunk()
 	{
-		float num = float.MaxValue;
-		int num2 = -1;
+		float closestSqrDistance = float.MaxValue;
+		int closestIndex = -1;
 		Vector3 pos = camPos;
 		for (int i = 0; i < chunksToProcess.Count; i++)
 		{
-			float num3 = WELVEREL_Utils.SqrDistance(pos, chunksToProcess[i].position);
+			float sqrDistance = WELVEREL_Utils.SqrDistance(pos, chunksToProcess[i].position);
 			if (!chunksInRange.Contains(chunksToProcess[i].chunkIndex))
 			{
 				// Chunks outside the current line or radius get a large penalty so any in-range
 				// chunk is processed first, while out-of-range ones still get picked once none are
 				// left.
-				num3 += 100000f;
+				sqrDistance += 100000f;
 			}
-			if (num3 < num)
+			if (sqrDistance < closestSqrDistance)
 			{
-				num = num3;
-				num2 = i;
+				closestSqrDistance = sqrDistance;
+				closestIndex = i;
 			}
 		}
-		if (num2 != -1)
+		if (closestIndex != -1)
 		{
-			return chunksToProcess[num2];
+			return chunksToProcess[closestIndex];
 		}
 		return null;
 	}
 
 	private int GetCachedChunkDataIndex(int chunkId)
 	{
-		if (cacheLookup.TryGetValue(chunkId, out var value))
+		if (cacheLookup.TryGetValue(chunkId, out var cacheIndex))
 		{
-			return value;
+			return cacheIndex;
 		}
 		if (cachedChunkData.Count < 30)
 		{
@@ -679,36 +679,36 @@ public class PlayerOmniseeker : MonoBehaviour
 			// cachedChunkData stay aligned.
 			cacheLookup.Add(chunkId, cachedChunkData.Count);
 			cachedChunkData.Add(chunkCacheSeekData);
-			value = cachedChunkData.Count - 1;
+			cacheIndex = cachedChunkData.Count - 1;
 		}
 		else
 		{
-			int num = 0;
-			int num2 = int.MaxValue;
+			int evictIndex = 0;
+			int oldestCachedTime = int.MaxValue;
 			for (int i = 0; i < cachedChunkData.Count; i++)
 			{
-				ChunkCacheSeekData chunkCacheSeekData2 = cachedChunkData[i];
+				ChunkCacheSeekData cachedChunk = cachedChunkData[i];
 				// Eviction only considers chunks not in range this frame, taking the one cached
-				// longest ago. If every cached chunk is in range, num stays 0 and slot 0 is
+				// longest ago. If every cached chunk is in range, evictIndex stays 0 and slot 0 is
 				// reused.
-				if (!chunksInRange.Contains(chunkCacheSeekData2.chunkIndex) && chunkCacheSeekData2.lastCached < num2)
+				if (!chunksInRange.Contains(cachedChunk.chunkIndex) && cachedChunk.lastCached < oldestCachedTime)
 				{
-					num = i;
-					num2 = chunkCacheSeekData2.lastCached;
+					evictIndex = i;
+					oldestCachedTime = cachedChunk.lastCached;
 				}
 			}
-			ChunkCacheSeekData chunkCacheSeekData3 = cachedChunkData[num];
+			ChunkCacheSeekData evictedChunk = cachedChunkData[evictIndex];
 			// The struct is copied out, cleared and written back; the dictionaries are shared
 			// references, so Clear empties the stored entry too, but the new chunkIndex only
 			// sticks after the write-back below.
-			chunkCacheSeekData3.Clear();
-			cacheLookup.Remove(chunkCacheSeekData3.chunkIndex);
-			chunkCacheSeekData3.chunkIndex = chunkId;
-			cachedChunkData[num] = chunkCacheSeekData3;
-			cacheLookup[chunkId] = num;
-			value = num;
+			evictedChunk.Clear();
+			cacheLookup.Remove(evictedChunk.chunkIndex);
+			evictedChunk.chunkIndex = chunkId;
+			cachedChunkData[evictIndex] = evictedChunk;
+			cacheLookup[chunkId] = evictIndex;
+			cacheIndex = evictIndex;
 		}
-		return value;
+		return cacheIndex;
 	}
 
 	private bool FrequencyWithinStep(int freq)
