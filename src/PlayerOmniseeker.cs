@@ -303,8 +303,8 @@ public class PlayerOmniseeker : MonoBehaviour
 		// The cone half-angle becomes a dot-product floor: a 30 degree angle gives cos 30 = about
 		// 0.866, so only directions within 30 degrees of the aim pass the test in
 		// GetSignalStrength.
-		Vector3 vector = Quaternion.AngleAxis(info.coneAngle, Vector3.up) * Vector3.forward;
-		maxDotProduct = Vector3.Dot(Vector3.forward, vector);
+		Vector3 coneEdge = Quaternion.AngleAxis(info.coneAngle, Vector3.up) * Vector3.forward;
+		maxDotProduct = Vector3.Dot(Vector3.forward, coneEdge);
 		// Stored squared so per-coordinate range checks can skip the square root.
 		maxRangeSquared = info.maxRange * info.maxRange;
 		GetDiscoverables();
@@ -417,47 +417,47 @@ public class PlayerOmniseeker : MonoBehaviour
 			return;
 		}
 		HashSet<int> chunksInLine = GetChunksInLine();
-		HashSet<Vector3Int> hashSet = new HashSet<Vector3Int>();
+		HashSet<Vector3Int> foundCoords = new HashSet<Vector3Int>();
 		switch (targetSeekInfo.seekType)
 		{
 		case SeekType.Voxels:
-			hashSet = SeekVoxels(targetSeekInfo, chunksInLine);
+			foundCoords = SeekVoxels(targetSeekInfo, chunksInLine);
 			break;
 		case SeekType.Buildables:
-			hashSet = SeekBuildables(targetSeekInfo, chunksInLine);
+			foundCoords = SeekBuildables(targetSeekInfo, chunksInLine);
 			break;
 		case SeekType.Props:
-			hashSet = SeekProps(targetSeekInfo, chunksInLine);
+			foundCoords = SeekProps(targetSeekInfo, chunksInLine);
 			break;
 		}
-		if (hashSet != null && hashSet.Count > 0)
+		if (foundCoords != null && foundCoords.Count > 0)
 		{
-			hud.SetSignalStrength(GetSignalStrength(camFwd, camPos, hashSet));
+			hud.SetSignalStrength(GetSignalStrength(camFwd, camPos, foundCoords));
 		}
 	}
 
 	private int GetSignalStrength(Vector3 camFwdThisFrame, Vector3 camPosThisFrame, HashSet<Vector3Int> coords)
 	{
-		float num = float.MaxValue;
-		List<float> list = new List<float>();
-		float num2 = 0f;
-		float num3 = 1f;
-		Vector3 vector = Vector3.zero;
-		float num4 = 0f;
+		float nearestSqrDistance = float.MaxValue;
+		List<float> distances = new List<float>();
+		float signalStrength = 0f;
+		float weight = 1f;
+		Vector3 direction = Vector3.zero;
+		float sqrDistance = 0f;
 		Vector3 current = camPos;
 		foreach (Vector3Int coord in coords)
 		{
-			num4 = WELVEREL_Utils.SqrDistance(camPosThisFrame, coord);
-			if (!(num4 > maxRangeSquared))
+			sqrDistance = WELVEREL_Utils.SqrDistance(camPosThisFrame, coord);
+			if (!(sqrDistance > maxRangeSquared))
 			{
-				vector = coord - current;
-				vector.Normalize();
-				if (WELVEREL_Utils.Dot(camFwdThisFrame, vector) >= maxDotProduct)
+				direction = coord - current;
+				direction.Normalize();
+				if (WELVEREL_Utils.Dot(camFwdThisFrame, direction) >= maxDotProduct)
 				{
-					list.Add(WELVEREL_Utils.Distance(camPosThisFrame, coord));
-					if (num4 < num)
+					distances.Add(WELVEREL_Utils.Distance(camPosThisFrame, coord));
+					if (sqrDistance < nearestSqrDistance)
 					{
-						num = num4;
+						nearestSqrDistance = sqrDistance;
 					}
 				}
 			}
@@ -465,76 +465,76 @@ public class PlayerOmniseeker : MonoBehaviour
 		// Distances are sorted so the nearest hit gets full weight and each farther one half the
 		// weight before it. Hits at 2 and 4 with maxSignalStrength 1 give 1/2 + 0.5 * 1/4 = 0.625,
 		// reported as 63.
-		list.Sort();
-		for (int i = 0; i < list.Count; i++)
+		distances.Sort();
+		for (int i = 0; i < distances.Count; i++)
 		{
 			// A find at distance 0 (aim source exactly on a voxel coordinate) divides by zero and
 			// gives an infinite strength.
-			num2 += info.maxSignalStrength / list[i] * num3;
-			num3 *= 0.5f;
+			signalStrength += info.maxSignalStrength / distances[i] * weight;
+			weight *= 0.5f;
 		}
 		// The cutoff is against the squared range: with maxRange 20 (400 squared), a nearest find
 		// at squared distance 20 or less (about 4.5 units) gives 1 - 20/400 = 0.95 and marks the
-		// target frequency discovered. If nothing lies in the cone, num stays at float.MaxValue,
+		// target frequency discovered. If nothing lies in the cone, nearestSqrDistance stays at float.MaxValue,
 		// the clamp gives 1 and the test fails.
-		if (1f - Mathf.Clamp01(num / (info.maxRange * info.maxRange)) >= 0.95)
+		if (1f - Mathf.Clamp01(nearestSqrDistance / (info.maxRange * info.maxRange)) >= 0.95)
 		{
 			SetSeekableDiscovered(targetSeekInfo);
 		}
-		return Mathf.RoundToInt(num2 * 100f);
+		return Mathf.RoundToInt(signalStrength * 100f);
 	}
 
 	private void Discover()
 	{
 		// The radius is in world units around the aim source; the chunk gather and the
 		// per-coordinate grid-distance check both use it.
-		int num = (isOn ? info.largeDiscoveryRadius : info.smallDiscoveryRadius);
-		HashSet<int> chunksInRadius = GetChunksInRadius(num);
-		HashSet<Vector3Int> hashSet = new HashSet<Vector3Int>();
+		int discoveryRadius = (isOn ? info.largeDiscoveryRadius : info.smallDiscoveryRadius);
+		HashSet<int> chunksInRadius = GetChunksInRadius(discoveryRadius);
+		HashSet<Vector3Int> foundCoords = new HashSet<Vector3Int>();
 		Vector3Int voxel = WELVEREL_Utils.GetVoxel(camPos);
-		HashSet<SeekInfo> hashSet2 = new HashSet<SeekInfo>();
-		foreach (SeekInfo item in discoverableFreqs)
+		HashSet<SeekInfo> discovered = new HashSet<SeekInfo>();
+		foreach (SeekInfo seekInfo in discoverableFreqs)
 		{
-			switch (item.seekType)
+			switch (seekInfo.seekType)
 			{
 			case SeekType.Voxels:
-				hashSet = SeekVoxels(item, chunksInRadius);
+				foundCoords = SeekVoxels(seekInfo, chunksInRadius);
 				break;
 			case SeekType.Buildables:
-				hashSet = SeekBuildables(item, chunksInRadius);
+				foundCoords = SeekBuildables(seekInfo, chunksInRadius);
 				break;
 			case SeekType.Props:
-				hashSet = SeekProps(item, chunksInRadius);
+				foundCoords = SeekProps(seekInfo, chunksInRadius);
 				break;
 			}
-			if (hashSet == null || hashSet.Count <= 0)
+			if (foundCoords == null || foundCoords.Count <= 0)
 			{
 				continue;
 			}
-			foreach (Vector3Int item2 in hashSet)
+			foreach (Vector3Int coord in foundCoords)
 			{
-				if (WELVEREL_Utils.GridDistance(voxel, item2) <= num)
+				if (WELVEREL_Utils.GridDistance(voxel, coord) <= discoveryRadius)
 				{
-					hashSet2.Add(item);
+					discovered.Add(seekInfo);
 					break;
 				}
 			}
 		}
 		// Found entries are removed after the loop, since discoverableFreqs cannot change while it
 		// is being enumerated.
-		foreach (SeekInfo item3 in hashSet2)
+		foreach (SeekInfo seekInfo in discovered)
 		{
-			discoverableFreqs.Remove(item3);
-			switch (item3.seekType)
+			discoverableFreqs.Remove(seekInfo);
+			switch (seekInfo.seekType)
 			{
 			case SeekType.Buildables:
-				discoverableBuildables.Remove(item3);
+				discoverableBuildables.Remove(seekInfo);
 				break;
 			case SeekType.Props:
-				discoverableProps.Remove(item3);
+				discoverableProps.Remove(seekInfo);
 				break;
 			}
-			SetSeekableDiscovered(item3);
+			SetSeekableDiscovered(seekInfo);
 		}
 		if (isOn)
 		{
@@ -544,14 +544,14 @@ public class PlayerOmniseeker : MonoBehaviour
 
 	private void ShowDiscoverablesInRange(HashSet<int> chunksToDiscoverIn)
 	{
-		List<Matrix4x4> list = new List<Matrix4x4>();
-		foreach (int item in chunksToDiscoverIn)
+		List<Matrix4x4> iconMatrices = new List<Matrix4x4>();
+		foreach (int chunkId in chunksToDiscoverIn)
 		{
-			if (!cacheLookup.TryGetValue(item, out var value))
+			if (!cacheLookup.TryGetValue(chunkId, out var cacheIndex))
 			{
 				continue;
 			}
-			ChunkCacheSeekData chunkCacheSeekData = cachedChunkData[value];
+			ChunkCacheSeekData chunkCacheSeekData = cachedChunkData[cacheIndex];
 			if (!chunkCacheSeekData.hasDiscoverables)
 			{
 				continue;
@@ -565,20 +565,20 @@ public class PlayerOmniseeker : MonoBehaviour
 					{
 						continue;
 					}
-					foreach (Vector3 item2 in discoverableCoords)
+					foreach (Vector3 coord in discoverableCoords)
 					{
 						Quaternion rotation = Quaternion.identity;
 						Vector3 scale = Vector3.one;
-						list.Add(WELVEREL_Utils.GetTRSMatrixOptimized(item2, rotation, scale));
+						iconMatrices.Add(WELVEREL_Utils.GetTRSMatrixOptimized(coord, rotation, scale));
 					}
 				}
 			}
 		}
-		if (list.Count > 0)
+		if (iconMatrices.Count > 0)
 		{
 			// Drawn every frame for the player camera only, without shadows; each icon is a unit
 			// quad at its averaged position.
-			Graphics.DrawMeshInstanced(quadMesh, 0, discoverableIconMaterial, list.ToArray(), list.Count, null, ShadowCastingMode.Off, false, 0, Player.instance.cam);
+			Graphics.DrawMeshInstanced(quadMesh, 0, discoverableIconMaterial, iconMatrices.ToArray(), iconMatrices.Count, null, ShadowCastingMode.Off, false, 0, Player.instance.cam);
 		}
 	}
 
@@ -594,23 +594,23 @@ public class PlayerOmniseeker : MonoBehaviour
 
 	private HashSet<int> GetChunksInLine()
 	{
-		HashSet<int> hashSet = new HashSet<int>();
+		HashSet<int> chunkIds = new HashSet<int>();
 		for (int i = 0; i <= (int)info.maxRange; i++)
 		{
 			// One sample per whole unit along the aim, from 0 to maxRange inclusive; a chunk
 			// crossed only between samples can be missed.
 			Vector3 position = camPos + camFwd * i;
 			int chunkId = VoxelManager.GetChunkId(in position);
-			hashSet.Add(chunkId);
+			chunkIds.Add(chunkId);
 		}
-		chunksInRange.UnionWith(hashSet);
-		return hashSet;
+		chunksInRange.UnionWith(chunkIds);
+		return chunkIds;
 	}
 
 	private HashSet<int> GetChunksInRadius(int radius)
 	{
-		Vector3 vector = camPos;
-		HashSet<int> hashSet = new HashSet<int>();
+		Vector3 center = camPos;
+		HashSet<int> chunkIds = new HashSet<int>();
 		for (int i = -radius; i <= radius; i++)
 		{
 			for (int j = -radius; j <= radius; j++)
@@ -619,14 +619,14 @@ public class PlayerOmniseeker : MonoBehaviour
 				{
 					// Samples every unit in a cube of side 2 * radius + 1 around the aim source,
 					// so the cost grows with the cube of the radius.
-					Vector3 position = new Vector3(vector.x + (float)i, vector.y + (float)j, vector.z + (float)k);
+					Vector3 position = new Vector3(center.x + (float)i, center.y + (float)j, center.z + (float)k);
 					int chunkId = VoxelManager.GetChunkId(in position);
-					hashSet.Add(chunkId);
+					chunkIds.Add(chunkId);
 				}
 			}
 		}
-		chunksInRange.UnionWith(hashSet);
-		return hashSet;
+		chunksInRange.UnionWith(chunkIds);
+		return chunkIds;
 	}
 
 	private ChunkToProcess GetClosestChunk()
@@ -714,11 +714,11 @@ public class PlayerOmniseeker : MonoBehaviour
 	private bool FrequencyWithinStep(int freq)
 	{
 		int[] array = info.stepValues;
-		foreach (int num in array)
+		foreach (int stepValue in array)
 		{
 			// A frequency is reachable if it is a multiple of any step value; a step value of 0
 			// throws here.
-			if (freq % num == 0)
+			if (freq % stepValue == 0)
 			{
 				return true;
 			}
@@ -759,24 +759,24 @@ public class PlayerOmniseeker : MonoBehaviour
 		// write-back at the end, while the dictionaries are shared with the stored copy and fill
 		// in place.
 		ChunkCacheSeekData chunkSeekData = cachedChunkData[cachedChunkDataIndex];
-		byte[] array;
+		byte[] matBytes;
 		if (VoxelManager.instance.compressedVoxData.cacheLookup.ContainsKey(chunkIndex))
 		{
-			array = VoxelManager.instance.compressedVoxData.GetCachedMatData(chunkIndex).array;
+			matBytes = VoxelManager.instance.compressedVoxData.GetCachedMatData(chunkIndex).array;
 		}
 		else
 		{
 			VoxelManager.instance.compressedVoxData.GetMatData(chunkIndex, ref matData);
-			array = matData.array;
+			matBytes = matData.array;
 		}
 		HashSet<int> usedIds = new HashSet<int>();
-		for (int j = 0; j < array.Length; j++)
+		for (int j = 0; j < matBytes.Length; j++)
 		{
-			if (array[j] == Data.emptyByte)
+			if (matBytes[j] == Data.emptyByte)
 			{
 				continue;
 			}
-			matInst = biome.GetMaterialForByte(array[j]);
+			matInst = biome.GetMaterialForByte(matBytes[j]);
 			if (!(matInst != null) || !matInst.isOre)
 			{
 				continue;
@@ -793,32 +793,32 @@ public class PlayerOmniseeker : MonoBehaviour
 			chunkSeekData.resourceCoordLookup[oreTypeUniqueId].Add(coord);
 			usedIds.Add(oreTypeUniqueId);
 		}
-		foreach (int item in usedIds)
+		foreach (int oreId in usedIds)
 		{
 			// A set is only added when a coordinate is stored, so this check and the count check
 			// below guard against sets left non-empty from reuse rather than empty ones.
-			if (chunkSeekData.resourceCoordLookup[item].Count <= 0)
+			if (chunkSeekData.resourceCoordLookup[oreId].Count <= 0)
 			{
 				continue;
 			}
-			Vector3 vector = Vector3.zero;
-			HashSet<Vector3Int> hashSet = chunkSeekData.resourceCoordLookup[item];
-			foreach (Vector3Int item2 in hashSet)
+			Vector3 center = Vector3.zero;
+			HashSet<Vector3Int> oreCoords = chunkSeekData.resourceCoordLookup[oreId];
+			foreach (Vector3Int oreCoord in oreCoords)
 			{
 				// The average of all ore voxels of one type in the chunk becomes a single icon
 				// position.
-				vector += item2;
+				center += oreCoord;
 			}
-			int count = hashSet.Count;
+			int count = oreCoords.Count;
 			if (count > 0)
 			{
-				vector /= (float)count;
+				center /= (float)count;
 			}
-			if (!chunkSeekData.resourceDiscoverableCoords.ContainsKey(item))
+			if (!chunkSeekData.resourceDiscoverableCoords.ContainsKey(oreId))
 			{
-				chunkSeekData.resourceDiscoverableCoords.Add(item, new HashSet<Vector3>());
+				chunkSeekData.resourceDiscoverableCoords.Add(oreId, new HashSet<Vector3>());
 			}
-			chunkSeekData.resourceDiscoverableCoords[item].Add(vector);
+			chunkSeekData.resourceDiscoverableCoords[oreId].Add(center);
 		}
 		// Work is split over frames: voxels, then props, then machines, one yield between each.
 		yield return null;
@@ -828,42 +828,42 @@ public class PlayerOmniseeker : MonoBehaviour
 			{
 				for (int i = 0; i < seekableProp.ids.Count; i++)
 				{
-					int num = seekableProp.ids[i];
-					if (!propChunkData.prefabLookup.TryGetValue(num, out chunkPos_x))
+					int seekId = seekableProp.ids[i];
+					if (!propChunkData.prefabLookup.TryGetValue(seekId, out chunkPos_x))
 					{
 						continue;
 					}
-					PrefabData prefabData2 = propChunkData.prefabData[chunkPos_x];
-					if (prefabData2.shouldSkip)
+					PrefabData prefabData = propChunkData.prefabData[chunkPos_x];
+					if (prefabData.shouldSkip)
 					{
 						continue;
 					}
-					if (!chunkSeekData.propCoordLookup.ContainsKey(num))
+					if (!chunkSeekData.propCoordLookup.ContainsKey(seekId))
 					{
-						chunkSeekData.propCoordLookup.Add(num, new HashSet<Vector3Int>());
+						chunkSeekData.propCoordLookup.Add(seekId, new HashSet<Vector3Int>());
 					}
 					Vector3Int[] buildVoxels;
-					foreach (SpawnData spawnDatum in prefabData2.spawnData)
+					foreach (SpawnData spawnDatum in prefabData.spawnData)
 					{
 						SpawnData spawnData = spawnDatum;
-						Vector3 zero = Vector3.zero;
+						Vector3 center = Vector3.zero;
 						buildVoxels = spawnData.voxelAssoc.buildVoxels;
-						foreach (Vector3Int item3 in buildVoxels)
+						foreach (Vector3Int buildVoxel in buildVoxels)
 						{
 							// Coordinates go under typeID, while the lookup check above and the
-							// discoverable centres use the seek id num.
-							chunkSeekData.propCoordLookup[(int)prefabData2.typeID].Add(item3);
-							zero += item3;
+							// discoverable centres use the seek id, seekId.
+							chunkSeekData.propCoordLookup[(int)prefabData.typeID].Add(buildVoxel);
+							center += buildVoxel;
 						}
-						int num2 = spawnData.voxelAssoc.buildVoxels.Length;
-						if (num2 > 0)
+						int voxelCount = spawnData.voxelAssoc.buildVoxels.Length;
+						if (voxelCount > 0)
 						{
-							zero /= (float)num2;
-							if (!chunkSeekData.propDiscoverableCoords.ContainsKey(num))
+							center /= (float)voxelCount;
+							if (!chunkSeekData.propDiscoverableCoords.ContainsKey(seekId))
 							{
-								chunkSeekData.propDiscoverableCoords.Add(num, new HashSet<Vector3>());
+								chunkSeekData.propDiscoverableCoords.Add(seekId, new HashSet<Vector3>());
 							}
-							chunkSeekData.propDiscoverableCoords[num].Add(zero);
+							chunkSeekData.propDiscoverableCoords[seekId].Add(center);
 						}
 					}
 				}
@@ -937,23 +937,23 @@ public class PlayerOmniseeker : MonoBehaviour
 		{
 			return null;
 		}
-		HashSet<Vector3Int> hashSet = new HashSet<Vector3Int>();
-		foreach (int item in chunksToSeek)
+		HashSet<Vector3Int> foundCoords = new HashSet<Vector3Int>();
+		foreach (int chunkId in chunksToSeek)
 		{
-			if (cacheLookup.TryGetValue(item, out var value))
+			if (cacheLookup.TryGetValue(chunkId, out var cacheIndex))
 			{
-				ChunkCacheSeekData chunkCacheSeekData = cachedChunkData[value];
-				if (chunkCacheSeekData.hasResources && chunkCacheSeekData.resourceCoordLookup.TryGetValue(seekInfo.associatedResId, out var value2))
+				ChunkCacheSeekData chunkCacheSeekData = cachedChunkData[cacheIndex];
+				if (chunkCacheSeekData.hasResources && chunkCacheSeekData.resourceCoordLookup.TryGetValue(seekInfo.associatedResId, out var coords))
 				{
-					hashSet.UnionWith(value2);
+					foundCoords.UnionWith(coords);
 				}
 			}
 			else
 			{
-				MarkChunkForProcessing(item);
+				MarkChunkForProcessing(chunkId);
 			}
 		}
-		return hashSet;
+		return foundCoords;
 	}
 
 	private HashSet<Vector3Int> SeekBuildables(SeekInfo seekInfo, HashSet<int> chunksToSeek)
@@ -962,23 +962,23 @@ public class PlayerOmniseeker : MonoBehaviour
 		{
 			return null;
 		}
-		HashSet<Vector3Int> hashSet = new HashSet<Vector3Int>();
-		foreach (int item in chunksToSeek)
+		HashSet<Vector3Int> foundCoords = new HashSet<Vector3Int>();
+		foreach (int chunkId in chunksToSeek)
 		{
-			if (cacheLookup.TryGetValue(item, out var value))
+			if (cacheLookup.TryGetValue(chunkId, out var cacheIndex))
 			{
-				ChunkCacheSeekData chunkCacheSeekData = cachedChunkData[value];
-				if (chunkCacheSeekData.hasBuildables && chunkCacheSeekData.buildableCoordLookup.TryGetValue(seekInfo.associatedResId, out var value2))
+				ChunkCacheSeekData chunkCacheSeekData = cachedChunkData[cacheIndex];
+				if (chunkCacheSeekData.hasBuildables && chunkCacheSeekData.buildableCoordLookup.TryGetValue(seekInfo.associatedResId, out var coords))
 				{
-					hashSet.UnionWith(value2);
+					foundCoords.UnionWith(coords);
 				}
 			}
 			else
 			{
-				MarkChunkForProcessing(item);
+				MarkChunkForProcessing(chunkId);
 			}
 		}
-		return hashSet;
+		return foundCoords;
 	}
 
 	private HashSet<Vector3Int> SeekProps(SeekInfo seekInfo, HashSet<int> chunksToSeek)
@@ -987,30 +987,30 @@ public class PlayerOmniseeker : MonoBehaviour
 		{
 			return null;
 		}
-		HashSet<Vector3Int> hashSet = new HashSet<Vector3Int>();
-		foreach (int item in chunksToSeek)
+		HashSet<Vector3Int> foundCoords = new HashSet<Vector3Int>();
+		foreach (int chunkId in chunksToSeek)
 		{
-			if (cacheLookup.TryGetValue(item, out var value))
+			if (cacheLookup.TryGetValue(chunkId, out var cacheIndex))
 			{
-				ChunkCacheSeekData chunkCacheSeekData = cachedChunkData[value];
+				ChunkCacheSeekData chunkCacheSeekData = cachedChunkData[cacheIndex];
 				if (!chunkCacheSeekData.hasProps)
 				{
 					continue;
 				}
 				for (int i = 0; i < seekInfo.ids.Count; i++)
 				{
-					if (chunkCacheSeekData.propCoordLookup.TryGetValue(seekInfo.ids[i], out var value2))
+					if (chunkCacheSeekData.propCoordLookup.TryGetValue(seekInfo.ids[i], out var coords))
 					{
-						hashSet.UnionWith(value2);
+						foundCoords.UnionWith(coords);
 					}
 				}
 			}
 			else
 			{
-				MarkChunkForProcessing(item);
+				MarkChunkForProcessing(chunkId);
 			}
 		}
-		return hashSet;
+		return foundCoords;
 	}
 
 	private void FrequencyPanLeft()
@@ -1018,24 +1018,24 @@ public class PlayerOmniseeker : MonoBehaviour
 		// Stepping below minFreq wraps to maxFreq, not to the nearest reachable multiple.
 		// targetSeekInfo becomes whatever GetFrequencyInfo returns for the new value, and Seek
 		// does nothing while it is null.
-		int num = targetFrequency - currentStepValue;
-		if (num < info.minFreq)
+		int newFrequency = targetFrequency - currentStepValue;
+		if (newFrequency < info.minFreq)
 		{
-			num = info.maxFreq;
+			newFrequency = info.maxFreq;
 		}
-		targetFrequency = num;
+		targetFrequency = newFrequency;
 		hud.SetTargetFreq(targetFrequency);
 		GameDefines.instance.GetFrequencyInfo(targetFrequency, out targetSeekInfo);
 	}
 
 	private void FrequencyPanRight()
 	{
-		int num = targetFrequency + currentStepValue;
-		if (num > info.maxFreq)
+		int newFrequency = targetFrequency + currentStepValue;
+		if (newFrequency > info.maxFreq)
 		{
-			num = info.minFreq;
+			newFrequency = info.minFreq;
 		}
-		targetFrequency = num;
+		targetFrequency = newFrequency;
 		hud.SetTargetFreq(targetFrequency);
 		GameDefines.instance.GetFrequencyInfo(targetFrequency, out targetSeekInfo);
 	}
@@ -1092,22 +1092,22 @@ public class PlayerOmniseeker : MonoBehaviour
 		Direction_4Way direction_4Way = Direction_4Way.None;
 		if (JoystickHelper.stick1OverThreshold_x)
 		{
-			bool flag = false;
+			bool shouldAct = false;
 			direction_4Way = ((InputHandler.instance.UIPrimaryAxes.x > 0f) ? Direction_4Way.Right : Direction_4Way.Left);
 			if (direction_4Way != Direction_4Way.None)
 			{
 				if (direction_4Way != lastRightStickDirection)
 				{
-					flag = true;
+					shouldAct = true;
 					leftJoystickStartTime = Time.unscaledTime;
 				}
 				else if (WELVEREL_Utils.UnscaledTimeElapsed(leftJoystickStartTime, 0.24f / InputHandler.instance.UIPrimaryAxes.magnitude) >= 1f)
 				{
 					leftJoystickStartTime = Time.unscaledTime;
-					flag = true;
+					shouldAct = true;
 				}
 			}
-			if (flag && (direction_4Way == Direction_4Way.Left || direction_4Way == Direction_4Way.Right))
+			if (shouldAct && (direction_4Way == Direction_4Way.Left || direction_4Way == Direction_4Way.Right))
 			{
 				if (direction_4Way != Direction_4Way.Left)
 				{
@@ -1124,22 +1124,22 @@ public class PlayerOmniseeker : MonoBehaviour
 		}
 		else if (JoystickHelper.stick1OverThreshold_y)
 		{
-			bool flag2 = false;
+			bool shouldAct = false;
 			direction_4Way = ((InputHandler.instance.UIPrimaryAxes.y > 0f) ? Direction_4Way.Up : Direction_4Way.Down);
 			if (direction_4Way != Direction_4Way.None)
 			{
 				if (direction_4Way != lastRightStickDirection)
 				{
-					flag2 = true;
+					shouldAct = true;
 					leftJoystickStartTime = Time.unscaledTime;
 				}
 				else if (WELVEREL_Utils.UnscaledTimeElapsed(leftJoystickStartTime, 0.24f / InputHandler.instance.UIPrimaryAxes.magnitude) >= 1f)
 				{
 					leftJoystickStartTime = Time.unscaledTime;
-					flag2 = true;
+					shouldAct = true;
 				}
 			}
-			if (flag2 && (direction_4Way == Direction_4Way.Up || direction_4Way == Direction_4Way.Down))
+			if (shouldAct && (direction_4Way == Direction_4Way.Up || direction_4Way == Direction_4Way.Down))
 			{
 				switch (direction_4Way)
 				{
