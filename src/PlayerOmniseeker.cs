@@ -261,7 +261,7 @@ public class PlayerOmniseeker : MonoBehaviour
 	/// Sized for one 30 by 30 by 30 chunk and reused as a buffer when the material data is not
 	/// already cached.
 	/// </summary>
-	private Matrix3<byte> matData = new Matrix3<byte>(0, 0, 0, 30, 30, 30);
+	private Matrix3<byte> matData = new Matrix3<byte>(0, 0, 0, VoxelManager.CHUNK_SIZE, VoxelManager.CHUNK_SIZE, VoxelManager.CHUNK_SIZE);
 
 	private HashSet<SeekInfo> discoverableProps = new HashSet<SeekInfo>();
 
@@ -663,7 +663,7 @@ public class PlayerOmniseeker : MonoBehaviour
 		{
 			return cacheIndex;
 		}
-		if (cachedChunkData.Count < 30)
+		if (cachedChunkData.Count < MAX_NUMBER_CACHED_CHUNKS)
 		{
 			ChunkCacheSeekData chunkCacheSeekData = new ChunkCacheSeekData
 			{
@@ -753,7 +753,7 @@ public class PlayerOmniseeker : MonoBehaviour
 		ChunkData propChunkData = null;
 		VoxelManager.GetChunkPosFromId(chunkIndex, out var chunkPos_x, out var chunkPos_y, out var chunkPos_z);
 		Vector3Int chunkMinInt = new Vector3Int(chunkPos_x, chunkPos_y, chunkPos_z);
-		Vector3Int chunkMaxInt = chunkMinInt + 30 * Vector3Int.one;
+		Vector3Int chunkMaxInt = chunkMinInt + VoxelManager.CHUNK_SIZE * Vector3Int.one;
 		int cachedChunkDataIndex = GetCachedChunkDataIndex(chunkIndex);
 		// This is a copy of the struct; scalar fields like lastCached only persist through the
 		// write-back at the end, while the dictionaries are shared with the stored copy and fill
