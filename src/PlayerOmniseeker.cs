@@ -713,8 +713,7 @@ public class PlayerOmniseeker : MonoBehaviour
 
 	private bool FrequencyWithinStep(int freq)
 	{
-		int[] array = info.stepValues;
-		foreach (int stepValue in array)
+		foreach (int stepValue in info.stepValues)
 		{
 			// A frequency is reachable if it is a multiple of any step value; a step value of 0
 			// throws here.
@@ -812,7 +811,7 @@ public class PlayerOmniseeker : MonoBehaviour
 			int count = oreCoords.Count;
 			if (count > 0)
 			{
-				center /= (float)count;
+				center /= count;
 			}
 			if (!chunkSeekData.resourceDiscoverableCoords.ContainsKey(oreId))
 			{
@@ -843,9 +842,8 @@ public class PlayerOmniseeker : MonoBehaviour
 						chunkSeekData.propCoordLookup.Add(seekId, new HashSet<Vector3Int>());
 					}
 					Vector3Int[] buildVoxels;
-					foreach (SpawnData spawnDatum in prefabData.spawnData)
+					foreach (SpawnData spawnData in prefabData.spawnData)
 					{
-						SpawnData spawnData = spawnDatum;
 						Vector3 center = Vector3.zero;
 						buildVoxels = spawnData.voxelAssoc.buildVoxels;
 						foreach (Vector3Int buildVoxel in buildVoxels)
@@ -858,7 +856,7 @@ public class PlayerOmniseeker : MonoBehaviour
 						int voxelCount = spawnData.voxelAssoc.buildVoxels.Length;
 						if (voxelCount > 0)
 						{
-							center /= (float)voxelCount;
+							center /= voxelCount;
 							if (!chunkSeekData.propDiscoverableCoords.ContainsKey(seekId))
 							{
 								chunkSeekData.propDiscoverableCoords.Add(seekId, new HashSet<Vector3>());
