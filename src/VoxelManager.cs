@@ -165,8 +165,8 @@ public class VoxelManager : MonoBehaviour
     /// </summary>
     public static void GetChunkIndex(in Vector3 pos, out int x, out int y)
     {
-        x = (128 + WELVEREL_Utils.FloorToInt(pos.x / 30) & 255);
-        y = (128 + WELVEREL_Utils.FloorToInt(pos.z / 30) & 255);
+        x = (128 + WELVEREL_Utils.FloorToInt(pos.x / CHUNK_SIZE) & 255);
+        y = (128 + WELVEREL_Utils.FloorToInt(pos.z / CHUNK_SIZE) & 255);
     }
     /// <summary>
     /// Inverse of GetChunkAndIndex: the chunk's minimum corner plus the local offset. 900 is
@@ -185,17 +185,17 @@ public class VoxelManager : MonoBehaviour
     /// </summary>
     public static int GetChunkId(in Vector3 pos)
     {
-        int xChunk = (128 + WELVEREL_Utils.FloorToInt(pos.x / 30) & 255),
-            yChunk = (128 + WELVEREL_Utils.FloorToInt(pos.y / 30) & 255),
-            zChunk = (128 + WELVEREL_Utils.FloorToInt(pos.z / 30) & 255);
+        int xChunk = (128 + WELVEREL_Utils.FloorToInt(pos.x / CHUNK_SIZE) & 255),
+            yChunk = (128 + WELVEREL_Utils.FloorToInt(pos.y / CHUNK_SIZE) & 255),
+            zChunk = (128 + WELVEREL_Utils.FloorToInt(pos.z / CHUNK_SIZE) & 255);
 
         return xChunk + (yChunk << 8) + (zChunk << 16);
     }
     public static int GetChunkId(ref int x, ref int y, ref int z, in Vector3 pos)
     {
-        x = (128 + WELVEREL_Utils.FloorToInt(pos.x / 30) & 255);
-        y = (128 + WELVEREL_Utils.FloorToInt(pos.y / 30) & 255);
-        z = (128 + WELVEREL_Utils.FloorToInt(pos.z / 30) & 255);
+        x = (128 + WELVEREL_Utils.FloorToInt(pos.x / CHUNK_SIZE) & 255);
+        y = (128 + WELVEREL_Utils.FloorToInt(pos.y / CHUNK_SIZE) & 255);
+        z = (128 + WELVEREL_Utils.FloorToInt(pos.z / CHUNK_SIZE) & 255);
 
         return x + (y << 8) + (z << 16);
     }
@@ -228,8 +228,8 @@ public class VoxelManager : MonoBehaviour
     /// </summary>
     public static List<int> GetChunkIdsInRange(in Vector3 min, in Vector3 max)
     {
-        Vector3Int minT = new Vector3Int(WELVEREL_Utils.FloorToInt(min.x / 30), WELVEREL_Utils.FloorToInt(min.y / 30), WELVEREL_Utils.FloorToInt(min.z / 30));
-        Vector3Int maxT = new Vector3Int(WELVEREL_Utils.FloorToInt(max.x / 30), WELVEREL_Utils.FloorToInt(max.y / 30), WELVEREL_Utils.FloorToInt(max.z / 30));
+        Vector3Int minT = new Vector3Int(WELVEREL_Utils.FloorToInt(min.x / CHUNK_SIZE), WELVEREL_Utils.FloorToInt(min.y / CHUNK_SIZE), WELVEREL_Utils.FloorToInt(min.z / CHUNK_SIZE));
+        Vector3Int maxT = new Vector3Int(WELVEREL_Utils.FloorToInt(max.x / CHUNK_SIZE), WELVEREL_Utils.FloorToInt(max.y / CHUNK_SIZE), WELVEREL_Utils.FloorToInt(max.z / CHUNK_SIZE));
         List<int> chunkIds = new List<int>();
         Vector3 c;
         int col = 0, y = 0, z = 0;
