@@ -134,13 +134,13 @@ public class PlayerInspector : MonoBehaviour
             }
             
             
-            else if (curInspected.layer == 25
-                     || curInspected.layer == 29)
+            else if (curInspected.layer == UsedLayers.PlayerIgnoredDestructible
+                     || curInspected.layer == UsedLayers.Destructible)
             {
                 frobbable = curInspected.GetComponent<Frobbable>();                
             }
             
-            else if (curInspected.layer == 21)
+            else if (curInspected.layer == UsedLayers.Constructable)
             {
                 //Try to find a machine reference directly
                 _machineHit = WELVEREL_Utils.FindMachineRef(curInspected);

@@ -535,7 +535,7 @@ namespace PropStreaming
                 // The layer depends on two flags. Destructible props get 29 when they collide with
                 // the player and 25 otherwise. Props that are not destructible always go on layer
                 // 0.
-                currentFrob.SetLayer(streamData.collideWithPlayer ? 29 : 25);
+                currentFrob.SetLayer(streamData.collideWithPlayer ? UsedLayers.Destructible : UsedLayers.PlayerIgnoredDestructible);
             }
             else
             {
@@ -597,7 +597,7 @@ namespace PropStreaming
 
             if (frobData.isDestructible)
             {
-                currentFrob.SetLayer(frobData.collideWithPlayer ? 29 : 25);
+                currentFrob.SetLayer(frobData.collideWithPlayer ? UsedLayers.Destructible : UsedLayers.PlayerIgnoredDestructible);
             }
             else
             {
@@ -659,7 +659,7 @@ namespace PropStreaming
 
             if (frobData.isDestructible)
             {
-                currentFrob.SetLayer(frobData.collideWithPlayer ? 29 : 25);
+                currentFrob.SetLayer(frobData.collideWithPlayer ? UsedLayers.Destructible : UsedLayers.PlayerIgnoredDestructible);
             }
             else
             {
