@@ -48,8 +48,8 @@ public class AssemblerUI : MachineMenuWithInventoryUI<AssemblerInstance>
 
     public enum AssemblerInventoryIndices
     {
-        NONE = -2,
-        Player = -1,
+        NONE = INVENTORY_MENUS_NO_SELECTION,
+        Player = INVENTORY_MENUS_PLAYER,
         Output = 0,
         Input = 1,
     }
@@ -212,7 +212,7 @@ public class AssemblerUI : MachineMenuWithInventoryUI<AssemblerInstance>
     public void RefreshAfterPicking()
     {
         UpdateProgressBars();
-        inventoryMenus.SetToInventoryIndex(-1);
+        inventoryMenus.SetToInventoryIndex(INVENTORY_MENUS_PLAYER);
         assemblerMenuMode = AssemblerMenuMode.Status;
         Refresh(true);
     }
@@ -278,7 +278,7 @@ public class AssemblerUI : MachineMenuWithInventoryUI<AssemblerInstance>
                     // Inventory index -1 is the player's inventory. From there, a transfer may
                     // only go into the machine's Input inventory, and only for items that are
                     // ingredients of the current target recipe.
-                    bool otherInvOnly = toInventoryIndex == -1; // Transfer only effects machine inventory if it starts in the player's inventory,
+                    bool otherInvOnly = toInventoryIndex == INVENTORY_MENUS_PLAYER; // Transfer only effects machine inventory if it starts in the player's inventory,
 
                     // Don't try to send to input slots on another machine.
                     bool allowTransfer = otherInvOnly == false;
@@ -643,7 +643,7 @@ public class AssemblerUI : MachineMenuWithInventoryUI<AssemblerInstance>
         // Index 1 is Input and -1 is the player inventory, matching AssemblerInventoryIndices.
         // Down-navigation is linked here, and up-navigation is linked in Open.
         inputInventoryUI = inventoryMenus.GetUIForInventoryIndex(1).ui;
-        playerInventoryUI = inventoryMenus.GetUIForInventoryIndex(-1).ui;
+        playerInventoryUI = inventoryMenus.GetUIForInventoryIndex(INVENTORY_MENUS_PLAYER).ui;
         inputInventoryUI.gridComponent.downNavUI = playerInventoryUI.gridComponent;
         inputInventoryUI.gridComponent.Init(this.inventoryMenus);
 

@@ -14,8 +14,8 @@ public class ProductionTerminalMenu : MachineMenuWithInventoryUI<ProductionTermi
     /// </summary>
     public enum ProductionTerminalInventoryIndices
     {
-        NONE = -2,
-        Player = -1,
+        NONE = INVENTORY_MENUS_NO_SELECTION,
+        Player = INVENTORY_MENUS_PLAYER,
         Input = 0
     }
 
@@ -176,7 +176,7 @@ public class ProductionTerminalMenu : MachineMenuWithInventoryUI<ProductionTermi
         _backdropHoverExitAction = MouseExitHoverInventory;
         _playerInvFilter = ProductionTerminalFilter;
         base.Init();
-        playerInventoryUI = inventoryMenus.GetUIForInventoryIndex(-1).ui;
+        playerInventoryUI = inventoryMenus.GetUIForInventoryIndex(INVENTORY_MENUS_PLAYER).ui;
         inputInventoryUI = inventoryMenus.GetUIForInventoryIndex(0).ui;
         // The dropbox gets the same hover handlers as the inventory backdrop, plus the backdrop
         // click handlers for right and left click.
@@ -324,7 +324,7 @@ public class ProductionTerminalMenu : MachineMenuWithInventoryUI<ProductionTermi
                 {
                     int slotIndex = selectedIndex;
                     int inventoryIndex = (int)currentInventoryIndex;
-                    bool fromPlayer = inventoryIndex == -1;
+                    bool fromPlayer = inventoryIndex == INVENTORY_MENUS_PLAYER;
                     bool canTransfer = !fromPlayer;
                     if (fromPlayer)
                     {
