@@ -49,7 +49,7 @@ public class ButtonAnimationController : MonoBehaviour
             bounceTimer %= (2 * bounceLength);
 
             buttonXFM.anchoredPosition = (startPosn + Vector2.up * bounceHeight * 
-                bounceCurve.Evaluate(Mathf.PingPong(((float)bounceTimer / bounceLength), 1f)));
+                bounceCurve.Evaluate(Mathf.PingPong((bounceTimer / bounceLength), 1f)));
         }
         
         if (highlightCG != null && animateHighlight)
@@ -59,7 +59,7 @@ public class ButtonAnimationController : MonoBehaviour
             // slower.
             highlightTimer %= (2 * highlightSpeed);
         
-            highlightCG.alpha = highlightCurve.Evaluate(Mathf.PingPong(((float)highlightTimer / highlightSpeed), 1f));
+            highlightCG.alpha = highlightCurve.Evaluate(Mathf.PingPong((highlightTimer / highlightSpeed), 1f));
         }
     }
 }
