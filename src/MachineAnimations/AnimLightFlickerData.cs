@@ -165,7 +165,7 @@ namespace MachineAnimations
         /// </summary>
         float GetNextRandomValue()
         {
-            float value = curRandomVal / (float)8191;
+            float value = curRandomVal / 8191f;
             curRandomVal = ((curRandomVal * 97) + 4153) & 8191;
             return value;
         }
