@@ -62,7 +62,7 @@ public struct StreamedMachineData<MachineType, MachineDef> where MachineType : s
     if (this.hologramData != null)
     {
       if (this.hologramData.useDeconstructLoop)
-        Debug.LogError((object) string.Format("Removing {0} in middle of erase animations", (object) this.myInstRef));
+        Debug.LogError(string.Format("Removing {0} in middle of erase animations", this.myInstRef));
       this.hologramData.AbandonHologramPreview(true);
     }
     if (this.commonData.particles != null)
@@ -257,7 +257,7 @@ public struct StreamedMachineData<MachineType, MachineDef> where MachineType : s
         this.machineVisuals.UpdateVisuals(ref inst, dt, dynamicLocalMatrices);
         return;
       }
-      Debug.LogError((object) string.Format("Can't update {0} from {1}", (object) this.myInstRef, (object) inst.CreateGenericRef<MachineType>()));
+      Debug.LogError(string.Format("Can't update {0} from {1}", this.myInstRef, inst.CreateGenericRef<MachineType>()));
     }
   }
 
