@@ -2,7 +2,7 @@ using Host;
 using UnityEngine;
 using Xunit;
 
-// Issue 31 on a new game of its own: the overlap queries met from the start: mass collect over two machines; and a dig
+// On a new game of its own: the overlap queries met from the start: mass collect over two machines; and a dig
 // under a prop, through the voxel's prop links.
 public class DigTests : IClassFixture<NewGameFixture>
 {
