@@ -599,13 +599,13 @@ public class UIManager : MonoBehaviour
 				this.pauseMenu.Open();
 			}
 		}
-		// flag allows opening a carousel menu only when no menu is open or a carousel menu is
+		// canOpenCarouselMenu allows opening a carousel menu only when no menu is open or a carousel menu is
 		// already among the open ones. Closing is always allowed.
-		bool flag = true;
+		bool canOpenCarouselMenu = true;
 		CarouselMenu carouselMenu = null;
 		if (this.hasOpenMenu)
 		{
-			flag = false;
+			canOpenCarouselMenu = false;
 			using (List<UIMenu>.Enumerator enumerator = this.activeMenus.GetEnumerator())
 			{
 				while (enumerator.MoveNext())
@@ -614,7 +614,7 @@ public class UIManager : MonoBehaviour
 					if (uimenu.isCarouselMenu)
 					{
 						carouselMenu = (uimenu as CarouselMenu);
-						flag = true;
+						canOpenCarouselMenu = true;
 						break;
 					}
 				}
@@ -628,7 +628,7 @@ public class UIManager : MonoBehaviour
 				{
 					this.techTreeMenu.Close(true);
 				}
-				else if (flag)
+				else if (canOpenCarouselMenu)
 				{
 					this.techTreeMenu.Open();
 				}
@@ -639,7 +639,7 @@ public class UIManager : MonoBehaviour
 				{
 					this.narrativeDatabase.Close(true);
 				}
-				else if (flag)
+				else if (canOpenCarouselMenu)
 				{
 					this.narrativeDatabase.Open();
 				}
@@ -650,7 +650,7 @@ public class UIManager : MonoBehaviour
 				{
 					this.logMenu.Close(true);
 				}
-				else if (flag)
+				else if (canOpenCarouselMenu)
 				{
 					this.logMenu.Open();
 				}
@@ -661,7 +661,7 @@ public class UIManager : MonoBehaviour
 				{
 					this.journalMenu.Close(true);
 				}
-				else if (flag)
+				else if (canOpenCarouselMenu)
 				{
 					this.journalMenu.Open();
 				}
@@ -672,7 +672,7 @@ public class UIManager : MonoBehaviour
 				{
 					this.mapMenu.Close(true);
 				}
-				else if (flag)
+				else if (canOpenCarouselMenu)
 				{
 					this.mapMenu.Open();
 				}
@@ -683,25 +683,25 @@ public class UIManager : MonoBehaviour
 				{
 					this.powerMenu.Close(true);
 				}
-				else if (flag)
+				else if (canOpenCarouselMenu)
 				{
 					this.powerMenu.Open();
 				}
 			}
-			bool flag2 = true;
+			bool canToggleInventory = true;
 			// On controller, the west button can be claimed by the open carousel menu, which then
 			// blocks the inventory toggle.
 			if (FlowManager.instance.useController && this.inputHandler.OpenInventoryCraftingMenu && carouselMenu != null && !carouselMenu.CanPressControllerWestButton())
 			{
-				flag2 = false;
+				canToggleInventory = false;
 			}
-			if (flag2 && this.inputHandler.OpenInventoryCraftingMenu && !this.assemblerMenuOpen && !this.editShortcutMenuOpen && (!Player.instance.toolbar.hotbarEditMode || !FlowManager.instance.useController))
+			if (canToggleInventory && this.inputHandler.OpenInventoryCraftingMenu && !this.assemblerMenuOpen && !this.editShortcutMenuOpen && (!Player.instance.toolbar.hotbarEditMode || !FlowManager.instance.useController))
 			{
 				if (this.inventoryCraftingMenu.isOpen)
 				{
 					this.inventoryCraftingMenu.Close(true);
 				}
-				else if (flag)
+				else if (canOpenCarouselMenu)
 				{
 					this.inventoryCraftingMenu.Open();
 				}
@@ -711,7 +711,7 @@ public class UIManager : MonoBehaviour
 				this._craftingMenuOpen = false;
 			}
 		}
-		if (flag && this.inputHandler.UIQuickAccess)
+		if (canOpenCarouselMenu && this.inputHandler.UIQuickAccess)
 		{
 			CarouselMenu quickAccessMenu = this.carouselUI.quickAccessMenu;
 			if (quickAccessMenu != null)
