@@ -225,7 +225,7 @@ public class ReplaceTool : Equipment
 				}
 				else if (this.CanReplaceMachine(targetInteractionMachineRef))
 				{
-					bool flag = false;
+					bool hasReplacements = false;
 					BuilderInfo myBuilderInfo = targetInteractionMachineRef.MyBuilderInfo;
 					ReplaceGroup replaceGroup = myBuilderInfo.replaceGroup;
 					ref GridInfo myGridInfo = ref targetInteractionMachineRef.MyGridInfo;
@@ -237,11 +237,11 @@ public class ReplaceTool : Equipment
 						replaceGroup.GetSwapInfoForMachine(targetInteractionMachineRef, i, out swapInfo);
 						if (swapInfo.IsAvailableToPlayer() && !swapInfo.DoesMatchMachine(myBuilderInfo.uniqueId, myGridInfo.variationIndex))
 						{
-							flag = true;
+							hasReplacements = true;
 							break;
 						}
 					}
-					if (flag)
+					if (hasReplacements)
 					{
 						this.SetMachine(targetInteractionMachineRef);
 						this.SetState(ReplaceTool.EState.OverValidMachine_HasReplacements);
@@ -296,21 +296,21 @@ public class ReplaceTool : Equipment
 			WELVEREL_Utils.EncapsulateMachine(ref this._boxBounds, targetInteractionMachineRef);
 		}
 		int count = this._machinesToReplace.Count;
-		int num = 0;
-		int count2;
+		int passes = 0;
+		int passStartCount;
 		// The box grows to fit the machines it catches, and these can reach into more machines, so
 		// the query repeats until the count stops changing, at most 10 passes.
 		do
 		{
-			num++;
-			count2 = this._machinesToReplace.Count;
+			passes++;
+			passStartCount = this._machinesToReplace.Count;
 			PlayerBuilder.GetEditableMachinesInRange(this._machinesToReplace, WELVEREL_Utils.GetVoxel(this._boxBounds.min), WELVEREL_Utils.GetVoxel(this._boxBounds.max), new Func<GenericMachineInstanceRef, bool>(this.CanReplaceMachine));
 			foreach (GenericMachineInstanceRef genericMachineInstanceRef in this._machinesToReplace)
 			{
 				WELVEREL_Utils.EncapsulateMachine(ref this._boxBounds, genericMachineInstanceRef);
 			}
 		}
-		while (count2 != this._machinesToReplace.Count && num < 10);
+		while (passStartCount != this._machinesToReplace.Count && passes < 10);
 		// One last query after the loop picks up machines reached by the final growth, including
 		// when the 10-pass cap stopped it early.
 		PlayerBuilder.GetEditableMachinesInRange(this._machinesToReplace, WELVEREL_Utils.GetVoxel(this._boxBounds.min), WELVEREL_Utils.GetVoxel(this._boxBounds.max), new Func<GenericMachineInstanceRef, bool>(this.CanReplaceMachine));
@@ -343,29 +343,29 @@ public class ReplaceTool : Equipment
 	{
 		// Scroll and hotbar-cycle inputs add up to a step, so two inputs in the same direction in
 		// one frame step by 2.
-		int num = (InputHandler.instance.MouseScrollBackwards ? 1 : 0) + (InputHandler.instance.MouseScrollForward ? -1 : 0) + (InputHandler.instance.CycleHotbarRightPressed ? 1 : 0) + (InputHandler.instance.CycleHotbarLeftPressed ? -1 : 0);
-		if (num != 0)
+		int step = (InputHandler.instance.MouseScrollBackwards ? 1 : 0) + (InputHandler.instance.MouseScrollForward ? -1 : 0) + (InputHandler.instance.CycleHotbarRightPressed ? 1 : 0) + (InputHandler.instance.CycleHotbarLeftPressed ? -1 : 0);
+		if (step != 0)
 		{
 			int selectedReplacementIndex = this.SelectedReplacementIndex;
-			int num2 = selectedReplacementIndex;
+			int newIndex = selectedReplacementIndex;
 			ReplaceGroup currentReplaceGroup = this.CurrentReplaceGroup;
 			// Walks at most one full lap in the step direction, skipping locked options. Adding
 			// Length keeps the modulo operand positive for one lap at a step of -1, e.g. 0 + 1*-1
 			// + 4 = 3 with 4 options.
 			for (int i = 1; i <= currentReplaceGroup.Options.Length; i++)
 			{
-				num2 = (selectedReplacementIndex + i * num + currentReplaceGroup.Options.Length) % currentReplaceGroup.Options.Length;
+				newIndex = (selectedReplacementIndex + i * step + currentReplaceGroup.Options.Length) % currentReplaceGroup.Options.Length;
 				ReplaceGroup.SwapInfo swapInfo;
-				currentReplaceGroup.GetSwapInfoForMachine(this._startingMachine, num2, out swapInfo);
+				currentReplaceGroup.GetSwapInfoForMachine(this._startingMachine, newIndex, out swapInfo);
 				if (swapInfo.IsAvailableToPlayer())
 				{
 					break;
 				}
 			}
-			if (selectedReplacementIndex != num2)
+			if (selectedReplacementIndex != newIndex)
 			{
 				Player.instance.audio.replacerChangeSelection.PlayRandomClip(true);
-				this._cachedReplacedIndicesPerReplaceGroup[this._currentReplaceGroupId] = num2;
+				this._cachedReplacedIndicesPerReplaceGroup[this._currentReplaceGroupId] = newIndex;
 				this.UpdateSummaryOutput();
 				this.UpdateSummaryInput();
 			}
@@ -388,7 +388,7 @@ public class ReplaceTool : Equipment
 		this.ChangeSummary.OutputInInventory = 0;
 		int selectedReplacementIndex = this.SelectedReplacementIndex;
 		ReplaceGroup currentReplaceGroup = this.CurrentReplaceGroup;
-		HashSet<int> hashSet = new HashSet<int>();
+		HashSet<int> countedOutputIds = new HashSet<int>();
 		foreach (GenericMachineInstanceRef genericMachineInstanceRef in this._machinesToReplace)
 		{
 			if (currentReplaceGroup.DoesMatchMachine(genericMachineInstanceRef))
@@ -397,38 +397,38 @@ public class ReplaceTool : Equipment
 				currentReplaceGroup.GetSwapInfoForMachine(genericMachineInstanceRef, selectedReplacementIndex, out swapInfo);
 				BuilderInfo myBuilderInfo = genericMachineInstanceRef.MyBuilderInfo;
 				ref GridInfo myGridInfo = ref genericMachineInstanceRef.MyGridInfo;
-				int num = myGridInfo.variationIndex;
-				bool flag = myBuilderInfo.uniqueId == swapInfo.ResourceInfo.uniqueId;
-				if (!flag || num != swapInfo.VariationIndex)
+				int variationIndex = myGridInfo.variationIndex;
+				bool sameResource = myBuilderInfo.uniqueId == swapInfo.ResourceInfo.uniqueId;
+				if (!sameResource || variationIndex != swapInfo.VariationIndex)
 				{
-					int num2 = 1;
+					int unitCount = 1;
 					// A vertical conveyor counts once per unit of its height, so one 4-high belt
 					// adds 4 to the counts.
 					if (genericMachineInstanceRef._typeIndex == MachineTypeEnum.Conveyor && genericMachineInstanceRef.Get<ConveyorInstance>().beltShape == ConveyorInstance.BeltShape.Vertical)
 					{
-						num2 = myGridInfo.dims.y;
+						unitCount = myGridInfo.dims.y;
 					}
-					ReplaceGroup.SwapInfo swapInfo2 = new ReplaceGroup.SwapInfo(myBuilderInfo, num);
-					if (!this.ChangeSummary.Input.ContainsKey(swapInfo2))
+					ReplaceGroup.SwapInfo currentSwapInfo = new ReplaceGroup.SwapInfo(myBuilderInfo, variationIndex);
+					if (!this.ChangeSummary.Input.ContainsKey(currentSwapInfo))
 					{
-						this.ChangeSummary.Input.Add(swapInfo2, num2);
+						this.ChangeSummary.Input.Add(currentSwapInfo, unitCount);
 					}
 					else
 					{
 						Dictionary<ReplaceGroup.SwapInfo, int> input = this.ChangeSummary.Input;
-						input[swapInfo2] += num2;
+						input[currentSwapInfo] += unitCount;
 					}
 					// Inventory is counted only once per output resource, however many machines
 					// use it.
-					if (!hashSet.Contains(swapInfo.ResourceInfo.uniqueId))
+					if (!countedOutputIds.Contains(swapInfo.ResourceInfo.uniqueId))
 					{
-						hashSet.Add(swapInfo.ResourceInfo.uniqueId);
+						countedOutputIds.Add(swapInfo.ResourceInfo.uniqueId);
 						this.ChangeSummary.OutputInInventory += Player.instance.inventory.GetResourceCount(swapInfo.ResourceInfo, false);
 					}
-					this.ChangeSummary.OutputCount += num2;
+					this.ChangeSummary.OutputCount += unitCount;
 					// Swapping only the variation of the same resource returns that machine to the
 					// pool, so it adds one to the available count.
-					if (flag)
+					if (sameResource)
 					{
 						this.ChangeSummary.OutputInInventory++;
 					}
@@ -496,7 +496,7 @@ public class ReplaceTool : Equipment
 	private void PerformReplaceOperation()
 	{
 		ReplaceGroup replaceGroup = this._startingMachine.MyBuilderInfo.replaceGroup;
-		List<uint> list = new List<uint>(this._machinesToReplace.Count);
+		List<uint> machineIdsToReplace = new List<uint>(this._machinesToReplace.Count);
 		int selectedReplacementIndex = this.SelectedReplacementIndex;
 		foreach (GenericMachineInstanceRef genericMachineInstanceRef in this._machinesToReplace)
 		{
@@ -506,18 +506,18 @@ public class ReplaceTool : Equipment
 				replaceGroup.GetSwapInfoForMachine(genericMachineInstanceRef, selectedReplacementIndex, out swapInfo);
 				if (!swapInfo.DoesMatchMachine(genericMachineInstanceRef.MyBuilderInfo.uniqueId, genericMachineInstanceRef.MyGridInfo.variationIndex))
 				{
-					list.Add(genericMachineInstanceRef.instanceId);
+					machineIdsToReplace.Add(genericMachineInstanceRef.instanceId);
 				}
 			}
 		}
-		if (list.Count > 0)
+		if (machineIdsToReplace.Count > 0)
 		{
 			Player.instance.audio.replacerFinish.PlayRandomClip(true);
 			ReplaceAction replaceAction = new ReplaceAction
 			{
 				info = new ReplaceInfo
 				{
-					machineIDsToReplace = list,
+					machineIDsToReplace = machineIdsToReplace,
 					machineInstanceID = this._startingMachine.instanceId,
 					replaceOptionIndex = selectedReplacementIndex
 				}
