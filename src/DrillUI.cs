@@ -178,16 +178,16 @@ public class DrillUI : MachineMenuWithInventoryUI<DrillInstance>
 		{
 			Inventory outputInventory = _myMachineRef.Get().GetOutputInventory();
 			List<int> allResourceTypeIds = outputInventory.GetAllResourceTypeIds();
-			bool flag = true;
-			foreach (int item in allResourceTypeIds)
+			bool allFit = true;
+			foreach (int resourceId in allResourceTypeIds)
 			{
-				int resourceCount = outputInventory.GetResourceCount(item);
-				if (!playerInventoryUI.inventory.CanAddResources(item, resourceCount))
+				int resourceCount = outputInventory.GetResourceCount(resourceId);
+				if (!playerInventoryUI.inventory.CanAddResources(resourceId, resourceCount))
 				{
-					flag = false;
+					allFit = false;
 				}
 			}
-			if (flag)
+			if (allFit)
 			{
 				Player.instance.audio.transferItems.PlayRandomClip();
 				NetworkMessageRelay.instance.SendNetworkAction(new TakeAllAction
@@ -218,16 +218,16 @@ public class DrillUI : MachineMenuWithInventoryUI<DrillInstance>
 		{
 			return;
 		}
-		int num = selectedIndex;
-		int num2 = (int)currentInventoryIndex;
-		// flag2 means the source is the player inventory. Items in machine inventories can always
+		int slotIndex = selectedIndex;
+		int inventoryIndex = (int)currentInventoryIndex;
+		// fromPlayer means the source is the player inventory. Items in machine inventories can always
 		// move back to the player.
-		bool flag2 = num2 == -1;
-		bool flag3 = !flag2;
-		if (flag2)
+		bool fromPlayer = inventoryIndex == -1;
+		bool canTransfer = !fromPlayer;
+		if (fromPlayer)
 		{
 			int id = selectedStack.id;
-			num = currentInventoryUI.GetAdjustedIndex(selectedIndex);
+			slotIndex = currentInventoryUI.GetAdjustedIndex(selectedIndex);
 			// Explosive drills accept only explosives from the player. Other drills accept only
 			// fuel. Either way the target is Fuel (1).
 			if (usesExplosives)
@@ -235,29 +235,29 @@ public class DrillUI : MachineMenuWithInventoryUI<DrillInstance>
 				resourceStack = selectedStack;
 				if (resourceStack.info is ExplosiveDefinition)
 				{
-					flag3 = true;
+					canTransfer = true;
 				}
 			}
 			else if (GameDefines.IsResIdFuel(id))
 			{
-				flag3 = true;
+				canTransfer = true;
 			}
-			if (flag3)
+			if (canTransfer)
 			{
-				num2 = 1;
+				inventoryIndex = 1;
 			}
 		}
-		if (flag3)
+		if (canTransfer)
 		{
 			resourceStack = selectedStack;
-			if (Inventory.TransferResourcesWithPlayer(_myMachineRef, flag2, num2, num, inventoryTransferAction, in resourceStack) > 0)
+			if (Inventory.TransferResourcesWithPlayer(_myMachineRef, fromPlayer, inventoryIndex, slotIndex, inventoryTransferAction, in resourceStack) > 0)
 			{
 				Player.instance.audio.transferItems.PlayRandomClip();
-				if (flag2)
+				if (fromPlayer)
 				{
-					HashSet<int> hashSet = depositedResources;
+					HashSet<int> deposited = depositedResources;
 					resourceStack = selectedStack;
-					hashSet.Add(resourceStack.info.uniqueId);
+					deposited.Add(resourceStack.info.uniqueId);
 				}
 			}
 			else
@@ -271,7 +271,7 @@ public class DrillUI : MachineMenuWithInventoryUI<DrillInstance>
 			Player.instance.audio.error.PlayRandomClip();
 		}
 		// A hard refresh happens only when a transfer was attempted.
-		Refresh(flag3);
+		Refresh(canTransfer);
 	}
 
 	protected override void Init()
