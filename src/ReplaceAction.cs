@@ -82,19 +82,19 @@ public class ReplaceAction : NetworkAction
 
 
             // Add the resources for the current machine to delta that we'd get after replacement
-            MachineManager.instance.GetRefFromId(toSwapOut.instanceId, out IMachineInstanceRef sout);
-            foreach (var res in sout.GetAllResourcesOnDeconstruct())
+            MachineManager.instance.GetRefFromId(toSwapOut.instanceId, out IMachineInstanceRef oldMachineRef);
+            foreach (var res in oldMachineRef.GetAllResourcesOnDeconstruct())
             {
                 AddToDictionary(resChanges, res.id, res.count);
             }
 
-            var replacedMachine = toSwapOut.MyBuilderInfo.BuildReplace(toSwapOut, swapIn, 0, swapOut.VariationIndex);
+            var replacementMachine = toSwapOut.MyBuilderInfo.BuildReplace(toSwapOut, swapIn, 0, swapOut.VariationIndex);
 
             // Subtract the resources for the replacement machine from the delta
-            if (!replacedMachine.IsValid()) continue;
+            if (!replacementMachine.IsValid()) continue;
 
-            MachineManager.instance.GetRefFromId(replacedMachine.instanceId, out IMachineInstanceRef sin);
-            foreach (var res in sin.GetAllResourcesOnDeconstruct())
+            MachineManager.instance.GetRefFromId(replacementMachine.instanceId, out IMachineInstanceRef newMachineRef);
+            foreach (var res in newMachineRef.GetAllResourcesOnDeconstruct())
             {
                 AddToDictionary(resChanges, res.id, -res.count);
             }
@@ -102,7 +102,7 @@ public class ReplaceAction : NetworkAction
             machinesToReplace.Add(new ReplaceInfo.ClientChangeInfo()
             {
                 machineIDToReplace = toSwapOut.instanceId,
-                newMachineID = replacedMachine.instanceId,
+                newMachineID = replacementMachine.instanceId,
                 newMachineResourceID = swapIn.uniqueId,
                 newMachineVariationIndex = swapOut.VariationIndex,
             });
