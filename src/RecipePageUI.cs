@@ -46,7 +46,7 @@ public class RecipePageUI : MonoBehaviour
 		get
 		{
 			// Row-major flat index into _slotsIndices. For example, coords (3,2) give 8*2+3 = 19.
-			return 8 * this.selectedCoords.y + this.selectedCoords.x;
+			return NUM_COLUMNS * this.selectedCoords.y + this.selectedCoords.x;
 		}
 	}
 
@@ -162,7 +162,7 @@ public class RecipePageUI : MonoBehaviour
 			// Rows fill left to right and are padded only at the end, so column 0 of any row is
 			// always a real slot. Its y gives the row height, and x is rebuilt from the column
 			// (column 5 gives 5*86 = 430).
-			int num2 = this._slotsIndices[8 * (this.selectedIndex / 8)];
+			int num2 = this._slotsIndices[NUM_COLUMNS * (this.selectedIndex / NUM_COLUMNS)];
 			if (num2 < 0)
 			{
 				Debug.LogError(string.Format("No valid slot index for {0} when checking {1}", this.selectedIndex, num2));
@@ -450,7 +450,7 @@ public class RecipePageUI : MonoBehaviour
 	{
 		// Only columns 0-7 and the current row count are accepted. Anything else is logged and the
 		// selection is left unchanged.
-		if (coords.x < 0 || coords.x >= 8 || coords.y < 0 || coords.y >= this._numSlotRows)
+		if (coords.x < 0 || coords.x >= NUM_COLUMNS || coords.y < 0 || coords.y >= this._numSlotRows)
 		{
 			Debug.LogErrorFormat("Invalid coordinates given: {0}", new object[]
 			{
@@ -485,7 +485,7 @@ public class RecipePageUI : MonoBehaviour
 				{
 					if (this._slotsIndices[num] == i)
 					{
-						this.SetCoords(new Vector2Int(num % 8, num / 8));
+						this.SetCoords(new Vector2Int(num % NUM_COLUMNS, num / NUM_COLUMNS));
 						return;
 					}
 				}
@@ -616,7 +616,7 @@ public class RecipePageUI : MonoBehaviour
 				this.leftJoystickUseShortWait = false;
 			}
 			// Columns do not wrap right; they stick at the last column.
-			if (this.selectedCoords.x >= 8)
+			if (this.selectedCoords.x >= NUM_COLUMNS)
 			{
 				this._selectedCoords.x = 7;
 			}
@@ -896,7 +896,7 @@ public class RecipePageUI : MonoBehaviour
 		int num2 = 0;
 		for (int i = 0; i < this._numSlotRows; i++)
 		{
-			int num3 = this._slotsIndices[8 * i];
+			int num3 = this._slotsIndices[NUM_COLUMNS * i];
 			float num4 = WELVEREL_Utils.Abs(yPosition - this._slotsPool[num3].rect.position.y);
 			if (num4 < num)
 			{
@@ -1052,7 +1052,7 @@ public class RecipePageUI : MonoBehaviour
 		this.content.sizeDelta = sizeDelta;
 		// Exact, because FinishPreviousRow pads the grid to a multiple of 8. At least 1 so the
 		// wrap modulo never divides by zero.
-		this._numSlotRows = Math.Max(1, this._slotsIndices.Count / 8);
+		this._numSlotRows = Math.Max(1, this._slotsIndices.Count / NUM_COLUMNS);
 		float savedScroll;
 		if (!this._tabScrollPositions.TryGetValue(this.selectedFilterIndex, out savedScroll))
 		{
@@ -1086,10 +1086,10 @@ public class RecipePageUI : MonoBehaviour
 	/// </summary>
 	private RecipeSlotUI AddSlot(SchematicsRecipeData recipe, ResourceInfo res)
 	{
-		if (this._curPlacementIndex >= 8)
+		if (this._curPlacementIndex >= NUM_COLUMNS)
 		{
-			this._curPlacementIndex -= 8;
-			this._curHeight += 86f;
+			this._curPlacementIndex -= NUM_COLUMNS;
+			this._curHeight += SLOT_HEIGHT;
 		}
 		this._slotsIndices.Add(this._numSlotsUsed);
 		RecipeSlotUI newRecipeSlot = this.GetNewRecipeSlot(recipe, res);
@@ -1128,11 +1128,11 @@ public class RecipePageUI : MonoBehaviour
 	{
 		if (this._curPlacementIndex != 0)
 		{
-			while (this._slotsIndices.Count % 8 > 0)
+			while (this._slotsIndices.Count % NUM_COLUMNS > 0)
 			{
 				this.AddEmptySlotBackdrop();
 			}
-			this._curHeight += 86f;
+			this._curHeight += SLOT_HEIGHT;
 			this._curPlacementIndex = 0;
 		}
 	}
@@ -1145,7 +1145,7 @@ public class RecipePageUI : MonoBehaviour
 		this.FinishPreviousRow();
 		RecipeGroupUI newRecipeGroup = this.GetNewRecipeGroup(headerType);
 		newRecipeGroup.rect.anchoredPosition = new Vector2(0f, -this._curHeight);
-		this._curHeight += 28f;
+		this._curHeight += GROUP_HEADER_HEIGHT;
 	}
 
 	public void Open()
