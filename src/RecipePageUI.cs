@@ -220,16 +220,16 @@ public class RecipePageUI : MonoBehaviour
 		}
 		ResourceInfo selectedResourceType = this.selectedResourceType;
 		SchematicsRecipeData selectedRecipe = this.GetSelectedRecipe();
-		bool flag = selectedResourceType != null && selectedRecipe != null;
-		bool flag2 = flag && selectedRecipe.craftingMethod == CraftingMethod.Thresher;
-		bool flag3 = flag && !flag2 && selectedRecipe.IsPlayerCraftable();
-		WELVEREL_Utils.ToggleAlpha(this.inspectorNoRecipeMask, !flag);
-		WELVEREL_Utils.ToggleAlpha(this.inspectorContentMask, flag);
-		WELVEREL_Utils.ToggleEverything(this.inspectorRawMaterialsMask, flag3);
-		WELVEREL_Utils.ToggleAlpha(this.inspectorIngredientsHeaderMask, flag && !flag2);
-		WELVEREL_Utils.ToggleAlpha(this.inspectorThreshableDisplayMask, flag && flag2);
-		this.onlyCraftableMessage.SetTargetResource(selectedResourceType, selectedRecipe, flag && !flag3);
-		if (!flag)
+		bool hasSelection = selectedResourceType != null && selectedRecipe != null;
+		bool isThresherRecipe = hasSelection && selectedRecipe.craftingMethod == CraftingMethod.Thresher;
+		bool isPlayerCraftable = hasSelection && !isThresherRecipe && selectedRecipe.IsPlayerCraftable();
+		WELVEREL_Utils.ToggleAlpha(this.inspectorNoRecipeMask, !hasSelection);
+		WELVEREL_Utils.ToggleAlpha(this.inspectorContentMask, hasSelection);
+		WELVEREL_Utils.ToggleEverything(this.inspectorRawMaterialsMask, isPlayerCraftable);
+		WELVEREL_Utils.ToggleAlpha(this.inspectorIngredientsHeaderMask, hasSelection && !isThresherRecipe);
+		WELVEREL_Utils.ToggleAlpha(this.inspectorThreshableDisplayMask, hasSelection && isThresherRecipe);
+		this.onlyCraftableMessage.SetTargetResource(selectedResourceType, selectedRecipe, hasSelection && !isPlayerCraftable);
+		if (!hasSelection)
 		{
 			return;
 		}
@@ -257,7 +257,7 @@ public class RecipePageUI : MonoBehaviour
 		{
 			selectedRecipe.duration * num2
 		});
-		if (flag3)
+		if (isPlayerCraftable)
 		{
 			WELVEREL_Utils.SetLocFormatString(this.rawCraftTimeDuration, "{0:0.##}s", new object[]
 			{
@@ -308,7 +308,7 @@ public class RecipePageUI : MonoBehaviour
 		{
 			Player.instance.crafting.GetMaxNumProducableResourcesWithIngredientCounts(selectedResourceType, out num4, out array)
 		});
-		if (flag2)
+		if (isThresherRecipe)
 		{
 			int num3;
 			List<SchematicsRecipeData> list;
@@ -348,7 +348,7 @@ public class RecipePageUI : MonoBehaviour
 				}
 			}
 		}
-		if (flag3)
+		if (isPlayerCraftable)
 		{
 			List<ResourceStack> rawIngredients = selectedRecipe.GetRawIngredients();
 			for (int k = 0; k < this.rawIngredientListUnits.Count; k++)
