@@ -2268,27 +2268,27 @@ public class PlayerQuestSystem : MonoBehaviour
 		this.exitedTriggerZoneTags = new HashSet<string>();
 		if (questSave.exitedTriggerZoneTags != null)
 		{
-			foreach (string item2 in questSave.exitedTriggerZoneTags)
+			foreach (string tag in questSave.exitedTriggerZoneTags)
 			{
-				this.exitedTriggerZoneTags.Add(item2);
+				this.exitedTriggerZoneTags.Add(tag);
 			}
 		}
 		this.questMarkers = new HashSet<string>();
 		this.questMarkersThisFrame = new HashSet<string>();
 		if (questSave.questMarkers != null)
 		{
-			foreach (string item3 in questSave.questMarkers)
+			foreach (string marker in questSave.questMarkers)
 			{
-				this.questMarkers.Add(item3);
+				this.questMarkers.Add(marker);
 			}
 		}
 		this.tapWiresScanned = questSave.tapWiresScanned;
 		this.tapWiresInserted = new HashSet<int>();
 		if (questSave.tapWiresInserted != null)
 		{
-			foreach (int item4 in questSave.tapWiresInserted)
+			foreach (int wireId in questSave.tapWiresInserted)
 			{
-				this.tapWiresInserted.Add(item4);
+				this.tapWiresInserted.Add(wireId);
 			}
 		}
 		this.hasLookedAround = questSave.hasLookedAround;
