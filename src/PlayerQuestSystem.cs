@@ -2678,9 +2678,7 @@ public class PlayerQuestSystem : MonoBehaviour
 			int key;
 			int value;
 			keyValuePair.Deconstruct(out key, out value);
-			int item = key;
-			int item2 = value;
-			list.Add(new SerializableVector3Int(item, item2, 0));
+			list.Add(new SerializableVector3Int(key, value, 0));
 		}
 		return list;
 	}
