@@ -15,8 +15,7 @@ public class ControlDefines : ScriptableObject
     public int currentController;
 
     /// <summary>
-    /// Indices into controllerDefines. UpdateCurrentController writes 0 and 3 as literals, which
-    /// must stay equal to these constants.
+    /// Indices into controllerDefines.
     /// </summary>
     public const int KEYBOARD_INDEX = 0;
     public const int XBOX_INDEX = 3;
@@ -146,7 +145,7 @@ public class ControlDefines : ScriptableObject
         if (input.forceMKB)
         {
             var changed = flowManager.useController;
-            currentController = 0;
+            currentController = KEYBOARD_INDEX;
             flowManager.useController = false;
 
             if (changed)
@@ -155,7 +154,7 @@ public class ControlDefines : ScriptableObject
             return;
         }
 
-        currentController = flowManager.useController ? 3 : 0;
+        currentController = flowManager.useController ? XBOX_INDEX : KEYBOARD_INDEX;
         Controller controller = input.activeController;
 
         if (controller == null)
@@ -182,11 +181,11 @@ public class ControlDefines : ScriptableObject
 
         if (isMouseKeyboard && !flowManager.useController)
         {
-            currentController = 0;
+            currentController = KEYBOARD_INDEX;
         }
         else if (flowManager.useController)
         {
-            currentController = 3;
+            currentController = XBOX_INDEX;
         }
 
         // The event fires only on a real switch, so listeners can refresh prompts, for example by
