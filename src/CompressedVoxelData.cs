@@ -80,7 +80,7 @@ public class CompressedVoxelData : ScriptableObject {
 	/// gives 4 columns, 16 bits and 2 bytes; size 30 gives 1 column and 1 byte.
 	/// </summary>
 	private void GetColumnsAndBytesPerChunk(int newOcclusionColumnSize, out int numColumnsPerChunk, out int numBytesPerChunk) {
-		numColumnsPerChunk = Math.Clamp(30 / (int) newOcclusionColumnSize, 0, 30);
+		numColumnsPerChunk = Math.Clamp(VoxelManager.CHUNK_SIZE / newOcclusionColumnSize, 0, VoxelManager.CHUNK_SIZE);
 		numBytesPerChunk = numColumnsPerChunk * numColumnsPerChunk;
 		numBytesPerChunk = numBytesPerChunk / 8 + ((numBytesPerChunk % 8) > 0 ? 1 : 0);
 	}
