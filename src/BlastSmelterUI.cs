@@ -200,7 +200,7 @@ public class BlastSmelterUI : MachineMenuWithInventoryUI<BlastSmelterInstance>
 		int num2 = (int)currentInventoryIndex;
 		// flag2 means the selection is in the player inventory. Any selection in a machine
 		// inventory (flag3) is always a valid source for moving items back to the player.
-		bool flag2 = num2 == -1;
+		bool flag2 = num2 == INVENTORY_MENUS_PLAYER;
 		bool flag3 = !flag2;
 		if (flag2)
 		{
@@ -251,7 +251,7 @@ public class BlastSmelterUI : MachineMenuWithInventoryUI<BlastSmelterInstance>
 		// player inventory view.
 		_playerInvFilter = BlastSmelterFilter;
 		base.Init();
-		playerInventoryUI = inventoryMenus.GetUIForInventoryIndex(-1).ui;
+		playerInventoryUI = inventoryMenus.GetUIForInventoryIndex(INVENTORY_MENUS_PLAYER).ui;
 		outputInventoryUI = inventoryMenus.GetUIForInventoryIndex(0).ui;
 		inputInventoryUI = inventoryMenus.GetUIForInventoryIndex(1).ui;
 		fuelInventoryUI = inventoryMenus.GetUIForInventoryIndex(2).ui;

@@ -222,7 +222,7 @@ public class DrillUI : MachineMenuWithInventoryUI<DrillInstance>
 		int inventoryIndex = (int)currentInventoryIndex;
 		// fromPlayer means the source is the player inventory. Items in machine inventories can always
 		// move back to the player.
-		bool fromPlayer = inventoryIndex == -1;
+		bool fromPlayer = inventoryIndex == INVENTORY_MENUS_PLAYER;
 		bool canTransfer = !fromPlayer;
 		if (fromPlayer)
 		{
@@ -280,7 +280,7 @@ public class DrillUI : MachineMenuWithInventoryUI<DrillInstance>
 		// player inventory view.
 		_playerInvFilter = DrillFilter;
 		base.Init();
-		playerInventoryUI = inventoryMenus.GetUIForInventoryIndex(-1).ui;
+		playerInventoryUI = inventoryMenus.GetUIForInventoryIndex(INVENTORY_MENUS_PLAYER).ui;
 		outputInventoryUI = inventoryMenus.GetUIForInventoryIndex(0).ui;
 		fuelInventoryUI = inventoryMenus.GetUIForInventoryIndex(1).ui;
 		fuelInventoryUI.gridComponent.downNavUI = playerInventoryUI.gridComponent;

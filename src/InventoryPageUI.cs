@@ -90,7 +90,7 @@ public class InventoryPageUI : MonoBehaviour {
         inventoryNav.Init();
         // Index -1 picks the player's own inventory grid; inventoryUI is then overwritten from
         // that grid, so the serialized reference only matters until Start runs.
-        inventoryGridUI = inventoryNav.GetUIForInventoryIndex(-1); // <- any other player inventory indicies would  go here
+        inventoryGridUI = inventoryNav.GetUIForInventoryIndex(Inventory.PLAYER_INV_IND); // <- any other player inventory indicies would  go here
         inventoryUI = inventoryGridUI.ui;
         // Hovering the crafting section hands focus to the other page; leaving or clicking either
         // area cancels whatever the mouse cursor is holding.
