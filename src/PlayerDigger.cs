@@ -65,7 +65,7 @@ public class PlayerDigger : MonoBehaviour {
         // The hash is multiplied by a constant and offset by the level seed, so neighbouring
         // coords and different levels give different streams. Overflow wraps silently because the
         // project does not check arithmetic.
-        Random.InitState(coord.GetHashCode() * unchecked((int)73483) + GameState.instance.levelSeed);
+        Random.InitState(coord.GetHashCode() * 73483 + GameState.instance.levelSeed);
         // The int overload of Random.Range excludes its max, so maxStartIntegrity itself is never
         // returned unless min equals max.
         return Random.Range(material.minStartIntegrity, material.maxStartIntegrity);

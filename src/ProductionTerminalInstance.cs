@@ -133,7 +133,7 @@ public struct ProductionTerminalInstance : IMachineInstance<ProductionTerminalIn
     #region MachineFunctions
     public ref Inventory GetInputInventory()
     {
-        return ref commonInfo.inventories[(int)0];
+        return ref commonInfo.inventories[0];
     }
     public void SimUpdate(float dt)
     {
