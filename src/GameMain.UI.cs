@@ -27,19 +27,13 @@ public class ScannedItemSystemMessage : SystemMessageInfo
         // A fully scanned unlock shows the completion text even when a sender name is present.
         if(this.unlock.IsFullyScanned())
         {
-            string str1 = "Scans Complete! <color={0}>{1}</color> {2} Tech now available in the Tech Tree.";
-
-            this.message = string.Format(LocsUtility.TranslateString(str1, null), (object) this.GetTextHighlightColor(), (object) LocsUtility.TranslateStringFromHash(this.unlock.displayNameHash, null, null), (object) WELVEREL_Utils.Inline(this.unlock.sprite));
+            this.message = string.Format(LocsUtility.TranslateString("Scans Complete! <color={0}>{1}</color> {2} Tech now available in the Tech Tree.", null), this.GetTextHighlightColor(), LocsUtility.TranslateStringFromHash(this.unlock.displayNameHash, null, null), WELVEREL_Utils.Inline(this.unlock.sprite));
         } else if(string.IsNullOrEmpty(this.senderDisplayName))
         {
-            string str1 = "Scanned <color={0}>{1}/{2} {3}</color> {4} Fragments";
-
-            this.message = string.Format(LocsUtility.TranslateString(str1, null), (object) this.GetTextHighlightColor(), (object) this.unlock.curScanCount, (object) this.unlock.numScansNeeded, (object) LocsUtility.TranslateStringFromHash(this.unlock.displayNameHash, null, null), (object) WELVEREL_Utils.Inline(this.unlock.sprite));
+            this.message = string.Format(LocsUtility.TranslateString("Scanned <color={0}>{1}/{2} {3}</color> {4} Fragments", null), this.GetTextHighlightColor(), this.unlock.curScanCount, this.unlock.numScansNeeded, LocsUtility.TranslateStringFromHash(this.unlock.displayNameHash, null, null), WELVEREL_Utils.Inline(this.unlock.sprite));
         } else
         {
-            string str1 = "{0} scanned <color={1}>{2}/{3} {4}</color> {5} Fragments";
-
-            this.message = string.Format(LocsUtility.TranslateString(str1, null), (object) this.senderDisplayName, (object) this.GetTextHighlightColor(), (object) this.unlock.curScanCount, (object) this.unlock.numScansNeeded, (object) LocsUtility.TranslateStringFromHash(this.unlock.displayNameHash, null, null), (object) WELVEREL_Utils.Inline(this.unlock.sprite));
+            this.message = string.Format(LocsUtility.TranslateString("{0} scanned <color={1}>{2}/{3} {4}</color> {5} Fragments", null), this.senderDisplayName, this.GetTextHighlightColor(), this.unlock.curScanCount, this.unlock.numScansNeeded, LocsUtility.TranslateStringFromHash(this.unlock.displayNameHash, null, null), WELVEREL_Utils.Inline(this.unlock.sprite));
         }
 
         return base.ToString();
@@ -89,11 +83,11 @@ public class TechActivatedSystemMessage : SystemMessageInfo
             // error is logged with both forms of the string and the previous message is kept.
             try
             {
-                this.message = string.Format(LocsUtility.TranslateString(loc, null), (object) this.senderDisplayName, (object) this.GetTextHighlightColor(), (object) LocsUtility.TranslateStringFromHash(this.unlock.displayNameHash, null, null), (object) WELVEREL_Utils.Inline(this.unlock.sprite));
+                this.message = string.Format(LocsUtility.TranslateString(loc, null), this.senderDisplayName, this.GetTextHighlightColor(), LocsUtility.TranslateStringFromHash(this.unlock.displayNameHash, null, null), WELVEREL_Utils.Inline(this.unlock.sprite));
             } catch(System.Exception ex)
             {
                 UnityEngine.Debug.LogException(ex, null);
-                UnityEngine.Debug.LogError((object) ("Error processing format string: '" + loc + "'=>'" + LocsUtility.TranslateString(loc, null) + "'"), null);
+                UnityEngine.Debug.LogError("Error processing format string: '" + loc + "'=>'" + LocsUtility.TranslateString(loc, null) + "'", null);
             }
         } else
         {
@@ -106,11 +100,11 @@ public class TechActivatedSystemMessage : SystemMessageInfo
 
             try
             {
-                this.message = string.Format(LocsUtility.TranslateString(loc, null), (object) this.GetTextHighlightColor(), (object) LocsUtility.TranslateStringFromHash(this.unlock.displayNameHash, null, null), (object) WELVEREL_Utils.Inline(this.unlock.sprite));
+                this.message = string.Format(LocsUtility.TranslateString(loc, null), this.GetTextHighlightColor(), LocsUtility.TranslateStringFromHash(this.unlock.displayNameHash, null, null), WELVEREL_Utils.Inline(this.unlock.sprite));
             } catch(System.Exception ex)
             {
                 UnityEngine.Debug.LogException(ex, null);
-                UnityEngine.Debug.LogError((object) ("Error processing format string: '" + loc + "'=>'" + LocsUtility.TranslateString(loc, null) + "'"), null);
+                UnityEngine.Debug.LogError("Error processing format string: '" + loc + "'=>'" + LocsUtility.TranslateString(loc, null) + "'", null);
             }
         }
 
@@ -156,7 +150,7 @@ public class QuestSystemMessage : SystemMessageInfo
                 str1 = "{0} completed: <color={1}>{2}</color>";
             }
 
-            this.message = string.Format(LocsUtility.TranslateString(str1, null), (object) this.senderDisplayName, (object) this.GetTextHighlightColor(), (object) LocsUtility.TranslateString(this.quest.title, null));
+            this.message = string.Format(LocsUtility.TranslateString(str1, null), this.senderDisplayName, this.GetTextHighlightColor(), LocsUtility.TranslateString(this.quest.title, null));
         } else
         {
             string str1 = "New task: <color={0}>{1}</color>";
@@ -167,7 +161,7 @@ public class QuestSystemMessage : SystemMessageInfo
             }
 
             // Priority tasks use the urgent color, but only in the message without a sender.
-            this.message = string.Format(LocsUtility.TranslateString(str1, null), (!this.quest.questTag.priority ? (object) this.GetTextHighlightColor() : (object) this.GetTextUrgentColor()), (object) LocsUtility.TranslateString(this.quest.title, null));
+            this.message = string.Format(LocsUtility.TranslateString(str1, null), (!this.quest.questTag.priority ? this.GetTextHighlightColor() : this.GetTextUrgentColor()), LocsUtility.TranslateString(this.quest.title, null));
         }
 
         return base.ToString();
@@ -214,7 +208,7 @@ public class ResourcesAvaibleSystemMessage : SystemMessageInfo
         }
 
         str = LocsUtility.TranslateString(str, null);
-        this.message = string.Format(str, (object) this.GetTextHighlightColor(), (object) LocsUtility.TranslateString(this.mainResource.displayName, null), (object) WELVEREL_Utils.Inline(this.mainResource.sprite));
+        this.message = string.Format(str, this.GetTextHighlightColor(), LocsUtility.TranslateString(this.mainResource.displayName, null), WELVEREL_Utils.Inline(this.mainResource.sprite));
 
         return base.ToString();
     }
@@ -262,7 +256,6 @@ public class FrequencyDiscoveredSystemMessage : SystemMessageInfo
 
     public override string ToString()
     {
-        string str1 = "New frequency discovered: <color={0}>{1} MHz {2}</color> {3}";
         UnityEngine.Sprite sprite = (UnityEngine.Sprite) null;
         string str2 = "";
 
@@ -279,7 +272,7 @@ public class FrequencyDiscoveredSystemMessage : SystemMessageInfo
             str2 = "Fragments";
         }
 
-        this.message = string.Format(LocsUtility.TranslateString(str1, null), (object) this.GetTextHighlightColor(), (object) this.seekInfo.frequency, (object) LocsUtility.TranslateString(str2, null), (object) WELVEREL_Utils.Inline(sprite));
+        this.message = string.Format(LocsUtility.TranslateString("New frequency discovered: <color={0}>{1} MHz {2}</color> {3}", null), this.GetTextHighlightColor(), this.seekInfo.frequency, LocsUtility.TranslateString(str2, null), WELVEREL_Utils.Inline(sprite));
 
         return base.ToString();
     }
