@@ -667,7 +667,7 @@ public class PlayerFirstPersonController : MonoBehaviour
 						foreach (RaycastHit hit in hits)
 						{
 							GameObject hitObject = hit.collider.gameObject;
-							if (hitObject.layer == 21)
+							if (hitObject.layer == UsedLayers.Constructable)
 							{
 								GenericMachineInstanceRef mref = hitObject.FindMachineRef();
 								if (mref._typeIndex == MachineTypeEnum.TransitCable)
