@@ -136,18 +136,14 @@ public class SnapPointData {
     public Vector3 GetSnapToWorldPosition(in GenericMachineInstanceRef instRef)
     {
         var machineRootMat = instRef.GetGridInfo().ComputeRootMatrix();
-        Vector3 sntlp = snapToLocalPos;
         // Translating by the integer local position inside the machine's root matrix carries the
         // machine's rotation with it.
-        var nPos = WELVEREL_Utils.GetPositionFast(machineRootMat * WELVEREL_Utils.GetTranslationMatrix(in sntlp));
-        return nPos;
+        return WELVEREL_Utils.GetPositionFast(machineRootMat * WELVEREL_Utils.GetTranslationMatrix(snapToLocalPos));
     }
     public Vector3 GetSnapToWorldPosition(in GridInfo gridInfo)
     {
         var machineRootMat = gridInfo.ComputeRootMatrix();
-        Vector3 sntlp = snapToLocalPos;
-        var nPos = WELVEREL_Utils.GetPositionFast(machineRootMat * WELVEREL_Utils.GetTranslationMatrix(in sntlp));
-        return nPos;
+        return WELVEREL_Utils.GetPositionFast(machineRootMat * WELVEREL_Utils.GetTranslationMatrix(snapToLocalPos));
     }
 
     public Vector3 GetWorldPos(in GridInfo gridInfo)
