@@ -185,12 +185,12 @@ public class AudioTriggerZone : TriggerZone
                     trigger.Execute();
                 }
             }
+        }
 
-            // Unlike enter, exit is recorded only when the zone could trigger.
-            if (!string.IsNullOrEmpty(zoneTag) && zoneTag != "None")
-            {
-                pqs.OnExitTriggerZone(zoneTag);
-            }
+        // Like enter, exit is recorded even when the triggers were blocked.
+        if (!string.IsNullOrEmpty(zoneTag) && zoneTag != "None")
+        {
+            pqs.OnExitTriggerZone(zoneTag);
         }
     }
 

@@ -279,6 +279,29 @@ public class QuestConsoleTests : IClassFixture<QuestConsoleGame>
 	}
 
 	[Fact]
+	public void AudioZoneThatIgnoresItsOwnTagOnceEnteredStillRecordsTheExit()
+	{
+		UnityEngine.Transform body = Player.instance.fpcontroller.transform;
+		UnityEngine.Vector3 start = body.position, away = new UnityEngine.Vector3(40f, 0f, 0f);
+		var go = new UnityEngine.GameObject("Audio zone");
+		go.transform.position = Player.instance.cam.transform.position + away;
+		go.transform.localScale = new UnityEngine.Vector3(6f, 6f, 6f);
+		var zone = go.AddComponent<AudioTriggerZone>();
+		Wiring.Field(zone, "zoneTag", "AudioZoneOnce");
+		zone.ignoreCondition = AudioTriggerZone.ZoneIgnoreCondition.PlayerZoneTag; // plays on the first entry only
+		Wiring.Field(zone, "ignoreConditionZoneTag", "AudioZoneOnce");
+		zone.audioTriggers = new[] { new AudioTriggerZone.AudioTrigger { fmodType = AudioTriggerZone.FmodEventParameter.Parameter } };
+		Game.RunFrames(3);
+		body.position = start + away;
+		Game.RunFrames(3);
+		Assert.True(PlayerQuestSystem.instance.HasEnteredTriggerZone("AudioZoneOnce"), "entered");
+		body.position = start;
+		Game.RunFrames(3);
+		Assert.True(PlayerQuestSystem.instance.HasExitedTriggerZone("AudioZoneOnce"), "exited");
+		UnityEngine.Object.Destroy(go);
+	}
+
+	[Fact]
 	public void VoiceLinePlaysForTheSparksSpeaker()
 	{
 		DialogueEntryPopupUI popup = UIManager.instance.dialoguePopup;
