@@ -24,7 +24,7 @@ public class MultiplayerGameLootNexusAction : NetworkAction
         }
 
         
-        if (!GameState.instance.TryGetPlayerByNetId(info.playerID, out NetworkedPlayer lootingPlayer))
+        if (!GameState.instance.TryGetPlayerByNetId(info.playerID, out NetworkedPlayer lootingPlayer) || lootingPlayer != NetworkMessageRelay.GetPlayer(sender, out _))
         {
             Debug.LogWarning($"[MultiplayerGameLootNexusAction] Invalid playerId received: {info.playerID}");
             NetworkMessageRelay.instance.SendFailure(sender, actionID);
