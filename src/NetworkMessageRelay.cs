@@ -382,6 +382,7 @@ public class NetworkMessageRelay : NetworkBehaviour
     // Used to add / remove resources to / from the player's inventory
     public void ModifyPlayerInventoryCommand(int resID, int quantity, bool adding, NetworkConnectionToClient sender = null)
     {
+        if (adding && !sender.identity.hasAuthority) return;
         ref var inventory = ref GetInventoryForPlayer(sender).myInv;
         if (adding) inventory.AddResources(resID, quantity);
         else inventory.TryRemoveResources(resID, quantity);
