@@ -649,7 +649,7 @@ public class HighVoltageCableBuilder : ProceduralBuilder
         Vector3 gridPos = new Vector3(buildInfo.minGridPos.x, buildInfo.minGridPos.y, buildInfo.minGridPos.z) + new Vector3(1, 0, 1);
         Quaternion yawQ = Quaternion.Euler(0.0f, buildInfo.rotation, 0.0f);
         cableHologramData.SetTransform(gridPos, yawQ, false);
-        StreamedHologramData.MaterialType mat = validBuild ? StreamedHologramData.MaterialType.BuildEffect : StreamedHologramData.MaterialType.Invalid;
+        StreamedHologramData.MaterialType mat = validBuild ? StreamedHologramData.MaterialType.Default : StreamedHologramData.MaterialType.Invalid;
 
         if (isPlacingStart)
         {

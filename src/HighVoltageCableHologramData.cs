@@ -102,7 +102,7 @@ public class HighVoltageCableHologramData
 			Vector3 controlA = inst.startConn.GetControlPoint();
 			Vector3 controlB = inst.endConn.GetControlPoint();
 			Vector3 endPt = inst.endConn.GetCableAttachPoint();
-			var materialType = MaterialType.Deconstruct;
+			var materialType = currentMaterialType;
 			RefreshWires(startPt, controlA, controlB, endPt, inst.hasStartSplitter, inst.hasEndSplitter, materialType);
 		}
 	}

@@ -72,9 +72,9 @@ public class HighVoltageCablePool : MonoBehaviour
 
     public void SetMats(StreamedHologramData.MaterialType materialType, ref Material[] mats, out Material cableMat)
     {
-        // Default needs only the plug material; every hologram state uses a depth mask in slot 0
-        // and a plug material in slot 1.
-        var materialCount = materialType == StreamedHologramData.MaterialType.Default ? 1 : 2;
+        // None (no hologram) needs only the plug material; every hologram state uses a depth mask
+        // in slot 0 and a plug material in slot 1.
+        var materialCount = materialType == StreamedHologramData.MaterialType.None ? 1 : 2;
 
         // The array is replaced only when its length is wrong, so the caller must pass the result
         // back to the renderer.
@@ -85,14 +85,19 @@ public class HighVoltageCablePool : MonoBehaviour
 
         switch (materialType)
         {
-            case StreamedHologramData.MaterialType.Default:
+            case StreamedHologramData.MaterialType.None:
                 mats[0] = defaultPlugMaterial;
                 cableMat = defaultCableMaterial;
                 break;
-            case StreamedHologramData.MaterialType.BuildEffect:
+            case StreamedHologramData.MaterialType.Default:
                 mats[0] = hologramDepthMaskMaterial;
                 mats[1] = hologramPlugMaterial;
                 cableMat = hologramCableMaterial;
+                break;
+            case StreamedHologramData.MaterialType.BuildEffect:
+                mats[0] = hologramDepthMaskMaterial;
+                mats[1] = buildPlugMaterial;
+                cableMat = buildCableMaterial;
                 break;
             case StreamedHologramData.MaterialType.Invalid:
                 mats[0] = hologramInvalidDepthMaskMaterial;

@@ -176,7 +176,7 @@ public class StreamableHighVoltageCable : MonoBehaviour
         startPlug.sharedMaterials = mats;
         endPlug.sharedMaterials = mats;
         // The last slot is changed only after the plugs are given the array, so only the cable
-        // body gets the cable material; Default has one slot, so there the body uses only the
+        // body gets the cable material; None has one slot, so there the body uses only the
         // cable material.
         mats[^1] = bakedMaterial;
         deformedMeshRenderer.enabled = true;

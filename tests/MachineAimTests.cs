@@ -177,4 +177,19 @@ public class MachineAimTests : IClassFixture<NewGameFixture>
 		Aim(new Vector3(7, 21.5f, 12), new Vector3(7, 21.5f, 16));
 		Assert.Equal(cable, Player.instance.builder.TargetInteractionMachineRef);
 	}
+
+	// The wire drawn while a new cable builds is in the cable pool's build materials (the host leaves its art empty: named here).
+	[Fact]
+	public void ABuildingHighVoltageCableIsDrawnInTheBuildMaterials()
+	{
+		var pool = HighVoltageCablePool.instance;
+		foreach (var f in typeof(HighVoltageCablePool).GetFields()) if (f.FieldType == typeof(Material)) { var m = new Material((Shader)null); m.name = f.Name; f.SetValue(pool, m); }
+		for (int x = 44; x <= 48; x++) { FactoryTests.Build("Metal Floor", new Vector3Int(x, 20, 30)); FactoryTests.Build("Metal Floor", new Vector3Int(x, 20, 16)); }
+		var cable = TransitTests.Cable(FactoryTests.Build("Voltage Stepper", new Vector3Int(47, 21, 30)), FactoryTests.Build("Voltage Stepper", new Vector3Int(47, 21, 16), 180));
+		Assert.True(cable.GetStreamedMachineInstance(out IStreamedMachineInstance streamed));
+		var holo = (HighVoltageCableHologramData)((DefaultStreamedMachineInstance<HighVoltageCableInstance, HighVoltageCableDefinition>)streamed).GetStreamedDataRef().hologramData;
+		Assert.Equal(StreamedHologramData.BuildState.BuildAnim, holo.animState);
+		Assert.Equal("buildPlugMaterial", holo.currentCableInstance.startPlug.sharedMaterials[1].name);
+		Assert.Equal("buildCableMaterial", holo.currentCableInstance.deformedMeshRenderer.sharedMaterials[1].name);
+	}
 }
