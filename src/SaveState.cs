@@ -729,6 +729,7 @@ public class SaveState
     {
         if (isLoading) return;
         if (isRecipeFragment) voxeland.detectedItems[lookup] = DetectionState.Removed;
+        if (voxeland.scannedItems == null) voxeland.scannedItems = new List<PropStreaming.InstanceLookup>();
         voxeland.scannedItems.Add(lookup);
     }
 

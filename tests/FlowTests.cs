@@ -209,6 +209,20 @@ public class FlowTests : IClassFixture<FlowFixture>
 		Assert.All(FlowManager.instance.curLevel.startingUnlockedUnlocks, u => Assert.True(TechTreeState.instance.IsUnlockActive(u.uniqueId)));
 	}
 
+	// A scan marked in the save of a loaded game (the load retired the save's old scanned list) is kept.
+	[Fact]
+	public void ScanMarkedAfterALoadIsKept()
+	{
+		Flow.InGame();
+		SaveState.QuickSave();
+		Flow.WaitSaved();
+		Flow.AtMenu();
+		Flow.ClickMenu(MainMenuUI.MainMenuOptions.Continue);
+		Assert.True(Flow.ConfirmLoading(), "loaded: " + Game.State());
+		SaveState.instance.MarkItemScanned(ScanProps.techLookup, false);
+		Assert.Contains(ScanProps.techLookup, SaveState.instance.voxeland.scannedItems);
+	}
+
 	[Fact]
 	public void DeletedSaveLeavesTheList()
 	{
