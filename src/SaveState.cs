@@ -1429,7 +1429,8 @@ public class SaveState
         Threading.Thread saveThread = new Threading.Thread(() => {
             // A static reference to instance (to use as this) is safe because we do not allow autosaving
             // for MP host, and client should only ever save with invocations of QuickSave().
-            instance.threadsafeSave(fullPath, mirrorRoot);
+            try { instance.threadsafeSave(fullPath, mirrorRoot); }
+            finally { isSaving = false; }
         });
         saveThread.Start();
     }
