@@ -92,5 +92,6 @@ public class StreamableFrill : MonoBehaviour
         spawnDataCollections[0].propStates = new PropState[1] { propState };
         // chunkIDs mirrors spawnData by index and must stay the same length.
         spawnDataCollections[0].chunkIDs = new int[1] { spawnData.lookup.chunkID };
+        spawnDataCollections[0].lightData = lightData;
     }
 }

@@ -137,4 +137,17 @@ public class LevelTests : IClassFixture<NewGameFixture>
 		for (int i = 0; i < 3; i++) Wiring.Call(seeker, "FrequencyPanRight");
 		Assert.True(Game.RunUntil(() => GameState.instance.omniseekerDiscoveredFrequencies.Contains(300), 120), "the seek meets the boulder");
 	}
+
+	// A frill with a light placed, its collection refreshed, then started: the collection carries the light to registration.
+	[Fact]
+	public void RefreshedFrillStartsWithItsLight()
+	{
+		var frill = new GameObject("Lamp Frill").AddComponent<StreamableFrill>();
+		frill.transform.position = Spawn;
+		frill.lightData = new[] { new StreamableLight.LightData { range = 4, intensity = 1, offset = Spawn } };
+		frill.RefreshSpawnDataCollection();
+		string log = MultiplayerTests.Logged(() => Game.RunFrames(2));
+		Assert.DoesNotContain("Failed to register streamable data from frill 'Lamp Frill'", log);
+		Assert.Equal(frill.lightData, frill.spawnDataCollections[0].lightData);
+	}
 }
