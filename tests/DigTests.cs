@@ -71,4 +71,13 @@ public class DigTests : IClassFixture<NewGameFixture>
 		Assert.True(pm.GetPropState(plant.lookup, out var state) && !state.isAlive, "plant broken");
 		Assert.DoesNotContain("PropInstanceVoxelLookup", log);
 	}
+
+	// A prop's surface voxel let go at a coordinate whose chunk lies outside the level's grid: nothing is held there.
+	[Fact]
+	public void SurfaceVoxelOutsideTheGridLetGoQuietly()
+	{
+		PropStreaming.SpawnData plant = GameObject.Find("Kindlevine Plants").GetComponent<StreamableData>().spawnDataCollections[0].spawnData[0];
+		string log = MultiplayerTests.Logged(() => VoxelManager.instance.UnregisterAssociatedFrillSurfaceVoxel(new Vector3Int(3000, 20, 3000), plant.lookup));
+		Assert.DoesNotContain("PropInstanceVoxelLookup", log);
+	}
 }

@@ -314,6 +314,10 @@ namespace PropStreaming
         {
             VoxelManager.GetChunkAndIndex(coord.x, coord.y, coord.z, out var chunkId, out int coordId);
             var chunkIndex = GetChunkIndex(in chunkId);
+            if (chunkIndex < 0)
+            {
+                return true;
+            }
 
             if (!hasExported)
             {
