@@ -23,8 +23,6 @@ public struct RemoveInvalidIndicesJob : IJob
         for (int updateIndex = 0; updateIndex < IndicesToUpdateList.Length; updateIndex++)
         {
             int index = IndicesToUpdateList[updateIndex];
-            // Stored visual indices are one-based, so 0 means no visual slot and becomes -1 here.
-            int visualsIndex = IndexToVisualDataIndex[index] - 1;
             
             if (index < 0 || index >= IsActive.Length || !IsActive[index])
             {
@@ -32,6 +30,8 @@ public struct RemoveInvalidIndicesJob : IJob
                 Debug.LogError($"Trying to update visuals for inactive index, simulation index: {index}");
                 continue;
             }
+            // Stored visual indices are one-based, so 0 means no visual slot and becomes -1 here.
+            int visualsIndex = IndexToVisualDataIndex[index] - 1;
             if (visualsIndex < 0 || visualsIndex >= VisualsListLength)
             {
                 // index is valid, but the calculated index to visual array is wrong
