@@ -314,9 +314,9 @@ public struct StreamedMachineData<MachineType, MachineDef> where MachineType : s
         // its FMOD instance. Any old instance is destroyed and its handle cleared.
         if (this.audioInstances[index].activeAudio.eventReference.Guid != this.type.audioSources[index].fmod.eventReference.Guid)
         {
+          this.audioInstances[index].activeAudio.Destroy(FMOD.Studio.STOP_MODE.IMMEDIATE);
           this.audioInstances[index].isOneShot = this.type.audioSources[index].isOneShot;
           this.audioInstances[index].activeAudio = this.type.audioSources[index].fmod;
-          this.audioInstances[index].activeAudio.Destroy(FMOD.Studio.STOP_MODE.IMMEDIATE);
           this.audioInstances[index].activeAudio.eventInstance.clearHandle();
         }
         this.audioInstances[index].isCurrentlyPlayingLoop = false;
