@@ -71,8 +71,6 @@ public struct StreamedMachineData<MachineType, MachineDef> where MachineType : s
       MonorailTrackMeshManager.instance.HideMesh(this.myInstRef.instanceId);
     else if (this.myInstRef._typeIndex == MachineTypeEnum.HighVoltageCable)
       HvcMeshManager.instance.HideMesh(this.myInstRef.instanceId);
-    this.myInstRef = MachineInstanceRef<MachineType>.INVALID_REFERENCE;
-    this.hologramData = (StreamedHologramData) null;
     if (this.streamedInstance != null)
     {
       // OnDisable gets this struct before the ref is cleared, so it can still turn the outline
@@ -80,6 +78,8 @@ public struct StreamedMachineData<MachineType, MachineDef> where MachineType : s
       this.streamedInstance.OnDisable(ref this);
       this.streamedInstance = (ITypedStreamedMachineInstance<MachineType, MachineDef>) null;
     }
+    this.myInstRef = MachineInstanceRef<MachineType>.INVALID_REFERENCE;
+    this.hologramData = (StreamedHologramData) null;
     this.machineVisuals = (MachineVisuals<MachineType, MachineDef>) null;
     this.hasMachineVisuals = false;
   }
