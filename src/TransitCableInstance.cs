@@ -702,8 +702,6 @@ public struct TransitCableInstance : IMachineInstance<TransitCableInstance, Tran
 
         for (int i = 0; i < stalledBatches.Count; i++)
         {
-            stalledBatches[i].UnloadBatch(ref retList);
-
             for (int j = 0; j < stalledBatches[i].currentLoad.Length; j++)
             {
                 var currRes = stalledBatches[i].currentLoad[j].typeId;
