@@ -692,7 +692,8 @@ public struct TransitCableInstance : IMachineInstance<TransitCableInstance, Tran
 
     /// <summary>
     /// Returns the cable itself plus all cargo from stalled batches and from active depot batches
-    /// assigned to this cable. The stalled list is emptied.
+    /// assigned to this cable. Nothing is emptied here, as the erase preview calls this too;
+    /// OnDeconstruct drops the batches.
     /// </summary>
     public List<ResourceStack> GetAllResourcesOnDeconstruct()
     {
@@ -717,9 +718,7 @@ public struct TransitCableInstance : IMachineInstance<TransitCableInstance, Tran
 
                 retList.Add(ResourceStack.CreateSimpleStack(currRes, currResCount));
             }
-            stalledBatches[i].Clear();
         }
-        stalledBatches.Clear();
 
         if (primaryDepot.IsValid())
         {
@@ -732,7 +731,6 @@ public struct TransitCableInstance : IMachineInstance<TransitCableInstance, Tran
                 if (batch.isActive && depot.cables[batch.cableIndex].cableRef.instanceId == commonInfo.instanceId)
                 {
                     batch.UnloadBatch(ref retList);
-                    batch.Clear();
                 }
             }
         }

@@ -237,6 +237,40 @@ public class TransitTests : IClassFixture<NewGameFixture>
 	}
 
 	[Fact]
+	public void ErasingARailWithABatchStalledOnItGivesBackTheCargoOnce()
+	{
+		Floors(4, 26, 48);
+		Crank(Build("Crank Generator", new Vector3Int(9, 21, 48)));
+		Build("Accumulator", new Vector3Int(12, 21, 48));
+		Pick("Monorail Depot");
+		var a = Transit("Monorail Depot", new Vector3Int(4, 21, 48));
+		var pole = Transit("Monorail Pole", new Vector3Int(15, 21, 48), a, 4);
+		var b = Transit("Monorail Depot", new Vector3Int(22, 21, 48), pole);
+		Pick(null);
+		Player.instance.inventory.myInv.AddResources(Id("Iron Ore"), 3);
+		var ore = ResourceStack.CreateSimpleStack(Id("Iron Ore"), 3);
+		Inventory.TransferResourcesWithPlayer(a.CastToInterface(), true, -1, -1, SlotTransferMode.All, in ore);
+		float speed = Player.instance.cheats.simSpeed;
+		Player.instance.cheats.simSpeed = 16f;
+		try
+		{
+			Assert.True(Game.RunUntil(() => b.Get<TransitDepotInstance>().myBatches.Any(x => x.isActive && x.isVisible && x.cableIndex == 1), 600), "the batch on the rail from the pole");
+		}
+		finally { Player.instance.cheats.simSpeed = speed; }
+		var near = b.Get<TransitDepotInstance>().cables[0].cableRef;
+		var far = b.Get<TransitDepotInstance>().cables[1].cableRef;
+
+		// the rail at the far depot erased: the batch on the other rail stalls there; then that rail is erased
+		NetworkMessageRelay.instance.SendNetworkAction(new EraseMachineAction { info = new EraseMachineInfo { machineIDs = new[] { near.instanceId } } });
+		Game.RunFrames(3);
+		Assert.Single(far.Get().stalledBatches);
+		int held = Player.instance.inventory.GetResourceCount(Id("Iron Ore"));
+		NetworkMessageRelay.instance.SendNetworkAction(new EraseMachineAction { info = new EraseMachineInfo { machineIDs = new[] { far.instanceId } } });
+		Game.RunFrames(3);
+		Assert.Equal(held + 3, Player.instance.inventory.GetResourceCount(Id("Iron Ore")));
+	}
+
+	[Fact]
 	public void ErasedRailUnpairsTheDepotsAndANewRailPairsThemAgain()
 	{
 		Pick("Monorail Depot");
