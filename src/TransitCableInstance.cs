@@ -720,17 +720,21 @@ public struct TransitCableInstance : IMachineInstance<TransitCableInstance, Tran
             }
         }
 
-        if (primaryDepot.IsValid())
+        // Each depot holds the batches bound for it, so both depots are searched.
+        foreach (var depotRef in new[] { primaryDepot, secondaryDepot })
         {
-            ref var depot = ref primaryDepot.Get();
-            for (int i = 0; i < depot.myBatches.Length; i++)
+            if (depotRef.IsValid())
             {
-                ref var batch = ref depot.myBatches[i];
-                // Depot batches are matched to this cable by the instanceId of the cable at
-                // batch.cableIndex in the depot's cable list.
-                if (batch.isActive && depot.cables[batch.cableIndex].cableRef.instanceId == commonInfo.instanceId)
+                ref var depot = ref depotRef.Get();
+                for (int i = 0; i < depot.myBatches.Length; i++)
                 {
-                    batch.UnloadBatch(ref retList);
+                    ref var batch = ref depot.myBatches[i];
+                    // Depot batches are matched to this cable by the instanceId of the cable at
+                    // batch.cableIndex in the depot's cable list.
+                    if (batch.isActive && depot.cables[batch.cableIndex].cableRef.instanceId == commonInfo.instanceId)
+                    {
+                        batch.UnloadBatch(ref retList);
+                    }
                 }
             }
         }

@@ -236,16 +236,17 @@ public class TransitTests : IClassFixture<NewGameFixture>
 		Assert.Equal(3, b.GetInventory(0).GetResourceCount(Id("Iron Ore")));
 	}
 
-	[Fact]
-	public void ErasingARailWithABatchStalledOnItGivesBackTheCargoOnce()
+	/// <summary>A powered line of depot, pole and depot at z; three iron ore sent from the first depot, run until their batch
+	/// rides the rail from the first depot to the pole (the far depot's second rail). Returns the far depot.</summary>
+	static GenericMachineInstanceRef BatchOnTheFirstRail(int z)
 	{
-		Floors(4, 26, 48);
-		Crank(Build("Crank Generator", new Vector3Int(9, 21, 48)));
-		Build("Accumulator", new Vector3Int(12, 21, 48));
+		Floors(4, 26, z);
+		Crank(Build("Crank Generator", new Vector3Int(9, 21, z)));
+		Build("Accumulator", new Vector3Int(12, 21, z));
 		Pick("Monorail Depot");
-		var a = Transit("Monorail Depot", new Vector3Int(4, 21, 48));
-		var pole = Transit("Monorail Pole", new Vector3Int(15, 21, 48), a, 4);
-		var b = Transit("Monorail Depot", new Vector3Int(22, 21, 48), pole);
+		var a = Transit("Monorail Depot", new Vector3Int(4, 21, z));
+		var pole = Transit("Monorail Pole", new Vector3Int(15, 21, z), a, 4);
+		var b = Transit("Monorail Depot", new Vector3Int(22, 21, z), pole);
 		Pick(null);
 		Player.instance.inventory.myInv.AddResources(Id("Iron Ore"), 3);
 		var ore = ResourceStack.CreateSimpleStack(Id("Iron Ore"), 3);
@@ -254,19 +255,40 @@ public class TransitTests : IClassFixture<NewGameFixture>
 		Player.instance.cheats.simSpeed = 16f;
 		try
 		{
-			Assert.True(Game.RunUntil(() => b.Get<TransitDepotInstance>().myBatches.Any(x => x.isActive && x.isVisible && x.cableIndex == 1), 600), "the batch on the rail from the pole");
+			Assert.True(Game.RunUntil(() => b.Get<TransitDepotInstance>().myBatches.Any(x => x.isActive && x.isVisible && x.cableIndex == 1), 600), "the batch on the rail to the pole");
 		}
 		finally { Player.instance.cheats.simSpeed = speed; }
+		return b;
+	}
+
+	static void Erase(GenericMachineInstanceRef m)
+	{
+		NetworkMessageRelay.instance.SendNetworkAction(new EraseMachineAction { info = new EraseMachineInfo { machineIDs = new[] { m.instanceId } } });
+		Game.RunFrames(3);
+	}
+
+	[Fact]
+	public void ErasingARailWithABatchStalledOnItGivesBackTheCargoOnce()
+	{
+		var b = BatchOnTheFirstRail(48);
 		var near = b.Get<TransitDepotInstance>().cables[0].cableRef;
 		var far = b.Get<TransitDepotInstance>().cables[1].cableRef;
 
 		// the rail at the far depot erased: the batch on the other rail stalls there; then that rail is erased
-		NetworkMessageRelay.instance.SendNetworkAction(new EraseMachineAction { info = new EraseMachineInfo { machineIDs = new[] { near.instanceId } } });
-		Game.RunFrames(3);
+		Erase(near.AsGeneric());
 		Assert.Single(far.Get().stalledBatches);
 		int held = Player.instance.inventory.GetResourceCount(Id("Iron Ore"));
-		NetworkMessageRelay.instance.SendNetworkAction(new EraseMachineAction { info = new EraseMachineInfo { machineIDs = new[] { far.instanceId } } });
-		Game.RunFrames(3);
+		Erase(far.AsGeneric());
+		Assert.Equal(held + 3, Player.instance.inventory.GetResourceCount(Id("Iron Ore")));
+	}
+
+	// the batch is the far depot's (bound for it), the depot built later
+	[Fact]
+	public void ErasingARailUnderABatchGivesBackItsCargo()
+	{
+		var b = BatchOnTheFirstRail(36);
+		int held = Player.instance.inventory.GetResourceCount(Id("Iron Ore"));
+		Erase(b.Get<TransitDepotInstance>().cables[1].cableRef.AsGeneric());
 		Assert.Equal(held + 3, Player.instance.inventory.GetResourceCount(Id("Iron Ore")));
 	}
 
