@@ -575,6 +575,14 @@ public class TransitDepotDefinition : MachineDefinition<TransitDepotInstance, Tr
         }
     }
 
+    public override void OnDeconstruct(ref TransitDepotInstance inst)
+    {
+        // The packing batch is let go here rather than in GetAllResourcesOnDeconstruct, which the
+        // erase preview calls too.
+        inst.packingBatch.Clear();
+        base.OnDeconstruct(ref inst);
+    }
+
     public override void SaveStateData(ref TransitDepotInstance inst, ref SaveState.BuildableSaveData saveData)
     {
         base.SaveStateData(ref inst, ref saveData);

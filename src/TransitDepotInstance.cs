@@ -224,7 +224,6 @@ public struct TransitDepotInstance : IMachineInstance<TransitDepotInstance, Tran
                 lockedSlotAmountsForPacking.Clear();
             }
             packingBatch.UnloadBatch(ref returnList);
-            packingBatch.Clear();
         }
         
         return returnList;

@@ -236,9 +236,8 @@ public class TransitTests : IClassFixture<NewGameFixture>
 		Assert.Equal(3, b.GetInventory(0).GetResourceCount(Id("Iron Ore")));
 	}
 
-	/// <summary>A powered line of depot, pole and depot at z; three iron ore sent from the first depot, run until their batch
-	/// rides the rail from the first depot to the pole (the far depot's second rail). Returns the far depot.</summary>
-	static GenericMachineInstanceRef BatchOnTheFirstRail(int z)
+	/// <summary>A powered line of depot, pole and depot at z; three of each ore given sent from the first depot. Returns both depots.</summary>
+	static (GenericMachineInstanceRef a, GenericMachineInstanceRef b) Line(int z, params string[] ores)
 	{
 		Floors(4, 26, z);
 		Crank(Build("Crank Generator", new Vector3Int(9, 21, z)));
@@ -248,9 +247,21 @@ public class TransitTests : IClassFixture<NewGameFixture>
 		var pole = Transit("Monorail Pole", new Vector3Int(15, 21, z), a, 4);
 		var b = Transit("Monorail Depot", new Vector3Int(22, 21, z), pole);
 		Pick(null);
-		Player.instance.inventory.myInv.AddResources(Id("Iron Ore"), 3);
-		var ore = ResourceStack.CreateSimpleStack(Id("Iron Ore"), 3);
-		Inventory.TransferResourcesWithPlayer(a.CastToInterface(), true, -1, -1, SlotTransferMode.All, in ore);
+		foreach (string ore in ores)
+		{
+			Player.instance.inventory.myInv.AddResources(Id(ore), 3);
+			var stack = ResourceStack.CreateSimpleStack(Id(ore), 3);
+			Inventory.TransferResourcesWithPlayer(a.CastToInterface(), true, -1, -1, SlotTransferMode.All, in stack);
+			Game.RunFrames(2);
+		}
+		return (a, b);
+	}
+
+	/// <summary>The line at z with three iron ore sent, run until their batch rides the rail from the first depot to the pole (the
+	/// far depot's second rail). Returns the far depot.</summary>
+	static GenericMachineInstanceRef BatchOnTheFirstRail(int z)
+	{
+		var b = Line(z, "Iron Ore").b;
 		float speed = Player.instance.cheats.simSpeed;
 		Player.instance.cheats.simSpeed = 16f;
 		try
@@ -290,6 +301,16 @@ public class TransitTests : IClassFixture<NewGameFixture>
 		int held = Player.instance.inventory.GetResourceCount(Id("Iron Ore"));
 		Erase(b.Get<TransitDepotInstance>().cables[1].cableRef.AsGeneric());
 		Assert.Equal(held + 3, Player.instance.inventory.GetResourceCount(Id("Iron Ore")));
+	}
+
+	[Fact]
+	public void ErasingADepotWhilePackingGivesBackWhatItPacked()
+	{
+		var a = Line(10, "Iron Ore", "Copper Ore").a;
+		Assert.True(Game.RunUntil(() => a.Get<TransitDepotInstance>().packingBatch.currentLoad?.Length == 2, 2000), "the iron packed, the copper packing");
+		int iron = Player.instance.inventory.GetResourceCount(Id("Iron Ore")), copper = Player.instance.inventory.GetResourceCount(Id("Copper Ore"));
+		Erase(a);
+		Assert.Equal((iron + 3, copper + 3), (Player.instance.inventory.GetResourceCount(Id("Iron Ore")), Player.instance.inventory.GetResourceCount(Id("Copper Ore"))));
 	}
 
 	[Fact]
