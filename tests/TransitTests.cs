@@ -307,7 +307,13 @@ public class TransitTests : IClassFixture<NewGameFixture>
 	public void ErasingADepotWhilePackingGivesBackWhatItPacked()
 	{
 		var a = Line(10, "Iron Ore", "Copper Ore").a;
-		Assert.True(Game.RunUntil(() => a.Get<TransitDepotInstance>().packingBatch.currentLoad?.Length == 2, 2000), "the iron packed, the copper packing");
+		float speed = Player.instance.cheats.simSpeed;
+		Player.instance.cheats.simSpeed = 16f;
+		try
+		{
+			Assert.True(Game.RunUntil(() => a.Get<TransitDepotInstance>().packingBatch.currentLoad?.Length == 2, 2000), "the iron packed, the copper packing");
+		}
+		finally { Player.instance.cheats.simSpeed = speed; }
 		int iron = Player.instance.inventory.GetResourceCount(Id("Iron Ore")), copper = Player.instance.inventory.GetResourceCount(Id("Copper Ore"));
 		Erase(a);
 		Assert.Equal((iron + 3, copper + 3), (Player.instance.inventory.GetResourceCount(Id("Iron Ore")), Player.instance.inventory.GetResourceCount(Id("Copper Ore"))));
