@@ -262,14 +262,17 @@ public class TransitTests : IClassFixture<NewGameFixture>
 	static GenericMachineInstanceRef BatchOnTheFirstRail(int z)
 	{
 		var b = Line(z, "Iron Ore").b;
+		Assert.True(RunFast(() => b.Get<TransitDepotInstance>().myBatches.Any(x => x.isActive && x.isVisible && x.cableIndex == 1), 600), "the batch on the rail to the pole");
+		return b;
+	}
+
+	/// <summary>Game.RunUntil at the sim-speed cheat's 16 times, the speed put back after.</summary>
+	static bool RunFast(Func<bool> condition, int maxFrames)
+	{
 		float speed = Player.instance.cheats.simSpeed;
 		Player.instance.cheats.simSpeed = 16f;
-		try
-		{
-			Assert.True(Game.RunUntil(() => b.Get<TransitDepotInstance>().myBatches.Any(x => x.isActive && x.isVisible && x.cableIndex == 1), 600), "the batch on the rail to the pole");
-		}
+		try { return Game.RunUntil(condition, maxFrames); }
 		finally { Player.instance.cheats.simSpeed = speed; }
-		return b;
 	}
 
 	static void Erase(GenericMachineInstanceRef m)
@@ -307,13 +310,7 @@ public class TransitTests : IClassFixture<NewGameFixture>
 	public void ErasingADepotWhilePackingGivesBackWhatItPacked()
 	{
 		var a = Line(10, "Iron Ore", "Copper Ore").a;
-		float speed = Player.instance.cheats.simSpeed;
-		Player.instance.cheats.simSpeed = 16f;
-		try
-		{
-			Assert.True(Game.RunUntil(() => a.Get<TransitDepotInstance>().packingBatch.currentLoad?.Length == 2, 2000), "the iron packed, the copper packing");
-		}
-		finally { Player.instance.cheats.simSpeed = speed; }
+		Assert.True(RunFast(() => a.Get<TransitDepotInstance>().packingBatch.currentLoad?.Length == 2, 2000), "the iron packed, the copper packing");
 		int iron = Player.instance.inventory.GetResourceCount(Id("Iron Ore")), copper = Player.instance.inventory.GetResourceCount(Id("Copper Ore"));
 		Erase(a);
 		Assert.Equal((iron + 3, copper + 3), (Player.instance.inventory.GetResourceCount(Id("Iron Ore")), Player.instance.inventory.GetResourceCount(Id("Copper Ore"))));
